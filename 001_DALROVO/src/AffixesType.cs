@@ -1,0 +1,12 @@
+namespace DALROVO
+{
+    public enum AffixesType
+    {
+        /// <summary>
+        /// None means the affix has no exclusivity rule.
+        /// </summary>
+        None,
+        Exclusive,
+        Shared,
+    }
+}

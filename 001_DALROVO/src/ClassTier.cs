@@ -1,0 +1,8 @@
+namespace DALROVO
+{
+    public enum ClassTier
+    {
+        I,
+        II,
+    }
+}

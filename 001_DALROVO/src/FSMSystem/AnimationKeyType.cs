@@ -1,0 +1,12 @@
+namespace DALROVO.FSMSystem
+{
+    /// <summary>
+    /// Picks which Animator parameter type to set.
+    /// </summary>
+    public enum AnimationKeyType
+    {
+        Trigger,
+        Bool,
+        Int
+    }
+}

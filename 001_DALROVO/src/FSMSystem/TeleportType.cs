@@ -1,0 +1,12 @@
+namespace DALROVO.FSMSystem
+{
+    /// <summary>
+    /// ToTarget is zero, the default.
+    /// </summary>
+    public enum TeleportType
+    {
+        ToTarget,
+        RandomTeleportPos,
+        RelevantPos,
+    }
+}

@@ -1,0 +1,7 @@
+namespace DALROVO
+{
+    public interface IPOBQuestView
+    {
+        void Refresh();
+    }
+}

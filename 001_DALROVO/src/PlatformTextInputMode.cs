@@ -1,0 +1,13 @@
+namespace DALROVO
+{
+    /// <summary>
+    /// SingleLine is 0 and is the default keyboard mode.
+    /// </summary>
+    public enum PlatformTextInputMode
+    {
+        SingleLine,
+        MultipleLines,
+        Email,
+        Numeric,
+    }
+}

@@ -1,0 +1,14 @@
+using DALROVO.Extraction.Runtime;
+using Sirenix.Serialization;
+using UnityEngine;
+namespace DALROVO
+{
+    /// <summary>
+    /// Card is 0.
+    /// </summary>
+    public enum RuntimeContentTextKind
+    {
+        Card,
+        Weapon
+    }
+}

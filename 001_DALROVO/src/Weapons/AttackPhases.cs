@@ -1,0 +1,24 @@
+using DALROVO.CoreSystem;
+using POB.Movement;
+using POB.ResourceManagement;
+using System;
+using UnityEngine;
+using Sirenix.OdinInspector;
+using CharacterController = POB.Movement.CharacterController;
+
+namespace DALROVO.Weapons
+{
+    /// <summary>
+    /// Members are listed in this order, so their implicit values run from 0 for Anticipation to 5
+    /// for Parry.
+    /// </summary>
+    public enum AttackPhases
+    {
+        Anticipation,
+        Idle,
+        Action,
+        Cancel,
+        Break,
+        Parry,
+    }
+}

@@ -1,0 +1,17 @@
+using UnityEngine;
+using DALROVO.Buffs;
+using DALROVO.CoreSystem.Support;
+
+namespace DALROVO.AbilitySystem.TriggerComponents
+{
+    /// <summary>
+    /// The explicit values keep serialized modes stable if members are reordered.
+    /// </summary>
+    public enum AuraScaleMode
+    {
+        Expand = 0,
+        Shrink = 1,
+        Pulse = 2,
+        Custom = 3
+    }
+}

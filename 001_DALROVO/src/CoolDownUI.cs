@@ -3,7 +3,7 @@ using DALROVO.AbilitySystem.Action.Domain.Combat;
 using DALROVO.AbilitySystem.Action.Domain.LifeFlow;
 using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
-using POB.Skill;
+using DALROVO.Skill;
 using DG.Tweening;
 using TMPro;
 using UnityEngine;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using DALROVO.AssetsSystem;
 using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
-using POB.Skill;
+using DALROVO.Skill;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -6,6 +6,7 @@ namespace DALROVO
     public enum PlayerStateRequestType
     {
         PerfectDodge,
+        ForcePerfectDodge = PerfectDodge,
     }
 
     /// <summary>
@@ -16,6 +17,7 @@ namespace DALROVO
     {
         IgnoreResourceCost,
         UseExistingDashRules,
+        RequireAndConsumeDashCost = UseExistingDashRules,
     }
 
     public enum PerfectDodgeFacingMode
@@ -28,5 +30,6 @@ namespace DALROVO
     {
         None,
         SetSourceAsTarget,
+        Attacker = SetSourceAsTarget,
     }
 }

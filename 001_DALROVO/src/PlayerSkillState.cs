@@ -2,7 +2,7 @@ using System;
 using DALROVO;
 using DALROVO.AbilitySystem;
 using DALROVO.FSMSystem;
-using POB.Skill;
+using DALROVO.Skill;
 
 /// <summary>
 /// Starts the equipped skill through the shared ability action state; the skill only takes effect

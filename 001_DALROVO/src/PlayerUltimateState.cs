@@ -6,7 +6,7 @@ using DALROVO;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
-using POB.Skill;
+using DALROVO.Skill;
 using DALROVO.Weapons;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -39,7 +39,8 @@ namespace DALROVO.Skill
 
         /// <summary>
         /// The cooldown of one stack: the skill uses OnUltCoolDown while the player's ultimate is
-        /// active and CoolDown otherwise; 0 without data.
+        /// active and CoolDown otherwise, through the player's SkillCoolDown parameter; 0 without
+        /// data.
         /// </summary>
         public float SkillCoolDown
         {
@@ -47,8 +48,9 @@ namespace DALROVO.Skill
             {
                 if (!SkillData) return 0f;
                 var player = Player.Instance;
-                bool duringUlt = isSkill && player && player.UltimateState != null && player.UltimateState.IsUltimating;
-                return duringUlt ? SkillData.OnUltCoolDown : SkillData.CoolDown;
+                if (!isSkill || !player) return SkillData.CoolDown;
+                bool duringUlt = player.UltimateState != null && player.UltimateState.IsUltimating;
+                return player.GetPlayerParam(PlayerParamType.SkillCoolDown, duringUlt ? SkillData.OnUltCoolDown : SkillData.CoolDown);
             }
         }
 

@@ -15,7 +15,7 @@ namespace DALROVO
         [SerializeField] ClassTierUnlockMode mode;
         [SerializeField, Tooltip("资源模式使用。未配置时回退到 DALROVOAssetsData 的全局 ClassCost。")]
         Dictionary<ResourceType, int> resourceCost;
-        [SerializeField, DALROVOQuestIdDropdown, Tooltip("Quest 解锁用。Quest 完成到 TheEnd 后可解锁该 Tier。")]
+        [SerializeField, POBQuestIdDropdown, Tooltip("Quest 解锁用。Quest 完成到 TheEnd 后可解锁该 Tier。")]
         string questId;
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace DALROVO
         /// when Current is set.
         /// </summary>
         string EffectiveResourceCostPreview
-            => BuildResourceCostPreview(GetResourceCost(ConfigInitSingleton<DALROVOAssetsData>.Current?.ClassCost));
+            => BuildResourceCostPreview(GetResourceCost(ConfigInitSingleton<POBAssetsData>.Current?.ClassCost));
 
         public ClassTierUnlockRequirement(ClassTierUnlockMode mode, string questId)
         {
@@ -43,7 +43,7 @@ namespace DALROVO
         public bool HidesQuestId => !UsesQuestState;
 
         /// <summary>
-        /// 资源模式的费用解析：优先用本 Tier 自带费用，缺省时回退到 DALROVOAssetsData.ClassCost（全局兜底）。
+        /// 资源模式的费用解析：优先用本 Tier 自带费用，缺省时回退到 POBAssetsData.ClassCost（全局兜底）。
         /// 调用方传入全局配置里的费用表作为 fallback。
         /// </summary>
         public Dictionary<ResourceType, int> GetResourceCost(Dictionary<ResourceType, int> fallbackCost)

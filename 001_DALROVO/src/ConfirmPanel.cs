@@ -27,7 +27,7 @@ namespace DALROVO
                 {
                     // When no PanelManager exists the event still fires, reaching only listeners
                     // that are already registered.
-                    var registered = await PanelManager.Instance.EnsureRegisteredPanelAsync(DALROVOPanelKey.ConfirmPanel);
+                    var registered = await PanelManager.Instance.EnsureRegisteredPanelAsync(POBPanelKey.ConfirmPanel);
                     if (!registered)
                     {
                         Debug.LogError("[OpenConfirmPanel] ConfirmPanel could not be registered.");
@@ -85,7 +85,7 @@ namespace DALROVO
     {
         public static void Trigger(BlockingConfirmPanelContext context)
         {
-            DALROVOUniTaskRunner.Run(() => TriggerWhenReadyAsync(context), nameof(OpenBlockingConfirmPanel));
+            POBUniTaskRunner.Run(() => TriggerWhenReadyAsync(context), nameof(OpenBlockingConfirmPanel));
         }
 
         private static async UniTask TriggerWhenReadyAsync(BlockingConfirmPanelContext context)
@@ -103,7 +103,7 @@ namespace DALROVO
             {
                 if (PanelManager.Instance)
                 {
-                    var registered = await PanelManager.Instance.EnsureRegisteredPanelAsync(DALROVOPanelKey.ConfirmPanel);
+                    var registered = await PanelManager.Instance.EnsureRegisteredPanelAsync(POBPanelKey.ConfirmPanel);
                     if (!registered)
                     {
                         Debug.LogError("[OpenBlockingConfirmPanel] ConfirmPanel could not be registered.");
@@ -175,7 +175,7 @@ namespace DALROVO
             YesButton.onClick.AddListener(context.confirmAction);
             noButton.onClick.RemoveAllListeners();
             noButton.onClick.AddListener(PanelManager.Instance.ClosePanel);
-            PanelManager.Instance.OpenRegisteredPanel(DALROVOPanelKey.ConfirmPanel);
+            PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.ConfirmPanel);
         }
 
         void SetupAndShowBlocking(BlockingConfirmPanelContext context)
@@ -194,7 +194,7 @@ namespace DALROVO
             YesButton.onClick.AddListener(() => CompleteBlockingContext(context.ConfirmAction));
             noButton.onClick.RemoveAllListeners();
             noButton.onClick.AddListener(() => CompleteBlockingContext(context.CancelAction));
-            PanelManager.Instance.OpenRegisteredPanel(DALROVOPanelKey.ConfirmPanel);
+            PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.ConfirmPanel);
         }
 
         void CompleteBlockingContext(UnityAction action)

@@ -44,7 +44,7 @@ namespace DALROVO
         {
             base.Awake();
             Init();
-            DALROVOSceneManager.OnBeforeEnterRoom += UpdateAllNpcStatesInCurrentRoomWithArc;
+            POBSceneManager.OnBeforeEnterRoom += UpdateAllNpcStatesInCurrentRoomWithArc;
         }
 
         void Init()
@@ -127,7 +127,7 @@ namespace DALROVO
 
         void OnDestroy()
         {
-            DALROVOSceneManager.OnBeforeEnterRoom -= UpdateAllNpcStatesInCurrentRoomWithArc;
+            POBSceneManager.OnBeforeEnterRoom -= UpdateAllNpcStatesInCurrentRoomWithArc;
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace DALROVO
         public void RegisterNPC(NPCPickup npc)
         {
             EnsureLoadedForCurrentSlot();
-            string roomName = DALROVOSceneManager.CurrentRoomName;
+            string roomName = POBSceneManager.CurrentRoomName;
             if (!NPCInfo.ContainsKey(roomName))
                 NPCInfo[roomName] = new List<NPCPickup>();
 
@@ -244,7 +244,7 @@ namespace DALROVO
 
                 // Only endless rooms and shops force these NPCs to be shown; elsewhere their
                 // active state follows the unlock check.
-                bool shouldShow = DALROVOSceneManager.CurrentRoomType is RoomType.EndlessRoom or RoomType.Shop;
+                bool shouldShow = POBSceneManager.CurrentRoomType is RoomType.EndlessRoom or RoomType.Shop;
                 foreach (var npc in npcList)
                 {
                     UpdateNPCState(npc, shouldShow);
@@ -351,7 +351,7 @@ namespace DALROVO
             bool panelRegistered;
             try
             {
-                panelRegistered = await panelManager.EnsureRegisteredPanelAsync(DALROVOPanelKey.Dialogue);
+                panelRegistered = await panelManager.EnsureRegisteredPanelAsync(POBPanelKey.Dialogue);
             }
             catch (Exception e)
             {
@@ -455,7 +455,7 @@ namespace DALROVO
             bool panelRegistered;
             try
             {
-                panelRegistered = await panelManager.EnsureRegisteredPanelAsync(DALROVOPanelKey.Dialogue);
+                panelRegistered = await panelManager.EnsureRegisteredPanelAsync(POBPanelKey.Dialogue);
             }
             catch (Exception e)
             {
@@ -502,7 +502,7 @@ namespace DALROVO
             var selectedDialogue = SelectDialogueFromPool(npcData.name);
             int startID = selectedDialogue?.StartID ?? -1;
 
-            panelManager.OpenRegisteredPanel(DALROVOPanelKey.Dialogue);
+            panelManager.OpenRegisteredPanel(POBPanelKey.Dialogue);
             DialogueManager.StartConversation(npcData.Conversation, actor, interactCore.transform, startID);
             bool conversationStarted = DialogueManager.isConversationActive;
             // StartID is -1 when the pool gave nothing; only a positive entry that failed to start
@@ -517,7 +517,7 @@ namespace DALROVO
             if (!DialogueManager.isConversationActive)
             {
                 Debug.LogError($"[NPCManager] Dialogue {npcData.Conversation} has no valid state for {npcData.Actor}; closing the empty panel.");
-                panelManager.ClosePanel(DALROVOPanelKey.Dialogue);
+                panelManager.ClosePanel(POBPanelKey.Dialogue);
                 return false;
             }
 

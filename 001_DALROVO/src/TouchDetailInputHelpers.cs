@@ -57,7 +57,7 @@ namespace DALROVO
                     Time.unscaledTime,
                     Mathf.Max(
                         MobileInputControllerResolver.LastTouchInputTime,
-                        DALROVOInputManager.LastHardwareInputTime)));
+                        POBInputManager.LastHardwareInputTime)));
             return true;
         }
 

@@ -59,7 +59,7 @@ namespace DALROVO
         {
             try
             {
-                await DALROVOAssets.EnsureWeaponCatalogReadyAsync();
+                await POBAssets.EnsureWeaponCatalogReadyAsync();
 
                 await CollectionIconProvider.PreloadIconsAsync(
                     WeaponDataProvider

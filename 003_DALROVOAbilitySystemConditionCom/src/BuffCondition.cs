@@ -131,7 +131,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
 
         private static int ResolveConfiguredMaxStacks(BuffType buffType)
         {
-            if (!DALROVOAssets.BuffByType.TryGetValue(buffType, out var buffData) || buffData == null)
+            if (!POBAssets.BuffByType.TryGetValue(buffType, out var buffData) || buffData == null)
             {
                 return 0;
             }

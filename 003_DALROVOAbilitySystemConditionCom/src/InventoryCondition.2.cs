@@ -79,7 +79,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
         /// Null set, null item or an item with an empty ID all yield false. Null entries inside the
         /// set are skipped.
         /// </summary>
-        public static bool ContainsById(IEnumerable<DALROVOItemDataSO> set, DALROVOItemDataSO item)
+        public static bool ContainsById(IEnumerable<POBItemDataSO> set, POBItemDataSO item)
         {
             if (item == null || set == null) return false;
             var id = item.ID;
@@ -97,7 +97,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
         /// as the same item.
         /// </summary>
         public static bool MatchesById<T>(IReadOnlyCollection<T> required, IReadOnlyCollection<T> owned, InventorySpecificMatchMode mode)
-            where T : DALROVOItemDataSO
+            where T : POBItemDataSO
         {
             if (required == null || required.Count == 0) return true;
             var requiredIds = new HashSet<string>();

@@ -12,14 +12,14 @@ namespace DALROVO.AbilitySystem.ConditionComponents
         /// </summary>
         public override bool CheckCondition(Core target, object source)
         {
-            bool isRoomCorrect = data.RoomType.Count == 0 || data.RoomType.Contains(DALROVOSceneManager.CurrentRoomType);
+            bool isRoomCorrect = data.RoomType.Count == 0 || data.RoomType.Contains(POBSceneManager.CurrentRoomType);
             
             // In specific-room mode, the level, the room count and the room type must all match
             // together.
             if (data.SpecificRoom)
             {
-                return DALROVOSceneManager.CurrentLevel == data.Level &&
-                       DALROVOSceneManager.LevelRoomCount == data.CurrentRoomNum &&
+                return POBSceneManager.CurrentLevel == data.Level &&
+                       POBSceneManager.LevelRoomCount == data.CurrentRoomNum &&
                        isRoomCorrect;
             }
             else

@@ -130,8 +130,8 @@ namespace DALROVO.AbilitySystem.ConditionComponents
                 this.valueMode = valueMode;
             }
 
-            public int TotalRoomCount => DALROVOSceneManager.TotalRoomCount;
-            public int LevelRoomCount => DALROVOSceneManager.LevelRoomCount;
+            public int TotalRoomCount => POBSceneManager.TotalRoomCount;
+            public int LevelRoomCount => POBSceneManager.LevelRoomCount;
             public float ExtraDifficultyAmount => DifficultyPanel.CurrentDifficultyAmount;
             public float Coin => GetResource(ResourceType.Coin);
             /// <summary>

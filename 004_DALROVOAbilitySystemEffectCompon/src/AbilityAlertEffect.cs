@@ -54,16 +54,16 @@ namespace DALROVO.AbilitySystem.EffectComponents
             // passed along with the group instead of using ShowUnique.
             if (hasGroup)
             {
-                DALROVOAlert.ShowGroup(data.Message, data.GroupKey, duration, data.Severity, data.Anchor,
+                POBAlert.ShowGroup(data.Message, data.GroupKey, duration, data.Severity, data.Anchor,
                     hasDedupe ? data.DedupeKey : null);
             }
             else if (hasDedupe)
             {
-                DALROVOAlert.ShowUnique(data.Message, data.DedupeKey, duration, data.Severity, data.Anchor);
+                POBAlert.ShowUnique(data.Message, data.DedupeKey, duration, data.Severity, data.Anchor);
             }
             else
             {
-                DALROVOAlert.Show(data.Message, duration, data.Severity, data.Anchor);
+                POBAlert.Show(data.Message, duration, data.Severity, data.Anchor);
             }
         }
 
@@ -72,7 +72,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             if (string.IsNullOrWhiteSpace(data.UITableKey))
                 return;
 
-            DALROVOAlert.ShowUITable(data.UITableKey, Mathf.Max(0.5f, data.Duration), data.Severity);
+            POBAlert.ShowUITable(data.UITableKey, Mathf.Max(0.5f, data.Duration), data.Severity);
         }
 
         private void ShowInteractionPrompt()
@@ -80,7 +80,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             if (string.IsNullOrWhiteSpace(data.Message))
                 return;
 
-            DALROVOAlert.ShowInteractionPrompt(data.Message, Mathf.Max(0.5f, data.Duration));
+            POBAlert.ShowInteractionPrompt(data.Message, Mathf.Max(0.5f, data.Duration));
         }
 
         /// <summary>

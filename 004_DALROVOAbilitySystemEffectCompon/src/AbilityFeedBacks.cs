@@ -106,7 +106,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 sourceDetachPending = false;
                 sourceDetachAction = null;
 
-                sourceParticle = DALROVOAssetsUtilities.FeedBack(data.SourceFeedBacksInfo, core, core.DamagePosition);
+                sourceParticle = POBAssetsUtilities.FeedBack(data.SourceFeedBacksInfo, core, core.DamagePosition);
                 // Untracked particles are not recorded, so no return event would ever clear them.
                 if (sourceParticle && AssetsManager.IsObjectTracked(sourceParticle))
                 {
@@ -118,7 +118,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
             if (playTarget)
             {
-                GameObject particle = DALROVOAssetsUtilities.FeedBack(
+                GameObject particle = POBAssetsUtilities.FeedBack(
                     data.TargetFeedBacksInfo,
                     feedbackTarget,
                     feedbackTarget.DamagePosition);

@@ -189,7 +189,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             state.LastAfterImagePosition = targetCore.transform.position;
             state.LastAfterImageTime = targetCore.DomainTime;
 
-            DALROVOAssetsUtilities.SpawnEntityAfterImage(targetCore, data.AfterImageDuration);               
+            POBAssetsUtilities.SpawnEntityAfterImage(targetCore, data.AfterImageDuration);               
         }
 
         private void ClearTargetState(Core targetCore)

@@ -57,7 +57,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
         {
             foreach (var entry in list)
             {
-                if (!DALROVOAssets.BuffBySeries.TryGetValue(entry.Series, out var allBuffs) || allBuffs.Count == 0)
+                if (!POBAssets.BuffBySeries.TryGetValue(entry.Series, out var allBuffs) || allBuffs.Count == 0)
                     continue;
 
                 // The count is clamped to the range 1 to the series size, e.g. Count 5 on a 3-buff

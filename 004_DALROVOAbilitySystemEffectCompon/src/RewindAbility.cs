@@ -83,12 +83,12 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
             // Read the current suppression state before subscribing so a shadow is not created
             // while presentation is already suppressed.
-            suppressShadowPresentation = DALROVOAssetsUtilities.IsTransientEntityPresentationSuppressed;
+            suppressShadowPresentation = POBAssetsUtilities.IsTransientEntityPresentationSuppressed;
             pendingRoomShadowReset = false;
             awaitingRoomResetLiveSample = false;
-            DALROVOAssetsUtilities.TransientEntityPresentationSuppressionChanged += HandleTransientEntityPresentationSuppressionChanged;
+            POBAssetsUtilities.TransientEntityPresentationSuppressionChanged += HandleTransientEntityPresentationSuppressionChanged;
             StartRecording();
-            DALROVOSceneManager.OnAfterEnterRoom += HandleResetShadow;
+            POBSceneManager.OnAfterEnterRoom += HandleResetShadow;
             AirPlatformEvents.Active += HandleResetShadow;
         }
 
@@ -106,8 +106,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
             StopRecording();
             ClearHistory();
             ReleaseShadowClone();
-            DALROVOAssetsUtilities.TransientEntityPresentationSuppressionChanged -= HandleTransientEntityPresentationSuppressionChanged;
-            DALROVOSceneManager.OnAfterEnterRoom -= HandleResetShadow;
+            POBAssetsUtilities.TransientEntityPresentationSuppressionChanged -= HandleTransientEntityPresentationSuppressionChanged;
+            POBSceneManager.OnAfterEnterRoom -= HandleResetShadow;
             AirPlatformEvents.Active -= HandleResetShadow;
         }
 
@@ -266,27 +266,27 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
         private void ApplyRewindSlow(float speed)
         {
-            if (!DALROVOTimeSystem.Instance)
+            if (!POBTimeSystem.Instance)
             {
                 return;
             }
 
             foreach (TimeDomain domain in RewindSlowDomains)
             {
-                DALROVOTimeSystem.Instance.SetDomainSpeedModifier(rewindSlowToken, domain, speed);
+                POBTimeSystem.Instance.SetDomainSpeedModifier(rewindSlowToken, domain, speed);
             }
         }
 
         private void ClearRewindSlow()
         {
-            if (!DALROVOTimeSystem.Instance)
+            if (!POBTimeSystem.Instance)
             {
                 return;
             }
 
             foreach (TimeDomain domain in RewindSlowDomains)
             {
-                DALROVOTimeSystem.Instance.ClearDomainSpeedModifier(rewindSlowToken, domain);
+                POBTimeSystem.Instance.ClearDomainSpeedModifier(rewindSlowToken, domain);
             }
         }
 
@@ -299,7 +299,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             return DOTween.Sequence()
                           .AppendCallback(() =>
                           {
-                              DALROVOAssetsUtilities.SpawnEntityAfterImage(core);
+                              POBAssetsUtilities.SpawnEntityAfterImage(core);
                           })
                           .AppendInterval(interval)
                           .SetLoops(-1)
@@ -409,7 +409,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
         private void EnqueueCurrentState()
         {
-            EnqueueCurrentState(DALROVOAssetsUtilities.GetAppropriateSprite(core));
+            EnqueueCurrentState(POBAssetsUtilities.GetAppropriateSprite(core));
         }
 
         private void EnqueueCurrentState(Sprite sprite)
@@ -421,7 +421,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
         private void CompletePendingRoomShadowReset()
         {
-            if (!pendingRoomShadowReset || DALROVOAssetsUtilities.IsTransientEntityPresentationSuppressed)
+            if (!pendingRoomShadowReset || POBAssetsUtilities.IsTransientEntityPresentationSuppressed)
             {
                 return;
             }
@@ -444,7 +444,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
         private bool CreateShadowClone()
         {
-            if (suppressShadowPresentation || DALROVOAssetsUtilities.IsTransientEntityPresentationSuppressed)
+            if (suppressShadowPresentation || POBAssetsUtilities.IsTransientEntityPresentationSuppressed)
             {
                 return false;
             }
@@ -483,7 +483,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
         private void RefreshShadowClonePresentation()
         {
-            if (suppressShadowPresentation || DALROVOAssetsUtilities.IsTransientEntityPresentationSuppressed)
+            if (suppressShadowPresentation || POBAssetsUtilities.IsTransientEntityPresentationSuppressed)
             {
                 return;
             }
@@ -525,7 +525,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             pendingRoomShadowReset = true;
             awaitingRoomResetLiveSample = false;
 
-            if (!DALROVOAssetsUtilities.IsTransientEntityPresentationSuppressed)
+            if (!POBAssetsUtilities.IsTransientEntityPresentationSuppressed)
             {
                 CompletePendingRoomShadowReset();
             }
@@ -559,7 +559,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             // not mixed with old positions.
             if (pendingRoomShadowReset)
             {
-                if (!DALROVOAssetsUtilities.IsTransientEntityPresentationSuppressed)
+                if (!POBAssetsUtilities.IsTransientEntityPresentationSuppressed)
                 {
                     CompletePendingRoomShadowReset();
                 }

@@ -65,7 +65,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             usesFreeze = data.TargetSpeed <= 0f;
         }
 
-        protected override void ApplyDomainControl(DALROVOTimeSystem timeSystem)
+        protected override void ApplyDomainControl(POBTimeSystem timeSystem)
         {
             foreach (var domain in AffectedDomains)
             {
@@ -84,7 +84,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             }
         }
 
-        protected override void RestoreDomainControl(DALROVOTimeSystem timeSystem)
+        protected override void RestoreDomainControl(POBTimeSystem timeSystem)
         {
             foreach (var domain in AffectedDomains)
             {

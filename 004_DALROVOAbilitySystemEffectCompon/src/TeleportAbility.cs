@@ -94,8 +94,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
             // smoothly instead of snapping.
             PersistentSingleton<CameraManager>.Instance
                 ?.NotifyTargetWarpedSmoothCatchUp(targetTransform, targetPos - previousPosition);
-            DALROVOAssetsUtilities.FeedBack(data.DepartureFeedback, core, departurePos);
-            DALROVOAssetsUtilities.FeedBack(data.ArrivalFeedback, core, targetPos);
+            POBAssetsUtilities.FeedBack(data.DepartureFeedback, core, departurePos);
+            POBAssetsUtilities.FeedBack(data.ArrivalFeedback, core, targetPos);
             HandleFlip(departurePos, targetPos);
         }
 
@@ -137,7 +137,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             else
                 seq.AppendInterval(data.FadeDuration);
 
-            seq.AppendCallback(() => DALROVOAssetsUtilities.FeedBack(data.DepartureFeedback, core, departurePos));
+            seq.AppendCallback(() => POBAssetsUtilities.FeedBack(data.DepartureFeedback, core, departurePos));
 
             // This sets whether the move happens at the start or the end of the invisible
             // interval. The total length is 2 × FadeDuration + InvisibleDuration in both cases,
@@ -267,7 +267,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 PersistentSingleton<CameraManager>.Instance?.NotifyTargetWarpedSmoothCatchUp(
                     targetTransform,
                     targetPos - previousPosition);
-                DALROVOAssetsUtilities.FeedBack(data.ArrivalFeedback, core, targetPos);
+                POBAssetsUtilities.FeedBack(data.ArrivalFeedback, core, targetPos);
                 HandleFlip(departurePos, targetPos);
             });
         }

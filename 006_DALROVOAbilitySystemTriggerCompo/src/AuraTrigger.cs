@@ -3,7 +3,7 @@ using DG.Tweening;
 using DALROVO.AbilitySystem;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOAssets;
+using DALROVO.POBAssets;
 using DALROVO.Projectiles;
 using DALROVO.Utilities;
 using DALROVO.Utilities.Notifiers;
@@ -80,7 +80,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             Transform parent = parentProjectile != null
                 ? parentProjectile.transform
                 : core.transform;
-            MonoBehaviour spawned = AssetsManager.Spawn<MonoBehaviour>(DALROVOAssets.PrefabConfig.AuraPrefab, parent);
+            MonoBehaviour spawned = AssetsManager.Spawn<MonoBehaviour>(POBAssets.PrefabConfig.AuraPrefab, parent);
             handler = spawned as AuraTriggerHandler;
             // The spawned object may be a different component, so the handler is also looked up on
             // its GameObject; a failed spawn is returned to the pool.

@@ -79,7 +79,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 return;
             }
 
-            if (DALROVOInputManager.Instance == null || DALROVOInputManager.Instance.InputSetting == null)
+            if (POBInputManager.Instance == null || POBInputManager.Instance.InputSetting == null)
             {
                 Debug.LogWarning("[InputActionTrigger] DALROVOInputManager 未初始化，跳过订阅");
                 return;
@@ -798,7 +798,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         {
             // Every token must map to an action inside the Gameplay map of the input asset.
             string actionName = "Gameplay/" + InputTriggerTokenUtility.GetGameplayActionName(token);
-            InputAction action = DALROVOInputManager.Instance.InputSetting.actions.FindAction(actionName);
+            InputAction action = POBInputManager.Instance.InputSetting.actions.FindAction(actionName);
             if (action == null)
             {
                 Debug.LogError($"[InputActionTrigger] 找不到 InputAction: {actionName}");

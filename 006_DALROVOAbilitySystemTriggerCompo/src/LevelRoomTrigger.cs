@@ -39,10 +39,10 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             switch (data.EnterType)
             {
                 case EnterRoomType.Before:
-                    DALROVOSceneManager.OnBeforeEnterRoom += HandleEnterRoomWithArc;
+                    POBSceneManager.OnBeforeEnterRoom += HandleEnterRoomWithArc;
                     break;
                 case EnterRoomType.After:
-                    DALROVOSceneManager.OnAfterEnterRoom += HandleEnterRoomWithArc;
+                    POBSceneManager.OnAfterEnterRoom += HandleEnterRoomWithArc;
                     break;
             }
         }
@@ -52,10 +52,10 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             switch (data.EnterType)
             {
                 case EnterRoomType.Before:
-                    DALROVOSceneManager.OnBeforeEnterRoom -= HandleEnterRoomWithArc;
+                    POBSceneManager.OnBeforeEnterRoom -= HandleEnterRoomWithArc;
                     break;
                 case EnterRoomType.After:
-                    DALROVOSceneManager.OnAfterEnterRoom -= HandleEnterRoomWithArc;
+                    POBSceneManager.OnAfterEnterRoom -= HandleEnterRoomWithArc;
                     break;
             }
         }

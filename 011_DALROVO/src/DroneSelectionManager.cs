@@ -31,7 +31,7 @@ namespace DALROVO
             if (profile == null)
                 profile = DroneStableSaveData.DefaultData();
 
-            DroneConfig config = DALROVOAssets.DroneConfig;
+            DroneConfig config = POBAssets.DroneConfig;
             if (config == null)
             {
                 EnsureProfileCollections(profile);
@@ -53,7 +53,7 @@ namespace DALROVO
             if (profile == null)
                 profile = DroneStableSaveData.DefaultData();
 
-            DroneConfig config = DALROVOAssets.DroneConfig;
+            DroneConfig config = POBAssets.DroneConfig;
             if (config == null)
                 EnsureProfileCollections(profile);
             else
@@ -120,7 +120,7 @@ namespace DALROVO
 
         public static bool TrySelectDrone(string droneId)
         {
-            DroneConfig config = DALROVOAssets.DroneConfig;
+            DroneConfig config = POBAssets.DroneConfig;
             // The no-drone sentinel must go through TrySelectNoDrone; it is never a valid drone
             // id.
             if (droneId == NoDroneSelectionId || !CanSelectDrone(config, droneId))
@@ -149,7 +149,7 @@ namespace DALROVO
         /// </summary>
         public static bool TrySelectTalent(string droneId, string tierId, string talentId)
         {
-            DroneConfig config = DALROVOAssets.DroneConfig;
+            DroneConfig config = POBAssets.DroneConfig;
             DroneStableSaveData profile = LoadProfile();
             if (!TrySelectTalent(profile, config, droneId, tierId, talentId))
                 return false;
@@ -224,7 +224,7 @@ namespace DALROVO
 
         public static DroneSelectedBuild ResolveSelectedBuild()
         {
-            DroneConfig config = DALROVOAssets.DroneConfig;
+            DroneConfig config = POBAssets.DroneConfig;
             string selectedId = LoadProfile().SelectedDroneId;
 
             // Explicit no-choice wins even if a config exists and Default is set.

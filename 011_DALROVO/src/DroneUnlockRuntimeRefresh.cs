@@ -14,7 +14,7 @@ namespace DALROVO
         private static void ResetStaticState()
         {
             if (questView != null)
-                DALROVOQuestRuntime.UnregisterView(questView);
+                POBQuestRuntime.UnregisterView(questView);
 
             questView = null;
         }
@@ -25,7 +25,7 @@ namespace DALROVO
             if (questView == null)
                 questView = new DroneQuestView();
 
-            DALROVOQuestRuntime.RegisterView(questView);
+            POBQuestRuntime.RegisterView(questView);
         }
 
         /// <summary>

@@ -27,15 +27,15 @@ namespace DALROVO.Extraction
 
             // Analytics context stays null for a base route, or when any raid detail is
             // unavailable; the resume still succeeds.
-            DALROVORunEntryAnalyticsContext context = null;
+            POBRunEntryAnalyticsContext context = null;
             if (resolvedRoute.IsValidExtractionRaid
                 && ExtractionRuntimeContext.TryGetService(out ExtractionRuntimeService service)
                 && service.TryGetActiveRaidId(out string raidId)
                 && service.TryGetActiveRaidSeed(out int raidSeed)
                 && service.TryGetDifficultySettings(out ExtractionDifficultySettings difficulty))
             {
-                context = DALROVORunEntryAnalyticsContext.ForExtraction(
-                    DALROVORunEntryIntent.ExtractionActiveRun,
+                context = POBRunEntryAnalyticsContext.ForExtraction(
+                    POBRunEntryIntent.ExtractionActiveRun,
                     raidId,
                     raidSeed,
                     difficulty.CorpseLossTier.ToString(),

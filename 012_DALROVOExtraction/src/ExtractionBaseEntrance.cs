@@ -11,7 +11,7 @@ namespace DALROVO.Extraction
     /// DALROVO route; it never replaces the main gameplay entrance.
     /// </summary>
     [MovedFrom(true, null, "DALROVO.Runtime", null)]
-    public sealed class ExtractionBaseEntrance : DALROVOPickup
+    public sealed class ExtractionBaseEntrance : POBPickup
     {
         private const string EnterBaseLabel = "Extraction_BaseTitle";
 
@@ -33,7 +33,7 @@ namespace DALROVO.Extraction
 
         protected override void EnableInteractionAlert()
         {
-            DALROVOAlert.ShowInteractionPrompt(EnterBaseLabel, 5f);
+            POBAlert.ShowInteractionPrompt(EnterBaseLabel, 5f);
         }
 
         public bool TryEnter()
@@ -41,7 +41,7 @@ namespace DALROVO.Extraction
             ExtractionRoomRoute route = ExtractionRoomRoute.CreateBaseRoute(extractionBaseRoomName);
             if (!ExtractionBaseAccessService.TryPrepareEntrance(gateway.CanEnterExtractionBase, route))
             {
-                DALROVOAlert.ShowUITable("Extraction_EntryFailed", 2f);
+                POBAlert.ShowUITable("Extraction_EntryFailed", 2f);
                 return false;
             }
 
@@ -52,12 +52,12 @@ namespace DALROVO.Extraction
             {
                 // Only the interaction prompts are cleared, because the player is leaving this
                 // area.
-                DALROVOAlert.ClearGroup("interaction");
+                POBAlert.ClearGroup("interaction");
                 return started;
             }
 
             ExtractionRouteRuntime.CancelMainEntryPreparation();
-            DALROVOAlert.ShowUITable("Extraction_EntryFailed", 2f);
+            POBAlert.ShowUITable("Extraction_EntryFailed", 2f);
             return started;
         }
     }

@@ -6,7 +6,7 @@ namespace DALROVO.Extraction
     /// Pickup that opens the extraction base menu panel and queues a warmup of it while the object
     /// is enabled.
     /// </summary>
-    public sealed class ExtractionBasePanelOpener : DALROVOPickup
+    public sealed class ExtractionBasePanelOpener : POBPickup
     {
         private const string OpenPanelLabel = "Extraction_OpenBasePanel";
 
@@ -16,7 +16,7 @@ namespace DALROVO.Extraction
         {
             base.OnEnable();
             if (CanOpenPanel())
-                PanelWarmupScheduler.Enqueue(DALROVOPanelKey.MenuPanel_Extraction, WarmupReason, false);
+                PanelWarmupScheduler.Enqueue(POBPanelKey.MenuPanel_Extraction, WarmupReason, false);
         }
 
         protected override void OnDisable()
@@ -31,17 +31,17 @@ namespace DALROVO.Extraction
         {
             // The interaction alert group is cleared only when the panel actually opened.
             if (TryOpen())
-                DALROVOAlert.ClearGroup("interaction");
+                POBAlert.ClearGroup("interaction");
         }
 
         public bool TryOpen()
         {
-            return CanOpenPanel() && PanelManager.Instance.OpenRegisteredPanel(DALROVOPanelKey.MenuPanel_Extraction);
+            return CanOpenPanel() && PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.MenuPanel_Extraction);
         }
 
         protected override void EnableInteractionAlert()
         {
-            DALROVOAlert.ShowInteractionPrompt(OpenPanelLabel, 5f);
+            POBAlert.ShowInteractionPrompt(OpenPanelLabel, 5f);
         }
 
         private bool CanOpenPanel()

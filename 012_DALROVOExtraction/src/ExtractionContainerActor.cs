@@ -14,7 +14,7 @@ namespace DALROVO.Extraction
     /// Scene interaction entry for one spawned container instance. The actor coordinates
     /// Runtime open/search semantics and presents the matching raid inventory panel.
     /// </summary>
-    public sealed class ExtractionContainerActor : DALROVOPickup
+    public sealed class ExtractionContainerActor : POBPickup
     {
         [SerializeField] private string containerId;
         /// <summary>
@@ -64,7 +64,7 @@ namespace DALROVO.Extraction
             // so OnDisable cancels only this actor's request.
             if (IsPresented && CanOpenRaidInventory())
             {
-                PanelWarmupScheduler.Enqueue(DALROVOPanelKey.ExtractionRaidInventoryPanel, WarmupReason, false);
+                PanelWarmupScheduler.Enqueue(POBPanelKey.ExtractionRaidInventoryPanel, WarmupReason, false);
             }
         }
 
@@ -203,14 +203,14 @@ namespace DALROVO.Extraction
         {
             if (!CanOpenRaidInventory()
                 || !PanelManager.Instance.OpenRegisteredPanel<ExtractionRaidInventoryPanel>(
-                    DALROVOPanelKey.ExtractionRaidInventoryPanel,
+                    POBPanelKey.ExtractionRaidInventoryPanel,
                     panel => panel.ConfigureContainer(containerId, this)))
             {
-                DALROVOAlert.ShowUITable("Extraction_PanelUnavailable");
+                POBAlert.ShowUITable("Extraction_PanelUnavailable");
                 return false;
             }
 
-            DALROVOAlert.ClearGroup("interaction");
+            POBAlert.ClearGroup("interaction");
             return true;
         }
 

@@ -9,7 +9,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionCorpseLootPanel : BasePanel
     {
-        public const DALROVOPanelKey RegisteredPanelKey = DALROVOPanelKey.ExtractionCorpseLootPanel;
+        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionCorpseLootPanel;
 
         [SerializeField] private Transform rowContainer;
         [SerializeField] private ExtractionCorpseLootRowInfo rowPrefab;

@@ -10,7 +10,7 @@ namespace DALROVO.Extraction
     /// the stable extraction runtime corpse id and defers loot state to the loot panel.
     /// </summary>
     [MovedFrom(true, null, "DALROVO.Runtime")]
-    public class ExtractionCorpsePickupActor : DALROVOPickup
+    public class ExtractionCorpsePickupActor : POBPickup
     {
         [SerializeField] private string corpseId;
 
@@ -44,7 +44,7 @@ namespace DALROVO.Extraction
 
             // The panel keeps this actor so it can deactivate it once the corpse is empty.
             PanelManager.Instance.OpenRegisteredPanel<ExtractionCorpseLootPanel>(
-                DALROVOPanelKey.ExtractionCorpseLootPanel,
+                POBPanelKey.ExtractionCorpseLootPanel,
                 panel => panel.Configure(corpseId, this));
         }
 

@@ -12,7 +12,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionCraftingPanel : BasePanel
     {
-        public const DALROVOPanelKey RegisteredPanelKey = DALROVOPanelKey.ExtractionCraftingPanel;
+        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionCraftingPanel;
         private const string CraftingTitleText = "Extraction_CraftingTitle";
         private const string CraftingFacilityLockedText = "Extraction_CraftingFacilityLocked";
         private const string CraftingRecipeLockedText = "Extraction_CraftingRecipeLocked";

@@ -51,7 +51,7 @@ namespace DALROVO.Extraction
         /// are retried on the next sync.
         /// </summary>
         private readonly HashSet<string> reconciledEffects = new HashSet<string>(StringComparer.Ordinal);
-        private DALROVOActivityWorld world;
+        private POBActivityWorld world;
         private ExtractionRuntimeService service;
         private ExtractionRoomLifetime roomLifetime;
         private System.Threading.CancellationToken cancellation;
@@ -101,7 +101,7 @@ namespace DALROVO.Extraction
         {
             ExtractionRaidSession session = owner?.Profile?.ActiveRaid;
             if (session == null || map == null || points == null ||
-                !DALROVOActivityWorld.TryGet(out DALROVOActivityWorld activityWorld))
+                !POBActivityWorld.TryGet(out POBActivityWorld activityWorld))
                 return false;
             ExtractionRoomLifetime lifetime = ExtractionRoomLifetime.Find(transform);
             // Same owner, raid and room lifetime: keep the existing plans and only adopt the new
@@ -281,8 +281,8 @@ namespace DALROVO.Extraction
             if (!initialized || !isActiveAndEnabled || cancellation.IsCancellationRequested ||
                 !world || !world.isActiveAndEnabled || !ExtractionFeatureSwitch.Enabled ||
                 ExtractionRouteRuntime.Current != ExtractionRouteState.InRaid ||
-                !DALROVOSceneManager.CurrentRoom ||
-                !BelongsToRoom(DALROVOSceneManager.CurrentRoom.transform, transform))
+                !POBSceneManager.CurrentRoom ||
+                !BelongsToRoom(POBSceneManager.CurrentRoom.transform, transform))
                 return false;
             // A room lifetime that was destroyed or advanced to a new generation invalidates
             // everything planned under the old ticket.

@@ -8,7 +8,7 @@ namespace DALROVO.Extraction
     ///     A physical dropped item in the active room. Pickup moves it into the corpse/reclaimable
     ///     container and hides the actor.
     /// </summary>
-    public sealed class ExtractionDroppedItemActor : DALROVOPickup
+    public sealed class ExtractionDroppedItemActor : POBPickup
     {
         [SerializeField] private string itemInstanceId;
         [SerializeField] private string definitionId;

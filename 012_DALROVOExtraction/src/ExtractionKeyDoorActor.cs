@@ -9,7 +9,7 @@ namespace DALROVO.Extraction
     /// Door for a raid that the player opens with a key. The open state comes from the active
     /// raid's service, so a door that was already opened stays open when it is enabled again.
     /// </summary>
-    public sealed class ExtractionKeyDoorActor : DALROVOPickup
+    public sealed class ExtractionKeyDoorActor : POBPickup
     {
         /// <summary>
         /// Keeps values that were serialized under the old field name.
@@ -49,7 +49,7 @@ namespace DALROVO.Extraction
                 (result != ExtractionUnlockResult.Confirmed &&
                  result != ExtractionUnlockResult.AlreadyUnlocked))
             {
-                DALROVOAlert.ShowUITable("Extraction_ActionFailed", 2f, TelnoLio.UI.Toast.ToastSeverity.Info);
+                POBAlert.ShowUITable("Extraction_ActionFailed", 2f, TelnoLio.UI.Toast.ToastSeverity.Info);
                 return;
             }
 

@@ -54,7 +54,7 @@ namespace DALROVO.Extraction
                 return false;
             }
 
-            if (!DALROVOExtractionCharacterConfigResolver.TryValidateBindings(config.Character, out issue))
+            if (!POBExtractionCharacterConfigResolver.TryValidateBindings(config.Character, out issue))
             {
                 return false;
             }

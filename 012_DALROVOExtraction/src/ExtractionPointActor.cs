@@ -9,7 +9,7 @@ namespace DALROVO.Extraction
     /// channel completes.
     /// </summary>
     [UnityEngine.Scripting.APIUpdating.MovedFrom(true, null, "DALROVO.Runtime")]
-    public class ExtractionPointActor : DALROVO.Item.DALROVOPickup
+    public class ExtractionPointActor : DALROVO.Item.POBPickup
     {
         [SerializeField] private string pointId = "extract-a";
         [SerializeField] private bool hasEmergencyOverride;

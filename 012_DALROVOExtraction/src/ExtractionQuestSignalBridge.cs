@@ -64,7 +64,7 @@ namespace DALROVO.Extraction
         internal static void HandleRaidEnded(ExtractionRaidSettlementReport report)
         {
             // A null report counts as a failed raid.
-            DALROVOQuestSignalRuntimeFacade.EmitObjectiveAny(
+            POBQuestSignalRuntimeFacade.EmitObjectiveAny(
                 report != null && report.Success
                     ? "DALROVO.Quest.RaidExtracted"
                     : "DALROVO.Quest.RaidFailed",
@@ -80,14 +80,14 @@ namespace DALROVO.Extraction
                 return;
             }
 
-            DALROVOQuestSignalRuntimeFacade.EmitObjectiveAny(
+            POBQuestSignalRuntimeFacade.EmitObjectiveAny(
                 "DALROVO.Quest.ExtractionItemSold",
                 grantedProceedsQuantity);
         }
 
         internal static void HandleFacilityUpgraded()
         {
-            DALROVOQuestSignalRuntimeFacade.EmitObjectiveAny(
+            POBQuestSignalRuntimeFacade.EmitObjectiveAny(
                 "DALROVO.Quest.ExtractionFacilityUpgraded",
                 1);
         }
@@ -95,7 +95,7 @@ namespace DALROVO.Extraction
         internal static void HandleCorpseItemRecovered(string itemInstanceId)
         {
             // Each recovery counts as one, whatever the item id.
-            DALROVOQuestSignalRuntimeFacade.EmitObjectiveAny(
+            POBQuestSignalRuntimeFacade.EmitObjectiveAny(
                 "DALROVO.Quest.ExtractionCorpseRecovered",
                 1);
         }

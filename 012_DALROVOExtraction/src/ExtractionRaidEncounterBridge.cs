@@ -515,7 +515,7 @@ namespace DALROVO.Extraction
                         // and MergePendingDeathFlags write it later.
                         pendingDeathFlags.Add((tracked.RaidId, flag));
                         if (Application.isPlaying)
-                            DALROVOAlert.ShowUnique(BasePanel.LocalizeUIContent("SaveOperationFailed"), "extraction-death-save-retry", 8f);
+                            POBAlert.ShowUnique(BasePanel.LocalizeUIContent("SaveOperationFailed"), "extraction-death-save-retry", 8f);
                     }
                 }
 

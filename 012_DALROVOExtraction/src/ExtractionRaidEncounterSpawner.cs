@@ -67,12 +67,12 @@ namespace DALROVO.Extraction
 
         public void RecoverEntryFailure()
         {
-            DALROVOAlert.ShowUnique(
+            POBAlert.ShowUnique(
                 DALROVO.BasePanel.LocalizeUIContent("Extraction_LaunchFailed"),
                 "extraction-content-entry-failed",
                 8f);
-            if (DALROVOSceneManager.Instance)
-                DALROVOSceneManager.Instance.TryChangeToExtractionBase("ExtractionBaseRoom");
+            if (POBSceneManager.Instance)
+                POBSceneManager.Instance.TryChangeToExtractionBase("ExtractionBaseRoom");
         }
 
         private void OnDisable()

@@ -11,7 +11,7 @@ namespace DALROVO.Extraction
     /// <summary>Extraction-owned equipment, backpack, and contextual loot panel.</summary>
     public sealed class ExtractionRaidInventoryPanel : BasePanel
     {
-        public const DALROVOPanelKey RegisteredPanelKey = DALROVOPanelKey.ExtractionInventory;
+        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionInventory;
         [SerializeField]
         private Transform equipmentContainer;
         [SerializeField]
@@ -370,7 +370,7 @@ namespace DALROVO.Extraction
             // The same toast is shown for any failed transfer, whatever the reason.
             if (!transferred)
             {
-                DALROVOAlert.ShowUITable("Extraction_RaidBackpackFull", 2.0f, TelnoLio.UI.Toast.ToastSeverity.Info);
+                POBAlert.ShowUITable("Extraction_RaidBackpackFull", 2.0f, TelnoLio.UI.Toast.ToastSeverity.Info);
             }
             SetStatus(transferred); Refresh();
         }

@@ -39,7 +39,7 @@ namespace DALROVO.Extraction
                 var difficulty = profile.DifficultySettings
                     ?? new ExtractionDifficultySettings();
                 canonicalGateway.PrepareRunAnalyticsEntry(
-                    DALROVORunEntryAnalyticsContext.ForExtraction(DALROVORunEntryIntent.Raid,
+                    POBRunEntryAnalyticsContext.ForExtraction(POBRunEntryIntent.Raid,
                         session.RaidId,
                         session.Seed,
                         difficulty.CorpseLossTier.ToString(),

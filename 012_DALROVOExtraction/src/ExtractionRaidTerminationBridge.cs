@@ -75,7 +75,7 @@ namespace DALROVO.Extraction
         {
             try
             {
-                if (DALROVOSceneManager.CurrentRunMode != GameRunMode.RaidRun)
+                if (POBSceneManager.CurrentRunMode != GameRunMode.RaidRun)
                 {
                     return;
                 }
@@ -116,7 +116,7 @@ namespace DALROVO.Extraction
         {
             // Only a raid already marked Failed by the death handler is handled here; anything
             // else goes back to the normal death finish.
-            if (DALROVOSceneManager.CurrentRunMode != GameRunMode.RaidRun ||
+            if (POBSceneManager.CurrentRunMode != GameRunMode.RaidRun ||
                 ExtractionRouteRuntime.Current != ExtractionRouteState.Failed)
             {
                 return false;
@@ -236,8 +236,8 @@ namespace DALROVO.Extraction
         {
             // The failure time comes from the raid clock, not from wall time.
             long failedAt = service.CurrentRaidUnixSeconds;
-            string failureRoomName = DALROVOSceneManager.CurrentRoom != null
-                ? DALROVOSceneManager.CurrentRoom.name
+            string failureRoomName = POBSceneManager.CurrentRoom != null
+                ? POBSceneManager.CurrentRoom.name
                 : string.Empty;
             service.TryGetBaseStatus(out ExtractionBaseStatusView status);
             string raidId = status?.ActiveRaidId;

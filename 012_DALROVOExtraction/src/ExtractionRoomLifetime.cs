@@ -31,8 +31,8 @@ namespace DALROVO.Extraction
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Register()
         {
-            DALROVOSceneManager.OnPrepareRoomActivation -= PrepareRoom;
-            DALROVOSceneManager.OnPrepareRoomActivation += PrepareRoom;
+            POBSceneManager.OnPrepareRoomActivation -= PrepareRoom;
+            POBSceneManager.OnPrepareRoomActivation += PrepareRoom;
         }
 
         /// <summary>

@@ -325,7 +325,7 @@ namespace DALROVO.Extraction
             {
                 TryCancelExtractionTransition();
                 ExtractionRouteRuntime.ReturnToMainBase();
-                DALROVOSceneManager.CurrentRunMode = GameRunMode.MainBase;
+                POBSceneManager.CurrentRunMode = GameRunMode.MainBase;
                 try
                 {
                     restoreMainOwnership?.Invoke();
@@ -349,7 +349,7 @@ namespace DALROVO.Extraction
 
             try
             {
-                DALROVOSceneManager.Instance?.CancelExtractionRouteTransitionForSlotLifecycle();
+                POBSceneManager.Instance?.CancelExtractionRouteTransitionForSlotLifecycle();
             }
             catch (Exception exception)
             {

@@ -16,7 +16,7 @@ namespace DALROVO
     /// Gacha machine pickup that spawns a configured item or entity when the player
     /// interacts with it, tracking the remaining quantity of each gacha entry.
     /// </summary>
-    public partial class GachaPickup : DALROVOPickup
+    public partial class GachaPickup : POBPickup
     {
         private static readonly int Enable = Animator.StringToHash("Enable");
         private static readonly int GachaTrigger = Animator.StringToHash("Gacha");

@@ -15,7 +15,7 @@ namespace DALROVO
     public class LuckyWeaponPickup : WeaponPickup
     {
         [SerializeField, Tooltip("拾取此武器时附加的额外 Ability 载体（任意 DALROVOItemDataSO，如新建一个 WeaponBlessingDataSO 或使用 KeepsakeDataSO，其 AbilityData 字段决定实际效果）。丢弃武器时自动移除")]
-        private DALROVOItemDataSO bonusAbility;
+        private POBItemDataSO bonusAbility;
 
         [SerializeField, Tooltip("幸运 pickup 额外生成的装饰物（粒子等），作为子物体实例化")]
         private GameObject luckyDecorationPrefab;
@@ -73,7 +73,7 @@ namespace DALROVO
 
             // Replaces the status's extra abilities with exactly this one rather than appending,
             // so re-enabling does not accumulate copies.
-            status.SetExtraAbilities(new[] { bonusAbility } as IEnumerable<DALROVOItemDataSO>);
+            status.SetExtraAbilities(new[] { bonusAbility } as IEnumerable<POBItemDataSO>);
         }
 
         private void SpawnDecoration()

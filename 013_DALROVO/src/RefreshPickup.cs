@@ -14,7 +14,7 @@ namespace DALROVO
     /// Rolls treasure probability tables (backed by Addressables) then spawns prefabs under
     /// this pickup's transform; frees them on disable or when re-rolled.
     /// </summary>
-    public class RefreshPickup : DALROVOPickup
+    public class RefreshPickup : POBPickup
     {
         [SerializeField]
         private List<SpawnInfo> spawnInfos = new();
@@ -162,7 +162,7 @@ namespace DALROVO
         {
             try
             {
-                await DALROVOAssetsUtilities.SpawnInfosAsync(
+                await POBAssetsUtilities.SpawnInfosAsync(
                     rng,
                     activeSpawnInfos,
                     transform,

@@ -6,7 +6,7 @@ namespace DALROVO
     /// <summary>
     /// 传送拾取物 —— 交互后将角色瞬移到指定位置。
     /// </summary>
-    public class TeleportPickup : Item.DALROVOPickup
+    public class TeleportPickup : Item.POBPickup
     {
         public enum TeleportMode
         {

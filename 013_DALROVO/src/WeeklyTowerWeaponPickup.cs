@@ -107,8 +107,8 @@ namespace DALROVO
         private static bool IsWeeklyTowerLobby()
         {
             return MonoSingleton<WeeklyChallengeManager>.Instance?.CurrentTrack == WeeklyChallengeTrackType.Tower &&
-                   DALROVOSceneManager.CurrentRunMode == GameRunMode.Normal &&
-                   DALROVOSceneManager.CurrentRoomType == RoomType.TowerLobbyRoom;
+                   POBSceneManager.CurrentRunMode == GameRunMode.Normal &&
+                   POBSceneManager.CurrentRoomType == RoomType.TowerLobbyRoom;
         }
 
         private static int ConsumeWeaponOrdinal(string planHash)

@@ -72,7 +72,7 @@ namespace DALROVO.Platform.Steam
                 return;
             }
 
-            PlatformServiceFactory.Instance.UnlockAchievementById(DALROVOAchievementIdMapRegistry.ToPlatformId(Name, canonicalId));
+            PlatformServiceFactory.Instance.UnlockAchievementById(POBAchievementIdMapRegistry.ToPlatformId(Name, canonicalId));
         }
 
         public void SetProgress(string canonicalId, float progress01)
@@ -111,7 +111,7 @@ namespace DALROVO.Platform.Steam
 
                     // Steam names with no canonical mapping (null or empty result) are left out of
                     // the returned set.
-                    string canonicalId = DALROVOAchievementIdMapRegistry.ToCanonicalId(Name, apiName);
+                    string canonicalId = POBAchievementIdMapRegistry.ToCanonicalId(Name, apiName);
                     if (!string.IsNullOrEmpty(canonicalId))
                     {
                         unlocked.Add(canonicalId);
@@ -139,7 +139,7 @@ namespace DALROVO.Platform.Steam
 
             foreach (string canonicalId in _pendingUnlocks)
             {
-                PlatformServiceFactory.Instance.UnlockAchievementById(DALROVOAchievementIdMapRegistry.ToPlatformId(Name, canonicalId));
+                PlatformServiceFactory.Instance.UnlockAchievementById(POBAchievementIdMapRegistry.ToPlatformId(Name, canonicalId));
             }
 
             // Cleared after sending so a later initialization does not unlock them again.

@@ -66,7 +66,7 @@ namespace DALROVO
         private readonly List<PlayerAutoPilotRoomObjective> combatObjectiveCandidates = new List<PlayerAutoPilotRoomObjective>();
         private readonly List<PlayerAutoPilotRoomObjective> exitObjectiveCandidates = new List<PlayerAutoPilotRoomObjective>();
         private readonly List<Core> combatTargetCandidates = new List<Core>();
-        private readonly List<Item.DALROVOPickup> exitDoorCandidates = new List<Item.DALROVOPickup>();
+        private readonly List<Item.POBPickup> exitDoorCandidates = new List<Item.POBPickup>();
         private Core currentTarget;
 
         [SerializeField] private PlayerAutoPilotSettings settings;
@@ -111,9 +111,9 @@ namespace DALROVO
         private float lastHeightDeltaToTarget;
         private Core lockedNavigationTarget;
         private bool hasNavigationTargetLock;
-        private Item.DALROVOPickup lockedExitDoorTarget;
+        private Item.POBPickup lockedExitDoorTarget;
         private bool hasLockedExitDoorTarget;
-        private Item.DALROVOPickup interactionTarget;
+        private Item.POBPickup interactionTarget;
         private int interactionTargetRoomVersion;
         private bool exitNavigationPaused;
         private Core arrivedCombatPlaneTarget;
@@ -291,7 +291,7 @@ namespace DALROVO
             // exactly what was sent.
             lastAppliedFrame = frame;
             RecordDiagnosticFrame(frame, context);
-            DALROVOInputManager.SetAutoPilotFrame(frame);
+            POBInputManager.SetAutoPilotFrame(frame);
         }
 
         public void EnableAutoPilot()
@@ -401,15 +401,15 @@ namespace DALROVO
         /// The same target in the same room is a no-op. Any real change, including setting null,
         /// drops the exit lock and the locked exit door.
         /// </summary>
-        public void SetInteractionTarget(Item.DALROVOPickup target)
+        public void SetInteractionTarget(Item.POBPickup target)
         {
-            if (interactionTarget == target && interactionTargetRoomVersion == DALROVOSceneManager.CurrentRoomTransitionVersion)
+            if (interactionTarget == target && interactionTargetRoomVersion == POBSceneManager.CurrentRoomTransitionVersion)
             {
                 return;
             }
 
             interactionTarget = target;
-            interactionTargetRoomVersion = DALROVOSceneManager.CurrentRoomTransitionVersion;
+            interactionTargetRoomVersion = POBSceneManager.CurrentRoomTransitionVersion;
             roomPlanner.ClearExitLock();
             ReleaseExitDoorTargetLock("InteractionTargetChanged");
             // The exit door label is updated only for a non-null target, so clearing keeps the
@@ -433,7 +433,7 @@ namespace DALROVO
             // The target is dropped once it is destroyed, disabled, or a room transition has
             // happened since it was set.
             if (!interactionTarget || !interactionTarget.isActiveAndEnabled ||
-                interactionTargetRoomVersion != DALROVOSceneManager.CurrentRoomTransitionVersion)
+                interactionTargetRoomVersion != POBSceneManager.CurrentRoomTransitionVersion)
             {
                 interactionTarget = null;
                 return false;
@@ -814,7 +814,7 @@ namespace DALROVO
             CopyActiveExitDoorsTo(exitDoorCandidates);
             for (int i = 0; i < exitDoorCandidates.Count; i++)
             {
-                Item.DALROVOPickup exitDoor = exitDoorCandidates[i];
+                Item.POBPickup exitDoor = exitDoorCandidates[i];
                 if (!IsValidExitDoorTarget(exitDoor))
                 {
                     continue;
@@ -843,9 +843,9 @@ namespace DALROVO
 
             // The room's own exit is always appended after the doors when a room is loaded. Its
             // cache id is 0.
-            if (DALROVOSceneManager.CurrentRoom)
+            if (POBSceneManager.CurrentRoom)
             {
-                Vector2 exitPosition = DALROVOSceneManager.CurrentRoom.Exit;
+                Vector2 exitPosition = POBSceneManager.CurrentRoom.Exit;
                 Vector2 pathTargetPosition = ResolveExitPathTarget(pathfinder, exitPosition);
                 bool fallbackEvaluated = TryResolveRouteScore(
                     pathfinder,

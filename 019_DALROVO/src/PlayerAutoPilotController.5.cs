@@ -9,7 +9,7 @@ namespace DALROVO
         /// </summary>
         private void ClearRuntimeFrameState()
         {
-            DALROVOInputManager.ClearAutoPilotFrame();
+            POBInputManager.ClearAutoPilotFrame();
             interactionTarget = null;
             primaryWeaponSupportsCharge = false;
             primaryWeaponUsesDefensiveSpacing = false;
@@ -763,8 +763,8 @@ namespace DALROVO
 
             // Without a door the room's Exit point is used, and without a room the player's own
             // position is used.
-            UnityEngine.Vector2 fallbackExit = DALROVOSceneManager.CurrentRoom
-                ? DALROVOSceneManager.CurrentRoom.Exit
+            UnityEngine.Vector2 fallbackExit = POBSceneManager.CurrentRoom
+                ? POBSceneManager.CurrentRoom.Exit
                 : (UnityEngine.Vector2)player.Core.Position;
             lastNavigationTarget = fallbackExit;
             lastExitDoorTarget = "ExitFallback";
@@ -817,7 +817,7 @@ namespace DALROVO
             int selectedIndex = UnityEngine.Random.Range(0, validCount);
             for (int i = 0; i < exitDoorCandidates.Count; i++)
             {
-                DALROVO.Item.DALROVOPickup candidate = exitDoorCandidates[i];
+                DALROVO.Item.POBPickup candidate = exitDoorCandidates[i];
                 if (!IsValidExitDoorTarget(candidate))
                 {
                     continue;
@@ -840,19 +840,19 @@ namespace DALROVO
             return false;
         }
 
-        private static void CopyActiveExitDoorsTo(System.Collections.Generic.List<DALROVO.Item.DALROVOPickup> doors)
+        private static void CopyActiveExitDoorsTo(System.Collections.Generic.List<DALROVO.Item.POBPickup> doors)
         {
-            DALROVO.Item.DALROVOPickup.CopyActiveRoomTransitionDoorsTo(doors);
+            DALROVO.Item.POBPickup.CopyActiveRoomTransitionDoorsTo(doors);
         }
 
-        private static bool IsValidExitDoorTarget(DALROVO.Item.DALROVOPickup door)
+        private static bool IsValidExitDoorTarget(DALROVO.Item.POBPickup door)
         {
             return door &&
                    door.gameObject.activeInHierarchy &&
                    door.IsAvailableRoomTransitionDoor;
         }
 
-        private static string FormatExitDoorTarget(DALROVO.Item.DALROVOPickup door)
+        private static string FormatExitDoorTarget(DALROVO.Item.POBPickup door)
         {
             if (!door)
             {
@@ -965,7 +965,7 @@ namespace DALROVO
 
         private bool CanPursueNonCombatNavigation()
         {
-            if (!settings.EnableExitNavigation || !DALROVOSceneManager.CurrentRoom)
+            if (!settings.EnableExitNavigation || !POBSceneManager.CurrentRoom)
             {
                 return false;
             }
@@ -978,7 +978,7 @@ namespace DALROVO
             }
 
             return CanTraverseRoom(
-                DALROVOSceneManager.CurrentRoom.RoomConfig.RoomType,
+                POBSceneManager.CurrentRoom.RoomConfig.RoomType,
                 BattleManager.ToSpawnEntitiesCount,
                 DALROVO.CoreSystem.CoreManager.CheckActiveEntities(EntityType.Enemy) +
                 DALROVO.CoreSystem.CoreManager.CheckActiveEntities(EntityType.Boss));

@@ -59,7 +59,7 @@ namespace DALROVO
         private readonly System.Collections.Generic.List<PlayerAutoPilotRoomObjective> combatObjectiveCandidates = new System.Collections.Generic.List<PlayerAutoPilotRoomObjective>();
         private readonly System.Collections.Generic.List<PlayerAutoPilotRoomObjective> exitObjectiveCandidates = new System.Collections.Generic.List<PlayerAutoPilotRoomObjective>();
         private readonly System.Collections.Generic.List<Core> combatTargetCandidates = new System.Collections.Generic.List<Core>();
-        private readonly System.Collections.Generic.List<DALROVOPickup> exitDoorCandidates = new System.Collections.Generic.List<DALROVOPickup>();
+        private readonly System.Collections.Generic.List<POBPickup> exitDoorCandidates = new System.Collections.Generic.List<POBPickup>();
         /// <summary>
         /// Frame stamps so the candidate lists and route queries can be reused within one frame
         /// instead of rebuilt.

@@ -222,9 +222,9 @@ namespace DALROVO
                 : null;
         }
 
-        private static bool TryResolveExitDoorByInstanceId(int instanceId, out DALROVOPickup door)
+        private static bool TryResolveExitDoorByInstanceId(int instanceId, out POBPickup door)
         {
-            if (DALROVOPickup.TryGetActiveRoomTransitionDoorByInstanceId(instanceId, out var resolvedDoor) &&
+            if (POBPickup.TryGetActiveRoomTransitionDoorByInstanceId(instanceId, out var resolvedDoor) &&
                 IsValidExitDoorTarget(resolvedDoor))
             {
                 door = resolvedDoor;

@@ -58,8 +58,8 @@ namespace DALROVO.Projectiles
                             if (data.DestroyParticle)
                             {
                                 var vfx = DALROVO.AssetsSystem.AssetsManager.Spawn(data.DestroyParticle, transform.position, PoolType.VFX, true);
-                                DALROVO.DALROVOAssetsUtilities.ApplyVFXIntensity(vfx, SettingPanel.VFXIntensity, core);
-                                DALROVO.DALROVOAssetsUtilities.BindSpawnedEffectToTimeDomain(vfx, TimeDomain.Gameplay);
+                                DALROVO.POBAssetsUtilities.ApplyVFXIntensity(vfx, SettingPanel.VFXIntensity, core);
+                                DALROVO.POBAssetsUtilities.BindSpawnedEffectToTimeDomain(vfx, TimeDomain.Gameplay);
                             } 
 
                             if (projectile.TryGetModifier(out WeaponStateModifier))

@@ -217,7 +217,7 @@ namespace DALROVO.Projectiles
         /// Leaving a room returns a self-driven effect to the pool; externally driven ones are left
         /// alone.
         /// </summary>
-        void OnEnable() { DALROVOSceneManager.OnExitRoom += Cancel; }
+        void OnEnable() { POBSceneManager.OnExitRoom += Cancel; }
 
         void Update()
         {
@@ -492,7 +492,7 @@ namespace DALROVO.Projectiles
         { if (autonomous && playing) AssetsManager.ReturnObjectToPool(gameObject); }
         void OnDisable()
         {
-            DALROVOSceneManager.OnExitRoom -= Cancel;
+            POBSceneManager.OnExitRoom -= Cancel;
             // Disabling mid-run ends it, so a stale lease never matches after the object is
             // pooled.
             playing = autonomous = false; clock = null;

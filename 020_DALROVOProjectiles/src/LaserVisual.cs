@@ -27,7 +27,7 @@ namespace DALROVO.Projectiles
             if (data.LinePrefab)
             {
                 lr = AssetsManager.Spawn<LineRenderer>(data.LinePrefab, transform.position, PoolType.Fx);
-                DALROVOAssetsUtilities.ApplyVFXIntensity(lr, SettingPanel.VFXIntensity, core);
+                POBAssetsUtilities.ApplyVFXIntensity(lr, SettingPanel.VFXIntensity, core);
                 useFallbackLR = false;
             }
             else
@@ -66,7 +66,7 @@ namespace DALROVO.Projectiles
                 // The impact effect has no parent, so LateUpdate moves it to the beam end every
                 // frame.
                 impactVfx = AssetsManager.Spawn(data.ImpactVfxPrefab, transform.position, PoolType.Fx);
-                DALROVOAssetsUtilities.ApplyVFXIntensity(impactVfx, SettingPanel.VFXIntensity, core);
+                POBAssetsUtilities.ApplyVFXIntensity(impactVfx, SettingPanel.VFXIntensity, core);
             }
         }
 

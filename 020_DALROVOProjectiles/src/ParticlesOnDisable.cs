@@ -24,10 +24,10 @@ namespace DALROVO.Projectiles
             var p = AssetsManager.Spawn(particleData.DespawnParticles,
                 transform.position, PoolType.PlayerEffect,
                 !particleData.NoRandomRotation);
-            DALROVOAssetsUtilities.ApplyVFXIntensity(p, SettingPanel.VFXIntensity, core);
+            POBAssetsUtilities.ApplyVFXIntensity(p, SettingPanel.VFXIntensity, core);
             // The spawned effect is bound to gameplay time so it follows gameplay pauses and time
             // scaling.
-            DALROVOAssetsUtilities.BindSpawnedEffectToTimeDomain(p, TimeDomain.Gameplay);
+            POBAssetsUtilities.BindSpawnedEffectToTimeDomain(p, TimeDomain.Gameplay);
         }
     }
 

@@ -24,8 +24,8 @@ namespace DALROVO.Projectiles
 
             // The effect spawns at the projectile position and is bound to the local time domain
             // so it follows local time scaling.
-            var particles = DALROVOAssetsUtilities.FeedBack(data.Particles, core, projectile.transform.position);
-            DALROVOAssetsUtilities.BindSpawnedEffectToTimeDomain(particles, TimeDomain.Local);
+            var particles = POBAssetsUtilities.FeedBack(data.Particles, core, projectile.transform.position);
+            POBAssetsUtilities.BindSpawnedEffectToTimeDomain(particles, TimeDomain.Local);
         }
     }
 }

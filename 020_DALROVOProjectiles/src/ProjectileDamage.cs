@@ -33,8 +33,8 @@ namespace DALROVO.Projectiles
         private static void ClearContinuousDamageCooldowns()
         {
             continuousDamageCooldowns.Clear();
-            DALROVOSceneManager.OnExitRoom -= ClearContinuousDamageCooldowns;
-            DALROVOSceneManager.OnExitRoom += ClearContinuousDamageCooldowns;
+            POBSceneManager.OnExitRoom -= ClearContinuousDamageCooldowns;
+            POBSceneManager.OnExitRoom += ClearContinuousDamageCooldowns;
         }
 
         protected override void HandleBeforeEnable()

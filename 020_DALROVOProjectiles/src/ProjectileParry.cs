@@ -84,7 +84,7 @@ namespace DALROVO.Projectiles
             {
                 // 朝发射者方向
                 Vector3 parryDir = targetCore.GetCoreComponent<Movement>().FacingDirection * projectile.RB.velocity.x > 0 ? Vector3.zero : core.transform.position - transform.position; 
-                DALROVOAssetsUtilities.SpawnProjectile(projectile.SpawnSource, targetCore, data.Info, transform.position, parryDir);
+                POBAssetsUtilities.SpawnProjectile(projectile.SpawnSource, targetCore, data.Info, transform.position, parryDir);
             }
 
             bool survives = data.SurviveOnParried;

@@ -34,7 +34,7 @@ namespace DALROVO.Projectiles
             returnHits.Clear();
             damage = GetComponent<ProjectileDamage>();
             SubjectEvent<ProjectileOnAfterHitEvent, Projectile, ProjectileHitContext>.Register(projectile, AfterHit);
-            DALROVOSceneManager.OnExitRoom += ExitRoom;
+            POBSceneManager.OnExitRoom += ExitRoom;
             // A failed config check disables the projectile on spawn and logs the reason.
             string validationError = data.Validate(projectileDataSo);
             if (validationError != null)
@@ -47,7 +47,7 @@ namespace DALROVO.Projectiles
         {
             Detach();
             SubjectEvent<ProjectileOnAfterHitEvent, Projectile, ProjectileHitContext>.Unregister(projectile, AfterHit);
-            DALROVOSceneManager.OnExitRoom -= ExitRoom;
+            POBSceneManager.OnExitRoom -= ExitRoom;
             returnHits.Clear();
         }
         private void ExitRoom() => projectile.Disable();

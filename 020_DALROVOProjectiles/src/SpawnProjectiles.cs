@@ -74,7 +74,7 @@ namespace DALROVO.Projectiles
             int dir = transform.right.x > 0 ? 1 : -1;
             float angle = transform.eulerAngles.z;
 
-            DALROVOAssetsUtilities.SpawnProjectilesWithParentRotation(
+            POBAssetsUtilities.SpawnProjectilesWithParentRotation(
                 projectile.SpawnSource,
                 core,
                 spawnInfo,

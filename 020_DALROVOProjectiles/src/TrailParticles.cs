@@ -24,8 +24,8 @@ namespace DALROVO.Projectiles
                 trail = AssetsManager.Spawn<GameObject>(data.TrailPrefab, projectile.transform);
                 trail.transform.localRotation = Quaternion.identity;
                 if (!projectileDataSo.HitAll)
-                    DALROVOAssetsUtilities.ApplyVFXIntensity(trail, global::DALROVO.SettingPanel.VFXIntensity, core);
-                DALROVOAssetsUtilities.BindSpawnedEffectToTimeDomain(trail, TimeDomain.World);
+                    POBAssetsUtilities.ApplyVFXIntensity(trail, global::DALROVO.SettingPanel.VFXIntensity, core);
+                POBAssetsUtilities.BindSpawnedEffectToTimeDomain(trail, TimeDomain.World);
                 float z = data.RandomZ;
                 if (z != 0) trail.transform.localPosition += Vector3.forward * UnityEngine.Random.Range(-z, z);
                 float angle = projectile.transform.eulerAngles.z;

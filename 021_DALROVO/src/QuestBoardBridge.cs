@@ -19,7 +19,7 @@ namespace DALROVO
         {
             BaseEvent<SaveGameEvent>.Register(SaveBoardState);
             BaseEvent<LoadGameEvent>.Register(LoadBoardState);
-            DALROVOQuestRuntime.RegisterView(questView);
+            POBQuestRuntime.RegisterView(questView);
             if (QuestBoardService.Instance)
                 await QuestBoardService.Instance.InitializeAfterQuestStateLoadedAsync();
         }
@@ -32,7 +32,7 @@ namespace DALROVO
         {
             BaseEvent<SaveGameEvent>.Unregister(SaveBoardState);
             BaseEvent<LoadGameEvent>.Unregister(LoadBoardState);
-            DALROVOQuestRuntime.UnregisterView(questView);
+            POBQuestRuntime.UnregisterView(questView);
         }
 
         private static void SaveBoardState()

@@ -12,7 +12,7 @@ namespace DALROVO
     public sealed class QuestBoardConfig : ConfigInitSingleton<QuestBoardConfig>
     {
         [Header("Main")]
-        [SerializeField] private List<DALROVOQuestConfigSO> initialMainQuests = new List<DALROVOQuestConfigSO>();
+        [SerializeField] private List<POBQuestConfigSO> initialMainQuests = new List<POBQuestConfigSO>();
 
         [Header("Daily")]
         [SerializeField, Min(0)] private int dailySlotCount = 3;
@@ -24,7 +24,7 @@ namespace DALROVO
         [SerializeField] private QuestPoolSO dailyPool;
         [SerializeField] private QuestPoolSO standingPool;
 
-        public IReadOnlyList<DALROVOQuestConfigSO> InitialMainQuests => initialMainQuests;
+        public IReadOnlyList<POBQuestConfigSO> InitialMainQuests => initialMainQuests;
         /// <summary>
         /// Clamps again at read time because the Min attributes only constrain values edited in the
         /// inspector; a negative count from a serialized asset reads as 0.

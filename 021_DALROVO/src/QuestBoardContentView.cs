@@ -30,7 +30,7 @@ namespace DALROVO
         private int mainActiveCount;
         private int commissionActiveCount;
 
-        public void ShowMain(IReadOnlyList<DALROVOQuestSnapshot> quests)
+        public void ShowMain(IReadOnlyList<POBQuestSnapshot> quests)
         {
             SetPageActive(main: true);
             // All pooled entries are hidden and the counter reset; GetEntry then reuses them in

@@ -47,7 +47,7 @@ namespace DALROVO
         /// Main-quest binding: clears any commission slot so a claim goes to ClaimMainQuestAsync by
         /// quest id.
         /// </summary>
-        public void SetMainData(DALROVOQuestSnapshot snapshot)
+        public void SetMainData(POBQuestSnapshot snapshot)
         {
             // The slot must be cleared before SetSnapshot, because the state label reads slot only
             // when mainQuest is false.
@@ -101,13 +101,13 @@ namespace DALROVO
             layoutElement.flexibleHeight = 0f;
         }
 
-        private void SetSnapshot(DALROVOQuestSnapshot snapshot, string category)
+        private void SetSnapshot(POBQuestSnapshot snapshot, string category)
         {
             // A blank title falls back to the quest id, so a card never shows an empty heading.
             if (titleText) titleText.text = string.IsNullOrWhiteSpace(snapshot.Title) ? questId : snapshot.Title;
             // Main cards take state from the quest runtime. Commission cards take it from the
             // board slot, whose states include Claimed and PendingRefill.
-            if (stateText) stateText.text = mainQuest ? DALROVOQuestLocalization.ResolveStateLabel(snapshot.State) : GetSlotStateLabel(slot?.State);
+            if (stateText) stateText.text = mainQuest ? POBQuestLocalization.ResolveStateLabel(snapshot.State) : GetSlotStateLabel(slot?.State);
             if (categoryText) categoryText.text = category;
             if (objectiveText)
             {
@@ -153,17 +153,17 @@ namespace DALROVO
             }
         }
 
-        private static DALROVOQuestSnapshot FindSnapshot(string id)
+        private static POBQuestSnapshot FindSnapshot(string id)
         {
             // A blank id gives a default snapshot.
             if (string.IsNullOrWhiteSpace(id)) return default;
             // Only Available and Active quests are searched. Any other quest gets a placeholder
             // built from its id and runtime state, with no objectives.
-            var all = DALROVOQuestRuntime.GetQuestSnapshots(DALROVOQuestSnapshotFilter.Available | DALROVOQuestSnapshotFilter.Active);
+            var all = POBQuestRuntime.GetQuestSnapshots(POBQuestSnapshotFilter.Available | POBQuestSnapshotFilter.Active);
             for (int i = 0; i < all.Count; i++)
                 if (all[i].QuestId == id) return all[i];
-            return new DALROVOQuestSnapshot(id, id, DALROVOQuestRuntime.GetState(id), QuestLifecycle.None,
-                Array.Empty<DALROVOQuestObjectiveSnapshot>());
+            return new POBQuestSnapshot(id, id, POBQuestRuntime.GetState(id), QuestLifecycle.None,
+                Array.Empty<POBQuestObjectiveSnapshot>());
         }
 
         private static string GetCategoryLabel(QuestCategory category)

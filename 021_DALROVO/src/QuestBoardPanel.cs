@@ -104,7 +104,7 @@ namespace DALROVO
             {
                 // The Main tab reads the quest runtime directly and works even without the board
                 // service.
-                contentView.ShowMain(DALROVOQuestRuntime.GetQuestSnapshotsByCategory(QuestCategory.Main));
+                contentView.ShowMain(POBQuestRuntime.GetQuestSnapshotsByCategory(QuestCategory.Main));
                 return;
             }
 

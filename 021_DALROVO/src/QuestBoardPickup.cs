@@ -36,8 +36,8 @@ namespace DALROVO
 
         public override void HandleInteract(Core core)
         {
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(DALROVOPanelKey.QuestBoard);
-            DALROVOAlert.ClearGroup("interaction");
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.QuestBoard);
+            POBAlert.ClearGroup("interaction");
         }
 
         private void RefreshClaimBadge()

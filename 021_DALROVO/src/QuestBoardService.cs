@@ -48,12 +48,12 @@ namespace DALROVO
             // Slot reconciliation reads quest states, so it must wait until quest state has
             // loaded; otherwise every quest would read as not started.
             await UniTask.WaitUntil(
-                () => DALROVOQuestBridge.IsQuestStateLoaded,
+                () => POBQuestBridge.IsQuestStateLoaded,
                 PlayerLoopTiming.Update);
 
             // If the quest runtime is not ready, the saved board is still loaded and the service
             // is marked initialized, but no restore or sync runs against quest state.
-            if (!await DALROVOQuestRuntime.EnsureReadyAsync())
+            if (!await POBQuestRuntime.EnsureReadyAsync())
             {
                 LoadFromSave();
                 initialized = true;
@@ -66,8 +66,8 @@ namespace DALROVO
             // state but have no slot in the board save, for example when the two saves diverged.
             bool changed = RestoreBoardManagedQuestSlots(
                 saveData,
-                DALROVOQuestRuntime.GetKnownConfigs().OfType<DALROVOQuestConfigSO>().ToArray(),
-                DALROVOQuestRuntime.GetState,
+                POBQuestRuntime.GetKnownConfigs().OfType<POBQuestConfigSO>().ToArray(),
+                POBQuestRuntime.GetState,
                 DateTime.UtcNow,
                 ConfigInitSingleton<QuestBoardConfig>.Current?.DailyRefreshHours ?? 24);
             // Sync runs after restore so the restored slots get their states updated as well;
@@ -126,7 +126,7 @@ namespace DALROVO
             if (slot == null || !slot.IsClaimable || string.IsNullOrWhiteSpace(slot.QuestId))
                 return false;
 
-            if (!await DALROVOQuestRuntime.TrySubmitQuestAsync(slot.QuestId))
+            if (!await POBQuestRuntime.TrySubmitQuestAsync(slot.QuestId))
                 return false;
 
             // Standing slots become PendingRefill so the populate pass below removes them and
@@ -151,10 +151,10 @@ namespace DALROVO
 
             // Only completed main quests can be submitted; the state check avoids calling submit
             // on quests that are still active or already submitted.
-            if (DALROVOQuestRuntime.GetState(questId) != QuestState.Completed)
+            if (POBQuestRuntime.GetState(questId) != QuestState.Completed)
                 return false;
 
-            if (!await DALROVOQuestRuntime.TrySubmitQuestAsync(questId))
+            if (!await POBQuestRuntime.TrySubmitQuestAsync(questId))
                 return false;
 
             // Chains to the next main quest, if any, before saving so the save includes the newly
@@ -195,7 +195,7 @@ namespace DALROVO
             // and standing slots; main quests have no board slot.
             return saveData.DailySlots.Count(slot => slot?.IsClaimable == true) +
                    saveData.StandingSlots.Count(slot => slot?.IsClaimable == true) +
-                   DALROVOQuestRuntime.GetQuestSnapshotsByCategory(QuestCategory.Main)
+                   POBQuestRuntime.GetQuestSnapshotsByCategory(QuestCategory.Main)
                        .Count(snapshot => snapshot.State == QuestState.Completed);
         }
 
@@ -206,15 +206,15 @@ namespace DALROVO
                 return false;
 
             bool changed = false;
-            using IDisposable _ = DALROVOQuestNotifier.SuppressAcceptedAlertsScope();
-            foreach (DALROVOQuestConfigSO quest in config.InitialMainQuests)
+            using IDisposable _ = POBQuestNotifier.SuppressAcceptedAlertsScope();
+            foreach (POBQuestConfigSO quest in config.InitialMainQuests)
             {
                 // Only quests that have not started are accepted, so repeated lobby visits never
                 // re-accept submitted or active main quests.
                 if (quest && quest.Category == QuestCategory.Main && 
-                    DALROVOQuestRuntime.GetState(quest.questId) == QuestState.NotStarted)
+                    POBQuestRuntime.GetState(quest.questId) == QuestState.NotStarted)
                 {
-                    changed |= await DALROVOQuestRuntime.TryAcceptQuestAsync(quest.questId);
+                    changed |= await POBQuestRuntime.TryAcceptQuestAsync(quest.questId);
                 }
             }
 
@@ -223,14 +223,14 @@ namespace DALROVO
 
         private async UniTask TryAcceptNextMainQuestAsync(string completedQuestId)
         {
-            if (!DALROVOQuestRuntime.TryGetConfig(completedQuestId, out var config) ||
-                config is not DALROVOQuestConfigSO mainQuest ||
+            if (!POBQuestRuntime.TryGetConfig(completedQuestId, out var config) ||
+                config is not POBQuestConfigSO mainQuest ||
                 string.IsNullOrWhiteSpace(mainQuest.NextQuestId) ||
-                DALROVOQuestRuntime.GetState(mainQuest.NextQuestId) != QuestState.NotStarted)
+                POBQuestRuntime.GetState(mainQuest.NextQuestId) != QuestState.NotStarted)
                 return;
 
-            using IDisposable _ = DALROVOQuestNotifier.SuppressAcceptedAlertsScope();
-            await DALROVOQuestRuntime.TryAcceptQuestAsync(mainQuest.NextQuestId);
+            using IDisposable _ = POBQuestNotifier.SuppressAcceptedAlertsScope();
+            await POBQuestRuntime.TryAcceptQuestAsync(mainQuest.NextQuestId);
         }
 
         private async UniTask<bool> EnsureDailySlotsFreshAsync()
@@ -326,7 +326,7 @@ namespace DALROVO
                     continue;
 
                 if (slot.State == QuestBoardSlotState.Active && slot.HasQuest)
-                    await DALROVOQuestRuntime.TryAbandonQuestAsync(slot.QuestId);
+                    await POBQuestRuntime.TryAbandonQuestAsync(slot.QuestId);
 
                 saveData.DailySlots.RemoveAt(i);
                 changed = true;
@@ -352,7 +352,7 @@ namespace DALROVO
             int maxAttempts = Math.Max(1, pool.Entries.Count * 2);
             bool changed = false;
 
-            using IDisposable _ = DALROVOQuestNotifier.SuppressAcceptedAlertsScope();
+            using IDisposable _ = POBQuestNotifier.SuppressAcceptedAlertsScope();
             // Only Active and Completed slots count toward the target, so Claimed or PendingRefill
             // leftovers do not block refilling.
             while (slots.Count(slot => slot?.State is QuestBoardSlotState.Active or QuestBoardSlotState.Completed) < targetCount &&
@@ -365,7 +365,7 @@ namespace DALROVO
                 // The id is marked used before the accept attempt, so a quest that fails to accept
                 // is not drawn again in this fill.
                 usedQuestIds.Add(entry.QuestId);
-                if (!await DALROVOQuestRuntime.TryAcceptQuestAsync(entry.QuestId))
+                if (!await POBQuestRuntime.TryAcceptQuestAsync(entry.QuestId))
                     continue;
 
                 slots.Add(new QuestBoardSlot
@@ -395,7 +395,7 @@ namespace DALROVO
                     entry.Quest.Category == category &&
                     !string.IsNullOrWhiteSpace(entry.QuestId) &&
                     !used.Contains(entry.QuestId.Trim()) &&
-                    DALROVOQuestRuntime.GetState(entry.QuestId) == QuestState.NotStarted)
+                    POBQuestRuntime.GetState(entry.QuestId) == QuestState.NotStarted)
                 .ToArray();
 
             if (candidates.Length == 0)
@@ -429,7 +429,7 @@ namespace DALROVO
                 if (slot == null || !slot.HasQuest)
                     continue;
 
-                QuestState questState = DALROVOQuestRuntime.GetState(slot.QuestId);
+                QuestState questState = POBQuestRuntime.GetState(slot.QuestId);
                 // Quest states with no mapping keep the slot's current state, so slots whose
                 // quests are not started or are missing from the runtime are left unchanged.
                 QuestBoardSlotState nextState = questState switch
@@ -481,7 +481,7 @@ namespace DALROVO
 
         private static bool RestoreBoardManagedQuestSlots(
             QuestBoardSaveData data,
-            IReadOnlyList<DALROVOQuestConfigSO> quests,
+            IReadOnlyList<POBQuestConfigSO> quests,
             Func<string, QuestState> getState,
             DateTime now,
             int dailyRefreshHours)
@@ -498,7 +498,7 @@ namespace DALROVO
                 ? now
                 : data.LastDailyRefreshUtc;
 
-            foreach (DALROVOQuestConfigSO quest in quests)
+            foreach (POBQuestConfigSO quest in quests)
             {
                 if (!quest || string.IsNullOrWhiteSpace(quest.questId))
                     continue;
@@ -568,7 +568,7 @@ namespace DALROVO
         {
             // Quest state and board are saved together so slot states and quest states on disk do
             // not disagree.
-            DALROVOQuestBridge.SaveQuestState();
+            POBQuestBridge.SaveQuestState();
             SaveToPermKey();
             if (flush)
                 SaveUtilities.FlushDirtyOnly();

@@ -22,10 +22,10 @@ namespace DALROVO
     [MovedFrom(true, null, "DALROVO.Runtime", null)]
     public sealed class QuestPoolEntry
     {
-        [SerializeField] private DALROVOQuestConfigSO quest;
+        [SerializeField] private POBQuestConfigSO quest;
         [SerializeField, Min(1)] private int weight = 1;
 
-        public DALROVOQuestConfigSO Quest => quest;
+        public POBQuestConfigSO Quest => quest;
         /// <summary>
         /// Clamped to at least 1 even if the serialized value bypasses the Min attribute, so every
         /// entry can be drawn and the weight total stays positive.

@@ -385,9 +385,9 @@ namespace DALROVO.Rhythm
                 return false;
             }
 
-            if (DALROVOInputManager.Instance == null ||
-                DALROVOInputManager.Instance.InputSetting == null ||
-                DALROVOInputManager.Instance.InputSetting.actions == null)
+            if (POBInputManager.Instance == null ||
+                POBInputManager.Instance.InputSetting == null ||
+                POBInputManager.Instance.InputSetting.actions == null)
             {
                 ReportFailure(
                     0,
@@ -400,7 +400,7 @@ namespace DALROVO.Rhythm
                 "Gameplay/" + InputTriggerTokenUtility.GetGameplayActionName(data.JudgeAction);
 
             inputAction =
-                DALROVOInputManager.Instance.InputSetting.actions.FindAction(
+                POBInputManager.Instance.InputSetting.actions.FindAction(
                     actionName,
                     throwIfNotFound: false);
 

@@ -1,7 +1,7 @@
 using System;
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AssetsSystem;
-using DALROVO.DALROVOAssets;
+using DALROVO.POBAssets;
 using DALROVO.DALROVOUtilities;
 using TMPro;
 using UnityEngine;
@@ -159,7 +159,7 @@ namespace DALROVO.Rhythm.Presentation
                 return hintData.GetTouchHintImage(touchActionName);
             }
 
-            DALROVOInputManager inputManager = DALROVOInputManager.Instance;
+            POBInputManager inputManager = POBInputManager.Instance;
             if (inputManager == null || inputManager.InputSetting == null)
                 return hintData.DefaultHint;
             string actionPath = "Gameplay/" + token.GetGameplayActionName();

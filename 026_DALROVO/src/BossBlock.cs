@@ -68,7 +68,7 @@ namespace DALROVO
         {
             // Reported as "left" on any disable; after a kill HandleBattleFinish has already ended
             // the encounter as "killed".
-            DALROVORunAnalyticsTracker.EndBossEncounter("left");
+            POBRunAnalyticsTracker.EndBossEncounter("left");
             base.OnDisable();
 
             // mainBossCore is null until a boss is subscribed, so only a registered handler is
@@ -142,7 +142,7 @@ namespace DALROVO
             var slot = WeeklyTowerChallengeRuntime.CurrentSlot;
             // With no current room the spawn point is null and missing slot values fall back to
             // defaults or zero.
-            var spawnPoint = DALROVOSceneManager.CurrentRoom ? DALROVOSceneManager.CurrentRoom.transform : null;
+            var spawnPoint = POBSceneManager.CurrentRoom ? POBSceneManager.CurrentRoom.transform : null;
             var spawnedMainBoss = await BattleManager.SpawnWeeklyTowerEntities(
                 boss,
                 spawnPoint,
@@ -189,7 +189,7 @@ namespace DALROVO
 
             mainBossCore = bossCore;
             SubjectEvent<PhaseChangeEvent, Core>.Register(mainBossCore, HandlePhaseChange);
-            DALROVORunAnalyticsTracker.BeginBossEncounter(mainBossCore.GetId(), bossCount);
+            POBRunAnalyticsTracker.BeginBossEncounter(mainBossCore.GetId(), bossCount);
         }
 
         private void HandlePhaseChange()
@@ -197,7 +197,7 @@ namespace DALROVO
             var bossEntity = mainBossCore && mainBossCore.Root ? mainBossCore.Root.GetComponent<EntityBase>() : null;
             // Every phase change is recorded for analytics, but the scenery swap below happens
             // only once per enable.
-            DALROVORunAnalyticsTracker.RecordBossPhase(bossEntity?.CurrentPhase ?? 0);
+            POBRunAnalyticsTracker.RecordBossPhase(bossEntity?.CurrentPhase ?? 0);
             if (hasPhaseChanged) return;
 
             hasPhaseChanged = true;
@@ -217,7 +217,7 @@ namespace DALROVO
         {
             bool weeklyRun = WeeklyTowerChallengeRuntime.IsWeeklyTowerRun;
 
-            DALROVORunAnalyticsTracker.EndBossEncounter("killed");
+            POBRunAnalyticsTracker.EndBossEncounter("killed");
             base.HandleBattleFinish();
 
             AudioManager.Instance.PlayMusic(outroReference, outroLoopReference);
@@ -233,7 +233,7 @@ namespace DALROVO
             {
                 if (Player.Instance.Stats.Health.CurrentValue <= 1)
                 {
-                    DALROVOAchievements.TriggerCanonical("ACH_1HPBATTLE_0");
+                    POBAchievements.TriggerCanonical("ACH_1HPBATTLE_0");
                 }
                 // The async void handler resumes after the weapon loads, possibly frames after the
                 // battle finished.

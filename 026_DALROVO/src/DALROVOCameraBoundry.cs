@@ -38,12 +38,12 @@ namespace DALROVO{
         {
             // After the gameplay camera is restored, a player already standing inside gets no new
             // OnTriggerEnter2D, so the confiner is reapplied from here.
-            DALROVOSceneManager.OnAfterGameplayCameraRestored += HandleGameplayCameraRestored;
+            POBSceneManager.OnAfterGameplayCameraRestored += HandleGameplayCameraRestored;
         }
 
         private void OnDisable()
         {
-            DALROVOSceneManager.OnAfterGameplayCameraRestored -= HandleGameplayCameraRestored;
+            POBSceneManager.OnAfterGameplayCameraRestored -= HandleGameplayCameraRestored;
         }
 
         private void SetBoundary()

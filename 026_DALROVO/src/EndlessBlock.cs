@@ -52,7 +52,7 @@ namespace DALROVO
 
         private int currentWave;
         private static EndlessConfig endlessConfig => ConfigInitSingleton<EndlessConfig>.Current;
-        private static TextConfig textConfig => DALROVOAssets.TextConfig;
+        private static TextConfig textConfig => POBAssets.TextConfig;
         /// <summary>
         /// Wave 0 counts as both a shop and a boss wave, since 0 modulo any non-zero period is 0; a
         /// zero ShopPerWave or BossPerWave would throw.
@@ -132,7 +132,7 @@ namespace DALROVO
             anim.SetBool(StartWaveBool, true);
             // The room type below reads currentWave, so the save has to be loaded first.
             currentWave = InitEndlessSave();
-            PersistentSingleton<DALROVOSceneManager>.Instance.SetRoomType(roomType);
+            PersistentSingleton<POBSceneManager>.Instance.SetRoomType(roomType);
             waveStartSelector.gameObject.SetActive(true);
 
             InitNPC();
@@ -151,12 +151,12 @@ namespace DALROVO
                 currentWave = EndlessUtilities.CurrentEndlessSave.currentWave;
                 // On resume the scene manager is told the wave already ended, so the run continues
                 // from the saved wave.
-                PersistentSingleton<DALROVOSceneManager>.Instance.EndlessWaveEnd(currentWave, roomType, false, false, true);
+                PersistentSingleton<POBSceneManager>.Instance.EndlessWaveEnd(currentWave, roomType, false, false, true);
                 RestoreOrDeferEndless();
                 return currentWave;
             }
 
-            EndlessUtilities.CreateNewEndlessSave(DALROVOSceneManager.CurrentSeed);
+            EndlessUtilities.CreateNewEndlessSave(POBSceneManager.CurrentSeed);
             currentWave = EndlessUtilities.CurrentEndlessSave.currentWave;
             // 新一局 Endless 先清掉上一次 run 的 run-scoped 资源，再把初始装备写进存档。
             ClearRunScopedResources();
@@ -397,7 +397,7 @@ namespace DALROVO
         private IEnumerator SpawnWaveCoroutine()
         {
             yield return GameplayClockBinding.WaitForSeconds(EncounterClock, endlessConfig.WaitTimePerWave);
-            DALROVOAlert.Show($"{LocalizationUtilities.GetText(textConfig.UIContent, "Endless")}: {StringUtilities.StringColor(currentWave.ToString(), textConfig.IDColor)}");
+            POBAlert.Show($"{LocalizationUtilities.GetText(textConfig.UIContent, "Endless")}: {StringUtilities.StringColor(currentWave.ToString(), textConfig.IDColor)}");
 
             HandleBossWave();
 
@@ -471,7 +471,7 @@ namespace DALROVO
         private void HandleBeforeEndWave()
         {
             StartCoroutine(Clear(false));
-            DALROVOAlert.Show($"{LocalizationUtilities.GetText(textConfig.UIContent, "Endless")}: {StringUtilities.StringColor(currentWave.ToString(), textConfig.IDColor)} {LocalizationUtilities.GetText(textConfig.UIContent, "Finish")}");
+            POBAlert.Show($"{LocalizationUtilities.GetText(textConfig.UIContent, "Endless")}: {StringUtilities.StringColor(currentWave.ToString(), textConfig.IDColor)} {LocalizationUtilities.GetText(textConfig.UIContent, "Finish")}");
             // Meta rewards get the full amount, while only the run-scoped part is added to the
             // inventory.
             Dictionary<ResourceType, int> resources = endlessConfig.CalculateResources(currentWave, endlessConfig.BaseResourcePerWave, endlessConfig.IncreaseResourcePerWave);
@@ -506,7 +506,7 @@ namespace DALROVO
 
             // 每完成一波写存档
             EndlessUtilities.SaveWaveCheckpoint(PersistentSingleton<Player>.Instance.Core, currentWave);
-            PersistentSingleton<DALROVOSceneManager>.Instance.FireAfterEnterRoom();
+            PersistentSingleton<POBSceneManager>.Instance.FireAfterEnterRoom();
         }
 
         #region 传送
@@ -515,8 +515,8 @@ namespace DALROVO
             anim.SetBool(StartWaveBool, false);
             yield return GameplayClockBinding.WaitForSeconds(EncounterClock, endlessConfig.WaitTimePerWave / 2);
             anim.SetBool(StartWaveBool, true);
-            PersistentSingleton<DALROVOSceneManager>.Instance.ExitWithPlayer();
-            PersistentSingleton<DALROVOSceneManager>.Instance.ExitRoom();
+            PersistentSingleton<POBSceneManager>.Instance.ExitWithPlayer();
+            PersistentSingleton<POBSceneManager>.Instance.ExitRoom();
 
             yield return null;
             if (start)

@@ -7,7 +7,7 @@ using Sirenix.OdinInspector;
 
 namespace DALROVO{
     [MovedFrom(true, null, "DALROVO.Runtime", null)] 
-    public class TimePickup : DALROVOPickup
+    public class TimePickup : POBPickup
     {
 
         [SerializeField] private float startTimeScale = 5f;
@@ -70,14 +70,14 @@ namespace DALROVO{
 
         private void SetPickupTimeScale(float speed)
         {
-            if (!PersistentSingleton<DALROVOTimeSystem>.Instance)
+            if (!PersistentSingleton<POBTimeSystem>.Instance)
             {
                 return;
             }
 
             foreach (TimeDomain domain in PickupTimeDomains)
             {
-                PersistentSingleton<DALROVOTimeSystem>.Instance.SetDomainSpeed(domain, speed);
+                PersistentSingleton<POBTimeSystem>.Instance.SetDomainSpeed(domain, speed);
             }
         }
 

@@ -25,7 +25,7 @@ namespace DALROVO
         /// The key is unique per level, run room count and room name, so each room rolls once per
         /// run and reloads the same result.
         /// </summary>
-        private string SaveKey => $"TransitionRoomSpecial:{DALROVOSceneManager.CurrentLevel}:{DALROVOSceneManager.TotalRoomCount}:{DALROVOSceneManager.CurrentRoomName}";
+        private string SaveKey => $"TransitionRoomSpecial:{POBSceneManager.CurrentLevel}:{POBSceneManager.TotalRoomCount}:{POBSceneManager.CurrentRoomName}";
 
         public override void InitBlock()
         {
@@ -38,7 +38,7 @@ namespace DALROVO
             }
 
             rolledThisEnable = true;
-            if (DALROVOSceneManager.CurrentRoomType != RoomType.Transition)
+            if (POBSceneManager.CurrentRoomType != RoomType.Transition)
             {
                 return;
             }
@@ -237,7 +237,7 @@ namespace DALROVO
                 return;
             }
 
-            if (spawnedObject.TryGetComponent(out DALROVOPickup pickup))
+            if (spawnedObject.TryGetComponent(out POBPickup pickup))
             {
                 // Null means leave that price unchanged; a base price is sent only when one is
                 // listed and a health price only when it is above zero.

@@ -130,10 +130,10 @@ namespace DALROVO.Summon
             // groups of a player owner.
             if (owner != null
                 && owner.IsPlayer
-                && DALROVOAchievements.TryGetThreshold(SpecialAchievementType.SummonCount40, out var requiredSummonCount)
+                && POBAchievements.TryGetThreshold(SpecialAchievementType.SummonCount40, out var requiredSummonCount)
                 && GetSummonCount(owner) >= requiredSummonCount)
             {
-                DALROVOAchievements.Unlock(SpecialAchievementType.SummonCount40);
+                POBAchievements.Unlock(SpecialAchievementType.SummonCount40);
             }
 
             summon.ApplyBodyInteractionRuntimeSetup();

@@ -19,7 +19,7 @@ namespace DALROVO
 
         private void HandleRecipeButton()
         {
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(DALROVOPanelKey.CatBarRecipe);
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CatBarRecipe);
         }
         public override void OnEnter()
         {
@@ -85,7 +85,7 @@ namespace DALROVO
             // listed.
             craftingResults.Clear();
             bool isOK = false;
-            var recipes = DALROVOAssets.GetAllCatBarRecipes();
+            var recipes = POBAssets.GetAllCatBarRecipes();
             foreach (var recipe in recipes)
             {
                 if (recipe.Recipe.Count == 0) continue; //empty recipe, skip
@@ -139,7 +139,7 @@ namespace DALROVO
             // This checks the saved stock rather than the selection, then crafts only recipes
             // whose result UpdateText left in craftingResults, so UpdateText must run before
             // checkout.
-            var recipes = DALROVOAssets.GetAllCatBarRecipes(); 
+            var recipes = POBAssets.GetAllCatBarRecipes(); 
             foreach (var recipe in recipes)
             {
                 if (recipe.Recipe.Count == 0) continue; //empty recipe, skip

@@ -18,7 +18,7 @@ namespace DALROVO
             // A prefab without a label is left alone instead of failing here.
             if (!menuText) return;
 
-            var cfg = DALROVOAssets.TextConfig;
+            var cfg = POBAssets.TextConfig;
             if (cfg)
             {
                 menuText.color = cfg.DesColor;

@@ -97,7 +97,7 @@ namespace DALROVO
                     var item = kvp.Key;
                     var num = kvp.Value;
 
-                    if (DALROVOAssets.TryGetCatBarItem(item, out var catBarItem))
+                    if (POBAssets.TryGetCatBarItem(item, out var catBarItem))
                     {
                         foreach (var price in catBarItem.SalePrice)
                         {

@@ -34,12 +34,12 @@ namespace DALROVO
         protected TextMeshProUGUI clearText;
         protected TextMeshProUGUI confirmText;
         protected TextMeshProUGUI exitText;
-        protected static DALROVOAssetsData config => ConfigInitSingleton<DALROVOAssetsData>.Current;
+        protected static POBAssetsData config => ConfigInitSingleton<POBAssetsData>.Current;
         protected override async UniTask OnInitAsync()
         {
             // Cat bar assets must be ready before the base initialisation runs, since later item
             // lookups depend on them.
-            await DALROVOAssets.EnsureCatBarAssetsReadyAsync();
+            await POBAssets.EnsureCatBarAssetsReadyAsync();
             await base.OnInitAsync();
         }
         public override void OnEnter()
@@ -122,7 +122,7 @@ namespace DALROVO
                 else
                 {
                     // Stock IDs with no known item are skipped without an element.
-                    if (!DALROVOAssets.TryGetCatBarItem(item.Key, out var prefab)) continue;
+                    if (!POBAssets.TryGetCatBarItem(item.Key, out var prefab)) continue;
 
                     if (!elements.Values.Contains(prefab))
                     {

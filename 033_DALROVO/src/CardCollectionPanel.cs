@@ -28,7 +28,7 @@ namespace DALROVO
         [SerializeField] private TextMeshProUGUI banAmount;
         [Header("可选：固定系列显示顺序")]
         [SerializeField] private ItemSeries[] fixedSeriesOrder;
-        [SerializeField] private DALROVOButtonSelector banAmountButton;
+        [SerializeField] private POBButtonSelector banAmountButton;
         [SerializeField, Min(0)] private int virtualGridBufferRows = 2;
         [SerializeField, Range(0.12f, 0.4f)] private float runtimeSeriesSidebarRatio = 0.22f;
 

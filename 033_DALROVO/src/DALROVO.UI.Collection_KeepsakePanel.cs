@@ -151,7 +151,7 @@ namespace DALROVO
 
             RefreshSelectedMarkers();
             RefreshEquippedCountText();
-            DALROVOAchievements.RecordKeepsakeCount(UnlockedKSCount);
+            POBAchievements.RecordKeepsakeCount(UnlockedKSCount);
         }
 
         private void EnsureKeepsakesGenerated()
@@ -198,7 +198,7 @@ namespace DALROVO
             RefreshSelectedMarkers();
             RefreshEquippedCountText();
 
-            DALROVOAchievements.RecordKeepsakeCount(UnlockedKSCount);
+            POBAchievements.RecordKeepsakeCount(UnlockedKSCount);
         }
 
         private void RefreshActorGroups(string actor)
@@ -235,7 +235,7 @@ namespace DALROVO
             // before, and never during the init refresh.
             if (!init && group.CanEquip && group.CurrentKeepsake != currentId)
             {
-                DALROVOAlert.Show(LocalizationUtilities.GetKeepsakeUnlock(group.CurrentKeepsake), 6f,
+                POBAlert.Show(LocalizationUtilities.GetKeepsakeUnlock(group.CurrentKeepsake), 6f,
                     ToastSeverity.Info, ToastAnchor.TopCenter);
             }
         }
@@ -249,7 +249,7 @@ namespace DALROVO
             // equipping.
             if (!group.CanEquip)
             {
-                DALROVOAlert.Show(BuildKeepsakeDescription(groupKey), 3f, ToastSeverity.Info, ToastAnchor.TopCenter);
+                POBAlert.Show(BuildKeepsakeDescription(groupKey), 3f, ToastSeverity.Info, ToastAnchor.TopCenter);
                 return;
             }
 
@@ -318,7 +318,7 @@ namespace DALROVO
             if (!keepsakeInventory.ToggleEquipGroup(group) && !wasEquipped)
             {
                 RefreshEquippedCountText();
-                DALROVOAlert.Show(
+                POBAlert.Show(
                     $"信物栏已满 ({keepsakeInventory.EquippedCount}/{keepsakeInventory.MaxEquippedKeepsakeCount})",
                     3f, ToastSeverity.Info, ToastAnchor.TopCenter);
                 return;
@@ -360,7 +360,7 @@ namespace DALROVO
 
         private static string FormatEquippedCountText(int equippedCount, int maxEquippedCount)
         {
-            var localized = LocalizationUtilities.GetText(DALROVOAssets.TextConfig?.UIContent, EquippedCountLocalizationKey);
+            var localized = LocalizationUtilities.GetText(POBAssets.TextConfig?.UIContent, EquippedCountLocalizationKey);
             // When the lookup returns empty or echoes the key back, the translation is treated as
             // missing and the generic count format is used.
             if (!string.IsNullOrEmpty(localized) && localized != EquippedCountLocalizationKey)

@@ -19,7 +19,7 @@ namespace DALROVO
         private NpcCollectionPanel npcPanel;
         private NpcInfo currentInfo;
         private int loadVersion;
-        private static TextConfig textConfig => DALROVOAssets.TextConfig;
+        private static TextConfig textConfig => POBAssets.TextConfig;
 
         private void Awake()
         {

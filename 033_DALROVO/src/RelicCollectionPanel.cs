@@ -21,14 +21,14 @@ namespace DALROVO
 
         protected override IEnumerable<RelicDataSO> QueryData()
         {
-            return SortForCollection(DALROVOAssets.RelicConfig?.RelicData?.Values);
+            return SortForCollection(POBAssets.RelicConfig?.RelicData?.Values);
         }
 
         public CollectionStatusInfo GetCollectionStatus()
         {
             return new CollectionStatusInfo(
                 SaveUtilities.CollectedRelicIDs.Count,
-                DALROVOAssets.RelicConfig?.RelicData?.Count ?? 0);
+                POBAssets.RelicConfig?.RelicData?.Count ?? 0);
         }
 
         protected override string LocalizeName(RelicDataSO data)

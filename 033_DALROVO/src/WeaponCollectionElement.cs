@@ -37,7 +37,7 @@ namespace DALROVO
         private Button button;
         private bool returnHandlerRegistered;
 
-        private static TextConfig textConfig => DALROVOAssets.TextConfig;
+        private static TextConfig textConfig => POBAssets.TextConfig;
 
         public bool HasLoadedIcon => loadedIcon != null;
 
@@ -150,7 +150,7 @@ namespace DALROVO
             // deselect, disable or destroy so a hidden element never handles Return.
             if (!returnHandlerRegistered)
             {
-                DALROVOInputManager.OnReturn += HandleReturnClick;
+                POBInputManager.OnReturn += HandleReturnClick;
                 returnHandlerRegistered = true;
             }
         }
@@ -168,7 +168,7 @@ namespace DALROVO
                 return;
             }
 
-            DALROVOInputManager.OnReturn -= HandleReturnClick;
+            POBInputManager.OnReturn -= HandleReturnClick;
             returnHandlerRegistered = false;
         }
 

@@ -127,7 +127,7 @@ namespace DALROVO
         {
             EnsureRuntimeLayout();
             AutoWirePanelReferences();
-            DroneConfig config = DALROVOAssets.DroneConfig;
+            DroneConfig config = POBAssets.DroneConfig;
             DroneStableSaveData profile = DroneSelectionManager.LoadProfile();
             // The save is written only when normalization reports a change, so a plain refresh
             // does not save the profile.

@@ -37,7 +37,7 @@ namespace DALROVO
             {
                 // Parts whose data id is unknown, or all parts when no drone config is loaded, are
                 // skipped silently instead of throwing.
-                if (part == null || DALROVOAssets.DroneConfig == null || !DALROVOAssets.DroneConfig.TryGetPart(part.PartDataId, out var partData)) continue;
+                if (part == null || POBAssets.DroneConfig == null || !POBAssets.DroneConfig.TryGetPart(part.PartDataId, out var partData)) continue;
                 var option = Instantiate(optionPrefab, optionParent);
                 // Fonts are applied before activation so the new entry never shows with the
                 // prefab's default font.

@@ -195,7 +195,7 @@ namespace DALROVO
 			itemParent.DestroyChildObjects();
 			items.Clear();
 
-			DroneConfig droneConfig = DALROVOAssets.DroneConfig;
+			DroneConfig droneConfig = POBAssets.DroneConfig;
 			DroneStableSaveData profile = DroneSelectionManager.LoadProfile();
 			// 列表只展示可选择的无人机实例。
 			List<DroneInstanceView> droneViews = DroneSelectionManager.GetSelectableDroneViews(droneConfig).ToList();
@@ -257,7 +257,7 @@ namespace DALROVO
 
 			// 预览只更换详情区域显示对象，不改变当前持久化选择。
 			selectedViewForDetails = view;
-			DroneConfig droneConfig = DALROVOAssets.DroneConfig;
+			DroneConfig droneConfig = POBAssets.DroneConfig;
 			DroneStableSaveData profile = DroneSelectionManager.LoadProfile();
 			bool unlocked = droneConfig && droneConfig.IsSystemUnlocked && DroneSelectionManager.IsDroneUnlockedForSelection(droneConfig, view.Drone);
 			RefreshInfoPanel(view, unlocked);
@@ -301,7 +301,7 @@ namespace DALROVO
 			}
 
 			// 刷新详情区域，反映当前选中无人机的天赋状态。
-			DroneConfig droneConfig = DALROVOAssets.DroneConfig;
+			DroneConfig droneConfig = POBAssets.DroneConfig;
 			DroneStableSaveData profile = DroneSelectionManager.LoadProfile();
 			bool unlocked = droneConfig && selectedViewForDetails.IsValid && droneConfig.IsSystemUnlocked && DroneSelectionManager.IsDroneUnlockedForSelection(droneConfig, selectedViewForDetails.Drone);
 			RefreshInfoPanel(selectedViewForDetails, unlocked);
@@ -735,7 +735,7 @@ namespace DALROVO
 				optionObject.transform.SetParent(tierObject.transform, false);
 				Button button = optionObject.GetComponent<Button>();
 				// A locked talent gets a disabled button, so the click never reaches SelectTalent.
-				button.interactable = DroneSelectionManager.IsTalentUnlockedForSelection(DALROVOAssets.DroneConfig, talent);
+				button.interactable = DroneSelectionManager.IsTalentUnlockedForSelection(POBAssets.DroneConfig, talent);
 				button.onClick.AddListener(() => SelectTalent(drone, tier, talent));
 				string optionName = DroneTalentDisplayText.BuildName(talent);
 				if (talent.Id == selectedTalentId)

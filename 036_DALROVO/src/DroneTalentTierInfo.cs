@@ -94,7 +94,7 @@ namespace DALROVO
 				return;
 			}
 
-			DroneConfig droneConfig = DALROVOAssets.DroneConfig;
+			DroneConfig droneConfig = POBAssets.DroneConfig;
 			int visibleIndex = 0;
 			// visibleIndex skips null talents, so pooled options stay packed from index 0 and
 			// unused ones are hidden below.

@@ -90,7 +90,7 @@ namespace DALROVO
 
                 // When RelicConfig is null the comparison with true is false, so every relic is
                 // skipped rather than throwing.
-                if (DALROVOAssets.RelicConfig?.TryGetRelic(relicSnapshot.RelicId, out relicData) == true && relicData != null)
+                if (POBAssets.RelicConfig?.TryGetRelic(relicSnapshot.RelicId, out relicData) == true && relicData != null)
                 {
                     result.Add(new InventoryRelicSnapshot
                     {
@@ -110,7 +110,7 @@ namespace DALROVO
 
             foreach (BuffHandlerSaveData buffSnapshot in _record.BuffSnapshots)
             {
-                if (!DALROVOAssets.BuffByType.TryGetValue(buffSnapshot.BuffType, out BuffData buffData)) continue;
+                if (!POBAssets.BuffByType.TryGetValue(buffSnapshot.BuffType, out BuffData buffData)) continue;
                 // Auras and buffs without an icon have nothing to draw in the buff row, so they
                 // are left out.
                 if (buffData.BuffCategoryType == BuffCategoryType.Aura) continue;
@@ -177,7 +177,7 @@ namespace DALROVO
                 .Where(id => !string.IsNullOrEmpty(id))
                 .Select(id =>
                 {
-                    KeepsakeDataSO data = DALROVOAssetsUtilities.GetItemData<KeepsakeDataSO>(id);
+                    KeepsakeDataSO data = POBAssetsUtilities.GetItemData<KeepsakeDataSO>(id);
                     return new EquippedKeepsakeDisplayEntry(id, data, string.Empty, string.Empty, false);
                 })
                 .ToList();
@@ -200,7 +200,7 @@ namespace DALROVO
         {
             if (_record.PlayerStatSnapshots != null && _record.PlayerStatSnapshots.Count > 0)
             {
-                TextConfig textConfig = DALROVOAssets.TextConfig;
+                TextConfig textConfig = POBAssets.TextConfig;
                 StringBuilder snapshotSb = new StringBuilder();
                 // Stored stat snapshots take priority; the totals-only text below is used only
                 // when none were recorded.
@@ -330,7 +330,7 @@ namespace DALROVO
                         .ToList() ?? new List<WeaponForgeDataSO>(),
                     EnhanceMods = saveData.EnhanceMods?.ToList(),
                     ExtraAbilities = saveData.ExtraAbilityIDs?
-                        .Select(id => DALROVOAssetsUtilities.GetItemData<DALROVOItemDataSO>(id))
+                        .Select(id => POBAssetsUtilities.GetItemData<POBItemDataSO>(id))
                         .Where(a => a != null).ToList()
                 });
             }
@@ -378,7 +378,7 @@ namespace DALROVO
 
             foreach (var (cardId, stacks) in stackByCardId)
             {
-                CardDataSO cardData = DALROVOAssetsUtilities.GetItemData<CardDataSO>(cardId);
+                CardDataSO cardData = POBAssetsUtilities.GetItemData<CardDataSO>(cardId);
                 if (cardData == null) continue;
 
                 if (!result.TryGetValue(cardData.ItemSeries, out var list))
@@ -395,20 +395,20 @@ namespace DALROVO
 
         private static string L(string key)
         {
-            string value = LocalizationUtilities.GetText(DALROVOAssets.TextConfig?.UIContent, key);
+            string value = LocalizationUtilities.GetText(POBAssets.TextConfig?.UIContent, key);
             // Missing translations fall back to the key itself, so a line is never blank.
             return string.IsNullOrWhiteSpace(value) ? key : value;
         }
 
         private static string LDifficultyName(string key)
         {
-            string value = LocalizationUtilities.GetText(DALROVOAssets.TextConfig?.DifficultyName, key);
+            string value = LocalizationUtilities.GetText(POBAssets.TextConfig?.DifficultyName, key);
             return string.IsNullOrWhiteSpace(value) ? key : value;
         }
 
         private static string LDifficultyDes(string key)
         {
-            string value = LocalizationUtilities.GetText(DALROVOAssets.TextConfig?.DifficultyDes, key);
+            string value = LocalizationUtilities.GetText(POBAssets.TextConfig?.DifficultyDes, key);
             return string.IsNullOrWhiteSpace(value) ? key : value;
         }
 

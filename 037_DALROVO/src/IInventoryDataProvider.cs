@@ -22,7 +22,7 @@ namespace DALROVO
         public List<AffixesDataSO> Affixes;
         public List<WeaponForgeDataSO> Forges;
         public List<SerializableStatModifier> EnhanceMods;
-        public List<DALROVOItemDataSO> ExtraAbilities;
+        public List<POBItemDataSO> ExtraAbilities;
     }
 
     [MovedFrom(true, null, "DALROVO.Runtime")] public struct CardDisplayItem

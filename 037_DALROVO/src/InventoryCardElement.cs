@@ -24,7 +24,7 @@ public class InventoryCardElement : SerializedMonoBehaviour, ISelectHandler, IDe
     public CardDataSO Data { get; private set; }
     public bool AbilityBlockedForTest => abilityBlocked;
     public string AbilityBlockSourceTextForTest => abilityBlockSourceTextResolver?.Invoke() ?? string.Empty;
-    static TextConfig textConfig => DALROVOAssets.TextConfig;
+    static TextConfig textConfig => POBAssets.TextConfig;
     
     /// <summary>
     /// SetInformation may run while inactive, so text and overlay are redrawn on enable to catch

@@ -25,7 +25,7 @@ namespace DALROVO
         [SerializeField] private TextMeshProUGUI countText;
         [SerializeField] private GameObject discardOverlay;
         [SerializeField] private Image discardIcon;
-        private DALROVOButtonSelector buttonSelector;
+        private POBButtonSelector buttonSelector;
         private Image fallbackRarityBG;
         private bool selectorSubscribed;
         private bool discardOverlayEnabled;
@@ -219,7 +219,7 @@ namespace DALROVO
         {
             if (!buttonSelector)
             {
-                buttonSelector = GetComponent<DALROVOButtonSelector>();
+                buttonSelector = GetComponent<POBButtonSelector>();
             }
         }
         

@@ -97,7 +97,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
     private bool IsReadOnly => _provider?.IsReadOnly ?? false;
     private static PlayerClassType classType => PersistentSingleton<Player>.Instance.CurrentClassType;
     private static ClassTier classTier => PersistentSingleton<Player>.Instance.CurrentClassTier;
-    private static SelectorConfig selectorConfig => DALROVOAssets.SelectorConfig;
+    private static SelectorConfig selectorConfig => POBAssets.SelectorConfig;
     public IReadOnlyList<InventoryRelicSnapshot> RelicSnapshotsForTest => relicSnapshots;
     public IReadOnlyList<InventoryRelicElement> RelicElementsForTest => relicElements;
 
@@ -667,7 +667,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
         GameObject go = new GameObject("InventoryRelic", typeof(RectTransform), typeof(Image), typeof(Button));
         go.transform.SetParent(ResolveRelicsLayout(), false);
         go.GetComponent<RectTransform>().sizeDelta = new Vector2(48f, 48f);
-        DALROVOButtonSelector selector = go.GetOrAddComponent<DALROVOButtonSelector>();
+        POBButtonSelector selector = go.GetOrAddComponent<POBButtonSelector>();
         InventoryRelicElement runtimeRelicElement = go.AddComponent<InventoryRelicElement>();
 
         GameObject iconGo = new GameObject("Icon", typeof(RectTransform), typeof(Image));

@@ -34,7 +34,7 @@ namespace DALROVO
 
         public WeaponType SlotType => weaponType;
 
-        private static TextConfig textConfig => DALROVOAssets.TextConfig;
+        private static TextConfig textConfig => POBAssets.TextConfig;
 
         public bool IsLiveSubscribedForTest => _eventsSubscribed;
 

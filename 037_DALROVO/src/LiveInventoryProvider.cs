@@ -72,7 +72,7 @@ namespace DALROVO
                                       .SelectMany(kv => kv.Value?.Select(m => new SerializableStatModifier(kv.Key, m.ModType, m.Value, m.Order))
                                                          ?? Enumerable.Empty<SerializableStatModifier>())
                                       .ToList() as List<SerializableStatModifier>),
-                    ExtraAbilities = (status.ExtraAbilities?.ToList() as List<DALROVOItemDataSO>)
+                    ExtraAbilities = (status.ExtraAbilities?.ToList() as List<POBItemDataSO>)
                 });
             }
             return result;
@@ -139,7 +139,7 @@ namespace DALROVO
                     Count = group.Count()
                 })
                 .OrderBy(item => item.Data.Rarity)
-                .ThenBy(item => ((DALROVOItemDataSO)item.Data).ID)
+                .ThenBy(item => ((POBItemDataSO)item.Data).ID)
                 .ToList();
         }
 
@@ -288,7 +288,7 @@ namespace DALROVO
             var stats = Player.Instance.Stats;
             if (stats?.CurrentStats == null) return string.Empty;
 
-            var statsTable = DALROVOAssets.TextConfig;
+            var statsTable = POBAssets.TextConfig;
             var sb = new System.Text.StringBuilder();
 
             foreach (var (statType, stat) in stats.CurrentStats)
@@ -353,10 +353,10 @@ namespace DALROVO
 
             // The run mode line appears only for non-normal modes; weekly details are added only
             // in weekly challenge mode.
-            if (DALROVOSceneManager.CurrentRunMode != GameRunMode.Normal)
+            if (POBSceneManager.CurrentRunMode != GameRunMode.Normal)
             {
                 runInfoSb.AppendLine(Localize("MatchHistoryRunMode") + ": "
-                    + MatchHistoryTextBuilder.LocalizeRunMode(DALROVOSceneManager.CurrentRunMode));
+                    + MatchHistoryTextBuilder.LocalizeRunMode(POBSceneManager.CurrentRunMode));
             }
 
             AppendWeeklyInfo(runInfoSb);
@@ -370,9 +370,9 @@ namespace DALROVO
 
             runInfoSb.AppendLine(Localize("Difficulty") + ": " + level);
 
-            if (!string.IsNullOrWhiteSpace(DALROVOSceneManager.CurrentSeed))
+            if (!string.IsNullOrWhiteSpace(POBSceneManager.CurrentSeed))
             {
-                runInfoSb.AppendLine(Localize("CurrentSeed") + ": " + DALROVOSceneManager.CurrentSeed);
+                runInfoSb.AppendLine(Localize("CurrentSeed") + ": " + POBSceneManager.CurrentSeed);
             }
 
             // Without a game timer both times are reported as zero instead of being left out.
@@ -394,14 +394,14 @@ namespace DALROVO
 
         private static string Localize(string key)
         {
-            var localized = LocalizationUtilities.GetText(DALROVOAssets.TextConfig?.UIContent, key);
+            var localized = LocalizationUtilities.GetText(POBAssets.TextConfig?.UIContent, key);
             // When a key has no translation the key itself is shown, so a line is never blank.
             return string.IsNullOrWhiteSpace(localized) ? key : localized;
         }
 
         private static void AppendWeeklyInfo(System.Text.StringBuilder sb)
         {
-            if (DALROVOSceneManager.CurrentRunMode != GameRunMode.WeeklyChallenge)
+            if (POBSceneManager.CurrentRunMode != GameRunMode.WeeklyChallenge)
                 return;
 
             var weeklyManager = Managers.WeeklyChallengeManager.Instance;
@@ -447,13 +447,13 @@ namespace DALROVO
 
         private static string LocalizeDifficultyName(string key)
         {
-            var localized = LocalizationUtilities.GetText(DALROVOAssets.TextConfig?.DifficultyName, key);
+            var localized = LocalizationUtilities.GetText(POBAssets.TextConfig?.DifficultyName, key);
             return string.IsNullOrWhiteSpace(localized) ? key : localized;
         }
 
         private static string LocalizeDifficultyDescription(string key)
         {
-            var localized = LocalizationUtilities.GetText(DALROVOAssets.TextConfig?.DifficultyDes, key);
+            var localized = LocalizationUtilities.GetText(POBAssets.TextConfig?.DifficultyDes, key);
             return string.IsNullOrWhiteSpace(localized) ? key : localized;
         }
 

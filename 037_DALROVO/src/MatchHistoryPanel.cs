@@ -190,7 +190,7 @@ namespace DALROVO
             }
 
             PanelManager.Instance.OpenRegisteredPanel<InventoryUIPanel>(
-                DALROVOPanelKey.Inventory,
+                POBPanelKey.Inventory,
                 panel => panel.SetProvider(new HistoryInventoryProvider(record)));
         }
 

@@ -28,7 +28,7 @@ namespace DALROVO
         [SerializeField] private Button inventoryButton;
 
         private Core currentCore;
-        private DALROVOPickup currentPickup;
+        private POBPickup currentPickup;
         private CardSelectType currentSelectType;
         private ForgeRollSet currentForgeRollSet;
         private TextMeshProUGUI reRollText;
@@ -46,7 +46,7 @@ namespace DALROVO
         private bool hasReRoll1;
         private bool hasReRoll2;
 
-        private static SelectorConfig selectorConfig => DALROVOAssets.SelectorConfig;
+        private static SelectorConfig selectorConfig => POBAssets.SelectorConfig;
         private static TalentConfig talentConfig => ConfigInitSingleton<TalentConfig>.Current;
 
         // 当前是第几次 reroll（已用次数）
@@ -170,7 +170,7 @@ namespace DALROVO
             // pending completion.
             hasActiveCardSelectionRequest = true;
             isClosingActiveCardSelectionRequest = false;
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(DALROVOPanelKey.CardSelection);
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CardSelection);
             return true;
         }
 
@@ -321,7 +321,7 @@ namespace DALROVO
             {
                 // A failed purchase keeps the panel open and the sell button stays hidden for this
                 // request.
-                if (!DALROVOPickup.TryPurchase(currentPickup, currentCore)) return;
+                if (!POBPickup.TryPurchase(currentPickup, currentCore)) return;
                 currentPickup.Disable();
                 currentPickup = null;
             }
@@ -337,7 +337,7 @@ namespace DALROVO
 
         private void HandleInventory()
         {
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(DALROVOPanelKey.CardInventory);
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CardInventory);
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace DALROVO
                     CardSelectType.Fixed => "OutOfCards",
                     _ => null
                 };
-                DALROVOAlert.ShowUITable(emptyTextKey, 2f);
+                POBAlert.ShowUITable(emptyTextKey, 2f);
                 return false;
             }
 
@@ -432,7 +432,7 @@ namespace DALROVO
             if (rolled == null || rolled.Count < 1)
             {
                 HideForgeUI();
-                DALROVOAlert.ShowUITable("OutOfCards", 2f);
+                POBAlert.ShowUITable("OutOfCards", 2f);
                 return false;
             }
 
@@ -473,7 +473,7 @@ namespace DALROVO
             if (currentPickup)
             {
                 // Without a successful purchase the card is not added and the panel stays open.
-                if (!DALROVOPickup.TryPurchase(currentPickup, currentCore)) return;
+                if (!POBPickup.TryPurchase(currentPickup, currentCore)) return;
                 currentPickup.Disable();
                 currentPickup = null;
             }
@@ -495,7 +495,7 @@ namespace DALROVO
                 return;
 
             // 有 pickup 才需要确认/扣费购买；战后等无 pickup 的来源必须照常发放锻造结果。
-            if (currentPickup && !DALROVOPickup.TryPurchase(currentPickup, currentCore))
+            if (currentPickup && !POBPickup.TryPurchase(currentPickup, currentCore))
                 return;
 
             StatForgeConfig cfg = ConfigInitSingleton<StatForgeConfig>.Current;

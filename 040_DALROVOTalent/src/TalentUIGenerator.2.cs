@@ -46,7 +46,7 @@ namespace DALROVO.Talent
         private readonly List<ConnectionRevealAnimation> pendingConnectionRevealAnimations = new();
         private string lastVisibleTalentSignature;
         private bool hasInitializedVisibility;
-        static IReadOnlyDictionary<string, TalentDataSO> allTalents => DALROVOAssets.TalentById;
+        static IReadOnlyDictionary<string, TalentDataSO> allTalents => POBAssets.TalentById;
 
         private void OnEnable()
         {

@@ -527,7 +527,7 @@ namespace DALROVO
         private void PopulateRelics()
         {
             var text = ConfigInitSingleton<TextConfig>.Current;
-            var relics = DALROVOAssets.RelicConfig?.RelicData?.Values;
+            var relics = POBAssets.RelicConfig?.RelicData?.Values;
             if (relics == null) return;
 
             // Relics are sorted by rarity, then by ID, so the order stays stable across rebuilds.

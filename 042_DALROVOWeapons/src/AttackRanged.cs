@@ -148,7 +148,7 @@ namespace DALROVO.Weapons
 
                         : transform.position;
 
-                    var spawnedProjectile = DALROVOAssetsUtilities.SpawnProjectile(weaponData, core, spawnInfo, dynamicTargetPos, direction, resolvedFacing, angleOffset, null, null, null, MouseWeaponAim.GetAimPoint(core));
+                    var spawnedProjectile = POBAssetsUtilities.SpawnProjectile(weaponData, core, spawnInfo, dynamicTargetPos, direction, resolvedFacing, angleOffset, null, null, null, MouseWeaponAim.GetAimPoint(core));
                     if (spawnedProjectile)
                         lastProjectileReplayRequests.Add(new ShadowProjectileReplayRequest(
                             spawnInfo,

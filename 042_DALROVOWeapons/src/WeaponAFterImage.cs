@@ -90,7 +90,7 @@ namespace DALROVO.Weapons
             lastAIPos = core.transform.position;
             lastAITime = weaponNow;
 
-            DALROVO.DALROVOAssetsUtilities.SpawnEntityAfterImage(core, 0f);
+            DALROVO.POBAssetsUtilities.SpawnEntityAfterImage(core, 0f);
         }
     }
 

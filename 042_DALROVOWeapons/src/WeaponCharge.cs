@@ -75,7 +75,7 @@ namespace DALROVO.Weapons
 
         protected override void HandleDisable()
         {
-            DALROVORunAnalyticsTracker.InterruptCharge(weaponData.WeaponType, weaponData.ID);
+            POBRunAnalyticsTracker.InterruptCharge(weaponData.WeaponType, weaponData.ID);
             ResetTimer();
 
             weapon.OnHoldInputRelease -= HandleInputRelease;
@@ -96,7 +96,7 @@ namespace DALROVO.Weapons
 
         protected override void HandleExit()
         {
-            DALROVORunAnalyticsTracker.InterruptCharge(weaponData.WeaponType, weaponData.ID);
+            POBRunAnalyticsTracker.InterruptCharge(weaponData.WeaponType, weaponData.ID);
             // Only exit clears the count. A release leaves it intact so HandleModify can still
             // read it for the released attack.
             currentCharge = 0;
@@ -110,7 +110,7 @@ namespace DALROVO.Weapons
             if (weapon.CurrentState != WeaponStateType.Normal) return;
             if (weapon.HoldInput == false) return;
 
-            DALROVORunAnalyticsTracker.BeginCharge(weaponData.WeaponType, weaponData.ID);
+            POBRunAnalyticsTracker.BeginCharge(weaponData.WeaponType, weaponData.ID);
             chargeTimer.Start(chargeTime);
 
             // The accurate timer starts together with the first charge timer, so its delay is
@@ -124,7 +124,7 @@ namespace DALROVO.Weapons
 
         private void HandleInputRelease()
         {
-            DALROVORunAnalyticsTracker.ReleaseOrCancelCharge();
+            POBRunAnalyticsTracker.ReleaseOrCancelCharge();
             // Timers stop before the count check, so a release always ends charging, even with
             // zero charges.
             ResetTimer();
@@ -169,7 +169,7 @@ namespace DALROVO.Weapons
         private void HandleCharge()
         {
             currentCharge++;
-            DALROVORunAnalyticsTracker.MarkChargeLayerReached();
+            POBRunAnalyticsTracker.MarkChargeLayerReached();
             weapon.SetAttackState(WeaponStateType.Hold);
 
             weapon.Anim.SetBool(ChargeActionAnim, true);

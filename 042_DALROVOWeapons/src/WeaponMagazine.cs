@@ -227,7 +227,7 @@ namespace DALROVO.Weapons
                 // The empty feedbacks play only when an empty audio clip is assigned.
                 if (data.EmptyAudio.AudioClip)
                 {
-                    DALROVOAssetsUtilities.FeedBacks(data.EmptyFeedBacks, core);
+                    POBAssetsUtilities.FeedBacks(data.EmptyFeedBacks, core);
                     BaseEvent<SFXEvent, AudioInfo>.Trigger(data.EmptyAudio);
                 }
 
@@ -268,7 +268,7 @@ namespace DALROVO.Weapons
             if (data.FireAudio.AudioClip)
                 BaseEvent<SFXEvent, AudioInfo>.Trigger(data.FireAudio);
 
-            DALROVOAssetsUtilities.FeedBacks(data.FireFeedBacks, core);
+            POBAssetsUtilities.FeedBacks(data.FireFeedBacks, core);
 
             if (data.BulletShell)
                 AssetsManager.Spawn(data.BulletShell, transform.position, data.ShellOffset, movement.FacingDirection, PoolType.Entity);
@@ -469,7 +469,7 @@ namespace DALROVO.Weapons
             // With PlayAudioWhenMax, the reload feedback plays only on the tick that reaches full.
             if (!data.PlayAudioWhenMax || (data.PlayAudioWhenMax && currentMagazine == modMaxMagazine))
             {
-                DALROVOAssetsUtilities.FeedBacks(data.ReloadFeedBacks, core);
+                POBAssetsUtilities.FeedBacks(data.ReloadFeedBacks, core);
                 BaseEvent<SFXEvent, AudioInfo>.Trigger(data.ReloadAudio);
             }
         }

@@ -181,7 +181,7 @@ namespace DALROVO.CoreSystem
 
                 foreach (KeyValuePair<string, int> saved in saveData)
                 {
-                    TalentDataSO talentData = DALROVOAssetsUtilities.GetItemData<TalentDataSO>(saved.Key);
+                    TalentDataSO talentData = POBAssetsUtilities.GetItemData<TalentDataSO>(saved.Key);
                     // Unknown IDs are skipped, so talents removed from the assets vanish from the
                     // save on the next write.
                     if (talentData)
@@ -252,7 +252,7 @@ namespace DALROVO.CoreSystem
 
             if (ConfigInitSingleton<TalentConfig>.Current == null) return;
 
-            IEnumerable<TalentDataSO> allTalents = DALROVOAssets.TalentById.Values;
+            IEnumerable<TalentDataSO> allTalents = POBAssets.TalentById.Values;
             foreach (var t in allTalents)
             {
                 // Every talent gets an entry before any edges are added, so dependents[p] exists

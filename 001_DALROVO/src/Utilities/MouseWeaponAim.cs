@@ -53,12 +53,12 @@ namespace DALROVO.Utilities
         /// <summary>2D pointer → world aim point on the actor's z plane.</summary>
         public static Vector2? GetAimPoint(Core core)
         {
-            DALROVOInputManager input = DALROVOInputManager.Instance;
-            if (!input || !core || !CanAim(IsAvailable, Enabled, core.IsPlayer, input.currentScheme, DALROVOInputManager.HasAutoPilotFrame))
+            POBInputManager input = POBInputManager.Instance;
+            if (!input || !core || !CanAim(IsAvailable, Enabled, core.IsPlayer, input.currentScheme, POBInputManager.HasAutoPilotFrame))
                 return null;
             // Gamepad input newer than the last keyboard or mouse intent suppresses aiming, so a
             // resting pointer cannot override the stick.
-            if (DALROVOInputManager.LastGamepadInputTime > DALROVOInputManager.LastKeyboardMouseIntentTime)
+            if (POBInputManager.LastGamepadInputTime > POBInputManager.LastKeyboardMouseIntentTime)
                 return null;
 
             Camera camera = Camera.main;

@@ -11,7 +11,7 @@ namespace DALROVO.Item
     /// <summary>
     /// 卡牌拾取物：交互时请求询问面板的几选一卡牌选择界面。
     /// </summary>
-    public class CardPickup : DALROVOPickup
+    public class CardPickup : POBPickup
     {
         [SerializeField] private CardSelectType cardSelectType;
         [SerializeField, SearchableString(nameof(GetFixedCardIdOptions))]
@@ -27,7 +27,7 @@ namespace DALROVO.Item
         /// Payment happens before interaction without deferred consumption; a failed open disables
         /// the pickup instead.
         /// </summary>
-        protected override DALROVOPickup.InteractionPurchaseTiming PurchaseTiming => DALROVOPickup.InteractionPurchaseTiming.BeforeInteractNoDeferredConsume;
+        protected override POBPickup.InteractionPurchaseTiming PurchaseTiming => POBPickup.InteractionPurchaseTiming.BeforeInteractNoDeferredConsume;
         protected override bool PrecheckPurchaseWhenDeferred => true;
 
         protected override void OnEnable()

@@ -10,7 +10,7 @@ namespace DALROVO.Item
     /// CatBar 饮品拾取物：交互时使用卡牌选择面板展示
     /// CatBarItem 派生出的牌面数据。
     /// </summary>
-    public class CatBarItemPickup : DALROVOPickup
+    public class CatBarItemPickup : POBPickup
     {
         private const int DefaultOptionCount = 3;
 
@@ -18,7 +18,7 @@ namespace DALROVO.Item
 
         protected override bool IsPhysicalItemPickup => true;
 
-        protected override DALROVOPickup.InteractionPurchaseTiming PurchaseTiming => DALROVOPickup.InteractionPurchaseTiming.BeforeInteractNoDeferredConsume;
+        protected override POBPickup.InteractionPurchaseTiming PurchaseTiming => POBPickup.InteractionPurchaseTiming.BeforeInteractNoDeferredConsume;
         protected override bool PrecheckPurchaseWhenDeferred => true;
 
         protected override void OnEnable()
@@ -27,7 +27,7 @@ namespace DALROVO.Item
 
             // Starts the asset load early so that the awaited load in the interaction usually
             // finishes at once.
-            DALROVOAssets.EnsureCatBarItemAssetsReadyAsync().Forget();
+            POBAssets.EnsureCatBarItemAssetsReadyAsync().Forget();
             SpawnLootParticle(ItemRarity.Legendary);
         }
 
@@ -40,7 +40,7 @@ namespace DALROVO.Item
         {
             try
             {
-                await DALROVOAssets.EnsureCatBarItemAssetsReadyAsync();
+                await POBAssets.EnsureCatBarItemAssetsReadyAsync();
             }
             catch (Exception ex)
             {
@@ -63,7 +63,7 @@ namespace DALROVO.Item
 
         public CardDataSO[] GetRandomOptions(CoreSystem.Core core, int maxCount)
         {
-            var providerItems = DALROVOAssets.GetAllCatBarItems();
+            var providerItems = POBAssets.GetAllCatBarItems();
             if (providerItems == null)
                 return Array.Empty<CardDataSO>();
 

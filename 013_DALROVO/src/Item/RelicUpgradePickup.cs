@@ -10,7 +10,7 @@ namespace DALROVO.Item
     /// Pickup that upgrades one owned relic through the relic upgrade panel. Payment is taken only
     /// when an upgrade is committed, and it is refunded if the inventory then rejects the upgrade.
     /// </summary>
-    public class RelicUpgradePickup : DALROVOPickup
+    public class RelicUpgradePickup : POBPickup
     {
         public const string NoUpgradeableRelicKey = "RelicUpgrade_NoTarget";
 
@@ -44,7 +44,7 @@ namespace DALROVO.Item
             // With nothing to upgrade, the panel is never opened, so no purchase can start.
             if (inventory == null || inventory.Relics.Count == 0)
             {
-                DALROVOAlert.ShowUITable(
+                POBAlert.ShowUITable(
                     NoUpgradeableRelicKey,
                     level: Toast.ToastSeverity.Info);
                 return;
@@ -87,7 +87,7 @@ namespace DALROVO.Item
                 return new Dictionary<ResourceType, int>();
             }
 
-            RelicConfig config = DALROVOAssets.RelicConfig;
+            RelicConfig config = POBAssets.RelicConfig;
             if (config)
             {
                 return config.GetUpgradePrice(ownedRelic.Rarity);
@@ -134,7 +134,7 @@ namespace DALROVO.Item
                 inventory == null ||
                 !inventory.CanUpgradeRelic(upgradedRelic))
             {
-                DALROVOAlert.ShowUITable(
+                POBAlert.ShowUITable(
                     NoUpgradeableRelicKey,
                     level: Toast.ToastSeverity.Info);
                 return false;
@@ -188,7 +188,7 @@ namespace DALROVO.Item
             // already shown preview is kept rather than replaced with an arbitrary relic.
             if (!relic && !previewRelic)
             {
-                RelicConfig config = DALROVOAssets.RelicConfig;
+                RelicConfig config = POBAssets.RelicConfig;
                 relic = config?.RelicData
                     ?.Values
                     .FirstOrDefault(candidate => candidate && candidate.Icon);

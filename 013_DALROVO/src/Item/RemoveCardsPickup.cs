@@ -9,7 +9,7 @@ namespace DALROVO.Item
     /// Removes either every card, every card in the listed series, or one random card from the
     /// first listed series that still holds cards.
     /// </summary>
-    public class RemoveCardsPickup : DALROVOPickup
+    public class RemoveCardsPickup : POBPickup
     {
         [SerializeField] private bool clearAllCards;
         [SerializeField] private List<ItemSeries> RemoveSeries;
@@ -115,7 +115,7 @@ namespace DALROVO.Item
             
             // Reached only after a successful purchase, because every failing branch returns
             // earlier.
-            DALROVOAssetsUtilities.FeedBack(pickupConfig.RemoveFB, core, core.DamagePosition);
+            POBAssetsUtilities.FeedBack(pickupConfig.RemoveFB, core, core.DamagePosition);
 
             IncreasePrice();
             DisablePickupCompletely();

@@ -10,7 +10,7 @@ namespace DALROVO.Item
     /// Grants resources either as a fixed set, resolved when enabled, or as luck-weighted random
     /// amounts, resolved only when collected.
     /// </summary>
-    public class ResourcePickup : DALROVOPickup
+    public class ResourcePickup : POBPickup
     {
         private const string RandomResourcePickupDescriptionKey = "RandomResourcePickupDescription";
         private const string RandomResourcePickupDescriptionFallback = "获得一定量的";

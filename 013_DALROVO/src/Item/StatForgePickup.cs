@@ -9,7 +9,7 @@ namespace DALROVO.Item
     /// Opens the stat-forge card selection. Payment is prechecked up front but charged only once
     /// the panel closes.
     /// </summary>
-    public class StatForgePickup : DALROVOPickup
+    public class StatForgePickup : POBPickup
     {
         protected override bool IsPhysicalItemPickup => true;
         protected override InteractionPurchaseTiming PurchaseTiming =>

@@ -14,7 +14,7 @@ namespace DALROVO.Item
         public override void HandleInteract(Core core)
         {
             // The deck and pick count must be set before the base class opens the panel.
-            DALROVODivinationPresentation.SetTarot(core, tarotDeck, pickCount);
+            POBDivinationPresentation.SetTarot(core, tarotDeck, pickCount);
             base.HandleInteract(core);
         }
     }

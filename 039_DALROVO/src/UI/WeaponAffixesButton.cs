@@ -44,8 +44,8 @@ namespace DALROVO.UI
         private bool isSoftLockFeedbackPlaying;
         private float clickBlockUntilUnscaledTime;
 
-        private static SelectorConfig selectorConfig => DALROVOAssets.SelectorConfig;
-        private static TextConfig textConfig => DALROVOAssets.TextConfig;
+        private static SelectorConfig selectorConfig => POBAssets.SelectorConfig;
+        private static TextConfig textConfig => POBAssets.TextConfig;
         #endregion
         #region 方法
         public void Initialize(int newIndex, string text, ItemRarity rarity, Core core, UnityAction<int, TMP_Text> onClickAction, bool shouldShowAffixMark = false)

@@ -17,7 +17,7 @@ namespace DALROVO.UI
         bool pointerInside;
         bool selected;
 
-        static TextConfig textConfig => DALROVOAssets.TextConfig;
+        static TextConfig textConfig => POBAssets.TextConfig;
 
         public void Initialize(WeaponForgeDataSO forge, Sprite slotIcon)
         {

@@ -218,7 +218,7 @@ namespace DALROVO.UI
                 }
 
                 UpdateReRollButton();
-                PanelManager.Instance.OpenRegisteredPanel(DALROVOPanelKey.LevelUpWeapon);
+                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.LevelUpWeapon);
             }
             finally
             {
@@ -239,7 +239,7 @@ namespace DALROVO.UI
             {
                 // An empty offer leaves currentCandidates empty and shows a warning instead of the
                 // panel.
-                DALROVOAlert.WarningUITable("OutOfForges");
+                POBAlert.WarningUITable("OutOfForges");
                 return false;
             }
 
@@ -290,7 +290,7 @@ namespace DALROVO.UI
             if (!ShowClassGrowthChoices())
             {
                 ResetClassGrowthRequest();
-                DALROVOAlert.WarningUITable("ClassGrowthConfigInvalid");
+                POBAlert.WarningUITable("ClassGrowthConfigInvalid");
                 return false;
             }
 
@@ -299,7 +299,7 @@ namespace DALROVO.UI
                 reRollButton.gameObject.SetActive(false);
             }
 
-            if (PanelManager.Instance.OpenRegisteredPanel(DALROVOPanelKey.LevelUpWeapon))
+            if (PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.LevelUpWeapon))
             {
                 return true;
             }
@@ -360,7 +360,7 @@ namespace DALROVO.UI
             {
                 if (!ClassGrowthSelectionService.TryCommitOption(currentGrowthCore, currentGrowthCounterBuffType, option))
                 {
-                    DALROVOAlert.WarningUITable("ClassGrowthConfigInvalid");
+                    POBAlert.WarningUITable("ClassGrowthConfigInvalid");
                     return;
                 }
 
@@ -374,7 +374,7 @@ namespace DALROVO.UI
                 {
                     if (!ShowClassGrowthChoices())
                     {
-                        DALROVOAlert.WarningUITable("ClassGrowthConfigInvalid");
+                        POBAlert.WarningUITable("ClassGrowthConfigInvalid");
                     }
                     else
                     {
@@ -517,10 +517,10 @@ namespace DALROVO.UI
             //应用强化
             currentWeaponStatus.AddForge(forge);
             // The threshold is compared after AddForge, so the forge just added counts toward it.
-            if (DALROVOAchievements.TryGetThreshold(SpecialAchievementType.ForgeFiveWeaponMods, out float forgeThreshold) &&
+            if (POBAchievements.TryGetThreshold(SpecialAchievementType.ForgeFiveWeaponMods, out float forgeThreshold) &&
                 currentWeaponStatus.AppliedForges.Count >= forgeThreshold)
             {
-                DALROVOAchievements.Unlock(SpecialAchievementType.ForgeFiveWeaponMods);
+                POBAchievements.Unlock(SpecialAchievementType.ForgeFiveWeaponMods);
             }
 
             // A clone is sent so receivers do not share the panel's mutable status object.

@@ -66,7 +66,7 @@ namespace DALROVO.UI
             if (!core)
                 return false;
 
-            return PanelManager.Instance.OpenRegisteredPanel<WeaponRerollPanel>(DALROVOPanelKey.WeaponRerollPanel, panel =>
+            return PanelManager.Instance.OpenRegisteredPanel<WeaponRerollPanel>(POBPanelKey.WeaponRerollPanel, panel =>
             {
                 panel.Configure(core, onRerollCompleted);
             });
@@ -120,7 +120,7 @@ namespace DALROVO.UI
 
             if (currentWeapons.Count == 0)
             {
-                DALROVOAlert.WarningUITable("NoWeapons");
+                POBAlert.WarningUITable("NoWeapons");
                 PanelManager.Instance.ClosePanel(PanelKey);
                 return;
             }
@@ -133,7 +133,7 @@ namespace DALROVO.UI
             // count check alone is not enough.
             if (index == 0)
             {
-                DALROVOAlert.WarningUITable("NoWeapons");
+                POBAlert.WarningUITable("NoWeapons");
                 PanelManager.Instance.ClosePanel(PanelKey);
                 return;
             }
@@ -189,7 +189,7 @@ namespace DALROVO.UI
 
             if (IsWeaponEquipBlocked(info))
             {
-                DALROVOAlert.WarningUITable("WeaponEquipDisabled");
+                POBAlert.WarningUITable("WeaponEquipDisabled");
                 info.CancelRerollHold();
                 return;
             }
@@ -238,7 +238,7 @@ namespace DALROVO.UI
                 {
                     info.CancelRerollHold();
                     requestCompleted = true;
-                    DALROVOAlert.WarningUITable("NoWeapons");
+                    POBAlert.WarningUITable("NoWeapons");
                     RefreshEntries();
                     return;
                 }
@@ -247,7 +247,7 @@ namespace DALROVO.UI
                 // charging.
                 if (IsWeaponEquipBlocked(info))
                 {
-                    DALROVOAlert.WarningUITable("WeaponEquipDisabled");
+                    POBAlert.WarningUITable("WeaponEquipDisabled");
                     info.CancelRerollHold();
                     requestCompleted = true;
                     return;
@@ -278,7 +278,7 @@ namespace DALROVO.UI
                     chargedPrice = null;
                     info.CancelRerollHold();
                     requestCompleted = true;
-                    DALROVOAlert.WarningUITable("NoWeapons");
+                    POBAlert.WarningUITable("NoWeapons");
                     Debug.LogWarning($"[{nameof(WeaponRerollPanel)}] Reroll commit failed for type={requestedWeaponType}, weaponId={rerolledStatus.WeaponId}");
                     return;
                 }

@@ -24,8 +24,8 @@ namespace DALROVO.UI
         internal WeaponStatus BoundStatusSource => boundStatusSource;
         private static AudioData audioData => ConfigInitSingleton<AudioData>.Current;
         private static WeaponConfig weaponConfig => ConfigInitSingleton<WeaponConfig>.Current;
-        private static TextConfig textConfig => DALROVOAssets.TextConfig;
-        private static SelectorConfig selectorConfig => DALROVOAssets.SelectorConfig;
+        private static TextConfig textConfig => POBAssets.TextConfig;
+        private static SelectorConfig selectorConfig => POBAssets.SelectorConfig;
         [SerializeField]private ItemRarity highGradeRarity = ItemRarity.Orange;
         [SerializeField]private float rerollHoldDuration = 0.45f;
 
@@ -227,10 +227,10 @@ namespace DALROVO.UI
             }
             
             CurrentStatus.AddEnhancementLevel(1);
-            if (DALROVOAchievements.TryGetThreshold(SpecialAchievementType.WeaponEnhancement, out var enhancementAchievement) &&
+            if (POBAchievements.TryGetThreshold(SpecialAchievementType.WeaponEnhancement, out var enhancementAchievement) &&
                 CurrentStatus.EnhancementLevel >= enhancementAchievement)
             {
-                DALROVOAchievements.Unlock(SpecialAchievementType.WeaponEnhancement);
+                POBAchievements.Unlock(SpecialAchievementType.WeaponEnhancement);
             }
 
             
@@ -1270,7 +1270,7 @@ namespace DALROVO.UI
         [SerializeField]GameObject rerollOverlay;
         [SerializeField]TMP_Text rerollOverlayIcon;
         [SerializeField]TMP_Text rerollOverlayPrice;
-        DALROVOButtonSelector buttonSelector;
+        POBButtonSelector buttonSelector;
         [Header("Affix Settings")]
         [SerializeField] private GameObject affixButtonPrefab;
         [SerializeField] private RectTransform affixButtonsParent;
@@ -1341,7 +1341,7 @@ namespace DALROVO.UI
             {
                 return;
             }
-            buttonSelector = selectButton.GetComponentInChildren<DALROVOButtonSelector>();
+            buttonSelector = selectButton.GetComponentInChildren<POBButtonSelector>();
             upgradeButton = upgradeCanvas.GetComponentInChildren<Button>();
             transformButton = transformCanvas.GetComponentInChildren<Button>();
             enhancementButton = enhancementCanvas.GetComponentInChildren<Button>();

@@ -122,7 +122,7 @@ namespace DALROVO.UI
             // An empty inventory warns and refuses before the panel opens.
             if (currentWeaponMap.Count == 0)
             {
-                DALROVOAlert.WarningUITable("NoWeapons", 2f);
+                POBAlert.WarningUITable("NoWeapons", 2f);
                 return false;
             }
 

@@ -21,7 +21,7 @@ namespace DALROVO.Weapons.WeaponParticle
         private Rigidbody2D rb;
         private bool isTriggered;
         private MaterialPropertyBlock block;
-        private static DALROVOPrefabConfig prefabConfig => DALROVOAssets.PrefabConfig;
+        private static POBPrefabConfig prefabConfig => POBAssets.PrefabConfig;
 
         private void Awake()
         {
@@ -36,7 +36,7 @@ namespace DALROVO.Weapons.WeaponParticle
         {
             block = new MaterialPropertyBlock();
 
-            gameObject.layer = LayerMask.NameToLayer(DALROVOLayer.ParticleLayer.ToString());
+            gameObject.layer = LayerMask.NameToLayer(POBLayer.ParticleLayer.ToString());
 
             render.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
 

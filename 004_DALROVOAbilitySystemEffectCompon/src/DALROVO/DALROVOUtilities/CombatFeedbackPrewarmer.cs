@@ -31,7 +31,7 @@ namespace DALROVO.DALROVOUtilities
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetRuntimeState()
         {
-            DALROVOSceneManager.OnRoomPresentationEnter -= HandleRoomPresentationEnter;
+            POBSceneManager.OnRoomPresentationEnter -= HandleRoomPresentationEnter;
             WarmedPrefabIds.Clear();
             damageNumberPrewarmed = false;
         }
@@ -41,8 +41,8 @@ namespace DALROVO.DALROVOUtilities
         {
             // Removing the handler before adding it keeps exactly one subscription if this runs
             // more than once.
-            DALROVOSceneManager.OnRoomPresentationEnter -= HandleRoomPresentationEnter;
-            DALROVOSceneManager.OnRoomPresentationEnter += HandleRoomPresentationEnter;
+            POBSceneManager.OnRoomPresentationEnter -= HandleRoomPresentationEnter;
+            POBSceneManager.OnRoomPresentationEnter += HandleRoomPresentationEnter;
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace DALROVO.DALROVOUtilities
                 warmed += PrewarmObject(coreConfig.DefaultDeathParticle);
             }
 
-            DALROVOAssetsData assets = ConfigInitSingleton<DALROVOAssetsData>.Current;
+            POBAssetsData assets = ConfigInitSingleton<POBAssetsData>.Current;
             if (assets?.DamageParticles != null)
             {
                 foreach (List<GameObject> particles in assets.DamageParticles.Values)

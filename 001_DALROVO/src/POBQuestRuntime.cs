@@ -629,7 +629,7 @@ namespace DALROVO
 
         private static readonly string[] CombatBridgeTypeNames =
         {
-            "POB.POBQuestCombatSignalBridge, POB.Quest.Signals",
+            "DALROVO.POBQuestCombatSignalBridge, Game",
             "POB.POBQuestCombatSignalBridge, POB.Runtime"
         };
 

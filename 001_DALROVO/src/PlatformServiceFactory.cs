@@ -13,7 +13,7 @@ namespace DALROVO
         private const string IdleModeAuditEnvironmentFlag = "POB_IDLEMODE_AUDIT";
         private const string AnalyticsV2SmokeCommandLineFlag = "--pob-analytics-v2-smoke";
         private const string CandidateStartupSmokeCommandLineFlag = "--pob-candidate-startup-smoke";
-        private const string SteamServiceTypeName = "POB.Platform.Steam.SteamPlatformService, POB.Platform.Steam";
+        private const string SteamServiceTypeName = "DALROVO.Platform.Steam.SteamPlatformService, Game";
 
         public static IPlatformService Instance
         {

@@ -13,7 +13,7 @@ namespace DALROVO
         /// </summary>
         private static readonly string[] ControllerTypeNames =
         {
-            "POB.PlayerAutoPilotController, POB.Player.AutoPilot",
+            "DALROVO.PlayerAutoPilotController, Game",
             // Transitional fallback for scenes still expecting the old Runtime type.
             "POB.PlayerAutoPilotController, POB.Runtime"
         };

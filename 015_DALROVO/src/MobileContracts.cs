@@ -230,7 +230,7 @@ namespace DALROVO
         /// </summary>
         private static readonly string[] ControllerTypeNames =
         {
-            "POB.Mobile.MobileInputController, POB.Mobile",
+            "DALROVO.Mobile.MobileInputController, Game",
             "POB.Mobile.MobileInputController, POB.Runtime"
         };
 

@@ -19,6 +19,8 @@ namespace DALROVO
         AbilitySpawnObjectFromPool,
         Console,
         InventoryDrop,
+        Block,
+        StateAction,
         Unknown,
     }
 

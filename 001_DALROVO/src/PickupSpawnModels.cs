@@ -4,36 +4,6 @@ using UnityEngine;
 
 namespace DALROVO
 {
-    /// <summary>来源 / Source kind for one pickup spawn.</summary>
-    public enum PickupSpawnSourceKind
-    {
-        Unknown,
-        PoolItem,
-        Shop,
-        DanceMachine,
-        PlayerDeathResidue,
-        PlayerShootEjectSlot,
-        DevelopmentSpawn,
-    }
-
-    /// <summary>状态 / Pickup object status.</summary>
-    public enum PickupSpawnStatus
-    {
-        Active,
-        Returned,
-        Interacted,
-    }
-
-    /// <summary>归还 / Pickup despawn reason.</summary>
-    public enum PickupDespawnReason
-    {
-        None,
-        ManualReturn,
-        SpawnLimit,
-        MachineReroll,
-        Interaction,
-    }
-
     /// <summary>来源标识 / Generic spawn-source descriptor.</summary>
     public readonly struct PickupSpawnSource
     {

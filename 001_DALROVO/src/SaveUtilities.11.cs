@@ -29,12 +29,6 @@ namespace DALROVO {
             TryNextBackup
         }
 
-        private enum EndlessShadowPendingOp {
-            None,
-            Preserve,
-            Clear
-        }
-
         private enum FlushResult {
             Completed,
             Deferred,

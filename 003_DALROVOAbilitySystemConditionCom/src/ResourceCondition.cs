@@ -34,7 +34,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
             {
                 // The formula result is floored to an int, with Threshold passed as the fallback
                 // value.
-                anchor = DalrovoFormulaEvaluation.EvaluateToInt(info.Formula, GameValueContext.Instance, FormulaRoundingMode.Floor, info.Threshold, out _);
+                anchor = PobFormulaEvaluation.EvaluateToInt(info.Formula, GameValueContext.Instance, FormulaRoundingMode.Floor, info.Threshold, out _);
             }
 
             // A resource type missing from the inventory fails the check, even for comparisons

@@ -42,7 +42,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
                     data.ValueMode);
                 // Formula stats are read from the subject, while resources and buffs come from the
                 // ability owner.
-                return DalrovoFormulaEvaluation.TryEvaluate(data.Formula, context, out value, out _);
+                return PobFormulaEvaluation.TryEvaluate(data.Formula, context, out value, out _);
             }
 
             if (!subjectCore.TryGetCoreComponent(out Stats stats))
@@ -114,7 +114,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
         /// Splits the reads: stats follow the selected subject, while resources and buffs always
         /// follow the ability owner.
         /// </summary>
-        private sealed class StatRangeFormulaValueContext : IValueContext, IDalrovoFormulaValueContext
+        private sealed class StatRangeFormulaValueContext : IValueContext, IPobFormulaValueContext
         {
             private readonly Core abilityOwnerCore;
             private readonly Core statSourceCore;

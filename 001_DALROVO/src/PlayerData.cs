@@ -11,14 +11,14 @@ namespace DALROVO
     [CreateAssetMenu(fileName = "newPlayerData", menuName = "POB/Player Data/Base Data")]
     public class PlayerData : ScriptableObject
     {
-        [Header("Locomotion")]
+        [field: Header("Locomotion")]
         [field: SerializeField] public float MoveVelocity { get; private set; } = 10f;
         [field: SerializeField] public float AccelerationDuration { get; private set; } = 0.2f;
         [field: SerializeField] public float BrakeDuration { get; private set; } = 0.2f;
         [field: SerializeField] public AnimationCurve FrictionCurve { get; private set; } = AnimationCurve.EaseInOut(0f, 1f, 1f, 0f);
         public AnimationCurve accelerationCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
 
-        [Header("Jump")]
+        [field: Header("Jump")]
         [field: SerializeField] public float JumpVelocity { get; private set; } = 15f;
         [field: SerializeField] public int AmountOfJumps { get; private set; } = 2;
         [field: SerializeField] public float CoyoteTime { get; private set; } = 0.1f;
@@ -28,7 +28,7 @@ namespace DALROVO
         [field: SerializeField] public GameObject LandParticles { get; private set; }
         [field: SerializeField] public GameObject LandXParticles { get; private set; }
 
-        [Header("Wall")]
+        [field: Header("Wall")]
         [field: SerializeField] public float WallSlideVelocity { get; private set; } = 3f;
         [field: SerializeField] public float WallJumpVelocity { get; private set; } = 20f;
         [field: SerializeField] public Vector2 WallJumpAngle { get; private set; } = new Vector2(1f, 2f);
@@ -36,7 +36,7 @@ namespace DALROVO
         [field: SerializeField] public Vector2 StopOffset { get; private set; }
         public Vector2 startOffset;
 
-        [Header("Dash")]
+        [field: Header("Dash")]
         [field: SerializeField] public float DashTime { get; private set; } = 0.2f;
         [field: SerializeField] public float DashVelocity { get; private set; } = 30f;
         [field: SerializeField] public float BackDashTime { get; private set; } = 0.2f;
@@ -51,7 +51,7 @@ namespace DALROVO
         [field: SerializeField] public GameObject DashGroundParticles { get; private set; }
         [field: SerializeField] public GameObject DashAirParticles { get; private set; }
 
-        [Header("Dodge")]
+        [field: Header("Dodge")]
         [field: SerializeField] public float DodgeTime { get; private set; } = 0.3f;
         [field: SerializeField] public float DodgeVelocity { get; private set; } = 15f;
         [field: SerializeField] public Vector2 DodgeDirection { get; private set; } = new Vector2(1f, 0.5f);
@@ -61,13 +61,13 @@ namespace DALROVO
         [field: SerializeField] public float DodgeDistBetweenAfterImages { get; private set; } = 0.5f;
         [field: SerializeField] public AudioClip DodgeAudio { get; private set; }
 
-        [Header("Sprint")]
+        [field: Header("Sprint")]
         [field: SerializeField] public float SprintVelocity { get; private set; } = 15f;
         [field: SerializeField] public float SprintStamina { get; private set; } = 1f;
         [field: SerializeField] public float SprintGravity { get; private set; } = 1f;
         [field: SerializeField] public float SprintDistBetweenAfterImages { get; private set; } = 1f;
 
-        [Header("Crouch and slide")]
+        [field: Header("Crouch and slide")]
         [field: SerializeField] public float CrouchColliderHeight { get; private set; } = 1f;
         [field: SerializeField] public float CrouchDamageColliderHeight { get; private set; } = 1f;
         [field: SerializeField] public float SlideStartVelocity { get; private set; } = 5f;
@@ -80,7 +80,7 @@ namespace DALROVO
         [field: SerializeField] public AudioClip SlideAudio { get; private set; }
         [field: SerializeField] public GameObject SlideParticle { get; private set; }
 
-        [Header("Ground pound")]
+        [field: Header("Ground pound")]
         [field: SerializeField] public float GroundPoundInitialVelocity { get; private set; } = -20f;
         [field: SerializeField] public float GroundPoundVelocityMultiplier { get; private set; } = 1.1f;
         [field: SerializeField] public float GroundPoundDistBetweenAfterImages { get; private set; } = 0.5f;
@@ -90,7 +90,7 @@ namespace DALROVO
         [field: SerializeField] public AudioClip GroundPoundLandAudio { get; private set; }
         [field: SerializeField] public GameObject GroundPoundLandParticle { get; private set; }
 
-        [Header("Idle")]
+        [field: Header("Idle")]
         [field: SerializeField] public AnimationClip[] RandomIdleAnimation { get; private set; } = new AnimationClip[0];
     }
 }

@@ -6,7 +6,6 @@ using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.InputSystem;
 using DALROVO.Enemies.App;
 using DALROVO.Enemies.Core.AI.Foundation;
-using DALROVO.Entity;
 using DALROVO.Items;
 using DALROVO.Items.Runtime.Foundation;
 using DALROVO.DALROVOUtilities;

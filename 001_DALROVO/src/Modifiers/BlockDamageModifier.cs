@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;
+using DALROVO.Utilities.Interfaces;
 using DALROVO.Weapons;
 using UnityEngine;
 

@@ -4,7 +4,7 @@ using DALROVO.POBUtilities;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using TelnoLio.Formula;
-using static ConfigInitSingleton<TextConfig>;
+using static DALROVO.ConfigInitSingleton<DALROVO.TextConfig>;
 
 namespace DALROVO.BuffSystem
 {

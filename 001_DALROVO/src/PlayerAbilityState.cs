@@ -11,7 +11,7 @@ public class PlayerAbilityState : PlayerState
     
     protected bool jumpInputHold;
 
-    protected PlayerAbilityState(Player player, PlayerStateMachine stateMachine, string animBoolName, FSMSystem.StateType stateType) : base(player, stateMachine, animBoolName, stateType)
+    protected PlayerAbilityState(Player player, PlayerStateMachine stateMachine, string animBoolName, DALROVO.FSMSystem.StateType stateType) : base(player, stateMachine, animBoolName, stateType)
     {
     }
 

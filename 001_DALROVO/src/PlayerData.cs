@@ -1,15 +1,16 @@
+using DALROVO.FSMSystem;
 using DALROVO.Utilities;
 using UnityEngine;
 
 namespace DALROVO
 {
     /// <summary>
-    /// The player's movement tuning: speeds, times, curves, costs, particles and sounds of each
-    /// movement state. Player parameters can still scale some of them at run time (see
-    /// Player.GetPlayerParam).
+    /// The player's entity data and movement tuning: speeds, times, curves, costs, particles and
+    /// sounds of each movement state. Player parameters can still scale some of them at run time
+    /// (see Player.GetPlayerParam).
     /// </summary>
     [CreateAssetMenu(fileName = "newPlayerData", menuName = "POB/Player Data/Base Data")]
-    public class PlayerData : ScriptableObject
+    public class PlayerData : EntityData
     {
         [field: Header("Locomotion")]
         [field: SerializeField] public float MoveVelocity { get; private set; } = 10f;

@@ -150,6 +150,15 @@ namespace UnityEngine
             int i = m_Keys.FindIndex(k => k.time > key.time); if (i < 0) i = m_Keys.Count;
             m_Keys.Insert(i, key); return i;
         }
+        public void SmoothTangents(int index, float weight)
+        {
+            int n = m_Keys.Count; if (index < 0 || index >= n || n < 2) return;
+            var k = m_Keys[index];
+            float Slope(int a, int b) { float dt = m_Keys[b].time - m_Keys[a].time; return dt != 0f ? (m_Keys[b].value - m_Keys[a].value) / dt : 0f; }
+            float s = index == 0 ? Slope(0, 1) : index == n - 1 ? Slope(n - 2, n - 1) : (Slope(index - 1, index) + Slope(index, index + 1)) * 0.5f;
+            k.inTangent = k.outTangent = s * (1f - weight);
+            m_Keys[index] = k;
+        }
         public void RemoveKey(int index) => m_Keys.RemoveAt(index);
         public int MoveKey(int index, Keyframe key) { m_Keys.RemoveAt(index); return AddKey(key); }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)

@@ -224,6 +224,7 @@ namespace UnityEngine
             }
         }
 
+        public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
         public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
 

@@ -1,0 +1,188 @@
+// Stand-in for Unity's engine (UnityEngine): the player's screen, quality settings, system
+// information, legacy input, clipboard, gizmos and IMGUI. The program runs headless: the screen keeps
+// the resolution asked of it, the graphics device is Unity's "Null Device", no input device is
+// attached, and drawing calls draw nothing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Landscape = 3 }
+    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorMode { Auto = 0, ForceSoftware = 1 }
+
+    public struct RefreshRate
+    {
+        public uint numerator, denominator;
+        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
+    }
+
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public RefreshRate refreshRateRatio { get; set; }
+        public override string ToString() => $"{width} x {height} @ {refreshRateRatio.value}Hz";
+    }
+
+    public static class Screen
+    {
+        private static int s_Width = 1920, s_Height = 1080;
+        public static int width => s_Width;
+        public static int height => s_Height;
+        public static float dpi => 96f;
+        public static Rect safeArea => new Rect(0, 0, s_Width, s_Height);
+        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        public static Resolution[] resolutions => new[] { currentResolution };
+        public static void SetResolution(int width, int height, FullScreenMode mode) { s_Width = width; s_Height = height; fullScreenMode = mode; }
+        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
+    }
+
+    public static class QualitySettings
+    {
+        private static int s_Level = 2;
+        public static string[] names { get; } = { "Low", "Medium", "High" };
+        public static int GetQualityLevel() => s_Level;
+        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { s_Level = Math.Clamp(index, 0, names.Length - 1); }
+        public static int vSyncCount { get; set; } = 1;
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static ColorSpace activeColorSpace => ColorSpace.Linear;
+    }
+
+    public static class SystemInfo
+    {
+        public static string graphicsDeviceName => "Null Device";
+        public static string graphicsDeviceVendor => "Unity Technologies";
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static int graphicsMemorySize => 0;
+        public static int graphicsShaderLevel => 0;
+        public static int processorCount => Environment.ProcessorCount;
+        public static int processorFrequency => 0;
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+        public static string deviceUniqueIdentifier => Environment.MachineName;
+        public static string operatingSystem => Environment.OSVersion.ToString();
+    }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
+    public struct Touch
+    {
+        public Vector2 position { get; set; }
+        public TouchPhase phase { get; set; }
+    }
+
+    // Legacy input: no device is attached to the headless player, so every axis rests and no button is down.
+    public static class Input
+    {
+        private static readonly List<Touch> s_Touches = new List<Touch>();
+        public static float GetAxis(string axisName) => 0f;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static Vector3 mousePosition => Vector3.zero;
+        public static int touchCount => s_Touches.Count;
+        public static Touch GetTouch(int index) => s_Touches[index];
+    }
+
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawRay(Vector3 from, Vector3 direction) { }
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
+        public static void DrawCube(Vector3 center, Vector3 size) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+    }
+
+    public class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+    }
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { if (other != null) { fontSize = other.fontSize; richText = other.richText; normal.textColor = other.normal.textColor; } }
+        public int fontSize { get; set; }
+        public bool richText { get; set; } = true;
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+    }
+    public sealed class GUISkin
+    {
+        public GUIStyle label { get; set; } = new GUIStyle();
+        public GUIStyle box { get; set; } = new GUIStyle();
+    }
+    public static class GUI
+    {
+        public static GUISkin skin { get; set; } = new GUISkin();
+        public static void Label(Rect position, string text) { }
+        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Box(Rect position, string text) { }
+        public static void Box(Rect position, string text, GUIStyle style) { }
+    }
+
+    public static class ColorUtility
+    {
+        private static string Hex(float f) => ((byte)Mathf.Clamp(MathF.Round(f * 255f), 0f, 255f)).ToString("X2");
+        public static string ToHtmlStringRGB(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b);
+        public static string ToHtmlStringRGBA(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b) + Hex(c.a);
+        public static bool TryParseHtmlString(string s, out Color color)
+        {
+            color = Color.white;
+            if (string.IsNullOrEmpty(s)) return false;
+            if (s[0] == '#') s = s.Substring(1);
+            if (s.Length == 3 || s.Length == 4) s = string.Concat(s.Select(ch => new string(ch, 2)));
+            if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out var v)) return false;
+            if (s.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+    }
+
+    public class ResourceRequest : AsyncOperation
+    {
+        public Object asset { get; internal set; }
+    }
+
+    // There are no assets here: loading finds nothing; FindObjectsOfTypeAll sees every live object.
+    public static class Resources
+    {
+        public static Object Load(string path) => null;
+        public static Object Load(string path, Type systemTypeInstance) => null;
+        public static T Load<T>(string path) where T : Object => null;
+        public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object { var r = new ResourceRequest(); r.Complete(); return r; }
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live(typeof(T), true).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live(type, true).ToArray();
+        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
+        public static void UnloadAsset(Object assetToUnload) { }
+    }
+
+    public interface ISerializationCallbackReceiver
+    {
+        void OnBeforeSerialize();
+        void OnAfterDeserialize();
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+}

@@ -1,0 +1,81 @@
+// Stand-in for Unity's engine (UnityEngine.Pool): ObjectPool and the collection pools, working pools.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Pool
+{
+    public interface IObjectPool<T> where T : class
+    {
+        int CountInactive { get; }
+        T Get();
+        PooledObject<T> Get(out T v);
+        void Release(T element);
+        void Clear();
+    }
+
+    public struct PooledObject<T> : IDisposable where T : class
+    {
+        private readonly T m_Value; private readonly IObjectPool<T> m_Pool;
+        internal PooledObject(T value, IObjectPool<T> pool) { m_Value = value; m_Pool = pool; }
+        void IDisposable.Dispose() => m_Pool.Release(m_Value);
+    }
+
+    public class ObjectPool<T> : IObjectPool<T>, IDisposable where T : class
+    {
+        private readonly Stack<T> m_Stack;
+        private readonly Func<T> m_Create;
+        private readonly Action<T> m_OnGet, m_OnRelease, m_OnDestroy;
+        private readonly bool m_CollectionCheck;
+        private readonly int m_MaxSize;
+
+        public ObjectPool(Func<T> createFunc, Action<T> actionOnGet = null, Action<T> actionOnRelease = null, Action<T> actionOnDestroy = null, bool collectionCheck = true, int defaultCapacity = 10, int maxSize = 10000)
+        {
+            if (maxSize <= 0) throw new ArgumentException("Max Size must be greater than 0", nameof(maxSize));
+            m_Stack = new Stack<T>(defaultCapacity);
+            m_Create = createFunc ?? throw new ArgumentNullException(nameof(createFunc));
+            m_OnGet = actionOnGet; m_OnRelease = actionOnRelease; m_OnDestroy = actionOnDestroy;
+            m_CollectionCheck = collectionCheck; m_MaxSize = maxSize;
+        }
+
+        public int CountAll { get; private set; }
+        public int CountActive => CountAll - CountInactive;
+        public int CountInactive => m_Stack.Count;
+
+        public T Get()
+        {
+            T item;
+            if (m_Stack.Count == 0) { item = m_Create(); CountAll++; }
+            else item = m_Stack.Pop();
+            m_OnGet?.Invoke(item);
+            return item;
+        }
+        public PooledObject<T> Get(out T v) => new PooledObject<T>(v = Get(), this);
+
+        public void Release(T element)
+        {
+            if (m_CollectionCheck && m_Stack.Count > 0 && m_Stack.Contains(element))
+                throw new InvalidOperationException("Trying to release an object that has already been released to the pool.");
+            m_OnRelease?.Invoke(element);
+            if (CountInactive < m_MaxSize) m_Stack.Push(element);
+            else { CountAll--; m_OnDestroy?.Invoke(element); }
+        }
+
+        public void Clear()
+        {
+            if (m_OnDestroy != null) foreach (var item in m_Stack) m_OnDestroy(item);
+            m_Stack.Clear();
+            CountAll = 0;
+        }
+        public void Dispose() => Clear();
+    }
+
+    public class CollectionPool<TCollection, TItem> where TCollection : class, ICollection<TItem>, new()
+    {
+        internal static readonly ObjectPool<TCollection> s_Pool = new ObjectPool<TCollection>(() => new TCollection(), null, l => l.Clear());
+        public static TCollection Get() => s_Pool.Get();
+        public static PooledObject<TCollection> Get(out TCollection value) => s_Pool.Get(out value);
+        public static void Release(TCollection toRelease) => s_Pool.Release(toRelease);
+    }
+
+    public class ListPool<T> : CollectionPool<List<T>, T> { }
+}

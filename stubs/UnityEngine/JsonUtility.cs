@@ -19,12 +19,12 @@ namespace UnityEngine
                     return objectType.GetFields(BindingFlags.Instance | BindingFlags.Public).Cast<MemberInfo>().ToList();
                 var list = new List<MemberInfo>();
                 for (var t = objectType; t != null && t != typeof(object) && t != typeof(Object) && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    list.InsertRange(0, t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f =>
                     {
-                        if (f.IsNotSerialized || f.IsInitOnly) continue;
+                        if (Cloner.NotSerialized(f) || f.IsInitOnly) return false;
                         bool byRef = f.IsDefined(typeof(SerializeReference), false);
-                        if ((f.IsPublic || byRef || f.IsDefined(typeof(SerializeField), false)) && (byRef || Cloner.Serializable(f.FieldType))) list.Insert(0, f);
-                    }
+                        return (f.IsPublic || byRef || f.IsDefined(typeof(SerializeField), false)) && (byRef || Cloner.Serializable(f.FieldType));
+                    }));
                 return list;
             }
 

@@ -210,8 +210,8 @@ namespace UnityEngine
                     bool own = t.Assembly == s_Own;
                     foreach (var fi in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (own) { if (!fi.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(fi.FieldType)) list.Add(fi); continue; }
-                        if (fi.IsInitOnly || fi.IsNotSerialized) continue;
+                        if (own) { if (!Cloner.NotSerialized(fi) && !typeof(Delegate).IsAssignableFrom(fi.FieldType)) list.Add(fi); continue; }
+                        if (fi.IsInitOnly || Cloner.NotSerialized(fi)) continue;
                         bool byRef = fi.IsDefined(typeof(SerializeReference), false);
                         if (!(fi.IsPublic || byRef || fi.IsDefined(typeof(SerializeField), false))) continue;
                         if (byRef || Serializable(fi.FieldType)) list.Add(fi);
@@ -220,6 +220,8 @@ namespace UnityEngine
                 return s_Fields[type] = list.ToArray();
             }
         }
+
+        internal static bool NotSerialized(FieldInfo f) => f.IsDefined(typeof(NonSerializedAttribute), false);
 
         internal static bool Serializable(Type t)
         {

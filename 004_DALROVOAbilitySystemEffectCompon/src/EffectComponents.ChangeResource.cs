@@ -80,7 +80,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             FormulaEvaluationReport report = default;
             foreach (var (type, formula) in formulaResources)
             {
-                value = PobFormulaEvaluation.EvaluateToInt(formula, GameValueContext.Instance, FormulaRoundingMode.Floor, 0, ref report);
+                value = PobFormulaEvaluation.EvaluateToInt(formula, GameValueContext.Instance, FormulaRoundingMode.Floor, 0, out report);
                 // Assigning by index keeps one value per resource type, as in the source
                 // dictionary.
                 resources[type] = value;

@@ -28,17 +28,6 @@ namespace DALROVO
         }
 
         /// <summary>
-        /// For a report shared by several formulas: the first failure stays in it.
-        /// </summary>
-        public static int EvaluateToInt(FormulaAsset formula, IPobFormulaValueContext context, FormulaRoundingMode rounding, int fallback, ref FormulaEvaluationReport report)
-        {
-            var result = EvaluateToInt(formula, context, rounding, fallback, out FormulaEvaluationReport current);
-            if (report.Message == null || report.Succeeded)
-                report = current;
-            return result;
-        }
-
-        /// <summary>
         /// Rounds to the nearest int, 0 on failure; random(lo, hi) in the formula draws from random.
         /// </summary>
         public static int EvaluateToInt(FormulaAsset formula, IPobFormulaValueContext context, Random random)

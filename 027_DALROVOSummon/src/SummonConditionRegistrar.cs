@@ -60,22 +60,22 @@ namespace DALROVO.Summon
 
             // Indexer assignment overwrites existing entries, so calling Register twice replaces
             // the lambdas instead of throwing on duplicate keys.
-            entity.ConditionChecks[StateConditionType.HasTarget] = () => owner.HasTarget;
-            entity.ConditionChecks[StateConditionType.IsOwnerTooFar] = () => owner.IsOwnerTooFar;
-            entity.ConditionChecks[StateConditionType.IsNearOwner] = () => owner.IsNearOwner;
-            entity.ConditionChecks[StateConditionType.HasOwner] = () => owner.HasOwner;
+            entity.ConditionChecks[StateConditionType.SummonHasTarget] = () => owner.HasTarget;
+            entity.ConditionChecks[StateConditionType.SummonIsOwnerTooFar] = () => owner.IsOwnerTooFar;
+            entity.ConditionChecks[StateConditionType.SummonIsNearOwner] = () => owner.IsNearOwner;
+            entity.ConditionChecks[StateConditionType.SummonHasOwner] = () => owner.HasOwner;
             // Null-conditional so the condition reads false, rather than throwing, while no owner
             // core is assigned.
-            entity.ConditionChecks[StateConditionType.HasOwnerTarget] = () => owner.OwnerCore?.CurrentTarget != null;
-            entity.ConditionChecks[StateConditionType.IsOwnerInBack] = () => owner.IsOwnerInBack;
-            entity.ConditionChecks[StateConditionType.ShouldJump] = () => owner.ShouldJump();
-            entity.ConditionChecks[StateConditionType.IsGrounded] = () => owner.IsGrounded;
-            entity.ConditionChecks[StateConditionType.IsInAir] = () => owner.IsInAir;
-            entity.ConditionChecks[StateConditionType.ShouldDropDown] = () => owner.ShouldDropDown();
-            entity.ConditionChecks[StateConditionType.HasJumpCommand] = () => owner.HasJumpCommand;
-            entity.ConditionChecks[StateConditionType.HasDropCommand] = () => owner.HasDropCommand;
-            entity.ConditionChecks[StateConditionType.NeedsTurn] = () => owner.NeedsTurn;
-            entity.ConditionChecks[StateConditionType.IsTargetInBack] = () => owner.IsTargetInBack;
+            entity.ConditionChecks[StateConditionType.SummonOwnerHasTarget] = () => owner.OwnerCore?.CurrentTarget != null;
+            entity.ConditionChecks[StateConditionType.SummonOwnerInBack] = () => owner.IsOwnerInBack;
+            entity.ConditionChecks[StateConditionType.SummonShouldJump] = () => owner.ShouldJump();
+            entity.ConditionChecks[StateConditionType.SummonIsGrounded] = () => owner.IsGrounded;
+            entity.ConditionChecks[StateConditionType.SummonIsInAir] = () => owner.IsInAir;
+            entity.ConditionChecks[StateConditionType.SummonShouldDropDown] = () => owner.ShouldDropDown();
+            entity.ConditionChecks[StateConditionType.SummonHasJumpCommand] = () => owner.HasJumpCommand;
+            entity.ConditionChecks[StateConditionType.SummonHasDropCommand] = () => owner.HasDropCommand;
+            entity.ConditionChecks[StateConditionType.SummonNeedsTurn] = () => owner.NeedsTurn;
+            entity.ConditionChecks[StateConditionType.SummonTargetInBack] = () => owner.IsTargetInBack;
             entity.ConditionChecks[StateConditionType.FloatingReachedOrbit] = () => owner.FloatingReachedOrbit;
             entity.ConditionChecks[StateConditionType.FloatingInAttackRange] = () => owner.FloatingInAttackRange;
 

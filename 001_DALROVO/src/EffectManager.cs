@@ -538,7 +538,7 @@ namespace DALROVO
             StopHaptics();
         }
 
-        public static void Shake(CameraShakeConfig shakeConfig, Vector3 position, Vector3 velocity, bool useHaptic,
+        public static void Shake(CameraShakeConfig shakeConfig, Vector3 position, Vector3 velocity, bool useHaptic = true,
             bool isFallback = false)
         {
             ShakeInternal(shakeConfig, position, velocity, useHaptic, isFallback, false);

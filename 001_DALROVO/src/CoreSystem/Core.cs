@@ -821,7 +821,7 @@ namespace DALROVO.CoreSystem
             }
         }
 
-        public void SetAnimSpeed(float speed)
+        public void SetAnimSpeed(float speed = 1f)
         {
             // The base speed is clamped to the range -0.8 to 1.5 and then marked as set, so a
             // later cache call will not replace it with the animator's current speed.

@@ -99,7 +99,7 @@ namespace DALROVO.CoreSystem
             CombatUtilities.CheckDamage(currentInfo, currentSource, core, target);
         }
         
-        public void EnableCollider(object source, Core newCore, DamageInfo info, ParryType parryType) {
+        public void EnableCollider(object source, Core newCore, DamageInfo info, ParryType parryType = ParryType.None) {
             EnableCollider(source, newCore, info, parryType, coreAligned: false);
         }
 

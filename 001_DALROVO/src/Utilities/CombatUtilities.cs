@@ -25,7 +25,7 @@ namespace DALROVO.Utilities
         /// Queries the hit box from the source core's own position. Use the other overload when the
         /// box should sit at another point.
         /// </summary>
-        public static bool CheckHitsAndDamage(DamageInfo info, object source, Core sourceCore, object sourceContext = null,
+        public static bool CheckHitsAndDamage(this DamageInfo info, object source, Core sourceCore, object sourceContext = null,
             string diagnosticDetail = null, IncomingHitOriginKind hitOrigin = IncomingHitOriginKind.Unknown,
             long hitSequenceId = 0, Vector3? hitSourcePosition = null, Vector2? hitApproachDirection = null)
             => CheckHitsAndDamage(info, source, sourceCore, sourceCore.transform.position, sourceContext,

@@ -1,4 +1,5 @@
 using System;
+using DALROVO.Utilities;
 using UnityEngine;
 
 namespace DALROVO.CoreSystem
@@ -59,14 +60,13 @@ namespace DALROVO.CoreSystem
         }
 
         /// <summary>
-        /// As SetParryColliderSize, with the offset mirrored on x for the given facing direction,
-        /// for boxes that don't turn with their transform.
+        /// As SetParryColliderSize, with hitBox placed around the owner's damage position and
+        /// mirrored on x for the given facing direction, whatever this object's own transform is.
         /// </summary>
         public void SetCoreAlignedParryColliderSize(Rect hitBox, ParryType parryType, Core owner, bool hitAll, int facingDirection)
         {
-            var offset = hitBox.position;
-            offset.x *= facingDirection >= 0 ? 1f : -1f;
-            Apply(offset, hitBox.size, parryType, owner, hitAll);
+            var local = PhysicUtilities.ConvertWorldHitBoxToLocal(transform, owner.DamagePosition, hitBox, facingDirection);
+            Apply(local.position, local.size, parryType, owner, hitAll);
         }
 
         private void Apply(Vector2 offset, Vector2 size, ParryType parryType, Core owner, bool hitAll)

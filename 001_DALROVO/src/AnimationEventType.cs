@@ -31,5 +31,6 @@ public enum AnimationEventType
     /// </summary>
     MoveTo,                 //移动到某位置
     MoveToStart,            //移动到某位置开始
-    MoveToFinish            //移动到某位置结束
+    MoveToFinish,           //移动到某位置结束
+    JackpotReward           //Pachinko jackpot reward frame
 }

@@ -71,8 +71,8 @@ public class Entity : EntityBase
     public bool IsCurrentState(StateType stateType) => CurrentState != null && CurrentState.StateType == stateType;
 
     /// <summary>
-    /// Switches to the state now, even when it is the current one, and enters it enterCount times
-    /// in a row. A source that already runs this state through a request is not restarted.
+    /// Switches to the state now, even when it is the current one (it then replays from the
+    /// start), and enters it enterCount times in a row before it may move on.
     /// </summary>
     public bool ChangeState(StateType stateType, int enterCount = 1, object source = null)
     {
@@ -80,11 +80,6 @@ public class Entity : EntityBase
         if (state == null)
         {
             Debug.LogWarning($"[Entity] {name} has no {stateType} state.", this);
-            return false;
-        }
-
-        if (requestRuntime.IsCurrentStateRequestFromSource(stateType, source, CurrentState))
-        {
             return false;
         }
 

@@ -1,0 +1,110 @@
+// Stand-in for Easy Save 3 (ES3Internal): reading and writing save files. A save file is a JSON
+// document of keys, each {"__type": type name, "value": the value}. Files of the Cache location
+// live in memory until ES3.StoreCachedFile writes them out.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ES3Internal
+{
+    public static class ES3Files
+    {
+        static readonly object gate = new object();
+        static readonly Dictionary<string, JObject> cache = new Dictionary<string, JObject>();
+
+        static bool Cached(ES3Settings s) => s.location == ES3.Location.Cache;
+
+        public static bool Exists(ES3Settings s)
+        {
+            lock (gate) return Cached(s) && cache.ContainsKey(s.FullPath) || File.Exists(s.FullPath);
+        }
+
+        public static string ReadText(ES3Settings s)
+        {
+            lock (gate)
+            {
+                if (Cached(s) && cache.TryGetValue(s.FullPath, out var doc)) return ToText(doc);
+                return File.Exists(s.FullPath) ? File.ReadAllText(s.FullPath, Encoding.UTF8) : null;
+            }
+        }
+
+        /// <summary>The file's keys, or null when there is no file. A copy: changes are stored with Write.</summary>
+        public static JObject Read(ES3Settings s)
+        {
+            lock (gate)
+            {
+                if (Cached(s) && cache.TryGetValue(s.FullPath, out var doc)) return (JObject)doc.DeepClone();
+                var text = ReadText(s);
+                if (text == null) return null;
+                if (text.Trim().Length == 0) return new JObject();
+                using var reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Double };
+                return JObject.Load(reader);
+            }
+        }
+
+        public static void Write(ES3Settings s, JObject doc)
+        {
+            lock (gate)
+            {
+                if (Cached(s)) cache[s.FullPath] = (JObject)doc.DeepClone();
+                else WriteText(s, ToText(doc));
+            }
+        }
+
+        /// <summary>Replaces the file's contents; written to a temporary file first so a failed write leaves the old file.</summary>
+        public static void WriteText(ES3Settings s, string text)
+        {
+            lock (gate)
+            {
+                if (Cached(s)) { cache[s.FullPath] = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text); return; }
+                var dir = Path.GetDirectoryName(s.FullPath);
+                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                var temp = s.FullPath + ".tmp";
+                File.WriteAllText(temp, text, new UTF8Encoding(false));
+                File.Move(temp, s.FullPath, true);
+            }
+        }
+
+        public static void StoreCached(ES3Settings s)
+        {
+            lock (gate)
+            {
+                if (!cache.TryGetValue(s.FullPath, out var doc)) throw new FileNotFoundException("File \"" + s.FullPath + "\" is not in the cache.");
+                var file = s.Clone();
+                file.location = ES3.Location.File;
+                WriteText(file, ToText(doc));
+            }
+        }
+
+        public static string ToText(JObject doc) => doc.ToString(Formatting.Indented);
+
+        public static JObject Entry(Type type, object value)
+        {
+            var t = value?.GetType() ?? type;
+            return new JObject
+            {
+                ["__type"] = ES3Serializer.TypeName(t),
+                ["value"] = value == null ? JValue.CreateNull() : JToken.FromObject(value, ES3Serializer.Json),
+            };
+        }
+
+        /// <summary>Reads a key's value as T; with type checking on, the stored type must exist and be a T.</summary>
+        public static T Value<T>(JObject doc, string key, ES3Settings s)
+        {
+            if (!(doc[key] is JObject entry)) throw new KeyNotFoundException("Key \"" + key + "\" was not found in file \"" + s.FullPath + "\".");
+            var name = (string)entry["__type"];
+            var stored = ES3Serializer.ResolveType(name);
+            Type target = typeof(T);
+            if (stored == null && s.typeChecking) throw new TypeLoadException("Type \"" + name + "\" of key \"" + key + "\" could not be found.");
+            if (stored != null && typeof(T).IsAssignableFrom(stored)) target = stored;
+            else if (stored != null && s.typeChecking)
+                throw new InvalidOperationException("Trying to load data of type " + typeof(T) + ", but the data of key \"" + key + "\" is of type " + stored + ".");
+            var token = entry["value"];
+            if (token == null || token.Type == JTokenType.Null) return default;
+            return (T)token.ToObject(target, ES3Serializer.Json);
+        }
+    }
+}

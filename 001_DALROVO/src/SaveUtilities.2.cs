@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PixelCrushers.DialogueSystem;
-using Sirenix.Utilities;
 using UnityEngine;
 using POB.Analytics.Abstractions;
 using DALROVO.Mobile.Presentation.NativeShare;

@@ -29,7 +29,6 @@ using Sirenix.OdinInspector;
 using Sirenix.OdinInspector.Editor;
 using Sirenix.Utilities.Editor;
 #endif
-using Sirenix.Utilities;
 
 using UnityEngine.SceneManagement;
 

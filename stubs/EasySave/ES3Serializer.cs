@@ -85,7 +85,7 @@ namespace ES3Internal
 
     /// <summary>
     /// ES3's member rules: public fields, non-public fields marked [SerializeField] or [ES3Serializable],
-    /// and public properties with a getter and setter; never readonly, [NonSerialized] or [ES3NonSerializable] ones.
+    /// and public auto-properties with a public setter; never readonly, [NonSerialized] or [ES3NonSerializable] ones.
     /// </summary>
     public sealed class ES3ContractResolver : DefaultContractResolver
     {
@@ -103,8 +103,8 @@ namespace ES3Internal
                         && (f.IsPublic || Marked(f, "SerializeField") || Marked(f, "ES3Serializable")) && names.Add(f.Name))
                         members.Add(f);
                 foreach (var p in t.GetProperties(flags))
-                    if (p.GetIndexParameters().Length == 0 && p.GetMethod?.IsPublic == true && p.SetMethod?.IsPublic == true
-                        && !Marked(p, "ES3NonSerializable") && names.Add(p.Name))
+                    if (p.GetMethod?.IsPublic == true && p.SetMethod?.IsPublic == true && !Marked(p, "ES3NonSerializable")
+                        && t.GetField("<" + p.Name + ">k__BackingField", flags) != null && names.Add(p.Name))
                     {
                         // A [field: SerializeField] auto-property is written once, under its own name.
                         members.RemoveAll(m => m.Name == "<" + p.Name + ">k__BackingField");

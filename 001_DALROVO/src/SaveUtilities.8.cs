@@ -68,7 +68,7 @@ namespace DALROVO
                     return false;
                 }
 
-                var levelSave = ES3Compat.Load<LevelSaveData>(LevelSaveKey, settings: SlotSettings);
+                var levelSave = ES3Compat.Load<LevelSaveData>(LevelSaveKey, null, SlotSettings);
                 if (levelSave == null || levelSave.generationDescriptor != null || levelSave.runCommitHeader != null ||
                     (levelSave.migrationState != null && levelSave.migrationState.Phase != RunMigrationPhase.None) ||
                     !HasReadableHubRecoveryProgress(SlotSettings))

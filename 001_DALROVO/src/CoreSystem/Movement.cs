@@ -28,10 +28,12 @@ namespace DALROVO.CoreSystem
         private object horizontalOverrideOwner;
         private float horizontalOverride;
 
-        // The velocity a brake started from, keyed by the brake's start.
+        // The velocity a brake started from, keyed by the brake's start; the brake starts over
+        // when something else has changed the x velocity since its last step.
         private float brakeStartKey = float.NaN;
         private float brakeStartVelocityX;
         private float lastBrakeElapsed = float.PositiveInfinity;
+        private float lastBrakeOutputX = float.NaN;
 
         protected override void Awake()
         {
@@ -184,7 +186,7 @@ namespace DALROVO.CoreSystem
         /// </summary>
         public void Brake(float startTime, float duration, AnimationCurve curve = null)
         {
-            if (!Mathf.Approximately(brakeStartKey, startTime))
+            if (!Mathf.Approximately(brakeStartKey, startTime) || VelocityChangedSinceBrake())
             {
                 brakeStartKey = startTime;
                 brakeStartVelocityX = CurrentVelocity.x;
@@ -199,7 +201,7 @@ namespace DALROVO.CoreSystem
         /// </summary>
         public void BrakeByElapsed(float elapsed, float duration, AnimationCurve curve = null)
         {
-            if (elapsed < lastBrakeElapsed)
+            if (elapsed < lastBrakeElapsed || VelocityChangedSinceBrake())
             {
                 brakeStartKey = float.NaN;
                 brakeStartVelocityX = CurrentVelocity.x;
@@ -209,11 +211,15 @@ namespace DALROVO.CoreSystem
             ApplyBrake(elapsed, duration, curve);
         }
 
+        private bool VelocityChangedSinceBrake() =>
+            float.IsNaN(lastBrakeOutputX) || Mathf.Abs(CurrentVelocity.x - lastBrakeOutputX) > 0.001f;
+
         private void ApplyBrake(float elapsed, float duration, AnimationCurve curve)
         {
             float t = duration > 0f ? Mathf.Clamp01(elapsed / duration) : 1f;
             float factor = curve != null ? curve.Evaluate(t) : 1f - t;
             SetVelocityX(brakeStartVelocityX * factor);
+            lastBrakeOutputX = CurrentVelocity.x;
         }
 
         /// <summary>The curve's value at the time since startTime over duration (0 to 1).</summary>

@@ -42,7 +42,7 @@ public class PlayerDashState : PlayerAbilityState
 
         // With no horizontal input and no tap direction set, the dash becomes a back-dash; this
         // must run before the time and velocity are chosen below.
-        if (xInput == 0 && SettingPanel.TapDashDir == DashDir.None)
+        if (xInput == 0 && SettingPanel.TapDashDir == TapDashDirection.Backward)
         {
             SetBackDash();
         }

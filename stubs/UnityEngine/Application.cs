@@ -20,36 +20,28 @@ namespace UnityEngine
         Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown
     }
 
-    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
 
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
 
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer :
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode => true;
         public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
-        public static bool isFocused { get; private set; } = true;
+        public static bool isFocused => true;
         public static string version { get; set; } = "1.0";
         public static string unityVersion => "6000.0.0f1";
         public static string buildGUID => "";
-        public static string companyName { get; set; } = "DefaultCompany";
-        public static string productName { get; set; } = "Game";
-        public static string identifier => $"com.{companyName}.{productName}";
+        private const string companyName = "DefaultCompany";
+        private const string productName = "Game";
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
         public static SystemLanguage systemLanguage =>
             Enum.TryParse(CultureInfo.CurrentUICulture.EnglishName.Split(' ')[0], out SystemLanguage l) ? l : SystemLanguage.English;
 
@@ -68,16 +60,11 @@ namespace UnityEngine
                 return path;
             }
         }
-        public static string temporaryCachePath { get { var p = Path.Combine(Path.GetTempPath(), companyName, productName); Directory.CreateDirectory(p); return p; } }
         public static string dataPath => Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {
-            if (wantsToQuit != null)
-                foreach (Func<bool> f in wantsToQuit.GetInvocationList())
-                    if (!f()) return;
             EngineLoop.ExitCode = exitCode;
             EngineLoop.QuitRequested = true;
         }
@@ -88,7 +75,6 @@ namespace UnityEngine
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             logMessageReceived?.Invoke(condition, stackTrace, type);
-            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
         }
     }
 }

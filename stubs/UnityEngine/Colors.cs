@@ -22,24 +22,8 @@ namespace UnityEngine
         public static Color grey => gray;
         public static Color clear => new Color(0, 0, 0, 0);
         public float this[int i] { get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException() }; set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } } }
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            float max = MathF.Max(c.r, MathF.Max(c.g, c.b)), min = MathF.Min(c.r, MathF.Min(c.g, c.b)), d = max - min;
-            v = max; s = max > 0f ? d / max : 0f;
-            if (d <= 0f) { h = 0f; return; }
-            if (max == c.r) h = (c.g - c.b) / d; else if (max == c.g) h = 2f + (c.b - c.r) / d; else h = 4f + (c.r - c.g) / d;
-            h /= 6f; if (h < 0f) h += 1f;
-        }
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            if (s <= 0f) return new Color(v, v, v);
-            h = (h - MathF.Floor(h)) * 6f; int i = (int)h; float f = h - i, p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
-            return i switch { 0 => new Color(v, t, p), 1 => new Color(q, v, p), 2 => new Color(p, v, t), 3 => new Color(p, q, v), 4 => new Color(t, p, v), _ => new Color(v, p, q) };
-        }
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
         public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -100,19 +84,20 @@ namespace UnityEngine
 
         public Color Evaluate(float t)
         {
-            var c = Sample(m_Color, t, k => k.time, k => (Vector4)k.color, Color.white);
-            var al = Sample(m_Alpha, t, k => k.time, k => new Vector4(k.alpha, 0, 0, 0), new Vector4(1, 0, 0, 0));
+            bool fix = mode == GradientMode.Fixed;
+            var c = Sample(m_Color, t, fix, k => k.time, k => (Vector4)k.color, (Vector4)Color.white);
+            var al = Sample(m_Alpha, t, fix, k => k.time, k => new Vector4(k.alpha, 0, 0, 0), new Vector4(1, 0, 0, 0));
             return new Color(c.x, c.y, c.z, al.x);
         }
 
-        private Vector4 Sample<T>(T[] keys, float t, Func<T, float> time, Func<T, Vector4> value, Vector4 none)
+        private static Vector4 Sample<T>(T[] keys, float t, bool fix, Func<T, float> time, Func<T, Vector4> value, Vector4 none)
         {
             if (keys.Length == 0) return none;
             if (t <= time(keys[0])) return value(keys[0]);
             for (int i = 1; i < keys.Length; i++)
             {
                 if (t > time(keys[i])) continue;
-                if (mode == GradientMode.Fixed) return value(keys[i]);
+                if (fix) return value(keys[i]);
                 float span = time(keys[i]) - time(keys[i - 1]);
                 float f = span > 0f ? (t - time(keys[i - 1])) / span : 1f;
                 var a = value(keys[i - 1]); var b = value(keys[i]);
@@ -125,9 +110,9 @@ namespace UnityEngine
     [Serializable]
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent, inWeight, outWeight;
+        public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; inWeight = outWeight = 1f / 3f; }
+        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
@@ -138,18 +123,11 @@ namespace UnityEngine
         private List<Keyframe> m_Keys = new List<Keyframe>();
         public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys = new List<Keyframe>(value ?? Array.Empty<Keyframe>()); m_Keys.Sort((p, q) => p.time.CompareTo(q.time)); } }
         public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
-        public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys = new List<Keyframe>(value ?? Array.Empty<Keyframe>()); m_Keys.Sort((p, q) => p.time.CompareTo(q.time)); } }
         public int length => m_Keys.Count;
         public Keyframe this[int i] => m_Keys[i];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            if (m_Keys.Exists(k => k.time == key.time)) return -1;
-            int i = m_Keys.FindIndex(k => k.time > key.time); if (i < 0) i = m_Keys.Count;
-            m_Keys.Insert(i, key); return i;
-        }
         public void SmoothTangents(int index, float weight)
         {
             int n = m_Keys.Count; if (index < 0 || index >= n || n < 2) return;
@@ -159,8 +137,6 @@ namespace UnityEngine
             k.inTangent = k.outTangent = s * (1f - weight);
             m_Keys[index] = k;
         }
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public int MoveKey(int index, Keyframe key) { m_Keys.RemoveAt(index); return AddKey(key); }
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             float s = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0f;
@@ -169,15 +145,19 @@ namespace UnityEngine
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0, 0f, 0f), new Keyframe(t1, v1, 0f, 0f));
         public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v, 0f, 0f), new Keyframe(t1, v, 0f, 0f));
 
-        // Cubic Hermite between neighbouring keys, with the keys' tangents; wraps outside per the modes.
+        // Cubic Hermite between neighbouring keys, with the keys' tangents; outside them, wrapped per the modes.
         public float Evaluate(float time)
         {
             int n = m_Keys.Count;
             if (n == 0) return 0f;
             if (n == 1) return m_Keys[0].value;
             float start = m_Keys[0].time, end = m_Keys[n - 1].time, len = end - start;
-            if (len > 0f && time < start) time = Wrap(time, start, len, preWrapMode);
-            else if (len > 0f && time > end) time = Wrap(time, start, len, postWrapMode);
+            if (len > 0f && (time < start || time > end))
+            {
+                var mode = time < start ? preWrapMode : postWrapMode;
+                if (mode == WrapMode.Loop) time = start + Mathf.Repeat(time - start, len);
+                else if (mode == WrapMode.PingPong) { float r = Mathf.Repeat(time - start, len * 2f); time = start + len - Mathf.Abs(r - len); }
+            }
             if (time <= start) return m_Keys[0].value;
             if (time >= end) return m_Keys[n - 1].value;
             int i = 1; while (m_Keys[i].time < time) i++;
@@ -187,13 +167,6 @@ namespace UnityEngine
             if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
             float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
             return (2 * t3 - 3 * t2 + 1) * a.value + (t3 - 2 * t2 + t) * dt * a.outTangent + (-2 * t3 + 3 * t2) * b.value + (t3 - t2) * dt * b.inTangent;
-        }
-
-        private static float Wrap(float time, float start, float len, WrapMode mode)
-        {
-            if (mode == WrapMode.Loop) return start + Mathf.Repeat(time - start, len);
-            if (mode == WrapMode.PingPong) return start + Mathf.PingPong(time - start, len);
-            return time;
         }
     }
 
@@ -211,7 +184,6 @@ namespace UnityEngine
         {
             Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water"; Names[5] = "UI";
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int NameToLayer(string name)
         {
             if (string.IsNullOrEmpty(name)) return -1;
@@ -238,12 +210,8 @@ namespace UnityEngine
         private static System.Random s_Random = new System.Random();
         public static void InitState(int seed) { s_Random = new System.Random(seed); }
         public static float value => (float)s_Random.NextDouble();
+        public static Vector2 insideUnitCircle { get { float a = Range(0f, MathF.PI * 2f), r = MathF.Sqrt(value); return new Vector2(MathF.Cos(a) * r, MathF.Sin(a) * r); } }
         public static float Range(float min, float max) => min + (float)s_Random.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : s_Random.Next(min, max);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, MathF.PI * 2f), r = MathF.Sqrt(value); return new Vector2(MathF.Cos(a) * r, MathF.Sin(a) * r); } }
-        public static Vector3 onUnitSphere { get { float z = Range(-1f, 1f), a = Range(0f, MathF.PI * 2f), r = MathF.Sqrt(1f - z * z); return new Vector3(r * MathF.Cos(a), r * MathF.Sin(a), z); } }
-        public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 }

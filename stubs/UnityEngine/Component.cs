@@ -66,8 +66,6 @@ namespace UnityEngine
         public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
         public void SendMessage(string methodName, SendMessageOptions options) => m_GameObject.SendMessage(methodName, options);
         public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.BroadcastMessage(methodName, parameter, options);
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.SendMessageUpwards(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -141,7 +139,6 @@ namespace UnityEngine
         private CancellationTokenSource m_DestroyCts;
 
         internal Messages Msg => m_Messages ??= Messages.Of(GetType());
-        public bool useGUILayout { get; set; } = true;
         public CancellationToken destroyCancellationToken => (m_DestroyCts ??= m_Destroyed ? Cancelled() : new CancellationTokenSource()).Token;
         private static CancellationTokenSource Cancelled() { var c = new CancellationTokenSource(); c.Cancel(); return c; }
 
@@ -219,7 +216,6 @@ namespace UnityEngine
 
         // ---- invokes ----
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
         public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
         public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
@@ -233,12 +229,6 @@ namespace UnityEngine
         internal static readonly List<ScriptableObject> s_All = new List<ScriptableObject>();
 
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(string className)
-        {
-            var t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(className, false)).FirstOrDefault(x => x != null)
-                ?? AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null); } }).FirstOrDefault(x => x.Name == className && typeof(ScriptableObject).IsAssignableFrom(x));
-            return t == null ? null : CreateInstance(t);
-        }
         public static ScriptableObject CreateInstance(Type type)
         {
             if (type == null || type.IsAbstract || !typeof(ScriptableObject).IsAssignableFrom(type)) return null;
@@ -265,6 +255,5 @@ namespace UnityEngine
             s_All.Remove(this);
         }
 
-        public void SetDirty() { }
     }
 }

@@ -2,7 +2,7 @@
 // place of Unity's player. Not a Unity type: it is the one static entry of the stand-in.
 // A frame (Tick): Start of new scripts, fixed steps (FixedUpdate, FixedStep hook, WaitForFixedUpdate),
 // BeforeUpdate hook, Update, Invoke, coroutines, AfterUpdate hook, LateUpdate, AfterLateUpdate hook,
-// WaitForEndOfFrame, then the destruction of what Destroy marked.
+// WaitForEndOfFrame, then the destruction of what Destroy marked and the scene loads asked for.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -127,6 +127,7 @@ namespace UnityEngine
             Hook(AfterLateUpdate);
             StepCoroutines(Coroutine.Wait.EndOfFrame);
             RunDestroys();
+            SceneManager.RunPending();
             if (QuitRequested && !s_QuitNotified) NotifyQuit();
         }
 

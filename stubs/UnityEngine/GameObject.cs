@@ -37,7 +37,6 @@ namespace UnityEngine
         public Scene scene => new Scene(transform.root.gameObject.m_Scene);
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && (m_Transform.m_Parent == null || m_Transform.m_Parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public int layer { get => m_Layer; set => m_Layer = value; }
         public string tag { get => m_Tag; set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
         public bool CompareTag(string tag) => m_Tag == tag;
@@ -173,16 +172,6 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb && Alive(mb)) any |= mb.CallMessage(methodName, value);
             if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError($"SendMessage {methodName} has no receiver!");
         }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in Descendants(false).ToArray())
-                if (c is MonoBehaviour mb) mb.CallMessage(methodName, parameter);
-        }
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in Ancestors(false).ToArray())
-                if (c is MonoBehaviour mb) mb.CallMessage(methodName, value);
-        }
 
         // ---- finding ----
         public static GameObject Find(string name)
@@ -199,11 +188,8 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => s_All.FirstOrDefault(g => Alive(g) && g.activeInHierarchy && g.m_Tag == tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) => s_All.Where(g => Alive(g) && g.activeInHierarchy && g.m_Tag == tag).ToArray();
 
-        public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
 
         // ---- destruction ----
         internal override void DestroyNow()
@@ -223,5 +209,4 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 }

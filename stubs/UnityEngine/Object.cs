@@ -60,7 +60,6 @@ namespace UnityEngine
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); return; }
             obj.DestroyNow();
         }
-        public static void DestroyObject(Object obj, float t = 0f) => Destroy(obj, t);
         internal virtual void DestroyNow() { m_Destroyed = true; }
 
         public static void DontDestroyOnLoad(Object target)
@@ -126,7 +125,7 @@ namespace UnityEngine
         {
             var go = new GameObject(original.m_Name, false);
             map[original] = go;
-            go.m_Tag = original.m_Tag; go.m_Layer = original.m_Layer; go.isStatic = original.isStatic;
+            go.m_Tag = original.m_Tag; go.m_Layer = original.m_Layer;
             go.m_ActiveSelf = false; // nothing wakes until the whole copy stands
             foreach (var c in original.m_Components)
             {
@@ -180,10 +179,7 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Live(type, includeInactive).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
         public static Object FindFirstObjectByType(Type type) => FindObjectOfType(type);
-        public static Object FindAnyObjectByType(Type type) => FindObjectOfType(type);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Sort(FindObjectsOfType<T>(), sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Sort(FindObjectsOfType<T>(inactive == FindObjectsInactive.Include), sortMode);
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Sort(FindObjectsOfType(type), sortMode);

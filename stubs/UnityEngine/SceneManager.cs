@@ -1,5 +1,6 @@
 // Stand-in for Unity's engine (UnityEngine.SceneManagement): a scene is a named set of root objects.
-// Loading a scene by name makes an empty scene of that name (there are no scene assets here).
+// Loading a scene makes an empty scene of that name (there are no scene assets here) at the end of the
+// frame; an operation that may not activate yet waits at 90% progress, as in Unity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,10 +10,11 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         private Action<AsyncOperation> m_Completed;
+        internal Action m_Action;
+        internal float m_Progress;
         internal bool m_Done;
         public bool isDone => m_Done;
-        public float progress => m_Done ? 1f : 0f;
-        public int priority { get; set; }
+        public float progress => m_Done ? 1f : m_Progress;
         public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed
         {
@@ -26,7 +28,6 @@ namespace UnityEngine
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
 
     internal sealed class SceneData
     {
@@ -44,6 +45,7 @@ namespace UnityEngine.SceneManagement
         internal static void ResetAll()
         {
             Loaded.Clear();
+            SceneManager.s_Pending.Clear();
             DontDestroy = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1, IsLoaded = true };
             Active = new SceneData { Name = "Main", BuildIndex = 0, IsLoaded = true };
             Loaded.Add(Active);
@@ -58,13 +60,10 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData data) { m_Data = data; }
         public int handle => m_Data?.Handle ?? 0;
         public string name => m_Data?.Name;
-        public string path => m_Data == null ? null : "Assets/Scenes/" + m_Data.Name + ".unity";
         public int buildIndex => m_Data?.BuildIndex ?? -1;
         public bool isLoaded => m_Data != null && m_Data.IsLoaded;
-        public int rootCount => m_Data?.Roots.Count() ?? 0;
         public bool IsValid() => m_Data != null;
         public GameObject[] GetRootGameObjects() => m_Data?.Roots.ToArray() ?? Array.Empty<GameObject>();
-        public void GetRootGameObjects(List<GameObject> roots) { roots.Clear(); roots.AddRange(GetRootGameObjects()); }
         public static bool operator ==(Scene a, Scene b) => a.m_Data == b.m_Data;
         public static bool operator !=(Scene a, Scene b) => a.m_Data != b.m_Data;
         public bool Equals(Scene o) => m_Data == o.m_Data;
@@ -78,66 +77,49 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => SceneData.Loaded.Count;
-        public static int sceneCountInBuildSettings => 1;
-        public static Scene GetActiveScene() => new Scene(SceneData.Active);
-        public static Scene GetSceneAt(int index) => new Scene(SceneData.Loaded[index]);
-        public static Scene GetSceneByName(string name) => new Scene(SceneData.Loaded.FirstOrDefault(s => s.Name == name));
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(SceneData.Loaded.FirstOrDefault(s => s.BuildIndex == buildIndex));
+        internal static readonly List<AsyncOperation> s_Pending = new List<AsyncOperation>();
 
-        public static bool SetActiveScene(Scene scene)
+        public static Scene GetActiveScene() => new Scene(SceneData.Active);
+
+        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => Later(() => Load(sceneBuildIndex == 0 ? "Main" : "Scene" + sceneBuildIndex, LoadSceneMode.Single, sceneBuildIndex));
+        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Later(() => Load(sceneName, mode, -1));
+
+        private static AsyncOperation Later(Action action)
         {
-            var data = SceneData.Loaded.FirstOrDefault(s => s.Handle == scene.handle);
-            if (data == null) return false;
-            var old = GetActiveScene();
-            SceneData.Active = data;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
+            var op = new AsyncOperation { m_Action = action };
+            s_Pending.Add(op);
+            return op;
         }
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex == 0 ? "Main" : "Scene" + sceneBuildIndex, LoadSceneMode.Single, sceneBuildIndex);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadScene(sceneName, mode, -1);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene("Scene" + sceneBuildIndex, mode, sceneBuildIndex);
+        // Run by the player loop at the end of each frame.
+        internal static void RunPending()
+        {
+            foreach (var op in s_Pending.ToArray())
+            {
+                if (!op.allowSceneActivation) { op.m_Progress = 0.9f; continue; }
+                s_Pending.Remove(op);
+                op.m_Action();
+                op.Complete();
+            }
+        }
 
-        private static Scene LoadScene(string sceneName, LoadSceneMode mode, int buildIndex)
+        private static void Load(string sceneName, LoadSceneMode mode, int buildIndex)
         {
             if (mode == LoadSceneMode.Single)
                 foreach (var s in SceneData.Loaded.ToArray()) Unload(s);
             var data = new SceneData { Name = sceneName, BuildIndex = buildIndex, IsLoaded = true };
             SceneData.Loaded.Add(data);
             var scene = new Scene(data);
-            if (mode == LoadSceneMode.Single || SceneData.Active == null || !SceneData.Active.IsLoaded)
+            if (mode == LoadSceneMode.Single || SceneData.Active == null)
             {
                 var old = new Scene(SceneData.Active);
                 SceneData.Active = data;
-                Time.LevelLoaded();
                 activeSceneChanged?.Invoke(old, scene);
             }
             sceneLoaded?.Invoke(scene, mode);
-            return scene;
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync("Scene" + sceneBuildIndex, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync("Scene" + sceneBuildIndex, mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            var op = new AsyncOperation();
-            void Next() { EngineLoop.AfterUpdate -= Next; LoadScene(sceneName, mode, -1); op.Complete(); }
-            EngineLoop.AfterUpdate += Next;
-            return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            var data = SceneData.Loaded.FirstOrDefault(s => s.Handle == scene.handle);
-            if (data == null) return null;
-            var op = new AsyncOperation();
-            void Next() { EngineLoop.AfterUpdate -= Next; Unload(data); op.Complete(); }
-            EngineLoop.AfterUpdate += Next;
-            return op;
         }
 
         private static void Unload(SceneData data)
@@ -145,21 +127,8 @@ namespace UnityEngine.SceneManagement
             foreach (var go in data.Roots.ToArray()) go.DestroyNow();
             data.IsLoaded = false;
             SceneData.Loaded.Remove(data);
-            if (SceneData.Active == data) SceneData.Active = SceneData.Loaded.FirstOrDefault();
+            if (SceneData.Active == data) SceneData.Active = null;
             sceneUnloaded?.Invoke(new Scene(data));
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            var data = new SceneData { Name = sceneName, BuildIndex = -1, IsLoaded = true };
-            SceneData.Loaded.Add(data);
-            return new Scene(data);
-        }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            var data = SceneData.Loaded.FirstOrDefault(s => s.Handle == scene.handle);
-            if (data != null && go != null && go.transform.m_Parent == null) go.m_Scene = data;
         }
     }
 }

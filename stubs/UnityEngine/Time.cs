@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public static class Time
     {
-        private static double s_Time, s_Unscaled, s_FixedTime, s_FixedUnscaled, s_LevelLoad;
+        private static double s_Time, s_Unscaled, s_FixedTime;
         private static float s_Delta, s_UnscaledDelta, s_TimeScale = 1f, s_Fixed = 1f / 60f;
 
         public static float time => (float)(inFixedTimeStep ? s_FixedTime : s_Time);
@@ -15,13 +15,10 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_Unscaled;
         public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
-        public static float smoothDeltaTime => s_Delta;
         public static float fixedDeltaTime { get => s_Fixed; set => s_Fixed = Math.Max(0.0001f, value); }
         public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? s_Fixed / s_TimeScale : s_Fixed;
         public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaled;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        private const float maximumDeltaTime = 1f / 3f;
         public static float timeScale
         {
             get => s_TimeScale;
@@ -30,8 +27,7 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_Unscaled;
         public static double realtimeSinceStartupAsDouble => s_Unscaled;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoad);
-        public static bool inFixedTimeStep { get; private set; }
+        internal static bool inFixedTimeStep { get; private set; }
 
         internal static void BeginFrame(float frame)
         {
@@ -41,12 +37,11 @@ namespace UnityEngine
             s_Delta = Math.Min(frame, maximumDeltaTime) * s_TimeScale;
             s_Time += s_Delta;
         }
-        internal static void BeginFixed() { s_FixedTime += s_Fixed; s_FixedUnscaled += fixedUnscaledDeltaTime; inFixedTimeStep = true; }
+        internal static void BeginFixed() { s_FixedTime += s_Fixed; inFixedTimeStep = true; }
         internal static void EndFixed() { inFixedTimeStep = false; }
-        internal static void LevelLoaded() { s_LevelLoad = s_Time; }
         internal static void ResetClock()
         {
-            s_Time = s_Unscaled = s_FixedTime = s_FixedUnscaled = s_LevelLoad = 0;
+            s_Time = s_Unscaled = s_FixedTime = 0;
             s_Delta = s_UnscaledDelta = 0f; s_TimeScale = 1f; s_Fixed = 1f / 60f; frameCount = 0; inFixedTimeStep = false;
         }
     }

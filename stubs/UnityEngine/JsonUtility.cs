@@ -22,8 +22,7 @@ namespace UnityEngine
                     list.InsertRange(0, t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f =>
                     {
                         if (Cloner.NotSerialized(f) || f.IsInitOnly) return false;
-                        bool byRef = f.IsDefined(typeof(SerializeReference), false);
-                        return (f.IsPublic || byRef || f.IsDefined(typeof(SerializeField), false)) && (byRef || Cloner.Serializable(f.FieldType));
+                        return (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && Cloner.Serializable(f.FieldType);
                     }));
                 return list;
             }

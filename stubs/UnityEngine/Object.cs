@@ -208,9 +208,7 @@ namespace UnityEngine
                     {
                         if (own) { if (!Cloner.NotSerialized(fi) && !typeof(Delegate).IsAssignableFrom(fi.FieldType)) list.Add(fi); continue; }
                         if (fi.IsInitOnly || Cloner.NotSerialized(fi)) continue;
-                        bool byRef = fi.IsDefined(typeof(SerializeReference), false);
-                        if (!(fi.IsPublic || byRef || fi.IsDefined(typeof(SerializeField), false))) continue;
-                        if (byRef || Serializable(fi.FieldType)) list.Add(fi);
+                        if ((fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) && Serializable(fi.FieldType)) list.Add(fi);
                     }
                 }
                 return s_Fields[type] = list.ToArray();

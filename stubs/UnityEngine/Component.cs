@@ -134,7 +134,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal Messages m_Messages;
-        internal bool m_Started, m_StartQueued;
+        internal bool m_Started, m_StartQueued, m_InLoop, m_InList;
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
         private CancellationTokenSource m_DestroyCts;
 

@@ -74,11 +74,18 @@ namespace UnityEngine
             m_Owner = owner; m_Root = routine; m_Stack.Push(routine);
         }
 
+        private List<Coroutine> m_Waiters;
+
+        // A routine that waits on this one goes on at once when this one ends, as in Unity.
         internal void Stop()
         {
             if (m_Done) return;
             m_Done = true; m_Stack.Clear();
             m_Owner?.m_Coroutines.Remove(this);
+            if (m_Waiters == null) return;
+            foreach (var w in m_Waiters)
+                if (!w.m_Done && w.m_Wait == Wait.Other && w.m_Other == this && Object.Alive(w.m_Owner) && w.m_Owner.m_GameObject.activeInHierarchy) w.Advance();
+            m_Waiters = null;
         }
 
         internal bool Ready(Wait phase)
@@ -89,7 +96,7 @@ namespace UnityEngine
                 case Wait.Seconds: return phase == Wait.NextFrame && Time.frameCount > m_Frame && Time.timeAsDouble >= m_Until;
                 case Wait.EndOfFrame: return phase == Wait.EndOfFrame;
                 case Wait.Fixed: return phase == Wait.Fixed;
-                case Wait.Other: return phase == Wait.NextFrame && m_Other.m_Done;
+                case Wait.Other: return false;
                 case Wait.Operation: return phase == Wait.NextFrame && m_Operation.isDone;
                 default: return false;
             }
@@ -118,7 +125,7 @@ namespace UnityEngine
                     case WaitForSeconds w: m_Wait = Wait.Seconds; m_Until = Time.timeAsDouble + w.m_Seconds; return;
                     case WaitForEndOfFrame _: m_Wait = Wait.EndOfFrame; return;
                     case WaitForFixedUpdate _: m_Wait = Wait.Fixed; return;
-                    case Coroutine c: if (c.m_Done) continue; m_Other = c; m_Wait = Wait.Other; return;
+                    case Coroutine c: if (c.m_Done) continue; m_Other = c; m_Wait = Wait.Other; (c.m_Waiters ??= new List<Coroutine>()).Add(this); return;
                     case AsyncOperation op: if (op.isDone) continue; m_Operation = op; m_Wait = Wait.Operation; return;
                     case IEnumerator e: m_Stack.Push(e); continue;
                     default: m_Wait = Wait.NextFrame; return;

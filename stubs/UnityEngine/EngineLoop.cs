@@ -128,6 +128,7 @@ namespace UnityEngine
             StepCoroutines(Coroutine.Wait.EndOfFrame);
             RunDestroys();
             SceneManager.RunPending();
+            GameObject.Compact();
             if (QuitRequested && !s_QuitNotified) NotifyQuit();
         }
 
@@ -161,13 +162,27 @@ namespace UnityEngine
         }
 
         // ---- behaviours ----
+        // A behaviour leaves the list lazily (many are enabled and disabled each frame by pools).
         internal static void Register(MonoBehaviour b)
         {
+            b.m_InLoop = true;
+            if (b.m_InList) return;
+            b.m_InList = true;
             int order = b.Msg.Order, i = s_Behaviours.Count;
             while (i > 0 && s_Behaviours[i - 1].Msg.Order > order) i--;
             s_Behaviours.Insert(i, b);
         }
-        internal static void Unregister(MonoBehaviour b) => s_Behaviours.Remove(b);
+        internal static void Unregister(MonoBehaviour b) { if (b.m_InLoop) { b.m_InLoop = false; s_Unregistered = true; } }
+        private static bool s_Unregistered;
+        private static MonoBehaviour[] LoopSnapshot()
+        {
+            if (s_Unregistered)
+            {
+                s_Unregistered = false;
+                s_Behaviours.RemoveAll(b => { if (b.m_InLoop) return false; b.m_InList = false; return true; });
+            }
+            return s_Behaviours.ToArray();
+        }
         internal static void QueueStart(MonoBehaviour b) => s_StartQueue.Add(b);
 
         private static void RunStarts()
@@ -183,7 +198,7 @@ namespace UnityEngine
 
         private static void Call(Func<Messages, MethodInfo> pick)
         {
-            foreach (var b in s_Behaviours.ToArray())
+            foreach (var b in LoopSnapshot())
             {
                 var m = pick(b.Msg);
                 if (m != null && b.m_Live && b.m_Started && !b.m_Destroyed) Messages.Call(m, b);

@@ -205,7 +205,16 @@ namespace UnityEngine
             foreach (var child in m_Transform.m_Children.ToArray()) child.gameObject.DestroyTree();
             foreach (var c in m_Components.ToArray()) c.DestroyNow();
             m_Destroyed = true;
-            s_All.Remove(this);
+            s_Dead++;
+        }
+
+        // Destroyed objects leave the list of all objects once a frame (they are skipped until then).
+        private static int s_Dead;
+        internal static void Compact()
+        {
+            if (s_Dead == 0) return;
+            s_Dead = 0;
+            s_All.RemoveAll(g => g.m_Destroyed);
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Rect, RectInt, Bounds, BoundsInt and RectOffset, computed for real.
+// Stand-in for Unity's engine (UnityEngine): Rect, RectInt, Bounds, and BoundsInt, computed for real.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -103,18 +103,5 @@ namespace UnityEngine
         public bool Equals(BoundsInt o) => position == o.position && size == o.size;
         public override bool Equals(object o) => o is BoundsInt b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(position, size);
-    }
-
-    [Serializable]
-    public class RectOffset
-    {
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int left { get; set; }
-        public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 }

@@ -61,6 +61,8 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Data?.Handle ?? 0;
         public string name => m_Data?.Name;
         public int buildIndex => m_Data?.BuildIndex ?? -1;
+        /// <summary>The scene asset's path: empty, as for scenes Unity makes at run time (no assets here).</summary>
+        public string path => m_Data == null ? null : "";
         public bool isLoaded => m_Data != null && m_Data.IsLoaded;
         public bool IsValid() => m_Data != null;
         public GameObject[] GetRootGameObjects() => m_Data?.Roots.ToArray() ?? Array.Empty<GameObject>();

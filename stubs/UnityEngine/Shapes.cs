@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Rect, RectInt, Bounds, and BoundsInt, computed for real.
+// Stand-in for Unity's engine (UnityEngine): Rect, RectInt, Bounds and BoundsInt, computed for real.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,0 +1,161 @@
+// Stand-in for Unity's engine (UnityEngine): shaders and shader properties. Nothing is drawn; property
+// names get stable ids, and the values set on materials, blocks and globals are kept and read back.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    /// <summary>Not a Unity type: the values of shader properties kept by id.</summary>
+    internal sealed class ShaderValues
+    {
+        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
+
+        public void Set(int id, object value) => values[id] = value;
+        public bool Has(int id) => values.ContainsKey(id);
+        public bool HasAny => values.Count > 0;
+        public void Clear() => values.Clear();
+        public void CopyFrom(ShaderValues other) { values.Clear(); foreach (var kv in other.values) values[kv.Key] = kv.Value; }
+
+        public T Get<T>(int id) => values.TryGetValue(id, out var v) && v is T t ? t : default;
+
+        public float GetFloat(int id) => values.TryGetValue(id, out var v) ? v switch { float f => f, int i => i, _ => 0f } : 0f;
+        public int GetInt(int id) => values.TryGetValue(id, out var v) ? v switch { int i => i, float f => (int)f, _ => 0 } : 0;
+        public Vector4 GetVector(int id) => values.TryGetValue(id, out var v) ? v switch { Vector4 x => x, Color c => new Vector4(c.r, c.g, c.b, c.a), _ => Vector4.zero } : Vector4.zero;
+        public Color GetColor(int id) => values.TryGetValue(id, out var v) ? v switch { Color c => c, Vector4 x => new Color(x.x, x.y, x.z, x.w), _ => default } : default;
+    }
+
+    public sealed class Shader : Object
+    {
+        private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        private static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
+        private static readonly ShaderValues globals = new ShaderValues();
+
+        /// <summary>The same id for the same name, for the whole run.</summary>
+        public static int PropertyToID(string name)
+        {
+            lock (ids)
+            {
+                if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
+                return id;
+            }
+        }
+
+        /// <summary>The shader of that name; one object a name, so that materials can compare shaders.</summary>
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (!byName.TryGetValue(name, out var shader) || shader == null) byName[name] = shader = new Shader { name = name };
+            return shader;
+        }
+
+        public static void SetGlobalFloat(string name, float value) => globals.Set(PropertyToID(name), value);
+        public static void SetGlobalFloat(int nameID, float value) => globals.Set(nameID, value);
+        public static float GetGlobalFloat(string name) => globals.GetFloat(PropertyToID(name));
+        public static float GetGlobalFloat(int nameID) => globals.GetFloat(nameID);
+        public static void SetGlobalVector(string name, Vector4 value) => globals.Set(PropertyToID(name), value);
+        public static void SetGlobalVector(int nameID, Vector4 value) => globals.Set(nameID, value);
+        public static void SetGlobalColor(string name, Color value) => globals.Set(PropertyToID(name), value);
+        public static void SetGlobalColor(int nameID, Color value) => globals.Set(nameID, value);
+    }
+
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+
+    public class Material : Object
+    {
+        private static readonly int ColorId = Shader.PropertyToID("_Color");
+        private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
+        private readonly ShaderValues values = new ShaderValues();
+        private readonly HashSet<string> keywords = new HashSet<string>();
+        private readonly Dictionary<int, Vector2> textureOffsets = new Dictionary<int, Vector2>();
+
+        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            CopyPropertiesFromMaterial(source);
+        }
+
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = -1;
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
+        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
+
+        public Vector2 mainTextureOffset
+        {
+            get => textureOffsets.TryGetValue(MainTexId, out var o) ? o : Vector2.zero;
+            set => textureOffsets[MainTexId] = value;
+        }
+
+        public void CopyPropertiesFromMaterial(Material source)
+        {
+            values.CopyFrom(source.values);
+            keywords.Clear();
+            keywords.UnionWith(source.keywords);
+            textureOffsets.Clear();
+            foreach (var kv in source.textureOffsets) textureOffsets[kv.Key] = kv.Value;
+        }
+
+        /// <summary>The stand-in's shaders declare nothing, so a material has the properties set on it.</summary>
+        public bool HasProperty(int nameID) => values.Has(nameID);
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public bool HasFloat(int nameID) => values.Has(nameID);
+        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
+
+        public void SetFloat(int nameID, float value) => values.Set(nameID, value);
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public float GetFloat(int nameID) => values.GetFloat(nameID);
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public void SetInt(int nameID, int value) => values.Set(nameID, (float)value);
+        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
+        public int GetInt(int nameID) => (int)values.GetFloat(nameID);
+        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
+        public void SetInteger(int nameID, int value) => values.Set(nameID, value);
+        public void SetInteger(string name, int value) => SetInteger(Shader.PropertyToID(name), value);
+        public int GetInteger(int nameID) => values.GetInt(nameID);
+        public int GetInteger(string name) => GetInteger(Shader.PropertyToID(name));
+        public void SetColor(int nameID, Color value) => values.Set(nameID, value);
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public Color GetColor(int nameID) => values.GetColor(nameID);
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public void SetVector(int nameID, Vector4 value) => values.Set(nameID, value);
+        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+        public Vector4 GetVector(int nameID) => values.GetVector(nameID);
+        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+        public void SetTexture(int nameID, Texture value) => values.Set(nameID, value);
+        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public Texture GetTexture(int nameID) => values.Get<Texture>(nameID);
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+        public void SetVectorArray(int nameID, Vector4[] values) => this.values.Set(nameID, (Vector4[])values.Clone());
+        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
+        public void SetVectorArray(int nameID, List<Vector4> values) => this.values.Set(nameID, values.ToArray());
+
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly ShaderValues values = new ShaderValues();
+
+        public bool isEmpty => !values.HasAny;
+        public void Clear() => values.Clear();
+        public bool HasProperty(int nameID) => values.Has(nameID);
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public void SetFloat(int nameID, float value) => values.Set(nameID, value);
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public float GetFloat(int nameID) => values.GetFloat(nameID);
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public void SetColor(int nameID, Color value) => values.Set(nameID, value);
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public Color GetColor(int nameID) => values.GetColor(nameID);
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public void SetVector(int nameID, Vector4 value) => values.Set(nameID, value);
+        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+        public Vector4 GetVector(int nameID) => values.GetVector(nameID);
+        public void SetTexture(int nameID, Texture value) => values.Set(nameID, value);
+        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+    }
+}

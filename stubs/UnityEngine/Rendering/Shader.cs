@@ -47,6 +47,9 @@ namespace UnityEngine
             return shader;
         }
 
+        /// <summary>Whether the shader runs on the graphics device: there is none.</summary>
+        public bool isSupported => false;
+
         public static void SetGlobalFloat(string name, float value) => globals.Set(PropertyToID(name), value);
         public static void SetGlobalFloat(int nameID, float value) => globals.Set(nameID, value);
         public static float GetGlobalFloat(string name) => globals.GetFloat(PropertyToID(name));
@@ -130,6 +133,9 @@ namespace UnityEngine
         public void SetVectorArray(int nameID, Vector4[] values) => this.values.Set(nameID, (Vector4[])values.Clone());
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, List<Vector4> values) => this.values.Set(nameID, values.ToArray());
+
+        /// <summary>The stand-in's shaders have no passes.</summary>
+        public int FindPass(string passName) => -1;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);

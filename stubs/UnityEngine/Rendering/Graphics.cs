@@ -1,0 +1,27 @@
+// Stand-in for Unity's engine (UnityEngine): immediate drawing. There is no GPU: draws are dropped and
+// settings kept.
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public static class Graphics
+    {
+        public static GraphicsTier activeTier { get; set; } = GraphicsTier.Tier1;
+
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
+            MaterialPropertyBlock properties, bool castShadows, bool receiveShadows) { }
+
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex,
+            MaterialPropertyBlock properties, bool castShadows, bool receiveShadows, bool useLightProbes) { }
+    }
+
+    public static class GL
+    {
+        public static bool invertCulling { get; set; }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsTier { Tier1 = 0, Tier2 = 1, Tier3 = 2 }
+}

@@ -1,0 +1,16 @@
+// Stand-in for Unity's engine (UnityEngine): a light keeps its type, colour, intensity, range and shadows;
+// nothing is lit.
+namespace UnityEngine
+{
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+    }
+}

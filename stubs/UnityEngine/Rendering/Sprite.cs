@@ -1,0 +1,40 @@
+// Stand-in for Unity's engine (UnityEngine): a sprite, a rectangle of a texture with a pivot and a scale in
+// pixels per unit; its bounds in local units are computed from those.
+namespace UnityEngine
+{
+    public sealed class Sprite : Object
+    {
+        private Sprite() { }
+
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        /// <summary>The pivot in pixels from the rectangle's lower left corner.</summary>
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Vector4 border { get; private set; }
+
+        public Bounds bounds
+        {
+            get
+            {
+                Vector2 size = rect.size / pixelsPerUnit, centre = (rect.size * 0.5f - pivot) / pixelsPerUnit;
+                return new Bounds(new Vector3(centre.x, centre.y, 0f), new Vector3(size.x, size.y, 0f));
+            }
+        }
+
+        /// <summary>A sprite over rect of the texture, its pivot given as a fraction of the rectangle.</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
+            Create(texture, rect, pivot, pixelsPerUnit, Vector4.zero);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, Vector4 border)
+        {
+            if (texture == null) return null;
+            return new Sprite
+            {
+                texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size),
+                pixelsPerUnit = pixelsPerUnit > 0f ? pixelsPerUnit : 100f, border = border, name = texture.name
+            };
+        }
+    }
+}

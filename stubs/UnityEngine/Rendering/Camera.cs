@@ -88,7 +88,7 @@ namespace UnityEngine
                 inv.m10 * corner.x + inv.m11 * corner.y + inv.m12 * corner.z + inv.m13 * corner.w,
                 inv.m20 * corner.x + inv.m21 * corner.y + inv.m22 * corner.z + inv.m23 * corner.w,
                 inv.m30 * corner.x + inv.m31 * corner.y + inv.m32 * corner.z + inv.m33 * corner.w);
-            Vector4 c = clipPlane * (2f / Vector4.Dot(clipPlane, q));
+            Vector4 c = clipPlane * (2f / (clipPlane.x * q.x + clipPlane.y * q.y + clipPlane.z * q.z + clipPlane.w * q.w));
             m.m20 = c.x - m.m30; m.m21 = c.y - m.m31; m.m22 = c.z - m.m32; m.m23 = c.w - m.m33;
             return m;
         }

@@ -7,12 +7,23 @@ namespace UnityEngine
 {
     public class Motion : Object { }
 
+    public sealed class AnimationEvent
+    {
+        public float time { get; set; }
+        public string functionName { get; set; } = "";
+        public string stringParameter { get; set; } = "";
+        public float floatParameter { get; set; }
+        public int intParameter { get; set; }
+        public Object objectReferenceParameter { get; set; }
+    }
+
     public class AnimationClip : Motion
     {
         public float length { get; set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
         public bool isLooping => wrapMode == WrapMode.Loop || wrapMode == WrapMode.PingPong;
+        public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
     }
 
     public class RuntimeAnimatorController : Object

@@ -47,6 +47,9 @@ namespace UnityEngine
 
         public Vector2 ClosestPoint(Vector2 position) => WorldShape().ClosestPoint(position);
 
+        /// <summary>The other colliders that overlap this one and pass the filter, into results; their count.</summary>
+        public int OverlapCollider(ContactFilter2D contactFilter, List<Collider2D> results) => Physics2D.OverlapShape(this, contactFilter, results);
+
         public ColliderDistance2D Distance(Collider2D collider)
         {
             if (collider == null || !Simulated || !collider.Simulated) return default;

@@ -99,6 +99,13 @@ namespace UnityEngine
         public static int OverlapBoxNonAlloc(Vector2 point, Vector2 size, float angle, Collider2D[] results, int layerMask = DefaultRaycastLayers) =>
             Fill(Overlap(Shape2D.Box(point, size, angle), MaskFilter(layerMask)), results);
 
+        internal static int OverlapShape(Collider2D collider, ContactFilter2D filter, List<Collider2D> results)
+        {
+            results.Clear();
+            if (collider.Simulated) results.AddRange(Overlap(collider.WorldShape(), filter).Where(c => !ReferenceEquals(c, collider)));
+            return results.Count;
+        }
+
         private static ContactFilter2D MaskFilter(int layerMask) =>
             new ContactFilter2D { useTriggers = queriesHitTriggers, useLayerMask = true, layerMask = layerMask };
 

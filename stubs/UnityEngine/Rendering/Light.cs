@@ -4,6 +4,7 @@ namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
 
     public class Light : Behaviour
     {
@@ -12,5 +13,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
+        public LightRenderMode renderMode { get; set; }
     }
 }

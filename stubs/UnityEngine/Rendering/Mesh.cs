@@ -1,39 +1,86 @@
-// Stand-in for Unity's engine (UnityEngine): meshes keep their vertices, triangles and UVs (nothing is
-// uploaded or drawn); their bounds are computed from the vertices.
+// Stand-in for Unity's engine (UnityEngine): meshes keep their vertex channels and the indices of each
+// submesh (nothing is uploaded or drawn); their bounds are computed from the vertices.
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+
     public sealed class Mesh : Object
     {
-        private readonly List<Vector3> vertexList = new List<Vector3>();
-        private readonly Dictionary<int, int[]> triangleLists = new Dictionary<int, int[]>();
-        private readonly Dictionary<int, Vector2[]> uvLists = new Dictionary<int, Vector2[]>();
+        private Vector3[] vertexArray = new Vector3[0];
+        private List<(int[] indices, MeshTopology topology)> subMeshes = new List<(int[], MeshTopology)> { (new int[0], MeshTopology.Triangles) };
+        private readonly Dictionary<int, Vector2[]> uvChannels = new Dictionary<int, Vector2[]>();
 
         public Bounds bounds { get; set; }
-        public int vertexCount => vertexList.Count;
-        public Vector3[] vertices { get => vertexList.ToArray(); set { vertexList.Clear(); vertexList.AddRange(value); } }
+        public IndexFormat indexFormat { get; set; }
+        public bool isReadable { get; private set; } = true;
+        public int vertexCount => vertexArray.Length;
+        public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set => vertexArray = (Vector3[])value.Clone(); }
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
+
+        public Vector2[] uv
+        {
+            get => uvChannels.TryGetValue(0, out var a) ? (Vector2[])a.Clone() : new Vector2[0];
+            set => uvChannels[0] = (Vector2[])value.Clone();
+        }
+
+        public int subMeshCount
+        {
+            get => subMeshes.Count;
+            set
+            {
+                while (subMeshes.Count > Math.Max(0, value)) subMeshes.RemoveAt(subMeshes.Count - 1);
+                while (subMeshes.Count < value) subMeshes.Add((new int[0], MeshTopology.Triangles));
+            }
+        }
+
+        /// <summary>The triangles of every submesh; setting them makes one submesh of them (and the bounds anew).</summary>
+        public int[] triangles
+        {
+            get => subMeshes.Where(s => s.topology == MeshTopology.Triangles).SelectMany(s => s.indices).ToArray();
+            set { subMeshes = new List<(int[], MeshTopology)> { ((int[])value.Clone(), MeshTopology.Triangles) }; RecalculateBounds(); }
+        }
 
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
+        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         public void Clear()
         {
-            vertexList.Clear();
-            triangleLists.Clear();
-            uvLists.Clear();
+            vertexArray = new Vector3[0];
+            normals = new Vector3[0];
+            tangents = new Vector4[0];
+            colors = new Color[0];
+            uvChannels.Clear();
+            subMeshes = new List<(int[], MeshTopology)> { (new int[0], MeshTopology.Triangles) };
             bounds = default;
         }
 
-        public void SetVertices(List<Vector3> inVertices) { vertexList.Clear(); vertexList.AddRange(inVertices); }
-        public void SetTriangles(List<int> triangles, int submesh) => triangleLists[submesh] = triangles.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) => uvLists[channel] = uvs.ToArray();
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+        public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh);
+        public void SetUVs(int channel, List<Vector2> uvs) => uvChannels[channel] = uvs.ToArray();
+
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
+        {
+            if (submesh < 0 || submesh >= subMeshes.Count) throw new IndexOutOfRangeException($"Invalid submesh index {submesh}.");
+            subMeshes[submesh] = ((int[])indices.Clone(), topology);
+            if (calculateBounds) RecalculateBounds();
+        }
+
+        public int[] GetIndices(int submesh) => (int[])subMeshes[submesh].indices.Clone();
+        public MeshTopology GetTopology(int submesh) => subMeshes[submesh].topology;
 
         public void RecalculateBounds()
         {
-            if (vertexList.Count == 0) { bounds = default; return; }
-            var b = new Bounds(vertexList[0], Vector3.zero);
-            foreach (var v in vertexList) b.Encapsulate(v);
+            if (vertexArray.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertexArray[0], Vector3.zero);
+            foreach (var v in vertexArray) b.Encapsulate(v);
             bounds = b;
         }
     }
@@ -42,4 +89,9 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }

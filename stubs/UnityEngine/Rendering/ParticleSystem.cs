@@ -102,6 +102,12 @@ namespace UnityEngine
             }
         }
 
+        public bool IsAlive(bool withChildren = true)
+        {
+            foreach (var ps in Systems(withChildren)) if (ps.isPlaying || ps.paused) return true;
+            return false;
+        }
+
         public bool isEmitting => isPlaying && (mainValues.loop || elapsed < mainValues.duration);
         public bool isPaused => paused;
         public bool isStopped => !playing && !paused;

@@ -42,6 +42,7 @@ namespace UnityEngine.Rendering
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
+        public bool sortAtRoot { get; set; }
     }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }

@@ -23,6 +23,27 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The sprite's mesh: the quad of its rectangle, in local units.</summary>
+        public Vector2[] vertices
+        {
+            get
+            {
+                Bounds b = bounds;
+                return new[] { new Vector2(b.min.x, b.min.y), new Vector2(b.min.x, b.max.y), new Vector2(b.max.x, b.max.y), new Vector2(b.max.x, b.min.y) };
+            }
+        }
+
+        public Vector2[] uv
+        {
+            get
+            {
+                float w = texture != null && texture.width > 0 ? texture.width : 1f, h = texture != null && texture.height > 0 ? texture.height : 1f;
+                return new[] { new Vector2(rect.xMin / w, rect.yMin / h), new Vector2(rect.xMin / w, rect.yMax / h), new Vector2(rect.xMax / w, rect.yMax / h), new Vector2(rect.xMax / w, rect.yMin / h) };
+            }
+        }
+
+        public ushort[] triangles => new ushort[] { 0, 1, 2, 2, 3, 0 };
+
         /// <summary>A sprite over rect of the texture, its pivot given as a fraction of the rectangle.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             Create(texture, rect, pivot, pixelsPerUnit, Vector4.zero);

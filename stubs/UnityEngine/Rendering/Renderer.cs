@@ -1,6 +1,7 @@
 // Stand-in for Unity's engine (UnityEngine): renderers. Nothing is drawn; each keeps the materials, sorting,
 // colours and shapes set on it, and reports the bounds of what it would draw.
 using System.Collections.Generic;
+using UnityEngine.Events;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -102,7 +103,24 @@ namespace UnityEngine
 
     public class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
+        private Sprite spriteValue;
+        private UnityAction<SpriteRenderer> spriteChanged;
+
+        /// <summary>The sprite drawn; a change is reported to the callbacks registered for it.</summary>
+        public Sprite sprite
+        {
+            get => spriteValue;
+            set
+            {
+                if (ReferenceEquals(spriteValue, value)) return;
+                spriteValue = value;
+                spriteChanged?.Invoke(this);
+            }
+        }
+
+        public void RegisterSpriteChangeCallback(UnityAction<SpriteRenderer> callback) => spriteChanged += callback;
+        public void UnregisterSpriteChangeCallback(UnityAction<SpriteRenderer> callback) => spriteChanged -= callback;
+
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
         public bool flipY { get; set; }

@@ -82,7 +82,6 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public AnimatorUpdateMode updateMode { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public bool applyRootMotion { get; set; }
 
         // ---- parameters ----
         public void SetBool(string name, bool value) => parameters[StringToHash(name)] = value;
@@ -141,11 +140,6 @@ namespace UnityEngine
             Start(MakeState(stateName, 0), layer, normalizedTimeOffset, normalizedTransitionDuration * LayerAt(layer).Current.Length);
         public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
             Start(MakeState(null, stateHashName), layer, normalizedTimeOffset, normalizedTransitionDuration * LayerAt(layer).Current.Length);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
-        {
-            State s = MakeState(stateName, 0);
-            Start(s, layer, s.Length > 0f ? fixedTimeOffset / s.Length : 0f, fixedTransitionDuration);
-        }
 
         public bool IsInTransition(int layerIndex) => LayerAt(layerIndex).Next != null;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => Info(LayerAt(layerIndex).Current);

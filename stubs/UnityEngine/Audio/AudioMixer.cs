@@ -18,8 +18,6 @@ namespace UnityEngine.Audio
 
         /// <summary>The value last set on the parameter; false for one that was never set.</summary>
         public bool GetFloat(string name, out float value) => values.TryGetValue(name ?? "", out value);
-
-        public bool ClearFloat(string name) => values.Remove(name ?? "");
     }
 
     public class AudioMixerGroup : Object

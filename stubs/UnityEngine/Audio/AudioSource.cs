@@ -67,7 +67,6 @@ namespace UnityEngine
         }
 
         public void Play() => PlayScheduled(Now);
-        public void PlayDelayed(float delay) => PlayScheduled(Now + delay);
 
         public void PlayScheduled(double time)
         {

@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
         private const float FarAway = 100000f;
 
         private static readonly List<Collider2D> colliders = new List<Collider2D>();

@@ -65,7 +65,6 @@ namespace UnityEngine
 
         public void Sleep() { sleeping = true; velocityValue = Vector2.zero; angularVelocityValue = 0f; }
         public bool IsSleeping() => sleeping;
-        public void WakeUp() => sleeping = false;
 
         /// <summary>One step of the stand-in's simulation: integrate velocity and move the transform.</summary>
         internal void Step(float dt)

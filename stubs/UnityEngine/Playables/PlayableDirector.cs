@@ -96,9 +96,7 @@ namespace UnityEngine.Playables
         public void RebindPlayableGraphOutputs() { }
 
         public void SetGenericBinding(Object key, Object value) { if (key != null) bindings[key] = value; }
-        public Object GetGenericBinding(Object key) => key != null && bindings.TryGetValue(key, out var v) ? v : null;
         public void SetReferenceValue(PropertyName id, Object value) => references[id] = value;
-        public Object GetReferenceValue(PropertyName id, out bool idValid) { idValid = references.TryGetValue(id, out var v); return v; }
 
         private void Advance()
         {

@@ -5,9 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-
     public class LineRenderer : Renderer
     {
         private Vector3[] points = { Vector3.zero, new Vector3(0f, 0f, 1f) };
@@ -17,14 +14,9 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
 
         public int positionCount
         {
@@ -41,13 +33,6 @@ namespace UnityEngine
             Array.Copy(positions, points, n);
         }
 
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, points.Length);
-            Array.Copy(points, positions, n);
-            return n;
-        }
-
         internal override bool LocalBounds(out Bounds local)
         {
             local = default;
@@ -58,10 +43,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A trail keeps the points it would have laid down; the stand-in lays none (nothing moves on screen).</summary>
     public class TrailRenderer : Renderer
     {
-        private readonly List<Vector3> points = new List<Vector3>();
 
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
@@ -71,11 +54,8 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
-        public int positionCount => points.Count;
 
-        public void Clear() => points.Clear();
-        public void AddPosition(Vector3 position) => points.Add(position);
+        /// <summary>Removes the trail's points: the stand-in lays none, as nothing is drawn.</summary>
+        public void Clear() { }
     }
 }

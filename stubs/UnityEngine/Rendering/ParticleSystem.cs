@@ -22,7 +22,6 @@ namespace UnityEngine
             public MinMaxCurve startLifetime = new MinMaxCurve(5f), startSize = new MinMaxCurve(1f), startSpeed = new MinMaxCurve(5f);
             public float duration = 5f, simulationSpeed = 1f;
             public bool loop = true, playOnAwake = true, useUnscaledTime;
-            public int maxParticles = 1000;
         }
 
         public struct MainModule
@@ -38,7 +37,6 @@ namespace UnityEngine
             public bool loop { get => m.loop; set => m.loop = value; }
             public bool playOnAwake { get => m.playOnAwake; set => m.playOnAwake = value; }
             public bool useUnscaledTime { get => m.useUnscaledTime; set => m.useUnscaledTime = value; }
-            public int maxParticles { get => m.maxParticles; set => m.maxParticles = value; }
         }
 
         public struct MinMaxGradient
@@ -108,9 +106,7 @@ namespace UnityEngine
             return false;
         }
 
-        public bool isEmitting => isPlaying && (mainValues.loop || elapsed < mainValues.duration);
         public bool isPaused => paused;
-        public bool isStopped => !playing && !paused;
 
         private IEnumerable<ParticleSystem> Systems(bool withChildren) =>
             withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this };

@@ -24,13 +24,10 @@ namespace UnityEngine
             set => enabledValue = value;
         }
 
-        /// <summary>Nothing is seen by a camera, as nothing is drawn.</summary>
-        public bool isVisible => false;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int lightmapIndex { get; set; } = -1;
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1, 1, 0, 0);
 
@@ -69,8 +66,6 @@ namespace UnityEngine
             set => sharedMaterials = value;
         }
 
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) { block = null; return; }
@@ -83,8 +78,6 @@ namespace UnityEngine
             if (block == null) dest.Clear();
             else dest.values.CopyFrom(block.values);
         }
-
-        public bool HasPropertyBlock() => block != null && block.values.HasAny;
 
         /// <summary>The world box of what would be drawn: by default a point at the transform.</summary>
         public Bounds bounds => LocalBounds(out Bounds local) ? WorldBounds(local) : new Bounds(transform.position, Vector3.zero);

@@ -67,7 +67,6 @@ namespace UnityEngine
         private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
         private readonly ShaderValues values = new ShaderValues();
-        private readonly HashSet<string> keywords = new HashSet<string>();
         private readonly Dictionary<int, Vector2> textureOffsets = new Dictionary<int, Vector2>();
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
@@ -80,7 +79,6 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public bool doubleSidedGI { get; set; }
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
@@ -95,8 +93,6 @@ namespace UnityEngine
         public void CopyPropertiesFromMaterial(Material source)
         {
             values.CopyFrom(source.values);
-            keywords.Clear();
-            keywords.UnionWith(source.keywords);
             textureOffsets.Clear();
             foreach (var kv in source.textureOffsets) textureOffsets[kv.Key] = kv.Value;
         }
@@ -111,14 +107,10 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => values.GetFloat(nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int nameID, int value) => values.Set(nameID, (float)value);
-        public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public int GetInt(int nameID) => (int)values.GetFloat(nameID);
         public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
         public void SetInteger(int nameID, int value) => values.Set(nameID, value);
         public void SetInteger(string name, int value) => SetInteger(Shader.PropertyToID(name), value);
-        public int GetInteger(int nameID) => values.GetInt(nameID);
-        public int GetInteger(string name) => GetInteger(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => values.Set(nameID, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => values.GetColor(nameID);
@@ -137,10 +129,6 @@ namespace UnityEngine
 
         /// <summary>The stand-in's shaders have no passes.</summary>
         public int FindPass(string passName) => -1;
-
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock

@@ -56,15 +56,12 @@ namespace UnityEngine.Tilemaps
 
         public TileBase GetTile(Vector3Int position) => tiles.TryGetValue(position, out var t) && t != null ? t : null;
         public T GetTile<T>(Vector3Int position) where T : TileBase => GetTile(position) as T;
-        public bool HasTile(Vector3Int position) => GetTile(position) != null;
 
         public void SetTile(Vector3Int position, TileBase tile)
         {
             if (tile == null) tiles.Remove(position);
             else tiles[position] = tile;
         }
-
-        public void ClearAllTiles() => tiles.Clear();
     }
 
     public class TilemapRenderer : Renderer { }

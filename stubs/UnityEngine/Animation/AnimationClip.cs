@@ -38,7 +38,7 @@ namespace UnityEngine
 
     public class AnimatorOverrideController : RuntimeAnimatorController
     {
-        private readonly Dictionary<string, AnimationClip> overrides = new Dictionary<string, AnimationClip>();
+        private readonly ValueMap<string, AnimationClip> overrides = new ValueMap<string, AnimationClip>();
 
         public AnimatorOverrideController() { }
         public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
@@ -48,8 +48,8 @@ namespace UnityEngine
         /// <summary>The clip put in place of the controller's clip of that name (null when none is).</summary>
         public AnimationClip this[string name]
         {
-            get => overrides.TryGetValue(name, out var clip) ? clip : null;
-            set { if (value == null) overrides.Remove(name); else overrides[name] = value; }
+            get => overrides.TryGet(name, out var clip) ? clip : null;
+            set { if (value == null) overrides.Remove(name); else overrides.Set(name, value); }
         }
 
         public AnimationClip this[AnimationClip clip]

@@ -2,6 +2,7 @@
 // kept and read back, and the state that Play / CrossFade name is kept per layer, its time advanced each
 // frame by the animator's speed (its length that of the controller's clip of that name, else Unity's 1 s of
 // an empty state), so that normalizedTime and transitions progress as the game expects.
+using System;
 using System.Collections.Generic;
 using System.Text;
 
@@ -30,8 +31,9 @@ namespace UnityEngine
         private const string BaseLayer = "Base Layer.";
         private static readonly List<Animator> animators = new List<Animator>();
         private static readonly uint[] crcTable = CrcTable();
-        private readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
-        private readonly Dictionary<int, Layer> layers = new Dictionary<int, Layer>();
+        // Run-time state, which Instantiate does not copy (as Unity's).
+        [NonSerialized] private readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
+        [NonSerialized] private readonly Dictionary<int, Layer> layers = new Dictionary<int, Layer>();
 
         private sealed class State
         {

@@ -23,9 +23,9 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        private bool playing, paused;
-        private double startDsp, oneShotEnd;
-        private float offset, pausedAt;
+        [System.NonSerialized] private bool playing, paused;
+        [System.NonSerialized] private double startDsp, oneShotEnd;
+        [System.NonSerialized] private float offset, pausedAt;
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;

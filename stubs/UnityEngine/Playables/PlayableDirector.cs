@@ -35,8 +35,8 @@ namespace UnityEngine.Playables
     public class PlayableDirector : Behaviour
     {
         private static readonly List<PlayableDirector> directors = new List<PlayableDirector>();
-        private readonly Dictionary<Object, Object> bindings = new Dictionary<Object, Object>();
-        private readonly Dictionary<PropertyName, Object> references = new Dictionary<PropertyName, Object>();
+        private readonly ValueMap<Object, Object> bindings = new ValueMap<Object, Object>();
+        private readonly ValueMap<PropertyName, Object> references = new ValueMap<PropertyName, Object>();
 
         static PlayableDirector()
         {
@@ -95,8 +95,8 @@ namespace UnityEngine.Playables
         public void Evaluate() { }
         public void RebindPlayableGraphOutputs() { }
 
-        public void SetGenericBinding(Object key, Object value) { if (key != null) bindings[key] = value; }
-        public void SetReferenceValue(PropertyName id, Object value) => references[id] = value;
+        public void SetGenericBinding(Object key, Object value) { if (key != null) bindings.Set(key, value); }
+        public void SetReferenceValue(PropertyName id, Object value) => references.Set(id, value);
 
         private void Advance()
         {

@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         private Vector3[] vertexArray = new Vector3[0];
         private List<(int[] indices, MeshTopology topology)> subMeshes = new List<(int[], MeshTopology)> { (new int[0], MeshTopology.Triangles) };
-        private readonly Dictionary<int, Vector2[]> uvChannels = new Dictionary<int, Vector2[]>();
+        private readonly ValueMap<int, Vector2[]> uvChannels = new ValueMap<int, Vector2[]>();
 
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
@@ -27,8 +27,8 @@ namespace UnityEngine
 
         public Vector2[] uv
         {
-            get => uvChannels.TryGetValue(0, out var a) ? (Vector2[])a.Clone() : new Vector2[0];
-            set => uvChannels[0] = (Vector2[])value.Clone();
+            get => uvChannels.TryGet(0, out var a) ? (Vector2[])a.Clone() : new Vector2[0];
+            set => uvChannels.Set(0, (Vector2[])value.Clone());
         }
 
         public int subMeshCount
@@ -64,7 +64,7 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh);
-        public void SetUVs(int channel, List<Vector2> uvs) => uvChannels[channel] = uvs.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) => uvChannels.Set(channel, uvs.ToArray());
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {

@@ -1,6 +1,7 @@
 // Stand-in for Unity's engine (UnityEngine): particle systems. No particle is simulated or drawn; the
 // modules keep the values set on them, and Play / Pause / Stop keep the playing state, which ends after
 // the system's duration (plus its particles' lifetime) unless it loops.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,11 +12,12 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        private bool playing, paused;
-        private float elapsed;
-        private double lastClock;
+        [NonSerialized] private bool playing, paused;
+        [NonSerialized] private float elapsed;
+        [NonSerialized] private double lastClock;
         private readonly Main mainValues = new Main();
 
+        [Serializable]
         internal sealed class Main
         {
             public MinMaxGradient startColor = new MinMaxGradient(Color.white);

@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine (UnityEngine): renderers. Nothing is drawn; each keeps the materials, sorting,
 // colours and shapes set on it, and reports the bounds of what it would draw.
-using System.Collections.Generic;
+using System;
 using UnityEngine.Events;
 using UnityEngine.Rendering;
 
@@ -13,8 +13,8 @@ namespace UnityEngine
     {
         private bool enabledValue = true;
         private Material[] shared = new Material[0];
-        private Material[] instances;
-        private MaterialPropertyBlock block;
+        [NonSerialized] private Material[] instances;
+        [NonSerialized] private MaterialPropertyBlock block;
 
         internal override bool EnabledFlag => enabledValue;
 

@@ -1,26 +1,27 @@
 // Stand-in for Unity's engine (UnityEngine): shaders and shader properties. Nothing is drawn; property
 // names get stable ids, and the values set on materials, blocks and globals are kept and read back.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     /// <summary>Not a Unity type: the values of shader properties kept by id.</summary>
+    [Serializable]
     internal sealed class ShaderValues
     {
-        private readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        private readonly ValueMap<int, object> values = new ValueMap<int, object>();
 
-        public void Set(int id, object value) => values[id] = value;
-        public bool Has(int id) => values.ContainsKey(id);
+        public void Set(int id, object value) => values.Set(id, value);
+        public bool Has(int id) => values.TryGet(id, out _);
         public bool HasAny => values.Count > 0;
         public void Clear() => values.Clear();
-        public void CopyFrom(ShaderValues other) { values.Clear(); foreach (var kv in other.values) values[kv.Key] = kv.Value; }
+        public void CopyFrom(ShaderValues other) => values.CopyFrom(other.values);
 
-        public T Get<T>(int id) => values.TryGetValue(id, out var v) && v is T t ? t : default;
+        public T Get<T>(int id) => values.TryGet(id, out var v) && v is T t ? t : default;
 
-        public float GetFloat(int id) => values.TryGetValue(id, out var v) ? v switch { float f => f, int i => i, _ => 0f } : 0f;
-        public int GetInt(int id) => values.TryGetValue(id, out var v) ? v switch { int i => i, float f => (int)f, _ => 0 } : 0;
-        public Vector4 GetVector(int id) => values.TryGetValue(id, out var v) ? v switch { Vector4 x => x, Color c => new Vector4(c.r, c.g, c.b, c.a), _ => Vector4.zero } : Vector4.zero;
-        public Color GetColor(int id) => values.TryGetValue(id, out var v) ? v switch { Color c => c, Vector4 x => new Color(x.x, x.y, x.z, x.w), _ => default } : default;
+        public float GetFloat(int id) => values.TryGet(id, out var v) ? v switch { float f => f, int i => i, _ => 0f } : 0f;
+        public Vector4 GetVector(int id) => values.TryGet(id, out var v) ? v switch { Vector4 x => x, Color c => new Vector4(c.r, c.g, c.b, c.a), _ => Vector4.zero } : Vector4.zero;
+        public Color GetColor(int id) => values.TryGet(id, out var v) ? v switch { Color c => c, Vector4 x => new Color(x.x, x.y, x.z, x.w), _ => default } : default;
     }
 
     public sealed class Shader : Object
@@ -67,7 +68,6 @@ namespace UnityEngine
         private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
         private readonly ShaderValues values = new ShaderValues();
-        private readonly Dictionary<int, Vector2> textureOffsets = new Dictionary<int, Vector2>();
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
 
@@ -84,17 +84,12 @@ namespace UnityEngine
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
         public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
 
-        public Vector2 mainTextureOffset
-        {
-            get => textureOffsets.TryGetValue(MainTexId, out var o) ? o : Vector2.zero;
-            set => textureOffsets[MainTexId] = value;
-        }
+        public Vector2 mainTextureOffset { get; set; }
 
         public void CopyPropertiesFromMaterial(Material source)
         {
             values.CopyFrom(source.values);
-            textureOffsets.Clear();
-            foreach (var kv in source.textureOffsets) textureOffsets[kv.Key] = kv.Value;
+            mainTextureOffset = source.mainTextureOffset;
         }
 
         /// <summary>The stand-in's shaders declare nothing, so a material has the properties set on it.</summary>

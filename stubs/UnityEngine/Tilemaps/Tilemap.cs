@@ -1,7 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine.Tilemaps and Grid): grids convert between world points and cells
 // from their transform and cell size; a tilemap keeps the tile set at each cell. Nothing is drawn.
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public class GridLayout : Behaviour
@@ -52,15 +50,15 @@ namespace UnityEngine.Tilemaps
 
     public class Tilemap : GridLayout
     {
-        private readonly Dictionary<Vector3Int, TileBase> tiles = new Dictionary<Vector3Int, TileBase>();
+        private readonly ValueMap<Vector3Int, TileBase> tiles = new ValueMap<Vector3Int, TileBase>();
 
-        public TileBase GetTile(Vector3Int position) => tiles.TryGetValue(position, out var t) && t != null ? t : null;
+        public TileBase GetTile(Vector3Int position) => tiles.TryGet(position, out var t) && t != null ? t : null;
         public T GetTile<T>(Vector3Int position) where T : TileBase => GetTile(position) as T;
 
         public void SetTile(Vector3Int position, TileBase tile)
         {
             if (tile == null) tiles.Remove(position);
-            else tiles[position] = tile;
+            else tiles.Set(position, tile);
         }
     }
 

@@ -180,9 +180,12 @@ namespace UnityEngine
             var rects = shapes.Select(s => s.Bounds()).ToList();
             var bodyOf = active.Select(c => c.attachedRigidbody).ToList();
             var now = new Dictionary<(Collider2D, Collider2D), bool>(PairComparer.Instance);
-            for (int i = 0; i < active.Count; i++)
-                for (int j = i + 1; j < active.Count; j++)
+            // Sweep along x: only boxes whose x ranges meet are tested further.
+            var order = Enumerable.Range(0, active.Count).OrderBy(k => rects[k].xMin).ToArray();
+            for (int oi = 0; oi < order.Length; oi++)
+                for (int oj = oi + 1; oj < order.Length && rects[order[oj]].xMin <= rects[order[oi]].xMax + 1e-4f; oj++)
                 {
+                    int i = order[oi], j = order[oj];
                     Rigidbody2D ra = bodyOf[i], rb = bodyOf[j];
                     if ((ra == null && rb == null) || (ra != null && ReferenceEquals(ra, rb))) continue;
                     Collider2D a = active[i], b = active[j];

@@ -1,0 +1,280 @@
+// Stand-in for Unity's Addressables package (UnityEngine.AddressableAssets): loads by key, label or
+// location from a catalog of assets (AddressableCatalog, filled by the game's content and by tests),
+// instantiation, release, and asset references with their runtime keys. A missing key ends in a failed
+// handle with an InvalidKeyException, as in Unity.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.ResourceManagement.AsyncOperations;
+using UnityEngine.ResourceManagement.ResourceLocations;
+
+namespace UnityEngine.AddressableAssets
+{
+    /// <summary>Not an Addressables type: the stand-in's catalog in place of the built content catalog.</summary>
+    public static class AddressableCatalog
+    {
+        internal sealed class Entry
+        {
+            public string address, guid;
+            public HashSet<string> labels;
+            public Type type;
+            public Func<Object> load;
+            public ResourceLocationBase location;
+        }
+
+        internal static readonly List<Entry> entries = new List<Entry>();
+
+        /// <summary>Adds an asset under its address, an optional GUID (the AssetReference's key) and labels.</summary>
+        public static void Add(string address, Object asset, string guid = null, params string[] labels) =>
+            Add(address, asset != null ? asset.GetType() : typeof(Object), () => asset, guid, labels);
+
+        /// <summary>Adds an asset made on first load (each load calls the factory once per shared operation).</summary>
+        public static void Add(string address, Type type, Func<Object> load, string guid = null, params string[] labels)
+        {
+            var entry = new Entry { address = address, guid = guid, labels = new HashSet<string>(labels ?? Array.Empty<string>()), type = type, load = load };
+            entry.location = new ResourceLocationBase(address ?? guid, address ?? guid, "Catalog", type) { Data = entry };
+            entries.Add(entry);
+        }
+
+        public static void Remove(string addressOrGuid) => entries.RemoveAll(e => e.address == addressOrGuid || e.guid == addressOrGuid);
+        public static void Clear() => entries.Clear();
+
+        internal static IEnumerable<Entry> Find(object key, Type type)
+        {
+            string k = key is IKeyEvaluator ke ? ke.RuntimeKey?.ToString() : key?.ToString();
+            if (k == null) yield break;
+            foreach (var e in entries)
+                if ((e.address == k || e.guid == k || e.labels.Contains(k)) && (type == null || type == typeof(object) || type.IsAssignableFrom(e.type)))
+                    yield return e;
+        }
+    }
+
+    public interface IKeyEvaluator
+    {
+        object RuntimeKey { get; }
+        bool RuntimeKeyIsValid();
+    }
+
+    public class InvalidKeyException : Exception
+    {
+        public object Key { get; }
+        public Type Type { get; }
+        public InvalidKeyException(object key, Type type) : base($"No Location found for Key={key}, Type={type}") { Key = key; Type = type; }
+    }
+
+    public enum MergeMode { None = 0, UseFirst = 0, Union = 1, Intersection = 2 }
+
+    public static class Addressables
+    {
+        // Shared operations: one per key and type while referenced; loaded objects map back to theirs.
+        private static readonly Dictionary<(string, Type), AsyncOp> shared = new Dictionary<(string, Type), AsyncOp>();
+        private static readonly Dictionary<object, AsyncOp> byResult = new Dictionary<object, AsyncOp>();
+        private static readonly Dictionary<GameObject, AsyncOp> instances = new Dictionary<GameObject, AsyncOp>();
+
+        private static string KeyText(object key) => key is IKeyEvaluator ke ? ke.RuntimeKey?.ToString() : key is IResourceLocation l ? l.InternalId : key?.ToString();
+
+        private static T LoadEntry<T>(AddressableCatalog.Entry entry)
+        {
+            var asset = entry.load();
+            if (asset is T t) return t;
+            if (asset is GameObject go && typeof(Component).IsAssignableFrom(typeof(T))) return go.GetComponent<T>();
+            return default;
+        }
+
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        {
+            if (key is IResourceLocation location) return LoadAssetAsync<TObject>(location);
+            string k = KeyText(key);
+            var entry = AddressableCatalog.Find(key, typeof(TObject)).FirstOrDefault()
+                        ?? (typeof(Component).IsAssignableFrom(typeof(TObject)) ? AddressableCatalog.Find(key, typeof(GameObject)).FirstOrDefault() : null);
+            if (entry == null) return AsyncOp<TObject>.Completed(default, new InvalidKeyException(key is IKeyEvaluator ? k : key, typeof(TObject)), k);
+            return Shared(entry.location.InternalId, () => LoadEntry<TObject>(entry), k);
+        }
+
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(IResourceLocation location)
+        {
+            if (location?.Data is not AddressableCatalog.Entry entry)
+                return AsyncOp<TObject>.Completed(default, new InvalidKeyException(location?.PrimaryKey, typeof(TObject)), location?.PrimaryKey);
+            return Shared(entry.location.InternalId, () => LoadEntry<TObject>(entry), location.PrimaryKey);
+        }
+
+        private static AsyncOperationHandle<T> Shared<T>(string id, Func<T> load, string debugName)
+        {
+            if (shared.TryGetValue((id, typeof(T)), out var existing) && existing is AsyncOp<T> typed)
+            {
+                typed.refCount++;
+                return new AsyncOperationHandle<T>(typed);
+            }
+            var op = new AsyncOp<T>(load, debugName);
+            shared[(id, typeof(T))] = op;
+            op.completed.Add(h => { if (h.op.result != null) byResult[h.op.result] = h.op; });
+            op.onDestroy = () => { shared.Remove((id, typeof(T))); if (op.result != null) byResult.Remove(op.result); };
+            op.Schedule();
+            return new AsyncOperationHandle<T>(op);
+        }
+
+        public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(object key, Action<TObject> callback, bool releaseDependenciesOnFailure = true) =>
+            key is IEnumerable<IResourceLocation> locations ? LoadAssetsAsync(locations.ToList(), callback, releaseDependenciesOnFailure)
+            : key is IEnumerable keys && key is not string ? LoadAssetsAsync(keys, callback, MergeMode.Union, releaseDependenciesOnFailure)
+            : LoadAssetsAsync(new[] { key }, callback, MergeMode.Union, releaseDependenciesOnFailure);
+
+        public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(IEnumerable keys, Action<TObject> callback, MergeMode mode, bool releaseDependenciesOnFailure = true)
+        {
+            var sets = keys.Cast<object>().Select(k => AddressableCatalog.Find(k, typeof(TObject)).ToList()).ToList();
+            IEnumerable<AddressableCatalog.Entry> found = sets.FirstOrDefault() ?? new List<AddressableCatalog.Entry>();
+            foreach (var s in sets.Skip(1))
+                found = mode == MergeMode.Intersection ? found.Intersect(s) : mode == MergeMode.Union ? found.Union(s) : found;
+            var list = found.ToList();
+            if (list.Count == 0)
+                return AsyncOp<IList<TObject>>.Completed(null, new InvalidKeyException(string.Join(",", keys.Cast<object>().Select(KeyText)), typeof(TObject)), "LoadAssetsAsync");
+            return LoadAssetsAsync(list.Select(e => (IResourceLocation)e.location).ToList(), callback, releaseDependenciesOnFailure);
+        }
+
+        public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(IList<IResourceLocation> locations, Action<TObject> callback, bool releaseDependenciesOnFailure = true)
+        {
+            var op = new AsyncOp<IList<TObject>>(() =>
+            {
+                var results = new List<TObject>();
+                foreach (var location in locations)
+                {
+                    if (location?.Data is not AddressableCatalog.Entry entry) throw new InvalidKeyException(location?.PrimaryKey, typeof(TObject));
+                    var asset = LoadEntry<TObject>(entry);
+                    results.Add(asset);
+                    callback?.Invoke(asset);
+                }
+                return results;
+            }, "LoadAssetsAsync");
+            op.Schedule();
+            return new AsyncOperationHandle<IList<TObject>>(op);
+        }
+
+        /// <summary>The locations of a key or label; an unknown key gives an empty list, not a failure.</summary>
+        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
+        {
+            var list = AddressableCatalog.Find(key, type).Select(e => (IResourceLocation)e.location).ToList();
+            var op = new AsyncOp<IList<IResourceLocation>>(() => list, "LoadResourceLocationsAsync");
+            op.Schedule();
+            return new AsyncOperationHandle<IList<IResourceLocation>>(op);
+        }
+
+        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(IEnumerable keys, MergeMode mode, Type type = null)
+        {
+            var sets = keys.Cast<object>().Select(k => AddressableCatalog.Find(k, type).ToList()).ToList();
+            IEnumerable<AddressableCatalog.Entry> found = sets.FirstOrDefault() ?? new List<AddressableCatalog.Entry>();
+            foreach (var s in sets.Skip(1)) found = mode == MergeMode.Intersection ? found.Intersect(s) : found.Union(s);
+            var list = found.Select(e => (IResourceLocation)e.location).ToList();
+            var op = new AsyncOp<IList<IResourceLocation>>(() => list, "LoadResourceLocationsAsync");
+            op.Schedule();
+            return new AsyncOperationHandle<IList<IResourceLocation>>(op);
+        }
+
+        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false, bool trackHandle = true) =>
+            Instantiate(key, prefab => parent != null ? Object.Instantiate(prefab, parent, instantiateInWorldSpace) : Object.Instantiate(prefab));
+
+        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null, bool trackHandle = true) =>
+            Instantiate(key, prefab => Object.Instantiate(prefab, position, rotation, parent));
+
+        /// <summary>Loads the prefab, then clones it; the clone keeps the prefab loaded until ReleaseInstance.</summary>
+        private static AsyncOperationHandle<GameObject> Instantiate(object key, Func<GameObject, GameObject> clone)
+        {
+            var load = LoadAssetAsync<GameObject>(key);
+            if (load.IsDone && load.Status == AsyncOperationStatus.Failed)
+            {
+                var error = load.OperationException;
+                load.Release();
+                return AsyncOp<GameObject>.Completed(null, error, KeyText(key));
+            }
+            AsyncOp<GameObject> op = null;
+            op = new AsyncOp<GameObject>(() =>
+            {
+                var prefab = load.WaitForCompletion();
+                if (load.Status == AsyncOperationStatus.Failed) throw load.OperationException;
+                var go = clone(prefab);
+                instances[go] = op;
+                return go;
+            }, KeyText(key));
+            op.onDestroy = () => { if (op.result != null) { instances.Remove(op.result); Object.Destroy(op.result); } if (load.IsValid()) load.Release(); };
+            op.Schedule();
+            return new AsyncOperationHandle<GameObject>(op);
+        }
+
+        public static bool ReleaseInstance(GameObject instance)
+        {
+            if (instance == null || !instances.TryGetValue(instance, out var op)) return false;
+            op.Release();
+            return true;
+        }
+
+        public static bool ReleaseInstance(AsyncOperationHandle handle) { handle.Release(); return true; }
+        public static bool ReleaseInstance(AsyncOperationHandle<GameObject> handle) { handle.Release(); return true; }
+
+        public static void Release<TObject>(TObject obj)
+        {
+            if (obj is AsyncOperationHandle h) { h.Release(); return; }
+            if (obj == null || !byResult.TryGetValue(obj, out var op)) { Debug.LogError("Addressables.Release was called on an object that Addressables was not previously aware of.  Thus nothing is being released"); return; }
+            op.Release();
+        }
+
+        public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => handle.Release();
+        public static void Release(AsyncOperationHandle handle) => handle.Release();
+    }
+
+    [Serializable]
+    public class AssetReference : IKeyEvaluator
+    {
+        [SerializeField] protected string m_AssetGUID = "";
+        [SerializeField] protected string m_SubObjectName;
+        private AsyncOperationHandle m_Operation;
+
+        public AssetReference() { }
+        public AssetReference(string guid) { m_AssetGUID = guid ?? ""; }
+
+        public virtual string AssetGUID => m_AssetGUID;
+        public virtual string SubObjectName { get => m_SubObjectName; set => m_SubObjectName = value; }
+        public virtual object RuntimeKey => string.IsNullOrEmpty(m_SubObjectName) ? m_AssetGUID : $"{m_AssetGUID}[{m_SubObjectName}]";
+        public AsyncOperationHandle OperationHandle { get => m_Operation; internal set => m_Operation = value; }
+        public bool IsDone => m_Operation.IsDone;
+        public virtual Object Asset => m_Operation.IsValid() ? m_Operation.Result as Object : null;
+        public bool IsValid() => m_Operation.IsValid();
+
+        /// <summary>A GUID key is valid when it parses as a GUID, as Unity checks it.</summary>
+        public virtual bool RuntimeKeyIsValid() => Guid.TryParse(m_AssetGUID, out _);
+
+        public virtual AsyncOperationHandle<TObject> LoadAssetAsync<TObject>()
+        {
+            if (m_Operation.IsValid()) throw new Exception($"Attempting to load AssetReference that has already been loaded. Handle is exposed through getter OperationHandle");
+            var handle = Addressables.LoadAssetAsync<TObject>(RuntimeKey);
+            m_Operation = handle;
+            return handle;
+        }
+
+        public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Transform parent = null, bool instantiateInWorldSpace = false) => Addressables.InstantiateAsync(RuntimeKey, parent, instantiateInWorldSpace);
+        public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Vector3 position, Quaternion rotation, Transform parent = null) => Addressables.InstantiateAsync(RuntimeKey, position, rotation, parent);
+        public virtual void ReleaseInstance(GameObject obj) => Addressables.ReleaseInstance(obj);
+
+        public virtual void ReleaseAsset()
+        {
+            if (!m_Operation.IsValid()) { Debug.LogWarning("Cannot release a null or unloaded asset."); return; }
+            m_Operation.Release();
+            m_Operation = default;
+        }
+
+        public virtual bool ValidateAsset(Object obj) => true;
+        public virtual bool ValidateAsset(string path) => true;
+        public override string ToString() => "[" + m_AssetGUID + "]";
+    }
+
+    [Serializable]
+    public class AssetReferenceT<TObject> : AssetReference where TObject : Object
+    {
+        public AssetReferenceT(string guid) : base(guid) { }
+        public virtual AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
+        public new TObject Asset => base.Asset as TObject;
+        public override bool ValidateAsset(Object obj) => obj is TObject;
+    }
+
+    [Serializable] public class AssetReferenceGameObject : AssetReferenceT<GameObject> { public AssetReferenceGameObject(string guid) : base(guid) { } }
+    [Serializable] public class AssetReferenceSprite : AssetReferenceT<Sprite> { public AssetReferenceSprite(string guid) : base(guid) { } }
+    [Serializable] public class AssetReferenceTexture2D : AssetReferenceT<Texture2D> { public AssetReferenceTexture2D(string guid) : base(guid) { } }
+}

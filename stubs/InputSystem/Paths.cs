@@ -1,0 +1,211 @@
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem, .Utilities, .LowLevel, .UI):
+// control paths ("<Keyboard>/space") matched against the devices, their readable names, the player's
+// input component, the read-only array, and InputState.Change through which code sets a control.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.InputSystem.Utilities;
+
+namespace UnityEngine.InputSystem
+{
+    public static class InputControlPath
+    {
+        [Flags] public enum HumanReadableStringOptions { None = 0, OmitDevice = 2, UseShortNames = 4 }
+
+        private static readonly Dictionary<string, InputDevice> templates = new Dictionary<string, InputDevice>(StringComparer.OrdinalIgnoreCase);
+
+        private static bool Split(string path, out string layout, out string rest)
+        {
+            layout = rest = null;
+            if (string.IsNullOrEmpty(path) || path[0] != '<') return false;
+            int close = path.IndexOf('>');
+            if (close < 0) return false;
+            layout = path.Substring(1, close - 1);
+            rest = path.Substring(close + 1).TrimStart('/');
+            return true;
+        }
+
+        /// <summary>The controls of the existing devices that a path names ("&lt;Layout&gt;/control/child" or "/Device/control").</summary>
+        public static List<InputControl> Match(string path)
+        {
+            var result = new List<InputControl>();
+            if (string.IsNullOrEmpty(path)) return result;
+            string layout, rest;
+            if (!Split(path, out layout, out rest))
+            {
+                var parts = path.TrimStart('/').Split(new[] { '/' }, 2);
+                if (parts.Length < 2) return result;
+                foreach (var d in InputSystem.devices)
+                    if (string.Equals(d.name, parts[0], StringComparison.OrdinalIgnoreCase) && d.TryGetChildControl(parts[1]) is InputControl c) result.Add(c);
+                return result;
+            }
+            foreach (var d in InputSystem.devices)
+                if (InputSystem.IsLayout(d, layout) && d.TryGetChildControl(rest) is InputControl c) result.Add(c);
+            return result;
+        }
+
+        public static string PathOf(InputControl control)
+        {
+            var parts = new List<string>();
+            for (var c = control; c != null && c != control.device; c = c.parent) parts.Insert(0, c.name);
+            return "<" + control.device.GetType().Name + ">/" + string.Join("/", parts);
+        }
+
+        private static InputDevice Template(string layout)
+        {
+            if (templates.TryGetValue(layout, out var t)) return t;
+            var type = typeof(InputDevice).Assembly.GetTypes().FirstOrDefault(x => typeof(InputDevice).IsAssignableFrom(x) && string.Equals(x.Name, layout, StringComparison.OrdinalIgnoreCase) && !x.IsAbstract);
+            t = type != null && type.GetConstructor(Type.EmptyTypes) != null ? (InputDevice)Activator.CreateInstance(type) : null;
+            templates[layout] = t;
+            return t;
+        }
+
+        /// <summary>"&lt;Keyboard&gt;/leftShift" reads "Left Shift [Keyboard]"; the device is left out with OmitDevice.</summary>
+        public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None, InputControl control = null)
+        {
+            if (string.IsNullOrEmpty(path)) return string.Empty;
+            if (!Split(path, out string layout, out string rest)) return path;
+            var device = Template(layout);
+            var names = new List<string>();
+            InputControl c = device;
+            foreach (var part in rest.Split('/'))
+            {
+                if (part.Length == 0) continue;
+                c = c?.TryGetChildControl(part);
+                bool shortName = (options & HumanReadableStringOptions.UseShortNames) != 0 && !string.IsNullOrEmpty(c?.shortDisplayName);
+                names.Add(c == null ? Keyboard.Humanize(part.Trim('{', '}')) : shortName ? c.shortDisplayName : c.displayName);
+            }
+            string text = string.Join("/", names);
+            return (options & HumanReadableStringOptions.OmitDevice) != 0 ? text : text + " [" + (device?.displayName ?? layout) + "]";
+        }
+    }
+
+    public class PlayerInput : MonoBehaviour
+    {
+        private static readonly List<PlayerInput> players = new List<PlayerInput>();
+        [SerializeField] private InputActionAsset m_Actions;
+        [SerializeField] private string m_DefaultActionMap;
+        [SerializeField] private string m_DefaultControlScheme;
+        private InputActionMap currentMap;
+        private string controlScheme;
+
+        public static PlayerInput GetPlayerByIndex(int playerIndex) => playerIndex >= 0 && playerIndex < players.Count ? players[playerIndex] : null;
+        public static IReadOnlyList<PlayerInput> all => players;
+
+        public event Action<PlayerInput> onControlsChanged;
+        public event Action<InputAction.CallbackContext> onActionTriggered;
+
+        public InputActionAsset actions
+        {
+            get => m_Actions;
+            set
+            {
+                if (m_Actions == value) return;
+                if (m_Actions != null) { m_Actions.actionTriggered -= RaiseTriggered; m_Actions.Disable(); }
+                m_Actions = value;
+                currentMap = null;
+                if (m_Actions != null) m_Actions.actionTriggered += RaiseTriggered;
+                if (isActiveAndEnabled && m_Actions != null) ActivateInput();
+            }
+        }
+
+        private void RaiseTriggered(InputAction.CallbackContext ctx) => onActionTriggered?.Invoke(ctx);
+
+        public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
+        public string defaultControlScheme { get => m_DefaultControlScheme; set => m_DefaultControlScheme = value; }
+        public InputActionMap currentActionMap
+        {
+            get => currentMap;
+            set { currentMap?.Disable(); currentMap = value; if (isActiveAndEnabled) currentMap?.Enable(); }
+        }
+        public string currentControlScheme => controlScheme ?? m_DefaultControlScheme;
+        public bool inputIsActive => currentMap != null && currentMap.enabled;
+        public int playerIndex => players.IndexOf(this);
+        public ReadOnlyArray<InputDevice> devices => InputSystem.devices;
+
+        public TDevice GetDevice<TDevice>() where TDevice : InputDevice => InputSystem.GetDevice<TDevice>();
+
+        public void SwitchCurrentActionMap(string mapNameOrId)
+        {
+            if (!isActiveAndEnabled) { Debug.LogError($"Cannot switch to actions '{mapNameOrId}'; input is not enabled"); return; }
+            var map = m_Actions?.FindActionMap(mapNameOrId);
+            if (map == null) { Debug.LogError($"Cannot find action map '{mapNameOrId}' in actions '{m_Actions}'"); return; }
+            currentActionMap = map;
+        }
+
+        /// <summary>Sets the control scheme and reports it to onControlsChanged, as Unity's PlayerInput.</summary>
+        public bool SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices)
+        {
+            if (this.controlScheme == controlScheme) return true;
+            this.controlScheme = controlScheme;
+            onControlsChanged?.Invoke(this);
+            return true;
+        }
+
+        public void ActivateInput()
+        {
+            if (m_Actions == null) return;
+            if (currentMap == null && !string.IsNullOrEmpty(m_DefaultActionMap)) currentMap = m_Actions.FindActionMap(m_DefaultActionMap);
+            currentMap?.Enable();
+        }
+
+        public void DeactivateInput() => currentMap?.Disable();
+
+        private void OnEnable()
+        {
+            if (!players.Contains(this)) players.Add(this);
+            if (m_Actions != null) { m_Actions.actionTriggered -= RaiseTriggered; m_Actions.actionTriggered += RaiseTriggered; }
+            ActivateInput();
+        }
+
+        private void OnDisable()
+        {
+            players.Remove(this);
+            DeactivateInput();
+        }
+    }
+}
+
+namespace UnityEngine.InputSystem.Utilities
+{
+    public readonly struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
+    {
+        private readonly TValue[] array;
+        public ReadOnlyArray(TValue[] array) { this.array = array ?? Array.Empty<TValue>(); }
+        public int Count => array?.Length ?? 0;
+        public TValue this[int index] => array[index];
+        public TValue[] ToArray() => (TValue[])(array ?? Array.Empty<TValue>()).Clone();
+        public int IndexOf(Predicate<TValue> predicate) => array == null ? -1 : Array.FindIndex(array, predicate);
+        public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(array ?? Array.Empty<TValue>())).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public static implicit operator ReadOnlyArray<TValue>(TValue[] array) => new ReadOnlyArray<TValue>(array);
+    }
+}
+
+namespace UnityEngine.InputSystem.LowLevel
+{
+    /// <summary>Sets a control's value; the Input System's own way to feed state, used here by the start and the tests.</summary>
+    public static class InputState
+    {
+        public static void Change<TValue>(InputControl<TValue> control, TValue value) where TValue : struct
+        {
+            if (control == null) throw new ArgumentNullException(nameof(control));
+            control.Write(value);
+        }
+    }
+}
+
+namespace UnityEngine.InputSystem.UI
+{
+    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
+    {
+        public InputActionAsset actionsAsset { get; set; }
+        public InputActionReference move { get; set; }
+        public InputActionReference submit { get; set; }
+        public InputActionReference cancel { get; set; }
+        public InputActionReference point { get; set; }
+        public InputActionReference leftClick { get; set; }
+        public InputActionReference scrollWheel { get; set; }
+    }
+}

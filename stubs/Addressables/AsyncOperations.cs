@@ -117,12 +117,13 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public AsyncOp(Func<T> load, string debugName) { this.load = load; this.debugName = debugName; }
 
-        public static AsyncOp<T> Completed(T result, Exception exception, string debugName)
+        /// <summary>An operation that is done when made, as Unity's completed (or failed) operations.</summary>
+        public static AsyncOperationHandle<T> Completed(T result, Exception exception, string debugName)
         {
             var op = new AsyncOp<T>(null, debugName) { result = result };
             if (exception != null) op.Fail(exception);
             else op.WaitForCompletion();
-            return op;
+            return new AsyncOperationHandle<T>(op);
         }
 
         public Task<T> Task => tcs.Task;

@@ -370,10 +370,11 @@ namespace UnityEngine.InputSystem
             private readonly InputAction action;
             private readonly int index;
             internal BindingSyntax(InputAction action, int index) { this.action = action; this.index = index; }
-            public BindingSyntax WithGroup(string group) => Edit(b => b.groups = string.IsNullOrEmpty(b.groups) ? group : b.groups + InputBinding.Separator + group);
-            public BindingSyntax WithGroups(string groups) => Edit(b => b.groups = groups);
-            public BindingSyntax WithName(string name) => Edit(b => b.name = name);
-            private BindingSyntax Edit(Func<InputBinding, InputBinding> edit) { action.SetBinding(index, edit(action.bindingList[index])); return this; }
+            public BindingSyntax WithGroup(string group) => Edit((ref InputBinding b) => b.groups = string.IsNullOrEmpty(b.groups) ? group : b.groups + InputBinding.Separator + group);
+            public BindingSyntax WithGroups(string groups) => Edit((ref InputBinding b) => b.groups = groups);
+            public BindingSyntax WithName(string name) => Edit((ref InputBinding b) => b.name = name);
+            private delegate void Editor(ref InputBinding b);
+            private BindingSyntax Edit(Editor edit) { var b = action.bindingList[index]; edit(ref b); action.SetBinding(index, b); return this; }
         }
 
         public struct CompositeSyntax

@@ -81,3 +81,20 @@ namespace UnityEngine.UI
         public static float GetPreferredHeight(RectTransform rect) => rect != null ? rect.rect.height : 0f;
     }
 }
+
+namespace UnityEngine
+{
+    /// <summary>Stand-in for Unity's RectOffset (the layout groups' padding): four edges and their sums.</summary>
+    [System.Serializable]
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - bottom, rect.width + horizontal, rect.height + vertical);
+        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + bottom, rect.width - horizontal, rect.height - vertical);
+        public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
+    }
+}

@@ -1,0 +1,137 @@
+// Stand-in for Unity's Universal Render Pipeline package (UnityEngine.Rendering.Universal) and its volume
+// framework (UnityEngine.Rendering): renderer data, renderer features that can be switched on and off,
+// render passes and volumes. Nothing is rendered; the values set on them are kept.
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public class VolumeComponent : ScriptableObject
+    {
+        public bool active = true;
+    }
+
+    public sealed class VolumeProfile : ScriptableObject
+    {
+        public List<VolumeComponent> components = new List<VolumeComponent>();
+
+        public T Add<T>(bool overrides = false) where T : VolumeComponent
+        {
+            var c = CreateInstance<T>();
+            components.Add(c);
+            return c;
+        }
+
+        public bool TryGet<T>(out T component) where T : VolumeComponent
+        {
+            foreach (var c in components)
+                if (c is T t) { component = t; return true; }
+            component = null;
+            return false;
+        }
+
+        public bool Has<T>() where T : VolumeComponent => TryGet<T>(out _);
+        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
+    }
+
+    public class Volume : MonoBehaviour
+    {
+        public bool isGlobal = true;
+        public float weight = 1f;
+        public float priority;
+        public float blendDistance;
+        public VolumeProfile sharedProfile;
+        private VolumeProfile instance;
+
+        /// <summary>The volume's own copy of its shared profile, made on first use, as Unity's.</summary>
+        public VolumeProfile profile
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    instance = ScriptableObject.CreateInstance<VolumeProfile>();
+                    if (sharedProfile != null) instance.components.AddRange(sharedProfile.components);
+                }
+                return instance;
+            }
+            set => instance = value;
+        }
+
+        public bool HasInstantiatedProfile() => instance != null;
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public enum RenderPassEvent
+    {
+        BeforeRendering = 0, BeforeRenderingShadows = 50, AfterRenderingShadows = 100, BeforeRenderingPrePasses = 150,
+        AfterRenderingPrePasses = 200, BeforeRenderingGbuffer = 210, AfterRenderingGbuffer = 220, BeforeRenderingDeferredLights = 230,
+        AfterRenderingDeferredLights = 240, BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, BeforeRenderingSkybox = 350,
+        AfterRenderingSkybox = 400, BeforeRenderingTransparents = 450, AfterRenderingTransparents = 500, BeforeRenderingPostProcessing = 550,
+        AfterRenderingPostProcessing = 600, AfterRendering = 1000
+    }
+
+    public abstract class ScriptableRendererFeature : ScriptableObject
+    {
+        [SerializeField] private bool m_Active = true;
+        public bool isActive => m_Active;
+        public void SetActive(bool active) => m_Active = active;
+        public abstract void Create();
+        public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
+    }
+
+    public abstract class ScriptableRendererData : ScriptableObject
+    {
+        [SerializeField] internal List<ScriptableRendererFeature> m_RendererFeatures = new List<ScriptableRendererFeature>();
+        public List<ScriptableRendererFeature> rendererFeatures => m_RendererFeatures;
+        public void SetDirty() { }
+    }
+
+    public class UniversalRendererData : ScriptableRendererData { }
+
+    public enum LightRenderingMode { Disabled = 0, PerVertex = 2, PerPixel = 1 }
+
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        public float renderScale { get; set; } = 1f;
+        public int msaaSampleCount { get; set; } = 1;
+        public bool supportsHDR { get; set; } = true;
+        public float shadowDistance { get; set; } = 50f;
+        public int shadowCascadeCount { get; set; } = 1;
+        public LightRenderingMode mainLightRenderingMode { get; set; } = LightRenderingMode.PerPixel;
+        public LightRenderingMode additionalLightsRenderingMode { get; set; } = LightRenderingMode.PerPixel;
+        public int mainLightShadowmapResolution { get; set; } = 2048;
+        public int maxAdditionalLightsCount { get; set; } = 4;
+        public bool supportsMainLightShadows { get; set; } = true;
+        public bool supportsAdditionalLightShadows { get; set; } = true;
+        public bool supportsSoftShadows { get; set; } = true;
+    }
+
+    public struct CameraData
+    {
+        public Camera camera;
+        public ScriptableRenderer renderer;
+    }
+
+    public struct RenderingData
+    {
+        public CameraData cameraData;
+    }
+
+    /// <summary>Holds the passes that features enqueue; nothing executes them here.</summary>
+    public abstract class ScriptableRenderer
+    {
+        private readonly List<ScriptableRenderPass> queue = new List<ScriptableRenderPass>();
+        public void EnqueuePass(ScriptableRenderPass pass) => queue.Add(pass);
+    }
+
+    public abstract class ScriptableRenderPass
+    {
+        public RenderPassEvent renderPassEvent { get; set; }
+        public virtual void OnCameraSetup(CommandBuffer cmd, ref RenderingData renderingData) { }
+        public abstract void Execute(ScriptableRenderContext context, ref RenderingData renderingData);
+        public virtual void OnCameraCleanup(CommandBuffer cmd) { }
+        public virtual void FrameCleanup(CommandBuffer cmd) => OnCameraCleanup(cmd);
+    }
+}

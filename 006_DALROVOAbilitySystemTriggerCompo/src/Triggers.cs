@@ -23,8 +23,6 @@ using DALROVO.Targets;
 using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.Timeline;
-using UnityEngine.UIElements;
-using UnityEngine.UIElements.Experimental;
 using DALROVO.PostProcessing;
 using DALROVO.Weapons;
 using UnityEngine.Scripting.APIUpdating;

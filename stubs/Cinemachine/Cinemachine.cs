@@ -439,3 +439,27 @@ namespace Cinemachine
         protected override void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime) { }
     }
 }
+
+namespace Cinemachine.Utility
+{
+    /// <summary>Exponential damping: the part of a value that decays within deltaTime, 99% gone after dampTime.</summary>
+    public static class Damper
+    {
+        private const float Epsilon = 0.0001f;
+        private const float LogNegligibleResidual = -4.605170186f; // ln(0.01)
+
+        public static float Damp(float initial, float dampTime, float deltaTime)
+        {
+            if (dampTime < Epsilon || Mathf.Abs(initial) < Epsilon) return initial;
+            if (deltaTime < Epsilon) return 0f;
+            float k = -LogNegligibleResidual / dampTime;
+            return initial * (1f - Mathf.Exp(-k * deltaTime));
+        }
+
+        public static Vector3 Damp(Vector3 initial, float dampTime, float deltaTime) =>
+            new Vector3(Damp(initial.x, dampTime, deltaTime), Damp(initial.y, dampTime, deltaTime), Damp(initial.z, dampTime, deltaTime));
+
+        public static Vector3 Damp(Vector3 initial, Vector3 dampTime, float deltaTime) =>
+            new Vector3(Damp(initial.x, dampTime.x, deltaTime), Damp(initial.y, dampTime.y, deltaTime), Damp(initial.z, dampTime.z, deltaTime));
+    }
+}

@@ -50,7 +50,7 @@ namespace UnityEngine.InputSystem
         public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
     }
 
-    public class InputAction : ICloneable
+    public class InputAction : ICloneable, IDisposable
     {
         public struct CallbackContext
         {
@@ -134,6 +134,7 @@ namespace UnityEngine.InputSystem
         }
 
         public object ReadValueAsObject() => value;
+        public void Dispose() => Disable();
         public bool IsPressed() => enabled && Magnitude() >= ButtonControl.DefaultPressPoint;
         public bool IsInProgress() => inProgress;
         public bool WasPressedThisFrame() => pressFrame == Time.frameCount;

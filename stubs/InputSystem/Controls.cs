@@ -60,6 +60,7 @@ namespace UnityEngine.InputSystem
         /// <summary>Tells the actions, then the parent, that this control's value changed.</summary>
         internal void Notify()
         {
+            if (device != null) device.lastUpdateFrame = Time.frameCount;
             InputSystem.ControlChanged(this);
             parent?.ChildWritten(this);
         }

@@ -18,6 +18,9 @@ namespace UnityEngine.InputSystem
         public int deviceId { get; internal set; }
         public bool added { get; internal set; }
         public bool enabled { get; internal set; } = true;
+        internal int lastUpdateFrame = -1;
+        /// <summary>Whether code set any of its controls during this frame.</summary>
+        public bool wasUpdatedThisFrame => lastUpdateFrame == Time.frameCount;
         public ReadOnlyArray<InputControl> allControls => new ReadOnlyArray<InputControl>(controls.ToArray());
         public override Type valueType => typeof(byte[]);
         public override object ReadValueAsObject() => null;
@@ -94,13 +97,25 @@ namespace UnityEngine.InputSystem
             if (child is KeyControl && anyKey.isPressed != AnyKeyDown()) anyKey.Write(AnyKeyDown() ? 1f : 0f);
         }
 
-        public KeyControl spaceKey => keys[Key.Space];
-        public KeyControl enterKey => keys[Key.Enter];
-        public KeyControl escapeKey => keys[Key.Escape];
-        public KeyControl tabKey => keys[Key.Tab];
-        public KeyControl backspaceKey => keys[Key.Backspace];
-        public KeyControl leftShiftKey => keys[Key.LeftShift];
-        public KeyControl leftCtrlKey => keys[Key.LeftCtrl];
+        public KeyControl aKey => keys[Key.A];
+        public KeyControl dKey => keys[Key.D];
+        public KeyControl rKey => keys[Key.R];
+        public KeyControl sKey => keys[Key.S];
+        public KeyControl wKey => keys[Key.W];
+        public KeyControl digit1Key => keys[Key.Digit1];
+        public KeyControl digit2Key => keys[Key.Digit2];
+        public KeyControl digit3Key => keys[Key.Digit3];
+        public KeyControl digit4Key => keys[Key.Digit4];
+        public KeyControl digit5Key => keys[Key.Digit5];
+        public KeyControl digit6Key => keys[Key.Digit6];
+        public KeyControl numpad1Key => keys[Key.Numpad1];
+        public KeyControl numpad2Key => keys[Key.Numpad2];
+        public KeyControl numpad3Key => keys[Key.Numpad3];
+        public KeyControl numpad4Key => keys[Key.Numpad4];
+        public KeyControl numpad5Key => keys[Key.Numpad5];
+        public KeyControl numpad6Key => keys[Key.Numpad6];
+        public KeyControl f8Key => keys[Key.F8];
+        public KeyControl f9Key => keys[Key.F9];
         public KeyControl upArrowKey => keys[Key.UpArrow];
         public KeyControl downArrowKey => keys[Key.DownArrow];
         public KeyControl leftArrowKey => keys[Key.LeftArrow];

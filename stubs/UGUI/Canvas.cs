@@ -32,6 +32,53 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() { }
     }
 
+    /// <summary>The UI's renderer on an object; it keeps the alpha and colour set on it.</summary>
+    public sealed class CanvasRenderer : Component
+    {
+        private Color color = Color.white;
+        public bool cull { get; set; }
+        public void SetColor(Color c) => color = c;
+        public Color GetColor() => color;
+        public void SetAlpha(float alpha) => color.a = alpha;
+        public float GetAlpha() => color.a;
+        public void Clear() { }
+    }
+
+    /// <summary>Screen-space and world-space conversions for UI rects: overlay canvases (no camera) use
+    /// screen pixels as world space; with a camera, the point is taken onto the rect's plane.</summary>
+    public static class RectTransformUtility
+    {
+        private static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            if (cam == null) { worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z); return true; }
+            Vector3 forward = cam.transform.forward;
+            Vector3 normal = rect.rotation * Vector3.back;
+            Vector3 near = cam.ScreenToWorldPoint(new Vector3(screenPoint.x, screenPoint.y, cam.nearClipPlane));
+            Vector3 far = cam.ScreenToWorldPoint(new Vector3(screenPoint.x, screenPoint.y, cam.nearClipPlane + 1f));
+            Vector3 dir = far - near;
+            float denom = Vector3.Dot(dir, normal);
+            if (Mathf.Abs(denom) < 1e-6f) { worldPoint = Vector3.zero; return false; }
+            float t = Vector3.Dot(rect.position - near, normal) / denom;
+            worldPoint = near + dir * t;
+            return true;
+        }
+
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = Vector2.zero;
+            if (!ScreenPointToWorldPointInRectangle(rect, screenPoint, cam, out var world)) return false;
+            localPoint = rect.InverseTransformPoint(world);
+            return true;
+        }
+
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null)
+        {
+            return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
+        }
+
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
+    }
+
     public sealed class CanvasGroup : Behaviour
     {
         private float alphaValue = 1f;

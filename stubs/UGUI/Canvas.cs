@@ -37,6 +37,7 @@ namespace UnityEngine
     {
         private Color color = Color.white;
         public bool cull { get; set; }
+        public bool cullTransparentMesh { get; set; }
         public void SetColor(Color c) => color = c;
         public Color GetColor() => color;
         public void SetAlpha(float alpha) => color.a = alpha;

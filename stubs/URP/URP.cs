@@ -61,6 +61,17 @@ namespace UnityEngine.Rendering
     }
 }
 
+namespace UnityEngine.Rendering
+{
+    /// <summary>A render target by name (the render pipeline core's handle); nothing is allocated.</summary>
+    public class RTHandle
+    {
+        public RTHandle(string name) { this.name = name; nameID = new RenderTargetIdentifier(Shader.PropertyToID(name)); }
+        public string name { get; }
+        public RenderTargetIdentifier nameID { get; }
+    }
+}
+
 namespace UnityEngine.Rendering.Universal
 {
     public enum RenderPassEvent
@@ -112,6 +123,9 @@ namespace UnityEngine.Rendering.Universal
     {
         public Camera camera;
         public ScriptableRenderer renderer;
+        public RenderTextureDescriptor cameraTargetDescriptor;
+        /// <summary>Nothing is drawn into a flipped target here: the camera renders to the screen.</summary>
+        public bool IsCameraProjectionMatrixFlipped() => false;
     }
 
     public struct RenderingData
@@ -123,6 +137,7 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRenderer
     {
         private readonly List<ScriptableRenderPass> queue = new List<ScriptableRenderPass>();
+        public RTHandle cameraColorTargetHandle { get; set; } = new RTHandle("_CameraColorAttachmentA");
         public void EnqueuePass(ScriptableRenderPass pass) => queue.Add(pass);
     }
 

@@ -71,7 +71,7 @@ namespace TMPro
         public static TMP_FontAsset defaultFontAsset { get; set; }
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     {
         [SerializeField] protected string m_text = "";
         private float m_fontSize = 36f;
@@ -118,6 +118,11 @@ namespace TMPro
         public TMP_TextInfo textInfo { get { Layout(); return m_textInfo; } }
         public float preferredWidth { get { Layout(); return unwrappedWidth + m_margin.x + m_margin.z; } }
         public float preferredHeight { get { Layout(); return layoutHeight + m_margin.y + m_margin.w; } }
+        public float minWidth => 0f;
+        public float minHeight => 0f;
+        public float flexibleWidth => -1f;
+        public float flexibleHeight => -1f;
+        public int layoutPriority => 0;
         public float renderedWidth { get { Layout(); return layoutWidth; } }
         public float renderedHeight { get { Layout(); return layoutHeight; } }
         public bool isTextOverflowing { get { Layout(); return rectTransform != null && layoutHeight > rectTransform.rect.height - m_margin.y - m_margin.w; } }

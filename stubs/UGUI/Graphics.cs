@@ -42,7 +42,7 @@ namespace UnityEngine.UI
         public bool isMaskingGraphic { get; set; }
     }
 
-    public class Image : MaskableGraphic
+    public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
         public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
@@ -69,6 +69,15 @@ namespace UnityEngine.UI
         public bool useSpriteMesh { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => activeSprite != null ? activeSprite.texture : null;
+
+        // As a layout element: a simple or filled image prefers its sprite's pixel size.
+        public float minWidth => 0f;
+        public float minHeight => 0f;
+        public float preferredWidth => activeSprite != null ? activeSprite.rect.width : 0f;
+        public float preferredHeight => activeSprite != null ? activeSprite.rect.height : 0f;
+        public float flexibleWidth => -1f;
+        public float flexibleHeight => -1f;
+        public int layoutPriority => 0;
 
         /// <summary>Sizes the rect to the sprite's pixel size, as Unity does.</summary>
         public override void SetNativeSize()

@@ -198,14 +198,57 @@ namespace UnityEngine.InputSystem.LowLevel
 
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule
+    using UnityEngine.EventSystems;
+
+    /// <summary>Turns the UI actions into events for the selected object: move (repeated while held, after
+    /// a delay), submit and cancel, as the Input System's UI module does.</summary>
+    public class InputSystemUIInputModule : BaseInputModule
     {
-        public InputActionAsset actionsAsset { get; set; }
         public InputActionReference move { get; set; }
         public InputActionReference submit { get; set; }
         public InputActionReference cancel { get; set; }
-        public InputActionReference point { get; set; }
-        public InputActionReference leftClick { get; set; }
-        public InputActionReference scrollWheel { get; set; }
+        public float moveRepeatDelay { get; set; } = 0.5f;
+        public float moveRepeatRate { get; set; } = 0.1f;
+        private MoveDirection lastDir = MoveDirection.None;
+        private float nextMoveTime;
+
+        protected override void OnEnable()
+        {
+            var es = EventSystem.current;
+            if (es != null) es.currentInputModule = this;
+            if (submit?.action != null) submit.action.performed += OnSubmit;
+            if (cancel?.action != null) cancel.action.performed += OnCancel;
+        }
+
+        protected override void OnDisable()
+        {
+            if (submit?.action != null) submit.action.performed -= OnSubmit;
+            if (cancel?.action != null) cancel.action.performed -= OnCancel;
+            var es = EventSystem.current;
+            if (es != null && es.currentInputModule == this) es.currentInputModule = null;
+        }
+
+        private GameObject Selected => EventSystem.current != null && EventSystem.current.sendNavigationEvents ? EventSystem.current.currentSelectedGameObject : null;
+        private void OnSubmit(InputAction.CallbackContext _) { if (Selected != null) ExecuteEvents.Execute(Selected, new BaseEventData(EventSystem.current), ExecuteEvents.submitHandler); }
+        private void OnCancel(InputAction.CallbackContext _) { if (Selected != null) ExecuteEvents.Execute(Selected, new BaseEventData(EventSystem.current), ExecuteEvents.cancelHandler); }
+
+        private static MoveDirection DirectionOf(Vector2 v, float deadZone = 0.6f)
+        {
+            if (v.sqrMagnitude < deadZone * deadZone) return MoveDirection.None;
+            return Mathf.Abs(v.x) > Mathf.Abs(v.y) ? (v.x > 0 ? MoveDirection.Right : MoveDirection.Left) : (v.y > 0 ? MoveDirection.Up : MoveDirection.Down);
+        }
+
+        protected virtual void Update()
+        {
+            var action = move?.action;
+            Vector2 v = action != null && action.enabled ? action.ReadValue<Vector2>() : Vector2.zero;
+            var dir = DirectionOf(v);
+            if (dir == MoveDirection.None) { lastDir = dir; return; }
+            float now = Time.unscaledTime;
+            if (dir == lastDir && now < nextMoveTime) return;
+            nextMoveTime = now + (dir == lastDir ? moveRepeatRate : moveRepeatDelay);
+            lastDir = dir;
+            if (Selected != null) ExecuteEvents.Execute(Selected, new AxisEventData(EventSystem.current) { moveVector = v, moveDir = dir }, ExecuteEvents.moveHandler);
+        }
     }
 }

@@ -111,9 +111,29 @@ namespace TMPro
         public int maxVisibleLines { get; set; } = 99999;
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
-        public override void SetLayoutDirty() { dirty = true; }
-        public override void SetVerticesDirty() { dirty = true; }
-        public override void SetAllDirty() { dirty = true; }
+        // Texts whose mesh is out of date; they are "rendered" (laid out, OnPreRenderText raised) after the
+        // frame's LateUpdate, as TextMesh Pro regenerates meshes before the canvases render.
+        private static readonly HashSet<TMP_Text> pendingMeshes = new HashSet<TMP_Text>();
+        private static bool hooked;
+
+        private void MarkDirty()
+        {
+            dirty = true;
+            if (!hooked) { hooked = true; EngineLoop.AfterLateUpdate += RenderPending; }
+            pendingMeshes.Add(this);
+        }
+
+        private static void RenderPending()
+        {
+            var texts = new List<TMP_Text>(pendingMeshes);
+            pendingMeshes.Clear();
+            foreach (var t in texts)
+                if (t != null && t.isActiveAndEnabled) t.ForceMeshUpdate();
+        }
+
+        public override void SetLayoutDirty() => MarkDirty();
+        public override void SetVerticesDirty() => MarkDirty();
+        public override void SetAllDirty() => MarkDirty();
 
         public TMP_TextInfo textInfo { get { Layout(); return m_textInfo; } }
         public float preferredWidth { get { Layout(); return unwrappedWidth + m_margin.x + m_margin.z; } }
@@ -163,6 +183,7 @@ namespace TMPro
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
             dirty = true;
+            pendingMeshes.Remove(this);
             Layout();
             OnPreRenderText?.Invoke(m_textInfo);
         }
@@ -178,10 +199,14 @@ namespace TMPro
         private static bool IsWide(char c) => c >= 0x2E80 && c <= 0xD7FF || c >= 0xF900 && c <= 0xFAFF || c >= 0xFF00 && c <= 0xFF60;
 
         /// <summary>Strips rich-text tags (a sprite tag is one character), wraps words at the rect's width, and fills textInfo.</summary>
+        private float laidOutWidth = float.NaN;
+
         private void Layout()
         {
-            if (!dirty) return;
+            float width = rectTransform != null ? rectTransform.rect.width - m_margin.x - m_margin.z : 0f;
+            if (!dirty && width == laidOutWidth) return;
             dirty = false;
+            laidOutWidth = width;
             var chars = new List<char>();
             string s = m_text ?? "";
             for (int i = 0; i < s.Length; i++)
@@ -201,7 +226,6 @@ namespace TMPro
 
             float size = m_fontSize;
             float lineHeight = size * 1.2f + lineSpacing * size * 0.01f;
-            float width = rectTransform != null ? rectTransform.rect.width - m_margin.x - m_margin.z : 0f;
             bool wrap = wrapping && width > 0f;
             var info = m_textInfo;
             if (info.characterInfo.Length < chars.Count) info.characterInfo = new TMP_CharacterInfo[Mathf.Max(chars.Count, info.characterInfo.Length * 2)];

@@ -22,7 +22,16 @@ namespace UnityEngine.InputSystem
         public InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
         {
             this.path = path; this.action = action; this.groups = groups; this.processors = processors; this.interactions = interactions; this.name = name;
-            overridePath = null; isComposite = false; isPartOfComposite = false; m_Id = Guid.NewGuid().ToString();
+            overridePath = null; isComposite = false; isPartOfComposite = false;
+            m_Id = StableId(action + "/" + path + "/" + name).ToString();
+        }
+
+        // Assets here are built by code each run; a binding's id comes from what it binds, so that saved
+        // overrides find their binding again, as the ids stored in an asset do.
+        internal static Guid StableId(string seed)
+        {
+            using var md5 = System.Security.Cryptography.MD5.Create();
+            return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(seed ?? "")));
         }
 
         private string m_Id;
@@ -349,20 +358,26 @@ namespace UnityEngine.InputSystem
         public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null, string interactions = null, string processors = null, string groups = null, string expectedControlType = null)
         {
             var action = new InputAction(name, type, null, interactions, processors, expectedControlType) { map = map };
-            if (binding != null) action.bindingList.Add(new InputBinding(binding, name, groups, processors, interactions));
             map.actionList.Add(action);
+            if (binding != null) action.AddBinding(binding, interactions, processors, groups);
             return action;
+        }
+
+        private static InputBinding Numbered(InputAction action, InputBinding b)
+        {
+            b.id = InputBinding.StableId(action + "#" + action.bindingList.Count + "/" + b.path + "/" + b.name);
+            return b;
         }
 
         public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
         {
-            action.bindingList.Add(new InputBinding(path, action.name, groups, processors, interactions));
+            action.bindingList.Add(Numbered(action, new InputBinding(path, action.name, groups, processors, interactions)));
             return new BindingSyntax(action, action.bindingList.Count - 1);
         }
 
         public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite, string interactions = null, string processors = null)
         {
-            action.bindingList.Add(new InputBinding(composite, action.name, null, processors, interactions, composite.Split('(')[0]) { isComposite = true });
+            action.bindingList.Add(Numbered(action, new InputBinding(composite, action.name, null, processors, interactions, composite.Split('(')[0]) { isComposite = true }));
             return new CompositeSyntax(action, action.bindingList.Count - 1);
         }
 
@@ -387,7 +402,9 @@ namespace UnityEngine.InputSystem
             {
                 int at = index + 1;
                 while (at < action.bindingList.Count && action.bindingList[at].isPartOfComposite) at++;
-                action.bindingList.Insert(at, new InputBinding(binding, action.name, groups, processors, null, name) { isPartOfComposite = true });
+                var part = new InputBinding(binding, action.name, groups, processors, null, name) { isPartOfComposite = true };
+                part.id = InputBinding.StableId(action + "#" + index + "/" + name + "/" + binding);
+                action.bindingList.Insert(at, part);
                 return this;
             }
         }

@@ -110,7 +110,23 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        private void RaiseTriggered(InputAction.CallbackContext ctx) => onActionTriggered?.Invoke(ctx);
+        public bool neverAutoSwitchControlSchemes { get; set; }
+
+        /// <summary>Input from a binding of another group switches the control scheme to that group, as PlayerInput's auto-switch.</summary>
+        private void RaiseTriggered(InputAction.CallbackContext ctx)
+        {
+            if (!neverAutoSwitchControlSchemes && ctx.control != null && ctx.action != null)
+            {
+                int index = ctx.action.GetBindingIndexForControl(ctx.control);
+                string groups = index >= 0 ? ctx.action.bindings[index].groups : null;
+                if (!string.IsNullOrEmpty(groups))
+                {
+                    var list = groups.Split(InputBinding.Separator);
+                    if (Array.IndexOf(list, currentControlScheme) < 0) SwitchCurrentControlScheme(list[0]);
+                }
+            }
+            onActionTriggered?.Invoke(ctx);
+        }
 
         public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
         public string defaultControlScheme { get => m_DefaultControlScheme; set => m_DefaultControlScheme = value; }

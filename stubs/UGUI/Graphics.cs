@@ -104,13 +104,6 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Text : MaskableGraphic
-    {
-        public virtual string text { get; set; } = "";
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-    }
-
     public class Mask : UIBehaviour
     {
         public bool showMaskGraphic { get; set; } = true;

@@ -365,6 +365,8 @@ namespace UnityEngine.UI
 
 namespace UnityEngine
 {
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
+
     /// <summary>Stand-in for Unity's RectOffset (the layout groups' padding): four edges and their sums.</summary>
     [System.Serializable]
     public class RectOffset

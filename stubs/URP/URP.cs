@@ -1,65 +1,7 @@
-// Stand-in for Unity's Universal Render Pipeline package (UnityEngine.Rendering.Universal) and its volume
-// framework (UnityEngine.Rendering): renderer data, renderer features that can be switched on and off,
-// render passes and volumes. Nothing is rendered; the values set on them are kept.
+// Stand-in for Unity's Universal Render Pipeline package (UnityEngine.Rendering.Universal) and the render
+// pipeline core (UnityEngine.Rendering): renderer data, renderer features that can be switched on and off,
+// render passes and target handles. Nothing is rendered; the values set on them are kept.
 using System.Collections.Generic;
-
-namespace UnityEngine.Rendering
-{
-    public class VolumeComponent : ScriptableObject
-    {
-        public bool active = true;
-    }
-
-    public sealed class VolumeProfile : ScriptableObject
-    {
-        public List<VolumeComponent> components = new List<VolumeComponent>();
-
-        public T Add<T>(bool overrides = false) where T : VolumeComponent
-        {
-            var c = CreateInstance<T>();
-            components.Add(c);
-            return c;
-        }
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (var c in components)
-                if (c is T t) { component = t; return true; }
-            component = null;
-            return false;
-        }
-
-        public bool Has<T>() where T : VolumeComponent => TryGet<T>(out _);
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
-    }
-
-    public class Volume : MonoBehaviour
-    {
-        public bool isGlobal = true;
-        public float weight = 1f;
-        public float priority;
-        public float blendDistance;
-        public VolumeProfile sharedProfile;
-        private VolumeProfile instance;
-
-        /// <summary>The volume's own copy of its shared profile, made on first use, as Unity's.</summary>
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (instance == null)
-                {
-                    instance = ScriptableObject.CreateInstance<VolumeProfile>();
-                    if (sharedProfile != null) instance.components.AddRange(sharedProfile.components);
-                }
-                return instance;
-            }
-            set => instance = value;
-        }
-
-        public bool HasInstantiatedProfile() => instance != null;
-    }
-}
 
 namespace UnityEngine.Rendering
 {

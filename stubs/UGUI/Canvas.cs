@@ -28,8 +28,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Layout and meshes are not drawn here; nothing is pending, so this returns at once.</summary>
-        public static void ForceUpdateCanvases() { }
+        /// <summary>Brings the UI's layout up to date now (meshes are not drawn here).</summary>
+        public static void ForceUpdateCanvases() => UnityEngine.UI.LayoutRebuilder.RebuildAll();
     }
 
     /// <summary>The UI's renderer on an object; it keeps the alpha and colour set on it.</summary>

@@ -37,6 +37,8 @@ namespace UnityEngine.UI
         public RectOffset padding { get => m_Padding; set => m_Padding = value; }
         public TextAnchor childAlignment { get; set; }
         protected RectTransform rectTransform => transform as RectTransform;
+        protected override void OnEnable() => LayoutRebuilder.Register(this);
+        protected override void OnDisable() => LayoutRebuilder.Unregister(this);
 
         protected List<RectTransform> rectChildren
         {
@@ -280,6 +282,8 @@ namespace UnityEngine.UI
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
+        protected override void OnEnable() => LayoutRebuilder.Register(this);
+        protected override void OnDisable() => LayoutRebuilder.Unregister(this);
 
         internal void Fit(int axis)
         {
@@ -291,9 +295,34 @@ namespace UnityEngine.UI
     }
 
     /// <summary>Lays out a subtree at once: sizes are gathered from the leaves up and set from the root down,
-    /// widths first, then heights, as Unity's layout rebuild does.</summary>
+    /// widths first, then heights, as Unity's layout rebuild does. The enabled layout controllers are also laid
+    /// out before each frame is drawn (after LateUpdate) and on Canvas.ForceUpdateCanvases, as Unity's canvases do.</summary>
     public static class LayoutRebuilder
     {
+        private static readonly List<UIBehaviour> controllers = new List<UIBehaviour>();
+        private static bool hooked;
+
+        internal static void Register(UIBehaviour controller)
+        {
+            if (!controllers.Contains(controller)) controllers.Add(controller);
+            if (!hooked) { hooked = true; EngineLoop.AfterLateUpdate += RebuildAll; }
+        }
+
+        internal static void Unregister(UIBehaviour controller) => controllers.Remove(controller);
+
+        /// <summary>Rebuilds each layout root once: the topmost rect above a controller whose parents hold enabled layout groups.</summary>
+        internal static void RebuildAll()
+        {
+            var roots = new List<RectTransform>();
+            foreach (var c in controllers.ToArray())
+            {
+                if (c == null || !c.isActiveAndEnabled || c.transform is not RectTransform root) continue;
+                while (root.parent is RectTransform parent && System.Array.Exists(parent.GetComponents<LayoutGroup>(), g => g.isActiveAndEnabled)) root = parent;
+                if (!roots.Contains(root)) roots.Add(root);
+            }
+            foreach (var root in roots) ForceRebuildLayoutImmediate(root);
+        }
+
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
         {
             if (layoutRoot == null) return;
@@ -304,8 +333,9 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>Nothing is laid out between frames here, so a marked layout is rebuilt at once.</summary>
-        public static void MarkLayoutForRebuild(RectTransform rect) => ForceRebuildLayoutImmediate(rect);
+        /// <summary>As in Unity, a marked layout is rebuilt by the next pass, after this frame's LateUpdate (every enabled
+        /// controller is laid out there).</summary>
+        public static void MarkLayoutForRebuild(RectTransform rect) { }
 
         private static bool Active(Component c) => c is not Behaviour b || b.isActiveAndEnabled;
 

@@ -14,8 +14,6 @@ namespace TMPro
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
         [SerializeField] private string m_Text = "";
         private bool focused;
@@ -28,9 +26,6 @@ namespace TMPro
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
-        public ContentType contentType { get; set; }
-        public LineType lineType { get; set; }
-        public bool readOnly { get; set; }
         public bool isFocused => focused;
 
         public string text { get => m_Text; set => SetText(value, true); }
@@ -84,10 +79,7 @@ namespace TMPro
         {
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         [Serializable]
@@ -102,9 +94,6 @@ namespace TMPro
 
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public TMP_Text captionText { get; set; }
-        public Image captionImage { get; set; }
-        public TMP_Text itemText { get; set; }
-        public RectTransform template { get; set; }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public bool IsExpanded => expanded;
 
@@ -123,12 +112,10 @@ namespace TMPro
         {
             OptionData data = options.Count > 0 ? options[Mathf.Clamp(m_Value, 0, options.Count - 1)] : null;
             if (captionText != null) captionText.text = data?.text ?? "";
-            if (captionImage != null) captionImage.sprite = data?.image;
         }
 
         public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { foreach (var o in options) this.options.Add(new OptionData(o)); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { foreach (var o in options) this.options.Add(new OptionData(o)); RefreshShownValue(); }
         public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
 
         public void Show() { if (IsActive() && IsInteractable()) expanded = true; }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's TextMesh Pro package (TMPro): text components that keep their text and style,
 // and lay the text out by a fixed metric (no font is drawn here): each character advances half the
 // font size (CJK and full-width characters the full size), a line is 1.2 font sizes high, words wrap at
-// the rect's width. textInfo, preferred sizes and overflow are computed from that layout.
+// the rect's width. textInfo and the preferred sizes are computed from that layout.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -91,7 +91,6 @@ namespace TMPro
 
         public TMP_FontAsset font { get; set; }
         public virtual Material fontSharedMaterial { get; set; }
-        public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public float fontSize { get => m_fontSize; set { m_fontSize = value; SetLayoutDirty(); } }
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
@@ -107,8 +106,6 @@ namespace TMPro
         public float lineSpacing { get; set; }
         private Vector4 m_margin;
         public virtual Vector4 margin { get => m_margin; set { m_margin = value; SetLayoutDirty(); } }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         // Texts whose mesh is out of date; they are "rendered" (laid out, OnPreRenderText raised) after the
@@ -143,9 +140,6 @@ namespace TMPro
         public float flexibleWidth => -1f;
         public float flexibleHeight => -1f;
         public int layoutPriority => 0;
-        public float renderedWidth { get { Layout(); return layoutWidth; } }
-        public float renderedHeight { get { Layout(); return layoutHeight; } }
-        public bool isTextOverflowing { get { Layout(); return rectTransform != null && layoutHeight > rectTransform.rect.height - m_margin.y - m_margin.w; } }
         public Bounds bounds { get { Layout(); return new Bounds(Vector3.zero, new Vector3(layoutWidth, layoutHeight, 0f)); } }
 
         public void SetText(string sourceText) => text = sourceText;
@@ -188,13 +182,7 @@ namespace TMPro
             OnPreRenderText?.Invoke(m_textInfo);
         }
 
-        public TMP_TextInfo GetTextInfo(string text)
-        {
-            this.text = text;
-            return textInfo;
-        }
 
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
 
         private static bool IsWide(char c) => c >= 0x2E80 && c <= 0xD7FF || c >= 0xF900 && c <= 0xFAFF || c >= 0xFF00 && c <= 0xFF60;
 

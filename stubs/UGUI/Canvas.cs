@@ -8,14 +8,11 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public int sortingOrder { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public int sortingLayerID { get; set; }
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
@@ -36,12 +33,9 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         private Color color = Color.white;
-        public bool cull { get; set; }
         public bool cullTransparentMesh { get; set; }
         public void SetColor(Color c) => color = c;
         public Color GetColor() => color;
-        public void SetAlpha(float alpha) => color.a = alpha;
-        public float GetAlpha() => color.a;
         public void Clear() { }
     }
 

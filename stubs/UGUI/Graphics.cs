@@ -1,5 +1,5 @@
 // Stand-in for Unity's UI package (UnityEngine.UI): the graphics keep the values set on them; only
-// what the game reads back (colours, fill amount, sprite, native size) is computed.
+// what the game reads back (colours, fill amount, sprite, layout sizes) is computed.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -10,20 +10,14 @@ namespace UnityEngine.UI
         [SerializeField] protected Material m_Material;
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual Material material { get => m_Material; set => m_Material = value; }
-        public virtual Material materialForRendering => material;
         public virtual Texture mainTexture => null;
         public bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
-        public int depth => -1;
 
         public virtual void SetAllDirty() { }
         public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
         public virtual void SetLayoutDirty() { }
-        public virtual void SetNativeSize() { }
-        public virtual void Rebuild(CanvasUpdate update) { }
 
         /// <summary>No tween runs on the graphic; the cross-fade lands on its end value at once.</summary>
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
@@ -34,39 +28,23 @@ namespace UnityEngine.UI
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => color = new Color(color.r, color.g, color.b, alpha);
     }
 
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
 
     public abstract class MaskableGraphic : Graphic
     {
         public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
     }
 
     public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private float m_FillAmount = 1f;
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
-        public Sprite overrideSprite { get => activeSprite; set => m_OverrideSprite = value; }
-        private Sprite m_OverrideSprite;
-        private Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : sprite;
+        private Sprite activeSprite => sprite;
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public bool useSpriteMesh { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public override Texture mainTexture => activeSprite != null ? activeSprite.texture : null;
 
@@ -79,29 +57,13 @@ namespace UnityEngine.UI
         public float flexibleHeight => -1f;
         public int layoutPriority => 0;
 
-        /// <summary>Sizes the rect to the sprite's pixel size, as Unity does.</summary>
-        public override void SetNativeSize()
-        {
-            if (activeSprite == null || rectTransform == null) return;
-            var r = activeSprite.rect;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(r.width, r.height);
-        }
     }
 
     public class RawImage : MaskableGraphic
     {
         [SerializeField] private Texture m_Texture;
         public Texture texture { get => m_Texture; set => m_Texture = value; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public override Texture mainTexture => texture;
-
-        public override void SetNativeSize()
-        {
-            if (texture == null || rectTransform == null) return;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(texture.width * uvRect.width, texture.height * uvRect.height);
-        }
     }
 
     public class Mask : UIBehaviour
@@ -113,7 +75,6 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour
     {
         public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -135,7 +96,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }
@@ -146,9 +106,6 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
     }
 }
 

@@ -11,7 +11,6 @@ namespace UnityEngine.UI
     {
         [System.Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -43,7 +42,6 @@ namespace UnityEngine.UI
 
         private static readonly List<Selectable> s_Selectables = new List<Selectable>();
         public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-        public static int allSelectableCount => s_Selectables.Count;
 
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Graphic m_TargetGraphic;
@@ -237,8 +235,6 @@ namespace UnityEngine.UI
         [SerializeField] private float m_MinValue, m_MaxValue = 1f, m_Value;
         [SerializeField] private bool m_WholeNumbers;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public RectTransform fillRect { get; set; }
-        public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
 
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); } }
@@ -288,22 +284,10 @@ namespace UnityEngine.UI
         [System.Serializable] public class ScrollEvent : UnityEvent<float> { }
 
         [SerializeField] private float m_Value, m_Size = 0.2f;
-        [SerializeField] private int m_NumberOfSteps;
         public Direction direction { get; set; }
-        public RectTransform handleRect { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
         public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
-        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value, true); } }
-        public float value
-        {
-            get
-            {
-                float v = m_Value;
-                if (m_NumberOfSteps > 1) v = Mathf.Round(v * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1);
-                return v;
-            }
-            set => Set(value, true);
-        }
+        public float value { get => m_Value; set => Set(value, true); }
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -323,15 +307,13 @@ namespace UnityEngine.UI
             bool alongAxis = horizontalAxis ? eventData.moveDir is MoveDirection.Left or MoveDirection.Right : eventData.moveDir is MoveDirection.Up or MoveDirection.Down;
             if (!IsActive() || !IsInteractable() || !alongAxis || navigation.mode == Navigation.Mode.Explicit) { base.OnMove(eventData); return; }
             bool increase = eventData.moveDir is MoveDirection.Right or MoveDirection.Up;
-            float step = m_NumberOfSteps > 1 ? 1f / (m_NumberOfSteps - 1) : 0.1f;
-            Set(Mathf.Clamp01(m_Value + ((increase ^ reverse) ? step : -step)), true);
+            Set(Mathf.Clamp01(m_Value + ((increase ^ reverse) ? 0.1f : -0.1f)), true);
         }
     }
 
     public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         [System.Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         public RectTransform content { get; set; }
@@ -340,12 +322,9 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float elasticity { get; set; } = 0.1f;
         public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
         public Vector2 velocity { get; set; }
         [SerializeField] private RectTransform m_Viewport;

@@ -63,8 +63,6 @@ namespace UnityEngine.AddressableAssets
         public InvalidKeyException(object key, Type type) : base($"No Location found for Key={key}, Type={type}") { Key = key; Type = type; }
     }
 
-    public enum MergeMode { None = 0, UseFirst = 0, Union = 1, Intersection = 2 }
-
     public static class Addressables
     {
         // Shared operations: one per key and type while referenced; loaded objects map back to theirs.
@@ -116,18 +114,14 @@ namespace UnityEngine.AddressableAssets
 
         public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(object key, Action<TObject> callback, bool releaseDependenciesOnFailure = true) =>
             key is IEnumerable<IResourceLocation> locations ? LoadAssetsAsync(locations.ToList(), callback, releaseDependenciesOnFailure)
-            : key is IEnumerable keys && key is not string ? LoadAssetsAsync(keys, callback, MergeMode.Union, releaseDependenciesOnFailure)
-            : LoadAssetsAsync(new[] { key }, callback, MergeMode.Union, releaseDependenciesOnFailure);
+            : LoadByKey(key, callback, releaseDependenciesOnFailure);
 
-        public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(IEnumerable keys, Action<TObject> callback, MergeMode mode, bool releaseDependenciesOnFailure = true)
+        /// <summary>All the assets of a key or label; none at all ends in a failed handle, as in Unity.</summary>
+        private static AsyncOperationHandle<IList<TObject>> LoadByKey<TObject>(object key, Action<TObject> callback, bool releaseDependenciesOnFailure)
         {
-            var sets = keys.Cast<object>().Select(k => AddressableCatalog.Find(k, typeof(TObject)).ToList()).ToList();
-            IEnumerable<AddressableCatalog.Entry> found = sets.FirstOrDefault() ?? new List<AddressableCatalog.Entry>();
-            foreach (var s in sets.Skip(1))
-                found = mode == MergeMode.Intersection ? found.Intersect(s) : mode == MergeMode.Union ? found.Union(s) : found;
-            var list = found.ToList();
+            var list = AddressableCatalog.Find(key, typeof(TObject)).ToList();
             if (list.Count == 0)
-                return AsyncOp<IList<TObject>>.Completed(null, new InvalidKeyException(string.Join(",", keys.Cast<object>().Select(KeyText)), typeof(TObject)), "LoadAssetsAsync");
+                return AsyncOp<IList<TObject>>.Completed(null, new InvalidKeyException(KeyText(key), typeof(TObject)), "LoadAssetsAsync");
             return LoadAssetsAsync(list.Select(e => (IResourceLocation)e.location).ToList(), callback, releaseDependenciesOnFailure);
         }
 
@@ -158,16 +152,6 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<IList<IResourceLocation>>(op);
         }
 
-        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(IEnumerable keys, MergeMode mode, Type type = null)
-        {
-            var sets = keys.Cast<object>().Select(k => AddressableCatalog.Find(k, type).ToList()).ToList();
-            IEnumerable<AddressableCatalog.Entry> found = sets.FirstOrDefault() ?? new List<AddressableCatalog.Entry>();
-            foreach (var s in sets.Skip(1)) found = mode == MergeMode.Intersection ? found.Intersect(s) : found.Union(s);
-            var list = found.Select(e => (IResourceLocation)e.location).ToList();
-            var op = new AsyncOp<IList<IResourceLocation>>(() => list, "LoadResourceLocationsAsync");
-            op.Schedule();
-            return new AsyncOperationHandle<IList<IResourceLocation>>(op);
-        }
 
         public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false, bool trackHandle = true) =>
             Instantiate(key, prefab => parent != null ? Object.Instantiate(prefab, parent, instantiateInWorldSpace) : Object.Instantiate(prefab));
@@ -233,7 +217,6 @@ namespace UnityEngine.AddressableAssets
         public virtual string AssetGUID => m_AssetGUID;
         public virtual string SubObjectName { get => m_SubObjectName; set => m_SubObjectName = value; }
         public virtual object RuntimeKey => string.IsNullOrEmpty(m_SubObjectName) ? m_AssetGUID : $"{m_AssetGUID}[{m_SubObjectName}]";
-        public AsyncOperationHandle OperationHandle { get => m_Operation; internal set => m_Operation = value; }
         public bool IsDone => m_Operation.IsDone;
         public virtual Object Asset => m_Operation.IsValid() ? m_Operation.Result as Object : null;
         public bool IsValid() => m_Operation.IsValid();
@@ -249,19 +232,8 @@ namespace UnityEngine.AddressableAssets
             return handle;
         }
 
-        public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Transform parent = null, bool instantiateInWorldSpace = false) => Addressables.InstantiateAsync(RuntimeKey, parent, instantiateInWorldSpace);
-        public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Vector3 position, Quaternion rotation, Transform parent = null) => Addressables.InstantiateAsync(RuntimeKey, position, rotation, parent);
-        public virtual void ReleaseInstance(GameObject obj) => Addressables.ReleaseInstance(obj);
 
-        public virtual void ReleaseAsset()
-        {
-            if (!m_Operation.IsValid()) { Debug.LogWarning("Cannot release a null or unloaded asset."); return; }
-            m_Operation.Release();
-            m_Operation = default;
-        }
 
-        public virtual bool ValidateAsset(Object obj) => true;
-        public virtual bool ValidateAsset(string path) => true;
         public override string ToString() => "[" + m_AssetGUID + "]";
     }
 
@@ -271,10 +243,8 @@ namespace UnityEngine.AddressableAssets
         public AssetReferenceT(string guid) : base(guid) { }
         public virtual AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
         public new TObject Asset => base.Asset as TObject;
-        public override bool ValidateAsset(Object obj) => obj is TObject;
     }
 
     [Serializable] public class AssetReferenceGameObject : AssetReferenceT<GameObject> { public AssetReferenceGameObject(string guid) : base(guid) { } }
     [Serializable] public class AssetReferenceSprite : AssetReferenceT<Sprite> { public AssetReferenceSprite(string guid) : base(guid) { } }
-    [Serializable] public class AssetReferenceTexture2D : AssetReferenceT<Texture2D> { public AssetReferenceTexture2D(string guid) : base(guid) { } }
 }

@@ -157,10 +157,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => Op.status;
         public TObject Result => Op.result;
         public Exception OperationException => Op.exception;
-        public float PercentComplete => Op.done ? 1f : 0f;
-        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
         public Task<TObject> Task => Op.Task;
-        public object Current => null;
 
         public event Action<AsyncOperationHandle<TObject>> Completed
         {
@@ -168,11 +165,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             remove { if (IsValid()) op.completed.Remove(value); }
         }
 
-        public event Action<AsyncOperationHandle> CompletedTypeless
-        {
-            add { var o = Op; o.completedTypeless.Add(value); if (o.done) o.Defer(); }
-            remove { if (IsValid()) op.completedTypeless.Remove(value); }
-        }
 
         /// <summary>Runs the load now, as Unity's synchronous wait does, and returns the result.</summary>
         public TObject WaitForCompletion()
@@ -183,7 +175,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         public void Release() => Op.Release();
-        public AsyncOperationHandle<TObject> Acquire() { Op.refCount++; return this; }
 
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> handle) => new AsyncOperationHandle(handle.op, handle.version);
 
@@ -207,8 +198,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public AsyncOperationStatus Status => Op.status;
         public object Result => Op.ResultObject;
         public Exception OperationException => Op.exception;
-        public float PercentComplete => Op.done ? 1f : 0f;
-        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
 
         public Task<object> Task
         {
@@ -254,11 +243,6 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
     public interface IResourceLocation
     {
         string InternalId { get; }
-        string ProviderId { get; }
-        IList<IResourceLocation> Dependencies { get; }
-        int Hash(Type resultType);
-        int DependencyHashCode { get; }
-        bool HasDependencies { get; }
         object Data { get; }
         string PrimaryKey { get; }
         Type ResourceType { get; }
@@ -266,18 +250,12 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 
     public class ResourceLocationBase : IResourceLocation
     {
-        public ResourceLocationBase(string name, string id, string providerId, Type t, params IResourceLocation[] dependencies)
+        public ResourceLocationBase(string name, string id, string providerId, Type t)
         {
-            PrimaryKey = name; InternalId = id; ProviderId = providerId; ResourceType = t;
-            Dependencies = new List<IResourceLocation>(dependencies ?? Array.Empty<IResourceLocation>());
+            PrimaryKey = name; InternalId = id; ResourceType = t;
         }
 
         public string InternalId { get; }
-        public string ProviderId { get; }
-        public IList<IResourceLocation> Dependencies { get; }
-        public int Hash(Type resultType) => (InternalId?.GetHashCode() ?? 0) * 31 + (resultType?.GetHashCode() ?? 0);
-        public int DependencyHashCode => 0;
-        public bool HasDependencies => Dependencies.Count > 0;
         public object Data { get; set; }
         public string PrimaryKey { get; set; }
         public Type ResourceType { get; }

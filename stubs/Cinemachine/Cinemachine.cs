@@ -12,12 +12,9 @@ namespace Cinemachine
     {
         public float FieldOfView;
         public float OrthographicSize;
-        public float NearClipPlane;
-        public float FarClipPlane;
-        public float Dutch;
         public bool Orthographic { get; set; }
         public float Aspect { get; set; }
-        public static LensSettings Default => new LensSettings { FieldOfView = 40f, OrthographicSize = 10f, NearClipPlane = 0.1f, FarClipPlane = 5000f, Aspect = 16f / 9f };
+        public static LensSettings Default => new LensSettings { FieldOfView = 40f, OrthographicSize = 10f, Aspect = 16f / 9f };
     }
 
     public struct CameraState
@@ -41,7 +38,6 @@ namespace Cinemachine
         public Style m_Style;
         public float m_Time;
         public CinemachineBlendDefinition(Style style, float time) { m_Style = style; m_Time = time; }
-        public float BlendTime => m_Style == Style.Cut ? 0f : m_Time;
     }
 
     public interface ICinemachineCamera
@@ -49,7 +45,6 @@ namespace Cinemachine
         string Name { get; }
         int Priority { get; set; }
         Transform Follow { get; set; }
-        Transform LookAt { get; set; }
         CameraState State { get; }
         bool IsValid { get; }
     }
@@ -83,7 +78,6 @@ namespace Cinemachine
         public string Name => name;
         public int Priority { get => m_Priority; set => m_Priority = value; }
         public abstract Transform Follow { get; set; }
-        public abstract Transform LookAt { get; set; }
         public abstract CameraState State { get; }
         public bool IsValid => this != null;
         public bool PreviousStateIsValid { get; set; }
@@ -122,12 +116,8 @@ namespace Cinemachine
     public class CinemachineFramingTransposer : CinemachineComponentBase
     {
         public Vector3 m_TrackedObjectOffset;
-        public float m_LookaheadTime, m_LookaheadSmoothing;
-        public float m_XDamping = 1f, m_YDamping = 1f, m_ZDamping = 1f;
-        public float m_ScreenX = 0.5f, m_ScreenY = 0.5f;
         public float m_CameraDistance = 10f;
-        public float m_DeadZoneWidth, m_DeadZoneHeight, m_DeadZoneDepth;
-        public float m_SoftZoneWidth = 0.8f, m_SoftZoneHeight = 0.8f;
+        public float m_DeadZoneHeight;
         public override CinemachineCore.Stage Stage => CinemachineCore.Stage.Body;
 
         /// <summary>Places the camera at the target plus the offset, the camera distance back along its view.</summary>
@@ -142,14 +132,12 @@ namespace Cinemachine
 
     public class CinemachineVirtualCamera : CinemachineVirtualCameraBase
     {
-        public Transform m_LookAt;
         public Transform m_Follow;
         public LensSettings m_Lens = LensSettings.Default;
         private CameraState state = CameraState.Default;
         private readonly List<CinemachineComponentBase> pipeline = new List<CinemachineComponentBase>();
 
         public override Transform Follow { get => m_Follow; set => m_Follow = value; }
-        public override Transform LookAt { get => m_LookAt; set => m_LookAt = value; }
         public override CameraState State => state;
 
         /// <summary>The pipeline's components live on a hidden child, as in Cinemachine 2.</summary>
@@ -247,7 +235,6 @@ namespace Cinemachine
     {
         public Collider2D m_BoundingShape2D;
         public float m_Damping = 0.5f;
-        public float m_MaxWindowSize = -1f;
         public void InvalidateCache() { }
         protected override void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime) { }
     }
@@ -287,18 +274,6 @@ namespace Cinemachine
         public abstract void GetSignal(float timeSinceSignalStart, out Vector3 pos, out Quaternion rot);
     }
 
-    /// <summary>A raw signal made of curves, one an axis; GetSignal evaluates them.</summary>
-    public class CinemachineFixedSignal : SignalSourceAsset
-    {
-        public AnimationCurve m_XCurve, m_YCurve, m_ZCurve;
-        public override float SignalDuration => Mathf.Max(Length(m_XCurve), Mathf.Max(Length(m_YCurve), Length(m_ZCurve)));
-        private static float Length(AnimationCurve c) => c == null || c.length == 0 ? 0f : c[c.length - 1].time;
-        public override void GetSignal(float timeSinceSignalStart, out Vector3 pos, out Quaternion rot)
-        {
-            pos = new Vector3(m_XCurve?.Evaluate(timeSinceSignalStart) ?? 0f, m_YCurve?.Evaluate(timeSinceSignalStart) ?? 0f, m_ZCurve?.Evaluate(timeSinceSignalStart) ?? 0f);
-            rot = Quaternion.identity;
-        }
-    }
 
     public sealed class CinemachineImpulseManager
     {
@@ -389,7 +364,6 @@ namespace Cinemachine
         public SignalSourceAsset m_RawSignal;
         public float m_AmplitudeGain = 1f;
         public float m_FrequencyGain = 1f;
-        public bool m_Randomize = true;
         public CinemachineImpulseManager.EnvelopeDefinition m_TimeEnvelope = CinemachineImpulseManager.EnvelopeDefinition.Default();
         public float m_ImpactRadius = 100f;
         public CinemachineImpulseManager.DirectionMode m_DirectionMode;
@@ -417,27 +391,13 @@ namespace Cinemachine
             return e;
         }
 
-        public void CreateEvent(Vector3 position, Vector3 velocity) => CreateAndReturnEvent(position, velocity);
     }
 
     public class CinemachineImpulseSource : MonoBehaviour
     {
         public CinemachineImpulseDefinition m_ImpulseDefinition = new CinemachineImpulseDefinition();
-        public Vector3 m_DefaultVelocity = Vector3.down;
-        public void GenerateImpulseAt(Vector3 position, Vector3 velocity) => m_ImpulseDefinition.CreateEvent(position, velocity);
-        public void GenerateImpulse(Vector3 velocity) => GenerateImpulseAt(transform.position, velocity);
-        public void GenerateImpulse(float force) => GenerateImpulse(m_DefaultVelocity * force);
-        public void GenerateImpulse() => GenerateImpulse(m_DefaultVelocity);
     }
 
-    public class CinemachineImpulseListener : CinemachineExtension
-    {
-        public CinemachineCore.Stage m_ApplyAfter = CinemachineCore.Stage.Aim;
-        public int m_ChannelMask = 1;
-        public float m_Gain = 1f;
-        public bool m_Use2DDistance;
-        protected override void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime) { }
-    }
 }
 
 namespace Cinemachine.Utility

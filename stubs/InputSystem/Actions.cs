@@ -17,7 +17,6 @@ namespace UnityEngine.InputSystem
 
     public struct InputBinding : IEquatable<InputBinding>
     {
-        [Flags] public enum DisplayStringOptions { DontUseShortDisplayNames = 1, DontOmitDevice = 2, DontIncludeInteractions = 4, IgnoreBindingOverrides = 8 }
         public const char Separator = ';';
         public InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
         {
@@ -46,7 +45,6 @@ namespace UnityEngine.InputSystem
         public string processors { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
-        public bool hasOverrides => overridePath != null;
 
         public bool Equals(InputBinding other) => m_Id == other.m_Id && path == other.path && overridePath == other.overridePath && name == other.name;
         public override bool Equals(object obj) => obj is InputBinding b && Equals(b);
@@ -55,8 +53,6 @@ namespace UnityEngine.InputSystem
         public static bool operator !=(InputBinding a, InputBinding b) => !a.Equals(b);
         public override string ToString() => (action != null ? action + ":" : "") + effectivePath + (groups != null ? "[" + groups + "]" : "");
 
-        /// <summary>A binding belongs to a group when the group is among its ';'-separated groups.</summary>
-        public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
     }
 
     public class InputAction : ICloneable, IDisposable
@@ -80,7 +76,6 @@ namespace UnityEngine.InputSystem
             public object interaction => null;
             public TValue ReadValue<TValue>() where TValue : struct => m_Action != null ? m_Action.ReadValue<TValue>() : default;
             public object ReadValueAsObject() => m_Action?.valueObject;
-            public bool ReadValueAsButton() => m_Action != null && m_Action.Magnitude() >= ButtonControl.DefaultPressPoint;
             public override string ToString() => $"{{ action={m_Action} phase={m_Phase} time={m_Time} control={m_Control} }}";
         }
 
@@ -89,7 +84,7 @@ namespace UnityEngine.InputSystem
         private object value;
         private InputControl active;
         private double startTime;
-        private int pressFrame = -1, releaseFrame = -1, performFrame = -1;
+        private int performFrame = -1;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null, string interactions = null, string processors = null, string expectedControlType = null)
         {
@@ -107,7 +102,6 @@ namespace UnityEngine.InputSystem
         public InputActionMap actionMap => map;
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(bindingList.ToArray());
         public ReadOnlyArray<InputControl> controls => new ReadOnlyArray<InputControl>(Resolve().SelectMany(r => r.controls).Distinct().ToArray());
-        public InputControl activeControl => active;
         public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
         public bool enabled => phase != InputActionPhase.Disabled;
         public bool inProgress => phase == InputActionPhase.Started || phase == InputActionPhase.Performed;
@@ -145,10 +139,6 @@ namespace UnityEngine.InputSystem
         public object ReadValueAsObject() => value;
         public void Dispose() => Disable();
         public bool IsPressed() => enabled && Magnitude() >= ButtonControl.DefaultPressPoint;
-        public bool IsInProgress() => inProgress;
-        public bool WasPressedThisFrame() => pressFrame == Time.frameCount;
-        public bool WasReleasedThisFrame() => releaseFrame == Time.frameCount;
-        public bool WasPerformedThisFrame() => performFrame == Time.frameCount;
         public object Clone() { var a = new InputAction(name, type, null, null, null, expectedControlType); a.bindingList.AddRange(bindingList); return a; }
         public override string ToString() => map != null ? map.name + "/" + name : name;
 
@@ -227,26 +217,23 @@ namespace UnityEngine.InputSystem
                     case InputActionType.Button:
                         if (!wasActuated && magnitude >= ButtonControl.DefaultPressPoint)
                         {
-                            pressFrame = Time.frameCount;
                             startTime = (double)Time.realtimeSinceStartup;
                             Fire(InputActionPhase.Started, control);
                             Fire(InputActionPhase.Performed, control);
                         }
                         else if (wasActuated && magnitude < ButtonControl.DefaultPressPoint * 0.75f)
                         {
-                            releaseFrame = Time.frameCount;
                             Fire(InputActionPhase.Canceled, control);
                         }
                         break;
                     default:
                         if (magnitude > 0f)
                         {
-                            if (!wasActuated) { pressFrame = Time.frameCount; startTime = (double)Time.realtimeSinceStartup; Fire(InputActionPhase.Started, control); }
+                            if (!wasActuated) { startTime = (double)Time.realtimeSinceStartup; Fire(InputActionPhase.Started, control); }
                             Fire(InputActionPhase.Performed, control);
                         }
                         else if (wasActuated)
                         {
-                            releaseFrame = Time.frameCount;
                             Fire(InputActionPhase.Canceled, control);
                         }
                         break;
@@ -341,7 +328,6 @@ namespace UnityEngine.InputSystem
             r.Set(action);
             return r;
         }
-        public InputAction ToInputAction() => m_Action;
         public static implicit operator InputAction(InputActionReference reference) => reference?.action;
     }
 
@@ -386,9 +372,7 @@ namespace UnityEngine.InputSystem
             private readonly InputAction action;
             private readonly int index;
             internal BindingSyntax(InputAction action, int index) { this.action = action; this.index = index; }
-            public BindingSyntax WithGroup(string group) => Edit((ref InputBinding b) => b.groups = string.IsNullOrEmpty(b.groups) ? group : b.groups + InputBinding.Separator + group);
             public BindingSyntax WithGroups(string groups) => Edit((ref InputBinding b) => b.groups = groups);
-            public BindingSyntax WithName(string name) => Edit((ref InputBinding b) => b.name = name);
             private delegate void Editor(ref InputBinding b);
             private BindingSyntax Edit(Editor edit) { var b = action.bindingList[index]; edit(ref b); action.SetBinding(index, b); return this; }
         }
@@ -482,9 +466,6 @@ namespace UnityEngine.InputSystem
             return -1;
         }
 
-        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = default) =>
-            InputControlPath.ToHumanReadableString(action.bindingList[bindingIndex].effectivePath, InputControlPath.HumanReadableStringOptions.OmitDevice);
-
         public static RebindingOperation PerformInteractiveRebinding(this InputAction action, int bindingIndex = -1) => new RebindingOperation().WithAction(action).WithTargetBinding(bindingIndex);
 
         /// <summary>Waits for the next button that code presses, then overrides the target binding with that control's path.</summary>
@@ -492,21 +473,14 @@ namespace UnityEngine.InputSystem
         {
             internal static readonly List<RebindingOperation> listening = new List<RebindingOperation>();
             private Action<RebindingOperation> onComplete, onCancel;
-            private readonly List<string> excluded = new List<string>();
-            private string cancelPath;
             public InputAction action { get; private set; }
             public int bindingIndex { get; private set; } = -1;
-            public InputControl selectedControl { get; private set; }
             public bool started { get; private set; }
             public bool completed { get; private set; }
             public bool canceled { get; private set; }
 
             public RebindingOperation WithAction(InputAction action) { this.action = action; return this; }
             public RebindingOperation WithTargetBinding(int bindingIndex) { this.bindingIndex = bindingIndex; return this; }
-            public RebindingOperation WithControlsExcluding(string path) { excluded.Add(path); return this; }
-            public RebindingOperation WithCancelingThrough(string binding) { cancelPath = binding; return this; }
-            public RebindingOperation WithBindingGroup(string group) => this;
-            public RebindingOperation OnMatchWaitForAnother(float seconds) => this;
             public RebindingOperation OnComplete(Action<RebindingOperation> callback) { onComplete = callback; return this; }
             public RebindingOperation OnCancel(Action<RebindingOperation> callback) { onCancel = callback; return this; }
 
@@ -530,9 +504,6 @@ namespace UnityEngine.InputSystem
             internal void Consider(InputControl control)
             {
                 if (!started || control is not ButtonControl button || !button.isPressed || control is AnyKeyControl) return;
-                if (cancelPath != null && InputControlPath.Match(cancelPath).Contains(control)) { Cancel(); return; }
-                if (excluded.Any(p => InputControlPath.Match(p).Contains(control))) return;
-                selectedControl = control;
                 started = false; completed = true;
                 listening.Remove(this);
                 int index = bindingIndex >= 0 ? bindingIndex : 0;

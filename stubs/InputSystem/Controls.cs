@@ -17,7 +17,6 @@ namespace UnityEngine.InputSystem
         public InputDevice device { get; internal set; }
         public string layout => GetType().Name.Replace("Control", "");
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
-        public IReadOnlyList<InputControl> allChildren => children;
         public InputControl this[string path] => TryGetChildControl(path) ?? throw new KeyNotFoundException(path);
         public abstract Type valueType { get; }
         public abstract object ReadValueAsObject();
@@ -25,7 +24,6 @@ namespace UnityEngine.InputSystem
         public float magnitude => EvaluateMagnitude();
         /// <summary>Actuated past the default press point (0.5), as the Input System's IsPressed extension.</summary>
         public bool IsPressed(float buttonPressPoint = 0f) => EvaluateMagnitude() >= (buttonPressPoint > 0f ? buttonPressPoint : ButtonControl.DefaultPressPoint);
-        public bool IsActuated(float threshold = 0f) => threshold == 0f ? EvaluateMagnitude() > 0f : EvaluateMagnitude() >= threshold;
 
         /// <summary>The child at a relative path like "leftStick/up" (case-insensitive).</summary>
         public InputControl TryGetChildControl(string path)
@@ -94,19 +92,17 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : AxisControl
     {
         public const float DefaultPressPoint = 0.5f;
-        private int pressFrame = -1, releaseFrame = -1;
+        private int pressFrame = -1;
         private bool wasPressed;
 
         public bool isPressed => ReadValue() >= DefaultPressPoint;
         public bool wasPressedThisFrame => pressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releaseFrame == Time.frameCount;
 
         internal override void Write(float value)
         {
             current = value;
             bool now = value >= DefaultPressPoint;
             if (now && !wasPressed) pressFrame = Time.frameCount;
-            if (!now && wasPressed) releaseFrame = Time.frameCount;
             wasPressed = now;
             Notify();
         }

@@ -192,10 +192,6 @@ namespace UnityEngine.InputSystem
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
         public DpadControl dpad { get; }
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
 
         /// <summary>The rumble speeds last set; nothing is felt here.</summary>
         public float lowFrequencyMotorSpeed { get; private set; }
@@ -222,9 +218,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void SetMotorSpeeds(float lowFrequency, float highFrequency) { lowFrequencyMotorSpeed = lowFrequency; highFrequencyMotorSpeed = highFrequency; }
-        public void ResetHaptics() => SetMotorSpeeds(0f, 0f);
-        public void PauseHaptics() { }
-        public void ResumeHaptics() { }
 
         public override void MakeCurrent() => current = this;
         internal void Register() { if (!gamepads.Contains(this)) gamepads.Add(this); }

@@ -83,18 +83,13 @@ namespace UnityEngine.InputSystem
 
     public class PlayerInput : MonoBehaviour
     {
-        private static readonly List<PlayerInput> players = new List<PlayerInput>();
         [SerializeField] private InputActionAsset m_Actions;
         [SerializeField] private string m_DefaultActionMap;
         [SerializeField] private string m_DefaultControlScheme;
         private InputActionMap currentMap;
         private string controlScheme;
 
-        public static PlayerInput GetPlayerByIndex(int playerIndex) => playerIndex >= 0 && playerIndex < players.Count ? players[playerIndex] : null;
-        public static IReadOnlyList<PlayerInput> all => players;
-
         public event Action<PlayerInput> onControlsChanged;
-        public event Action<InputAction.CallbackContext> onActionTriggered;
 
         public InputActionAsset actions
         {
@@ -102,10 +97,10 @@ namespace UnityEngine.InputSystem
             set
             {
                 if (m_Actions == value) return;
-                if (m_Actions != null) { m_Actions.actionTriggered -= RaiseTriggered; m_Actions.Disable(); }
+                if (m_Actions != null) { m_Actions.actionTriggered -= AutoSwitch; m_Actions.Disable(); }
                 m_Actions = value;
                 currentMap = null;
-                if (m_Actions != null) m_Actions.actionTriggered += RaiseTriggered;
+                if (m_Actions != null) m_Actions.actionTriggered += AutoSwitch;
                 if (isActiveAndEnabled && m_Actions != null) ActivateInput();
             }
         }
@@ -113,7 +108,7 @@ namespace UnityEngine.InputSystem
         public bool neverAutoSwitchControlSchemes { get; set; }
 
         /// <summary>Input from a binding of another group switches the control scheme to that group, as PlayerInput's auto-switch.</summary>
-        private void RaiseTriggered(InputAction.CallbackContext ctx)
+        private void AutoSwitch(InputAction.CallbackContext ctx)
         {
             if (!neverAutoSwitchControlSchemes && ctx.control != null && ctx.action != null)
             {
@@ -125,7 +120,6 @@ namespace UnityEngine.InputSystem
                     if (Array.IndexOf(list, currentControlScheme) < 0) SwitchCurrentControlScheme(list[0]);
                 }
             }
-            onActionTriggered?.Invoke(ctx);
         }
 
         public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
@@ -137,8 +131,6 @@ namespace UnityEngine.InputSystem
         }
         public string currentControlScheme => controlScheme ?? m_DefaultControlScheme;
         public bool inputIsActive => currentMap != null && currentMap.enabled;
-        public int playerIndex => players.IndexOf(this);
-        public ReadOnlyArray<InputDevice> devices => InputSystem.devices;
 
         public TDevice GetDevice<TDevice>() where TDevice : InputDevice => InputSystem.GetDevice<TDevice>();
 
@@ -170,14 +162,12 @@ namespace UnityEngine.InputSystem
 
         private void OnEnable()
         {
-            if (!players.Contains(this)) players.Add(this);
-            if (m_Actions != null) { m_Actions.actionTriggered -= RaiseTriggered; m_Actions.actionTriggered += RaiseTriggered; }
+            if (m_Actions != null) { m_Actions.actionTriggered -= AutoSwitch; m_Actions.actionTriggered += AutoSwitch; }
             ActivateInput();
         }
 
         private void OnDisable()
         {
-            players.Remove(this);
             DeactivateInput();
         }
     }

@@ -34,12 +34,7 @@ namespace UnityEngine.Rendering.Universal
         public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
     }
 
-    public abstract class ScriptableRendererData : ScriptableObject
-    {
-        [SerializeField] internal List<ScriptableRendererFeature> m_RendererFeatures = new List<ScriptableRendererFeature>();
-        public List<ScriptableRendererFeature> rendererFeatures => m_RendererFeatures;
-        public void SetDirty() { }
-    }
+    public abstract class ScriptableRendererData : ScriptableObject { }
 
     public class UniversalRendererData : ScriptableRendererData { }
 
@@ -86,7 +81,6 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRenderPass
     {
         public RenderPassEvent renderPassEvent { get; set; }
-        public virtual void OnCameraSetup(CommandBuffer cmd, ref RenderingData renderingData) { }
         public abstract void Execute(ScriptableRenderContext context, ref RenderingData renderingData);
         public virtual void OnCameraCleanup(CommandBuffer cmd) { }
         public virtual void FrameCleanup(CommandBuffer cmd) => OnCameraCleanup(cmd);

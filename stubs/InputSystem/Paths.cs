@@ -81,15 +81,32 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    public enum PlayerNotifications { SendMessages, BroadcastMessages, InvokeUnityEvents, InvokeCSharpEvents }
+
     public class PlayerInput : MonoBehaviour
     {
+        /// <summary>The event of one action, run at its started, performed and canceled (the "Invoke Unity Events" behaviour).</summary>
+        [Serializable]
+        public class ActionEvent : UnityEngine.Events.UnityEvent<InputAction.CallbackContext>
+        {
+            public ActionEvent() { }
+            public ActionEvent(InputAction action) { actionId = action.id.ToString(); actionName = action.ToString(); }
+            public string actionId { get; set; }
+            public string actionName { get; set; }
+        }
+
+        [Serializable] public class ControlsChangedEvent : UnityEngine.Events.UnityEvent<PlayerInput> { }
+
+        private ActionEvent[] m_ActionEvents = Array.Empty<ActionEvent>();
+        public PlayerNotifications notificationBehavior { get; set; } = PlayerNotifications.InvokeUnityEvents;
+        public ReadOnlyArray<ActionEvent> actionEvents { get => m_ActionEvents; set => m_ActionEvents = value.ToArray(); }
+        public ControlsChangedEvent controlsChangedEvent { get; set; } = new ControlsChangedEvent();
         [SerializeField] private InputActionAsset m_Actions;
         [SerializeField] private string m_DefaultActionMap;
         [SerializeField] private string m_DefaultControlScheme;
         private InputActionMap currentMap;
         private string controlScheme;
 
-        public event Action<PlayerInput> onControlsChanged;
 
         public InputActionAsset actions
         {
@@ -97,18 +114,19 @@ namespace UnityEngine.InputSystem
             set
             {
                 if (m_Actions == value) return;
-                if (m_Actions != null) { m_Actions.actionTriggered -= AutoSwitch; m_Actions.Disable(); }
+                if (m_Actions != null) { m_Actions.actionTriggered -= OnActionTriggered; m_Actions.Disable(); }
                 m_Actions = value;
                 currentMap = null;
-                if (m_Actions != null) m_Actions.actionTriggered += AutoSwitch;
+                if (m_Actions != null) m_Actions.actionTriggered += OnActionTriggered;
                 if (isActiveAndEnabled && m_Actions != null) ActivateInput();
             }
         }
 
         public bool neverAutoSwitchControlSchemes { get; set; }
 
-        /// <summary>Input from a binding of another group switches the control scheme to that group, as PlayerInput's auto-switch.</summary>
-        private void AutoSwitch(InputAction.CallbackContext ctx)
+        /// <summary>Input from a binding of another group switches the control scheme to that group, as PlayerInput's auto-switch;
+        /// then the action's event runs when the player input invokes Unity events.</summary>
+        private void OnActionTriggered(InputAction.CallbackContext ctx)
         {
             if (!neverAutoSwitchControlSchemes && ctx.control != null && ctx.action != null)
             {
@@ -120,6 +138,10 @@ namespace UnityEngine.InputSystem
                     if (Array.IndexOf(list, currentControlScheme) < 0) SwitchCurrentControlScheme(list[0]);
                 }
             }
+            if (notificationBehavior != PlayerNotifications.InvokeUnityEvents || ctx.action == null) return;
+            string id = ctx.action.id.ToString();
+            foreach (var e in m_ActionEvents)
+                if (e != null && (e.actionId == id || e.actionId == null && e.actionName == ctx.action.ToString())) e.Invoke(ctx);
         }
 
         public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
@@ -142,12 +164,12 @@ namespace UnityEngine.InputSystem
             currentActionMap = map;
         }
 
-        /// <summary>Sets the control scheme and reports it to onControlsChanged, as Unity's PlayerInput.</summary>
+        /// <summary>Sets the control scheme and reports it to controlsChangedEvent, as Unity's PlayerInput.</summary>
         public bool SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices)
         {
             if (this.controlScheme == controlScheme) return true;
             this.controlScheme = controlScheme;
-            onControlsChanged?.Invoke(this);
+            if (notificationBehavior == PlayerNotifications.InvokeUnityEvents) controlsChangedEvent?.Invoke(this);
             return true;
         }
 
@@ -162,7 +184,7 @@ namespace UnityEngine.InputSystem
 
         private void OnEnable()
         {
-            if (m_Actions != null) { m_Actions.actionTriggered -= AutoSwitch; m_Actions.actionTriggered += AutoSwitch; }
+            if (m_Actions != null) { m_Actions.actionTriggered -= OnActionTriggered; m_Actions.actionTriggered += OnActionTriggered; }
             ActivateInput();
         }
 

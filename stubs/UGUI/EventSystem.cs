@@ -53,7 +53,6 @@ namespace UnityEngine.EventSystems
             }
             selecting = false;
         }
-
     }
 
     public abstract class BaseInputModule : UIBehaviour { }
@@ -92,6 +91,7 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
+        public BaseRaycaster module;
         public float distance;
         public int depth;
         public Vector3 worldPosition;
@@ -114,8 +114,8 @@ namespace UnityEngine.EventSystems
         public Vector2 scrollDelta { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public Camera enterEventCamera => pointerCurrentRaycast.gameObject == null ? null : Camera.main;
-        public Camera pressEventCamera => pointerPressRaycast.gameObject == null ? null : Camera.main;
+        public Camera enterEventCamera => pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera;
+        public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
     }
 
     public interface IEventSystemHandler { }

@@ -106,6 +106,16 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : BaseRaycaster
     {
+        /// <summary>No camera for an overlay canvas; else the canvas's camera, or the main one, as Unity's.</summary>
+        public override Camera eventCamera
+        {
+            get
+            {
+                var canvas = GetComponent<Canvas>();
+                if (canvas == null || canvas.renderMode == RenderMode.ScreenSpaceOverlay) return null;
+                return canvas.worldCamera != null ? canvas.worldCamera : Camera.main;
+            }
+        }
     }
 }
 

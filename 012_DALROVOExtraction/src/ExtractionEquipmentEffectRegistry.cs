@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using CysharpTask = global::Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Linq;
 using System.Linq;
 
 namespace DALROVO.Extraction

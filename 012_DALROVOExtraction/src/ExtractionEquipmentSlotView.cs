@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using TelnoLio.Activity.Unity;
 using TelnoLio.UI;
 using CysharpTask = global::Cysharp.Threading.Tasks;
-using Cysharp.Threading.Tasks.Linq;
 
 namespace DALROVO.Extraction
 {

@@ -19,7 +19,6 @@ using TelnoLio.Activity.Unity;
 
 using TelnoLio.Formula;
 using Debug = UnityEngine.Debug;
-using Cysharp.Threading.Tasks.Linq;
 
 namespace DALROVO.Extraction
 {

@@ -1,0 +1,129 @@
+// Stand-in for UniTask (Cysharp.Threading.Tasks): extensions on UniTask and Task — Forget, external
+// cancellation, timeouts, conversion of Tasks, and CancelAfterSlim timed on the player loop.
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Cysharp.Threading.Tasks
+{
+    public static class UniTaskExtensions
+    {
+        /// <summary>Copies the task's outcome into the promise when it completes.</summary>
+        internal static void Forward<T>(UniTask<T> task, UniTaskPromise<T> promise)
+        {
+            var awaiter = task.GetAwaiter();
+            if (awaiter.IsCompleted) Copy(awaiter, promise);
+            else awaiter.UnsafeOnCompleted(() => Copy(awaiter, promise));
+        }
+
+        private static void Copy<T>(UniTask<T>.Awaiter awaiter, UniTaskPromise<T> promise)
+        {
+            T result;
+            try { result = awaiter.GetResult(); }
+            catch (Exception e) { promise.TrySetException(e); return; }
+            promise.TrySetResult(result);
+        }
+
+        private static async UniTask<bool> WithUnit(UniTask task) { await task; return true; }
+
+        public static void Forget(this UniTask task)
+        {
+            var awaiter = task.GetAwaiter();
+            if (awaiter.IsCompleted) Observe(awaiter);
+            else awaiter.UnsafeOnCompleted(() => Observe(awaiter));
+        }
+
+        public static void Forget<T>(this UniTask<T> task) => task.AsUniTask().Forget();
+
+        private static void Observe(UniTask.Awaiter awaiter)
+        {
+            try { awaiter.GetResult(); }
+            catch (Exception e) { UniTaskScheduler.PublishUnobserved(e); }
+        }
+
+        /// <summary>Completes as the task does, or canceled as soon as the token is.</summary>
+        public static UniTask<T> AttachExternalCancellation<T>(this UniTask<T> task, CancellationToken cancellationToken)
+        {
+            if (!cancellationToken.CanBeCanceled || task.GetAwaiter().IsCompleted) return task;
+            if (cancellationToken.IsCancellationRequested) return UniTask.FromCanceled<T>(cancellationToken);
+            var promise = new UniTaskPromise<T>();
+            var registration = cancellationToken.Register(() => promise.TrySetCanceled(cancellationToken));
+            Forward(task, promise);
+            promise.OnCompleted(() => registration.Dispose());
+            return new UniTask<T>(promise);
+        }
+
+        public static UniTask AttachExternalCancellation(this UniTask task, CancellationToken cancellationToken) =>
+            !cancellationToken.CanBeCanceled || task.GetAwaiter().IsCompleted ? task
+                : WithUnit(task).AttachExternalCancellation(cancellationToken).AsUniTask();
+
+        /// <summary>Completes as the task does, or throws TimeoutException once the time has passed (checked on the loop).</summary>
+        public static UniTask<T> Timeout<T>(this UniTask<T> task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime,
+            PlayerLoopTiming timeoutCheckTiming = PlayerLoopTiming.Update, CancellationTokenSource taskCancellationTokenSource = null)
+        {
+            if (task.GetAwaiter().IsCompleted) return task;
+            var promise = new UniTaskPromise<T>();
+            var elapsed = PlayerLoopRunner.Elapsed(timeout, delayType);
+            PlayerLoopRunner.Add(timeoutCheckTiming, () =>
+            {
+                if (promise.IsDone) return false;
+                if (!elapsed()) return true;
+                if (promise.TrySetException(new TimeoutException("Exceed Timeout:" + timeout))) taskCancellationTokenSource?.Cancel();
+                return false;
+            });
+            Forward(task, promise);
+            return new UniTask<T>(promise);
+        }
+
+        public static UniTask Timeout(this UniTask task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime,
+            PlayerLoopTiming timeoutCheckTiming = PlayerLoopTiming.Update, CancellationTokenSource taskCancellationTokenSource = null) =>
+            task.GetAwaiter().IsCompleted ? task
+                : WithUnit(task).Timeout(timeout, delayType, timeoutCheckTiming, taskCancellationTokenSource).AsUniTask();
+
+        /// <summary>The Task as a UniTask; its continuation resumes on the player loop's thread.</summary>
+        public static UniTask<T> AsUniTask<T>(this Task<T> task, bool useCurrentSynchronizationContext = true)
+        {
+            var promise = new UniTaskPromise<T>();
+            void Complete()
+            {
+                if (task.IsCanceled) promise.TrySetCanceled();
+                else if (task.IsFaulted) promise.TrySetException(task.Exception.InnerExceptions.Count == 1 ? task.Exception.InnerException : task.Exception);
+                else promise.TrySetResult(task.Result);
+            }
+            if (task.IsCompleted) Complete();
+            else task.ConfigureAwait(false).GetAwaiter().UnsafeOnCompleted(() =>
+            {
+                if (useCurrentSynchronizationContext) PlayerLoopRunner.Post(Complete);
+                else Complete();
+            });
+            return new UniTask<T>(promise);
+        }
+
+        public static UniTask AsUniTask(this Task task, bool useCurrentSynchronizationContext = true) =>
+            AsUniTask(Wrap(task), useCurrentSynchronizationContext).AsUniTask();
+
+        private static async Task<bool> Wrap(Task task) { await task.ConfigureAwait(false); return true; }
+
+        private sealed class Timer : IDisposable
+        {
+            public volatile bool Stopped;
+            public void Dispose() => Stopped = true;
+        }
+
+        /// <summary>Cancels the source once the time has passed, checked on the player loop; disposing stops the timer.</summary>
+        public static IDisposable CancelAfterSlim(this CancellationTokenSource cts, TimeSpan delayTimeSpan,
+            DelayType delayType = DelayType.DeltaTime, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update)
+        {
+            var timer = new Timer();
+            var elapsed = PlayerLoopRunner.Elapsed(delayTimeSpan, delayType);
+            PlayerLoopRunner.Add(delayTiming, () =>
+            {
+                if (timer.Stopped || cts.IsCancellationRequested) return false;
+                if (!elapsed()) return true;
+                try { cts.Cancel(); } catch (ObjectDisposedException) { }
+                return false;
+            });
+            return timer;
+        }
+    }
+}

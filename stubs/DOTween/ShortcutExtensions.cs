@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace DG.Tweening
 {
-    public static class ShortcutExtensions
+    public static partial class ShortcutExtensions
     {
         public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
 

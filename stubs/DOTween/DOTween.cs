@@ -60,6 +60,7 @@ namespace DG.Tweening
         private static List<Tween> Find(object targetOrId, object id = null)
         {
             var found = new List<Tween>();
+            if (targetOrId == null) return found;
             lock (tweens)
             {
                 foreach (var t in tweens)

@@ -41,10 +41,10 @@ namespace DG.Tweening
         public static Tweener DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f) =>
             Offset(() => target.localScale, x => target.localScale = x, (start, p) => start + Punch(punch, p, duration, vibrato, elasticity), duration).SetTarget(target);
 
-        /// <summary>Euler angles tweened and written as a rotation; Fast takes the shortest way, the *AxisAdd modes add.</summary>
+        /// <summary>Euler angles tweened and written as a rotation; Fast takes the shortest way, the *AxisAdd modes add to the start.</summary>
         internal static TweenerCore<Quaternion, Vector3, QuaternionOptions> Rotate(DOGetter<Quaternion> getter, DOSetter<Quaternion> setter, Vector3 endValue, float duration, RotateMode mode)
         {
-            var tween = DOTween.Register(new TweenerCore<Quaternion, Vector3, QuaternionOptions>(getter, setter, endValue, duration, new RotationPlugin(mode == RotateMode.Fast)));
+            var tween = DOTween.Register(new TweenerCore<Quaternion, Vector3, QuaternionOptions>(getter, setter, endValue, duration, new RotationPlugin(mode)));
             tween.plugOptions.rotateMode = mode;
             if (mode == RotateMode.LocalAxisAdd || mode == RotateMode.WorldAxisAdd) tween.isRelative = true;
             return tween;
@@ -52,17 +52,25 @@ namespace DG.Tweening
 
         private sealed class RotationPlugin : TweenPlugin<Quaternion, Vector3>
         {
-            private readonly bool shortest;
-            public RotationPlugin(bool shortest) { this.shortest = shortest; }
+            private readonly RotateMode mode;
+            public RotationPlugin(RotateMode mode) { this.mode = mode; }
             public override Vector3 From(Quaternion value) => value.eulerAngles;
-            public override Quaternion To(Vector3 start, Vector3 current) => Quaternion.Euler(current);
+
+            /// <summary>The *AxisAdd modes turn the start rotation by the angles added so far, about its own or the world axes.</summary>
+            public override Quaternion To(Vector3 start, Vector3 current) => mode switch
+            {
+                RotateMode.LocalAxisAdd => Quaternion.Euler(start) * Quaternion.Euler(current - start),
+                RotateMode.WorldAxisAdd => Quaternion.Euler(current - start) * Quaternion.Euler(start),
+                _ => Quaternion.Euler(current)
+            };
+
             public override Vector3 Lerp(Vector3 start, Vector3 end, float t) => Vector3.LerpUnclamped(start, end, t);
             public override Vector3 Add(Vector3 a, Vector3 b) => a + b;
 
             public override Vector3 Subtract(Vector3 a, Vector3 b)
             {
                 var d = a - b;
-                return shortest ? new Vector3(Wrap(d.x), Wrap(d.y), Wrap(d.z)) : d;
+                return mode == RotateMode.Fast ? new Vector3(Wrap(d.x), Wrap(d.y), Wrap(d.z)) : d;
             }
 
             private static float Wrap(float angle)

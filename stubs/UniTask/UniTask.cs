@@ -97,6 +97,9 @@ namespace Cysharp.Threading.Tasks
 
         public UniTaskStatus Status => source?.Status ?? UniTaskStatus.Succeeded;
 
+        /// <summary>A task that may be awaited more than once: every UniTask of this stand-in already may.</summary>
+        public UniTask Preserve() => this;
+
         public Awaiter GetAwaiter() => new Awaiter(this);
 
         public readonly struct Awaiter : ICriticalNotifyCompletion

@@ -80,6 +80,15 @@ namespace Cysharp.Threading.Tasks
             task.GetAwaiter().IsCompleted ? task
                 : WithUnit(task).Timeout(timeout, delayType, timeoutCheckTiming, taskCancellationTokenSource).AsUniTask();
 
+        /// <summary>True if the time passed before the task completed (the task's own failure is thrown).</summary>
+        public static async UniTask<bool> TimeoutWithoutException(this UniTask task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime,
+            PlayerLoopTiming timeoutCheckTiming = PlayerLoopTiming.Update, CancellationTokenSource taskCancellationTokenSource = null)
+        {
+            var timed = WithUnit(task).Timeout(timeout, delayType, timeoutCheckTiming, taskCancellationTokenSource);
+            try { await timed; return false; }
+            catch (TimeoutException) when (timed.Status == UniTaskStatus.Faulted && !task.GetAwaiter().IsCompleted) { return true; }
+        }
+
         /// <summary>The Task as a UniTask; its continuation resumes on the player loop's thread.</summary>
         public static UniTask<T> AsUniTask<T>(this Task<T> task, bool useCurrentSynchronizationContext = true)
         {

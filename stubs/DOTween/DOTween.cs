@@ -75,6 +75,9 @@ namespace DG.Tweening
             return found;
         }
 
+        public static TweenerCore<int, int, NoOptions> To(DOGetter<int> getter, DOSetter<int> setter, int endValue, float duration) =>
+            Register(new TweenerCore<int, int, NoOptions>(getter, setter, endValue, duration, ValuePlugins.Int));
+
         public static TweenerCore<float, float, FloatOptions> To(DOGetter<float> getter, DOSetter<float> setter, float endValue, float duration) =>
             Register(new TweenerCore<float, float, FloatOptions>(getter, setter, endValue, duration, ValuePlugins.Float));
 

@@ -6,6 +6,7 @@ using UnityEngine;
 
 namespace DG.Tweening.Plugins.Options
 {
+    public struct NoOptions { }
     public struct FloatOptions { public bool snapping; }
     public struct VectorOptions { public bool snapping; }
     public struct ColorOptions { public bool alphaOnly; }
@@ -49,6 +50,7 @@ namespace DG.Tweening.Core
 
     internal static class ValuePlugins
     {
+        public static readonly SimplePlugin<int> Int = new SimplePlugin<int>((a, b, t) => (int)Math.Round(a + (b - a) * (double)t), (a, b) => a + b, (a, b) => a - b);
         public static readonly SimplePlugin<float> Float = new SimplePlugin<float>((a, b, t) => a + (b - a) * t, (a, b) => a + b, (a, b) => a - b);
         public static readonly SimplePlugin<Vector2> Vector2 = new SimplePlugin<Vector2>(UnityEngine.Vector2.LerpUnclamped, (a, b) => a + b, (a, b) => a - b);
         public static readonly SimplePlugin<Vector3> Vector3 = new SimplePlugin<Vector3>(UnityEngine.Vector3.LerpUnclamped, (a, b) => a + b, (a, b) => a - b);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 
-using QC = QFSW.QC;
 
 namespace DALROVO
 {
@@ -136,7 +135,7 @@ namespace DALROVO
         private static void Config(
             ConfigAction action = ConfigAction.list,
             ConfigKind kind = ConfigKind.weapon,
-            [QC.POBConsoleId(QC.POBConsoleIdKind.Config)] string value = "")
+            [POBConsoleId(POBConsoleIdKind.Config)] string value = "")
         {
             // The enum is turned into the string keys used by FindConfigText and GetConfigIds.
             // panelPickup becomes "panel-pickup", and the other kinds use their member names.

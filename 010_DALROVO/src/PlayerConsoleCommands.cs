@@ -4,6 +4,7 @@ using DALROVO.AbilitySystem.EffectComponents;
 using POB.Drone;
 using DALROVO.Utilities.Interfaces;
 using QFSW.QC;
+using QFSW.QC.Suggestors.Tags;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -50,7 +50,8 @@ namespace QFSW.QC
             {
                 if (type.ContainsGenericParameters) continue;
                 if (typeof(IQcSuggestor).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface && type.GetConstructor(Type.EmptyTypes) != null)
-                    suggestors.Add((IQcSuggestor)Activator.CreateInstance(type));
+                    try { suggestors.Add((IQcSuggestor)Activator.CreateInstance(type)); }
+                    catch (TargetInvocationException e) { UnityEngine.Debug.LogException(e.InnerException ?? e); }
                 foreach (var member in type.GetMembers(AllDeclared))
                     foreach (var attribute in member.GetCustomAttributes<CommandAttribute>())
                         if ((attribute.SupportedPlatforms & CurrentPlatform) != 0)

@@ -290,7 +290,7 @@ namespace QFSW.QC
                 .Where(c => string.IsNullOrEmpty(commandName) || c.CommandName.Equals(commandName, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(c => c.CommandName, StringComparer.OrdinalIgnoreCase).ToList();
             if (commands.Count == 0) return $"No command found with the name '{commandName}'.";
-            var sb = new StringBuilder(string.IsNullOrEmpty(commandName) ? $"{commands.Count} commands:" : "");
+            var sb = new StringBuilder(string.IsNullOrEmpty(commandName) ? $"{commands.Count} command{(commands.Count == 1 ? "" : "s")}:" : "");
             foreach (var command in commands)
             {
                 if (sb.Length > 0) sb.Append('\n');

@@ -7,7 +7,6 @@ namespace DALROVO
     using System.Threading;
     using UnityEngine;
     using PixelCrushers.DialogueSystem;
-    using MoreMountains.InventoryEngine;
     using TelnoLio.Narrative;
     using Sirenix.OdinInspector;
     using Sirenix.Serialization;

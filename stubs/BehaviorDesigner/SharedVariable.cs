@@ -1,0 +1,54 @@
+// Stand-in for Opsive's Behavior Designer (BehaviorDesigner.Runtime): shared variables. A task's
+// variable marked shared with a Name is bound to the tree's variable of that name when the tree starts.
+using UnityEngine;
+
+namespace BehaviorDesigner.Runtime
+{
+    public abstract class SharedVariable
+    {
+        public string Name { get; set; }
+        public bool IsShared { get; set; }
+        public abstract object GetValue();
+        public abstract void SetValue(object value);
+    }
+
+    public abstract class SharedVariable<T> : SharedVariable
+    {
+        protected T mValue;
+
+        public T Value
+        {
+            get => mValue;
+            set => mValue = value;
+        }
+
+        public override object GetValue() => mValue;
+        public override void SetValue(object value) => mValue = (T)value;
+        public override string ToString() => mValue == null ? "null" : mValue.ToString();
+    }
+
+    public class SharedBool : SharedVariable<bool>
+    {
+        public static implicit operator SharedBool(bool value) => new SharedBool { mValue = value };
+    }
+
+    public class SharedInt : SharedVariable<int>
+    {
+        public static implicit operator SharedInt(int value) => new SharedInt { mValue = value };
+    }
+
+    public class SharedFloat : SharedVariable<float>
+    {
+        public static implicit operator SharedFloat(float value) => new SharedFloat { mValue = value };
+    }
+
+    public class SharedTransform : SharedVariable<Transform>
+    {
+        public static implicit operator SharedTransform(Transform value) => new SharedTransform { mValue = value };
+    }
+
+    public class SharedObject : SharedVariable<Object>
+    {
+        public static implicit operator SharedObject(Object value) => new SharedObject { mValue = value };
+    }
+}

@@ -70,6 +70,7 @@ namespace DamageNumbersPro
 
         protected virtual void Update()
         {
+            if (prefab == null) return; // the prefab itself never ages out
             age += Time.deltaTime;
             if (age >= lifetime)
                 End();
@@ -77,9 +78,9 @@ namespace DamageNumbersPro
 
         private DamageNumber Take(Vector3 position)
         {
-            Stack<DamageNumber> pool = PoolOf(this);
             DamageNumber dn = null;
-            while (dn == null && pool.Count > 0) dn = pool.Pop();
+            if (pools.TryGetValue(this, out Stack<DamageNumber> pool))
+                while (dn == null && pool.Count > 0) dn = pool.Pop();
             if (dn == null) { dn = Instantiate(this); dn.prefab = this; }
             dn.transform.position = position;
             dn.transform.localScale = transform.localScale;

@@ -5,7 +5,6 @@ using DALROVO.AbilitySystem.EffectComponents.Triggers;
 using DALROVO.AbilitySystem.Triggers.Contracts;
 using DALROVO.CoreSystem;
 using DALROVO.ModifierSystem;
-using POB.VisualEffect;
 using UnityEngine;
 using Sirenix.OdinInspector;
 

@@ -1,7 +1,6 @@
 using System;
 using DALROVO.POBUtilities;
 using DALROVO.Managers;
-using POB.POBSpine.TimelineSystem;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;
 

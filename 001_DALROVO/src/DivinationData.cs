@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DALROVO.AbilitySystem.EffectComponents;
 using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
-using POB.Navigation.Runtime;
 using Sirenix.OdinInspector;
 using UnityEngine;
 

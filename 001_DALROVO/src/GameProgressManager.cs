@@ -1,10 +1,7 @@
 using Cysharp.Threading.Tasks;
 using DALROVO.AbilitySystem.Triggers.Events;
-using POB.Challenges;
 using DALROVO.CoreSystem;
 using DALROVO.POBUtilities;
-using POB.SceneManagement;
-using POB.SO;
 using DALROVO.UI;
 using DALROVO.Utilities;
 using DALROVO.Utilities.Interfaces;

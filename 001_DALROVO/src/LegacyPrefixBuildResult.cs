@@ -1,5 +1,4 @@
 using DALROVO.AssetsSystem;
-using POB.RoomSystem;
 using DALROVO.Utilities;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;

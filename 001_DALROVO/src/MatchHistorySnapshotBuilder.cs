@@ -5,8 +5,6 @@ using DALROVO.CoreSystem;
 using DALROVO.Item;
 using DALROVO.ItemData;
 using DALROVO.Talent;
-using POB.POBSpace.AbilitySystem.Triggers.Core;
-using POB.POBSpace.AbilitySystem.Triggers.Resonance;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;
 

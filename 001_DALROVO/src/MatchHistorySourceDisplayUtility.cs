@@ -1,8 +1,6 @@
 using System;
 using DALROVO.CoreSystem;
 using DALROVO.ItemData;
-using POB.Localization;
-using POB.POBSpace.AbilitySystem.Triggers.Resonance;
 using DALROVO.POBUtilities;
 
 namespace DALROVO

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Core;
 using DALROVO;
 using DALROVO.Item;
 using UnityEngine;
 using DALROVO.CoreSystem;
-using Search;
 using TelnoLio.Utils;
 using UnityEngine.InputSystem;
-using UnityHelpers;
 
 namespace DALROVO
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using DG.Tweening;
 using MoreMountains.Feedbacks;
-using POB.Contracts;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

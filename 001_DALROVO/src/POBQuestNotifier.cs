@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.Serialization;
-using POB.Utility;
 using TelnoLio.Core;
 using TelnoLio.Quest;
 using TelnoLio.UI.Toast;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Cysharp.Threading.Tasks;
-using POB.Analytics;
 using UnityEngine;
 using TALVOLIX.Analytics;
 

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using ECS.Common;
-using ECS.Components;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Extraction;
@@ -10,9 +8,7 @@ using DALROVO.Managers;
 using DALROVO.Projectiles;
 using DALROVO.POBUtilities;
 using DALROVO.Utilities;
-using POB.Audio;
 using PixelCrushers.DialogueSystem;
-using PolyNav;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

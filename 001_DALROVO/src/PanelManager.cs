@@ -12,7 +12,6 @@ using DG.Tweening.Core;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using Cysharp.Threading.Tasks;
-using POB.Equipment.Runtime;
 using DALROVO.Extraction;
 
 namespace DALROVO

@@ -2,7 +2,6 @@ using System;
 using DALROVO.AbilitySystem.Foundation;
 using DALROVO.AbilitySystem.Triggers.Authoring;
 using DALROVO.CoreSystem;
-using POB.Formula.Effects;
 using DALROVO.Utilities;
 using Sirenix.OdinInspector;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using DALROVO;
 using DALROVO.CoreSystem;
-using POB.Extensions;
 using DALROVO.FSMSystem;
 using DALROVO.Weapons;
 

@@ -1,5 +1,4 @@
 using DALROVO;
-using POB.Extensions;
 using DALROVO.FSMSystem;
 
 using UnityEngine;

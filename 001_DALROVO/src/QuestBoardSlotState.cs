@@ -1,4 +1,3 @@
-using Ability;
 using TriggerType = AbilitySystem.TriggerType;
 
 namespace DALROVO

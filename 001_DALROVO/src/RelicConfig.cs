@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PurrfectOpusBreaker.Runtime.StatSystemBridge;
 using UnityEngine;
 
 namespace DALROVO

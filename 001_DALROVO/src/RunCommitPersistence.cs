@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ES3Types;
-using POB.Contracts.Row;
-using POB.Contracts.Session;
 using DALROVO.Runtime.Row;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;

@@ -4,17 +4,12 @@ using System.IO;
 using System.Linq;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
-using POB.Analytics.Abstractions;
 using DALROVO.Mobile.Presentation.NativeShare;
-using POB.Navigation.Abstractions;
-using POB.Security;
-using POB.Services;
 using DALROVO.Extraction.Core.Managers;
 using DALROVO.Summon.Abstractions;
 using TelnoLio.Haptics;
 using TelnoLio.LocalNotification;
 using TALVOLIX.Analytics;
-using POB.Savegame.SaveMapping.V1;
 
 namespace DALROVO
 {

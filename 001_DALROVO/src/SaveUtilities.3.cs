@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using UnityEngine;
 using DALROVO;
-using POB.Rendering;
 using DALROVO.POBUtilities;
 using DALROVO.POBUtilities.Effects;
 

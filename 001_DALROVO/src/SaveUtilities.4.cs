@@ -1,5 +1,4 @@
 using PixelCrushers;
-using POB.Core;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

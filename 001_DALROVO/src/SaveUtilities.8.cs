@@ -7,7 +7,6 @@ using PersistentStorage.Adapters;
 using PersistentStorage.Registry;
 using DALROVO.AbilitySystem;
 using DALROVO.Utilities.BlueprintV2;
-using POB.Contracts;
 using UnityEngine;
 
 

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using UnityEngine;
 using DALROVO.Utilities;
 using DALROVO.Utilities.BlueprintV2;
-using POB.NoticeSystem;
 
 namespace DALROVO
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
 using DG.Tweening;
-using GoogleSheetTools;
 namespace DALROVO
 {
     [CreateAssetMenu(fileName = "SceneConfig", menuName = "POB/ConfigData/SceneConfig")]

@@ -1,5 +1,3 @@
-using _POB_fork.Class_System;
-using _POB_fork.Talent;
 using DALROVO;
 using DALROVO.Item;
 using DALROVO.CoreSystem;

@@ -1,4 +1,3 @@
-using _01.Scripts.UI.Extend;
 using UnityEngine;
 using UnityEngine.UI;
 using System;

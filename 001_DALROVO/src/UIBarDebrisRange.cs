@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.Pool;
-using POB.Rendering.Presentation;
 
 namespace DALROVO;
 

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
 using DALROVO.Weapons;
-using PurrfectOpusBreaker.Runtime.StatSystemBridge;
 using UnityEngine;
 
 namespace DALROVO

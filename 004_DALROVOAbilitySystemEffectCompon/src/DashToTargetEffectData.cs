@@ -1,6 +1,4 @@
 using System;
-using POB.Particles;
-using POB.Audio;
 using DALROVO.CoreSystem;
 using DALROVO.AbilitySystem.Triggers;
 using UnityEngine;

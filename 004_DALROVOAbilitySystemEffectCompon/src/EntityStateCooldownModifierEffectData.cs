@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
-using POB.Entities;
 using DALROVO.FSMSystem;
 using DALROVO.ModifierSystem;
 using Sirenix.OdinInspector;

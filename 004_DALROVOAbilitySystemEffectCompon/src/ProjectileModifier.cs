@@ -7,7 +7,6 @@ using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem.CoreComponents;
 using DALROVO.ModifierSystem;
 using DALROVO.Projectiles;
-using POB.Weapon;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

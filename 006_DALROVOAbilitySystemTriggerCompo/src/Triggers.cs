@@ -17,7 +17,6 @@ using DALROVO.Screen;
 using DALROVO.UI;
 using DALROVO.Utilities;
 using DALROVO.WeaponPools;
-using PEAttributeSystem;
 using DALROVO.Targets;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -1,14 +1,12 @@
 using DALROVO.ModifierSystem;
 using DALROVO.CoreSystem;
 using DALROVO.AbilitySystem.EffectComponents;
-using POB.Drone;
 using DALROVO.Utilities.Interfaces;
 using QFSW.QC;
 using QFSW.QC.Suggestors.Tags;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using POB.BattleResult;
 
 namespace DALROVO
 {

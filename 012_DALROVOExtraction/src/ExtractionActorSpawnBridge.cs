@@ -3,7 +3,6 @@ using Cysharp.Threading.Tasks;
 using DALROVO.Activity;
 using DALROVO.AssetsSystem;
 using DALROVO.FSMSystem;
-using POB.PoolSystem;
 using UnityEngine;
 
 namespace DALROVO.Extraction

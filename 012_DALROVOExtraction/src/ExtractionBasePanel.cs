@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Cysharp.Threading.Tasks;
-using POB.BuildCommon;
-using POB.Contracts.Items;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -7,7 +7,6 @@ using DALROVO.Activity;
 using UnityEngine;
 using UnityEngine.UI;
 using TelnoLio.Activity;
-using POB.RoomAndBlock;
 using TMPro;
 using System.Globalization;
 using System.Linq;

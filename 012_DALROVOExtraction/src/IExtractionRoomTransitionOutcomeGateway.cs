@@ -1,4 +1,3 @@
-using POB.RoomAndBlock;
 using TelnoLio.Activity;
 using TelnoLio.Activity.Unity;
 

@@ -1,5 +1,4 @@
 using DALROVO.Utilities;
-using Projectiles.Manager;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace DALROVO.Projectiles

@@ -6,7 +6,6 @@ using DALROVO.CoreSystem.AssetsSystem;
 using DALROVO.ModifierSystem;
 using DALROVO.Weapons;
 using DALROVO.Weapons.AssetsSystem;
-using WeaponSystem;
 using Quaternion = System.Numerics.Quaternion;
 using Object = UnityEngine.Object;
 

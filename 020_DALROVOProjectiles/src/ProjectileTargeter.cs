@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
-using Projectiles.Manager;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

@@ -1,5 +1,3 @@
-using ScriptableObject.CoreSystem;
-using ScriptableObject.Item;
 using Sirenix.OdinInspector;
 using TMPro;
 using UnityEngine;

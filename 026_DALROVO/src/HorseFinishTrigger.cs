@@ -6,7 +6,6 @@ using DALROVO.DALROVOUtilities;
 using DALROVO.Services;
 using DALROVO.UI;
 using DALROVO.UI.Collection;
-using ScriptableObject.CoreSystem;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -6,7 +6,6 @@ namespace DALROVO
 	using Cysharp.Threading.Tasks;
 	using DG.Tweening;
 
-	using POB.POBLogger;
 	using DALROVO.UI;
 	using Sirenix.OdinInspector;
 	using UnityEngine;

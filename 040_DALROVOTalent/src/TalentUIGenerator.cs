@@ -1,7 +1,6 @@
 using DG.Tweening;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
-using SOEvents;
 using UnityEngine;
 using WaitUntil = UnityEngine.WaitUntil;
 

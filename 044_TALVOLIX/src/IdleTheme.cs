@@ -1,4 +1,3 @@
-using ET;
 using DALROVO;
 using Sirenix.OdinInspector;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using POB.QPointObject;
 using DALROVO.POBUtilities;
 using PixelCrushers.DialogueSystem;
 using TMPro;

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using MoreMountains.Feedbacks;
-using POB.Analytics;
-using POB.Achievement;
 using DALROVO.AbilitySystem;
 using DALROVO.AbilitySystem.EffectComponents;
 

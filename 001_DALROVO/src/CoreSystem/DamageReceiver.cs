@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DALROVO.AssetsSystem;
 using DALROVO.Modifiers;
-using POB.Navigation.Abilities;
 using DALROVO.POBUtilities;
 using DALROVO.Utilities;
 using DALROVO.Utilities.Interfaces;

@@ -2,11 +2,7 @@ using DALROVO.AssetsSystem;
 using DALROVO.POBUtilities;
 using System;
 using UnityEngine;
-using POB.LevelSystem;
-using POB.MissionSystem;
-using POB.UserDataSystem;
 using DALROVO.AbilitySystem;
-using POB.AudioSystem;
 using DALROVO.Utilities.Interfaces;
 
 namespace DALROVO.CoreSystem

@@ -1,4 +1,3 @@
-using POB.Data;
 using UnityEngine;
 using UnityEngine.Serialization;
 

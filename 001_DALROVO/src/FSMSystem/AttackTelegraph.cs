@@ -1,5 +1,4 @@
 using DALROVO.AbilitySystem.Triggers;
-using POB.Contracts.Cores;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;
 using DALROVO.Weapons;

@@ -1,4 +1,3 @@
-using POB.Rendering;
 using UnityEngine;
 
 namespace DALROVO.FSMSystem

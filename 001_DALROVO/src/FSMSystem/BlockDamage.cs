@@ -1,4 +1,3 @@
-using POB.AudioSystem;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using System.Collections;

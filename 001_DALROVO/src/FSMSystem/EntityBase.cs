@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Linq;
 using Sirenix.OdinInspector;
-using POB.Contracts;
 using DALROVO.CoreSystem;
 using DALROVO.POBUtilities;
 using TelnoLio.Activity;

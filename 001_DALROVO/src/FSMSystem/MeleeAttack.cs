@@ -1,10 +1,8 @@
 using System;
 using DALROVO.AssetsSystem;
-using POB.GameData;
 using DALROVO.Utilities;
 using UnityEngine;
 using DALROVO.CoreSystem;
-using Utilities;
 
 namespace DALROVO.FSMSystem
 {

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using FSMSystem;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Projectiles;

@@ -1,4 +1,3 @@
-using PathOfBadRobot;
 using static AnimationEventType;
 
 namespace DALROVO.FSMSystem{

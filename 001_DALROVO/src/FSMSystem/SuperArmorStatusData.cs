@@ -1,7 +1,5 @@
-using POB.Data;
 using DALROVO.Utilities;
 using UnityEngine;
-using PathOfBadRobot;
 
 namespace DALROVO.FSMSystem{
     [System.Serializable]

@@ -1,9 +1,7 @@
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using DALROVO.CoreSystem;
-using POB.Data;
 using DALROVO.Utilities;
-using PathOfBadRobot;
 using System.Collections.Generic;
 using UnityEngine;
 using TelnoLio.Pathfinding;

@@ -1,5 +1,4 @@
 using DG.Tweening;
-using POB.Data;
 using UnityEngine;
 
 namespace DALROVO.FSMSystem{

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using PathOfBadRobot;
-using POB.Data;
 using UnityEngine;
 
 namespace DALROVO.FSMSystem{

@@ -1,4 +1,3 @@
-using POB.Data;
 
 namespace DALROVO.FSMSystem{
     /// <summary>

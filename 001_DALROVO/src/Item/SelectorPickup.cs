@@ -1,7 +1,6 @@
 using System;
 using DG.Tweening;
 using DALROVO.POBUtilities;
-using POB.Rendering;
 using DALROVO.Utilities;
 using UnityEngine;
 

@@ -22,7 +22,6 @@ namespace DALROVO.POBUtilities
     using System.Text.RegularExpressions;
     using UnityEngine;
     using TelnoLio.UI.Toast;
-    using ItemData;
     using static TowerPerkManager;
 
     /// <summary>

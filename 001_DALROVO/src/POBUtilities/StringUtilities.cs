@@ -6,7 +6,6 @@ using UnityEngine.InputSystem;
 using System.Collections.Generic;
 using System.Linq;
 using DALROVO.ModifierSystem;
-using POB.Analytics.Contracts;
 using DALROVO.CoreSystem;
 using System;
 using System.Globalization;

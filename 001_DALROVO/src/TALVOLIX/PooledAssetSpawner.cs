@@ -9,8 +9,6 @@ using DALROVO.AssetsSystem;
 using DALROVO.AssetsSystem.Utility;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
-using POB.Navigation;
-using POB.Navigation.Utility;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using OrnateChest;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-using POB.DestructibleCore;
 using DALROVO.Weapons;
 using UnityEngine;
 

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
-using POB.Management;
-using POB.Quest.Runtime;
 using DALROVO.POBUtilities;
 using DALROVO.AbilitySystem;
-using POB.ActionSystem;
 using DALROVO.TCE;
 using DALROVO.Weapons;
 using DALROVO.AssetsSystem;

@@ -1,6 +1,4 @@
 using DALROVO.CoreSystem;
-using POB.Movement;
-using POB.ResourceManagement;
 using System;
 using UnityEngine;
 using Sirenix.OdinInspector;

@@ -1,6 +1,5 @@
 using System;
 using DALROVO.CoreSystem;
-using POB.Game.InGameSystem.Bootstraps;
 
 namespace DALROVO.Weapons
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using POB.Generator;
 
 namespace DALROVO.Utilities.BlueprintV2
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using DALROVO.AbilitySystem.EffectComponents;
-using DALROVO.Runtime.Session.Auxiliary;
-using DALROVO.Utilities.CardPool;
 
 namespace DALROVO
 {

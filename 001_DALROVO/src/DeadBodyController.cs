@@ -1,15 +1,9 @@
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.ECS;
 using DALROVO.AssetsSystem;
-using DALROVO.Combat.Gameplay;
-using DALROVO.CoreSystem.Talent;
-using DALROVO.Animancer;
 using DALROVO.Skill;
-using DALROVO.Rendering;
 
 using UnityEngine;
 
-using DALROVO.Role;
 
 namespace DALROVO
 {

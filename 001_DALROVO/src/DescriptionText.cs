@@ -7,7 +7,6 @@ using DALROVO.AssetsSystem;
 using DALROVO.POBUtilities;
 using TMPro;
 using DALROVO.CoreSystem;
-using DALROVO.UI.Common;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -4,10 +4,8 @@ using System.Linq;
 using DALROVO.AbilitySystem.Stats.Export;
 using DALROVO.CoreSystem;
 using DALROVO.Managers;
-using DALROVO.Utilities.Constants;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
-using DALROVO.Utilities.Enums;
 using Cysharp.Threading.Tasks;
 using TALVOLIX;
 

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using DALROVO.CoreSystem;
 using DALROVO.POBUtilities;
-using DALROVO.Utilities.Save;
 
 namespace DALROVO
 {

@@ -5,7 +5,6 @@ using TelnoLio;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
 using DALROVO.AbilitySystem;
-using DALROVO.CoreSystem.Narrative;
 using Zero.Tce;
 using Zero.Tce.Presentation;
 

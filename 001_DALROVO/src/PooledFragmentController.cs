@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.ECS;
 using UnityEngine;
 
 namespace DALROVO

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ES3Types;
-using DALROVO.Runtime.Row;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;
 

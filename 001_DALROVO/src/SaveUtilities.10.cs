@@ -7,7 +7,6 @@ using UnityEngine.SceneManagement;
 using DALROVO.AbilitySystem;
 using DALROVO.Extraction;
 using DALROVO.Utilities.BlueprintV2;
-using DALROVO.Utilities.BlueprintV2.Runtime;
 using TelnoLio.TCE;
 
 namespace DALROVO

@@ -6,7 +6,6 @@ using PixelCrushers.DialogueSystem;
 using UnityEngine;
 using DALROVO.Mobile.Presentation.NativeShare;
 using DALROVO.Extraction.Core.Managers;
-using DALROVO.Summon.Abstractions;
 using TelnoLio.Haptics;
 using TelnoLio.LocalNotification;
 using TALVOLIX.Analytics;

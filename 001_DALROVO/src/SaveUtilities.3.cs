@@ -8,7 +8,6 @@ using System.Threading;
 using UnityEngine;
 using DALROVO;
 using DALROVO.POBUtilities;
-using DALROVO.POBUtilities.Effects;
 
 #if UNITY_EDITOR
 using UnityEditor;

@@ -1,5 +1,4 @@
 using System;
-using DALROVO.Contracts;
 
 namespace DALROVO
 {

@@ -1,6 +1,5 @@
 using DALROVO.Item;
 using DALROVO.Weapons;
-using DALROVO.Weapons.Runtime;
 using System.Collections.Generic;
 using UnityEngine;
 

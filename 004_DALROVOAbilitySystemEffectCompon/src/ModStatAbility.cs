@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.CoreComponents;
 using DALROVO.ModifierSystem;
 using Sirenix.OdinInspector;
 using UnityEngine;

@@ -4,7 +4,6 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using DALROVO;
 using DALROVO.AbilitySystem.Triggers;
-using DALROVO.CoreSystem.CoreComponents;
 using DALROVO.ModifierSystem;
 using DALROVO.Projectiles;
 using Sirenix.OdinInspector;

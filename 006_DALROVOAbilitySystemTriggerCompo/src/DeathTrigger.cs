@@ -4,7 +4,6 @@ using System.Diagnostics;
 using DALROVO.AbilitySystem;
 using DALROVO.AbilitySystem.AttributeModification;
 using DALROVO.CoreSystem;
-using DALROVO.EffectPopupSystem;
 using DALROVO.DALROVOUtilities;
 using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;

@@ -5,8 +5,6 @@ using DALROVO.AbilitySystem.Context;
 using DALROVO.AbilitySystem.DataTransform;
 using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
-using DALROVO.Effect;
-using DALROVO.TimeSystem;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

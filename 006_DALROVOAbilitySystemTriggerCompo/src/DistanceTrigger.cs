@@ -3,7 +3,6 @@ using DALROVO.AbilitySystem.DataTransform;
 using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities.Notifiers;
-using DALROVO.Effect;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

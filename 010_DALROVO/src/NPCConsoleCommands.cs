@@ -1,6 +1,5 @@
 using QFSW.QC;
 using UnityEngine;
-using DALROVO.Summon.Contracts;
 
 namespace DALROVO
 {

@@ -1,7 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
 using DALROVO.Analytics.Contracts;
-using DALROVO.Contracts;
 using UnityEngine;
 
 namespace DALROVO.Extraction

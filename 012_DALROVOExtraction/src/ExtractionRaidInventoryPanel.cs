@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DALROVO;
-using DALROVO.Contracts;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DALROVO.Activity.Policies;
-using DALROVO.Activity.Stats;
-using DALROVO.Contracts;
 
 namespace DALROVO.Extraction
 {

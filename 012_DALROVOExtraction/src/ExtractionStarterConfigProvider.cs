@@ -1,5 +1,4 @@
 using DALROVO.Analytics.Contracts;
-using DALROVO.Contracts;
 using Newtonsoft.Json;
 using UnityEngine;
 using TALVOLIX.ConfigPipeline.Runtime;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.Equipment;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.Equipment;
 using DALROVO.Item;
 using TMPro;
 using UnityEngine;

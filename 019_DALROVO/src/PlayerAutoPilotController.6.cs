@@ -3,7 +3,6 @@ using System.Text;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
 using DALROVO.Navigation.Preferences;
-using DALROVO.Weapon;
 using DALROVO.Weapons;
 using UnityEngine;
 using TelnoLio.Pathfinding2D;

@@ -1,13 +1,9 @@
 using System.Collections;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.Interfaces;
 using DALROVO.ModifierSystem;
-using DALROVO.Particles;
 using DALROVO.Utilities;
-using DALROVO.Utilities.Extensions;
 using DALROVO.Weapons;
-using DALROVO.CrowdControl;
 using UnityEngine;
 using Array = System.Array;
 

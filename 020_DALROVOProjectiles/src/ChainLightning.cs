@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
-using DALROVO.Effects;
-using DALROVO.Particles;
 using DALROVO.Projectiles;
 using DALROVO.Utilities;
 using UnityEngine;

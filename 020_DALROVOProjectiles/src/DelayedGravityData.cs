@@ -1,6 +1,5 @@
 using UnityEngine.Scripting.APIUpdating;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.Interfaces;
 using DALROVO.ModifierSystem;
 using DALROVO.Utilities;
 using UnityEngine;

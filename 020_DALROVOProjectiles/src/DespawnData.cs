@@ -1,11 +1,9 @@
 using UnityEngine.Scripting.APIUpdating;
 using DALROVO.AssetsSystem;
 using DALROVO.ModifierSystem;
-using DALROVO.CoreSystem.AssetsSystem;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
 using UnityEngine;
-using DALROVO.Weapons.AssetsSystem;
 
 namespace DALROVO.Projectiles
 {

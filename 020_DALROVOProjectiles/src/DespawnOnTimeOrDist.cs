@@ -1,8 +1,6 @@
 using UnityEngine.Scripting.APIUpdating;
-using DALROVO.Utilities.Extensions;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.Utilities;
-using DALROVO.Utilities.Domain;
 using DALROVO.Utilities.Notifiers;
 using UnityEngine;
 using Debug = UnityEngine.Debug;

@@ -1,8 +1,6 @@
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.Interfaces;
 using DALROVO.ModifierSystem;
 using DALROVO.Utilities;
-using DALROVO.Utilities.Domain;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 using UnityEngine.Scripting.APIUpdating;

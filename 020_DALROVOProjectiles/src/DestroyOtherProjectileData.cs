@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using UnityEngine.Scripting.APIUpdating;
 using UnityEngine;
 using DALROVO.AssetsSystem;
-using DALROVO.CoreSystem.AssetsSystem;
 using DALROVO.ModifierSystem;
 using DALROVO.Weapons;
-using DALROVO.Weapons.AssetsSystem;
 using Quaternion = System.Numerics.Quaternion;
 using Object = UnityEngine.Object;
 

@@ -1,9 +1,6 @@
 using UnityEngine.Scripting.APIUpdating;
-using DALROVO.Utilities.Extensions;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.Interfaces;
 using DALROVO.Utilities;
-using DALROVO.Utilities.Domain;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 

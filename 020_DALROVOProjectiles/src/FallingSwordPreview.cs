@@ -1,7 +1,6 @@
 using DG.Tweening;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.Particles;
 using DALROVO.Utilities;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.DataSystem;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
 using UnityEngine;

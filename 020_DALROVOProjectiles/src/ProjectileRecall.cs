@@ -1,6 +1,5 @@
 using System;
 using DALROVO.CoreSystem;
-using DALROVO.LogicBlocks;
 using DALROVO.Utilities;
 using UnityEngine;
 

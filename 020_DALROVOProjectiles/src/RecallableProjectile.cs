@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.Events;
 using DALROVO.Utilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
-using DALROVO.LogicBlocks;
 using DALROVO.Utilities;
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AssetsSystem;
-using DALROVO.POBAssets;
 using DALROVO.DALROVOUtilities;
 using UnityEngine;
 using UnityEngine.InputSystem;

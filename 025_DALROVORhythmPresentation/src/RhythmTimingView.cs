@@ -1,7 +1,6 @@
 using System;
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AssetsSystem;
-using DALROVO.POBAssets;
 using DALROVO.DALROVOUtilities;
 using TMPro;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DALROVO.Collectibles;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

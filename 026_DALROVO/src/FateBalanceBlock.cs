@@ -3,14 +3,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using DALROVO.CoreSystem;
-using DALROVO.Data;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
 using DALROVO.DALROVOUtilities;
-using DALROVO.Services;
-using DALROVO.UI.Collection;
-using DALROVO.UI.Install;
-using DALROVO.UI.Inventory;
 using PixelCrushers.DialogueSystem;
 
 namespace DALROVO

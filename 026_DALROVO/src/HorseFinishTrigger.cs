@@ -1,11 +1,8 @@
 using DALROVO.CoreSystem;
-using DALROVO.Data;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
 using DALROVO.DALROVOUtilities;
-using DALROVO.Services;
 using DALROVO.UI;
-using DALROVO.UI.Collection;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

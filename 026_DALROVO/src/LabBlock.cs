@@ -4,7 +4,6 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using DALROVO.AbilitySystem.EffectComponents;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.Components;
 using DALROVO.Item;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -7,7 +7,6 @@ using UnityEngine.Pool;
 using UnityEngine.SceneManagement;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
-using DALROVO.Interfaces;
 using DALROVO.Utilities;
 
 namespace DALROVO.Summon

@@ -1,6 +1,4 @@
-using DALROVO.Core;
 using DALROVO.FSMSystem;
-using DALROVO.Utils;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace DALROVO.Summon;

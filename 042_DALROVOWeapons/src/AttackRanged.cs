@@ -1,7 +1,6 @@
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
-using DALROVO.Pooling;
 using DALROVO.Projectiles;
 using DALROVO.Utilities;
 using System;

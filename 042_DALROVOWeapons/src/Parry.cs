@@ -2,7 +2,6 @@ namespace DALROVO.Weapons
 {
     using DALROVO.CoreSystem;
     using DALROVO.Modifiers;
-    using DALROVO.ScriptableObjects;
     using DALROVO.Utilities;
     using DALROVO.Utilities.Notifiers;
     using UnityEngine;

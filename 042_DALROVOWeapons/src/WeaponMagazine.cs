@@ -4,7 +4,6 @@ using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.ModifierSystem;
 using DALROVO.Utilities.Notifiers;
-using DALROVO.DALROVOInput;
 using UnityEngine;
 using DALROVO;
 

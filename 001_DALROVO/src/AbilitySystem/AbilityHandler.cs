@@ -8,7 +8,6 @@ using DALROVO.AbilitySystem.ConditionComponents;
 using DALROVO.CoreSystem;
 using DALROVO.Analytics;
 using DALROVO.ModifierSystem;
-using DALROVO.ModifierSystem.TriggerComponentModifiers;
 using UnityEngine;
 using UnityEngine.Pool;
 namespace DALROVO.AbilitySystem

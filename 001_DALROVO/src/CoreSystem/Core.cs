@@ -5,7 +5,6 @@ using DG.Tweening;
 using DALROVO.BuffSystem;
 using DALROVO.FSMSystem;
 using DALROVO.POBUtilities;
-using DALROVO.POBUtilities.Extensions;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
 using DALROVO.AbilitySystem.Foundation;

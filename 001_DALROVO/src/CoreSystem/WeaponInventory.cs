@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DALROVO.AbilitySystem;
 using DALROVO.AbilitySystem.Contracts;
-using DALROVO.CoreSystem.Domain.Extensions;
 using DALROVO.ItemData;
 using DALROVO.ModifierSystem;
 using DALROVO.Weapons;

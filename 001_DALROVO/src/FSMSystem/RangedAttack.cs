@@ -4,7 +4,6 @@ using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Projectiles;
 using DALROVO.Summon;
-using DALROVO.Summon.Contracts;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
 using TelnoLio.Action;

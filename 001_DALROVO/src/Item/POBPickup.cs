@@ -6,7 +6,6 @@ using Lofelt.NiceVibrations;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 using DALROVO.POBUtilities;
-using DALROVO.Utilities.GO;
 using Sirenix.OdinInspector;
 using TMPro;
 using UnityEngine;

@@ -6,7 +6,6 @@ using DG.Tweening;
 using PixelCrushers.DialogueSystem;
 using DALROVO;
 using DALROVO.AssetsSystem;
-using DALROVO.AssetsSystem.Utility;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
 using Sirenix.OdinInspector;

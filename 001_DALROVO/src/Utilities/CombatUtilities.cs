@@ -5,7 +5,6 @@ using DALROVO.TCE;
 using DALROVO.Weapons;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.UI.Widget;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using UnityEngine.Pool;

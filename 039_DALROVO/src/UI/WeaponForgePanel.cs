@@ -5,7 +5,6 @@ using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using DALROVO.ItemData;
 using DALROVO.DALROVOUtilities;
-using DALROVO.Data;
 using UnityEngine;
 using UnityEngine.UI;
 

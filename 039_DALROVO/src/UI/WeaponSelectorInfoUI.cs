@@ -4,8 +4,6 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.Interface;
-using DALROVO.ItemPickups;
 using DALROVO.DALROVOUtilities;
 using DALROVO.Weapons;
 using TMPro;

@@ -11,12 +11,14 @@ using UnityEngine.ResourceManagement.ResourceLocations;
 
 namespace UnityEngine.AddressableAssets
 {
-    /// <summary>Not an Addressables type: the stand-in's catalog in place of the built content catalog.</summary>
+    /// <summary>Not an Addressables type: the stand-in's catalog in place of the built content catalog. Several assets
+    /// under one address or GUID are the sub-objects of one asset (as the sprites of a sheet): "key[name]" loads one
+    /// of them by name, and IList&lt;T&gt; loads all of them.</summary>
     public static class AddressableCatalog
     {
         internal sealed class Entry
         {
-            public string address, guid;
+            public string address, guid, name;
             public HashSet<string> labels;
             public Type type;
             public Func<Object> load;
@@ -26,13 +28,16 @@ namespace UnityEngine.AddressableAssets
         internal static readonly List<Entry> entries = new List<Entry>();
 
         /// <summary>Adds an asset under its address, an optional GUID (the AssetReference's key) and labels.</summary>
-        public static void Add(string address, Object asset, string guid = null, params string[] labels) =>
+        public static void Add(string address, Object asset, string guid = null, params string[] labels)
+        {
             Add(address, asset != null ? asset.GetType() : typeof(Object), () => asset, guid, labels);
+            entries[entries.Count - 1].name = asset != null ? asset.name : null;
+        }
 
         /// <summary>Adds an asset made on first load (each load calls the factory once per shared operation).</summary>
         public static void Add(string address, Type type, Func<Object> load, string guid = null, params string[] labels)
         {
-            var entry = new Entry { address = address, guid = guid, labels = new HashSet<string>(labels ?? Array.Empty<string>()), type = type, load = load };
+            var entry = new Entry { address = address, guid = guid, name = address, labels = new HashSet<string>(labels ?? Array.Empty<string>()), type = type, load = load };
             entry.location = new ResourceLocationBase(address ?? guid, address ?? guid, "Catalog", type) { Data = entry };
             entries.Add(entry);
         }
@@ -72,6 +77,8 @@ namespace UnityEngine.AddressableAssets
 
         private static string KeyText(object key) => key is IKeyEvaluator ke ? ke.RuntimeKey?.ToString() : key is IResourceLocation l ? l.InternalId : key?.ToString();
 
+        private static string Id(AddressableCatalog.Entry entry) => entry.location.InternalId + "[" + entry.name + "]";
+
         private static T LoadEntry<T>(AddressableCatalog.Entry entry)
         {
             var asset = entry.load();
@@ -86,15 +93,33 @@ namespace UnityEngine.AddressableAssets
             string k = KeyText(key);
             var entry = AddressableCatalog.Find(key, typeof(TObject)).FirstOrDefault()
                         ?? (typeof(Component).IsAssignableFrom(typeof(TObject)) ? AddressableCatalog.Find(key, typeof(GameObject)).FirstOrDefault() : null);
+            int open = k != null && k.EndsWith("]") ? k.LastIndexOf('[') : -1;
+            if (entry == null && open > 0)
+            {
+                string main = k.Substring(0, open), sub = k.Substring(open + 1, k.Length - open - 2);
+                entry = AddressableCatalog.Find(main, typeof(TObject)).FirstOrDefault(e => e.name == sub);
+            }
+            var element = typeof(TObject).IsGenericType && typeof(TObject).GetGenericTypeDefinition() == typeof(IList<>) ? typeof(TObject).GetGenericArguments()[0] : null;
+            if (entry == null && element != null)
+            {
+                var parts = AddressableCatalog.Find(key, element).ToList();
+                if (parts.Count > 0)
+                    return Shared(k + "[]", () =>
+                    {
+                        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
+                        foreach (var e in parts) list.Add(e.load());
+                        return (TObject)list;
+                    }, k);
+            }
             if (entry == null) return AsyncOp<TObject>.Completed(default, new InvalidKeyException(key is IKeyEvaluator ? k : key, typeof(TObject)), k);
-            return Shared(entry.location.InternalId, () => LoadEntry<TObject>(entry), k);
+            return Shared(Id(entry), () => LoadEntry<TObject>(entry), k);
         }
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(IResourceLocation location)
         {
             if (location?.Data is not AddressableCatalog.Entry entry)
                 return AsyncOp<TObject>.Completed(default, new InvalidKeyException(location?.PrimaryKey, typeof(TObject)), location?.PrimaryKey);
-            return Shared(entry.location.InternalId, () => LoadEntry<TObject>(entry), location.PrimaryKey);
+            return Shared(Id(entry), () => LoadEntry<TObject>(entry), location.PrimaryKey);
         }
 
         private static AsyncOperationHandle<T> Shared<T>(string id, Func<T> load, string debugName)

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using DALROVO;
+using DALROVO.ItemData;
 using DALROVO.Weapons;
 
 namespace DALROVO

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
+using DALROVO.ItemData;
 using DALROVO.Weapons;
 using PurrfectOpusBreaker.Runtime.StatSystemBridge;
 using UnityEngine;

@@ -3,7 +3,7 @@ using Cysharp.Threading.Tasks;
 using Sirenix.Serialization;
 using Sirenix.OdinInspector;
 using UnityEngine;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
 using UnityEngine.Scripting.APIUpdating;

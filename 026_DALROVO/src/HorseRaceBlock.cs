@@ -37,7 +37,7 @@ using UnityEngine.Scripting.APIUpdating;
             #pragma warning restore 0618
 
                     [SerializeField] private MinMaxInt randomCount;
-                    [SerializeField] private DALROVOUtilities.AlertInfo finishAlertInfo;
+                    [SerializeField] private POBUtilities.AlertInfo finishAlertInfo;
 
                     private int currentSelectedIndex = -1;
                     private int raceCount;
@@ -364,7 +364,7 @@ using UnityEngine.Scripting.APIUpdating;
                         {
                             return;
                         }
-                        DALROVOUtilities.LocalizationUtilities.ShowAlert(finishAlertInfo);
+                        POBUtilities.LocalizationUtilities.ShowAlert(finishAlertInfo);
                     }
 
                     private void UpdateHorseSnapshot(int selectedIndex = -1)
@@ -686,7 +686,7 @@ using UnityEngine.Scripting.APIUpdating;
                     #if UNITY_EDITOR
                     private static IEnumerable<ValueDropdownItem<string>> GetHorseRaceCardIdOptions()
                     {
-                        return DALROVO.DALROVOUtilities.CardIdSelection.GetHorseRaceCardIdDropdownOptions();
+                        return DALROVO.POBUtilities.CardIdSelection.GetHorseRaceCardIdDropdownOptions();
                     }
                     #endif
                 }

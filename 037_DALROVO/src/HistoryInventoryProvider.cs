@@ -5,7 +5,7 @@ using DALROVO.ItemData;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.UI;
 using DALROVO.BuffSystem;
-using DALROVO.CoreSystem.KeepsakeInventory;
+using static DALROVO.CoreSystem.KeepsakeInventory;
 using DALROVO.DALROVOUtilities;
 using DALROVO.Weapons;
 using UnityEngine;

@@ -23,7 +23,6 @@ namespace DALROVO.POBUtilities
     using UnityEngine;
     using TelnoLio.UI.Toast;
     using ItemData;
-    using static TowerPerkManager;
 
     /// <summary>
     /// MainText holds the text with its tags replaced. TermsList holds one overview line per

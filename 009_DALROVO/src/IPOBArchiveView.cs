@@ -1,0 +1,10 @@
+namespace DALROVO
+{
+    /// <summary>
+    /// A view of the archive that POBArchiveRuntime refreshes whenever unlock or read state changes.
+    /// </summary>
+    public interface IPOBArchiveView
+    {
+        void Refresh();
+    }
+}

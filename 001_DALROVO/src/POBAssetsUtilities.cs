@@ -292,6 +292,35 @@ namespace DALROVO
         }
 
         /// <summary>
+        /// As above, with each entry placed where locationResolver says (entries with no parent
+        /// and no resolver use their Position as a world position); stops when canContinue turns
+        /// false.
+        /// </summary>
+        public static async UniTask SpawnInfosAsync(System.Random rng, IEnumerable<SpawnInfo> spawnInfos, Transform parent, Func<SpawnInfo, Vector3> locationResolver, CancellationToken cancellationToken = default, Func<bool> canContinue = null)
+        {
+            if (locationResolver == null)
+            {
+                await SpawnInfosAsync(rng, spawnInfos, parent, null, cancellationToken, canContinue);
+                return;
+            }
+
+            foreach (var info in spawnInfos)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                if (canContinue != null && !canContinue())
+                    return;
+                var spawnPrefab = await ResolveSpawnInfoPrefabAsync(rng, info, cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+                if (!spawnPrefab || (canContinue != null && !canContinue()))
+                    continue;
+                using (PickupSpawnRegistry.WithSource(PickupSpawnSource.Named(PickupSpawnSourceKind.SpawnInfo, BuildSpawnInfoSourceLabel(info))))
+                {
+                    AssetsManager.Spawn(spawnPrefab, locationResolver(info), PoolType.Item);
+                }
+            }
+        }
+
+        /// <summary>
         /// Returns null when the roll fails, nothing resolves, or the caller stops being current
         /// while loading.
         /// </summary>

@@ -1,4 +1,4 @@
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

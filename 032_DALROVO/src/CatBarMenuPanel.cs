@@ -1,7 +1,7 @@
 using Cysharp.Threading.Tasks;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

@@ -33,8 +33,6 @@ namespace BehaviorDesigner.Runtime
             variables[name] = item;
         }
 
-        public void SetVariableValue(string name, object value) => GetVariable(name)?.SetValue(value);
-
         protected virtual void Start()
         {
             if (StartWhenEnabled)

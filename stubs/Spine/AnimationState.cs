@@ -45,7 +45,6 @@ namespace Spine
         /// <summary>Seconds after the previous entry started that a queued entry starts.</summary>
         public float Delay { get; set; }
         public float TrackTime { get; set; }
-        public TrackEntry Next => next;
         public bool IsComplete => TrackTime >= Animation.Duration;
 
         public event AnimationState.TrackEntryDelegate Start, End, Complete;

@@ -68,10 +68,14 @@ namespace UnityEngine
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
     }
 
+    // The cursor keeps the image set on it; nothing is shown.
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
+        internal static Texture2D s_Texture;
+        internal static Vector2 s_Hotspot;
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { s_Texture = texture; s_Hotspot = hotspot; }
     }
 
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
@@ -110,11 +114,12 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.black;
+        public Texture2D background { get; set; }
     }
     public class GUIStyle
     {
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { if (other != null) { fontSize = other.fontSize; richText = other.richText; normal.textColor = other.normal.textColor; } }
+        public GUIStyle(GUIStyle other) { if (other != null) { fontSize = other.fontSize; richText = other.richText; normal.textColor = other.normal.textColor; normal.background = other.normal.background; } }
         public int fontSize { get; set; }
         public bool richText { get; set; } = true;
         public GUIStyleState normal { get; set; } = new GUIStyleState();

@@ -1,6 +1,5 @@
 using DALROVO.CoreSystem;
 using UnityEngine;
-using UnityEngine.Assertions;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Rect, RectInt, Bounds and BoundsInt, computed for real.
+// Stand-in for Unity's engine (UnityEngine): Rect, RectInt, Bounds, BoundsInt, Ray and Plane, computed for real.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -103,5 +103,32 @@ namespace UnityEngine
         public bool Equals(BoundsInt o) => position == o.position && size == o.size;
         public override bool Equals(object o) => o is BoundsInt b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(position, size);
+    }
+
+    public struct Ray
+    {
+        private Vector3 m_Origin, m_Direction;
+        public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
+        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
+        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
+    }
+
+    public struct Plane
+    {
+        private Vector3 m_Normal;
+        private float m_Distance;
+        public Plane(Vector3 inNormal, Vector3 inPoint) { m_Normal = inNormal.normalized; m_Distance = -Vector3.Dot(m_Normal, inPoint); }
+        public Vector3 normal => m_Normal;
+        public float distance => m_Distance;
+
+        // The distance along the ray to the plane; false when the ray is parallel to it or points away.
+        public bool Raycast(Ray ray, out float enter)
+        {
+            float along = Vector3.Dot(ray.direction, m_Normal), toPlane = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
+            if (Mathf.Approximately(along, 0f)) { enter = 0f; return false; }
+            enter = toPlane / along;
+            return enter > 0f;
+        }
     }
 }

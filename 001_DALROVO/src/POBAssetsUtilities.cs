@@ -14,9 +14,7 @@ using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.ItemData;
 using DALROVO.Item;
-using POB.Navigation.Debugging;
 using DALROVO.Projectiles;
-using POB.Rendering;
 using DALROVO.ModifierSystem;
 using DALROVO.Weapons;
 using DALROVO.Utilities;
@@ -288,6 +286,35 @@ namespace DALROVO
                 if (isCurrent != null && !isCurrent())
                     return;
                 await SpawnInfoToPoolAsync(rng, info, transform, objects, token, isCurrent, additionalAddressableChoices);
+            }
+        }
+
+        /// <summary>
+        /// As above, with each entry placed where locationResolver says (entries with no parent
+        /// and no resolver use their Position as a world position); stops when canContinue turns
+        /// false.
+        /// </summary>
+        public static async UniTask SpawnInfosAsync(System.Random rng, IEnumerable<SpawnInfo> spawnInfos, Transform parent, Func<SpawnInfo, Vector3> locationResolver, CancellationToken cancellationToken = default, Func<bool> canContinue = null)
+        {
+            if (locationResolver == null)
+            {
+                await SpawnInfosAsync(rng, spawnInfos, parent, null, cancellationToken, canContinue);
+                return;
+            }
+
+            foreach (var info in spawnInfos)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                if (canContinue != null && !canContinue())
+                    return;
+                var spawnPrefab = await ResolveSpawnInfoPrefabAsync(rng, info, cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+                if (!spawnPrefab || (canContinue != null && !canContinue()))
+                    continue;
+                using (PickupSpawnRegistry.WithSource(PickupSpawnSource.Named(PickupSpawnSourceKind.SpawnInfo, BuildSpawnInfoSourceLabel(info))))
+                {
+                    AssetsManager.Spawn(spawnPrefab, locationResolver(info), PoolType.Item);
+                }
             }
         }
 

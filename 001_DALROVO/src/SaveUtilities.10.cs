@@ -5,12 +5,8 @@ using PixelCrushers.DialogueSystem;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using DALROVO.AbilitySystem;
-using POB.Achievement;
-using POB.Customization;
 using DALROVO.Extraction;
-using POB.Generation;
 using DALROVO.Utilities.BlueprintV2;
-using DALROVO.Utilities.BlueprintV2.Runtime;
 using TelnoLio.TCE;
 
 namespace DALROVO

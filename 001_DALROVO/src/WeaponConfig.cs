@@ -1,8 +1,8 @@
 using System.Linq;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
+using DALROVO.ItemData;
 using DALROVO.Weapons;
-using PurrfectOpusBreaker.Runtime.StatSystemBridge;
 using UnityEngine;
 
 namespace DALROVO

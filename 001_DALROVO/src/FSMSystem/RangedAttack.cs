@@ -1,11 +1,9 @@
 using System.Collections;
 using System.Collections.Generic;
-using FSMSystem;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Projectiles;
 using DALROVO.Summon;
-using DALROVO.Summon.Contracts;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
 using TelnoLio.Action;

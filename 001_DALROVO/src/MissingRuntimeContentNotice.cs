@@ -77,7 +77,7 @@ namespace DALROVO
                 POBAlert.ShowUnique(
                     message,
                     DedupeKey,
-                    durationSeconds: 8f,
+                    duration: 8f,
                     severity: ToastSeverity.Info,
                     anchor: ToastAnchor.TopRight);
             }

@@ -6,8 +6,6 @@ using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem.Narrative;
-using Zero.Tce;
-using Zero.Tce.Presentation;
 
 namespace DALROVO
 {

@@ -46,7 +46,7 @@ namespace DALROVO
             // toast and 20 shows eight.
             count = Mathf.Clamp(count, 1, 8);
             for (var i = 0; i < count; i++)
-                POBAlert.Show(count == 1 ? message : $"{message} #{i + 1}", 3f, ToastSeverity.Info, ToastAnchor.TopCentre);
+                POBAlert.Show(count == 1 ? message : $"{message} #{i + 1}", 3f, ToastSeverity.Info, ToastAnchor.TopCenter);
 
             Debug.Log($"[Alert] Showed {count} alert toast(s).");
         }
@@ -61,10 +61,10 @@ namespace DALROVO
         [Command("pob-alert-styles-test", "Show one toast for each alert severity.", QFSW.QC.MonoTargetType.Single)]
         static void TestAlertStyles()
         {
-            POBAlert.Show("Info alert", 3f, ToastSeverity.Info, ToastAnchor.TopCentre);
-            POBAlert.Show("Success alert", 3f, ToastSeverity.Success, ToastAnchor.TopCentre);
-            POBAlert.Show("Warning alert", 3f, ToastSeverity.Warning, ToastAnchor.TopCentre);
-            POBAlert.Show("Error alert", 3f, ToastSeverity.Error, ToastAnchor.TopCentre);
+            POBAlert.Show("Info alert", 3f, ToastSeverity.Info, ToastAnchor.TopCenter);
+            POBAlert.Show("Success alert", 3f, ToastSeverity.Success, ToastAnchor.TopCenter);
+            POBAlert.Show("Warning alert", 3f, ToastSeverity.Warning, ToastAnchor.TopCenter);
+            POBAlert.Show("Error alert", 3f, ToastSeverity.Error, ToastAnchor.TopCenter);
             Debug.Log("[Alert] Showed severity alert toasts.");
         }
 

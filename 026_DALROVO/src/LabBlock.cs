@@ -152,7 +152,7 @@ namespace DALROVO
 
             // The round number has already been incremented, so the final pick shows "Final
             // Round!".
-            POBAlert.Show(roundCount >= maxRounds? "Final Round!" : $"Round-{roundCount}!", Severity: Toast.ToastSeverity.Success, Anchor: Toast.ToastAnchor.Center);
+            POBAlert.Show(roundCount >= maxRounds? "Final Round!" : $"Round-{roundCount}!", severity: Toast.ToastSeverity.Success, anchor: Toast.ToastAnchor.Center);
 
             yield return GameplayClockBinding.WaitForSeconds(EncounterClock, .1f);
             startBattle = true;

@@ -46,7 +46,7 @@ namespace DALROVO.Item
             {
                 POBAlert.ShowUITable(
                     NoUpgradeableRelicKey,
-                    level: Toast.ToastSeverity.Info);
+                    severity: Toast.ToastSeverity.Info);
                 return;
             }
 
@@ -136,7 +136,7 @@ namespace DALROVO.Item
             {
                 POBAlert.ShowUITable(
                     NoUpgradeableRelicKey,
-                    level: Toast.ToastSeverity.Info);
+                    severity: Toast.ToastSeverity.Info);
                 return false;
             }
 

@@ -1,0 +1,10 @@
+namespace TelnoLio.UI.Toast
+{
+    public enum ToastSeverity
+    {
+        Info,
+        Success,
+        Warning,
+        Error
+    }
+}

@@ -1,4 +1,3 @@
-using GoogleSheetTools;
 using PixelCrushers;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,0 +1,9 @@
+namespace TelnoLio.TCE.Presentation
+{
+    public enum TcePresentationStyle
+    {
+        GhostLegacy,
+        Shadow,
+        Mesh
+    }
+}

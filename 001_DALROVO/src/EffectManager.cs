@@ -317,6 +317,12 @@ namespace DALROVO
             return material.shader.isSupported;
         }
 
+        bool TryGetScreenShatterBlit(out Blit blit)
+        {
+            blit = loadAssets ? loadAssets.ScreenShatterFeature as Blit : null;
+            return blit && blit.settings != null;
+        }
+
         Material GetLegacyShatterMaterial(Blit blit)
         {
             if (loadAssets.ScreenShatterLegacyMaterial != null)

@@ -5,7 +5,8 @@ namespace TelnoLio.Activity.Unity
 {
     /// <summary>
     /// Holds the observers and agents of one world and, each frame, hands every agent its
-    /// distance to the nearest observer. With no observer the agents are left as they are.
+    /// distance to the nearest observer (with no observer the agents are left as they are), and
+    /// after the frame's updates runs its work queue within the creation limits.
     /// </summary>
     public sealed class ActivityWorldDriver : MonoBehaviour
     {
@@ -14,6 +15,7 @@ namespace TelnoLio.Activity.Unity
 
         [field: SerializeField, Min(1)] public int MaxCreationsPerFrame { get; set; } = 4;
         [field: SerializeField, Min(0.01f)] public float CreationBudgetMilliseconds { get; set; } = 2f;
+        public PostUpdateWorkQueue Work { get; } = new PostUpdateWorkQueue();
         public int AgentCount => agents.Count;
         public int ObserverCount => observers.Count;
 
@@ -60,6 +62,11 @@ namespace TelnoLio.Activity.Unity
                 if (TryGetDistance(agent.transform.position, out var distance))
                     agent.Evaluate(distance);
             }
+        }
+
+        private void LateUpdate()
+        {
+            Work.Run(Mathf.Max(1, MaxCreationsPerFrame), CreationBudgetMilliseconds);
         }
     }
 }

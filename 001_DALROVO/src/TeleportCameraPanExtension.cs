@@ -24,7 +24,7 @@ namespace DALROVO
         {
             startPosition = fromPosition;
             startRotation = fromRotation;
-            duration = Mathf.Max(0f, ScreenFractureSettings.Finite(panDuration, 0f));
+            duration = float.IsNaN(panDuration) || float.IsInfinity(panDuration) ? 0f : Mathf.Max(0f, panDuration);
             elapsed = 0f;
             captured = false;
             panning = duration > 0f;

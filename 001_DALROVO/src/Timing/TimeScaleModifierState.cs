@@ -39,8 +39,8 @@ namespace TelnoLio.Timing
             }
             else if (!entry.Recovering)
             {
-                entry.Recovering = true;
                 entry.From = entry.Current;
+                entry.Recovering = true;
                 entry.Duration = recoveryDuration;
                 entry.Elapsed = 0f;
             }

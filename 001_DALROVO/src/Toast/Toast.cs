@@ -41,10 +41,12 @@ namespace TelnoLio.UI.Toast
         {
             if (unscaledDeltaTime <= 0f)
                 return;
-            // Copied because dismissal callbacks may show or dismiss other toasts.
-            foreach (var handle in handles.ToArray())
+            // Only the toasts visible before this tick count down; the list is copied because
+            // dismissal callbacks may show or dismiss other toasts.
+            var visible = handles.FindAll(handle => handle.IsVisible);
+            foreach (var handle in visible)
             {
-                if (!handle.IsVisible || handle.IsDismissed)
+                if (handle.IsDismissed)
                     continue;
                 handle.Remaining -= unscaledDeltaTime;
                 if (handle.Remaining <= 0f)

@@ -90,7 +90,7 @@ namespace DALROVO
         /// </summary>
         static Player()
         {
-            _SlotSwitchedEvent.Register(OnSlotSwitched);
+            SlotSwitchedEvent.Register(OnSlotSwitched);
         }
 
         private static void OnSlotSwitched(int newSlotIndex)
@@ -104,7 +104,7 @@ namespace DALROVO
             {
                 Instance.LoadClass();
 
-                _PlayerInitClassEvent.Trigger(Instance.Core, Instance.CurrentClassSaveData);
+                PlayerInitClassEvent.Trigger(Instance.Core, Instance.CurrentClassSaveData);
             }
         }
         
@@ -138,7 +138,7 @@ namespace DALROVO
             LoadClass();
             Inventory.AbilityInventory?.PrepareClassPassiveForLoad(CurrentClassSaveData);
             Inventory.LoadData();
-            _PlayerInitClassEvent.Trigger(Core, CurrentClassSaveData);
+            PlayerInitClassEvent.Trigger(Core, CurrentClassSaveData);
             RefreshDroneSelectionAfterLoad();
         }
 
@@ -252,17 +252,17 @@ namespace DALROVO
         {
             // SetClass is registered before the first trigger so the initial class event also
             // initializes skill and ultimate data.
-            _PlayerInitClassEvent.Register(Core, SetClass);
+            PlayerInitClassEvent.Register(Core, SetClass);
             LoadClass();
             // Init must run before the BloodEnergy hookups below, which read UltimateState and
             // SkillState and would throw if states were not built yet.
             Init();
             RegisterPlayerParamChangeEvents();
-            _PlayerInitClassEvent.Trigger(Core, CurrentClassSaveData);
+            PlayerInitClassEvent.Trigger(Core, CurrentClassSaveData);
 
-            _SaveGameEvent.Register(SaveData);
-            _LoadGameEvent.Register(HandleLoadGameEvent);
-            _LoadPlayerEvent.Register(HandleLoadPlayerEvent);
+            SaveGameEvent.Register(SaveData);
+            LoadGameEvent.Register(HandleLoadGameEvent);
+            LoadPlayerEvent.Register(HandleLoadPlayerEvent);
 
             // Replay happens after the save and load handlers are registered, so any load raised
             // in between is caught by the version check rather than lost.
@@ -286,10 +286,10 @@ namespace DALROVO
         private void OnDestroy()
         {
             UnregisterPlayerParamChangeEvents();
-            _SaveGameEvent.Unregister(SaveData);
-            _LoadGameEvent.Unregister(HandleLoadGameEvent);
-            _LoadPlayerEvent.Unregister(HandleLoadPlayerEvent);
-            _PlayerInitClassEvent.Unregister(Core, SetClass);
+            SaveGameEvent.Unregister(SaveData);
+            LoadGameEvent.Unregister(HandleLoadGameEvent);
+            LoadPlayerEvent.Unregister(HandleLoadPlayerEvent);
+            PlayerInitClassEvent.Unregister(Core, SetClass);
             knockBackReceiver.OnKnockBack -= OnKnockBack;
             AnimationEventHandler.OnAnimationEvent -= AnimationEventTrigger;
             AnimationEventHandler.OnTceAnimationEvent -= TceAnimationEventTrigger;
@@ -654,7 +654,7 @@ namespace DALROVO
             LoadClass();
             Inventory?.AbilityInventory?.PrepareClassPassiveForLoad(CurrentClassSaveData);
             Inventory?.LoadData();
-            _PlayerInitClassEvent.Trigger(Core, CurrentClassSaveData);
+            PlayerInitClassEvent.Trigger(Core, CurrentClassSaveData);
             RefreshDroneSelectionAfterLoad();
         }
 
@@ -735,7 +735,7 @@ namespace DALROVO
                 
                 ActionDisableRegistry.Clear();
                 WeaponEquipDisableRegistry.Clear();
-                _RestartGameEvent.Trigger();
+                RestartGameEvent.Trigger();
 
                 //process other component
                 UltimateState.HandleRestart();
@@ -873,15 +873,15 @@ namespace DALROVO
             // Core may not be resolved yet when OnEnable runs before Awake completes; registration
             // then waits for a later enable.
             if (!Core) return;
-            _RequestPlayerStateTransitionEvent.Register(Core, HandleStateRequest);
-            _RequestAbilityActionEvent.Register(Core, HandleAbilityActionRequest);
+            RequestPlayerStateTransitionEvent.Register(Core, HandleStateRequest);
+            RequestAbilityActionEvent.Register(Core, HandleAbilityActionRequest);
         }
 
         private void UnregisterPlayerStateRequestEvents()
         {
             if (!Core) return;
-            _RequestPlayerStateTransitionEvent.Unregister(Core, HandleStateRequest);
-            _RequestAbilityActionEvent.Unregister(Core, HandleAbilityActionRequest);
+            RequestPlayerStateTransitionEvent.Unregister(Core, HandleStateRequest);
+            RequestAbilityActionEvent.Unregister(Core, HandleAbilityActionRequest);
         }
 
         private AbilityActionRequestResult HandleAbilityActionRequest(AbilityActionRequest request)

@@ -11,8 +11,8 @@ namespace DALROVO
     [CreateAssetMenu(fileName = "EndlessConfig", menuName = "POB/ConfigData/EndlessConfig")]
     public class EndlessConfig : ConfigInitSingleton<EndlessConfig>
     {
-        [field: SerializeField] public global::RandomItem StartWeapon { get; private set; }
-        [field: SerializeField] public global::RandomItem[] RandomItem { get; private set; }
+        [field: SerializeField] public global::DALROVO.RandomItem StartWeapon { get; private set; }
+        [field: SerializeField] public global::DALROVO.RandomItem[] RandomItem { get; private set; }
         [field: SerializeField] public int BossPerWave { get; private set; }
         [field: SerializeField] public MinMaxInt WaveDuration { get; private set; }
         [field: SerializeField] public int WaveDurationIncreasePerWave { get; private set; }
@@ -137,7 +137,7 @@ namespace DALROVO
 
     public struct EntityNameAndType
     {
-        [SearchableString(nameof(POBUtilities.GetAllEntityNames))] public string Name;
+        [SearchableString(nameof(SearchableProvider.GetAllEntityNames))] public string Name;
         [field: SerializeField] public EntitySpawnType SpawnType { get; private set; }
         /// <summary>
         /// HudMode is a plain auto-property without SerializeField, so only the constructor sets

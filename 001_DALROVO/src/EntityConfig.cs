@@ -13,7 +13,7 @@ namespace DALROVO
     [System.Serializable]
     public class EntityName
     {
-        [SearchableString(nameof(POBUtilities.GetAllEntityNames))] public string Name;
+        [SearchableString(nameof(SearchableProvider.GetAllEntityNames))] public string Name;
     }
     [CreateAssetMenu(fileName = "EntityConfig", menuName = "POB/ConfigData/EntityConfig")]
     public class EntityConfig : ConfigInitSingleton<EntityConfig>

@@ -28,7 +28,7 @@ namespace DALROVO
         /// <summary>
         /// Name is the entity name. When set, it wins over NpcName for dialogue lookup.
         /// </summary>
-        [SearchableString(nameof(POBUtilities.GetAllEntityNames))] public string Name;
+        [SearchableString(nameof(SearchableProvider.GetAllEntityNames))] public string Name;
         [field: SerializeField] public Sprite Sprite { get; private set; }
         [SerializeField] private AssetReferenceSprite IconSpriteReference;
         [field: SerializeField] public Sprite SplashSprite { get; private set; }

@@ -29,6 +29,15 @@ namespace DALROVO
                 new Dictionary<string, object> { { "msg", message ?? string.Empty } }));
         }
 
+        /// <summary>Keeps a copy of the data as the entry's data.</summary>
+        public static void LogTimeline(string eventName, Dictionary<string, object> data)
+        {
+            timeline.Add(new POBAnalyticsTimelineEntry(
+                Time.realtimeSinceStartup - timelineStart,
+                eventName,
+                data != null ? new Dictionary<string, object>(data) : new Dictionary<string, object>()));
+        }
+
         public static void ClearTimeline()
         {
             timeline.Clear();

@@ -1,4 +1,3 @@
-using TALVOLIX.Analytics.LocalTracking.Runtime;
 using UnityEngine;
 using TMPro;
 

@@ -8,6 +8,7 @@ using DALROVO.Managers;
 using DALROVO.Projectiles;
 using DALROVO.POBUtilities;
 using DALROVO.Utilities;
+using BlueprintV2 = DALROVO.Utilities.BlueprintV2;
 using PixelCrushers.DialogueSystem;
 using Sirenix.OdinInspector;
 using UnityEngine;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using DialogueSystem;
 using DALROVO.AbilitySystem.TriggerComponents;
 
 namespace DALROVO {

@@ -4,10 +4,7 @@ using System.IO;
 using System.Linq;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
-using DALROVO.Mobile.Presentation.NativeShare;
-using DALROVO.Extraction.Core.Managers;
 using TelnoLio.Haptics;
-using TelnoLio.LocalNotification;
 using TALVOLIX.Analytics;
 
 namespace DALROVO

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using ES3Internal;
-using PersistentStorage.Adapters;
-using PersistentStorage.Registry;
 using DALROVO.AbilitySystem;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;

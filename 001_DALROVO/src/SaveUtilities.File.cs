@@ -7,10 +7,8 @@ namespace DALROVO
     using System.Threading;
     using UnityEngine;
     using PixelCrushers.DialogueSystem;
-    using TelnoLio.Narrative;
     using Sirenix.OdinInspector;
     using Sirenix.Serialization;
-    using TelnoLio.Core;
     using TelnoLio.Formula;
     using TelnoLio.TCE;
 

@@ -6,7 +6,6 @@ using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AbilitySystem.EffectComponents;
 using DALROVO.AbilitySystem.ConditionComponents;
 using DALROVO.CoreSystem;
-using DALROVO.Analytics;
 using DALROVO.ModifierSystem;
 using UnityEngine;
 using UnityEngine.Pool;
@@ -857,8 +856,8 @@ namespace DALROVO.AbilitySystem
                 ["queueLimit"] = MaxQueuedAsyncDuplicateTriggers,
                 ["epoch"] = executionEpoch
             };
-            DALROVOAnalytics.LogTimeline(QueuedAsyncDuplicateOverflowEventName, payload);
-            DALROVOAnalytics.LogEvent(QueuedAsyncDuplicateOverflowEventName, new Dictionary<string, object>(payload));
+            POBAnalytics.LogTimeline(QueuedAsyncDuplicateOverflowEventName, payload);
+            POBAnalytics.LogEvent(QueuedAsyncDuplicateOverflowEventName, new Dictionary<string, object>(payload));
             Debug.LogWarning(
                 $"[AbilityHandler] Queued async duplicate trigger limit exceeded for {GetExecutionName(core, abilityDataSo, spawnSource)}; skipped trigger.");
         }
@@ -964,8 +963,8 @@ namespace DALROVO.AbilitySystem
                 ["epoch"] = incomingFrame.Epoch,
                 ["sequence"] = incomingFrame.Sequence
             };
-            DALROVOAnalytics.LogTimeline(ExecutionGuardBlockedEventName, payload);
-            DALROVOAnalytics.LogEvent(ExecutionGuardBlockedEventName, new Dictionary<string, object>(payload));
+            POBAnalytics.LogTimeline(ExecutionGuardBlockedEventName, payload);
+            POBAnalytics.LogEvent(ExecutionGuardBlockedEventName, new Dictionary<string, object>(payload));
             LogExecutionGuardBlocked($"{message} Chain: {chain}");
         }
         /// <summary>

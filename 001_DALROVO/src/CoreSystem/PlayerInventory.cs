@@ -3,7 +3,6 @@ using DALROVO.Extraction;
 using DALROVO.POBUtilities;
 using System.Linq;
 using TelnoLio;
-using TelnoLio.Core;
 
 namespace DALROVO.CoreSystem
 {

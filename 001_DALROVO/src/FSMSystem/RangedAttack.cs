@@ -6,8 +6,6 @@ using DALROVO.Projectiles;
 using DALROVO.Summon;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
-using TelnoLio.Action;
-using TelnoLio.Action.Modifiers;
 using UnityEngine;
 
 namespace DALROVO.FSMSystem

@@ -16,7 +16,7 @@ namespace DALROVO.ItemData
     {
         [field: SerializeField] public AffixesType AffixesType { get; private set; }
         [field: SerializeField] public ItemRarity Rarity { get; private set; }
-        [field: SerializeField] [field: SearchableString(nameof(GetWeaponIdOptions), typeof(WeaponIdSelection))]
+        [field: SerializeField] [field: SearchableString(nameof(WeaponIdSelection.GetWeaponIdOptions), typeof(WeaponIdSelection))]
         public List<string> ApplicableWeaponIds { get; private set; } = new();
 
         public bool AppliesToWeapon(WeaponDataSO weapon)
@@ -58,7 +58,7 @@ namespace DALROVO.ItemData
     {
         [field: SerializeField] public ItemRarity Rarity { get; private set; }
         [field: SerializeField] public Sprite ForgeIcon { get; private set; }
-        [field: SerializeField] [field: SearchableString(nameof(GetWeaponIdOptions), typeof(WeaponIdSelection))]
+        [field: SerializeField] [field: SearchableString(nameof(WeaponIdSelection.GetWeaponIdOptions), typeof(WeaponIdSelection))]
         public List<string> ApplicableWeaponIds { get; private set; } = new();
 
         // 显示名“系列·锻造 [数字]”：

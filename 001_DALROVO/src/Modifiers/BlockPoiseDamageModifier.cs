@@ -1,4 +1,3 @@
-using TelnoLio.Core;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;

@@ -1,4 +1,3 @@
-using TelnoLio.Core;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;
 using DALROVO.Utilities.Interfaces;

@@ -2,7 +2,6 @@ using DALROVO.CoreSystem;
 using System;
 using UnityEngine;
 using Sirenix.OdinInspector;
-using CharacterController = POB.Movement.CharacterController;
 
 namespace DALROVO.Weapons
 {

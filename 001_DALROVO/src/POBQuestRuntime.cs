@@ -623,7 +623,7 @@ namespace DALROVO
         /// </summary>
         private static readonly string[] InstallerTypeNames =
         {
-            "POB.POBQuestSignalInstaller, POB.Quest.Signals",
+            "DALROVO.POBQuestSignalInstaller, Game",
             "POB.POBQuestSignalInstaller, POB.Runtime"
         };
 

@@ -37,6 +37,6 @@ namespace TelnoLio.Achievement
         public bool IsHidden => isHidden;
         public AchievementCategory Category => category;
         public int SortOrder => sortOrder;
-        public IReadOnlyList<Condition> Conditions => conditions;
+        public IReadOnlyList<Condition> Conditions => conditions ??= new List<Condition>();
     }
 }

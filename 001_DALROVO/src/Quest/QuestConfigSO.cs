@@ -21,7 +21,7 @@ namespace TelnoLio.Quest
         [SerializeField] private List<QuestCondition> conditions = new List<QuestCondition>();
         [SerializeField] private List<QuestReward> rewards = new List<QuestReward>();
 
-        public List<QuestCondition> Conditions => conditions;
-        public List<QuestReward> Rewards => rewards;
+        public List<QuestCondition> Conditions => conditions ??= new List<QuestCondition>();
+        public List<QuestReward> Rewards => rewards ??= new List<QuestReward>();
     }
 }

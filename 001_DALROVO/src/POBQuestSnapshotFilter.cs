@@ -2,7 +2,8 @@ namespace DALROVO
 {
     /// <summary>
     /// All covers every quest, and Configured lists quests that are defined whether or not they are
-    /// active.
+    /// active. Available is the quest board's name for Active (quests accepted and not yet
+    /// submitted), so Available | Active reads as Active.
     /// </summary>
     public enum POBQuestSnapshotFilter
     {
@@ -10,5 +11,6 @@ namespace DALROVO
         Completed,
         Configured,
         All,
+        Available = Active,
     }
 }

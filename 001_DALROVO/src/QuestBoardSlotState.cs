@@ -1,5 +1,3 @@
-using TriggerType = AbilitySystem.TriggerType;
-
 namespace DALROVO
 {
     /// <summary>
@@ -12,5 +10,6 @@ namespace DALROVO
         Claimable,
         Claimed,
         PendingRefill,
+        Completed = Claimable,
     }
 }

@@ -65,6 +65,60 @@ namespace DALROVO
         }
 
         /// <summary>
+        /// Works out the difficulty state that the current catalog accepts, without touching the
+        /// source: selection keys follow their aliases to the current names, unknown ones are
+        /// dropped and stack counts are kept within each entry's limit (two old keys that land on
+        /// one name keep the larger count); clears are backfilled from the match history and the
+        /// saved highest; a highest below the inferred clears is raised and marked as inferred;
+        /// a default that the catalog doesn't hold falls back to Normal, or the lowest default.
+        /// </summary>
+        public static DifficultySaveSnapshot Plan(
+            DifficultySaveSnapshot source,
+            DifficultyMigrationCatalog catalog,
+            MatchHistoryData history)
+        {
+            DifficultySaveSnapshot plan = (source ?? new DifficultySaveSnapshot()).Copy();
+            if (catalog == null || !catalog.Ready)
+                return plan;
+
+            Dictionary<string, int> selection = new Dictionary<string, int>(StringComparer.Ordinal);
+            foreach (KeyValuePair<string, int> pair in plan.Selection)
+            {
+                if (string.IsNullOrEmpty(pair.Key)) continue;
+                string key = ResolveAlias(pair.Key, catalog.Aliases);
+                if (!catalog.StackLimits.TryGetValue(key, out int limit)) continue;
+                int count = Mathf.Clamp(pair.Value, 0, Mathf.Max(0, limit));
+                selection[key] = selection.TryGetValue(key, out int existing) ? Mathf.Max(existing, count) : count;
+            }
+            plan.Selection = selection;
+
+            plan.Cleared = InferClearedDifficultiesForLegacyBadgeBackfill(
+                plan.Cleared, history, plan.HasHighest, plan.Highest, catalog.Defaults.Contains);
+            foreach (DifficultyType cleared in plan.Cleared)
+            {
+                if (cleared > plan.Highest)
+                {
+                    plan.Highest = cleared;
+                    plan.HighestIsWeak = true;
+                }
+            }
+
+            if (!catalog.Defaults.Contains(plan.Default))
+            {
+                DifficultyType fallback = DifficultyType.Normal;
+                if (!catalog.Defaults.Contains(fallback))
+                {
+                    fallback = (DifficultyType)int.MaxValue;
+                    foreach (DifficultyType type in catalog.Defaults)
+                        if (type < fallback) fallback = type;
+                }
+                plan.Default = fallback;
+            }
+
+            return plan;
+        }
+
+        /// <summary>
         /// Result starts from existingCleared and only ever grows: history clears and the saved
         /// highest difficulty add entries, and nothing is removed.
         /// </summary>

@@ -21,6 +21,7 @@ namespace DALROVO
         IntegrityFailure = 1,
         AmbiguousRecovery = 2,
         LegacyMigration = 3,
-        ManualRepair = 4
+        ManualRepair = 4,
+        ConvertedMigration = 5
     }
 }

@@ -482,6 +482,7 @@ namespace DALROVO {
         public const string SlotSchemaKey = "SaveSchemaVersion";
         public const int CurrentSlotSchemaVersion = 3;
         public const int CurrentRunManifestSchemaVersion = 3;
+        public const int RunManifestSchemaVersionV3 = 3;
         public const int MinimumSupportedRunManifestSchemaVersion = 1;
 
         public static SaveSchemaDisposition ClassifySlotSchema(int? schemaVersion) {

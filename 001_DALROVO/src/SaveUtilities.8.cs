@@ -382,7 +382,7 @@ namespace DALROVO
                         // second time; rehydration applies only to v3 manifests written through
                         // the current slot write coordinator.
                         if (!sessionRepairIsPendingInTransaction &&
-                            manifest.SchemaVersion >= SaveSchemaMigration.VersionV3 &&
+                            manifest.SchemaVersion >= SaveSchemaContracts.RunManifestSchemaVersionV3 &&
                             store.UsesCurrentSlotWriteCoordinator &&
                             !TryRehydrateRunSession(manifest, store, out error))
                         {
@@ -423,7 +423,7 @@ namespace DALROVO
                     return false;
                 }
                 if (!repairIsPendingInTransaction &&
-                    manifest.SchemaVersion >= SaveSchemaMigration.VersionV3 &&
+                    manifest.SchemaVersion >= SaveSchemaContracts.RunManifestSchemaVersionV3 &&
                     store.UsesCurrentSlotWriteCoordinator &&
                     !TryRehydrateRunSession(manifest, store, out error))
                 {
@@ -632,7 +632,7 @@ namespace DALROVO
             RunProjectionRehydratePlan sessionPlan = null;
             if (IsTransactionalSlotWriterActive)
             {
-                if (recovery.Manifest?.SchemaVersion >= SaveSchemaMigration.VersionV3 &&
+                if (recovery.Manifest?.SchemaVersion >= SaveSchemaContracts.RunManifestSchemaVersionV3 &&
                     store.UsesCurrentSlotWriteCoordinator &&
                     !TryBuildRunSessionRehydratePlan(
                         recovery.Manifest,

@@ -311,7 +311,7 @@ namespace DALROVO {
                 loadedSave, baseRoomName, rememberedHubRoomName,
                 weeklyActive, weeklyLeaderboard, weeklyRuleSet,
                 weeklyTowerRun);
-            if (plan == RunToHubRecoveryPlan.NotRequired) {
+            if (plan == RunToHubRecoveryTrigger.None) {
                 return new RunToHubRecoveryResult {
                     Status = RunToHubRecoveryStatus.NotRequired,
                     LevelSave = loadedSave

@@ -37,7 +37,7 @@ namespace DALROVO
             try
             {
                 journal = new SlotTransactionJournalStore(livePath, _storage).Read();
-                report.JournalState = journal?.State ?? SlotTransactionState.Idle;
+                report.JournalState = journal?.State ?? SlotTransactionState.None;
                 report.TransactionId = journal?.TransactionId;
             }
             catch (Exception ex)

@@ -251,10 +251,10 @@ namespace DALROVO
                 payload,
                 maxSteps,
                 options.restoreVariantSelections == true
-                    ? BlueprintV2.BlueprintVariantPolicy.RestoreSavedChoices
+                    ? BlueprintV2.BlueprintVariantPolicy.Explicit
                     : v2Overrides.Count > 0
-                        ? BlueprintV2.BlueprintVariantPolicy.MergeOverridesWithSavedChoices
-                        : BlueprintV2.BlueprintVariantPolicy.DeterministicOnly,
+                        ? BlueprintV2.BlueprintVariantPolicy.Explicit
+                        : BlueprintV2.BlueprintVariantPolicy.Automatic,
                 null,
                 v2Overrides);
             if (!result.Success)
@@ -333,8 +333,8 @@ namespace DALROVO
                         ProfileVersion = payload.ProfileVersion > 0 ? payload.ProfileVersion : 1,
                         RulesetRevision = payload.RulesetRevision ?? string.Empty,
                     },
-                    Migration = migrationPrefix == null ? BlueprintV2.MigrationKind.None : BlueprintV2.MigrationKind.LegacyToCanonical,
-                    Eligibility = migrationPrefix == null ? BlueprintV2.CompetitiveEligibility.None : BlueprintV2.CompetitiveEligibility.Noncompetitive,
+                    Migration = migrationPrefix == null ? BlueprintV2.MigrationKind.None : BlueprintV2.MigrationKind.LegacyV1,
+                    Eligibility = migrationPrefix == null ? BlueprintV2.CompetitiveEligibility.Eligible : BlueprintV2.CompetitiveEligibility.LegacyMigrated,
                     EligibilityRevision = migrationPrefix == null ? 0 : 1,
                 },
                 MaxSteps = boundedSteps,
@@ -2290,7 +2290,7 @@ namespace DALROVO
 
             // With no run and no endless resume, a save that has a hub room or slot resources
             // starts from the hub save or a fresh base save instead of the stored room.
-            if (resumeDecision.Kind == EndlessResumeKind.None
+            if (resumeDecision.Kind == EndlessResumeKind.NormalContinue
                 && CurrentRunMode == GameRunMode.None
                 && (hasHubSave || hasSlotResources))
             {
@@ -2738,7 +2738,7 @@ namespace DALROVO
             // journal, no artifacts, a readable ledger, and a run id equal to the save's.
             if (health.Status != SlotSaveHealthStatus.RepairableNonCompetitive
                 || !repairableOutcome
-                || health.JournalState != SaveHealthJournalState.Clean
+                || health.JournalState != SlotTransactionState.Cleaned
                 || health.ArtifactCount != 0
                 || !health.LedgerReadable
                 || string.IsNullOrEmpty(resumableRunId)

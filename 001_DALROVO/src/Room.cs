@@ -128,7 +128,7 @@ namespace DALROVO
             if (!RoomConfig.BoundrySettings.Boundary.UsePolygon)
                 coll.SetPath(0, RoomConfig.BoundrySettings.Boundary.ToPoints());
 
-            if (POBSceneManager.CurrentRunMode == RunMode.Game_Run)
+            if (POBSceneManager.CurrentRunMode != GameRunMode.None)
             {
                 // In a game run, the menu camera is used until the player's gameplay runtime is
                 // active.

@@ -141,7 +141,7 @@ namespace DALROVO
             bool later = manifests.Any(manifest => manifest?.RunId == runId && manifest.CommitSequence > selected.CommitSequence);
             return new RunRecoveryResult
             {
-                Kind = later ? RunRecoveryKind.PreviousCompleteAndRevoke : RunRecoveryKind.PreviousCompleteNoNewer,
+                Kind = later ? RunRecoveryKind.PreviousCompleteAndRevoke : RunRecoveryKind.HighestComplete,
                 Manifest = selected,
                 RequiresIntegrityDowngrade = later
             };
@@ -168,7 +168,7 @@ namespace DALROVO
                     bool later = current.Any(manifest => manifest?.RunId == runId && manifest.CommitSequence > active.CommitSequence);
                     return new RunRecoveryResult
                     {
-                        Kind = later ? RunRecoveryKind.PreviousCompleteAndRevoke : RunRecoveryKind.StartActive,
+                        Kind = later ? RunRecoveryKind.PreviousCompleteAndRevoke : RunRecoveryKind.Head,
                         Manifest = active,
                         RequiresIntegrityDowngrade = later
                     };

@@ -151,7 +151,7 @@ namespace DALROVO
                     LogicalKey = ToLogicalKey(storeKey),
                     StoreKey = storeKey,
                     Scope = storeKey.StartsWith(SessionStorePrefix, StringComparison.Ordinal)
-                        ? SaveUtilities.SaveScope.SessionOnly
+                        ? SaveUtilities.SaveScope.Session
                         : SaveUtilities.SaveScope.Permanent,
                     Delete = true
                 }));

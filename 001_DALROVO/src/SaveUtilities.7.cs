@@ -221,7 +221,7 @@ namespace DALROVO
                     // A missing schema is accepted alongside a supported one; any other
                     // disposition blocks the write so settlement never rewrites a slot it cannot
                     // fully read.
-                    if (schemaDisposition != SaveSchemaDisposition.Missing &&
+                    if (schemaDisposition != SaveSchemaDisposition.Legacy &&
                         schemaDisposition != SaveSchemaDisposition.Supported)
                     {
                         state.Error = "Settlement rejected the slot schema: " + schemaDisposition;
@@ -335,7 +335,7 @@ namespace DALROVO
                 {
                     StoreKey = storeKey,
                     LogicalKey = legacyRun ? ToLogicalKey(storeKey) : storeKey,
-                    Scope = legacyRun ? SaveScope.CurrentRun : SaveScope.Permanent,
+                    Scope = legacyRun ? SaveScope.Session : SaveScope.Permanent,
                     Delete = true
                 };
             }

@@ -787,7 +787,7 @@ namespace DALROVO
                 ClearAllCache();
                 TrySaveGlobalSetting("CurrentSlot", 1);
                 MigrateGlobalSettings();
-                MigrateLegacyLevelData(_slotSettings, forceCleanup: false);
+                MigrateLegacyLevelData(_slotSettings, allowRoomConfigLoad: false);
             }
             catch (Exception ex)
             {

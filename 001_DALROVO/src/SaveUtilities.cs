@@ -524,7 +524,7 @@ namespace DALROVO {
             try {
                 bool retried = op switch {
                     EndlessShadowPendingOp.Preserve => TryPreserveAllKeysForEndless(includeUsageKeys),
-                    EndlessShadowPendingOp.Clear => TryClearPreservedKeysForEndlessExcept(skipUsageKeys: skipUsageKeys),
+                    EndlessShadowPendingOp.Clear => TryClearPreservedKeysForEndlessExcept(null, skipUsageKeys: skipUsageKeys),
                     _ => true
                 };
                 if (!retried && op == EndlessShadowPendingOp.Clear) {
@@ -595,7 +595,7 @@ namespace DALROVO {
         // 键前缀转换工具（内部使用）
         private static string ToStoreKey(string logicalKey, SaveScope scope) {
             return scope switch {
-                SaveScope.Run => RUN_PREFIX + logicalKey,
+                SaveScope.Session => RUN_PREFIX + logicalKey,
                 _ => logicalKey
             };
         }

@@ -53,8 +53,8 @@ namespace DALROVO
                 // A missing live file is only Unknown when no transaction artifacts remain.
                 // Leftovers mean the live file may have been lost mid-transaction.
                 report.Status = report.ArtifactCount == 0
-                    ? SlotSaveHealthStatus.Unknown
-                    : SlotSaveHealthStatus.AmbiguousEvidenceMissing;
+                    ? SlotSaveHealthStatus.Empty
+                    : SlotSaveHealthStatus.ReadOnlyAmbiguous;
                 report.Recommendation = report.ArtifactCount == 0
                     ? "none"
                     : "recover transaction evidence before writing";
@@ -169,11 +169,11 @@ namespace DALROVO
 
                 // Healthy is assigned only if no branch above set a status. A Legacy schema
                 // reports HealthyLegacy.
-                if (report.Status == SlotSaveHealthStatus.Unknown)
+                if (report.Status == SlotSaveHealthStatus.Empty)
                 {
                     report.Status = report.SchemaDisposition == SaveSchemaDisposition.Legacy
                         ? SlotSaveHealthStatus.HealthyLegacy
-                        : SlotSaveHealthStatus.Healthy;
+                        : SlotSaveHealthStatus.HealthyTransactional;
                     report.Recommendation = "none";
                 }
                 return report;

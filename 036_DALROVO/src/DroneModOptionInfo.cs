@@ -1,4 +1,3 @@
-using DALROVO.Drone;
 using System;
 using TMPro;
 using UnityEngine;

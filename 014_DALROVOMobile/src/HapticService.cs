@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using DALROVO.Mobile.Contracts;
 
 namespace DALROVO.Mobile
 {

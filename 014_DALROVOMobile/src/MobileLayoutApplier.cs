@@ -43,7 +43,7 @@ namespace DALROVO.Mobile
             {
                 foreach (var data in config.buttons)
                 {
-                    if (data == null || data.buttonID == MobileButtonID.Unknown) continue;
+                    if (data == null || data.buttonID == MobileButtonID.None) continue;
                     if (!buttons.TryGetValue(data.buttonID, out var button) || !button) continue;
                     ApplyRect(button.transform as RectTransform, data.normalizedPosition, data.scale, data.opacity, config.mirrorLayout);
                 }
@@ -60,7 +60,7 @@ namespace DALROVO.Mobile
             buttons.Clear();
             foreach (var button in GetComponentsInChildren<TouchButton>(true))
             {
-                if (button.ButtonID == MobileButtonID.Unknown) continue;
+                if (button.ButtonID == MobileButtonID.None) continue;
                 // Buttons sharing an ID overwrite each other; only the last one found gets
                 // positioned.
                 buttons[button.ButtonID] = button;

@@ -57,7 +57,8 @@ namespace DALROVO.Rhythm
         InputUnavailable,
         PresentationUnavailable,
         PresentationFailed,
-        ConfigInvalid
+        ConfigInvalid,
+        HostDisabled
     }
 
     /// <summary>

@@ -105,13 +105,13 @@ namespace DALROVO.Rhythm.Presentation
         private static Vector2 GetAnchor(RhythmHudAnchor anchor) => anchor switch
         {
             RhythmHudAnchor.TopLeft => new Vector2(0f, 1f),
-            RhythmHudAnchor.TopCenter => new Vector2(.5f, 1f),
+            RhythmHudAnchor.Top => new Vector2(.5f, 1f),
             RhythmHudAnchor.TopRight => new Vector2(1f, 1f),
-            RhythmHudAnchor.MiddleLeft => new Vector2(0f, .5f),
-            RhythmHudAnchor.MiddleCenter => new Vector2(.5f, .5f),
-            RhythmHudAnchor.MiddleRight => new Vector2(1f, .5f),
+            RhythmHudAnchor.Left => new Vector2(0f, .5f),
+            RhythmHudAnchor.Center => new Vector2(.5f, .5f),
+            RhythmHudAnchor.Right => new Vector2(1f, .5f),
             RhythmHudAnchor.BottomLeft => new Vector2(0f, 0f),
-            RhythmHudAnchor.BottomCenter => new Vector2(.5f, 0f),
+            RhythmHudAnchor.Bottom => new Vector2(.5f, 0f),
             RhythmHudAnchor.BottomRight => new Vector2(1f, 0f),
             _ => new Vector2(.5f, .5f)
         };

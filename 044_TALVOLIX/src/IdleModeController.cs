@@ -15,7 +15,7 @@ namespace TALVOLIX
     /// 挂机壁纸模式总控制器
     /// 管理多主题切换与进入、退出挂机的生命周期
     /// </summary>
-    [MovedFrom(true, sourceAssemblyName: "POB.Runtime")]
+    [MovedFrom(true, sourceAssembly: "POB.Runtime")]
     public sealed class IdleModeController : MonoSingleton<IdleModeController>
     {
         public enum LifecycleState

@@ -9,7 +9,7 @@ namespace TALVOLIX
     [Serializable]
     public sealed class IdleRewardEntry
     {
-        public ResourceType resourceType = ResourceType.Brick; // 奖励资源类型
+        public ResourceType resourceType = ResourceType.BloodSample; // 奖励资源类型
         /// <summary>
         /// Amount per cycle; zero disables the entry.
         /// </summary>

@@ -80,7 +80,6 @@ namespace TALVOLIX
             RenderSettings.fogMode = fogMode;
             RenderSettings.fogStartDistance = fogStart;
             RenderSettings.fogEndDistance = fogEnd;
-            DynamicGI.UpdateEnvironment();
             if (light)
             {
                 light.color = lightColor;

@@ -36,7 +36,7 @@ namespace DALROVO
             get => DebugSystemUnlockOverride == DroneSystemUnlockDebugOverride.ForceUnlocked;
             set => DebugSystemUnlockOverride = value
                 ? DroneSystemUnlockDebugOverride.ForceUnlocked
-                : DroneSystemUnlockDebugOverride.UseRequirement;
+                : DroneSystemUnlockDebugOverride.None;
         }
 
         /// <summary>

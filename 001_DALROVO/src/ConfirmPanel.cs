@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 
 namespace DALROVO
 {

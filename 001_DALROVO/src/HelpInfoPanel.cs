@@ -1,6 +1,6 @@
 using TMPro;
 using UnityEngine;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 
 namespace DALROVO
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using PixelCrushers.DialogueSystem;
 using DALROVO.Analytics;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 
 namespace DALROVO

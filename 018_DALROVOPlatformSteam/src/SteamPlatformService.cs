@@ -1,6 +1,6 @@
 using Cysharp.Threading.Tasks;
 using DALROVO;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using System;
 using System.Collections.Generic;
 using Steamworks;

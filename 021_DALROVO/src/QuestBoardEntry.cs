@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Cysharp.Threading.Tasks;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -2,7 +2,7 @@ using System;
 using Cysharp.Threading.Tasks;
 using PixelCrushers;
 using DALROVO;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

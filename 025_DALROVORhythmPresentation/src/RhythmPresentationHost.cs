@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AssetsSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

@@ -1,7 +1,7 @@
 using System;
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AssetsSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -7,7 +7,7 @@ using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using Sirenix.OdinInspector;
 using DALROVO.FSMSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Weapons;
 
 namespace DALROVO

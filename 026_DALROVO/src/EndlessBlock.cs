@@ -7,7 +7,7 @@ using UnityEngine.Scripting.APIUpdating;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using PixelCrushers.DialogueSystem;
 using Random = UnityEngine.Random;
 using TelnoLio.UI;

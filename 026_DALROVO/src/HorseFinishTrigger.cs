@@ -1,7 +1,7 @@
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.UI;
 using Sirenix.OdinInspector;
 using UnityEngine;

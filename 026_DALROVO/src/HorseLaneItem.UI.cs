@@ -5,7 +5,7 @@ using TMPro;
 using System;
 using System.Collections;
 using Sirenix.OdinInspector;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 
 namespace DALROVO
 {

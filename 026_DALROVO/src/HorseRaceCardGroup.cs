@@ -1,5 +1,5 @@
 using System;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using Sirenix.OdinInspector;
 using UnityEngine.Scripting.APIUpdating;
 

@@ -1,6 +1,6 @@
 using UnityEngine.EventSystems;
 using UnityEngine.Scripting.APIUpdating;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 
 namespace DALROVO {

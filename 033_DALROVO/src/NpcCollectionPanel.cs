@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

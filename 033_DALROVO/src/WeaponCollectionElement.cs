@@ -1,5 +1,5 @@
 using Cysharp.Threading.Tasks;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

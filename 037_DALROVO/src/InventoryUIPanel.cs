@@ -6,7 +6,7 @@ using DALROVO.AssetsSystem;
 using PixelCrushers.DialogueSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -5,7 +5,7 @@ using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using DALROVO.ItemData;
 using DALROVO.ModifierSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using POBUI;
 using Sirenix.Serialization;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using Cysharp.Threading.Tasks;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using Sirenix.OdinInspector;
 using UnityEngine;
 

@@ -4,7 +4,7 @@ using DALROVO.ItemData;
 using UnityEngine.Events;
 using TMPro;
 using UnityEngine.EventSystems;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.CoreSystem;
 using DG.Tweening;
 namespace DALROVO.UI

@@ -4,7 +4,7 @@ using System.Linq;
 using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using DALROVO.ItemData;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -35,7 +35,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
         [field: SerializeField] public InventoryConditionItemKind ItemKind { get; private set; }
         [field: SerializeField] public InventoryConditionMode Mode { get; private set; }
 
-        [field: SerializeField, SearchableString(nameof(DALROVOUtilities.WeaponIdSelection.GetWeaponIdOptions), typeof(DALROVOUtilities.WeaponIdSelection))]
+        [field: SerializeField, SearchableString(nameof(POBUtilities.WeaponIdSelection.GetWeaponIdOptions), typeof(POBUtilities.WeaponIdSelection))]
         public List<string> WeaponIds { get; private set; } = new();
 
         [field: SerializeField] public List<CardDataSO> Cards { get; private set; } = new();

@@ -16,9 +16,9 @@ namespace DALROVO.AbilitySystem.EffectComponents
     [Serializable]
     [AbilityComponentDoc(
         category: AbilityComponentDocCategory.Presentation,
-        uiName: "提示/对话",
+        displayName: "提示/对话",
         summary: "触发 Ability 时显示 toast 提示或左上角 Dialogue Alert。",
-        details: "Toast 模式可直接显示文本、UI 表 key 或交互提示。Dialogue Alert 模式使用 Dialogue System 的 Conversation + EntryId，并通过 Effect Target 解析对话发起者，适合死亡掉落、阶段转换和房间流程提示。")]
+        detail: "Toast 模式可直接显示文本、UI 表 key 或交互提示。Dialogue Alert 模式使用 Dialogue System 的 Conversation + EntryId，并通过 Effect Target 解析对话发起者，适合死亡掉落、阶段转换和房间流程提示。")]
     [MovedFrom(true, null, "DALROVO.Runtime", null)]
     public class AbilityAlertEffectData : EffectComponentData<AbilityAlertEffect>
     {

@@ -37,7 +37,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
         private bool UsesConfiguredWeaponId => WeaponSource == AdditionalWeaponAttackWeaponSource.ConfiguredWeaponId;
 
         [field: SerializeField, Tooltip("读取该 WeaponDataSO 的攻击配置；不要求角色当前持有或装备这把武器。")]
-        [field: SearchableString("GetWeaponIdOptions", typeof(DALROVOUtilities.WeaponIdSelection))]
+        [field: SearchableString("GetWeaponIdOptions", typeof(POBUtilities.WeaponIdSelection))]
         public string WeaponId { get; private set; }
 
         /// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DALROVO.AbilitySystem;
 using DALROVO.ModifierSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.StatData;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -53,7 +53,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         {
             // Only requests on the AuraRadius channel affect this handler. Other channels are
             // ignored and leave no state behind.
-            if ((request.Channels & DynamicScaleChannels.AuraRadius) == 0)
+            if ((request.Channels & DynamicScaleChannel.AuraRadius) == 0)
             {
                 return;
             }

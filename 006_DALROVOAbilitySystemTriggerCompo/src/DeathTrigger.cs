@@ -5,7 +5,7 @@ using DALROVO.AbilitySystem;
 using DALROVO.AbilitySystem.AttributeModification;
 using DALROVO.CoreSystem;
 using DALROVO.EffectPopupSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;

@@ -1,6 +1,6 @@
 using DALROVO.CoreSystem;
 using DALROVO.Weapons;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 
 namespace DALROVO.AbilitySystem.TriggerComponents
 {

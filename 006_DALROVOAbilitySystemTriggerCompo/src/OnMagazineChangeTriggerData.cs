@@ -4,7 +4,7 @@ using DALROVO.Weapons;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using DALROVO.AbilitySystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 
 namespace DALROVO.AbilitySystem.TriggerComponents
 {

@@ -2,7 +2,7 @@ using System;
 using DALROVO.Weapons;
 using System.Collections.Generic;
 using System.Linq;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 
@@ -28,8 +28,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
     {
         [field: SerializeField]
         [field: SearchableString(
-            nameof(DALROVOUtilities.WeaponIdSelection.GetWeaponIdOptions),
-            typeof(DALROVOUtilities.WeaponIdSelection)
+            nameof(POBUtilities.WeaponIdSelection.GetWeaponIdOptions),
+            typeof(POBUtilities.WeaponIdSelection)
         )]
         public string WeaponId { get; private set; }
         [field: SerializeField] public int RequiredCount { get; private set; } = 1;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using Sirenix.OdinInspector;
 using UnityEngine;
 

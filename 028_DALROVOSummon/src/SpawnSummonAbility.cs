@@ -2,7 +2,7 @@ using Cysharp.Threading.Tasks;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using System;
 using System.Collections.Generic;
 using DALROVO.Utilities;

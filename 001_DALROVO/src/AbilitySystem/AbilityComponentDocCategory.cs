@@ -1,12 +1,25 @@
 namespace DALROVO.AbilitySystem
 {
     /// <summary>
-    /// Groups components for documentation by the three component interfaces.
+    /// Groups components for documentation: the three component interfaces, then the finer
+    /// groups that component docs name.
     /// </summary>
     public enum AbilityComponentDocCategory
     {
         Trigger,
         Condition,
-        Effect
+        Effect,
+        Triggers,
+        Ability,
+        AbilityEffect,
+        Actor,
+        Combat,
+        Environment,
+        ExecutionFlow,
+        Gameplay,
+        Presentation,
+        Summon,
+        SummonAndSubunit,
+        Text
     }
 }

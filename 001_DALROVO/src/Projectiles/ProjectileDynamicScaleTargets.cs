@@ -3,7 +3,8 @@ using System;
 namespace DALROVO.Projectiles
 {
     /// <summary>
-    /// Bit flags, so Visual | Hitbox = 3 scales both.
+    /// Bit flags, so Visual | Hitbox = 3 scales both. The trigger's scale is the visual, its
+    /// radius the hitbox, and the parry collider the parry bit.
     /// </summary>
     [Flags]
     public enum ProjectileDynamicScaleTargets
@@ -11,6 +12,11 @@ namespace DALROVO.Projectiles
         None = 0,
         Visual = 1 << 0,
         Hitbox = 1 << 1,
-        Parry = 1 << 2
+        Parry = 1 << 2,
+        Speed = 1 << 3,
+        TriggerScale = Visual,
+        TriggerRadius = Hitbox,
+        ParryCollider = Parry,
+        All = Visual | Hitbox | Parry | Speed
     }
 }

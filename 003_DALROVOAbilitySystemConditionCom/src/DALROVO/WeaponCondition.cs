@@ -22,11 +22,11 @@ namespace DALROVO
         public bool Invert;
         public LogicMode WeaponLogic = LogicMode.OR;
         [Tooltip("target 必须持有的武器，为空则不限制")]
-        [SearchableString(nameof(DALROVOUtilities.WeaponIdSelection.GetWeaponIdOptions), typeof(DALROVOUtilities.WeaponIdSelection))]
+        [SearchableString(nameof(POBUtilities.WeaponIdSelection.GetWeaponIdOptions), typeof(POBUtilities.WeaponIdSelection))]
         public List<string> TriggerWeaponIds = new();
 
         [Tooltip("self(core) 必须持有的武器，为空则不限制")]
-        [SearchableString(nameof(DALROVOUtilities.WeaponIdSelection.GetWeaponIdOptions), typeof(DALROVOUtilities.WeaponIdSelection))]
+        [SearchableString(nameof(POBUtilities.WeaponIdSelection.GetWeaponIdOptions), typeof(POBUtilities.WeaponIdSelection))]
         public List<string> SelfWeaponIds = new();
     }
 

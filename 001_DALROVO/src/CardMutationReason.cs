@@ -8,5 +8,6 @@ namespace DALROVO
     {
         Runtime,
         Restore,
+        EffectReward,
     }
 }

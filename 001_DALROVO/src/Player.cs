@@ -877,14 +877,14 @@ namespace DALROVO
             // then waits for a later enable.
             if (!Core) return;
             _RequestPlayerStateTransitionEvent.Register(Core, HandleStateRequest);
-            _RequestAbilityActionEvent.Register(Core, HandleAbilityActionRequest);
+            RequestAbilityActionEvent.Register(Core, HandleAbilityActionRequest);
         }
 
         private void UnregisterPlayerStateRequestEvents()
         {
             if (!Core) return;
             _RequestPlayerStateTransitionEvent.Unregister(Core, HandleStateRequest);
-            _RequestAbilityActionEvent.Unregister(Core, HandleAbilityActionRequest);
+            RequestAbilityActionEvent.Unregister(Core, HandleAbilityActionRequest);
         }
 
         private AbilityActionRequestResult HandleAbilityActionRequest(AbilityActionRequest request)

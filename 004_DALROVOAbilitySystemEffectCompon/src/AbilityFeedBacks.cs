@@ -142,8 +142,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
         /// </summary>
         private void HandleActionEvent(AbilityActionEventContext context)
         {
-            if (context.Phase != AbilityActionPhase.Completed
-                && context.Phase != AbilityActionPhase.Cancelled
+            if (context.Phase != AbilityActionPhase.Finished
+                && context.Phase != AbilityActionPhase.Canceled
                 && context.Phase != AbilityActionPhase.Interrupted)
             {
                 return;

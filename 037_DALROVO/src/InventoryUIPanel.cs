@@ -762,7 +762,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
             return;
         }
 
-        if (!inventory.TryRemoveRelic(relicToDiscard, RelicMutationReason.UIDiscard))
+        if (!inventory.TryRemoveRelic(relicToDiscard, RelicMutationReason.Discard))
         {
             AssetsManager.ReturnObjectToPool(droppedRelicPickup, false);
             return;

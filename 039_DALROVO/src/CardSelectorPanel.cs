@@ -485,7 +485,7 @@ namespace DALROVO
             // Add the selected card to the collection
             SubjectEvent<AddCardEvent, Core, CardMutationContext>.Trigger(
                 currentCore,
-                new CardMutationContext(card, CardMutationReason.Normal));
+                new CardMutationContext(card, CardMutationReason.Runtime));
             CompleteActiveCardSelectionRequest();
         }
 

@@ -135,7 +135,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 SequenceVisualConfig visualConfig = data.VisualConfig;
                 if (visualConfig != null && visualConfig.EnableVisual)
                 {
-                    BroadcastSequenceProgress(SequenceProgressType.Cancel);
+                    BroadcastSequenceProgress(SequenceProgressType.Removed);
                 }
             }
         }
@@ -613,7 +613,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                         return;
                     }
 
-                    BroadcastSequenceProgress(SequenceProgressType.Complete);
+                    BroadcastSequenceProgress(SequenceProgressType.Completed);
                     SpawnParticle(data.VisualConfig?.CompleteParticlePrefab);
                     Trigger(core);
                     // Silent because the Complete event has already told listeners the sequence
@@ -622,7 +622,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 }
                 else
                 {
-                    BroadcastSequenceProgress(SequenceProgressType.Step);
+                    BroadcastSequenceProgress(SequenceProgressType.StepCompleted);
                     SpawnParticle(data.VisualConfig?.StepParticlePrefab);
                 }
 
@@ -641,7 +641,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             {
                 sequenceIndex = 1;
                 lastStepTime = Time.unscaledTime;
-                BroadcastSequenceProgress(SequenceProgressType.Step);
+                BroadcastSequenceProgress(SequenceProgressType.StepCompleted);
             }
         }
 
@@ -766,7 +766,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             float timeoutEndTime = 0;
             float timeoutDuration = 0;
 
-            if (data.EnableTimeout && type == SequenceProgressType.Step)
+            if (data.EnableTimeout && type == SequenceProgressType.StepCompleted)
             {
                 timeoutDuration = data.SequenceTimeout;
                 timeoutEndTime = Time.unscaledTime + timeoutDuration;
@@ -880,7 +880,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 case InputTriggerToken.Attack:
                     mask = PlayerActionDisableMask.Attack;
                     break;
-                case InputTriggerToken.Interaction:
+                case InputTriggerToken.Interact:
                     mask = PlayerActionDisableMask.Interaction;
                     break;
                 default:

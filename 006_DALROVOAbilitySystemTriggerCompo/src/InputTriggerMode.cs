@@ -1,0 +1,12 @@
+namespace DALROVO.AbilitySystem.TriggerComponents
+{
+    /// <summary>
+    /// One input, several held together within a tolerance, or several in order.
+    /// </summary>
+    public enum InputTriggerMode
+    {
+        Single,
+        Combo,
+        Sequence
+    }
+}

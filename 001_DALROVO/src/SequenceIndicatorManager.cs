@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AssetsSystem;
-using POB.Contracts;
 using UnityEngine;
 
 namespace DALROVO

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.POBUtilities;
 using UnityEngine;

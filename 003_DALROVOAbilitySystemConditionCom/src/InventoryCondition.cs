@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using DALROVO.AbilitySystem.Conditions;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
 using DALROVO.ItemData;

@@ -6,8 +6,6 @@ using DALROVO.DALROVOUtilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using UnityEngine.AddressableAssets;
-using Framework.TableData;
-using DialogueSystem;
 
 namespace DALROVO.AbilitySystem.EffectComponents
 {

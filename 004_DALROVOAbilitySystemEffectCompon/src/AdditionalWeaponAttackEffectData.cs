@@ -1,4 +1,3 @@
-using DALROVO.AbilitySystem.Foundation;
 using DALROVO.CoreSystem;
 using System;
 using UnityEngine;

@@ -1,5 +1,3 @@
-using DALROVO.AbilitySystem.Foundation;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
 using DG.Tweening;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using JetBrains.Annotations;
-using DALROVO.AbilitySystem.Foundation;
 using PixelCrushers;
 using UnityEngine;
 

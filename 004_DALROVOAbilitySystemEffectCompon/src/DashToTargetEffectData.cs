@@ -1,8 +1,5 @@
 using System;
-using POB.Particles;
-using POB.Audio;
 using DALROVO.CoreSystem;
-using DALROVO.AbilitySystem.Triggers;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

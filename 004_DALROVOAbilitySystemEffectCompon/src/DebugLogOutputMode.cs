@@ -1,4 +1,3 @@
-using DALROVO.Debug;
 
 namespace DALROVO.AbilitySystem.EffectComponents
 {

@@ -1,6 +1,5 @@
 using Sirenix.OdinInspector;
 using DALROVO.DALROVOUtilities;
-using DALROVO.StatDamageSystem;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace DALROVO.AbilitySystem.EffectComponents

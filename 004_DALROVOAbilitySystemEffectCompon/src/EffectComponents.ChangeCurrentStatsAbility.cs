@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MVC.DamageNumbers;
-using QFramework;
 using Sirenix.OdinInspector;
-using StatSystem;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QFramework;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -1,8 +1,6 @@
 #nullable disable
 using System.Collections.Generic;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
-using POB.Entities;
 using DALROVO.FSMSystem;
 using DALROVO.ModifierSystem;
 using Sirenix.OdinInspector;

@@ -1,6 +1,5 @@
 #nullable disable
 using System;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
 using Sirenix.OdinInspector;
 using UnityEngine;

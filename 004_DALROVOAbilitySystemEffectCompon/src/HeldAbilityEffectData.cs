@@ -1,5 +1,4 @@
 #nullable disable
-using DALROVO.AbilitySystem.Triggers;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

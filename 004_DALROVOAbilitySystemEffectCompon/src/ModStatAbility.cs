@@ -1,8 +1,6 @@
 #nullable disable
 using System.Collections.Generic;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.CoreComponents;
 using DALROVO.ModifierSystem;
 using Sirenix.OdinInspector;
 using UnityEngine;

@@ -1,6 +1,5 @@
 #nullable disable
 using System.Collections.Generic;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
 using DALROVO.ModifierSystem;
 using DALROVO.Utilities;

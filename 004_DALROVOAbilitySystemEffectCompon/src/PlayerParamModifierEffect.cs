@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
 using DALROVO;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
 using Sirenix.OdinInspector;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using Sirenix.OdinInspector;
 using DALROVO.CoreSystem;
 using DALROVO.DALROVOUtilities;
-using DALROVO.Weapon;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using WeaponAssetSpawner = DALROVO.WeaponAssetSystem.WeaponAssetSpawner;

@@ -2,7 +2,6 @@ using System;
 using DG.Tweening;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
-using POB.Extensions;
 using UnityEngine;
 
 namespace DALROVO.AbilitySystem.EffectComponents

@@ -3,7 +3,6 @@ using System.Linq;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 using DALROVO.ModifierSystem;
-using DALROVO.StatData;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace DALROVO.AbilitySystem.EffectComponents

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DALROVO.AbilitySystem;
 using DALROVO.ModifierSystem;
 using DALROVO.POBUtilities;
-using DALROVO.StatData;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

@@ -1,6 +1,4 @@
 using UnityEngine;
-using DALROVO.Buffs;
-using DALROVO.CoreSystem.Support;
 
 namespace DALROVO.AbilitySystem.TriggerComponents
 {

@@ -3,7 +3,6 @@ using DG.Tweening;
 using DALROVO.AbilitySystem;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.POBAssets;
 using DALROVO.Projectiles;
 using DALROVO.Utilities;
 using DALROVO.Utilities.Notifiers;

@@ -1,9 +1,7 @@
 using System;
 using System.Diagnostics;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.AttributeModification;
 using DALROVO.CoreSystem;
-using DALROVO.EffectPopupSystem;
 using DALROVO.DALROVOUtilities;
 using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;

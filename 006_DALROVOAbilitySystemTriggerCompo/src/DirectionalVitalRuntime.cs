@@ -1,7 +1,4 @@
-using DALROVO.AbilitySystem.AttributeModification;
 using DALROVO.CoreSystem;
-using DALROVO.EffectPopupSystem;
-using DALROVO.SummonerSkillSystem;
 using DALROVO.Weapons;
 using UnityEngine;
 

@@ -2,9 +2,7 @@ using UnityEngine;
 using DG.Tweening;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
-using DALROVO.CoreSystem.Presentation;
 using DALROVO.Utilities;
-using DALROVO.Rooms;
 
 namespace DALROVO.AbilitySystem.TriggerComponents
 {

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.Context;
-using DALROVO.AbilitySystem.DataTransform;
-using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
-using DALROVO.Effect;
-using DALROVO.TimeSystem;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

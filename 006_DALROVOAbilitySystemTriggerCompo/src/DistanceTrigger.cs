@@ -1,9 +1,5 @@
-using DALROVO.AbilitySystem.Context;
-using DALROVO.AbilitySystem.DataTransform;
-using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities.Notifiers;
-using DALROVO.Effect;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

@@ -1,7 +1,4 @@
 using System;
-using DALROVO.AbilitySystem.Context;
-using DALROVO.AbilitySystem.DataTransform;
-using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -1,6 +1,3 @@
-using DALROVO.AbilitySystem.DataTransform;
-using DALROVO.AbilitySystem.Context;
-using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities.Notifiers;
 using UnityEngine;

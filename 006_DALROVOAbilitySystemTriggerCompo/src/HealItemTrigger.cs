@@ -1,8 +1,4 @@
-using DALROVO.AbilitySystem.DataTransform;
-using DALROVO.AbilitySystem.Context;
-using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
-using DALROVO.Events.Subject;
 using UnityEngine;
 
 namespace DALROVO.AbilitySystem.TriggerComponents

@@ -1,5 +1,4 @@
 using System;
-using POB.Ability;
 using UnityEngine;
 
 namespace DALROVO.AbilitySystem

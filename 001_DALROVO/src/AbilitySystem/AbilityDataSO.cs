@@ -1,8 +1,6 @@
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.ModifierSystem;
 using System.Collections.Generic;
-using POB.GlobalConst;
-using POB.GlobalConst.ConfigurationTableSchemes.PassiveAbility;
 using UnityEngine;
 
 namespace DALROVO.AbilitySystem

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DALROVO.CoreSystem.CombatCore.Ability;
 using DALROVO.Projectiles;
 using DALROVO.Utilities;
 using Sirenix.OdinInspector;

@@ -6,9 +6,7 @@ using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AbilitySystem.EffectComponents;
 using DALROVO.AbilitySystem.ConditionComponents;
 using DALROVO.CoreSystem;
-using DALROVO.Analytics;
 using DALROVO.ModifierSystem;
-using DALROVO.ModifierSystem.TriggerComponentModifiers;
 using UnityEngine;
 using UnityEngine.Pool;
 namespace DALROVO.AbilitySystem

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System;
 using DALROVO.CoreSystem;
-using POB.Feedbacks;
 using DALROVO.Projectiles;
 using UnityEngine;
 using DG.Tweening;

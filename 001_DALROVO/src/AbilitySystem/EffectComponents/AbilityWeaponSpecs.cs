@@ -1,7 +1,6 @@
 using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.CoreSystem;
 using DALROVO.Projectiles;
-using POB.SkillSystem;
 using DALROVO.Utilities;
 using UnityEngine;
 using TelnoLio.Formula;

@@ -6,7 +6,6 @@ using DALROVO.AbilitySystem.EffectComponents;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;
 using UnityEngine;
-using DALROVO.Particles;
 
 namespace DALROVO.DALROVOUtilities
 {

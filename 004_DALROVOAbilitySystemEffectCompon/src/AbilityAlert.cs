@@ -2,7 +2,7 @@ using System;
 using DG.Tweening;
 using Cysharp.Threading.Tasks;
 using DALROVO.AbilitySystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using UnityEngine.AddressableAssets;

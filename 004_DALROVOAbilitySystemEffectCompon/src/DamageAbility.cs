@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Projectiles;
 using DALROVO.Utilities;
 using UnityEngine;

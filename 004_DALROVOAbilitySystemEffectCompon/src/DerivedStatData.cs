@@ -1,5 +1,5 @@
 using Sirenix.OdinInspector;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace DALROVO.AbilitySystem.EffectComponents

@@ -1,6 +1,6 @@
 using Sirenix.OdinInspector;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
 using Cysharp.Threading.Tasks;

@@ -1,6 +1,6 @@
 using Sirenix.OdinInspector;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using WeaponAssetSpawner = DALROVO.WeaponAssetSystem.WeaponAssetSpawner;

@@ -3,7 +3,7 @@ using TALVOLIX.EventChannel;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 using UnityEngine;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 
 namespace DALROVO.AbilitySystem.EffectComponents
 {

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;

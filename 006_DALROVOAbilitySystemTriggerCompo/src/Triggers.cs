@@ -2,7 +2,7 @@ using System;
 using DG.Tweening;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Projectiles;
 using DALROVO.UI;
 using DALROVO.Utilities;

@@ -240,8 +240,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
 
         /// <summary>不填就是所有</summary>
         [field: SerializeField, Tooltip("不填就是所有"), SearchableString(
-                extendedValuesProviderMethod: "GetWeaponIdOptions",
-                extendedValuesProviderType: typeof(WeaponIdSelection))]
+                "GetWeaponIdOptions",
+                typeof(WeaponIdSelection))]
         public List<string> RequiredWeaponIds { get; private set; } = new();
         
         /// <summary>不填就是所有段数</summary>

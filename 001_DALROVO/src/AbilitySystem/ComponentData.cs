@@ -10,5 +10,10 @@ namespace DALROVO.AbilitySystem
     public abstract class ComponentData
     {
         public abstract Type GetDependencyType();
+
+        /// <summary>
+        /// Brings the data's fields into a usable state; returns true only when it changed them.
+        /// </summary>
+        public virtual bool NeedValidate() => false;
     }
 }

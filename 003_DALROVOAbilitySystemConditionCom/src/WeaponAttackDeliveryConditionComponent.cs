@@ -2,6 +2,7 @@ using DALROVO;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 using System;
+using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace DALROVO.AbilitySystem.ConditionComponents

@@ -379,7 +379,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 }
 
                 EndlessCardCountDiagnostics.Measure(
-                    EndlessCardCountDiagnosticRoute.DeathTriggerListener,
+                    EndlessCardCountDiagnosticRoute.DeathTriggerAbility,
                     listener.Trigger.BuildDiagnosticName(),
                     diagnosticContext,
                     () => InvokeListenerHandleDeath(listener, info));

@@ -78,7 +78,7 @@ namespace DALROVO.Summon
 
             List<string> entityNames;
             using (MeasureSummonRoute(
-                       EndlessCardCountDiagnosticRoute.SummonResolvingEntityNames,
+                       EndlessCardCountDiagnosticRoute.SpawnSummonResolve,
                        null))
             {
                 entityNames = ShouldMaintain()
@@ -129,7 +129,7 @@ namespace DALROVO.Summon
                         maintainCommandAttempted = true;
                         List<string> availableEntityNames;
                         using (MeasureSummonRoute(
-                                   EndlessCardCountDiagnosticRoute.SummonFilteringEntityNames,
+                                   EndlessCardCountDiagnosticRoute.SpawnSummonSlot,
                                    null))
                         {
                             availableEntityNames =
@@ -200,7 +200,7 @@ namespace DALROVO.Summon
 
                 int resolvedMaxCount;
                 using (MeasureSummonRoute(
-                           EndlessCardCountDiagnosticRoute.SummonFilteringEntityNames,
+                           EndlessCardCountDiagnosticRoute.SpawnSummonSlot,
                            entityName))
                 {
                     // Each name's maximum is resolved before spawning, then passed on so the spawn
@@ -265,10 +265,10 @@ namespace DALROVO.Summon
                 SettingsOverride = data.SettingsOverride,
                 IsExecutionValid = () => !IsExecutionStale(executionToken),
                 BeginSpawnMeasurement = () => MeasureSummonRoute(
-                    EndlessCardCountDiagnosticRoute.SpawnAndInitializing,
+                    EndlessCardCountDiagnosticRoute.SpawnSummonSpawn,
                     entityName),
                 BeginFinalizeMeasurement = () => MeasureSummonRoute(
-                    EndlessCardCountDiagnosticRoute.SummonFinalizing,
+                    EndlessCardCountDiagnosticRoute.SpawnSummonFinalize,
                     entityName),
                 SpawnEffect = data.SpawnEffect,
                 SpawnAudio = data.SpawnAudio,

@@ -1,4 +1,4 @@
-namespace DALROVO.AbilitySystem.EffectComponents
+namespace DALROVO.AbilitySystem
 {
     /// <summary>
     /// Marks effect data that deals damage, and so can cascade when death listeners run it;

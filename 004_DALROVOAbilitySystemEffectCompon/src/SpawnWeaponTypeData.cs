@@ -3,8 +3,6 @@ using DALROVO.CoreSystem;
 using DALROVO.POBUtilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
-using WeaponAssetSpawner = DALROVO.WeaponAssetSystem.WeaponAssetSpawner;
-using WeaponAssetRuntimeUtility = DALROVO.WeaponAssetSystem.WeaponAssetRuntimeUtility;
 
 namespace DALROVO.AbilitySystem.EffectComponents
 {

@@ -31,9 +31,14 @@ namespace DALROVO.AbilitySystem
                 return Mathf.Clamp01(normalizedProgress);
             }
 
-            return loopMode == DynamicScaleLoopMode.Yoyo
-                ? Mathf.PingPong(normalizedProgress, 1f)
-                : Mathf.Repeat(normalizedProgress, 1f);
+            if (loopMode != DynamicScaleLoopMode.Yoyo)
+            {
+                return Mathf.Repeat(normalizedProgress, 1f);
+            }
+
+            // One cycle is there and back: 0..1 rises, 1..2 falls.
+            float cycle = Mathf.Repeat(normalizedProgress, 2f);
+            return cycle <= 1f ? cycle : 2f - cycle;
         }
 
         public static Rect ScaleRect(Rect rect, float scale, bool scaleOffset, float minSafeScale)

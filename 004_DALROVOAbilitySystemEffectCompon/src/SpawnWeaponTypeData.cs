@@ -1,6 +1,5 @@
 using Sirenix.OdinInspector;
 using DALROVO.CoreSystem;
-using DALROVO.POBUtilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 

@@ -2,7 +2,6 @@ using System;
 using DG.Tweening;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
-using DALROVO.POBUtilities;
 using DALROVO.Projectiles;
 using DALROVO.UI;
 using DALROVO.Utilities;

@@ -1,14 +1,10 @@
 using System.Collections.Generic;
-using POB.Management;
-using POB.Quest.Runtime;
 using DALROVO.POBUtilities;
 using DALROVO.AbilitySystem;
-using POB.ActionSystem;
 using DALROVO.TCE;
 using DALROVO.Weapons;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
-using DALROVO.UI.Widget;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using UnityEngine.Pool;

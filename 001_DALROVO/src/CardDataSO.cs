@@ -1,8 +1,6 @@
 using DALROVO.POBUtilities;
 using DALROVO.AbilitySystem;
 using DALROVO.AbilitySystem.EffectComponents;
-using DALROVO.AbilitySystem.EffectComponents.Triggers;
-using DALROVO.AbilitySystem.Triggers.Contracts;
 using DALROVO.CoreSystem;
 using DALROVO.ModifierSystem;
 using UnityEngine;

@@ -1,6 +1,4 @@
 using System;
-using DALROVO.AbilitySystem.Action.Domain.Combat;
-using DALROVO.AbilitySystem.Action.Domain.LifeFlow;
 using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Skill;

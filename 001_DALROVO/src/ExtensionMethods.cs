@@ -6,7 +6,6 @@ using MoreMountains.Feedbacks;
 using MoreMountains.Tools;
 using PixelCrushers;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
 using TMPro;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using DALROVO.AbilitySystem.Triggers.Events;
 using DALROVO.CoreSystem;
 using DALROVO.POBUtilities;
 using DALROVO.UI;

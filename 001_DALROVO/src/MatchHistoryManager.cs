@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DALROVO.AbilitySystem.Stats.Export;
 using DALROVO.CoreSystem;
 using DALROVO.Managers;
 using DALROVO.Utilities.Interfaces;

@@ -9,7 +9,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using Cysharp.Threading.Tasks;
 using System;
 using System.Threading;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.ItemData;

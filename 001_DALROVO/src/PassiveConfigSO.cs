@@ -1,6 +1,4 @@
 using System;
-using DALROVO.AbilitySystem.Foundation;
-using DALROVO.AbilitySystem.Triggers.Authoring;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;
 using Sirenix.OdinInspector;

@@ -1,7 +1,6 @@
 using Sirenix.OdinInspector;
 using DALROVO.AbilitySystem;
 using DALROVO.AbilitySystem.EffectComponents;
-using DALROVO.AbilitySystem.EffectComponents.Events;
 using PixelCrushers.DialogueSystem;
 using DALROVO.Item;
 using DALROVO.Runtime;

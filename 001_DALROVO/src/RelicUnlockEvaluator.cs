@@ -1,4 +1,3 @@
-using DALROVO.AbilitySystem.Triggers.Contracts;
 using DALROVO.CoreSystem;
 
 namespace DALROVO

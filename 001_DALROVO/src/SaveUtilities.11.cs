@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using DialogueSystem;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.AbilitySystem.TriggerComponents;
 
 namespace DALROVO {

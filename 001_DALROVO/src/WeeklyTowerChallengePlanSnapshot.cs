@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DALROVO.AbilitySystem.Foundation;
 using UnityEngine;
 
 namespace DALROVO

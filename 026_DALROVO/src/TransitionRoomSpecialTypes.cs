@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.Effects;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 

@@ -7,7 +7,6 @@ using DALROVO.FSMSystem;
 using DALROVO.POBUtilities;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
-using DALROVO.AbilitySystem.Foundation;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using static DALROVO.Utilities.MaterialUtilities;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.Contracts;
 using DALROVO.ItemData;
 using DALROVO.ModifierSystem;
 using DALROVO.Weapons;

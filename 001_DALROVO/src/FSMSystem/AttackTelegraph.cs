@@ -1,4 +1,3 @@
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
 using DALROVO.Utilities;
 using DALROVO.Weapons;

@@ -10,7 +10,6 @@ using DALROVO.UI;
 using UnityEngine;
 using UnityEngine.Events;
 using TALVOLIX;
-using DALROVO.AbilitySystem.Triggers.Contracts;
 using DALROVO.Utilities.BlueprintV2;
 
 namespace DALROVO.Managers

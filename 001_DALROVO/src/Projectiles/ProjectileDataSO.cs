@@ -3,7 +3,6 @@ using Sirenix.Serialization;
 using System;
 using System.Collections.Generic;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.Triggers;
 using UnityEngine;
 
 namespace DALROVO.Projectiles

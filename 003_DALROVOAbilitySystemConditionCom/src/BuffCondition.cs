@@ -107,7 +107,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
                     singleResult = totalStacks.CheckThreshold(requiry.ComparisonType, Mathf.Max(0, requiry.StackThreshold));
                 }
 
-                if (requiry.LogicMode == LogicMode.OR)
+                if (requiry.LogicMode == LogicMode.Or)
                 {
                     hasOrSemantics = true;
                     if (singleResult)

@@ -76,11 +76,11 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
                 // Both sides are cleared first without rewards, so the new vitals can take slots
                 // held by the other ability.
-                coordinateTrigger?.ForceReleaseSide(candidate, DirectionalVitalSide.Left);
-                coordinateTrigger?.ForceReleaseSide(candidate, DirectionalVitalSide.Right);
+                coordinateTrigger?.ForceReleaseSide(candidate, DirectionalVitalSide.WorldLeft);
+                coordinateTrigger?.ForceReleaseSide(candidate, DirectionalVitalSide.WorldRight);
 
-                trigger.TryInjectVital(candidate, DirectionalVitalSide.Left);
-                trigger.TryInjectVital(candidate, DirectionalVitalSide.Right);
+                trigger.TryInjectVital(candidate, DirectionalVitalSide.WorldLeft);
+                trigger.TryInjectVital(candidate, DirectionalVitalSide.WorldRight);
             }
         }
     }

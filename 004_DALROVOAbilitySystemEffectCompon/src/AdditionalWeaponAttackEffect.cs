@@ -32,7 +32,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             AbilityHandler.AbilityExecutionToken executionToken =
                 AbilityHandler.CurrentExecutionToken;
 
-            if (data.WeaponSource == AdditionalWeaponAttackWeaponSource.Configured)
+            if (data.WeaponSource == AdditionalWeaponAttackWeaponSource.ConfiguredWeaponId)
                 return ExecuteConfiguredWeaponAsync(target, targetCore, executionToken);
 
             WeaponDataSO weaponData = ResolveCurrentWeaponData(targetCore);
@@ -91,7 +91,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 return;
             }
 
-            if (data.DeliveryMode != AdditionalWeaponAttackDeliveryMode.ImmediateDamage)
+            if (data.DeliveryMode != AdditionalWeaponAttackDeliveryMode.IndependentAttack)
             {
                 Debug.LogWarning($"{nameof(AdditionalWeaponAttackEffect)} skipped: unsupported delivery mode '{data.DeliveryMode}'.", targetCore);
                 return;

@@ -259,7 +259,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 for (int index = 0; index < hitCores.Count; index++)
                 {
                     CombatUtilities.CheckDamage(info, spawnSource, core, hitCores[index], null, diagnosticDetail,
-                        IncomingHitOriginKind.PreviousDashSweep,
+                        IncomingHitOriginKind.Ability,
                         dashSweepSequenceId,
                         from,
                         approachDirection);

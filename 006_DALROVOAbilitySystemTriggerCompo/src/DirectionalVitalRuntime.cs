@@ -78,8 +78,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             if (ShadowAttackReplayService.IsShadowReplaySource(context))
                 return false;
 
-            return context.Origin == IncomingHitOriginKind.Native ||
-                   context.Origin == IncomingHitOriginKind.Summon;
+            return context.Origin == IncomingHitOriginKind.Ability ||
+                   context.Origin == IncomingHitOriginKind.Projectile;
         }
 
         /// <summary>
@@ -91,9 +91,9 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             if (context == null || ShadowAttackReplayService.IsShadowReplaySource(context))
                 return false;
 
-            return context.Origin == IncomingHitOriginKind.Native ||
-                   context.Origin == IncomingHitOriginKind.Summon ||
-                   context.Origin == IncomingHitOriginKind.ShadowSummon;
+            return context.Origin == IncomingHitOriginKind.DirectWeaponHitbox ||
+                   context.Origin == IncomingHitOriginKind.Projectile ||
+                   context.Origin == IncomingHitOriginKind.Ability;
         }
 
         /// <summary>

@@ -100,7 +100,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         private void HandleEvent(Core attacker, object source)
         {
             var selfCore = core;
-            var subjectCore = data.CoreType == WeaponEventInvokeWho.Self ? selfCore : attacker;
+            var subjectCore = data.CoreType == WeaponEventInvokeWho.Defender ? selfCore : attacker;
 
             // The Unity null check also catches destroyed cores; without a subject there is
             // nothing to count, so the event is dropped.

@@ -108,13 +108,13 @@ namespace DALROVO.Projectiles
                     // run at the hit transform position.
                     if (modifiedInfo.HitBox.size == Vector2.zero)
                         CombatUtilities.CheckDamage(modifiedInfo, damageSource, core, hitCore, damageSourceContext,
-                                originKind: IncomingHitOriginKind.ProjectileDamage,
+                                originKind: IncomingHitOriginKind.Projectile,
                                 sequenceId: projectile.HitSequenceId,
                                 preferredHitPoint: hit.centroid,
                                 incomingDirection: hitContext.ApproachDirection);
                     else
                         CombatUtilities.CheckHitsAndDamage(modifiedInfo, damageSource, core, hit.transform.position, damageSourceContext,
-                                originKind: IncomingHitOriginKind.ProjectileDamage,
+                                originKind: IncomingHitOriginKind.Projectile,
                                 sequenceId: projectile.HitSequenceId,
                                 preferredHitPoint: hit.centroid,
                                 incomingDirection: hitContext.ApproachDirection);
@@ -140,13 +140,13 @@ namespace DALROVO.Projectiles
                             object damageSourceContext = ResolveDamageSourceContext();
                             if (info.HitBox.size == Vector2.zero)
                                 CombatUtilities.CheckDamage(info, damageSource, core, hitCore, damageSourceContext,
-                                        originKind: IncomingHitOriginKind.ProjectileDamage,
+                                        originKind: IncomingHitOriginKind.Projectile,
                                         sequenceId: projectile.HitSequenceId,
                                         preferredHitPoint: hit.centroid,
                                         incomingDirection: hitContext.ApproachDirection);
                             else
                                 CombatUtilities.CheckHitsAndDamage(info, damageSource, core, hit.transform.position, damageSourceContext,
-                                        originKind: IncomingHitOriginKind.ProjectileDamage,
+                                        originKind: IncomingHitOriginKind.Projectile,
                                         sequenceId: projectile.HitSequenceId,
                                         preferredHitPoint: hit.centroid,
                                         incomingDirection: hitContext.ApproachDirection);
@@ -207,7 +207,7 @@ namespace DALROVO.Projectiles
             {
                 DamageInfo info = SetMod(data.DamageInfos[i], mod);
                 CombatUtilities.CheckDamage(info, ResolveDamageSource(), core, target, ResolveDamageSourceContext(),
-                    originKind: IncomingHitOriginKind.ProjectileDamage,
+                    originKind: IncomingHitOriginKind.Projectile,
                     sequenceId: sequenceId,
                     preferredHitPoint: position,
                     incomingDirection: direction);
@@ -226,7 +226,7 @@ namespace DALROVO.Projectiles
                     foreach (DamageInfo info in attachedDamage)
                     {
                         CombatUtilities.CheckDamage(info, ResolveDamageSource(), core, target, ResolveDamageSourceContext(),
-                            originKind: IncomingHitOriginKind.ProjectileDamage,
+                            originKind: IncomingHitOriginKind.Projectile,
                             sequenceId: sequenceId,
                             preferredHitPoint: position,
                             incomingDirection: direction);

@@ -41,7 +41,7 @@ namespace DALROVO
 
         [field: SerializeField]
         [field: Tooltip("Type 为 NumericComparison 时使用的比较方式。")]
-        public ComparisonType Comparison { get; private set; } = ComparisonType.GreaterOrEqual;
+        public ComparisonType Comparison { get; private set; } = ComparisonType.GreaterThanOrEqualTo;
     }
 
     [System.Serializable]

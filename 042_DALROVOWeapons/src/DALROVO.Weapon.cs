@@ -259,7 +259,7 @@ namespace DALROVO.Weapons
                     targetCore,
                     runtime,
                     null,
-                    IncomingHitOriginKind.WeaponMergedFormulaCounterattack,
+                    IncomingHitOriginKind.Other,
                     IncomingHitSequence.NextId());
                 // Boss targets still take the merged damage but skip the on-damage event that
                 // other targets raise.
@@ -480,7 +480,7 @@ namespace DALROVO.Weapons
                         targetCollider,
                         runtime,
                         null,
-                        IncomingHitOriginKind.WeaponInstant,
+                        IncomingHitOriginKind.DirectWeaponHitbox,
                         hitSequence);
                     // The damage event fires only for hits that were actually applied.
                     if (delivery.Kind == CombatHitDeliveryKind.Applied)

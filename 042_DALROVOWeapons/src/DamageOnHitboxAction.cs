@@ -55,7 +55,7 @@ namespace DALROVO.Weapons
                         weaponData,
                         core,
                         c,
-                        incomingHitOriginKind: IncomingHitOriginKind.DirectHit,
+                        incomingHitOriginKind: IncomingHitOriginKind.DirectWeaponHitbox,
                         sequenceId: sequenceId);
 
                     // Only fire OnDamage when damage was actually dealt.

@@ -20,7 +20,7 @@ namespace DALROVO
     {
         [Tooltip("若持有任意指定武器则返回 false, 不选是true")]
         public bool Invert;
-        public LogicMode WeaponLogic = LogicMode.OR;
+        public LogicMode WeaponLogic = LogicMode.Or;
         [Tooltip("target 必须持有的武器，为空则不限制")]
         [SearchableString(nameof(POBUtilities.WeaponIdSelection.GetWeaponIdOptions), typeof(POBUtilities.WeaponIdSelection))]
         public List<string> TriggerWeaponIds = new();
@@ -60,7 +60,7 @@ namespace DALROVO
                 return false;
             }
 
-            bool useOr = data.WeaponLogic == LogicMode.OR;
+            bool useOr = data.WeaponLogic == LogicMode.Or;
             // Blank ids are dropped and duplicates merged with case-sensitive matching; a list of
             // only blanks counts as no requirement.
             var requiredSet = requiredIds.Where(id => !string.IsNullOrWhiteSpace(id)).ToHashSet(StringComparer.Ordinal);

@@ -250,7 +250,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             float value = writeMode switch
             {
                 AbilityDamageValueWriteMode.Add => damageInfo.GetValue(valueType) + calculatedValue,
-                AbilityDamageValueWriteMode.Override => calculatedValue,
+                AbilityDamageValueWriteMode.Set => calculatedValue,
                 _ => calculatedValue
             };
 

@@ -8,10 +8,10 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         /// Charge passes an int on to the condition.
         /// </summary>
         [InspectorName("Block, 都有")]
-        OnBlock,
+        Block,
         [InspectorName("Parry, 玩家独有")]
-        OnParry, 
-        OnAccurateCharge, 
+        Parry,
+        AccurateCharge,
         [InspectorName("Charge,往后传一个int到condition")]
         Charge
     }

@@ -23,7 +23,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
             // 注册概率值的属性
             DALROVO.ModifierSystem.StatModifierManagerBase<AbilityDataSO, AbilityStatType>.RegisterStat(
                 abilityDataSo,
-                AbilityStatType.Probability,
+                AbilityStatType.ApplyChance,
                 modProbability,
                 data.Probability
             );
@@ -40,7 +40,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
             // 注销概率值的属性
             DALROVO.ModifierSystem.StatModifierManagerBase<AbilityDataSO, AbilityStatType>.UnregisterStat(
                 abilityDataSo,
-                AbilityStatType.Probability,
+                AbilityStatType.ApplyChance,
                 modProbability
             );
         }

@@ -36,7 +36,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
         [field: SerializeField] public string DedupeKey { get; private set; }
         [field: SerializeField, ConversationPopup(true, false)] public string Conversation { get; private set; }
         [field: SerializeField] public int EntryId { get; private set; }
-        [field: SerializeField] public DialoguePanelType PanelType { get; private set; } = DialoguePanelType.Default;
+        [field: SerializeField] public DialoguePanelType PanelType { get; private set; } = DialoguePanelType.Normal;
         [field: SerializeField] public float AutoAdvanceDelay { get; private set; } = 2f;
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 !targetCore.Root.TryGetComponent(out DALROVO.Player player))
                 return;
 
-            bool registered = data.LifetimeMode == ActionDisableLifetimeMode.WithAbility
+            bool registered = data.LifetimeMode == ActionDisableLifetimeMode.WhileInstalled
                 ? RegisterInstalledToken(player)
                 : RegisterDurationToken(player, targetCore);
             // Active actions are cancelled only after a token exists, so a rejected zero-duration
@@ -136,7 +136,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
         }
 
         private bool ShouldBlockWeaponEquip =>
-            data.WeaponEquipPolicy == DisabledWeaponEquipPolicy.BlockPickup &&
+            data.WeaponEquipPolicy == DisabledWeaponEquipPolicy.DropEquippedAndBlockPickup &&
             GetWeaponEquipMask() != PlayerActionDisableMask.None;
 
         private PlayerActionDisableMask GetWeaponEquipMask() =>
@@ -215,6 +215,6 @@ namespace DALROVO.AbilitySystem.EffectComponents
         public float Duration { get; private set; } = 1f;
 
         [field: SerializeField, Tooltip("禁用大招时，是否结束持续大招或取消尚未触发的大招前摇。")]
-        public DisabledActiveActionPolicy UltimatePolicy { get; private set; } = DisabledActiveActionPolicy.Immediate;
+        public DisabledActiveActionPolicy UltimatePolicy { get; private set; } = DisabledActiveActionPolicy.CancelActiveAction;
     }
 }

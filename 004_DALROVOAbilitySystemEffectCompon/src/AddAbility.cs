@@ -44,7 +44,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 // The candidate provider returns the configured array unchanged, whatever the
                 // target.
                 GameplaySelectionPanelRouter.TryOpenCardSelection(CardSelectionRequest.ForCandidateCards(targetCore,
-                    CardSelectType.Ability, null, _ => cards, null, !TrainingService.IsTrainingActive));
+                    CardSelectType.Cards, null, _ => cards, null, !TrainingService.IsTrainingActive));
                 return;
             }
 

@@ -486,7 +486,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
         {
             // Only Enemy, Boss and Wanderer entities that are targetable and active qualify.
             if (!candidate || candidate == movingCore || !candidate.IsCombatTargetable || !candidate.Root ||
-                !candidate.Root.activeInHierarchy || candidate.EntityType is not (EntityType.Enemy or EntityType.Boss or EntityType.Wanderer))
+                !candidate.Root.activeInHierarchy || candidate.EntityType is not (EntityType.Enemy or EntityType.BossEnemy))
             {
                 return false;
             }

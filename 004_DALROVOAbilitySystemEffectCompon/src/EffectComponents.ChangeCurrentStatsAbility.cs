@@ -68,11 +68,11 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 value = value < 1 && value > 0 ? 1 : value;
                 stats.IncreaseCurrent(type, value, modification.Force);
                 //炸字伤害
-                if (value < 0 && type == StatType.HEALTH)
+                if (value < 0 && type == StatType.Health)
                 {
                     // The popup shows only health loss, using the absolute value. Example: a
                     // change of -12 shows 12.
-                    target.SpawnTextAndEffects(Mathf.Abs(value), DamageType.Effect);
+                    target.SpawnTextAndEffects(Mathf.Abs(value), DamageType.True);
                 }
             }
         }

@@ -162,7 +162,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                             percentAdd = 0f;
                         }
                         break;
-                    case StatModType.PercentMul:
+                    case StatModType.PercentMult:
                         result *= 1f + value;
                         break;
                 }

@@ -48,9 +48,9 @@ namespace DALROVO.AbilitySystem.EffectComponents
         private readonly object rewindOwnerFreezeToken = new();
         private static readonly TimeDomain[] RewindSlowDomains =
         {
-            TimeDomain.Gameplay,
-            TimeDomain.Combat,
-            TimeDomain.Recovery
+            TimeDomain.Enemy,
+            TimeDomain.Projectile,
+            TimeDomain.Environment
         };
         private Core rewindTarget;
         private bool isRewinding;
@@ -134,7 +134,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
             // Time pause is raised before isRewinding is set, and CleanupRewindRuntime only raises
             // Gameplay again when a rewind was active and the state is still GameTimePause.
-            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.GameTimePause);
+            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Wait);
             isRewinding = true;
             // Lets a kill from outside resume recording; OnRemove clears this flag first so a
             // removed effect never starts recording again.
@@ -258,7 +258,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             {
                 StartRecording();
             }
-            if (restoreGameState && wasRewinding && GameManager.CurrentGameState == GameState.GameTimePause)
+            if (restoreGameState && wasRewinding && GameManager.CurrentGameState == GameState.Wait)
             {
                 GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Gameplay);
             }
@@ -462,7 +462,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 return false;
             }
 
-            shadowClone = AssetsManager.Spawn<GameObject>(data.ShadowPrefab, Vector3.zero, PoolType.AfterImageEffect);
+            shadowClone = AssetsManager.Spawn<GameObject>(data.ShadowPrefab, Vector3.zero, PoolType.AfterImage);
             shadowSR = shadowClone.GetComponentInChildren<SpriteRenderer>();
             // Returns true only for a newly spawned clone so the caller snaps it into place
             // instead of gliding it from the origin.

@@ -52,12 +52,12 @@ namespace DALROVO.AbilitySystem.EffectComponents
             Stats stats = core.GetCoreComponent<Stats>();
             if (data.HasMode(SkillUltEffectMode.AddUltEnergy))
             {
-                stats?.IncreaseCurrent(StatType.Energy, data.Value, false);
+                stats?.IncreaseCurrent(StatType.BloodEnergy, data.Value, false);
             }
 
             if (data.HasMode(SkillUltEffectMode.ReduceUltEnergy))
             {
-                stats?.DecreaseCurrent(StatType.Energy, data.Value);
+                stats?.DecreaseCurrent(StatType.BloodEnergy, data.Value);
             }
         }
     }

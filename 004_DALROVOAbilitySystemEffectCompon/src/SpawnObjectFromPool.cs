@@ -42,7 +42,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                     GameObject spawnObject = AssetsManager.Spawn<GameObject>(
                         prefabToOffSet.Key,
                         VectorUtilities.PosFromOffSet(worldOffSet, prefabToOffSet.Value, dir),
-                        PoolType.PooledObject);
+                        PoolType.Generic);
                     if (spawnObject == null)
                     {
                         Debug.LogWarning($"[VFX] 特效生成失败: prefab={prefabToOffSet.Key?.name ?? "null"}, source={core?.Root?.name}");

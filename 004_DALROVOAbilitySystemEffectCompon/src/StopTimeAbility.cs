@@ -33,9 +33,9 @@ namespace DALROVO.AbilitySystem.EffectComponents
         [field: SerializeField] public float RecoveryDuration { get; private set; } = 0.3f;
 
         [field: SerializeField] public TimeDomain[] AffectedDomains { get; private set; } = {
-            TimeDomain.Character, 
+            TimeDomain.Enemy,
             TimeDomain.Environment, 
-            TimeDomain.SystemEffects
+            TimeDomain.Projectile
         };
 
         [field: SerializeField] public bool UseResourceDrain { get; private set; } = false;

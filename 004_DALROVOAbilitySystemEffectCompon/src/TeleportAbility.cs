@@ -129,7 +129,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                     // Dodge and immortal super armor cover the whole sequence, from fade-out
                     // through fade-in.
                     damageReceiver?.SetOwnedDodge(teleportDodgeToken, true);
-                    knockBack?.SetOwnedSuperArmor(teleportSuperArmorToken, SuperArmorLevel.Immortal);
+                    knockBack?.SetOwnedSuperArmor(teleportSuperArmorToken, SuperArmorLevel.UnStopable);
                 });
 
             if (fadeOut != null)

@@ -101,7 +101,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                     // Only pooled spawns return to the pool; instantiated objects and bare objects
                     // are handled by the zone without the pool.
                     usePoolReturn = true;
-                    return AssetsManager.Spawn<GameObject>(data.FieldPrefab, position, Quaternion.identity, PoolType.Gameplay);
+                    return AssetsManager.Spawn<GameObject>(data.FieldPrefab, position, Quaternion.identity, PoolType.Generic);
                 }
 
                 return Object.Instantiate(data.FieldPrefab, position, Quaternion.identity);

@@ -224,7 +224,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
             // Only the panel pause freezes the countdown, and only a pause this code made is
             // resumed on the return to Gameplay.
-            if (state == GameState.Pause && pendingGameplayPanelUiPause)
+            if (state == GameState.UI && pendingGameplayPanelUiPause)
             {
                 durationTween.Pause();
                 pausedByGameplayPanel = true;

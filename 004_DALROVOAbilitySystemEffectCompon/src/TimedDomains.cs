@@ -54,8 +54,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
         [field: SerializeField] public StatType DrainStatType { get; private set; }
         [field: SerializeField] public TimeDomain[] AffectedDomains { get; private set; } = new[]
         {
-            TimeDomain.Enemies,
-            TimeDomain.Projectiles,
+            TimeDomain.Enemy,
+            TimeDomain.Projectile,
             TimeDomain.Environment
         };
         [field: SerializeField] public bool AccumulateDamage { get; private set; } = false;

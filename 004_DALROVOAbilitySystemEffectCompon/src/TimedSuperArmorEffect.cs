@@ -19,7 +19,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
     public class TimedSuperArmorEffectData : EffectComponentData<TimedSuperArmorEffect>
     {
         [field: SerializeField] public TimedSuperArmorLifetimeMode LifetimeMode { get; private set; }
-        [field: SerializeField] public SuperArmorLevel SuperArmorLevel { get; private set; } = SuperArmorLevel.L4;
+        [field: SerializeField] public SuperArmorLevel SuperArmorLevel { get; private set; } = SuperArmorLevel.UnStopable;
         [field: SerializeField] public bool ModifyDodge { get; private set; }
         [field: SerializeField] public bool Dodge { get; private set; }
         [field: SerializeField, Tooltip("仅 ForDuration 和 FollowSuperArmorCycleOrDuration 生效"), Min(0)]

@@ -27,6 +27,6 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         /// fire once.
         /// </summary>
         [field: SerializeField] public bool TriggerLoop { get; private set; } = true;
-        [field: SerializeField] public DistanceMode TriggerMode { get; private set; } = DistanceMode.Distance;
+        [field: SerializeField] public DistanceMode TriggerMode { get; private set; } = DistanceMode.Relative;
     }
 }

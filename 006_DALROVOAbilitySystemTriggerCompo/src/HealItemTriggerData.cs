@@ -18,11 +18,11 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         [SerializeField]
         private Dictionary<ItemRarity, int> rarityMap = new Dictionary<ItemRarity, int>()
         {
-            { ItemRarity.White, 1},
-            { ItemRarity.Blue, 2 },
-            { ItemRarity.Gold, 3 },
-            { ItemRarity.Green, 4 },
-            { ItemRarity.Red, 5 },
+            { ItemRarity.I, 1},
+            { ItemRarity.II, 2 },
+            { ItemRarity.III, 3 },
+            { ItemRarity.IV, 4 },
+            { ItemRarity.V, 5 },
         };
 
         [field: SerializeField]public bool TriggerByRarity { get; private set; }

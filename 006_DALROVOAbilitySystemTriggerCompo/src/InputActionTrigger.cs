@@ -791,7 +791,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 return;
             }
 
-            AssetsManager.Spawn(prefab, core.transform.position, PoolType.GameObject);
+            AssetsManager.Spawn(prefab, core.transform.position, PoolType.Generic);
         }
 
         private static InputAction FindAction(InputTriggerToken token)

@@ -65,8 +65,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         /// </summary>
         private void HandleEnterRoomWithArc(LevelType level, RoomConfig roomConfig, int totalRoom, string roomName)
         {
-            if (level == LevelType.Shop 
-                || level == LevelType.Rest 
+            if (roomConfig.RoomType == RoomType.Shop
+                || roomConfig.RoomType == RoomType.SafeRoom
                 || roomConfig.IsTransitionRoom)
             {
                 return;

@@ -119,9 +119,9 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             if (data.SettlementOnlyOnDisable)
             {
                 var reason = projectile.LastDisableReason;
-                if (reason != ProjectileDisableReason.Environment && reason != ProjectileDisableReason.Lifetime &&
-                    reason != ProjectileDisableReason.Range && reason != ProjectileDisableReason.TargetReached &&
-                    reason != ProjectileDisableReason.ExplicitSettlement)
+                if (reason != ProjectileDisableReason.EnvironmentContact && reason != ProjectileDisableReason.Timeout &&
+                    reason != ProjectileDisableReason.DistanceLimit && reason != ProjectileDisableReason.ReachedEndpoint &&
+                    reason != ProjectileDisableReason.TimeoutOrDistance)
                     return;
             }
 

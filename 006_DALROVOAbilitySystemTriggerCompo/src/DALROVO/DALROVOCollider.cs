@@ -19,7 +19,7 @@ namespace DALROVO
         public static event Action<DALROVOCollider> OnEnter;
         private void Start()
         {
-            gameObject.layer = LayerMask.NameToLayer(nameof(POBLayer.Interaction));
+            gameObject.layer = LayerMask.NameToLayer(nameof(POBLayer.Interactable));
             gameObject.InitCollider(colliderInfo, true);
         }
         /// <summary>

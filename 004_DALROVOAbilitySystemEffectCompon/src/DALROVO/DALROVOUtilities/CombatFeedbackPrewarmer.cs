@@ -194,8 +194,8 @@ namespace DALROVO.DALROVOUtilities
         {
             UnityEngine.Object prefab = info.ParticleInfo.Type switch
             {
-                ParticleType.UnityParticle => info.ParticleInfo.Particle,
-                ParticleType.Animation => info.ParticleInfo.AnimParticle,
+                ParticleType.GameObject => info.ParticleInfo.Particle,
+                ParticleType.Animator => info.ParticleInfo.AnimParticle,
                 ParticleType.ParticleSystem => info.ParticleInfo.ParticleSystem,
                 _ => null
             };
@@ -220,7 +220,7 @@ namespace DALROVO.DALROVOUtilities
                 return 0;
             }
 
-            AssetsManager.Prewarm(prefab, 1, poolType: PoolType.Particle);
+            AssetsManager.Prewarm(prefab, 1, poolType: PoolType.WeaponParticles);
             // Pools are looked up by prefab name, so two prefabs sharing a name share one count.
             if (AssetsManager.GetPoolCount(prefab.name) <= 0)
                 return 0;

@@ -29,12 +29,4 @@ namespace DALROVO.AbilitySystem
     public class AbilityAnimationFrameEvent : SubjectEvent<AbilityAnimationFrameEvent, Core, AbilityAnimationFrameEventContext>
     {
     }
-
-    /// <summary>
-    /// Asks the Core that handles it to run an ability action; no answer means nothing handles
-    /// requests on that Core.
-    /// </summary>
-    public class RequestAbilityActionEvent : SubjectFuncEvent<RequestAbilityActionEvent, Core, AbilityActionRequest, AbilityActionRequestResult>
-    {
-    }
 }

@@ -5,7 +5,7 @@ using UnityEngine.Scripting.APIUpdating;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     [AbilityComponentDoc(
-        AbilityComponentDocCategory.Triggers,
+        AbilityComponentDocCategory.Trigger,
         "技能/大招事件",
         "监听主动技能和大招状态事件，适合职业循环联动。",
         "当技能被使用、充能恢复，或大招开启/结束时触发。适合做职业资源返还、形态切换、技能链条和大招期间的额外强化。"

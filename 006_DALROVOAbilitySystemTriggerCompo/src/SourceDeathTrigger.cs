@@ -5,7 +5,7 @@ using UnityEngine.Scripting.APIUpdating;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     [AbilityComponentDoc(
-        AbilityComponentDocCategory.Triggers,
+        AbilityComponentDocCategory.Trigger,
         "来源死亡后",
         "能力来源死亡后触发，适合遗言、清场和死亡掉落。",
         "与 BeforeSourceDeath 不同，这个 Trigger 发生在 source 已进入死亡结果之后。适合做死亡爆炸、召唤物随主死亡消失，或死亡后给场上留下效果。"

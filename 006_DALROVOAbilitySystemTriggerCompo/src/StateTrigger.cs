@@ -7,7 +7,7 @@ using UnityEngine.Scripting.APIUpdating;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     [AbilityComponentDoc(
-        AbilityComponentDocCategory.Triggers,
+        AbilityComponentDocCategory.Trigger,
         "状态机状态",
         "进入指定状态时触发，适合状态机节点联动。",
         "当角色切入配置的 StateType 时触发。常用于攻击起手、硬直结束、特殊技能阶段、Boss 切状态时挂上额外效果。"

@@ -5,7 +5,7 @@ using UnityEngine.Scripting.APIUpdating;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     [AbilityComponentDoc(
-        AbilityComponentDocCategory.Triggers,
+        AbilityComponentDocCategory.Trigger,
         "定时轮询",
         "按固定时间间隔轮询触发，适合持续效果和定时结算。",
         "UpdateTrigger 不依赖外部事件，会以固定周期重复触发。适合光环、DoT/HoT、资源回复、定时扫描目标或常驻召唤补召。"

@@ -9,7 +9,7 @@ using UnityEngine.Scripting.APIUpdating;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     [AbilityComponentDoc(
-        AbilityComponentDocCategory.Triggers,
+        AbilityComponentDocCategory.Trigger,
         "武器动作",
         "监听武器动作和攻击段数，适合普攻段数和蓄力动作联动。",
         "WeaponActionTrigger 关注具体武器动作过程，可按武器、状态和连段段数过滤。适合第三段追加、蓄力满后强化或特定武器动作派生效果。"

@@ -7,7 +7,7 @@ using UnityEngine.Scripting.APIUpdating;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     [AbilityComponentDoc(
-        AbilityComponentDocCategory.Triggers,
+        AbilityComponentDocCategory.Trigger,
         "武器事件",
         "监听格挡、弹反、精准蓄力等武器系统事件。",
         "适合做防御反击、精准蓄力奖励、特定武器交互次数累计。相比 WeaponActionTrigger，它更偏向武器系统抛出的语义化事件。"

@@ -9,7 +9,6 @@ namespace DALROVO.AbilitySystem
         Trigger,
         Condition,
         Effect,
-        Triggers,
         Ability,
         AbilityEffect,
         Actor,

@@ -11,7 +11,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
     public class SequenceVisualConfig
     {
         [field: SerializeField] public bool EnableVisual { get; private set; } = true;
-        [field: SerializeField] public SequenceDisplayMode DisplayMode { get; private set; } = SequenceDisplayMode.WorldSpace;
+        [field: SerializeField] public SequenceDisplayMode DisplayMode { get; private set; }
         [field: SerializeField] public Color ActiveColor { get; private set; } = Color.white;
         [field: SerializeField] public Color PendingColor { get; private set; } = new Color(1f, 1f, 1f, 0.4f);
         [field: SerializeField] public Color CompletedColor { get; private set; } = Color.green;

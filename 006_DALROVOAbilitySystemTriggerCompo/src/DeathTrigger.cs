@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.AttributeModification;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
@@ -380,7 +379,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 }
 
                 EndlessCardCountDiagnostics.Measure(
-                    EndlessCardCountDiagnosticRoute.DeathTriggerListener,
+                    EndlessCardCountDiagnosticRoute.DeathTriggerAbility,
                     listener.Trigger.BuildDiagnosticName(),
                     diagnosticContext,
                     () => InvokeListenerHandleDeath(listener, info));

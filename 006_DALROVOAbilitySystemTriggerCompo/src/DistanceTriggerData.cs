@@ -1,7 +1,4 @@
 using System;
-using DALROVO.AbilitySystem.Context;
-using DALROVO.AbilitySystem.DataTransform;
-using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
@@ -30,6 +27,6 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         /// fire once.
         /// </summary>
         [field: SerializeField] public bool TriggerLoop { get; private set; } = true;
-        [field: SerializeField] public DistanceMode TriggerMode { get; private set; } = DistanceMode.Distance;
+        [field: SerializeField] public DistanceMode TriggerMode { get; private set; } = DistanceMode.Relative;
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Utilities;
 using DALROVO.Weapons;
 using DALROVO.Projectiles;
@@ -240,8 +240,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
 
         /// <summary>不填就是所有</summary>
         [field: SerializeField, Tooltip("不填就是所有"), SearchableString(
-                extendedValuesProviderMethod: "GetWeaponIdOptions",
-                extendedValuesProviderType: typeof(WeaponIdSelection))]
+                "GetWeaponIdOptions",
+                typeof(WeaponIdSelection))]
         public List<string> RequiredWeaponIds { get; private set; } = new();
         
         /// <summary>不填就是所有段数</summary>

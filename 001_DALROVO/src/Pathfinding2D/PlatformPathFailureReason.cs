@@ -1,0 +1,21 @@
+namespace TelnoLio.Pathfinding2D
+{
+    public enum PlatformPathFailureReason
+    {
+        None,
+        PathfinderUnavailable,
+        GraphNotReady,
+        InvalidRequest,
+        StartNodeNotFound,
+        TargetNodeNotFound,
+        NoPath,
+        Cancelled,
+        GenerationMismatch,
+        BudgetExceeded,
+        NoOneWayLandingBand,
+        NoTargetLandingSpan,
+        NoUsableFallPlanes,
+        NoJumpClimb,
+        NoFallAuthority,
+    }
+}

@@ -1,0 +1,24 @@
+namespace TelnoLio.Pathfinding2D
+{
+    /// <summary>
+    /// Outcome of preparing a backend for a graph snapshot.
+    /// </summary>
+    public sealed class PlatformSearchGraphPreparation
+    {
+        public PlatformSearchGraphSnapshot Graph { get; }
+        public PlatformSearchFailureReason FailureReason { get; }
+        public bool IsReady => FailureReason == PlatformSearchFailureReason.None && Graph != null;
+
+        private PlatformSearchGraphPreparation(PlatformSearchGraphSnapshot graph, PlatformSearchFailureReason reason)
+        {
+            Graph = graph;
+            FailureReason = reason;
+        }
+
+        public static PlatformSearchGraphPreparation Ready(PlatformSearchGraphSnapshot graph) =>
+            new PlatformSearchGraphPreparation(graph, PlatformSearchFailureReason.None);
+
+        public static PlatformSearchGraphPreparation Failed(PlatformSearchGraphSnapshot graph, PlatformSearchFailureReason reason) =>
+            new PlatformSearchGraphPreparation(graph, reason);
+    }
+}

@@ -317,8 +317,8 @@ namespace DALROVO
             bool player = profile == NavigationActorProfile.Player;
             PlatformNavigationDiagnostics.RecordGraphAttempt(player, isRetry);
             var metric = player
-                ? PlatformNavigationMetricKind.GraphGenerationPlayer
-                : PlatformNavigationMetricKind.GraphGenerationShared;
+                ? PlatformNavigationMetricKind.PlayerGraphBuild
+                : PlatformNavigationMetricKind.SharedGraphBuild;
             // BeginBuild is always balanced: either CommitNavigationGraph runs, or the finally
             // block cancels a build still in progress, including on cancellation.
             graph.BeginBuild();
@@ -488,8 +488,8 @@ namespace DALROVO
             bool player = actorProfile == NavigationActorProfile.Player;
             PlatformNavigationDiagnostics.RecordGraphAttempt(player, isRetry);
             var metric = actorProfile == NavigationActorProfile.Player
-                ? PlatformNavigationMetricKind.GraphGenerationPlayer
-                : PlatformNavigationMetricKind.GraphGenerationShared;
+                ? PlatformNavigationMetricKind.PlayerGraphBuild
+                : PlatformNavigationMetricKind.SharedGraphBuild;
             graphGenerator.BeginBuild();
             try
             {

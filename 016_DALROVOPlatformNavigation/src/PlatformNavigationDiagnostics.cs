@@ -117,6 +117,11 @@ namespace DALROVO.PlatformNavigation
             return Capture();
         }
 
+        /// <summary>
+        /// Without a kind the scope times the whole graph build.
+        /// </summary>
+        internal static MeasurementScope Measure() => Measure(PlatformNavigationMetricKind.TotalGraphBuild);
+
         internal static MeasurementScope Measure(PlatformNavigationMetricKind kind)
         {
             if (!IsCapturing)
@@ -232,7 +237,7 @@ namespace DALROVO.PlatformNavigation
                 return;
             }
 
-            Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotRouteAttemptStarted]);
+            Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotRouteAttempted]);
         }
 
         internal static void RecordRouteAttemptResult(PlatformRouteQueryResult result)
@@ -268,7 +273,7 @@ namespace DALROVO.PlatformNavigation
                 return;
             }
 
-            Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotRouteBackendEvaluationStarted]);
+            Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotBackendRouteEvaluationStarted]);
         }
 
         internal static void RecordBackendRouteEvaluationResult(PlatformRouteQueryResult result)
@@ -280,15 +285,15 @@ namespace DALROVO.PlatformNavigation
 
             if (result.Success)
             {
-                Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotRouteBackendEvaluationSucceeded]);
+                Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotBackendRouteEvaluationSucceeded]);
             }
             else if (result.CompletionKind == PlatformPathCompletionKind.Partial)
             {
-                Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotRouteBackendEvaluationPartial]);
+                Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotBackendRouteEvaluationPartial]);
             }
             else
             {
-                Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotRouteBackendEvaluationFailed]);
+                Interlocked.Increment(ref counters[(int)PlatformNavigationCounterKind.AutoPilotBackendRouteEvaluationFailed]);
             }
 
             if (result.FailureReason != PlatformPathFailureReason.None)
@@ -305,8 +310,8 @@ namespace DALROVO.PlatformNavigation
             }
 
             var attempt = playerProfile
-                ? PlatformNavigationCounterKind.PlayerGraphBuildAttempted
-                : PlatformNavigationCounterKind.SharedGraphBuildAttempted;
+                ? PlatformNavigationCounterKind.PlayerGraphBuildAttempts
+                : PlatformNavigationCounterKind.SharedGraphBuildAttempts;
             Interlocked.Increment(ref counters[(int)attempt]);
 
             if (!isRetry)
@@ -315,8 +320,8 @@ namespace DALROVO.PlatformNavigation
             }
 
             var retry = playerProfile
-                ? PlatformNavigationCounterKind.PlayerGraphBuildRetried
-                : PlatformNavigationCounterKind.SharedGraphBuildRetried;
+                ? PlatformNavigationCounterKind.PlayerGraphBuildRetries
+                : PlatformNavigationCounterKind.SharedGraphBuildRetries;
             Interlocked.Increment(ref counters[(int)retry]);
         }
 
@@ -335,8 +340,8 @@ namespace DALROVO.PlatformNavigation
             {
                 // Node and link counts keep the latest build's values rather than adding them up
                 // over builds.
-                Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.PlayerGraphNodeCount], nodeCount);
-                Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.PlayerGraphLinkCount], linkCount);
+                Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.PlayerGraphLatestNodes], nodeCount);
+                Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.PlayerGraphLatestLinks], linkCount);
                 RecordGraphCompletion(
                     nodeCount,
                     missingJumpLinkCalculator,
@@ -347,8 +352,8 @@ namespace DALROVO.PlatformNavigation
                 return;
             }
 
-            Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.SharedGraphNodeCount], nodeCount);
-            Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.SharedGraphLinkCount], linkCount);
+            Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.SharedGraphLatestNodes], nodeCount);
+            Interlocked.Exchange(ref counters[(int)PlatformNavigationCounterKind.SharedGraphLatestLinks], linkCount);
             RecordGraphCompletion(
                 nodeCount,
                 missingJumpLinkCalculator,

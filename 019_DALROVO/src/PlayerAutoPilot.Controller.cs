@@ -903,18 +903,18 @@ namespace DALROVO
                     out result))
             {
                 PlatformNavigation.PlatformNavigationDiagnostics.Increment(
-                    PlatformNavigation.PlatformNavigationCounterKind.RouteScoreCacheHits);
+                    PlatformNavigation.PlatformNavigationCounterKind.AutoPilotRouteCacheHit);
                 PlatformNavigation.PlatformNavigationDiagnostics.RecordRouteAttemptResult(result);
                 return result.Success;
             }
 
             PlatformNavigation.PlatformNavigationDiagnostics.Increment(
-                PlatformNavigation.PlatformNavigationCounterKind.RouteScoreCacheMisses);
+                PlatformNavigation.PlatformNavigationCounterKind.AutoPilotRouteCacheMiss);
 
             if (!TryConsumeRouteQueryBudget())
             {
                 PlatformNavigation.PlatformNavigationDiagnostics.Increment(
-                    PlatformNavigation.PlatformNavigationCounterKind.RouteQueryBudgetDenied);
+                    PlatformNavigation.PlatformNavigationCounterKind.AutoPilotRouteThrottled);
                 result = PlatformRouteQueryResult.Failed(
                     PlatformPathFailureReason.BudgetExceeded,
                     targetPosition,
@@ -929,7 +929,7 @@ namespace DALROVO
             PlatformNavigation.PlatformNavigationDiagnostics.RecordBackendRouteEvaluationStarted();
             bool success;
             using (PlatformNavigation.PlatformNavigationDiagnostics.Measure(
-                       PlatformNavigation.PlatformNavigationMetricKind.BackendRouteEvaluation))
+                       PlatformNavigation.PlatformNavigationMetricKind.AutoPilotRouteEvaluation))
             {
                 success = pathfinder.TryEvaluateRoute(
                     new PlatformRouteQuery(

@@ -186,8 +186,8 @@ namespace DALROVO
 
             if (shouldRequestPath)
             {
-                PlatformNavigationDiagnostics.RecordPathRequestSubmitted(PlatformNavigationPathRequestKind.Primary);
-                using (PlatformNavigationDiagnostics.Measure(PlatformNavigationMetricKind.PrimaryRequest))
+                PlatformNavigationDiagnostics.RecordPathRequestSubmitted(PlatformNavigationPathRequestKind.AutoPilot);
+                using (PlatformNavigationDiagnostics.Measure(PlatformNavigationMetricKind.AutoPilotPathRequest))
                 {
                     // The final argument is 4 for exit or interact objectives and 2 for all
                     // others. Exit requests are therefore built with a looser value than combat
@@ -202,7 +202,7 @@ namespace DALROVO
                         ref lastPlatformPathResult);
                 }
                 PlatformNavigationDiagnostics.RecordPathResult(
-                    PlatformNavigationPathRequestKind.Primary,
+                    PlatformNavigationPathRequestKind.AutoPilot,
                     lastPlatformPathResult);
                 // If the request never started, the recorded refresh reason becomes the failure
                 // reason instead of the request reason, so the two cases can be told apart in

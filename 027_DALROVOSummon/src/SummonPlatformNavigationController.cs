@@ -87,7 +87,7 @@ namespace DALROVO.Summon
             if (!owner.TryGetNavigationTarget(out var target))
             {
                 PlatformNavigationDiagnostics.Increment(
-                    PlatformNavigationCounterKind.PlanRejectedNoValidTarget);
+                    PlatformNavigationCounterKind.SummonSkipMissingTarget);
                 // Without a target, all agent state is dropped so no old command keeps running.
                 _agent.ResetRuntimeState();
                 return;
@@ -101,7 +101,7 @@ namespace DALROVO.Summon
             if (owner.SummonNow - _lastPathUpdateTime < PathUpdateInterval)
             {
                 PlatformNavigationDiagnostics.Increment(
-                    PlatformNavigationCounterKind.PlanThrottled);
+                    PlatformNavigationCounterKind.SummonSkipThrottled);
                 return;
             }
 
@@ -117,13 +117,13 @@ namespace DALROVO.Summon
                 && Mathf.Abs(verticalDistance) < owner.JumpHeightThreshold)
             {
                 PlatformNavigationDiagnostics.Increment(
-                    PlatformNavigationCounterKind.PlanWithinArrival);
+                    PlatformNavigationCounterKind.SummonSkipNearTarget);
                 _agent.ResetRuntimeState();
                 return;
             }
 
             PlatformNavigationDiagnostics.Increment(
-                PlatformNavigationCounterKind.PlanBuildAttempted);
+                PlatformNavigationCounterKind.SummonPathEligible);
             if (_agent.UpdatePath(
                     pathStartPosition,
                     targetPosition,
@@ -159,7 +159,7 @@ namespace DALROVO.Summon
                     0f,
                     direction), false);
                 PlatformNavigationDiagnostics.Increment(
-                    PlatformNavigationCounterKind.PlanCliffEdgeFallback);
+                    PlatformNavigationCounterKind.SummonDetourCommands);
                 return;
             }
 

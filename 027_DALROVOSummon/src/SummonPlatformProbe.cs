@@ -42,7 +42,7 @@ namespace DALROVO.Summon
             var castDistance = verticalDistance;
             RaycastHit2D hit;
             using (PlatformNavigationDiagnostics.Measure(
-                       PlatformNavigationMetricKind.ObstructionProbe))
+                       PlatformNavigationMetricKind.ProbeDirectObstruction))
             {
                 hit = Physics2D.BoxCast(
                     origin,
@@ -185,7 +185,7 @@ namespace DALROVO.Summon
 
                 RaycastHit2D hit;
                 using (PlatformNavigationDiagnostics.Measure(
-                           PlatformNavigationMetricKind.PlatformDetectionRaycast))
+                           PlatformNavigationMetricKind.ProbePlatformAbove))
                 {
                     // Each ray is 1.5 long from a 1-unit spacing, so adjacent samples overlap and
                     // thin platforms are not missed.
@@ -313,7 +313,7 @@ namespace DALROVO.Summon
                                & ~DALROVO.CoreSystem.CollisionSenses.OneWayPlatformLayer.value;
             RaycastHit2D hit;
             using (PlatformNavigationDiagnostics.Measure(
-                       PlatformNavigationMetricKind.NonOneWayObstructionProbe))
+                       PlatformNavigationMetricKind.ProbeSolidObstruction))
             {
                 hit = Physics2D.BoxCast(origin, size, 0f, Vector2.up, distance, blockingMask);
             }
@@ -356,7 +356,7 @@ namespace DALROVO.Summon
 
                 RaycastHit2D hit;
                 using (PlatformNavigationDiagnostics.Measure(
-                           PlatformNavigationMetricKind.EdgeProbe))
+                           PlatformNavigationMetricKind.ProbeEdgeScan))
                 {
                     hit = Physics2D.Raycast(
                         checkPosition,

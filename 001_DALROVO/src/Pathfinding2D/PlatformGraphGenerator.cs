@@ -60,7 +60,8 @@ namespace TelnoLio.Pathfinding2D
             GraphRevision++;
             SearchSnapshot = new PlatformSearchGraphSnapshot(graphIdentity, GraphRevision, nodes, links, surfaceSegments);
             IsBuildInProgress = false;
-            committedNodes = committedLinks = null;
+            committedNodes = null;
+            committedLinks = null;
             committedSegments = null;
         }
 

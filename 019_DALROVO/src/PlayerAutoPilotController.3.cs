@@ -6,7 +6,6 @@ using UnityEngine;
 using DALROVO.CoreSystem;
 using DALROVO.Debugging;
 using DALROVO.PlatformNavigation;
-using DALROVO.Navigation;
 using DALROVO.UI;
 using TelnoLio.Inventory;
 using TelnoLio.Loot;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
-using DALROVO.Navigation.Preferences;
 using DALROVO.Weapons;
 using UnityEngine;
 using TelnoLio.Pathfinding2D;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DALROVO.CoreSystem;
 using MoreMountains.Tools;
 using DALROVO.FSMSystem;
-using DALROVO.Navigation.Contracts;
 using DALROVO.PlatformNavigation;
 using DALROVO.Utilities;
 using DALROVO.Utilities.Interfaces;

@@ -860,7 +860,7 @@ namespace DALROVO
             generator.Config.ScanCenter = combinedBounds.center;
             // Adding 4 to the size gives a 2-unit margin on every side. For example, a 30×12 room
             // becomes a 34×16 scan.
-            generator.Config.ScanSize = combinedBounds.size + new Vector2(4f, 4f);
+            generator.Config.ScanSize = (Vector2)combinedBounds.size + new Vector2(4f, 4f);
         }
         
         // ========== 公开方法 ==========

@@ -462,6 +462,35 @@ namespace DALROVO.PlatformNavigation
 			return false;
 		}
 
+		/// <summary>
+		/// True if a command of the given kind lies within the lookAhead window starting at the
+		/// current command. JumpOrFall matches any jump, wall jump or fall.
+		/// </summary>
+		internal bool HasPendingTraversal(PlatformNavigationCommandType commandType, int lookAhead = 3)
+		{
+			Platform2DPath path = CurrentPath;
+			if (path?.Commands == null)
+			{
+				return false;
+			}
+
+			int end = Mathf.Min(path.CurrentIndex + Mathf.Max(1, lookAhead), path.Commands.Count);
+			for (int i = path.CurrentIndex; i < end; i++)
+			{
+				PlatformNavigationCommandType type = PlatformNavigationTypeMapper.FromMoveCommandType(path.Commands[i].CommandType);
+				bool matches = commandType == PlatformNavigationCommandType.JumpOrFall
+					? type == PlatformNavigationCommandType.Jump || type == PlatformNavigationCommandType.WallJump ||
+					  type == PlatformNavigationCommandType.Fall
+					: type == commandType;
+				if (matches)
+				{
+					return true;
+				}
+			}
+
+			return false;
+		}
+
 		private bool EnsureGraphBinding()
 		{
 			if (!graphGenerator)

@@ -190,7 +190,7 @@ namespace DALROVO
                 !PlayerAutoPilotPlatformNavigation.IsLowAirborneSameSurfaceJumpCandidate(
                     playerPosition,
                     commandTarget,
-                    groundedOnTargetSurface: true))
+                    sharesTargetSurface: true))
             {
                 return false;
             }
@@ -243,7 +243,7 @@ namespace DALROVO
                 !PlayerAutoPilotPlatformNavigation.IsLowAirborneSameSurfaceJumpCandidate(
                     playerPosition,
                     commandTarget,
-                    groundedOnTargetSurface: true))
+                    sharesTargetSurface: true))
             {
                 return false;
             }

@@ -22,6 +22,11 @@ namespace TelnoLio.Pathfinding2D
         /// </summary>
         public float MaxStartNodeDistance = 2.5f;
         /// <summary>
+        /// How far a follower may stray from its route before it should re-plan; zero leaves the
+        /// choice to the follower.
+        /// </summary>
+        public float PathDeviationThreshold = 3f;
+        /// <summary>
         /// Search time limit in milliseconds; zero means none.
         /// </summary>
         public float SearchBudgetMilliseconds;

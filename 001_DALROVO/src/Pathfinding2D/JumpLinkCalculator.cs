@@ -178,6 +178,10 @@ namespace TelnoLio.Pathfinding2D
                     float dx = Mathf.Abs(to.x - from.x);
                     if (dx > config.MaxHorizontalDistance || Vector2.Distance(from, to) < config.MinLinkDistance)
                         continue;
+                    // Landing lower and still over the source surface is a drop, not a jump: the
+                    // arc would come down on the source again.
+                    if (rise < -0.1f && source.ContainsX(to.x, Clearance(graph)))
+                        continue;
                     JumpCalculationResult result = JumpMovementHandler.CalculateJump(from, to, velocityCap,
                         config.GravityScale, config.Overshoot, config.MaxAirHorizontalSpeed);
                     if (!result.IsReachable)

@@ -4,8 +4,8 @@ using UnityEngine;
 namespace DALROVO.PlatformNavigation
 {
     /// <summary>
-    /// Puts the navigation components on a host, reusing any that are already there (including
-    /// the game's derived generator and calculator), and binds the pathfinder to the graph.
+    /// Puts the navigation components on a host, reusing any that are already there (the game's
+    /// derived generator and calculator count), and binds the pathfinder to the graph.
     /// </summary>
     public static class PlatformNavigationBootstrap
     {
@@ -13,10 +13,10 @@ namespace DALROVO.PlatformNavigation
         {
             PlatformGraphGenerator graph = host.GetComponent<PlatformGraphGenerator>();
             if (!graph)
-                graph = host.AddComponent<DALROVOPlatformGraphGenerator>();
+                graph = host.AddComponent<PlatformGraphGenerator>();
             JumpLinkCalculator calculator = host.GetComponent<JumpLinkCalculator>();
             if (!calculator)
-                calculator = host.AddComponent<DALROVOJumpLinkCalculator>();
+                calculator = host.AddComponent<JumpLinkCalculator>();
             Platform2DPathfinder pathfinder = host.GetComponent<Platform2DPathfinder>();
             if (!pathfinder)
                 pathfinder = host.AddComponent<Platform2DPathfinder>();

@@ -37,7 +37,7 @@ namespace TelnoLio.Pathfinding2D
         public static MoveCommand Walk(Vector3 target, float arriveTolerance, int facingDirection) =>
             new MoveCommand(MoveCommandType.Walk, target, facingDirection, arriveTolerance: arriveTolerance);
 
-        public bool IsTraversal => CommandType != MoveCommandType.Walk && CommandType != MoveCommandType.WalkTo;
+        public bool IsTraversal => CommandType != MoveCommandType.Walk;
 
         public override string ToString() =>
             $"{CommandType}({Target.x:F2},{Target.y:F2}) f={FacingDirection}" +

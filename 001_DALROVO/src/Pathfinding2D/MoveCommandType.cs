@@ -1,8 +1,9 @@
 namespace TelnoLio.Pathfinding2D
 {
     /// <summary>
-    /// Kinds of move a path is made of. The builder emits Walk, Jump, WallJump, Fall and DropDown;
-    /// the other values name moves of older consumers and are never emitted.
+    /// Kinds of move a path is made of. The builder emits Walk, Jump, WallJump, Fall (off an
+    /// edge) and DropDown (through a one-way platform); the other names are the synonyms older
+    /// consumers use for them. Ladder is never emitted: the graph has no ladders.
     /// </summary>
     public enum MoveCommandType
     {
@@ -11,14 +12,14 @@ namespace TelnoLio.Pathfinding2D
         WallJump,
         Fall,
         DropDown,
-        DropDownThrough,
-        TraversalMove,
-        PlatformDrop,
-        PlatformJump,
         Ladder,
-        WalkTo,
-        JumpUp,
-        JumpDown,
-        ForceJumpDown,
+        WalkTo = Walk,
+        JumpUp = Jump,
+        PlatformJump = Jump,
+        JumpDown = Fall,
+        TraversalMove = Fall,
+        DropDownThrough = DropDown,
+        ForceJumpDown = DropDown,
+        PlatformDrop = DropDown,
     }
 }

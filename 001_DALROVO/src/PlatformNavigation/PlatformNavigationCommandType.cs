@@ -1,30 +1,32 @@
 namespace DALROVO.PlatformNavigation
 {
     /// <summary>
-    /// The game's own names for a navigation command. Several consumers name the same kind of
-    /// move differently (Walk/MoveHorizontal/WalkTo, Fall/DropDown/JumpDown), so each spelling
-    /// they switch on is listed; None means there is nothing to execute.
+    /// The game's names for a navigation command. The consumers name the same move differently,
+    /// so their spellings are synonyms of one value: a walk (MoveHorizontal, WalkTo), a jump
+    /// (JumpUp, ExecuteJump), walking off an edge (Fall; Follow for movers that just keep their
+    /// heading; DropDown/JumpDown for summons) and dropping through a one-way platform
+    /// (DropThrough, ForceJumpDown, FallOneWay). None means there is nothing to execute.
     /// </summary>
     public enum PlatformNavigationCommandType
     {
         None,
         Walk,
-        MoveHorizontal,
-        WalkTo,
-        Follow,
         Jump,
-        JumpUp,
-        ExecuteJump,
         WallJump,
         Fall,
-        FallOneWay,
-        JumpDown,
-        ForceJumpDown,
         DropDown,
         DropThrough,
         /// <summary>
-        /// Only a filter for look-ahead queries: matches any jump or fall command.
+        /// Only a filter for look-ahead queries: matches any jump, wall jump or fall.
         /// </summary>
         JumpOrFall,
+        MoveHorizontal = Walk,
+        WalkTo = Walk,
+        JumpUp = Jump,
+        ExecuteJump = Jump,
+        Follow = Fall,
+        JumpDown = DropDown,
+        ForceJumpDown = DropThrough,
+        FallOneWay = DropThrough,
     }
 }

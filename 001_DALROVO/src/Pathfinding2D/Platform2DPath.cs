@@ -18,10 +18,10 @@ namespace TelnoLio.Pathfinding2D
         public float TotalCost { get; }
 
         /// <summary>
-        /// True when the route ends at the goal itself rather than at the nearest reachable point.
+        /// True once every command has been followed. Whether the route ends at the goal itself
+        /// or at the reachable point nearest to it is told by CompletionKind.
         /// </summary>
-        public bool IsComplete => CompletionKind == PlatformPathCompletionKind.ReachedGoal;
-        public bool IsFinished => CurrentIndex >= Commands.Count;
+        public bool IsComplete => CurrentIndex >= Commands.Count;
 
         public Platform2DPath(List<MoveCommand> commands, PlatformPathCompletionKind completionKind, Vector3 startPosition,
             Vector3 endPosition, long graphRevision, float totalCost)

@@ -126,7 +126,6 @@ namespace TelnoLio.Pathfinding2D
             {
                 if (handle == null || handle.IsCancelled)
                     return;
-                handle.IsCompleted = true;
                 if (pendingHandle == handle)
                     pendingHandle = null;
                 completed?.Invoke(new PlatformPathQueryResult(revision, graphRevision, ToPathResult(request, endpoints, snapshot, result)));

@@ -7,7 +7,6 @@ namespace TelnoLio.Pathfinding2D
     {
         public long RequestRevision { get; }
         public bool IsCancelled { get; private set; }
-        public bool IsCompleted { get; internal set; }
 
         public PlatformPathSearchHandle(long requestRevision)
         {

@@ -7,7 +7,6 @@ namespace TelnoLio.Pathfinding2D
     {
         public PlatformSearchGraphSnapshot Graph { get; }
         public PlatformSearchFailureReason FailureReason { get; }
-        public bool IsReady => FailureReason == PlatformSearchFailureReason.None && Graph != null;
 
         private PlatformSearchGraphPreparation(PlatformSearchGraphSnapshot graph, PlatformSearchFailureReason reason)
         {

@@ -20,8 +20,5 @@ namespace TelnoLio.Pathfinding2D
 
         public static PlatformSearchSubmission Rejected(PlatformSearchResult result) =>
             new PlatformSearchSubmission(PlatformSearchSubmissionKind.Rejected, result);
-
-        public static PlatformSearchSubmission Accepted() =>
-            new PlatformSearchSubmission(PlatformSearchSubmissionKind.Accepted, null);
     }
 }

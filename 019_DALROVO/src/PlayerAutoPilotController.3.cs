@@ -7,12 +7,7 @@ using DALROVO.CoreSystem;
 using DALROVO.Debugging;
 using DALROVO.PlatformNavigation;
 using DALROVO.UI;
-using TelnoLio.Inventory;
-using TelnoLio.Loot;
 using TelnoLio.Pathfinding2D;
-using TelnoLio.Minimap;
-using TelnoLio.RoomCrawler;
-using TelnoLio.RoomCrawler.Data;
 
 namespace DALROVO
 {

@@ -4,7 +4,6 @@ using DALROVO.CoreSystem;
 using DALROVO.Utilities;
 using System.Collections.Generic;
 using UnityEngine;
-using TelnoLio.Pathfinding;
 
 namespace DALROVO.FSMSystem{
     /// <summary>

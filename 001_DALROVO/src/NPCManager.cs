@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using PixelCrushers.DialogueSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using UnityEngine;
 
 namespace DALROVO

@@ -2,11 +2,9 @@ using System;
 using DG.Tweening;
 using Cysharp.Threading.Tasks;
 using DALROVO.AbilitySystem;
-using DALROVO.DALROVOUtilities;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 using UnityEngine.AddressableAssets;
-using DialogueSystem;
 
 namespace DALROVO.AbilitySystem.EffectComponents
 {

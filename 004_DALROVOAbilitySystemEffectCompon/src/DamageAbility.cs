@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using DALROVO.Projectiles;
 using DALROVO.Utilities;
 using UnityEngine;
@@ -259,7 +259,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 for (int index = 0; index < hitCores.Count; index++)
                 {
                     CombatUtilities.CheckDamage(info, spawnSource, core, hitCores[index], null, diagnosticDetail,
-                        IncomingHitOriginKind.PreviousDashSweep,
+                        IncomingHitOriginKind.Ability,
                         dashSweepSequenceId,
                         from,
                         approachDirection);

@@ -1,5 +1,4 @@
 using Sirenix.OdinInspector;
-using DALROVO.DALROVOUtilities;
 using UnityEngine.Scripting.APIUpdating;
 
 namespace DALROVO.AbilitySystem.EffectComponents

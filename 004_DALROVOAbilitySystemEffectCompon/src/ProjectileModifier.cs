@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using DALROVO;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.ModifierSystem;
 using DALROVO.Projectiles;
 using Sirenix.OdinInspector;

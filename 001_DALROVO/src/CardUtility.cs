@@ -376,7 +376,7 @@ namespace DALROVO
 		/// Excludes by reference, not by ID, then shuffles with the dedicated negative RNG and
 		/// returns at most amount cards, or fewer if the pool is smaller.
 		/// </summary>
-		public static CardDataSO[] GetNegativeCards(CardDataSO[] cards, DALROVO.CoreSystem.Core core, int amount)
+		public static CardDataSO[] GetNegativeCards(this CardDataSO[] cards, DALROVO.CoreSystem.Core core, int amount)
 		{
 			var ownedInventoryCards = core.GetCoreComponent<PlayerInventory>().CardInventory.CardStatus;
 			// Accidental mutations from the same reward ref can duplicate inventory; avoid offering another copy.

@@ -126,7 +126,7 @@ namespace DALROVO
             transform.localScale = core.transform.localScale;
             // Offset goes through Movement so it follows the character's facing.
             transform.position = movement.FindRelativePoint(config.OffSet);
-            spriteRenderer.StartColorTween(ref alphaTween, core.RootPropBlock, ShaderID.BaseColor, config.AfterImageStartColor, Color.clear,
+            MaterialUtilities.StartColorTween(ref alphaTween, spriteRenderer, core.RootPropBlock, ShaderID.BaseColor, config.AfterImageStartColor, Color.clear,
                 decayDuration).SetEase(config.AfterImageEase).OnComplete(ReturnToPool);
             return true;
         }

@@ -54,7 +54,7 @@ namespace DALROVO
         /// Disables all components in the provided dictionary.
         /// </summary>
         /// <param name="existingCompsDict">Dictionary of components to disable.</param>
-        public static void DisableDependenciesToGO(Dictionary<Type, Behaviour> existingCompsDict)
+        public static void DisableDependenciesToGO(this Dictionary<Type, Behaviour> existingCompsDict)
         {
             foreach (var comp in existingCompsDict.Values)
             {
@@ -183,7 +183,7 @@ namespace DALROVO
         /// <summary>
         /// Recursively sets the layer of the GameObject and all its children.
         /// </summary>
-        public static void SetLayerOnAll(GameObject obj, int layer)
+        public static void SetLayerOnAll(this GameObject obj, int layer)
         {
             obj.layer = layer;
             foreach (Transform child in obj.transform)
@@ -220,7 +220,7 @@ namespace DALROVO
         /// <summary>
         /// Destroys all child objects of a given transform.
         /// </summary>
-        public static void DestroyChildObjects(Transform parent)
+        public static void DestroyChildObjects(this Transform parent)
         {
             // Children are walked in reverse because DestroyImmediate removes them at once and
             // would shift indices. In the editor the immediate path runs even in play mode.
@@ -312,7 +312,7 @@ namespace DALROVO
         /// <summary>
         /// Adds an event to an EventTrigger, ensuring no duplicate bindings.
         /// </summary>
-        public static void AddEventTrigger(GameObject target, EventTriggerType eventType, Action action)
+        public static void AddEventTrigger(this GameObject target, EventTriggerType eventType, Action action)
         {
             var trigger = target.GetComponent<EventTrigger>() ?? target.AddComponent<EventTrigger>();
 
@@ -340,7 +340,7 @@ namespace DALROVO
         /// <summary>
         /// Forces layout recalculation for the transform.
         /// </summary>
-        public static void UpdateLayout(RectTransform transform)
+        public static void UpdateLayout(this RectTransform transform)
         {
             LayoutRebuilder.ForceRebuildLayoutImmediate(transform);
         }
@@ -355,7 +355,7 @@ namespace DALROVO
         /// IMPORTANT: Call SetCanvas(panelCanvasGroup, false, 0f) when a panel is closed so it is
         /// excluded from allSelectablesArray and cannot cause phantom wrap-around navigation.
         /// </summary>
-        public static void OnMove(AxisEventData eventData)
+        public static void OnMove(this AxisEventData eventData)
         {
             Selectable current = eventData.selectedObject.GetComponent<Selectable>();
             if (current == null) return;
@@ -1287,7 +1287,7 @@ namespace DALROVO
 
         #region Gameplay Utilities
 
-        public static bool CheckStatCondition(Core target, StatType statType, ComparisonType comparisonType, float threshold, bool isPercentage)
+        public static bool CheckStatCondition(this Core target, StatType statType, ComparisonType comparisonType, float threshold, bool isPercentage)
         {
             var stats = target.GetCoreComponent<Stats>();
 
@@ -1308,7 +1308,7 @@ namespace DALROVO
         /// <param name="comparisonType">Type of comparison to perform</param>
         /// <param name="threshold">Threshold value to compare against</param>
         /// <returns>True if condition is met, false otherwise</returns>
-        public static bool CheckThreshold(float currentValue, ComparisonType comparisonType, float threshold)
+        public static bool CheckThreshold(this float currentValue, ComparisonType comparisonType, float threshold)
         {
             return comparisonType switch
             {
@@ -1328,7 +1328,7 @@ namespace DALROVO
         /// <param name="type">Type of comparison to perform</param>
         /// <param name="threshold">Threshold value to compare against</param>
         /// <returns>True if condition is met, false otherwise</returns>
-        public static bool CheckThreshold(int currentValue, ComparisonType type, int threshold)
+        public static bool CheckThreshold(this int currentValue, ComparisonType type, int threshold)
         {
             return type switch
             {
@@ -1344,7 +1344,7 @@ namespace DALROVO
         /// <summary>
         /// Checks if a value is between two bounds (inclusive)
         /// </summary>
-        public static bool CheckBetweenInclusive(int value, int min, int max)
+        public static bool CheckBetweenInclusive(this int value, int min, int max)
         {
             // Reversed bounds are swapped, so (5, 10, 1) is true just like (5, 1, 10).
             if (min > max)
@@ -1364,7 +1364,7 @@ namespace DALROVO
         /// <param name="useEndlessWaveIncrease">Use the endless per-wave increase when in an endless room</param>
         /// <returns>A copy of the resources with the coin price increased per room count and scaled by the purchase multiplier</returns>
         public static Dictionary<ResourceType, int> CalculatePrice(
-            Core core,
+            this Core core,
             Dictionary<ResourceType, int> resources,
             bool increaseRefresh = false,
             bool useEndlessWaveIncrease = true)
@@ -1421,7 +1421,7 @@ namespace DALROVO
         /// <param name="currentPrice">The dictionary to be modify</param>
         /// <param name="increaseAmount">The increase per step for each resource</param>
         /// <param name="increaseTimes">Number of increase steps</param>
-        public static void IncreaseResource(Dictionary<ResourceType, int> basePrice, Dictionary<ResourceType, int> currentPrice, Dictionary<ResourceType, int> increaseAmount, int increaseTimes)
+        public static void IncreaseResource(this Dictionary<ResourceType, int> basePrice, Dictionary<ResourceType, int> currentPrice, Dictionary<ResourceType, int> increaseAmount, int increaseTimes)
         {
             // The first pass covers every base key; the second adds keys found only in
             // increaseAmount. Keys already in currentPrice but in neither input are kept
@@ -1439,7 +1439,7 @@ namespace DALROVO
             }
         }
         
-        public static void IncreaseResource(Dictionary<ResourceType, int> currentPrice, Dictionary<ResourceType, int> increaseAmount)
+        public static void IncreaseResource(this Dictionary<ResourceType, int> currentPrice, Dictionary<ResourceType, int> increaseAmount)
         {
             // TryAdd inserts new keys as they are. Existing keys are summed in place.
             foreach (var (key, value) in increaseAmount)

@@ -102,7 +102,7 @@ namespace DALROVO
         /// Shows a damage number above the target and, for heals, a heal particle; does nothing at
         /// all when damage text is disabled in settings.
         /// </summary>
-        public static void SpawnTextAndEffects(Core target, float damage, DamageType damageType, bool isCritical = false, int dir = 0)
+        public static void SpawnTextAndEffects(this Core target, float damage, DamageType damageType, bool isCritical = false, int dir = 0)
         {
             if (!SettingPanel.EnableDamageText)
                 return;
@@ -145,7 +145,7 @@ namespace DALROVO
         /// <summary>
         /// 在指定Transform位置生成飘字（使用DamageNumbersPro）
         /// </summary>
-        public static void SpawnPopupText(Transform transform, string value, float duration = 1f)
+        public static void SpawnPopupText(this Transform transform, string value, float duration = 1f)
         {
             damageColorKey.SetData(DamageType.Physical, false);
             POBAssetsData.Current.DamageColors.TryGetValue(damageColorKey, out var colorInfo);
@@ -155,7 +155,7 @@ namespace DALROVO
         /// <summary>
         /// 在指定位置生成飘字（使用DamageNumbersPro）
         /// </summary>
-        public static void SpawnPopupText(Vector3 position, string value, Color color, float duration, float scale = 1f)
+        public static void SpawnPopupText(this Vector3 position, string value, Color color, float duration, float scale = 1f)
         {
             // Falls back to the damage number prefab when no dedicated text popup prefab is
             // configured.
@@ -801,7 +801,7 @@ namespace DALROVO
         /// Plays feedback with no owning core, so facing, speed and parent are supplied by the
         /// caller and the time domain is not bound.
         /// </summary>
-        public static GameObject FeedBackPure(FeedBacksInfo info, Vector3 position, bool useHaptic = true, int facingDir = 1, Transform parent = null, float speed = 1)
+        public static GameObject FeedBackPure(this FeedBacksInfo info, Vector3 position, bool useHaptic = true, int facingDir = 1, Transform parent = null, float speed = 1)
         {
             var particle = ParticlePure(info.ParticleInfo, position, facingDir, parent, speed, info.ShouldIgnoreVFXIntensity);
 
@@ -926,7 +926,7 @@ namespace DALROVO
             state.Apply(go, speed);
         }
 
-        public static void ApplyVFXIntensity(Object obj, float intensity)
+        public static void ApplyVFXIntensity(this Object obj, float intensity)
         {
             GameObject go = obj switch
             {
@@ -1020,7 +1020,7 @@ namespace DALROVO
             return propertyId != 0;
         }
 
-        public static void ApplyVFXIntensity(Object obj, float intensity, Core sourceCore)
+        public static void ApplyVFXIntensity(this Object obj, float intensity, Core sourceCore)
         {
             ApplyVFXIntensity(obj, ResolveVFXIntensity(intensity, sourceCore));
             if (sourceCore)
@@ -1042,7 +1042,7 @@ namespace DALROVO
             return intensity;
         }
 
-        public static void BindSpawnedEffectToTimeDomain(Object obj, TimeDomain domain)
+        public static void BindSpawnedEffectToTimeDomain(this Object obj, TimeDomain domain)
         {
             GameObject go = obj switch
             {

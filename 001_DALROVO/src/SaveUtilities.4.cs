@@ -198,12 +198,12 @@ namespace DALROVO
             }
             return result;
         }
-        public static Dictionary<string, V> ToStringKeyDict<K, V>(Dictionary<K, V> enumDict) where K : System.Enum
+        public static Dictionary<string, V> ToStringKeyDict<K, V>(this Dictionary<K, V> enumDict) where K : System.Enum
         {
             return enumDict.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value);
         }
 
-        public static Dictionary<K, V> ToEnumKeyDict<K, V>(Dictionary<string, V> stringDict) where K : struct, System.Enum
+        public static Dictionary<K, V> ToEnumKeyDict<K, V>(this Dictionary<string, V> stringDict) where K : struct, System.Enum
         {
             Dictionary<K, V> result = new();
             foreach (var kv in stringDict)

@@ -59,7 +59,7 @@ namespace DALROVO.POBUtilities
 
         #region Get Text Methods
 
-        public static string GetText(TextTable table, string key)
+        public static string GetText(this TextTable table, string key)
         {
             // Returns null for a missing table, so callers must handle a null result.
             if (!table) return null;
@@ -69,7 +69,7 @@ namespace DALROVO.POBUtilities
             return table.GetFieldTextForLanguage(key, language);
         }
 
-        public static string GetText(TextTable table, string key, Color color)
+        public static string GetText(this TextTable table, string key, Color color)
         {
             return (GetText(table, key)).StringColor(color);
         }
@@ -145,7 +145,7 @@ namespace DALROVO.POBUtilities
         /// Adds a blank line after the main text, then one overview line per term. Shares the
         /// static sb, so callers must not be building into sb at the same time.
         /// </summary>
-        public static string ParseAndHighlightTerms(string inputText)
+        public static string ParseAndHighlightTerms(this string inputText)
         {
             // Use the separated version for consistency
             var parsed = ParseAndHighlightTermsSeparated(inputText);
@@ -376,7 +376,7 @@ namespace DALROVO.POBUtilities
             return ParseAndHighlightTerms(descText);
         }
 
-        public static void GetUnlockCardText(DifficultyType difficultyType)
+        public static void GetUnlockCardText(this DifficultyType difficultyType)
         {
             var unlock = GetText(textConfig.UIContent, "Unlock");
             if (ConfigInitSingleton<DifficultySettingsConfig>.Current.LockedCardSeries.TryGetValue(difficultyType, out var series) &&

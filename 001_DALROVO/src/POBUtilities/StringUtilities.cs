@@ -74,7 +74,7 @@ namespace DALROVO.POBUtilities
 
         #region 属性词条显示
 
-        public static string ResourceString(IReadOnlyDictionary<ResourceType, int> resource, int amount = 1, Color? color = null)
+        public static string ResourceString(this IReadOnlyDictionary<ResourceType, int> resource, int amount = 1, Color? color = null)
         {
             sb.Clear();
             // Negative entries are skipped, while zero entries are still shown. Every entry is
@@ -87,12 +87,12 @@ namespace DALROVO.POBUtilities
             return sb.ToString();
         }
         
-        public static string ResourceString(ResourceType type, int value)
+        public static string ResourceString(this ResourceType type, int value)
         {
             return $"<sprite name={type}> {value}";
         }
         
-        public static string CoinString(int value)
+        public static string CoinString(this int value)
         {
             return ResourceString(ResourceType.Coin, value);
         }
@@ -113,7 +113,7 @@ namespace DALROVO.POBUtilities
         /// <summary>
         /// 返回带颜色的字符串，颜色参数必须是Color
         /// </summary>
-        public static string StringColor(TextTable textTable, string key, Color color)
+        public static string StringColor(this TextTable textTable, string key, Color color)
         {
             string hexColor = ColorUtility.ToHtmlStringRGBA(color);
             string text = LocalizationUtilities.GetText(textTable, key);
@@ -122,7 +122,7 @@ namespace DALROVO.POBUtilities
             return text != key ? $"<color=#{hexColor}>{text}</color>" : default;
         }
 
-        public static string StringColor(string text, Color color)
+        public static string StringColor(this string text, Color color)
         {
             string hexColor = ColorUtility.ToHtmlStringRGBA(color);
             return $"<color=#{hexColor}>{text}</color>";
@@ -138,7 +138,7 @@ namespace DALROVO.POBUtilities
         /// 格式化单个或多个属性值（支持负数+正确符号）
         /// </summary>
         public static string FormatModifierValue(
-            Dictionary<StatType, List<StatModifier>> statModifiers,
+            this Dictionary<StatType, List<StatModifier>> statModifiers,
             int stackMultiplier = 1,
             bool changeLine = true,
             bool withColor = true,
@@ -204,7 +204,7 @@ namespace DALROVO.POBUtilities
             return sb.ToString();
         }
 
-        public static string FormatModifierValue(StatType statType, StatModType modType, float value,
+        public static string FormatModifierValue(this StatType statType, StatModType modType, float value,
             int stackMultiplier = 1, bool withColor = true, Color? statNameColor = null, bool wholeNumbers = false)
         {
             string statName = LocalizationUtilities.GetText(textConfig.StatsTable, statType.ToString()).Trim();
@@ -351,7 +351,7 @@ namespace DALROVO.POBUtilities
         /// <summary>
         /// 从存储字符串中提取id（首段，用于Analytics）
         /// </summary>
-        public static string GetId(string combined)
+        public static string GetId(this string combined)
         {
             // Hidden and empty strings yield null. A string with no pipe returns itself as the id.
             if (IsIgnored(combined)) return null;
@@ -364,7 +364,7 @@ namespace DALROVO.POBUtilities
         /// 从存储字符串中提取LocalName（次段，用于本地化显示）
         /// 无LocalName时回退使用id
         /// </summary>
-        public static string GetLocalName(string combined)
+        public static string GetLocalName(this string combined)
         {
             if (IsIgnored(combined)) return null;
             if (string.IsNullOrEmpty(combined)) return null;

@@ -312,7 +312,7 @@ namespace DALROVO.Projectiles
         {
             // Fades Fade from 1 to 0 over DissloveDuration, then disables; the tween is kept in
             // deSpawnTween via ref.
-            SR.StartFloatTween(ref deSpawnTween,
+            MaterialUtilities.StartFloatTween(ref deSpawnTween, SR,
                 PropertyBlock,
                 ShaderID.Fade,
                 1f,

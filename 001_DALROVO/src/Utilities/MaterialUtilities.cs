@@ -18,7 +18,7 @@ namespace DALROVO.Utilities
         /// <param name="propertyBlock">要应用到Renderer的属性块</param>
         /// <param name="shaderPropertyId">着色器属性ID（建议预缓存）</param>
         /// <param name="value">设置的值</param>
-        public static void UpdateFloatProperty(Renderer renderer, MaterialPropertyBlock propertyBlock,
+        public static void UpdateFloatProperty(this Renderer renderer, MaterialPropertyBlock propertyBlock,
             int shaderPropertyId, float value)
         {
             // Read the renderer's current block first, because SetPropertyBlock replaces the whole
@@ -36,7 +36,7 @@ namespace DALROVO.Utilities
         /// <param name="propertyBlock">要应用到Renderer的属性块</param>
         /// <param name="shaderPropertyId">着色器属性ID（建议预缓存）</param>
         /// <param name="color">设置的颜色值</param>
-        public static void UpdateColorProperty(Renderer renderer, MaterialPropertyBlock propertyBlock,
+        public static void UpdateColorProperty(this Renderer renderer, MaterialPropertyBlock propertyBlock,
             int shaderPropertyId, Color color)
         {
             // Same read-modify-write as the float version, so other overrides on the renderer

@@ -9,7 +9,7 @@ namespace DALROVO.Utilities
     /// shared buffer: read only the first count entries, and only until the next query. Results
     /// beyond 16 colliders or 32 hits are dropped.
     /// </summary>
-    public class PhysicUtilities
+    public static class PhysicUtilities
     {
         // 预分配缓冲区（避免GC）
         static readonly Collider2D[] collidersBuffer = new Collider2D[16];
@@ -332,7 +332,7 @@ namespace DALROVO.Utilities
         /// </summary>
         /// <param name="hit">碰撞对象</param>
         /// <returns>返回获取到的Core（未找到时为空）</returns>
-        public static Core GetCore(GameObject hit)
+        public static Core GetCore(this GameObject hit)
         {
             // 从缓存中获取Core
             if (coreCache.TryGetValue(hit, out var cached))
@@ -380,20 +380,20 @@ namespace DALROVO.Utilities
         /// </summary>
         /// <param name="hit"></param>
         /// <returns></returns>
-        public static Core GetCore(RaycastHit2D hit) => GetCore(hit.transform.gameObject);
+        public static Core GetCore(this RaycastHit2D hit) => GetCore(hit.transform.gameObject);
 
         /// <summary>
         /// 获取Transform节点的core
         /// </summary>
         /// <param name="transform"></param>
         /// <returns></returns>
-        public static Core GetCore(Transform transform) => GetCore(transform.gameObject);
+        public static Core GetCore(this Transform transform) => GetCore(transform.gameObject);
 
         /// <summary>
         /// 获取Collider2D身上的Core
         /// </summary>
         /// <param name="collider2D"></param>
         /// <returns></returns>
-        public static Core GetCore(Collider2D collider2D) => GetCore(collider2D.transform);
+        public static Core GetCore(this Collider2D collider2D) => GetCore(collider2D.transform);
     }
 }

@@ -1,0 +1,9 @@
+namespace DALROVO
+{
+    /// <summary>
+    /// Raised with a relic that the player just gained.
+    /// </summary>
+    public sealed class AddPlayerRelicEvent : BaseEvent<AddPlayerRelicEvent, RelicDataSO>
+    {
+    }
+}

@@ -803,7 +803,6 @@ namespace DALROVO
             switch (level)
             {
                 case LevelType.Tutorial:
-                case LevelType.Test:
                     break;
                 case LevelType.BaseShip:
                     totalRoomCount = 0;
@@ -822,7 +821,7 @@ namespace DALROVO
             // and training rooms. Unused assets from the previous level are released here too.
             if (currentLevel != level)
             {
-                levelRoomCount = level is LevelType.Tutorial or LevelType.Test or LevelType.BaseShip || isTrainingRoom
+                levelRoomCount = level is LevelType.Tutorial or LevelType.BaseShip || isTrainingRoom
                     ? 0 : 1;
                 Resources.UnloadUnusedAssets();
             }

@@ -212,7 +212,7 @@ namespace DALROVO
 
       public async UniTask<bool> WarmupRegisteredPanelAsync(POBPanelKey key, CancellationToken cancellationToken = default)
       {
-        if (key == POBPanelKey.None || key == POBPanelKey.StartPanel)
+        if (key == POBPanelKey.UnRegisterPanel || key == POBPanelKey.StartPanel)
           return registerPanels.ContainsKey(key);
 
         if (registerPanels.ContainsKey(key))
@@ -260,7 +260,7 @@ namespace DALROVO
 
       private async UniTask<bool> TryInstantiatePanelEntryAsync(UIPanelConfig config, PanelPrefabEntry entry)
       {
-        if (entry == null || entry.PanelKey == POBPanelKey.None)
+        if (entry == null || entry.PanelKey == POBPanelKey.UnRegisterPanel)
           return false;
 
         if (registerPanels.ContainsKey(entry.PanelKey))
@@ -337,7 +337,7 @@ namespace DALROVO
       private static bool ContainsRegisteredPanelKey(GameObject panelPrefab)
       {
         return panelPrefab.GetComponentsInChildren<BasePanel>(true).Any(panel =>
-          panel.PanelKey != POBPanelKey.None && registerPanels.ContainsKey(panel.PanelKey));
+          panel.PanelKey != POBPanelKey.UnRegisterPanel && registerPanels.ContainsKey(panel.PanelKey));
       }
 
       private Transform GetPanelParent(UIPanelParentType parentType)
@@ -392,7 +392,7 @@ namespace DALROVO
             continue;
           }
 
-          if (panel.PanelKey != POBPanelKey.None)
+          if (panel.PanelKey != POBPanelKey.UnRegisterPanel)
           {
             // A duplicate key is only logged; the later panel replaces the earlier one in the
             // registry.

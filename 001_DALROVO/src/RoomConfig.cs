@@ -92,6 +92,6 @@ namespace DALROVO
             string.IsNullOrEmpty(variantId) || LevelConfig.IsVariantRegistered(variantId);
 
         bool ValidateVariantStaticTargetLevel(LevelType level) =>
-            !ShowVariantStaticTargetLevel || level != LevelType.None;
+            !ShowVariantStaticTargetLevel || level != LevelType.StartScene;
     }
 }

@@ -484,7 +484,7 @@ namespace DALROVO.CoreSystem
 
         internal static bool ShouldCleanupOnBattleFinish(EntityType entityType)
         {
-            return entityType == EntityType.Normal || entityType == EntityType.BossEnemy;
+            return entityType == EntityType.Enemy || entityType == EntityType.BossEnemy;
         }
 
         #endregion
@@ -612,7 +612,7 @@ namespace DALROVO.CoreSystem
             };
         }
 
-        public int GetDamageLayer() => LayerMask.NameToLayer(IsFriendly ? POBLayer.DamagableFriend.ToString() : POBLayer.DamagableEnemy.ToString());
+        public int GetDamageLayer() => LayerMask.NameToLayer(IsFriendly ? POBLayer.PlayerDamageable.ToString() : POBLayer.Damageable.ToString());
         public void SetStateType(FSMSystem.StateType type) => CurrentStateType = type;
         
         public void InitOutline(Renderer targetRender)

@@ -1039,6 +1039,12 @@ namespace DALROVO.CoreSystem
             IsApplied = appliedKeepsakes.Count > 0;
         }
 
+        /// <summary>Equipped group keys in equip order; a key whose entry is gone is skipped.</summary>
+        private List<string> BuildEquippedGroupKeys()
+        {
+            return equippedGroupOrder.Where(equippedKeepsakesByGroup.ContainsKey).Distinct().ToList();
+        }
+
         private IReadOnlyDictionary<string, KeepsakeDataSO> BuildEquippedKeepsakesByActor()
         {
             Dictionary<string, KeepsakeDataSO> map = new Dictionary<string, KeepsakeDataSO>();

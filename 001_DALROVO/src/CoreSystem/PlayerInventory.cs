@@ -496,7 +496,7 @@ namespace DALROVO.CoreSystem
 			// In any other run mode, persistence depends on the level. No level, the tutorial and
 			// the base ship never persist.
 			var level = POBSceneManager.CurrentLevel;
-			return level != LevelType.None
+			return level != LevelType.StartScene
 				&& level != LevelType.Tutorial
 				&& level != LevelType.BaseShip;
 		}

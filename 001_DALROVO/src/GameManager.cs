@@ -239,7 +239,7 @@ namespace DALROVO
             if (assets == null) return;
 
             LevelType levelType = POBSceneManager.CurrentLevel;
-            if ((levelType != LevelType.MAIN && levelType != LevelType.BaseShip) || CurrentGameState != GameState.UI)
+            if ((levelType != LevelType.StartScene && levelType != LevelType.BaseShip) || CurrentGameState != GameState.UI)
                 return;
             Keyboard keyboard = Keyboard.current;
             if (keyboard == null) return;

@@ -1350,7 +1350,7 @@ namespace DALROVO
                 var hadActiveRoom = currentRoom;
                 bool fellBackToBaseRoom = false;
                 var spawnedRoom = await RoomUtility.SpawnRoomAsync(
-                    spawnRoomKey, Vector3.zero);
+                    spawnRoomKey, Vector3.zero, PoolType.Room);
                 // The fallback is skipped when the key already is the base room, so a broken base
                 // room cannot loop into spawning itself again.
                 if (!spawnedRoom && !hadActiveRoom
@@ -1358,7 +1358,7 @@ namespace DALROVO
                     && !string.Equals(spawnRoomKey, baseRoom, StringComparison.Ordinal))
                 {
                     // 残留上下文指向已删除房间 → 回 baseRoom 兜底。
-                    spawnedRoom = await RoomUtility.SpawnRoomAsync(baseRoom, Vector3.zero);
+                    spawnedRoom = await RoomUtility.SpawnRoomAsync(baseRoom, Vector3.zero, PoolType.Room);
                     if (spawnedRoom)
                     {
                         roomName = baseRoom;
@@ -1434,7 +1434,7 @@ namespace DALROVO
                     ReturnCurrentRoomSpawnedAssets();
                     // callOnDisable is false here and in DespawnCurrentRoom; spawned children are
                     // returned explicitly by ReturnCurrentRoomSpawnedAssets first.
-                    AssetsManager.ReturnObjectToPool(currentRoom.gameObject, callOnDisable: false);
+                    AssetsManager.ReturnObjectToPool(currentRoom.gameObject);
                 }
 
                 OnExitRoom?.Invoke();
@@ -1783,7 +1783,7 @@ namespace DALROVO
                     && player.gameObject.activeInHierarchy)
                     await SpawnTeleportEffectAsync(player.transform);
                 // The player renderer is faded out after the teleport effect has spawned.
-                player.Core.SetRendererFade(1, 0);
+                player.Core.SetRendererFade(1, 0, transitionProfile.SceneFadeOutDuration);
             }
 
             if (!playLoadingAnimation)
@@ -1819,7 +1819,7 @@ namespace DALROVO
             if (transitionProfile.PlayTeleportEffect)
                 await SpawnTeleportEffectAsync(player.transform);
 
-            player.Core.SetRendererFade(0, 1);
+            player.Core.SetRendererFade(0, 1, transitionProfile.SceneFadeInDuration);
         }
 
         private static void RestoreGameplayCameraForCurrentRoom()
@@ -2866,7 +2866,7 @@ namespace DALROVO
             if (currentRoom)
             {
                 ReturnCurrentRoomSpawnedAssets();
-                AssetsManager.ReturnObjectToPool(currentRoom.gameObject, callOnDisable: false);
+                AssetsManager.ReturnObjectToPool(currentRoom.gameObject);
                 currentRoom = null;
             }
             OnExitRoom?.Invoke();

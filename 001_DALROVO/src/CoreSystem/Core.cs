@@ -617,10 +617,10 @@ namespace DALROVO.CoreSystem
         
         public void InitOutline(Renderer targetRender)
         {
-            UpdateFloatProperty(targetRender, RootPropBlock, ShaderID.OutlineThickness,
+            MaterialUtilities.UpdateFloatProperty(targetRender, RootPropBlock, ShaderID.OutlineThickness,
                 pickupConfig.OutlineThickness);
             
-            UpdateColorProperty(targetRender, RootPropBlock, ShaderID.GlowColor,
+            MaterialUtilities.UpdateColorProperty(targetRender, RootPropBlock, ShaderID.GlowColor,
                 Color.white);
         }
         

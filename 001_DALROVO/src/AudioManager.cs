@@ -429,7 +429,7 @@ public class AudioManager : PersistentSingleton<AudioManager>
 
     void HandleStateChange(object sender, GameState state)
     {
-        if (state == GameState.GameOver)
+        if (state == GameState.Wait)
         {
             // Game over muffles the music with a low-pass; 22000 Hz is treated as the unfiltered
             // value.

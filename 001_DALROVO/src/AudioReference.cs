@@ -258,7 +258,7 @@ namespace DALROVO
             }
 
             var clipReference = GetFinalClipReference(this);
-            if (clipReference is not { RuntimeKeyIsValid: true })
+            if (clipReference == null || !clipReference.RuntimeKeyIsValid())
             {
                 return;
             }
@@ -303,7 +303,7 @@ namespace DALROVO
         public async Task<AudioClip> LoadMusicAsync()
         {
             var clipReference = GetFinalClipReference(this);
-            if (clipReference is not { RuntimeKeyIsValid: true })
+            if (clipReference == null || !clipReference.RuntimeKeyIsValid())
             {
                 return null;
             }
@@ -329,7 +329,7 @@ namespace DALROVO
         }
 
         private static bool HasValidReference(AssetReferenceT<AudioClip> reference)
-            => reference is { RuntimeKeyIsValid: true };
+            => reference != null && reference.RuntimeKeyIsValid();
 
         private static bool HasAnyValidReference(IReadOnlyList<AssetReferenceT<AudioClip>> references)
         {

@@ -62,8 +62,8 @@ namespace DALROVO
             {
                 int layerDelta = currentState.CurrentSegments - previousState.CurrentSegments;
                 BossHealthVisualChange changeType = layerDelta < 0
-                    ? BossHealthVisualChange.LayerLoss
-                    : BossHealthVisualChange.LayerGain;
+                    ? BossHealthVisualChange.LayerLost
+                    : BossHealthVisualChange.LayerGained;
                 // Damage is measured against the previous top layer's capacity, so a 150 hit on
                 // 100-per-layer segments clamps to 1.
                 float damageFraction = CalculateDamageFraction(

@@ -169,7 +169,7 @@ namespace DALROVO
 						DALROVO.AbilitySystem.EffectComponents.CardPoolModifierScope.NormalRandomSelection,
 						card,
 						out modifierSource)
-					: DALROVO.AbilitySystem.EffectComponents.CardPoolModifierDecision.NoMatch;
+					: DALROVO.AbilitySystem.EffectComponents.CardPoolModifierDecision.None;
 				var status = ResolvePreviewStatus(core, card, ownedCardsHash, effectiveBannedSeries, lockedSeries, decision);
 				entries.Add(new CardPoolPreviewEntry(
 					card,

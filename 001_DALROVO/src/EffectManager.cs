@@ -616,7 +616,7 @@ namespace DALROVO
                     // maxIntensity. For example, max 3, active 2 and requested 1.5 play at 1.
                     intensity = ResolveCameraShakeAmplitude(
                         requestedIntensity,
-                        shakeConfig.StackingMode == CameraShakeStackingMode.Blend ? activeIntensity : 0f,
+                        shakeConfig.StackingMode == CameraShakeStackingMode.Additive ? activeIntensity : 0f,
                         maxIntensity);
                     if (intensity > 0f)
                         PlayCameraShake(shakeConfig, position, velocity, now, intensity, isFallback);
@@ -650,7 +650,7 @@ namespace DALROVO
                 // decay. Blend extends the window to the later end; other modes overwrite it.
                 var durationSeconds = Mathf.Max(0f, shakeConfig.SustainTime) + Mathf.Max(0f, shakeConfig.DecayTime);
                 var endTime = now + durationSeconds;
-                priorityShakeEndTime = shakeConfig.StackingMode == CameraShakeStackingMode.Blend
+                priorityShakeEndTime = shakeConfig.StackingMode == CameraShakeStackingMode.Additive
                     ? Mathf.Max(priorityShakeEndTime, endTime)
                     : endTime;
             }
@@ -668,7 +668,7 @@ namespace DALROVO
             PruneExpiredCameraShakes();
             // Only Blend can add to shakes that are already running. Any other stacking mode
             // returns no handle while a shake is active.
-            if (shakeConfig.StackingMode != CameraShakeStackingMode.Blend &&
+            if (shakeConfig.StackingMode != CameraShakeStackingMode.Additive &&
                 activeCameraShakes.Count > 0)
                 return null;
 

@@ -601,7 +601,7 @@ namespace DALROVO
 
             GameRunMode runMode = save.saveRunMode;
             // Any run mode other than Endless or Normal makes the companion stale.
-            if (runMode != GameRunMode.Endless && runMode != GameRunMode.Normal)
+            if (runMode != GameRunMode.Endless && runMode != GameRunMode.Basic)
                 return true;
 
             if (string.IsNullOrEmpty(save.saveRoomName))
@@ -609,7 +609,7 @@ namespace DALROVO
 
             // A null resolver falls back to NormalRoom, which leads to discarding. Only
             // EndlessRoom and Shop saves keep the companion.
-            RoomType roomType = resolveRoomType?.Invoke(save.saveRoomName) ?? RoomType.NormalRoom;
+            RoomType roomType = resolveRoomType?.Invoke(save.saveRoomName) ?? RoomType.Battle;
             return roomType != RoomType.EndlessRoom && roomType != RoomType.Shop;
         }
 

@@ -16,7 +16,7 @@ namespace DALROVO
 
         public FileSlotStorageAdapter(bool? forceEnableTransactionWriter = null)
         {
-            bool nativeAtomicWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            bool nativeAtomicWindows = System.Environment.OSVersion.Platform == PlatformID.Win32NT;
             // A null argument falls back to the platform check; passing true on a non-Windows host
             // still leaves TransactionWriterEnabled false.
             bool enabled = forceEnableTransactionWriter ?? nativeAtomicWindows;

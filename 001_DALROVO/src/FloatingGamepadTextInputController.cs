@@ -19,7 +19,7 @@ namespace DALROVO
         /// Passed with the field rect to the platform keyboard request; set per field in the
         /// inspector.
         /// </summary>
-        [SerializeField] private PlatformTextInputMode inputMode = PlatformTextInputMode.Standard;
+        [SerializeField] private PlatformTextInputMode inputMode = PlatformTextInputMode.SingleLine;
         private TMP_InputField inputField;
         private IPlatformService platformService;
         /// <summary>

@@ -199,7 +199,7 @@ namespace DALROVO
         {
             // The default mode yields an empty string, so callers can drop it, for example with
             // JoinSections.
-            if (runMode == GameRunMode.Default)
+            if (runMode == GameRunMode.Basic)
             {
                 return string.Empty;
             }

@@ -71,7 +71,7 @@ namespace DALROVO
 
         private static bool IsPerfAuditMode()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             for (int i = 0; i < args.Length; i++)
             {
                 if (string.Equals(args[i], PerfAuditCommandLineFlag, StringComparison.OrdinalIgnoreCase) ||

@@ -5,6 +5,7 @@ using TelnoLio;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
 using DALROVO.AbilitySystem;
+using DALROVO.POBUtilities;
 
 namespace DALROVO
 {

@@ -575,7 +575,7 @@ namespace DALROVO.AssetsSystem
             if (!parent)
             {
                 Debug.LogWarning(
-                    $"[{nameof(AssetsManager)}] AdjustTransform: parent is null/destroyed for '{go?.name}'.\n{Environment.StackTrace}");
+                    $"[{nameof(AssetsManager)}] AdjustTransform: parent is null/destroyed for '{go?.name}'.\n{System.Environment.StackTrace}");
                 return;
             }
 

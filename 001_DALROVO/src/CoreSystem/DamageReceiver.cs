@@ -55,7 +55,7 @@ namespace DALROVO.CoreSystem
                 Debug.LogWarning(core.Root.name + " " + gameObject.name + " no colliderBounds size");
             }
             
-            Coll = gameObject.InitCollider(colliderBounds);
+            Coll = gameObject.InitCollider(colliderBounds, true);
             dodgeOwnershipState = new DodgeOwnershipState(defaultDodge);
             // Forced because CurrentDodge defaults to false. Without force, a false effective
             // dodge would skip the step that sets the collider.

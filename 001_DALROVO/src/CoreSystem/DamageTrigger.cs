@@ -31,7 +31,7 @@ namespace DALROVO.CoreSystem
 
         void Awake() {
             waitForEndOfFrame = new WaitForEndOfFrame();
-            coll = gameObject.InitCollider(new Rect(0,0,1,1));
+            coll = gameObject.InitCollider(new Rect(0,0,1,1), true);
             gameObject.layer = LayerMask.NameToLayer(nameof(POBLayer.DamageTrigger));
             coll.enabled = false;
         }

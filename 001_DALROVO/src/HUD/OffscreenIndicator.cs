@@ -64,7 +64,7 @@ namespace DALROVO.HUD
             var type = core.EntityType;
             // Only normal and boss enemies get pointers. Entity names in the filter list are
             // excluded.
-            if (type != EntityType.Normal && type != EntityType.BossEnemy)
+            if (type != EntityType.Enemy && type != EntityType.BossEnemy)
                 return;
 
             var entityName = core.EntityData?.EntityName;

@@ -175,6 +175,7 @@ namespace UnityEngine
         private static void UpdateContacts()
         {
             colliders.RemoveAll(c => c == null);
+            ignoredPairs.RemoveWhere(p => p.Item1 == null || p.Item2 == null);
             var active = colliders.Where(c => c.Simulated).ToList();
             var shapes = active.Select(c => c.WorldShape()).ToList();
             var rects = shapes.Select(s => s.Bounds()).ToList();

@@ -76,12 +76,44 @@ namespace UnityEngine
         public int[] GetIndices(int submesh) => (int[])subMeshes[submesh].indices.Clone();
         public MeshTopology GetTopology(int submesh) => subMeshes[submesh].topology;
 
+        /// <summary>Makes this mesh a copy of the other's channels and submeshes.</summary>
+        internal void CopyFrom(Mesh other)
+        {
+            vertexArray = (Vector3[])other.vertexArray.Clone();
+            normals = (Vector3[])other.normals.Clone();
+            tangents = (Vector4[])other.tangents.Clone();
+            colors = (Color[])other.colors.Clone();
+            uvChannels.CopyFrom(other.uvChannels);
+            subMeshes = new List<(int[], MeshTopology)>(other.subMeshes);
+            indexFormat = other.indexFormat;
+            bounds = other.bounds;
+        }
+
         public void RecalculateBounds()
         {
             if (vertexArray.Length == 0) { bounds = default; return; }
             var b = new Bounds(vertexArray[0], Vector3.zero);
             foreach (var v in vertexArray) b.Encapsulate(v);
             bounds = b;
+        }
+    }
+
+    /// <summary>A renderer of a mesh deformed by bones; the stand-in poses no bones, so the bind pose is the pose.</summary>
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+
+        /// <summary>Writes the current pose into the mesh: with no bones posed, a copy of the shared mesh.</summary>
+        public void BakeMesh(Mesh mesh)
+        {
+            mesh.Clear();
+            if (sharedMesh != null) mesh.CopyFrom(sharedMesh);
+        }
+
+        internal override bool LocalBounds(out Bounds local)
+        {
+            local = sharedMesh != null ? sharedMesh.bounds : default;
+            return sharedMesh != null;
         }
     }
 

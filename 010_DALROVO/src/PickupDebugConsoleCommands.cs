@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 
-using QC = QFSW.QC;
 
 namespace DALROVO
 {

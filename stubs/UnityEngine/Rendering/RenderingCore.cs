@@ -31,6 +31,24 @@ namespace UnityEngine
     }
 }
 
+namespace UnityEngine
+{
+    public sealed class LightmapData
+    {
+        public Texture2D lightmapColor { get; set; }
+        public Texture2D lightmapDir { get; set; }
+        public Texture2D shadowMask { get; set; }
+    }
+
+    public static class LightmapSettings
+    {
+        private static LightmapData[] maps = new LightmapData[0];
+
+        /// <summary>The scene's lightmaps; none until some are set (null sets none).</summary>
+        public static LightmapData[] lightmaps { get => maps; set => maps = value ?? new LightmapData[0]; }
+    }
+}
+
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }

@@ -1,4 +1,5 @@
-// Stand-in for Unity's engine (UnityEngine): a terrain keeps its material and lightmap settings; nothing is drawn.
+// Stand-in for Unity's engine (UnityEngine): a terrain keeps its material and lightmap settings, and a
+// reflection probe stands where it is put; nothing is drawn or reflected.
 namespace UnityEngine
 {
     public class Terrain : Behaviour
@@ -7,4 +8,6 @@ namespace UnityEngine
         public int lightmapIndex { get; set; } = -1;
         public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1, 1, 0, 0);
     }
+
+    public class ReflectionProbe : Behaviour { }
 }

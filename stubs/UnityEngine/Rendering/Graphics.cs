@@ -19,6 +19,13 @@ namespace UnityEngine
     {
         public static bool invertCulling { get; set; }
     }
+
+    public static class ScreenCapture
+    {
+        /// <summary>No frame is rendered, so there is nothing to capture: no file is written (as with no graphics device).</summary>
+        public static void CaptureScreenshot(string filename) =>
+            Debug.LogWarning($"ScreenCapture: no frame is rendered here, so no screenshot is written to {filename}.");
+    }
 }
 
 namespace UnityEngine.Rendering

@@ -131,5 +131,13 @@ namespace UnityEngine
 
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
         public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
+
+        /// <summary>The ray from the camera through the screen point, starting on the near plane.</summary>
+        public Ray ScreenPointToRay(Vector3 pos)
+        {
+            Vector3 v = ScreenToViewportPoint(pos);
+            Vector3 near = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
+            return new Ray(near, orthographic ? transform.forward : near - transform.position);
+        }
     }
 }

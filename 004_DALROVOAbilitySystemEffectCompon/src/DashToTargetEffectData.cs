@@ -1,6 +1,5 @@
 using System;
 using DALROVO.CoreSystem;
-using DALROVO.AbilitySystem.Triggers;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
 
@@ -11,8 +10,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
     /// </summary>
     [Serializable]
     [DALROVO.AbilitySystem.AbilityComponentDoc(AbilityComponentDocCategory.ExecutionFlow, "冲刺到目标",
-        subtitle: "让目标 Core 朝指定目的地持续冲刺一小段时间。",
-        description: "DashToTargetEffect 只负责移动和等待完成，不直接造成伤害。SpeedMode=Constant 保持固定 Speed；NormalizedTimeCurve 按已用冲刺时间 / MaxDuration 采样 SpeedCurve，并把非负 Y 值作为 Speed 倍率。把 DamageAbility 放在它后面并配置更大的 Effect Order，即可组合出“冲刺过去后造成伤害”的能力；DamageAbility.ResolveMode=PreviousDashSweep 时则沿本次冲刺路径在接触帧结算 SelfDamageInfos，并携带冲刺方向供方向破绽判断。DestinationMode=Self 始终使用 Ability 持有者/宿主 Core 作为目的地，与决定被移动 Core 的 Effect Target 独立；例如 Target=FromTrigger + DestinationMode=Self 可把 Aura 目标拉向宿主。FacingDirection 使用移动目标开始冲刺时的当前面朝方向；关闭 TrackDestination 后不会选取或切换敌人，适合固定穿刺。EnableNearestEnemyLockBuff 开启、NearestEnemyLockBuff 配置且移动目标持有该 Buff 时，起手锁定最近的有效敌人并在冲刺期间追踪同一 Core，不会中途换目标；起手没有有效敌人时回退 DestinationMode，目标失效时沿最后有效位置继续。SourceCore 是触发上下文来源，不等同于宿主。InputActionTrigger 不提供敌方目标，需要自动索敌时使用 DestinationMode=NearestEnemy，并让后续 DamageAbility 使用 SelfDamageInfos 的 HitBox；只有能力持有者已维护 CurrentTarget 时才使用 CurrentTarget。目标型触发可用 DestinationMode=TriggerTarget，并让后续 DamageAbility 使用 TargetDamageInfos。HorizontalOnly 只接管水平速度，不会覆盖空中的重力下落速度。若无法解析移动目标或目的地，本组件会中止后续 Effect，避免无目标时继续结算伤害。")]
+        summary: "让目标 Core 朝指定目的地持续冲刺一小段时间。",
+        detail: "DashToTargetEffect 只负责移动和等待完成，不直接造成伤害。SpeedMode=Constant 保持固定 Speed；NormalizedTimeCurve 按已用冲刺时间 / MaxDuration 采样 SpeedCurve，并把非负 Y 值作为 Speed 倍率。把 DamageAbility 放在它后面并配置更大的 Effect Order，即可组合出“冲刺过去后造成伤害”的能力；DamageAbility.ResolveMode=PreviousDashSweep 时则沿本次冲刺路径在接触帧结算 SelfDamageInfos，并携带冲刺方向供方向破绽判断。DestinationMode=Self 始终使用 Ability 持有者/宿主 Core 作为目的地，与决定被移动 Core 的 Effect Target 独立；例如 Target=FromTrigger + DestinationMode=Self 可把 Aura 目标拉向宿主。FacingDirection 使用移动目标开始冲刺时的当前面朝方向；关闭 TrackDestination 后不会选取或切换敌人，适合固定穿刺。EnableNearestEnemyLockBuff 开启、NearestEnemyLockBuff 配置且移动目标持有该 Buff 时，起手锁定最近的有效敌人并在冲刺期间追踪同一 Core，不会中途换目标；起手没有有效敌人时回退 DestinationMode，目标失效时沿最后有效位置继续。SourceCore 是触发上下文来源，不等同于宿主。InputActionTrigger 不提供敌方目标，需要自动索敌时使用 DestinationMode=NearestEnemy，并让后续 DamageAbility 使用 SelfDamageInfos 的 HitBox；只有能力持有者已维护 CurrentTarget 时才使用 CurrentTarget。目标型触发可用 DestinationMode=TriggerTarget，并让后续 DamageAbility 使用 TargetDamageInfos。HorizontalOnly 只接管水平速度，不会覆盖空中的重力下落速度。若无法解析移动目标或目的地，本组件会中止后续 Effect，避免无目标时继续结算伤害。")]
     [MovedFrom(true, null, "POB.Runtime")]
     public class DashToTargetEffectData : EffectComponentData<DashToTargetEffect>
     {

@@ -1,6 +1,5 @@
 using Sirenix.OdinInspector;
 using DALROVO.CoreSystem;
-using DALROVO.DALROVOUtilities;
 using PixelCrushers.DialogueSystem;
 using UnityEngine;
 using Cysharp.Threading.Tasks;

@@ -6,7 +6,7 @@ using DALROVO.AssetsSystem;
 using PixelCrushers.DialogueSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
-using DALROVO.DALROVOUtilities;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -762,7 +762,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
             return;
         }
 
-        if (!inventory.TryRemoveRelic(relicToDiscard, RelicMutationReason.UIDiscard))
+        if (!inventory.TryRemoveRelic(relicToDiscard, RelicMutationReason.Discard))
         {
             AssetsManager.ReturnObjectToPool(droppedRelicPickup, false);
             return;

@@ -14,7 +14,7 @@ namespace DALROVO
     {
         protected static TextConfig textConfig => POBAssets.TextConfig;
         [field: SerializeField] public string ID { get; private set; } = "newID";
-        [field: SerializeField] [TextArea(3, 10)] public string Description { get; private set; }
+        [field: SerializeField] [field: TextArea(3, 10)] public string Description { get; private set; }
         [field: SerializeField] public ItemNegativeType[] NegativeTypes { get; private set; }
 
         [field: SerializeField]
@@ -30,8 +30,8 @@ namespace DALROVO
         /// from being lost.
         /// </summary>
         [field: SerializeField]
-        [UnityEngine.Serialization.FormerlySerializedAsAttribute("<PlayerRuntimeModifiers>k__BackingField")]
-        [UnityEngine.Serialization.FormerlySerializedAsAttribute("PlayerRuntimeModifiers")]
+        [field: UnityEngine.Serialization.FormerlySerializedAsAttribute("<PlayerRuntimeModifiers>k__BackingField")]
+        [field: UnityEngine.Serialization.FormerlySerializedAsAttribute("PlayerRuntimeModifiers")]
         public List<PlayerParamModifier> PlayerParamModifiers { get; private set; } = new List<PlayerParamModifier>();
 
 

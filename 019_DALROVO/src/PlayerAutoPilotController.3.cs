@@ -6,14 +6,8 @@ using UnityEngine;
 using DALROVO.CoreSystem;
 using DALROVO.Debugging;
 using DALROVO.PlatformNavigation;
-using DALROVO.Navigation;
 using DALROVO.UI;
-using TelnoLio.Inventory;
-using TelnoLio.Loot;
 using TelnoLio.Pathfinding2D;
-using TelnoLio.Minimap;
-using TelnoLio.RoomCrawler;
-using TelnoLio.RoomCrawler.Data;
 
 namespace DALROVO
 {

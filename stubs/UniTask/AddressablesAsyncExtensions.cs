@@ -21,5 +21,7 @@ namespace Cysharp.Threading.Tasks
             else handle.Completed += done => PlayerLoopRunner.Post(() => Finish(done));
             return new UniTask<T>(promise);
         }
+
+        public static UniTask<T> AsUniTask<T>(this AsyncOperationHandle<T> handle) => handle.ToUniTask();
     }
 }

@@ -100,6 +100,20 @@ namespace Cysharp.Threading.Tasks
         /// <summary>A task that may be awaited more than once: every UniTask of this stand-in already may.</summary>
         public UniTask Preserve() => this;
 
+        /// <summary>Runs on without being awaited; a failure other than a cancellation is logged.</summary>
+        public void Forget()
+        {
+            var awaiter = GetAwaiter();
+            if (awaiter.IsCompleted) Observe(awaiter);
+            else awaiter.UnsafeOnCompleted(() => Observe(awaiter));
+        }
+
+        private static void Observe(Awaiter awaiter)
+        {
+            try { awaiter.GetResult(); }
+            catch (Exception e) { UniTaskScheduler.PublishUnobserved(e); }
+        }
+
         public Awaiter GetAwaiter() => new Awaiter(this);
 
         public readonly struct Awaiter : ICriticalNotifyCompletion
@@ -132,6 +146,8 @@ namespace Cysharp.Threading.Tasks
         public static implicit operator UniTask(UniTask<T> task) => task.AsUniTask();
 
         public UniTask AsUniTask() => new UniTask(source);
+
+        public void Forget() => AsUniTask().Forget();
 
         public Awaiter GetAwaiter() => new Awaiter(this);
 

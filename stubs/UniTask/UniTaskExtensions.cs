@@ -26,21 +26,6 @@ namespace Cysharp.Threading.Tasks
 
         private static async UniTask<bool> WithUnit(UniTask task) { await task; return true; }
 
-        public static void Forget(this UniTask task)
-        {
-            var awaiter = task.GetAwaiter();
-            if (awaiter.IsCompleted) Observe(awaiter);
-            else awaiter.UnsafeOnCompleted(() => Observe(awaiter));
-        }
-
-        public static void Forget<T>(this UniTask<T> task) => task.AsUniTask().Forget();
-
-        private static void Observe(UniTask.Awaiter awaiter)
-        {
-            try { awaiter.GetResult(); }
-            catch (Exception e) { UniTaskScheduler.PublishUnobserved(e); }
-        }
-
         /// <summary>Completes as the task does, or canceled as soon as the token is.</summary>
         public static UniTask<T> AttachExternalCancellation<T>(this UniTask<T> task, CancellationToken cancellationToken)
         {

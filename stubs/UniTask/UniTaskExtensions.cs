@@ -1,5 +1,5 @@
-// Stand-in for UniTask (Cysharp.Threading.Tasks): extensions on UniTask and Task — Forget, external
-// cancellation, timeouts, conversion of Tasks, and CancelAfterSlim timed on the player loop.
+// Stand-in for UniTask (Cysharp.Threading.Tasks): extensions on UniTask and Task — external cancellation,
+// timeouts, conversion of Tasks, and CancelAfterSlim timed on the player loop.
 using System;
 using System.Threading;
 using System.Threading.Tasks;

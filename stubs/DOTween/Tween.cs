@@ -25,13 +25,12 @@ namespace DG.Tweening
         internal LoopType loopType = LoopType.Restart;
         internal Ease easeType = Ease.OutQuad;
         internal AnimationCurve easeCurve;
-        internal float easeOvershoot = 1.70158f;
         internal bool isRelative, autoKill = true, isIndependentUpdate, recyclable;
         internal bool active = true, isPlaying = true, isBackwards, isComplete, startedUp, startFired;
         internal Sequence parent;
         internal GameObject linkTarget;
         internal LinkBehaviour linkBehaviour;
-        internal TweenCallback onStart, onPlay, onUpdate, onStepComplete, onComplete, onKill, onPause, onRewind;
+        internal TweenCallback onStart, onUpdate, onStepComplete, onComplete, onKill;
 
         internal bool IsInfinite => loops < 0;
         internal int LoopCount => loops < 0 ? 1 : Math.Max(1, loops);
@@ -49,7 +48,7 @@ namespace DG.Tweening
         internal virtual void ResetForRestart() { }
 
         internal float Eased(float position) =>
-            duration <= 0f ? 1f : EaseManager.Evaluate(easeType, easeCurve, position, duration, easeOvershoot);
+            duration <= 0f ? 1f : EaseManager.Evaluate(easeType, easeCurve, position, duration);
 
         /// <summary>Advances by one update's time: the delay first, then the loops (backwards when played backwards).</summary>
         internal void Advance(float deltaTime)
@@ -94,7 +93,7 @@ namespace DG.Tweening
                 else FireCompletion();
             }
             else if (!reachedEnd) isComplete = false;
-            if (isBackwards && to <= 0f && fromUpdate) { isPlaying = false; Fire(onRewind); }
+            if (isBackwards && to <= 0f && fromUpdate) isPlaying = false;
         }
 
         internal void Kill()
@@ -136,14 +135,12 @@ namespace DG.Tweening
         {
             if (!active || isPlaying) return;
             isPlaying = true;
-            Fire(onPlay);
         }
 
         internal void Pause()
         {
             if (!active || !isPlaying) return;
             isPlaying = false;
-            Fire(onPause);
         }
 
         /// <summary>Jumps to the end: the end value is written and OnComplete fires (then the kill if autoKill).</summary>

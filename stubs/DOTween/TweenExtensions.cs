@@ -16,11 +16,9 @@ namespace DG.Tweening
         }
 
         public static void Complete(this Tween t) => t?.Complete();
-        public static void Complete(this Tween t, bool withCallbacks) => t?.Complete();
 
         public static T Play<T>(this T t) where T : Tween { t?.Play(); return t; }
         public static T Pause<T>(this T t) where T : Tween { t?.Pause(); return t; }
-        public static void TogglePause(this Tween t) { if (t == null) return; if (t.isPlaying) t.Pause(); else t.Play(); }
 
         public static void Restart(this Tween t, bool includeDelay = true, float changeDelayTo = -1f) => t?.Restart(includeDelay, changeDelayTo);
 
@@ -38,16 +36,9 @@ namespace DG.Tweening
             if (t.fullPosition > 0f) t.Play();
         }
 
-        public static void Flip(this Tween t)
-        {
-            if (t == null || !t.active) return;
-            t.isBackwards = !t.isBackwards;
-        }
-
         public static bool IsActive(this Tween t) => t != null && t.active;
         public static bool IsPlaying(this Tween t) => t != null && t.active && t.isPlaying;
         public static bool IsComplete(this Tween t) => t != null && t.active && t.isComplete;
-        public static bool IsBackwards(this Tween t) => t != null && t.isBackwards;
 
         public static float Duration(this Tween t, bool includeLoops = true) =>
             t == null ? 0f : includeLoops ? (t.loops < 0 ? float.PositiveInfinity : t.FullDuration) : t.duration;

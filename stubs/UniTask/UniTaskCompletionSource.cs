@@ -10,7 +10,6 @@ namespace Cysharp.Threading.Tasks
         private readonly UniTaskPromise promise = new UniTaskPromise();
 
         public UniTask Task => new UniTask(promise);
-        public UniTaskStatus GetStatus(short token) => promise.Status;
         public bool TrySetResult() => promise.TrySetResult();
         public bool TrySetException(Exception exception) => promise.TrySetException(exception);
         public bool TrySetCanceled(CancellationToken cancellationToken = default) => promise.TrySetCanceled(cancellationToken);
@@ -21,7 +20,6 @@ namespace Cysharp.Threading.Tasks
         private readonly UniTaskPromise<T> promise = new UniTaskPromise<T>();
 
         public UniTask<T> Task => new UniTask<T>(promise);
-        public UniTaskStatus GetStatus(short token) => promise.Status;
         public bool TrySetResult(T result) => promise.TrySetResult(result);
         public bool TrySetException(Exception exception) => promise.TrySetException(exception);
         public bool TrySetCanceled(CancellationToken cancellationToken = default) => promise.TrySetCanceled(cancellationToken);

@@ -22,7 +22,6 @@ namespace DALROVO.POBUtilities
     using System.Text.RegularExpressions;
     using UnityEngine;
     using TelnoLio.UI.Toast;
-    using static TowerPerkManager;
 
     /// <summary>
     /// MainText holds the text with its tags replaced. TermsList holds one overview line per

@@ -1,3 +1,4 @@
+using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 
 namespace DALROVO

@@ -1,6 +1,5 @@
 #nullable disable
 using System.Collections.Generic;
-using DALROVO.AbilitySystem.Triggers;
 using DALROVO.CoreSystem;
 using DALROVO.ModifierSystem;
 using DALROVO.Utilities;
@@ -163,7 +162,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                             percentAdd = 0f;
                         }
                         break;
-                    case StatModType.PercentMul:
+                    case StatModType.PercentMult:
                         result *= 1f + value;
                         break;
                 }

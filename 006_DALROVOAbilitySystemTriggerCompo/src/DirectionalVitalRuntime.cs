@@ -1,4 +1,3 @@
-using DALROVO.AbilitySystem.AttributeModification;
 using DALROVO.CoreSystem;
 using DALROVO.Weapons;
 using UnityEngine;
@@ -79,8 +78,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             if (ShadowAttackReplayService.IsShadowReplaySource(context))
                 return false;
 
-            return context.Origin == IncomingHitOriginKind.Native ||
-                   context.Origin == IncomingHitOriginKind.Summon;
+            return context.Origin == IncomingHitOriginKind.Ability ||
+                   context.Origin == IncomingHitOriginKind.Projectile;
         }
 
         /// <summary>
@@ -92,9 +91,9 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             if (context == null || ShadowAttackReplayService.IsShadowReplaySource(context))
                 return false;
 
-            return context.Origin == IncomingHitOriginKind.Native ||
-                   context.Origin == IncomingHitOriginKind.Summon ||
-                   context.Origin == IncomingHitOriginKind.ShadowSummon;
+            return context.Origin == IncomingHitOriginKind.DirectWeaponHitbox ||
+                   context.Origin == IncomingHitOriginKind.Projectile ||
+                   context.Origin == IncomingHitOriginKind.Ability;
         }
 
         /// <summary>

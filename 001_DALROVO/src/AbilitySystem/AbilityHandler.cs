@@ -6,7 +6,6 @@ using DALROVO.AbilitySystem.TriggerComponents;
 using DALROVO.AbilitySystem.EffectComponents;
 using DALROVO.AbilitySystem.ConditionComponents;
 using DALROVO.CoreSystem;
-using DALROVO.Analytics;
 using DALROVO.ModifierSystem;
 using UnityEngine;
 using UnityEngine.Pool;

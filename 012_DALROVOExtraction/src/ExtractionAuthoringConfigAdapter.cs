@@ -5,7 +5,7 @@ using System.Linq;
 using System.Numerics;
 using Newtonsoft.Json;
 using DALROVO.Extraction.Generated;
-using GalriVan.ConfigPipeline;
+using TALVOLIX.ConfigPipeline.Runtime;
 
 namespace DALROVO.Extraction
 {

@@ -1,0 +1,17 @@
+using System;
+
+namespace DALROVO.Extraction
+{
+    [Serializable]
+    public sealed class ExtractionCharacterInjuryDefinition
+    {
+        public string InjuryId;
+        public int MaxSeverity;
+
+        public ExtractionCharacterInjuryDefinition(string injuryId, int maxSeverity)
+        {
+            InjuryId = injuryId;
+            MaxSeverity = maxSeverity;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace DALROVO.Extraction
+{
+    /// <summary>
+    /// A base facility; config files name it by the enum name.
+    /// </summary>
+    public enum ExtractionFacilityType
+    {
+        Storage,
+        Merchant,
+        MerchantHall,
+        Craft,
+        CraftingBench,
+        Workshop,
+        Medical,
+        Clinic,
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+
+namespace DALROVO.Extraction
+{
+    /// <summary>
+    /// An item and quantity to pay.
+    /// </summary>
+    [Serializable]
+    public sealed class ExtractionItemCost
+    {
+        public string ItemDefinitionId;
+        public int Quantity;
+
+        public ExtractionItemCost()
+        {
+        }
+
+        public ExtractionItemCost(string itemDefinitionId, int quantity)
+        {
+            ItemDefinitionId = itemDefinitionId;
+            Quantity = quantity;
+        }
+    }
+}

@@ -1,0 +1,29 @@
+namespace DALROVO.Extraction
+{
+    /// <summary>
+    /// How an extraction point opens and completes; config files store it as the int value.
+    /// </summary>
+    public enum ExtractionPointMode
+    {
+        Normal,
+        Auto,
+        Click,
+        Instant,
+        Immediate,
+        Delay,
+        Timed,
+        TimedWindow,
+        RandomTimed,
+        Random,
+        RandomCountdown,
+        VisibleCountdown,
+        ConditionalCountdown,
+        AllClearTimed,
+        BossDefeat,
+        ClosedDoor,
+        DependencyResponse,
+        GateCount,
+        RequiredItem,
+        Unlock,
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace DALROVO.Extraction
+{
+    [Serializable]
+    public sealed class ExtractionRevealTimeDefinition
+    {
+        public ExtractionRarityFloatValues BaseRevealSeconds;
+
+        public ExtractionRevealTimeDefinition(ExtractionRarityFloatValues baseRevealSeconds)
+        {
+            BaseRevealSeconds = baseRevealSeconds;
+        }
+    }
+}

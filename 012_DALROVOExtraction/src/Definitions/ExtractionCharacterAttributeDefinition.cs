@@ -6,11 +6,11 @@ namespace DALROVO.Extraction
     public sealed class ExtractionCharacterAttributeDefinition
     {
         public string AttributeId;
-        public int DefaultValue;
-        public int MinValue;
-        public int MaxValue;
+        public float DefaultValue;
+        public float MinValue;
+        public float MaxValue;
 
-        public ExtractionCharacterAttributeDefinition(string attributeId, int defaultValue, int minValue, int maxValue)
+        public ExtractionCharacterAttributeDefinition(string attributeId, float defaultValue, float minValue, float maxValue)
         {
             AttributeId = attributeId;
             DefaultValue = defaultValue;

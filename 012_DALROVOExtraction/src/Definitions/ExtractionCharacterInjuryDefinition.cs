@@ -8,10 +8,10 @@ namespace DALROVO.Extraction
         public string InjuryId;
         public int MaxSeverity;
 
-        public ExtractionCharacterInjuryDefinition(string injuryId, int maxSeverity)
+        public ExtractionCharacterInjuryDefinition(string injuryId, int maximumStackCount)
         {
             InjuryId = injuryId;
-            MaxSeverity = maxSeverity;
+            MaxSeverity = maximumStackCount;
         }
     }
 }

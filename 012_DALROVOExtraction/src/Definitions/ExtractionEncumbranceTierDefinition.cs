@@ -18,5 +18,11 @@ namespace DALROVO.Extraction
             MovementPercentModifier = movementPercentModifier;
             DisablesDoubleJump = disablesDoubleJump;
         }
+
+        /// <summary>
+        /// The load threshold lies in 0..1000 percent and the movement change can't stop the
+        /// player entirely.
+        /// </summary>
+        public bool IsValid => MinLoadPercent >= 0 && MinLoadPercent <= 1000 && MovementPercentModifier > -100f && MovementPercentModifier <= 100f;
     }
 }

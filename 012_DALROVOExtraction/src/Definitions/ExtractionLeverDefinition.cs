@@ -28,5 +28,35 @@ namespace DALROVO.Extraction
             LeverId = leverId;
             MapId = mapId;
         }
+
+        /// <summary>
+        /// A gate is configured when it names raid effects and its mode has what it needs: a
+        /// channel time, an item quantity, or an encounter to hold against.
+        /// </summary>
+        public bool IsGateConfigurationValid
+        {
+            get
+            {
+                if (EffectIds == null || EffectIds.Count == 0 || EffectIds.Exists(string.IsNullOrWhiteSpace) ||
+                    !Enum.IsDefined(typeof(ExtractionGateMode), Mode) || ChannelSeconds < 0 || RequiredItemQuantity < 0)
+                {
+                    return false;
+                }
+
+                switch (Mode)
+                {
+                    case ExtractionGateMode.Channel:
+                    case ExtractionGateMode.HoldChannel:
+                        return ChannelSeconds > 0;
+                    case ExtractionGateMode.CaptureHold:
+                        return ChannelSeconds > 0 && !string.IsNullOrWhiteSpace(CaptureEncounterId);
+                    case ExtractionGateMode.ItemConsumption:
+                    case ExtractionGateMode.RequiredItems:
+                        return RequiredItemQuantity > 0;
+                    default:
+                        return true;
+                }
+            }
+        }
     }
 }

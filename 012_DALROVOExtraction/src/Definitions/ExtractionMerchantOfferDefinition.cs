@@ -28,5 +28,10 @@ namespace DALROVO.Extraction
             PriceQuantity = priceQuantity;
             RequiredMerchantLevel = requiredMerchantLevel;
         }
+
+        /// <summary>
+        /// The offer is priced in the shared BloodSample resource instead of an item.
+        /// </summary>
+        public bool UsesSharedBloodSample => PriceResourceId == "BloodSample";
     }
 }

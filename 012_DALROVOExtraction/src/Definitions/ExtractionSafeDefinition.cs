@@ -17,5 +17,7 @@ namespace DALROVO.Extraction
             LootTableId = lootTableId;
             RequiredKeyItemDefinitionId = requiredKeyItemDefinitionId;
         }
+
+        public bool RequiresKey => !string.IsNullOrEmpty(RequiredKeyItemDefinitionId);
     }
 }

@@ -1,4 +1,3 @@
-using DALROVO.Analytics.Contracts;
 using Newtonsoft.Json;
 using UnityEngine;
 using TALVOLIX.ConfigPipeline.Runtime;

@@ -2,7 +2,8 @@ namespace DALROVO.Extraction
 {
     /// <summary>
     /// Gives an item definition the action policy of a preset. Custom and unknown presets leave the
-    /// definition unchanged and return false.
+    /// definition unchanged and return false. The effect adapter and use action ids name assets,
+    /// so the config row supplies them.
     /// </summary>
     public static class ExtractionItemActionPresetService
     {
@@ -29,10 +30,11 @@ namespace DALROVO.Extraction
                     break;
                 case ExtractionItemActionPreset.Consumable:
                     policy.CanUse = true;
+                    policy.ConsumptionType = ExtractionItemConsumptionType.ConsumesItem;
                     break;
                 case ExtractionItemActionPreset.Key:
-                    policy.CanSell = false;
-                    policy.CanPlaceInSecure = false;
+                    policy.CanUse = true;
+                    policy.ConsumptionType = ExtractionItemConsumptionType.DeductsDurability;
                     break;
                 default:
                     return false;
@@ -46,7 +48,6 @@ namespace DALROVO.Extraction
         {
             policy.CanEquip = true;
             policy.EquipmentSlotType = slot;
-            policy.ConsumptionType = ExtractionItemConsumptionType.DeductsDurability;
         }
     }
 }

@@ -1,0 +1,70 @@
+using System.IO;
+using DALROVO.Extraction;
+using UnityEngine;
+
+namespace TALVOLIX.ConfigPipeline.Runtime
+{
+    /// <summary>
+    /// The generated config bundle of Extraction mode: it holds the authoring JSON and turns it into
+    /// a playable config through ExtractionAuthoringConfigAdapter. Current is the bundle the game
+    /// loaded; when none was assigned, the shipped authoring file is read once.
+    /// </summary>
+    public sealed class DALROVOExtractionConfigBundle : ScriptableObject
+    {
+        public const string ShippedRelativePath = "Config/Extraction/ExtractionAuthoringConfig.json";
+        private const string PartFolder = "012_DALROVOExtraction";
+
+        [SerializeField] private string authoringJson;
+
+        private static DALROVOExtractionConfigBundle current;
+        private static bool shippedFileTried;
+
+        public static DALROVOExtractionConfigBundle Current
+        {
+            get
+            {
+                if (current == null && !shippedFileTried)
+                {
+                    shippedFileTried = true;
+                    current = LoadShipped();
+                }
+
+                return current;
+            }
+            set => current = value;
+        }
+
+        public bool TryCreateConfig(out ExtractionPlayableConfig config)
+        {
+            if (ExtractionAuthoringConfigAdapter.TryCreateConfig(authoringJson, out config, out string issue))
+            {
+                return true;
+            }
+
+            Debug.LogWarning("[Extraction] Config bundle cannot build a config: " + issue);
+            return false;
+        }
+
+        private static DALROVOExtractionConfigBundle Create(string json)
+        {
+            var bundle = CreateInstance<DALROVOExtractionConfigBundle>();
+            bundle.authoringJson = json;
+            return bundle;
+        }
+
+        /// <summary>
+        /// Looks beside the player's data first, then in the part's folder of the source tree
+        /// above it, so a run from a checkout finds the file without copying it.
+        /// </summary>
+        private static DALROVOExtractionConfigBundle LoadShipped()
+        {
+            string path = Path.Combine(Application.dataPath, ShippedRelativePath);
+            for (var directory = new DirectoryInfo(Application.dataPath); !File.Exists(path) && directory != null; directory = directory.Parent)
+            {
+                path = Path.Combine(directory.FullName, PartFolder, ShippedRelativePath);
+            }
+
+            return File.Exists(path) ? Create(File.ReadAllText(path)) : null;
+        }
+    }
+}

@@ -86,7 +86,7 @@ namespace DALROVO
             // raid is never started on top of it.
             if (service.Profile?.ActiveRaid != null)
             {
-                var continuation = new POBExtractionRoomGateway();
+                var continuation = new DALROVOExtractionRoomGateway();
                 if (service.TryContinueActiveRaidAndEnter(
                         continuation,
                         out ExtractionResumeDecision decision))
@@ -107,7 +107,7 @@ namespace DALROVO
                 : mapId.Trim();
             // Raid start time is recorded in Unix seconds.
             long startedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var gateway = new POBExtractionRoomGateway();
+            var gateway = new DALROVOExtractionRoomGateway();
             if (!service.TryStartRaidForMapAndEnter(
                     resolvedMapId,
                     gateway,

@@ -245,7 +245,7 @@ namespace DALROVO.Extraction
 
             // The value is Unix time in whole seconds, despite the variable name.
             long nowTicks = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            bool started = service.TryStartStarterRaidAndEnter(new POBExtractionRoomGateway(), nowTicks, out ExtractionRaidSession session);
+            bool started = service.TryStartStarterRaidAndEnter(new DALROVOExtractionRoomGateway(), nowTicks, out ExtractionRaidSession session);
             if (!started)
             {
                 SetStatus(LaunchFailedText);
@@ -259,7 +259,7 @@ namespace DALROVO.Extraction
             if (!ExtractionFeatureSwitch.Enabled) return false;
             if (!ExtractionRuntimeContext.TryGetService(out ExtractionRuntimeService service)) return false;
 
-            bool continued = service.TryContinueActiveRaidAndEnter(new POBExtractionRoomGateway(), out ExtractionResumeDecision decision);
+            bool continued = service.TryContinueActiveRaidAndEnter(new DALROVOExtractionRoomGateway(), out ExtractionResumeDecision decision);
             if (!continued)
             {
                 SetStatus(ResolveResumeStatusKey(decision));
@@ -283,7 +283,7 @@ namespace DALROVO.Extraction
             if (!ExtractionRuntimeContext.TryGetService(out ExtractionRuntimeService service)) return false;
 
             long nowTicks = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            bool started = service.TryStartRaidForMapAndEnter(selectedMapId, new POBExtractionRoomGateway(), nowTicks, out ExtractionRaidSession session);
+            bool started = service.TryStartRaidForMapAndEnter(selectedMapId, new DALROVOExtractionRoomGateway(), nowTicks, out ExtractionRaidSession session);
             if (!started)
             {
                 SetStatus(LaunchFailedText);

@@ -16,7 +16,7 @@ public static class ExtractionFacadeProvider
     /// allocating.
     /// </summary>
     private static readonly IExtractionFacade EnabledFacade = CreateEnabledFacade(
-        new POBExtractionRoomGateway(), DefaultExtractionBaseRoomName);
+        new DALROVOExtractionRoomGateway(), DefaultExtractionBaseRoomName);
 
     public static IExtractionFacade GetFacade()
     {
@@ -65,7 +65,7 @@ internal sealed class EnabledExtractionFacade : IExtractionFacade
         // Only the production gateway supplies the entry check; any other gateway allows entry
         // unconditionally.
         if (!ExtractionBaseAccessService.TryPrepareEntrance(
-            gateway is POBExtractionRoomGateway pobGateway
+            gateway is DALROVOExtractionRoomGateway pobGateway
                 ? pobGateway.CanEnterExtractionBase
                 : _ => true,
             route))

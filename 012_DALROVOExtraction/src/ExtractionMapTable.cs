@@ -13,7 +13,7 @@ namespace DALROVO.Extraction
         [SerializeField] private string mapId = "starter-map";
         [SerializeField] private string raidIdPrefix = "starter-raid";
         [SerializeField] private int seed = 1;
-        private readonly IExtractionRoomGateway gateway = new POBExtractionRoomGateway();
+        private readonly IExtractionRoomGateway gateway = new DALROVOExtractionRoomGateway();
 
         public bool TryStartRaid()
         {

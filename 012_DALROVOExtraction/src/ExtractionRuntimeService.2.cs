@@ -901,7 +901,7 @@ namespace DALROVO.Extraction
 
             // Analytics entry is prepared only when the gateway is the concrete POB type and both
             // seed and difficulty are readable. Otherwise the raid is entered without it.
-            if (gateway is POBExtractionRoomGateway runEntryGateway &&
+            if (gateway is DALROVOExtractionRoomGateway runEntryGateway &&
                 TryGetActiveRaidSeed(out var activeSeed) &&
                 TryGetDifficultySettings(out var difficulty))
             {
@@ -922,7 +922,7 @@ namespace DALROVO.Extraction
 
             // Clears the analytics entry prepared above so a failed entry does not report a
             // continued run.
-            if (gateway is POBExtractionRoomGateway clearableGateway)
+            if (gateway is DALROVOExtractionRoomGateway clearableGateway)
             {
                 clearableGateway.ClearPreparedRunAnalyticsEntry();
             }

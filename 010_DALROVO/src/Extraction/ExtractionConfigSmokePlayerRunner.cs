@@ -148,7 +148,7 @@ namespace DALROVO.Extraction
                     POBSceneManager.Instance != null &&
                     GameManager.CurrentGameState == GameState.MainMenu &&
                     POBSceneManager.CurrentRunMode == GameRunMode.MainMenu;
-                var bundle = POBExtractionConfigBundle.Current;
+                var bundle = DALROVOExtractionConfigBundle.Current;
                 if (mainMenuReady && bundle != null)
                 {
                     string snapshotError = string.Empty;
@@ -161,7 +161,7 @@ namespace DALROVO.Extraction
                         yield break;
                     }
                     ExtractionPlayableConfig config = null;
-                    if (!bundle.TryCreateConfig(ref config) ||
+                    if (!bundle.TryCreateConfig(out config) ||
                         config == null)
                     {
                         yield return Complete(
@@ -175,7 +175,7 @@ namespace DALROVO.Extraction
                             .TryValidatePlayerConfig(
                                 config,
                                 "starter-map",
-                                ref configError))
+                                out configError))
                     {
                         yield return Complete(
                             false,
@@ -194,7 +194,7 @@ namespace DALROVO.Extraction
                 yield return new WaitForSecondsRealtime(0.2f);
             }
 
-            var detail = POBExtractionConfigBundle.Current == null ?
+            var detail = DALROVOExtractionConfigBundle.Current == null ?
                 "Config bundle was not initialized before timeout." :
                 "Player did not reach the stable main menu before timeout.";
             yield return Complete(

@@ -1,8 +1,8 @@
 using System.IO;
-using DALROVO.Extraction;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
-namespace TALVOLIX.ConfigPipeline.Runtime
+namespace DALROVO.Extraction
 {
     /// <summary>
     /// The generated config bundle of Extraction mode: it holds the authoring JSON and turns it into
@@ -32,6 +32,35 @@ namespace TALVOLIX.ConfigPipeline.Runtime
                 return current;
             }
             set => current = value;
+        }
+
+        /// <summary>
+        /// Checks that the bundle holds an authoring snapshot: a JSON object. error is only
+        /// written on failure.
+        /// </summary>
+        public bool TryLoadSnapshot(ref string error)
+        {
+            if (string.IsNullOrWhiteSpace(authoringJson))
+            {
+                error = "Config bundle holds no authoring snapshot.";
+                return false;
+            }
+
+            try
+            {
+                if (JToken.Parse(authoringJson) is JObject)
+                {
+                    return true;
+                }
+
+                error = "Config bundle snapshot is not a JSON object.";
+            }
+            catch (Newtonsoft.Json.JsonException exception)
+            {
+                error = "Config bundle snapshot is not valid JSON: " + exception.Message;
+            }
+
+            return false;
         }
 
         public bool TryCreateConfig(out ExtractionPlayableConfig config)

@@ -1,0 +1,25 @@
+using System;
+
+namespace DALROVO.Extraction
+{
+    /// <summary>
+    /// Where an item lies in a grid. Width and Height are the occupied size, already swapped
+    /// when the item is rotated.
+    /// </summary>
+    [Serializable]
+    public sealed class ExtractionItemPlacement
+    {
+        public string ItemInstanceId;
+        public string DefinitionId;
+        public int X;
+        public int Y;
+        public int Width;
+        public int Height;
+        public bool Rotated;
+
+        public bool Contains(int x, int y)
+        {
+            return x >= X && x < X + Width && y >= Y && y < Y + Height;
+        }
+    }
+}

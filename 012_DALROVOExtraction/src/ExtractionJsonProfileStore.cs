@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json.Linq;
-using DALROVO.Analytics.Contracts;
 using UnityEngine;
 
 namespace DALROVO.Extraction

@@ -1,6 +1,3 @@
-using TelnoLio.Activity;
-using TelnoLio.Activity.Unity;
-
 namespace DALROVO.Extraction
 {
     internal interface IExtractionRoomTransitionOutcomeGateway

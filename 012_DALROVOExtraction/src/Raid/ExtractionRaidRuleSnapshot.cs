@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace DALROVO.Extraction
+{
+    /// <summary>
+    /// The phase rules the raid started with, so later config changes don't alter a running raid.
+    /// </summary>
+    [Serializable]
+    public sealed class ExtractionRaidRuleSnapshot
+    {
+        public string ProfileId;
+        public List<ExtractionRaidPhaseRuleDefinition> PhaseRules = new List<ExtractionRaidPhaseRuleDefinition>();
+    }
+}

@@ -1,0 +1,12 @@
+namespace DALROVO.Extraction
+{
+    public enum SharedMetaWalletTransactionStatus
+    {
+        Success,
+        AlreadyApplied,
+        InsufficientBalance,
+        ConflictingTransaction,
+        UnsupportedResource,
+        Failed,
+    }
+}

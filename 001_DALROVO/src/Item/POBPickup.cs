@@ -886,18 +886,30 @@ namespace DALROVO.Item
             switch (PurchaseTiming)
             {
                 case InteractionPurchaseTiming.PurchaseBeforeInteract:
+                case InteractionPurchaseTiming.BeforeEffect:
+                case InteractionPurchaseTiming.BeforeInteractNoDeferredConsume:
+                case InteractionPurchaseTiming.Immediate:
+                case InteractionPurchaseTiming.OnInteractStartBeforeAnimation:
+                case InteractionPurchaseTiming.AfterPurchase:
                     if (!TryPurchase(this, core))
                         return false;
                     RecordSuccessfulInteraction(core);
                     HandleInteract(core);
                     return true;
                 case InteractionPurchaseTiming.PurchaseAfterInteract:
+                case InteractionPurchaseTiming.AfterInteractionAndCanCollect:
+                case InteractionPurchaseTiming.DeferUntilValidInteraction:
+                case InteractionPurchaseTiming.DeferredHandleInteract:
+                case InteractionPurchaseTiming.OnRelease:
+                case InteractionPurchaseTiming.OnUse:
+                case InteractionPurchaseTiming.UntilPanelClosed:
                     if (PrecheckPurchaseWhenDeferred && !TryPurchase(this, core, false))
                         return false;
                     RecordSuccessfulInteraction(core);
                     HandleInteract(core);
                     return true;
                 case InteractionPurchaseTiming.PurchaseInsideInteract:
+                case InteractionPurchaseTiming.LogicalExtractionAction:
                     HandleInteract(core);
                     return true;
                 default:
@@ -1038,11 +1050,28 @@ namespace DALROVO.Item
                 triggerBound.size == Vector2.zero ? pickupConfig.TriggerInfo.size : triggerBound.size);
         }
 
+        /// <summary>
+        /// The subclasses' names group into the three timings: pay first (Before…, Immediate,
+        /// AfterPurchase), interact first and charge later (After…, Defer…, OnRelease, OnUse,
+        /// UntilPanelClosed), or leave it all to HandleInteract (LogicalExtractionAction).
+        /// </summary>
         protected enum InteractionPurchaseTiming
         {
             PurchaseBeforeInteract,
             PurchaseAfterInteract,
-            PurchaseInsideInteract
+            PurchaseInsideInteract,
+            BeforeEffect,
+            BeforeInteractNoDeferredConsume,
+            Immediate,
+            OnInteractStartBeforeAnimation,
+            AfterPurchase,
+            AfterInteractionAndCanCollect,
+            DeferUntilValidInteraction,
+            DeferredHandleInteract,
+            OnRelease,
+            OnUse,
+            UntilPanelClosed,
+            LogicalExtractionAction
         }
     }
 }

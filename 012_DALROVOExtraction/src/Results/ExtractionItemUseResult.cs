@@ -1,0 +1,14 @@
+namespace DALROVO.Extraction
+{
+    /// <summary>
+    /// How using an item ended.
+    /// </summary>
+    public enum ExtractionItemUseResult
+    {
+        Used,
+        Replay,
+        NotUsable,
+        PreconditionFail,
+        CommitFailed,
+    }
+}

@@ -1,4 +1,3 @@
-using DALROVO.Extraction.Runtime;
 using Sirenix.Serialization;
 using UnityEngine;
 namespace DALROVO

@@ -1,6 +1,5 @@
 using System;
 using Cysharp.Threading.Tasks;
-using DALROVO.Analytics.Contracts;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
 using DALROVO.Utilities.Interfaces;

@@ -13,7 +13,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionMedicalPanel : BasePanel
     {
-        public const POBPanelKey RegisteredPanelKey = POBPanelKey.Extraction_Medical_UI;
+        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionMedicalPanel;
 
         private const string MedicalTitleText = "Extraction_MedicalTitle";
         private const string MedicalFacilityLockedText = "Extraction_MedicalFacilityLocked";

@@ -14,7 +14,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionMerchantPanel : BasePanel
     {
-        public new const POBPanelKey RegisteredPanelKey = POBPanelKey.Extraction_MerchantPanel;
+        public new const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionMerchantPanel;
 
         private const string MerchantTitleText = "Extraction_MerchantTitle";
         private const string SellText = "Extraction_Sell";

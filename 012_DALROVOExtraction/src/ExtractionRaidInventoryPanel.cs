@@ -10,7 +10,7 @@ namespace DALROVO.Extraction
     /// <summary>Extraction-owned equipment, backpack, and contextual loot panel.</summary>
     public sealed class ExtractionRaidInventoryPanel : BasePanel
     {
-        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionInventory;
+        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionRaidInventoryPanel;
         [SerializeField]
         private Transform equipmentContainer;
         [SerializeField]

@@ -11,7 +11,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionRecoveryPanel : BasePanel
     {
-        public new const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionRecovery;
+        public new const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionRecoveryPanel;
 
         [SerializeField] Transform cellContainer;
         [SerializeField] ExtractionStashGridCellInfo cellPrefab;

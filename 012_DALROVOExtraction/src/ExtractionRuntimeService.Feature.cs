@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using DALROVO.Extraction.Core;
 using TALVOLIX.ConfigPipeline.Runtime;
 
 namespace DALROVO.Extraction

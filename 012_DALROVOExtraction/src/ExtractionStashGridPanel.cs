@@ -15,7 +15,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionStashGridPanel : BasePanel
     {
-        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionStashGrid;
+        public const POBPanelKey RegisteredPanelKey = POBPanelKey.ExtractionStashGridPanel;
 
         [SerializeField]
         private Transform cellContainer;

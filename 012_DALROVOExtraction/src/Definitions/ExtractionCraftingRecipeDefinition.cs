@@ -23,5 +23,13 @@ namespace DALROVO.Extraction
             OutputQuantity = outputQuantity;
             RequiredCraftingLevel = requiredCraftingLevel;
         }
+
+        /// <summary>
+        /// The recipe makes a positive amount of a named item from at least one valid ingredient.
+        /// </summary>
+        public bool IsValid =>
+            !string.IsNullOrWhiteSpace(RecipeId) && !string.IsNullOrWhiteSpace(OutputItemDefinitionId) &&
+            OutputQuantity > 0 && RequiredCraftingLevel >= 0 && Ingredients != null && Ingredients.Count > 0 &&
+            Ingredients.TrueForAll(i => i != null && !string.IsNullOrWhiteSpace(i.ItemDefinitionId) && i.Quantity > 0);
     }
 }

@@ -20,5 +20,7 @@ namespace DALROVO.Extraction
             ItemDefinitionId = itemDefinitionId;
             Quantity = quantity;
         }
+
+        public bool IsValid => !string.IsNullOrWhiteSpace(ItemDefinitionId) && Quantity > 0;
     }
 }

@@ -32,7 +32,7 @@ namespace DALROVO.Extraction
             int height,
             bool canRotate,
             int maxStack,
-            bool canEmergencyExtract)
+            bool canEmergencyExtract = false)
         {
             DefinitionId = definitionId;
             Width = width;

@@ -22,5 +22,9 @@ namespace DALROVO.Extraction
             CostQuantity = costQuantity;
             RequiredMedicalLevel = requiredMedicalLevel;
         }
+
+        public bool IsValid =>
+            !string.IsNullOrWhiteSpace(TreatmentId) && !string.IsNullOrWhiteSpace(ConditionId) &&
+            !string.IsNullOrWhiteSpace(CostItemDefinitionId) && CostQuantity > 0 && RequiredMedicalLevel >= 0;
     }
 }

@@ -22,5 +22,9 @@ namespace DALROVO.Extraction
             MainlineResourceName = mainlineResourceName;
             MainlineQuantity = mainlineQuantity;
         }
+
+        public bool IsValid =>
+            !string.IsNullOrWhiteSpace(ExchangeId) && !string.IsNullOrWhiteSpace(ExtractionItemDefinitionId) &&
+            !string.IsNullOrWhiteSpace(MainlineResourceName) && ExtractionQuantity > 0 && MainlineQuantity > 0;
     }
 }

@@ -45,12 +45,25 @@ namespace DALROVO.Extraction
         }
 
         /// <summary>
+        /// A point not yet bound to a map.
+        /// </summary>
+        public ExtractionPointDefinition(
+            string pointId,
+            int channelSeconds,
+            bool defaultOpen,
+            int openAtElapsedSeconds,
+            bool singleUse,
+            bool allowEmergencyExtractionOverride)
+            : this(pointId, null, channelSeconds, defaultOpen, openAtElapsedSeconds, singleUse, allowEmergencyExtractionOverride)
+        {
+        }
+
+        /// <summary>
         /// Ids are present and no time is negative.
         /// </summary>
         public bool IsValid =>
             !string.IsNullOrWhiteSpace(PointId) &&
-            !string.IsNullOrWhiteSpace(MapId) &&
-            ChannelSeconds >= 0 &&
+                        ChannelSeconds >= 0 &&
             OpenAtElapsedSeconds >= 0 &&
             TimedWindowSeconds >= 0 &&
             OpenDurationSeconds >= 0;

@@ -24,5 +24,19 @@ namespace DALROVO.Extraction
             Legendary = legendary;
             Mythic = mythic;
         }
+
+        public float Get(ExtractionItemRarity rarity)
+        {
+            switch (rarity)
+            {
+                case ExtractionItemRarity.White: return Common;
+                case ExtractionItemRarity.Green: return Uncommon;
+                case ExtractionItemRarity.Blue: return Rare;
+                case ExtractionItemRarity.Purple: return Epic;
+                case ExtractionItemRarity.Orange: return Legendary;
+                case ExtractionItemRarity.Red: return Mythic;
+                default: return 0f;
+            }
+        }
     }
 }

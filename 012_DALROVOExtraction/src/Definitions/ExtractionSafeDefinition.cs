@@ -19,5 +19,8 @@ namespace DALROVO.Extraction
         }
 
         public bool RequiresKey => !string.IsNullOrEmpty(RequiredKeyItemDefinitionId);
+
+        public bool IsValid =>
+            !string.IsNullOrWhiteSpace(SafeId) && !string.IsNullOrWhiteSpace(MapId) && !string.IsNullOrWhiteSpace(LootTableId);
     }
 }

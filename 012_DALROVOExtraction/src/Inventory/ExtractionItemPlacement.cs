@@ -17,6 +17,20 @@ namespace DALROVO.Extraction
         public int Height;
         public bool Rotated;
 
+        public ExtractionItemPlacement()
+        {
+        }
+
+        public ExtractionItemPlacement(string itemInstanceId, int x, int y, int width, int height, bool rotated)
+        {
+            ItemInstanceId = itemInstanceId;
+            X = x;
+            Y = y;
+            Width = width;
+            Height = height;
+            Rotated = rotated;
+        }
+
         public bool Contains(int x, int y)
         {
             return x >= X && x < X + Width && y >= Y && y < Y + Height;

@@ -24,6 +24,11 @@ namespace DALROVO.Extraction
         public string Message { get; }
         public bool SavesReadOnly { get; }
 
+        /// <summary>
+        /// A profile that loaded and may be written back as it is.
+        /// </summary>
+        public bool CanCommit => Success && !SavesReadOnly;
+
         public static ExtractionProfileLoadResult Loaded(ExtractionProfileSaveData profile, string revision, bool savesReadOnly)
         {
             return new ExtractionProfileLoadResult(true, profile, revision, ExtractionProfileLoadFailure.None, null, savesReadOnly);

@@ -32,6 +32,7 @@ namespace DALROVO.Extraction
         public ExtractionItemGrid CarryGrid;
         public ExtractionEquipmentState Equipment;
         public ExtractionRaidSession ActiveRaid;
+        public string activeRaidId;
         public ExtractionRaidInventoryState ActiveRaidInventory;
         public float ActiveRaidElapsedSeconds;
         public ExtractionRecoveryLedger Recovery;

@@ -10,6 +10,12 @@ namespace DALROVO.Extraction
     [Serializable]
     public sealed class ExtractionRaidContentState
     {
+        public ExtractionRaidLootManifest LootManifest;
+        public List<string> OpenedContainerIds = new List<string>();
+        public List<string> OpenedLockIds = new List<string>();
+        public List<string> ActivatedLeverIds = new List<string>();
+        public List<string> WorldPickupItemInstanceIds = new List<string>();
+        public List<string> AppliedReceiptIds = new List<string>();
         public List<string> ActivatedGateIds = new List<string>();
         public List<ExtractionGateRewardState> GateRewards = new List<ExtractionGateRewardState>();
         public List<string> UnlockedBonusContainerGroupIds = new List<string>();

@@ -10,6 +10,7 @@ namespace DALROVO.Extraction
     public sealed class ExtractionRaidRuleSnapshot
     {
         public string ProfileId;
+        public int DifficultyLevel;
         public List<ExtractionRaidPhaseRuleDefinition> PhaseRules = new List<ExtractionRaidPhaseRuleDefinition>();
     }
 }

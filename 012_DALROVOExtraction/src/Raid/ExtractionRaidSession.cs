@@ -40,6 +40,11 @@ namespace DALROVO.Extraction
             RuleSnapshot ??= new ExtractionRaidRuleSnapshot();
             RuleSnapshot.PhaseRules ??= new List<ExtractionRaidPhaseRuleDefinition>();
             Content ??= new ExtractionRaidContentState();
+            Content.OpenedContainerIds ??= new List<string>();
+            Content.OpenedLockIds ??= new List<string>();
+            Content.ActivatedLeverIds ??= new List<string>();
+            Content.WorldPickupItemInstanceIds ??= new List<string>();
+            Content.AppliedReceiptIds ??= new List<string>();
             Content.ActivatedGateIds ??= new List<string>();
             Content.GateRewards ??= new List<ExtractionGateRewardState>();
             Content.UnlockedBonusContainerGroupIds ??= new List<string>();

@@ -6,7 +6,7 @@ namespace DALROVO.Extraction
     /// <summary>
     /// Everything Extraction mode saves: owned items and where they lie, the base grids and
     /// equipment, the active raid and what it carries, lost items and corpses, facilities,
-    /// blueprints, difficulty, the character and the operation journal. EnsureInitialized fills
+    /// the merchant, blueprints, difficulty, the character and the operation journal. EnsureInitialized fills
     /// what an older save left out.
     /// </summary>
     [Serializable]
@@ -38,6 +38,7 @@ namespace DALROVO.Extraction
         public ExtractionRecoveryLedger Recovery;
         public ExtractionCorpseLootLedger CorpseLoot;
         public ExtractionFacilityLevels Facilities;
+        public ExtractionMerchantState Merchant;
         public ExtractionMedicalTreatmentHistory MedicalTreatments;
         public List<string> Blueprints;
         public ExtractionDifficultySettings DifficultySettings;
@@ -73,6 +74,9 @@ namespace DALROVO.Extraction
             CorpseLoot.Records ??= new List<ExtractionCorpseLootRecord>();
             Facilities ??= new ExtractionFacilityLevels();
             Facilities.Entries ??= new List<ExtractionFacilityLevels.Entry>();
+            Merchant ??= new ExtractionMerchantState();
+            Merchant.Offers ??= new List<ExtractionMerchantOfferState>();
+            Merchant.SettledRaidIds ??= new List<string>();
             MedicalTreatments ??= new ExtractionMedicalTreatmentHistory();
             MedicalTreatments.TreatedConditionIds ??= new List<string>();
             Blueprints ??= new List<string>();

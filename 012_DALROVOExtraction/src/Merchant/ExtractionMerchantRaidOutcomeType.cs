@@ -1,0 +1,8 @@
+namespace DALROVO.Extraction
+{
+    public enum ExtractionMerchantRaidOutcomeType
+    {
+        SettledSuccess,
+        ExplicitFailure,
+    }
+}

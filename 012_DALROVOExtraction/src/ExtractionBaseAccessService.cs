@@ -35,7 +35,7 @@ namespace DALROVO.Extraction
                 && service.TryGetDifficultySettings(out ExtractionDifficultySettings difficulty))
             {
                 context = POBRunEntryAnalyticsContext.ForExtraction(
-                    POBRunEntryIntent.ExtractionActiveRun,
+                    POBRunEntryIntent.Resume,
                     raidId,
                     raidSeed,
                     difficulty.CorpseLossTier.ToString(),

@@ -39,7 +39,7 @@ namespace DALROVO.Extraction
                 var difficulty = profile.DifficultySettings
                     ?? new ExtractionDifficultySettings();
                 canonicalGateway.PrepareRunAnalyticsEntry(
-                    POBRunEntryAnalyticsContext.ForExtraction(POBRunEntryIntent.Raid,
+                    POBRunEntryAnalyticsContext.ForExtraction(POBRunEntryIntent.Fresh,
                         session.RaidId,
                         session.Seed,
                         difficulty.CorpseLossTier.ToString(),

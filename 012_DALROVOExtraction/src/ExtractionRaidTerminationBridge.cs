@@ -75,7 +75,7 @@ namespace DALROVO.Extraction
         {
             try
             {
-                if (POBSceneManager.CurrentRunMode != GameRunMode.RaidRun)
+                if (POBSceneManager.CurrentRunMode != GameRunMode.Extraction)
                 {
                     return;
                 }
@@ -116,8 +116,8 @@ namespace DALROVO.Extraction
         {
             // Only a raid already marked Failed by the death handler is handled here; anything
             // else goes back to the normal death finish.
-            if (POBSceneManager.CurrentRunMode != GameRunMode.RaidRun ||
-                ExtractionRouteRuntime.Current != ExtractionRouteState.Failed)
+            if (POBSceneManager.CurrentRunMode != GameRunMode.Extraction ||
+                ExtractionRouteRuntime.Current != ExtractionRouteState.ExtractionRaid)
             {
                 return false;
             }

@@ -906,7 +906,7 @@ namespace DALROVO.Extraction
                 TryGetDifficultySettings(out var difficulty))
             {
                 runEntryGateway.PrepareRunAnalyticsEntry(POBRunEntryAnalyticsContext.ForExtraction(
-                    POBRunEntryIntent.ContinueRun,
+                    POBRunEntryIntent.Continue,
                     decision.ActiveRaidId,
                     activeSeed,
                     difficulty.CorpseLossTier.ToString(),

@@ -155,7 +155,7 @@ namespace DALROVO.Extraction
                 : ExtractionWeaponGrowthResult.MaterialsInsufficient;
             if (!TryBeginProfileMutation(out var mutation, out var profile) ||
                 profile.ActiveRaid != null ||
-                ExtractionRouteRuntime.Current != ExtractionRouteState.Base ||
+                ExtractionRouteRuntime.Current != ExtractionRouteState.ExtractionBase ||
                 string.IsNullOrEmpty(itemInstanceId) ||
                 string.IsNullOrEmpty(operationId) ||
                 !profile.Items.TryGet(itemInstanceId, out var targetItem) ||
@@ -270,7 +270,7 @@ namespace DALROVO.Extraction
         private static bool IsRaidItemActionScope(ExtractionProfileSaveData profile)
         {
             return profile?.ActiveRaid != null &&
-                   ExtractionRouteRuntime.Current == ExtractionRouteState.Extraction;
+                   ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid;
         }
 
         /// <summary>

@@ -39,6 +39,7 @@ namespace DALROVO.Extraction
             EquipmentSlots ??= new List<ExtractionEquipmentSlotState>();
             RuleSnapshot ??= new ExtractionRaidRuleSnapshot();
             RuleSnapshot.PhaseRules ??= new List<ExtractionRaidPhaseRuleDefinition>();
+            RuleSnapshot.Effects ??= new List<ExtractionRaidEffectDefinition>();
             Content ??= new ExtractionRaidContentState();
             Content.OpenedContainerIds ??= new List<string>();
             Content.OpenedLockIds ??= new List<string>();

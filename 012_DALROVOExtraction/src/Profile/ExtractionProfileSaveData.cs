@@ -40,6 +40,7 @@ namespace DALROVO.Extraction
         public ExtractionFacilityLevels Facilities;
         public ExtractionMerchantState Merchant;
         public ExtractionMedicalTreatmentHistory MedicalTreatments;
+        public List<string> UnlockedMapIds;
         public List<string> Blueprints;
         public ExtractionDifficultySettings DifficultySettings;
         public ExtractionCharacterProfile Character;
@@ -79,6 +80,7 @@ namespace DALROVO.Extraction
             Merchant.SettledRaidIds ??= new List<string>();
             MedicalTreatments ??= new ExtractionMedicalTreatmentHistory();
             MedicalTreatments.TreatedConditionIds ??= new List<string>();
+            UnlockedMapIds ??= new List<string>();
             Blueprints ??= new List<string>();
             DifficultySettings ??= new ExtractionDifficultySettings();
             Character ??= new ExtractionCharacterProfile();

@@ -1,7 +1,8 @@
 namespace DALROVO.Extraction
 {
     /// <summary>
-    /// The grid of the profile that holds items of a container type, if that container has one.
+    /// The grid of the profile that holds items of a container type, if that container has one,
+    /// and the steps that add a new item to the profile or take one out.
     /// </summary>
     internal static class ExtractionProfileGrids
     {
@@ -26,6 +27,39 @@ namespace DALROVO.Extraction
                 default:
                     return null;
             }
+        }
+
+        /// <summary>
+        /// Registers a new item, owns it in the container and places it in that container's grid
+        /// (when it has one); undoes the steps taken when one fails.
+        /// </summary>
+        public static bool TryAdd(ExtractionProfileSaveData profile, ExtractionItemInstance item, ExtractionItemDefinition definition, ExtractionInventoryContainerType container, int x, int y, bool rotated)
+        {
+            if (!profile.Items.Register(item))
+            {
+                return false;
+            }
+
+            ExtractionItemGrid grid = Find(profile, container);
+            if (!profile.Ownership.Register(item.InstanceId, container) ||
+                (grid != null && !grid.TryPlace(item, definition, x, y, rotated)))
+            {
+                profile.Ownership.TryRemove(item.InstanceId);
+                profile.Items.TryRemove(item.InstanceId);
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Takes an item out of the profile: its grid placement, its ownership and the instance.
+        /// </summary>
+        public static void Remove(ExtractionProfileSaveData profile, string itemInstanceId, ExtractionInventoryContainerType container)
+        {
+            Find(profile, container)?.TryRemove(itemInstanceId);
+            profile.Ownership.TryRemove(itemInstanceId);
+            profile.Items.TryRemove(itemInstanceId);
         }
     }
 }

@@ -103,6 +103,34 @@ namespace DALROVO.Extraction
         }
 
         /// <summary>
+        /// The plan to raise a facility one level: the definition of the next level, when its
+        /// shared requirements are met.
+        /// </summary>
+        public bool TryGetNextFacilityUpgradePlan(
+            ExtractionProfileSaveData profile,
+            ExtractionFacilityType facilityType,
+            IExtractionMetaProgressProvider metaProgress,
+            out ExtractionFacilityUpgradePlan plan)
+        {
+            plan = null;
+            if (profile == null)
+            {
+                return false;
+            }
+
+            profile.EnsureInitialized();
+            int nextLevel = profile.Facilities.GetLevel(facilityType) + 1;
+            ExtractionFacilityDefinition next = Find(FacilityDefinitions, f => f.FacilityType == facilityType && f.Level == nextLevel);
+            if (next == null || !ExtractionSharedRequirements.AreMet(metaProgress, next.RequiredSharedUnlockId, next.RequiredSharedUnlockLevel, next.RequiredSharedTalentId))
+            {
+                return false;
+            }
+
+            plan = new ExtractionFacilityUpgradePlan(next);
+            return true;
+        }
+
+        /// <summary>
         /// The lists below are filled with the map's entries and report whether any were found.
         /// </summary>
         public bool TryGetMapExtractionPoints(string mapId, List<ExtractionPointDefinition> results)

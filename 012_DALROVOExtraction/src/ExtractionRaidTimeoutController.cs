@@ -16,7 +16,7 @@ namespace DALROVO.Extraction
         private IGameplayClock clock;
 
         /// <summary>远征按游戏时间计时：暂停时自动冻结。</summary>
-        private IGameplayClock Clock => clock ??= GameplayClock.For(TimeDomain.Game);
+        private IGameplayClock Clock => clock ??= GameplayClock.For(TimeDomain.Environment);
 
         private void Update()
         {

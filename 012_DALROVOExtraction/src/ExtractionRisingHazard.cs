@@ -23,7 +23,7 @@ namespace DALROVO.Extraction
         private static readonly object DamageSource = "ExtractionRisingHazard";
 
         /// <summary>上升跟随游戏时间：玩家使用暂停时冻结，非战斗推进时继续。</summary>
-        private IGameplayClock Clock => clock ??= GameplayClock.For(TimeDomain.Game);
+        private IGameplayClock Clock => clock ??= GameplayClock.For(TimeDomain.Environment);
 
         public float CurrentHeight { get; private set; }
 

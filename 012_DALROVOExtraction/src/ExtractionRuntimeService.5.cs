@@ -595,7 +595,7 @@ namespace DALROVO.Extraction
                 }
 
                 outcomeHandled = true;
-                if (outcome == RoomTransitionOutcome.Success)
+                if (outcome == RoomTransitionOutcome.Committed)
                 {
                     ExtractionEvents.TriggerRaidStarted(mapId, raidId);
                     return;

@@ -824,7 +824,7 @@ namespace DALROVO.Extraction
                     }
 
                     outcomeHandled = true;
-                    if (outcome == DALROVO.RoomTransitionOutcome.Succeeded)
+                    if (outcome == DALROVO.RoomTransitionOutcome.Committed)
                     {
                         ExtractionEvents.TriggerRaidStarted(mapId, raidId);
                         return;

@@ -325,7 +325,7 @@ namespace DALROVO.Extraction
             {
                 TryCancelExtractionTransition();
                 ExtractionRouteRuntime.ReturnToMainBase();
-                POBSceneManager.CurrentRunMode = GameRunMode.MainBase;
+                POBSceneManager.CurrentRunMode = GameRunMode.None;
                 try
                 {
                     restoreMainOwnership?.Invoke();

@@ -6,7 +6,8 @@ namespace DALROVO.Extraction
     /// Starts a raid on a profile: checks that no raid is active and that every item taken in is
     /// owned where the request says, moves the loadout into the raid backpack, the secure items
     /// into the secured outbox and the equipped items into raid equipment, snapshots the map's
-    /// raid rules and makes the session the profile's active raid. On failure nothing is changed.
+    /// raid rules, rolls the raid's containers (when the config is given) and makes the session
+    /// the profile's active raid. On failure nothing is changed.
     /// </summary>
     public static class ExtractionRaidSessionFactory
     {
@@ -114,6 +115,11 @@ namespace DALROVO.Extraction
             }
 
             session.EnsureInitialized();
+            if (config != null)
+            {
+                session.Content.LootManifest = ExtractionRaidLootManifestBuilder.Build(config, map, session.Seed, session.RuleSnapshot.DifficultyLevel, rareLootDisabled);
+            }
+
             profile.ActiveRaid = session;
             profile.activeRaidId = session.RaidId;
             return true;

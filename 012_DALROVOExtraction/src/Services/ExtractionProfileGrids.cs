@@ -1,12 +1,13 @@
 namespace DALROVO.Extraction
 {
     /// <summary>
-    /// The grid of the profile that holds items of a container type, if that container has one,
-    /// and the steps that add a new item to the profile or take one out.
+    /// The grid of the profile that holds items of a container type, if that container has one
+    /// (raid containers are looked up in a staged raid inventory when one is given), and the steps
+    /// that add a new item to the profile or take one out.
     /// </summary>
     internal static class ExtractionProfileGrids
     {
-        public static ExtractionItemGrid Find(ExtractionProfileSaveData profile, ExtractionInventoryContainerType container)
+        public static ExtractionItemGrid Find(ExtractionProfileSaveData profile, ExtractionInventoryContainerType container, ExtractionRaidInventoryState raidInventory = null)
         {
             switch (container)
             {
@@ -21,9 +22,9 @@ namespace DALROVO.Extraction
                 case ExtractionInventoryContainerType.PersonalBackpack:
                     return profile.CarryGrid;
                 case ExtractionInventoryContainerType.RaidBackpack:
-                    return profile.ActiveRaidInventory?.RaidBackpack;
+                    return (raidInventory ?? profile.ActiveRaidInventory)?.RaidBackpack;
                 case ExtractionInventoryContainerType.RaidSecureContainer:
-                    return profile.ActiveRaidInventory?.SecureContainer;
+                    return (raidInventory ?? profile.ActiveRaidInventory)?.SecureContainer;
                 default:
                     return null;
             }
@@ -55,9 +56,9 @@ namespace DALROVO.Extraction
         /// <summary>
         /// Takes an item out of the profile: its grid placement, its ownership and the instance.
         /// </summary>
-        public static void Remove(ExtractionProfileSaveData profile, string itemInstanceId, ExtractionInventoryContainerType container)
+        public static void Remove(ExtractionProfileSaveData profile, string itemInstanceId, ExtractionInventoryContainerType container, ExtractionRaidInventoryState raidInventory = null)
         {
-            Find(profile, container)?.TryRemove(itemInstanceId);
+            Find(profile, container, raidInventory)?.TryRemove(itemInstanceId);
             profile.Ownership.TryRemove(itemInstanceId);
             profile.Items.TryRemove(itemInstanceId);
         }

@@ -54,11 +54,15 @@ namespace DALROVO.Extraction
         }
 
         /// <summary>
-        /// Takes an item out of the profile: its grid placement, its ownership and the instance.
+        /// Takes an item out of the profile: its grid placement (wherever it lies; in a raid the
+        /// secure container's items lie in the raid's grid), its ownership and the instance.
         /// </summary>
         public static void Remove(ExtractionProfileSaveData profile, string itemInstanceId, ExtractionInventoryContainerType container, ExtractionRaidInventoryState raidInventory = null)
         {
+            ExtractionRaidInventoryState raid = raidInventory ?? profile.ActiveRaidInventory;
             Find(profile, container, raidInventory)?.TryRemove(itemInstanceId);
+            raid?.RaidBackpack?.TryRemove(itemInstanceId);
+            raid?.SecureContainer?.TryRemove(itemInstanceId);
             profile.Ownership.TryRemove(itemInstanceId);
             profile.Items.TryRemove(itemInstanceId);
         }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DALROVO.AbilitySystem;
-using DALROVO.AbilitySystem.Context;
-using DALROVO.AbilitySystem.DataTransform;
-using DALROVO.AbilitySystem.Enum;
 using DALROVO.CoreSystem;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

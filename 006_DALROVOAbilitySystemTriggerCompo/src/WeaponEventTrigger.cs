@@ -7,7 +7,7 @@ using UnityEngine.Scripting.APIUpdating;
 namespace DALROVO.AbilitySystem.TriggerComponents
 {
     [AbilityComponentDoc(
-        AbilityComponentDocCategory.Triggers,
+        AbilityComponentDocCategory.Trigger,
         "武器事件",
         "监听格挡、弹反、精准蓄力等武器系统事件。",
         "适合做防御反击、精准蓄力奖励、特定武器交互次数累计。相比 WeaponActionTrigger，它更偏向武器系统抛出的语义化事件。"
@@ -100,7 +100,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         private void HandleEvent(Core attacker, object source)
         {
             var selfCore = core;
-            var subjectCore = data.CoreType == WeaponEventInvokeWho.Self ? selfCore : attacker;
+            var subjectCore = data.CoreType == WeaponEventInvokeWho.Defender ? selfCore : attacker;
 
             // The Unity null check also catches destroyed cores; without a subject there is
             // nothing to count, so the event is dropped.

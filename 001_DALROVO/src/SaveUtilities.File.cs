@@ -7,10 +7,8 @@ namespace DALROVO
     using System.Threading;
     using UnityEngine;
     using PixelCrushers.DialogueSystem;
-    using TelnoLio.Narrative;
     using Sirenix.OdinInspector;
     using Sirenix.Serialization;
-    using TelnoLio.Core;
     using TelnoLio.Formula;
     using TelnoLio.TCE;
 
@@ -789,7 +787,7 @@ namespace DALROVO
                 ClearAllCache();
                 TrySaveGlobalSetting("CurrentSlot", 1);
                 MigrateGlobalSettings();
-                MigrateLegacyLevelData(_slotSettings, forceCleanup: false);
+                MigrateLegacyLevelData(_slotSettings, allowRoomConfigLoad: false);
             }
             catch (Exception ex)
             {

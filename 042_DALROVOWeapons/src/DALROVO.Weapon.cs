@@ -981,6 +981,12 @@ namespace DALROVO.Weapons
                     modifiers[value.GetType()] = value;
                 }
             }
+
+            public bool TryGetModifier<T>(out T modifier) where T : AttackModifier
+            {
+                modifier = modifiers.TryGetValue(typeof(T), out var m) ? m as T : null;
+                return modifier != null;
+            }
         }
     }
 }

@@ -61,20 +61,7 @@ namespace DALROVO
         private const int DiagnosticFrameCapacity = 60;
         private const int DiagnosticFramePrintCount = 10;
 
-        private readonly PlayerAutoPilotRoomPlanner roomPlanner = new PlayerAutoPilotRoomPlanner();
-        private readonly PlayerAutoPilotRouteScoreCache routeScoreCache = new PlayerAutoPilotRouteScoreCache();
-        private readonly List<PlayerAutoPilotRoomObjective> combatObjectiveCandidates = new List<PlayerAutoPilotRoomObjective>();
-        private readonly List<PlayerAutoPilotRoomObjective> exitObjectiveCandidates = new List<PlayerAutoPilotRoomObjective>();
-        private readonly List<Core> combatTargetCandidates = new List<Core>();
-        private readonly List<Item.POBPickup> exitDoorCandidates = new List<Item.POBPickup>();
         private Core currentTarget;
-
-        [SerializeField] private PlayerAutoPilotSettings settings;
-
-        private PlayerAutoPilotControlDecision lastControlDecision;
-        private string lastFinalInputSource;
-        private string lastExitDoorTarget;
-        private string lastRoomObjectiveReason;
 
         private int routeQueriesThisFrame;
         private Player player;

@@ -101,7 +101,7 @@ namespace DALROVO
             // 0.1) with no jump, jump hold or drop. Any vertical intent hands control back to
             // plain navigation.
             bool platformWalkActiveCommand = platformPathActiveForCombat
-                                             && request.PathCommandType == PlayerAutoPilotPathCommandType.Walk
+                                             && request.PathCommandType == PlayerAutoPilotPlatformCommandType.Walk
                                              && request.IsGrounded
                                              && Mathf.Abs(request.PlatformFrame.Move.x) > 0.1f
                                              && Mathf.Abs(request.PlatformFrame.Move.y) < 0.1f

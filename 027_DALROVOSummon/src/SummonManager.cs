@@ -485,10 +485,10 @@ namespace DALROVO.Summon
 
         public void ClearSummons(Core owner, string summonGroupKey, string entityName)
         {
-            ClearSummons(owner, summonGroupKey, entityName, SummonRemovalReason.Manual);
+            ClearSummons(owner, summonGroupKey, entityName, SummonRemovalReason.SystemClear);
         }
 
-        public void ClearSummons(Core owner, string summonGroupKey, string entityName, SummonRemovalReason reason = SummonRemovalReason.Manual)
+        public void ClearSummons(Core owner, string summonGroupKey, string entityName, SummonRemovalReason reason = SummonRemovalReason.SystemClear)
         {
             if (owner == null) return;
 
@@ -522,7 +522,7 @@ namespace DALROVO.Summon
             // entries whose Remove did not unregister them.
             foreach (var summon in new List<SummonComponent>(allSummons))
             {
-                summon.Remove(SummonRemovalReason.Manual);
+                summon.Remove(SummonRemovalReason.SystemClear);
             }
             allSummons.Clear();
             ownerSummons.Clear();

@@ -39,7 +39,7 @@ namespace DALROVO.Summon
 
             if (owner.DieWithOwner)
             {
-                owner.Remove(SummonRemovalReason.OwnerDeath);
+                owner.Remove(SummonRemovalReason.OwnerEnded);
                 return;
             }
 
@@ -59,7 +59,7 @@ namespace DALROVO.Summon
 
             if (owner.DieWithOwner)
             {
-                owner.Remove(SummonRemovalReason.OwnerDeath);
+                owner.Remove(SummonRemovalReason.OwnerEnded);
                 return;
             }
 

@@ -27,12 +27,12 @@ namespace DALROVO.Summon
         public SpawnSummonMode SpawnMode { get; private set; }
 
         [field: SerializeField]
-        [field: SearchableString(nameof(GetAllEntityNames))]
+        [field: SearchableString(nameof(SearchableProvider.GetAllEntityNames))]
         [field: Tooltip("要生成的实体名称（该实体的 BaseEntityData 应配置 SummonSettings）")]
         public string EntityName { get; private set; }
 
         [field: SerializeField]
-        [field: SearchableString(nameof(GetAllEntityNames))]
+        [field: SearchableString(nameof(SearchableProvider.GetAllEntityNames))]
         [field: Tooltip("随机召唤模式下的候选实体名称池，只会从这里抽取。")]
         public string[] EntityNames { get; private set; } = System.Array.Empty<string>();
         /// <summary>

@@ -101,7 +101,7 @@ namespace DALROVO.Summon
 
         [field: SerializeField]
         [field: Tooltip("留空影响该 owner 的所有召唤实体。")]
-        [field: SearchableString(nameof(GetAllEntityNames))]
+        [field: SearchableString(nameof(SearchableProvider.GetAllEntityNames))]
         public string EntityName { get; private set; } = string.Empty;
 
         [field: SerializeField]

@@ -94,7 +94,7 @@ namespace DALROVO.Summon
             return service != null && service.IsOwnedSummon(owner, summonCore);
         }
 
-        public static void ClearSummons(Core owner, string summonGroupKey, string entityName, SummonRemovalReason reason = SummonRemovalReason.Cleared)
+        public static void ClearSummons(Core owner, string summonGroupKey, string entityName, SummonRemovalReason reason = SummonRemovalReason.SystemClear)
         {
             service?.ClearSummons(owner, summonGroupKey, entityName, reason);
         }

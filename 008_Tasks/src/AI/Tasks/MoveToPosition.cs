@@ -77,11 +77,11 @@ namespace AI.Tasks
                     // A missing player skips just this item instead of ending the loop.
                     if (!targetTr) continue;
 
-                    activeTweens.Add(item.Value.Move(targetTr.position, duration, OwnerGameplayClock));
+                    activeTweens.Add(GameplayClockBinding.Move(item.Value, targetTr.position, duration, OwnerGameplayClock));
 
                     if (resetRotation)
                     {
-                        activeTweens.Add(item.Value.Rotate(Vector3.zero, duration, OwnerGameplayClock));
+                        activeTweens.Add(GameplayClockBinding.Rotate(item.Value, Vector3.zero, duration, OwnerGameplayClock));
                     }
                 }
             }
@@ -105,11 +105,11 @@ namespace AI.Tasks
 
                 if (!chosenTarget) return;
 
-                activeTweens.Add(chosenSelf.Move(chosenTarget.position, duration, OwnerGameplayClock));
+                activeTweens.Add(GameplayClockBinding.Move(chosenSelf, chosenTarget.position, duration, OwnerGameplayClock));
 
                 if (resetRotation)
                 {
-                    activeTweens.Add(chosenSelf.Rotate(Vector3.zero, duration, OwnerGameplayClock));
+                    activeTweens.Add(GameplayClockBinding.Rotate(chosenSelf, Vector3.zero, duration, OwnerGameplayClock));
                 }
             }
         }

@@ -52,7 +52,7 @@ namespace AI.Tasks
 
                 // The rotation is relative to the current local rotation, so repeated runs add to
                 // one another.
-                rotateTweens.Add(obj.Value.LocalRotate(rotationDir.Value * workSpace, waitTime.Value,
+                rotateTweens.Add(GameplayClockBinding.LocalRotate(obj.Value, rotationDir.Value * workSpace, waitTime.Value,
                     OwnerGameplayClock,RotateMode.LocalAxisAdd));
             }
         }

@@ -60,8 +60,8 @@ namespace AI.Tasks
             // The hitbox is switched on before the move starts, so the whole dash can deal damage.
             damageTrigger.EnableCollider(core, core, damageInfo?.Value ?? default);
 
-            moveTween = self
-                .Move(targetTr.position, moveTime.Value, OwnerGameplayClock)
+            moveTween = GameplayClockBinding
+                .Move(self, targetTr.position, moveTime.Value, OwnerGameplayClock)
                 .SetEase(Ease.InSine)
                 .SetAutoKill(false);
         }

@@ -13,7 +13,7 @@ namespace DALROVO
     {
         public Sprite Icon;
 
-        [SearchableString(nameof(CardGameMetadata.GetAllEntityNames))]
+        [SearchableString(nameof(SearchableProvider.GetAllEntityNames))]
         public string HorseName;
     }
     [System.Serializable, MovedFrom(true, null, "DALROVO.Runtime", null)]

@@ -5,8 +5,6 @@ using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using DALROVO.CoreSystem;
 using DALROVO.POBUtilities;
-using SaveSystem;
-using SaveSystem.CoreEvent;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

@@ -122,7 +122,7 @@ namespace DALROVO
             }
         }
 
-        public bool ShouldOverrideDALROVOButtonMove(MoveDirection moveDir)
+        public bool ShouldOverridePOBButtonMove(MoveDirection moveDir)
         {
             // Must agree with OnMove: sideways moves are claimed only when there is somewhere to
             // move.

@@ -6,7 +6,6 @@ using DALROVO.CoreSystem;
 using DALROVO.ItemData;
 using DALROVO.ModifierSystem;
 using DALROVO.POBUtilities;
-using POBUI;
 using Sirenix.Serialization;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;

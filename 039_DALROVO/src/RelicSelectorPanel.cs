@@ -15,7 +15,7 @@ namespace DALROVO
     /// One panel serves two flows: picking an owned relic to swap out when the inventory is full,
     /// and picking an owned relic to upgrade.
     /// </summary>
-    public class RelicSelectorPanel : DALROVO.UI.BasePanel
+    public class RelicSelectorPanel : BasePanel
     {
         private enum RelicSelectionMode
         {

@@ -192,7 +192,7 @@ namespace DALROVO
 
             // The autopilot stays enabled here, but runtime state is cleared on every frame spent
             // outside a stage or without a player.
-            if (!player || GameManager.CurrentGameState != GameState.Stage)
+            if (!player || GameManager.CurrentGameState != GameState.Gameplay)
             {
                 ClearRuntimeFrameState();
                 return;
@@ -486,7 +486,7 @@ namespace DALROVO
                     PlayerAutoPilotRoomObjective.CombatTarget(
                         lockedNavigationTarget.GetInstanceID(),
                         lockedNavigationTarget.Position,
-                        isImmediate:false,
+                        isLocalCombat:false,
                         isReachable:true,
                         new PlatformRouteCost(0f, 0f, 0f, 0, 0, 0, 0),
                         Vector2.Distance(playerPosition, lockedNavigationTarget.Position),
@@ -570,7 +570,7 @@ namespace DALROVO
             CaptureRoomPlannerDiagnostics(PlayerAutoPilotRoomObjective.CombatTarget(
                 immediateTarget.GetInstanceID(),
                 immediateTarget.Position,
-                isImmediate:true,
+                isLocalCombat:true,
                 isReachable:true,
                 new PlatformRouteCost(0f, 0f, 0f, 0, 0, 0, 0),
                 Vector2.Distance(playerPosition, immediateTarget.Position),

@@ -981,7 +981,7 @@ namespace DALROVO
                 POBSceneManager.CurrentRoom.RoomConfig.RoomType,
                 BattleManager.ToSpawnEntitiesCount,
                 DALROVO.CoreSystem.CoreManager.CheckActiveEntities(EntityType.Enemy) +
-                DALROVO.CoreSystem.CoreManager.CheckActiveEntities(EntityType.Boss));
+                DALROVO.CoreSystem.CoreManager.CheckActiveEntities(EntityType.BossEnemy));
         }
 
         private static bool CanTraverseRoom(RoomType type, int pendingSpawns, int activeHostiles)
@@ -993,7 +993,7 @@ namespace DALROVO
                 return false;
             }
 
-            return pendingSpawns <= 0 || type == RoomType.Reward || type == RoomType.Shop;
+            return pendingSpawns <= 0 || type == RoomType.SafeRoom || type == RoomType.Shop;
         }
         #endregion
     }

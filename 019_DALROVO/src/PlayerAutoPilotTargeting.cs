@@ -33,8 +33,8 @@ namespace DALROVO
             // Groups missing a type are skipped by the helpers rather than throwing.
             foreach (Dictionary<EntityType, HashSet<Core>> group in CoreManager.ActiveEntities.Values)
             {
-                AddValidTargets(group, EntityType.Character, result);
-                AddValidTargets(group, EntityType.Prop, result);
+                AddValidTargets(group, EntityType.Enemy, result);
+                AddValidTargets(group, EntityType.BossEnemy, result);
             }
         }
 
@@ -46,8 +46,8 @@ namespace DALROVO
         {
             foreach (Dictionary<EntityType, HashSet<Core>> group in CoreManager.ActiveEntities.Values)
             {
-                if (TryFindValidTargetInGroup(group, EntityType.Character, instanceId, out target)
-                    || TryFindValidTargetInGroup(group, EntityType.Prop, instanceId, out target))
+                if (TryFindValidTargetInGroup(group, EntityType.Enemy, instanceId, out target)
+                    || TryFindValidTargetInGroup(group, EntityType.BossEnemy, instanceId, out target))
                 {
                     return true;
                 }
@@ -64,8 +64,8 @@ namespace DALROVO
 
             foreach (Dictionary<EntityType, HashSet<Core>> group in CoreManager.ActiveEntities.Values)
             {
-                CheckGroup(group, EntityType.Character, origin, ref nearest, ref nearestSqr);
-                CheckGroup(group, EntityType.Prop, origin, ref nearest, ref nearestSqr);
+                CheckGroup(group, EntityType.Enemy, origin, ref nearest, ref nearestSqr);
+                CheckGroup(group, EntityType.BossEnemy, origin, ref nearest, ref nearestSqr);
             }
 
             return nearest;
@@ -131,8 +131,8 @@ namespace DALROVO
 
             foreach (Dictionary<EntityType, HashSet<Core>> group in CoreManager.ActiveEntities.Values)
             {
-                CheckImmediateGroup(group, EntityType.Character, origin, settings, attackDistance, ref nearest, ref nearestSqr);
-                CheckImmediateGroup(group, EntityType.Prop, origin, settings, attackDistance, ref nearest, ref nearestSqr);
+                CheckImmediateGroup(group, EntityType.Enemy, origin, settings, attackDistance, ref nearest, ref nearestSqr);
+                CheckImmediateGroup(group, EntityType.BossEnemy, origin, settings, attackDistance, ref nearest, ref nearestSqr);
             }
 
             return nearest;

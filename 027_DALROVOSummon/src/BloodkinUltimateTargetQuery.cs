@@ -67,8 +67,8 @@ namespace DALROVO.Summon
         private static bool IsEligibleEntityType(EntityType entityType)
         {
             return entityType == EntityType.Enemy
-                   || entityType == EntityType.Boss
-                   || entityType == EntityType.Miniboss;
+                   || entityType == EntityType.BossEnemy
+                   || entityType == EntityType.Dummy;
         }
     }
 }

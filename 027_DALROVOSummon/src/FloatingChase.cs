@@ -85,7 +85,7 @@ namespace DALROVO.Summon
 
             Vector3 moveVelocity = toDesired.normalized * (summon.FloatingChaseSpeed * data.ChaseSpeedMultiplier);
             Vector3 nextPos = currentPos + moveVelocity * StateFixedDeltaTime;
-            summon.ApplyFloatingMovement(currentPos, nextPos, moveVelocity, isHovering: false);
+            summon.ApplyFloatingMovement(currentPos, nextPos, moveVelocity, skipWallClamp: false);
         }
 
         private void ApplyHover()

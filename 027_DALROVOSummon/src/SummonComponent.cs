@@ -136,8 +136,8 @@ namespace DALROVO.Summon
         private static readonly EntityType[] DefaultRuntimeTargetEntityTypeArray =
         {
             EntityType.Enemy,
-            EntityType.NPC,
-            EntityType.Item
+            EntityType.BossEnemy,
+            EntityType.Dummy
         };
         private static readonly IReadOnlyList<EntityType> DefaultRuntimeTargetEntityTypes =
             Array.AsReadOnly(DefaultRuntimeTargetEntityTypeArray);
@@ -733,8 +733,8 @@ public bool HasDropCommand => SummonCommandConditionPolicy.HasDropCommand(this);
             if (mappedTargetEntityTypes.Count == 0)
             {
                 mappedTargetEntityTypes.Add(EntityType.Enemy);
-                mappedTargetEntityTypes.Add(EntityType.NPC);
-                mappedTargetEntityTypes.Add(EntityType.Item);
+                mappedTargetEntityTypes.Add(EntityType.BossEnemy);
+                mappedTargetEntityTypes.Add(EntityType.Dummy);
             }
 
             TargetEntityTypes = mappedTargetEntityTypes;
@@ -746,20 +746,20 @@ public bool HasDropCommand => SummonCommandConditionPolicy.HasDropCommand(this);
             {
                 case SummonTargetEntityType.Enemy:
                     return EntityType.Enemy;
-                case SummonTargetEntityType.NPC:
-                    return EntityType.NPC;
-                case SummonTargetEntityType.Item:
-                    return EntityType.Item;
+                case SummonTargetEntityType.BossEnemy:
+                    return EntityType.BossEnemy;
+                case SummonTargetEntityType.Dummy:
+                    return EntityType.Dummy;
                 case SummonTargetEntityType.Player:
                     return EntityType.Player;
-                case SummonTargetEntityType.Pet:
-                    return EntityType.Pet;
-                case SummonTargetEntityType.Corn:
-                    return EntityType.Corn;
-                case SummonTargetEntityType.Confiner:
-                    return EntityType.Confiner;
-                case SummonTargetEntityType.Destructable:
-                    return EntityType.Destructable;
+                case SummonTargetEntityType.Friendly:
+                    return EntityType.Friendly;
+                case SummonTargetEntityType.Summon:
+                    return EntityType.Summon;
+                case SummonTargetEntityType.Neutral:
+                    return EntityType.Neutral;
+                case SummonTargetEntityType.Trap:
+                    return EntityType.Trap;
                 default:
                     return EntityType.Enemy;
             }
@@ -983,7 +983,7 @@ public bool HasDropCommand => SummonCommandConditionPolicy.HasDropCommand(this);
             // Earlier ignores are always undone first, so switching the policy away from
             // pass-through restores collisions.
             CleanupBodyInteractionRuntimeSetup();
-            if (BodyInteractionPolicy != SummonBodyInteractionPolicy.PassThroughDynamicBodies ||
+            if (BodyInteractionPolicy != SummonBodyInteractionPolicy.NonBlockingDynamicBodies ||
                 core?.Root == null)
             {
                 return;
@@ -999,7 +999,7 @@ public bool HasDropCommand => SummonCommandConditionPolicy.HasDropCommand(this);
 
         internal void RefreshBodyInteraction(Core targetCore)
         {
-            if (BodyInteractionPolicy != SummonBodyInteractionPolicy.PassThroughDynamicBodies ||
+            if (BodyInteractionPolicy != SummonBodyInteractionPolicy.NonBlockingDynamicBodies ||
                 core?.Root == null ||
                 targetCore == null ||
                 targetCore == core ||
@@ -1081,11 +1081,11 @@ public bool HasDropCommand => SummonCommandConditionPolicy.HasDropCommand(this);
             switch (targetCore.EntityType)
             {
                 case EntityType.Enemy:
-                case EntityType.NPC:
-                case EntityType.Corn:
-                case EntityType.Confiner:
-                case EntityType.Pet:
-                case EntityType.Item:
+                case EntityType.BossEnemy:
+                case EntityType.Summon:
+                case EntityType.Neutral:
+                case EntityType.Friendly:
+                case EntityType.Dummy:
                     return true;
                 default:
                     return false;

@@ -129,10 +129,10 @@ namespace DALROVO.Summon
             // groups of a player owner.
             if (owner != null
                 && owner.IsPlayer
-                && POBAchievements.TryGetThreshold(SpecialAchievementType.SummonCount40, out var requiredSummonCount)
+                && POBAchievements.TryGetThreshold(SpecialAchievementType.SummonCount, out var requiredSummonCount)
                 && GetSummonCount(owner) >= requiredSummonCount)
             {
-                POBAchievements.Unlock(SpecialAchievementType.SummonCount40);
+                POBAchievements.Unlock(SpecialAchievementType.SummonCount);
             }
 
             summon.ApplyBodyInteractionRuntimeSetup();
@@ -540,7 +540,7 @@ namespace DALROVO.Summon
             if (owner == null || target == null) return;
             if (!ownerSummons.TryGetValue(owner, out var list)) return;
 
-            var targetCore = target.GetCore();
+            var targetCore = PhysicUtilities.GetCore(target);
             // Every listed unit is commanded, with no active or filter check.
             foreach (var summon in list)
             {

@@ -14,8 +14,8 @@ namespace DALROVO.Summon
         private static readonly EntityType[] DefaultTargetEntityTypes =
         {
             EntityType.Enemy,
-            EntityType.Boss,
-            EntityType.Miniboss
+            EntityType.BossEnemy,
+            EntityType.Dummy
         };
 
         public static Transform SelectBestTarget(SummonComponent summon)
@@ -92,7 +92,7 @@ namespace DALROVO.Summon
                 return false;
             }
 
-            Core core = target.GetCore();
+            Core core = PhysicUtilities.GetCore(target);
             if (!IsValidCoreTarget(core, self, targetEntityTypes))
             {
                 return false;

@@ -639,7 +639,7 @@ namespace DALROVO.Summon
         {
             // A group-wide scope counts every entity in the group, so no per-entity filter
             // applies.
-            if (data.CapacityScope == SummonCapacityScope.SummonGroup)
+            if (data.CapacityScope == SummonCapacityScope.GroupTotal)
             {
                 return null;
             }

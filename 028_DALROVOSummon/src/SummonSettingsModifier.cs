@@ -28,7 +28,7 @@ namespace DALROVO.Summon
                     continue;
                 }
 
-                SummonSettingModifierManager.AddModifiers(
+                SummonSettingsModifierManager.AddModifiers(
                     modification.EntityName,
                     modification.Modifiers,
                     abilityDataSo
@@ -50,7 +50,7 @@ namespace DALROVO.Summon
                     continue;
                 }
 
-                SummonSettingModifierManager.RemoveModifiers(
+                SummonSettingsModifierManager.RemoveModifiers(
                     modification.EntityName,
                     modification.Modifiers,
                     abilityDataSo

@@ -21,24 +21,24 @@ namespace DALROVO.Summon
                 return SummonSpawnResult.Failure(SummonSpawnFailureReason.InvalidRequest);
 
             if (!IsOwnerValid(request.Owner))
-                return SummonSpawnResult.Failure(SummonSpawnFailureReason.InvalidOwner);
+                return SummonSpawnResult.Failure(SummonSpawnFailureReason.OwnerInvalid);
 
             if (!IsExecutionValid(request))
-                return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionInvalid);
+                return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionStale);
 
             // No manager means no reservation can exist; this returns before Fail so no failure
             // effect plays.
             if (SummonManager.Instance == null)
-                return SummonSpawnResult.Failure(SummonSpawnFailureReason.EntityPreparationFailed);
+                return SummonSpawnResult.Failure(SummonSpawnFailureReason.InitializationFailed);
 
             EntityBase prefab = await EntityUtility.LoadPrefabFromEntityNameAsync(request.EntityName);
             if (prefab == null)
-                return Fail(request, SummonSpawnFailureReason.PrefabLoadFailed, request.DesiredPosition);
+                return Fail(request, SummonSpawnFailureReason.AssetMissing, request.DesiredPosition);
 
             // The prefab load awaits, so the owner or execution may have become invalid in the
             // meantime; checked again before taking a slot.
             if (!IsOwnerValid(request.Owner) || !IsExecutionValid(request))
-                return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionInvalid);
+                return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionStale);
 
             SummonSettings resolvedSettings = ResolveSettings(prefab, request.SettingsOverride);
             // The reservation holds a capacity slot and may move the position; every later exit
@@ -72,7 +72,7 @@ namespace DALROVO.Summon
                         Quaternion.identity, PoolType.Entity);
                 }
                 if (entity == null)
-                    return Fail(request, SummonSpawnFailureReason.PoolSpawnFailed, reservation.Position);
+                    return Fail(request, SummonSpawnFailureReason.SpawnFailed, reservation.Position);
 
                 using IDisposable finalizeMeasurement = request.BeginFinalizeMeasurement?.Invoke();
                 // Each CanFinalize check re-tests owner, execution and the block registry, because
@@ -80,12 +80,12 @@ namespace DALROVO.Summon
                 if (!CanFinalize(request))
                 {
                     DespawnUncommittedEntity(entity);
-                    return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionInvalid);
+                    return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionStale);
                 }
                 if (entity.Core == null || entity.Core.Root == null)
                 {
                     DespawnUncommittedEntity(entity);
-                    return Fail(request, SummonSpawnFailureReason.EntityPreparationFailed,
+                    return Fail(request, SummonSpawnFailureReason.InitializationFailed,
                         reservation.Position);
                 }
 
@@ -95,14 +95,14 @@ namespace DALROVO.Summon
                 if (!TryPrepareHandle(entity.Core, out handle) || handle == null)
                 {
                     DespawnUncommittedEntity(entity);
-                    return Fail(request, SummonSpawnFailureReason.EntityPreparationFailed,
+                    return Fail(request, SummonSpawnFailureReason.InitializationFailed,
                         reservation.Position);
                 }
 
                 if (!SummonManager.Instance.TryBindPreparedSummon(reservation, handle))
                 {
                     DespawnUncommittedEntity(entity);
-                    return Fail(request, SummonSpawnFailureReason.EntityPreparationFailed,
+                    return Fail(request, SummonSpawnFailureReason.InitializationFailed,
                         reservation.Position);
                 }
 
@@ -114,7 +114,7 @@ namespace DALROVO.Summon
                 if (!CanFinalize(request))
                 {
                     DespawnUncommittedEntity(entity);
-                    return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionInvalid);
+                    return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionStale);
                 }
 
                 // Falls back to the owner's root when there is no battle manager; the owner was
@@ -145,7 +145,7 @@ namespace DALROVO.Summon
                     !SummonManager.Instance.TryCommitReservation(reservation))
                 {
                     DespawnUncommittedEntity(entity);
-                    return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionInvalid);
+                    return SummonSpawnResult.Failure(SummonSpawnFailureReason.ExecutionStale);
                 }
 
                 // The final SetEntityType call passes a third argument of true, and it runs only
@@ -164,7 +164,7 @@ namespace DALROVO.Summon
                 // A committed entity is left alive even if feedback or later code throws.
                 if (!committed)
                     DespawnUncommittedEntity(entity);
-                return Fail(request, SummonSpawnFailureReason.EntityPreparationFailed,
+                return Fail(request, SummonSpawnFailureReason.InitializationFailed,
                     reservation.Position);
             }
             finally
@@ -212,7 +212,7 @@ namespace DALROVO.Summon
                 if (request.SpawnEffect != null)
                 {
                     AssetsManager.Spawn(request.SpawnEffect, position,
-                        PoolType.Effect);
+                        PoolType.EntityParticles);
                 }
 
                 if (request.SpawnAudio.AudioClip != null)
@@ -320,7 +320,7 @@ namespace DALROVO.Summon
                     if (request.FailureEffect != null)
                     {
                         AssetsManager.Spawn(request.FailureEffect, position,
-                            PoolType.Effect);
+                            PoolType.EntityParticles);
                     }
 
                     if (request.FailureAudio.AudioClip != null)

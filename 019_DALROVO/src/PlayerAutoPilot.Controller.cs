@@ -61,20 +61,7 @@ namespace DALROVO
         private const int DiagnosticFrameCapacity = 60;
         private const int DiagnosticFramePrintCount = 10;
 
-        private readonly PlayerAutoPilotRoomPlanner roomPlanner = new PlayerAutoPilotRoomPlanner();
-        private readonly PlayerAutoPilotRouteScoreCache routeScoreCache = new PlayerAutoPilotRouteScoreCache();
-        private readonly List<PlayerAutoPilotRoomObjective> combatObjectiveCandidates = new List<PlayerAutoPilotRoomObjective>();
-        private readonly List<PlayerAutoPilotRoomObjective> exitObjectiveCandidates = new List<PlayerAutoPilotRoomObjective>();
-        private readonly List<Core> combatTargetCandidates = new List<Core>();
-        private readonly List<Item.POBPickup> exitDoorCandidates = new List<Item.POBPickup>();
         private Core currentTarget;
-
-        [SerializeField] private PlayerAutoPilotSettings settings;
-
-        private PlayerAutoPilotControlDecision lastControlDecision;
-        private string lastFinalInputSource;
-        private string lastExitDoorTarget;
-        private string lastRoomObjectiveReason;
 
         private int routeQueriesThisFrame;
         private Player player;
@@ -205,7 +192,7 @@ namespace DALROVO
 
             // The autopilot stays enabled here, but runtime state is cleared on every frame spent
             // outside a stage or without a player.
-            if (!player || GameManager.CurrentGameState != GameState.Stage)
+            if (!player || GameManager.CurrentGameState != GameState.Gameplay)
             {
                 ClearRuntimeFrameState();
                 return;
@@ -499,7 +486,7 @@ namespace DALROVO
                     PlayerAutoPilotRoomObjective.CombatTarget(
                         lockedNavigationTarget.GetInstanceID(),
                         lockedNavigationTarget.Position,
-                        isImmediate:false,
+                        isLocalCombat:false,
                         isReachable:true,
                         new PlatformRouteCost(0f, 0f, 0f, 0, 0, 0, 0),
                         Vector2.Distance(playerPosition, lockedNavigationTarget.Position),
@@ -583,7 +570,7 @@ namespace DALROVO
             CaptureRoomPlannerDiagnostics(PlayerAutoPilotRoomObjective.CombatTarget(
                 immediateTarget.GetInstanceID(),
                 immediateTarget.Position,
-                isImmediate:true,
+                isLocalCombat:true,
                 isReachable:true,
                 new PlatformRouteCost(0f, 0f, 0f, 0, 0, 0, 0),
                 Vector2.Distance(playerPosition, immediateTarget.Position),

@@ -68,8 +68,8 @@ namespace DALROVO
             Debug.Log("[Alert] Showed severity alert toasts.");
         }
 
-        [Command("pob-open-panel", "Open a registered POBPanelKey by name (default: ResultOverlay).", QFSW.QC.MonoTargetType.Single)]
-        static void OpenRegisteredPanel(POBPanelKey panelKey = POBPanelKey.ResultOverlay)
+        [Command("pob-open-panel", "Open a registered POBPanelKey by name (default: ScorePanel).", QFSW.QC.MonoTargetType.Single)]
+        static void OpenRegisteredPanel(POBPanelKey panelKey = POBPanelKey.ScorePanel)
         {
             // The current panel is closed first, so the requested panel opens on its own rather
             // than over whatever was showing.

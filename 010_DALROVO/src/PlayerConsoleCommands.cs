@@ -52,28 +52,28 @@ namespace DALROVO
             {
                 {
                     StatType.Health,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
                     StatType.Shield,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
                     StatType.Qi,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
                     StatType.Potential,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
                     StatType.Stamina,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 }
             };
         }
 
-        static void AddPlayerParam(PlayerParamType type, float value, PlayerParamModifierMode mode = PlayerParamModifierMode.Mult)
+        static void AddPlayerParam(PlayerParamType type, float value, PlayerParamModifierMode mode = PlayerParamModifierMode.PercentMult)
         {
             Player player = PersistentSingleton<Player>.Instance;
             if (!player)
@@ -95,7 +95,7 @@ namespace DALROVO
             Debug.Log($"[PlayerParam] Added {mode} modifier {value} to {type}.");
         }
 
-        static void AddStat(StatType type, float value, StatModType mode = StatModType.Mult)
+        static void AddStat(StatType type, float value, StatModType mode = StatModType.PercentMult)
         {
             Player player = PersistentSingleton<Player>.Instance;
             if (!player)

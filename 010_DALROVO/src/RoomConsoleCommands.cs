@@ -113,7 +113,7 @@ namespace DALROVO
         [Command("pob-change-room", MonoTargetType.Single,
             Description = "获取房间；输入参数依次是 level，roomName, totalRoom，roomCount")]
         static void ChangeRoom(
-            [RoomName] string roomName, int totalRoom = 0, int roomCount = 1, LevelType level = LevelType.Level1)
+            [RoomName] string roomName, int totalRoom = 0, int roomCount = 1, LevelType level = LevelType.Level_1)
         {
             EnsureBlueprintSeed();
             PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(level, roomName, roomCount, totalRoom,
@@ -608,7 +608,7 @@ namespace DALROVO
                     int? roomCtLevel1 = standardCombat || i == 0 ? 1 : (int?)null;
                     int? totalCtLevel1 = standardCombat || i == 0 ? 1 : (int?)null;
                     if (!await ChangeRoomForHarnessAndWait(
-                            LevelType.Level1, roomName, player, roomCtLevel1, totalCtLevel1,
+                            LevelType.Level_1, roomName, player, roomCtLevel1, totalCtLevel1,
                             allowCheckpointSave: true, timeoutSeconds: 10f))
                     {
                         // A death during a load timeout is still counted and revived, so the next
@@ -935,7 +935,7 @@ namespace DALROVO
             var names = new List<string>();
             var levelConfig = ConfigLoadSingleton<LevelConfig>.Current;
             if (levelConfig != null && levelConfig.BattleRooms != null &&
-                levelConfig.BattleRooms.TryGetValue(LevelType.Level1, out var level1) && level1 != null)
+                levelConfig.BattleRooms.TryGetValue(LevelType.Level_1, out var level1) && level1 != null)
             {
                 names.AddRange(level1.Keys); names.Sort(StringComparer.Ordinal);
             }
@@ -1065,7 +1065,7 @@ namespace DALROVO
                 if (damage.SourceCore != player.Core || !target || target.IsFriendly)
                     return;
                 var targetType = target.EntityType;
-                if (targetType != EntityType.Opponent && targetType != EntityType.Minion)
+                if (targetType != EntityType.Enemy && targetType != EntityType.Minion)
                     return;
                 if (damage.DamageType == DamageType.Heal || damage.DamageAmount <= 0f || damage.IsBlock)
                     return;
@@ -1356,7 +1356,7 @@ namespace DALROVO
                         (observedTransitionVisualVersion < 0 ||
                          sawObservedTransitionVisualsEnded))
                         break;
-                    var alive = CoreManager.CheckActiveEntities(EntityType.Opponent) +
+                    var alive = CoreManager.CheckActiveEntities(EntityType.Enemy) +
                                 CoreManager.CheckActiveEntities(EntityType.Minion);
                     var toSpawn = BattleManager.ToSpawnEntitiesCount;
                     if (!requireCommittedTransition &&
@@ -1461,7 +1461,7 @@ namespace DALROVO
                 : (room2 != null ? Vector2.Distance(endPos, exit) : -1f);
             var moved = Vector2.Distance(startPos, requireCommittedTransition ? lastSourcePosition : endPos);
 
-            var aliveEnd  = CoreManager.CheckActiveEntities(EntityType.Opponent);
+            var aliveEnd  = CoreManager.CheckActiveEntities(EntityType.Enemy);
             var bossEnd   = CoreManager.CheckActiveEntities(EntityType.Minion);
             var toSpawnEnd = BattleManager.ToSpawnEntitiesCount;
 
@@ -1673,7 +1673,7 @@ namespace DALROVO
         static bool IsLevel1RoomCleared()
         {
             return BattleManager.ToSpawnEntitiesCount <= 0 &&
-                   CoreManager.CheckActiveEntities(EntityType.Opponent) <= 0 &&
+                   CoreManager.CheckActiveEntities(EntityType.Enemy) <= 0 &&
                    CoreManager.CheckActiveEntities(EntityType.Minion) <= 0;
         }
 
@@ -2026,7 +2026,7 @@ namespace DALROVO
                     int? roomCount = i == 0 ? 1 : (int?)null;
                     int? totalRoom = i == 0 ? 1 : (int?)null;
                     if (!await ChangeRoomForHarnessAndWait(
-                            LevelType.Level1, roomName, player, roomCount, totalRoom,
+                            LevelType.Level_1, roomName, player, roomCount, totalRoom,
                             allowCheckpointSave: true, timeoutSeconds: 10f))
                     {
                         stuck.Add(new RoomFailure(roomName, "LOAD_TIMEOUT", float.NaN));
@@ -2274,7 +2274,7 @@ namespace DALROVO
             killEnemyBuffer.Clear();
             foreach (var group in CoreManager.ActiveEntities.Values)
             {
-                CollectEntityCores(group, EntityType.Opponent, killEnemyBuffer);
+                CollectEntityCores(group, EntityType.Enemy, killEnemyBuffer);
                 CollectEntityCores(group, EntityType.Minion, killEnemyBuffer);
             }
 
@@ -2313,7 +2313,7 @@ namespace DALROVO
         }
 
         [Command("pob-spawn-entity", MonoTargetType.Single, Description = "在玩家位置生成实体")]
-        private static async UniTaskVoid SpawnEntity([EntityName] string id, EntityType entityType = EntityType.Opponent)
+        private static async UniTaskVoid SpawnEntity([EntityName] string id, EntityType entityType = EntityType.Enemy)
         {
             // Throws if no player exists. Spawns at the player's transform and uses it as the
             // parent.

@@ -4,7 +4,6 @@ using System.Linq;
 using PixelCrushers.DialogueSystem;
 using QFSW.QC;
 using TelnoLio;
-using TelnoLio.Narrative;
 using Object = UnityEngine.Object;
 
 namespace DALROVO

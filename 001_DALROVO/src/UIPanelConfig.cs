@@ -41,7 +41,7 @@ namespace DALROVO
         /// </summary>
         public IEnumerable<PanelWarmupRequest> GetMenuIdleWarmupRequests()
         {
-            var keys = MenuIdleWarmupPanels is { Count: > 0 }
+            IEnumerable<POBPanelKey> keys = MenuIdleWarmupPanels is { Count: > 0 }
                 ? MenuIdleWarmupPanels
                 : DefaultMenuIdleWarmupPanels;
             foreach (var key in keys)
@@ -53,7 +53,7 @@ namespace DALROVO
                 }
                 // keepLoaded is always false for idle warmup, so these prefabs are only pre-cached
                 // and not held resident.
-                yield return new PanelWarmupRequest(key, keepLoaded: false);
+                yield return new PanelWarmupRequest(key, warmContent: false);
             }
         }
         [field: SerializeField]

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using PixelCrushers.DialogueSystem;
+using DALROVO.Analytics;
 using DALROVO.POBUtilities;
 using UnityEngine;
 

@@ -60,7 +60,7 @@ namespace DALROVO
             // Closes the current panel first so the archive opens on its own rather than stacked
             // above another panel.
             pm.ClosePanel();
-            pm.OpenRegisteredPanel(POBPanelKey.Archive);
+            pm.OpenRegisteredPanel(POBPanelKey.ArchivePanel);
         }
 
         private static void ListArchiveEntries()

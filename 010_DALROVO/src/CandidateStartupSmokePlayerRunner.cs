@@ -134,7 +134,7 @@ namespace DALROVO
             for (attempt = 0; attempt < MaxPollCount; attempt++)
             {
                 if (GameManager.Instance != null && POBSceneManager.Instance != null
-                    && GameManager.CurrentGameState == GameState.MainMenu
+                    && GameManager.CurrentGameState == GameState.UI
                     && POBSceneManager.CurrentRunMode == GameRunMode.None)
                 {
                     // Only the "full" profile plays a game; any other profile passes as soon as
@@ -221,8 +221,8 @@ namespace DALROVO
                 yield break;
             for (int attempt = 0; attempt < 300; attempt++)
             {
-                if (POBSceneManager.CurrentRunMode == GameRunMode.HeistNew
-                    && GameManager.CurrentGameState == GameState.Playing)
+                if (POBSceneManager.CurrentRunMode == GameRunMode.Extraction
+                    && GameManager.CurrentGameState == GameState.Gameplay)
                 {
                     gameplayPassed = true;
                     var player = Player.Instance;
@@ -236,7 +236,7 @@ namespace DALROVO
             if (!gameplayPassed) yield break;
             for (int attempt = 0; attempt < 300; attempt++)
             {
-                if (GameManager.CurrentGameState == GameState.MainMenu
+                if (GameManager.CurrentGameState == GameState.UI
                     && POBSceneManager.CurrentRunMode == GameRunMode.None)
                 {
                     restartPassed = true; fullPassed = true;

@@ -25,7 +25,7 @@ namespace DALROVO
                 DroneBlueprintEconomyManager.GrantBlueprintReward(
                     blueprintId,
                     count,
-                    DroneBlueprintRewardSource.Debug);
+                    DroneBlueprintRewardSource.Console);
             Debug.Log($"[Drone Manufacturing] Granted part blueprintData={blueprintId}, count={granted.Count}");
         }
 

@@ -196,7 +196,7 @@ namespace DALROVO
         void Update()
         {
             bool consoleOpen = PanelManager.CurrentPanel &&
-                               PanelManager.CurrentPanel.PanelKey == POBPanelKey.CommandLinePanel;
+                               PanelManager.CurrentPanel.PanelKey == POBPanelKey.ConsolePanel;
             AdvancePreview(Time.unscaledDeltaTime, consoleOpen);
         }
 
@@ -473,10 +473,10 @@ namespace DALROVO
             // is deactivated only after PanelManager reports that the panel actually closed.
             var console = PanelManager.CurrentPanel;
             if (MonoSingleton<PanelManager>.Instance && console &&
-                console.PanelKey == POBPanelKey.CommandLinePanel)
+                console.PanelKey == POBPanelKey.ConsolePanel)
             {
                 QuantumConsole qc = console.GetComponentInChildren<QuantumConsole>(true);
-                if (MonoSingleton<PanelManager>.Instance.ClosePanel(POBPanelKey.CommandLinePanel) && qc)
+                if (MonoSingleton<PanelManager>.Instance.ClosePanel(POBPanelKey.ConsolePanel) && qc)
                     qc.Deactivate();
             }
             return message;

@@ -59,15 +59,11 @@ namespace DALROVO
                     new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
-                    StatType.Qi,
+                    StatType.BloodEnergy,
                     new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
-                    StatType.Potential,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
-                },
-                {
-                    StatType.Stamina,
+                    StatType.Poise,
                     new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 }
             };
@@ -155,10 +151,10 @@ namespace DALROVO
             Player player = PersistentSingleton<Player>.Instance;
             Core core = player.Core;
             var dmgReceiver = core.GetCoreComponent<DamageReceiver>();
-            // The damage equals the full maximum health and uses DamageType.ByPass. The data is
+            // The damage equals the full maximum health and uses DamageType.True. The data is
             // sent through the core's DamageReceiver and not written to the stat, so the normal
             // death handling runs.
-            var damageData = new DamageData("ConsoleCode", null, core, DamageType.ByPass, player.Stats.Health.MaxValue);
+            var damageData = new DamageData("ConsoleCode", null, core, DamageType.True, player.Stats.Health.MaxValue);
 
             dmgReceiver.Damage(damageData);
         }
@@ -214,7 +210,7 @@ namespace DALROVO
 
             // A null type covers the player as well as every active entity; the player is handled
             // here through PlayerCore before the loop over CoreManager.ActiveEntities.
-            if (type == null || type == EntityType.Yue)
+            if (type == null || type == EntityType.Player)
             {
                 if (ConsoleCommandUtilities.PlayerCore.TryGetCoreComponent(out Stats playerStat))
                 {
@@ -223,11 +219,11 @@ namespace DALROVO
                     // counted, so the logged number leaves out restored cores.
                     if (playerStat.IsBreak)
                     {
-                        playerStat.IncreaseCurrent(StatType.Stamina, playerStat.Stamina.MaxValue, false);
+                        playerStat.IncreaseCurrent(StatType.Poise, playerStat.Stamina.MaxValue, false);
                     }
                     else
                     {
-                        playerStat.DecreaseCurrent(StatType.Stamina, playerStat.Stamina.MaxValue);
+                        playerStat.DecreaseCurrent(StatType.Poise, playerStat.Stamina.MaxValue);
                         broken++;
                     }
 
@@ -251,11 +247,11 @@ namespace DALROVO
                             {
                                 // The false argument matches the one HealYue passes to Heal and
                                 // SetYueHealth passes to IncreaseCurrent.
-                                stats.IncreaseCurrent(StatType.Stamina, stats.Stamina.MaxValue, false);
+                                stats.IncreaseCurrent(StatType.Poise, stats.Stamina.MaxValue, false);
                             }
                             else
                             {
-                                stats.DecreaseCurrent(StatType.Stamina, stats.Stamina.MaxValue);
+                                stats.DecreaseCurrent(StatType.Poise, stats.Stamina.MaxValue);
                                 broken++;
                             }
                         }

@@ -72,7 +72,7 @@ namespace DALROVO
 
                 // The panel must be registered before it can be closed or opened. Registration may
                 // be asynchronous, so this waits for it to finish.
-                var registered = await panelManager.EnsureRegisteredPanelAsync(POBPanelKey.QCPanel);
+                var registered = await panelManager.EnsureRegisteredPanelAsync(POBPanelKey.ConsolePanel);
                 if (!registered)
                 {
                     Debug.LogWarning("QuantumConsole is not in game");
@@ -93,13 +93,13 @@ namespace DALROVO
 
             // Treats a successful close as proof the panel was open. Otherwise the panel is
             // opened, so each request flips the console state.
-            if (PanelManager.Instance.ClosePanel(POBPanelKey.QCPanel))
+            if (PanelManager.Instance.ClosePanel(POBPanelKey.ConsolePanel))
             {
                 quantumConsole.Deactivate();
             }
             else
             {
-                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.QCPanel);
+                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.ConsolePanel);
                 quantumConsole.Activate();
             }
         }

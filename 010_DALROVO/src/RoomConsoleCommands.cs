@@ -48,7 +48,7 @@ namespace DALROVO
         }
 
         private static bool IsContinuousBattleRoom(RoomType type) =>
-            type == RoomType.Battle || type == RoomType.Elite ||
+            type == RoomType.Battle || type == RoomType.MidBoss ||
             type == RoomType.Boss || type == RoomType.Challenge;
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace DALROVO
         private static bool IsContinuousLevel1Complete(
             LevelType level, int completedRooms, int completedBattles, bool died, bool transitionValidated)
         {
-            return level == LevelType.Level2 && completedRooms > 0 && completedBattles > 0 &&
+            return level == LevelType.Level_2 && completedRooms > 0 && completedBattles > 0 &&
                    !died && transitionValidated;
         }
 
@@ -130,12 +130,12 @@ namespace DALROVO
             // seed, or the default seed if none is set. The cycle is set to the step's CycleIndex
             // minus 1, floored at -1.
             if (POBUtilities.EndlessSystemSwitch.UseNewSystem &&
-                POBSceneManager.CurrentRunMode == GameRunMode.EndlessBlueprint)
+                POBSceneManager.CurrentRunMode == GameRunMode.Endless)
             {
                 var currentSeed = string.IsNullOrEmpty(POBSceneManager.CurrentSeed)
                     ? DefaultBlueprintSeed
                     : POBSceneManager.CurrentSeed;
-                POBSceneManager.CurrentRunMode = GameRunMode.EndlessBlueprint;
+                POBSceneManager.CurrentRunMode = GameRunMode.Endless;
                 if (!PersistentSingleton<POBSceneManager>.Instance.TryGetNewBlueprint(currentSeed, 9999, null, true))
                     return;
 
@@ -174,14 +174,14 @@ namespace DALROVO
         {
             // doorIndex is bounds-checked before indexing, and a null door or empty room name
             // leaves the mode unchanged.
-            if (currentMode == GameRunMode.Normal &&
+            if (currentMode == GameRunMode.None &&
                 step != null &&
                 (int)step.Level > (int)LevelType.BaseShip &&
                 doorIndex >= 0 &&
                 doorIndex < step.Doors.Count &&
                 !string.IsNullOrEmpty(step.Doors[doorIndex]?.RoomName))
             {
-                return GameRunMode.NormalRoguelike;
+                return GameRunMode.Basic;
             }
 
             return currentMode;
@@ -323,7 +323,7 @@ namespace DALROVO
             var damageReceiver = core.GetCoreComponent<DamageReceiver>();
             var damage = new Utilities.Interfaces.DamageData(
                 "ConsoleCode", null, core,
-                DamageType.TrueDamage, hp.MaxValue, 0f, 0f, 0f, null, 0, 0,false,false);
+                DamageType.True, hp.MaxValue, 0f, 0f, 0f, null, 0, 0,false,false);
             damageReceiver.Damage(damage);
         }
 
@@ -778,7 +778,7 @@ namespace DALROVO
         {
             return snapshot.TransitionVersion == expectedTransitionVersion &&
                    snapshot.VisualVersion > baselineVisualVersion &&
-                   snapshot.Stage == RoomTransitionVisualStage.Clear;
+                   snapshot.Stage == RoomTransitionVisualStage.Ended;
         }
 
         /// <summary>
@@ -791,7 +791,7 @@ namespace DALROVO
         {
             return snapshot.TransitionVersion == expectedTransitionVersion &&
                    snapshot.VisualVersion == expectedVisualVersion &&
-                   snapshot.Stage == RoomTransitionVisualStage.Clear;
+                   snapshot.Stage == RoomTransitionVisualStage.Ended;
         }
 
         /// <summary>
@@ -831,7 +831,7 @@ namespace DALROVO
                     && room.name.StartsWith(roomName, StringComparison.Ordinal)
                     && (transitionCommitted == null || transitionCommitted())
                     && player.IsGameplayRuntimeActive
-                    && GameManager.CurrentGameState == GameState.Level
+                    && GameManager.CurrentGameState == GameState.Gameplay
                     && IsRoomTransitionVisualSnapshotAccepted(
                         visual,
                         expectedRoomTransitionVersion,
@@ -1065,7 +1065,7 @@ namespace DALROVO
                 if (damage.SourceCore != player.Core || !target || target.IsFriendly)
                     return;
                 var targetType = target.EntityType;
-                if (targetType != EntityType.Enemy && targetType != EntityType.Minion)
+                if (targetType != EntityType.Enemy && targetType != EntityType.BossEnemy)
                     return;
                 if (damage.DamageType == DamageType.Heal || damage.DamageAmount <= 0f || damage.IsBlock)
                     return;
@@ -1236,7 +1236,7 @@ namespace DALROVO
 
                 observedTransitionVisualVersion = snapshot.VisualVersion;
                 sawObservedTransitionVisualsEnded =
-                    snapshot.Stage == RoomTransitionVisualStage.Clear;
+                    snapshot.Stage == RoomTransitionVisualStage.Ended;
                 if (expectedTransitionVersion <= 0)
                     return;
                 if (snapshot.TransitionVersion != expectedTransitionVersion)
@@ -1259,9 +1259,9 @@ namespace DALROVO
                         expectedTargetRoomName, StringComparison.Ordinal) &&
                     currentRoom && currentRoom.gameObject.activeInHierarchy &&
                     player.IsGameplayRuntimeActive &&
-                    (GameManager.CurrentGameState == GameState.Level ||
+                    (GameManager.CurrentGameState == GameState.Gameplay ||
                      (continuousInteractionTick != null &&
-                      GameManager.CurrentGameState == GameState.InGame)) &&
+                      GameManager.CurrentGameState == GameState.Gameplay)) &&
                     IsRoomTransitionVisualSnapshotAccepted(
                         snapshot,
                         expectedTransitionVersion,
@@ -1300,7 +1300,7 @@ namespace DALROVO
                     // In continuous mode, while the game is InGame, the loop only watches the
                     // visual transition and skips the snapshot, sampling and distance steps.
                     if (continuousInteractionTick != null &&
-                        GameManager.CurrentGameState == GameState.InGame &&
+                        GameManager.CurrentGameState == GameState.Gameplay &&
                         !_playerDiedThisRoom)
                     {
                         ObserveExpectedRoomVisualTransition();
@@ -1357,7 +1357,7 @@ namespace DALROVO
                          sawObservedTransitionVisualsEnded))
                         break;
                     var alive = CoreManager.CheckActiveEntities(EntityType.Enemy) +
-                                CoreManager.CheckActiveEntities(EntityType.Minion);
+                                CoreManager.CheckActiveEntities(EntityType.BossEnemy);
                     var toSpawn = BattleManager.ToSpawnEntitiesCount;
                     if (!requireCommittedTransition &&
                         (alive > 0 || toSpawn > 0))
@@ -1462,7 +1462,7 @@ namespace DALROVO
             var moved = Vector2.Distance(startPos, requireCommittedTransition ? lastSourcePosition : endPos);
 
             var aliveEnd  = CoreManager.CheckActiveEntities(EntityType.Enemy);
-            var bossEnd   = CoreManager.CheckActiveEntities(EntityType.Minion);
+            var bossEnd   = CoreManager.CheckActiveEntities(EntityType.BossEnemy);
             var toSpawnEnd = BattleManager.ToSpawnEntitiesCount;
 
             string outcome;
@@ -1642,7 +1642,7 @@ namespace DALROVO
             BattleFinishSignal signal, string sourceRoomName,
             int sourceRoomInstanceId, int sourceRoomTransitionVersion)
         {
-            return signal.Reason == BattleFinishReason.StandardClear &&
+            return signal.Reason == BattleFinishReason.NormalClear &&
                    signal.RoomTransitionVersion == sourceRoomTransitionVersion &&
                    signal.RoomInstanceId == sourceRoomInstanceId &&
                    string.Equals(signal.RoomName, sourceRoomName, StringComparison.Ordinal) &&
@@ -1674,7 +1674,7 @@ namespace DALROVO
         {
             return BattleManager.ToSpawnEntitiesCount <= 0 &&
                    CoreManager.CheckActiveEntities(EntityType.Enemy) <= 0 &&
-                   CoreManager.CheckActiveEntities(EntityType.Minion) <= 0;
+                   CoreManager.CheckActiveEntities(EntityType.BossEnemy) <= 0;
         }
 
         /// <summary>Prints the graduation (N2/C0) pass/fail verdict from the collected run results; returns true if every mechanical gate passes (G3 human sign-off is not evaluated here).</summary>
@@ -2130,7 +2130,7 @@ namespace DALROVO
                     IsRoomTransitionVisualSnapshotAccepted(visual, observedVersion, baselineVisualVersion) &&
                     room != null && room.gameObject.activeInHierarchy &&
                     player.IsGameplayRuntimeActive &&
-                    GameManager.CurrentGameState == GameState.Level)
+                    GameManager.CurrentGameState == GameState.Gameplay)
                 {
                     var settledVisualVersion = visual.VisualVersion;
                     await UniTask.Delay(
@@ -2143,7 +2143,7 @@ namespace DALROVO
                         IsRoomTransitionVisualSnapshotStable(settledVisual, observedVersion, settledVisualVersion) &&
                         settledRoom != null && settledRoom.gameObject.activeInHierarchy &&
                         player.IsGameplayRuntimeActive &&
-                        GameManager.CurrentGameState == GameState.Level)
+                        GameManager.CurrentGameState == GameState.Gameplay)
                     {
                         return (true, $"navTransition={observedVersion} visual={settledVisualVersion} settled");
                     }
@@ -2275,7 +2275,7 @@ namespace DALROVO
             foreach (var group in CoreManager.ActiveEntities.Values)
             {
                 CollectEntityCores(group, EntityType.Enemy, killEnemyBuffer);
-                CollectEntityCores(group, EntityType.Minion, killEnemyBuffer);
+                CollectEntityCores(group, EntityType.BossEnemy, killEnemyBuffer);
             }
 
             for (int i = 0; i < killEnemyBuffer.Count; i++)
@@ -2288,7 +2288,7 @@ namespace DALROVO
 
                 var damage = new Utilities.Interfaces.DamageData(
                     "ConsoleCode", null, core,
-                    DamageType.TrueDamage, 9999999f, 0f, 0f, 0f, null, 0f, 0f, false, false);
+                    DamageType.True, 9999999f, 0f, 0f, 0f, null, 0f, 0f, false, false);
                 damageReceiver.Damage(damage);
             }
             killEnemyBuffer.Clear();

@@ -54,8 +54,8 @@ namespace DALROVO
                 return "未知预瞄模式。用法：pob-telegraph [line/laser/dashed/chevron/dots/braid/reset] [stop/pierce]；省略参数为 line stop（SO 默认描线），当前预瞄保持不变。";
 
             AttackTelegraphHitMode target;
-            if (string.Equals(hit, "stop", StringComparison.OrdinalIgnoreCase)) target = AttackTelegraphHitMode.Stop;
-            else if (string.Equals(hit, "pierce", StringComparison.OrdinalIgnoreCase)) target = AttackTelegraphHitMode.Pierce;
+            if (string.Equals(hit, "stop", StringComparison.OrdinalIgnoreCase)) target = AttackTelegraphHitMode.StopAtFirstHit;
+            else if (string.Equals(hit, "pierce", StringComparison.OrdinalIgnoreCase)) target = AttackTelegraphHitMode.Penetrate;
             else return "未知截断方式，请选择 stop / pierce；当前预瞄保持不变。";
 
             // Both arguments are validated before this runtime check, so a typo is reported even
@@ -73,7 +73,7 @@ namespace DALROVO
             // Any style not listed here, including whatever DefaultStyle resolves to, is labelled
             // as the laser line.
             string kind = style == AttackTelegraphLineStyle.Dashed ? "流动虚线" : style == AttackTelegraphLineStyle.Chevron ? "箭头流" : style == AttackTelegraphLineStyle.Dots ? "光点" : style == AttackTelegraphLineStyle.Braid ? "编织双线" : "激光描线";
-            return $"预警临时外观：{kind}，{(target == AttackTelegraphHitMode.Stop ? "遇目标或地形停止" : "穿透显示")}。当前或下一次预瞄生效，不改变子弹碰撞；同轴重叠线共享主体，保留来源标记；目标末端藏于角色后，墙前圆润收尾；随机攻击显示边界，不预抽随机结果；扇形远端渐隐不表示射程。reset、回主菜单或结束运行恢复 SO 默认。";
+            return $"预警临时外观：{kind}，{(target == AttackTelegraphHitMode.StopAtFirstHit ? "遇目标或地形停止" : "穿透显示")}。当前或下一次预瞄生效，不改变子弹碰撞；同轴重叠线共享主体，保留来源标记；目标末端藏于角色后，墙前圆润收尾；随机攻击显示边界，不预抽随机结果；扇形远端渐隐不表示射程。reset、回主菜单或结束运行恢复 SO 默认。";
         }
     }
 }

@@ -146,8 +146,8 @@ namespace DALROVO.Extraction
                 var mainMenuReady =
                     GameManager.Instance != null &&
                     POBSceneManager.Instance != null &&
-                    GameManager.CurrentGameState == GameState.MainMenu &&
-                    POBSceneManager.CurrentRunMode == GameRunMode.MainMenu;
+                    GameManager.CurrentGameState == GameState.UI &&
+                    POBSceneManager.CurrentRunMode == GameRunMode.None;
                 var bundle = POBExtractionConfigBundle.Current;
                 if (mainMenuReady && bundle != null)
                 {

@@ -317,8 +317,8 @@ namespace DALROVO
             bool player = profile == NavigationActorProfile.Player;
             PlatformNavigationDiagnostics.RecordGraphAttempt(player, isRetry);
             var metric = player
-                ? PlatformNavigationMetricKind.GraphGenerationPlayer
-                : PlatformNavigationMetricKind.GraphGenerationShared;
+                ? PlatformNavigationMetricKind.PlayerGraphBuild
+                : PlatformNavigationMetricKind.SharedGraphBuild;
             // BeginBuild is always balanced: either CommitNavigationGraph runs, or the finally
             // block cancels a build still in progress, including on cancellation.
             graph.BeginBuild();
@@ -488,8 +488,8 @@ namespace DALROVO
             bool player = actorProfile == NavigationActorProfile.Player;
             PlatformNavigationDiagnostics.RecordGraphAttempt(player, isRetry);
             var metric = actorProfile == NavigationActorProfile.Player
-                ? PlatformNavigationMetricKind.GraphGenerationPlayer
-                : PlatformNavigationMetricKind.GraphGenerationShared;
+                ? PlatformNavigationMetricKind.PlayerGraphBuild
+                : PlatformNavigationMetricKind.SharedGraphBuild;
             graphGenerator.BeginBuild();
             try
             {
@@ -860,7 +860,7 @@ namespace DALROVO
             generator.Config.ScanCenter = combinedBounds.center;
             // Adding 4 to the size gives a 2-unit margin on every side. For example, a 30×12 room
             // becomes a 34×16 scan.
-            generator.Config.ScanSize = combinedBounds.size + new Vector2(4f, 4f);
+            generator.Config.ScanSize = (Vector2)combinedBounds.size + new Vector2(4f, 4f);
         }
         
         // ========== 公开方法 ==========

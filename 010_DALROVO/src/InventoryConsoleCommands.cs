@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DALROVO.CoreSystem;
+using DALROVO.Item;
 using UnityEngine;
 
 namespace DALROVO
 {
     /// <summary>
-    /// Inventory cheats that reach the player through ConsoleCode's requests.
+    /// Inventory cheats that reach the player through ConsoleCode's requests, and the panel pickup
+    /// ids that the pickup config command lists.
     /// </summary>
     internal static class InventoryConsoleCommands
     {
@@ -33,6 +36,20 @@ namespace DALROVO
 
             SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(core, resources);
             Debug.Log($"[Console] Added {amount} of each resource.");
+        }
+
+        /// <summary>
+        /// Names of the loaded pickups that open a panel (prefabs and live ones alike), sorted and
+        /// without repeats.
+        /// </summary>
+        public static IEnumerable<string> GetPanelPickupIds()
+        {
+            return Resources.FindObjectsOfTypeAll<PanelPickup>()
+                .Select(pickup => pickup.name)
+                .Where(name => !string.IsNullOrWhiteSpace(name))
+                .Distinct(StringComparer.Ordinal)
+                .OrderBy(name => name, StringComparer.Ordinal)
+                .ToList();
         }
     }
 }

@@ -10,9 +10,9 @@ namespace DALROVO
     /// <summary>
     /// The lists that the console's suggestors offer for tagged arguments. Each list is read from
     /// the game's loaded data when the suggestor asks, sorted and without repeats; the suggestors
-    /// cache it.
+    /// cache it. The pickup registry's lists are in QuantumConsoleSuggestionData.2.cs.
     /// </summary>
-    public static class QuantumConsoleSuggestionData
+    public static partial class QuantumConsoleSuggestionData
     {
         /// <summary>Ids of the loaded quest configs.</summary>
         public static IEnumerable<string> GetQuestIds() =>
@@ -40,12 +40,8 @@ namespace DALROVO
         public static IEnumerable<string> GetDroneBlueprintIds() =>
             Distinct(Resources.FindObjectsOfTypeAll<DroneBlueprintDataSO>().Select(blueprint => blueprint.Id));
 
-        // The game holds no list of the following (their registry or the commands that used them
-        // are not part of it), so these offer no suggestions.
-        public static IEnumerable<string> GetPickupSpawnIds() => Array.Empty<string>();
-
-        public static IEnumerable<string> GetPickupSpawnTargets() => Array.Empty<string>();
-
+        // The game holds no list of the following (the commands that used them are not part of
+        // it), so these offer no suggestions.
         public static IEnumerable<string> GetConsoleAbilityModes() => Array.Empty<string>();
 
         public static IEnumerable<string> GetConsoleAbilityInputs() => Array.Empty<string>();

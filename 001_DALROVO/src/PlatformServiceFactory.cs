@@ -71,7 +71,7 @@ namespace DALROVO
 
         private static bool IsPerfAuditMode()
         {
-            string[] args = Environment.GetCommandLineArgs();
+            string[] args = System.Environment.GetCommandLineArgs();
             for (int i = 0; i < args.Length; i++)
             {
                 if (string.Equals(args[i], PerfAuditCommandLineFlag, StringComparison.OrdinalIgnoreCase) ||
@@ -89,7 +89,7 @@ namespace DALROVO
 
         private static bool IsTruthyAuditEnvironment(string name)
         {
-            string value = Environment.GetEnvironmentVariable(name);
+            string value = System.Environment.GetEnvironmentVariable(name);
             return string.Equals(value, "1", StringComparison.OrdinalIgnoreCase) ||
                    string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
         }

@@ -19,7 +19,7 @@ namespace DALROVO
         /// is needed often.
         /// </summary>
         public static PlatformUiClass Current => Resolve(
-            Environment.GetCommandLineArgs(),
+            System.Environment.GetCommandLineArgs(),
             Application.isMobilePlatform,
             PlatformServiceFactory.Instance.IsSteamDeck);
 

@@ -193,7 +193,7 @@ namespace DALROVO
         private static string GetUiText(string key)
         {
             // Text config may be absent here; the null result is passed on for GetText to handle.
-            return DALROVO.DALROVOUtilities.LocalizationUtilities.GetText(ConfigInitSingleton<TextConfig>.Current?.UIContent, key);
+            return DALROVO.POBUtilities.LocalizationUtilities.GetText(ConfigInitSingleton<TextConfig>.Current?.UIContent, key);
         }
     }
 }

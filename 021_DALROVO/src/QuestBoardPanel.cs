@@ -137,7 +137,7 @@ namespace DALROVO
 
         private static string GetUiText(string key)
         {
-            return DALROVO.DALROVOUtilities.LocalizationUtilities.GetText(textConfig.UIContent, key);
+            return DALROVO.POBUtilities.LocalizationUtilities.GetText(textConfig.UIContent, key);
         }
     }
 }

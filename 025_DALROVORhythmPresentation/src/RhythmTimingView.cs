@@ -87,13 +87,13 @@ namespace DALROVO.Rhythm.Presentation
                     _ => "Rhythm_Miss"
                 };
                 string key = string.IsNullOrWhiteSpace(style?.TextKey) ? fallback : style.TextKey;
-                resultText.text = DALROVOUtilities.LocalizationUtilities.GetText(TextConfig.UIContent, key);
+                resultText.text = POBUtilities.LocalizationUtilities.GetText(TextConfig.UIContent, key);
                 // Offsets of 1e-6 s or less are treated as exact, so no Early or Late suffix is
                 // added. A negative signed offset means an early press.
                 if (result.AbsoluteOffsetSeconds > 1e-6)
                 {
                     string direction = result.SignedOffsetSeconds < 0d ? "Rhythm_Early" : "Rhythm_Late";
-                    resultText.text += " · " + DALROVOUtilities.LocalizationUtilities.GetText(TextConfig.UIContent, direction);
+                    resultText.text += " · " + POBUtilities.LocalizationUtilities.GetText(TextConfig.UIContent, direction);
                 }
                 resultText.color = style?.Color ?? Color.white;
             }

@@ -163,7 +163,7 @@ namespace DALROVO
 				return "";
 			}
 
-			string localizedName = DALROVOUtilities.LocalizationUtilities.GetDroneTalentName(talent.Id);
+			string localizedName = POBUtilities.LocalizationUtilities.GetDroneTalentName(talent.Id);
 			if (!string.IsNullOrWhiteSpace(localizedName))
 			{
 				return localizedName;
@@ -184,7 +184,7 @@ namespace DALROVO
 				return "";
 			}
 
-			string localizedDescription = DALROVOUtilities.LocalizationUtilities.GetDroneTalentDescription(talent.Id);
+			string localizedDescription = POBUtilities.LocalizationUtilities.GetDroneTalentDescription(talent.Id);
 			if (!string.IsNullOrWhiteSpace(localizedDescription))
 			{
 				return localizedDescription;

@@ -231,7 +231,7 @@ namespace DALROVO
             // 下一次是不是要扣费
             bool isPaidReRoll = NextReRollIsPaid();
             reRollText.text = isPaidReRoll
-                ? DALROVOUtilities.StringUtilities.ResourceString(selectorConfig.ReRollCard_2_Resource)
+                ? POBUtilities.StringUtilities.ResourceString(selectorConfig.ReRollCard_2_Resource)
                 : string.Empty;
         }
 

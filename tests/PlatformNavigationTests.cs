@@ -1,0 +1,65 @@
+using System.Linq;
+using System.Reflection;
+using DALROVO.PlatformNavigation;
+using TelnoLio.Pathfinding2D;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // The wiring PathfindingGraphUpdater does: bootstrap the graph, jump links and pathfinder on a host, generate
+    // over the level's colliders, bind the navigation service, then ask for paths.
+    public class PlatformNavigationTests
+    {
+        private static void Box(float centerX, float top, float width)
+        {
+            var go = new GameObject("Ground");
+            go.transform.position = new Vector3(centerX, top - 0.5f, 0f);
+            go.AddComponent<BoxCollider2D>().size = new Vector2(width, 1f);
+        }
+
+        [Fact]
+        public void FindsAWalkAndJumpPathAcrossAGapAndSaysWhyAHighLedgeIsUnreachable()
+        {
+            EngineLoop.Reset();
+            Box(-6f, 0f, 8f);   // left ground, top at y 0, x -10..-2
+            Box(6f, 1f, 8f);    // right ground, one unit higher, x 2..10
+            Box(0f, 10f, 2f);   // a ledge far above any jump
+            var host = new GameObject("Navigation");
+            var nav = PlatformNavigationBootstrap.EnsureOn(host);
+            var service = PlatformNavigationService.EnsureOn(host);
+            Assert.Equal(PlatformNavigationPathStatus.MissingPathfinder, service.GetReadinessResult().Status);
+
+            nav.GraphGenerator.Config.GroundLayer = 1 << 0;
+            nav.GraphGenerator.GeneratePlatformGraph();
+            nav.JumpLinkCalculator.GenerateJumpLinks();
+            nav.Pathfinder.PrepareSearchBackend();
+            typeof(PlatformNavigationService).GetMethod("Bind", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(service, new object[] { nav.GraphGenerator, nav.Pathfinder });
+            Assert.Equal(3, nav.GraphGenerator.SurfaceSegments.Count);
+            Assert.True(service.IsGraphReady);
+            Assert.Equal(PlatformNavigationPathStatus.Success, service.GetReadinessResult().Status);
+
+            var result = default(PlatformPathResult);
+            Assert.True(nav.Pathfinder.TryRequestPath(new PlatformPathRequest(new Vector3(-8f, 0f), new Vector3(8f, 1f), true, false, 1f), ref result));
+            var commands = result.Path.Commands;
+            Assert.Contains(commands, c => c.CommandType == MoveCommandType.Jump);
+            Assert.Equal(MoveCommandType.Walk, commands[0].CommandType);
+            Assert.Equal(8f, commands.Last().Target.x, 1);
+            Assert.Equal(1f, commands.Last().Target.y, 1);
+            Assert.True(service.GetCurrentCommandFrame().HasCommand);
+
+            var unreachable = default(PlatformPathResult);
+            Assert.False(nav.Pathfinder.TryRequestPath(new PlatformPathRequest(new Vector3(-8f, 0f), new Vector3(0f, 10f), true, false, 1f), ref unreachable));
+            Assert.Equal(PlatformPathFailureReason.NoPath, unreachable.FailureReason);
+            Assert.True(unreachable.RequestStarted);
+
+            // Coming down from the ledge is a fall, so the reverse trip is found.
+            var down = default(PlatformPathResult);
+            Assert.True(nav.Pathfinder.TryRequestPath(new PlatformPathRequest(new Vector3(0f, 10f), new Vector3(-8f, 0f), true, false, 1f), ref down));
+
+            service.ClearPath();
+            Assert.False(service.GetCurrentCommandFrame().HasCommand);
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System.IO;
+using DALROVO;
 using DALROVO.Mobile;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -72,6 +73,16 @@ namespace Tests
                 Assert.False(stick.FloatingEnabled);
                 stick.OnPointerDown(Pointer(1, 35f, 0f));
                 Assert.Equal(Vector2.zero, stick.InputValue);
+
+                // The settings menu goes through the service: a preset and a dead zone survive a reload.
+                var service = MobileLayoutService.Instance;
+                service.ApplyPreset(MobileLayoutPreset.Large);
+                service.SetJoystickDeadZone(0.25f);
+                MobileLayoutPersistence.LoadLayout();
+                var settings = service.GetSettings();
+                Assert.Equal(MobileLayoutPreset.Large, settings.Preset);
+                Assert.Equal(1.15f, settings.ControlScale, 3);
+                Assert.Equal(0.25f, settings.JoystickDeadZone);
 
                 MobileLayoutPersistence.DeleteSavedLayout();
                 Assert.Equal("Default", MobileLayoutPersistence.LoadLayout().profileName);

@@ -29,16 +29,31 @@ namespace Tests
             var nav = PlatformNavigationBootstrap.EnsureOn(host);
             var service = PlatformNavigationService.EnsureOn(host);
             Assert.Equal(PlatformNavigationPathStatus.MissingPathfinder, service.GetReadinessResult().Status);
-
-            nav.GraphGenerator.Config.GroundLayer = 1 << 0;
-            nav.GraphGenerator.GeneratePlatformGraph();
-            nav.JumpLinkCalculator.GenerateJumpLinks();
-            nav.Pathfinder.PrepareSearchBackend();
             typeof(PlatformNavigationService).GetMethod("Bind", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(service, new object[] { nav.GraphGenerator, nav.Pathfinder });
-            Assert.Equal(3, nav.GraphGenerator.SurfaceSegments.Count);
+            Assert.Equal(PlatformNavigationPathStatus.GraphGenerationRequired, service.GetReadinessResult().Status);
+
+            var graph = nav.GraphGenerator;
+            graph.Config.GroundLayer = 1 << 0;
+            graph.BeginBuild();
+            graph.GeneratePlatformGraph();
+            nav.JumpLinkCalculator.GenerateJumpLinks();
+            Assert.False(service.IsGraphReady);
+            graph.CommitBuild();
+            nav.Pathfinder.PrepareSearchBackend();
+            Assert.Equal(3, graph.SurfaceSegments.Count);
             Assert.True(service.IsGraphReady);
             Assert.Equal(PlatformNavigationPathStatus.Success, service.GetReadinessResult().Status);
+
+            // A rebuild that is cancelled leaves the committed graph in place.
+            int links = graph.Links.Count;
+            graph.BeginBuild();
+            graph.Config.GroundLayer = 0;
+            graph.GeneratePlatformGraph();
+            graph.CancelBuild();
+            graph.Config.GroundLayer = 1 << 0;
+            Assert.Equal(links, graph.Links.Count);
+            Assert.True(service.IsGraphReady);
 
             var result = default(PlatformPathResult);
             Assert.True(nav.Pathfinder.TryRequestPath(new PlatformPathRequest(new Vector3(-8f, 0f), new Vector3(8f, 1f), true, false, 1f), ref result));

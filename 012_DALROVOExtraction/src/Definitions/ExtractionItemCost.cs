@@ -11,10 +11,6 @@ namespace DALROVO.Extraction
         public string ItemDefinitionId;
         public int Quantity;
 
-        public ExtractionItemCost()
-        {
-        }
-
         public ExtractionItemCost(string itemDefinitionId, int quantity)
         {
             ItemDefinitionId = itemDefinitionId;

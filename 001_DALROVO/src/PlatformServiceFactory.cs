@@ -89,7 +89,7 @@ namespace DALROVO
 
         private static bool IsTruthyAuditEnvironment(string name)
         {
-            string value = Environment.GetEnvironmentVariable(name);
+            string value = System.Environment.GetEnvironmentVariable(name);
             return string.Equals(value, "1", StringComparison.OrdinalIgnoreCase) ||
                    string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
         }

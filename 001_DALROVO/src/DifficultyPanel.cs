@@ -1444,7 +1444,7 @@ namespace DALROVO
                     // difficulty under the new run mode.
                     ReapplyRunDifficulty();
                     GameProgressManager.ResetRoundProgressForNewRun(true);
-                    PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(LevelType.Level1, tutorialRoomConfig.name,
+                    PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(LevelType.Level_1, tutorialRoomConfig.name,
                         entryAnalyticsContext: POBRunEntryAnalyticsContext.ForIntent(POBRunEntryIntent.Fresh));
                     break;
                 case ModeType.Training:

@@ -452,7 +452,7 @@ namespace DALROVO
                 SaveData.ShopRobberyClaimedCoinSpend = 0;
                 SaveData.UsedDoors.Clear();
             }
-            if (levelType >= LevelType.FourthStage && roomConfig.IsCountTimeRoom)
+            if (levelType >= LevelType.Level_4 && roomConfig.IsCountTimeRoom)
             {
                 // Incremented on each qualifying entry, not set to a maximum, so re-entering such
                 // a room adds again.

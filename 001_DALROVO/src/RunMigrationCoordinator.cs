@@ -69,13 +69,13 @@ namespace DALROVO
             // save now reads as BP2.
             var migration = fromLegacyJson || IsLegacyMigration(save)
                 ? DALROVO.Utilities.BlueprintV2.MigrationKind.LegacyV1
-                : DALROVO.Utilities.BlueprintV2.MigrationKind.V1ToV2;
+                : DALROVO.Utilities.BlueprintV2.MigrationKind.Bp2ContentConversion;
             var eligibility = migration == DALROVO.Utilities.BlueprintV2.MigrationKind.LegacyV1
-                ? DALROVO.Utilities.BlueprintV2.CompetitiveEligibility.IneligibleLegacyV1
-                : DALROVO.Utilities.BlueprintV2.CompetitiveEligibility.IneligibleV1Migration;
+                ? DALROVO.Utilities.BlueprintV2.CompetitiveEligibility.LegacyMigrated
+                : DALROVO.Utilities.BlueprintV2.CompetitiveEligibility.ContentConverted;
             var resultKind = migration == DALROVO.Utilities.BlueprintV2.MigrationKind.LegacyV1
-                ? RunMigrationKind.LegacyConverted
-                : RunMigrationKind.V1Converted;
+                ? RunMigrationKind.MigratedLegacy
+                : RunMigrationKind.ConvertedBp2Content;
             var descriptor = BuildTargetDescriptor(save, content, contentRevision, prefixResult.RawSeed, migration, eligibility);
             byte[] sourcePayload = BuildCanonicalSavePayload(save);
             string sourceHash = RunCommitHasher.ComputePayloadDigest(sourcePayload);
@@ -258,7 +258,7 @@ namespace DALROVO
                     ? descriptor.MaxSteps
                     : ResolveMaxSteps(save.saveRunMode, save.saveTotalRoomCount),
                 VariantPolicy = save.saveRunMode == GameRunMode.WeeklyChallenge || content.EnableVariants
-                    ? DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.RuntimeCatalog
+                    ? DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.Automatic
                     : DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.Disabled,
                 EndlessProfile = save.saveRunMode == GameRunMode.Endless
                     ? new DALROVO.Utilities.BlueprintV2.BlueprintEndlessProfile(true, 0)
@@ -375,7 +375,7 @@ namespace DALROVO
                 },
                 Migration = migration,
                 Eligibility = existing?.Identity != null &&
-                              existing.Eligibility != DALROVO.Utilities.BlueprintV2.CompetitiveEligibility.None
+                              existing.Eligibility != DALROVO.Utilities.BlueprintV2.CompetitiveEligibility.Eligible
                     ? existing.Eligibility
                     : eligibility,
                 EligibilityRevision = Math.Max(1, (existing?.EligibilityRevision ?? 0) + 1)
@@ -395,7 +395,7 @@ namespace DALROVO
                     ? descriptor.MaxSteps
                     : ResolveMaxSteps(descriptor.RunMode, currentStep),
                 VariantPolicy = content.EnableVariants
-                    ? DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.RuntimeCatalog
+                    ? DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.Automatic
                     : DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.Disabled,
                 EndlessProfile = descriptor.RunMode == GameRunMode.Endless
                     ? new DALROVO.Utilities.BlueprintV2.BlueprintEndlessProfile(true, Math.Max(0, prefix.ResumeCursor.CycleIndex))

@@ -137,7 +137,7 @@ namespace DALROVO
             string path = Path.Combine(stagingDirectory, DeletionIntentFileName);
             File.WriteAllText(
                 path,
-                DeletionIntentHeader + Environment.NewLine + slotIndex);
+                DeletionIntentHeader + System.Environment.NewLine + slotIndex);
             try
             {
                 using var stream = new FileStream(

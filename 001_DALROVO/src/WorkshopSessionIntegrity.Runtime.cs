@@ -136,7 +136,7 @@ namespace DALROVO
             descriptor.IsModded = true;
             descriptor.ActiveModSetFingerprint = ActiveModSetFingerprint;
             // Never promote a previously official run; marking it permanently modded is safer.
-            if (descriptor.Eligibility == CompetitiveEligibility.Official)
+            if (descriptor.Eligibility == CompetitiveEligibility.Eligible)
             {
                 descriptor.Eligibility = CompetitiveEligibility.Modded;
                 // checked throws on overflow rather than wrapping the revision back to a lower

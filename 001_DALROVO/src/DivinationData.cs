@@ -182,7 +182,7 @@ namespace DALROVO
         {
             var buffReceiver = core.GetCoreComponent<BuffReceiver>();
             if (buffReceiver == null) return;
-            buffReceiver.ClearBuffCategories(category);
+            buffReceiver.ClearBuffCategories(new[] { category });
         }
     }
 

@@ -1133,9 +1133,9 @@ namespace DALROVO
                           $"{WeeklyChallengeManager.FormatScore(curScore)}\n";
             }
 
-            string selfTag = $"{LocalizationUtilities.GetText(textConfig.UIContent, "You")}: " +
+            string selfLine = $"{LocalizationUtilities.GetText(textConfig.UIContent, "You")}: " +
                              $"{FormatEntry(selfEntry, FormatWeeklyScore(selfEntry.Score), false, false)}";
-            return currTag + selfTag;
+            return currTag + selfLine;
         }
 
         private static string FormatCountdown(TimeSpan timeRemaining)

@@ -61,7 +61,7 @@ namespace DALROVO
             selectedSlotStartInProgress = false;
             base.OnEnter();
             RefreshSlots();
-            UIUtility.PlayChildrenStaggerFade(slotsContainer);
+            UIUtility.PlayChildrenStaggerFade(slotsContainer, true);
         }
 
         public override void OnPause(bool pause)

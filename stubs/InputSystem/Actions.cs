@@ -311,6 +311,9 @@ namespace UnityEngine.InputSystem
             return a;
         }
 
+        public InputAction FindAction(Guid actionId) =>
+            maps.Select(m => m.FindAction(actionId.ToString())).FirstOrDefault(x => x != null);
+
         public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
         public IEnumerator<InputAction> GetEnumerator() => maps.SelectMany(m => m.actionList).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

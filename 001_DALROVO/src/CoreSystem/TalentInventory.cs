@@ -212,7 +212,7 @@ namespace DALROVO.CoreSystem
                 // 3, and a negative value becomes 0.
                 int clampedStacks = Mathf.Clamp(kv.Value, 0, kv.Key.MaxStacks);
                 // Unlock flags are left false here and set later by RecomputeCountsFromStacks.
-                status.SetStatus(clampedStacks, unlocked: false);
+                status.SetStatus(clampedStacks, isUnlocked: false);
             }
         }
 
@@ -430,7 +430,7 @@ namespace DALROVO.CoreSystem
                     RemoveAllFromSource(talent);
                 }
 
-                status.SetStatus(0, unlocked: false);
+                status.SetStatus(0, isUnlocked: false);
             }
         }
 
@@ -456,7 +456,7 @@ namespace DALROVO.CoreSystem
                     RemoveAllFromSource(talent);
                 }
 
-                status.SetStatus(0, unlocked: false);
+                status.SetStatus(0, isUnlocked: false);
             }
 
             // Cleared after every talent's abilities are removed so nothing stale is left for the

@@ -129,10 +129,10 @@ namespace DALROVO.Summon
             // groups of a player owner.
             if (owner != null
                 && owner.IsPlayer
-                && POBAchievements.TryGetThreshold(SpecialAchievementType.SummonCount40, out var requiredSummonCount)
+                && POBAchievements.TryGetThreshold(SpecialAchievementType.SummonCount, out var requiredSummonCount)
                 && GetSummonCount(owner) >= requiredSummonCount)
             {
-                POBAchievements.Unlock(SpecialAchievementType.SummonCount40);
+                POBAchievements.Unlock(SpecialAchievementType.SummonCount);
             }
 
             summon.ApplyBodyInteractionRuntimeSetup();
@@ -485,10 +485,10 @@ namespace DALROVO.Summon
 
         public void ClearSummons(Core owner, string summonGroupKey, string entityName)
         {
-            ClearSummons(owner, summonGroupKey, entityName, SummonRemovalReason.Manual);
+            ClearSummons(owner, summonGroupKey, entityName, SummonRemovalReason.SystemClear);
         }
 
-        public void ClearSummons(Core owner, string summonGroupKey, string entityName, SummonRemovalReason reason = SummonRemovalReason.Manual)
+        public void ClearSummons(Core owner, string summonGroupKey, string entityName, SummonRemovalReason reason = SummonRemovalReason.SystemClear)
         {
             if (owner == null) return;
 
@@ -522,7 +522,7 @@ namespace DALROVO.Summon
             // entries whose Remove did not unregister them.
             foreach (var summon in new List<SummonComponent>(allSummons))
             {
-                summon.Remove(SummonRemovalReason.Manual);
+                summon.Remove(SummonRemovalReason.SystemClear);
             }
             allSummons.Clear();
             ownerSummons.Clear();
@@ -540,7 +540,7 @@ namespace DALROVO.Summon
             if (owner == null || target == null) return;
             if (!ownerSummons.TryGetValue(owner, out var list)) return;
 
-            var targetCore = target.GetCore();
+            var targetCore = PhysicUtilities.GetCore(target);
             // Every listed unit is commanded, with no active or filter check.
             foreach (var summon in list)
             {

@@ -174,12 +174,12 @@ namespace DALROVO
 
         private static bool IsEnabled()
         {
-            return Environment.GetCommandLineArgs().Any(value => string.Equals(value, EnableArg, StringComparison.OrdinalIgnoreCase));
+            return System.Environment.GetCommandLineArgs().Any(value => string.Equals(value, EnableArg, StringComparison.OrdinalIgnoreCase));
         }
 
         private static string ResolveOutputRoot()
         {
-            string raw = Environment.GetCommandLineArgs()
+            string raw = System.Environment.GetCommandLineArgs()
                 .FirstOrDefault(value => value.StartsWith(OutputArg, StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrWhiteSpace(raw)) return string.Empty;
             string value = raw.Substring(OutputArg.Length).Trim().Trim('"');
@@ -188,7 +188,7 @@ namespace DALROVO
 
         private static string ResolveValue(string prefix, string fallback)
         {
-            string raw = Environment.GetCommandLineArgs()
+            string raw = System.Environment.GetCommandLineArgs()
                 .FirstOrDefault(value => value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
             return string.IsNullOrWhiteSpace(raw) ? fallback : raw.Substring(prefix.Length).Trim().Trim('"');
         }

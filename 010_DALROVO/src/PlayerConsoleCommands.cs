@@ -154,7 +154,7 @@ namespace DALROVO
             // The damage equals the full maximum health and uses DamageType.True. The data is
             // sent through the core's DamageReceiver and not written to the stat, so the normal
             // death handling runs.
-            var damageData = new DamageData("ConsoleCode", null, core, DamageType.True, player.Stats.Health.MaxValue);
+            var damageData = new DamageData("ConsoleCode", null, core, DamageType.True, player.Stats.Health.MaxValue, 0f, 0f, 0f, null);
 
             dmgReceiver.Damage(damageData);
         }

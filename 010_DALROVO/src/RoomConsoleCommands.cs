@@ -372,7 +372,7 @@ namespace DALROVO
             void OnOutcome(RoomTransitionOutcome outcome) => transitionOutcome = outcome;
             PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(
                 level, roomName, roomCount, totalRoom, player.Core,
-                allowCheckpointSave: allowCheckpointSave, onOutcome: OnOutcome);
+                allowCheckpointSave: allowCheckpointSave, roomTransitionCompleted: OnOutcome);
 
             var loaded = await WaitForRoomLoaded(
                 level,

@@ -290,7 +290,7 @@ namespace DALROVO.Extraction
         {
             // Matches only the exact flag, ignoring case. The output argument alone does not
             // enable the smoke.
-            return Environment.GetCommandLineArgs()
+            return System.Environment.GetCommandLineArgs()
                 .Any(value =>
                     string.Equals(
                         value,
@@ -302,7 +302,7 @@ namespace DALROVO.Extraction
         {
             // The first matching argument wins. Surrounding spaces and quotes are stripped, and a
             // relative path is resolved against the current directory.
-            var argument = Environment.GetCommandLineArgs()
+            var argument = System.Environment.GetCommandLineArgs()
                 .FirstOrDefault(value =>
                     value.StartsWith(
                         OutputArg,

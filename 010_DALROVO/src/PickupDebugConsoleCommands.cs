@@ -169,7 +169,7 @@ namespace DALROVO
             switch (NormalizeKind(kind))
             {
                 case "weapon":
-                    if (!DALROVO.Weapons.WeaponDataProvider.TryGetEntry(id, out WeaponCatalogEntry entry))
+                    if (!WeaponDataProvider.TryGetEntry(id, out WeaponCatalogEntry entry))
                     {
                         return $"[ConfigFind] weapon '{id}' not found.";
                     }
@@ -213,7 +213,7 @@ namespace DALROVO
                 case "weapon":
                     // Catalog entries with an empty or whitespace ID are dropped so that list
                     // output has no blank lines.
-                    return DALROVO.Weapons.WeaponDataProvider.GetCatalogEntries()
+                    return WeaponDataProvider.GetCatalogEntries()
                         .Select(entry => entry.ID)
                         .Where(value => !string.IsNullOrWhiteSpace(value));
                 case "card":

@@ -28,7 +28,6 @@ namespace DALROVO
         private const float StrictPostBattleCompletionSeconds = 15f;
         private const float StrictDoorCommitCompletionSeconds = 8f;
         private const string DefaultBlueprintSeed = "V1P0BP0B";
-        private static readonly int[] GraduationGateSeeds = { 101, 202, 303 };
 
         /// <summary>
         /// Checked in order. An unexpected transition, or a commit with no attributed door, is
@@ -373,7 +372,7 @@ namespace DALROVO
             void OnOutcome(RoomTransitionOutcome outcome) => transitionOutcome = outcome;
             PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(
                 level, roomName, roomCount, totalRoom, player.Core,
-                allowCheckpointSave: allowCheckpointSave, onOutcome: OnOutcome);
+                allowCheckpointSave: allowCheckpointSave, roomTransitionCompleted: OnOutcome);
 
             var loaded = await WaitForRoomLoaded(
                 level,

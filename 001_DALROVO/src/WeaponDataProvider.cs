@@ -282,7 +282,7 @@ namespace DALROVO
                     weapon.ID, weapon.WeaponType, weapon.WeaponSeries, weapon.InitLocked,
                     weapon.Rarity, weapon.UpgradeWeaponId, weapon.TransformWeaponId,
                     true, string.Empty, weapon.NegativeTypes,
-                    CatalogStatModifierEntry.FromDictionary(weapon.StatModifiers));
+                    CatalogStatModifierEntry.FromDictionary(weapon.StatModifiers), null);
                 runtimeEntries.Add(weapon.ID, new RuntimeWeaponEntry(entry, weapon));
             }
 
@@ -403,7 +403,7 @@ namespace DALROVO
             /// Loaded assets are not protected by default. Whether an asset stays is decided per
             /// asset by holder registration through ShouldKeepLoadedUnderCachePressure.
             /// </summary>
-            public WeaponDataCache(int maxCacheSize) : base(maxCacheSize, protectLoadedAssets: false)
+            public WeaponDataCache(int maxCacheSize) : base(maxCacheSize)
             {
             }
 

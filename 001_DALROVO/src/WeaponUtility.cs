@@ -33,7 +33,7 @@ namespace DALROVO
         /// <param name="rarities">稀有度列表，null 表示使用所有稀有度</param>
         /// <param name="keepAffixes">是否保留额外词条的占位</param>
         /// <returns>生成的武器状态</returns>
-        public static async UniTask<WeaponStatus> GetRandomStatusAsync(WeaponStatus status, WeaponType[] types, IEnumerable<ItemRarity> rarities, bool keepAffixes)
+        public static async UniTask<WeaponStatus> GetRandomStatusAsync(WeaponStatus status, WeaponType[] types, IEnumerable<ItemRarity> rarities, bool keepAffixes = false)
         {
             // A null status gets a fresh instance; when nothing is selected or loaded the status
             // comes back without weapon data.

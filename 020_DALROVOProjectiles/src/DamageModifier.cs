@@ -34,7 +34,7 @@ namespace DALROVO.Projectiles
             var charge = 0;
             // Charge is only used while Aiming and only when the state's mod asks for it; every
             // other case passes zero.
-            if (attackState is DALROVO.Weapons.WeaponStateType.Aiming && returnValue.MultiplyCharge &&
+            if (attackState is DALROVO.Weapons.WeaponStateType.charge && returnValue.MultiplyCharge &&
                 projectile.TryGetModifier(out chargeModifier))
                 charge = chargeModifier.ModifierValue;
 

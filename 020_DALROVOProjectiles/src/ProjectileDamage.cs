@@ -108,16 +108,16 @@ namespace DALROVO.Projectiles
                     // run at the hit transform position.
                     if (modifiedInfo.HitBox.size == Vector2.zero)
                         CombatUtilities.CheckDamage(modifiedInfo, damageSource, core, hitCore, damageSourceContext,
-                                originKind: IncomingHitOriginKind.Projectile,
-                                sequenceId: projectile.HitSequenceId,
-                                preferredHitPoint: hit.centroid,
-                                incomingDirection: hitContext.ApproachDirection);
+                                hitOrigin: IncomingHitOriginKind.Projectile,
+                                hitSequenceId: projectile.HitSequenceId,
+                                hitSourcePosition: hit.centroid,
+                                hitApproachDirection: hitContext.ApproachDirection);
                     else
                         CombatUtilities.CheckHitsAndDamage(modifiedInfo, damageSource, core, hit.transform.position, damageSourceContext,
-                                originKind: IncomingHitOriginKind.Projectile,
-                                sequenceId: projectile.HitSequenceId,
-                                preferredHitPoint: hit.centroid,
-                                incomingDirection: hitContext.ApproachDirection);
+                                hitOrigin: IncomingHitOriginKind.Projectile,
+                                hitSequenceId: projectile.HitSequenceId,
+                                hitSourcePosition: hit.centroid,
+                                hitApproachDirection: hitContext.ApproachDirection);
                     // Ability triggers fire once per target, on the first entry only, and never
                     // for chests.
                     if (damageIndex == 0 && hitCore.EntityType != DALROVO.EntityType.Chest)
@@ -140,16 +140,16 @@ namespace DALROVO.Projectiles
                             object damageSourceContext = ResolveDamageSourceContext();
                             if (info.HitBox.size == Vector2.zero)
                                 CombatUtilities.CheckDamage(info, damageSource, core, hitCore, damageSourceContext,
-                                        originKind: IncomingHitOriginKind.Projectile,
-                                        sequenceId: projectile.HitSequenceId,
-                                        preferredHitPoint: hit.centroid,
-                                        incomingDirection: hitContext.ApproachDirection);
+                                        hitOrigin: IncomingHitOriginKind.Projectile,
+                                        hitSequenceId: projectile.HitSequenceId,
+                                        hitSourcePosition: hit.centroid,
+                                        hitApproachDirection: hitContext.ApproachDirection);
                             else
                                 CombatUtilities.CheckHitsAndDamage(info, damageSource, core, hit.transform.position, damageSourceContext,
-                                        originKind: IncomingHitOriginKind.Projectile,
-                                        sequenceId: projectile.HitSequenceId,
-                                        preferredHitPoint: hit.centroid,
-                                        incomingDirection: hitContext.ApproachDirection);
+                                        hitOrigin: IncomingHitOriginKind.Projectile,
+                                        hitSequenceId: projectile.HitSequenceId,
+                                        hitSourcePosition: hit.centroid,
+                                        hitApproachDirection: hitContext.ApproachDirection);
                         }
                     }
                 }
@@ -207,10 +207,10 @@ namespace DALROVO.Projectiles
             {
                 DamageInfo info = SetMod(data.DamageInfos[i], mod);
                 CombatUtilities.CheckDamage(info, ResolveDamageSource(), core, target, ResolveDamageSourceContext(),
-                    originKind: IncomingHitOriginKind.Projectile,
-                    sequenceId: sequenceId,
-                    preferredHitPoint: position,
-                    incomingDirection: direction);
+                    hitOrigin: IncomingHitOriginKind.Projectile,
+                    hitSequenceId: sequenceId,
+                    hitSourcePosition: position,
+                    hitApproachDirection: direction);
                 // Checked after every damage and ability call since either may disable or re-spawn
                 // the pooled projectile.
                 if (projectile.isDisable || projectile.SpawnGeneration != spawnGeneration) return;
@@ -226,10 +226,10 @@ namespace DALROVO.Projectiles
                     foreach (DamageInfo info in attachedDamage)
                     {
                         CombatUtilities.CheckDamage(info, ResolveDamageSource(), core, target, ResolveDamageSourceContext(),
-                            originKind: IncomingHitOriginKind.Projectile,
-                            sequenceId: sequenceId,
-                            preferredHitPoint: position,
-                            incomingDirection: direction);
+                            hitOrigin: IncomingHitOriginKind.Projectile,
+                            hitSequenceId: sequenceId,
+                            hitSourcePosition: position,
+                            hitApproachDirection: direction);
                         if (projectile.isDisable || projectile.SpawnGeneration != spawnGeneration) return;
                     }
             }

@@ -31,7 +31,7 @@ namespace DALROVO.Projectiles
                 // stays 1.
                 var mulBase = 1;
 
-                if (WeaponStateModifier.ModifierValue is WeaponStateType.Aiming && projectile.TryGetModifier(out chargeModifier))
+                if (WeaponStateModifier.ModifierValue is WeaponStateType.charge && projectile.TryGetModifier(out chargeModifier))
                 {
                     mulBase = chargeModifier.ModifierValue;
                 }

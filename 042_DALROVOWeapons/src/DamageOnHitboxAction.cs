@@ -55,8 +55,8 @@ namespace DALROVO.Weapons
                         weaponData,
                         core,
                         c,
-                        incomingHitOriginKind: IncomingHitOriginKind.DirectWeaponHitbox,
-                        sequenceId: sequenceId);
+                        hitOrigin: IncomingHitOriginKind.DirectWeaponHitbox,
+                        hitSequenceId: sequenceId);
 
                     // Only fire OnDamage when damage was actually dealt.
                     if (result.Kind == CombatHitDeliveryKind.Dealt)

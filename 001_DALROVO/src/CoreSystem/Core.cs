@@ -617,10 +617,10 @@ namespace DALROVO.CoreSystem
         
         public void InitOutline(Renderer targetRender)
         {
-            UpdateFloatProperty(targetRender, RootPropBlock, ShaderID.OutlineThickness,
+            targetRender.UpdateFloatProperty(RootPropBlock, ShaderID.OutlineThickness,
                 pickupConfig.OutlineThickness);
             
-            UpdateColorProperty(targetRender, RootPropBlock, ShaderID.GlowColor,
+            targetRender.UpdateColorProperty(RootPropBlock, ShaderID.GlowColor,
                 Color.white);
         }
         

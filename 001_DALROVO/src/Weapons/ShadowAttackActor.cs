@@ -384,8 +384,8 @@ namespace DALROVO.Weapons
                             context,
                             snapshot.OwnerCore,
                             recipients[j],
-                            originKind: DALROVO.AbilitySystem.IncomingHitOriginKind.ShadowReplay,
-                            sequenceId: sequenceId);
+                            hitOrigin: DALROVO.AbilitySystem.IncomingHitOriginKind.ShadowReplay,
+                            hitSequenceId: sequenceId);
                     }
                 }
                 finally

@@ -30,7 +30,7 @@ namespace DALROVO.Weapons
 
             startTime = weapon.OwnerTime;
             startPosition = weapon.transform.position;
-            CurrentSequence = new ShadowAttackAnimationSequence();
+            CurrentSequence = new ShadowAttackAnimationSequence(null);
             // Clears any window left over from a previous attack so it cannot leak into this one.
             CurrentActionWindow = null;
             isRecording = true;

@@ -404,7 +404,7 @@ namespace DALROVO.Weapons
             // time when the owner is missing.
             TelnoLio.TCE.Presentation.TcePresentationPlayer player = new(null);
             player.Play(visual, playbackSettings, new POBTceClock(GameplayClock.For(
-                snapshot.OwnerCore ? snapshot.OwnerCore.Domain : TimeDomain.GameplayScaled)));
+                snapshot.OwnerCore ? snapshot.OwnerCore.Domain : TimeDomain.Neutral)));
         }
 
         /// <summary>

@@ -1,14 +1,14 @@
 using UnityEngine;
 
 /// <summary>
-/// One portion of threat: Source made Target angry by Amount (damage dealt, healing and the like).
+/// One piece of threat: the target now holds Amount more threat toward the source, of the given kind.
 /// </summary>
-public readonly struct AggroEvent
+public struct AggroEvent
 {
-    public readonly Transform Target;
-    public readonly Transform Source;
-    public readonly float Amount;
-    public readonly ThreatType Type;
+    public Transform Target;
+    public Transform Source;
+    public float Amount;
+    public ThreatType Type;
 
     public AggroEvent(Transform target, Transform source, float amount, ThreatType type)
     {

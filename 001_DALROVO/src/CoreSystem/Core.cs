@@ -617,10 +617,10 @@ namespace DALROVO.CoreSystem
         
         public void InitOutline(Renderer targetRender)
         {
-            targetRender.UpdateFloatProperty(RootPropBlock, ShaderID.OutlineThickness,
+            MaterialUtilities.UpdateFloatProperty(targetRender, RootPropBlock, ShaderID.OutlineThickness,
                 pickupConfig.OutlineThickness);
             
-            targetRender.UpdateColorProperty(RootPropBlock, ShaderID.GlowColor,
+            MaterialUtilities.UpdateColorProperty(targetRender, RootPropBlock, ShaderID.GlowColor,
                 Color.white);
         }
         

@@ -42,8 +42,8 @@ namespace DALROVO.Projectiles
 
         protected override void HandleBeforeEnable()
         {
-            ProjectileDataSO.RegisterStat(projectileDataSo, ProjectileStatType.DespawnTime, modTime, data.DespawnTime);
-            ProjectileDataSO.RegisterStat(projectileDataSo, ProjectileStatType.DistanceDelay, modDistance, data.DistanceDelay);
+            DALROVO.ModifierSystem.StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo, ProjectileStatType.DespawnTime, modTime, data.DespawnTime);
+            DALROVO.ModifierSystem.StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo, ProjectileStatType.DespawnDistance, modDistance, data.DistanceDelay);
             
             // Stats must be registered before this point, because distance and time read them.
             distanceDespawnTimer.Start(transform, distance, false);
@@ -65,8 +65,8 @@ namespace DALROVO.Projectiles
             {
                 projectile.EffectiveTimeScaleChanged -= HandleEffectiveTimeScaleChanged;
             }
-            ProjectileDataSO.UnregisterStat(projectileDataSo, ProjectileStatType.DespawnTime, modTime);
-            ProjectileDataSO.UnregisterStat(projectileDataSo, ProjectileStatType.DistanceDelay, modDistance);
+            DALROVO.ModifierSystem.StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo, ProjectileStatType.DespawnTime, modTime);
+            DALROVO.ModifierSystem.StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo, ProjectileStatType.DespawnDistance, modDistance);
             HandleOnStuck();
             despawnTimer.Stop();
             distanceDespawnTimer.Stop();

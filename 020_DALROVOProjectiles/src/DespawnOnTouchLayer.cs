@@ -38,7 +38,7 @@ namespace DALROVO.Projectiles
                 // The spawner check runs first, so that case plays no sound.
                 if (data.HitSpawnerSelf && hit.transform.gameObject == core.Root)
                 {
-                    projectile.Disable(ProjectileDisableReason.Collision);
+                    projectile.Disable(ProjectileDisableReason.EnvironmentContact);
                     return;
                 }
 
@@ -51,7 +51,7 @@ namespace DALROVO.Projectiles
                         AudioManager.Instance.PlayRandomSFXAudio(data.DespawnAudioClip, 1f);
                     }
 
-                    projectile.Disable(ProjectileDisableReason.Collision);
+                    projectile.Disable(ProjectileDisableReason.EnvironmentContact);
                     return;
                 }
             }

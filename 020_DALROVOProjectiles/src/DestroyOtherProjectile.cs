@@ -17,7 +17,7 @@ namespace DALROVO.Projectiles
 
         protected override void HandleBeforeEnable()
         {
-            ProjectileDataSO.RegisterStat(projectileDataSo, ProjectileStatType.ProjectileLevel, modLevel,projectileDataSo.Level);
+            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo, ProjectileStatType.ProjectileLevel, modLevel,projectileDataSo.Level);
             // The level is read once per enable, after the stat is registered. Later stat changes
             // are not seen until the next enable.
             currentLevel = modLevel.MaxValueInt;
@@ -26,7 +26,7 @@ namespace DALROVO.Projectiles
 
         protected override void HandleDisable()
         {
-            ProjectileDataSO.UnregisterStat(projectileDataSo, ProjectileStatType.ProjectileLevel, modLevel);
+            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo, ProjectileStatType.ProjectileLevel, modLevel);
             SubjectEvent<ProjectileOnHitEvent, Projectile, ProjectileHitContext>.Unregister(projectile, HandleDetected);
         }
 
@@ -57,9 +57,9 @@ namespace DALROVO.Projectiles
                             }
                             if (data.DestroyParticle)
                             {
-                                var vfx = DALROVO.AssetsSystem.AssetsManager.Spawn(data.DestroyParticle, transform.position, PoolType.VFX, true);
+                                var vfx = DALROVO.AssetsSystem.AssetsManager.Spawn(data.DestroyParticle, transform.position, PoolType.ProjectileParticles, true);
                                 DALROVO.POBAssetsUtilities.ApplyVFXIntensity(vfx, SettingPanel.VFXIntensity, core);
-                                DALROVO.POBAssetsUtilities.BindSpawnedEffectToTimeDomain(vfx, TimeDomain.Gameplay);
+                                DALROVO.POBAssetsUtilities.BindSpawnedEffectToTimeDomain(vfx, TimeDomain.Projectile);
                             } 
 
                             if (projectile.TryGetModifier(out WeaponStateModifier))

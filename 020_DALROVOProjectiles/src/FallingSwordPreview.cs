@@ -36,7 +36,7 @@ namespace DALROVO.Projectiles
             // Restored on disable so a pooled projectile gets back whatever visibility it had.
             originalRendererEnabled = sr.enabled;
             effect = data != null && data.Prefab
-                ? AssetsManager.Spawn(data.Prefab, transform.position, PoolType.Map)
+                ? AssetsManager.Spawn(data.Prefab, transform.position, PoolType.Generic)
                 : null;
             // Without a spawned effect the projectile's own sprite stays visible and nothing else
             // happens.
@@ -210,7 +210,7 @@ namespace DALROVO.Projectiles
         }
 
         public void DetachOwnerClock()
-            => clock = GameplayClock.For(TimeDomain.Global);
+            => clock = GameplayClock.For(TimeDomain.Neutral);
 
         /// <summary>
         /// Leaving a room returns a self-driven effect to the pool; externally driven ones are left

@@ -26,7 +26,7 @@ namespace DALROVO.Projectiles
         {
             if (data.LinePrefab)
             {
-                lr = AssetsManager.Spawn<LineRenderer>(data.LinePrefab, transform.position, PoolType.Fx);
+                lr = AssetsManager.Spawn<LineRenderer>(data.LinePrefab, transform.position, PoolType.ProjectileParticles);
                 POBAssetsUtilities.ApplyVFXIntensity(lr, SettingPanel.VFXIntensity, core);
                 useFallbackLR = false;
             }
@@ -65,7 +65,7 @@ namespace DALROVO.Projectiles
             {
                 // The impact effect has no parent, so LateUpdate moves it to the beam end every
                 // frame.
-                impactVfx = AssetsManager.Spawn(data.ImpactVfxPrefab, transform.position, PoolType.Fx);
+                impactVfx = AssetsManager.Spawn(data.ImpactVfxPrefab, transform.position, PoolType.ProjectileParticles);
                 POBAssetsUtilities.ApplyVFXIntensity(impactVfx, SettingPanel.VFXIntensity, core);
             }
         }

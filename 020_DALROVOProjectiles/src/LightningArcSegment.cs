@@ -7,7 +7,7 @@ namespace DALROVO.Projectiles
     [MovedFrom(true, null, "DALROVO.Runtime")]
     public sealed class LightningArcSegment : MonoBehaviour
     {
-        static readonly IGameplayClock ProjectileDomainClock = GameplayClock.For(TimeDomain.ProjectileWorld);
+        static readonly IGameplayClock ProjectileDomainClock = GameplayClock.For(TimeDomain.Projectile);
         static readonly int JunctionOpacityId = Shader.PropertyToID("_JunctionOpacity");
         static readonly int StartJunctionOpacityId = Shader.PropertyToID("_StartJunctionOpacity");
         static readonly int EndJunctionOpacityId = Shader.PropertyToID("_EndJunctionOpacity");
@@ -121,7 +121,7 @@ namespace DALROVO.Projectiles
         public int LeaseId { get; private set; }
         internal bool IsRelay { get; private set; }
         internal IGameplayClock Clock => activeClock ?? ProjectileDomainClock;
-        float CurrentRecoil => playback.Phase == LightningArcPlaybackPhase.Traveling ? LightningArcPathUtility.RecoilWeight(age, pulseInterval) : 0f;
+        float CurrentRecoil => playback.Phase == LightningArcPlaybackPhase.Active ? LightningArcPathUtility.RecoilWeight(age, pulseInterval) : 0f;
         float ReturnPhase => pulseInterval > 0f ? age / pulseInterval : 1f;
 
         void Awake() { CacheAuthoredColors(); }
@@ -173,7 +173,7 @@ namespace DALROVO.Projectiles
             }
             // Once the arc leaves Traveling it no longer follows the source projectile's clock, so
             // it fades on the projectile-world clock even if the projectile is gone.
-            if (playback.Phase != LightningArcPlaybackPhase.Traveling)
+            if (playback.Phase != LightningArcPlaybackPhase.Active)
             {
                 activeClock = null;
                 clockOwner = null;

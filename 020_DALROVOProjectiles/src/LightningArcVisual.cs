@@ -264,7 +264,7 @@ namespace DALROVO.Projectiles
             }
 
             LightningArcSegment segment = AssetsManager.Spawn(data.SegmentPrefab,
-                start.LastPosition, PoolType.PlayerEffect, false);
+                start.LastPosition, PoolType.PlayerParticles, false);
             if (!segment) return null;
 
             // Lease ids start at 1 each enable; together with the generation they identify one use

@@ -22,12 +22,12 @@ namespace DALROVO.Projectiles
             if (particleData == null || !particleData.DespawnParticles) return;
             // The last argument turns on random rotation unless NoRandomRotation is set.
             var p = AssetsManager.Spawn(particleData.DespawnParticles,
-                transform.position, PoolType.PlayerEffect,
+                transform.position, PoolType.PlayerParticles,
                 !particleData.NoRandomRotation);
             POBAssetsUtilities.ApplyVFXIntensity(p, SettingPanel.VFXIntensity, core);
             // The spawned effect is bound to gameplay time so it follows gameplay pauses and time
             // scaling.
-            POBAssetsUtilities.BindSpawnedEffectToTimeDomain(p, TimeDomain.Gameplay);
+            POBAssetsUtilities.BindSpawnedEffectToTimeDomain(p, TimeDomain.Projectile);
         }
     }
 

@@ -25,7 +25,7 @@ namespace DALROVO.Projectiles
             // The effect spawns at the projectile position and is bound to the local time domain
             // so it follows local time scaling.
             var particles = POBAssetsUtilities.FeedBack(data.Particles, core, projectile.transform.position);
-            POBAssetsUtilities.BindSpawnedEffectToTimeDomain(particles, TimeDomain.Local);
+            POBAssetsUtilities.BindSpawnedEffectToTimeDomain(particles, TimeDomain.Projectile);
         }
     }
 }

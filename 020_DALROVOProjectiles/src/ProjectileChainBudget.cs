@@ -30,9 +30,9 @@ namespace DALROVO.Projectiles
             Clear();
             registeredData = data;
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(data,
-                ProjectileStatType.Penetration, hits, baseHits);
+                ProjectileStatType.PenetrationAmount, hits, baseHits);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(data,
-                ProjectileStatType.Repeat, repeats, 0f);
+                ProjectileStatType.ExtraSingleTargetDamageTimes, repeats, 0f);
             HitLimit = hits.MaxValueInt;
             // Repeat has no base value and is clamped so negative modifiers never yield a negative
             // limit.
@@ -58,9 +58,9 @@ namespace DALROVO.Projectiles
             if (registeredData != null)
             {
                 StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(registeredData,
-                    ProjectileStatType.Penetration, hits);
+                    ProjectileStatType.PenetrationAmount, hits);
                 StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(registeredData,
-                    ProjectileStatType.Repeat, repeats);
+                    ProjectileStatType.ExtraSingleTargetDamageTimes, repeats);
             }
             registeredData = null;
             penetration?.StatModifiers.Clear();

@@ -50,7 +50,7 @@ namespace DALROVO.Projectiles
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
                 ProjectileStatType.DamageVector, vector);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
-                ProjectileStatType.CriticalChance, critical);
+                ProjectileStatType.Critical, critical);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
                 ProjectileStatType.KnockBackStrength, strength);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
@@ -120,7 +120,7 @@ namespace DALROVO.Projectiles
                                 hitApproachDirection: hitContext.ApproachDirection);
                     // Ability triggers fire once per target, on the first entry only, and never
                     // for chests.
-                    if (damageIndex == 0 && hitCore.EntityType != DALROVO.EntityType.Chest)
+                    if (damageIndex == 0 && hitCore.EntityType != DALROVO.EntityType.Destructible)
                         CheckAbility(hitCore, modifiedInfo);
                 }
 
@@ -160,7 +160,7 @@ namespace DALROVO.Projectiles
                 {
                     if (projectile.isDisable
                         || projectile.SpawnGeneration != spawnGeneration
-                        || recall.Phase != RecallableProjectile.ProjectilePhase.Outgoing)
+                        || recall.Phase != ProjectileRecallPhase.Outbound)
                         return;
                 }
 
@@ -214,7 +214,7 @@ namespace DALROVO.Projectiles
                 // Checked after every damage and ability call since either may disable or re-spawn
                 // the pooled projectile.
                 if (projectile.isDisable || projectile.SpawnGeneration != spawnGeneration) return;
-                if (i == 0 && target.EntityType != DALROVO.EntityType.Chest)
+                if (i == 0 && target.EntityType != DALROVO.EntityType.Destructible)
                     CheckAbility(target, info);
                 if (projectile.isDisable || projectile.SpawnGeneration != spawnGeneration) return;
             }
@@ -249,7 +249,7 @@ namespace DALROVO.Projectiles
                 projectileDataSo,
                 ResolveDamageSource(),
                 damageIndex);
-            float now = GameplayClock.For(TimeDomain.Local).Now;
+            float now = GameplayClock.For(TimeDomain.Projectile).Now;
             if (continuousDamageCooldowns.TryGetValue(key, out float readyTime) && now < readyTime)
                 return true;
 
@@ -288,7 +288,7 @@ namespace DALROVO.Projectiles
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,
                 ProjectileStatType.DamageVector, vector, mod.DamageVector);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,
-                ProjectileStatType.CriticalChance, critical, mod.CriticalChance);
+                ProjectileStatType.Critical, critical, mod.CriticalChance);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,
                 ProjectileStatType.KnockBackStrength, strength, mod.KnockBackStrength);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,

@@ -41,7 +41,7 @@ namespace DALROVO.Projectiles
             {
                 case ProjectileDynamicScaleDriverMode.Distance:
                     return SafeDivide(Vector3.Distance(spawnPosition, transform.position), data.Distance);
-                case ProjectileDynamicScaleDriverMode.ProjectileLifetime:
+                case ProjectileDynamicScaleDriverMode.LifetimeNormalized:
                     // Lifetime and time modes accumulate their own elapsed time, so progress
                     // restarts on each enable.
                     elapsedTime += ProjectileDeltaTime;

@@ -89,7 +89,7 @@ namespace DALROVO.Projectiles
             if (t >= 1f)
             {
                 isFlying = false;
-                projectile.Disable(ProjectileDisableReason.ReachedTarget);
+                projectile.Disable(ProjectileDisableReason.ReachedEndpoint);
             }
         }
     }

@@ -68,7 +68,7 @@ namespace DALROVO.Projectiles
 
             parryComponent.SetParryColliderSize(
                 colliderInfo,
-                ParryType.Projectile,
+                ParryType.IsProjectile,
                 core,
                 projectileDataSo.HitAll);
         }
@@ -83,7 +83,7 @@ namespace DALROVO.Projectiles
             {
                 // 朝发射者方向
                 Vector3 parryDir = targetCore.GetCoreComponent<Movement>().FacingDirection * projectile.RB.velocity.x > 0 ? Vector3.zero : core.transform.position - transform.position; 
-                POBAssetsUtilities.SpawnProjectile(projectile.SpawnSource, targetCore, data.Info, transform.position, parryDir);
+                POBAssetsUtilities.SpawnProjectile(projectile.SpawnSource, targetCore, data.Info, transform.position, parryDir, targetCore.GetCoreComponent<Movement>().FacingDirection);
             }
 
             bool survives = data.SurviveOnParried;
@@ -113,11 +113,11 @@ namespace DALROVO.Projectiles
         {
             if (data.ParryParticle)
             {
-                GameObject effect = AssetsManager.Spawn<GameObject>(data.ParryParticle, transform.position, PoolType.GameObject);
+                GameObject effect = AssetsManager.Spawn<GameObject>(data.ParryParticle, transform.position, PoolType.Generic);
                 //特效大小系数
                 effect.ApplyVFXIntensity(SettingPanel.VFXIntensity, core);
                 //特效生命周期受时停影响系数
-                effect.BindSpawnedEffectToTimeDomain(TimeDomain.Gameplay);
+                effect.BindSpawnedEffectToTimeDomain(TimeDomain.Projectile);
             }
 
             if (data.ParryAudio)
@@ -126,7 +126,7 @@ namespace DALROVO.Projectiles
             }
 
             // 格挡波纹
-            EffectManager.ShockWave(transform.position);
+            EffectManager.ShockWave(transform.position, SizeType.Small);
         }  
     }
 

@@ -19,7 +19,7 @@ namespace DALROVO.Projectiles
 
             // The stat system may change the base count, so the count is read from the stat after
             // it is registered, not from BaseAmount.
-            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo, ProjectileStatType.PenetrationCount, modAmount,
+            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo, ProjectileStatType.PenetrationAmount, modAmount,
                 data.BaseAmount);
             amount = modAmount.MaxValueInt;
 
@@ -36,7 +36,7 @@ namespace DALROVO.Projectiles
         {
             SubjectFuncEvent<CanProjectilePenetration, Projectile, bool>.Unregister(projectile, CanPenetration);
 
-            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo, ProjectileStatType.PenetrationCount, modAmount);
+            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo, ProjectileStatType.PenetrationAmount, modAmount);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace DALROVO.Projectiles
         protected override void HandleBeforeEnable()
         {
             // Without a weapon state, LeftMelee's targeter entry is used.
-            currentStateType = projectile.TryGetModifier(out WeaponStateModifier) ? WeaponStateModifier.ModifierValue : WeaponStateType.LeftMelee;
+            currentStateType = projectile.TryGetModifier(out WeaponStateModifier) ? WeaponStateModifier.ModifierValue : WeaponStateType.normal;
             // A missing entry leaves currentData at its default, whose zero Size skips targeting
             // altogether.
             data.TargeterData.TryGetValue(currentStateType, out currentData);

@@ -12,7 +12,7 @@ namespace DALROVO.Projectiles
             if (data == null || !data.Prefab || !sr || !sr.sprite ||
                 !ParticleLimiter.ShouldPlay(core, projectile.SpawnSource, projectileDataSo.name)) return;
             effect = AssetsSystem.AssetsManager.Spawn<ScytheFlightEffect>(
-                data.Prefab, transform.position, PoolType.Effect);
+                data.Prefab, transform.position, PoolType.ProjectileParticles);
             if (effect) effect.Play(projectile, ProjectileClock);
         }
 

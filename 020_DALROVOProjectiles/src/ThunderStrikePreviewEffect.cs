@@ -32,7 +32,7 @@ namespace DALROVO.Projectiles
 
         private void Awake()
         {
-            clock ??= GameplayClock.For(TimeDomain.World);
+            clock ??= GameplayClock.For(TimeDomain.Environment);
         }
 
         private void OnEnable()
@@ -44,7 +44,7 @@ namespace DALROVO.Projectiles
 
         private void Update()
         {
-            clock ??= GameplayClock.For(TimeDomain.World);
+            clock ??= GameplayClock.For(TimeDomain.Environment);
             if (!Advance(clock.DeltaTime, SettingPanel.VFXIntensity))
             {
                 AssetsManager.ReturnObjectToPool(gameObject, false, false);

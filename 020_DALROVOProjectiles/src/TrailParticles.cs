@@ -25,7 +25,7 @@ namespace DALROVO.Projectiles
                 trail.transform.localRotation = Quaternion.identity;
                 if (!projectileDataSo.HitAll)
                     POBAssetsUtilities.ApplyVFXIntensity(trail, global::DALROVO.SettingPanel.VFXIntensity, core);
-                POBAssetsUtilities.BindSpawnedEffectToTimeDomain(trail, TimeDomain.World);
+                POBAssetsUtilities.BindSpawnedEffectToTimeDomain(trail, TimeDomain.Projectile);
                 float z = data.RandomZ;
                 if (z != 0) trail.transform.localPosition += Vector3.forward * UnityEngine.Random.Range(-z, z);
                 float angle = projectile.transform.eulerAngles.z;
@@ -49,7 +49,7 @@ namespace DALROVO.Projectiles
             {
                 trail.SetActive(false);
                 AssetsManager.ClearTrailHistory(trail, true);
-                AssetsManager.SetParentToPool(trail, PoolType.Effects);
+                AssetsManager.SetParentToPool(trail, PoolType.ProjectileParticles);
             }
             else
             {

@@ -45,7 +45,7 @@ namespace DALROVO.Weapons
             this.directions.Clear();
             // Outside the Action state and with no charge modifier, only the original single
             // direction is returned.
-            if (this.weapon.CurrentState != WeaponStateType.Action)
+            if (this.weapon.CurrentState != WeaponStateType.charge)
             {
                 this.directions.Add(originalDir);
                 return this.directions;

@@ -263,7 +263,7 @@ namespace DALROVO.Weapons
                     IncomingHitSequence.NextId());
                 // Boss targets still take the merged damage but skip the on-damage event that
                 // other targets raise.
-                if (targetCore.EntityType != EntityType.Boss)
+                if (targetCore.EntityType != EntityType.BossEnemy)
                 {
                     SubjectEvent<WeaponRuntimeOnDamageEvent, Core, WeaponDamageContext>.Trigger(core, new WeaponDamageContext(core, targetCore, runtime, mergedDamageInfo));
                 }
@@ -483,7 +483,7 @@ namespace DALROVO.Weapons
                         IncomingHitOriginKind.DirectWeaponHitbox,
                         hitSequence);
                     // The damage event fires only for hits that were actually applied.
-                    if (delivery.Kind == CombatHitDeliveryKind.Applied)
+                    if (delivery.Kind == CombatHitDeliveryKind.CoreDamage)
                     {
                         SubjectEvent<WeaponRuntimeOnDamageEvent, Core, WeaponDamageContext>.Trigger(core, new WeaponDamageContext(core, delivery.TargetCore, runtime, info));
                     }
@@ -646,11 +646,11 @@ namespace DALROVO.Weapons
             // Charge scales projectile stats by (1 + level) only in the Charge state and only when
             // the state mod sets MultiplyCharge. Example: level 2 triples damage vector, crit and
             // knockback.
-            var chargeLevel = plan.State == WeaponStateType.Charge && mod.MultiplyCharge ? plan.ChargeLevel : 0;
+            var chargeLevel = plan.State == WeaponStateType.charge && mod.MultiplyCharge ? plan.ChargeLevel : 0;
             var chargeMultiplier = 1 + chargeLevel;
 
             var damageVector = EvaluateProjectileStat(projectileData, ProjectileStatType.DamageVector, mod.DamageVector);
-            var critical = EvaluateProjectileStat(projectileData, ProjectileStatType.CriticalChance, mod.CriticalChance);
+            var critical = EvaluateProjectileStat(projectileData, ProjectileStatType.Critical, mod.CriticalChance);
             var knockback = EvaluateProjectileStat(projectileData, ProjectileStatType.KnockBackStrength, mod.KnockBackStrength);
             var knockbackDuration = EvaluateProjectileStat(projectileData, ProjectileStatType.KnockBackDuration, mod.KnockBackDuration);
 
@@ -707,9 +707,9 @@ namespace DALROVO.Weapons
             // Special and accurate charges scale from the BaseDamage stat and others from
             // DamageVector; in both cases the result is added to DamageVector once per charge
             // level.
-            var statType = plan.State == WeaponStateType.SpecialCharge || plan.State == WeaponStateType.AccurateCharge
-                ? WeaponStatType.BaseDamage
-                : WeaponStatType.DamageVector;
+            var statType = plan.State == WeaponStateType.accurateExtra || plan.State == WeaponStateType.accurate
+                ? WeaponStatType.AccurateChargeDamageVector
+                : WeaponStatType.ChargeDamageVector;
             var additionalDamageVector = EvaluateWeaponStat(plan.WeaponData.ID, statType, info.DamageVector);
             // Example: vector 10 evaluating to 12 at level 2 becomes 10 + 12 × 2 = 34.
             info = info.WithDamageVector(info.DamageVector + additionalDamageVector * plan.ChargeLevel);
@@ -750,7 +750,7 @@ namespace DALROVO.Weapons
             // Only the Charge state fans out, and only at level 2 or above with charge projectile
             // data; in every other case the single configured direction is passed through
             // unchanged.
-            if (plan.State != WeaponStateType.Charge || plan.ChargeLevel <= 1 || plan.ChargeProjectileData == null)
+            if (plan.State != WeaponStateType.charge || plan.ChargeLevel <= 1 || plan.ChargeProjectileData == null)
             {
                 directions.Add(originalDirection);
                 return;
@@ -772,7 +772,7 @@ namespace DALROVO.Weapons
         private static void PlayActionFeedback(Core core, InstantWeaponAttackPlan plan, int actionIndex, int facing)
         {
             var feedbackInfos = plan.FeedbackData?.FeedBackInfos;
-            if (feedbackInfos == null || !feedbackInfos.TryGetValue(AttackPhases.DuringAttack, out var actions) || actions == null || actions.Length == 0)
+            if (feedbackInfos == null || !feedbackInfos.TryGetValue(AttackPhases.Action, out var actions) || actions == null || actions.Length == 0)
             {
                 return;
             }
@@ -853,17 +853,17 @@ namespace DALROVO.Weapons
         {
             return mode switch
             {
-                InstantWeaponAttackMode.Normal => WeaponStateType.Attack,
-                InstantWeaponAttackMode.Charge => WeaponStateType.Charge,
-                InstantWeaponAttackMode.AccurateCharge => WeaponStateType.AccurateCharge,
-                _ => WeaponStateType.Attack,
+                InstantWeaponAttackMode.Normal => WeaponStateType.normal,
+                InstantWeaponAttackMode.Charge => WeaponStateType.charge,
+                InstantWeaponAttackMode.AccurateCharge => WeaponStateType.accurate,
+                _ => WeaponStateType.normal,
             };
         }
 
         private static int GetFeedbackActionCount(FeedBacksData feedbackData)
         {
             return feedbackData?.FeedBackInfos != null
-                && feedbackData.FeedBackInfos.TryGetValue(AttackPhases.DuringAttack, out var actions)
+                && feedbackData.FeedBackInfos.TryGetValue(AttackPhases.Action, out var actions)
                 && actions != null
                     ? actions.Length
                     : 0;

@@ -19,15 +19,15 @@ namespace DALROVO.Weapons
         {
             // Registers the stat under this weapon's ID so block-damage modifiers apply to it;
             // must be paired with the unregister in HandleDisable to avoid stale entries.
-            StatModifierManager.Instance.RegisterStat(weaponData.ID,
-              WeaponStatType.BLOCK_DAMAGE_VECTOR,
+            StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID,
+              WeaponStatType.BlockDamageVector,
               blockDamageVector,0);
 
             WeaponBlockEvent.Register(weapon, HandleBlock);
         }
         protected override void HandleDisable()
         {
-            StatModifierManager.Instance.UnregisterStat(weaponData.ID, WeaponStatType.BLOCK_DAMAGE_VECTOR, blockDamageVector);
+            StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.BlockDamageVector, blockDamageVector);
 
             WeaponBlockEvent.Unregister(weapon, HandleBlock);
         }

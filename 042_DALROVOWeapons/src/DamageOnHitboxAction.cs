@@ -19,8 +19,8 @@ namespace DALROVO.Weapons
 
         protected override void HandleEnable()
         {
-            StatModifierManager.Instance.RegisterStat(weaponData.ID,
-              WeaponStatType.EXECUTE_DAMAGE_VECTOR,
+            StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID,
+              WeaponStatType.ExecuteDamageVector,
               executeDamageVector,0);
 
             WeaponHitBoxDetectedEvent.Register(weapon, HandleDetected);
@@ -28,7 +28,7 @@ namespace DALROVO.Weapons
 
         protected override void HandleDisable()
         {
-            StatModifierManager.Instance.UnregisterStat(weaponData.ID, WeaponStatType.EXECUTE_DAMAGE_VECTOR, executeDamageVector);
+            StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.ExecuteDamageVector, executeDamageVector);
 
             WeaponHitBoxDetectedEvent.Unregister(weapon, HandleDetected);
         }
@@ -59,7 +59,7 @@ namespace DALROVO.Weapons
                         hitSequenceId: sequenceId);
 
                     // Only fire OnDamage when damage was actually dealt.
-                    if (result.Kind == CombatHitDeliveryKind.Dealt)
+                    if (result.Kind == CombatHitDeliveryKind.CoreDamage)
                     {
                         var targetCore = result.TargetCore;
                         // Both events are raised with the same modified damage so listeners of
@@ -81,7 +81,7 @@ namespace DALROVO.Weapons
 
             // Only the EXECUTE state gets the extra execute-damage scaling; every other state
             // returns the modified data unchanged.
-            if (weapon.CurrentState != WeaponStateType.EXECUTE)
+            if (weapon.CurrentState != WeaponStateType.execute)
                 return data;
 
             executeDamageVector.Init(data.DamageVector);

@@ -19,15 +19,15 @@ namespace DALROVO.Weapons
         {
             // Parry damage modifiers reach this stat through the weapon's ID; unregistered in
             // HandleDisable.
-            StatModifierManager.Instance.RegisterStat(weaponData.ID,
-              WeaponStatType.PARRY_DAMAGE_VECTOR,
+            StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID,
+              WeaponStatType.ParryDamageVector,
               parryDamageVector,0);
 
             WeaponParryEvent.Register(weapon, HandleParry);
         }
         protected override void HandleDisable()
         {
-            StatModifierManager.Instance.UnregisterStat(weaponData.ID, WeaponStatType.PARRY_DAMAGE_VECTOR, parryDamageVector);
+            StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.ParryDamageVector, parryDamageVector);
 
             WeaponParryEvent.Unregister(weapon, HandleParry);
         }

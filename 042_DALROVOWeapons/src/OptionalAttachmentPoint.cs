@@ -55,7 +55,7 @@ namespace DALROVO.Weapons
             // Stores the inverse of the request for HandleMagazineChange; the local of the same
             // name below is the magazine check.
             this.canEnable = !value;
-            bool canEnable = WeaponRuntimeEventBridge.CheckMagazine(this.weapon);
+            bool canEnable = WeaponRuntimeEventBridge.CheckMagazine(this.weapon, false);
             if (this.optionalSpriteRenderer == null)
             {
                 Debug.LogWarning("[OptionalAttachmentPoint] optionalSpriteRenderer is null");

@@ -114,7 +114,7 @@ namespace DALROVO.Weapons
         private void HandleParry(ParryComponent targetParryComp, ParryType type, Core targetCore)
         {
             // Targets with Indomitable super armor cannot be parried.
-            if (targetCore.GetCoreComponent<KnockBackReceiver>().CurrentSuperArmorLevel == SuperArmorLevel.Indomitable)
+            if (targetCore.GetCoreComponent<KnockBackReceiver>().CurrentSuperArmorLevel == SuperArmorLevel.UnStopable)
             {
                 return;
             }
@@ -130,42 +130,42 @@ namespace DALROVO.Weapons
             {
                 // Only Melee plays the parry animation and runs ParryStrategy; the other types
                 // still receive the effect, stamina refund and Parried call below.
-                case ParryType.Melee:
+                case ParryType.MeleeAttack:
                     this.weapon.Anim.SetTrigger("parry");
                     this.ParryStrategy(targetCore, type);
 
                     break;
-                case ParryType.Projectile:
+                case ParryType.IsProjectile:
                     break;
 
-                case ParryType.Deflect:
+                case ParryType.ParryWeapon:
                     break;
-                case ParryType.Counter:
+                case ParryType.SuperArmorAttack:
                     break;
-                case ParryType.Reflect:
+                case ParryType.None:
                     break;
             }
 
             EffectManager.Instance?.PlayParryFB(this.weapon.CurrentState, this.transform.position, this.movement.FacingDirection);
             // Stamina is refunded on every accepted parry, for any ParryType.
-            this.stats.IncreaseCurrent(StatType.Stamina, this.currentAttackData.StaminaRecovery);
+            this.stats.IncreaseCurrent(StatType.Poise, this.currentAttackData.StaminaRecovery);
             targetParryComp.Parried(this.core);
         }
 
         private void ParryStrategy(Core targetCore, ParryType type)
         {
             // The type passed in comes from the incoming attack, not from this weapon's ParryType.
-            if (type == ParryType.Deflect)
+            if (type == ParryType.ParryWeapon)
             {
                 // Stopping endTimer keeps the window open instead of letting it close on schedule.
                 this.endTimer.Stop();
                 if (targetCore.GetCoreComponent<KnockBackReceiver>().CurrentSuperArmorLevel == SuperArmorLevel.None ||
-                    targetCore.GetCoreComponent<KnockBackReceiver>().CurrentSuperArmorLevel == SuperArmorLevel.Guard)
+                    targetCore.GetCoreComponent<KnockBackReceiver>().CurrentSuperArmorLevel == SuperArmorLevel.I)
                 {
                     // Against targets with no armor or Guard armor, grants Guard super armor and
                     // forces the weapon into cooldown.
-                    this.knockBackReceiver.SetOwnedSuperArmor(this.parrySuperArmorToken, SuperArmorLevel.Guard);
-                    this.weapon.SetAttackState(WeaponStateType.Cooldown);
+                    this.knockBackReceiver.SetOwnedSuperArmor(this.parrySuperArmorToken, SuperArmorLevel.I);
+                    this.weapon.SetAttackState(WeaponStateType.execute);
                 }
                 WeaponParryEvent.Trigger(this.weapon, targetCore);
                 WeaponRuntimeParryEvent.Trigger(this.weapon, new WeaponTargetContext(this.weapon, targetCore));

@@ -40,7 +40,7 @@ namespace DALROVO.Weapons
             // stamina.
             if (this.stats.Stamina.CurrentValue > this.currentUsage * dt && !this.stats.IsBreak)
             {
-                this.stats.DecreaseCurrent(StatType.Stamina, this.currentUsage * dt);
+                this.stats.DecreaseCurrent(StatType.Poise, this.currentUsage * dt);
             }
         }
     }

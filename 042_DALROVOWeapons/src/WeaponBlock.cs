@@ -134,13 +134,13 @@ namespace DALROVO.Weapons
             // always fire.
             if (data.BlockParticles)
             {
-                DALROVO.AssetsSystem.AssetsManager.SpawnRandom(data.BlockParticles, transform.position, data.BlockParticlesOffset, movement.FacingDirection, PoolType.AbilityParticles);
+                DALROVO.AssetsSystem.AssetsManager.SpawnRandom(data.BlockParticles, transform.position, data.BlockParticlesOffset, movement.FacingDirection, PoolType.WeaponParticles);
             }
             if (data.BlockAudio)
             {
                 PersistentSingleton<AudioManager>.Instance.PlayRandomSFXAudio(data.BlockAudio);
             }
-            EffectManager.ShockWave(transform.position, SizeType.SingleCharacter);
+            EffectManager.ShockWave(transform.position, SizeType.Small);
             weapon.Anim.SetTrigger("block");
             SubjectEvent<WeaponBlockEvent, Weapon, CoreSystem.Core>.Trigger(weapon, targetCore);
             SubjectEvent<WeaponRuntimeBlockEvent, IWeaponRuntime, WeaponTargetContext>.Trigger(weapon, new WeaponTargetContext(weapon, targetCore));

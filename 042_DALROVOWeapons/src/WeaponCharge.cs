@@ -67,8 +67,8 @@ namespace DALROVO.Weapons
 
             // The stat instances are registered under the weapon ID and unregistered on disable
             // using the same instances.
-            WeaponStatsManager.RegisterStat(weaponData.ID, WeaponStatType.ChargeMax, chargeDamageVector, data.DamageMod.DamageVector);
-            WeaponStatsManager.RegisterStat(weaponData.ID, WeaponStatType.AccurateChargeMax, accurateChargeDamageVector, data.DamageMod.DamageVector);
+            DALROVO.ModifierSystem.StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID, WeaponStatType.ChargeDamageVector, chargeDamageVector, data.DamageMod.DamageVector);
+            DALROVO.ModifierSystem.StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID, WeaponStatType.AccurateChargeDamageVector, accurateChargeDamageVector, data.DamageMod.DamageVector);
 
             SubjectFuncEvent<WeaponDamageModEvent, Weapon, DamageInfo, DamageInfo>.Register(weapon, HandleModify);
         }
@@ -87,8 +87,8 @@ namespace DALROVO.Weapons
             accurateChargeTimer.OnNotify -= HandleAccurateCharge;
             accurateFinishTimer.OnNotify -= HandleAccurateChargeEnd;
 
-            WeaponStatsManager.UnregisterStat(weaponData.ID, WeaponStatType.ChargeMax, chargeDamageVector);
-            WeaponStatsManager.UnregisterStat(weaponData.ID, WeaponStatType.AccurateChargeMax, accurateChargeDamageVector);
+            DALROVO.ModifierSystem.StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.ChargeDamageVector, chargeDamageVector);
+            DALROVO.ModifierSystem.StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.AccurateChargeDamageVector, accurateChargeDamageVector);
 
             SubjectFuncEvent<WeaponDamageModEvent, Weapon, DamageInfo, DamageInfo>.Unregister(weapon, HandleModify);
 
@@ -107,7 +107,7 @@ namespace DALROVO.Weapons
         {
             // Charging starts only if the weapon is in Normal state and still held when the
             // minimum hold is reached. An earlier release never charges.
-            if (weapon.CurrentState != WeaponStateType.Normal) return;
+            if (weapon.CurrentState != WeaponStateType.normal) return;
             if (weapon.HoldInput == false) return;
 
             POBRunAnalyticsTracker.BeginCharge(weaponData.WeaponType, weaponData.ID);
@@ -150,7 +150,7 @@ namespace DALROVO.Weapons
 
             // Accurate and AccurateHold read a separate stat, so the accurate bonus can differ
             // from the normal charge bonus.
-            Stat stat = (weapon.CurrentState == WeaponStateType.Accurate || weapon.CurrentState == WeaponStateType.AccurateHold) ? accurateChargeDamageVector : chargeDamageVector;
+            Stat stat = (weapon.CurrentState == WeaponStateType.accurate || weapon.CurrentState == WeaponStateType.accurate) ? accurateChargeDamageVector : chargeDamageVector;
             // The stat is re-seeded with this hit's base vector on every call. Its MaxValue is
             // then added once per charge; for example, MaxValue 4 with 3 charges adds 12.
             stat.Init(info.DamageVector);
@@ -160,8 +160,8 @@ namespace DALROVO.Weapons
             // Crit chance and knockback grow linearly too. For example, 0.05 per charge times 3
             // charges adds 0.15.
             info = info.WithValue(DamageInfoValueType.CriticalChance, info.CriticalChance + mod.CriticalChance * currentCharge);
-            info = info.WithValue(DamageInfoValueType.KnockbckStrength, info.KnockbackStrength + mod.KnockBackStrength * currentCharge);
-            info = info.WithValue(DamageInfoValueType.KnockbackDuration, info.KnockBackDuration + mod.KnockBackDuration * currentCharge);
+            info = info.WithValue(DamageInfoValueType.KnockbackStrength, info.KnockbackStrength + mod.KnockBackStrength * currentCharge);
+            info = info.WithValue(DamageInfoValueType.KnockBackDuration, info.KnockBackDuration + mod.KnockBackDuration * currentCharge);
 
             return info;
         }
@@ -170,11 +170,11 @@ namespace DALROVO.Weapons
         {
             currentCharge++;
             POBRunAnalyticsTracker.MarkChargeLayerReached();
-            weapon.SetAttackState(WeaponStateType.Hold);
+            weapon.SetAttackState(WeaponStateType.charge);
 
             weapon.Anim.SetBool(ChargeActionAnim, true);
 
-            EffectManager.Instance.ChargeEffects(transform.position, data.Offset, movement.FacingDirection);
+            EffectManager.Instance.ChargeEffects(transform.position, data.Offset, movement.FacingDirection, false);
 
 
             // At MaxCharges, charging stops. The max timer then runs without Haste scaling before
@@ -203,7 +203,7 @@ namespace DALROVO.Weapons
         /// </summary>
         private void HandleAccurateCharge()
         {
-            weapon.SetAttackState(WeaponStateType.AccurateHold);
+            weapon.SetAttackState(WeaponStateType.accurate);
             accurateChargeTimer.Stop();
             accurateFinishTimer.Start(data.AccurateHoldDuration);
             weapon.Anim.SetBool(AccurateAnim, true);
@@ -214,7 +214,7 @@ namespace DALROVO.Weapons
 
         private void HandleAccurateChargeEnd()
         {
-            weapon.SetAttackState(WeaponStateType.Hold);
+            weapon.SetAttackState(WeaponStateType.charge);
             weapon.Anim.SetBool(AccurateAnim, false);
         }
     }

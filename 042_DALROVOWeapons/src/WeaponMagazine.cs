@@ -143,7 +143,7 @@ namespace DALROVO.Weapons
         private MagazineInfo magazineInfoData;
 
         private string saveKey => weaponData.ID + "Magazine";
-        private bool suppressRunKeyPersistence => weapon?.WeaponStatus?.MutationReason == DALROVO.CoreSystem.WeaponMutationReason.EvolutionSwap;
+        private bool suppressRunKeyPersistence => weapon?.WeaponStatus?.MutationReason == DALROVO.CoreSystem.WeaponMutationReason.TemporaryEquip;
         public string SnapshotKey => "WeaponMagazine";
 
         protected override void HandleEnable()
@@ -156,8 +156,8 @@ namespace DALROVO.Weapons
 
             // The stats must be registered before currentMagazine is set below, because the clamp
             // and the default load both read the modified maximum.
-            StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID, WeaponStatType.Magazine, magazine, data.MaxMagazineNum);
-            StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID, WeaponStatType.Reload, reload, data.ReloadMagazineNum);
+            StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID, WeaponStatType.MaxMagazine, magazine, data.MaxMagazineNum);
+            StatModifierManagerBase<string, WeaponStatType>.RegisterStat(weaponData.ID, WeaponStatType.ReloadMagazine, reload, data.ReloadMagazineNum);
 
             isReloading = false;
 
@@ -187,8 +187,8 @@ namespace DALROVO.Weapons
                 animationEventHandler.OnAttackAction -= HandleAction;
             }
 
-            StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.Magazine, magazine);
-            StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.Reload, reload);
+            StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.MaxMagazine, magazine);
+            StatModifierManagerBase<string, WeaponStatType>.UnregisterStat(weaponData.ID, WeaponStatType.ReloadMagazine, reload);
 
             StopUpdateReloading();
 
@@ -273,7 +273,7 @@ namespace DALROVO.Weapons
                 AssetsManager.Spawn(data.BulletShell, transform.position, data.ShellOffset, movement.FacingDirection, PoolType.Entity);
 
             //当前模式不消耗子弹跳过弹药
-            if (!data.NotUseOnExecute || weapon.CurrentState != WeaponStateType.ExecuteState)
+            if (!data.NotUseOnExecute || weapon.CurrentState != WeaponStateType.execute)
                 currentMagazine--;
 
             if (currentMagazine <= 0)

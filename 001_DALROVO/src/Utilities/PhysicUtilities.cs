@@ -85,7 +85,7 @@ namespace DALROVO.Utilities
         /// <summary>
         /// 获取 OverlapBox 的碰撞体数量（配合下方方法使用）
         /// </summary>
-        public static Collider2D[] OverlapBox(Vector3 pos, Vector2 size, float angle, LayerMask layerMask, out int count)
+        public static Collider2D[] OverlapBox(this Vector3 pos, Vector2 size, float angle, LayerMask layerMask, out int count)
         {
             count = Physics2D.OverlapBoxNonAlloc(pos, size, angle, collidersBuffer, layerMask);
             return collidersBuffer;

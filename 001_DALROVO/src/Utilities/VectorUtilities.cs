@@ -19,7 +19,7 @@ namespace DALROVO.Utilities
         }
 
         /// <summary>Degrees from the facing side's horizontal; a zero facing counts as facing right.</summary>
-        public static float AngleFromVector2(Vector2 direction, float facingDirection)
+        public static float AngleFromVector2(this Vector2 direction, float facingDirection = 1f)
         {
             float x = facingDirection < 0f ? -direction.x : direction.x;
             return Mathf.Atan2(direction.y, x) * Mathf.Rad2Deg;

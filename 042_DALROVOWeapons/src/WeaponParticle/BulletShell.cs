@@ -36,7 +36,7 @@ namespace DALROVO.Weapons.WeaponParticle
         {
             block = new MaterialPropertyBlock();
 
-            gameObject.layer = LayerMask.NameToLayer(POBLayer.ParticleLayer.ToString());
+            gameObject.layer = LayerMask.NameToLayer(POBLayer.Environment.ToString());
 
             render.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
 

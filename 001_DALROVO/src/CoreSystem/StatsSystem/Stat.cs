@@ -22,7 +22,7 @@ namespace DALROVO.CoreSystem.StatsSystem
         public float MaxValue => CalculateFinalValue();
         public int MaxValueInt => MaxValue > int.MaxValue ? int.MaxValue : (int)MaxValue;
 
-        public virtual void Init(float value, bool round, bool initZero = false, bool negative = true)
+        public virtual void Init(float value, bool round = false, bool initZero = false, bool negative = true)
         {
             baseValue = value;
             rounded = round;

@@ -134,7 +134,7 @@ namespace DALROVO
             for (attempt = 0; attempt < MaxPollCount; attempt++)
             {
                 if (GameManager.Instance != null && POBSceneManager.Instance != null
-                    && GameManager.CurrentGameState == GameState.MainMenu
+                    && GameManager.CurrentGameState == GameState.UI
                     && POBSceneManager.CurrentRunMode == GameRunMode.None)
                 {
                     // Only the "full" profile plays a game; any other profile passes as soon as
@@ -174,12 +174,12 @@ namespace DALROVO
 
         private static bool IsEnabled()
         {
-            return Environment.GetCommandLineArgs().Any(value => string.Equals(value, EnableArg, StringComparison.OrdinalIgnoreCase));
+            return System.Environment.GetCommandLineArgs().Any(value => string.Equals(value, EnableArg, StringComparison.OrdinalIgnoreCase));
         }
 
         private static string ResolveOutputRoot()
         {
-            string raw = Environment.GetCommandLineArgs()
+            string raw = System.Environment.GetCommandLineArgs()
                 .FirstOrDefault(value => value.StartsWith(OutputArg, StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrWhiteSpace(raw)) return string.Empty;
             string value = raw.Substring(OutputArg.Length).Trim().Trim('"');
@@ -188,7 +188,7 @@ namespace DALROVO
 
         private static string ResolveValue(string prefix, string fallback)
         {
-            string raw = Environment.GetCommandLineArgs()
+            string raw = System.Environment.GetCommandLineArgs()
                 .FirstOrDefault(value => value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
             return string.IsNullOrWhiteSpace(raw) ? fallback : raw.Substring(prefix.Length).Trim().Trim('"');
         }
@@ -221,8 +221,8 @@ namespace DALROVO
                 yield break;
             for (int attempt = 0; attempt < 300; attempt++)
             {
-                if (POBSceneManager.CurrentRunMode == GameRunMode.HeistNew
-                    && GameManager.CurrentGameState == GameState.Playing)
+                if (POBSceneManager.CurrentRunMode == GameRunMode.Extraction
+                    && GameManager.CurrentGameState == GameState.Gameplay)
                 {
                     gameplayPassed = true;
                     var player = Player.Instance;
@@ -236,7 +236,7 @@ namespace DALROVO
             if (!gameplayPassed) yield break;
             for (int attempt = 0; attempt < 300; attempt++)
             {
-                if (GameManager.CurrentGameState == GameState.MainMenu
+                if (GameManager.CurrentGameState == GameState.UI
                     && POBSceneManager.CurrentRunMode == GameRunMode.None)
                 {
                     restartPassed = true; fullPassed = true;

@@ -66,7 +66,7 @@ namespace DALROVO
             // Melee.
             WeaponType requiredType = RandomWeaponTypes is { Length: 1 } requiredTypes
                 ? requiredTypes[0]
-                : WeaponType.Melee;
+                : WeaponType.Primary;
             if (!WeeklyTowerChallengePlanBuilder.TrySelectWeapon(
                 weeklyManager?.Config?.TowerChallenge,
                 towerPlan,

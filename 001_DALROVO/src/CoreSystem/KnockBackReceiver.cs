@@ -165,7 +165,7 @@ namespace DALROVO.CoreSystem
 
             // Giants only take knockback from hits of Heavy armour level or above.
             if ((objectKnockBackTypes == ObjectKnockBackTypes.Giant) &&
-                modifiedData.SuperArmorLevel < SuperArmorLevel.Heavy)
+                modifiedData.SuperArmorLevel < SuperArmorLevel.III)
                 return;
 
             if (modifiedData.SuperArmorLevel < CurrentSuperArmorLevel) return;

@@ -340,7 +340,7 @@ namespace DALROVO.Utilities
                         ? -1
                         : 1
                     : sourceCore.GetCoreComponent<Movement>().FacingDirection;
-                var knockbackData = new global::KnockBackData(source, sourceCore, info.KnockbackAngle,
+                var knockbackData = new global::DALROVO.KnockBackData(source, sourceCore, info.KnockbackAngle,
                     info.KnockbackStrength, info.KnockBackDuration, dir,
                     info.IndependentSuperArmor
                         ? info.SuperArmorLevel

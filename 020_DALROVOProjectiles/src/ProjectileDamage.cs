@@ -50,7 +50,7 @@ namespace DALROVO.Projectiles
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
                 ProjectileStatType.DamageVector, vector);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
-                ProjectileStatType.CriticalChance, critical);
+                ProjectileStatType.Critical, critical);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
                 ProjectileStatType.KnockBackStrength, strength);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.UnregisterStat(projectileDataSo,
@@ -108,19 +108,19 @@ namespace DALROVO.Projectiles
                     // run at the hit transform position.
                     if (modifiedInfo.HitBox.size == Vector2.zero)
                         CombatUtilities.CheckDamage(modifiedInfo, damageSource, core, hitCore, damageSourceContext,
-                                originKind: IncomingHitOriginKind.Projectile,
-                                sequenceId: projectile.HitSequenceId,
-                                preferredHitPoint: hit.centroid,
-                                incomingDirection: hitContext.ApproachDirection);
+                                hitOrigin: IncomingHitOriginKind.Projectile,
+                                hitSequenceId: projectile.HitSequenceId,
+                                hitSourcePosition: hit.centroid,
+                                hitApproachDirection: hitContext.ApproachDirection);
                     else
                         CombatUtilities.CheckHitsAndDamage(modifiedInfo, damageSource, core, hit.transform.position, damageSourceContext,
-                                originKind: IncomingHitOriginKind.Projectile,
-                                sequenceId: projectile.HitSequenceId,
-                                preferredHitPoint: hit.centroid,
-                                incomingDirection: hitContext.ApproachDirection);
+                                hitOrigin: IncomingHitOriginKind.Projectile,
+                                hitSequenceId: projectile.HitSequenceId,
+                                hitSourcePosition: hit.centroid,
+                                hitApproachDirection: hitContext.ApproachDirection);
                     // Ability triggers fire once per target, on the first entry only, and never
                     // for chests.
-                    if (damageIndex == 0 && hitCore.EntityType != DALROVO.EntityType.Chest)
+                    if (damageIndex == 0 && hitCore.EntityType != DALROVO.EntityType.Destructible)
                         CheckAbility(hitCore, modifiedInfo);
                 }
 
@@ -140,16 +140,16 @@ namespace DALROVO.Projectiles
                             object damageSourceContext = ResolveDamageSourceContext();
                             if (info.HitBox.size == Vector2.zero)
                                 CombatUtilities.CheckDamage(info, damageSource, core, hitCore, damageSourceContext,
-                                        originKind: IncomingHitOriginKind.Projectile,
-                                        sequenceId: projectile.HitSequenceId,
-                                        preferredHitPoint: hit.centroid,
-                                        incomingDirection: hitContext.ApproachDirection);
+                                        hitOrigin: IncomingHitOriginKind.Projectile,
+                                        hitSequenceId: projectile.HitSequenceId,
+                                        hitSourcePosition: hit.centroid,
+                                        hitApproachDirection: hitContext.ApproachDirection);
                             else
                                 CombatUtilities.CheckHitsAndDamage(info, damageSource, core, hit.transform.position, damageSourceContext,
-                                        originKind: IncomingHitOriginKind.Projectile,
-                                        sequenceId: projectile.HitSequenceId,
-                                        preferredHitPoint: hit.centroid,
-                                        incomingDirection: hitContext.ApproachDirection);
+                                        hitOrigin: IncomingHitOriginKind.Projectile,
+                                        hitSequenceId: projectile.HitSequenceId,
+                                        hitSourcePosition: hit.centroid,
+                                        hitApproachDirection: hitContext.ApproachDirection);
                         }
                     }
                 }
@@ -160,7 +160,7 @@ namespace DALROVO.Projectiles
                 {
                     if (projectile.isDisable
                         || projectile.SpawnGeneration != spawnGeneration
-                        || recall.Phase != RecallableProjectile.ProjectilePhase.Outgoing)
+                        || recall.Phase != ProjectileRecallPhase.Outbound)
                         return;
                 }
 
@@ -207,14 +207,14 @@ namespace DALROVO.Projectiles
             {
                 DamageInfo info = SetMod(data.DamageInfos[i], mod);
                 CombatUtilities.CheckDamage(info, ResolveDamageSource(), core, target, ResolveDamageSourceContext(),
-                    originKind: IncomingHitOriginKind.Projectile,
-                    sequenceId: sequenceId,
-                    preferredHitPoint: position,
-                    incomingDirection: direction);
+                    hitOrigin: IncomingHitOriginKind.Projectile,
+                    hitSequenceId: sequenceId,
+                    hitSourcePosition: position,
+                    hitApproachDirection: direction);
                 // Checked after every damage and ability call since either may disable or re-spawn
                 // the pooled projectile.
                 if (projectile.isDisable || projectile.SpawnGeneration != spawnGeneration) return;
-                if (i == 0 && target.EntityType != DALROVO.EntityType.Chest)
+                if (i == 0 && target.EntityType != DALROVO.EntityType.Destructible)
                     CheckAbility(target, info);
                 if (projectile.isDisable || projectile.SpawnGeneration != spawnGeneration) return;
             }
@@ -226,10 +226,10 @@ namespace DALROVO.Projectiles
                     foreach (DamageInfo info in attachedDamage)
                     {
                         CombatUtilities.CheckDamage(info, ResolveDamageSource(), core, target, ResolveDamageSourceContext(),
-                            originKind: IncomingHitOriginKind.Projectile,
-                            sequenceId: sequenceId,
-                            preferredHitPoint: position,
-                            incomingDirection: direction);
+                            hitOrigin: IncomingHitOriginKind.Projectile,
+                            hitSequenceId: sequenceId,
+                            hitSourcePosition: position,
+                            hitApproachDirection: direction);
                         if (projectile.isDisable || projectile.SpawnGeneration != spawnGeneration) return;
                     }
             }
@@ -249,7 +249,7 @@ namespace DALROVO.Projectiles
                 projectileDataSo,
                 ResolveDamageSource(),
                 damageIndex);
-            float now = GameplayClock.For(TimeDomain.Local).Now;
+            float now = GameplayClock.For(TimeDomain.Projectile).Now;
             if (continuousDamageCooldowns.TryGetValue(key, out float readyTime) && now < readyTime)
                 return true;
 
@@ -288,7 +288,7 @@ namespace DALROVO.Projectiles
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,
                 ProjectileStatType.DamageVector, vector, mod.DamageVector);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,
-                ProjectileStatType.CriticalChance, critical, mod.CriticalChance);
+                ProjectileStatType.Critical, critical, mod.CriticalChance);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,
                 ProjectileStatType.KnockBackStrength, strength, mod.KnockBackStrength);
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RegisterStat(projectileDataSo,

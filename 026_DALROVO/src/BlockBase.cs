@@ -26,7 +26,7 @@ namespace DALROVO
         protected bool hasEnterEnemy = false;
         protected bool startBattle;
         protected readonly List<ChanceObject> spawnableBattles = new List<ChanceObject>();
-        protected virtual IGameplayClock EncounterClock => GameplayClock.For(TimeDomain.Encounter);
+        protected virtual IGameplayClock EncounterClock => GameplayClock.For(TimeDomain.Environment);
         protected float EncounterNow => EncounterClock.Now;
         protected float EncounterDeltaTime => EncounterClock.DeltaTime;
         static DialogueConfig dialogueConfig => ConfigInitSingleton<DialogueConfig>.Current;
@@ -234,7 +234,7 @@ namespace DALROVO
             {
                 var result = RandomHelper.SelectRandom(reward.Prefabs, w => w.Chance, RngUtility.ExtraRewardRng).Prefab;
                 // Offset of 0.1 on -z places the reward slightly in front of the spawn point.
-                AssetsManager.Spawn(result, reward.SpawnPoint.position + Vector3.back * 0.1f, PoolType.MiscEffects);
+                AssetsManager.Spawn(result, reward.SpawnPoint.position + Vector3.back * 0.1f, PoolType.Item);
             }
         }
 

@@ -148,7 +148,7 @@ namespace DALROVO
 
             // 猜正反面本身免费，加倍时由加倍选项收取基础金币
             StartChoosingPhase(isFree: true);
-            DALROVOAnalytics.LogTimeline("CoinFlip-Start", "free:true");
+            POBAnalytics.LogTimeline("CoinFlip-Start", "free:true");
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace DALROVO
             SetSelectorVisible(headsSelector, false);
             SetSelectorVisible(tailsSelector, false);
 
-            DALROVOAnalytics.LogTimeline("CoinFlip-Choice", $"heads:{isHeads}");
+            POBAnalytics.LogTimeline("CoinFlip-Choice", $"heads:{isHeads}");
             FlipCoin().Forget();
         }
 
@@ -217,7 +217,7 @@ namespace DALROVO
                 coinRenderer.sprite = isHeads ? headsSprite : tailsSprite;
 
             bool isWin = playerChoice == isHeads;
-            DALROVOAnalytics.LogTimeline("CoinFlip-Result", $"win:{isWin}, streak:{streakCount}");
+            POBAnalytics.LogTimeline("CoinFlip-Result", $"win:{isWin}, streak:{streakCount}");
 
             if (isWin)
                 OnWin();
@@ -239,7 +239,7 @@ namespace DALROVO
                 SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(playerCore, payout);
                 LocalizationUtilities.ShowAlert(jackpotAlertInfo);
                 int finalGold = payout.GetValueOrDefault(ResourceType.Coin, 0);
-                DALROVOAnalytics.LogTimeline("CoinFlip-End", $"finalWin:true, totalGold:{finalGold}, streak:{streakCount}");
+                POBAnalytics.LogTimeline("CoinFlip-End", $"finalWin:true, totalGold:{finalGold}, streak:{streakCount}");
                 // SettleRound resets streakCount, so the payout and analytics above must read it
                 // first.
                 SettleRound(isWin: true);
@@ -271,7 +271,7 @@ namespace DALROVO
         private void OnLose()
         {
             LocalizationUtilities.ShowAlert(loseAlertInfo);
-            DALROVOAnalytics.LogTimeline("CoinFlip-End", $"finalWin:false, totalGold:0, streak:{streakCount}");
+            POBAnalytics.LogTimeline("CoinFlip-End", $"finalWin:false, totalGold:0, streak:{streakCount}");
             SettleRound(isWin: false);
         }
 
@@ -287,8 +287,8 @@ namespace DALROVO
             var payout = CalculatePayout(streakCount);
             SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(playerCore, payout);
             int gold = payout.GetValueOrDefault(ResourceType.Coin, 0);
-            DALROVOAnalytics.LogTimeline("CoinFlip-Decision", "take");
-            DALROVOAnalytics.LogTimeline("CoinFlip-End", $"finalWin:true, totalGold:{gold}, streak:{streakCount}");
+            POBAnalytics.LogTimeline("CoinFlip-Decision", "take");
+            POBAnalytics.LogTimeline("CoinFlip-End", $"finalWin:true, totalGold:{gold}, streak:{streakCount}");
             SettleRound(isWin: true);
         }
 
@@ -301,7 +301,7 @@ namespace DALROVO
             SetSelectorVisible(takeSelector, false);
             SetSelectorVisible(doubleSelector, false);
 
-            DALROVOAnalytics.LogTimeline("CoinFlip-Decision", "double");
+            POBAnalytics.LogTimeline("CoinFlip-Decision", "double");
             // 基础金币已由加倍选项收取，再次猜正反面免费
             StartChoosingPhase(isFree: true);
         }

@@ -288,11 +288,11 @@ namespace DALROVO
             // Example: BossPerWave 5 and wave 10 give ordinal 1, the second boss in the list.
             int bossOrdinal = currentWave / endlessConfig.BossPerWave - 1;
             if (bossOrdinal < 0) bossOrdinal = 0;
-            int chain = DALROVOUtilities.EndlessSystemSwitch.UseNewSystem
+            int chain = POBUtilities.EndlessSystemSwitch.UseNewSystem
                 ? 0
                 : bossOrdinal / endlessConfig.ExtraBossPerBossWave;
             int pickLimit = bossOrdinal + chain;
-            int bossCount = DALROVOUtilities.EndlessSystemSwitch.UseNewSystem
+            int bossCount = POBUtilities.EndlessSystemSwitch.UseNewSystem
                 ? EndlessCycleTracker.GetExtraBossCount()
                 : (currentWave / endlessConfig.BossPerWave - 1) / endlessConfig.ExtraBossPerBossWave;
 
@@ -324,7 +324,7 @@ namespace DALROVO
                 }
             }
 
-            EndlessUtilities.SetRegisterInfos(registerInfos, EntityType.Boss, null);
+            EndlessUtilities.SetRegisterInfos(registerInfos, EntityType.BossEnemy, null);
         }
 
         /// <summary>

@@ -162,10 +162,10 @@ using UnityEngine.Scripting.APIUpdating;
                             EntityUtility.PreloadEntities(entry.HorseName);
                         }
 
-                        DALROVOAnalytics.LogTimeline(
+                        POBAnalytics.LogTimeline(
                             "HorseRace-Roll",
                             string.Join(", ", rolledGroups.Values.Select(g => g.HorseName)));
-                        DALROVOAnalytics.LogTimeline(
+                        POBAnalytics.LogTimeline(
                             "HorseRace-Setup",
                             $"Selectors={selectors.Length}, Rolled={rolledGroups.Count}");
 
@@ -201,7 +201,7 @@ using UnityEngine.Scripting.APIUpdating;
                             if (selector == null) continue;
                             selector.SetSelector(false, null);
                         }
-                        DALROVOAnalytics.LogTimeline("HorseRace-Select", pickedEntry.HorseName);
+                        POBAnalytics.LogTimeline("HorseRace-Select", pickedEntry.HorseName);
 
                         SpawnHorsesThenEquipCardsAsync(selected, ++spawnVersion);
 
@@ -313,7 +313,7 @@ using UnityEngine.Scripting.APIUpdating;
 
                         var rank = finishOrder.Count;
                         var horseName = GetHorseName(index);
-                        DALROVOAnalytics.LogTimeline("HorseRace-Rank", $"{rank}:{horseName}");
+                        POBAnalytics.LogTimeline("HorseRace-Rank", $"{rank}:{horseName}");
 
                         HorseRaceManager.HorseFinish(index, rank);
                         TryFinishRace();
@@ -333,7 +333,7 @@ using UnityEngine.Scripting.APIUpdating;
                         aliveHorseCount--;
                         horseFinalProgress[index] = CalculateRaceProgress01(core.Position);
                         retireOrder.Add(index);
-                        DALROVOAnalytics.LogTimeline("HorseRace-Retire", GetHorseName(index));
+                        POBAnalytics.LogTimeline("HorseRace-Retire", GetHorseName(index));
 
                         HorseRaceManager.HorseRetire(index);
                         TryFinishRace();
@@ -358,7 +358,7 @@ using UnityEngine.Scripting.APIUpdating;
                         }
 
                         var status = playerWin ? "Win" : "Lose";
-                        DALROVOAnalytics.LogTimeline("HorseRace-Result", status);
+                        POBAnalytics.LogTimeline("HorseRace-Result", status);
 
                         if (resolvedCount < totalHorseCount - 1)
                         {

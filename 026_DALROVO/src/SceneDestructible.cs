@@ -38,7 +38,7 @@ namespace DALROVO
         {
             base.Awake();
             ResolveCoreComponents();
-            if (core) core.SetEntityType(EntityType.Mapping, core.Root ? core.Root.transform : transform);
+            if (core) core.SetEntityType(EntityType.Destructible, core.Root ? core.Root.transform : transform, true);
             ResolveReferences();
             CacheInitialStates();
             movement?.ConfigureAnchoredBody();
@@ -88,7 +88,7 @@ namespace DALROVO
             RestoreStates(intactRenderers, initialRendererStates);
             RestoreStates(hitColliders, initialHitColliderStates);
             RestoreStates(blockingColliders, initialBlockingColliderStates);
-            if (core) core.SetEntityType(EntityType.Mapping, core.Root ? core.Root.transform : transform);
+            if (core) core.SetEntityType(EntityType.Destructible, core.Root ? core.Root.transform : transform, true);
             // Health is set to RequiredHitCount, so each accepted hit removes one point and the
             // object breaks when it reaches zero.
             if (stats) stats.Health.Init(RequiredHitCount, true, false, true, true);
@@ -144,7 +144,7 @@ namespace DALROVO
             if (breakParticlePrefab && fragmentPrefab && breakParticlePrefab == fragmentPrefab.gameObject)
                 WarnOnce("破碎粒子 Prefab 与碎块 Prefab 相同，已跳过重复生成。");
             else if (breakParticlePrefab && PersistentSingleton<AssetsManager>.Instance)
-                AssetsManager.Spawn<GameObject>(breakParticlePrefab, worldPosition, PoolType.Particle);
+                AssetsManager.Spawn<GameObject>(breakParticlePrefab, worldPosition, PoolType.EnvironmentDebris);
             // Sound plays only when both a clip and an AudioManager instance exist.
             if (breakAudioClip && PersistentSingleton<AudioManager>.Instance)
                 PersistentSingleton<AudioManager>.Instance.PlayRandomSFXAudio(breakAudioClip);

@@ -41,7 +41,7 @@ namespace DALROVO
             totalTimer = 0;
             if(!friendlyGroup) return;
             BattleManager.RegisterSpawnPoints(friendlyGroup);
-            BattleManager.SpawnRegisteredEntities(friendlyGroup, EntityType.FriendlyEntity).Forget();
+            BattleManager.SpawnRegisteredEntities(friendlyGroup, EntityType.Friendly).Forget();
         }
 
          protected override void OnTriggerEnter2D(Collider2D collision)
@@ -124,11 +124,11 @@ namespace DALROVO
             if(!friendlyGroup) return;
             // Escort win: no enemies are alive or queued and at least one friendly survives.
             // Losing every friendly afterwards overrides this with a failure.
-            if(CoreManager.CheckActiveEntities(EntityType.Enemy) <= 0 && BattleManager.ToSpawnEntitiesCount <= 0 && CoreManager.CheckActiveEntities(friendlyGroup,EntityType.FriendlyEntity) > 0)
+            if(CoreManager.CheckActiveEntities(EntityType.Enemy) <= 0 && BattleManager.ToSpawnEntitiesCount <= 0 && CoreManager.CheckActiveEntities(friendlyGroup,EntityType.Friendly) > 0)
             {
                 EndBattle(true);
             }
-            if(CoreManager.CheckActiveEntities(friendlyGroup,EntityType.FriendlyEntity) == 0)
+            if(CoreManager.CheckActiveEntities(friendlyGroup,EntityType.Friendly) == 0)
             {
                 EndBattle(false);
             }

@@ -21,11 +21,11 @@ namespace DALROVO{
         private static readonly TimeDomain[] PickupTimeDomains =
         {
             TimeDomain.Player,
-            TimeDomain.Enemies,
-            TimeDomain.Projectiles,
-            TimeDomain.Hazards,
-            TimeDomain.Interactables,
-            TimeDomain.Ui
+            TimeDomain.Enemy,
+            TimeDomain.Projectile,
+            TimeDomain.Environment,
+            TimeDomain.Neutral,
+            TimeDomain.Summon
         };
 
         private bool isFastForwarding;

@@ -38,7 +38,7 @@ namespace DALROVO
             }
 
             rolledThisEnable = true;
-            if (POBSceneManager.CurrentRoomType != RoomType.Transition)
+            if (POBSceneManager.CurrentRoomType != RoomType.TransitionRoom)
             {
                 return;
             }

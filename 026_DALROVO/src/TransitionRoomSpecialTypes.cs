@@ -64,7 +64,7 @@ namespace DALROVO
         /// Zero weight removes the entry from the draw entirely.
         /// </summary>
         [field: SerializeField, Min(0f)] public float Weight { get; private set; } = 1f;
-        [field: SerializeField] public PoolType PoolType { get; private set; } = PoolType.摸彩;
+        [field: SerializeField] public PoolType PoolType { get; private set; } = PoolType.Item;
         [field: SerializeField] public AssetReferenceT<GameObject> Prefab { get; private set; }
         /// <summary>
         /// When false, the entry can be drawn even if the player cannot pay its prices.

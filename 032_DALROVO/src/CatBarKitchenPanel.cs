@@ -19,7 +19,7 @@ namespace DALROVO
 
         private void HandleRecipeButton()
         {
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CatBarRecipe);
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CatBarRecipePanel);
         }
         public override void OnEnter()
         {

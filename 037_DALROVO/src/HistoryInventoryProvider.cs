@@ -271,7 +271,7 @@ namespace DALROVO
             StringBuilder summary = new StringBuilder();
 
             // Normal runs leave out the mode line; weekly details follow only for weekly runs.
-            if (_record.RunMode != GameRunMode.Normal)
+            if (_record.RunMode != GameRunMode.Basic)
                 flow.AppendLine($"{L("MatchHistoryRunMode")}: {MatchHistoryTextBuilder.LocalizeRunMode(_record.RunMode)}");
 
             AppendWeeklyInfo(flow);
@@ -418,7 +418,7 @@ namespace DALROVO
 
         private void AppendWeeklyInfo(StringBuilder sb)
         {
-            if (_record.RunMode != GameRunMode.Weekly)
+            if (_record.RunMode != GameRunMode.WeeklyChallenge)
                 return;
 
             if (!string.IsNullOrWhiteSpace(_record.WeeklySeed))

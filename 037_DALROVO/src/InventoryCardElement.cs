@@ -98,7 +98,7 @@ public class InventoryCardElement : SerializedMonoBehaviour, ISelectHandler, IDe
 
         // A single card shows no suffix; a count of 3 reads "Name(3)".
         var additionalCount = count > 1 ? $"({count})" : string.Empty;
-        nameText.text = DALROVOUtilities.StringUtilities.StringColor(textConfig.CardName, Data.ID, textConfig.GetRarityColor(Data.Rarity)) + additionalCount;
+        nameText.text = POBUtilities.StringUtilities.StringColor(textConfig.CardName, Data.ID, textConfig.GetRarityColor(Data.Rarity)) + additionalCount;
     }
 
     public void OnSelect(BaseEventData eventData)
@@ -168,7 +168,7 @@ public class InventoryCardElement : SerializedMonoBehaviour, ISelectHandler, IDe
             return key;
         }
 
-        return DALROVOUtilities.LocalizationUtilities.GetText(textConfig.UIContent, key) ?? key;
+        return POBUtilities.LocalizationUtilities.GetText(textConfig.UIContent, key) ?? key;
     }
 
     void RefreshDisabledOverlay()

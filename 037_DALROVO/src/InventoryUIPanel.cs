@@ -782,7 +782,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
 
     private bool TryCreateDiscardedRelicPickup(RelicDataSO relicToDiscard, Vector3 dropPosition, out GameObject droppedRelicPickup)
     {
-        droppedRelicPickup = AssetsManager.Spawn(relicDropTemplate.gameObject, dropPosition, PoolType.MiscGame, false);
+        droppedRelicPickup = AssetsManager.Spawn(relicDropTemplate.gameObject, dropPosition, PoolType.Item, false);
         RelicPickup droppedPickupComponent = droppedRelicPickup ? droppedRelicPickup.GetComponentInChildren<RelicPickup>(true) : null;
         if (!droppedPickupComponent)
         {

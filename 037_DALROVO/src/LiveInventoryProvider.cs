@@ -352,7 +352,7 @@ namespace DALROVO
 
             // The run mode line appears only for non-normal modes; weekly details are added only
             // in weekly challenge mode.
-            if (POBSceneManager.CurrentRunMode != GameRunMode.Normal)
+            if (POBSceneManager.CurrentRunMode != GameRunMode.Basic)
             {
                 runInfoSb.AppendLine(Localize("MatchHistoryRunMode") + ": "
                     + MatchHistoryTextBuilder.LocalizeRunMode(POBSceneManager.CurrentRunMode));

@@ -190,7 +190,7 @@ namespace DALROVO
             }
 
             PanelManager.Instance.OpenRegisteredPanel<InventoryUIPanel>(
-                POBPanelKey.Inventory,
+                POBPanelKey.InventoryPanel,
                 panel => panel.SetProvider(new HistoryInventoryProvider(record)));
         }
 

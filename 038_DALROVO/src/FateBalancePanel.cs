@@ -310,7 +310,7 @@ namespace DALROVO
             // 扣除金币
             var resources = new Dictionary<ResourceType, int>
             {
-                { ResourceType.Gold, goldCost }
+                { ResourceType.Coin, goldCost }
             };
 
             // Gold is deducted first. The side only counts the investment if the deduction reports
@@ -412,7 +412,7 @@ namespace DALROVO
         {
             CloseCurrentPanel();
             // The panel closes before the game state switches back to Fight.
-            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Fight);
+            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Gameplay);
         }
 
         private void SetGroupActive(Transform group, bool active)

@@ -266,7 +266,7 @@ namespace DALROVO
             int cost = CalculateReverseCost();
             var spendResources = new Dictionary<ResourceType, int>
             {
-                { ResourceType.Gold, cost }
+                { ResourceType.Coin, cost }
             };
 
             // Flipping an upright card to reversed pays the player the cost. Flipping a reversed
@@ -335,7 +335,7 @@ namespace DALROVO
             }
 
             CloseCurrentPanel();
-            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Fight);
+            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Gameplay);
         }
 
         private void SetGroupActive(Transform group, bool active)

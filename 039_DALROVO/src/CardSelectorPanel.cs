@@ -131,7 +131,7 @@ namespace DALROVO
             sellButton.gameObject.SetActive(false);
 
             bool hasOptions;
-            if (request.SelectType == CardSelectType.Forge)
+            if (request.SelectType == CardSelectType.StatForge)
             {
                 hasOptions = UpdateForgeUI();
                 if (hasOptions)
@@ -156,8 +156,8 @@ namespace DALROVO
                 // shows the empty alert.
                 hasOptions = CheckCards(request.SelectType, null);
                 if (hasOptions &&
-                    (request.SelectType == CardSelectType.PickupCard ||
-                     request.SelectType == CardSelectType.Forge))
+                    (request.SelectType == CardSelectType.Cards ||
+                     request.SelectType == CardSelectType.StatForge))
                 {
                     UpdateButton();
                 }
@@ -170,7 +170,7 @@ namespace DALROVO
             // pending completion.
             hasActiveCardSelectionRequest = true;
             isClosingActiveCardSelectionRequest = false;
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CardSelection);
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CardSelectorPanel);
             return true;
         }
 
@@ -180,7 +180,7 @@ namespace DALROVO
         private bool CheckCards(CardSelectType selectType, CardPickup pickup)
         {
             // 锻造属性走 Forge 通路，复用 reroll + selector 的 UI
-            if (selectType == CardSelectType.Forge)
+            if (selectType == CardSelectType.StatForge)
                 return UpdateForgeUI();
 
             if (selectType == CardSelectType.Fixed)
@@ -231,7 +231,7 @@ namespace DALROVO
             // 下一次是不是要扣费
             bool isPaidReRoll = NextReRollIsPaid();
             reRollText.text = isPaidReRoll
-                ? DALROVOUtilities.StringUtilities.ResourceString(selectorConfig.ReRollCard_2_Resource)
+                ? POBUtilities.StringUtilities.ResourceString(selectorConfig.ReRollCard_2_Resource)
                 : string.Empty;
         }
 
@@ -267,7 +267,7 @@ namespace DALROVO
                 return;
 
             // 2) 试着重新抽卡（抽到空池也不扣钱，也不占次数）
-            bool success = currentSelectType == CardSelectType.Forge
+            bool success = currentSelectType == CardSelectType.StatForge
                 ? UpdateForgeUI()
                 : UpdateCardUI();
             // A failed draw costs nothing and leaves the reroll count untouched.
@@ -337,7 +337,7 @@ namespace DALROVO
 
         private void HandleInventory()
         {
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.CardInventory);
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.InventoryPanel);
         }
 
         /// <summary>
@@ -361,7 +361,7 @@ namespace DALROVO
                         .ToArray()
                     : CardUtility.GetNegativeCards(cards, currentCore, cardUI.Count);
             }
-            else if (currentSelectType == CardSelectType.PickupCard)
+            else if (currentSelectType == CardSelectType.Cards)
             {
                 showCards = CardUtility.GetCards(currentCore);
             }
@@ -376,7 +376,7 @@ namespace DALROVO
                 // alert with a null key.
                 string emptyTextKey = currentEmptyTextKey ?? currentSelectType switch
                 {
-                    CardSelectType.PickupCard => "OutOfCards",
+                    CardSelectType.Cards => "OutOfCards",
                     CardSelectType.Fixed => "OutOfCards",
                     _ => null
                 };

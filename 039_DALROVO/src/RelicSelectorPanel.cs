@@ -511,7 +511,7 @@ namespace DALROVO
 
         private bool TryCreateDroppedRelicPickup(RelicDataSO relicToDrop, Vector3 dropPosition, out GameObject droppedRelicPickup)
         {
-            droppedRelicPickup = AssetsManager.Spawn(relicDropTemplate.gameObject, dropPosition, PoolType.ItemPickups);
+            droppedRelicPickup = AssetsManager.Spawn(relicDropTemplate.gameObject, dropPosition, PoolType.Item);
             RelicPickup droppedPickup = droppedRelicPickup ? droppedRelicPickup.GetComponentInChildren<RelicPickup>(true) : null;
             if (!droppedPickup)
             {

@@ -19,7 +19,7 @@ namespace DALROVO
             AssetsManager.Spawn(
                 prefab,
                 transform.position,
-                PoolType.Environment,
+                PoolType.Generic,
                 false
             );
 
@@ -29,7 +29,7 @@ namespace DALROVO
                 AssetsManager.Spawn(
                     kvp.Key,
                     kvp.Value,
-                    PoolType.Environment,
+                    PoolType.Generic,
                     false
                 );
             }

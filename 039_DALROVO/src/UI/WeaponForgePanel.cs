@@ -217,7 +217,7 @@ namespace DALROVO.UI
                 }
 
                 UpdateReRollButton();
-                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.LevelUpWeapon);
+                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.WeaponRerollPanel);
             }
             finally
             {
@@ -298,7 +298,7 @@ namespace DALROVO.UI
                 reRollButton.gameObject.SetActive(false);
             }
 
-            if (PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.LevelUpWeapon))
+            if (PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.WeaponRerollPanel))
             {
                 return true;
             }
@@ -516,10 +516,10 @@ namespace DALROVO.UI
             //应用强化
             currentWeaponStatus.AddForge(forge);
             // The threshold is compared after AddForge, so the forge just added counts toward it.
-            if (POBAchievements.TryGetThreshold(SpecialAchievementType.ForgeFiveWeaponMods, out float forgeThreshold) &&
+            if (POBAchievements.TryGetThreshold(SpecialAchievementType.WeaponForgeCount, out float forgeThreshold) &&
                 currentWeaponStatus.AppliedForges.Count >= forgeThreshold)
             {
-                POBAchievements.Unlock(SpecialAchievementType.ForgeFiveWeaponMods);
+                POBAchievements.Unlock(SpecialAchievementType.WeaponForgeCount);
             }
 
             // A clone is sent so receivers do not share the panel's mutable status object.

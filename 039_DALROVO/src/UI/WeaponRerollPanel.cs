@@ -115,8 +115,8 @@ namespace DALROVO.UI
             var currentWeapons = weaponInventory.CurrentStatus;
             // Recovery is requested before binding, but the status dictionary was read just above,
             // so binding uses the statuses as they were before recovery.
-            weaponInventory.RequestWeaponDataRecovery(WeaponType.MeleeWeapon);
-            weaponInventory.RequestWeaponDataRecovery(WeaponType.RangedWeapon);
+            weaponInventory.RequestWeaponDataRecovery(WeaponType.Primary);
+            weaponInventory.RequestWeaponDataRecovery(WeaponType.Secondary);
 
             if (currentWeapons.Count == 0)
             {
@@ -126,8 +126,8 @@ namespace DALROVO.UI
             }
 
             int index = 0;
-            BindWeapon(WeaponType.MeleeWeapon, currentWeapons, ref index);
-            BindWeapon(WeaponType.RangedWeapon, currentWeapons, ref index);
+            BindWeapon(WeaponType.Primary, currentWeapons, ref index);
+            BindWeapon(WeaponType.Secondary, currentWeapons, ref index);
 
             // The dictionary may hold entries whose status or weapon data is missing, so an empty
             // count check alone is not enough.

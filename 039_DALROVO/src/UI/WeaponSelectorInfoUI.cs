@@ -225,10 +225,10 @@ namespace DALROVO.UI
             }
             
             CurrentStatus.AddEnhancementLevel(1);
-            if (POBAchievements.TryGetThreshold(SpecialAchievementType.WeaponEnhancement, out var enhancementAchievement) &&
+            if (POBAchievements.TryGetThreshold(SpecialAchievementType.WeaponEnhanceLevel, out var enhancementAchievement) &&
                 CurrentStatus.EnhancementLevel >= enhancementAchievement)
             {
-                POBAchievements.Unlock(SpecialAchievementType.WeaponEnhancement);
+                POBAchievements.Unlock(SpecialAchievementType.WeaponEnhanceLevel);
             }
 
             

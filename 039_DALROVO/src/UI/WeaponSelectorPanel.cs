@@ -129,12 +129,12 @@ namespace DALROVO.UI
             OpenCurrentPanel();
             HideWeaponEntries();
 
-            if (currentWeaponMap.TryGetValue(DALROVO.WeaponType.Main, out var mainStatus) && mainStatus.WeaponData)
+            if (currentWeaponMap.TryGetValue(DALROVO.WeaponType.Primary, out var mainStatus) && mainStatus.WeaponData)
             {
                 weaponInfoUIList[0].SetModInfo(mainStatus, core);
             }
 
-            if (currentWeaponMap.TryGetValue(DALROVO.WeaponType.Extra, out var extraStatus) && extraStatus.WeaponData)
+            if (currentWeaponMap.TryGetValue(DALROVO.WeaponType.Secondary, out var extraStatus) && extraStatus.WeaponData)
             {
                 weaponInfoUIList[1].SetModInfo(extraStatus, core);
             }

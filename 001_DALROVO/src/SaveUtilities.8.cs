@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using ES3Internal;
-using PersistentStorage.Adapters;
-using PersistentStorage.Registry;
 using DALROVO.AbilitySystem;
 using DALROVO.Utilities.BlueprintV2;
 using UnityEngine;
@@ -384,7 +382,7 @@ namespace DALROVO
                         // second time; rehydration applies only to v3 manifests written through
                         // the current slot write coordinator.
                         if (!sessionRepairIsPendingInTransaction &&
-                            manifest.SchemaVersion >= SaveSchemaMigration.VersionV3 &&
+                            manifest.SchemaVersion >= SaveSchemaContracts.RunManifestSchemaVersionV3 &&
                             store.UsesCurrentSlotWriteCoordinator &&
                             !TryRehydrateRunSession(manifest, store, out error))
                         {
@@ -425,7 +423,7 @@ namespace DALROVO
                     return false;
                 }
                 if (!repairIsPendingInTransaction &&
-                    manifest.SchemaVersion >= SaveSchemaMigration.VersionV3 &&
+                    manifest.SchemaVersion >= SaveSchemaContracts.RunManifestSchemaVersionV3 &&
                     store.UsesCurrentSlotWriteCoordinator &&
                     !TryRehydrateRunSession(manifest, store, out error))
                 {
@@ -634,7 +632,7 @@ namespace DALROVO
             RunProjectionRehydratePlan sessionPlan = null;
             if (IsTransactionalSlotWriterActive)
             {
-                if (recovery.Manifest?.SchemaVersion >= SaveSchemaMigration.VersionV3 &&
+                if (recovery.Manifest?.SchemaVersion >= SaveSchemaContracts.RunManifestSchemaVersionV3 &&
                     store.UsesCurrentSlotWriteCoordinator &&
                     !TryBuildRunSessionRehydratePlan(
                         recovery.Manifest,

@@ -52,28 +52,24 @@ namespace DALROVO
             {
                 {
                     StatType.Health,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
                     StatType.Shield,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
-                    StatType.Qi,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    StatType.BloodEnergy,
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 },
                 {
-                    StatType.Potential,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
-                },
-                {
-                    StatType.Stamina,
-                    new List<StatModifier> { new StatModifier(statValue, StatModType.Mult) }
+                    StatType.Poise,
+                    new List<StatModifier> { new StatModifier(statValue, StatModType.PercentMult) }
                 }
             };
         }
 
-        static void AddPlayerParam(PlayerParamType type, float value, PlayerParamModifierMode mode = PlayerParamModifierMode.Mult)
+        static void AddPlayerParam(PlayerParamType type, float value, PlayerParamModifierMode mode = PlayerParamModifierMode.PercentMult)
         {
             Player player = PersistentSingleton<Player>.Instance;
             if (!player)
@@ -95,7 +91,7 @@ namespace DALROVO
             Debug.Log($"[PlayerParam] Added {mode} modifier {value} to {type}.");
         }
 
-        static void AddStat(StatType type, float value, StatModType mode = StatModType.Mult)
+        static void AddStat(StatType type, float value, StatModType mode = StatModType.PercentMult)
         {
             Player player = PersistentSingleton<Player>.Instance;
             if (!player)
@@ -155,10 +151,10 @@ namespace DALROVO
             Player player = PersistentSingleton<Player>.Instance;
             Core core = player.Core;
             var dmgReceiver = core.GetCoreComponent<DamageReceiver>();
-            // The damage equals the full maximum health and uses DamageType.ByPass. The data is
+            // The damage equals the full maximum health and uses DamageType.True. The data is
             // sent through the core's DamageReceiver and not written to the stat, so the normal
             // death handling runs.
-            var damageData = new DamageData("ConsoleCode", null, core, DamageType.ByPass, player.Stats.Health.MaxValue);
+            var damageData = new DamageData("ConsoleCode", null, core, DamageType.True, player.Stats.Health.MaxValue);
 
             dmgReceiver.Damage(damageData);
         }
@@ -214,7 +210,7 @@ namespace DALROVO
 
             // A null type covers the player as well as every active entity; the player is handled
             // here through PlayerCore before the loop over CoreManager.ActiveEntities.
-            if (type == null || type == EntityType.Yue)
+            if (type == null || type == EntityType.Player)
             {
                 if (ConsoleCommandUtilities.PlayerCore.TryGetCoreComponent(out Stats playerStat))
                 {
@@ -223,11 +219,11 @@ namespace DALROVO
                     // counted, so the logged number leaves out restored cores.
                     if (playerStat.IsBreak)
                     {
-                        playerStat.IncreaseCurrent(StatType.Stamina, playerStat.Stamina.MaxValue, false);
+                        playerStat.IncreaseCurrent(StatType.Poise, playerStat.Stamina.MaxValue, false);
                     }
                     else
                     {
-                        playerStat.DecreaseCurrent(StatType.Stamina, playerStat.Stamina.MaxValue);
+                        playerStat.DecreaseCurrent(StatType.Poise, playerStat.Stamina.MaxValue);
                         broken++;
                     }
 
@@ -251,11 +247,11 @@ namespace DALROVO
                             {
                                 // The false argument matches the one HealYue passes to Heal and
                                 // SetYueHealth passes to IncreaseCurrent.
-                                stats.IncreaseCurrent(StatType.Stamina, stats.Stamina.MaxValue, false);
+                                stats.IncreaseCurrent(StatType.Poise, stats.Stamina.MaxValue, false);
                             }
                             else
                             {
-                                stats.DecreaseCurrent(StatType.Stamina, stats.Stamina.MaxValue);
+                                stats.DecreaseCurrent(StatType.Poise, stats.Stamina.MaxValue);
                                 broken++;
                             }
                         }

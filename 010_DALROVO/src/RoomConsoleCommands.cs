@@ -28,6 +28,7 @@ namespace DALROVO
         private const float StrictPostBattleCompletionSeconds = 15f;
         private const float StrictDoorCommitCompletionSeconds = 8f;
         private const string DefaultBlueprintSeed = "V1P0BP0B";
+        private static readonly int[] GraduationGateSeeds = { 101, 202, 303 };
 
         /// <summary>
         /// Checked in order. An unexpected transition, or a commit with no attributed door, is
@@ -48,7 +49,7 @@ namespace DALROVO
         }
 
         private static bool IsContinuousBattleRoom(RoomType type) =>
-            type == RoomType.Battle || type == RoomType.Elite ||
+            type == RoomType.Battle || type == RoomType.MidBoss ||
             type == RoomType.Boss || type == RoomType.Challenge;
 
         /// <summary>
@@ -79,7 +80,7 @@ namespace DALROVO
         private static bool IsContinuousLevel1Complete(
             LevelType level, int completedRooms, int completedBattles, bool died, bool transitionValidated)
         {
-            return level == LevelType.Level2 && completedRooms > 0 && completedBattles > 0 &&
+            return level == LevelType.Level_2 && completedRooms > 0 && completedBattles > 0 &&
                    !died && transitionValidated;
         }
 
@@ -113,7 +114,7 @@ namespace DALROVO
         [Command("pob-change-room", MonoTargetType.Single,
             Description = "获取房间；输入参数依次是 level，roomName, totalRoom，roomCount")]
         static void ChangeRoom(
-            [RoomName] string roomName, int totalRoom = 0, int roomCount = 1, LevelType level = LevelType.Level1)
+            [RoomName] string roomName, int totalRoom = 0, int roomCount = 1, LevelType level = LevelType.Level_1)
         {
             EnsureBlueprintSeed();
             PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(level, roomName, roomCount, totalRoom,
@@ -130,12 +131,12 @@ namespace DALROVO
             // seed, or the default seed if none is set. The cycle is set to the step's CycleIndex
             // minus 1, floored at -1.
             if (POBUtilities.EndlessSystemSwitch.UseNewSystem &&
-                POBSceneManager.CurrentRunMode == GameRunMode.EndlessBlueprint)
+                POBSceneManager.CurrentRunMode == GameRunMode.Endless)
             {
                 var currentSeed = string.IsNullOrEmpty(POBSceneManager.CurrentSeed)
                     ? DefaultBlueprintSeed
                     : POBSceneManager.CurrentSeed;
-                POBSceneManager.CurrentRunMode = GameRunMode.EndlessBlueprint;
+                POBSceneManager.CurrentRunMode = GameRunMode.Endless;
                 if (!PersistentSingleton<POBSceneManager>.Instance.TryGetNewBlueprint(currentSeed, 9999, null, true))
                     return;
 
@@ -174,14 +175,14 @@ namespace DALROVO
         {
             // doorIndex is bounds-checked before indexing, and a null door or empty room name
             // leaves the mode unchanged.
-            if (currentMode == GameRunMode.Normal &&
+            if (currentMode == GameRunMode.None &&
                 step != null &&
                 (int)step.Level > (int)LevelType.BaseShip &&
                 doorIndex >= 0 &&
                 doorIndex < step.Doors.Count &&
                 !string.IsNullOrEmpty(step.Doors[doorIndex]?.RoomName))
             {
-                return GameRunMode.NormalRoguelike;
+                return GameRunMode.Basic;
             }
 
             return currentMode;
@@ -323,7 +324,7 @@ namespace DALROVO
             var damageReceiver = core.GetCoreComponent<DamageReceiver>();
             var damage = new Utilities.Interfaces.DamageData(
                 "ConsoleCode", null, core,
-                DamageType.TrueDamage, hp.MaxValue, 0f, 0f, 0f, null, 0, 0,false,false);
+                DamageType.True, hp.MaxValue, 0f, 0f, 0f, null, 0, 0,false,false);
             damageReceiver.Damage(damage);
         }
 
@@ -608,7 +609,7 @@ namespace DALROVO
                     int? roomCtLevel1 = standardCombat || i == 0 ? 1 : (int?)null;
                     int? totalCtLevel1 = standardCombat || i == 0 ? 1 : (int?)null;
                     if (!await ChangeRoomForHarnessAndWait(
-                            LevelType.Level1, roomName, player, roomCtLevel1, totalCtLevel1,
+                            LevelType.Level_1, roomName, player, roomCtLevel1, totalCtLevel1,
                             allowCheckpointSave: true, timeoutSeconds: 10f))
                     {
                         // A death during a load timeout is still counted and revived, so the next
@@ -778,7 +779,7 @@ namespace DALROVO
         {
             return snapshot.TransitionVersion == expectedTransitionVersion &&
                    snapshot.VisualVersion > baselineVisualVersion &&
-                   snapshot.Stage == RoomTransitionVisualStage.Clear;
+                   snapshot.Stage == RoomTransitionVisualStage.Ended;
         }
 
         /// <summary>
@@ -791,7 +792,7 @@ namespace DALROVO
         {
             return snapshot.TransitionVersion == expectedTransitionVersion &&
                    snapshot.VisualVersion == expectedVisualVersion &&
-                   snapshot.Stage == RoomTransitionVisualStage.Clear;
+                   snapshot.Stage == RoomTransitionVisualStage.Ended;
         }
 
         /// <summary>
@@ -831,7 +832,7 @@ namespace DALROVO
                     && room.name.StartsWith(roomName, StringComparison.Ordinal)
                     && (transitionCommitted == null || transitionCommitted())
                     && player.IsGameplayRuntimeActive
-                    && GameManager.CurrentGameState == GameState.Level
+                    && GameManager.CurrentGameState == GameState.Gameplay
                     && IsRoomTransitionVisualSnapshotAccepted(
                         visual,
                         expectedRoomTransitionVersion,
@@ -935,7 +936,7 @@ namespace DALROVO
             var names = new List<string>();
             var levelConfig = ConfigLoadSingleton<LevelConfig>.Current;
             if (levelConfig != null && levelConfig.BattleRooms != null &&
-                levelConfig.BattleRooms.TryGetValue(LevelType.Level1, out var level1) && level1 != null)
+                levelConfig.BattleRooms.TryGetValue(LevelType.Level_1, out var level1) && level1 != null)
             {
                 names.AddRange(level1.Keys); names.Sort(StringComparer.Ordinal);
             }
@@ -1065,7 +1066,7 @@ namespace DALROVO
                 if (damage.SourceCore != player.Core || !target || target.IsFriendly)
                     return;
                 var targetType = target.EntityType;
-                if (targetType != EntityType.Opponent && targetType != EntityType.Minion)
+                if (targetType != EntityType.Enemy && targetType != EntityType.BossEnemy)
                     return;
                 if (damage.DamageType == DamageType.Heal || damage.DamageAmount <= 0f || damage.IsBlock)
                     return;
@@ -1236,7 +1237,7 @@ namespace DALROVO
 
                 observedTransitionVisualVersion = snapshot.VisualVersion;
                 sawObservedTransitionVisualsEnded =
-                    snapshot.Stage == RoomTransitionVisualStage.Clear;
+                    snapshot.Stage == RoomTransitionVisualStage.Ended;
                 if (expectedTransitionVersion <= 0)
                     return;
                 if (snapshot.TransitionVersion != expectedTransitionVersion)
@@ -1259,9 +1260,9 @@ namespace DALROVO
                         expectedTargetRoomName, StringComparison.Ordinal) &&
                     currentRoom && currentRoom.gameObject.activeInHierarchy &&
                     player.IsGameplayRuntimeActive &&
-                    (GameManager.CurrentGameState == GameState.Level ||
+                    (GameManager.CurrentGameState == GameState.Gameplay ||
                      (continuousInteractionTick != null &&
-                      GameManager.CurrentGameState == GameState.InGame)) &&
+                      GameManager.CurrentGameState == GameState.Gameplay)) &&
                     IsRoomTransitionVisualSnapshotAccepted(
                         snapshot,
                         expectedTransitionVersion,
@@ -1300,7 +1301,7 @@ namespace DALROVO
                     // In continuous mode, while the game is InGame, the loop only watches the
                     // visual transition and skips the snapshot, sampling and distance steps.
                     if (continuousInteractionTick != null &&
-                        GameManager.CurrentGameState == GameState.InGame &&
+                        GameManager.CurrentGameState == GameState.Gameplay &&
                         !_playerDiedThisRoom)
                     {
                         ObserveExpectedRoomVisualTransition();
@@ -1356,8 +1357,8 @@ namespace DALROVO
                         (observedTransitionVisualVersion < 0 ||
                          sawObservedTransitionVisualsEnded))
                         break;
-                    var alive = CoreManager.CheckActiveEntities(EntityType.Opponent) +
-                                CoreManager.CheckActiveEntities(EntityType.Minion);
+                    var alive = CoreManager.CheckActiveEntities(EntityType.Enemy) +
+                                CoreManager.CheckActiveEntities(EntityType.BossEnemy);
                     var toSpawn = BattleManager.ToSpawnEntitiesCount;
                     if (!requireCommittedTransition &&
                         (alive > 0 || toSpawn > 0))
@@ -1461,8 +1462,8 @@ namespace DALROVO
                 : (room2 != null ? Vector2.Distance(endPos, exit) : -1f);
             var moved = Vector2.Distance(startPos, requireCommittedTransition ? lastSourcePosition : endPos);
 
-            var aliveEnd  = CoreManager.CheckActiveEntities(EntityType.Opponent);
-            var bossEnd   = CoreManager.CheckActiveEntities(EntityType.Minion);
+            var aliveEnd  = CoreManager.CheckActiveEntities(EntityType.Enemy);
+            var bossEnd   = CoreManager.CheckActiveEntities(EntityType.BossEnemy);
             var toSpawnEnd = BattleManager.ToSpawnEntitiesCount;
 
             string outcome;
@@ -1642,7 +1643,7 @@ namespace DALROVO
             BattleFinishSignal signal, string sourceRoomName,
             int sourceRoomInstanceId, int sourceRoomTransitionVersion)
         {
-            return signal.Reason == BattleFinishReason.StandardClear &&
+            return signal.Reason == BattleFinishReason.NormalClear &&
                    signal.RoomTransitionVersion == sourceRoomTransitionVersion &&
                    signal.RoomInstanceId == sourceRoomInstanceId &&
                    string.Equals(signal.RoomName, sourceRoomName, StringComparison.Ordinal) &&
@@ -1673,8 +1674,8 @@ namespace DALROVO
         static bool IsLevel1RoomCleared()
         {
             return BattleManager.ToSpawnEntitiesCount <= 0 &&
-                   CoreManager.CheckActiveEntities(EntityType.Opponent) <= 0 &&
-                   CoreManager.CheckActiveEntities(EntityType.Minion) <= 0;
+                   CoreManager.CheckActiveEntities(EntityType.Enemy) <= 0 &&
+                   CoreManager.CheckActiveEntities(EntityType.BossEnemy) <= 0;
         }
 
         /// <summary>Prints the graduation (N2/C0) pass/fail verdict from the collected run results; returns true if every mechanical gate passes (G3 human sign-off is not evaluated here).</summary>
@@ -2026,7 +2027,7 @@ namespace DALROVO
                     int? roomCount = i == 0 ? 1 : (int?)null;
                     int? totalRoom = i == 0 ? 1 : (int?)null;
                     if (!await ChangeRoomForHarnessAndWait(
-                            LevelType.Level1, roomName, player, roomCount, totalRoom,
+                            LevelType.Level_1, roomName, player, roomCount, totalRoom,
                             allowCheckpointSave: true, timeoutSeconds: 10f))
                     {
                         stuck.Add(new RoomFailure(roomName, "LOAD_TIMEOUT", float.NaN));
@@ -2130,7 +2131,7 @@ namespace DALROVO
                     IsRoomTransitionVisualSnapshotAccepted(visual, observedVersion, baselineVisualVersion) &&
                     room != null && room.gameObject.activeInHierarchy &&
                     player.IsGameplayRuntimeActive &&
-                    GameManager.CurrentGameState == GameState.Level)
+                    GameManager.CurrentGameState == GameState.Gameplay)
                 {
                     var settledVisualVersion = visual.VisualVersion;
                     await UniTask.Delay(
@@ -2143,7 +2144,7 @@ namespace DALROVO
                         IsRoomTransitionVisualSnapshotStable(settledVisual, observedVersion, settledVisualVersion) &&
                         settledRoom != null && settledRoom.gameObject.activeInHierarchy &&
                         player.IsGameplayRuntimeActive &&
-                        GameManager.CurrentGameState == GameState.Level)
+                        GameManager.CurrentGameState == GameState.Gameplay)
                     {
                         return (true, $"navTransition={observedVersion} visual={settledVisualVersion} settled");
                     }
@@ -2274,8 +2275,8 @@ namespace DALROVO
             killEnemyBuffer.Clear();
             foreach (var group in CoreManager.ActiveEntities.Values)
             {
-                CollectEntityCores(group, EntityType.Opponent, killEnemyBuffer);
-                CollectEntityCores(group, EntityType.Minion, killEnemyBuffer);
+                CollectEntityCores(group, EntityType.Enemy, killEnemyBuffer);
+                CollectEntityCores(group, EntityType.BossEnemy, killEnemyBuffer);
             }
 
             for (int i = 0; i < killEnemyBuffer.Count; i++)
@@ -2288,7 +2289,7 @@ namespace DALROVO
 
                 var damage = new Utilities.Interfaces.DamageData(
                     "ConsoleCode", null, core,
-                    DamageType.TrueDamage, 9999999f, 0f, 0f, 0f, null, 0f, 0f, false, false);
+                    DamageType.True, 9999999f, 0f, 0f, 0f, null, 0f, 0f, false, false);
                 damageReceiver.Damage(damage);
             }
             killEnemyBuffer.Clear();
@@ -2313,7 +2314,7 @@ namespace DALROVO
         }
 
         [Command("pob-spawn-entity", MonoTargetType.Single, Description = "在玩家位置生成实体")]
-        private static async UniTaskVoid SpawnEntity([EntityName] string id, EntityType entityType = EntityType.Opponent)
+        private static async UniTaskVoid SpawnEntity([EntityName] string id, EntityType entityType = EntityType.Enemy)
         {
             // Throws if no player exists. Spawns at the player's transform and uses it as the
             // parent.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using DALROVO.Extraction.Core;
 using TALVOLIX.ConfigPipeline.Runtime;
 
 namespace DALROVO.Extraction
@@ -825,7 +824,7 @@ namespace DALROVO.Extraction
                     }
 
                     outcomeHandled = true;
-                    if (outcome == DALROVO.RoomTransitionOutcome.Succeeded)
+                    if (outcome == DALROVO.RoomTransitionOutcome.Committed)
                     {
                         ExtractionEvents.TriggerRaidStarted(mapId, raidId);
                         return;

@@ -13,12 +13,20 @@ namespace DALROVO.AbilitySystem
         protected Core core;
         protected AbilityDataSO abilityDataSo;
         protected object spawnSource;
+        /// <summary>
+        /// The name of the object that installed the ability (a card, relic or weapon asset): the
+        /// key of the buffs that the ability gives. Empty without a source.
+        /// </summary>
+        protected string spawnName;
         protected object owner;
         protected AbilityInstallReason installReason;
 
         public virtual void Initialize(object source, Core core, AbilityDataSO dataSo, ComponentData data, object owner, AbilityInstallReason installReason)
         {
             spawnSource = source;
+            spawnName = source is UnityEngine.Object unityObject
+                ? (unityObject ? unityObject.name : string.Empty)
+                : source?.ToString() ?? string.Empty;
             this.core = core;
             abilityDataSo = dataSo;
             this.data = (T)data;

@@ -200,7 +200,7 @@ namespace DALROVO
             }
             if (end)
             {
-                BattleManager.Instance.ForceEndBattle(endDirect: true, quite: false);
+                BattleManager.Instance.ForceEndBattle(true, false);
             }
         }
 

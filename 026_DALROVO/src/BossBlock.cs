@@ -162,7 +162,7 @@ namespace DALROVO
             for (int i = 0; i < extraBosses; i++)
             {
                 var first = default(Vector3);
-                var opts = BattleManager.TryGetFirstRegisteredSpawnPosition(boss, ref first) ? first : boss.position;
+                var opts = BattleManager.TryGetFirstRegisteredSpawnPosition(boss, out first) ? first : boss.position;
                 var pos = EnemySpawnPoint.FindSafeOffset(opts, (ConfigInitSingleton<EndlessConfig>.Current != null ? ConfigInitSingleton<EndlessConfig>.Current.ExtraSpawnOffset : 1.5f) * (i + 1), 8);
                 await BattleManager.SpawnRegisteredEntities(boss, EntityType.Enemy, false, false, pos, EntityHudMode.Compact, null, true);
             }

@@ -19,7 +19,7 @@ using UnityEngine.Scripting.APIUpdating;
                     [SerializeField] private List<HorseGroup> horseGroups = new List<HorseGroup>();
                     [SerializeField] private int totalRaceCount = 3;
                     [SerializeField] private SpecialReward[][] rewards;
-                    [SerializeField] private Dictionary<ResourceType, int> basePrice = new Dictionary<ResourceType, int> { { ResourceType.Money, 100 } };
+                    [SerializeField] private Dictionary<ResourceType, int> basePrice = new Dictionary<ResourceType, int> { { ResourceType.Coin, 100 } };
 
                     [Header("World Track")]
                     [SerializeField] private Transform worldStart;

@@ -36,7 +36,7 @@ public class RandomItemBlock : BlockBase
             // The scope tags the spawned pickup with this block's name as its source. It ends with
             // each loop iteration.
             using var scope = PickupSpawnRegistry.WithSource(PickupSpawnSource.Named(PickupSpawnSourceKind.Block, name));
-            AssetsManager.Spawn(item, pos, isLocalPlayer: false);
+            AssetsManager.Spawn(item, pos, randomRotation: false);
         }
     }
 

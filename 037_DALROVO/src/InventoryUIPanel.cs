@@ -850,7 +850,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
 
         return cardItems
             .OrderBy(item => item.Data == null)
-            .ThenBy(item => item.Data != null ? item.Data.Rarity : ItemRarity.Blue);
+            .ThenBy(item => item.Data != null ? item.Data.Rarity : ItemRarity.III);
     }
 
     private static void ApplyLiveCardAbilityBlockInfo(InventoryCardElement cardUI, CardDataSO card)

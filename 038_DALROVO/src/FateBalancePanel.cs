@@ -59,7 +59,7 @@ namespace DALROVO
             base.OnEnter();
             // This must run before anything below, since the roll, the cost label and the gold
             // handlers all read _core and _config.
-            POBDivinationPresentation.TryTakeFateBalance(ref _core, ref _config);
+            POBDivinationPresentation.TryTakeFateBalance(out _core, out _config);
 
             _goldSpentLeft = 0;
             _goldSpentRight = 0;

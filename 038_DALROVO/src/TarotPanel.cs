@@ -50,7 +50,7 @@ namespace DALROVO
         {
             base.OnEnter();
 
-            POBDivinationPresentation.TryTakeTarot(ref _core, ref _deck, ref _pickCount);
+            POBDivinationPresentation.TryTakeTarot(out _core, out _deck, out _pickCount);
 
             _results.Clear();
             _reverseCount = 0;

@@ -507,7 +507,7 @@ namespace DALROVO
                     option)
                 : inv.PityCounter;
 
-            inv.Add(option.Rolled, nextPity);
+            inv.Add(option.Rolled, nextPity, false);
 
             // The pickup is disabled only after the forge result is stored, so a failed purchase
             // leaves it usable.

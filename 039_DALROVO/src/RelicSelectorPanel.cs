@@ -146,7 +146,7 @@ namespace DALROVO
                     if (TryGetRelicView(relicUI[i], out IRelicSelectorRelicView relicView))
                     {
                         relicView.gameObject.SetActive(true);
-                        relicView.InitRelicOption(relic);
+                        relicView.InitRelicOption(relic, 1);
                         relicView.SetReplacementOverlayEnabled(currentMode == RelicSelectionMode.Replacement);
                         // Prices exist only in upgrade mode; replacement passes null, which reads
                         // as free and affordable.
@@ -464,7 +464,7 @@ namespace DALROVO
             PlayerInventory playerInventory = null;
             if (currentUpgradeRequest.Core)
             {
-                currentUpgradeRequest.Core.TryGetCoreComponent(ref playerInventory);
+                currentUpgradeRequest.Core.TryGetCoreComponent(out playerInventory);
             }
 
             Dictionary<global::ResourceType, int> currentResources = playerInventory?.ResourceInventory?.CurrentResources;
@@ -537,7 +537,7 @@ namespace DALROVO
             PlayerInventory inventory = null;
             if (core)
             {
-                core.TryGetCoreComponent(ref inventory);
+                core.TryGetCoreComponent(out inventory);
             }
             return inventory?.RelicInventory;
         }

@@ -125,7 +125,7 @@ namespace DALROVO.UI
         public void SetActiveCursorType(DALROVO.EnumList.CursorType cursorType)
         {
             // Only the Default type changes anything; all other cursor types are ignored.
-            if (cursorType == DALROVO.EnumList.CursorType.Default)
+            if (cursorType == DALROVO.EnumList.CursorType.Arrow)
             {
                 ApplyEffectiveCursor();
             }

@@ -325,7 +325,7 @@ namespace DALROVO.UI
                     var option = allOptions[i];
                     // optionData is reused across iterations and filled by reference for each
                     // option.
-                    if (!ClassGrowthSelectionService.TryGetOptionData(option, ref optionData))
+                    if (!ClassGrowthSelectionService.TryGetOptionData(option, out optionData))
                     {
                         return false;
                     }

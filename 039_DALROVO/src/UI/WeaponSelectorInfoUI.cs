@@ -24,7 +24,7 @@ namespace DALROVO.UI
         private static WeaponConfig weaponConfig => ConfigInitSingleton<WeaponConfig>.Current;
         private static TextConfig textConfig => POBAssets.TextConfig;
         private static SelectorConfig selectorConfig => POBAssets.SelectorConfig;
-        [SerializeField]private ItemRarity highGradeRarity = ItemRarity.Orange;
+        [SerializeField]private ItemRarity highGradeRarity = ItemRarity.V;
         [SerializeField]private float rerollHoldDuration = 0.45f;
 
         public void SetWeaponInfo(WeaponStatus status,string titleText)

@@ -1,4 +1,5 @@
 using Cysharp.Threading.Tasks;
+using DALROVO.POBUtilities;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

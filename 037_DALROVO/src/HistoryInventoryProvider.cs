@@ -112,7 +112,7 @@ namespace DALROVO
                 if (!POBAssets.BuffByType.TryGetValue(buffSnapshot.BuffType, out BuffData buffData)) continue;
                 // Auras and buffs without an icon have nothing to draw in the buff row, so they
                 // are left out.
-                if (buffData.BuffCategoryType == BuffCategoryType.Aura) continue;
+                if (buffData.BuffCategoryType == BuffCategoryType.Neutral) continue;
                 if (buffData.BuffIcon == null) continue;
 
                 // Stacks are the sum over all sources, e.g. sources holding 2 and 3 give 5; a buff

@@ -277,7 +277,7 @@ namespace DALROVO.UI
             }
 
             // Makeup affixes are always highlighted; others only at or above the given rarity.
-            return affix.AffixesType == AffixesType.Makeup || affix.Rarity >= highGradeRarity;
+            return affix.AffixesType == AffixesType.Exclusive || affix.Rarity >= highGradeRarity;
         }
 
         public void OnSelect(BaseEventData eventData)

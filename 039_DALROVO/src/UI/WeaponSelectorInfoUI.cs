@@ -486,7 +486,7 @@ namespace DALROVO.UI
                 SubjectEvent<AddWeaponEvent, CoreSystem.Core, WeaponStatus>.Trigger(targetCore, CurrentStatus.Clone());
                 text.text = LocalizationUtilities.GetAffixesText(newAffix);
                 UpdateContents();
-                BaseEvent<UIAudioEvent, AudioInfo>.Trigger(newAffix.AffixesType == AffixesType.Special ? audioData.SpecialAffixes : audioData.GetRarityAudio(newAffix.Rarity));
+                BaseEvent<UIAudioEvent, AudioInfo>.Trigger(newAffix.AffixesType == AffixesType.Exclusive ? audioData.SpecialAffixes : audioData.GetRarityAudio(newAffix.Rarity));
             }
             finally
             {

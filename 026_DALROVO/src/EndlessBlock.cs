@@ -324,7 +324,7 @@ namespace DALROVO
                 }
             }
 
-            EndlessUtilities.SetRegisterInfos(registerInfos, EntityType.Boss, null);
+            EndlessUtilities.SetRegisterInfos(registerInfos, EntityType.BossEnemy, null);
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace DALROVO
                 if (!POBAssets.BuffByType.TryGetValue(buffSnapshot.BuffType, out BuffData buffData)) continue;
                 // Auras and buffs without an icon have nothing to draw in the buff row, so they
                 // are left out.
-                if (buffData.BuffCategoryType == BuffCategoryType.Aura) continue;
+                if (buffData.BuffCategoryType == BuffCategoryType.Neutral) continue;
                 if (buffData.BuffIcon == null) continue;
 
                 // Stacks are the sum over all sources, e.g. sources holding 2 and 3 give 5; a buff
@@ -271,7 +271,7 @@ namespace DALROVO
             StringBuilder summary = new StringBuilder();
 
             // Normal runs leave out the mode line; weekly details follow only for weekly runs.
-            if (_record.RunMode != GameRunMode.Normal)
+            if (_record.RunMode != GameRunMode.Basic)
                 flow.AppendLine($"{L("MatchHistoryRunMode")}: {MatchHistoryTextBuilder.LocalizeRunMode(_record.RunMode)}");
 
             AppendWeeklyInfo(flow);
@@ -418,7 +418,7 @@ namespace DALROVO
 
         private void AppendWeeklyInfo(StringBuilder sb)
         {
-            if (_record.RunMode != GameRunMode.Weekly)
+            if (_record.RunMode != GameRunMode.WeeklyChallenge)
                 return;
 
             if (!string.IsNullOrWhiteSpace(_record.WeeklySeed))

@@ -782,7 +782,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
 
     private bool TryCreateDiscardedRelicPickup(RelicDataSO relicToDiscard, Vector3 dropPosition, out GameObject droppedRelicPickup)
     {
-        droppedRelicPickup = AssetsManager.Spawn(relicDropTemplate.gameObject, dropPosition, PoolType.MiscGame, false);
+        droppedRelicPickup = AssetsManager.Spawn(relicDropTemplate.gameObject, dropPosition, PoolType.Item, false);
         RelicPickup droppedPickupComponent = droppedRelicPickup ? droppedRelicPickup.GetComponentInChildren<RelicPickup>(true) : null;
         if (!droppedPickupComponent)
         {
@@ -850,7 +850,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
 
         return cardItems
             .OrderBy(item => item.Data == null)
-            .ThenBy(item => item.Data != null ? item.Data.Rarity : ItemRarity.Blue);
+            .ThenBy(item => item.Data != null ? item.Data.Rarity : ItemRarity.III);
     }
 
     private static void ApplyLiveCardAbilityBlockInfo(InventoryCardElement cardUI, CardDataSO card)

@@ -59,7 +59,7 @@ namespace DALROVO
             base.OnEnter();
             // This must run before anything below, since the roll, the cost label and the gold
             // handlers all read _core and _config.
-            POBDivinationPresentation.TryTakeFateBalance(ref _core, ref _config);
+            POBDivinationPresentation.TryTakeFateBalance(out _core, out _config);
 
             _goldSpentLeft = 0;
             _goldSpentRight = 0;
@@ -310,7 +310,7 @@ namespace DALROVO
             // 扣除金币
             var resources = new Dictionary<ResourceType, int>
             {
-                { ResourceType.Gold, goldCost }
+                { ResourceType.Coin, goldCost }
             };
 
             // Gold is deducted first. The side only counts the investment if the deduction reports
@@ -412,7 +412,7 @@ namespace DALROVO
         {
             CloseCurrentPanel();
             // The panel closes before the game state switches back to Fight.
-            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Fight);
+            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Gameplay);
         }
 
         private void SetGroupActive(Transform group, bool active)

@@ -24,7 +24,7 @@ namespace DALROVO.UI
         private static WeaponConfig weaponConfig => ConfigInitSingleton<WeaponConfig>.Current;
         private static TextConfig textConfig => POBAssets.TextConfig;
         private static SelectorConfig selectorConfig => POBAssets.SelectorConfig;
-        [SerializeField]private ItemRarity highGradeRarity = ItemRarity.Orange;
+        [SerializeField]private ItemRarity highGradeRarity = ItemRarity.V;
         [SerializeField]private float rerollHoldDuration = 0.45f;
 
         public void SetWeaponInfo(WeaponStatus status,string titleText)
@@ -225,10 +225,10 @@ namespace DALROVO.UI
             }
             
             CurrentStatus.AddEnhancementLevel(1);
-            if (POBAchievements.TryGetThreshold(SpecialAchievementType.WeaponEnhancement, out var enhancementAchievement) &&
+            if (POBAchievements.TryGetThreshold(SpecialAchievementType.WeaponEnhanceLevel, out var enhancementAchievement) &&
                 CurrentStatus.EnhancementLevel >= enhancementAchievement)
             {
-                POBAchievements.Unlock(SpecialAchievementType.WeaponEnhancement);
+                POBAchievements.Unlock(SpecialAchievementType.WeaponEnhanceLevel);
             }
 
             
@@ -486,7 +486,7 @@ namespace DALROVO.UI
                 SubjectEvent<AddWeaponEvent, CoreSystem.Core, WeaponStatus>.Trigger(targetCore, CurrentStatus.Clone());
                 text.text = LocalizationUtilities.GetAffixesText(newAffix);
                 UpdateContents();
-                BaseEvent<UIAudioEvent, AudioInfo>.Trigger(newAffix.AffixesType == AffixesType.Special ? audioData.SpecialAffixes : audioData.GetRarityAudio(newAffix.Rarity));
+                BaseEvent<UIAudioEvent, AudioInfo>.Trigger(newAffix.AffixesType == AffixesType.Exclusive ? audioData.SpecialAffixes : audioData.GetRarityAudio(newAffix.Rarity));
             }
             finally
             {

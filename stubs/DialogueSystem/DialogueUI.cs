@@ -120,6 +120,15 @@ namespace PixelCrushers.DialogueSystem
         public bool isPlaying { get; private set; }
         public Subtitle currentSubtitle { get; private set; }
 
+        /// <summary>Seconds a bark stays up; kept as set.</summary>
+        public float duration = 4f;
+
+        public virtual void Hide()
+        {
+            isPlaying = false;
+            currentSubtitle = null;
+        }
+
         public virtual void Bark(Subtitle subtitle)
         {
             currentSubtitle = subtitle;

@@ -32,15 +32,17 @@ namespace UnityEngine
     public static class Screen
     {
         private static int s_Width = 1920, s_Height = 1080;
+        private static RefreshRate s_RefreshRate = new RefreshRate { numerator = 60, denominator = 1 };
         public static int width => s_Width;
         public static int height => s_Height;
         public static float dpi => 96f;
         public static Rect safeArea => new Rect(0, 0, s_Width, s_Height);
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
-        public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRateRatio = s_RefreshRate };
         public static Resolution[] resolutions => new[] { currentResolution };
         public static void SetResolution(int width, int height, FullScreenMode mode) { s_Width = width; s_Height = height; fullScreenMode = mode; }
+        public static void SetResolution(int width, int height, FullScreenMode mode, RefreshRate preferredRefreshRate) { SetResolution(width, height, mode); s_RefreshRate = preferredRefreshRate; }
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 

@@ -780,7 +780,7 @@ namespace DALROVO
                 return string.Empty;
             }
 
-            var snapshots = POBQuestRuntime.GetQuestSnapshots();
+            var snapshots = POBQuestRuntime.GetQuestSnapshots(POBQuestSnapshotFilter.All);
             for (var i = 0; i < snapshots.Count; i++)
             {
                 if (snapshots[i].QuestId != questId)

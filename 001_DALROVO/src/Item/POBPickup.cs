@@ -529,7 +529,7 @@ namespace DALROVO.Item
 
         protected void RecordSuccessfulInteraction(CoreSystem.Core core)
         {
-            PickupSpawnRegistry.RecordInteraction(gameObject, GetType().Name, core);
+            PickupSpawnRegistry.RecordInteraction(gameObject, GetType().Name, core, true);
         }
 
         public void UpdateProgress(float progress)

@@ -7,7 +7,7 @@ using DALROVO.CoreSystem;
 using DALROVO.Item;
 using UnityEngine;
 using UnityEngine.Scripting.APIUpdating;
-using TelnoLio.UI;
+using Toast = TelnoLio.UI.Toast;
 
 namespace DALROVO
 {

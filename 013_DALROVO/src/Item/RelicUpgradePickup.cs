@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DALROVO.CoreSystem;
-using TelnoLio.UI;
+using Toast = TelnoLio.UI.Toast;
 using UnityEngine;
 
 namespace DALROVO.Item

@@ -213,7 +213,7 @@ namespace DALROVO
             {
                 Completeness = complete
                     ? PrefixCompleteness.Complete
-                    : PrefixCompleteness.PossibleDeterministicPrefix,
+                    : PrefixCompleteness.Partial,
                 ResumeCursor = new ResumeCursor(
                     save.saveTotalRoomCount,
                     Math.Max(0, save.endlessCycleCount),

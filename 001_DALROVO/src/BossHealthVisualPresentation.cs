@@ -87,7 +87,7 @@ namespace DALROVO
                         transition.DebrisRange,
                         transition.DamageFraction,
                         Mathf.Abs(transition.LayerDelta),
-                        triggerInternalBurst: true);
+                        immediate: true);
                     break;
                 default:
                     ApplyAuthoredColors();

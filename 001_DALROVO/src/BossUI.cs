@@ -36,7 +36,7 @@ namespace DALROVO
         void OnEnable()
         {
             if (activeBossCore)
-                combatFeedback.Bind(activeBossCore, bossStaminaBar: bossStaminaBar);
+                combatFeedback.Bind(activeBossCore, health: null, poise: bossStaminaBar);
         }
 
         void OnDisable()
@@ -112,7 +112,7 @@ namespace DALROVO
         public void EnableBossUI(CoreSystem.Core bossCore, string newName)
         {
             activeBossCore = bossCore;
-            combatFeedback.Bind(bossCore, bossStaminaBar: bossStaminaBar);
+            combatFeedback.Bind(bossCore, health: null, poise: bossStaminaBar);
             entityName.text = newName;
             currentBossHealth = 0f;
             maxBossHealth = 0f;

@@ -94,15 +94,15 @@ namespace DALROVO
             int index = -1;
             switch (entry.SplashType)
             {
-                case SplashType.UnlockedEvent:
-                case SplashType.UnlockedEventRepeatable:
+                case SplashType.Pixel:
+                case SplashType.Intro:
                     {
                         index = 0;
                         break;
                     }
 
-                case SplashType.DefeatCG:
-                case SplashType.InformationEvent:
+                case SplashType.Defeat_0:
+                case SplashType.Defeat_1:
                     {
                         index = 1;
                         break;

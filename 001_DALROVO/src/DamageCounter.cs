@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using DALROVO.POBUtilities;
 
 using System.Collections;
+using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem;
 using DALROVO.ItemData;
 using DALROVO.Utilities.Interfaces;

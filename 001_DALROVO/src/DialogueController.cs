@@ -1,4 +1,5 @@
 using Cysharp.Threading.Tasks;
+using PixelCrushers;
 using PixelCrushers.DialogueSystem;
 using System;
 using System.Collections.Generic;

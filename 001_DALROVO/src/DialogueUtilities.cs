@@ -105,7 +105,9 @@ namespace DALROVO
                         preconditionIDs, relationship,
                         checkProgress, levelProgress, levelRoomProgress, totalDeathTime,
                         totalFinishTime, totalRoomCount,
-                        weaponID, cardIDs, talentIDs, resources, otherActor: otherActor,
+                        weaponID, cardIDs, talentIDs, resources,
+                        checkStats: false, comparisonType: default, statType: default, isPercentage: false, statThreshold: 0f,
+                        otherActor: otherActor,
                         otherRelationship: otherRelationship, killer: killers
                     );
 

@@ -1445,7 +1445,7 @@ namespace DALROVO
                     ReapplyRunDifficulty();
                     GameProgressManager.ResetRoundProgressForNewRun(true);
                     PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(LevelType.Level_1, tutorialRoomConfig.name,
-                        entryAnalyticsContext: POBRunEntryAnalyticsContext.ForIntent(POBRunEntryIntent.Fresh));
+                        analyticsEntryContext: POBRunEntryAnalyticsContext.ForIntent(POBRunEntryIntent.Fresh));
                     break;
                 case ModeType.Training:
                     SaveDifficulty();
@@ -1518,7 +1518,8 @@ namespace DALROVO
                     var blueprintResult = PersistentSingleton<POBSceneManager>.Instance.TryGetNewBlueprint(
                         payload,
                         weeklyManager.GetEffectiveMaxSteps(),
-                        DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.Automatic);
+                        DALROVO.Utilities.BlueprintV2.BlueprintVariantPolicy.Automatic,
+                        migrationPrefix: null);
                     // If the blueprint cannot be built, nothing is saved and run state is left
                     // untouched.
                     if (!blueprintResult.Success)
@@ -1536,7 +1537,7 @@ namespace DALROVO
                     weeklyManager.BeginRun();
                     // Weekly rules are applied after difficulty data, so they layer on top of the
                     // base difficulty.
-                    await weeklyManager.ApplyRulesAsync(PersistentSingleton<Player>.Instance.Core, isRunStart: true);
+                    await weeklyManager.ApplyRulesAsync(PersistentSingleton<Player>.Instance.Core, includeLoadout: true);
                     GameProgressManager.ResetRoundProgressForNewRun(true);
                     PersistentSingleton<POBSceneManager>.Instance.ChangeToStep(
                         0,

@@ -121,7 +121,7 @@ namespace DALROVO
             {
                 // Relies on the LevelType enum order; a type declared outside that range is not
                 // accepted even if it is a start room.
-                if (level.Key >= LevelType.SwampRoad && level.Key <= LevelType.BeastType &&
+                if (level.Key >= LevelType.Level_1 && level.Key <= LevelType.Level_6 &&
                     level.Value == roomName)
                 {
                     return true;

@@ -1139,7 +1139,7 @@ namespace DALROVO
             // is left.
             using (PickupSpawnRegistry.WithSource(source))
             {
-                item.Spawn(selectedNpc.Position, PoolType.Item);
+                AssetsManager.Spawn(item, selectedNpc.Position, PoolType.Item);
             }
 
             npcCooldownTracker[selectedNpc.CooldownKey] = wave + selectedNpc.CD;
@@ -1163,7 +1163,7 @@ namespace DALROVO
                     $"Start:{startItem.CooldownKey}:Wave{wave}");
                 using (PickupSpawnRegistry.WithSource(source))
                 {
-                    spawnItem.Spawn(startItem.Position, PoolType.Item);
+                    AssetsManager.Spawn(spawnItem, startItem.Position, PoolType.Item);
                 }
             }
         }
@@ -1211,7 +1211,7 @@ namespace DALROVO
                 currentWave,
                 newRoomType,
                 saveProgress: saveProgress,
-                syncSteam: true,
+                fireEvents: true,
                 fireAfter: fireAfter
             );
         }

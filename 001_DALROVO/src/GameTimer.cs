@@ -52,12 +52,12 @@ namespace DALROVO
         {
             // Tower rooms and levels below Arena3 always clear both timers; only arena levels keep
             // time across rooms.
-            if (roomConfig.RoomType == RoomType.RoomTower || level < LevelType.Arena3)
+            if (roomConfig.RoomType == RoomType.RoomTower || level < LevelType.Level_4)
             {
                 ResetTimer();
             }
             // Arena room start counting
-            if (level >= LevelType.Arena3 && roomConfig.IsCountTimeRoom)
+            if (level >= LevelType.Level_4 && roomConfig.IsCountTimeRoom)
             {
                 isRunning = true;
             }

@@ -71,7 +71,7 @@ internal sealed class HUDCombatFeedbackBinding
             return;
         }
 
-        healthBar?.PlayImpactFeedback(emphasis: false);
+        healthBar?.PlayImpactFeedback(breaking: false);
     }
 
     private void HandlePoiseDamage(Core core, PoiseDamageData damage)
@@ -81,7 +81,7 @@ internal sealed class HUDCombatFeedbackBinding
             return;
         }
 
-        poiseBar?.PlayImpactFeedback(emphasis: false);
+        poiseBar?.PlayImpactFeedback(breaking: false);
     }
 
     private void HandleBreak(Core core)

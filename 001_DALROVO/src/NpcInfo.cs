@@ -59,7 +59,7 @@ namespace DALROVO
             var fallback = GetSprite(type);
             // This branch replaces the fallback too, so a Normal entry in ExtraSplashSprite is
             // ignored when there is no Normal extra reference.
-            if (reference == null && type == SplashType.Normal)
+            if (reference == null && type == SplashType.Pixel)
             {
                 reference = SplashSpriteReference;
                 fallback = SplashSprite;

@@ -699,6 +699,21 @@ namespace DALROVO
             }
         }
 
+        /// <summary>
+        /// Tweens the bar to the percentage over tweenDuration after the given delay, replacing
+        /// the bar's running tween; scale mode tweens the X scale, fill mode the fill amount.
+        /// </summary>
+        void UpdateTween(Image bar, float percentage, float delay)
+        {
+            StopBarTween(bar);
+            Tweener tween = updateMode == ProgressBarUpdateMode.Scale
+                ? bar.transform.DOScaleX(percentage, tweenDuration)
+                : bar.DOFillAmount(percentage, tweenDuration);
+            tween.SetDelay(delay).SetUpdate(unScaleTime);
+            if (bar == frontBar) frontBarTween = tween;
+            else delayBarTween = tween;
+        }
+
         void TriggerEventsByValue(float currentValue, float maxValue)
         {
             if (Mathf.Approximately(currentValue, maxValue) && previousPercentage < maxValue)
@@ -741,7 +756,7 @@ namespace DALROVO
             StopBarTween(bar);
 
             // In scale mode the bar shrinks horizontally around its pivot. Fill amount is ignored.
-            if (updateMode == ProgressBarUpdateMode.IsLocalScaleX)
+            if (updateMode == ProgressBarUpdateMode.Scale)
                 bar.transform.localScale = new Vector3(percentage, 1f, 1f);
             else
                 bar.fillAmount = percentage;

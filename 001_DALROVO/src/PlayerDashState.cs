@@ -195,7 +195,7 @@ public class PlayerDashState : PlayerAbilityState
 
             var type = pc.Core.EntityType;
             // Only these entity types, or a component flagged HitAll, turn a dash into a dodge.
-            if (type is EntityType.None or EntityType.BossEnemy or EntityType.Trap or EntityType.Dummy || pc.HitAll)
+            if (type is EntityType.Enemy or EntityType.BossEnemy or EntityType.Trap or EntityType.Dummy || pc.HitAll)
             {
                 // Forward dash flips to face the threat; a back-dash already faces it.
                 if (!isBackDash)

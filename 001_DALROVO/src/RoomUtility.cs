@@ -114,7 +114,7 @@ namespace DALROVO
             AudioManager.Instance.PlayMusic(level, roomType);
             // Levels up to Foundations and rooms without a step get no doors or rewards; the
             // player position and music are set first either way.
-            if (level <= LevelType.Foundations || step == null) return;
+            if (level <= LevelType.BaseShip || step == null) return;
 
             Vector3 exitPosition = (Vector3)room.Exit;
 

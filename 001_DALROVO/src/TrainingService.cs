@@ -326,11 +326,11 @@ namespace DALROVO
                     // The respawn re-registers the core with the spawn group and CoreManager by
                     // hand, with analytics turned off, so that resets are not reported as fresh
                     // spawns.
-                    entity.SetEntityType(record.EntityType, group, triggerAnalytics: false);
+                    entity.SetEntityType(record.EntityType, group, addActiveEntity: false);
                     Core core = entity.Core;
                     core.RegisteredSpawnPoint = group;
                     core.RegisteredEntityType = record.EntityType;
-                    CoreManager.AddActiveEntity(core, triggerAnalytics: false);
+                    CoreManager.AddActiveEntity(core, recordHostileSpawn: false);
                     ApplyLevel(core, record.Level);
                     record.Core = core;
                 }
@@ -365,13 +365,13 @@ namespace DALROVO
             // restarts it in place.
             root.SetActive(false);
             root.SetActive(true);
-            core.SetEntityType(entityType, spawnPoint, triggerAnalytics: false);
+            core.SetEntityType(entityType, spawnPoint, addActiveEntity: false);
             // The dummy is added back to CoreManager only if it was registered before the toggle.
             if (wasRegistered && spawnPoint)
             {
                 core.RegisteredSpawnPoint = spawnPoint;
                 core.RegisteredEntityType = entityType;
-                CoreManager.AddActiveEntity(core, triggerAnalytics: false);
+                CoreManager.AddActiveEntity(core, recordHostileSpawn: false);
             }
         }
 

@@ -72,6 +72,20 @@ namespace DALROVO.CoreSystem
 
         public readonly partial struct EquippedKeepsakeDisplaySnapshot
         {
+            public EquippedKeepsakeDisplaySnapshot(
+                IReadOnlyList<EquippedKeepsakeDisplayEntry> entries,
+                int equippedCount,
+                int maxEquippedCount,
+                bool hasKnownMaxEquippedCount,
+                string currentGroupKey)
+            {
+                Entries = entries;
+                EquippedCount = equippedCount;
+                MaxEquippedCount = maxEquippedCount;
+                HasKnownMaxEquippedCount = hasKnownMaxEquippedCount;
+                CurrentGroupKey = currentGroupKey;
+            }
+
             public IReadOnlyList<EquippedKeepsakeDisplayEntry> Entries { get; }
             public int EquippedCount { get; }
             public int MaxEquippedCount { get; }
@@ -894,7 +908,8 @@ namespace DALROVO.CoreSystem
                 unlockRequirement: QuestUnlockRequirement.AlwaysUnlocked,
                 groupUnlocked: true,
                 relationshipKeepsake: keepsake,
-                currentKeepsake: null);
+                currentKeepsake: null,
+                nextRelationshipKeepsake: null);
         }
 
         private bool TryGetCurrentEntry(out string actor, out KeepsakeDataSO keepsake)

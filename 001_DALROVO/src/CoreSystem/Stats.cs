@@ -521,7 +521,7 @@ namespace DALROVO.CoreSystem
         {
             if (stunParticle)
             {
-                AssetsManager.ReturnObjectToPool(stunParticle, returnImmediately: false, lazyUnloadIfNoPool: false);
+                AssetsManager.ReturnObjectToPool(stunParticle, setParentToPool: false, allowInactive: false);
                 stunParticle = null;
             }
         }

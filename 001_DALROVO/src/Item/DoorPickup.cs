@@ -124,7 +124,7 @@ namespace DALROVO.Item
             RecordSuccessfulInteraction(core);
             OnDoorInteraction?.Invoke(this, core, targetRoom);
             // The door's own instance id is passed as bossID.
-            global::PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(levelType, targetRoom, null, null, core, doorIndex : doorIndex, bossID : GetInstanceID());
+            global::PersistentSingleton<POBSceneManager>.Instance.ChangeRoom(levelType, targetRoom, null, null, core, doorIndex : doorIndex, sourceDoorInstanceId : GetInstanceID());
         }
 
         protected override void EnableInteractionAlert()

@@ -18,7 +18,7 @@ namespace DALROVO.Item
         /// interaction rather than at the base timing.
         /// </summary>
         protected override InteractionPurchaseTiming PurchaseTiming =>
-            panelKey.ShowsInProductionFeedback() ? InteractionPurchaseTiming.PurchaseInsideInteract : base.PurchaseTiming;
+            panelKey == POBPanelKey.UnRegisterPanel ? InteractionPurchaseTiming.PurchaseInsideInteract : base.PurchaseTiming;
 
         protected override void OnEnable()
         {
@@ -28,7 +28,7 @@ namespace DALROVO.Item
 
             // Only panels that can actually open are queued for warmup; the same condition guards
             // cancellation on disable so the enqueue and cancel stay paired.
-            if (!panelKey.ShowsInProductionFeedback())
+            if (panelKey != POBPanelKey.UnRegisterPanel)
             {
                 PanelWarmupScheduler.Enqueue(panelKey, WarmupReason, false);
             }
@@ -37,7 +37,7 @@ namespace DALROVO.Item
         protected override void OnDisable()
         {
             base.OnDisable();
-            if (!panelKey.ShowsInProductionFeedback())
+            if (panelKey != POBPanelKey.UnRegisterPanel)
             {
                 PanelWarmupScheduler.CancelReason(WarmupReason);
             }
@@ -53,7 +53,7 @@ namespace DALROVO.Item
 
         public override void HandleInteract(DALROVO.CoreSystem.Core core)
         {
-            if (panelKey.ShowsInProductionFeedback())
+            if (panelKey == POBPanelKey.UnRegisterPanel)
             {
                 RecordSuccessfulInteraction(core);
                 global::PersistentSingleton<EffectManager>.Instance.LockDeniedFeedBacks(InProductionKey);

@@ -313,7 +313,7 @@ namespace DALROVO.POBUtilities
 
             // 存在 StatModifiers 时用运行时格式化生成描述，否则读取本地化描述表
             var effectText = affixesData.StatModifiers.Count > 0
-                ? affixesData.StatModifiers.FormatModifierValue(showColor: true, valueColor: color)
+                ? affixesData.StatModifiers.FormatModifierValue(withColor: true, statNameColor: color)
                 : GetText(textConfig.AffixesDesTable, affixesData.ID);
             if (string.IsNullOrEmpty(effectText))
             {
@@ -492,7 +492,7 @@ namespace DALROVO.POBUtilities
                     var synergyValue = $"[{synergy.UnlockSynergyValue}] ".StringColor(seriesDescColor);
                     // Synergy Description
                     var stdDesc = synergy.StatModifiers.Count > 0
-                        ? synergy.StatModifiers.FormatModifierValue(showColor: unlocked)
+                        ? synergy.StatModifiers.FormatModifierValue(withColor: unlocked)
                         : null;
                     // 有能力数据时：本地化描述后换行接数值化增益；否则只显示数值化增益。
                     var description = ComposeSynergyDescription(
@@ -582,7 +582,7 @@ namespace DALROVO.POBUtilities
             {
                 if (tierData.PassiveData.StatModifiers.Count > 0)
                     sb.AppendLine(tierData.PassiveData.StatModifiers
-                        .FormatModifierValue(showType: true)
+                        .FormatModifierValue()
                         .StringColor(POBAssets.TextConfig.DesColor));
 
                 var skillLabel = GetText(textConfig.UIContent, "Skill") + ": ";

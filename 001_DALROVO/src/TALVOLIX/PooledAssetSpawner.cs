@@ -321,7 +321,7 @@ namespace TALVOLIX
             {
                 if (entity)
                 {
-                    AssetsManager.ReturnObjectToPool(entity.gameObject, cleanup: false);
+                    AssetsManager.ReturnObjectToPool(entity.gameObject, setParentToPool: false);
                 }
                 token.ThrowIfCancellationRequested();
             }
@@ -463,14 +463,14 @@ namespace TALVOLIX
                 token.ThrowIfCancellationRequested();
 
                 EntityBase entity = prefab
-                    ? AssetsManager.Spawn<EntityBase>(prefab, pos, Quaternion.identity, PoolType.Entity, activate: false)
+                    ? AssetsManager.Spawn<EntityBase>(prefab, pos, Quaternion.identity, PoolType.Entity, activateOnSpawn: false)
                     : null;
 
                 if (token.IsCancellationRequested)
                 {
                     if (entity)
                     {
-                        AssetsManager.ReturnObjectToPool(entity.gameObject, cleanup: false);
+                        AssetsManager.ReturnObjectToPool(entity.gameObject, setParentToPool: false);
                     }
                     token.ThrowIfCancellationRequested();
                 }
@@ -485,7 +485,7 @@ namespace TALVOLIX
                 {
                     if (entity)
                     {
-                        AssetsManager.ReturnObjectToPool(entity.gameObject, cleanup: false);
+                        AssetsManager.ReturnObjectToPool(entity.gameObject, setParentToPool: false);
                     }
                     token.ThrowIfCancellationRequested();
                 }
@@ -499,7 +499,7 @@ namespace TALVOLIX
                 {
                     if (entity)
                     {
-                        AssetsManager.ReturnObjectToPool(entity.gameObject, cleanup: false);
+                        AssetsManager.ReturnObjectToPool(entity.gameObject, setParentToPool: false);
                     }
                     token.ThrowIfCancellationRequested();
                 }
@@ -538,7 +538,7 @@ namespace TALVOLIX
                 ? Quaternion.Euler(0f, 0f, UnityEngine.Random.Range(0f, 360f))
                 : Quaternion.identity;
 
-            GameObject go = AssetsManager.Spawn<GameObject>(prefab, pos, rot, poolType, activate: info.InitialActive);
+            GameObject go = AssetsManager.Spawn<GameObject>(prefab, pos, rot, poolType, activateOnSpawn: info.InitialActive);
             if (!go) return null;
 
             // Checked after the spawn because the spawn call itself does not take the token.

@@ -841,7 +841,8 @@ namespace DALROVO.AssetsSystem
         public static void ReturnObjectToPool(
             GameObject obj,
             bool setParentToPool = false,
-            bool allowInactive = false)
+            bool allowInactive = false,
+            bool notify = true)
         {
             // Inactive objects are ignored by default, so an object already returned, and
             // therefore deactivated, is not enqueued twice.
@@ -898,7 +899,7 @@ namespace DALROVO.AssetsSystem
                 // setParentToPool is applied after Return, so an object destroyed by
                 // RegisterReturnedObject is still reparented in the same frame, since Destroy is
                 // deferred.
-                Return(obj, objInfo.Object, endlessDiagnosticsEnabled, diagnosticContext);
+                Return(obj, objInfo.Object, endlessDiagnosticsEnabled, diagnosticContext, notify);
                 if (setParentToPool)
                     SetParentToPool(obj);
             }
@@ -922,7 +923,8 @@ namespace DALROVO.AssetsSystem
             GameObject obj,
             UnityEngine.Object originalObject,
             bool diagnosticsEnabled,
-            EndlessCardCountDiagnosticContext diagnosticContext)
+            EndlessCardCountDiagnosticContext diagnosticContext,
+            bool notify)
         {
             // Strip "(Clone)" from the instance name to get the queue key.
             string objectName = obj.name.EndsWith("(Clone)")
@@ -941,11 +943,11 @@ namespace DALROVO.AssetsSystem
                     EndlessCardCountDiagnostics.MeasureScope(
                         EndlessCardCountDiagnosticRoute.PoolReturnRegister,
                         diagnosticContext);
-                returned = RegisterReturnedObject(obj, originalObject, objectName);
+                returned = RegisterReturnedObject(obj, originalObject, objectName, notify);
             }
             else
             {
-                returned = RegisterReturnedObject(obj, originalObject, objectName);
+                returned = RegisterReturnedObject(obj, originalObject, objectName, notify);
             }
 
             // Eviction runs only after a successful enqueue, never right after a spawn, so a pool
@@ -970,12 +972,15 @@ namespace DALROVO.AssetsSystem
         private static bool RegisterReturnedObject(
             GameObject obj,
             UnityEngine.Object originalObject,
-            string objName)
+            string objName,
+            bool notify)
         {
             // Tracking is removed before the pool lookup, so an object whose key has been evicted
             // is destroyed and also untracked.
             activeObjects.Remove(obj);
-            NotifyObjectReturnedToPool(obj);
+            // notify false returns the object without raising ObjectReturnedToPool.
+            if (notify)
+                NotifyObjectReturnedToPool(obj);
 
             if (objectPools.TryGetValue(objName, out Queue<UnityEngine.Object> queue))
             {

@@ -10,6 +10,7 @@ public enum ResourceType
     [ResourceScopeAttribute(ResourceScope.Meta)]      BloodSample,
     [ResourceScopeAttribute(ResourceScope.Meta)]      Relationship,
     [ResourceScopeAttribute(ResourceScope.RunScoped)] ForgeToken,
+    [ResourceScopeAttribute(ResourceScope.Meta)]      Scrap,
 }
 
 /// <summary>

@@ -69,7 +69,7 @@ namespace DALROVO
             // The base action turns the feature switch on, which is why the other actions' error
             // messages say to run pob-extraction first.
             ExtractionFeatureSwitch.SetEnabled(true);
-            ExtractionFacade facade = ExtractionFacadeProvider.GetFacade();
+            IExtractionFacade facade = ExtractionFacadeProvider.GetFacade();
             return facade.TryEnterExtractionBase()
                 ? "Entered player Extraction base room: ExtractionBaseRoom"
                 : "Failed to enter player Extraction base room: ExtractionBaseRoom";

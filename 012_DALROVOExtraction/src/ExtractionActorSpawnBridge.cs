@@ -108,7 +108,7 @@ namespace DALROVO.Extraction
                 return null;
             }
 
-            var instance = AssetsManager.Spawn(prefab, position, PoolType.MainThreadData);
+            var instance = AssetsManager.Spawn(prefab, position, PoolType.Entity);
             if (!instance)
             {
                 return null;

@@ -16,7 +16,7 @@ namespace DALROVO.Extraction
         {
             base.OnEnable();
             if (CanOpenPanel())
-                PanelWarmupScheduler.Enqueue(POBPanelKey.MenuPanel_Extraction, WarmupReason, false);
+                PanelWarmupScheduler.Enqueue(POBPanelKey.ExtractionBasePanel, WarmupReason, false);
         }
 
         protected override void OnDisable()
@@ -36,7 +36,7 @@ namespace DALROVO.Extraction
 
         public bool TryOpen()
         {
-            return CanOpenPanel() && PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.MenuPanel_Extraction);
+            return CanOpenPanel() && PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.ExtractionBasePanel);
         }
 
         protected override void EnableInteractionAlert()

@@ -190,7 +190,7 @@ namespace DALROVO.Extraction
 
             // Only the exact id "double-jump" grants one extra jump.
             if (character?.UnlockedTalentIds != null && character.UnlockedTalentIds.Contains("double-jump"))
-                plan.PlayerParamModifiers.Add(new PlayerParamModifier(PlayerParamType.JumpCount, 1f, PlayerParamModifierMode.Add, 0));
+                plan.PlayerParamModifiers.Add(new PlayerParamModifier(PlayerParamType.AmountOfJumps, 1f, PlayerParamModifierMode.Flat, 0));
 
             if (character?.Injuries != null)
                 foreach (ExtractionCharacterInjuryState injury in character.Injuries)
@@ -217,13 +217,13 @@ namespace DALROVO.Extraction
             switch (value.AttributeId)
             {
                 case "health-flat":
-                    AddStat(plan, StatType.MaxHealth, new StatModifier(value.Value, StatModType.Flat));
+                    AddStat(plan, StatType.Health, new StatModifier(value.Value, StatModType.Flat));
                     break;
                 case "attack-damage-percent":
                     AddStat(plan, StatType.AttackDamage, new StatModifier(value.Value, StatModType.PercentMult));
                     break;
                 case "movement-percent":
-                    AddStat(plan, StatType.MoveCd, new StatModifier(value.Value, StatModType.PercentMult));
+                    AddStat(plan, StatType.MovementVectorPercent, new StatModifier(value.Value, StatModType.PercentMult));
                     break;
             }
         }
@@ -238,10 +238,10 @@ namespace DALROVO.Extraction
             switch (injury.InjuryId)
             {
                 case "wounded":
-                    AddStat(plan, StatType.MaxHealth, new StatModifier(penalty, StatModType.PercentMult));
+                    AddStat(plan, StatType.Health, new StatModifier(penalty, StatModType.PercentMult));
                     break;
                 case "leg-injury":
-                    AddStat(plan, StatType.MoveCd, new StatModifier(penalty, StatModType.PercentMult));
+                    AddStat(plan, StatType.MovementVectorPercent, new StatModifier(penalty, StatModType.PercentMult));
                     break;
             }
         }

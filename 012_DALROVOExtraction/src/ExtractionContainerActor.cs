@@ -30,7 +30,7 @@ namespace DALROVO.Extraction
         /// <summary>
         /// Resolved lazily on first use and cached for the actor's lifetime.
         /// </summary>
-        private IGameplayClock Clock => clock ?? (clock = GameplayClock.For(TimeDomain.Sim));
+        private IGameplayClock Clock => clock ?? (clock = GameplayClock.For(TimeDomain.Environment));
 
         protected override InteractionPurchaseTiming PurchaseTiming => InteractionPurchaseTiming.OnRelease;
 

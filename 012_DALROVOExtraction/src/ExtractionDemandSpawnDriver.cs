@@ -280,7 +280,7 @@ namespace DALROVO.Extraction
         {
             if (!initialized || !isActiveAndEnabled || cancellation.IsCancellationRequested ||
                 !world || !world.isActiveAndEnabled || !ExtractionFeatureSwitch.Enabled ||
-                ExtractionRouteRuntime.Current != ExtractionRouteState.InRaid ||
+                ExtractionRouteRuntime.Current != ExtractionRouteState.ExtractionRaid ||
                 !POBSceneManager.CurrentRoom ||
                 !BelongsToRoom(POBSceneManager.CurrentRoom.transform, transform))
                 return false;

@@ -53,9 +53,9 @@ namespace DALROVO.Extraction
             {
                 Dictionary<StatType, List<StatModifier>> modifiers = new Dictionary<StatType, List<StatModifier>>
                 {
-                    [StatType.MovementSpeed] = new List<StatModifier>
+                    [StatType.MovementVectorPercent] = new List<StatModifier>
                     {
-                        new StatModifier(tier.MovementPercentModifier, StatModType.PercentageAdd)
+                        new StatModifier(tier.MovementPercentModifier, StatModType.PercentAdd)
                     }
                 };
                 stats.AddStatModifier(modifiers, ModifierSource);
@@ -64,9 +64,9 @@ namespace DALROVO.Extraction
             PlayerParamCollection playerParams = Player.Instance ? Player.Instance.PlayerParams : null;
             if (playerParams != null && tier.DisablesDoubleJump)
                 playerParams.Add(new PlayerParamModifier(
-                        PlayerParamType.JumpCount,
+                        PlayerParamType.AmountOfJumps,
                         DisableDoubleJumpFlatModifier,
-                        PlayerParamModifierMode.FlatAdd),
+                        PlayerParamModifierMode.Flat),
                     ModifierSource);
         }
 

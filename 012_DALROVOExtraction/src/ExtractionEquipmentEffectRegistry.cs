@@ -36,7 +36,7 @@ public static class ExtractionEquipmentEffectRegistry
         appliedCore = null;
         previousWeaponStatus = null;
         hasProjectedWeapon = false;
-        projectedWeaponType = DALROVO.WeaponType.Normal;
+        projectedWeaponType = DALROVO.WeaponType.Primary;
     }
 
     /// <summary>把当前激活槽位投影为当前 ability；老 ability 通过来源引用隔离而不是删除底层数据。</summary>
@@ -58,7 +58,7 @@ public static class ExtractionEquipmentEffectRegistry
         profile.EnsureInitialized();
         // Inside a raid the raid-scoped loadout is projected; everywhere else the base profile
         // loadout is used.
-        var equipment = ExtractionRouteRuntime.Current == ExtractionRouteState.Raid
+        var equipment = ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid
             ? profile.ActiveRaidInventory?.Equipment
             : profile.Equipment;
         // No slots is a successful, empty application, not a failure.
@@ -117,7 +117,7 @@ public static class ExtractionEquipmentEffectRegistry
         // projection flags.
         previousWeaponStatus = null;
         hasProjectedWeapon = false;
-        projectedWeaponType = DALROVO.WeaponType.Normal;
+        projectedWeaponType = DALROVO.WeaponType.Primary;
         appliedCore = null;
     }
 
@@ -335,7 +335,7 @@ public static class ExtractionEquipmentEffectRegistry
             // A fresh source object per item lets RemoveAllFromSource isolate this item's
             // abilities without touching others.
             var source = new ExtractionEffectSource(itemInstanceId);
-            AddAbility(itemData, source, DALROVO.AbilitySystem.AbilityInstallReason.RewardDrop);
+            AddAbility(itemData, source, DALROVO.AbilitySystem.AbilityInstallReason.Runtime);
             effects.Add(itemInstanceId, new EffectEntry(itemData, source));
             return true;
         }

@@ -25,7 +25,7 @@ public sealed class ExtractionGateActor : DALROVO.Item.POBPickup
     private float channelSeconds;
     private float enemySpawnSeconds;
     private DALROVO.CoreSystem.IGameplayClock Clock => clock ??
-        (clock = DALROVO.CoreSystem.GameplayClock.For(DALROVO.CoreSystem.TimeDomain.GameLogic));
+        (clock = DALROVO.CoreSystem.GameplayClock.For(DALROVO.CoreSystem.TimeDomain.Environment));
     internal bool IsChanneling => channeling;
 
     internal static bool StartsChannelOnProximity(ExtractionGateMode mode) =>

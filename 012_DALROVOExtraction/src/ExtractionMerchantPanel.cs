@@ -184,7 +184,7 @@ namespace DALROVO.Extraction
 
                     cellPool[row * view.Width + column].Bind(column, row,
                             ExtractionItemNameResolver.Resolve(service, placement?.DefinitionId),
-                            placement != null, selected, HandleCellClicked, icon: icon);
+                            placement != null, selected, HandleCellClicked, iconSprite: icon);
                     cellPool[row * view.Width + column].BindGridPresentation(placement);
                 }
             }

@@ -288,7 +288,7 @@ namespace DALROVO.Extraction
             => !cancellationToken.IsCancellationRequested
                 && roomRoot
                 && roomRoot.gameObject.activeInHierarchy
-                && ExtractionRouteRuntime.Current == ExtractionRouteState.RaidActive
+                && ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid
                 && ExtractionRuntimeContext.TryGetService(out ExtractionRuntimeService active)
                 && ReferenceEquals(active, service)
                 && service.TryGetActiveRaidSeed(out int activeSeed)
@@ -308,9 +308,9 @@ namespace DALROVO.Extraction
 
             Dictionary<StatType, List<StatModifier>> modifiers = new Dictionary<StatType, List<StatModifier>>
             {
-                [StatType.DamageModifier] = new List<StatModifier>
+                [StatType.AttackDamage] = new List<StatModifier>
                 {
-                    new StatModifier(multiplier - 1f, StatModType.Percent)
+                    new StatModifier(multiplier - 1f, StatModType.PercentMult)
                 }
             };
             stats.AddStatModifier(modifiers, DamageModifierSource);
@@ -359,7 +359,7 @@ namespace DALROVO.Extraction
         {
             Dictionary<StatType, List<StatModifier>> modifiers = new Dictionary<StatType, List<StatModifier>>
             {
-                [modifier.StatType] = new List<StatModifier> { new StatModifier(modifier.Multiplier - 1f, StatModType.Percent) }
+                [modifier.StatType] = new List<StatModifier> { new StatModifier(modifier.Multiplier - 1f, StatModType.PercentMult) }
             };
             stats.AddStatModifier(modifiers, modifier.Source);
         }
@@ -378,8 +378,8 @@ namespace DALROVO.Extraction
             switch (targetId)
             {
                 // Unknown target ids return false, so ApplyRaidStatMultiplier rejects the effect.
-                case "attack-damage-percent": case "attack-damage": statType = StatType.DamageModifier; return true;
-                case "movement-percent": statType = StatType.Speed; return true;
+                case "attack-damage-percent": case "attack-damage": statType = StatType.AttackDamage; return true;
+                case "movement-percent": statType = StatType.MovementVectorPercent; return true;
                 case "health-flat": case "health-percent": statType = StatType.Health; return true;
                 default: statType = StatType.Health; return false;
             }

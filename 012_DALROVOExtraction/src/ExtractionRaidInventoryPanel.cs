@@ -42,7 +42,7 @@ namespace DALROVO.Extraction
         private string selectedItemInstanceId;
         private string containerId;
         private ExtractionContainerActor containerActor;
-        private bool IsRaidScope => ExtractionRouteRuntime.Current == ExtractionRouteState.Raid;
+        private bool IsRaidScope => ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid;
         private ExtractionInventoryContainerType BackpackContainer => IsRaidScope
             ? ExtractionInventoryContainerType.RaidBackpack
             : ExtractionInventoryContainerType.PersonalBackpack;

@@ -1197,6 +1197,9 @@ namespace DALROVO.Extraction
             result = ExtractionEquipmentTransactionResult.Rejected;
             return false;
         }
+
+        /// <summary>The id of the raid the profile is in; raid equips are located under it.</summary>
+        private static string ResolveOriginalRaidScopeId(ExtractionProfileSaveData profile) => profile.ActiveRaid.RaidId;
     }
 
 }

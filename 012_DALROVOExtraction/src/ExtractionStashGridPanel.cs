@@ -88,7 +88,7 @@ namespace DALROVO.Extraction
             // During a run, the panel opens on the backpack; otherwise it opens on the stash with
             // the carry grid as the side pane. All transient selection and drag state starts
             // empty.
-            visibleContainer = ExtractionRouteRuntime.Current == ExtractionRouteState.InRun
+            visibleContainer = ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid
                 ? ExtractionInventoryContainerType.RaidBackpack
                 : ExtractionInventoryContainerType.Stash;
             baseSideContainer = ExtractionInventoryContainerType.RunCarriedContainer;
@@ -237,7 +237,7 @@ namespace DALROVO.Extraction
 
             // During a run only the single visible container is drawn, in the main grid at its
             // default position. In the base the stash and the side pane are drawn together.
-            bool raidPresentation = ExtractionRouteRuntime.Current == ExtractionRouteState.InRun;
+            bool raidPresentation = ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid;
             SetBasePaneVisibility(raidPresentation == false);
 
             ExtractionRuntimeService service;
@@ -764,7 +764,7 @@ namespace DALROVO.Extraction
         /// </summary>
         private void NormalizeVisibleContainer()
         {
-            if (ExtractionRouteRuntime.Current == ExtractionRouteState.InRun)
+            if (ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid)
             {
                 if (visibleContainer != ExtractionInventoryContainerType.RaidBackpack
                     && visibleContainer != ExtractionInventoryContainerType.RaidSecureContainer)
@@ -792,7 +792,7 @@ namespace DALROVO.Extraction
         private void RefreshRuntimeControls(ExtractionRuntimeService service)
         {
             EnsureRuntimeControls();
-            bool raidPresentation = ExtractionRouteRuntime.Current == ExtractionRouteState.InRun;
+            bool raidPresentation = ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid;
             // The stash tab stays hidden. A tab is interactable only when it is not already the
             // active pane, so the active tab appears disabled.
             SetButton(stashTabButton, false, string.Empty, false);
@@ -912,7 +912,7 @@ namespace DALROVO.Extraction
 
         private void HandleCarryTab()
         {
-            if (ExtractionRouteRuntime.Current == ExtractionRouteState.InRun)
+            if (ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid)
             {
                 SwitchVisibleContainer(ExtractionInventoryContainerType.RaidBackpack);
                 return;
@@ -923,7 +923,7 @@ namespace DALROVO.Extraction
 
         private void HandleSecureTab()
         {
-            if (ExtractionRouteRuntime.Current == ExtractionRouteState.InRun)
+            if (ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid)
             {
                 SwitchVisibleContainer(ExtractionInventoryContainerType.RaidSecureContainer);
                 return;
@@ -1091,7 +1091,7 @@ namespace DALROVO.Extraction
 
             pendingAffixItemInstanceId = null;
             ExtractionItemLifecycleResult moveResult;
-            bool succeeded = ExtractionRouteRuntime.Current == ExtractionRouteState.InRun
+            bool succeeded = ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid
                 ? service.TryMoveRaidCarriedItem(action.ItemInstanceId, target, out moveResult)
                 : service.TryMoveBaseStoredItem(action.ItemInstanceId, target, out moveResult);
             SetStatus(succeeded, moveResult.ToString());
@@ -1114,7 +1114,7 @@ namespace DALROVO.Extraction
             }
 
             pendingAffixItemInstanceId = null;
-            if (ExtractionRouteRuntime.Current == ExtractionRouteState.InRun)
+            if (ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid)
             {
                 // The drop needs a position, so it falls back to the world origin when no player
                 // instance exists. The loot spawner is optional as a parent.
@@ -1271,7 +1271,7 @@ namespace DALROVO.Extraction
             ExtractionInventoryContainerType source,
             out ExtractionInventoryContainerType target)
         {
-            if (ExtractionRouteRuntime.Current == ExtractionRouteState.InRun)
+            if (ExtractionRouteRuntime.Current == ExtractionRouteState.ExtractionRaid)
             {
                 // During a run, items move only between the backpack and the secure pouch. Any
                 // other source has no target, and the result is false.

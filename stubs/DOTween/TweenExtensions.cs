@@ -1,7 +1,6 @@
 // Stand-in for DOTween (DG.Tweening): control and state of a tween — Play, Pause, Restart, Complete, Kill,
 // playing backwards, IsActive/IsPlaying/IsComplete, Duration — and waiting for its end (coroutine or Task).
 // A null or killed tween is simply inactive, as in DOTween.
-using System.Collections;
 using System.Threading.Tasks;
 
 namespace DG.Tweening
@@ -42,12 +41,6 @@ namespace DG.Tweening
 
         public static float Duration(this Tween t, bool includeLoops = true) =>
             t == null ? 0f : includeLoops ? (t.loops < 0 ? float.PositiveInfinity : t.FullDuration) : t.duration;
-
-        /// <summary>For coroutines: waits while the tween is alive and not complete.</summary>
-        public static IEnumerator WaitForCompletion(this Tween t)
-        {
-            while (t != null && t.active && !t.isComplete) yield return null;
-        }
 
         /// <summary>Completes when the tween completes or is killed.</summary>
         public static Task AsyncWaitForCompletion(this Tween t)

@@ -59,13 +59,6 @@ namespace Cysharp.Threading.Tasks
         public static UniTask NextFrame(CancellationToken cancellationToken, bool cancelImmediately = false) =>
             NextFrame(PlayerLoopTiming.Update, cancellationToken, cancelImmediately);
 
-        public static UniTask DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
-        {
-            if (delayFrameCount < 0) throw new ArgumentOutOfRangeException(nameof(delayFrameCount));
-            int passes = 0;
-            return PlayerLoopRunner.Poll(delayTiming, cancellationToken, cancelImmediately, () => ++passes >= delayFrameCount);
-        }
-
         public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false) =>
             Delay(TimeSpan.FromMilliseconds(millisecondsDelay), ignoreTimeScale ? DelayType.UnscaledDeltaTime : DelayType.DeltaTime, delayTiming, cancellationToken, cancelImmediately);
 
@@ -88,9 +81,6 @@ namespace Cysharp.Threading.Tasks
             if (predicate()) return CompletedTask;
             return PlayerLoopRunner.Poll(timing, cancellationToken, cancelImmediately, predicate);
         }
-
-        public static UniTask WaitWhile(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false) =>
-            WaitUntil(() => !predicate(), timing, cancellationToken, cancelImmediately);
 
         public static UniTask WhenAll(params UniTask[] tasks) => WhenAll((IEnumerable<UniTask>)tasks);
 

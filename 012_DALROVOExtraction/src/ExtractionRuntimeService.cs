@@ -1198,8 +1198,11 @@ namespace DALROVO.Extraction
             return false;
         }
 
-        /// <summary>The id of the raid the profile is in; raid equips are located under it.</summary>
-        private static string ResolveOriginalRaidScopeId(ExtractionProfileSaveData profile) => profile.ActiveRaid.RaidId;
+        /// <summary>
+        /// The ledger subtype of raid equips: settlement, unequip and the raid session all look
+        /// them up under "raid-equipment".
+        /// </summary>
+        private static string ResolveOriginalRaidScopeId(ExtractionProfileSaveData profile) => "raid-equipment";
     }
 
 }

@@ -23,6 +23,7 @@ namespace DALROVO
         PlayerInteractable,
         Sharp,
         Default,
-        AuraSensor
+        AuraSensor,
+        Particle//特效
     }
 }

@@ -27,7 +27,7 @@ namespace DALROVO.Activity
         /// <summary>
         /// Both the scene-wide switch and the profile flag for the current run mode must be on.
         /// </summary>
-        public bool IsOptimizationActive => isActiveAndEnabled && OptimizationsEnabled && Profile && Profile.Enabled && (POBSceneManager.CurrentRunMode == GameRunMode.ExtractionMode ? Profile.ExtractionMode : Profile.NormalMode);
+        public bool IsOptimizationActive => isActiveAndEnabled && OptimizationsEnabled && Profile && Profile.Enabled && (POBSceneManager.CurrentRunMode == GameRunMode.Extraction ? Profile.ExtractionMode : Profile.NormalMode);
         public static bool TryGet(out POBActivityWorld world)
         {
             world = null; if (!GameManager.Instance) return false; world = GameManager.Instance.GetComponent<POBActivityWorld>();
@@ -85,7 +85,7 @@ namespace DALROVO.Activity
                 Core core = pending.Dequeue(); if (!pendingSet.Remove(core) || !core || !core.Root || !core.gameObject.activeInHierarchy) continue;
                 // Friendly non-NPC cores act as extra observers with a fixed 20 radius, keeping
                 // enemies near them active.
-                if (core.IsFriendly && core.EntityType != EntityType.NPC)
+                if (core.IsFriendly && core.EntityType != EntityType.Neutral)
                 {
                     ActivityObserver observer = core.Root.GetComponent<ActivityObserver>();
                     if (!observer) observer = core.Root.AddComponent<ActivityObserver>(); observer.InfluenceRadius = 20f; observer.Configure(Driver);

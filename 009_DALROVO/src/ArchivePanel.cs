@@ -42,8 +42,8 @@ namespace DALROVO
 
         protected override async UniTask OnInitAsync()
         {
-            PanelKey = POBPanelKey.Archive;
-            PanelBgType = PanelBGType.SolidBlack;
+            PanelKey = POBPanelKey.ArchivePanel;
+            PanelBgType = PanelBGType.Transparent;
             CanPlayerClose = true;
             ShowPlayerResourceLayout = false;
             KeepTimeRunning = false;

@@ -152,7 +152,7 @@ namespace DALROVO
                 }
 
                 activeDrones.Clear();
-                SummonRuntime.ClearSummons(ownerCore, PlayerDroneGroupKey);
+                SummonRuntime.ClearSummons(ownerCore, PlayerDroneGroupKey, null);
             }
             finally
             {
@@ -255,7 +255,7 @@ namespace DALROVO
                         continue;
                     }
 
-                    entity.SetEntityType(EntityType.Summoned, ownerCore.transform, true);
+                    entity.SetEntityType(EntityType.Summon, ownerCore.transform, true);
                     // One frame passes after making the entity a summon, and it is checked again
                     // in case it was deactivated meanwhile.
                     await UniTask.Yield();
@@ -666,7 +666,7 @@ namespace DALROVO
             // back to the pool.
             if (entityCore != null && SummonRuntime.TryGetHandle(entityCore, out ISummonRuntimeHandle handle) && !IsDestroyedSummonHandle(handle))
             {
-                handle.Remove();
+                handle.Remove(SummonRemovalReason.SystemClear);
                 return;
             }
 

@@ -155,7 +155,7 @@ namespace DALROVO.Mobile
             // The stick and the action, pause and inventory buttons are shown only in GameRunning
             // and hidden in every other state. Their press subscriptions stay in place while they
             // are hidden.
-            isGameplayVisible = state == GameState.GameRunning;
+            isGameplayVisible = state == GameState.Gameplay;
             SetGameplayButtonsActive(isGameplayVisible);
             if (pauseButton != null) pauseButton.gameObject.SetActive(isGameplayVisible);
             if (inventoryButton != null) inventoryButton.gameObject.SetActive(isGameplayVisible);

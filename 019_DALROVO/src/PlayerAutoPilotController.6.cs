@@ -401,7 +401,7 @@ namespace DALROVO
             var chargeData = weaponData.GetData<WeaponChargeData>();
             primaryWeaponSupportsCharge = IsUsablePrimaryChargeCapability(
                 chargeData != null,
-                weaponData.EnableStates != null && weaponData.EnableStates.Contains(WeaponStateType.Charge),
+                weaponData.EnableStates != null && weaponData.EnableStates.Contains(WeaponStateType.charge),
                 chargeData?.MaxCharges ?? 0,
                 chargeData?.TimePerCharge ?? 0f);
             if (primaryWeaponSupportsCharge)
@@ -426,10 +426,10 @@ namespace DALROVO
             }
 
             var state = primaryRuntime.CurrentState;
-            return state == WeaponStateType.Charge
-                || state == WeaponStateType.ChargeReady
-                || state == WeaponStateType.ChargeExpired
-                || state == WeaponStateType.Attack;
+            return state == WeaponStateType.charge
+                || state == WeaponStateType.accurate
+                || state == WeaponStateType.accurateExtra
+                || state == WeaponStateType.chargeExtra;
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace DALROVO
 
         public override void HandleInteract(Core core)
         {
-            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.QuestBoard);
+            MonoSingleton<PanelManager>.Instance.OpenRegisteredPanel(POBPanelKey.QuestBoardPanel);
             POBAlert.ClearGroup("interaction");
         }
 

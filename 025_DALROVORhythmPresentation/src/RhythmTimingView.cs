@@ -87,13 +87,13 @@ namespace DALROVO.Rhythm.Presentation
                     _ => "Rhythm_Miss"
                 };
                 string key = string.IsNullOrWhiteSpace(style?.TextKey) ? fallback : style.TextKey;
-                resultText.text = POBUtilities.LocalizationUtilities.GetText(TextConfig.UIContent, key);
+                resultText.text = POBUtilities.LocalizationUtilities.GetText(POBAssets.TextConfig.UIContent, key);
                 // Offsets of 1e-6 s or less are treated as exact, so no Early or Late suffix is
                 // added. A negative signed offset means an early press.
                 if (result.AbsoluteOffsetSeconds > 1e-6)
                 {
                     string direction = result.SignedOffsetSeconds < 0d ? "Rhythm_Early" : "Rhythm_Late";
-                    resultText.text += " · " + POBUtilities.LocalizationUtilities.GetText(TextConfig.UIContent, direction);
+                    resultText.text += " · " + POBUtilities.LocalizationUtilities.GetText(POBAssets.TextConfig.UIContent, direction);
                 }
                 resultText.color = style?.Color ?? Color.white;
             }
@@ -168,7 +168,7 @@ namespace DALROVO.Rhythm.Presentation
 
             // Every mode other than Mouse prefers Gamepad bindings. A binding with no group
             // matches any mode.
-            string preferredGroup = mode == InputPresentationMode.Mouse ? "Keyboard" : "Gamepad";
+            string preferredGroup = mode == InputPresentationMode.Keyboard ? "Keyboard" : "Gamepad";
             for (int i = 0; i < action.bindings.Count; i++)
             {
                 InputBinding binding = action.bindings[i];

@@ -280,7 +280,7 @@ namespace DALROVO
 				DALROVO.ItemData.WeaponForgeDataSO.GetApplicableSeries(data),
 				DALROVO.ItemData.WeaponForgeDataSO.GetPrimarySeries(data),
 				data.NegativeTypes,
-				CatalogStatModifierEntry.FromDictionary(data.StatModifiers),
+				DALROVO.ItemData.CatalogStatModifierEntry.FromDictionary(data.StatModifiers),
 				string.Empty,
 				string.Empty,
 				null);

@@ -77,7 +77,7 @@ namespace DALROVO
         private void OnDisable()
         {
             if (cardLayout)
-                cardLayout.KillStaggerFade();
+                UIUtility.KillStaggerFade(cardLayout);
             if (banAmountButton)
                 banAmountButton.OnSelected -= HandleBanAmount;
             if (banAmountButton)

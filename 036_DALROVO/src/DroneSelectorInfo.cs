@@ -61,7 +61,7 @@ namespace DALROVO
                 nameText.text = view.IsValid ? view.DisplayName : "";
 
             // Drones always show common rarity here regardless of their data.
-            ApplyRarityVisuals(ItemRarity.Common);
+            ApplyRarityVisuals(ItemRarity.I);
             SetDescription(drone ? drone.Description : "");
             // Lock state is applied before selection, so a locked drone can still display its
             // selected marker.

@@ -603,7 +603,7 @@ namespace DALROVO.Talent
 
             // Only All-mode talents can appear as previews. Other modes stay hidden until they are
             // visible outright.
-            if (candidate.VisibilityRequirement.Mode != QuestUnlockMode.All)
+            if (candidate.VisibilityRequirement.Mode != QuestUnlockMode.TalentOwned)
                 return false;
 
             // A talent becomes a preview when any of its reveal sources is currently visible. This
@@ -624,7 +624,7 @@ namespace DALROVO.Talent
         {
             // For non-All modes, the requirement object decides. For All mode, owning at least one
             // stack of any reveal source is enough, even though the mode is named All.
-            if (talent.VisibilityRequirement.Mode != QuestUnlockMode.All)
+            if (talent.VisibilityRequirement.Mode != QuestUnlockMode.TalentOwned)
                 return talent.VisibilityRequirement.IsSatisfied(GetTalentStackCount, false);
             return GetTalentOwnedRevealSourceIds(talent).Any(sourceTalentId => GetTalentStackCount(sourceTalentId) > 0);
         }
@@ -700,7 +700,7 @@ namespace DALROVO.Talent
             {
                 if (!talent || string.IsNullOrWhiteSpace(talent.ID))
                     continue;
-                if (talent.VisibilityRequirement.Mode != QuestUnlockMode.All || IsTalentDiscovered(talent))
+                if (talent.VisibilityRequirement.Mode != QuestUnlockMode.TalentOwned || IsTalentDiscovered(talent))
                     continue;
 
                 var sourceTalentIds = GetTalentOwnedRevealSourceIds(talent).ToList();
@@ -818,7 +818,7 @@ namespace DALROVO.Talent
         /// </summary>
         private static IEnumerable<string> GetTalentOwnedRevealSourceIds(TalentDataSO targetTalent)
         {
-            if (!targetTalent || targetTalent.VisibilityRequirement.Mode != QuestUnlockMode.All)
+            if (!targetTalent || targetTalent.VisibilityRequirement.Mode != QuestUnlockMode.TalentOwned)
                 return Enumerable.Empty<string>();
 
             var sourceTalentIds = new HashSet<string>(StringComparer.Ordinal);

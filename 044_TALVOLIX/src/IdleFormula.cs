@@ -199,7 +199,7 @@ namespace TALVOLIX
             foreach (var kvp in updatedResources)
                 resources[kvp.Key] = kvp.Value;
 
-            CoreSystem.ResourceInventory.BroadcastResourceState(resources);
+            DALROVO.CoreSystem.ResourceInventory.BroadcastResourceState(resources);
         }
 
         private static Dictionary<ResourceType, int> CopyResources(IReadOnlyDictionary<ResourceType, int> resources)

@@ -303,7 +303,7 @@ namespace TALVOLIX
                 {
                     Debug.LogError("[IdleMode] Wallpaper attach failed, rolling back idle mode");
                     SafeEmergencyDetach();
-                    POBUtilities.LocalizationUtilities
+                    DALROVO.POBUtilities.LocalizationUtilities
                         .ShowAlertFromUITable("IdleMode_WallpaperAttachFailed");
                     return;
                 }
@@ -375,7 +375,7 @@ namespace TALVOLIX
 
                 // Waits one frame after the restore before opening the main menu.
                 await UniTask.Yield();
-                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.MainMenuPanel);
+                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.StartPanel);
                 await FadeScreen(false, _themeFadeDuration, ct);
                 Debug.Log("[IdleMode] ExitAsync completed");
             }

@@ -209,7 +209,7 @@ namespace DALROVO
             ProgressInfo progressRequirement = config.UnlockProgress;
             // All and Prologue skip the level check, so those chapters unlock at any level. Every
             // other level must be reached or passed.
-            if ((progressRequirement.UnlockLevel != LevelType.All && progressRequirement.UnlockLevel != LevelType.Prologue) && POBSceneManager.CurrentLevel < progressRequirement.UnlockLevel)
+            if ((progressRequirement.UnlockLevel != LevelType.StartScene && progressRequirement.UnlockLevel != LevelType.Tutorial) && POBSceneManager.CurrentLevel < progressRequirement.UnlockLevel)
                 return false;
             // A room count of 0 or below means there is no room requirement.
             if (progressRequirement.UnlockRoomCount > 0 && POBSceneManager.TotalRoomCount < progressRequirement.UnlockRoomCount)

@@ -473,7 +473,7 @@ namespace TALVOLIX
                 // 命中 Jackpot 触发的额外奖励推迟到动画中的 AnimationEvent 回调中发放（见 OnJackpotAnimationEvent）；
                 // 达到结束次数后禁用发球入口。
                 jackpotHit++;
-                POBAchievements.Unlock(SpecialAchievementType.POBDemoUnlock);
+                POBAchievements.Unlock(SpecialAchievementType.PachinkoJackpot);
 
                 if (jackpotHit >= boardConfig.gameEndJackpotHit)
                 {
@@ -747,7 +747,7 @@ namespace TALVOLIX
                     AssetsManager.Spawn<GameObject>(
                         selectedPrefab.Prefab,
                         entry.SpawnPosition + Vector3.back * 0.1f,
-                        PoolType.Pickup,
+                        PoolType.Item,
                         false
                     );
                 }

@@ -10,5 +10,6 @@ namespace DALROVO.FSMSystem
         Range,
         Elite,
         Boss,
+        ANCHOR,
     }
 }

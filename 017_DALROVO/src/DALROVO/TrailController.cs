@@ -12,7 +12,7 @@ namespace DALROVO
 	public class TrailController : MonoBehaviour
 	{
 		[SerializeField] private float returnToPoolDuration = 1f;
-		[SerializeField] private TimeDomain timeDomain = TimeDomain.Gameplay;
+		[SerializeField] private TimeDomain timeDomain = TimeDomain.Environment;
 		[SerializeField] private TrailRenderer trailRenderer;
 		private readonly TimerNotifier returnTimer = new TimerNotifier();
 

@@ -600,7 +600,7 @@ namespace TALVOLIX
         private static IGameplayClock ResolveClock(GameObject target)
         {
             Core core = target ? target.GetComponentInParent<Core>() : null;
-            return core ? GameplayClock.For(core) : GameplayClock.For(TimeDomain.System);
+            return core ? GameplayClock.For(core) : GameplayClock.For(TimeDomain.Environment);
         }
 
         /// <summary>

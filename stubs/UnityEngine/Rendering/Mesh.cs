@@ -1,5 +1,6 @@
 // Stand-in for Unity's engine (UnityEngine): meshes keep their vertex channels and the indices of each
-// submesh (nothing is uploaded or drawn); their bounds are computed from the vertices.
+// submesh (nothing is uploaded or drawn); their bounds are computed from the vertices. UV channels keep up
+// to four components, as Unity's do.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +14,7 @@ namespace UnityEngine
     {
         private Vector3[] vertexArray = new Vector3[0];
         private List<(int[] indices, MeshTopology topology)> subMeshes = new List<(int[], MeshTopology)> { (new int[0], MeshTopology.Triangles) };
-        private readonly ValueMap<int, Vector2[]> uvChannels = new ValueMap<int, Vector2[]>();
+        private readonly ValueMap<int, Vector4[]> uvChannels = new ValueMap<int, Vector4[]>();
 
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
@@ -27,8 +28,8 @@ namespace UnityEngine
 
         public Vector2[] uv
         {
-            get => uvChannels.TryGet(0, out var a) ? (Vector2[])a.Clone() : new Vector2[0];
-            set => uvChannels.Set(0, (Vector2[])value.Clone());
+            get => uvChannels.TryGet(0, out var a) ? a.Select(v => (Vector2)v).ToArray() : new Vector2[0];
+            set => uvChannels.Set(0, value.Select(v => (Vector4)v).ToArray());
         }
 
         public int subMeshCount
@@ -64,7 +65,9 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh);
-        public void SetUVs(int channel, List<Vector2> uvs) => uvChannels.Set(channel, uvs.ToArray());
+        public void SetUVs(int channel, List<Vector2> uvs) => uvChannels.Set(channel, uvs.Select(v => (Vector4)v).ToArray());
+        public void SetUVs(int channel, List<Vector3> uvs) => uvChannels.Set(channel, uvs.Select(v => (Vector4)v).ToArray());
+        public void SetUVs(int channel, List<Vector4> uvs) => uvChannels.Set(channel, uvs.ToArray());
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {

@@ -15,12 +15,12 @@ namespace DALROVO.AssetsSystem
         [SerializeField] [Min(0f)] [Tooltip("对象启用后，经过指定的游戏时间后回收到对象池。")]
         private float returnToPoolDuration = 1f;
         [SerializeField] [Tooltip("回收倒计时所使用的游戏时间域。")]
-        private TimeDomain timeDomain = TimeDomain.Time;
+        private TimeDomain timeDomain = TimeDomain.Environment;
         [SerializeField]
         [Tooltip("可选。计时结束并回收当前对象时，在当前世界位置生成该 Addressables 粒子；未配置时行为与之前一致。外部禁用或销毁当前对象时不会生成。")]
         private AssetReferenceGameObject endingParticle;
         [SerializeField] [Tooltip("结束粒子生成后归属的对象池。")]
-        private PoolType endingParticlePoolType = PoolType.Pool_Effect;
+        private PoolType endingParticlePoolType = PoolType.Generic;
 
         private readonly TimerNotifier returnTimer = new TimerNotifier();
         private GameObject endingParticlePrefab;

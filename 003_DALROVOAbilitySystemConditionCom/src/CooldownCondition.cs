@@ -17,7 +17,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
         {
             // The cooldown is a modifiable stat keyed by the ability asset, so modifiers can
             // change cd after registration.
-            StatModifierManager.RegisterStat(abilityDataSo, AbilityStatType.CoolDown, modCD, data.CooldownDuration);
+            StatModifierManagerBase<AbilityDataSO, AbilityStatType>.RegisterStat(abilityDataSo, AbilityStatType.CoolDown, modCD, data.CooldownDuration);
             if (data.StartWithZero)
             {
                 // Backdating by one full cooldown lets the first check pass at once, provided
@@ -34,7 +34,7 @@ namespace DALROVO.AbilitySystem.ConditionComponents
         }
         public override void OnRemove()
         {
-            StatModifierManager.UnregisterStat(abilityDataSo, AbilityStatType.CoolDown, modCD);
+            StatModifierManagerBase<AbilityDataSO, AbilityStatType>.UnregisterStat(abilityDataSo, AbilityStatType.CoolDown, modCD);
             OnExecuteAbilityEvent.Unregister((core, abilityDataSo), ResetCooldown);
         }
         private void ResetCooldown(Core target)

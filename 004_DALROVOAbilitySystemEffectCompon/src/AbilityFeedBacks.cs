@@ -66,13 +66,13 @@ namespace DALROVO.AbilitySystem.EffectComponents
             sourceDetachAction = null;
 
             if (sourceParticle && AssetsManager.IsObjectTracked(sourceParticle))
-                AssetsManager.ReturnObjectToPool(sourceParticle, isActives: false, resetParent: false);
+                AssetsManager.ReturnObjectToPool(sourceParticle, setParentToPool: false, allowInactive: false);
             sourceParticle = null;
 
             foreach (TargetParticleState state in targetParticles.Values)
             {
                 if (state.Particle && AssetsManager.IsObjectTracked(state.Particle))
-                    AssetsManager.ReturnObjectToPool(state.Particle, isActives: false, resetParent: false);
+                    AssetsManager.ReturnObjectToPool(state.Particle, setParentToPool: false, allowInactive: false);
             }
             targetParticles.Clear();
         }
@@ -101,7 +101,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 // A new source feedback replaces the previous source particle, returning it to the
                 // pool first.
                 if (sourceParticle && AssetsManager.IsObjectTracked(sourceParticle))
-                    AssetsManager.ReturnObjectToPool(sourceParticle, isActives: false, resetParent: false);
+                    AssetsManager.ReturnObjectToPool(sourceParticle, setParentToPool: false, allowInactive: false);
                 sourceParticle = null;
                 sourceDetachPending = false;
                 sourceDetachAction = null;

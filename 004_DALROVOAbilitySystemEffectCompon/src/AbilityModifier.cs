@@ -123,8 +123,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
             foreach ((AbilityDataSO ability, AbilityModification modification) in statChanges)
             {
                 targets.Apply(
-                    () => AbilityStatModifierManager.AddModifiers(ability, modification.Modifiers, source),
-                    () => AbilityStatModifierManager.RemoveModifiers(ability, modification.Modifiers, source));
+                    () => StatModifierManagerBase<AbilityDataSO, AbilityStatType>.AddModifiers(ability, modification.Modifiers, source),
+                    () => StatModifierManagerBase<AbilityDataSO, AbilityStatType>.RemoveModifiers(ability, modification.Modifiers, source));
             }
 
             // Removal takes away every component modifier from this source on that ability, not
@@ -132,8 +132,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
             foreach ((AbilityDataSO ability, List<ComponentData> components) in componentChanges)
             {
                 targets.Apply(
-                    () => AbilityComponentModifierManager.AddModifier(ability, components, source),
-                    () => AbilityComponentModifierManager.RemoveAllModifierFromSource(ability, source));
+                    () => ComponentModifierManagerBase<AbilityDataSO, AbilityHandler, ComponentData>.AddModifier(ability, components, source),
+                    () => ComponentModifierManagerBase<AbilityDataSO, AbilityHandler, ComponentData>.RemoveAllModifierFromSource(ability, source));
             }
         }
 

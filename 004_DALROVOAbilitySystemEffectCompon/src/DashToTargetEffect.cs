@@ -447,7 +447,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
         private static bool TryFindNearestEnemy(Core movingCore, out Vector3 position)
         {
             position = default;
-            if (!TryFindNearestEnemy(movingCore, out var nearest))
+            if (!TryFindNearestEnemy(movingCore, out Core nearest))
             {
                 return false;
             }

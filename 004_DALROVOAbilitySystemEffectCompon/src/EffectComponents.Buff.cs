@@ -75,7 +75,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 var modifiers = entry.Modifiers;
                 if (modifiers == null || modifiers.Count <= 0) continue;
                 //修改BUff属性
-                BuffStatModifierManager.AddModifiers(entry.Buff, entry.Modifiers, abilityDataSo);
+                BuffModifierManager.AddModifiers(entry.Buff, entry.Modifiers, abilityDataSo);
             }
         }
 
@@ -90,7 +90,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 if (entry == null) continue;
                 var modifiers = entry.Modifiers;
                 if (modifiers == null || modifiers.Count <= 0) continue;
-                BuffStatModifierManager.RemoveModifiers(entry.Buff, entry.Modifiers, abilityDataSo);
+                BuffModifierManager.RemoveModifiers(entry.Buff, entry.Modifiers, abilityDataSo);
             }
         }
 

@@ -12,8 +12,8 @@ namespace DALROVO.AbilitySystem.EffectComponents
     [MovedFrom(true, null, "POB.Runtime", null)]
     public class StatDerivedModifierEffectData : EffectComponentData<StatDerivedModifierEffect>
     {
-        [field: SerializeField, Tooltip("读取该属性作为派生计算来源。")] public StatType SourceStatType { get; private set; } = StatType.智力;
-        [field: SerializeField, Tooltip("派生 Modifier 会添加到该属性。")] public StatType TargetStatType { get; private set; } = StatType.攻击力;
+        [field: SerializeField, Tooltip("读取该属性作为派生计算来源。")] public StatType SourceStatType { get; private set; } = StatType.AbilityPower;
+        [field: SerializeField, Tooltip("派生 Modifier 会添加到该属性。")] public StatType TargetStatType { get; private set; } = StatType.AttackDamage;
         [field: SerializeField, Tooltip("目标 Modifier 数值 = 来源属性取值 * 换算倍率。")] public float Ratio { get; private set; } = 1f;
         [field: SerializeField, Tooltip("派生 Modifier 使用的 StatModType。")] public DALROVO.ModifierSystem.StatModType ModifierType { get; private set; } = DALROVO.ModifierSystem.StatModType.Flat;
         [field: SerializeField, Tooltip("SameAsTarget 从目标自身读取来源属性；SummonOwner 从召唤者读取来源属性，用于无人机等召唤物继承玩家属性。")] public DerivedStatSourceCoreMode SourceCoreMode { get; private set; } = DerivedStatSourceCoreMode.SameAsTarget;
@@ -568,7 +568,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
                         data.TargetStatType,
                         new List<ModifierSystem.StatModifier>
                         {
-                            new ModifierSystem.StatModifier(AbilityStatCalculationUtility.Calculate(sourceValue, data.Ratio), data.ModifierType)
+                            new ModifierSystem.StatModifier(AbilityStatCalculationUtility.Calculate(sourceValue, data.Ratio, false, 0f, false, 0f), data.ModifierType)
                         }
                     }
                 };

@@ -318,7 +318,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
         [field:SerializeField] public bool TeleportOnFadeOutComplete { get; private set; } = false;
         [field:SerializeField, Min(0f)] public float InvisibleDuration { get; private set; } = 0f;
         [field: Header("Feedback")]
-        [field:SerializeField] public FeedBacksInfo DepartureFeedback { get; private set; } = null;
-        [field:SerializeField] public FeedBacksInfo ArrivalFeedback { get; private set; } = null;
+        [field:SerializeField] public FeedBacksInfo DepartureFeedback { get; private set; }
+        [field:SerializeField] public FeedBacksInfo ArrivalFeedback { get; private set; }
     }
 }

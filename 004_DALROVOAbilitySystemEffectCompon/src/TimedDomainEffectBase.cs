@@ -129,7 +129,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             float drainAmount = data.DrainPerSecond * GameplayClock.Realtime.DeltaTime;
             // The effect ends as soon as the stat is missing or cannot pay a full tick, so the
             // value is never driven below zero by the drain.
-            if (!stats.CurrentStats.TryGetValue(data.DrainStatType, out StatsSystem.CurrentStat currentStat) ||
+            if (!stats.CurrentStats.TryGetValue(data.DrainStatType, out CoreSystem.StatsSystem.CurrentStat currentStat) ||
                 currentStat.CurrentValue < drainAmount)
             {
                 EndTimedEffect();
@@ -249,7 +249,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
             actionDisabledPlayer = player;
             playerActionDisableToken = player.ActionDisableRegistry.Add(PlayerActionDisableMask.All);
-            player.CancelDisabledActiveActions(PlayerActionDisableMask.All);
+            player.CancelDisabledActiveActions(PlayerActionDisableMask.All, DisabledActiveActionPolicy.CancelActiveAction, DisabledActiveActionPolicy.CancelActiveAction);
         }
 
         /// <summary>

@@ -20,11 +20,11 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         {
             distanceNotifier.OnTarget += TriggerEvent;
             distanceNotifier.Start(
-                transform: core.transform,
-                distance: data.TriggerDistance,
-                inside: data.TriggerWhenInside,
+                newTransform: core.transform,
+                newDistance: data.TriggerDistance,
+                isInside: data.TriggerWhenInside,
                 loop: data.TriggerLoop,
-                mode: data.TriggerMode);
+                distanceMode: data.TriggerMode);
         }
 
         /// <summary>

@@ -205,19 +205,19 @@ namespace DALROVO
                 // when none were recorded.
                 foreach (var (type, value) in _record.PlayerStatSnapshots)
                 {
-                    if (type == StatType.MoveSpeedMul) continue;
+                    if (type == StatType.MovementVectorPercent) continue;
 
                     float displayValue = value;
                     string displayName = LocalizationUtilities.GetText(textConfig?.StatsTable, type.ToString())?.Trim() ?? type.ToString();
                     // This stat is stored one lower than it is shown, so a stored 2 displays as 3.
-                    if (type == StatType.MaxResistTimesBase) displayValue += 1f;
+                    if (type == StatType.Armor) displayValue += 1f;
 
                     // These stats print as current/max, e.g. "Life:  45/100", when a current value
                     // was recorded; the current value is truncated while the max is rounded by F0.
-                    if (type == StatType.Life
-                        || type == StatType.Defense
+                    if (type == StatType.Health
+                        || type == StatType.Shield
                         || type == StatType.Poise
-                        || type == StatType.Resist)
+                        || type == StatType.BloodEnergy)
                     {
                         if (_record.PlayerStatCurrentSnapshots != null
                             && _record.PlayerStatCurrentSnapshots.TryGetValue(type, out float currentValue))
@@ -229,7 +229,7 @@ namespace DALROVO
                             snapshotSb.AppendLine($"{displayName}:  {displayValue:F0}");
                         }
                     }
-                    else if (type == StatType.AttackSpeed
+                    else if (type == StatType.AttackSpeedVectorPercent
                         && _record.PlayerStatCurrentSnapshots != null
                         && _record.PlayerStatCurrentSnapshots.TryGetValue(type, out float currentAttackSpeed))
                     {
@@ -237,7 +237,7 @@ namespace DALROVO
                         // "85%/120%".
                         snapshotSb.AppendLine($"{displayName}:  {FormatAttackSpeedSnapshot(currentAttackSpeed, displayValue)}");
                     }
-                    else if (type == StatType.PoiseDamageMultipier || type == StatType.DamageMultipier)
+                    else if (type == StatType.StaminaRecovery || type == StatType.ShieldDissolve)
                     {
                         snapshotSb.AppendLine($"{displayName}:  {displayValue}/S");
                     }

@@ -304,11 +304,11 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
                 System.Enum.IsDefined(typeof(ClassTier), providerClassTier))
             {
                 DescriptionText.Show(classButton.transform as RectTransform,
-                    providerType.GetClassText((ClassTier)providerClassTier));
+                    LocalizationUtilities.GetClassText(providerType, (ClassTier)providerClassTier));
             }
             return;
         }
-        DescriptionText.Show(classButton.transform as RectTransform, classType.GetClassText(classTier));
+        DescriptionText.Show(classButton.transform as RectTransform, LocalizationUtilities.GetClassText(classType, classTier));
     }
 
     private void HandleKeepsake()
@@ -866,7 +866,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
             return;
         }
 
-        cardUI.SetAbilityBlockInfo(false);
+        cardUI.SetAbilityBlockInfo(false, blockSourceTextResolver: null);
     }
 
     private static bool TryGetLiveCardAbilityBlockInfo(CardDataSO card, out CardAbilityBlockDisplayInfo blockInfo)
@@ -984,6 +984,20 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
         SortSeriesContainersByChildCount();
     }
 
+    /// <summary>
+    /// Series in fixedSeriesOrder come first in that order; the rest follow by child count, largest first.
+    /// </summary>
+    private void SortSeriesContainersByChildCount()
+    {
+        foreach (RectTransform container in cardsContainers
+                     .OrderBy(pair => fixedSeriesOrder.Contains(pair.Key) ? fixedSeriesOrder.IndexOf(pair.Key) : fixedSeriesOrder.Count)
+                     .ThenByDescending(pair => pair.Value.childCount)
+                     .Select(pair => pair.Value))
+        {
+            container.SetAsLastSibling();
+        }
+    }
+
     private void UpdateSeriesSynergy(ItemSeries series)
     {
         // A series that can be removed returns early, so no update is sent to a synergy element
@@ -998,7 +1012,7 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
             return;
         }
 
-        string synergy = series.GetSynergyValue();
+        string synergy = LocalizationUtilities.GetSynergyValue(series);
         synergyElement.UpdateUI(synergy ?? "");
     }
 

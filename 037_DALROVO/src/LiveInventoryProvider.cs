@@ -294,7 +294,7 @@ namespace DALROVO
             {
                 // Base attack speed gets no line of its own; attack speed is shown through its own
                 // view below.
-                if (statType == StatType.BaseAttackSpeed)
+                if (statType == StatType.HasteVectorPercent)
                     continue;
 
                 float maxValue = stat.MaxValue;
@@ -309,20 +309,20 @@ namespace DALROVO
 
                 // These resource-like stats print current over max, with the current value
                 // truncated, e.g. 87.6 of 100 gives "87/100".
-                if (statType == StatType.MaxEnergy ||
-                    statType == StatType.MaxHealthPoint ||
-                    statType == StatType.MaxShield ||
-                    statType == StatType.Vampire)
+                if (statType == StatType.Poise ||
+                    statType == StatType.Health ||
+                    statType == StatType.Shield ||
+                    statType == StatType.BloodEnergy)
                 {
                     float currentValue = stats.CurrentStats[statType].CurrentValue;
                     sb.AppendLine($"{statName}:  {(int)currentValue}/{maxValue}");
                 }
-                else if (statType == StatType.AttackSpeed)
+                else if (statType == StatType.AttackSpeedVectorPercent)
                 {
                     var attackSpeedView = stats.AttackSpeedView;
                     sb.AppendLine($"{statName}:  {FormatAttackSpeedView(attackSpeedView)}");
                 }
-                else if (statType == StatType.BaseCriticalChance || statType == StatType.LifeSteal)
+                else if (statType == StatType.StaminaRecovery || statType == StatType.ShieldDissolve)
                 {
                     // Critical chance and life steal print the max value followed by "/S".
                     sb.AppendLine($"{statName}:  {maxValue}/S");

@@ -324,7 +324,7 @@ namespace DALROVO
                 }
                 else if (statType == StatType.StaminaRecovery || statType == StatType.ShieldDissolve)
                 {
-                    // Critical chance and life steal print the max value followed by "/S".
+                    // The per-second stats print the max value followed by "/S".
                     sb.AppendLine($"{statName}:  {maxValue}/S");
                 }
                 else if (statType.ToString().Contains("Percent"))

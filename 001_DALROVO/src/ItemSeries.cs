@@ -40,5 +40,7 @@ namespace DALROVO
         Extraction_Life,//出击生命
         Extraction_Fire,//出击火焰
         Extraction_Vibrate,//出击震颤
+        Sky,
+        Blue,
     }
 }

@@ -15,6 +15,7 @@ namespace DALROVO
         Weapon,
         StatModifier,
         RemoveBuffs,
-        RemoveDeBuffs
+        RemoveDeBuffs,
+        Experience
     }
 }

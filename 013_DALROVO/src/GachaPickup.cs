@@ -199,7 +199,7 @@ namespace DALROVO
                 {
                     using var source = PickupSpawnRegistry.WithSource(
                         PickupSpawnSource.Named(PickupSpawnSourceKind.Gacha, resolveResult.ItemPrefab.name));
-                    AssetsManager.Spawn(resolveResult.ItemPrefab, spawnPos, PoolType.Pickup);
+                    AssetsManager.Spawn(resolveResult.ItemPrefab, spawnPos, PoolType.Item);
                 }
             }
         }

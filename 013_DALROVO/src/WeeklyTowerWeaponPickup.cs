@@ -107,8 +107,8 @@ namespace DALROVO
         private static bool IsWeeklyTowerLobby()
         {
             return MonoSingleton<WeeklyChallengeManager>.Instance?.CurrentTrack == WeeklyChallengeTrackType.Tower &&
-                   POBSceneManager.CurrentRunMode == GameRunMode.Normal &&
-                   POBSceneManager.CurrentRoomType == RoomType.TowerLobbyRoom;
+                   POBSceneManager.CurrentRunMode == GameRunMode.Basic &&
+                   POBSceneManager.CurrentRoomType == RoomType.RoomTower;
         }
 
         private static int ConsumeWeaponOrdinal(string planHash)

@@ -79,7 +79,7 @@ namespace DALROVO
         private static bool IsTrainingContext(POBObjectiveSignalContext context)
         {
             return TrainingService.IsTrainingActive
-                || context.RunMode == GameRunMode.TrainingRoom
+                || context.RunMode == GameRunMode.Training
                 || context.RoomType == RoomType.TrainingRoom;
         }
 

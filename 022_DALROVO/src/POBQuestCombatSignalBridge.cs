@@ -237,7 +237,7 @@ namespace DALROVO
 
         private static void HandleStateChanged(StateType stateType)
         {
-            if (stateType != StateType.Dodge)
+            if (stateType != StateType.SpecialAbility_0)
             {
                 return;
             }

@@ -201,7 +201,7 @@ namespace DALROVO
                 POBSceneManager.CurrentLevel.ToString(),
                 "Any");
 
-            if (POBSceneManager.CurrentRoomType == RoomType.ChallengeTech)
+            if (POBSceneManager.CurrentRoomType == RoomType.Challenge)
             {
                 EmitVariants(
                     "POB.Quest.ChallengeCleared",
@@ -224,12 +224,12 @@ namespace DALROVO
 
             // Finishing an endless run also counts as a challenge clear under the EndlessMode
             // target.
-            if (POBSceneManager.CurrentRunMode == GameRunMode.EndLessMode)
+            if (POBSceneManager.CurrentRunMode == GameRunMode.Endless)
             {
                 EmitVariants(
                     "POB.Quest.ChallengeCleared",
                     context,
-                    GameRunMode.EndLessMode.ToString(),
+                    GameRunMode.Endless.ToString(),
                     "Any");
             }
         }

@@ -196,7 +196,7 @@ namespace DALROVO
             }
             if (alert)
             {
-                NPCManager.Instance.StartAlertDialogue(transform, DialoguePanelType.Manual, dialogueConfig.AlertConversation, isSuccess ? dialogueConfig.SuccessID : dialogueConfig.FailID, dialogueConfig.AutoAdvanceDelay);
+                NPCManager.Instance.StartAlertDialogue(transform, DialoguePanelType.Alert, dialogueConfig.AlertConversation, isSuccess ? dialogueConfig.SuccessID : dialogueConfig.FailID, dialogueConfig.AutoAdvanceDelay);
             }
             if (end)
             {

@@ -164,13 +164,13 @@ namespace DALROVO
                 var first = default(Vector3);
                 var opts = BattleManager.TryGetFirstRegisteredSpawnPosition(boss, out first) ? first : boss.position;
                 var pos = EnemySpawnPoint.FindSafeOffset(opts, (ConfigInitSingleton<EndlessConfig>.Current != null ? ConfigInitSingleton<EndlessConfig>.Current.ExtraSpawnOffset : 1.5f) * (i + 1), 8);
-                await BattleManager.SpawnRegisteredEntities(boss, EntityType.Enemy, false, false, pos, EntityHudMode.Compact, null, true);
+                await BattleManager.SpawnRegisteredEntities(boss, EntityType.Enemy, false, false, pos, EntityHudMode.LocalStatsBar, null, true);
             }
 
             Core spawnedMainBoss = null;
             // Only the first core reported by the callback counts as the main boss whose phases
             // drive the scenery.
-            await BattleManager.SpawnRegisteredEntities(boss, EntityType.Enemy, false, true, null, EntityHudMode.Default, core =>
+            await BattleManager.SpawnRegisteredEntities(boss, EntityType.Enemy, false, true, null, EntityHudMode.Auto, core =>
             {
                 if (spawnedMainBoss is null) spawnedMainBoss = core;
             }, true);

@@ -11,7 +11,7 @@ namespace DALROVO
     [MovedFrom(true, null, "POB.Runtime")]
 public class ConversationEventBoundary : SerializedMonoBehaviour
 {
-    [SerializeField] private DialoguePanelType panelType = DialoguePanelType.World;
+    [SerializeField] private DialoguePanelType panelType = DialoguePanelType.Alert;
     [SerializeField] [ConversationPopup(true, false)] private string conversation;
     [SerializeField] private int id;
     [SerializeField] private float autoAdvanceDelay = 2f;

@@ -191,6 +191,7 @@ namespace DALROVO{
         private IEnumerator ResolveExitAfterPhysicsStep(PolygonCollider2D boundaryCollider)
         {
             DALROVOCameraBoundry[] siblingBoundaries = GetSiblingCameraBoundaries();
+            Collider2D playerCollider;
 
             do
             {
@@ -206,7 +207,7 @@ namespace DALROVO{
                     yield break;
                 }
 
-                if (TryGetOverlappingPlayerCollider(out Collider2D playerCollider))
+                if (TryGetOverlappingPlayerCollider(out playerCollider))
                 {
                     yield break;
                 }

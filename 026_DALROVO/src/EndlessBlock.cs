@@ -57,7 +57,7 @@ namespace DALROVO
         /// <summary>
         /// Boss takes precedence over shop when a wave is a multiple of both periods.
         /// </summary>
-        private RoomType roomType => isBoss ? RoomType.Boss : isShop ? RoomType.Shop : RoomType.None;
+        private RoomType roomType => isBoss ? RoomType.Boss : isShop ? RoomType.Shop : RoomType.EndlessRoom;
 
         // 波次时长随轮数递增：Min + currentWave*Increase，截断到 Max
         private int waveDuration =>
@@ -305,7 +305,7 @@ namespace DALROVO
                 Debug.LogWarning("Boss name is empty.");
                 return;
             }
-            registerInfos[bossPosition] = new EntityNameAndType(mainBoss.Name, mainBoss.SpawnType, EntityHudMode.Boss);
+            registerInfos[bossPosition] = new EntityNameAndType(mainBoss.Name, mainBoss.SpawnType, EntityHudMode.Auto);
 
             // 额外 Boss
             if (bossCount > 0)
@@ -320,7 +320,7 @@ namespace DALROVO
                 foreach (EntityNameAndType extraBoss in extraBosses)
                 {
                     Vector2 extraPosition = EndlessUtilities.GetRandomPositionInRect(spawnArea);
-                    registerInfos[extraPosition] = new EntityNameAndType(extraBoss.Name, extraBoss.SpawnType, EntityHudMode.BossExtra);
+                    registerInfos[extraPosition] = new EntityNameAndType(extraBoss.Name, extraBoss.SpawnType, EntityHudMode.LocalStatsBar);
                 }
             }
 

@@ -154,8 +154,8 @@ using UnityEngine.Scripting.APIUpdating;
                                 true,
                                 entry.Icon,
                                 false,
-                                new LocalInfo(textConfig.NPCName, entry.HorseName),
-                                new LocalInfo(textConfig.NPCDes, entry.HorseName));
+                                new[] { new LocalInfo(textConfig.NPCName, entry.HorseName),
+                                new LocalInfo(textConfig.NPCDes, entry.HorseName) });
                             selector.SetBasePrice(dynamicPrice);
 
                             rolledGroups[selector] = entry;

@@ -151,6 +151,18 @@ namespace DALROVO
         public int RelicCount { get; }
         public int WeaponCount { get; }
 
+        public TransitionRoomSpecialPlayerSnapshot(float healthPercent, IReadOnlyDictionary<ResourceType, int> resources,
+            int cardCount, int relicCount, int weaponCount, float currentHealth, float maxHealth)
+        {
+            HealthPercent = healthPercent;
+            Resources = resources;
+            CardCount = cardCount;
+            RelicCount = relicCount;
+            WeaponCount = weaponCount;
+            CurrentHealth = currentHealth;
+            MaxHealth = maxHealth;
+        }
+
         /// <summary>
         /// Missing resources and a null dictionary both read as 0.
         /// </summary>

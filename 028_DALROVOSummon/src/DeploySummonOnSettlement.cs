@@ -68,8 +68,7 @@ namespace DALROVO.Summon
                 case ProjectileDisableReason.HitSettlement:
                 case ProjectileDisableReason.ImpactLimit:
                 case ProjectileDisableReason.PierceLimit:
-                case ProjectileDisableReason.ObstacleHit:
-                case ProjectileDisableReason.GroundHit:
+                case ProjectileDisableReason.EnvironmentContact:
                     return true;
 
                 default:

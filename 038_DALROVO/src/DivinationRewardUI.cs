@@ -36,14 +36,14 @@ namespace DALROVO
             bool isPositive = reward.Type switch
             {
                 DivinationRewardType.Buff => multiplier > 0f,
-                DivinationRewardType.Debuff => multiplier < 0f,
-                DivinationRewardType.Heal => true,
+                DivinationRewardType.DeBuff => multiplier < 0f,
+                DivinationRewardType.Health => true,
                 DivinationRewardType.Gold => reward.IntValue * multiplier > 0f,
                 DivinationRewardType.Experience => reward.IntValue * multiplier > 0f,
                 DivinationRewardType.MaxHealth => reward.IntValue * multiplier > 0f,
-                DivinationRewardType.Item => true,
-                DivinationRewardType.Curse => false,
-                DivinationRewardType.Blessing => true,
+                DivinationRewardType.Weapon => true,
+                DivinationRewardType.RemoveBuffs => false,
+                DivinationRewardType.RemoveDeBuffs => true,
                 _ => true,
             };
 

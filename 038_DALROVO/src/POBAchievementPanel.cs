@@ -40,7 +40,7 @@ namespace DALROVO
         protected override UniTask OnInitAsync()
         {
             PanelKey = POBPanelKey.AchievementPanel;
-            PanelBgType = PanelBGType.Dark;
+            PanelBgType = PanelBGType.Transparent;
             CanPlayerClose = true;
 
             if (titleText)

@@ -33,6 +33,9 @@ namespace DALROVO.Projectiles
         /// <summary>
         /// Disabled after reaching the explicit distance endpoint.
         /// </summary>
-        DistanceLimit = 5
+        DistanceLimit = 5,
+        HitSettlement = 6,
+        ImpactLimit = 7,
+        PierceLimit = 8
     }
 }

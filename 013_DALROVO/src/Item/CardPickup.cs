@@ -35,7 +35,7 @@ namespace DALROVO.Item
             base.OnEnable();
 
             resolvedFixedCards.Clear();
-            SpawnLootParticle(ItemRarity.Legendary);
+            SpawnLootParticle(ItemRarity.V);
         }
 
         protected override void OnDisable()

@@ -28,7 +28,7 @@ namespace DALROVO.Item
             // Starts the asset load early so that the awaited load in the interaction usually
             // finishes at once.
             POBAssets.EnsureCatBarItemAssetsReadyAsync().Forget();
-            SpawnLootParticle(ItemRarity.Legendary);
+            SpawnLootParticle(ItemRarity.V);
         }
 
         public override void HandleInteract(CoreSystem.Core core)

@@ -231,15 +231,10 @@ namespace DALROVO.Item
                         levelRoomCount,
                         totalRoomCount,
                         core,
-                        GameState.Combat,
-                        preserveRoomProgress: true,
-                        resetPlayerPosition: true,
-                        deferCompletionState: false,
-                        entryContext: null,
-                        onOutcome: null,
-                        roomIndexOverride: null,
-                        totalEnemyCountOverride: null,
-                        doorInstanceIdHint: GetInstanceID());
+                        GameState.Gameplay,
+                        analyticsEntryContext: null,
+                        roomTransitionCompleted: null,
+                        sourceDoorInstanceId: GetInstanceID());
                 }
             }
 

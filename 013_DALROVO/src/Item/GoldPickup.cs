@@ -28,12 +28,12 @@ namespace DALROVO.Item
         {
             base.OnEnable();
             hasCollected = false;
-            SpawnLootParticle(ItemRarity.Epic);
+            SpawnLootParticle(ItemRarity.IV);
 
             // In shop mode the share comes from robbery spend, otherwise from the round's coin
             // reduction; missing values count as 0.
             gold[ResourceType.Coin] = useRoundResource
-                ? Mathf.RoundToInt((POBSceneManager.CurrentRunMode == GameRunMode.Shop
+                ? Mathf.RoundToInt((POBSceneManager.CurrentRunMode == GameRunMode.Endless
                                        ? GameProgressManager.GetShopRobberyCoinSpend(out _)
                                        : GameProgressManager.SaveData.RoundResourceReduce.GetValueOrDefault(ResourceType.Coin, 0)) * percentage)
                 : RandomHelper.NextInt(RngUtility.ResourceRng, pickupConfig.GoldRange.Min, pickupConfig.GoldRange.Max);
@@ -48,7 +48,7 @@ namespace DALROVO.Item
             // Guards against collecting twice, since leaving the room can also call this method.
             if (hasCollected) return;
 
-            var isShopRobbery = useRoundResource && POBSceneManager.CurrentRunMode == GameRunMode.Shop;
+            var isShopRobbery = useRoundResource && POBSceneManager.CurrentRunMode == GameRunMode.Endless;
             var spendSequence = 0;
             if (isShopRobbery)
             {
@@ -98,7 +98,7 @@ namespace DALROVO.Item
             SetInteractTrigger(false);
             SFXEvent.Trigger(pickupConfig.GoldAudio);
 
-            AssetsManager.Spawn<GameObject>(pickupConfig.GoldParticles, transform.position + Vector3.up * 1f, PoolType.Module);
+            AssetsManager.Spawn<GameObject>(pickupConfig.GoldParticles, transform.position + Vector3.up * 1f, PoolType.Generic);
             yield return new WaitForSeconds(pickupConfig.GoldEffectDuration);
             Disable();
         }

@@ -359,8 +359,8 @@ namespace DALROVO.Item
             if (configuredRelic)
                 return configuredRelic.Rarity;
 
-            // Epic is the preview rarity when no relic could be resolved.
-            return ItemRarity.Epic;
+            // IV (epic) is the preview rarity when no relic could be resolved.
+            return ItemRarity.IV;
         }
     }
 }

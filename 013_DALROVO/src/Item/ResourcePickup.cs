@@ -22,7 +22,7 @@ namespace DALROVO.Item
         [SerializeField]
         private Dictionary<ResourceType, Vector2Int> randomResourceRange = new();
         [SerializeField]
-        protected ItemRarity particleRarity = ItemRarity.Golden;
+        protected ItemRarity particleRarity = ItemRarity.V;
 
         /// <summary>
         /// Guards against granting twice, since both interaction and leaving the room can call

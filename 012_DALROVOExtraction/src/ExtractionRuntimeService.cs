@@ -1197,6 +1197,12 @@ namespace DALROVO.Extraction
             result = ExtractionEquipmentTransactionResult.Rejected;
             return false;
         }
+
+        /// <summary>
+        /// The ledger subtype of raid equips: settlement, unequip and the raid session all look
+        /// them up under "raid-equipment".
+        /// </summary>
+        private static string ResolveOriginalRaidScopeId(ExtractionProfileSaveData profile) => "raid-equipment";
     }
 
 }

@@ -87,13 +87,13 @@ namespace DALROVO
 
         private static void HandleDamage(Core targetCore, DamageData data)
         {
-            // Zero or negative damage never counts, and direct-attack damage is skipped as well.
+            // Zero or negative damage never counts, and heals are skipped as well.
             if (data.DamageAmount <= 0f)
             {
                 return;
             }
 
-            if (data.DamageType == DamageType.DirectAttack)
+            if (data.DamageType == DamageType.Heal)
             {
                 return;
             }

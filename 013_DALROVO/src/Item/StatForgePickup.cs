@@ -19,7 +19,7 @@ namespace DALROVO.Item
         protected override void OnEnable()
         {
             base.OnEnable();
-            SpawnLootParticle(ItemRarity.Template);
+            SpawnLootParticle(ItemRarity.V);
         }
 
         public override void HandleInteract(Core core)

@@ -87,13 +87,13 @@ namespace DALROVO
 
         private static void HandleDamage(Core targetCore, DamageData data)
         {
-            // Zero or negative damage never counts, and direct-attack damage is skipped as well.
+            // Zero or negative damage never counts, and heals are skipped as well.
             if (data.DamageAmount <= 0f)
             {
                 return;
             }
 
-            if (data.DamageType == DamageType.DirectAttack)
+            if (data.DamageType == DamageType.Heal)
             {
                 return;
             }
@@ -237,7 +237,7 @@ namespace DALROVO
 
         private static void HandleStateChanged(StateType stateType)
         {
-            if (stateType != StateType.Dodge)
+            if (stateType != StateType.SpecialAbility_0)
             {
                 return;
             }

@@ -390,6 +390,12 @@ namespace DALROVO.Utilities
         public static Core GetCore(this Transform transform) => GetCore(transform.gameObject);
 
         /// <summary>
+        /// Whether the object's body is asleep, the state in which its presentation may rest too.
+        /// </summary>
+        public static bool Sleep(this Transform transform) =>
+            transform.TryGetComponent(out Rigidbody2D body) && body.IsSleeping();
+
+        /// <summary>
         /// 获取Collider2D身上的Core
         /// </summary>
         /// <param name="collider2D"></param>

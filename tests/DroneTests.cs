@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using DALROVO;
 using UnityEngine;
@@ -79,6 +80,65 @@ namespace Tests
             Assert.Equal(part.PartInstanceId, Assert.Single(profile.PartInventory).PartInstanceId);
             Assert.Empty(profile.IncubationSlots);
             Assert.False(DronePartManufacturingManager.GetSlotView(slot).IsValid);
+        });
+
+        private static DroneModSlotData Slot(DroneModDataSO allowed)
+        {
+            var slot = Set(new DroneModSlotData(), "SlotId", "gun");
+            slot.AllowedMods.Add(allowed);
+            return slot;
+        }
+
+        private static DroneDataSO Drone(DroneConfig config, string id, string unlockQuest = null)
+        {
+            var drone = Set(Data<DroneDataSO>(id), "UnlockRequirement", new DroneUnlockRequirement(unlockQuest));
+            config.DroneList.Add(drone);
+            return drone;
+        }
+
+        [Fact]
+        public void APartSitsInOneSlotAtATimeAndAGoneDroneFallsBackToTheDefault() => WithDrones(config =>
+        {
+            var laser = Set(Data<DroneModDataSO>("laser"), "UnlockRequirement", new DroneUnlockRequirement());
+            var scout = Drone(config, "scout");
+            var guard = Drone(config, "guard");
+            Drone(config, "titan", "quest.locked");
+            scout.ModSlots.Add(Slot(laser));
+            guard.ModSlots.Add(Slot(laser));
+            config.PartList.Add(laser);
+            Set(config, "SystemUnlockRequirement", new DroneUnlockRequirement());
+            Set(config, "DefaultDroneId", "guard");
+            config.RebuildLookupDictionaries();
+
+            var profile = DroneSelectionManager.LoadProfile();
+            Assert.Equal("guard", profile.SelectedDroneId);
+            profile.PartInventory.Add(new DronePartInstanceSaveData { PartInstanceId = "p1", PartDataId = "laser", Quality = 1 });
+            profile.PartInventory.Add(new DronePartInstanceSaveData { PartInstanceId = "p2", PartDataId = "laser", Quality = 4 });
+            DroneSelectionManager.SaveProfile(profile);
+
+            Assert.True(DronePartInventoryManager.TryEquipPart("scout", "gun", "p1"));
+            Assert.False(DronePartInventoryManager.TryEquipPart("guard", "gun", "p1"));
+            Assert.False(DronePartInventoryManager.TryEquipPart("scout", "wing", "p2"));
+            Assert.False(DronePartInventoryManager.TryEquipPart("titan", "gun", "p2"));
+            Assert.True(DronePartInventoryManager.TryEquipPart("scout", "gun", "p2"));
+            profile = DroneSelectionManager.LoadProfile();
+            Assert.Equal(new[] { "p2", "p1" }, DronePartInventoryManager.GetAvailablePartsForSlot(profile, config, "scout", scout.ModSlots[0]).Select(p => p.PartInstanceId));
+            Assert.Equal(new[] { "p1" }, DronePartInventoryManager.GetAvailablePartsForSlot(profile, config, "guard", guard.ModSlots[0]).Select(p => p.PartInstanceId));
+
+            Assert.False(DroneSelectionManager.TrySelectDrone("titan"));
+            Assert.True(DroneSelectionManager.TrySelectDrone("scout"));
+            Assert.Equal("scout", DroneSelectionManager.ResolveSelectedDrone().Id);
+            Assert.True(DroneSelectionManager.TrySelectNoDrone());
+            Assert.False(DroneSelectionManager.ResolveSelectedBuild().IsValid);
+            Assert.True(DroneSelectionManager.TrySelectDrone("scout"));
+
+            // The scout leaves the config: its pick and its equipped part are dropped on load.
+            config.DroneList.Remove(scout);
+            config.RebuildLookupDictionaries();
+            profile = DroneSelectionManager.LoadProfile();
+            Assert.Equal("guard", profile.SelectedDroneId);
+            Assert.Empty(profile.SelectedPartsByDroneAndSlot);
+            Assert.True(DronePartInventoryManager.TryEquipPart("guard", "gun", "p2"));
         });
     }
 }

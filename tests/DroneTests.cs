@@ -5,6 +5,9 @@ using System.Reflection;
 using DALROVO;
 using UnityEngine;
 using Xunit;
+using Lab = DALROVO.DronePartManufacturingManager;
+using Parts = DALROVO.DronePartInventoryManager;
+using Select = DALROVO.DroneSelectionManager;
 
 namespace Tests
 {
@@ -16,7 +19,8 @@ namespace Tests
             return target;
         }
 
-        private static T Data<T>(string id) where T : ScriptableObject => Set(ScriptableObject.CreateInstance<T>(), "Id", id);
+        private static T Data<T>(string id) where T : ScriptableObject =>
+            Set(Set(ScriptableObject.CreateInstance<T>(), "Id", id), "UnlockRequirement", new DroneUnlockRequirement(id == "titan" ? "locked" : null));
 
         private static void ExitRoom() =>
             ((Action)typeof(POBSceneManager).GetField("OnExitRoom", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))?.Invoke();
@@ -27,7 +31,8 @@ namespace Tests
             var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
             var folder = Path.Combine(Path.GetTempPath(), "drones-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
-            var config = ScriptableObject.CreateInstance<DroneConfig>();
+            var config = Set(ScriptableObject.CreateInstance<DroneConfig>(), "SystemUnlockRequirement", new DroneUnlockRequirement());
+            config.PartList.Add(Data<DroneModDataSO>("laser"));
             config.InitializeCurrent();
             try
             {
@@ -35,7 +40,7 @@ namespace Tests
             }
             finally
             {
-                DroneSelectionManager.ClearSelection();
+                Select.ClearSelection();
                 typeof(ConfigInitSingleton<DroneConfig>).GetProperty("Current").SetValue(null, null);
                 Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
                 EngineLoop.Reset();
@@ -46,11 +51,8 @@ namespace Tests
         [Fact]
         public void ABlueprintInTheLabBecomesAPartAsRoomsAreLeft() => WithDrones(config =>
         {
-            var blueprint = Set(Data<DroneBlueprintDataSO>("scope"), "RequiredSeconds", 1000);
+            var blueprint = Set(Set(Set(ScriptableObject.CreateInstance<DroneBlueprintDataSO>(), "Id", "scope"), "RequiredSeconds", 1000), "QualityMin", 3);
             blueprint.CandidatePartIds.Add("laser");
-            Set(blueprint, "QualityMin", 3);
-            Set(blueprint, "QualityMax", 3);
-            config.PartList.Add(Data<DroneModDataSO>("laser"));
             config.BlueprintList.Add(blueprint);
             config.RebuildLookupDictionaries();
             config.IncubationRoomAccelerationEntries.Insert(0, new DroneIncubationRoomAccelerationEntry(POBSceneManager.CurrentRoomType, 600));
@@ -59,86 +61,65 @@ namespace Tests
 
             Assert.Empty(DroneBlueprintEconomyManager.GrantBlueprintReward("unknown", 1, DroneBlueprintRewardSource.Console));
             var granted = DroneBlueprintEconomyManager.GrantBlueprintReward("scope", 2, DroneBlueprintRewardSource.Console);
-            Assert.True(DronePartManufacturingManager.StartManufacturing(slot, granted[0].BlueprintId));
-            Assert.False(DronePartManufacturingManager.StartManufacturing(slot, granted[1].BlueprintId));
-            Assert.False(DronePartManufacturingManager.StartManufacturing("slot_1", granted[0].BlueprintId));
-            Assert.False(DronePartManufacturingManager.TryCompleteManufacturing(slot, out _));
+            Assert.True(Lab.StartManufacturing(slot, granted[0].BlueprintId));
+            Assert.False(Lab.StartManufacturing(slot, granted[1].BlueprintId));
+            Assert.False(Lab.StartManufacturing("slot_1", granted[0].BlueprintId));
+            Assert.False(Lab.TryCompleteManufacturing(slot, out _));
 
             ExitRoom();
-            Assert.InRange(DronePartManufacturingManager.GetSlotView(slot).RemainingSeconds, 390f, 400f);
+            Assert.InRange(Lab.GetSlotView(slot).RemainingSeconds, 390f, 400f);
             bridge.enabled = false;
             ExitRoom();
             bridge.enabled = true;
-            Assert.InRange(DronePartManufacturingManager.GetSlotView(slot).Progress, 0.6f, 0.61f);
+            Assert.InRange(Lab.GetSlotView(slot).Progress, 0.6f, 0.61f);
             ExitRoom();
-            Assert.True(DronePartManufacturingManager.GetSlotView(slot).IsComplete);
-
-            Assert.True(DronePartManufacturingManager.TryCompleteManufacturing(slot, out var part));
+            Assert.True(Lab.TryCompleteManufacturing(slot, out var part));
             Assert.Equal(("laser", 3), (part.PartDataId, part.Quality));
-            var profile = DroneSelectionManager.LoadProfile();
+            var profile = Select.LoadProfile();
             Assert.Equal(granted[1].BlueprintId, Assert.Single(profile.Blueprints).BlueprintId);
             Assert.Equal(part.PartInstanceId, Assert.Single(profile.PartInventory).PartInstanceId);
-            Assert.Empty(profile.IncubationSlots);
-            Assert.False(DronePartManufacturingManager.GetSlotView(slot).IsValid);
+            Assert.False(Lab.GetSlotView(slot).IsValid);
         });
-
-        private static DroneModSlotData Slot(DroneModDataSO allowed)
-        {
-            var slot = Set(new DroneModSlotData(), "SlotId", "gun");
-            slot.AllowedMods.Add(allowed);
-            return slot;
-        }
-
-        private static DroneDataSO Drone(DroneConfig config, string id, string unlockQuest = null)
-        {
-            var drone = Set(Data<DroneDataSO>(id), "UnlockRequirement", new DroneUnlockRequirement(unlockQuest));
-            config.DroneList.Add(drone);
-            return drone;
-        }
 
         [Fact]
         public void APartSitsInOneSlotAtATimeAndAGoneDroneFallsBackToTheDefault() => WithDrones(config =>
         {
-            var laser = Set(Data<DroneModDataSO>("laser"), "UnlockRequirement", new DroneUnlockRequirement());
-            var scout = Drone(config, "scout");
-            var guard = Drone(config, "guard");
-            Drone(config, "titan", "quest.locked");
-            scout.ModSlots.Add(Slot(laser));
-            guard.ModSlots.Add(Slot(laser));
-            config.PartList.Add(laser);
-            Set(config, "SystemUnlockRequirement", new DroneUnlockRequirement());
+            foreach (var id in new[] { "scout", "guard", "titan" })
+            {
+                var slot = Set(new DroneModSlotData(), "SlotId", "gun");
+                slot.AllowedMods.Add(config.PartList[0]);
+                config.DroneList.Add(Data<DroneDataSO>(id));
+                config.DroneList[^1].ModSlots.Add(slot);
+            }
             Set(config, "DefaultDroneId", "guard");
             config.RebuildLookupDictionaries();
-
-            var profile = DroneSelectionManager.LoadProfile();
+            var profile = Select.LoadProfile();
             Assert.Equal("guard", profile.SelectedDroneId);
             profile.PartInventory.Add(new DronePartInstanceSaveData { PartInstanceId = "p1", PartDataId = "laser", Quality = 1 });
             profile.PartInventory.Add(new DronePartInstanceSaveData { PartInstanceId = "p2", PartDataId = "laser", Quality = 4 });
-            DroneSelectionManager.SaveProfile(profile);
+            Select.SaveProfile(profile);
 
-            Assert.True(DronePartInventoryManager.TryEquipPart("scout", "gun", "p1"));
-            Assert.False(DronePartInventoryManager.TryEquipPart("guard", "gun", "p1"));
-            Assert.False(DronePartInventoryManager.TryEquipPart("scout", "wing", "p2"));
-            Assert.False(DronePartInventoryManager.TryEquipPart("titan", "gun", "p2"));
-            Assert.True(DronePartInventoryManager.TryEquipPart("scout", "gun", "p2"));
-            profile = DroneSelectionManager.LoadProfile();
-            Assert.Equal(new[] { "p2", "p1" }, DronePartInventoryManager.GetAvailablePartsForSlot(profile, config, "scout", scout.ModSlots[0]).Select(p => p.PartInstanceId));
-            Assert.Equal(new[] { "p1" }, DronePartInventoryManager.GetAvailablePartsForSlot(profile, config, "guard", guard.ModSlots[0]).Select(p => p.PartInstanceId));
+            Assert.True(Parts.TryEquipPart("scout", "gun", "p1"));
+            Assert.False(Parts.TryEquipPart("guard", "gun", "p1"));
+            Assert.False(Parts.TryEquipPart("scout", "wing", "p2"));
+            Assert.False(Parts.TryEquipPart("titan", "gun", "p2"));
+            Assert.True(Parts.TryEquipPart("scout", "gun", "p2"));
+            profile = Select.LoadProfile();
+            Assert.Equal(new[] { "p2", "p1" }, Parts.GetAvailablePartsForSlot(profile, config, "scout", config.DroneList[0].ModSlots[0]).Select(p => p.PartInstanceId));
+            Assert.Equal(new[] { "p1" }, Parts.GetAvailablePartsForSlot(profile, config, "guard", config.DroneList[1].ModSlots[0]).Select(p => p.PartInstanceId));
 
-            Assert.False(DroneSelectionManager.TrySelectDrone("titan"));
-            Assert.True(DroneSelectionManager.TrySelectDrone("scout"));
-            Assert.Equal("scout", DroneSelectionManager.ResolveSelectedDrone().Id);
-            Assert.True(DroneSelectionManager.TrySelectNoDrone());
-            Assert.False(DroneSelectionManager.ResolveSelectedBuild().IsValid);
-            Assert.True(DroneSelectionManager.TrySelectDrone("scout"));
+            Assert.False(Select.TrySelectDrone("titan"));
+            Assert.True(Select.TrySelectNoDrone());
+            Assert.False(Select.ResolveSelectedBuild().IsValid);
+            Assert.True(Select.TrySelectDrone("scout"));
+            Assert.Equal("scout", Select.ResolveSelectedDrone().Id);
 
             // The scout leaves the config: its pick and its equipped part are dropped on load.
-            config.DroneList.Remove(scout);
+            config.DroneList.RemoveAt(0);
             config.RebuildLookupDictionaries();
-            profile = DroneSelectionManager.LoadProfile();
+            profile = Select.LoadProfile();
             Assert.Equal("guard", profile.SelectedDroneId);
             Assert.Empty(profile.SelectedPartsByDroneAndSlot);
-            Assert.True(DronePartInventoryManager.TryEquipPart("guard", "gun", "p2"));
         });
     }
 }

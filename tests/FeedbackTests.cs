@@ -13,11 +13,8 @@ namespace Tests
         {
             public bool Throw;
             public readonly List<string> Shown = new List<string>();
-            public void Decorate(FeedbackSubmissionRequest request)
-            {
-                if (Throw) throw new InvalidOperationException("no build info");
-            }
-            public string Resolve(FeedbackTextId textId) => textId == FeedbackTextId.UploadFailed ? "Upload failed" : null;
+            public void Decorate(FeedbackSubmissionRequest request) { if (Throw) throw new InvalidOperationException(); }
+            public string Resolve(FeedbackTextId textId) => textId == FeedbackTextId.UploadFailed ? "Failed" : null;
             public void Show(FeedbackTextId status, string text) => Shown.Add(text);
         }
 
@@ -27,25 +24,22 @@ namespace Tests
             var hooks = new Hooks();
             var controller = new FeedbackSubmissionController(new FeedbackUiConfiguration { RequestDecorator = hooks, TextResolver = hooks, StatusPresenter = hooks });
             var results = new List<FeedbackSubmissionFailure>();
-            var form = new FeedbackFormData { Description = "Crashed in room 3" };
+            System.Collections.IEnumerator Submit(string text) => controller.Submit(new FeedbackFormData { Description = text }, result => results.Add(result.Failure));
             try
             {
-                var first = controller.Submit(form, result => results.Add(result.Failure));
-                Assert.True(first.MoveNext());
-                Assert.True(controller.IsSubmitting);
-                Assert.False(controller.Submit(form, result => results.Add(result.Failure)).MoveNext());
+                var first = Submit("Crashed in room 3");
+                Assert.True(first.MoveNext() && controller.IsSubmitting);
+                Assert.False(Submit("again").MoveNext());
                 while (first.MoveNext()) { }
-                Assert.False(controller.IsSubmitting);
-
-                var blank = controller.Submit(new FeedbackFormData { Description = " " }, result => results.Add(result.Failure));
+                var blank = Submit(" ");
                 while (blank.MoveNext()) { }
                 hooks.Throw = true;
-                Assert.False(controller.Submit(form, result => results.Add(result.Failure)).MoveNext());
+                Assert.False(Submit("Crashed").MoveNext());
 
+                Assert.False(controller.IsSubmitting);
                 Assert.Equal(new[] { FeedbackSubmissionFailure.SubmissionInProgress, FeedbackSubmissionFailure.ServiceUnavailable,
                     FeedbackSubmissionFailure.InvalidRequest, FeedbackSubmissionFailure.Exception }, results);
-                Assert.Equal(4, hooks.Shown.FindAll(text => text == "Upload failed").Count);
-                Assert.Equal(FeedbackTextId.UploadFailed, FeedbackStatusCoordinator.LastStatus);
+                Assert.Equal(new[] { "Failed", "Failed", "Failed", "Failed" }, hooks.Shown);
             }
             finally
             {

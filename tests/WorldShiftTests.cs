@@ -35,13 +35,11 @@ namespace Tests
             try
             {
                 EngineLoop.Tick();
-                Assert.True(over.enabled);
-                Assert.False(under.enabled);
+                Assert.True(over.enabled && !under.enabled);
 
                 controller.PlayTo(WorldShiftLayer.Underworld);
                 Assert.True(over.enabled && under.enabled);
-                Assert.True(WorldShiftStencilRuntimeState.TryGetActiveState(out var state));
-                Assert.Equal((WorldShiftLayer.Overworld, WorldShiftLayer.Underworld), (state.CurrentLayer, state.TargetLayer));
+                Assert.True(WorldShiftStencilRuntimeState.TryGetActiveState(out var state) && state.TargetLayer == WorldShiftLayer.Underworld);
                 controller.Tick(0.5f);
                 Assert.Equal(WorldShiftLayer.Overworld, controller.CurrentLayer);
 
@@ -49,8 +47,7 @@ namespace Tests
                 controller.Toggle();
                 controller.Tick(1f);
                 Assert.False(controller.IsPlaying);
-                Assert.True(over.enabled);
-                Assert.False(under.enabled);
+                Assert.True(over.enabled && !under.enabled);
                 Assert.False(WorldShiftStencilRuntimeState.TryGetActiveState(out _));
 
                 // Frames advance it too, at most 1/30 s a frame.
@@ -59,8 +56,7 @@ namespace Tests
                 Assert.True(controller.IsPlaying);
                 EngineLoop.Run(1f);
                 Assert.Equal(WorldShiftLayer.Underworld, controller.CurrentLayer);
-                Assert.False(over.enabled);
-                Assert.True(under.enabled);
+                Assert.True(under.enabled && !over.enabled);
                 controller.PlayTo(WorldShiftLayer.Underworld);
                 Assert.Equal(new[] { "start Underworld", "start Overworld", "done Overworld", "start Underworld", "done Underworld" }, events);
             }

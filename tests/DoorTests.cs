@@ -1,0 +1,37 @@
+using System.Reflection;
+using DALROVO;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class DoorTests
+    {
+        [Fact]
+        public void TheDoorSlidesOpenWhileSomethingIsInItsTriggerAndBackWhenItLeaves()
+        {
+            EngineLoop.Reset();
+            var frame = new GameObject("Door");
+            frame.SetActive(false);
+            var panel = new GameObject("Panel").transform;
+            panel.SetParent(frame.transform);
+            var door = frame.AddComponent<AutoDoor>();
+            foreach (var (field, value) in new (string, object)[] { ("door", panel), ("openOffset", new Vector3(0f, 2f, 0f)), ("duration", 0.5f) })
+                typeof(AutoDoor).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(door, value);
+            frame.SetActive(true);
+            var visitor = new GameObject("Player").AddComponent<BoxCollider2D>();
+
+            EngineLoop.Run(1f);
+            Assert.Equal(Vector3.zero, panel.localPosition);
+            door.SendMessage("OnTriggerEnter2D", visitor);
+            EngineLoop.Run(0.25f);
+            Assert.InRange(panel.localPosition.y, 0.2f, 1.8f);
+            door.SendMessage("OnTriggerExit2D", visitor);
+            EngineLoop.Run(0.6f);
+            Assert.Equal(0f, panel.localPosition.y, 4);
+            door.SendMessage("OnTriggerEnter2D", visitor);
+            EngineLoop.Run(0.6f);
+            Assert.Equal(2f, panel.localPosition.y, 4);
+        }
+    }
+}

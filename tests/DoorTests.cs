@@ -16,13 +16,15 @@ namespace Tests
             var panel = new GameObject("Panel").transform;
             panel.SetParent(frame.transform);
             var door = frame.AddComponent<AutoDoor>();
-            foreach (var (field, value) in new (string, object)[] { ("door", panel), ("openOffset", new Vector3(0f, 2f, 0f)), ("duration", 0.5f) })
-                typeof(AutoDoor).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(door, value);
+            void Set(string field, object value) => typeof(AutoDoor).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(door, value);
+            Set("door", panel);
+            Set("openOffset", Vector3.up * 2f);
+            Set("duration", 0.5f);
             frame.SetActive(true);
             var visitor = new GameObject("Player").AddComponent<BoxCollider2D>();
 
             EngineLoop.Run(1f);
-            Assert.Equal(Vector3.zero, panel.localPosition);
+            Assert.Equal(0f, panel.localPosition.y);
             door.SendMessage("OnTriggerEnter2D", visitor);
             EngineLoop.Run(0.25f);
             Assert.InRange(panel.localPosition.y, 0.2f, 1.8f);

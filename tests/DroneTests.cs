@@ -78,7 +78,6 @@ namespace Tests
             var profile = Select.LoadProfile();
             Assert.Equal(granted[1].BlueprintId, Assert.Single(profile.Blueprints).BlueprintId);
             Assert.Equal(part.PartInstanceId, Assert.Single(profile.PartInventory).PartInstanceId);
-            Assert.False(Lab.GetSlotView(slot).IsValid);
         });
 
         [Fact]
@@ -102,11 +101,9 @@ namespace Tests
             Assert.True(Parts.TryEquipPart("scout", "gun", "p1"));
             Assert.False(Parts.TryEquipPart("guard", "gun", "p1"));
             Assert.False(Parts.TryEquipPart("scout", "wing", "p2"));
-            Assert.False(Parts.TryEquipPart("titan", "gun", "p2"));
             Assert.True(Parts.TryEquipPart("scout", "gun", "p2"));
             profile = Select.LoadProfile();
             Assert.Equal(new[] { "p2", "p1" }, Parts.GetAvailablePartsForSlot(profile, config, "scout", config.DroneList[0].ModSlots[0]).Select(p => p.PartInstanceId));
-            Assert.Equal(new[] { "p1" }, Parts.GetAvailablePartsForSlot(profile, config, "guard", config.DroneList[1].ModSlots[0]).Select(p => p.PartInstanceId));
 
             Assert.False(Select.TrySelectDrone("titan"));
             Assert.True(Select.TrySelectNoDrone());

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using DALROVO;
+using MoreMountains.Tools;
 using UnityEngine;
 using Xunit;
 
@@ -67,6 +70,174 @@ namespace Tests
                 // Clearing in a new process is stored too: a third one reads the empty record.
                 RunNewProcess(folder, "pob-hub-nav clear");
                 Assert.Contains("HubNavigation current=<empty>", RunNewProcess(folder, "pob-hub-nav state"));
+            });
+        }
+    
+        [Fact]
+        public void StartupRecoveryUndoesAnInterruptedPublishAndLocksUnexplainedFiles()
+        {
+            InFreshDataFolder(folder =>
+            {
+                var storage = new FileSlotStorageAdapter();
+                var live = Path.Combine(folder, "Slot_3.es3");
+                Func<string, bool> valid = path => File.ReadAllText(path).StartsWith("{");
+                File.WriteAllText(live, "{\"base\":1}");
+                var rollback = SlotTransactionPaths.Rollback(live, "t1");
+                var store = new SlotTransactionJournalStore(live, storage);
+                var journal = new SlotTransactionJournal
+                {
+                    SlotIndex = 3, TransactionId = "t1", SlotTransactionSequence = 1, State = SlotTransactionState.Prepared,
+                    BaseLiveSha256 = storage.ComputeSha256(live), RollbackFileName = Path.GetFileName(rollback)
+                };
+                store.Write(journal);
+                // The journal moves one state at a time.
+                journal.State = SlotTransactionState.Publishing;
+                Assert.Throws<InvalidOperationException>(() => store.Write(journal));
+                foreach (var state in new[] { SlotTransactionState.CandidateWritten, SlotTransactionState.CandidateValidated, SlotTransactionState.Publishing })
+                {
+                    journal.State = state;
+                    store.Write(journal);
+                }
+                Assert.Equal(journal.BaseLiveSha256, storage.CreateVerifiedRollback(live, rollback));
+                File.WriteAllText(live, "torn");
+
+                var result = new SlotStartupRecovery(storage).Recover(3, live, valid);
+                Assert.Equal(SlotRecoveryAction.RestoreRollback, result.Decision.Action);
+                Assert.True(result.Success);
+                Assert.Equal("{\"base\":1}", File.ReadAllText(live));
+                Assert.Equal(SlotTransactionState.RolledBack, store.Read().State);
+                // A new transaction must take a higher sequence.
+                Assert.Throws<InvalidOperationException>(() => store.Write(new SlotTransactionJournal
+                    { SlotIndex = 3, TransactionId = "t2", SlotTransactionSequence = 1, State = SlotTransactionState.Prepared }));
+
+                // Transaction files without a journal can't be explained: the slot turns read-only.
+                store.Delete();
+                File.WriteAllText(SlotTransactionPaths.Candidate(live, "t3"), "{}");
+                var stray = new SlotStartupRecovery(storage).Recover(3, live, valid);
+                Assert.True(stray.IsReadOnly);
+                Assert.Equal(SlotRecoveryAction.ProtectReadOnly, stray.Decision.Action);
+            });
+        }
+
+        [Fact]
+        public void ACandidateIsWrittenFromASnapshotAndValidatedAgainstIt()
+        {
+            InFreshDataFolder(folder =>
+            {
+                var live = new ES3Settings(Path.Combine(folder, "Slot_1.es3"));
+                ES3.Save("Old", 5, live);
+                ES3.Save("Keep", "yes", live);
+                var candidatePath = SlotTransactionPaths.Candidate(live.FullPath, "t1");
+                File.Copy(live.FullPath, candidatePath);
+                var snapshot = SlotSnapshotBuilder.Capture(1, new[]
+                {
+                    new SlotSnapshotEntry { StoreKey = HubNavigationService.SaveKey, Value = new HubNavigationSaveData { currentRoomName = "Hub_Lab" } },
+                    new SlotSnapshotEntry { StoreKey = "Old", Delete = true },
+                });
+                var writer = new Es3SlotTransactionWriter(live, snapshot);
+                writer.WriteCandidate(candidatePath, new SlotTransactionMarker
+                    { SlotIndex = 1, TransactionId = "t1", SlotTransactionSequence = 4, BaseLiveSha256 = "abc", SaveSchemaVersion = 3 });
+
+                Assert.True(writer.Validate(candidatePath));
+                Assert.False(writer.Validate(live.FullPath));
+                Assert.Equal(4, writer.ReadTransactionSequence(candidatePath));
+                var candidate = new ES3Settings(candidatePath, live);
+                var read = ES3Compat.Read<HubNavigationSaveData>(HubNavigationService.SaveKey, candidate);
+                Assert.Equal(SaveReadStatus.Loaded, read.Status);
+                Assert.Equal("Hub_Lab", read.Value.currentRoomName);
+                Assert.Equal("yes", ES3Compat.Load("Keep", "", candidate));
+                Assert.Equal(SaveReadStatus.Missing, ES3Compat.Read<int>("Old", candidate).Status);
+                Assert.Equal(7, ES3Compat.Load("Old", 7, candidate));
+
+                // A value that doesn't read as the type asked fails, and Load throws it on.
+                Assert.Equal(SaveReadStatus.Failed, ES3Compat.Read<int>("Keep", candidate).Status);
+                Assert.ThrowsAny<Exception>(() => ES3Compat.Load("Keep", 0, candidate));
+            });
+        }
+
+        [Fact]
+        public void TheHealthReportTellsEmptyHealthyNewerAmbiguousAndCorruptSlots()
+        {
+            InFreshDataFolder(folder =>
+            {
+                Assert.Equal(SlotSaveHealthStatus.Empty, SaveUtilities.AnalyzeCurrentSlotHealth().Status);
+                SaveUtilities.AddPermKeyAndFlush(HubNavigationService.SaveKey, new HubNavigationSaveData { currentRoomName = "Hub_Forge" });
+                Assert.Equal(SlotSaveHealthStatus.HealthyLegacy, SaveUtilities.AnalyzeCurrentSlotHealth().Status);
+
+                var live = SaveUtilities.SlotSettings.FullPath;
+                ES3.Save("SaveSchemaVersion", 3, SaveUtilities.SlotSettings);
+                Assert.Equal(SlotSaveHealthStatus.HealthyTransactional, SaveUtilities.AnalyzeCurrentSlotHealth().Status);
+                ES3.Save("SaveSchemaVersion", 99, SaveUtilities.SlotSettings);
+                Assert.Equal(SlotSaveHealthStatus.ReadOnlyFutureSchema, SaveUtilities.AnalyzeCurrentSlotHealth().Status);
+                ES3.Save("SaveSchemaVersion", 3, SaveUtilities.SlotSettings);
+                File.WriteAllText(SlotTransactionPaths.Candidate(live, "t1"), "{}");
+                Assert.Equal(SlotSaveHealthStatus.ReadOnlyAmbiguous, SaveUtilities.AnalyzeCurrentSlotHealth().Status);
+                File.Delete(SlotTransactionPaths.Candidate(live, "t1"));
+                File.WriteAllText(live, "{ torn");
+                Assert.Equal(SlotSaveHealthStatus.Corrupt, SaveUtilities.AnalyzeCurrentSlotHealth().Status);
+            });
+        }
+
+        [Fact]
+        public void AVerifiedBackupReplacesADamagedSlotAtStartup()
+        {
+            InFreshDataFolder(folder =>
+            {
+                SaveUtilities.AddPermKey(SaveUtilities.GameProgressSaveKey, new ProgressSaveData { DeathTimes = 4 });
+                SaveUtilities.AddPermKey(HubNavigationService.SaveKey, new HubNavigationSaveData { currentRoomName = "Hub_Forge" });
+                SaveUtilities.SaveGameAndFlush();
+                SaveUtilities.BackupSaveData();
+                Assert.True(File.Exists(Path.Combine(folder, "Slot_1_BackUp.es3")));
+
+                var live = Path.Combine(folder, "Slot_1.es3");
+                // A readable slot that holds none of the game's keys, and a torn one, are both
+                // put aside (not deleted) and the backup comes back.
+                foreach (var damage in new Action[] { () => { File.Delete(live); ES3.Save("Junk", 1, SaveUtilities.SlotSettings); }, () => File.WriteAllText(live, "{ torn") })
+                {
+                    damage();
+                    var bad = File.ReadAllText(live);
+                    SaveUtilities.CheckAndRestoreSaveData();
+                    Assert.Equal("Hub_Forge", HubNavigationService.Load().currentRoomName);
+                    Assert.Equal(4, SaveUtilities.LoadPermKey(SaveUtilities.GameProgressSaveKey, new ProgressSaveData()).DeathTimes);
+                    Assert.Contains(Directory.GetFiles(folder), path => path != live && File.ReadAllText(path) == bad);
+                }
+            });
+        }
+
+        [Fact]
+        public void SavedDisplayAndSoundSettingsApplyAtTheNextStart()
+        {
+            InFreshDataFolder(folder =>
+            {
+                try
+                {
+                    ES3Compat.SaveGlobal("Resolution", "1280 x 720");
+                    ES3Compat.SaveGlobal("FrameRate", "144");
+                    ES3Compat.SaveGlobal("FullScreenMode", "ExclusiveFullScreen");
+                    ES3Compat.SaveGlobal("Music", 1.5f);
+                    ES3Compat.SaveGlobal("Sfx", 0.25f);
+                    Start.Program.Boot();
+
+                    Assert.Equal(1280, Screen.width);
+                    Assert.Equal(720, Screen.height);
+                    Assert.Equal(FullScreenMode.FullScreenWindow, Screen.fullScreenMode);
+                    Assert.Equal(144, Application.targetFrameRate);
+                    Assert.Equal(1f, RuntimeUserSettings.Current.GetAudioVolume(MMSoundManager.MMSoundManagerTracks.Music));
+                    Assert.Equal(0.25f, RuntimeUserSettings.Current.GetAudioVolume(MMSoundManager.MMSoundManagerTracks.Sfx));
+
+                    // VSync on lifts the frame cap; a malformed saved resolution falls back to the screen's.
+                    RuntimeUserSettings.SetVSync(ToggleState.On);
+                    Assert.Equal(-1, Application.targetFrameRate);
+                    ES3Compat.SaveGlobal("Resolution", "1920x1080");
+                    RuntimeUserSettings.ReloadSnapshot();
+                    Assert.Equal(1280, RuntimeUserSettings.Current.Resolution.width);
+                }
+                finally
+                {
+                    Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow, new RefreshRate { numerator = 60, denominator = 1 });
+                    Application.targetFrameRate = -1;
+                    QualitySettings.vSyncCount = 1;
+                }
             });
         }
     }

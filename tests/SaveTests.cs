@@ -240,5 +240,67 @@ namespace Tests
                 }
             });
         }
+    
+        [Fact]
+        public void ArchiveUnlocksFromTheConsoleAreSavedAndReadBackOnLoad()
+        {
+            InFreshDataFolder(_ =>
+            {
+                var lore = ScriptableObject.CreateInstance<ArchiveEntrySO>();
+                lore.name = "Lore_A";
+                var letter = ScriptableObject.CreateInstance<ArchiveEntrySO>();
+                JsonUtility.FromJsonOverwrite("{\"<ArchiveId>k__BackingField\":\"Letter\",\"<UnlockConversation>k__BackingField\":\"Intro\",\"<UnlockEntryId>k__BackingField\":12}", letter);
+                POBArchiveRuntime.RegisterEntries(new[] { lore, letter });
+                POBArchiveRuntime.LoadSaveData(null);
+
+                Start.Program.Execute("pob-archive dialogue Intro 11");
+                Assert.False(POBArchiveRuntime.GetSaveData().IsUnlocked("Letter"));
+                Start.Program.Execute("pob-archive dialogue Intro 12");
+                Assert.False(POBArchiveRuntime.MarkRead("Lore_A"));
+                Start.Program.Execute("pob-archive unlock Lore_A");
+                Assert.True(POBArchiveRuntime.MarkRead("Lore_A"));
+
+                // Forgotten in memory, the state comes back from the slot when a game loads.
+                POBArchiveRuntime.LoadSaveData(null);
+                BaseEvent<LoadGameEvent>.Trigger();
+                Assert.All(POBArchiveRuntime.GetSnapshots(), entry => Assert.True(entry.IsUnlocked));
+                Assert.True(POBArchiveRuntime.GetSaveData().IsRead("Lore_A"));
+                POBArchiveRuntime.LoadSaveData(null);
+            });
+        }
+
+        [Fact]
+        public void MessageChaptersUnlockWithAffectionAndStayWithTheirSlot()
+        {
+            InFreshDataFolder(_ =>
+            {
+                var config = ScriptableObject.CreateInstance<DialogueConfig>();
+                var mira = new NpcInfo { NpcName = "Mira" };
+                mira.MessageChapters.Add(new MessageChapterConfig { ChapterId = "hello", ChapterTitle = "Hello" });
+                mira.MessageChapters.Add(new MessageChapterConfig { ChapterId = "secret", ChapterTitle = "Secret", RequiredRelationship = 50 });
+                config.NpcInfos.Add(mira);
+                config.InitializeCurrent();
+                var npcs = new GameObject("NPCs").AddComponent<NPCManager>();
+                var messages = new GameObject("Messages").AddComponent<MessageManager>();
+                npcs.ChangeRelationship("Mira", 10, false);
+
+                messages.InitializeContacts();
+                var contact = Assert.Single(messages.Contacts);
+                Assert.Equal(new[] { "hello" }, contact.Chapters.Select(c => c.ChapterId));
+                messages.AddMessageToChapter("Mira", "hello", "Mira", "Hi!", false);
+                messages.SelectChapter(contact.GetChapter("hello"));
+                npcs.ChangeRelationship("Mira", 45, false);
+                messages.CheckAndUnlockChapters("Mira");
+                Assert.Equal(1, messages.GetTotalUnreadCount());
+
+                Assert.True(SaveUtilities.SwitchSlot(2));
+                Assert.Empty(messages.Contacts);
+                Assert.True(SaveUtilities.SwitchSlot(1));
+                contact = Assert.Single(messages.Contacts);
+                Assert.Equal("Hi!", contact.GetChapter("hello").Messages.Single().Content);
+                Assert.True(contact.GetChapter("hello").IsRead);
+                Assert.False(contact.GetChapter("secret").IsRead);
+            });
+        }
     }
 }

@@ -50,7 +50,7 @@ namespace Tests
                 Assert.True(over.enabled && !under.enabled);
                 Assert.False(WorldShiftStencilRuntimeState.TryGetActiveState(out _));
 
-                // Frames advance it too, at most 1/30 s a frame.
+                // Each frame advances it by its delta time.
                 controller.PlayTo(WorldShiftLayer.Underworld);
                 EngineLoop.Run(0.5f);
                 Assert.True(controller.IsPlaying);

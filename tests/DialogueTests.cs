@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DALROVO;
+using TelnoLio.Quest;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // NPC affection (NPCManager) and the keepsake groups and relationship tiers it opens.
+    public class DialogueTests
+    {
+        private static void InFreshDataFolder(Action body)
+        {
+            var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
+            var folder = Path.Combine(Path.GetTempPath(), "dialogue-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
+            try
+            {
+                EngineLoop.Reset();
+                Start.Program.Boot();
+                body();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
+                EngineLoop.Reset();
+                Start.Program.Boot();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        // Sets a serialized auto-property as the editor does.
+        private static T Set<T>(T target, string property, object value)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField("<" + property + ">k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (field == null) continue;
+                field.SetValue(target, value);
+                return target;
+            }
+            throw new MissingFieldException(property);
+        }
+
+        private static KeepsakeDataSO Keepsake(string id, int relationship) =>
+            Set(Set(ScriptableObject.CreateInstance<KeepsakeDataSO>(), "ID", id), "RequiredRelationship", relationship);
+
+        [Fact]
+        public void AffectionIsClampedAnnouncedAndKeptWithItsSlot()
+        {
+            InFreshDataFolder(() =>
+            {
+                var npcs = new GameObject("NPCs").AddComponent<NPCManager>();
+                var changed = new List<string>();
+                npcs.OnRelationshipChange += changed.Add;
+                npcs.ChangeRelationship("Mira", 995);
+                npcs.ChangeRelationship("Mira", 10);
+                npcs.ChangeRelationship("Kai", -2000);
+                npcs.ChangeRelationship("", 5);
+                Assert.Equal(new[] { "Mira", "Mira", "Kai" }, changed);
+                Assert.Equal(999, npcs.NPCRelationship["Mira"]);
+                Assert.Equal(-999, npcs.NPCRelationship["Kai"]);
+
+                Assert.True(SaveUtilities.SwitchSlot(2));
+                Assert.Empty(npcs.NPCRelationship);
+                npcs.ChangeRelationship("Mira", 3);
+                Assert.True(SaveUtilities.SwitchSlot(1));
+                Assert.Equal(999, npcs.NPCRelationship["Mira"]);
+                Assert.True(SaveUtilities.SwitchSlot(2));
+                Assert.Equal(3, npcs.NPCRelationship["Mira"]);
+            });
+        }
+
+        [Fact]
+        public void KeepsakeGroupsFollowAffectionTiersAndTheirUnlockRules()
+        {
+            InFreshDataFolder(() =>
+            {
+                var config = ScriptableObject.CreateInstance<DialogueConfig>();
+                KeepsakeDataSO fang = Keepsake("fang", 0), idol = Keepsake("idol", 5), crown = Keepsake("crown", 10), fan = Keepsake("fan", 5);
+                config.KeepsakeInfos.Add(new KeepsakeConfig("Mira", new[] { crown, null, fang, idol }, new[]
+                {
+                    new KeepsakeGroup(" Summer ", new[] { fan }, new QuestUnlockRequirement(QuestUnlockMode.QuestState, " meta_summer ", QuestState.Inactive)),
+                    new KeepsakeGroup("Tech", new[] { Keepsake("gear", 0) }, QuestUnlockRequirement.TalentOwned(" T_SPARK ")),
+                    new KeepsakeGroup("Soon", new[] { Keepsake("wip", 0) }, QuestUnlockRequirement.InProduction),
+                    new KeepsakeGroup("Empty", new KeepsakeDataSO[] { null }),
+                }));
+                config.KeepsakeInfos.Add(new KeepsakeConfig("Kai", new[] { Keepsake("flute", 3) }));
+                var npcs = new GameObject("NPCs").AddComponent<NPCManager>();
+                var quests = new GameObject("Quests").AddComponent<QuestManager>();
+                var summer = ScriptableObject.CreateInstance<QuestConfigSO>();
+                summer.questId = "meta_summer";
+                quests.RegisterConfig(summer);
+                int spark = 0;
+                List<ResolvedKeepsakeGroup> Resolve() => KeepsakeGroupResolver.ResolveAll(config,
+                    actor => npcs.NPCRelationship.GetValueOrDefault(actor, 0), id => id == "T_SPARK" ? spark : 0);
+
+                npcs.ChangeRelationship("Mira", 7, false);
+                var groups = Resolve();
+                Assert.Equal(new[] { "Mira::crown", "Mira::Summer", "Mira::Tech", "Mira::Soon", "Kai::flute" }, groups.Select(g => g.GroupKey));
+                Assert.Same(idol, groups[0].CurrentKeepsake);
+                Assert.Same(crown, groups[0].NextRelationshipKeepsake);
+                Assert.True(groups[0].CanEquip);
+                Assert.Same(fan, groups[1].RelationshipKeepsake);
+                Assert.Null(groups[1].CurrentKeepsake);
+                Assert.False(groups[1].CanEquip || groups[2].CanEquip || groups[3].CanEquip);
+                Assert.Null(groups[4].CurrentKeepsake);
+                Assert.Same(groups[4].NextRelationshipKeepsake, config.KeepsakeInfos[1].KeepsakeEntries[0]);
+
+                // The quest opens its group once submitted, the talent once owned; work in production never opens.
+                quests.AcceptQuest("meta_summer");
+                Assert.False(Resolve()[1].GroupUnlocked);
+                quests.SubmitQuest("meta_summer");
+                spark = 1;
+                npcs.ChangeRelationship("Mira", 3, false);
+                groups = Resolve();
+                Assert.Same(crown, groups[0].CurrentKeepsake);
+                Assert.Null(groups[0].NextRelationshipKeepsake);
+                Assert.Equal(new[] { true, true, true, false }, groups.Take(4).Select(g => g.CanEquip));
+                Assert.True(KeepsakeGroupResolver.TryFindGroup(config, " Mira::Summer ", actor => 5, out var found));
+                Assert.Same(fan, found.CurrentKeepsake);
+                Assert.False(KeepsakeGroupResolver.TryFindGroup(config, "Mira::Empty", actor => 0, out _));
+                Assert.True(KeepsakeGroupResolver.TryGetActorFromGroupKey("Kai::flute", out var actor));
+                Assert.Equal("Kai", actor);
+                Assert.False(KeepsakeGroupResolver.TryGetActorFromGroupKey("::flute", out _));
+            });
+        }
+    }
+}

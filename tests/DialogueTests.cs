@@ -13,7 +13,8 @@ namespace Tests
     // NPC affection (NPCManager) and the keepsake groups and relationship tiers it opens.
     public class DialogueTests
     {
-        private static void InFreshDataFolder(Action body)
+        // Boots the game on a fresh save folder, and on the old one afterwards.
+        internal static void InFreshDataFolder(Action body)
         {
             var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
             var folder = Path.Combine(Path.GetTempPath(), "dialogue-test-" + Guid.NewGuid().ToString("N"));

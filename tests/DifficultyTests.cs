@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using System.Reflection;
+using DALROVO;
+using DALROVO.Item;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // The difficulty rules DifficultyPanel keeps for the run: a slot's saved choices brought up to the current
+    // catalog when the slot is loaded, and the selection amount they add.
+    public class DifficultyTests
+    {
+        private static T Set<T>(T target, string property, object value)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField("<" + property + ">k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (field == null) continue;
+                field.SetValue(target, value);
+                return target;
+            }
+            throw new System.MissingFieldException(property);
+        }
+
+        private static DifficultyConfig Selection(string name, params int[] amounts)
+        {
+            var config = ScriptableObject.CreateInstance<DifficultyConfig>();
+            config.name = name;
+            var data = new DifficultyDataSO[amounts.Length];
+            for (int i = 0; i < amounts.Length; i++)
+                data[i] = Set(ScriptableObject.CreateInstance<DifficultyDataSO>(), "DifficultyAmount", amounts[i]);
+            return Set(config, "DifficultyData", data);
+        }
+
+        [Fact]
+        public void AnOldSlotIsMigratedOnLoadAndItsSelectionAddsDifficultyWhereSelectionApplies()
+        {
+            DialogueTests.InFreshDataFolder(() =>
+            {
+                var settings = ScriptableObject.CreateInstance<DifficultySettingsConfig>();
+                settings.DifficultyData["Haste"] = Selection("Haste", 2, 3);
+                settings.DifficultyData["Armor"] = Selection("Armor", 4);
+                settings.LegacyKeyMigration["Speed"] = "Haste";
+                foreach (var type in new[] { DifficultyType.Normal, DifficultyType.Hard, DifficultyType.PureBlood1, DifficultyType.PureBlood2 })
+                    settings.DefaultDifficultyData[type] = ScriptableObject.CreateInstance<DifficultyDataSO>();
+                settings.InitializeCurrent();
+                var mode = POBSceneManager.CurrentRunMode;
+                try
+                {
+                    Assert.True(SaveUtilities.SwitchSlot(2));
+                    SaveUtilities.AddPermKey(SaveUtilities.HighestDifficultyUnlockedKey, DifficultyType.PureBlood2);
+                    SaveUtilities.AddPermKey(SaveUtilities.DefaultDifficultyKey, DifficultyType.PureBlood6);
+                    SaveUtilities.AddPermKeyAndFlush(SaveUtilities.DifficultyKey, new Dictionary<string, int> { ["Speed"] = 5, ["Armor"] = 1, ["Gone"] = 2 });
+                    Assert.True(SaveUtilities.SwitchSlot(1));
+                    Assert.False(DifficultyPanel.ActiveSelectionDif);
+                    Assert.True(SaveUtilities.SwitchSlot(2));
+
+                    Assert.Equal(DifficultyType.PureBlood2, DifficultyPanel.HighestFinishedDifficulty);
+                    Assert.Equal(DifficultyType.Normal, DifficultyPanel.CurrentDifficultyType);
+                    Assert.Equal(new[] { DifficultyType.Hard, DifficultyType.PureBlood1, DifficultyType.PureBlood2 },
+                        new SortedSet<DifficultyType>(DifficultyPanel.ClearedDifficulties));
+                    Assert.Equal(new Dictionary<string, int> { ["Haste"] = 2, ["Armor"] = 1 }, DifficultyPanel.CurrentDifficultyInfo);
+                    Assert.True(DifficultyPanel.ActiveSelectionDif);
+                    Assert.Equal(DifficultyType.Normal, SaveUtilities.LoadPermKey(SaveUtilities.DefaultDifficultyKey, DifficultyType.Endless));
+
+                    // Stack N adds its N-th entry's amount; unknown names and stacks out of range add nothing,
+                    // and tutorial runs take no selection difficulty at all.
+                    POBSceneManager.CurrentRunMode = GameRunMode.Basic;
+                    DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 2, ["Armor"] = 1, ["Gone"] = 1 });
+                    Assert.Equal(7, DifficultyPanel.CurrentDifficultyAmount);
+                    DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 3, ["Armor"] = 1 });
+                    Assert.Equal(4, DifficultyPanel.CurrentDifficultyAmount);
+                    POBSceneManager.CurrentRunMode = GameRunMode.Tutorial;
+                    DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 2 });
+                    Assert.Equal(0, DifficultyPanel.CurrentDifficultyAmount);
+                }
+                finally
+                {
+                    POBSceneManager.CurrentRunMode = mode;
+                    DifficultyPanel.RestoreDifficulty(DifficultyType.Normal, new Dictionary<string, int>());
+                }
+            });
+        }
+    }
+}

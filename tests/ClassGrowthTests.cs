@@ -6,19 +6,17 @@ using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using UnityEngine;
 using Xunit;
+using static Tests.DialogueTests;
 
 namespace Tests
 {
-    // Class growth (ClassGrowthSelectionService): entitlements are stacks of the tier's counter buff; the offer
-    // is two distinct options not yet taken.
+    // Class growth: entitlements are stacks of the tier's counter buff; an offer is two options not yet taken.
     public class ClassGrowthTests
     {
         private static BuffData Buff(BuffType type, float maxStacks)
         {
-            var buff = ScriptableObject.CreateInstance<BuffData>();
-            typeof(BuffData).GetField("<BuffType>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(buff, type);
-            var stats = (Dictionary<BuffStatType, float>)typeof(BuffData).GetField("baseStats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(buff);
-            stats[BuffStatType.MaxStacks] = maxStacks;
+            var buff = Set(ScriptableObject.CreateInstance<BuffData>(), "BuffType", type);
+            ((Dictionary<BuffStatType, float>)typeof(BuffData).GetField("baseStats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(buff))[BuffStatType.MaxStacks] = maxStacks;
             buff.InitMod();
             return buff;
         }
@@ -29,7 +27,6 @@ namespace Tests
             EngineLoop.Reset();
             ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
             var byType = (Dictionary<BuffType, BuffData>)typeof(POBAssets).GetField("buffByType", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var saved = new Dictionary<BuffType, BuffData>(byType);
             var (counter, unknown, a, b, c) = ((BuffType)9001, (BuffType)9002, (BuffType)9003, (BuffType)9004, (BuffType)9005);
             byType[counter] = Buff(counter, 2.9f);
             foreach (var option in new[] { a, b, c }) byType[option] = Buff(option, 0f);
@@ -54,20 +51,14 @@ namespace Tests
                 var rng = new System.Random(7);
                 bool Known(BuffType option) => ClassGrowthSelectionService.TryGetOptionData(option, out _);
                 for (int i = 0; i < 20; i++)
-                {
-                    var offer = ClassGrowthSelectionService.SelectCandidates(new[] { a, a, b, unknown, c }, new HashSet<BuffType> { b }, ClassGrowthSelectionService.ChoiceCount, rng, Known);
-                    Assert.Equal(new[] { a, c }, offer.OrderBy(o => o));
-                }
+                    Assert.Equal(new[] { a, c }, ClassGrowthSelectionService.SelectCandidates(new[] { a, a, b, unknown, c }, new HashSet<BuffType> { b }, 2, rng, Known).OrderBy(o => o));
                 Assert.Empty(ClassGrowthSelectionService.SelectCandidates(new[] { a, b, unknown }, new HashSet<BuffType> { b }, 2, rng, Known));
-                var seen = new HashSet<BuffType>();
-                for (int i = 0; i < 50; i++) seen.Add(ClassGrowthSelectionService.SelectCandidates(new[] { a, b, c }, null, 1, rng)[0]);
+                var seen = Enumerable.Range(0, 50).Select(_ => ClassGrowthSelectionService.SelectCandidates(new[] { a, b, c }, null, 1, rng)[0]).ToHashSet();
                 Assert.Equal(3, seen.Count);
             }
             finally
             {
-                byType.Clear();
-                foreach (var pair in saved) byType[pair.Key] = pair.Value;
-                Object.Destroy(hero);
+                foreach (var type in new[] { counter, a, b, c }) byType.Remove(type);
                 EngineLoop.Reset();
             }
         }

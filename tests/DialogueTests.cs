@@ -35,17 +35,18 @@ namespace Tests
             }
         }
 
-        // Sets a serialized auto-property as the editor does.
-        private static T Set<T>(T target, string property, object value)
+        // Sets a serialized field or auto-property as the editor does (shared by the meta tests).
+        internal static T Set<T>(T target, string name, object value)
         {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
             for (var type = target.GetType(); type != null; type = type.BaseType)
             {
-                var field = type.GetField("<" + property + ">k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
+                var field = type.GetField("<" + name + ">k__BackingField", flags) ?? type.GetField(name, flags);
                 if (field == null) continue;
                 field.SetValue(target, value);
                 return target;
             }
-            throw new MissingFieldException(property);
+            throw new MissingFieldException(name);
         }
 
         private static KeepsakeDataSO Keepsake(string id, int relationship) =>

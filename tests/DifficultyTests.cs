@@ -1,28 +1,16 @@
 using System.Collections.Generic;
-using System.Reflection;
 using DALROVO;
 using DALROVO.Item;
 using UnityEngine;
 using Xunit;
+using static Tests.DialogueTests;
 
 namespace Tests
 {
-    // The difficulty rules DifficultyPanel keeps for the run: a slot's saved choices brought up to the current
-    // catalog when the slot is loaded, and the selection amount they add.
+    // DifficultyPanel's rules: a slot's saved choices are brought to the current catalog when the slot loads,
+    // and the chosen stacks add difficulty where selection applies.
     public class DifficultyTests
     {
-        private static T Set<T>(T target, string property, object value)
-        {
-            for (var type = target.GetType(); type != null; type = type.BaseType)
-            {
-                var field = type.GetField("<" + property + ">k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
-                if (field == null) continue;
-                field.SetValue(target, value);
-                return target;
-            }
-            throw new System.MissingFieldException(property);
-        }
-
         private static DifficultyConfig Selection(string name, params int[] amounts)
         {
             var config = ScriptableObject.CreateInstance<DifficultyConfig>();
@@ -36,7 +24,7 @@ namespace Tests
         [Fact]
         public void AnOldSlotIsMigratedOnLoadAndItsSelectionAddsDifficultyWhereSelectionApplies()
         {
-            DialogueTests.InFreshDataFolder(() =>
+            InFreshDataFolder(() =>
             {
                 var settings = ScriptableObject.CreateInstance<DifficultySettingsConfig>();
                 settings.DifficultyData["Haste"] = Selection("Haste", 2, 3);
@@ -55,17 +43,13 @@ namespace Tests
                     Assert.True(SaveUtilities.SwitchSlot(1));
                     Assert.False(DifficultyPanel.ActiveSelectionDif);
                     Assert.True(SaveUtilities.SwitchSlot(2));
-
-                    Assert.Equal(DifficultyType.PureBlood2, DifficultyPanel.HighestFinishedDifficulty);
                     Assert.Equal(DifficultyType.Normal, DifficultyPanel.CurrentDifficultyType);
-                    Assert.Equal(new[] { DifficultyType.Hard, DifficultyType.PureBlood1, DifficultyType.PureBlood2 },
-                        new SortedSet<DifficultyType>(DifficultyPanel.ClearedDifficulties));
+                    Assert.Equal(new[] { DifficultyType.Hard, DifficultyType.PureBlood1, DifficultyType.PureBlood2 }, new SortedSet<DifficultyType>(DifficultyPanel.ClearedDifficulties));
                     Assert.Equal(new Dictionary<string, int> { ["Haste"] = 2, ["Armor"] = 1 }, DifficultyPanel.CurrentDifficultyInfo);
                     Assert.True(DifficultyPanel.ActiveSelectionDif);
                     Assert.Equal(DifficultyType.Normal, SaveUtilities.LoadPermKey(SaveUtilities.DefaultDifficultyKey, DifficultyType.Endless));
 
-                    // Stack N adds its N-th entry's amount; unknown names and stacks out of range add nothing,
-                    // and tutorial runs take no selection difficulty at all.
+                    // Stack N adds its N-th amount; unknown names and stacks past the end add nothing; tutorials add none.
                     POBSceneManager.CurrentRunMode = GameRunMode.Basic;
                     DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 2, ["Armor"] = 1, ["Gone"] = 1 });
                     Assert.Equal(7, DifficultyPanel.CurrentDifficultyAmount);

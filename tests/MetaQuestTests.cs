@@ -1,10 +1,10 @@
 using System.Linq;
-using System.Reflection;
 using DALROVO;
 using PixelCrushers.DialogueSystem;
 using TelnoLio.Quest;
 using UnityEngine;
 using Xunit;
+using static Tests.DialogueTests;
 
 namespace Tests
 {
@@ -22,9 +22,6 @@ namespace Tests
 
         private static void Settle() => EngineLoop.Run(0.2f);
 
-        private static void Set(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
-
         [Fact]
         public void DialogueNodesAcceptAdvanceAndSubmitAQuestWhileGatesFollowItsState()
         {
@@ -38,9 +35,7 @@ namespace Tests
             var host = new GameObject("Gate");
             host.SetActive(false);
             var gate = host.AddComponent<POBQuestStateGate>();
-            Set(gate, "questId", "meta_hunt");
-            Set(gate, "enableWhenMatched", new[] { door });
-            Set(gate, "disableWhenMatched", new[] { wall });
+            Set(Set(Set(gate, "questId", "meta_hunt"), "enableWhenMatched", new[] { door }), "disableWhenMatched", new[] { wall });
             host.SetActive(true);
             try
             {

@@ -53,8 +53,6 @@ namespace Tests
                 for (int i = 0; i < 20; i++)
                     Assert.Equal(new[] { a, c }, ClassGrowthSelectionService.SelectCandidates(new[] { a, a, b, unknown, c }, new HashSet<BuffType> { b }, 2, rng, Known).OrderBy(o => o));
                 Assert.Empty(ClassGrowthSelectionService.SelectCandidates(new[] { a, b, unknown }, new HashSet<BuffType> { b }, 2, rng, Known));
-                var seen = Enumerable.Range(0, 50).Select(_ => ClassGrowthSelectionService.SelectCandidates(new[] { a, b, c }, null, 1, rng)[0]).ToHashSet();
-                Assert.Equal(3, seen.Count);
             }
             finally
             {

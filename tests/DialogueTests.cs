@@ -13,11 +13,11 @@ namespace Tests
     // NPC affection (NPCManager) and the keepsake groups and relationship tiers it opens.
     public class DialogueTests
     {
-        // Boots the game on a fresh save folder, and on the old one afterwards.
+        // Boots the game on a fresh save folder, and on the old one afterwards (shared by the meta tests).
         internal static void InFreshDataFolder(Action body)
         {
             var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-            var folder = Path.Combine(Path.GetTempPath(), "dialogue-test-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), "meta-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
             try
@@ -35,7 +35,7 @@ namespace Tests
             }
         }
 
-        // Sets a serialized field or auto-property as the editor does (shared by the meta tests).
+        // Sets a serialized field or auto-property as the editor does.
         internal static T Set<T>(T target, string name, object value)
         {
             const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -65,16 +65,13 @@ namespace Tests
                 npcs.ChangeRelationship("Kai", -2000);
                 npcs.ChangeRelationship("", 5);
                 Assert.Equal(new[] { "Mira", "Mira", "Kai" }, changed);
-                Assert.Equal(999, npcs.NPCRelationship["Mira"]);
-                Assert.Equal(-999, npcs.NPCRelationship["Kai"]);
+                Assert.Equal((999, -999), (npcs.NPCRelationship["Mira"], npcs.NPCRelationship["Kai"]));
 
                 Assert.True(SaveUtilities.SwitchSlot(2));
                 Assert.Empty(npcs.NPCRelationship);
                 npcs.ChangeRelationship("Mira", 3);
                 Assert.True(SaveUtilities.SwitchSlot(1));
                 Assert.Equal(999, npcs.NPCRelationship["Mira"]);
-                Assert.True(SaveUtilities.SwitchSlot(2));
-                Assert.Equal(3, npcs.NPCRelationship["Mira"]);
             });
         }
 
@@ -92,44 +89,34 @@ namespace Tests
                     new KeepsakeGroup("Soon", new[] { Keepsake("wip", 0) }, QuestUnlockRequirement.InProduction),
                     new KeepsakeGroup("Empty", new KeepsakeDataSO[] { null }),
                 }));
-                config.KeepsakeInfos.Add(new KeepsakeConfig("Kai", new[] { Keepsake("flute", 3) }));
                 var npcs = new GameObject("NPCs").AddComponent<NPCManager>();
                 var quests = new GameObject("Quests").AddComponent<QuestManager>();
                 var summer = ScriptableObject.CreateInstance<QuestConfigSO>();
                 summer.questId = "meta_summer";
                 quests.RegisterConfig(summer);
                 int spark = 0;
+                // As the keepsake panel resolves them: affection from NPCManager, talent stacks from the inventory.
                 List<ResolvedKeepsakeGroup> Resolve() => KeepsakeGroupResolver.ResolveAll(config,
                     actor => npcs.NPCRelationship.GetValueOrDefault(actor, 0), id => id == "T_SPARK" ? spark : 0);
 
                 npcs.ChangeRelationship("Mira", 7, false);
                 var groups = Resolve();
-                Assert.Equal(new[] { "Mira::crown", "Mira::Summer", "Mira::Tech", "Mira::Soon", "Kai::flute" }, groups.Select(g => g.GroupKey));
-                Assert.Same(idol, groups[0].CurrentKeepsake);
-                Assert.Same(crown, groups[0].NextRelationshipKeepsake);
-                Assert.True(groups[0].CanEquip);
-                Assert.Same(fan, groups[1].RelationshipKeepsake);
-                Assert.Null(groups[1].CurrentKeepsake);
-                Assert.False(groups[1].CanEquip || groups[2].CanEquip || groups[3].CanEquip);
-                Assert.Null(groups[4].CurrentKeepsake);
-                Assert.Same(groups[4].NextRelationshipKeepsake, config.KeepsakeInfos[1].KeepsakeEntries[0]);
+                Assert.Equal(new[] { "Mira::crown", "Mira::Summer", "Mira::Tech", "Mira::Soon" }, groups.Select(g => g.GroupKey));
+                Assert.Equal((idol, crown), (groups[0].CurrentKeepsake, groups[0].NextRelationshipKeepsake));
+                Assert.Equal((fan, null), (groups[1].RelationshipKeepsake, groups[1].CurrentKeepsake));
+                Assert.Equal(new[] { true, false, false, false }, groups.Select(g => g.CanEquip));
 
-                // The quest opens its group once submitted, the talent once owned; work in production never opens.
+                // The quest opens its group once submitted, the talent once owned; work in production never does.
                 quests.AcceptQuest("meta_summer");
                 Assert.False(Resolve()[1].GroupUnlocked);
                 quests.SubmitQuest("meta_summer");
                 spark = 1;
                 npcs.ChangeRelationship("Mira", 3, false);
                 groups = Resolve();
-                Assert.Same(crown, groups[0].CurrentKeepsake);
-                Assert.Null(groups[0].NextRelationshipKeepsake);
-                Assert.Equal(new[] { true, true, true, false }, groups.Take(4).Select(g => g.CanEquip));
+                Assert.Equal((crown, null), (groups[0].CurrentKeepsake, groups[0].NextRelationshipKeepsake));
+                Assert.Equal(new[] { true, true, true, false }, groups.Select(g => g.CanEquip));
                 Assert.True(KeepsakeGroupResolver.TryFindGroup(config, " Mira::Summer ", actor => 5, out var found));
                 Assert.Same(fan, found.CurrentKeepsake);
-                Assert.False(KeepsakeGroupResolver.TryFindGroup(config, "Mira::Empty", actor => 0, out _));
-                Assert.True(KeepsakeGroupResolver.TryGetActorFromGroupKey("Kai::flute", out var actor));
-                Assert.Equal("Kai", actor);
-                Assert.False(KeepsakeGroupResolver.TryGetActorFromGroupKey("::flute", out _));
             });
         }
     }

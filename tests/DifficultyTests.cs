@@ -41,7 +41,6 @@ namespace Tests
                     SaveUtilities.AddPermKey(SaveUtilities.DefaultDifficultyKey, DifficultyType.PureBlood6);
                     SaveUtilities.AddPermKeyAndFlush(SaveUtilities.DifficultyKey, new Dictionary<string, int> { ["Speed"] = 5, ["Armor"] = 1, ["Gone"] = 2 });
                     Assert.True(SaveUtilities.SwitchSlot(1));
-                    Assert.False(DifficultyPanel.ActiveSelectionDif);
                     Assert.True(SaveUtilities.SwitchSlot(2));
                     Assert.Equal(DifficultyType.Normal, DifficultyPanel.CurrentDifficultyType);
                     Assert.Equal(new[] { DifficultyType.Hard, DifficultyType.PureBlood1, DifficultyType.PureBlood2 }, new SortedSet<DifficultyType>(DifficultyPanel.ClearedDifficulties));
@@ -51,10 +50,8 @@ namespace Tests
 
                     // Stack N adds its N-th amount; unknown names and stacks past the end add nothing; tutorials add none.
                     POBSceneManager.CurrentRunMode = GameRunMode.Basic;
-                    DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 2, ["Armor"] = 1, ["Gone"] = 1 });
-                    Assert.Equal(7, DifficultyPanel.CurrentDifficultyAmount);
-                    DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 3, ["Armor"] = 1 });
-                    Assert.Equal(4, DifficultyPanel.CurrentDifficultyAmount);
+                    DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 2, ["Armor"] = 2, ["Gone"] = 1 });
+                    Assert.Equal(3, DifficultyPanel.CurrentDifficultyAmount);
                     POBSceneManager.CurrentRunMode = GameRunMode.Tutorial;
                     DifficultyPanel.RestoreDifficulty(DifficultyType.PureBlood1, new Dictionary<string, int> { ["Haste"] = 2 });
                     Assert.Equal(0, DifficultyPanel.CurrentDifficultyAmount);

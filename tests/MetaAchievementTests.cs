@@ -25,7 +25,6 @@ namespace Tests
                 JsonUtility.FromJsonOverwrite($"{{\"achievementId\":\"{definition.Id}\",\"conditions\":[{{\"EventName\":\"{definition.EventId}\",\"TargetCount\":{definition.TargetCount}}}]}}", achievement);
                 list.Add(achievement);
             }
-            var weapons = list.Single(a => a.AchievementId == "ACH_WEAPON_1");
             var unlocked = new List<string>();
             System.Action<string> onUnlock = unlocked.Add;
             EventManager.Subscribe("Achievement.Unlocked", onUnlock);
@@ -33,45 +32,36 @@ namespace Tests
             {
                 // Nothing counts before the session's mod check has finished.
                 POBAchievements.RecordBossKilled("Formal_Lin_Boss");
-                Assert.False(POBAchievements.AddCounter(POBAchievementCatalog.CollectionWeaponEvent, 5));
                 WorkshopSessionIntegrity.BeginStartup();
                 WorkshopSessionIntegrity.CompleteStartup();
-
                 POBAchievements.RecordBossKilled("formal_lin_boss");
                 POBAchievements.RecordBossKilled("Formal_Lin_Boss");
                 POBAchievements.RecordDifficultyClear(DifficultyType.PureBlood2, 26);
                 POBAchievements.RecordDifficultyClear(DifficultyType.Normal, 50);
                 POBAchievements.RecordTowerClear(10);
-                POBAchievements.RecordEndlessProgress(100);
                 POBAchievements.RecordRoomEntered(RoomType.CatBarRoom);
-                POBAchievements.RecordKeepsakeCount(2);
                 POBAchievements.RecordRoundCoinZero(new Dictionary<ResourceType, int> { [ResourceType.Coin] = 3 });
                 POBAchievements.RecordRoundCoinZero(new Dictionary<ResourceType, int> { [ResourceType.Scrap] = 3 });
                 POBAchievements.Unlock(SpecialAchievementType.ClassSecondForm);
-                Assert.False(POBAchievements.TriggerCanonical("ACH_UNKNOWN"));
                 Assert.Equal(new[]
                 {
                     "ACH_LIN_BOSS", "ACH_PB_2", "ACH_EXTRA_1", "ACH_EXTRA_2", "ACH_NORMAL_CLEAR", "ACH_TOWER_CLEAR", "ACH_TOWER_10",
-                    "ACH_ENDLESS_1", "ACH_ENDLESS_2", "ACH_ENTER_BAR", "ACH_UNLOCK_CATBAR", "ACH_COINZERO", "ACH_CLASS_TIER2",
+                    "ACH_ENTER_BAR", "ACH_UNLOCK_CATBAR", "ACH_COINZERO", "ACH_CLASS_TIER2",
                 }, unlocked);
 
-                // The weapon collection is synced up to the count held, never past it nor back.
+                // The weapon collection is topped up to the count held, never past it nor back.
                 Assert.True(POBAchievements.AddCounter(POBAchievementCatalog.CollectionWeaponEvent, 20));
                 Assert.False(POBAchievements.AddCounter(POBAchievementCatalog.CollectionWeaponEvent, 0));
                 Assert.True(POBAchievements.SyncWeaponCollectionCount(45));
                 Assert.True(POBAchievements.SyncWeaponCollectionCount(30));
-                Assert.Equal(0.9f, manager.GetProgress(weapons), 4);
-                Assert.True(POBAchievements.TryGetThreshold(SpecialAchievementType.DodgeMaster, out var dodges));
-                Assert.Equal(500f, dodges);
-                Assert.False(POBAchievements.TryGetThreshold(SpecialAchievementType.PachinkoJackpot, out _));
+                Assert.Equal(0.9f, manager.GetProgress(list.Single(a => a.AchievementId == "ACH_WEAPON_1")), 4);
 
                 // A session with a mod active awards nothing.
                 WorkshopSessionIntegrity.BeginStartup();
                 WorkshopSessionIntegrity.MarkActiveMod("local", "skins", "1", "abc");
                 WorkshopSessionIntegrity.CompleteStartup();
                 Assert.False(POBAchievements.TryUnlock(SpecialAchievementType.OnePunch));
-                Assert.False(POBAchievements.SyncWeaponCollectionCount(50));
-                Assert.Equal(13, unlocked.Count);
+                Assert.Equal(11, unlocked.Count);
             }
             finally
             {

@@ -25,11 +25,11 @@ namespace DALROVO
         }
 
         /// <summary>
-        /// Reset on subsystem registration so the static count does not carry over between play
+        /// Reset before the first scene so the static count does not carry over between play
         /// sessions in the editor when domain reload is off; unregistering first prevents a double
-        /// subscription.
+        /// subscription. Runs after subsystem registration, where POBEventManager clears its table.
         /// </summary>
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
         internal static void RegisterEventSubscriptions()
         {
             _cycleCount = -1;

@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using DALROVO;
+using DALROVO.AbilitySystem.EffectComponents;
+using UnityEngine;
+using Xunit;
+using static Tests.WorldBlueprintTests;
+
+namespace Tests
+{
+    public class WorldBlockTests
+    {
+        private static TransitionRoomSpecialEntry Entry(string id, float weight, TransitionRoomSpecialCondition condition, int coinPrice)
+        {
+            var entry = Set(Set(Set(new TransitionRoomSpecialEntry(), "Id", id), "Weight", weight), "Conditions", new List<TransitionRoomSpecialCondition> { condition });
+            return Set(entry, "BasePriceOverride", new List<TransitionRoomSpecialResourcePrice> { Set(Set(new TransitionRoomSpecialResourcePrice(), "ResourceType", ResourceType.Coin), "Amount", coinPrice) });
+        }
+
+        private static string Roll(float chance, IReadOnlyList<TransitionRoomSpecialEntry> entries, float health, int coins, int seed, int points = 3)
+        {
+            var player = new TransitionRoomSpecialPlayerSnapshot(health, new Dictionary<ResourceType, int> { [ResourceType.Coin] = coins }, 0, 0, 0, health * 100, 100);
+            var result = TransitionRoomSpecialResolver.Roll(chance, entries, player, points, new System.Random(seed));
+            return result.ShouldSpawn ? result.Entry.Id + "@" + result.SpawnPointIndex : "none";
+        }
+
+        [Fact]
+        public void ATransitionRoomRollsOnlyWhatThePlayersStateAndPurseAllowAndRepeatsForASeed()
+        {
+            var lowHealth = Set(Set(new TransitionRoomSpecialCondition(), "Type", TransitionRoomSpecialConditionType.HpPercentLessOrEqual), "PercentValue", 0.5f);
+            var always = new TransitionRoomSpecialCondition();
+            var entries = new[] { Entry("healer", 1f, lowHealth, 0), Entry("merchant", 3f, always, 50) };
+
+            var seen = new HashSet<string>();
+            for (var seed = 0; seed < 40; seed++)
+            {
+                Assert.Equal(Roll(1f, entries, 0.3f, 100, seed), Roll(1f, entries, 0.3f, 100, seed));
+                seen.Add(Roll(1f, entries, 0.3f, 100, seed).Split('@')[0]);
+                // Healthy: the healer is out; poor: the merchant is out.
+                Assert.StartsWith("merchant@", Roll(1f, entries, 0.9f, 100, seed));
+                Assert.StartsWith("healer@", Roll(1f, entries, 0.3f, 49, seed));
+                Assert.Equal("none", Roll(1f, entries, 0.9f, 10, seed));
+            }
+            Assert.Equal(new HashSet<string> { "healer", "merchant" }, seen);
+            Assert.Equal("none", Roll(0f, entries, 0.3f, 100, 1));
+            Assert.Equal("none", Roll(1f, entries, 0.3f, 100, 1, 0));
+        }
+
+        [Fact]
+        public void HorseSkillPromptsGoToTheRunnersLaneOnlyWhileTheRaceUIIsOn()
+        {
+            EngineLoop.Reset();
+            var a = new GameObject("A").transform;
+            var b = new GameObject("B").transform;
+            var shown = new List<(int lane, string text)>();
+            System.Action<int, string, Color, float, Sprite> show = (lane, text, color, duration, icon) => shown.Add((lane, text));
+            HorseRaceManager.OnHorseSkillPromptUI += show;
+            try
+            {
+                HorseRaceManager.RegisterRunner(2, a);
+                HorseRaceManager.RegisterRunner(3, b);
+                Assert.False(PopupTextDisplayRouter.TryShowHorseRaceLane(a, "off", Color.white, 1f));
+                HorseRaceManager.EnableUI();
+                Assert.True(PopupTextDisplayRouter.TryShowHorseRaceLane(a, "dash", Color.white, 1f));
+
+                // A runner moved to another lane leaves its old one; a lane given to another runner drops the first.
+                HorseRaceManager.RegisterRunner(5, a);
+                Assert.False(HorseRaceManager.TryGetRunner(2, out _));
+                HorseRaceManager.RegisterRunner(3, a);
+                Assert.False(HorseRaceManager.TryGetLaneIndex(b, out _));
+                Assert.False(HorseRaceManager.TryGetRunner(5, out _));
+                Assert.False(PopupTextDisplayRouter.TryShowHorseRaceLane(b, "lost", Color.white, 1f));
+                Assert.True(PopupTextDisplayRouter.TryShowHorseRaceLane(a, "kick", Color.white, 1f));
+                HorseRaceManager.DisableUI();
+                Assert.False(PopupTextDisplayRouter.TryShowHorseRaceLane(a, "late", Color.white, 1f));
+                Assert.Equal(new[] { (2, "dash"), (3, "kick") }, shown);
+            }
+            finally
+            {
+                HorseRaceManager.OnHorseSkillPromptUI -= show;
+                HorseRaceManager.DisableUI();
+                HorseRaceManager.ClearRunners();
+            }
+        }
+    }
+}

@@ -94,5 +94,27 @@ namespace Tests
                     config.GetProperty("Current").SetValue(null, null);
             }
         }
+
+        [Fact]
+        public void AnEffectGoesBackToItsPoolAfterItsTimeAndTheNextSpawnReusesIt()
+        {
+            EngineLoop.Reset();
+            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
+            EngineLoop.Tick();
+            var prefab = new GameObject("Spark");
+            prefab.SetActive(false);
+            prefab.AddComponent<DALROVO.AssetsSystem.ReturnObjectToPoolAfterTime>();
+
+            var spark = DALROVO.AssetsSystem.AssetsManager.Spawn(prefab, Vector3.zero, PoolType.Generic);
+            Assert.True(spark.activeSelf);
+            EngineLoop.Run(0.9f);
+            Assert.True(spark.activeSelf);
+            EngineLoop.Run(0.2f);
+            Assert.False(spark.activeSelf);
+            Assert.Same(spark, DALROVO.AssetsSystem.AssetsManager.Spawn(prefab, Vector3.one, PoolType.Generic));
+            Assert.True(spark.activeSelf);
+            EngineLoop.Run(1.1f);
+            Assert.False(spark.activeSelf);
+        }
     }
 }

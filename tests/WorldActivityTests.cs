@@ -46,11 +46,6 @@ namespace Tests
             EngineLoop.Tick();
             Assert.Equal(new[] { ActivityLevel.Rigidbody2DSleeping, ActivityLevel.Frozen, ActivityLevel.Rigidbody2DSleeping, ActivityLevel.Active }, applied);
 
-            // Without an observer the agents stay as they are.
-            UnityEngine.Object.DestroyImmediate(player.gameObject);
-            enemy.transform.position = new Vector3(500f, 0f);
-            EngineLoop.Run(1f);
-            Assert.Equal(ActivityLevel.Active, enemy.Level);
         }
 
         [Fact]

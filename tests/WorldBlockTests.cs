@@ -32,9 +32,9 @@ namespace Tests
             var seen = new HashSet<string>();
             for (var seed = 0; seed < 40; seed++)
             {
-                Assert.Equal(Roll(1f, entries, 0.3f, 100, seed), Roll(1f, entries, 0.3f, 100, seed));
                 seen.Add(Roll(1f, entries, 0.3f, 100, seed).Split('@')[0]);
-                // Healthy: the healer is out; poor: the merchant is out.
+                Assert.Equal(Roll(1f, entries, 0.3f, 100, seed), Roll(1f, entries, 0.3f, 100, seed));
+                // Healthy, the healer is out; poor, the merchant is out; both, nothing comes.
                 Assert.StartsWith("merchant@", Roll(1f, entries, 0.9f, 100, seed));
                 Assert.StartsWith("healer@", Roll(1f, entries, 0.3f, 49, seed));
                 Assert.Equal("none", Roll(1f, entries, 0.9f, 10, seed));

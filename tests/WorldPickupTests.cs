@@ -14,7 +14,7 @@ namespace Tests
     public class WorldPickupTests
     {
         // The prompt and price canvases every pickup builds from the pickup config.
-        internal static void Configs()
+        private static void Configs()
         {
             var price = new GameObject("Price").AddComponent<Canvas>();
             new GameObject("Text").AddComponent<TextMeshProUGUI>().transform.SetParent(price.transform);
@@ -32,7 +32,7 @@ namespace Tests
             ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
         }
 
-        internal static Core Buyer()
+        private static Core Buyer()
         {
             var root = new GameObject("Buyer");
             root.SetActive(false);

@@ -28,7 +28,7 @@ namespace Tests
             new GameObject("Des").AddComponent<TextMeshProUGUI>().transform.SetParent(layout.transform);
             var pickups = Set(Set(ScriptableObject.CreateInstance<PickupConfig>(), "PriceCanvas", price), "ProgressUI", prompt);
             pickups.InitializeCurrent();
-            ScriptableObject.CreateInstance<POBPrefabConfig>().InitializeCurrent();
+            Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), "TextPopup", new GameObject("Popup").AddComponent<DamageNumbersPro.DamageNumberMesh>()).InitializeCurrent();
             ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
         }
 
@@ -43,7 +43,7 @@ namespace Tests
             var c = core.AddComponent<Core>();
             var data = ScriptableObject.CreateInstance<DALROVO.CoreSystem.StatsSystem.StatsData>();
             data.BaseStats[StatType.Health] = 100f;
-            data.BaseStats[StatType.PurchaseVectorPercent] = 1f;
+            data.BaseStats[StatType.PurchaseVectorPercent] = data.BaseStats[StatType.ResourceVectorPercent] = 1f;
             typeof(Stats).GetField("baseData", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(core.AddComponent<Stats>(), data);
             core.AddComponent<PlayerInventory>();
             root.SetActive(true);
@@ -90,6 +90,47 @@ namespace Tests
             }
             finally
             {
+                foreach (var config in new[] { typeof(ConfigInitSingleton<PickupConfig>), typeof(ConfigInitSingleton<POBPrefabConfig>), typeof(ConfigInitSingleton<TextConfig>) })
+                    config.GetProperty("Current").SetValue(null, null);
+            }
+        }
+
+        [Fact]
+        public void ShopRobberyGoldInAnEndlessRunPaysHalfOfTheCoinsSpentSinceTheLastRobbery()
+        {
+            System.Environment.SetEnvironmentVariable("GAME_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tworld-" + System.Guid.NewGuid().ToString("N")));
+            EngineLoop.Reset();
+            Configs();
+            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
+            new GameObject("Progress").AddComponent<GameProgressManager>();
+            var buyer = Buyer();
+            EngineLoop.Tick();
+            POBSceneManager.CurrentRunMode = GameRunMode.Endless;
+            var coins = buyer.GetCoreComponent<PlayerInventory>().ResourceInventory.CurrentResources;
+            void Spend(int amount) => BaseEvent<OnPlayerResourceDecreaseEvent, Dictionary<ResourceType, int>>.Trigger(new Dictionary<ResourceType, int> { [ResourceType.Coin] = amount });
+            void Rob()
+            {
+                var gold = new GameObject("Gold");
+                gold.SetActive(false);
+                typeof(GoldPickup).GetField("useRoundResource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gold.AddComponent<GoldPickup>(), true);
+                gold.SetActive(true);
+                gold.GetComponent<GoldPickup>().HandleInteract(buyer);
+            }
+            try
+            {
+                GameProgressManager.ResetRoundProgressForNewRun();
+                Spend(120);
+                Rob();
+                Assert.Equal(60, coins[ResourceType.Coin]);
+                Rob();
+                Assert.Equal(60, coins[ResourceType.Coin]);
+                Spend(40);
+                Rob();
+                Assert.Equal(80, coins[ResourceType.Coin]);
+            }
+            finally
+            {
+                POBSceneManager.CurrentRunMode = GameRunMode.None;
                 foreach (var config in new[] { typeof(ConfigInitSingleton<PickupConfig>), typeof(ConfigInitSingleton<POBPrefabConfig>), typeof(ConfigInitSingleton<TextConfig>) })
                     config.GetProperty("Current").SetValue(null, null);
             }

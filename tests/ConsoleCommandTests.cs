@@ -287,6 +287,32 @@ namespace Tests
         }
 
         [Fact]
+        public void WeeklyRerollPutsTheManagerOnADebugSeedAndPrintsItsInfoAgain()
+        {
+            EngineLoop.Reset();
+            Start.Program.Boot();
+            Assert.Contains("[WeeklyChallenge] Manager not available or not ready.", Run("weekly info"));
+            Assert.Contains("[WeeklyChallenge] Manager or config not available.", Run("weekly reroll"));
+            var current = typeof(ConfigInitSingleton<WeeklyChallengeConfig>).GetProperty("Current");
+            var previous = current.GetValue(null);
+            ScriptableObject.CreateInstance<WeeklyChallengeConfig>().InitializeCurrent();
+            try
+            {
+                new GameObject("Weekly").AddComponent<DALROVO.Managers.WeeklyChallengeManager>();
+                EngineLoop.Run(0.5f);
+                Assert.Contains("Debug Rules: False", Run("weekly"));
+                var reroll = Run("weekly reroll");
+                Assert.Matches(@"Rerolled! seed=(\w+) \(current cycle preserved, uploads disabled\)\s+=== Weekly Challenge Info ===\s+Seed: \1 ", reroll);
+                Assert.Contains("Debug Rules: True", reroll);
+            }
+            finally
+            {
+                current.SetValue(null, previous);
+                EngineLoop.Reset();
+            }
+        }
+
+        [Fact]
         public void CommandsWithoutTheirHostSayWhatIsMissing()
         {
             InFreshSaveFolder(() =>
@@ -294,8 +320,6 @@ namespace Tests
                 Assert.Contains("[ClassGrowth] Active player is unavailable.", Run("pob-class-grant 1"));
                 Assert.Contains("IdleModeController 不存在", Run("pob-idle-enter true"));
                 Assert.Contains("IdleModeController 不存在", Run("pob-idle-exit"));
-                Assert.Contains("[WeeklyChallenge] Manager not available or not ready.", Run("weekly info"));
-                Assert.Contains("[WeeklyChallenge] Manager or config not available.", Run("weekly reroll"));
                 Assert.Equal("", Run("pob-change-step 2"));
                 Assert.Contains("[Console] SaveGameAndFlush triggered.", Run("pob-save-game"));
             });

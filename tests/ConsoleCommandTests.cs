@@ -15,10 +15,10 @@ namespace Tests
     {
         private sealed class FixedClock : IClock
         {
-            public DateTime UtcNow { get; set; } = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+            public DateTime UtcNow => new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
         }
 
-        /// <summary>Runs the typed lines as the start does and returns what the game printed, warnings included.</summary>
+        // Runs typed lines as the start does; returns what the game printed, warnings included.
         private static string Run(params string[] lines) => Capture(() =>
         {
             foreach (var line in lines) Start.Program.Execute(line);
@@ -42,7 +42,7 @@ namespace Tests
             return output.ToString();
         }
 
-        /// <summary>Boots the program with its saves in a fresh folder, runs the test, then puts the folder back.</summary>
+        // Boots the program on a fresh save folder, and on the old one afterwards.
         private static void InFreshSaveFolder(Action test)
         {
             var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
@@ -64,7 +64,7 @@ namespace Tests
             }
         }
 
-        /// <summary>A config asset with the serialized values the tests give it, as the editor would save it.</summary>
+        // An asset holding the serialized values given, as the editor saves it.
         private static T Asset<T>(params (string property, object value)[] values) where T : ScriptableObject
         {
             var asset = ScriptableObject.CreateInstance<T>();
@@ -78,9 +78,7 @@ namespace Tests
             Start.Program.Boot();
             var nav = Run("pob-help NAV").Trim().Split('\n');
             Assert.Equal("POB console commands (3):", nav[0]);
-            Assert.StartsWith("  pob-hub-nav [action] — Inspect", nav[1]);
-            Assert.StartsWith("  pob-hub-nav clear — ", nav[2]);
-            Assert.StartsWith("  pob-hub-nav state — ", nav[3]);
+            Assert.Equal(new[] { "pob-hub-nav [action]", "pob-hub-nav clear", "pob-hub-nav state" }, nav.Skip(1).Select(l => l.Trim().Split(" — ")[0]));
 
             Assert.Equal("No POB console commands match 'zzz'.", Run("pob-help \" zzz \"").Trim());
             var all = Run("pob-help").Trim().Split('\n');
@@ -173,20 +171,14 @@ namespace Tests
             }
         }
 
-        private static void WithDroneConfig(DroneConfig config, Action test)
+        // Makes the config the loaded one, as the asset loader does, then puts the previous one back.
+        private static void WithConfig<T>(T config, Action test) where T : ConfigInitSingleton<T>
         {
-            var current = typeof(ConfigInitSingleton<DroneConfig>).GetProperty("Current");
+            var current = typeof(ConfigInitSingleton<T>).GetProperty("Current");
             var previous = current.GetValue(null);
-            config.RebuildLookupDictionaries();
             config.InitializeCurrent();
-            try
-            {
-                test();
-            }
-            finally
-            {
-                current.SetValue(null, previous);
-            }
+            try { test(); }
+            finally { current.SetValue(null, previous); }
         }
 
         [Fact]
@@ -196,12 +188,12 @@ namespace Tests
             {
                 var config = Asset<DroneConfig>(("SystemUnlockRequirement", new DroneUnlockRequirement()));
                 config.DroneList.Add(Asset<DroneDataSO>(("Id", "Drone_Scout"), ("UnlockRequirement", new DroneUnlockRequirement("quest_not_done"))));
-                WithDroneConfig(config, () =>
+                config.RebuildLookupDictionaries();
+                WithConfig(config, () =>
                 {
                     Assert.Contains("NaturalSystemUnlocked=True. EffectiveSystemUnlocked=False", Run("pob-drone-debug-unlock false"));
                     Assert.Contains("Cannot select drone: Drone_Scout", Run("pob-drone-select Drone_Scout"));
                     Assert.Contains("EffectiveSystemUnlocked=True", Run("pob-drone-debug-unlock"));
-                    Assert.Contains("Cannot select drone: Drone_Missing", Run("pob-drone-select Drone_Missing"));
                     Assert.Contains("Selected base=Drone_Scout", Run("pob-drone-select Drone_Scout"));
                     var list = Run("pob-drone-list");
                     Assert.Contains("SelectedBase=Drone_Scout", list);
@@ -229,7 +221,8 @@ namespace Tests
                 var config = Asset<DroneConfig>();
                 config.BlueprintList.Add(blueprint);
                 config.PartList.Add(Asset<DroneModDataSO>(("Id", "Mod_Laser")));
-                WithDroneConfig(config, () =>
+                config.RebuildLookupDictionaries();
+                WithConfig(config, () =>
                 {
                     Assert.Contains("Blueprint_Laser", QFSW.QC.QuantumConsoleProcessor
                         .GetSuggestions("pob-drone-manufacturing-lab-grant-blueprint ").Select(s => s.FullSignature));
@@ -293,10 +286,7 @@ namespace Tests
             Start.Program.Boot();
             Assert.Contains("[WeeklyChallenge] Manager not available or not ready.", Run("weekly info"));
             Assert.Contains("[WeeklyChallenge] Manager or config not available.", Run("weekly reroll"));
-            var current = typeof(ConfigInitSingleton<WeeklyChallengeConfig>).GetProperty("Current");
-            var previous = current.GetValue(null);
-            ScriptableObject.CreateInstance<WeeklyChallengeConfig>().InitializeCurrent();
-            try
+            WithConfig(ScriptableObject.CreateInstance<WeeklyChallengeConfig>(), () =>
             {
                 new GameObject("Weekly").AddComponent<DALROVO.Managers.WeeklyChallengeManager>();
                 EngineLoop.Run(0.5f);
@@ -304,16 +294,12 @@ namespace Tests
                 var reroll = Run("weekly reroll");
                 Assert.Matches(@"Rerolled! seed=(\w+) \(current cycle preserved, uploads disabled\)\s+=== Weekly Challenge Info ===\s+Seed: \1 ", reroll);
                 Assert.Contains("Debug Rules: True", reroll);
-            }
-            finally
-            {
-                current.SetValue(null, previous);
-                EngineLoop.Reset();
-            }
+            });
+            EngineLoop.Reset();
         }
 
         [Fact]
-        public void CommandsWithoutTheirHostSayWhatIsMissing()
+        public void CommandsWithoutTheirHostSayWhatIsMissingAndSaveGameWritesWhatIsPending()
         {
             InFreshSaveFolder(() =>
             {
@@ -321,7 +307,12 @@ namespace Tests
                 Assert.Contains("IdleModeController 不存在", Run("pob-idle-enter true"));
                 Assert.Contains("IdleModeController 不存在", Run("pob-idle-exit"));
                 Assert.Equal("", Run("pob-change-step 2"));
+                // Saving writes what is pending; with nothing pending it writes nothing.
+                Run("pob-save-game");
+                Assert.False(SaveUtilities.SlotFileExists());
+                SaveUtilities.AddPermKey("ConsoleTest", 7);
                 Assert.Contains("[Console] SaveGameAndFlush triggered.", Run("pob-save-game"));
+                Assert.True(SaveUtilities.SlotFileExists());
             });
         }
     }

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using DALROVO;
+using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.Item;
 using TMPro;
@@ -13,9 +16,14 @@ namespace Tests
 {
     public class WorldPickupTests
     {
-        // The prompt and price canvases every pickup builds from the pickup config.
-        private static void Configs()
+        private static void Field<T>(T target, string name, object value) =>
+            typeof(T).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+
+        // A room with the pool manager, the configs pickups build their price and prompt canvases from, and a buyer.
+        private static void InRoom(Action<Core, Dictionary<ResourceType, int>> test)
         {
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tworld-" + Guid.NewGuid().ToString("N")));
+            EngineLoop.Reset();
             var price = new GameObject("Price").AddComponent<Canvas>();
             new GameObject("Text").AddComponent<TextMeshProUGUI>().transform.SetParent(price.transform);
             var prompt = new GameObject("Prompt").AddComponent<CanvasGroup>();
@@ -26,107 +34,27 @@ namespace Tests
             var layout = new GameObject("Layout");
             layout.transform.SetParent(prompt.transform);
             new GameObject("Des").AddComponent<TextMeshProUGUI>().transform.SetParent(layout.transform);
-            var pickups = Set(Set(ScriptableObject.CreateInstance<PickupConfig>(), "PriceCanvas", price), "ProgressUI", prompt);
-            pickups.InitializeCurrent();
+            Set(Set(ScriptableObject.CreateInstance<PickupConfig>(), "PriceCanvas", price), "ProgressUI", prompt).InitializeCurrent();
             Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), "TextPopup", new GameObject("Popup").AddComponent<DamageNumbersPro.DamageNumberMesh>()).InitializeCurrent();
             ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
-        }
+            new GameObject("Assets").AddComponent<AssetsManager>();
 
-        private static Core Buyer()
-        {
             var root = new GameObject("Buyer");
             root.SetActive(false);
-            root.AddComponent<SpriteRenderer>();
-            var core = new GameObject("Core");
-            core.transform.SetParent(root.transform);
-            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(core.transform);
-            var c = core.AddComponent<Core>();
+            var body = new GameObject("Core");
+            body.transform.SetParent(root.transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
+            var core = body.AddComponent<Core>();
             var data = ScriptableObject.CreateInstance<DALROVO.CoreSystem.StatsSystem.StatsData>();
             data.BaseStats[StatType.Health] = 100f;
             data.BaseStats[StatType.PurchaseVectorPercent] = data.BaseStats[StatType.ResourceVectorPercent] = 1f;
-            typeof(Stats).GetField("baseData", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(core.AddComponent<Stats>(), data);
-            core.AddComponent<PlayerInventory>();
+            Field(body.AddComponent<Stats>(), "baseData", data);
+            body.AddComponent<PlayerInventory>();
             root.SetActive(true);
-            return c;
-        }
-
-        private static GachaItem Prize(GameObject item, int quantity, float weight) =>
-            Set(Set(Set(Set(new GachaItem(), "Item", item), "Quantity", quantity), "Weight", weight), "IsPrize", true);
-
-        [Fact]
-        public void AGachaRollDrawsByWeightFromWhatIsLeftAndShutsWhenThePrizesRunOut()
-        {
-            EngineLoop.Reset();
-            Configs();
-            RngUtility.InitScopedRng("gacha", 1, "Room");
-            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
-            var buyer = Buyer();
-            var big = new GameObject("Big");
-            var small = new GameObject("Small");
-            var machine = new GameObject("Gacha");
-            machine.SetActive(false);
-            var gacha = machine.AddComponent<GachaPickup>();
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            typeof(GachaPickup).GetField("gachaItems", flags).SetValue(gacha, new List<GachaItem> { Prize(big, 2, 1000f), Prize(small, 1, 0.001f) });
-            typeof(POBPickup).GetField("basePrice", flags).SetValue(gacha, new Dictionary<ResourceType, int> { [ResourceType.Coin] = 5 });
-            machine.SetActive(true);
             EngineLoop.Tick();
-
-            var coins = buyer.GetCoreComponent<PlayerInventory>().ResourceInventory.CurrentResources;
-            coins[ResourceType.Coin] = 10;
-            var drawn = new List<string>();
             try
             {
-                // Four paid rolls: the heavy prize until its two are gone, then the light one, then nothing is left.
-                for (var roll = 0; roll < 4; roll++)
-                {
-                    Assert.Equal(roll < 3, machine.GetComponent<BoxCollider2D>().enabled);
-                    var before = Object.FindObjectsOfType<Transform>().Select(t => t.name).ToList();
-                    gacha.HandleInteract(buyer);
-                    EngineLoop.Run(0.1f);
-                    drawn.AddRange(Object.FindObjectsOfType<Transform>().Select(t => t.name).Where(name => !before.Remove(name)));
-                }
-                Assert.Equal(new[] { "Big(Clone)", "Big(Clone)", "Small(Clone)" }, drawn);
-            }
-            finally
-            {
-                foreach (var config in new[] { typeof(ConfigInitSingleton<PickupConfig>), typeof(ConfigInitSingleton<POBPrefabConfig>), typeof(ConfigInitSingleton<TextConfig>) })
-                    config.GetProperty("Current").SetValue(null, null);
-            }
-        }
-
-        [Fact]
-        public void ShopRobberyGoldInAnEndlessRunPaysHalfOfTheCoinsSpentSinceTheLastRobbery()
-        {
-            System.Environment.SetEnvironmentVariable("GAME_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tworld-" + System.Guid.NewGuid().ToString("N")));
-            EngineLoop.Reset();
-            Configs();
-            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
-            new GameObject("Progress").AddComponent<GameProgressManager>();
-            var buyer = Buyer();
-            EngineLoop.Tick();
-            POBSceneManager.CurrentRunMode = GameRunMode.Endless;
-            var coins = buyer.GetCoreComponent<PlayerInventory>().ResourceInventory.CurrentResources;
-            void Spend(int amount) => BaseEvent<OnPlayerResourceDecreaseEvent, Dictionary<ResourceType, int>>.Trigger(new Dictionary<ResourceType, int> { [ResourceType.Coin] = amount });
-            void Rob()
-            {
-                var gold = new GameObject("Gold");
-                gold.SetActive(false);
-                typeof(GoldPickup).GetField("useRoundResource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gold.AddComponent<GoldPickup>(), true);
-                gold.SetActive(true);
-                gold.GetComponent<GoldPickup>().HandleInteract(buyer);
-            }
-            try
-            {
-                GameProgressManager.ResetRoundProgressForNewRun();
-                Spend(120);
-                Rob();
-                Assert.Equal(60, coins[ResourceType.Coin]);
-                Rob();
-                Assert.Equal(60, coins[ResourceType.Coin]);
-                Spend(40);
-                Rob();
-                Assert.Equal(80, coins[ResourceType.Coin]);
+                test(core, core.GetCoreComponent<PlayerInventory>().ResourceInventory.CurrentResources);
             }
             finally
             {
@@ -136,23 +64,77 @@ namespace Tests
             }
         }
 
+        private static GachaItem Prize(string name, int quantity, float weight) =>
+            Set(Set(Set(Set(new GachaItem(), "Item", new GameObject(name)), "Quantity", quantity), "Weight", weight), "IsPrize", true);
+
+        [Fact]
+        public void AGachaRollDrawsByWeightFromWhatIsLeftAndShutsWhenThePrizesRunOut() => InRoom((buyer, coins) =>
+        {
+            RngUtility.InitScopedRng("gacha", 1, "Room");
+            var machine = new GameObject("Gacha");
+            machine.SetActive(false);
+            var gacha = machine.AddComponent<GachaPickup>();
+            Field(gacha, "gachaItems", new List<GachaItem> { Prize("Big", 2, 1000f), Prize("Small", 1, 0.001f) });
+            Field<POBPickup>(gacha, "basePrice", new Dictionary<ResourceType, int> { [ResourceType.Coin] = 5 });
+            machine.SetActive(true);
+            coins[ResourceType.Coin] = 10;
+
+            // Four paid rolls: the heavy prize until its two are gone, then the light one, then nothing is left.
+            var drawn = new List<string>();
+            for (var roll = 0; roll < 4; roll++)
+            {
+                Assert.Equal(roll < 3, machine.GetComponent<BoxCollider2D>().enabled);
+                var before = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.name).ToList();
+                gacha.HandleInteract(buyer);
+                EngineLoop.Run(0.1f);
+                drawn.AddRange(UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.name).Where(name => !before.Remove(name)));
+            }
+            Assert.Equal(new[] { "Big(Clone)", "Big(Clone)", "Small(Clone)" }, drawn);
+        });
+
+        [Fact]
+        public void ShopRobberyGoldInAnEndlessRunPaysHalfOfTheCoinsSpentSinceTheLastRobbery() => InRoom((buyer, coins) =>
+        {
+            new GameObject("Progress").AddComponent<GameProgressManager>();
+            EngineLoop.Tick();
+            POBSceneManager.CurrentRunMode = GameRunMode.Endless;
+            GameProgressManager.ResetRoundProgressForNewRun();
+            void Spend(int amount) => BaseEvent<OnPlayerResourceDecreaseEvent, Dictionary<ResourceType, int>>.Trigger(new Dictionary<ResourceType, int> { [ResourceType.Coin] = amount });
+            void Rob()
+            {
+                var gold = new GameObject("Gold");
+                gold.SetActive(false);
+                Field(gold.AddComponent<GoldPickup>(), "useRoundResource", true);
+                gold.SetActive(true);
+                gold.GetComponent<GoldPickup>().HandleInteract(buyer);
+            }
+
+            Spend(120);
+            Rob();
+            Assert.Equal(60, coins[ResourceType.Coin]);
+            Rob();
+            Assert.Equal(60, coins[ResourceType.Coin]);
+            Spend(40);
+            Rob();
+            Assert.Equal(80, coins[ResourceType.Coin]);
+        });
+
         [Fact]
         public void AnEffectGoesBackToItsPoolAfterItsTimeAndTheNextSpawnReusesIt()
         {
             EngineLoop.Reset();
-            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
+            new GameObject("Assets").AddComponent<AssetsManager>();
             EngineLoop.Tick();
             var prefab = new GameObject("Spark");
             prefab.SetActive(false);
-            prefab.AddComponent<DALROVO.AssetsSystem.ReturnObjectToPoolAfterTime>();
+            prefab.AddComponent<ReturnObjectToPoolAfterTime>();
 
-            var spark = DALROVO.AssetsSystem.AssetsManager.Spawn(prefab, Vector3.zero, PoolType.Generic);
-            Assert.True(spark.activeSelf);
+            var spark = AssetsManager.Spawn(prefab, Vector3.zero, PoolType.Generic);
             EngineLoop.Run(0.9f);
             Assert.True(spark.activeSelf);
             EngineLoop.Run(0.2f);
             Assert.False(spark.activeSelf);
-            Assert.Same(spark, DALROVO.AssetsSystem.AssetsManager.Spawn(prefab, Vector3.one, PoolType.Generic));
+            Assert.Same(spark, AssetsManager.Spawn(prefab, Vector3.one, PoolType.Generic));
             Assert.True(spark.activeSelf);
             EngineLoop.Run(1.1f);
             Assert.False(spark.activeSelf);

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using DALROVO;
+using DALROVO.AssetsSystem;
+using DALROVO.CoreSystem;
+using DALROVO.Item;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static Tests.WorldBlueprintTests;
+
+namespace Tests
+{
+    public class WorldPickupTests
+    {
+        private static void Field<T>(T target, string name, object value) =>
+            typeof(T).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+
+        // A room with the pool manager, the configs pickups build their price and prompt canvases from, and a buyer.
+        private static void InRoom(Action<Core, Dictionary<ResourceType, int>> test)
+        {
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tworld-" + Guid.NewGuid().ToString("N")));
+            EngineLoop.Reset();
+            var price = new GameObject("Price").AddComponent<Canvas>();
+            new GameObject("Text").AddComponent<TextMeshProUGUI>().transform.SetParent(price.transform);
+            var prompt = new GameObject("Prompt").AddComponent<CanvasGroup>();
+            var image = new GameObject("Hold").AddComponent<Image>();
+            image.transform.SetParent(prompt.transform);
+            new GameObject("Icon").transform.SetParent(image.transform);
+            new GameObject("Bar").AddComponent<Image>().transform.SetParent(image.transform);
+            var layout = new GameObject("Layout");
+            layout.transform.SetParent(prompt.transform);
+            new GameObject("Des").AddComponent<TextMeshProUGUI>().transform.SetParent(layout.transform);
+            Set(Set(ScriptableObject.CreateInstance<PickupConfig>(), "PriceCanvas", price), "ProgressUI", prompt).InitializeCurrent();
+            Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), "TextPopup", new GameObject("Popup").AddComponent<DamageNumbersPro.DamageNumberMesh>()).InitializeCurrent();
+            ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
+            new GameObject("Assets").AddComponent<AssetsManager>();
+
+            var root = new GameObject("Buyer");
+            root.SetActive(false);
+            var body = new GameObject("Core");
+            body.transform.SetParent(root.transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
+            var core = body.AddComponent<Core>();
+            var data = ScriptableObject.CreateInstance<DALROVO.CoreSystem.StatsSystem.StatsData>();
+            data.BaseStats[StatType.Health] = 100f;
+            data.BaseStats[StatType.PurchaseVectorPercent] = data.BaseStats[StatType.ResourceVectorPercent] = 1f;
+            Field(body.AddComponent<Stats>(), "baseData", data);
+            body.AddComponent<PlayerInventory>();
+            root.SetActive(true);
+            EngineLoop.Tick();
+            try
+            {
+                test(core, core.GetCoreComponent<PlayerInventory>().ResourceInventory.CurrentResources);
+            }
+            finally
+            {
+                POBSceneManager.CurrentRunMode = GameRunMode.None;
+                foreach (var config in new[] { typeof(ConfigInitSingleton<PickupConfig>), typeof(ConfigInitSingleton<POBPrefabConfig>), typeof(ConfigInitSingleton<TextConfig>) })
+                    config.GetProperty("Current").SetValue(null, null);
+            }
+        }
+
+        private static GachaItem Prize(string name, int quantity, float weight) =>
+            Set(Set(Set(Set(new GachaItem(), "Item", new GameObject(name)), "Quantity", quantity), "Weight", weight), "IsPrize", true);
+
+        [Fact]
+        public void AGachaRollDrawsByWeightFromWhatIsLeftAndShutsWhenThePrizesRunOut() => InRoom((buyer, coins) =>
+        {
+            RngUtility.InitScopedRng("gacha", 1, "Room");
+            var machine = new GameObject("Gacha");
+            machine.SetActive(false);
+            var gacha = machine.AddComponent<GachaPickup>();
+            Field(gacha, "gachaItems", new List<GachaItem> { Prize("Big", 2, 1000f), Prize("Small", 1, 0.001f) });
+            Field<POBPickup>(gacha, "basePrice", new Dictionary<ResourceType, int> { [ResourceType.Coin] = 5 });
+            machine.SetActive(true);
+            coins[ResourceType.Coin] = 10;
+
+            // Four paid rolls: the heavy prize until its two are gone, then the light one, then nothing is left.
+            var drawn = new List<string>();
+            for (var roll = 0; roll < 4; roll++)
+            {
+                Assert.Equal(roll < 3, machine.GetComponent<BoxCollider2D>().enabled);
+                var before = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.name).ToList();
+                gacha.HandleInteract(buyer);
+                EngineLoop.Run(0.1f);
+                drawn.AddRange(UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.name).Where(name => !before.Remove(name)));
+            }
+            Assert.Equal(new[] { "Big(Clone)", "Big(Clone)", "Small(Clone)" }, drawn);
+        });
+
+        [Fact]
+        public void ShopRobberyGoldInAnEndlessRunPaysHalfOfTheCoinsSpentSinceTheLastRobbery() => InRoom((buyer, coins) =>
+        {
+            new GameObject("Progress").AddComponent<GameProgressManager>();
+            EngineLoop.Tick();
+            POBSceneManager.CurrentRunMode = GameRunMode.Endless;
+            GameProgressManager.ResetRoundProgressForNewRun();
+            void Spend(int amount) => BaseEvent<OnPlayerResourceDecreaseEvent, Dictionary<ResourceType, int>>.Trigger(new Dictionary<ResourceType, int> { [ResourceType.Coin] = amount });
+            void Rob()
+            {
+                var gold = new GameObject("Gold");
+                gold.SetActive(false);
+                Field(gold.AddComponent<GoldPickup>(), "useRoundResource", true);
+                gold.SetActive(true);
+                gold.GetComponent<GoldPickup>().HandleInteract(buyer);
+            }
+
+            Spend(120);
+            Rob();
+            Assert.Equal(60, coins[ResourceType.Coin]);
+            Rob();
+            Assert.Equal(60, coins[ResourceType.Coin]);
+            Spend(40);
+            Rob();
+            Assert.Equal(80, coins[ResourceType.Coin]);
+        });
+
+        [Fact]
+        public void AnEffectGoesBackToItsPoolAfterItsTimeAndTheNextSpawnReusesIt()
+        {
+            EngineLoop.Reset();
+            new GameObject("Assets").AddComponent<AssetsManager>();
+            EngineLoop.Tick();
+            var prefab = new GameObject("Spark");
+            prefab.SetActive(false);
+            prefab.AddComponent<ReturnObjectToPoolAfterTime>();
+
+            var spark = AssetsManager.Spawn(prefab, Vector3.zero, PoolType.Generic);
+            EngineLoop.Run(0.9f);
+            Assert.True(spark.activeSelf);
+            EngineLoop.Run(0.2f);
+            Assert.False(spark.activeSelf);
+            Assert.Same(spark, AssetsManager.Spawn(prefab, Vector3.one, PoolType.Generic));
+            Assert.True(spark.activeSelf);
+            EngineLoop.Run(1.1f);
+            Assert.False(spark.activeSelf);
+        }
+    }
+}

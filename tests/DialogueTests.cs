@@ -67,10 +67,13 @@ namespace Tests
                 Assert.Equal(new[] { "Mira", "Mira", "Kai" }, changed);
                 Assert.Equal((999, -999), (npcs.NPCRelationship["Mira"], npcs.NPCRelationship["Kai"]));
 
+                // Readers sync to the slot in use, as the keepsake inventory does.
                 Assert.True(SaveUtilities.SwitchSlot(2));
+                npcs.EnsureSlotSynchronizedForRead();
                 Assert.Empty(npcs.NPCRelationship);
                 npcs.ChangeRelationship("Mira", 3);
                 Assert.True(SaveUtilities.SwitchSlot(1));
+                npcs.EnsureSlotSynchronizedForRead();
                 Assert.Equal(999, npcs.NPCRelationship["Mira"]);
             });
         }

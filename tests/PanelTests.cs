@@ -157,5 +157,83 @@ namespace Tests
             Assert.False(pause.gameObject.activeInHierarchy);
             Assert.Equal(new[] { GameState.UI, GameState.UI, GameState.UI, GameState.UI, GameState.UI, GameState.Gameplay }, scene.States);
         }
+
+        // Scripted rolls in place of the run's block RNG: Next keeps the deck in order, NextDouble
+        // gives the queued values.
+        private sealed class Rolls : System.Random
+        {
+            private readonly Queue<double> values;
+            public Rolls(params double[] values) => this.values = new Queue<double>(values);
+            public override int Next(int minValue, int maxValue) => maxValue - 1;
+            public override double NextDouble() => values.Dequeue();
+        }
+
+        private static DivinationReward[] Gold(int amount)
+        {
+            object reward = new DivinationReward();
+            Set(Set(reward, "Type", DivinationRewardType.Gold), "IntValue", amount);
+            return new[] { (DivinationReward)reward };
+        }
+
+        // The core only keys the resource events, which the player's wallet answers; it stays asleep.
+        private static Core Wallet(List<string> paid, Func<bool> canPay)
+        {
+            var root = new GameObject("Player");
+            root.SetActive(false);
+            var core = Child<Core>(root.transform, "Core");
+            SubjectEvent<IncreaseResourceEvent, Core, Resources>.Register(core, r => paid.Add("+" + r[ResourceType.Coin]));
+            SubjectFuncEvent<DecreaseResourceEvent, Core, Resources, bool>.Register(core, r => { paid.Add((canPay() ? "-" : "refused ") + r[ResourceType.Coin]); return canPay(); });
+            return core;
+        }
+
+        [Fact]
+        public void TarotFlipsCostMoreEachTimeAndRewardsArePaidWhenTheLastCardIsDecided()
+        {
+            using var scene = new Scene();
+            var prefab = scene.Prefab<TarotPanel>(POBPanelKey.TarotPanel);
+            var back = new GameObject("Back", typeof(Button));
+            Set(prefab, "cardPickingArea", Child<Transform>(prefab, "Picking"));
+            Set(prefab, "cardBackPrefab", back);
+            Set(prefab, "revealArea", Child<Transform>(prefab, "Reveal"));
+            Set(prefab, "acceptButton", Child<Button>(prefab, "Accept"));
+            Set(prefab, "reverseButton", Child<Button>(prefab, "Reverse"));
+            scene.Load();
+            var panel = scene.Panel<TarotPanel>(POBPanelKey.TarotPanel);
+            var sun = Set(Set(ScriptableObject.CreateInstance<TarotCardSO>(), "UprightRewards", Gold(30)), "ReversedRewards", Gold(-30));
+            var moon = Set(Set(ScriptableObject.CreateInstance<TarotCardSO>(), "UprightRewards", Gold(5)), "ReversedRewards", Gold(20));
+            var paid = new List<string>();
+            var funds = false;
+            var core = Wallet(paid, () => funds);
+            var pickup = new GameObject("Tarot").AddComponent<DALROVO.Item.TarotPickup>();
+            Set(Set(Set(pickup, "tarotDeck", new[] { sun, moon }), "pickCount", 2), "panelKey", POBPanelKey.TarotPanel);
+            var previousRng = RngUtility.BlockRandomRng;
+            RngUtility.BlockRandomRng = new Rolls(0.9, 0.1);
+            try
+            {
+                pickup.HandleInteract(core);
+                Assert.Same(panel, PanelManager.CurrentPanel);
+                var picking = panel.transform.Find("Picking");
+                var reverse = panel.transform.Find("Reverse").GetComponent<Button>();
+                Assert.Equal(2, picking.childCount);
+
+                // The sun comes out reversed: turning it upright costs 50, refused without the gold.
+                picking.GetChild(0).GetComponent<Button>().onClick.Invoke();
+                reverse.onClick.Invoke();
+                funds = true;
+                reverse.onClick.Invoke();
+                Assert.False(picking.GetChild(0).GetComponent<Button>().interactable);
+
+                // The moon comes out upright: turning it reversed pays the next flip's price.
+                picking.GetChild(1).GetComponent<Button>().onClick.Invoke();
+                reverse.onClick.Invoke();
+                Assert.Equal(new[] { "refused 50", "-50", "+75", "+30", "+20" }, paid);
+                Assert.Null(PanelManager.CurrentPanel);
+                Assert.Equal(GameState.Gameplay, scene.States[^1]);
+            }
+            finally
+            {
+                RngUtility.BlockRandomRng = previousRng;
+            }
+        }
     }
 }

@@ -235,5 +235,52 @@ namespace Tests
                 RngUtility.BlockRandomRng = previousRng;
             }
         }
+
+        [Fact]
+        public void FateBalanceCountsOnlyPaidGoldAndSealingPaysTheWinningSide()
+        {
+            using var scene = new Scene();
+            var prefab = scene.Prefab<FateBalancePanel>(POBPanelKey.FateBalancePanel);
+            foreach (var name in new[] { "addGoldLeftButton", "addGoldRightButton", "sealFateButton" })
+                Set(prefab, name, Child<Button>(prefab, name));
+            Set(prefab, "leftChanceText", Child<TextMeshProUGUI>(prefab, "Chance"));
+            scene.Load();
+            var panel = scene.Panel<FateBalancePanel>(POBPanelKey.FateBalancePanel);
+            var config = ScriptableObject.CreateInstance<FateBalanceConfig>();
+            Set(Set(Set(config, "goodRewardPool", Gold(60)), "badRewardPool", Gold(-10)), "goldIncrement", 40);
+            Set(Set(Set(config, "goodGoodWeight", 0f), "goodBadWeight", 1f), "badBadWeight", 0f);
+            var paid = new List<string>();
+            var funds = false;
+            var core = Wallet(paid, () => funds);
+            var pickup = new GameObject("Scale").AddComponent<DALROVO.Item.FateBalancePickup>();
+            Set(Set(pickup, "config", config), "panelKey", POBPanelKey.FateBalancePanel);
+            var previousRng = RngUtility.BlockRandomRng;
+            // A mixed draw with the good reward on the left, then the seal's roll.
+            RngUtility.BlockRandomRng = new Rolls(0.5, 0.2, 0.57);
+            try
+            {
+                pickup.HandleInteract(core);
+                Button Find(string name) => panel.transform.Find(name).GetComponent<Button>();
+                Find("addGoldLeftButton").onClick.Invoke();
+                funds = true;
+                Find("addGoldLeftButton").onClick.Invoke();
+                Find("addGoldLeftButton").onClick.Invoke();
+                Find("addGoldRightButton").onClick.Invoke();
+                // 80 gold left and 40 right: 0.5 + 0.35 * (e^-0.4 - e^-0.8).
+                Assert.Equal("58%", panel.transform.Find("Chance").GetComponent<TMP_Text>().text);
+
+                Find("sealFateButton").onClick.Invoke();
+                Assert.False(Find("sealFateButton").interactable);
+                Assert.Equal(new[] { "refused 40", "-40", "-40", "-40", "+60" }, paid);
+                Assert.Same(panel, PanelManager.CurrentPanel);
+                EngineLoop.Run(2f);
+                Assert.Null(PanelManager.CurrentPanel);
+                Assert.Equal(GameState.Gameplay, scene.States[^1]);
+            }
+            finally
+            {
+                RngUtility.BlockRandomRng = previousRng;
+            }
+        }
     }
 }

@@ -282,5 +282,53 @@ namespace Tests
                 RngUtility.BlockRandomRng = previousRng;
             }
         }
+
+        [Fact]
+        public void TheRouterQueuesCardRequestsWhileOneIsOpenAndSuppressionScopesTakeThemFirst()
+        {
+            var seen = new List<string>();
+            static CardSelectionRequest Request(string key) => CardSelectionRequest.ForProvidedCards(null, CardSelectType.Cards, null, null, false, key);
+            Func<CardSelectionRequest, bool> panel = r => { seen.Add("panel " + r.EmptyTextKey); return r.EmptyTextKey != "empty"; };
+            Func<CardSelectionRequest, bool> tutorial = r => { seen.Add("tutorial " + r.EmptyTextKey); return true; };
+            Func<CardSelectionRequest, bool> cutscene = r => { seen.Add("cutscene " + r.EmptyTextKey); return false; };
+            Func<ClassGrowthSelectionRequest, bool> growth = r => { seen.Add("growth " + r.MaxSelections); return true; };
+            Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("a")));
+            GameplaySelectionPanelRouter.RegisterCardSelectionHandler(panel);
+            GameplaySelectionPanelRouter.RegisterClassGrowthSelectionHandler(growth);
+            try
+            {
+                Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("empty")));
+                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("a")));
+                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("empty")));
+                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("b")));
+                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("c")));
+                // Closing the open pick skips the queued request the panel declines and opens the next.
+                GameplaySelectionPanelRouter.CompleteCardSelection();
+
+                var outer = GameplaySelectionPanelRouter.SuppressCardSelectionPanels(tutorial);
+                var inner = GameplaySelectionPanelRouter.SuppressCardSelectionPanels(cutscene);
+                Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("d")));
+                outer.Dispose();
+                Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("e")));
+                inner.Dispose();
+                inner.Dispose();
+                GameplaySelectionPanelRouter.CompleteCardSelection();
+                // Only the handler that registered can unregister itself.
+                GameplaySelectionPanelRouter.UnregisterCardSelectionHandler(tutorial);
+                GameplaySelectionPanelRouter.CompleteCardSelection();
+                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("f")));
+
+                Assert.True(GameplaySelectionPanelRouter.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 0)));
+                Assert.True(GameplaySelectionPanelRouter.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 3)));
+                GameplaySelectionPanelRouter.CompleteClassGrowthSelection();
+                Assert.True(GameplaySelectionPanelRouter.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 3)));
+                Assert.Equal(new[] { "panel empty", "panel a", "panel empty", "panel b", "cutscene d", "cutscene e", "panel c", "panel f", "growth 1", "growth 3" }, seen);
+            }
+            finally
+            {
+                GameplaySelectionPanelRouter.UnregisterCardSelectionHandler(panel);
+                GameplaySelectionPanelRouter.UnregisterClassGrowthSelectionHandler(growth);
+            }
+        }
     }
 }

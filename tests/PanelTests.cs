@@ -330,5 +330,39 @@ namespace Tests
                 GameplaySelectionPanelRouter.UnregisterClassGrowthSelectionHandler(growth);
             }
         }
+
+        [Fact]
+        public void GameplaySettingsReloadFromTheGlobalSaveWithDefaultsForMissingOrUnreadableValues()
+        {
+            var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
+            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
+            try
+            {
+                SettingPanel.ReloadGameplaySettingsFromSave();
+                Assert.True(SettingPanel.ShowFPS && SettingPanel.EnableDamageText && !SettingPanel.AttackFacesMouse);
+                Assert.Equal((1f, TapDashDirection.Backward, CombatImpactLevel.Standard), (SettingPanel.CameraShakeStr, SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
+
+                SettingPanel.SetCombatImpact(CombatImpactLevel.Ultra);
+                ES3Compat.SaveGlobal(SettingPanel.ShowFPSKey, "Off");
+                ES3Compat.SaveGlobal("AttackFacesMouse", "On");
+                ES3Compat.SaveGlobal("TapDashDirection", "Forward");
+                SettingPanel.ReloadGameplaySettingsFromSave();
+                Assert.True(!SettingPanel.ShowFPS && SettingPanel.AttackFacesMouse);
+                Assert.Equal((TapDashDirection.Forward, CombatImpactLevel.Ultra), (SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
+
+                ES3Compat.SaveGlobal("TapDashDirection", "Sideways");
+                ES3Compat.SaveGlobal("CombatImpact", "42");
+                SettingPanel.ReloadGameplaySettingsFromSave();
+                Assert.Equal((TapDashDirection.Backward, CombatImpactLevel.Standard), (SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
+            }
+            finally
+            {
+                foreach (var file in System.IO.Directory.GetFiles(folder)) System.IO.File.Delete(file);
+                SettingPanel.ReloadGameplaySettingsFromSave();
+                Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
+                System.IO.Directory.Delete(folder, true);
+            }
+        }
     }
 }

@@ -364,5 +364,49 @@ namespace Tests
                 System.IO.Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void TheAchievementPanelSortsRowsHidesLockedSecretsAndCountsUnlockedUnderItsFilter()
+        {
+            using var scene = new Scene();
+            var prefab = scene.Prefab<POBAchievementPanel>(POBPanelKey.AchievementPanel);
+            var row = new GameObject("Row").AddComponent<POBAchievementPanelEntry>();
+            Set(row, "titleText", Child<TextMeshProUGUI>(row, "Title"));
+            Set(prefab, "entryPrefab", row);
+            Set(prefab, "entryContainer", Child<RectTransform>(prefab, "Rows"));
+            Set(prefab, "summaryText", Child<TextMeshProUGUI>(prefab, "Summary"));
+            Set(prefab, "categoryDropdown", Child<TMP_Dropdown>(prefab, "Category"));
+            scene.Load();
+            var achievements = new GameObject("Achievements").AddComponent<TelnoLio.Achievement.AchievementManager>();
+            var list = (List<TelnoLio.Achievement.AchievementSO>)typeof(TelnoLio.Achievement.AchievementManager).GetField("achievements", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(achievements);
+            foreach (var json in new[] { "\"boss\",\"displayName\":\"Boss\",\"sortOrder\":2", "\"secret\",\"displayName\":\"Secret\",\"sortOrder\":1,\"isHidden\":true,\"category\":2", "\"alpha\",\"displayName\":\"Alpha\",\"sortOrder\":2,\"category\":2" })
+            {
+                var achievement = ScriptableObject.CreateInstance<TelnoLio.Achievement.AchievementSO>();
+                JsonUtility.FromJsonOverwrite("{\"achievementId\":" + json + ",\"conditions\":[{\"EventName\":\"POB.Achieve\"}]}", achievement);
+                list.Add(achievement);
+            }
+            achievements.TriggerEvent("POB.Achieve", "boss");
+            Start.Program.Execute("pob-open-panel AchievementPanel");
+            var panel = scene.Panel<POBAchievementPanel>(POBPanelKey.AchievementPanel);
+            var rows = panel.transform.Find("Rows");
+            string Shown()
+            {
+                var titles = new List<string>();
+                foreach (Transform child in rows)
+                    if (child.gameObject.activeSelf) titles.Add(child.Find("Title").GetComponent<TMP_Text>().text);
+                return string.Join(",", titles) + " " + panel.transform.Find("Summary").GetComponent<TMP_Text>().text;
+            }
+            Assert.Equal("???,Alpha,Boss 1/3", Shown());
+
+            // Option 3 of the dropdown is the third category, Challenge.
+            var category = panel.transform.Find("Category").GetComponent<TMP_Dropdown>();
+            category.onValueChanged.Invoke(3);
+            Assert.Equal("???,Alpha 0/2", Shown());
+            achievements.TriggerEvent("POB.Achieve", "secret");
+            panel.Refresh();
+            Assert.Equal("Secret,Alpha 1/2", Shown());
+            category.onValueChanged.Invoke(0);
+            Assert.Equal("Secret,Alpha,Boss 2/3", Shown());
+        }
     }
 }

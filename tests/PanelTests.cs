@@ -332,14 +332,20 @@ namespace Tests
         }
 
         [Fact]
-        public void GameplaySettingsReloadFromTheGlobalSaveWithDefaultsForMissingOrUnreadableValues()
+        public void GameplaySettingsLoadFromTheGlobalSaveAtBootWithDefaultsForMissingOrUnreadableValues()
         {
             var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
             var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "settings-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
+            // The boot's load hooks drop the save's cached paths and load the settings once.
+            static void Boot()
+            {
+                EngineLoop.Reset();
+                Start.Program.Boot();
+            }
             try
             {
-                SettingPanel.ReloadGameplaySettingsFromSave();
+                Boot();
                 Assert.True(SettingPanel.ShowFPS && SettingPanel.EnableDamageText && !SettingPanel.AttackFacesMouse);
                 Assert.Equal((1f, TapDashDirection.Backward, CombatImpactLevel.Standard), (SettingPanel.CameraShakeStr, SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
 
@@ -347,7 +353,7 @@ namespace Tests
                 ES3Compat.SaveGlobal(SettingPanel.ShowFPSKey, "Off");
                 ES3Compat.SaveGlobal("AttackFacesMouse", "On");
                 ES3Compat.SaveGlobal("TapDashDirection", "Forward");
-                SettingPanel.ReloadGameplaySettingsFromSave();
+                Boot();
                 Assert.True(!SettingPanel.ShowFPS && SettingPanel.AttackFacesMouse);
                 Assert.Equal((TapDashDirection.Forward, CombatImpactLevel.Ultra), (SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
 
@@ -358,9 +364,8 @@ namespace Tests
             }
             finally
             {
-                foreach (var file in System.IO.Directory.GetFiles(folder)) System.IO.File.Delete(file);
-                SettingPanel.ReloadGameplaySettingsFromSave();
                 Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
+                Boot();
                 System.IO.Directory.Delete(folder, true);
             }
         }

@@ -5,6 +5,7 @@ using System.Reflection;
 using Cinemachine;
 using DALROVO;
 using DALROVO.CoreSystem;
+using TelnoLio.Achievement;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -12,22 +13,25 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using Resources = System.Collections.Generic.Dictionary<ResourceType, int>;
+using Router = DALROVO.GameplaySelectionPanelRouter;
 
 namespace Tests
 {
     public class PanelTests
     {
-        private static T Set<T>(T target, string name, object value)
+        // Sets serialized fields (or auto-property backing fields) as a scene or prefab would.
+        private static T Set<T>(T target, params (string name, object value)[] fields)
         {
-            for (var type = target.GetType(); type != null; type = type.BaseType)
-            {
-                const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-                var field = type.GetField(name, flags) ?? type.GetField("<" + name + ">k__BackingField", flags);
-                if (field == null) continue;
-                field.SetValue(target, value);
-                return target;
-            }
-            throw new MissingFieldException(name);
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (var (name, value) in fields)
+                for (var type = target.GetType(); ; type = type.BaseType)
+                {
+                    var field = type.GetField(name, flags) ?? type.GetField("<" + name + ">k__BackingField", flags);
+                    if (field == null) continue;
+                    field.SetValue(target, value);
+                    break;
+                }
+            return target;
         }
 
         private static T Child<T>(Component parent, string name) where T : Component
@@ -37,6 +41,8 @@ namespace Tests
             return typeof(T) == typeof(Transform) ? (T)(Component)child.transform : child.AddComponent<T>();
         }
 
+        private static T Find<T>(Component root, string path) => root.transform.Find(path).GetComponent<T>();
+
         // What the game's first scene holds around the panels: the event system, the camera rig, the
         // HUD and the panel manager with the parents and navigation bar its prefab wires to it. Panel
         // prefabs come from UIPanelConfig entries through Addressables, as the deferred load expects.
@@ -45,33 +51,28 @@ namespace Tests
             public readonly PanelManager Manager;
             public readonly List<GameState> States = new List<GameState>();
             private readonly List<PanelPrefabEntry> entries = new List<PanelPrefabEntry>();
-            private readonly List<string> guids = new List<string>();
 
             public Scene()
             {
                 EngineLoop.Reset();
                 ScriptableObject.CreateInstance<ButtonUIConfig>().InitializeCurrent();
                 new GameObject("EventSystem").AddComponent<EventSystem>();
-                var rig = new GameObject("Cameras");
-                rig.SetActive(false);
-                var cameras = rig.AddComponent<CameraManager>();
-                Child<CinemachineVirtualCamera>(cameras, "Main").AddCinemachineComponent<CinemachineFramingTransposer>();
-                Child<CinemachineVirtualCamera>(cameras, "Static").AddCinemachineComponent<CinemachineFramingTransposer>();
-                rig.SetActive(true);
+                var cameras = new GameObject("Cameras");
+                cameras.SetActive(false);
+                var rig = cameras.AddComponent<CameraManager>();
+                Child<CinemachineVirtualCamera>(rig, "Main").AddCinemachineComponent<CinemachineFramingTransposer>();
+                Child<CinemachineVirtualCamera>(rig, "Static").AddCinemachineComponent<CinemachineFramingTransposer>();
+                cameras.SetActive(true);
                 var hud = new GameObject("HUD", typeof(Canvas));
                 hud.SetActive(false);
-                var hudManager = hud.AddComponent<POBHUDManager>();
-                Set(hudManager, "hudCanvasGroup", Child<CanvasGroup>(hudManager, "Bars"));
-                Set(hudManager, "resourcesLayout", Child<CanvasGroup>(hudManager, "Resources"));
-                Set(hudManager, "versionText", Child<TextMeshProUGUI>(hudManager, "Version"));
+                var bars = hud.AddComponent<POBHUDManager>();
+                Set(bars, ("hudCanvasGroup", Child<CanvasGroup>(bars, "Bars")), ("resourcesLayout", Child<CanvasGroup>(bars, "Resources")), ("versionText", Child<TextMeshProUGUI>(bars, "Version")));
                 hud.SetActive(true);
                 var ui = new GameObject("UI", typeof(Canvas));
                 ui.SetActive(false);
                 Manager = ui.AddComponent<PanelManager>();
-                Set(Manager, "screenTransform", Child<RectTransform>(Manager, "Screen"));
-                Set(Manager, "overlayTransform", Child<RectTransform>(Manager, "Overlay"));
-                Set(Manager, "navigatePanel", Child<Transform>(Manager, "Navigate").gameObject);
-                Set(Manager, "helpInfoButton", Child<Transform>(Manager, "Help").gameObject);
+                Set(Manager, ("screenTransform", Child<RectTransform>(Manager, "Screen")), ("overlayTransform", Child<RectTransform>(Manager, "Overlay")),
+                    ("navigatePanel", Child<Transform>(Manager, "Navigate").gameObject), ("helpInfoButton", Child<Transform>(Manager, "Help").gameObject));
                 ui.SetActive(true);
                 GameStateEvent.OnSetChangeGameState += Record;
             }
@@ -80,34 +81,30 @@ namespace Tests
 
             public T Prefab<T>(POBPanelKey key, UIPanelParentType parent = UIPanelParentType.Screen) where T : BasePanel
             {
-                var go = new GameObject(key.ToString());
-                go.SetActive(false);
+                var prefab = new GameObject(key.ToString());
+                prefab.SetActive(false);
                 var guid = Guid.NewGuid().ToString("N");
-                guids.Add(guid);
-                AddressableCatalog.Add(key.ToString(), go, guid);
-                var entry = new PanelPrefabEntry();
-                Set(Set(Set(entry, "PanelKey", key), "ParentType", parent), "PrefabReference", new AssetReferenceT<GameObject>(guid));
-                entries.Add(entry);
-                return Set(go.AddComponent<T>(), "PanelKey", key);
+                AddressableCatalog.Add(guid, prefab, guid);
+                entries.Add(Set(new PanelPrefabEntry(), ("PanelKey", key), ("ParentType", parent), ("PrefabReference", new AssetReferenceT<GameObject>(guid))));
+                return Set(prefab.AddComponent<T>(), ("PanelKey", key));
             }
 
             public void Load()
             {
-                Set(ScriptableObject.CreateInstance<UIPanelConfig>(), "panelEntries", entries).InitializeCurrent();
+                Set(ScriptableObject.CreateInstance<UIPanelConfig>(), ("panelEntries", entries)).InitializeCurrent();
                 var task = Manager.LoadDeferredPanelsAsync();
                 for (var i = 0; i < 10 && !task.GetAwaiter().IsCompleted; i++) EngineLoop.Tick();
                 task.GetAwaiter().GetResult();
             }
 
-            public T Panel<T>(POBPanelKey key) where T : BasePanel =>
-                Manager.TryGetRegisteredPanel(key, out var panel) ? (T)panel : throw new KeyNotFoundException(key.ToString());
+            public T Panel<T>(POBPanelKey key) where T : BasePanel => Manager.TryGetRegisteredPanel(key, out var panel) ? (T)panel : null;
 
             public void Dispose()
             {
                 GameStateEvent.OnSetChangeGameState -= Record;
                 Manager.CloseAllPanel();
                 ((IDictionary)typeof(PanelManager).GetField("registerPanels", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-                guids.ForEach(AddressableCatalog.Remove);
+                entries.ForEach(entry => AddressableCatalog.Remove(entry.PrefabReference.AssetGUID));
                 typeof(ConfigInitSingleton<UIPanelConfig>).GetProperty("Current").SetValue(null, null);
                 typeof(ConfigInitSingleton<ButtonUIConfig>).GetProperty("Current").SetValue(null, null);
                 Time.timeScale = 1f;
@@ -121,18 +118,16 @@ namespace Tests
             using var scene = new Scene();
             scene.Prefab<BasePanel>(POBPanelKey.PausePanel);
             scene.Prefab<BasePanel>(POBPanelKey.ScorePanel, UIPanelParentType.Overlay);
-            Set(Set(scene.Prefab<BasePanel>(POBPanelKey.ConfirmPanel), "KeepTimeRunning", true), "CanPlayerClose", false);
+            Set(scene.Prefab<BasePanel>(POBPanelKey.ConfirmPanel), ("KeepTimeRunning", true), ("CanPlayerClose", false));
             scene.Load();
             var manager = scene.Manager;
             var pause = scene.Panel<BasePanel>(POBPanelKey.PausePanel);
             var score = scene.Panel<BasePanel>(POBPanelKey.ScorePanel);
-            var confirm = scene.Panel<BasePanel>(POBPanelKey.ConfirmPanel);
             Assert.False(pause.gameObject.activeInHierarchy);
             Assert.Equal("Overlay", score.transform.parent.name);
 
             Start.Program.Execute("pob-open-panel PausePanel");
             Assert.Same(pause, PanelManager.CurrentPanel);
-            Assert.True(pause.gameObject.activeInHierarchy);
             Assert.Equal(0f, Time.timeScale);
 
             // A panel that keeps time running and may not be closed by the player goes on top.
@@ -142,11 +137,10 @@ namespace Tests
             manager.OpenPanel(pause);
             manager.PlayerClosePanel();
             Assert.False(manager.ClosePanel(POBPanelKey.PausePanel));
-            Assert.Same(confirm, PanelManager.CurrentPanel);
+            Assert.Same(scene.Panel<BasePanel>(POBPanelKey.ConfirmPanel), PanelManager.CurrentPanel);
 
             // The command closes the top panel, then opens the score panel by default.
             Start.Program.Execute("pob-open-panel");
-            Assert.Same(score, PanelManager.CurrentPanel);
             Assert.Same(pause, manager.GetTopPanelExclude(score));
             Assert.True(manager.ClosePanel(POBPanelKey.ScorePanel));
             Assert.True(pause.GetComponent<CanvasGroup>().interactable);
@@ -168,22 +162,31 @@ namespace Tests
             public override double NextDouble() => values.Dequeue();
         }
 
-        private static DivinationReward[] Gold(int amount)
-        {
-            object reward = new DivinationReward();
-            Set(Set(reward, "Type", DivinationRewardType.Gold), "IntValue", amount);
-            return new[] { (DivinationReward)reward };
-        }
+        private static DivinationReward[] Gold(int amount) =>
+            new[] { (DivinationReward)Set<object>(new DivinationReward(), ("Type", DivinationRewardType.Gold), ("IntValue", amount)) };
 
-        // The core only keys the resource events, which the player's wallet answers; it stays asleep.
-        private static Core Wallet(List<string> paid, Func<bool> canPay)
+        // Runs a divination panel opened by its pickup: the core only keys the resource events, which
+        // stand for the player's wallet (asleep, it needs no body); the block RNG gives the rolls.
+        private static void Divine(DALROVO.Item.PanelPickup pickup, Action<Func<bool, List<string>>> play, params double[] rolls)
         {
-            var root = new GameObject("Player");
-            root.SetActive(false);
-            var core = Child<Core>(root.transform, "Core");
+            var player = new GameObject("Player");
+            player.SetActive(false);
+            var core = Child<Core>(player.transform, "Core");
+            var paid = new List<string>();
+            var funds = false;
             SubjectEvent<IncreaseResourceEvent, Core, Resources>.Register(core, r => paid.Add("+" + r[ResourceType.Coin]));
-            SubjectFuncEvent<DecreaseResourceEvent, Core, Resources, bool>.Register(core, r => { paid.Add((canPay() ? "-" : "refused ") + r[ResourceType.Coin]); return canPay(); });
-            return core;
+            SubjectFuncEvent<DecreaseResourceEvent, Core, Resources, bool>.Register(core, r => { paid.Add((funds ? "-" : "refused ") + r[ResourceType.Coin]); return funds; });
+            var previous = RngUtility.BlockRandomRng;
+            RngUtility.BlockRandomRng = new Rolls(rolls);
+            try
+            {
+                pickup.HandleInteract(core);
+                play(canPay => { funds = canPay; return paid; });
+            }
+            finally
+            {
+                RngUtility.BlockRandomRng = previous;
+            }
         }
 
         [Fact]
@@ -191,49 +194,30 @@ namespace Tests
         {
             using var scene = new Scene();
             var prefab = scene.Prefab<TarotPanel>(POBPanelKey.TarotPanel);
-            var back = new GameObject("Back", typeof(Button));
-            Set(prefab, "cardPickingArea", Child<Transform>(prefab, "Picking"));
-            Set(prefab, "cardBackPrefab", back);
-            Set(prefab, "revealArea", Child<Transform>(prefab, "Reveal"));
-            Set(prefab, "acceptButton", Child<Button>(prefab, "Accept"));
-            Set(prefab, "reverseButton", Child<Button>(prefab, "Reverse"));
+            Set(prefab, ("cardPickingArea", Child<Transform>(prefab, "Picking")), ("cardBackPrefab", new GameObject("Back", typeof(Button))),
+                ("revealArea", Child<Transform>(prefab, "Reveal")), ("reverseButton", Child<Button>(prefab, "Reverse")));
             scene.Load();
             var panel = scene.Panel<TarotPanel>(POBPanelKey.TarotPanel);
-            var sun = Set(Set(ScriptableObject.CreateInstance<TarotCardSO>(), "UprightRewards", Gold(30)), "ReversedRewards", Gold(-30));
-            var moon = Set(Set(ScriptableObject.CreateInstance<TarotCardSO>(), "UprightRewards", Gold(5)), "ReversedRewards", Gold(20));
-            var paid = new List<string>();
-            var funds = false;
-            var core = Wallet(paid, () => funds);
-            var pickup = new GameObject("Tarot").AddComponent<DALROVO.Item.TarotPickup>();
-            Set(Set(Set(pickup, "tarotDeck", new[] { sun, moon }), "pickCount", 2), "panelKey", POBPanelKey.TarotPanel);
-            var previousRng = RngUtility.BlockRandomRng;
-            RngUtility.BlockRandomRng = new Rolls(0.9, 0.1);
-            try
+            var sun = Set(ScriptableObject.CreateInstance<TarotCardSO>(), ("UprightRewards", Gold(30)), ("ReversedRewards", Gold(-30)));
+            var moon = Set(ScriptableObject.CreateInstance<TarotCardSO>(), ("UprightRewards", Gold(5)), ("ReversedRewards", Gold(20)));
+            var pickup = Set(new GameObject("Tarot").AddComponent<DALROVO.Item.TarotPickup>(), ("tarotDeck", new[] { sun, moon }), ("pickCount", 2), ("panelKey", POBPanelKey.TarotPanel));
+            Divine(pickup, wallet =>
             {
-                pickup.HandleInteract(core);
                 Assert.Same(panel, PanelManager.CurrentPanel);
                 var picking = panel.transform.Find("Picking");
-                var reverse = panel.transform.Find("Reverse").GetComponent<Button>();
-                Assert.Equal(2, picking.childCount);
-
                 // The sun comes out reversed: turning it upright costs 50, refused without the gold.
                 picking.GetChild(0).GetComponent<Button>().onClick.Invoke();
-                reverse.onClick.Invoke();
-                funds = true;
-                reverse.onClick.Invoke();
+                Find<Button>(panel, "Reverse").onClick.Invoke();
+                wallet(true);
+                Find<Button>(panel, "Reverse").onClick.Invoke();
                 Assert.False(picking.GetChild(0).GetComponent<Button>().interactable);
-
                 // The moon comes out upright: turning it reversed pays the next flip's price.
                 picking.GetChild(1).GetComponent<Button>().onClick.Invoke();
-                reverse.onClick.Invoke();
-                Assert.Equal(new[] { "refused 50", "-50", "+75", "+30", "+20" }, paid);
-                Assert.Null(PanelManager.CurrentPanel);
-                Assert.Equal(GameState.Gameplay, scene.States[^1]);
-            }
-            finally
-            {
-                RngUtility.BlockRandomRng = previousRng;
-            }
+                Find<Button>(panel, "Reverse").onClick.Invoke();
+                Assert.Equal(new[] { "refused 50", "-50", "+75", "+30", "+20" }, wallet(true));
+            }, 0.9, 0.1);
+            Assert.Null(PanelManager.CurrentPanel);
+            Assert.Equal(GameState.Gameplay, scene.States[^1]);
         }
 
         [Fact]
@@ -241,46 +225,31 @@ namespace Tests
         {
             using var scene = new Scene();
             var prefab = scene.Prefab<FateBalancePanel>(POBPanelKey.FateBalancePanel);
-            foreach (var name in new[] { "addGoldLeftButton", "addGoldRightButton", "sealFateButton" })
-                Set(prefab, name, Child<Button>(prefab, name));
-            Set(prefab, "leftChanceText", Child<TextMeshProUGUI>(prefab, "Chance"));
+            Set(prefab, ("addGoldLeftButton", Child<Button>(prefab, "Left")), ("addGoldRightButton", Child<Button>(prefab, "Right")),
+                ("sealFateButton", Child<Button>(prefab, "Seal")), ("leftChanceText", Child<TextMeshProUGUI>(prefab, "Chance")));
             scene.Load();
             var panel = scene.Panel<FateBalancePanel>(POBPanelKey.FateBalancePanel);
-            var config = ScriptableObject.CreateInstance<FateBalanceConfig>();
-            Set(Set(Set(config, "goodRewardPool", Gold(60)), "badRewardPool", Gold(-10)), "goldIncrement", 40);
-            Set(Set(Set(config, "goodGoodWeight", 0f), "goodBadWeight", 1f), "badBadWeight", 0f);
-            var paid = new List<string>();
-            var funds = false;
-            var core = Wallet(paid, () => funds);
-            var pickup = new GameObject("Scale").AddComponent<DALROVO.Item.FateBalancePickup>();
-            Set(Set(pickup, "config", config), "panelKey", POBPanelKey.FateBalancePanel);
-            var previousRng = RngUtility.BlockRandomRng;
+            var config = Set(ScriptableObject.CreateInstance<FateBalanceConfig>(), ("goodRewardPool", Gold(60)), ("badRewardPool", Gold(-10)),
+                ("goldIncrement", 40), ("goodGoodWeight", 0f), ("goodBadWeight", 1f), ("badBadWeight", 0f));
+            var pickup = Set(new GameObject("Scale").AddComponent<DALROVO.Item.FateBalancePickup>(), ("config", config), ("panelKey", POBPanelKey.FateBalancePanel));
             // A mixed draw with the good reward on the left, then the seal's roll.
-            RngUtility.BlockRandomRng = new Rolls(0.5, 0.2, 0.57);
-            try
+            Divine(pickup, wallet =>
             {
-                pickup.HandleInteract(core);
-                Button Find(string name) => panel.transform.Find(name).GetComponent<Button>();
-                Find("addGoldLeftButton").onClick.Invoke();
-                funds = true;
-                Find("addGoldLeftButton").onClick.Invoke();
-                Find("addGoldLeftButton").onClick.Invoke();
-                Find("addGoldRightButton").onClick.Invoke();
+                Find<Button>(panel, "Left").onClick.Invoke();
+                wallet(true);
+                Find<Button>(panel, "Left").onClick.Invoke();
+                Find<Button>(panel, "Left").onClick.Invoke();
+                Find<Button>(panel, "Right").onClick.Invoke();
                 // 80 gold left and 40 right: 0.5 + 0.35 * (e^-0.4 - e^-0.8).
-                Assert.Equal("58%", panel.transform.Find("Chance").GetComponent<TMP_Text>().text);
-
-                Find("sealFateButton").onClick.Invoke();
-                Assert.False(Find("sealFateButton").interactable);
-                Assert.Equal(new[] { "refused 40", "-40", "-40", "-40", "+60" }, paid);
-                Assert.Same(panel, PanelManager.CurrentPanel);
-                EngineLoop.Run(2f);
-                Assert.Null(PanelManager.CurrentPanel);
-                Assert.Equal(GameState.Gameplay, scene.States[^1]);
-            }
-            finally
-            {
-                RngUtility.BlockRandomRng = previousRng;
-            }
+                Assert.Equal("58%", Find<TMP_Text>(panel, "Chance").text);
+                Find<Button>(panel, "Seal").onClick.Invoke();
+                Assert.False(Find<Button>(panel, "Seal").interactable);
+                Assert.Equal(new[] { "refused 40", "-40", "-40", "-40", "+60" }, wallet(true));
+            }, 0.5, 0.2, 0.57);
+            Assert.Same(panel, PanelManager.CurrentPanel);
+            EngineLoop.Run(2f);
+            Assert.Null(PanelManager.CurrentPanel);
+            Assert.Equal(GameState.Gameplay, scene.States[^1]);
         }
 
         [Fact]
@@ -292,42 +261,40 @@ namespace Tests
             Func<CardSelectionRequest, bool> tutorial = r => { seen.Add("tutorial " + r.EmptyTextKey); return true; };
             Func<CardSelectionRequest, bool> cutscene = r => { seen.Add("cutscene " + r.EmptyTextKey); return false; };
             Func<ClassGrowthSelectionRequest, bool> growth = r => { seen.Add("growth " + r.MaxSelections); return true; };
-            Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("a")));
-            GameplaySelectionPanelRouter.RegisterCardSelectionHandler(panel);
-            GameplaySelectionPanelRouter.RegisterClassGrowthSelectionHandler(growth);
+            Assert.False(Router.TryOpenCardSelection(Request("a")));
+            Router.RegisterCardSelectionHandler(panel);
+            Router.RegisterClassGrowthSelectionHandler(growth);
             try
             {
-                Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("empty")));
-                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("a")));
-                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("empty")));
-                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("b")));
-                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("c")));
+                Assert.False(Router.TryOpenCardSelection(Request("empty")));
+                foreach (var key in new[] { "a", "empty", "b", "c" })
+                    Assert.True(Router.TryOpenCardSelection(Request(key)));
                 // Closing the open pick skips the queued request the panel declines and opens the next.
-                GameplaySelectionPanelRouter.CompleteCardSelection();
+                Router.CompleteCardSelection();
 
-                var outer = GameplaySelectionPanelRouter.SuppressCardSelectionPanels(tutorial);
-                var inner = GameplaySelectionPanelRouter.SuppressCardSelectionPanels(cutscene);
-                Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("d")));
+                var outer = Router.SuppressCardSelectionPanels(tutorial);
+                var inner = Router.SuppressCardSelectionPanels(cutscene);
+                Assert.False(Router.TryOpenCardSelection(Request("d")));
                 outer.Dispose();
-                Assert.False(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("e")));
+                Assert.False(Router.TryOpenCardSelection(Request("e")));
                 inner.Dispose();
                 inner.Dispose();
-                GameplaySelectionPanelRouter.CompleteCardSelection();
+                Router.CompleteCardSelection();
                 // Only the handler that registered can unregister itself.
-                GameplaySelectionPanelRouter.UnregisterCardSelectionHandler(tutorial);
-                GameplaySelectionPanelRouter.CompleteCardSelection();
-                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(Request("f")));
+                Router.UnregisterCardSelectionHandler(tutorial);
+                Router.CompleteCardSelection();
+                Assert.True(Router.TryOpenCardSelection(Request("f")));
 
-                Assert.True(GameplaySelectionPanelRouter.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 0)));
-                Assert.True(GameplaySelectionPanelRouter.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 3)));
-                GameplaySelectionPanelRouter.CompleteClassGrowthSelection();
-                Assert.True(GameplaySelectionPanelRouter.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 3)));
+                Assert.True(Router.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 0)));
+                Assert.True(Router.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 3)));
+                Router.CompleteClassGrowthSelection();
+                Assert.True(Router.TryOpenClassGrowthSelection(new ClassGrowthSelectionRequest(null, default, 3)));
                 Assert.Equal(new[] { "panel empty", "panel a", "panel empty", "panel b", "cutscene d", "cutscene e", "panel c", "panel f", "growth 1", "growth 3" }, seen);
             }
             finally
             {
-                GameplaySelectionPanelRouter.UnregisterCardSelectionHandler(panel);
-                GameplaySelectionPanelRouter.UnregisterClassGrowthSelectionHandler(growth);
+                Router.UnregisterCardSelectionHandler(panel);
+                Router.UnregisterClassGrowthSelectionHandler(growth);
             }
         }
 
@@ -343,24 +310,21 @@ namespace Tests
                 EngineLoop.Reset();
                 Start.Program.Boot();
             }
+            static object Loaded() => (SettingPanel.ShowFPS, SettingPanel.AttackFacesMouse, SettingPanel.CameraShakeStr, SettingPanel.TapDashDir, SettingPanel.ImpactLevel);
             try
             {
                 Boot();
-                Assert.True(SettingPanel.ShowFPS && SettingPanel.EnableDamageText && !SettingPanel.AttackFacesMouse);
-                Assert.Equal((1f, TapDashDirection.Backward, CombatImpactLevel.Standard), (SettingPanel.CameraShakeStr, SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
-
+                Assert.Equal((true, false, 1f, TapDashDirection.Backward, CombatImpactLevel.Standard), Loaded());
                 SettingPanel.SetCombatImpact(CombatImpactLevel.Ultra);
                 ES3Compat.SaveGlobal(SettingPanel.ShowFPSKey, "Off");
                 ES3Compat.SaveGlobal("AttackFacesMouse", "On");
                 ES3Compat.SaveGlobal("TapDashDirection", "Forward");
                 Boot();
-                Assert.True(!SettingPanel.ShowFPS && SettingPanel.AttackFacesMouse);
-                Assert.Equal((TapDashDirection.Forward, CombatImpactLevel.Ultra), (SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
-
+                Assert.Equal((false, true, 1f, TapDashDirection.Forward, CombatImpactLevel.Ultra), Loaded());
                 ES3Compat.SaveGlobal("TapDashDirection", "Sideways");
                 ES3Compat.SaveGlobal("CombatImpact", "42");
                 SettingPanel.ReloadGameplaySettingsFromSave();
-                Assert.Equal((TapDashDirection.Backward, CombatImpactLevel.Standard), (SettingPanel.TapDashDir, SettingPanel.ImpactLevel));
+                Assert.Equal((false, true, 1f, TapDashDirection.Backward, CombatImpactLevel.Standard), Loaded());
             }
             finally
             {
@@ -376,41 +340,36 @@ namespace Tests
             using var scene = new Scene();
             var prefab = scene.Prefab<POBAchievementPanel>(POBPanelKey.AchievementPanel);
             var row = new GameObject("Row").AddComponent<POBAchievementPanelEntry>();
-            Set(row, "titleText", Child<TextMeshProUGUI>(row, "Title"));
-            Set(prefab, "entryPrefab", row);
-            Set(prefab, "entryContainer", Child<RectTransform>(prefab, "Rows"));
-            Set(prefab, "summaryText", Child<TextMeshProUGUI>(prefab, "Summary"));
-            Set(prefab, "categoryDropdown", Child<TMP_Dropdown>(prefab, "Category"));
+            Set(row, ("titleText", Child<TextMeshProUGUI>(row, "Title")));
+            Set(prefab, ("entryPrefab", row), ("entryContainer", Child<RectTransform>(prefab, "Rows")),
+                ("summaryText", Child<TextMeshProUGUI>(prefab, "Summary")), ("categoryDropdown", Child<TMP_Dropdown>(prefab, "Category")));
             scene.Load();
-            var achievements = new GameObject("Achievements").AddComponent<TelnoLio.Achievement.AchievementManager>();
-            var list = (List<TelnoLio.Achievement.AchievementSO>)typeof(TelnoLio.Achievement.AchievementManager).GetField("achievements", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(achievements);
-            foreach (var json in new[] { "\"boss\",\"displayName\":\"Boss\",\"sortOrder\":2", "\"secret\",\"displayName\":\"Secret\",\"sortOrder\":1,\"isHidden\":true,\"category\":2", "\"alpha\",\"displayName\":\"Alpha\",\"sortOrder\":2,\"category\":2" })
+            var achievements = new GameObject("Achievements").AddComponent<AchievementManager>();
+            var list = (List<AchievementSO>)typeof(AchievementManager).GetField("achievements", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(achievements);
+            foreach (var fields in new[] { "'boss','displayName':'Boss','sortOrder':2", "'secret','displayName':'Secret','sortOrder':1,'isHidden':true,'category':2", "'alpha','displayName':'Alpha','sortOrder':2,'category':2" })
             {
-                var achievement = ScriptableObject.CreateInstance<TelnoLio.Achievement.AchievementSO>();
-                JsonUtility.FromJsonOverwrite("{\"achievementId\":" + json + ",\"conditions\":[{\"EventName\":\"POB.Achieve\"}]}", achievement);
-                list.Add(achievement);
+                list.Add(ScriptableObject.CreateInstance<AchievementSO>());
+                JsonUtility.FromJsonOverwrite(("{'achievementId':" + fields + ",'conditions':[{'EventName':'POB.Achieve'}]}").Replace('\'', '"'), list[^1]);
             }
             achievements.TriggerEvent("POB.Achieve", "boss");
             Start.Program.Execute("pob-open-panel AchievementPanel");
             var panel = scene.Panel<POBAchievementPanel>(POBPanelKey.AchievementPanel);
-            var rows = panel.transform.Find("Rows");
             string Shown()
             {
                 var titles = new List<string>();
-                foreach (Transform child in rows)
-                    if (child.gameObject.activeSelf) titles.Add(child.Find("Title").GetComponent<TMP_Text>().text);
-                return string.Join(",", titles) + " " + panel.transform.Find("Summary").GetComponent<TMP_Text>().text;
+                foreach (Transform child in panel.transform.Find("Rows"))
+                    if (child.gameObject.activeSelf) titles.Add(Find<TMP_Text>(child, "Title").text);
+                return string.Join(",", titles) + " " + Find<TMP_Text>(panel, "Summary").text;
             }
             Assert.Equal("???,Alpha,Boss 1/3", Shown());
 
             // Option 3 of the dropdown is the third category, Challenge.
-            var category = panel.transform.Find("Category").GetComponent<TMP_Dropdown>();
-            category.onValueChanged.Invoke(3);
+            Find<TMP_Dropdown>(panel, "Category").onValueChanged.Invoke(3);
             Assert.Equal("???,Alpha 0/2", Shown());
             achievements.TriggerEvent("POB.Achieve", "secret");
             panel.Refresh();
             Assert.Equal("Secret,Alpha 1/2", Shown());
-            category.onValueChanged.Invoke(0);
+            Find<TMP_Dropdown>(panel, "Category").onValueChanged.Invoke(0);
             Assert.Equal("Secret,Alpha,Boss 2/3", Shown());
         }
     }

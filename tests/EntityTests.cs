@@ -1,0 +1,219 @@
+using System.Collections.Generic;
+using System.Reflection;
+using DALROVO;
+using DALROVO.CoreSystem;
+using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.Utilities.Interfaces;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class EntityTests
+    {
+        // Sets serialized fields as an asset would, by name or by the property's backing field.
+        internal static T Set<T>(T target, params (string field, object value)[] fields)
+        {
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
+            foreach (var (field, value) in fields)
+            {
+                FieldInfo info = null;
+                for (var type = target.GetType(); info == null && type != null; type = type.BaseType)
+                    info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
+                (info ?? throw new System.MissingFieldException(field)).SetValue(target, value);
+            }
+            return target;
+        }
+
+        // The scene services a fight needs: configs, threat, the object pools.
+        internal static void Scene()
+        {
+            EngineLoop.Reset();
+            SettingPanel.EnableDamageText = false;
+            Set(ScriptableObject.CreateInstance<BattleConfig>(), ("DamageRandomValue", 0f)).InitializeCurrent();
+            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
+            ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
+            new GameObject("Aggro").AddComponent<AggroManager>();
+            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
+            ScriptableObject.CreateInstance<AudioData>().InitializeCurrent();
+            new GameObject("Audio").AddComponent<MoreMountains.Tools.MMSoundManager>().gameObject.AddComponent<AudioManager>();
+            EngineLoop.Tick();
+        }
+
+        // An entity as its prefab is built: a root, its Core child with the core components, a sprite.
+        internal static Core Body(string name, float health = 100, EntityType type = EntityType.Enemy, Transform spawnPoint = null)
+        {
+            var body = new GameObject("Core");
+            body.transform.SetParent(new GameObject(name).transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
+            body.SetActive(false);
+            var core = body.AddComponent<Core>();
+            var data = ScriptableObject.CreateInstance<StatsData>();
+            data.BaseStats[StatType.Health] = health;
+            Set(body.AddComponent<Stats>(), ("baseData", data));
+            body.AddComponent<DamageReceiver>();
+            body.AddComponent<BuffReceiver>();
+            Set(body.AddComponent<Death>(), ("notBackToPool", true));
+            body.SetActive(true);
+            core.SetEntityType(type, spawnPoint, spawnPoint != null);
+            return core;
+        }
+
+        internal static void Hit(Core source, Core target, float amount) =>
+            target.GetCoreComponent<DamageReceiver>().Damage(new DamageData(null, source, target, DamageType.True, amount, 1, 0, 0, null));
+
+        private static PlayerParamModifier Mod(PlayerParamType type, float value, PlayerParamModifierMode mode, int order = 0) => new(type, value, mode, order);
+
+        [Fact]
+        public void PlayerParamsAddPercentsTogetherInTheirModesOrderAndKeepAFloor()
+        {
+            var collection = new PlayerParamCollection();
+            var changed = new List<PlayerParamType>();
+            collection.ParamChanged += changed.Add;
+            object relic = new(), card = new();
+            const PlayerParamType dash = PlayerParamType.DashTime;
+
+            // Unordered, the modes go Legacy (x), Flat, the summed PercentAdds, then PercentMult.
+            collection.Add(Mod(dash, 1f, PlayerParamModifierMode.PercentMult), relic);
+            collection.Add(Mod(dash, 0.2f, PlayerParamModifierMode.PercentAdd), relic);
+            collection.Add(Mod(dash, 5f, PlayerParamModifierMode.Flat), card);
+            collection.Add(Mod(dash, 0.3f, PlayerParamModifierMode.PercentAdd), card);
+            Assert.Equal(45f, collection.GetFloat(dash, 10f), 3);   // (10 + 5) * 1.5 * 2
+            collection.Add(Mod(dash, 2f, PlayerParamModifierMode.LegacyMultiply), card);
+            Assert.Equal(75f, collection.GetFloat(dash, 10f), 3);   // (10 * 2 + 5) * 1.5 * 2
+            // An explicit order puts the PercentAdds before the Flat.
+            var early = new PlayerParamCollection();
+            early.Add(Mod(dash, 5f, PlayerParamModifierMode.Flat, 150), card);
+            early.Add(Mod(dash, 0.5f, PlayerParamModifierMode.PercentAdd, 100), card);
+            Assert.Equal(20f, early.GetFloat(dash, 10f), 3);
+
+            // Of two equal stacks from one source, Remove takes one; the other source's stay.
+            collection.Add(Mod(dash, 5f, PlayerParamModifierMode.Flat), card);
+            Assert.True(collection.Remove(Mod(dash, 5f, PlayerParamModifierMode.Flat), card));
+            Assert.False(collection.Remove(Mod(dash, 5f, PlayerParamModifierMode.Flat), relic));
+            Assert.Equal(75f, collection.GetFloat(dash, 10f), 3);
+            Assert.True(collection.RemoveAllFromSource(card));
+            Assert.Equal(24f, collection.GetFloat(dash, 10f), 3);   // 10 * 1.2 * 2
+            Assert.False(collection.RemoveAllFromSource(card));
+
+            // A modified value keeps a floor of 0.05 (back-dash velocity keeps its sign); an int is rounded and kept at its minimum.
+            collection.Add(Mod(PlayerParamType.SlideTime, -1f, PlayerParamModifierMode.PercentAdd), card);
+            Assert.Equal(0.05f, collection.GetFloat(PlayerParamType.SlideTime, 3f));
+            collection.Add(Mod(PlayerParamType.BackDashVelocity, -1f, PlayerParamModifierMode.PercentMult), card);
+            Assert.Equal(-0.05f, collection.GetFloat(PlayerParamType.BackDashVelocity, -8f));
+            Assert.Equal(-1f, collection.GetFloat(PlayerParamType.DashVelocity, -1f));   // unmodified: as is
+            collection.Add(Mod(PlayerParamType.AmountOfJumps, -0.8f, PlayerParamModifierMode.PercentAdd), card);
+            Assert.Equal(1, collection.GetInt(PlayerParamType.AmountOfJumps, 2));
+            collection.Add(Mod(PlayerParamType.AmountOfJumps, 0.7f, PlayerParamModifierMode.PercentAdd), card);
+            Assert.Equal(2, collection.GetInt(PlayerParamType.AmountOfJumps, 2));   // 2 * 0.9, rounded
+            Assert.Equal(0, collection.GetInt(PlayerParamType.RelicSlotCount, 0));
+
+            // Replacing a source's modifiers tells each changed type once, when the batch closes.
+            changed.Clear();
+            using (collection.BeginChangeBatch())
+            {
+                collection.AddModifiers(card, new[] { Mod(dash, 1f, PlayerParamModifierMode.Flat), Mod(dash, 2f, PlayerParamModifierMode.Flat) });
+                Assert.Empty(changed);
+            }
+            Assert.Equal(4, changed.Count);
+            Assert.Equal(new HashSet<PlayerParamType> { PlayerParamType.SlideTime, PlayerParamType.BackDashVelocity, PlayerParamType.AmountOfJumps, dash }, new HashSet<PlayerParamType>(changed));
+        }
+
+        [Fact]
+        public void ThreatAddsUpPerAttackerAndLeavesWithTheAttackersCore()
+        {
+            Scene();
+            var slime = Body("Slime");
+            var hero = Body("Hero", type: EntityType.Player);
+            var imp = Body("Imp", type: EntityType.Summon);
+            var aggro = AggroManager.Instance;
+
+            Hit(hero, slime, 10);
+            Hit(imp, slime, 15);
+            Hit(hero, slime, 10);
+            Assert.Same(hero.Root.transform, aggro.GetTopThreat(slime.Root.transform));
+            Hit(imp, slime, 10);
+            Assert.Same(imp.Root.transform, aggro.GetTopThreat(slime.Root.transform));
+
+            // An attacker whose core goes away takes its threat along; then nobody holds any.
+            imp.Root.SetActive(false);
+            Assert.Same(hero.Root.transform, aggro.GetTopThreat(slime.Root.transform));
+            imp.Root.SetActive(true);
+            Assert.Same(hero.Root.transform, aggro.GetTopThreat(slime.Root.transform));
+            hero.Root.SetActive(false);
+            Assert.Null(aggro.GetTopThreat(slime.Root.transform));
+        }
+
+        [Fact]
+        public void ActiveEntitiesCountPerSpawnPointAndTypeUnderTheKeyTheyRegisteredWith()
+        {
+            Scene();
+            var (west, east) = (new GameObject("West").transform, new GameObject("East").transform);
+            var a = Body("A", spawnPoint: west);
+            var b = Body("B", spawnPoint: west);
+            var boss = Body("Boss", type: EntityType.BossEnemy, spawnPoint: east);
+            Body("Loose");
+            Assert.Equal((2, 1, 1), (CoreManager.CheckActiveEntities(west), CoreManager.CheckActiveEntities(east, EntityType.BossEnemy), CoreManager.CheckActiveEntities(EntityType.BossEnemy)));
+            Assert.Equal(0, CoreManager.CheckActiveEntities(east));
+            Assert.Contains(a, CoreManager.ActiveCores);
+
+            // A retype without registering keeps the entity counted where it registered, until it leaves.
+            a.SetEntityType(EntityType.Friendly, east, false);
+            Assert.Equal(2, CoreManager.CheckActiveEntities(west));
+            a.Root.SetActive(false);
+            b.Root.SetActive(false);
+            Assert.Equal(0, CoreManager.CheckActiveEntities(west));
+            Assert.DoesNotContain(a, CoreManager.ActiveCores);
+            Assert.False(CoreManager.ActiveEntities.ContainsKey(west));
+
+            // A spawn point that is destroyed drops out of the count by type.
+            Object.Destroy(east.gameObject);
+            EngineLoop.Tick();
+            Assert.Equal(0, CoreManager.CheckActiveEntities(EntityType.BossEnemy));
+            boss.Root.SetActive(false);
+        }
+
+        [Fact]
+        public void ALethalHitKillsOnceAndABeforeDeathHealRevives()
+        {
+            Scene();
+            var hero = Body("Hero", type: EntityType.Player);
+            var slime = Body("Slime");
+            var death = slime.GetCoreComponent<Death>();
+            var seen = new List<string>();
+            System.Action<DamageData> onDeath = data => seen.Add("death by " + data.SourceCore.Root.name);
+            System.Action<Core> onCoreDeath = core => seen.Add("core " + core.Root.name);
+            Death.OnDeath += onDeath;
+            Core.OnCoreDeath += onCoreDeath;
+            int lives = 1;
+            death.OnBeforeSourceDeath += core => { if (lives-- > 0) core.GetCoreComponent<Stats>().IncreaseCurrent(StatType.Health, 30); };
+            try
+            {
+                Hit(hero, slime, 150);
+                Assert.Equal(30f, slime.GetCoreComponent<Stats>().Health.CurrentValue);
+                Assert.False(death.IsDying);
+                Assert.True(slime.Root.activeSelf);
+                Assert.Empty(seen);
+
+                Hit(hero, slime, 50);
+                Hit(hero, slime, 50);
+                Assert.False(slime.Root.activeSelf);
+                Assert.Equal(new[] { "death by Hero", "core Slime" }, seen);
+
+                // Killed without events: health goes to zero and the body leaves, silently.
+                var bat = Body("Bat");
+                seen.Clear();
+                bat.GetCoreComponent<Death>().DieWithOutDeathEvent();
+                Assert.Equal(0f, bat.GetCoreComponent<Stats>().Health.CurrentValue);
+                Assert.False(bat.Root.activeSelf);
+                Assert.Equal(new[] { "core Bat" }, seen);
+            }
+            finally
+            {
+                Death.OnDeath -= onDeath;
+                Core.OnCoreDeath -= onCoreDeath;
+            }
+        }
+    }
+}

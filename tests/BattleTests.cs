@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using DALROVO;
+using DALROVO.CoreSystem;
+using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.FSMSystem;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
+using Xunit;
+using static Tests.EntityTests;
+
+namespace Tests
+{
+    public class BattleTests
+    {
+        // The battle's scene: the entities' stats bar prefab, the battle manager, and a room that the scene manager holds.
+        private static BattleManager Arena(RoomType roomType, string roomName)
+        {
+            Scene();
+            var bar = new GameObject("StatsBar");
+            var bars = new GameObject("Bars", typeof(CanvasGroup));
+            bars.transform.SetParent(bar.transform);
+            foreach (var name in new[] { "Health", "Stamina" })
+                Set(new GameObject(name).AddComponent<POBProgressBar>(), ("frontBar", new GameObject("Front").AddComponent<Image>()), ("delayBar", new GameObject("Delay").AddComponent<Image>()))
+                    .transform.SetParent(bars.transform);
+            new GameObject("Mark").transform.SetParent(bar.transform);
+            Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), ("EntityStatsBar", bar)).InitializeCurrent();
+
+            var room = new GameObject(roomName);
+            room.SetActive(false);
+            Set(room.AddComponent<Room>(), ("RoomConfig", Set(ScriptableObject.CreateInstance<RoomConfig>(), ("RoomType", roomType))));
+            typeof(POBSceneManager).GetField("currentRoom", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, room.GetComponent<Room>());
+            typeof(POBSceneManager).GetField("currentRoomName", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, roomName);
+            RngUtility.InitScopedRng("seed", 1, roomName);   // as the scene manager seeds each room
+            var manager = new GameObject("Battle").AddComponent<BattleManager>();
+            ExitRoom();
+            return manager;
+        }
+
+        // What POBSceneManager raises as the player leaves a room.
+        private static void ExitRoom() =>
+            ((Action)typeof(POBSceneManager).GetField(nameof(POBSceneManager.OnExitRoom), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))?.Invoke();
+
+        // An entity prefab in the content catalog: EntityBase on the root, its Core child with the core components.
+        private static void Prefab(string name, float health = 10)
+        {
+            var root = new GameObject(name);
+            root.SetActive(false);
+            var body = new GameObject("Core");
+            body.transform.SetParent(root.transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
+            body.AddComponent<Core>();
+            var stats = ScriptableObject.CreateInstance<StatsData>();
+            stats.BaseStats[StatType.Health] = health;
+            Set(body.AddComponent<Stats>(), ("baseData", stats));
+            body.AddComponent<BoxCollider2D>();
+            body.AddComponent<DamageReceiver>();
+            body.AddComponent<BuffReceiver>();
+            body.AddComponent<Movement>();
+            body.AddComponent<CollisionSenses>();
+            body.AddComponent<Death>();
+            Set(root.AddComponent<EntityBase>(), ("entityData", Set(ScriptableObject.CreateInstance<BaseEntityData>(), ("EntityName", name))));
+            AddressableCatalog.Add(name, root);
+        }
+
+        // A group of spawn points under the wave's root, each naming the entity it spawns.
+        private static void Group(Transform wave, params string[] entities)
+        {
+            var group = new GameObject("Group").transform;
+            group.SetParent(wave);
+            foreach (var entity in entities)
+            {
+                var point = new GameObject("Point").AddComponent<EnemySpawnPoint>();
+                point.transform.SetParent(group);
+                point.EntitiesToSpawn.Add(new EntityNameAndWeight(entity, 1));
+            }
+        }
+
+        private static List<Core> Spawn(Transform wave, EntityType type = EntityType.Enemy, bool autoFinish = false)
+        {
+            var spawned = new List<Core>();
+            var task = BattleManager.SpawnRegisteredEntities(wave, type, onSpawned: spawned.Add, autoFinishHostileEncounter: autoFinish);
+            for (var i = 0; i < 10 && !task.GetAwaiter().IsCompleted; i++) EngineLoop.Tick();
+            task.GetAwaiter().GetResult();
+            EngineLoop.Tick();
+            return spawned;
+        }
+
+        private static void Kill(Core core) => core.GetCoreComponent<Stats>().DecreaseCurrent(StatType.Health, 1000);
+
+        [Fact]
+        public void AWaveComesGroupByGroupAndTheBattleEndsWhenTheLastIsKilled()
+        {
+            Arena(RoomType.Lab, "Lab");
+            var finished = new List<BattleFinishSignal>();
+            Action<BattleFinishSignal> onFinish = finished.Add;
+            BattleManager.OnBattleFinishDetailed += onFinish;
+            try
+            {
+                Prefab("Slime");
+                var wave = new GameObject("Wave").transform;
+                Group(wave, "Slime", "Slime");
+                Group(wave, "Slime");
+                BattleManager.RegisterSpawnPoints(wave);
+                Assert.Equal(3, BattleManager.ToSpawnEntitiesCount);
+
+                var first = Spawn(wave, autoFinish: true);
+                Assert.Equal(2, first.Count);
+                Assert.Equal(1, BattleManager.ToSpawnEntitiesCount);
+                Assert.Equal(2, CoreManager.CheckActiveEntities(wave));
+                Assert.True(BattleManager.IsTrackedBlockingBattleEntity(first[0]));
+                first.ForEach(Kill);
+                Assert.Empty(finished);   // a group is still to come
+
+                var second = Spawn(wave, autoFinish: true);
+                Assert.Equal(0, BattleManager.ToSpawnEntitiesCount);
+                Kill(second[0]);
+                Assert.Equal(BattleFinishReason.NormalClear, Assert.Single(finished).Reason);
+                BattleManager.Instance.ForceEndBattle();
+                Assert.Single(finished);
+            }
+            finally
+            {
+                BattleManager.OnBattleFinishDetailed -= onFinish;
+                AddressableCatalog.Remove("Slime");
+            }
+        }
+    }
+}

@@ -7,6 +7,7 @@ using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.FSMSystem;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using TMPro;
 using UnityEngine.UI;
 using Xunit;
 using static Tests.EntityTests;
@@ -88,6 +89,18 @@ namespace Tests
             return spawned;
         }
 
+        // The boss bar of the HUD.
+        private static BossUI BossBar()
+        {
+            var ui = new GameObject("BossUI");
+            ui.SetActive(false);
+            var panel = new GameObject("Panel", typeof(RectTransform)).AddComponent<CanvasGroup>();
+            var bar = Set(ui.AddComponent<BossUI>(), ("bossUI", panel), ("entityName", new GameObject("Name").AddComponent<TextMeshProUGUI>()));
+            ui.SetActive(true);
+            ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
+            return bar;
+        }
+
         private static void Kill(Core core) => core.GetCoreComponent<Stats>().DecreaseCurrent(StatType.Health, 1000);
 
         [Fact]
@@ -125,6 +138,38 @@ namespace Tests
             {
                 BattleManager.OnBattleFinishDetailed -= onFinish;
                 AddressableCatalog.Remove("Slime");
+            }
+        }
+    
+        [Fact]
+        public void TheFirstBossTakesTheBossBarAndABossKilledOutsideAnEncounterEndsTheFightAfterEightSeconds()
+        {
+            Arena(RoomType.Lab, "Lab");
+            BossBar();
+            var finished = new List<BattleFinishSignal>();
+            Action<BattleFinishSignal> onFinish = finished.Add;
+            BattleManager.OnBattleFinishDetailed += onFinish;
+            try
+            {
+                Prefab("Golem");
+                var lair = new GameObject("Lair").transform;
+                Group(lair, "Golem", "Golem");
+                Group(lair, "Golem");
+                BattleManager.RegisterSpawnPoints(lair);
+                var bosses = Spawn(lair, EntityType.BossEnemy);
+                Assert.Equal((EntityHudMode.Auto, EntityHudMode.LocalStatsBar), (bosses[0].HudMode, bosses[1].HudMode));
+                Assert.Equal(0, BattleManager.ToSpawnEntitiesCount);   // a boss wave takes the other groups along
+
+                bosses.ForEach(Kill);
+                EngineLoop.Run(7.5f);
+                Assert.Empty(finished);
+                EngineLoop.Run(1f);
+                Assert.Equal(BattleFinishReason.Forced, Assert.Single(finished).Reason);
+            }
+            finally
+            {
+                BattleManager.OnBattleFinishDetailed -= onFinish;
+                AddressableCatalog.Remove("Golem");
             }
         }
     }

@@ -17,7 +17,7 @@ namespace Tests
     public class BattleTests
     {
         // The battle's scene: the entities' stats bar prefab, the battle manager, and a room that the scene manager holds.
-        private static BattleManager Arena(RoomType roomType, string roomName)
+        internal static BattleManager Arena(RoomType roomType, string roomName)
         {
             Scene();
             var bar = new GameObject("StatsBar");
@@ -44,8 +44,8 @@ namespace Tests
         private static void ExitRoom() =>
             ((Action)typeof(POBSceneManager).GetField(nameof(POBSceneManager.OnExitRoom), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))?.Invoke();
 
-        // An entity prefab in the content catalog: EntityBase on the root, its Core child with the core components.
-        private static void Prefab(string name, float health = 10)
+        // An entity prefab in the content catalog: the entity on the root, its Core child with the core components.
+        internal static T Prefab<T>(string name, params (StatType type, float value)[] baseStats) where T : EntityBase
         {
             var root = new GameObject(name);
             root.SetActive(false);
@@ -54,7 +54,8 @@ namespace Tests
             new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
             body.AddComponent<Core>();
             var stats = ScriptableObject.CreateInstance<StatsData>();
-            stats.BaseStats[StatType.Health] = health;
+            stats.BaseStats[StatType.Health] = 10;
+            foreach (var (type, value) in baseStats) stats.BaseStats[type] = value;
             Set(body.AddComponent<Stats>(), ("baseData", stats));
             body.AddComponent<BoxCollider2D>();
             body.AddComponent<DamageReceiver>();
@@ -62,8 +63,8 @@ namespace Tests
             body.AddComponent<Movement>();
             body.AddComponent<CollisionSenses>();
             body.AddComponent<Death>();
-            Set(root.AddComponent<EntityBase>(), ("entityData", Set(ScriptableObject.CreateInstance<BaseEntityData>(), ("EntityName", name))));
             AddressableCatalog.Add(name, root);
+            return Set(root.AddComponent<T>(), ("entityData", Set(ScriptableObject.CreateInstance<BaseEntityData>(), ("EntityName", name))));
         }
 
         // A group of spawn points under the wave's root, each naming the entity it spawns.
@@ -112,7 +113,7 @@ namespace Tests
             BattleManager.OnBattleFinishDetailed += onFinish;
             try
             {
-                Prefab("Slime");
+                Prefab<EntityBase>("Slime");
                 var wave = new GameObject("Wave").transform;
                 Group(wave, "Slime", "Slime");
                 Group(wave, "Slime");
@@ -151,7 +152,7 @@ namespace Tests
             BattleManager.OnBattleFinishDetailed += onFinish;
             try
             {
-                Prefab("Golem");
+                Prefab<EntityBase>("Golem");
                 var lair = new GameObject("Lair").transform;
                 Group(lair, "Golem", "Golem");
                 Group(lair, "Golem");

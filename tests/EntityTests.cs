@@ -3,6 +3,7 @@ using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.FSMSystem;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using Xunit;
@@ -213,6 +214,86 @@ namespace Tests
             {
                 Death.OnDeath -= onDeath;
                 Core.OnCoreDeath -= onCoreDeath;
+            }
+        }
+    
+        // A state asset: its transitions (with their priority, wait and conditions joined in order) and its cooldown.
+        private static StateDataSO StateData(float cooldown, params (int priority, float duration, StateType target, (StateConditionType type, LogicalOperator join)[] conditions)[] transitions)
+        {
+            var data = Set(ScriptableObject.CreateInstance<StateTransitionDataSO>(), ("Cooldown", cooldown));
+            foreach (var (priority, duration, target, conditions) in transitions)
+            {
+                var transition = Set(new StateTransition(), ("Priority", priority), ("Duration", duration));
+                foreach (var (type, join) in conditions ?? new (StateConditionType, LogicalOperator)[0])
+                    transition.Condition[type] = new IndividualCondition { ExpectedValue = true, LogicalOperator = join };
+                data.StateTransitions[transition] = target;
+            }
+            return Set(ScriptableObject.CreateInstance<StateDataSO>(), ("TransitionData", data));
+        }
+
+        [Fact]
+        public void AnEntityMovesOnByItsTransitionsQueuedRequestsCooldownsAndAStaminaBreak()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var bandit = BattleTests.Prefab<Entity>("Bandit", (StatType.Poise, 10), (StatType.WeakStaminaRecoveryPercent, 0.5f));
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Bandit");
+            var strike = new[] { (StateConditionType.Grounded, LogicalOperator.Or), (StateConditionType.DetectingFrontWall, LogicalOperator.And), (StateConditionType.TargetInMaxAgro, LogicalOperator.And) };
+            bandit.Data[StateType.Idle] = StateData(0, (0, 0, StateType.Attack, strike), (1, 1, StateType.Move, null));
+            bandit.Data[StateType.Move] = StateData(0, (0, 0.5f, StateType.Idle, null));
+            bandit.Data[StateType.Attack] = StateData(3, (0, 0, StateType.Idle, null));
+            bandit.Data[StateType.Detected] = StateData(0, (0, 0, StateType.Idle, null));
+            bandit.Data[StateType.Stun] = StateData(0, (0, 0, StateType.Idle, null));
+            bandit.gameObject.SetActive(true);
+            var (grounded, wall, target) = (true, false, false);
+            bandit.ConditionChecks[StateConditionType.Grounded] = () => grounded;
+            bandit.ConditionChecks[StateConditionType.DetectingFrontWall] = () => wall;
+            bandit.ConditionChecks[StateConditionType.TargetInMaxAgro] = () => target;
+            var entered = new List<StateType>();
+            System.Action<StateType> onEnter = entered.Add;
+            StateEvent.Register(bandit.Core, onEnter);
+            try
+            {
+                // (grounded or wall) and target: without a target Idle waits out its second, then moves.
+                Assert.Equal(StateType.Idle, bandit.CurrentState.StateType);
+                EngineLoop.Run(0.9f);
+                Assert.Empty(entered);
+                EngineLoop.Run(0.2f);
+                Assert.Equal(StateType.Move, bandit.CurrentState.StateType);
+
+                // The lowest priority number of the queued requests wins over the state's own transition.
+                bandit.EnqueueStateRequest(StateType.Attack, 2);
+                bandit.EnqueueStateRequest(StateType.Detected, 1);
+                target = true;
+                EngineLoop.Run(0.6f);
+                Assert.Equal(new[] { StateType.Move, StateType.Detected, StateType.Idle, StateType.Attack, StateType.Idle }, entered);
+
+                // The attack waits out its cooldown; meanwhile Idle takes its other way.
+                entered.Clear();
+                EngineLoop.Run(2.8f);
+                Assert.DoesNotContain(StateType.Attack, entered);
+                EngineLoop.Run(0.6f);
+                Assert.Contains(StateType.Attack, entered);
+
+                // A state set with an enter count replays that many times before it moves on.
+                target = false;
+                entered.Clear();
+                bandit.ChangeState(StateType.Detected, 3);
+                EngineLoop.Tick();
+                EngineLoop.Tick();
+                EngineLoop.Tick();
+                Assert.Equal(new[] { StateType.Detected, StateType.Detected, StateType.Detected, StateType.Idle }, entered);
+
+                // A stamina break stuns until the stamina has refilled (half of it a second).
+                bandit.Stats.DecreaseCurrent(StatType.Poise, 10);
+                Assert.Equal(StateType.Stun, bandit.CurrentState.StateType);
+                EngineLoop.Run(1.8f);
+                Assert.Equal(StateType.Stun, bandit.CurrentState.StateType);
+                EngineLoop.Run(0.4f);
+                Assert.Equal(StateType.Idle, bandit.CurrentState.StateType);
+            }
+            finally
+            {
+                StateEvent.Unregister(bandit.Core, onEnter);
             }
         }
     }

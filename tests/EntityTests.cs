@@ -4,6 +4,7 @@ using DALROVO;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.FSMSystem;
+using DALROVO.Item;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using Xunit;
@@ -294,6 +295,69 @@ namespace Tests
             finally
             {
                 StateEvent.Unregister(bandit.Core, onEnter);
+            }
+        }
+    
+        // A free pickup that shows what the player's interaction asks of it (it draws no prompt).
+        private sealed class Altar : POBPickup
+        {
+            public readonly List<string> Log = new();
+            protected override InteractionPurchaseTiming PurchaseTiming => InteractionPurchaseTiming.OnRelease;
+            protected override void Awake() { }
+            protected override void OnEnable() { }
+            protected override void OnDisable() { }
+            public override void EnableInteraction() => Log.Add("shown");
+            public override void DisableInteraction() => Log.Add("hidden");
+            public override void HandleInteract(Core core) => Log.Add("used");
+            public override void HandleInteractHold(Core core) => Log.Add("held");
+        }
+
+        [Fact]
+        public void TheNearestPickupInReachTakesATapOrAHoldOnlyAfterAFrameInFocus()
+        {
+            Scene();
+            var hero = Body("Hero", type: EntityType.Player);
+            var reach = hero.gameObject.AddComponent<Interaction>();
+            Altar Place(string name, float x, bool refundable)
+            {
+                var altar = new GameObject(name).AddComponent<Altar>();
+                Set(altar, ("RefundAble", refundable)).transform.position = new Vector3(x, 0, 0);
+                reach.SendMessage("OnTriggerEnter2D", altar.gameObject.AddComponent<BoxCollider2D>());   // the physics engine's trigger
+                return altar;
+            }
+            void Press(bool down) => ((System.Action<bool>)typeof(POBInputManager).GetField("OnInteract", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))(down);
+            void Frames(float seconds) { for (var t = 0f; t < seconds; t += Time.deltaTime) { EngineLoop.Tick(); hero.LogicUpdate(); } }
+            var availability = new List<bool>();
+            System.Action<bool> onAvailable = availability.Add;
+            Interaction.OnAvailabilityChanged += onAvailable;
+            try
+            {
+                var far = Place("Far", 1f, false);
+                var near = Place("Near", 0.5f, true);
+                Frames(0.01f);
+                Press(true);   // the focus has just moved: ignored
+                Frames(0.01f);
+                Assert.Equal(new[] { "shown" }, near.Log);
+                Assert.Empty(far.Log);
+
+                // A refundable pickup takes a tap on release, and a long hold instead of it; a hold lets go of the focus.
+                Press(true);
+                Press(false);
+                Press(true);
+                Frames(1.1f);
+                Press(false);
+                Assert.Equal(new[] { "shown", "used", "held", "shown" }, near.Log);
+
+                reach.SendMessage("OnTriggerExit2D", near.GetComponent<BoxCollider2D>());
+                Frames(0.05f);
+                Press(true);
+                Assert.Equal(new[] { "shown", "used" }, far.Log);   // another pickup acts on the press
+                reach.SendMessage("OnTriggerExit2D", far.GetComponent<BoxCollider2D>());
+                Assert.Equal(new[] { true, false, true, false, true, false }, availability);
+            }
+            finally
+            {
+                Interaction.OnAvailabilityChanged -= onAvailable;
             }
         }
     }

@@ -32,12 +32,24 @@ namespace Tests
             var room = new GameObject(roomName);
             room.SetActive(false);
             Set(room.AddComponent<Room>(), ("RoomConfig", Set(ScriptableObject.CreateInstance<RoomConfig>(), ("RoomType", roomType))));
-            typeof(POBSceneManager).GetField("currentRoom", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, room.GetComponent<Room>());
-            typeof(POBSceneManager).GetField("currentRoomName", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, roomName);
+            InRoom(room.GetComponent<Room>(), roomName);
             RngUtility.InitScopedRng("seed", 1, roomName);   // as the scene manager seeds each room
             var manager = new GameObject("Battle").AddComponent<BattleManager>();
             ExitRoom();
             return manager;
+        }
+
+        // The room the scene manager has spawned; Leave() as the test ends.
+        private static void InRoom(Room room, string name)
+        {
+            typeof(POBSceneManager).GetField("currentRoom", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, room);
+            typeof(POBSceneManager).GetField("currentRoomName", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, name);
+        }
+
+        internal static void Leave()
+        {
+            ExitRoom();
+            InRoom(null, null);
         }
 
         // What POBSceneManager raises as the player leaves a room.
@@ -105,9 +117,11 @@ namespace Tests
         private static void Kill(Core core) => core.GetCoreComponent<Stats>().DecreaseCurrent(StatType.Health, 1000);
 
         [Fact]
-        public void AWaveComesGroupByGroupAndTheBattleEndsWhenTheLastIsKilled()
+        public void AWaveComesGroupByGroupAndABattleRoomEndsWhenTheLastIsKilled()
         {
-            Arena(RoomType.Lab, "Lab");
+            Arena(RoomType.Battle, "B1");
+            Set(new GameObject("Timer").AddComponent<GameTimer>(), ("timerText", new GameObject("Time").AddComponent<TextMeshProUGUI>()));
+            new GameObject("Effects").AddComponent<EffectManager>();
             var finished = new List<BattleFinishSignal>();
             Action<BattleFinishSignal> onFinish = finished.Add;
             BattleManager.OnBattleFinishDetailed += onFinish;
@@ -120,7 +134,7 @@ namespace Tests
                 BattleManager.RegisterSpawnPoints(wave);
                 Assert.Equal(3, BattleManager.ToSpawnEntitiesCount);
 
-                var first = Spawn(wave, autoFinish: true);
+                var first = Spawn(wave);
                 Assert.Equal(2, first.Count);
                 Assert.Equal(1, BattleManager.ToSpawnEntitiesCount);
                 Assert.Equal(2, CoreManager.CheckActiveEntities(wave));
@@ -128,7 +142,7 @@ namespace Tests
                 first.ForEach(Kill);
                 Assert.Empty(finished);   // a group is still to come
 
-                var second = Spawn(wave, autoFinish: true);
+                var second = Spawn(wave);
                 Assert.Equal(0, BattleManager.ToSpawnEntitiesCount);
                 Kill(second[0]);
                 Assert.Equal(BattleFinishReason.NormalClear, Assert.Single(finished).Reason);
@@ -138,6 +152,7 @@ namespace Tests
             finally
             {
                 BattleManager.OnBattleFinishDetailed -= onFinish;
+                Leave();
                 AddressableCatalog.Remove("Slime");
             }
         }
@@ -170,6 +185,7 @@ namespace Tests
             finally
             {
                 BattleManager.OnBattleFinishDetailed -= onFinish;
+                Leave();
                 AddressableCatalog.Remove("Golem");
             }
         }

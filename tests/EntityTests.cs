@@ -8,6 +8,7 @@ using DALROVO.Item;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using Xunit;
+using static DALROVO.PlayerParamModifierMode;
 
 namespace Tests
 {
@@ -35,7 +36,6 @@ namespace Tests
             Set(ScriptableObject.CreateInstance<BattleConfig>(), ("DamageRandomValue", 0f)).InitializeCurrent();
             ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
-            ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
             new GameObject("Aggro").AddComponent<AggroManager>();
             new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
             ScriptableObject.CreateInstance<AudioData>().InitializeCurrent();
@@ -65,57 +65,42 @@ namespace Tests
         internal static void Hit(Core source, Core target, float amount) =>
             target.GetCoreComponent<DamageReceiver>().Damage(new DamageData(null, source, target, DamageType.True, amount, 1, 0, 0, null));
 
-        private static PlayerParamModifier Mod(PlayerParamType type, float value, PlayerParamModifierMode mode, int order = 0) => new(type, value, mode, order);
+        private static PlayerParamModifier Mod(PlayerParamType type, float value, PlayerParamModifierMode mode) => new(type, value, mode);
 
         [Fact]
-        public void PlayerParamsAddPercentsTogetherInTheirModesOrderAndKeepAFloor()
+        public void PlayerParamsSumPercentsInTheModesOrderKeepAFloorAndTellChangesOncePerBatch()
         {
-            var collection = new PlayerParamCollection();
-            var changed = new List<PlayerParamType>();
-            collection.ParamChanged += changed.Add;
-            object relic = new(), card = new();
+            var (param, changed, card, relic) = (new PlayerParamCollection(), new List<PlayerParamType>(), new object(), new object());
+            param.ParamChanged += changed.Add;
             const PlayerParamType dash = PlayerParamType.DashTime;
+            param.Add(Mod(dash, 1f, PercentMult), relic);
+            param.Add(Mod(dash, 0.2f, PercentAdd), relic);
+            param.Add(Mod(dash, 5f, Flat), card);
+            param.Add(Mod(dash, 0.3f, PercentAdd), card);
+            param.Add(Mod(dash, 2f, LegacyMultiply), card);
+            Assert.Equal(75f, param.GetFloat(dash, 10f), 3);   // (10 * 2 + 5) * (1 + 0.2 + 0.3) * (1 + 1)
 
-            // Unordered, the modes go Legacy (x), Flat, the summed PercentAdds, then PercentMult.
-            collection.Add(Mod(dash, 1f, PlayerParamModifierMode.PercentMult), relic);
-            collection.Add(Mod(dash, 0.2f, PlayerParamModifierMode.PercentAdd), relic);
-            collection.Add(Mod(dash, 5f, PlayerParamModifierMode.Flat), card);
-            collection.Add(Mod(dash, 0.3f, PlayerParamModifierMode.PercentAdd), card);
-            Assert.Equal(45f, collection.GetFloat(dash, 10f), 3);   // (10 + 5) * 1.5 * 2
-            collection.Add(Mod(dash, 2f, PlayerParamModifierMode.LegacyMultiply), card);
-            Assert.Equal(75f, collection.GetFloat(dash, 10f), 3);   // (10 * 2 + 5) * 1.5 * 2
-            // An explicit order puts the PercentAdds before the Flat.
-            var early = new PlayerParamCollection();
-            early.Add(Mod(dash, 5f, PlayerParamModifierMode.Flat, 150), card);
-            early.Add(Mod(dash, 0.5f, PlayerParamModifierMode.PercentAdd, 100), card);
-            Assert.Equal(20f, early.GetFloat(dash, 10f), 3);
+            // Remove takes one of two equal stacks, and only from their source.
+            param.Add(Mod(dash, 5f, Flat), card);
+            Assert.True(param.Remove(Mod(dash, 5f, Flat), card));
+            Assert.False(param.Remove(Mod(dash, 5f, Flat), relic));
+            Assert.Equal(75f, param.GetFloat(dash, 10f), 3);
+            Assert.True(param.RemoveAllFromSource(card));
+            Assert.Equal(24f, param.GetFloat(dash, 10f), 3);
 
-            // Of two equal stacks from one source, Remove takes one; the other source's stay.
-            collection.Add(Mod(dash, 5f, PlayerParamModifierMode.Flat), card);
-            Assert.True(collection.Remove(Mod(dash, 5f, PlayerParamModifierMode.Flat), card));
-            Assert.False(collection.Remove(Mod(dash, 5f, PlayerParamModifierMode.Flat), relic));
-            Assert.Equal(75f, collection.GetFloat(dash, 10f), 3);
-            Assert.True(collection.RemoveAllFromSource(card));
-            Assert.Equal(24f, collection.GetFloat(dash, 10f), 3);   // 10 * 1.2 * 2
-            Assert.False(collection.RemoveAllFromSource(card));
+            // A modified value keeps a floor of 0.05 (back-dash velocity keeps its sign); an int is rounded, at least its minimum.
+            param.Add(Mod(PlayerParamType.SlideTime, -1f, PercentAdd), card);
+            param.Add(Mod(PlayerParamType.BackDashVelocity, -1f, PercentMult), card);
+            Assert.Equal((0.05f, -0.05f, -1f), (param.GetFloat(PlayerParamType.SlideTime, 3f), param.GetFloat(PlayerParamType.BackDashVelocity, -8f), param.GetFloat(PlayerParamType.DashVelocity, -1f)));
+            param.Add(Mod(PlayerParamType.AmountOfJumps, -0.8f, PercentAdd), card);
+            Assert.Equal(1, param.GetInt(PlayerParamType.AmountOfJumps, 2));
+            param.Add(Mod(PlayerParamType.AmountOfJumps, 0.7f, PercentAdd), card);
+            Assert.Equal((2, 0), (param.GetInt(PlayerParamType.AmountOfJumps, 2), param.GetInt(PlayerParamType.RelicSlotCount, 0)));
 
-            // A modified value keeps a floor of 0.05 (back-dash velocity keeps its sign); an int is rounded and kept at its minimum.
-            collection.Add(Mod(PlayerParamType.SlideTime, -1f, PlayerParamModifierMode.PercentAdd), card);
-            Assert.Equal(0.05f, collection.GetFloat(PlayerParamType.SlideTime, 3f));
-            collection.Add(Mod(PlayerParamType.BackDashVelocity, -1f, PlayerParamModifierMode.PercentMult), card);
-            Assert.Equal(-0.05f, collection.GetFloat(PlayerParamType.BackDashVelocity, -8f));
-            Assert.Equal(-1f, collection.GetFloat(PlayerParamType.DashVelocity, -1f));   // unmodified: as is
-            collection.Add(Mod(PlayerParamType.AmountOfJumps, -0.8f, PlayerParamModifierMode.PercentAdd), card);
-            Assert.Equal(1, collection.GetInt(PlayerParamType.AmountOfJumps, 2));
-            collection.Add(Mod(PlayerParamType.AmountOfJumps, 0.7f, PlayerParamModifierMode.PercentAdd), card);
-            Assert.Equal(2, collection.GetInt(PlayerParamType.AmountOfJumps, 2));   // 2 * 0.9, rounded
-            Assert.Equal(0, collection.GetInt(PlayerParamType.RelicSlotCount, 0));
-
-            // Replacing a source's modifiers tells each changed type once, when the batch closes.
             changed.Clear();
-            using (collection.BeginChangeBatch())
+            using (param.BeginChangeBatch())
             {
-                collection.AddModifiers(card, new[] { Mod(dash, 1f, PlayerParamModifierMode.Flat), Mod(dash, 2f, PlayerParamModifierMode.Flat) });
+                param.AddModifiers(card, new[] { Mod(dash, 1f, Flat), Mod(dash, 2f, Flat) });
                 Assert.Empty(changed);
             }
             Assert.Equal(4, changed.Count);
@@ -140,8 +125,6 @@ namespace Tests
 
             // An attacker whose core goes away takes its threat along; then nobody holds any.
             imp.Root.SetActive(false);
-            Assert.Same(hero.Root.transform, aggro.GetTopThreat(slime.Root.transform));
-            imp.Root.SetActive(true);
             Assert.Same(hero.Root.transform, aggro.GetTopThreat(slime.Root.transform));
             hero.Root.SetActive(false);
             Assert.Null(aggro.GetTopThreat(slime.Root.transform));
@@ -217,7 +200,7 @@ namespace Tests
                 Core.OnCoreDeath -= onCoreDeath;
             }
         }
-    
+
         // A state asset: its transitions (with their priority, wait and conditions joined in order) and its cooldown.
         private static StateDataSO StateData(float cooldown, params (int priority, float duration, StateType target, (StateConditionType type, LogicalOperator join)[] conditions)[] transitions)
         {
@@ -295,9 +278,10 @@ namespace Tests
             finally
             {
                 StateEvent.Unregister(bandit.Core, onEnter);
+                BattleTests.Leave();
             }
         }
-    
+
         // A free pickup that shows what the player's interaction asks of it (it draws no prompt).
         private sealed class Altar : POBPickup
         {

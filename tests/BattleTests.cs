@@ -14,19 +14,30 @@ using static Tests.EntityTests;
 
 namespace Tests
 {
-    public class BattleTests
+    public class BattleTests : IDisposable
     {
+        public void Dispose()
+        {
+            Quit();
+            Leave();
+        }
+
         // The battle's scene: the entities' stats bar prefab, the battle manager, and a room that the scene manager holds.
         internal static BattleManager Arena(RoomType roomType, string roomName)
         {
             Scene();
             var bar = new GameObject("StatsBar");
+            bar.SetActive(false);
             var bars = new GameObject("Bars", typeof(CanvasGroup));
             bars.transform.SetParent(bar.transform);
             foreach (var name in new[] { "Health", "Stamina" })
-                Set(new GameObject(name).AddComponent<POBProgressBar>(), ("frontBar", new GameObject("Front").AddComponent<Image>()), ("delayBar", new GameObject("Delay").AddComponent<Image>()))
-                    .transform.SetParent(bars.transform);
+            {
+                var gauge = new GameObject(name);
+                gauge.transform.SetParent(bars.transform);
+                Set(gauge.AddComponent<POBProgressBar>(), ("frontBar", new GameObject("Front").AddComponent<Image>()), ("delayBar", new GameObject("Delay").AddComponent<Image>()));
+            }
             new GameObject("Mark").transform.SetParent(bar.transform);
+            bar.SetActive(true);
             Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), ("EntityStatsBar", bar)).InitializeCurrent();
 
             var room = new GameObject(roomName);
@@ -39,7 +50,7 @@ namespace Tests
             return manager;
         }
 
-        // The room the scene manager has spawned; Leave() as the test ends.
+        // The room the scene manager has spawned, left as the test ends.
         private static void InRoom(Room room, string name)
         {
             typeof(POBSceneManager).GetField("currentRoom", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, room);
@@ -146,13 +157,17 @@ namespace Tests
                 Assert.Equal(0, BattleManager.ToSpawnEntitiesCount);
                 Kill(second[0]);
                 Assert.Equal(BattleFinishReason.NormalClear, Assert.Single(finished).Reason);
-                BattleManager.Instance.ForceEndBattle();
+                // Once over, a forced end does nothing unless the finish was reset; it then clears the enemies left, not the allies.
+                var (ally, straggler) = (Body("Ally", type: EntityType.Friendly), Body("Straggler"));
+                BattleManager.Instance.ForceEndBattle(resetBattleFinish: true);
                 Assert.Single(finished);
+                BattleManager.Instance.ForceEndBattle();
+                Assert.Equal(BattleFinishReason.Forced, finished[1].Reason);
+                Assert.Equal((true, false), (ally.Root.activeSelf, straggler.Root.activeSelf));
             }
             finally
             {
                 BattleManager.OnBattleFinishDetailed -= onFinish;
-                Leave();
                 AddressableCatalog.Remove("Slime");
             }
         }
@@ -185,7 +200,6 @@ namespace Tests
             finally
             {
                 BattleManager.OnBattleFinishDetailed -= onFinish;
-                Leave();
                 AddressableCatalog.Remove("Golem");
             }
         }

@@ -12,8 +12,17 @@ using static DALROVO.PlayerParamModifierMode;
 
 namespace Tests
 {
-    public class EntityTests
+    public class EntityTests : System.IDisposable
     {
+        public void Dispose() => Quit();
+
+        // The live cores leave while the managers they report to are still up, so none stays on the game's static events.
+        internal static void Quit()
+        {
+            foreach (var core in new List<Core>(CoreManager.ActiveCores))
+                if (core) core.Root.SetActive(false);
+        }
+
         // Sets serialized fields as an asset would, by name or by the property's backing field.
         internal static T Set<T>(T target, params (string field, object value)[] fields)
         {
@@ -36,6 +45,7 @@ namespace Tests
             Set(ScriptableObject.CreateInstance<BattleConfig>(), ("DamageRandomValue", 0f)).InitializeCurrent();
             ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
+            ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
             new GameObject("Aggro").AddComponent<AggroManager>();
             new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
             ScriptableObject.CreateInstance<AudioData>().InitializeCurrent();
@@ -54,6 +64,8 @@ namespace Tests
             var data = ScriptableObject.CreateInstance<StatsData>();
             data.BaseStats[StatType.Health] = health;
             Set(body.AddComponent<Stats>(), ("baseData", data));
+            body.AddComponent<Movement>();
+            body.AddComponent<CollisionSenses>();
             body.AddComponent<DamageReceiver>();
             body.AddComponent<BuffReceiver>();
             Set(body.AddComponent<Death>(), ("notBackToPool", true));

@@ -1,0 +1,144 @@
+using System.Collections.Generic;
+using System.Reflection;
+using DALROVO;
+using DALROVO.AbilitySystem;
+using DALROVO.AbilitySystem.ConditionComponents;
+using DALROVO.AbilitySystem.EffectComponents;
+using DALROVO.AbilitySystem.TriggerComponents;
+using DALROVO.BuffSystem;
+using DALROVO.CoreSystem;
+using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.ModifierSystem;
+using DALROVO.Utilities.Interfaces;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class CombatTests
+    {
+        // Sets a serialized field the way an asset would, by its name or its property's backing field.
+        private static T Set<T>(T target, string field, object value)
+        {
+            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
+                if (info == null) continue;
+                info.SetValue(target, value);
+                return target;
+            }
+            throw new System.MissingFieldException(field);
+        }
+
+        // The scene services a fight needs: configs, threat, the object pools.
+        private static void Scene()
+        {
+            EngineLoop.Reset();
+            Set(ScriptableObject.CreateInstance<BattleConfig>(), "DamageRandomValue", 0f).InitializeCurrent();
+            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
+            new GameObject("Aggro").AddComponent<AggroManager>();
+            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
+            EngineLoop.Tick();
+        }
+
+        // An entity as its prefab is built: a root, its Core child with the core components, a sprite.
+        private static Core Entity(string name, params (StatType type, float value)[] baseStats)
+        {
+            var root = new GameObject(name);
+            var body = new GameObject("Core");
+            body.transform.SetParent(root.transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
+            body.SetActive(false);
+            var core = body.AddComponent<Core>();
+            var data = ScriptableObject.CreateInstance<StatsData>();
+            foreach (var (type, value) in baseStats) data.BaseStats[type] = value;
+            Set(body.AddComponent<Stats>(), "baseData", data);
+            body.AddComponent<DamageReceiver>();
+            body.AddComponent<BuffReceiver>();
+            body.SetActive(true);
+            return core;
+        }
+
+        private static Dictionary<StatType, List<StatModifier>> Mods(StatType type, params StatModifier[] modifiers) =>
+            new Dictionary<StatType, List<StatModifier>> { [type] = new List<StatModifier>(modifiers) };
+
+        private static void Hit(Core source, Core target, DamageType type, float amount, float lifeSteal = 0) =>
+            target.GetCoreComponent<DamageReceiver>().Damage(new DamageData(null, source, target, type, amount, 1, 0, lifeSteal, null));
+
+        [Fact]
+        public void FlatModifiersApplyBeforePercentsAndTheHealthKeepsItsFill()
+        {
+            Scene();
+            var stats = Entity("Hero", (StatType.Health, 100), (StatType.Armor, 10), (StatType.DamageReducePercent, 0)).GetCoreComponent<Stats>();
+            var ring = new object();
+            stats.DecreaseCurrent(StatType.Health, 50);
+            stats.AddStatModifierBatch(Mods(StatType.Health, new StatModifier(0.1f, StatModType.PercentAdd), new StatModifier(0.5f, StatModType.PercentMult),
+                new StatModifier(0.2f, StatModType.PercentAdd), new StatModifier(20)), ring);
+            // (100 + 20) * (1 + 0.1 + 0.2) * 1.5 = 234, half of it filled.
+            Assert.Equal(234f, stats.Health.MaxValue, 3);
+            Assert.Equal(117f, stats.Health.CurrentValue, 3);
+            stats.AddStatModifier(Mods(StatType.Health, new StatModifier(0.01f, StatModType.PercentMult)), "amulet");
+            Assert.Equal(237f, stats.Health.MaxValue);   // 236.34, rounded up
+            Assert.Equal(119f, stats.Health.CurrentValue);   // half of 237, rounded up
+
+            stats.IncreaseCurrent(StatType.Health, 1000);
+            Assert.Equal(stats.Health.MaxValue, stats.Health.CurrentValue);
+            stats.RemoveAllModifierFromSource(ring);
+            Assert.Equal(101f, stats.Health.MaxValue);
+            Assert.Equal(101f, stats.Health.CurrentValue);
+
+            // Armor may not go below 0, damage reduction may; the shield starts empty.
+            stats.AddStatModifier(Mods(StatType.Armor, new StatModifier(-30)), ring);
+            stats.AddStatModifier(Mods(StatType.DamageReducePercent, new StatModifier(-0.2f)), ring);
+            Assert.Equal(0f, stats.GetMax(StatType.Armor));
+            Assert.Equal(-0.2f, stats.GetMax(StatType.DamageReducePercent), 4);
+            stats.AddStatModifier(Mods(StatType.Shield, new StatModifier(40)), ring);
+            Assert.Equal(0f, stats.Shield.CurrentValue);
+        }
+
+        [Fact]
+        public void DamageIsScaledMitigatedAbsorbedByTheShieldAndStolenBack()
+        {
+            Scene();
+            var slime = Entity("Slime", (StatType.Health, 100), (StatType.Armor, 50), (StatType.MagicResistPercent, 0.25f), (StatType.Shield, 10));
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.AttackDamage, 10), (StatType.AbilityPower, 20), (StatType.LifeStealPercent, 0.5f));
+            var heroStats = hero.GetCoreComponent<Stats>();
+            var slimeStats = slime.GetCoreComponent<Stats>();
+            var seen = new List<float>();
+            System.Action<Core, DamageData> onDamage = (target, data) => seen.Add(data.DamageAmount);
+            DamageReceiver.OnDamage += onDamage;
+            try
+            {
+                heroStats.DecreaseCurrent(StatType.Health, 60);
+                slimeStats.IncreaseCurrent(StatType.Shield, 10);
+
+                Hit(hero, slime, DamageType.Physical, 20);   // (20 + 10) * 50 / (50 + 50) = 15; the shield takes 10
+                Assert.Equal(0f, slimeStats.Shield.CurrentValue);
+                Assert.Equal(95f, slimeStats.Health.CurrentValue);
+                Assert.Equal(42f, heroStats.Health.CurrentValue);   // half of the 5 that reached health, rounded
+
+                Hit(hero, slime, DamageType.Fire, 20);   // (20 + 20) * 0.75 = 30
+                Assert.Equal(65f, slimeStats.Health.CurrentValue);
+                slimeStats.IncreaseCurrent(StatType.Shield, 10);
+                Hit(hero, slime, DamageType.True, 5);   // 5 + 20 + 10, past the shield
+                Assert.Equal(30f, slimeStats.Health.CurrentValue);
+                Assert.Equal(10f, slimeStats.Shield.CurrentValue);
+                Hit(null, slime, DamageType.Physical, 0.2f);   // no source: unscaled, the shield takes it all
+                Assert.Equal(30f, slimeStats.Health.CurrentValue);
+                Assert.Equal(new[] { 15f, 30f, 35f, 0.2f }, seen);
+                Assert.Same(hero.Root.transform, AggroManager.Instance.GetTopThreat(slime.Root.transform));
+
+                Hit(hero, slime, DamageType.True, 100);
+                Assert.Equal(0f, slimeStats.Health.CurrentValue);
+                Hit(hero, slime, DamageType.True, 100);
+                Assert.Equal(5, seen.Count);   // the dead take no more hits
+            }
+            finally
+            {
+                DamageReceiver.OnDamage -= onDamage;
+            }
+        }
+    }
+}

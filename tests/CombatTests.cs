@@ -140,5 +140,97 @@ namespace Tests
                 DamageReceiver.OnDamage -= onDamage;
             }
         }
+
+        private static Dictionary<ResourceType, int> Purse(params (ResourceType type, int amount)[] amounts)
+        {
+            var purse = new Dictionary<ResourceType, int>();
+            foreach (var (type, amount) in amounts) purse[type] = amount;
+            return purse;
+        }
+
+        [Fact]
+        public void ResourcesClampAtTheirBoundsASpendIsAllOrNothingAndARunEndDropsRunResources()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100));
+            var resources = InventoryFactory.Create<ResourceInventory>(hero);
+            try
+            {
+                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Coin, 999999990), (ResourceType.Scrap, 5)));
+                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Coin, 20), (ResourceType.Scrap, -9)));
+                Assert.Equal(999999999, resources.CurrentResources[ResourceType.Coin]);
+                Assert.Equal(0, resources.CurrentResources[ResourceType.Scrap]);
+
+                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Scrap, 3)));
+                Assert.True(SubjectFuncEvent<DecreaseResourceEvent, Core, Dictionary<ResourceType, int>, bool>.Trigger(hero, Purse((ResourceType.Coin, 9), (ResourceType.Scrap, 3))));
+                Assert.Equal(999999990, resources.CurrentResources[ResourceType.Coin]);
+                Assert.Equal(0, resources.CurrentResources[ResourceType.Scrap]);
+
+                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Scrap, 4)));
+                hero.gameObject.SetActive(false);   // the run ends: coins go, scrap stays
+                Assert.Equal(0, resources.CurrentResources[ResourceType.Coin]);
+                Assert.Equal(4, resources.CurrentResources[ResourceType.Scrap]);
+            }
+            finally
+            {
+                resources.Remove();
+            }
+        }
+
+        [Fact]
+        public void AnItemsAbilityFiresOnItsTriggerOncePerCooldownUntilTheItemIsRemoved()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.AttackDamage, 10));
+            var slime = Entity("Slime", (StatType.Health, 1000));
+            var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
+            ability.AddTriggerComponentData(Set(new OndamageTriggerData(), "EnableTarget", true));
+            ability.AddConditionComponentData(Set(Set(new CooldownConditionData(), "CooldownDuration", 1f), "StartWithZero", true));
+            var reward = new ChangeResourceData();
+            reward.SourceResource[ResourceType.Coin] = 1;
+            ability.AddEffectComponentData(reward);
+            var ring = ScriptableObject.CreateInstance<POBItemDataSO>();
+            ring.AbilityData.Add(ability);
+            ring.StatModifiers[StatType.AttackDamage] = new List<StatModifier> { new StatModifier(5) };
+            var resources = InventoryFactory.Create<ResourceInventory>(hero);
+            var abilities = InventoryFactory.Create<AbilityInventory>(hero);
+            int Coins() => resources.CurrentResources.GetValueOrDefault(ResourceType.Coin);
+            void Wait(float seconds) { for (var t = 0f; t < seconds; t += Time.deltaTime) { EngineLoop.Tick(); hero.LogicUpdate(); } }
+            try
+            {
+                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
+                Assert.Equal(15f, hero.GetCoreComponent<Stats>().GetMax(StatType.AttackDamage));
+                Hit(hero, slime, DamageType.Physical, 1);
+                Hit(hero, slime, DamageType.Physical, 1);
+                Hit(slime, hero, DamageType.Physical, 1);
+                Assert.Equal(1, Coins());
+                Wait(0.5f);
+                Hit(hero, slime, DamageType.Physical, 1);
+                Assert.Equal(1, Coins());
+                Wait(0.6f);
+                Hit(hero, slime, DamageType.Physical, 1);
+                Assert.Equal(2, Coins());
+
+                // Halving the cooldown counts the time already waited.
+                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.AddModifiers(ability,
+                    new Dictionary<AbilityStatType, List<StatModifier>> { [AbilityStatType.CoolDown] = new List<StatModifier> { new StatModifier(-0.5f, StatModType.PercentAdd) } }, this);
+                Wait(0.55f);
+                Hit(hero, slime, DamageType.Physical, 1);
+                Assert.Equal(3, Coins());
+
+                SubjectEvent<RemoveAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
+                Wait(1.1f);
+                Hit(hero, slime, DamageType.Physical, 1);
+                Assert.Equal(3, Coins());
+                Assert.Equal(10f, hero.GetCoreComponent<Stats>().GetMax(StatType.AttackDamage));
+            }
+            finally
+            {
+                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.RemoveModifiers(ability,
+                    new Dictionary<AbilityStatType, List<StatModifier>> { [AbilityStatType.CoolDown] = new List<StatModifier> { new StatModifier(-0.5f, StatModType.PercentAdd) } }, this);
+                abilities.Remove();
+                resources.Remove();
+            }
+        }
     }
 }

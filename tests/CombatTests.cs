@@ -232,5 +232,60 @@ namespace Tests
                 resources.Remove();
             }
         }
+
+        [Fact]
+        public void AHitLaysABuffThatStacksToItsCapTicksItsDamageAndExpires()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100));
+            var slime = Entity("Slime", (StatType.Health, 1000), (StatType.Armor, 40));
+            var poison = Set(Set(Set(ScriptableObject.CreateInstance<BuffData>(), "BuffType", BuffType.Poison), "DamageOverTime", true), "RefreshWhenAddStack", true);
+            poison.DotDamageType = DamageType.True;
+            var baseStats = (Dictionary<BuffStatType, float>)typeof(BuffData).GetField("baseStats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(poison);
+            baseStats[BuffStatType.MaxStacks] = 3;
+            baseStats[BuffStatType.DamageAmount] = 3;
+            baseStats[BuffStatType.TimePerTick] = 0.5f;
+            poison.StatModifiers[StatType.Armor] = new List<StatModifier> { new StatModifier(-10) };
+            poison.InitMod();
+            var buffs = (Dictionary<BuffType, BuffData>)typeof(POBAssets).GetField("buffByType", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            buffs[BuffType.Poison] = poison;
+
+            var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
+            var onHit = Set(new OndamageTriggerData(), "EnableTarget", true);
+            onHit.TargetTrigger[DamageType.Physical] = default;   // weapon hits only, not the poison's own ticks
+            ability.AddTriggerComponentData(onHit);
+            var lay = new BuffAbilityData();
+            var twoStacks = new BuffAbleInfo();
+            twoStacks.SetStacks(2);
+            lay.BuffTarget[BuffType.Poison] = twoStacks;
+            ability.AddEffectComponentData(lay);
+            var fang = ScriptableObject.CreateInstance<POBItemDataSO>();
+            fang.AbilityData.Add(ability);
+            var abilities = InventoryFactory.Create<AbilityInventory>(hero);
+            var slimeStats = slime.GetCoreComponent<Stats>();
+            var receiver = slime.GetCoreComponent<BuffReceiver>();
+            void Wait(float seconds) { for (var t = 0f; t < seconds; t += Time.deltaTime) { EngineLoop.Tick(); hero.LogicUpdate(); slime.LogicUpdate(); } }
+            try
+            {
+                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, fang);
+                Hit(hero, slime, DamageType.Physical, 1);
+                Assert.Equal(2, receiver.GetTotalStacks(BuffType.Poison));
+                Assert.Equal(20f, slimeStats.GetMax(StatType.Armor));
+                Hit(hero, slime, DamageType.Physical, 1);
+                Assert.Equal(3, receiver.GetTotalStacks(BuffType.Poison));
+                Assert.Equal(10f, slimeStats.GetMax(StatType.Armor));
+
+                Wait(0.55f);   // one tick: 3 damage a stack
+                Assert.Equal(1000f - 2 - 9, slimeStats.Health.CurrentValue);
+                Wait(1f);
+                Assert.Equal(0, receiver.GetTotalStacks(BuffType.Poison));
+                Assert.Equal(40f, slimeStats.GetMax(StatType.Armor));
+            }
+            finally
+            {
+                buffs.Remove(BuffType.Poison);
+                abilities.Remove();
+            }
+        }
     }
 }

@@ -17,25 +17,26 @@ namespace Tests
 {
     public class CombatTests
     {
-        // Sets a serialized field the way an asset would, by its name or its property's backing field.
-        private static T Set<T>(T target, string field, object value)
+        // Sets serialized fields the way an asset would, by their names or their properties' backing fields.
+        private static T Set<T>(T target, params (string field, object value)[] fields)
         {
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
-            for (var type = target.GetType(); type != null; type = type.BaseType)
+            foreach (var (field, value) in fields)
             {
-                var info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
-                if (info == null) continue;
-                info.SetValue(target, value);
-                return target;
+                var type = target.GetType();
+                FieldInfo info = null;
+                for (; info == null && type != null; type = type.BaseType)
+                    info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
+                (info ?? throw new System.MissingFieldException(field)).SetValue(target, value);
             }
-            throw new System.MissingFieldException(field);
+            return target;
         }
 
         // The scene services a fight needs: configs, threat, the object pools.
         private static void Scene()
         {
             EngineLoop.Reset();
-            Set(ScriptableObject.CreateInstance<BattleConfig>(), "DamageRandomValue", 0f).InitializeCurrent();
+            Set(ScriptableObject.CreateInstance<BattleConfig>(), ("DamageRandomValue", 0f)).InitializeCurrent();
             ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
             new GameObject("Aggro").AddComponent<AggroManager>();
@@ -54,7 +55,7 @@ namespace Tests
             var core = body.AddComponent<Core>();
             var data = ScriptableObject.CreateInstance<StatsData>();
             foreach (var (type, value) in baseStats) data.BaseStats[type] = value;
-            Set(body.AddComponent<Stats>(), "baseData", data);
+            Set(body.AddComponent<Stats>(), ("baseData", data));
             body.AddComponent<DamageReceiver>();
             body.AddComponent<BuffReceiver>();
             body.SetActive(true);
@@ -184,8 +185,8 @@ namespace Tests
             var hero = Entity("Hero", (StatType.Health, 100), (StatType.AttackDamage, 10));
             var slime = Entity("Slime", (StatType.Health, 1000));
             var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
-            ability.AddTriggerComponentData(Set(new OndamageTriggerData(), "EnableTarget", true));
-            ability.AddConditionComponentData(Set(Set(new CooldownConditionData(), "CooldownDuration", 1f), "StartWithZero", true));
+            ability.AddTriggerComponentData(Set(new OndamageTriggerData(), ("EnableTarget", true)));
+            ability.AddConditionComponentData(Set(new CooldownConditionData(), ("CooldownDuration", 1f), ("StartWithZero", true)));
             var reward = new ChangeResourceData();
             reward.SourceResource[ResourceType.Coin] = 1;
             ability.AddEffectComponentData(reward);
@@ -239,7 +240,7 @@ namespace Tests
             Scene();
             var hero = Entity("Hero", (StatType.Health, 100));
             var slime = Entity("Slime", (StatType.Health, 1000), (StatType.Armor, 40));
-            var poison = Set(Set(Set(ScriptableObject.CreateInstance<BuffData>(), "BuffType", BuffType.Poison), "DamageOverTime", true), "RefreshWhenAddStack", true);
+            var poison = Set(ScriptableObject.CreateInstance<BuffData>(), ("BuffType", BuffType.Poison), ("DamageOverTime", true), ("RefreshWhenAddStack", true));
             poison.DotDamageType = DamageType.True;
             var baseStats = (Dictionary<BuffStatType, float>)typeof(BuffData).GetField("baseStats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(poison);
             baseStats[BuffStatType.MaxStacks] = 3;
@@ -251,7 +252,7 @@ namespace Tests
             buffs[BuffType.Poison] = poison;
 
             var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
-            var onHit = Set(new OndamageTriggerData(), "EnableTarget", true);
+            var onHit = Set(new OndamageTriggerData(), ("EnableTarget", true));
             onHit.TargetTrigger[DamageType.Physical] = default;   // weapon hits only, not the poison's own ticks
             ability.AddTriggerComponentData(onHit);
             var lay = new BuffAbilityData();
@@ -284,6 +285,41 @@ namespace Tests
             finally
             {
                 buffs.Remove(BuffType.Poison);
+                abilities.Remove();
+            }
+        }
+
+        [Fact]
+        public void ALastStandShieldsOnlyAtOrBelowItsHealthMarkAndOnlyTwice()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.Shield, 50));
+            var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
+            ability.AddTriggerComponentData(Set(new OndamageTriggerData(), ("EnableSelf", true)));
+            ability.AddConditionComponentData(Set(new StatRangeConditionData(), ("StatType", StatType.Health), ("ValueMode", StatRangeValueMode.Current), ("UseMaxValue", true), ("MaxValue", 30f)));
+            ability.AddConditionComponentData(Set(new UsageLimitConditionData(), ("MaxUsage", 2)));
+            var shield = new ChangeCurrentStatsAbilityData();
+            shield.SourceCurrentStats[StatType.Shield] = (CurrentStatModification)Set<object>(new CurrentStatModification(), ("FlatValue", 10f));
+            ability.AddEffectComponentData(shield);
+            var charm = ScriptableObject.CreateInstance<POBItemDataSO>();
+            charm.AbilityData.Add(ability);
+            var abilities = InventoryFactory.Create<AbilityInventory>(hero);
+            var stats = hero.GetCoreComponent<Stats>();
+            var shields = new List<float>();
+            try
+            {
+                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, charm);
+                // The trigger sees the health before each hit lands.
+                foreach (var amount in new[] { 70f, 5f, 5f, 5f })
+                {
+                    Hit(null, hero, DamageType.Physical, amount);
+                    shields.Add(stats.Shield.CurrentValue);
+                }
+                Assert.Equal(new[] { 0f, 5f, 10f, 5f }, shields);
+                Assert.Equal(30f, stats.Health.CurrentValue);
+            }
+            finally
+            {
                 abilities.Remove();
             }
         }

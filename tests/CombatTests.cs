@@ -323,5 +323,45 @@ namespace Tests
                 abilities.Remove();
             }
         }
+
+        [Fact]
+        public void AKeepsakeAppliesItsItemWhileEquippedInItsOneSlot()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.AttackDamage, 10));
+            KeepsakeDataSO Keepsake(float damage)
+            {
+                var keepsake = ScriptableObject.CreateInstance<KeepsakeDataSO>();
+                keepsake.StatModifiers[StatType.AttackDamage] = new List<StatModifier> { new StatModifier(damage) };
+                return keepsake;
+            }
+            var (locket, sword, ribbon) = (Keepsake(5), Keepsake(7), Keepsake(100));
+            var stats = hero.GetCoreComponent<Stats>();
+            var abilities = InventoryFactory.Create<AbilityInventory>(hero);
+            var keepsakes = InventoryFactory.Create<KeepsakeInventory>(hero);
+            try
+            {
+                Assert.True(keepsakes.Equip("Nun", locket));
+                Assert.Equal(15f, stats.GetMax(StatType.AttackDamage));
+                Assert.False(keepsakes.Equip("Monk", ribbon));   // one slot
+                Assert.True(keepsakes.Equip("Nun", sword));   // the same giver's keepsake swaps
+                Assert.Equal(17f, stats.GetMax(StatType.AttackDamage));
+
+                hero.gameObject.SetActive(false);
+                Assert.Equal(10f, stats.GetMax(StatType.AttackDamage));
+                hero.gameObject.SetActive(true);
+                Assert.Equal(17f, stats.GetMax(StatType.AttackDamage));
+                Assert.Same(sword, keepsakes.CurrentKeepsake);
+
+                Assert.True(keepsakes.TryUnequip("Nun"));
+                Assert.Equal(10f, stats.GetMax(StatType.AttackDamage));
+                Assert.True(keepsakes.Equip("Monk", ribbon));
+            }
+            finally
+            {
+                keepsakes.Remove();
+                abilities.Remove();
+            }
+        }
     }
 }

@@ -908,7 +908,7 @@ namespace DALROVO.CoreSystem
                 unlockRequirement: QuestUnlockRequirement.AlwaysUnlocked,
                 groupUnlocked: true,
                 relationshipKeepsake: keepsake,
-                currentKeepsake: null,
+                currentKeepsake: keepsake,
                 nextRelationshipKeepsake: null);
         }
 

@@ -9,6 +9,7 @@ using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.ModifierSystem;
+using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using Xunit;
@@ -362,6 +363,41 @@ namespace Tests
                 keepsakes.Remove();
                 abilities.Remove();
             }
+        }
+
+        [Fact]
+        public void SummonsCountPerOwnerAndGoWhenReplacedWhenTheirTimeIsUpOrWithTheirOwner()
+        {
+            Scene();
+            var manager = new GameObject("Summons").AddComponent<SummonManager>();
+            var hero = Entity("Hero", (StatType.Health, 100));
+            var settings = Set(new SummonSettings(), ("LifeTime", 2f), ("MovementType", SummonMovementType.Stationary));
+            SummonComponent Summon(string name)
+            {
+                var summon = Entity(name, (StatType.Health, 10)).gameObject.AddComponent<SummonComponent>();
+                summon.Initialize(hero, settings, "Bat");
+                return summon;
+            }
+            var (first, second) = (Summon("Bat1"), Summon("Bat2"));
+            void Wait(float seconds) { for (var t = 0f; t < seconds; t += Time.deltaTime) { EngineLoop.Tick(); first.Core.LogicUpdate(); second.Core.LogicUpdate(); } }
+            Wait(0.5f);
+            var third = Summon("Bat3");
+            Assert.Equal(3, manager.GetSummonCount(hero));
+            Assert.True(manager.IsOwnedSummon(hero, third.Core));
+            Assert.False(manager.CanSummon(hero, 3));
+
+            manager.ReplaceOldestIfNeeded(hero, 3);   // makes room for one more
+            Assert.Equal(2, manager.GetSummonCount(hero));
+            Assert.False(first.Core.Root.activeSelf);
+            Assert.Same(second, manager.GetOldestSummon(hero));
+
+            Wait(1.6f);   // the second bat's two seconds are up
+            Assert.False(second.Core.Root.activeSelf);
+            Assert.Equal(new[] { third }, manager.GetSummons(hero));
+
+            hero.gameObject.SetActive(false);
+            Assert.False(third.Core.Root.activeSelf);
+            Assert.Equal(0, manager.GetSummonCount(hero));
         }
     }
 }

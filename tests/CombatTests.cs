@@ -9,6 +9,7 @@ using DALROVO.BuffSystem;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.ModifierSystem;
+using DALROVO.Projectiles;
 using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
@@ -398,6 +399,52 @@ namespace Tests
             hero.gameObject.SetActive(false);
             Assert.False(third.Core.Root.activeSelf);
             Assert.Equal(0, manager.GetSummonCount(hero));
+        }
+
+        [Fact]
+        public void AProjectileDespawnsWhenItsModifiedTimeIsUpOrWithItsOwner()
+        {
+            Scene();
+            new GameObject("Game").AddComponent<GameManager>();   // hosts the distance checks
+            EngineLoop.Tick();
+            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Wait);   // time runs
+            var hero = Entity("Hero", (StatType.Health, 100));
+            hero.gameObject.AddComponent<CollisionSenses>();
+            var prefab = new GameObject("ProjectileBase");
+            prefab.SetActive(false);
+            prefab.AddComponent<Rigidbody2D>();
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(prefab.transform);
+            Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), ("ProjectileBase", prefab.AddComponent<Projectile>())).InitializeCurrent();
+            var arrow = ScriptableObject.CreateInstance<ProjectileDataSO>();
+            arrow.ComponentData["DespawnData"] = Set(new DespawnData(), ("DespawnTime", 0.5f), ("DistanceDelay", 2f));
+            Projectile Shoot() => POBAssetsUtilities.SpawnResolvedProjectile(this, hero, new DALROVO.Weapons.ProjectileSpawnInfo(), arrow, Vector3.zero, Quaternion.identity);
+            var longer = new Dictionary<ProjectileStatType, List<StatModifier>> { [ProjectileStatType.DespawnTime] = new List<StatModifier> { new StatModifier(0.5f) } };
+
+            var first = Shoot();
+            EngineLoop.Run(0.4f);
+            Assert.False(first.isDisable);
+            EngineLoop.Run(0.2f);
+            Assert.Equal(ProjectileDisableReason.Timeout, first.LastDisableReason);
+            Assert.False(first.gameObject.activeSelf);
+
+            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.AddModifiers(arrow, longer, this);
+            try
+            {
+                var second = Shoot();
+                EngineLoop.Run(0.7f);
+                Assert.False(second.isDisable);
+                var third = Shoot();
+                third.transform.position = new Vector3(3, 0, 0);   // past its two units
+                EngineLoop.Tick();
+                Assert.Equal(ProjectileDisableReason.DistanceLimit, third.LastDisableReason);
+                hero.gameObject.SetActive(false);
+                Assert.True(second.isDisable);
+                Assert.Equal(ProjectileDisableReason.Unknown, second.LastDisableReason);
+            }
+            finally
+            {
+                StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RemoveModifiers(arrow, longer, this);
+            }
         }
     }
 }

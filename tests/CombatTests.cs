@@ -12,6 +12,7 @@ using DALROVO.ModifierSystem;
 using DALROVO.Projectiles;
 using DALROVO.Summon;
 using DALROVO.Utilities.Interfaces;
+using DALROVO.Weapons;
 using UnityEngine;
 using Xunit;
 
@@ -41,6 +42,7 @@ namespace Tests
             Set(ScriptableObject.CreateInstance<BattleConfig>(), ("DamageRandomValue", 0f)).InitializeCurrent();
             ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
+            ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
             new GameObject("Aggro").AddComponent<AggroManager>();
             new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
             EngineLoop.Tick();
@@ -62,6 +64,16 @@ namespace Tests
             body.AddComponent<BuffReceiver>();
             body.SetActive(true);
             return core;
+        }
+
+        // Frames go by while the entities' own updates drive them, as EntityBase does.
+        private static void Wait(float seconds, params Core[] entities)
+        {
+            for (var t = 0f; t < seconds; t += Time.deltaTime)
+            {
+                EngineLoop.Tick();
+                foreach (var entity in entities) entity.LogicUpdate();
+            }
         }
 
         private static Dictionary<StatType, List<StatModifier>> Mods(StatType type, params StatModifier[] modifiers) =>
@@ -198,7 +210,6 @@ namespace Tests
             var resources = InventoryFactory.Create<ResourceInventory>(hero);
             var abilities = InventoryFactory.Create<AbilityInventory>(hero);
             int Coins() => resources.CurrentResources.GetValueOrDefault(ResourceType.Coin);
-            void Wait(float seconds) { for (var t = 0f; t < seconds; t += Time.deltaTime) { EngineLoop.Tick(); hero.LogicUpdate(); } }
             try
             {
                 SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
@@ -207,22 +218,22 @@ namespace Tests
                 Hit(hero, slime, DamageType.Physical, 1);
                 Hit(slime, hero, DamageType.Physical, 1);
                 Assert.Equal(1, Coins());
-                Wait(0.5f);
+                Wait(0.5f, hero);
                 Hit(hero, slime, DamageType.Physical, 1);
                 Assert.Equal(1, Coins());
-                Wait(0.6f);
+                Wait(0.6f, hero);
                 Hit(hero, slime, DamageType.Physical, 1);
                 Assert.Equal(2, Coins());
 
                 // Halving the cooldown counts the time already waited.
                 StatModifierManagerBase<AbilityDataSO, AbilityStatType>.AddModifiers(ability,
                     new Dictionary<AbilityStatType, List<StatModifier>> { [AbilityStatType.CoolDown] = new List<StatModifier> { new StatModifier(-0.5f, StatModType.PercentAdd) } }, this);
-                Wait(0.55f);
+                Wait(0.55f, hero);
                 Hit(hero, slime, DamageType.Physical, 1);
                 Assert.Equal(3, Coins());
 
                 SubjectEvent<RemoveAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
-                Wait(1.1f);
+                Wait(1.1f, hero);
                 Hit(hero, slime, DamageType.Physical, 1);
                 Assert.Equal(3, Coins());
                 Assert.Equal(10f, hero.GetCoreComponent<Stats>().GetMax(StatType.AttackDamage));
@@ -267,7 +278,6 @@ namespace Tests
             var abilities = InventoryFactory.Create<AbilityInventory>(hero);
             var slimeStats = slime.GetCoreComponent<Stats>();
             var receiver = slime.GetCoreComponent<BuffReceiver>();
-            void Wait(float seconds) { for (var t = 0f; t < seconds; t += Time.deltaTime) { EngineLoop.Tick(); hero.LogicUpdate(); slime.LogicUpdate(); } }
             try
             {
                 SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, fang);
@@ -278,9 +288,9 @@ namespace Tests
                 Assert.Equal(3, receiver.GetTotalStacks(BuffType.Poison));
                 Assert.Equal(10f, slimeStats.GetMax(StatType.Armor));
 
-                Wait(0.55f);   // one tick: 3 damage a stack
+                Wait(0.55f, hero, slime);   // one tick: 3 damage a stack
                 Assert.Equal(1000f - 2 - 9, slimeStats.Health.CurrentValue);
-                Wait(1f);
+                Wait(1f, hero, slime);
                 Assert.Equal(0, receiver.GetTotalStacks(BuffType.Poison));
                 Assert.Equal(40f, slimeStats.GetMax(StatType.Armor));
             }
@@ -380,8 +390,7 @@ namespace Tests
                 return summon;
             }
             var (first, second) = (Summon("Bat1"), Summon("Bat2"));
-            void Wait(float seconds) { for (var t = 0f; t < seconds; t += Time.deltaTime) { EngineLoop.Tick(); first.Core.LogicUpdate(); second.Core.LogicUpdate(); } }
-            Wait(0.5f);
+            Wait(0.5f, first.Core, second.Core);
             var third = Summon("Bat3");
             Assert.Equal(3, manager.GetSummonCount(hero));
             Assert.True(manager.IsOwnedSummon(hero, third.Core));
@@ -392,7 +401,7 @@ namespace Tests
             Assert.False(first.Core.Root.activeSelf);
             Assert.Same(second, manager.GetOldestSummon(hero));
 
-            Wait(1.6f);   // the second bat's two seconds are up
+            Wait(1.6f, first.Core, second.Core);   // the second bat's two seconds are up
             Assert.False(second.Core.Root.activeSelf);
             Assert.Equal(new[] { third }, manager.GetSummons(hero));
 
@@ -417,7 +426,7 @@ namespace Tests
             Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), ("ProjectileBase", prefab.AddComponent<Projectile>())).InitializeCurrent();
             var arrow = ScriptableObject.CreateInstance<ProjectileDataSO>();
             arrow.ComponentData["DespawnData"] = Set(new DespawnData(), ("DespawnTime", 0.5f), ("DistanceDelay", 2f));
-            Projectile Shoot() => POBAssetsUtilities.SpawnResolvedProjectile(this, hero, new DALROVO.Weapons.ProjectileSpawnInfo(), arrow, Vector3.zero, Quaternion.identity);
+            Projectile Shoot() => POBAssetsUtilities.SpawnResolvedProjectile(this, hero, new ProjectileSpawnInfo(), arrow, Vector3.zero, Quaternion.identity);
             var longer = new Dictionary<ProjectileStatType, List<StatModifier>> { [ProjectileStatType.DespawnTime] = new List<StatModifier> { new StatModifier(0.5f) } };
 
             var first = Shoot();
@@ -445,6 +454,47 @@ namespace Tests
             {
                 StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RemoveModifiers(arrow, longer, this);
             }
+        }
+
+        [Fact]
+        public void AWeaponKeepsOnlyItsEnabledStatesAndTurnsAChargeIntoAnExtraForAWhile()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100));
+            hero.Root.AddComponent<Rigidbody2D>();
+            hero.gameObject.AddComponent<Movement>();
+            var body = new GameObject("Sword");
+            body.SetActive(false);
+            SpriteRenderer Sprite() => new GameObject("Sprite").AddComponent<SpriteRenderer>();
+            var weapon = Set(body.AddComponent<Weapon>(), ("AnimationEventHandler", body.AddComponent<WeaponAnimationEventHandler>()), ("Anim", body.AddComponent<Animator>()),
+                ("BaseSpriteRenderer", Sprite()), ("WeaponSpriteRenderer", Sprite()), ("OptionalSpriteRenderer", Sprite()), ("WeaponLight", body.AddComponent<Light>()));
+            body.SetActive(true);
+            var sword = Set(ScriptableObject.CreateInstance<WeaponDataSO>(), ("NumberOfAttacks", 2));
+            sword.EnableStates.UnionWith(new[] { WeaponStateType.normal, WeaponStateType.charge, WeaponStateType.chargeExtra, WeaponStateType.execute });
+            weapon.SetCore(hero);
+            weapon.SetData(Set(new DALROVO.CoreSystem.WeaponStatus(), ("WeaponData", sword)));
+            var dodge = hero.GetCoreComponent<DamageReceiver>();
+
+            weapon.Enter();
+            weapon.SetAttackState(WeaponStateType.accurate);
+            Assert.Equal(WeaponStateType.normal, weapon.CurrentState);
+            weapon.SetAttackState(WeaponStateType.charge);
+            weapon.Exit();
+            Assert.Equal(WeaponStateType.chargeExtra, weapon.CurrentState);
+            weapon.Enter();   // at once: the extra follow-up stays
+            Assert.Equal(WeaponStateType.chargeExtra, weapon.CurrentState);
+            Assert.Equal(1, weapon.CurrentAttackCounter);
+            weapon.Exit();
+            Assert.Equal(0, weapon.CurrentAttackCounter);   // two attacks, then round again
+
+            weapon.SetAttackState(WeaponStateType.execute);
+            weapon.Enter();
+            Assert.True(dodge.CurrentDodge);   // an execution cannot be hit
+            weapon.Exit();
+            Assert.False(dodge.CurrentDodge);
+            Wait(0.6f, hero);
+            weapon.Enter();
+            Assert.Equal(WeaponStateType.normal, weapon.CurrentState);
         }
     }
 }

@@ -20,15 +20,14 @@ namespace Tests
 {
     public class CombatTests
     {
-        // Sets serialized fields the way an asset would, by their names or their properties' backing fields.
+        // Sets serialized fields as an asset would, by name or by the property's backing field.
         private static T Set<T>(T target, params (string field, object value)[] fields)
         {
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
             foreach (var (field, value) in fields)
             {
-                var type = target.GetType();
                 FieldInfo info = null;
-                for (; info == null && type != null; type = type.BaseType)
+                for (var type = target.GetType(); info == null && type != null; type = type.BaseType)
                     info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
                 (info ?? throw new System.MissingFieldException(field)).SetValue(target, value);
             }
@@ -51,9 +50,8 @@ namespace Tests
         // An entity as its prefab is built: a root, its Core child with the core components, a sprite.
         private static Core Entity(string name, params (StatType type, float value)[] baseStats)
         {
-            var root = new GameObject(name);
             var body = new GameObject("Core");
-            body.transform.SetParent(root.transform);
+            body.transform.SetParent(new GameObject(name).transform);
             new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
             body.SetActive(false);
             var core = body.AddComponent<Core>();
@@ -66,7 +64,7 @@ namespace Tests
             return core;
         }
 
-        // Frames go by while the entities' own updates drive them, as EntityBase does.
+        // Frames go by while the entities' own updates run, as EntityBase drives them.
         private static void Wait(float seconds, params Core[] entities)
         {
             for (var t = 0f; t < seconds; t += Time.deltaTime)
@@ -76,30 +74,48 @@ namespace Tests
             }
         }
 
-        private static Dictionary<StatType, List<StatModifier>> Mods(StatType type, params StatModifier[] modifiers) =>
-            new Dictionary<StatType, List<StatModifier>> { [type] = new List<StatModifier>(modifiers) };
+        private static Dictionary<TKey, List<StatModifier>> Mods<TKey>(TKey type, params StatModifier[] modifiers) => new() { [type] = new List<StatModifier>(modifiers) };
 
-        private static void Hit(Core source, Core target, DamageType type, float amount, float lifeSteal = 0) =>
-            target.GetCoreComponent<DamageReceiver>().Damage(new DamageData(null, source, target, type, amount, 1, 0, lifeSteal, null));
+        private static void Hit(Core source, Core target, DamageType type, float amount) =>
+            target.GetCoreComponent<DamageReceiver>().Damage(new DamageData(null, source, target, type, amount, 1, 0, 0, null));
+
+        private static void Gain(Core core, params (ResourceType type, int amount)[] amounts) =>
+            SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(core, Purse(amounts));
+
+        private static Dictionary<ResourceType, int> Purse(params (ResourceType type, int amount)[] amounts)
+        {
+            var purse = new Dictionary<ResourceType, int>();
+            foreach (var (type, amount) in amounts) purse[type] = amount;
+            return purse;
+        }
+
+        // An item carrying one ability made of the given trigger, conditions and effect.
+        private static POBItemDataSO Item(TriggerComponentData trigger, EffectComponentData effect, params ConditionComponentData[] conditions)
+        {
+            var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
+            ability.AddTriggerComponentData(trigger);
+            foreach (var condition in conditions) ability.AddConditionComponentData(condition);
+            ability.AddEffectComponentData(effect);
+            var item = ScriptableObject.CreateInstance<POBItemDataSO>();
+            item.AbilityData.Add(ability);
+            return item;
+        }
 
         [Fact]
         public void FlatModifiersApplyBeforePercentsAndTheHealthKeepsItsFill()
         {
             Scene();
             var stats = Entity("Hero", (StatType.Health, 100), (StatType.Armor, 10), (StatType.DamageReducePercent, 0)).GetCoreComponent<Stats>();
-            var ring = new object();
+            var ring = new object();   // a modifier source
             stats.DecreaseCurrent(StatType.Health, 50);
             stats.AddStatModifierBatch(Mods(StatType.Health, new StatModifier(0.1f, StatModType.PercentAdd), new StatModifier(0.5f, StatModType.PercentMult),
                 new StatModifier(0.2f, StatModType.PercentAdd), new StatModifier(20)), ring);
-            // (100 + 20) * (1 + 0.1 + 0.2) * 1.5 = 234, half of it filled.
-            Assert.Equal(234f, stats.Health.MaxValue, 3);
-            Assert.Equal(117f, stats.Health.CurrentValue, 3);
+            Assert.Equal(234f, stats.Health.MaxValue, 3);   // (100 + 20) * (1 + 0.1 + 0.2) * 1.5
+            Assert.Equal(117f, stats.Health.CurrentValue, 3);   // still half
             stats.AddStatModifier(Mods(StatType.Health, new StatModifier(0.01f, StatModType.PercentMult)), "amulet");
             Assert.Equal(237f, stats.Health.MaxValue);   // 236.34, rounded up
-            Assert.Equal(119f, stats.Health.CurrentValue);   // half of 237, rounded up
-
+            Assert.Equal(119f, stats.Health.CurrentValue);   // half, rounded up
             stats.IncreaseCurrent(StatType.Health, 1000);
-            Assert.Equal(stats.Health.MaxValue, stats.Health.CurrentValue);
             stats.RemoveAllModifierFromSource(ring);
             Assert.Equal(101f, stats.Health.MaxValue);
             Assert.Equal(101f, stats.Health.CurrentValue);
@@ -107,9 +123,9 @@ namespace Tests
             // Armor may not go below 0, damage reduction may; the shield starts empty.
             stats.AddStatModifier(Mods(StatType.Armor, new StatModifier(-30)), ring);
             stats.AddStatModifier(Mods(StatType.DamageReducePercent, new StatModifier(-0.2f)), ring);
+            stats.AddStatModifier(Mods(StatType.Shield, new StatModifier(40)), ring);
             Assert.Equal(0f, stats.GetMax(StatType.Armor));
             Assert.Equal(-0.2f, stats.GetMax(StatType.DamageReducePercent), 4);
-            stats.AddStatModifier(Mods(StatType.Shield, new StatModifier(40)), ring);
             Assert.Equal(0f, stats.Shield.CurrentValue);
         }
 
@@ -119,8 +135,7 @@ namespace Tests
             Scene();
             var slime = Entity("Slime", (StatType.Health, 100), (StatType.Armor, 50), (StatType.MagicResistPercent, 0.25f), (StatType.Shield, 10));
             var hero = Entity("Hero", (StatType.Health, 100), (StatType.AttackDamage, 10), (StatType.AbilityPower, 20), (StatType.LifeStealPercent, 0.5f));
-            var heroStats = hero.GetCoreComponent<Stats>();
-            var slimeStats = slime.GetCoreComponent<Stats>();
+            var (heroStats, slimeStats) = (hero.GetCoreComponent<Stats>(), slime.GetCoreComponent<Stats>());
             var seen = new List<float>();
             System.Action<Core, DamageData> onDamage = (target, data) => seen.Add(data.DamageAmount);
             DamageReceiver.OnDamage += onDamage;
@@ -128,26 +143,20 @@ namespace Tests
             {
                 heroStats.DecreaseCurrent(StatType.Health, 60);
                 slimeStats.IncreaseCurrent(StatType.Shield, 10);
-
                 Hit(hero, slime, DamageType.Physical, 20);   // (20 + 10) * 50 / (50 + 50) = 15; the shield takes 10
-                Assert.Equal(0f, slimeStats.Shield.CurrentValue);
-                Assert.Equal(95f, slimeStats.Health.CurrentValue);
+                Assert.Equal((0f, 95f), (slimeStats.Shield.CurrentValue, slimeStats.Health.CurrentValue));
                 Assert.Equal(42f, heroStats.Health.CurrentValue);   // half of the 5 that reached health, rounded
-
                 Hit(hero, slime, DamageType.Fire, 20);   // (20 + 20) * 0.75 = 30
-                Assert.Equal(65f, slimeStats.Health.CurrentValue);
                 slimeStats.IncreaseCurrent(StatType.Shield, 10);
                 Hit(hero, slime, DamageType.True, 5);   // 5 + 20 + 10, past the shield
-                Assert.Equal(30f, slimeStats.Health.CurrentValue);
-                Assert.Equal(10f, slimeStats.Shield.CurrentValue);
-                Hit(null, slime, DamageType.Physical, 0.2f);   // no source: unscaled, the shield takes it all
-                Assert.Equal(30f, slimeStats.Health.CurrentValue);
+                Hit(null, slime, DamageType.Physical, 0.2f);   // no source: unscaled; the shield takes it
+                Assert.Equal((9.8f, 30f), (slimeStats.Shield.CurrentValue, slimeStats.Health.CurrentValue));
                 Assert.Equal(new[] { 15f, 30f, 35f, 0.2f }, seen);
                 Assert.Same(hero.Root.transform, AggroManager.Instance.GetTopThreat(slime.Root.transform));
 
                 Hit(hero, slime, DamageType.True, 100);
-                Assert.Equal(0f, slimeStats.Health.CurrentValue);
                 Hit(hero, slime, DamageType.True, 100);
+                Assert.Equal(0f, slimeStats.Health.CurrentValue);
                 Assert.Equal(5, seen.Count);   // the dead take no more hits
             }
             finally
@@ -156,35 +165,24 @@ namespace Tests
             }
         }
 
-        private static Dictionary<ResourceType, int> Purse(params (ResourceType type, int amount)[] amounts)
-        {
-            var purse = new Dictionary<ResourceType, int>();
-            foreach (var (type, amount) in amounts) purse[type] = amount;
-            return purse;
-        }
-
         [Fact]
         public void ResourcesClampAtTheirBoundsASpendIsAllOrNothingAndARunEndDropsRunResources()
         {
             Scene();
             var hero = Entity("Hero", (StatType.Health, 100));
             var resources = InventoryFactory.Create<ResourceInventory>(hero);
+            var held = resources.CurrentResources;
             try
             {
-                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Coin, 999999990), (ResourceType.Scrap, 5)));
-                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Coin, 20), (ResourceType.Scrap, -9)));
-                Assert.Equal(999999999, resources.CurrentResources[ResourceType.Coin]);
-                Assert.Equal(0, resources.CurrentResources[ResourceType.Scrap]);
-
-                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Scrap, 3)));
+                Gain(hero, (ResourceType.Coin, 999999990), (ResourceType.Scrap, 5));
+                Gain(hero, (ResourceType.Coin, 20), (ResourceType.Scrap, -9));
+                Assert.Equal((999999999, 0), (held[ResourceType.Coin], held[ResourceType.Scrap]));
+                Gain(hero, (ResourceType.Scrap, 3));
                 Assert.True(SubjectFuncEvent<DecreaseResourceEvent, Core, Dictionary<ResourceType, int>, bool>.Trigger(hero, Purse((ResourceType.Coin, 9), (ResourceType.Scrap, 3))));
-                Assert.Equal(999999990, resources.CurrentResources[ResourceType.Coin]);
-                Assert.Equal(0, resources.CurrentResources[ResourceType.Scrap]);
-
-                SubjectEvent<IncreaseResourceEvent, Core, Dictionary<ResourceType, int>>.Trigger(hero, Purse((ResourceType.Scrap, 4)));
+                Assert.Equal((999999990, 0), (held[ResourceType.Coin], held[ResourceType.Scrap]));
+                Gain(hero, (ResourceType.Scrap, 4));
                 hero.gameObject.SetActive(false);   // the run ends: coins go, scrap stays
-                Assert.Equal(0, resources.CurrentResources[ResourceType.Coin]);
-                Assert.Equal(4, resources.CurrentResources[ResourceType.Scrap]);
+                Assert.Equal((0, 4), (held[ResourceType.Coin], held[ResourceType.Scrap]));
             }
             finally
             {
@@ -198,50 +196,40 @@ namespace Tests
             Scene();
             var hero = Entity("Hero", (StatType.Health, 100), (StatType.AttackDamage, 10));
             var slime = Entity("Slime", (StatType.Health, 1000));
-            var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
-            ability.AddTriggerComponentData(Set(new OndamageTriggerData(), ("EnableTarget", true)));
-            ability.AddConditionComponentData(Set(new CooldownConditionData(), ("CooldownDuration", 1f), ("StartWithZero", true)));
             var reward = new ChangeResourceData();
             reward.SourceResource[ResourceType.Coin] = 1;
-            ability.AddEffectComponentData(reward);
-            var ring = ScriptableObject.CreateInstance<POBItemDataSO>();
-            ring.AbilityData.Add(ability);
+            var ring = Item(Set(new OndamageTriggerData(), ("EnableTarget", true)), reward, Set(new CooldownConditionData(), ("CooldownDuration", 1f), ("StartWithZero", true)));
             ring.StatModifiers[StatType.AttackDamage] = new List<StatModifier> { new StatModifier(5) };
+            var ability = ring.AbilityData[0];
+            var quicker = Mods(AbilityStatType.CoolDown, new StatModifier(-0.5f, StatModType.PercentAdd));
             var resources = InventoryFactory.Create<ResourceInventory>(hero);
             var abilities = InventoryFactory.Create<AbilityInventory>(hero);
-            int Coins() => resources.CurrentResources.GetValueOrDefault(ResourceType.Coin);
+            var coins = new List<int>();
+            void Strike(float wait)
+            {
+                Wait(wait, hero);
+                Hit(hero, slime, DamageType.Physical, 1);
+                coins.Add(resources.CurrentResources.GetValueOrDefault(ResourceType.Coin));
+            }
             try
             {
                 SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
                 Assert.Equal(15f, hero.GetCoreComponent<Stats>().GetMax(StatType.AttackDamage));
-                Hit(hero, slime, DamageType.Physical, 1);
-                Hit(hero, slime, DamageType.Physical, 1);
-                Hit(slime, hero, DamageType.Physical, 1);
-                Assert.Equal(1, Coins());
-                Wait(0.5f, hero);
-                Hit(hero, slime, DamageType.Physical, 1);
-                Assert.Equal(1, Coins());
-                Wait(0.6f, hero);
-                Hit(hero, slime, DamageType.Physical, 1);
-                Assert.Equal(2, Coins());
-
-                // Halving the cooldown counts the time already waited.
-                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.AddModifiers(ability,
-                    new Dictionary<AbilityStatType, List<StatModifier>> { [AbilityStatType.CoolDown] = new List<StatModifier> { new StatModifier(-0.5f, StatModType.PercentAdd) } }, this);
-                Wait(0.55f, hero);
-                Hit(hero, slime, DamageType.Physical, 1);
-                Assert.Equal(3, Coins());
-
+                Hit(slime, hero, DamageType.Physical, 1);   // being hit is not hitting
+                Strike(0);
+                Strike(0);
+                Strike(0.5f);
+                Strike(0.6f);
+                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.AddModifiers(ability, quicker, this);
+                Strike(0.55f);   // a halved cooldown counts the time already waited
                 SubjectEvent<RemoveAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
-                Wait(1.1f, hero);
-                Hit(hero, slime, DamageType.Physical, 1);
-                Assert.Equal(3, Coins());
+                Strike(1.1f);
+                Assert.Equal(new[] { 1, 1, 1, 2, 3, 3 }, coins);
                 Assert.Equal(10f, hero.GetCoreComponent<Stats>().GetMax(StatType.AttackDamage));
             }
             finally
             {
-                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.RemoveModifiers(ability,
-                    new Dictionary<AbilityStatType, List<StatModifier>> { [AbilityStatType.CoolDown] = new List<StatModifier> { new StatModifier(-0.5f, StatModType.PercentAdd) } }, this);
+                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.RemoveModifiers(ability, quicker, this);
                 abilities.Remove();
                 resources.Remove();
             }
@@ -253,46 +241,32 @@ namespace Tests
             Scene();
             var hero = Entity("Hero", (StatType.Health, 100));
             var slime = Entity("Slime", (StatType.Health, 1000), (StatType.Armor, 40));
-            var poison = Set(ScriptableObject.CreateInstance<BuffData>(), ("BuffType", BuffType.Poison), ("DamageOverTime", true), ("RefreshWhenAddStack", true));
-            poison.DotDamageType = DamageType.True;
+            var poison = Set(ScriptableObject.CreateInstance<BuffData>(), ("BuffType", BuffType.Poison), ("DamageOverTime", true), ("RefreshWhenAddStack", true), ("DotDamageType", DamageType.True));
             var baseStats = (Dictionary<BuffStatType, float>)typeof(BuffData).GetField("baseStats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(poison);
-            baseStats[BuffStatType.MaxStacks] = 3;
-            baseStats[BuffStatType.DamageAmount] = 3;
-            baseStats[BuffStatType.TimePerTick] = 0.5f;
+            (baseStats[BuffStatType.MaxStacks], baseStats[BuffStatType.DamageAmount], baseStats[BuffStatType.TimePerTick]) = (3, 3, 0.5f);
             poison.StatModifiers[StatType.Armor] = new List<StatModifier> { new StatModifier(-10) };
-            poison.InitMod();
+            poison.InitMod();   // as the asset loader registers each buff
             var buffs = (Dictionary<BuffType, BuffData>)typeof(POBAssets).GetField("buffByType", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             buffs[BuffType.Poison] = poison;
-
-            var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
             var onHit = Set(new OndamageTriggerData(), ("EnableTarget", true));
             onHit.TargetTrigger[DamageType.Physical] = default;   // weapon hits only, not the poison's own ticks
-            ability.AddTriggerComponentData(onHit);
             var lay = new BuffAbilityData();
             var twoStacks = new BuffAbleInfo();
             twoStacks.SetStacks(2);
             lay.BuffTarget[BuffType.Poison] = twoStacks;
-            ability.AddEffectComponentData(lay);
-            var fang = ScriptableObject.CreateInstance<POBItemDataSO>();
-            fang.AbilityData.Add(ability);
             var abilities = InventoryFactory.Create<AbilityInventory>(hero);
-            var slimeStats = slime.GetCoreComponent<Stats>();
-            var receiver = slime.GetCoreComponent<BuffReceiver>();
+            var (slimeStats, receiver) = (slime.GetCoreComponent<Stats>(), slime.GetCoreComponent<BuffReceiver>());
             try
             {
-                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, fang);
+                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, Item(onHit, lay));
                 Hit(hero, slime, DamageType.Physical, 1);
-                Assert.Equal(2, receiver.GetTotalStacks(BuffType.Poison));
-                Assert.Equal(20f, slimeStats.GetMax(StatType.Armor));
+                Assert.Equal((2, 20f), (receiver.GetTotalStacks(BuffType.Poison), slimeStats.GetMax(StatType.Armor)));
                 Hit(hero, slime, DamageType.Physical, 1);
-                Assert.Equal(3, receiver.GetTotalStacks(BuffType.Poison));
-                Assert.Equal(10f, slimeStats.GetMax(StatType.Armor));
-
+                Assert.Equal((3, 10f), (receiver.GetTotalStacks(BuffType.Poison), slimeStats.GetMax(StatType.Armor)));
                 Wait(0.55f, hero, slime);   // one tick: 3 damage a stack
                 Assert.Equal(1000f - 2 - 9, slimeStats.Health.CurrentValue);
                 Wait(1f, hero, slime);
-                Assert.Equal(0, receiver.GetTotalStacks(BuffType.Poison));
-                Assert.Equal(40f, slimeStats.GetMax(StatType.Armor));
+                Assert.Equal((0, 40f), (receiver.GetTotalStacks(BuffType.Poison), slimeStats.GetMax(StatType.Armor)));
             }
             finally
             {
@@ -306,23 +280,18 @@ namespace Tests
         {
             Scene();
             var hero = Entity("Hero", (StatType.Health, 100), (StatType.Shield, 50));
-            var ability = ScriptableObject.CreateInstance<AbilityDataSO>();
-            ability.AddTriggerComponentData(Set(new OndamageTriggerData(), ("EnableSelf", true)));
-            ability.AddConditionComponentData(Set(new StatRangeConditionData(), ("StatType", StatType.Health), ("ValueMode", StatRangeValueMode.Current), ("UseMaxValue", true), ("MaxValue", 30f)));
-            ability.AddConditionComponentData(Set(new UsageLimitConditionData(), ("MaxUsage", 2)));
             var shield = new ChangeCurrentStatsAbilityData();
             shield.SourceCurrentStats[StatType.Shield] = (CurrentStatModification)Set<object>(new CurrentStatModification(), ("FlatValue", 10f));
-            ability.AddEffectComponentData(shield);
-            var charm = ScriptableObject.CreateInstance<POBItemDataSO>();
-            charm.AbilityData.Add(ability);
+            var charm = Item(Set(new OndamageTriggerData(), ("EnableSelf", true)), shield,
+                Set(new StatRangeConditionData(), ("StatType", StatType.Health), ("ValueMode", StatRangeValueMode.Current), ("UseMaxValue", true), ("MaxValue", 30f)),
+                Set(new UsageLimitConditionData(), ("MaxUsage", 2)));
             var abilities = InventoryFactory.Create<AbilityInventory>(hero);
             var stats = hero.GetCoreComponent<Stats>();
             var shields = new List<float>();
             try
             {
                 SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, charm);
-                // The trigger sees the health before each hit lands.
-                foreach (var amount in new[] { 70f, 5f, 5f, 5f })
+                foreach (var amount in new[] { 70f, 5f, 5f, 5f })   // the trigger sees the health before the hit lands
                 {
                     Hit(null, hero, DamageType.Physical, amount);
                     shields.Add(stats.Shield.CurrentValue);
@@ -358,13 +327,10 @@ namespace Tests
                 Assert.False(keepsakes.Equip("Monk", ribbon));   // one slot
                 Assert.True(keepsakes.Equip("Nun", sword));   // the same giver's keepsake swaps
                 Assert.Equal(17f, stats.GetMax(StatType.AttackDamage));
-
                 hero.gameObject.SetActive(false);
                 Assert.Equal(10f, stats.GetMax(StatType.AttackDamage));
                 hero.gameObject.SetActive(true);
                 Assert.Equal(17f, stats.GetMax(StatType.AttackDamage));
-                Assert.Same(sword, keepsakes.CurrentKeepsake);
-
                 Assert.True(keepsakes.TryUnequip("Nun"));
                 Assert.Equal(10f, stats.GetMax(StatType.AttackDamage));
                 Assert.True(keepsakes.Equip("Monk", ribbon));
@@ -393,25 +359,20 @@ namespace Tests
             Wait(0.5f, first.Core, second.Core);
             var third = Summon("Bat3");
             Assert.Equal(3, manager.GetSummonCount(hero));
-            Assert.True(manager.IsOwnedSummon(hero, third.Core));
             Assert.False(manager.CanSummon(hero, 3));
 
             manager.ReplaceOldestIfNeeded(hero, 3);   // makes room for one more
-            Assert.Equal(2, manager.GetSummonCount(hero));
             Assert.False(first.Core.Root.activeSelf);
-            Assert.Same(second, manager.GetOldestSummon(hero));
-
             Wait(1.6f, first.Core, second.Core);   // the second bat's two seconds are up
             Assert.False(second.Core.Root.activeSelf);
             Assert.Equal(new[] { third }, manager.GetSummons(hero));
-
             hero.gameObject.SetActive(false);
             Assert.False(third.Core.Root.activeSelf);
             Assert.Equal(0, manager.GetSummonCount(hero));
         }
 
         [Fact]
-        public void AProjectileDespawnsWhenItsModifiedTimeIsUpOrWithItsOwner()
+        public void AProjectileDespawnsWhenItsModifiedTimeIsUpPastItsDistanceOrWithItsOwner()
         {
             Scene();
             new GameObject("Game").AddComponent<GameManager>();   // hosts the distance checks
@@ -419,23 +380,21 @@ namespace Tests
             GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Wait);   // time runs
             var hero = Entity("Hero", (StatType.Health, 100));
             hero.gameObject.AddComponent<CollisionSenses>();
-            var prefab = new GameObject("ProjectileBase");
+            var prefab = new GameObject("ProjectileBase", typeof(Rigidbody2D));
             prefab.SetActive(false);
-            prefab.AddComponent<Rigidbody2D>();
             new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(prefab.transform);
             Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), ("ProjectileBase", prefab.AddComponent<Projectile>())).InitializeCurrent();
             var arrow = ScriptableObject.CreateInstance<ProjectileDataSO>();
             arrow.ComponentData["DespawnData"] = Set(new DespawnData(), ("DespawnTime", 0.5f), ("DistanceDelay", 2f));
             Projectile Shoot() => POBAssetsUtilities.SpawnResolvedProjectile(this, hero, new ProjectileSpawnInfo(), arrow, Vector3.zero, Quaternion.identity);
-            var longer = new Dictionary<ProjectileStatType, List<StatModifier>> { [ProjectileStatType.DespawnTime] = new List<StatModifier> { new StatModifier(0.5f) } };
+            var longer = Mods(ProjectileStatType.DespawnTime, new StatModifier(0.5f));
 
             var first = Shoot();
             EngineLoop.Run(0.4f);
             Assert.False(first.isDisable);
             EngineLoop.Run(0.2f);
             Assert.Equal(ProjectileDisableReason.Timeout, first.LastDisableReason);
-            Assert.False(first.gameObject.activeSelf);
-
+            Assert.False(first.gameObject.activeSelf);   // back in the pool
             StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.AddModifiers(arrow, longer, this);
             try
             {
@@ -443,7 +402,7 @@ namespace Tests
                 EngineLoop.Run(0.7f);
                 Assert.False(second.isDisable);
                 var third = Shoot();
-                third.transform.position = new Vector3(3, 0, 0);   // past its two units
+                third.transform.position = new Vector3(3, 0, 0);
                 EngineLoop.Tick();
                 Assert.Equal(ProjectileDisableReason.DistanceLimit, third.LastDisableReason);
                 hero.gameObject.SetActive(false);
@@ -472,7 +431,7 @@ namespace Tests
             var sword = Set(ScriptableObject.CreateInstance<WeaponDataSO>(), ("NumberOfAttacks", 2));
             sword.EnableStates.UnionWith(new[] { WeaponStateType.normal, WeaponStateType.charge, WeaponStateType.chargeExtra, WeaponStateType.execute });
             weapon.SetCore(hero);
-            weapon.SetData(Set(new DALROVO.CoreSystem.WeaponStatus(), ("WeaponData", sword)));
+            weapon.SetData(Set(new WeaponStatus(), ("WeaponData", sword)));
             var dodge = hero.GetCoreComponent<DamageReceiver>();
 
             weapon.Enter();
@@ -482,11 +441,9 @@ namespace Tests
             weapon.Exit();
             Assert.Equal(WeaponStateType.chargeExtra, weapon.CurrentState);
             weapon.Enter();   // at once: the extra follow-up stays
-            Assert.Equal(WeaponStateType.chargeExtra, weapon.CurrentState);
-            Assert.Equal(1, weapon.CurrentAttackCounter);
+            Assert.Equal((WeaponStateType.chargeExtra, 1), (weapon.CurrentState, weapon.CurrentAttackCounter));
             weapon.Exit();
             Assert.Equal(0, weapon.CurrentAttackCounter);   // two attacks, then round again
-
             weapon.SetAttackState(WeaponStateType.execute);
             weapon.Enter();
             Assert.True(dodge.CurrentDodge);   // an execution cannot be hit

@@ -11,6 +11,7 @@ using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.ModifierSystem;
 using DALROVO.Projectiles;
 using DALROVO.Summon;
+using DALROVO.Utilities;
 using DALROVO.Utilities.Interfaces;
 using DALROVO.Weapons;
 using UnityEngine;
@@ -415,23 +416,30 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void AWeaponKeepsOnlyItsEnabledStatesAndTurnsAChargeIntoAnExtraForAWhile()
+        // A weapon as its prefab is built, held by the hero, with the given states enabled.
+        private static Weapon Sword(Core hero, WeaponDataSO sword, params WeaponStateType[] states)
         {
-            Scene();
-            var hero = Entity("Hero", (StatType.Health, 100));
             hero.Root.AddComponent<Rigidbody2D>();
             hero.gameObject.AddComponent<Movement>();
             var body = new GameObject("Sword");
             body.SetActive(false);
             SpriteRenderer Sprite() => new GameObject("Sprite").AddComponent<SpriteRenderer>();
             var weapon = Set(body.AddComponent<Weapon>(), ("AnimationEventHandler", body.AddComponent<WeaponAnimationEventHandler>()), ("Anim", body.AddComponent<Animator>()),
-                ("BaseSpriteRenderer", Sprite()), ("WeaponSpriteRenderer", Sprite()), ("OptionalSpriteRenderer", Sprite()), ("WeaponLight", body.AddComponent<Light>()));
+                ("BaseSpriteRenderer", Sprite()), ("WeaponSpriteRenderer", Sprite()), ("OptionalSpriteRenderer", Sprite()), ("WeaponLight", new GameObject("Light").AddComponent<Light>()));
             body.SetActive(true);
-            var sword = Set(ScriptableObject.CreateInstance<WeaponDataSO>(), ("NumberOfAttacks", 2));
-            sword.EnableStates.UnionWith(new[] { WeaponStateType.normal, WeaponStateType.charge, WeaponStateType.chargeExtra, WeaponStateType.execute });
+            sword.EnableStates.UnionWith(states);
             weapon.SetCore(hero);
             weapon.SetData(Set(new WeaponStatus(), ("WeaponData", sword)));
+            return weapon;
+        }
+
+        [Fact]
+        public void AWeaponKeepsOnlyItsEnabledStatesAndTurnsAChargeIntoAnExtraForAWhile()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100));
+            var weapon = Sword(hero, Set(ScriptableObject.CreateInstance<WeaponDataSO>(), ("NumberOfAttacks", 2)),
+                WeaponStateType.normal, WeaponStateType.charge, WeaponStateType.chargeExtra, WeaponStateType.execute);
             var dodge = hero.GetCoreComponent<DamageReceiver>();
 
             weapon.Enter();
@@ -452,6 +460,49 @@ namespace Tests
             Wait(0.6f, hero);
             weapon.Enter();
             Assert.Equal(WeaponStateType.normal, weapon.CurrentState);
+        }
+
+        [Fact]
+        public void AHeldAttackChargesUpToItsMaxAndEachChargeAddsToTheHit()
+        {
+            Scene();
+            ScriptableObject.CreateInstance<EffectsConfig>().InitializeCurrent();
+            var effects = new GameObject("Effects");
+            Set(effects.AddComponent<EffectManager>(), ("chargeFeedBacks", effects.AddComponent<MoreMountains.Feedbacks.MMF_Player>()));
+            typeof(EffectManager).GetField("mainCam", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, effects.AddComponent<Camera>());   // as the camera rig sets it
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.HasteVectorPercent, 1));
+            var sword = ScriptableObject.CreateInstance<WeaponDataSO>();
+            sword.ComponentData["WeaponChargeData"] = Set(new WeaponChargeData(), ("TimePerCharge", 0.2f), ("MaxCharges", 2), ("MaxTimeAfterMaxCharges", 0.3f),
+                ("EnableAccurate", false), ("DamageMod", Set<object>(new DamageInfoMod(), ("DamageVector", 1f))));
+            var weapon = Sword(hero, sword, WeaponStateType.normal, WeaponStateType.charge, WeaponStateType.chargeExtra);
+            var button = POBInputManager.AttackInputs[(int)sword.WeaponType];
+            var charges = new List<int>();
+            System.Action<int> charged = charges.Add;
+            SubjectEvent<OnCoreChargeEvent, Core, int>.Register(hero, charged);
+            DamageInfo Strike() => SubjectFuncEvent<WeaponDamageModEvent, Weapon, DamageInfo, DamageInfo>.Trigger(weapon, default(DamageInfo).WithDamageVector(1)).Value;
+            try
+            {
+                weapon.Enter();
+                button.IsHeld = true;
+                EngineLoop.Tick();
+                weapon.AnimationEventHandler.MinHoldPassed();
+                EngineLoop.Run(0.3f);
+                Assert.Equal(WeaponStateType.charge, weapon.CurrentState);
+                EngineLoop.Run(0.6f);   // the second charge is the last; held past it, the weapon lets go
+                Assert.Equal(new[] { 1, 2 }, charges);
+                Assert.True(weapon.TryGetModifier(out ChargeModifier charge));
+                Assert.Equal(2, charge.ModifierValue);
+                Assert.Equal(3f, Strike().DamageVector);   // 1 + 1 a charge
+                button.IsHeld = false;
+                weapon.Exit();
+                Assert.Equal(WeaponStateType.chargeExtra, weapon.CurrentState);
+                Assert.Equal(1f, Strike().DamageVector);
+            }
+            finally
+            {
+                button.IsHeld = false;
+                SubjectEvent<OnCoreChargeEvent, Core, int>.Unregister(hero, charged);
+            }
         }
     }
 }

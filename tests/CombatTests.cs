@@ -39,6 +39,7 @@ namespace Tests
         private static void Scene()
         {
             EngineLoop.Reset();
+            SettingPanel.EnableDamageText = false;   // the player's setting: no damage numbers to draw
             Set(ScriptableObject.CreateInstance<BattleConfig>(), ("DamageRandomValue", 0f)).InitializeCurrent();
             ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();

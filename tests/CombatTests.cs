@@ -16,6 +16,9 @@ using DALROVO.Utilities.Interfaces;
 using DALROVO.Weapons;
 using UnityEngine;
 using Xunit;
+using AbilityMods = DALROVO.ModifierSystem.StatModifierManagerBase<DALROVO.AbilitySystem.AbilityDataSO, AbilityStatType>;
+using AddAbility = DALROVO.SubjectEvent<DALROVO.AddAbilityEvent, DALROVO.CoreSystem.Core, DALROVO.POBItemDataSO>;
+using ProjectileMods = DALROVO.ModifierSystem.StatModifierManagerBase<DALROVO.Projectiles.ProjectileDataSO, ProjectileStatType>;
 
 namespace Tests
 {
@@ -215,14 +218,14 @@ namespace Tests
             }
             try
             {
-                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
+                AddAbility.Trigger(hero, ring);
                 Assert.Equal(15f, hero.GetCoreComponent<Stats>().GetMax(StatType.AttackDamage));
                 Hit(slime, hero, DamageType.Physical, 1);   // being hit is not hitting
                 Strike(0);
                 Strike(0);
                 Strike(0.5f);
                 Strike(0.6f);
-                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.AddModifiers(ability, quicker, this);
+                AbilityMods.AddModifiers(ability, quicker, this);
                 Strike(0.55f);   // a halved cooldown counts the time already waited
                 SubjectEvent<RemoveAbilityEvent, Core, POBItemDataSO>.Trigger(hero, ring);
                 Strike(1.1f);
@@ -231,7 +234,7 @@ namespace Tests
             }
             finally
             {
-                StatModifierManagerBase<AbilityDataSO, AbilityStatType>.RemoveModifiers(ability, quicker, this);
+                AbilityMods.RemoveModifiers(ability, quicker, this);
                 abilities.Remove();
                 resources.Remove();
             }
@@ -260,7 +263,7 @@ namespace Tests
             var (slimeStats, receiver) = (slime.GetCoreComponent<Stats>(), slime.GetCoreComponent<BuffReceiver>());
             try
             {
-                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, Item(onHit, lay));
+                AddAbility.Trigger(hero, Item(onHit, lay));
                 Hit(hero, slime, DamageType.Physical, 1);
                 Assert.Equal((2, 20f), (receiver.GetTotalStacks(BuffType.Poison), slimeStats.GetMax(StatType.Armor)));
                 Hit(hero, slime, DamageType.Physical, 1);
@@ -292,7 +295,7 @@ namespace Tests
             var shields = new List<float>();
             try
             {
-                SubjectEvent<AddAbilityEvent, Core, POBItemDataSO>.Trigger(hero, charm);
+                AddAbility.Trigger(hero, charm);
                 foreach (var amount in new[] { 70f, 5f, 5f, 5f })   // the trigger sees the health before the hit lands
                 {
                     Hit(null, hero, DamageType.Physical, amount);
@@ -397,7 +400,7 @@ namespace Tests
             EngineLoop.Run(0.2f);
             Assert.Equal(ProjectileDisableReason.Timeout, first.LastDisableReason);
             Assert.False(first.gameObject.activeSelf);   // back in the pool
-            StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.AddModifiers(arrow, longer, this);
+            ProjectileMods.AddModifiers(arrow, longer, this);
             try
             {
                 var second = Shoot();
@@ -413,7 +416,7 @@ namespace Tests
             }
             finally
             {
-                StatModifierManagerBase<ProjectileDataSO, ProjectileStatType>.RemoveModifiers(arrow, longer, this);
+                ProjectileMods.RemoveModifiers(arrow, longer, this);
             }
         }
 

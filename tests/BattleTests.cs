@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
@@ -67,25 +68,12 @@ namespace Tests
         private static void ExitRoom() =>
             ((Action)typeof(POBSceneManager).GetField(nameof(POBSceneManager.OnExitRoom), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))?.Invoke();
 
-        // An entity prefab in the content catalog: the entity on the root, its Core child with the core components.
+        // An entity prefab in the content catalog, the entity on its root.
         internal static T Prefab<T>(string name, params (StatType type, float value)[] baseStats) where T : EntityBase
         {
             var root = new GameObject(name);
             root.SetActive(false);
-            var body = new GameObject("Core");
-            body.transform.SetParent(root.transform);
-            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
-            body.AddComponent<Core>();
-            var stats = ScriptableObject.CreateInstance<StatsData>();
-            stats.BaseStats[StatType.Health] = 10;
-            foreach (var (type, value) in baseStats) stats.BaseStats[type] = value;
-            Set(body.AddComponent<Stats>(), ("baseData", stats));
-            body.AddComponent<BoxCollider2D>();
-            body.AddComponent<DamageReceiver>();
-            body.AddComponent<BuffReceiver>();
-            body.AddComponent<Movement>();
-            body.AddComponent<CollisionSenses>();
-            body.AddComponent<Death>();
+            Frame(root, baseStats.Prepend((StatType.Health, 10)).ToArray());
             AddressableCatalog.Add(name, root);
             return Set(root.AddComponent<T>(), ("entityData", Set(ScriptableObject.CreateInstance<BaseEntityData>(), ("EntityName", name))));
         }

@@ -53,23 +53,32 @@ namespace Tests
             EngineLoop.Tick();
         }
 
-        // An entity as its prefab is built: a root, its Core child with the core components, a sprite.
-        internal static Core Body(string name, float health = 100, EntityType type = EntityType.Enemy, Transform spawnPoint = null)
+        // An entity as its prefab is built: under its (inactive) root, a Core child with the core components and a sprite.
+        internal static Core Frame(GameObject root, params (StatType type, float value)[] baseStats)
         {
             var body = new GameObject("Core");
-            body.transform.SetParent(new GameObject(name).transform);
+            body.transform.SetParent(root.transform);
             new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
-            body.SetActive(false);
             var core = body.AddComponent<Core>();
             var data = ScriptableObject.CreateInstance<StatsData>();
-            data.BaseStats[StatType.Health] = health;
+            foreach (var (type, value) in baseStats) data.BaseStats[type] = value;
             Set(body.AddComponent<Stats>(), ("baseData", data));
+            body.AddComponent<BoxCollider2D>();
             body.AddComponent<Movement>();
             body.AddComponent<CollisionSenses>();
             body.AddComponent<DamageReceiver>();
             body.AddComponent<BuffReceiver>();
-            Set(body.AddComponent<Death>(), ("notBackToPool", true));
-            body.SetActive(true);
+            body.AddComponent<Death>();
+            return core;
+        }
+
+        internal static Core Body(string name, float health = 100, EntityType type = EntityType.Enemy, Transform spawnPoint = null)
+        {
+            var root = new GameObject(name);
+            root.SetActive(false);
+            var core = Frame(root, (StatType.Health, health));
+            Set(core.GetComponent<Death>(), ("notBackToPool", true));
+            root.SetActive(true);
             core.SetEntityType(type, spawnPoint, spawnPoint != null);
             return core;
         }
@@ -149,7 +158,7 @@ namespace Tests
             var (west, east) = (new GameObject("West").transform, new GameObject("East").transform);
             var a = Body("A", spawnPoint: west);
             var b = Body("B", spawnPoint: west);
-            var boss = Body("Boss", type: EntityType.BossEnemy, spawnPoint: east);
+            Body("Boss", type: EntityType.BossEnemy, spawnPoint: east);
             Body("Loose");
             Assert.Equal((2, 1, 1), (CoreManager.CheckActiveEntities(west), CoreManager.CheckActiveEntities(east, EntityType.BossEnemy), CoreManager.CheckActiveEntities(EntityType.BossEnemy)));
             Assert.Equal(0, CoreManager.CheckActiveEntities(east));
@@ -168,7 +177,6 @@ namespace Tests
             Object.Destroy(east.gameObject);
             EngineLoop.Tick();
             Assert.Equal(0, CoreManager.CheckActiveEntities(EntityType.BossEnemy));
-            boss.Root.SetActive(false);
         }
 
         [Fact]
@@ -274,9 +282,7 @@ namespace Tests
                 target = false;
                 entered.Clear();
                 bandit.ChangeState(StateType.Detected, 3);
-                EngineLoop.Tick();
-                EngineLoop.Tick();
-                EngineLoop.Tick();
+                for (var i = 0; i < 3; i++) EngineLoop.Tick();
                 Assert.Equal(new[] { StateType.Detected, StateType.Detected, StateType.Detected, StateType.Idle }, entered);
 
                 // A stamina break stuns until the stamina has refilled (half of it a second).

@@ -335,26 +335,25 @@ namespace Tests
             try
             {
                 var far = Place("Far", 1f, false);
-                var near = Place("Near", 0.5f, true);
                 Frames(0.01f);
-                Press(true);   // the focus has just moved: ignored
+                Press(true);   // the focus has just come: ignored
                 Frames(0.01f);
-                Assert.Equal(new[] { "shown" }, near.Log);
-                Assert.Empty(far.Log);
+                Press(true);   // a pickup that can't be refunded acts on the press
+                Assert.Equal(new[] { "shown", "used" }, far.Log);
 
-                // A refundable pickup takes a tap on release, and a long hold instead of it; a hold lets go of the focus.
+                // A nearer one takes the focus; a refundable pickup takes a tap on release, and a long hold instead of it.
+                var near = Place("Near", 0.5f, true);
+                Frames(0.05f);
                 Press(true);
                 Press(false);
                 Press(true);
                 Frames(1.1f);
                 Press(false);
-                Assert.Equal(new[] { "shown", "used", "held", "shown" }, near.Log);
-
+                Assert.Equal(new[] { "shown", "used", "held", "shown" }, near.Log);   // a hold lets go of the focus
                 reach.SendMessage("OnTriggerExit2D", near.GetComponent<BoxCollider2D>());
                 Frames(0.05f);
-                Press(true);
-                Assert.Equal(new[] { "shown", "used" }, far.Log);   // another pickup acts on the press
                 reach.SendMessage("OnTriggerExit2D", far.GetComponent<BoxCollider2D>());
+                Assert.Equal(new[] { "shown", "used", "hidden", "shown", "hidden" }, far.Log);
                 Assert.Equal(new[] { true, false, true, false, true, false }, availability);
             }
             finally

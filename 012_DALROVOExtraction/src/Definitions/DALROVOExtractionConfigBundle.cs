@@ -7,7 +7,8 @@ namespace DALROVO.Extraction
     /// <summary>
     /// The generated config bundle of Extraction mode: it holds the authoring JSON and turns it into
     /// a playable config through ExtractionAuthoringConfigAdapter. Current is the bundle the game
-    /// loaded; when none was assigned, the shipped authoring file is read once.
+    /// loaded; when none is loaded (or it was destroyed), the shipped authoring file is read, and a
+    /// missing file is looked for only once.
     /// </summary>
     public sealed class DALROVOExtractionConfigBundle : ScriptableObject
     {
@@ -25,8 +26,8 @@ namespace DALROVO.Extraction
             {
                 if (current == null && !shippedFileTried)
                 {
-                    shippedFileTried = true;
                     current = LoadShipped();
+                    shippedFileTried = current == null;
                 }
 
                 return current;

@@ -28,7 +28,9 @@ namespace DALROVO.Extraction
         public ExtractionItemGrid Stash;
         public ExtractionItemGrid SecureContainer;
         public ExtractionItemGrid RecoveryHolding;
-        public ExtractionItemGrid Loadout;
+        /// <summary>The carry grid under the name the raid start gives it.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public ExtractionItemGrid Loadout { get => CarryGrid; set => CarryGrid = value; }
         public ExtractionItemGrid CarryGrid;
         public ExtractionEquipmentState Equipment;
         public ExtractionRaidSession ActiveRaid;
@@ -63,7 +65,6 @@ namespace DALROVO.Extraction
             Stash = EnsureGrid(Stash, StashWidth, StashHeight);
             SecureContainer = EnsureGrid(SecureContainer, SecureContainerWidth, SecureContainerHeight);
             RecoveryHolding = EnsureGrid(RecoveryHolding, RecoveryHoldingWidth, RecoveryHoldingHeight);
-            Loadout = EnsureGrid(Loadout, CarryWidth, CarryHeight);
             CarryGrid = EnsureGrid(CarryGrid, CarryWidth, CarryHeight);
             Equipment ??= new ExtractionEquipmentState();
             Equipment.Slots ??= new List<ExtractionEquipmentSlotState>();

@@ -99,9 +99,9 @@ namespace DALROVO.Extraction
             yield return (profile.Stash, new[] { ExtractionInventoryContainerType.Stash });
             yield return (profile.SecureContainer, new[] { ExtractionInventoryContainerType.SecureContainer, ExtractionInventoryContainerType.BaseSecureContainer });
             yield return (profile.RecoveryHolding, new[] { ExtractionInventoryContainerType.RecoveryHolding, ExtractionInventoryContainerType.PendingRecovery });
-            yield return (profile.CarryGrid, new[] { ExtractionInventoryContainerType.Carry, ExtractionInventoryContainerType.PersonalBackpack });
-            yield return (profile.ActiveRaidInventory?.RaidBackpack, new[] { ExtractionInventoryContainerType.RaidBackpack, ExtractionInventoryContainerType.RaidBackpackStart, ExtractionInventoryContainerType.RaidBag });
-            yield return (profile.ActiveRaidInventory?.SecureContainer, new[] { ExtractionInventoryContainerType.SecureContainer, ExtractionInventoryContainerType.RaidSecureContainer, ExtractionInventoryContainerType.SecuredOutbox });
+            yield return (profile.CarryGrid, new[] { ExtractionInventoryContainerType.Carry });
+            yield return (profile.ActiveRaidInventory?.RaidBackpack, new[] { ExtractionInventoryContainerType.RaidBackpack });
+            yield return (profile.ActiveRaidInventory?.SecureContainer, new[] { ExtractionInventoryContainerType.SecureContainer, ExtractionInventoryContainerType.RaidSecureContainer });
         }
     }
 }

@@ -19,7 +19,6 @@ namespace DALROVO.Extraction
                 case ExtractionInventoryContainerType.RecoveryHolding:
                     return profile.RecoveryHolding;
                 case ExtractionInventoryContainerType.Carry:
-                case ExtractionInventoryContainerType.PersonalBackpack:
                     return profile.CarryGrid;
                 case ExtractionInventoryContainerType.RaidBackpack:
                     return (raidInventory ?? profile.ActiveRaidInventory)?.RaidBackpack;

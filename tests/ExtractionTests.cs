@@ -1,0 +1,222 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DALROVO.Extraction;
+using UnityEngine;
+using Xunit;
+using Box = DALROVO.Extraction.ExtractionInventoryContainerType;
+
+namespace Tests
+{
+    public class ExtractionTests
+    {
+        private const string Spear = "starter-relief-weapon-instance-v1", Scrap = "starter-profile-scrap", Medkit = "starter-profile-medkit", Card = "starter-profile-equipped-card";
+
+        /// <summary>Enters rooms the way the scene manager does: it switches the extraction route.</summary>
+        private sealed class Gate : IExtractionRoomGateway
+        {
+            public readonly List<string> Rooms = new List<string>();
+            public bool TryEnterExtractionBase(ExtractionRoomRoute route) => Enter(route, "TryEnterExtractionBase");
+            public bool TryEnterExtractionRaid(ExtractionRoomRoute route) => Enter(route, "TryEnterExtractionRaid");
+
+            private bool Enter(ExtractionRoomRoute route, string step)
+            {
+                Rooms.Add(route.RoomName);
+                return (bool)typeof(ExtractionRouteRuntime).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            }
+        }
+
+        private static ExtractionRuntimeService EnterBase(Gate gate)
+        {
+            EngineLoop.Reset();
+            ExtractionRuntimeContext.ClearForTests();
+            ExtractionFeatureSwitch.SetEnabled(true);
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
+            Assert.True(ExtractionFacadeProvider.CreateEnabledFacade(gate, "ExtractionBaseRoom").TryEnterExtractionBase());
+            return ExtractionRuntimeContext.Service;
+        }
+
+        private static ExtractionOwnershipEntry Owner(ExtractionRuntimeService service, string id) =>
+            service.Profile.Ownership.Entries.Single(e => e.ItemInstanceId == id);
+
+        private static bool InGrid(ExtractionItemGrid grid, string id) => grid.TryGetPlacement(id, out _);
+
+        /// <summary>Packs scrap to carry and the medkit to the secure container, then starts the starter raid.</summary>
+        private static ExtractionRaidSession StartRaid(ExtractionRuntimeService service, Gate gate, long now = 1000)
+        {
+            Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Carry, out _));
+            Assert.True(service.TryMoveBaseStoredItem(Medkit, Box.SecureContainer, out _));
+            Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, now, out var session));
+            return session;
+        }
+
+        [Fact]
+        public void EnteringTheBaseSeedsTheStarterProfileOnceAndHandsTheRoomToTheGateway()
+        {
+            var gate = new Gate();
+            var service = EnterBase(gate);
+            Assert.Equal(new[] { "ExtractionBaseRoom" }, gate.Rooms);
+            Assert.Equal(ExtractionRouteState.ExtractionBase, ExtractionRouteRuntime.Current);
+            Assert.True(ExtractionFacadeProvider.GetFacade().TryGetBaseStatus(out var status));
+            Assert.Equal((12, 0, 1, false), (status.StashItemCount, status.SecureContainerItemCount, status.RecoveryHoldingItemCount, status.HasActiveRaid));
+            Assert.Equal(("base-equipment", "weapon-primary"), (Owner(service, Spear).LocationSubtype, Owner(service, Spear).LocationId));
+
+            // The profile is on disk: a later start loads it and seeds nothing again.
+            Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Carry, out _));
+            ExtractionRuntimeContext.ClearForTests();
+            ExtractionFeatureSwitch.SetEnabled(true);
+            Assert.True(ExtractionRuntimeContext.InitializeForPlayer());
+            var profile = ExtractionRuntimeContext.Service.Profile;
+            Assert.Equal(14, profile.Items.Entries.Count);
+            Assert.True(InGrid(profile.CarryGrid, Scrap));
+
+            ExtractionFeatureSwitch.SetEnabled(false);
+            Assert.False(ExtractionFacadeProvider.GetFacade().TryEnterExtractionBase());
+        }
+
+        [Fact]
+        public void ARaidTakesTheLoadoutAlongAndAnExtractBringsItAllHome()
+        {
+            var gate = new Gate();
+            var service = EnterBase(gate);
+            Assert.True(service.TryEquipItem(Card, "card-1", ExtractionEquipmentSlotType.Card, "op-card", out _, out _));
+            var session = StartRaid(service, gate);
+            Assert.Equal(("starter-map-1000", "ExtractionRaidRoom"), (session.RaidId, gate.Rooms.Last()));
+            var profile = service.Profile;
+            Assert.True(InGrid(profile.ActiveRaidInventory.RaidBackpack, Scrap) && InGrid(profile.ActiveRaidInventory.SecureContainer, Medkit));
+            Assert.False(InGrid(profile.CarryGrid, Scrap) || InGrid(profile.SecureContainer, Medkit));
+            Assert.Empty(profile.Equipment.Slots);
+            Assert.Equal(2, profile.ActiveRaidInventory.Equipment.Slots.Count);
+            Assert.Equal("raid-equipment", Owner(service, Card).LocationSubtype);
+            Assert.False(service.TryStartRaidForMapAndEnter("starter-map", gate, 1001, out _));
+
+            Assert.False(service.TryCompleteExtractionChannel("starter-exit", 1010, 1012, false));
+            Assert.True(service.TryCompleteExtractionChannel("starter-exit", 1010, 1015, false));
+            profile = service.Profile;
+            Assert.Null(profile.ActiveRaid);
+            Assert.True(InGrid(profile.Stash, Scrap) && InGrid(profile.Stash, Medkit));
+            Assert.Equal(new[] { "weapon-primary", "card-1" }.OrderBy(s => s), profile.Equipment.Slots.Select(s => s.SlotId).OrderBy(s => s));
+            Assert.Equal((Box.BaseEquipment, "base-equipment"), (Owner(service, Spear).Container, Owner(service, Spear).LocationSubtype));
+            Assert.True(service.TryGetLastRaidSettlementReport(out var report) && report.Success);
+        }
+
+        [Fact]
+        public void ARaidFailureLeavesTheBackpackOnACorpseAndTheSecureContainerKeepsItsItems()
+        {
+            var gate = new Gate();
+            var service = EnterBase(gate);
+            StartRaid(service, gate);
+            Assert.True(service.TryFailRaid("death-1", out var lost));
+            var profile = service.Profile;
+            Assert.Equal(new[] { Scrap }, lost.LostItemInstanceIds);
+            Assert.Equal(Box.CorpseLoot, Owner(service, Scrap).Container);
+            Assert.Contains(profile.Recovery.Entries, e => e.ItemInstanceId == Scrap);
+            Assert.True(InGrid(profile.SecureContainer, Medkit));
+            Assert.False(InGrid(profile.CarryGrid, Scrap));
+            Assert.Null(profile.ActiveRaid);
+            Assert.True(service.TryGetLastRaidSettlementReport(out var report) && !report.Success);
+
+            // On the hardcore tier the secure container protects nothing.
+            Assert.True(gate.TryEnterExtractionBase(ExtractionRoomRoute.CreateBaseRoute("ExtractionBaseRoom")));
+            Assert.True(service.TrySetCorpseLossTier(ExtractionCorpseLossTier.Hardcore));
+            Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, 2000, out _));
+            Assert.True(service.TryFailRaid("death-2", out lost));
+            Assert.Contains(Medkit, lost.LostItemInstanceIds);
+            Assert.False(InGrid(service.Profile.SecureContainer, Medkit));
+        }
+
+        [Fact]
+        public void InARaidUnequipPutsTheItemInTheBackpackAndEquipChecksTheSlot()
+        {
+            var gate = new Gate();
+            var service = EnterBase(gate);
+            StartRaid(service, gate);
+            Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out var weapon, out var result));
+            Assert.Equal((Spear, ExtractionEquipmentTransactionResult.Committed), (weapon, result));
+            Assert.Equal(Box.RaidBackpack, Owner(service, Spear).Container);
+            Assert.True(InGrid(service.Profile.ActiveRaidInventory.RaidBackpack, Spear));
+            Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out _, out result));
+            Assert.Equal(ExtractionEquipmentTransactionResult.Replay, result);
+            Assert.False(service.TryUnequipItem("weapon-primary", "op-2", out _, out _));
+
+            Assert.False(service.TryEquipItem(Spear, "card-1", ExtractionEquipmentSlotType.Card, "op-3", out _, out _));
+            Assert.True(service.TryEquipItem(Spear, "weapon-primary", ExtractionEquipmentSlotType.PrimaryWeapon, "op-4", out _, out result));
+            Assert.Equal(ExtractionEquipmentTransactionResult.Committed, result);
+            Assert.Equal(("raid-equipment", "weapon-primary"), (Owner(service, Spear).LocationSubtype, Owner(service, Spear).LocationId));
+            Assert.False(InGrid(service.Profile.ActiveRaidInventory.RaidBackpack, Spear));
+
+            // The re-equipped spear still counts as raid equipment at settlement.
+            Assert.True(service.TryCompleteExtractionChannel("starter-exit", 1010, 1015, false));
+            Assert.Equal(Spear, service.Profile.Equipment.Slots.Single().ItemInstanceId);
+        }
+
+        [Fact]
+        public void ItemsMoveOnlyFromWhereTheLedgerHasThemAndOnlyWhereThereIsRoom()
+        {
+            var gate = new Gate();
+            var service = EnterBase(gate);
+            Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.SecureContainer, out _));
+            Assert.False(InGrid(service.Profile.Stash, Scrap));
+            Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Stash, out _));
+            Assert.True(InGrid(service.Profile.Stash, Scrap) && !InGrid(service.Profile.SecureContainer, Scrap));
+
+            // The 2x2 secure container takes four small items and no fifth.
+            var small = new[] { "cloth", "chemicals", "herbal-extract", "bandage", "medkit" }.Select(s => "starter-profile-" + s).ToArray();
+            Assert.Equal(new[] { true, true, true, true, false }, small.Select(id => service.TryMoveBaseStoredItem(id, Box.SecureContainer, out _)));
+            Assert.True(InGrid(service.Profile.Stash, Medkit));
+
+            Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, 1000, out _));
+            Assert.False(service.TryMoveBaseStoredItem(Scrap, Box.Carry, out _));
+            Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out _, out _));
+            Assert.False(service.TryMoveRaidCarriedItem(Spear, Box.RaidSecureContainer, out _));
+            Assert.True(service.TryMoveRaidCarriedItem(small[0], Box.RaidBackpack, out _));
+            Assert.True(InGrid(service.Profile.ActiveRaidInventory.RaidBackpack, small[0]));
+            Assert.False(InGrid(service.Profile.ActiveRaidInventory.SecureContainer, small[0]));
+        }
+
+        [Fact]
+        public void TheShippedAuthoringConfigBuildsThePlayableConfig()
+        {
+            var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, DALROVOExtractionConfigBundle.ShippedRelativePath));
+            Assert.True(ExtractionAuthoringConfigAdapter.TryCreateConfig(json, out var config, out var issue), issue);
+            Assert.True(config.TryGetMap("starter-map", out var map));
+            Assert.Equal(("ExtractionRaidRoom", 600), (map.RaidRoomName, map.DurationSeconds));
+            Assert.True(config.TryGetItemDefinition("starter-relief-spear", out var spear));
+            Assert.Equal((1, 3), (spear.Width, spear.Height));
+
+            Assert.False(ExtractionAuthoringConfigAdapter.TryCreateConfig("{\"maps\": []}", out config, out issue));
+            Assert.Null(config);
+            Assert.False(string.IsNullOrEmpty(issue));
+        }
+
+        [Fact]
+        public void TheConsoleCommandGrantsReportsAndClearsThePlayerProfile()
+        {
+            EngineLoop.Reset();
+            Start.Program.Boot();
+            ExtractionRuntimeContext.ClearForTests();
+            ExtractionFeatureSwitch.SetEnabled(false);
+            string Run(string line)
+            {
+                var output = new StringWriter();
+                var previous = Console.Out;
+                Console.SetOut(output);
+                try { Start.Program.Execute(line); } finally { Console.SetOut(previous); }
+                return output.ToString().Trim();
+            }
+
+            Assert.Equal("Extraction is not initialized. Run pob-extraction first.", Run("pob-extraction give"));
+            ExtractionFeatureSwitch.SetEnabled(true);
+            Assert.True(ExtractionRuntimeContext.InitializeForPlayer(new ExtractionInMemoryProfileStore()));
+            Assert.Matches(@"^Granted starter-scrap x3 to Extraction \w+ \(1 stack\(s\)\)\.$", Run("pob-extraction give starter-scrap 3"));
+            Assert.StartsWith("Item id 'nope' is not registered", Run("pob-extraction give nope"));
+            Assert.Equal("Grant quantity must be between 1 and 999.", Run("pob-extraction give starter-scrap 0"));
+            Assert.Contains("stash=12 secure=0 recovery=1 activeRaid=none", Run("pob-extraction status"));
+            Assert.Equal("Cleared 15 Extraction item(s) from the player profile.", Run("pob-extraction clear"));
+            Assert.Contains("stash=0", Run("pob-extraction status"));
+            ExtractionFeatureSwitch.SetEnabled(false);
+        }
+    }
+}

@@ -92,6 +92,7 @@ namespace Tests
             Assert.Equal("raid-equipment", Owner(service, Card).LocationSubtype);
             Assert.False(service.TryStartRaidForMapAndEnter("starter-map", gate, 1001, out _));
 
+            Assert.True(service.TryCanStartExtractionAtPoint("starter-exit", 1010, false));
             Assert.False(service.TryCompleteExtractionChannel("starter-exit", 1010, 1012, false));
             Assert.True(service.TryCompleteExtractionChannel("starter-exit", 1010, 1015, false));
             profile = service.Profile;
@@ -107,13 +108,17 @@ namespace Tests
         {
             var gate = new Gate();
             var service = EnterBase(gate);
+            var cloth = "starter-profile-cloth";
+            Assert.True(service.TryMoveBaseStoredItem(cloth, Box.Carry, out _));
             StartRaid(service, gate);
+            Assert.True(service.TryMoveRaidCarriedItem(cloth, Box.RaidSecureContainer, out _));
             Assert.True(service.TryFailRaid("death-1", out var lost));
             var profile = service.Profile;
             Assert.Equal(new[] { Scrap }, lost.LostItemInstanceIds);
             Assert.Equal(Box.CorpseLoot, Owner(service, Scrap).Container);
             Assert.Contains(profile.Recovery.Entries, e => e.ItemInstanceId == Scrap);
-            Assert.True(InGrid(profile.SecureContainer, Medkit));
+            Assert.True(InGrid(profile.SecureContainer, Medkit) && InGrid(profile.SecureContainer, cloth));
+            Assert.Equal(Box.SecureContainer, Owner(service, cloth).Container);
             Assert.False(InGrid(profile.CarryGrid, Scrap));
             Assert.Null(profile.ActiveRaid);
             Assert.True(service.TryGetLastRaidSettlementReport(out var report) && !report.Success);
@@ -128,10 +133,15 @@ namespace Tests
         }
 
         [Fact]
-        public void InARaidUnequipPutsTheItemInTheBackpackAndEquipChecksTheSlot()
+        public void UnequipPutsTheItemInTheStashOrRaidBackpackAndEquipChecksTheSlot()
         {
             var gate = new Gate();
             var service = EnterBase(gate);
+            Assert.True(service.TryUnequipItem("weapon-primary", "op-0", out _, out _));
+            Assert.True(InGrid(service.Profile.Stash, Spear));
+            Assert.Equal(Box.Stash, Owner(service, Spear).Container);
+            Assert.True(service.TryEquipItem(Spear, "weapon-primary", ExtractionEquipmentSlotType.PrimaryWeapon, "op-00", out _, out _));
+            Assert.False(InGrid(service.Profile.Stash, Spear));
             StartRaid(service, gate);
             Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out var weapon, out var result));
             Assert.Equal((Spear, ExtractionEquipmentTransactionResult.Committed), (weapon, result));

@@ -9,7 +9,6 @@ namespace DALROVO.Extraction
         Auto,
         Click,
         Instant,
-        Immediate,
         Delay,
         Timed,
         TimedWindow,
@@ -25,5 +24,8 @@ namespace DALROVO.Extraction
         GateCount,
         RequiredItem,
         Unlock,
+
+        // The default mode under the name the start check gives it.
+        Immediate = Normal,
     }
 }

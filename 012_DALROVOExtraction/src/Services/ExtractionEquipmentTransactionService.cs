@@ -6,8 +6,8 @@ namespace DALROVO.Extraction
     /// Equips and unequips items: in a raid the raid inventory's equipment, at the base the
     /// profile's. Equipping checks the item's slot type, returns a displaced item to where the new
     /// one came from, and records the effect receipt; unequipping frees the slot and puts the
-    /// item in the given place (the raid backpack's first free cell in a raid). Receipts make
-    /// replays harmless.
+    /// item in the given place (the raid backpack's first free cell in a raid, the stash at the
+    /// base). Receipts make replays harmless.
     /// </summary>
     public static class ExtractionEquipmentTransactionService
     {
@@ -126,8 +126,9 @@ namespace DALROVO.Extraction
             bool raid = profile.ActiveRaid != null && raidInventory != null;
             ExtractionEquipmentState equipment = raid ? raidInventory.Equipment : profile.Equipment;
             ExtractionEquipmentSlotState slot = equipment?.Slots.Find(s => s != null && s.SlotId == slotId);
+            // At the base the caller names the equipment the item leaves; the item goes to the stash.
             if (slot == null || string.IsNullOrEmpty(slot.ItemInstanceId) ||
-                !TryReturn(profile, raidInventory, catalog, slot.ItemInstanceId, destination, raid, locationSubtype))
+                !TryReturn(profile, raidInventory, catalog, slot.ItemInstanceId, IsEquipment(destination) ? ExtractionInventoryContainerType.Stash : destination, raid, locationSubtype))
             {
                 return false;
             }

@@ -166,7 +166,9 @@ namespace DALROVO.Extraction
                 return false;
             }
 
-            if (profile.Ownership.TryMove(item.InstanceId, from, target))
+            // Secured items stay owned as the secure container in a raid, as the raid start leaves
+            // them and as settlement looks for them.
+            if (profile.Ownership.TryMove(item.InstanceId, from, IsSecure(target) ? ExtractionInventoryContainerType.SecureContainer : target))
             {
                 return true;
             }

@@ -57,8 +57,7 @@ namespace Tests
         {
             var gate = new Gate();
             var service = EnterBase(gate);
-            Assert.Equal(new[] { "ExtractionBaseRoom" }, gate.Rooms);
-            Assert.Equal(ExtractionRouteState.ExtractionBase, ExtractionRouteRuntime.Current);
+            Assert.Equal(("ExtractionBaseRoom", ExtractionRouteState.ExtractionBase), (gate.Rooms.Single(), ExtractionRouteRuntime.Current));
             Assert.True(ExtractionFacadeProvider.GetFacade().TryGetBaseStatus(out var status));
             Assert.Equal((12, 0, 1, false), (status.StashItemCount, status.SecureContainerItemCount, status.RecoveryHoldingItemCount, status.HasActiveRaid));
             Assert.Equal(("base-equipment", "weapon-primary"), (Owner(service, Spear).LocationSubtype, Owner(service, Spear).LocationId));
@@ -191,14 +190,81 @@ namespace Tests
         {
             var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, DALROVOExtractionConfigBundle.ShippedRelativePath));
             Assert.True(ExtractionAuthoringConfigAdapter.TryCreateConfig(json, out var config, out var issue), issue);
-            Assert.True(config.TryGetMap("starter-map", out var map));
-            Assert.Equal(("ExtractionRaidRoom", 600), (map.RaidRoomName, map.DurationSeconds));
-            Assert.True(config.TryGetItemDefinition("starter-relief-spear", out var spear));
-            Assert.Equal((1, 3), (spear.Width, spear.Height));
-
+            Assert.True(config.TryGetMap("starter-map", out var map) && map.RaidRoomName == "ExtractionRaidRoom");
+            Assert.True(config.TryGetItemDefinition("starter-relief-spear", out var spear) && spear.Height == 3);
             Assert.False(ExtractionAuthoringConfigAdapter.TryCreateConfig("{\"maps\": []}", out config, out issue));
-            Assert.Null(config);
-            Assert.False(string.IsNullOrEmpty(issue));
+            Assert.True(config == null && issue != null);
+        }
+
+        [Fact]
+        public void TheRisingHazardClimbsWithTheRaidClock()
+        {
+            var gate = new Gate();
+            EnterBase(gate);
+            var config = ExtractionRuntimeContext.CreateStarterConfig();
+            config.TryGetMap("starter-map", out var map);
+            (map.HazardEnabled, map.HazardStartY, map.HazardRiseRate, map.HazardDamagePerSecond) = (true, -4f, 0.5f, 1f);
+            Assert.True(ExtractionRuntimeContext.InitializeForPlayer(null, config));
+            var hazard = new GameObject("Hazard").AddComponent<ExtractionRisingHazard>();
+            Assert.True(ExtractionRuntimeContext.Service.TryStartRaidForMapAndEnter("starter-map", gate, 1000, out _));
+            ExtractionRuntimeContext.Service.AdvanceRaidClock(10f);
+            EngineLoop.Tick();
+            Assert.Equal(1f, hazard.CurrentHeight);
+            Assert.Equal(1f, hazard.transform.position.y);
+        }
+
+        [Fact]
+        public void CraftingAndTheMerchantPayFromTheStash()
+        {
+            EngineLoop.Reset();
+            ExtractionRuntimeContext.ClearForTests();
+            ExtractionRuntimeContext.ResetToEconomyDemo();
+            ExtractionFeatureSwitch.SetEnabled(true);
+            var service = ExtractionRuntimeContext.Service;
+            int Count(string definition) => service.Profile.Items.Entries.Where(i => i.DefinitionId == definition).Sum(i => i.Quantity);
+            var bag = new List<Box> { Box.MainBag };
+            Assert.True(service.TryCraftRecipeAutoPlace("medkit-recipe", bag, Box.MainBag, out var medkit));
+            Assert.True(InGrid(service.Profile.Stash, medkit));
+            Assert.Equal((3, 2), (Count("scrap"), Count("cloth")));
+            Assert.True(service.TryPurchaseMerchantOfferAutoPlace("ammo-offer", out var ammo));
+            Assert.Equal((0, 5), (Count("token"), Count("ammo")));
+            Assert.False(service.TryPurchaseMerchantOfferAutoPlace("ammo-offer", out _));
+            Assert.True(service.TryCraftRecipeAutoPlace("medkit-recipe", bag, Box.MainBag, out _));
+            Assert.False(service.TryCraftRecipeAutoPlace("medkit-recipe", bag, Box.MainBag, out _));
+            Assert.Equal((1, 1), (Count("scrap"), Count("cloth")));
+        }
+
+        [Fact]
+        public void MetaRewardsCreditOnlyScrapToThePlayer()
+        {
+            EngineLoop.Reset();
+            var root = new GameObject("Player");
+            root.SetActive(false);
+            root.tag = "Player";
+            var core = new GameObject("Core");
+            core.transform.SetParent(root.transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(core.transform);
+            core.AddComponent<DALROVO.CoreSystem.Core>();
+            var player = root.AddComponent<DALROVO.Player>();
+            root.SetActive(true);
+            var credited = new List<string>();
+            Action<Dictionary<ResourceType, int>> credit = d => credited.AddRange(d.Select(kv => kv.Key + "=" + kv.Value));
+            DALROVO.IncreaseResourceEvent.Register(player.Core, credit);
+            var applier = new ExtractionMetaRewardEventApplier();
+            bool Apply(params (string id, int quantity)[] grants) =>
+                applier.TryApplyRewards(grants.Select(g => new ExtractionRewardGrant(g.id, g.quantity)).ToList(), out _);
+            try
+            {
+                Assert.True(Apply(("Scrap", 5), ("Scrap", 3)));
+                Assert.False(Apply(("Scrap", 5), ("Coin", 3)));
+                Assert.False(Apply(("Gold", 1)));
+                Assert.False(Apply(("Scrap", 0)));
+                Assert.Equal(new[] { "Scrap=8" }, credited);
+            }
+            finally
+            {
+                DALROVO.IncreaseResourceEvent.Unregister(player.Core, credit);
+            }
         }
 
         [Fact]

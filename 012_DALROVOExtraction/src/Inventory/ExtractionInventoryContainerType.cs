@@ -19,7 +19,6 @@ namespace DALROVO.Extraction
         RaidSecureContainer,
         RaidTemporarySecureCache,
         MainBackpack,
-        MainBag,
         Backpack,
         Carry,
         Loot,
@@ -38,7 +37,7 @@ namespace DALROVO.Extraction
 
         // Other spellings of one place: every equipment slot (base or raid, told apart by the
         // "base-equipment"/"raid-equipment" subtype), the secure container that a raid keeps, the
-        // base carry grid and the raid backpack.
+        // base carry grid, the raid backpack, and the stash that crafting takes from and fills.
         EquipmentSlot = Equipment,
         BaseEquipment = Equipment,
         BaseEquipmentSlot = Equipment,
@@ -51,5 +50,6 @@ namespace DALROVO.Extraction
         RunCarriedContainer = Carry,
         RaidBackpackStart = RaidBackpack,
         RaidBag = RaidBackpack,
+        MainBag = Stash,
     }
 }

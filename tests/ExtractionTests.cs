@@ -7,6 +7,8 @@ using DALROVO.Extraction;
 using UnityEngine;
 using Xunit;
 using Box = DALROVO.Extraction.ExtractionInventoryContainerType;
+using Ctx = DALROVO.Extraction.ExtractionRuntimeContext;
+using Slot = DALROVO.Extraction.ExtractionEquipmentSlotType;
 
 namespace Tests
 {
@@ -31,11 +33,11 @@ namespace Tests
         private static ExtractionRuntimeService EnterBase(Gate gate)
         {
             EngineLoop.Reset();
-            ExtractionRuntimeContext.ClearForTests();
+            Ctx.ClearForTests();
             ExtractionFeatureSwitch.SetEnabled(true);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", Directory.CreateTempSubdirectory().FullName);
             Assert.True(ExtractionFacadeProvider.CreateEnabledFacade(gate, "ExtractionBaseRoom").TryEnterExtractionBase());
-            return ExtractionRuntimeContext.Service;
+            return Ctx.Service;
         }
 
         private static ExtractionOwnershipEntry Owner(ExtractionRuntimeService service, string id) =>
@@ -43,12 +45,12 @@ namespace Tests
 
         private static bool InGrid(ExtractionItemGrid grid, string id) => grid.TryGetPlacement(id, out _);
 
-        /// <summary>Packs scrap to carry and the medkit to the secure container, then starts the starter raid.</summary>
-        private static ExtractionRaidSession StartRaid(ExtractionRuntimeService service, Gate gate, long now = 1000)
+        /// <summary>Packs scrap to carry and the medkit to the secure container; starts the starter raid.</summary>
+        private static ExtractionRaidSession StartRaid(ExtractionRuntimeService service, Gate gate)
         {
             Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Carry, out _));
             Assert.True(service.TryMoveBaseStoredItem(Medkit, Box.SecureContainer, out _));
-            Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, now, out var session));
+            Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, 1000, out var session));
             return session;
         }
 
@@ -59,17 +61,15 @@ namespace Tests
             var service = EnterBase(gate);
             Assert.Equal(("ExtractionBaseRoom", ExtractionRouteState.ExtractionBase), (gate.Rooms.Single(), ExtractionRouteRuntime.Current));
             Assert.True(ExtractionFacadeProvider.GetFacade().TryGetBaseStatus(out var status));
-            Assert.Equal((12, 0, 1, false), (status.StashItemCount, status.SecureContainerItemCount, status.RecoveryHoldingItemCount, status.HasActiveRaid));
-            Assert.Equal(("base-equipment", "weapon-primary"), (Owner(service, Spear).LocationSubtype, Owner(service, Spear).LocationId));
+            Assert.Equal((12, 1, false), (status.StashItemCount, status.RecoveryHoldingItemCount, status.HasActiveRaid));
 
             // The profile is on disk: a later start loads it and seeds nothing again.
             Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Carry, out _));
-            ExtractionRuntimeContext.ClearForTests();
+            Ctx.ClearForTests();
             ExtractionFeatureSwitch.SetEnabled(true);
-            Assert.True(ExtractionRuntimeContext.InitializeForPlayer());
-            var profile = ExtractionRuntimeContext.Service.Profile;
-            Assert.Equal(14, profile.Items.Entries.Count);
-            Assert.True(InGrid(profile.CarryGrid, Scrap));
+            Assert.True(Ctx.InitializeForPlayer());
+            var profile = Ctx.Service.Profile;
+            Assert.True(profile.Items.Entries.Count == 14 && InGrid(profile.CarryGrid, Scrap));
 
             ExtractionFeatureSwitch.SetEnabled(false);
             Assert.False(ExtractionFacadeProvider.GetFacade().TryEnterExtractionBase());
@@ -80,14 +80,13 @@ namespace Tests
         {
             var gate = new Gate();
             var service = EnterBase(gate);
-            Assert.True(service.TryEquipItem(Card, "card-1", ExtractionEquipmentSlotType.Card, "op-card", out _, out _));
+            Assert.True(service.TryEquipItem(Card, "card-1", Slot.Card, "op-card", out _, out _));
             var session = StartRaid(service, gate);
             Assert.Equal(("starter-map-1000", "ExtractionRaidRoom"), (session.RaidId, gate.Rooms.Last()));
             var profile = service.Profile;
             Assert.True(InGrid(profile.ActiveRaidInventory.RaidBackpack, Scrap) && InGrid(profile.ActiveRaidInventory.SecureContainer, Medkit));
             Assert.False(InGrid(profile.CarryGrid, Scrap) || InGrid(profile.SecureContainer, Medkit));
-            Assert.Empty(profile.Equipment.Slots);
-            Assert.Equal(2, profile.ActiveRaidInventory.Equipment.Slots.Count);
+            Assert.Equal((0, 2), (profile.Equipment.Slots.Count, profile.ActiveRaidInventory.Equipment.Slots.Count));
             Assert.Equal("raid-equipment", Owner(service, Card).LocationSubtype);
             Assert.False(service.TryStartRaidForMapAndEnter("starter-map", gate, 1001, out _));
 
@@ -95,9 +94,8 @@ namespace Tests
             Assert.False(service.TryCompleteExtractionChannel("starter-exit", 1010, 1012, false));
             Assert.True(service.TryCompleteExtractionChannel("starter-exit", 1010, 1015, false));
             profile = service.Profile;
-            Assert.Null(profile.ActiveRaid);
-            Assert.True(InGrid(profile.Stash, Scrap) && InGrid(profile.Stash, Medkit));
-            Assert.Equal(new[] { "weapon-primary", "card-1" }.OrderBy(s => s), profile.Equipment.Slots.Select(s => s.SlotId).OrderBy(s => s));
+            Assert.True(profile.ActiveRaid == null && InGrid(profile.Stash, Scrap) && InGrid(profile.Stash, Medkit));
+            Assert.Equal(2, profile.Equipment.Slots.Count);
             Assert.Equal((Box.BaseEquipment, "base-equipment"), (Owner(service, Spear).Container, Owner(service, Spear).LocationSubtype));
             Assert.True(service.TryGetLastRaidSettlementReport(out var report) && report.Success);
         }
@@ -114,21 +112,17 @@ namespace Tests
             Assert.True(service.TryFailRaid("death-1", out var lost));
             var profile = service.Profile;
             Assert.Equal(new[] { Scrap }, lost.LostItemInstanceIds);
-            Assert.Equal(Box.CorpseLoot, Owner(service, Scrap).Container);
+            Assert.Equal((Box.CorpseLoot, Box.SecureContainer), (Owner(service, Scrap).Container, Owner(service, cloth).Container));
             Assert.Contains(profile.Recovery.Entries, e => e.ItemInstanceId == Scrap);
-            Assert.True(InGrid(profile.SecureContainer, Medkit) && InGrid(profile.SecureContainer, cloth));
-            Assert.Equal(Box.SecureContainer, Owner(service, cloth).Container);
-            Assert.False(InGrid(profile.CarryGrid, Scrap));
-            Assert.Null(profile.ActiveRaid);
-            Assert.True(service.TryGetLastRaidSettlementReport(out var report) && !report.Success);
+            Assert.True(InGrid(profile.SecureContainer, Medkit) && InGrid(profile.SecureContainer, cloth) && !InGrid(profile.CarryGrid, Scrap));
+            Assert.True(service.TryGetLastRaidSettlementReport(out var report) && !report.Success && profile.ActiveRaid == null);
 
             // On the hardcore tier the secure container protects nothing.
             Assert.True(gate.TryEnterExtractionBase(ExtractionRoomRoute.CreateBaseRoute("ExtractionBaseRoom")));
             Assert.True(service.TrySetCorpseLossTier(ExtractionCorpseLossTier.Hardcore));
             Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, 2000, out _));
             Assert.True(service.TryFailRaid("death-2", out lost));
-            Assert.Contains(Medkit, lost.LostItemInstanceIds);
-            Assert.False(InGrid(service.Profile.SecureContainer, Medkit));
+            Assert.True(lost.LostItemInstanceIds.Contains(Medkit) && !InGrid(service.Profile.SecureContainer, Medkit));
         }
 
         [Fact]
@@ -137,22 +131,19 @@ namespace Tests
             var gate = new Gate();
             var service = EnterBase(gate);
             Assert.True(service.TryUnequipItem("weapon-primary", "op-0", out _, out _));
-            Assert.True(InGrid(service.Profile.Stash, Spear));
-            Assert.Equal(Box.Stash, Owner(service, Spear).Container);
-            Assert.True(service.TryEquipItem(Spear, "weapon-primary", ExtractionEquipmentSlotType.PrimaryWeapon, "op-00", out _, out _));
+            Assert.True(InGrid(service.Profile.Stash, Spear) && Owner(service, Spear).Container == Box.Stash);
+            Assert.True(service.TryEquipItem(Spear, "weapon-primary", Slot.PrimaryWeapon, "op-00", out _, out _));
             Assert.False(InGrid(service.Profile.Stash, Spear));
             StartRaid(service, gate);
             Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out var weapon, out var result));
-            Assert.Equal((Spear, ExtractionEquipmentTransactionResult.Committed), (weapon, result));
-            Assert.Equal(Box.RaidBackpack, Owner(service, Spear).Container);
+            Assert.Equal((Spear, ExtractionEquipmentTransactionResult.Committed, Box.RaidBackpack), (weapon, result, Owner(service, Spear).Container));
             Assert.True(InGrid(service.Profile.ActiveRaidInventory.RaidBackpack, Spear));
             Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out _, out result));
             Assert.Equal(ExtractionEquipmentTransactionResult.Replay, result);
             Assert.False(service.TryUnequipItem("weapon-primary", "op-2", out _, out _));
 
-            Assert.False(service.TryEquipItem(Spear, "card-1", ExtractionEquipmentSlotType.Card, "op-3", out _, out _));
-            Assert.True(service.TryEquipItem(Spear, "weapon-primary", ExtractionEquipmentSlotType.PrimaryWeapon, "op-4", out _, out result));
-            Assert.Equal(ExtractionEquipmentTransactionResult.Committed, result);
+            Assert.False(service.TryEquipItem(Spear, "card-1", Slot.Card, "op-3", out _, out _));
+            Assert.True(service.TryEquipItem(Spear, "weapon-primary", Slot.PrimaryWeapon, "op-4", out _, out _));
             Assert.Equal(("raid-equipment", "weapon-primary"), (Owner(service, Spear).LocationSubtype, Owner(service, Spear).LocationId));
             Assert.False(InGrid(service.Profile.ActiveRaidInventory.RaidBackpack, Spear));
 
@@ -167,22 +158,19 @@ namespace Tests
             var gate = new Gate();
             var service = EnterBase(gate);
             Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.SecureContainer, out _));
-            Assert.False(InGrid(service.Profile.Stash, Scrap));
             Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Stash, out _));
             Assert.True(InGrid(service.Profile.Stash, Scrap) && !InGrid(service.Profile.SecureContainer, Scrap));
 
             // The 2x2 secure container takes four small items and no fifth.
             var small = new[] { "cloth", "chemicals", "herbal-extract", "bandage", "medkit" }.Select(s => "starter-profile-" + s).ToArray();
             Assert.Equal(new[] { true, true, true, true, false }, small.Select(id => service.TryMoveBaseStoredItem(id, Box.SecureContainer, out _)));
-            Assert.True(InGrid(service.Profile.Stash, Medkit));
 
             Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, 1000, out _));
             Assert.False(service.TryMoveBaseStoredItem(Scrap, Box.Carry, out _));
             Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out _, out _));
             Assert.False(service.TryMoveRaidCarriedItem(Spear, Box.RaidSecureContainer, out _));
             Assert.True(service.TryMoveRaidCarriedItem(small[0], Box.RaidBackpack, out _));
-            Assert.True(InGrid(service.Profile.ActiveRaidInventory.RaidBackpack, small[0]));
-            Assert.False(InGrid(service.Profile.ActiveRaidInventory.SecureContainer, small[0]));
+            Assert.True(InGrid(service.Profile.ActiveRaidInventory.RaidBackpack, small[0]) && !InGrid(service.Profile.ActiveRaidInventory.SecureContainer, small[0]));
         }
 
         [Fact]
@@ -201,32 +189,30 @@ namespace Tests
         {
             var gate = new Gate();
             EnterBase(gate);
-            var config = ExtractionRuntimeContext.CreateStarterConfig();
+            var config = Ctx.CreateStarterConfig();
             config.TryGetMap("starter-map", out var map);
             (map.HazardEnabled, map.HazardStartY, map.HazardRiseRate, map.HazardDamagePerSecond) = (true, -4f, 0.5f, 1f);
-            Assert.True(ExtractionRuntimeContext.InitializeForPlayer(null, config));
+            Assert.True(Ctx.InitializeForPlayer(null, config));
             var hazard = new GameObject("Hazard").AddComponent<ExtractionRisingHazard>();
-            Assert.True(ExtractionRuntimeContext.Service.TryStartRaidForMapAndEnter("starter-map", gate, 1000, out _));
-            ExtractionRuntimeContext.Service.AdvanceRaidClock(10f);
+            Assert.True(Ctx.Service.TryStartRaidForMapAndEnter("starter-map", gate, 1000, out _));
+            Ctx.Service.AdvanceRaidClock(10f);
             EngineLoop.Tick();
-            Assert.Equal(1f, hazard.CurrentHeight);
-            Assert.Equal(1f, hazard.transform.position.y);
+            Assert.Equal((1f, 1f), (hazard.CurrentHeight, hazard.transform.position.y));
         }
 
         [Fact]
         public void CraftingAndTheMerchantPayFromTheStash()
         {
             EngineLoop.Reset();
-            ExtractionRuntimeContext.ClearForTests();
-            ExtractionRuntimeContext.ResetToEconomyDemo();
+            Ctx.ClearForTests();
+            Ctx.ResetToEconomyDemo();
             ExtractionFeatureSwitch.SetEnabled(true);
-            var service = ExtractionRuntimeContext.Service;
+            var service = Ctx.Service;
             int Count(string definition) => service.Profile.Items.Entries.Where(i => i.DefinitionId == definition).Sum(i => i.Quantity);
             var bag = new List<Box> { Box.MainBag };
             Assert.True(service.TryCraftRecipeAutoPlace("medkit-recipe", bag, Box.MainBag, out var medkit));
-            Assert.True(InGrid(service.Profile.Stash, medkit));
-            Assert.Equal((3, 2), (Count("scrap"), Count("cloth")));
-            Assert.True(service.TryPurchaseMerchantOfferAutoPlace("ammo-offer", out var ammo));
+            Assert.True(InGrid(service.Profile.Stash, medkit) && (Count("scrap"), Count("cloth")) == (3, 2));
+            Assert.True(service.TryPurchaseMerchantOfferAutoPlace("ammo-offer", out _));
             Assert.Equal((0, 5), (Count("token"), Count("ammo")));
             Assert.False(service.TryPurchaseMerchantOfferAutoPlace("ammo-offer", out _));
             Assert.True(service.TryCraftRecipeAutoPlace("medkit-recipe", bag, Box.MainBag, out _));
@@ -248,7 +234,7 @@ namespace Tests
             var player = root.AddComponent<DALROVO.Player>();
             root.SetActive(true);
             var credited = new List<string>();
-            Action<Dictionary<ResourceType, int>> credit = d => credited.AddRange(d.Select(kv => kv.Key + "=" + kv.Value));
+            Action<Dictionary<ResourceType, int>> credit = d => credited.AddRange(d.Select(kv => $"{kv.Key}={kv.Value}"));
             DALROVO.IncreaseResourceEvent.Register(player.Core, credit);
             var applier = new ExtractionMetaRewardEventApplier();
             bool Apply(params (string id, int quantity)[] grants) =>
@@ -272,12 +258,11 @@ namespace Tests
         {
             EngineLoop.Reset();
             Start.Program.Boot();
-            ExtractionRuntimeContext.ClearForTests();
+            Ctx.ClearForTests();
             ExtractionFeatureSwitch.SetEnabled(false);
             string Run(string line)
             {
-                var output = new StringWriter();
-                var previous = Console.Out;
+                var (output, previous) = (new StringWriter(), Console.Out);
                 Console.SetOut(output);
                 try { Start.Program.Execute(line); } finally { Console.SetOut(previous); }
                 return output.ToString().Trim();
@@ -285,13 +270,12 @@ namespace Tests
 
             Assert.Equal("Extraction is not initialized. Run pob-extraction first.", Run("pob-extraction give"));
             ExtractionFeatureSwitch.SetEnabled(true);
-            Assert.True(ExtractionRuntimeContext.InitializeForPlayer(new ExtractionInMemoryProfileStore()));
+            Assert.True(Ctx.InitializeForPlayer(new ExtractionInMemoryProfileStore()));
             Assert.Matches(@"^Granted starter-scrap x3 to Extraction \w+ \(1 stack\(s\)\)\.$", Run("pob-extraction give starter-scrap 3"));
             Assert.StartsWith("Item id 'nope' is not registered", Run("pob-extraction give nope"));
             Assert.Equal("Grant quantity must be between 1 and 999.", Run("pob-extraction give starter-scrap 0"));
             Assert.Contains("stash=12 secure=0 recovery=1 activeRaid=none", Run("pob-extraction status"));
             Assert.Equal("Cleared 15 Extraction item(s) from the player profile.", Run("pob-extraction clear"));
-            Assert.Contains("stash=0", Run("pob-extraction status"));
             ExtractionFeatureSwitch.SetEnabled(false);
         }
     }

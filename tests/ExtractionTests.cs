@@ -12,7 +12,7 @@ using Slot = DALROVO.Extraction.ExtractionEquipmentSlotType;
 
 namespace Tests
 {
-    public class ExtractionTests
+    public class ExtractionTests : IDisposable
     {
         private const string Spear = "starter-relief-weapon-instance-v1", Scrap = "starter-profile-scrap", Medkit = "starter-profile-medkit", Card = "starter-profile-equipped-card";
 
@@ -28,6 +28,13 @@ namespace Tests
                 Rooms.Add(route.RoomName);
                 return (bool)typeof(ExtractionRouteRuntime).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             }
+        }
+
+        /// <summary>Leaves the main route and the switch as the other tests expect them.</summary>
+        public void Dispose()
+        {
+            Ctx.ClearForTests();
+            ExtractionFeatureSwitch.SetEnabled(false);
         }
 
         private static ExtractionRuntimeService EnterBase(Gate gate)
@@ -257,7 +264,7 @@ namespace Tests
         public void TheConsoleCommandGrantsReportsAndClearsThePlayerProfile()
         {
             EngineLoop.Reset();
-            Start.Program.Boot();
+            QFSW.QC.QuantumConsoleProcessor.GenerateCommandTable();
             Ctx.ClearForTests();
             ExtractionFeatureSwitch.SetEnabled(false);
             string Run(string line)
@@ -276,7 +283,6 @@ namespace Tests
             Assert.Equal("Grant quantity must be between 1 and 999.", Run("pob-extraction give starter-scrap 0"));
             Assert.Contains("stash=12 secure=0 recovery=1 activeRaid=none", Run("pob-extraction status"));
             Assert.Equal("Cleared 15 Extraction item(s) from the player profile.", Run("pob-extraction clear"));
-            ExtractionFeatureSwitch.SetEnabled(false);
         }
     }
 }

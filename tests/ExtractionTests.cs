@@ -168,11 +168,14 @@ namespace Tests
             Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Stash, out _));
             Assert.True(InGrid(service.Profile.Stash, Scrap) && !InGrid(service.Profile.SecureContainer, Scrap));
 
-            // The 2x2 secure container takes four small items and no fifth.
+            // The 2x2 secure container takes four small items and no fifth; the panels show it
+            // under their names for it at the base and in the raid.
             var small = new[] { "cloth", "chemicals", "herbal-extract", "bandage", "medkit" }.Select(s => "starter-profile-" + s).ToArray();
-            Assert.Equal(new[] { true, true, true, true, false }, small.Select(id => service.TryMoveBaseStoredItem(id, Box.SecureContainer, out _)));
+            Assert.Equal(new[] { true, true, true, true, false }, small.Select(id => service.TryMoveBaseStoredItem(id, Box.BaseSecureContainer, out _)));
+            Assert.True(service.TryGetItemGridView(Box.BaseSecureContainer, out var view) && view.Placements.Count == 4);
 
             Assert.True(service.TryStartRaidForMapAndEnter("starter-map", gate, 1000, out _));
+            Assert.True(service.TryGetItemGridView(Box.RaidSecureContainer, out view) && view.Placements.Count == 4);
             Assert.False(service.TryMoveBaseStoredItem(Scrap, Box.Carry, out _));
             Assert.True(service.TryUnequipItem("weapon-primary", "op-1", out _, out _));
             Assert.False(service.TryMoveRaidCarriedItem(Spear, Box.RaidSecureContainer, out _));

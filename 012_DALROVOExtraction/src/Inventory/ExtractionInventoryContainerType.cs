@@ -9,7 +9,6 @@ namespace DALROVO.Extraction
     {
         Stash,
         SecureContainer,
-        BaseSecureContainer,
         Equipment,
         RecoveryHolding,
         PendingRecovery,
@@ -17,7 +16,6 @@ namespace DALROVO.Extraction
         DurableStorage,
         RaidBackpack,
         RaidSecureContainer,
-        RaidTemporarySecureCache,
         MainBackpack,
         Backpack,
         Carry,
@@ -36,8 +34,9 @@ namespace DALROVO.Extraction
         SettlementDestroyed,
 
         // Other spellings of one place: every equipment slot (base or raid, told apart by the
-        // "base-equipment"/"raid-equipment" subtype), the secure container that a raid keeps, the
-        // base carry grid, the raid backpack, and the stash that crafting takes from and fills.
+        // "base-equipment"/"raid-equipment" subtype), the secure container (at the base and the one
+        // a raid keeps), the raid's view of it, the base carry grid, the raid backpack, and the
+        // stash that crafting takes from and fills.
         EquipmentSlot = Equipment,
         BaseEquipment = Equipment,
         BaseEquipmentSlot = Equipment,
@@ -45,6 +44,8 @@ namespace DALROVO.Extraction
         RaidEquipment = Equipment,
         ActiveRaidEquipment = Equipment,
         SecuredOutbox = SecureContainer,
+        BaseSecureContainer = SecureContainer,
+        RaidTemporarySecureCache = RaidSecureContainer,
         PersonalBackpack = Carry,
         CarryBend = Carry,
         RunCarriedContainer = Carry,

@@ -97,7 +97,7 @@ namespace DALROVO.Extraction
         private static IEnumerable<(ExtractionItemGrid, ExtractionInventoryContainerType[])> Grids(ExtractionProfileSaveData profile)
         {
             yield return (profile.Stash, new[] { ExtractionInventoryContainerType.Stash });
-            yield return (profile.SecureContainer, new[] { ExtractionInventoryContainerType.SecureContainer, ExtractionInventoryContainerType.BaseSecureContainer });
+            yield return (profile.SecureContainer, new[] { ExtractionInventoryContainerType.SecureContainer });
             yield return (profile.RecoveryHolding, new[] { ExtractionInventoryContainerType.RecoveryHolding, ExtractionInventoryContainerType.PendingRecovery });
             yield return (profile.CarryGrid, new[] { ExtractionInventoryContainerType.Carry });
             yield return (profile.ActiveRaidInventory?.RaidBackpack, new[] { ExtractionInventoryContainerType.RaidBackpack });

@@ -14,7 +14,6 @@ namespace DALROVO.Extraction
                 case ExtractionInventoryContainerType.Stash:
                     return profile.Stash;
                 case ExtractionInventoryContainerType.SecureContainer:
-                case ExtractionInventoryContainerType.BaseSecureContainer:
                     return profile.SecureContainer;
                 case ExtractionInventoryContainerType.RecoveryHolding:
                     return profile.RecoveryHolding;

@@ -30,11 +30,17 @@ namespace Tests
             }
         }
 
-        /// <summary>Leaves the main route and the switch as the other tests expect them.</summary>
+        /// <summary>
+        /// Leaves the main route and the switch as the other tests expect them. A raid's end raises
+        /// quest signals, which subscribes the quest adapter to the signal hub; a later boot empties
+        /// the hub but leaves the adapter thinking it listens, so the adapter is let go here (the
+        /// next signal subscribes it again).
+        /// </summary>
         public void Dispose()
         {
             Ctx.ClearForTests();
             ExtractionFeatureSwitch.SetEnabled(false);
+            typeof(DALROVO.Player).Assembly.GetType("DALROVO.POBObjectiveQuestAdapter").GetMethod("Dispose").Invoke(null, null);
         }
 
         private static ExtractionRuntimeService EnterBase(Gate gate)

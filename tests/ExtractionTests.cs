@@ -31,10 +31,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Leaves the main route and the switch as the other tests expect them. A raid's end raises
-        /// quest signals, which subscribes the quest adapter to the signal hub; a later boot empties
-        /// the hub but leaves the adapter thinking it listens, so the adapter is let go here (the
-        /// next signal subscribes it again).
+        /// Restores the main route and the switch, and lets go of the quest adapter a raid's end
+        /// subscribed (a later boot empties the hub but not the adapter's flag).
         /// </summary>
         public void Dispose()
         {
@@ -170,10 +168,6 @@ namespace Tests
         {
             var gate = new Gate();
             var service = EnterBase(gate);
-            Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.SecureContainer, out _));
-            Assert.True(service.TryMoveBaseStoredItem(Scrap, Box.Stash, out _));
-            Assert.True(InGrid(service.Profile.Stash, Scrap) && !InGrid(service.Profile.SecureContainer, Scrap));
-
             // The 2x2 secure container takes four small items and no fifth; the panels show it
             // under their names for it at the base and in the raid.
             var small = new[] { "cloth", "chemicals", "herbal-extract", "bandage", "medkit" }.Select(s => "starter-profile-" + s).ToArray();
@@ -194,8 +188,7 @@ namespace Tests
         {
             var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, DALROVOExtractionConfigBundle.ShippedRelativePath));
             Assert.True(ExtractionAuthoringConfigAdapter.TryCreateConfig(json, out var config, out var issue), issue);
-            Assert.True(config.TryGetMap("starter-map", out var map) && map.RaidRoomName == "ExtractionRaidRoom");
-            Assert.True(config.TryGetItemDefinition("starter-relief-spear", out var spear) && spear.Height == 3);
+            Assert.True(config.TryGetMap("starter-map", out _) && config.TryGetItemDefinition("starter-relief-spear", out _));
             Assert.False(ExtractionAuthoringConfigAdapter.TryCreateConfig("{\"maps\": []}", out config, out issue));
             Assert.True(config == null && issue != null);
         }

@@ -43,26 +43,7 @@ namespace Tests
         }
 
         // Boots the program on a fresh save folder, and on the old one afterwards.
-        private static void InFreshSaveFolder(Action test)
-        {
-            var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-            var folder = Path.Combine(Path.GetTempPath(), "console-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
-            try
-            {
-                EngineLoop.Reset();
-                Start.Program.Boot();
-                test();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
-                EngineLoop.Reset();
-                Start.Program.Boot();
-                Directory.Delete(folder, true);
-            }
-        }
+        private static void InFreshSaveFolder(Action test) => SaveTests.InFreshDataFolder(_ => test());
 
         // An asset holding the serialized values given, as the editor saves it.
         private static T Asset<T>(params (string property, object value)[] values) where T : ScriptableObject

@@ -14,26 +14,7 @@ namespace Tests
     public class DialogueTests
     {
         // Boots the game on a fresh save folder, and on the old one afterwards (shared by the meta tests).
-        internal static void InFreshDataFolder(Action body)
-        {
-            var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-            var folder = Path.Combine(Path.GetTempPath(), "meta-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
-            try
-            {
-                EngineLoop.Reset();
-                Start.Program.Boot();
-                body();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("GAME_DATA_PATH", previous);
-                EngineLoop.Reset();
-                Start.Program.Boot();
-                Directory.Delete(folder, true);
-            }
-        }
+        internal static void InFreshDataFolder(Action body) => SaveTests.InFreshDataFolder(_ => body());
 
         // Sets a serialized field or auto-property as the editor does.
         internal static T Set<T>(T target, string name, object value)

@@ -13,10 +13,10 @@ namespace Tests
     {
         // Runs the body with GAME_DATA_PATH on a fresh folder and the game booted on it (the boot's
         // load hooks drop SaveUtilities' cached paths); afterwards the old path is booted again.
-        private static void InFreshDataFolder(Action<string> body)
+        internal static void InFreshDataFolder(Action<string> body)
         {
             var previous = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
-            var folder = Path.Combine(Path.GetTempPath(), "save-test-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);
             try

@@ -14,12 +14,10 @@ namespace DALROVO.Extraction
                 case ExtractionInventoryContainerType.Stash:
                     return profile.Stash;
                 case ExtractionInventoryContainerType.SecureContainer:
-                case ExtractionInventoryContainerType.BaseSecureContainer:
                     return profile.SecureContainer;
                 case ExtractionInventoryContainerType.RecoveryHolding:
                     return profile.RecoveryHolding;
                 case ExtractionInventoryContainerType.Carry:
-                case ExtractionInventoryContainerType.PersonalBackpack:
                     return profile.CarryGrid;
                 case ExtractionInventoryContainerType.RaidBackpack:
                     return (raidInventory ?? profile.ActiveRaidInventory)?.RaidBackpack;

@@ -20,6 +20,7 @@ namespace DALROVO
         /// Application.persistentDataPath. topN limits how many of the largest textures, audio
         /// clips and meshes are listed; the totals always cover every loaded asset.
         /// </summary>
+        [Command]
         private static void TakeMemorySnapshot(int topN = 10)
         {
             var sb = new StringBuilder();

@@ -11,6 +11,7 @@ namespace DALROVO
         /// <summary>
         ///     增加好感度: AddRelationship "两仪织女" 100
         /// </summary>
+        [Command]
         private static void AddRelationship([NpcName] string actor, int value)
         {
             // Passes value through unchanged. A negative value, if the manager accepts it, would

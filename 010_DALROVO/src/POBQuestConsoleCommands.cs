@@ -26,6 +26,7 @@ namespace DALROVO
         /// async void so the console can fire and forget. Nothing is logged until the runtime
         /// reports ready, and a false result ends the command silently.
         /// </summary>
+        [Command]
         private static async void ListQuests(QuestConsoleListMode mode = QuestConsoleListMode.all)
         {
             bool ready = await POBQuestRuntime.EnsureReadyAsync();
@@ -64,6 +65,7 @@ namespace DALROVO
             Debug.Log(sb.ToString());
         }
 
+        [Command]
         private static async void PrintQuestStatus([QuestId] string questId)
         {
             bool ready = await POBQuestRuntime.EnsureReadyAsync();
@@ -111,6 +113,7 @@ namespace DALROVO
             Debug.Log(sb.ToString());
         }
 
+        [Command]
         private static async void AcceptQuestCommand([QuestId] string questId)
         {
             // Accept goes through the status check first so a blocked accept logs its reason
@@ -126,12 +129,14 @@ namespace DALROVO
             Debug.Log($"[Quest] Accept {status.QuestId}: {result}");
         }
 
+        [Command]
         private static async void AbandonQuestCommand([QuestId] string questId)
         {
             bool result = await POBQuestRuntime.TryAbandonQuestAsync(questId);
             Debug.Log($"[Quest] Abandon {questId}: {result}");
         }
 
+        [Command]
         private static async void SubmitQuestCommand([QuestId] string questId)
         {
             bool result = await POBQuestRuntime.TrySubmitQuestAsync(questId);
@@ -142,6 +147,7 @@ namespace DALROVO
         /// Synchronous, with no readiness wait. When the manager singleton is missing, this only
         /// warns and changes nothing.
         /// </summary>
+        [Command]
         private static void ResetQuestRuntime()
         {
             var manager = Singleton<QuestManager>.Instance;
@@ -162,12 +168,14 @@ namespace DALROVO
         /// amount is passed through unchecked here, unlike the kill command. Zero or negative
         /// values reach the condition processor as given.
         /// </summary>
+        [Command]
         private static void SimulateQuestEvent([QuestEventName] string eventName, string targetId, int amount = 1)
         {
             bool changed = POBQuestRuntime.TryProcessConditionEvent(eventName, targetId, amount);
             Debug.Log($"[Quest] Event {eventName}: {targetId} +{amount} => {changed}");
         }
 
+        [Command]
         private static void SimulateQuestKill([EntityName] string entityName, int amount = 1)
         {
             if (string.IsNullOrWhiteSpace(entityName))

@@ -1,4 +1,5 @@
 using DALROVO.Extraction;
+using QFSW.QC;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,6 +37,7 @@ namespace DALROVO
         /// Any action value not covered by a case falls through to stats, so stats is also the
         /// default when no argument is given.
         /// </summary>
+        [Command]
         private static void PickupDebug(PickupDebugAction action = PickupDebugAction.stats, string filter = "")
         {
             switch (action)
@@ -132,6 +134,7 @@ namespace DALROVO
         /// With find, value must be an exact id. With list, value is a case-insensitive substring
         /// filter, and an empty value lists every id.
         /// </summary>
+        [Command]
         private static void Config(
             ConfigAction action = ConfigAction.list,
             ConfigKind kind = ConfigKind.weapon,

@@ -69,6 +69,7 @@ namespace DALROVO
             };
         }
 
+        [Command]
         static void AddPlayerParam(PlayerParamType type, float value, PlayerParamModifierMode mode = PlayerParamModifierMode.PercentMult)
         {
             Player player = PersistentSingleton<Player>.Instance;
@@ -91,6 +92,7 @@ namespace DALROVO
             Debug.Log($"[PlayerParam] Added {mode} modifier {value} to {type}.");
         }
 
+        [Command]
         static void AddStat(StatType type, float value, StatModType mode = StatModType.PercentMult)
         {
             Player player = PersistentSingleton<Player>.Instance;
@@ -118,6 +120,7 @@ namespace DALROVO
             Debug.Log($"[Stat] Added {mode} modifier {value} to {type}.");
         }
 
+        [Command]
         static void ClearConsoleStats()
         {
             Player player = PersistentSingleton<Player>.Instance;
@@ -138,6 +141,7 @@ namespace DALROVO
             Debug.Log("[Stat] Cleared console stat modifiers.");
         }
 
+        [Command]
         static void HealYue()
         {
             Player player = PersistentSingleton<Player>.Instance;
@@ -146,6 +150,7 @@ namespace DALROVO
             player.SkillState?.SkillHandler.ResetCoolDown();
         }
 
+        [Command]
         static void KillYue()
         {
             Player player = PersistentSingleton<Player>.Instance;
@@ -159,6 +164,7 @@ namespace DALROVO
             dmgReceiver.Damage(damageData);
         }
 
+        [Command]
         static void SetYueHealth(float value)
         {
             // This adds value to current health and does not set it; SetYueHealthExact sets an
@@ -166,6 +172,7 @@ namespace DALROVO
             ConsoleCommandUtilities.PlayerStats.IncreaseCurrent(StatType.Health, value, false);
         }
 
+        [Command]
         static void SetYueHealthExact(float value, bool percent = false)
         {
             Player player = PersistentSingleton<Player>.Instance;
@@ -178,6 +185,7 @@ namespace DALROVO
             Debug.Log($"[Yue] HP set to {health.CurrentValue:F0}/{health.MaxValue:F0} ({health.CurrentValue / health.MaxValue:P0})");
         }
 
+        [Command("pob-change-class")]
         static void ChangeClass(PlayerClassType classType, ClassTier classTier,
             ClassChangeSource source = ClassChangeSource.Production,
             [POBConsoleId(POBConsoleIdKind.ClassPreviewProfile)] string previewProfile = "")
@@ -192,6 +200,7 @@ namespace DALROVO
             PlayerInitClassEvent.Trigger(ConsoleCommandUtilities.PlayerCore, data);
         }
 
+        [Command]
         static void AddBuff(BuffType buffType, int amount = 1)
         {
             var info = new BuffAbleInfo();

@@ -563,7 +563,7 @@ namespace DALROVO
                 return SweepRunResult.Failed;
             }
 
-            QuantumConsoleProcessor.InvokeCommand(godMode ? "pob-yue-god-mode true" : "pob-yue-god-mode false");
+            QuantumConsoleProcessor.InvokeCommand(godMode ? "GodMode true" : "GodMode false");
             if (requireCommittedTransition)
                 controller.DisableAutoPilot();
             else
@@ -658,7 +658,7 @@ namespace DALROVO
             {
                 PlayerDeathState.OnPlayerDeath -= HandlePlayerDiedForHarness;
                 controller.DisableAutoPilot();
-                if (godMode) QuantumConsoleProcessor.InvokeCommand("pob-yue-god-mode false");
+                if (godMode) QuantumConsoleProcessor.InvokeCommand("GodMode false");
                 // The partial report is written even if the BaseShip return throws.
                 try
                 {
@@ -2002,7 +2002,7 @@ namespace DALROVO
                 return SweepRunResult.Failed;
             }
 
-            QuantumConsoleProcessor.InvokeCommand("pob-yue-god-mode true");
+            QuantumConsoleProcessor.InvokeCommand("GodMode true");
             controller.DisableAutoPilot();
             // This debug flag is cleared in finally so it cannot stay set after an exception.
             PlayerAutoPilotControllerResolver.ForceExitNavigationForDebug = true;
@@ -2081,7 +2081,7 @@ namespace DALROVO
             {
                 PlayerAutoPilotControllerResolver.ForceExitNavigationForDebug = false;
                 controller.DisableAutoPilot();
-                QuantumConsoleProcessor.InvokeCommand("pob-yue-god-mode false");
+                QuantumConsoleProcessor.InvokeCommand("GodMode false");
                 returnedToBaseShip = await ResetToBaseShipForHarnessCleanup(player, "Level1NavTest");
             }
 

@@ -9,6 +9,7 @@ namespace DALROVO {
     static class ScreenEffectsConsoleCommands {
         static readonly string[] StyleNames = { "墨蚀", "折幕", "棱镜", "聚焦", "脉冲", "裂隙" };
 
+        [Command("pob-screen-fx")]
         static string ScreenFx([ScreenEffectName] string group = "list",
             int variant = 1, float duration = 3f, float strength = 1f,
             float angle = 0f, int cuts = 5, float density = 7f, int seed = 17,

@@ -3,6 +3,7 @@ using UnityEngine;
 
 namespace DALROVO {
     static class ScreenShatterConsoleCommands {
+        [Command]
         static string ShatterScreen(float targetValue = 1f, float fallTargetValue = 0f, float duration = 1f)
         {
             // A non-positive target value stops previews instead of starting one.
@@ -11,11 +12,13 @@ namespace DALROVO {
             return FullscreenPreviewLauncher.PreviewLegacy(targetValue,.08f,duration,fallTargetValue);
         }
 
+        [Command]
         static string ShatterSlash(float peakValue = 0.8f, float riseTime = 0.05f,
             float fallTime=.7f, float fallSpeed=.005f) =>
             FullscreenPreviewLauncher.PreviewLegacy(peakValue,riseTime,fallTime,fallSpeed);
 
         // angle:0=horizontal.
+        [Command]
         static string ScreenCut(float angle = 0f, float duration = 1.1f,
             float strength = 1f, float separation = 0.065f,
             float centerX = .5f, float centerY = .5f,
@@ -26,6 +29,7 @@ namespace DALROVO {
         /// Cuts and seed go straight to the settings without a range check here, unlike the "cut"
         /// path in ScreenFx.
         /// </summary>
+        [Command]
         static string ScreenMultiCut(int cuts = 5, float angle = 15f,
             float duration = 1.4f, float strength = 1f,
             float separation = 0.065f, int seed=17
@@ -35,6 +39,7 @@ namespace DALROVO {
         /// Glass keeps a fixed angle of 0, one cut and the default separation; only density and
         /// centre vary.
         /// </summary>
+        [Command]
         static string ScreenGlass(
             float duration = 1.35f, float strength = 1f,
             float density = 7f, float centerX = .5f, float centerY = .5f,
@@ -53,6 +58,7 @@ namespace DALROVO {
         /// Pressure, Electric, Hammer and Implosion go to the new preview path; every other name is
         /// treated as a legacy SizeType for the basic shockwave.
         /// </summary>
+        [Command("pob-shockwave")]
         static string ShockWave([ShockwaveName] string type = "Basic",int count = 1,float duration = -1f,
             float offsetX = 0f, float offsetY = 0f, float radius=-1f,float strength=1f,bool world=false
         ) {

@@ -6,12 +6,14 @@ namespace DALROVO{
     /// </summary>
     static class SteamConsoleCommands
     {
+        [Command]
         static void ResetAllAchievements()
         {
             if (!TryGetSteamPlatform(out var platformService)) return;
             platformService.ResetAllAchievements();
         }
 
+        [Command]
         static void UnlockAchievement([AchievementId] string achievementID, bool forceSteam = false)
         {
             if (string.IsNullOrWhiteSpace(achievementID)) return;
@@ -29,18 +31,21 @@ namespace DALROVO{
             platformService.UnlockAchievement(achievementID);
         }
 
+        [Command]
         static void GetNumberOfCurrentPlayers()
         {
             if (!TryGetSteamPlatform(out var platformService, true)) return;
             platformService.GetNumberOfCurrentPlayers();
         }
 
+        [Command]
         static void ClearAllLeaderboardScores()
         {
             if (!TryGetSteamPlatform(out var platformService, true)) return;
             platformService.ClearAllLeaderboardScores();
         }
 
+        [Command]
         static void LeaderboardAudit()
         {
             if (!TryGetSteamPlatform(out var platformService, true)) return;

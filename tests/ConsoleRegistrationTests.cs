@@ -49,6 +49,9 @@ namespace Tests
         {
             EngineLoop.Reset();
             Start.Program.Boot();
+            // The boot empties the signal hub but not the quest adapter's flag: let go of it, so the
+            // quest manager subscribes it afresh.
+            typeof(Player).Assembly.GetType("DALROVO.POBObjectiveQuestAdapter").GetMethod("Dispose").Invoke(null, null);
             new GameObject("Quests").AddComponent<QuestManager>();
             var config = ScriptableObject.CreateInstance<POBQuestConfigSO>();
             (config.questId, config.lifecycle) = ("reg_hunt", QuestLifecycle.None);

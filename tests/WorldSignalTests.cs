@@ -19,6 +19,9 @@ namespace Tests
         public void KillsReportedByTheGameAdvanceTheQuestsThatCountThemOutsideTraining()
         {
             EngineLoop.Reset();
+            // A boot empties the signal hub but not the quest adapter's flag: let go of it, so the
+            // quest manager below subscribes it afresh.
+            typeof(Player).Assembly.GetType("DALROVO.POBObjectiveQuestAdapter").GetMethod("Dispose").Invoke(null, null);
             var configs = new Configs();
             var quest = ScriptableObject.CreateInstance<QuestConfigSO>();
             quest.questId = "burn";

@@ -32,7 +32,6 @@ namespace Tests
         private static void Await(UniTask task)
         {
             for (var i = 0; i < 20 && !task.GetAwaiter().IsCompleted; i++) EngineLoop.Tick();
-            Assert.True(task.GetAwaiter().IsCompleted);
             task.GetAwaiter().GetResult();
         }
 

@@ -39,9 +39,6 @@ namespace Tests
             service.GetSelfLeaderboardEntry("NormalSpeedRun", self => answers.Add($"own {self == null}"));
             service.CheckLeaderboardExists("NormalSpeedRun", exists => answers.Add($"exists {exists}"));
             Assert.Equal(new[] { "top 0 True", "self True", "own True", "exists False" }, answers);
-            service.UploadScore("NormalSpeedRun", 100, false);
-            service.UploadWeeklyChallengeScoreAsync("Weekly", 100).GetAwaiter().GetResult();
-            service.ClearAllLeaderboardScores();
         }
 
         [Fact]

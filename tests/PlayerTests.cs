@@ -3,6 +3,7 @@ using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.Weapons;
 using UnityEngine;
 using Xunit;
 
@@ -24,30 +25,88 @@ namespace Tests
             return target;
         }
 
-        // The player as its prefab is built: a tagged root, its Core child with the stats and
-        // receivers, a sprite; the Player component wakes last and finds them.
+        // The player as its prefab is built: a tagged root, its Core child with the two weapons the
+        // core imports, the stats, receivers and inventory, a sprite; the Player component wakes
+        // last and finds them. Its Start (class, states) is left out: no frame is ticked after.
         private static Player Hero(params (StatType type, float value)[] baseStats)
         {
-            EngineLoop.Reset();
+            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
+            ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
+            new GameObject("Aggro").AddComponent<AggroManager>();
             var root = new GameObject("Player") { tag = "Player" };
             root.SetActive(false);
             var body = new GameObject("Core");
             body.transform.SetParent(root.transform);
             new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
             body.AddComponent<Core>();
+            foreach (var hand in new[] { "Primary", "Secondary" })
+            {
+                var weapon = new GameObject(hand);
+                weapon.transform.SetParent(body.transform);
+                SpriteRenderer Sprite() => new GameObject("Sprite").AddComponent<SpriteRenderer>();
+                Set(weapon.AddComponent<Weapon>(), ("AnimationEventHandler", weapon.AddComponent<WeaponAnimationEventHandler>()), ("Anim", weapon.AddComponent<Animator>()),
+                    ("BaseSpriteRenderer", Sprite()), ("WeaponSpriteRenderer", Sprite()), ("OptionalSpriteRenderer", Sprite()), ("WeaponLight", new GameObject("Light").AddComponent<Light>()));
+            }
             var data = ScriptableObject.CreateInstance<StatsData>();
             foreach (var (type, value) in baseStats) data.BaseStats[type] = value;
             Set(body.AddComponent<Stats>(), ("baseData", data));
             body.AddComponent<DamageReceiver>();
             body.AddComponent<BuffReceiver>();
+            body.AddComponent<PlayerInventory>();
             var player = root.AddComponent<Player>();
             root.SetActive(true);
             return player;
         }
 
         [Fact]
+        public void TheTrainingServiceGrantsHealsAndResetsDummiesOnlyInTheTrainingRoom()
+        {
+            EngineLoop.Reset();
+            var player = Hero((StatType.Health, 100));
+            var body = new GameObject("Core");
+            body.transform.SetParent(new GameObject("Dummy").transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
+            body.SetActive(false);
+            var dummy = body.AddComponent<Core>();
+            var data = ScriptableObject.CreateInstance<StatsData>();
+            data.BaseStats[StatType.Health] = 500;
+            Set(body.AddComponent<Stats>(), ("baseData", data));
+            body.AddComponent<DamageReceiver>();
+            body.SetActive(true);
+            dummy.SetEntityType(EntityType.Dummy, null, false);
+            var (held, dummyHealth) = (player.Inventory.ResourceInventory.CurrentResources, dummy.GetCoreComponent<Stats>().Health);
+            var room = typeof(POBSceneManager).GetProperty(nameof(POBSceneManager.CurrentRoomType));
+            var previous = POBSceneManager.CurrentRoomType;
+            void Train()
+            {
+                player.Stats.DecreaseCurrent(StatType.Health, 60);
+                dummyHealth.SetCurrent(100);
+                TrainingService.AddCoins();
+                TrainingService.Heal();
+                TrainingService.ResetDummies();
+            }
+            try
+            {
+                Train();
+                Assert.Equal((0, 40f, 100f), (held.GetValueOrDefault(ResourceType.Coin), player.Stats.Health.CurrentValue, dummyHealth.CurrentValue));
+                room.SetValue(null, RoomType.TrainingRoom);
+                Train();
+                Assert.Equal((99999, 99999), (held[ResourceType.Coin], held[ResourceType.ForgeToken]));
+                Assert.Equal((100f, 500f), (player.Stats.Health.CurrentValue, dummyHealth.CurrentValue));
+                Assert.True(dummy.Root.activeInHierarchy);
+            }
+            finally
+            {
+                room.SetValue(null, previous);
+                TrainingService.ClearContext();
+            }
+        }
+
+        [Fact]
         public void ConsoleCheatsRaiseAndHealThePlayersStatsAndEachClearRemovesOnlyItsOwnModifiers()
         {
+            EngineLoop.Reset();
             var stats = Hero((StatType.Health, 100), (StatType.BloodEnergy, 50), (StatType.Shield, 10), (StatType.Poise, 20)).Stats;
             QFSW.QC.QuantumConsoleProcessor.GenerateCommandTable();
             (float, float) Health() => (stats.Health.CurrentValue, stats.Health.MaxValue);

@@ -1,10 +1,15 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.Weapons;
+using TMPro;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests
@@ -57,6 +62,91 @@ namespace Tests
             var player = root.AddComponent<Player>();
             root.SetActive(true);
             return player;
+        }
+
+        private static T Child<T>(Component parent, string name) where T : Component
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return typeof(T) == typeof(Transform) ? (T)(Component)child.transform : child.AddComponent<T>();
+        }
+
+        // The panel manager and HUD of the first scene, with one panel prefab loaded from its config entry.
+        private static T Panel<T>(POBPanelKey key, Action<T> wire) where T : BasePanel
+        {
+            ScriptableObject.CreateInstance<ButtonUIConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var hud = new GameObject("HUD", typeof(Canvas));
+            hud.SetActive(false);
+            var bars = hud.AddComponent<POBHUDManager>();
+            Set(bars, ("hudCanvasGroup", Child<CanvasGroup>(bars, "Bars")), ("resourcesLayout", Child<CanvasGroup>(bars, "Resources")), ("versionText", Child<TextMeshProUGUI>(bars, "Version")));
+            hud.SetActive(true);
+            var ui = new GameObject("UI", typeof(Canvas));
+            ui.SetActive(false);
+            var manager = ui.AddComponent<PanelManager>();
+            Set(manager, ("screenTransform", Child<RectTransform>(manager, "Screen")), ("overlayTransform", Child<RectTransform>(manager, "Overlay")),
+                ("navigatePanel", Child<Transform>(manager, "Navigate").gameObject), ("helpInfoButton", Child<Transform>(manager, "Help").gameObject));
+            ui.SetActive(true);
+            var prefab = new GameObject(key.ToString());
+            prefab.SetActive(false);
+            wire(Set(prefab.AddComponent<T>(), ("PanelKey", key)));
+            var guid = Guid.NewGuid().ToString("N");
+            AddressableCatalog.Add(guid, prefab, guid);
+            var entry = Set(new PanelPrefabEntry(), ("PanelKey", key), ("ParentType", UIPanelParentType.Overlay), ("PrefabReference", new AssetReferenceT<GameObject>(guid)));
+            Set(ScriptableObject.CreateInstance<UIPanelConfig>(), ("panelEntries", new List<PanelPrefabEntry> { entry })).InitializeCurrent();
+            var task = manager.LoadDeferredPanelsAsync();
+            for (var i = 0; i < 10 && !task.GetAwaiter().IsCompleted; i++) EngineLoop.Tick();
+            task.GetAwaiter().GetResult();
+            AddressableCatalog.Remove(guid);
+            return manager.TryGetRegisteredPanel(key, out var panel) ? (T)panel : null;
+        }
+
+        // Lets go of the registered panels and the configs the scene set up.
+        private static void Unload(params Type[] configs)
+        {
+            PanelManager.Instance.CloseAllPanel();
+            ((System.Collections.IDictionary)typeof(PanelManager).GetField("registerPanels", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            foreach (var config in new[] { typeof(ButtonUIConfig), typeof(TextConfig), typeof(UIPanelConfig) }.Concat(configs))
+                typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
+            Time.timeScale = 1f;
+            EngineLoop.Reset();
+        }
+
+        [Fact]
+        public void TheScorePanelPaysTheDifficultyBonusPerRoomIntoThePlayersResources()
+        {
+            EngineLoop.Reset();
+            var settings = ScriptableObject.CreateInstance<DifficultySettingsConfig>();
+            settings.DefaultDifficultyBounus[DifficultyPanel.CurrentDifficultyType] = new Dictionary<ResourceType, int> { [ResourceType.Scrap] = 5, [ResourceType.BloodSample] = 0 };
+            settings.InitializeCurrent();
+            var rooms = typeof(POBSceneManager).GetField("totalRoomCount", BindingFlags.NonPublic | BindingFlags.Static);
+            Panel<ScorePanel>(POBPanelKey.ScorePanel, prefab =>
+            {
+                Button Labelled(string name)
+                {
+                    var button = Child<Button>(prefab, name);
+                    Child<TextMeshProUGUI>(button, "Label");
+                    return button;
+                }
+                Set(prefab, ("info", Child<TextMeshProUGUI>(prefab, "Info")), ("damageText", Child<TextMeshProUGUI>(prefab, "Damage")),
+                    ("restartButton", Labelled("Restart")), ("bugReportButton", Labelled("Bug")), ("copySeedButton", Labelled("Seed")));
+            });
+            var player = Hero((StatType.Health, 100));
+            var held = player.Inventory.ResourceInventory.CurrentResources;
+            try
+            {
+                rooms.SetValue(null, 4);
+                held[ResourceType.Scrap] = 3;
+                Assert.True(PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.ScorePanel));
+                Assert.Equal(23, held[ResourceType.Scrap]);
+                Assert.Equal(0, held.GetValueOrDefault(ResourceType.BloodSample));
+            }
+            finally
+            {
+                rooms.SetValue(null, 0);
+                Unload(typeof(DifficultySettingsConfig));
+            }
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.Item;
 using DALROVO.Weapons;
 using TMPro;
 using UnityEngine;
@@ -35,6 +36,7 @@ namespace Tests
         // last and finds them. Its Start (class, states) is left out: no frame is ticked after.
         private static Player Hero(params (StatType type, float value)[] baseStats)
         {
+            SettingPanel.EnableDamageText = false;   // the player's setting: no damage numbers to draw
             ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
             ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
@@ -102,10 +104,11 @@ namespace Tests
             return manager.TryGetRegisteredPanel(key, out var panel) ? (T)panel : null;
         }
 
-        // Lets go of the registered panels and the configs the scene set up.
+        // Closes the panels, lets go of the registered ones and the configs the scene set up.
         private static void Unload(params Type[] configs)
         {
             PanelManager.Instance.CloseAllPanel();
+            EngineLoop.Tick();   // a selector tells the router it closed a frame later
             ((System.Collections.IDictionary)typeof(PanelManager).GetField("registerPanels", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
             foreach (var config in new[] { typeof(ButtonUIConfig), typeof(TextConfig), typeof(UIPanelConfig) }.Concat(configs))
                 typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
@@ -146,6 +149,62 @@ namespace Tests
             {
                 rooms.SetValue(null, 0);
                 Unload(typeof(DifficultySettingsConfig));
+            }
+        }
+
+        [Fact]
+        public void TheCardSelectorsSecondRerollIsPaidAndARefusedPaymentKeepsTheRerollLeft()
+        {
+            EngineLoop.Reset();
+            var talentIds = (Dictionary<string, TalentDataSO>)typeof(POBAssets).GetField("talentById", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var talents = new[] { "T_REROLL", "T_REROLL_2" }.Select(id => Set(ScriptableObject.CreateInstance<TalentDataSO>(), ("ID", id), ("MaxStacks", 1))).ToArray();
+            foreach (var talent in talents) talentIds[talent.ID] = talent;
+            Set(ScriptableObject.CreateInstance<TalentConfig>(), ("ReRollTalent", new TalentID("T_REROLL")), ("ReRollTalent_2", new TalentID("T_REROLL_2")), ("SellCardTalent", new TalentID("T_SELL"))).InitializeCurrent();
+            var selector = ScriptableObject.CreateInstance<SelectorConfig>();
+            selector.ReRollCard_2_Resource[ResourceType.Coin] = 30;
+            selector.DefaultRarityChance[ItemRarity.I] = 1;
+            selector.InitializeCurrent();
+            var cards = ScriptableObject.CreateInstance<CardConfig>();
+            foreach (var series in new[] { ItemSeries.Negative, ItemSeries.Drunkenness, ItemSeries.Cocktail, ItemSeries.Stats })
+                cards.CardData["C_" + series] = Set(ScriptableObject.CreateInstance<CardDataSO>(), ("ID", "C_" + series), ("ItemSeries", series));
+            cards.InitializeCurrent();
+            ScriptableObject.CreateInstance<DifficultySettingsConfig>().InitializeCurrent();
+            var previousRng = RngUtility.CardRng;
+            RngUtility.CardRng = new System.Random(1);
+            var panel = Panel<CardSelectorPanel>(POBPanelKey.CardSelectorPanel, prefab =>
+            {
+                var card = new GameObject("Card", typeof(Button));
+                Set(card.AddComponent<CardSelectorInfo>(), ("newIcon", new GameObject("New")));
+                var reroll = Child<Button>(prefab, "Reroll");
+                Child<TextMeshProUGUI>(reroll, "Price");
+                Set(prefab, ("cardTemplate", card.GetComponent<CardSelectorInfo>()), ("cardLayout", Child<Transform>(prefab, "Cards")), ("reRollButton", reroll),
+                    ("sellButton", Child<Button>(prefab, "Sell")), ("inventoryButton", Child<Button>(prefab, "Inventory")));
+            });
+            ConfigInitSingleton<TextConfig>.Current.RarityImages[ItemRarity.I] = Color.white;
+            var player = Hero((StatType.Health, 100));
+            var held = player.Inventory.ResourceInventory.CurrentResources;
+            var reroll = panel.transform.Find("Reroll").GetComponent<Button>();
+            try
+            {
+                foreach (var talent in talents) SubjectEvent<AddTalentEvent, Core, TalentDataSO>.Trigger(player.Core, talent);
+                Assert.True(GameplaySelectionPanelRouter.TryOpenCardSelection(CardSelectionRequest.ForRandomCards(player.Core, CardSelectType.Cards, null)));
+                Assert.Same(panel, PanelManager.CurrentPanel);
+                string Price() => reroll.GetComponentInChildren<TMP_Text>().text;
+                Assert.Equal("", Price());
+                reroll.onClick.Invoke();   // the first reroll is free
+                Assert.Contains("30", Price());
+                held[ResourceType.Coin] = 20;
+                reroll.onClick.Invoke();   // 20 coins can't pay 30: nothing is spent, the reroll stays
+                Assert.Equal((20, true), (held[ResourceType.Coin], reroll.gameObject.activeSelf));
+                held[ResourceType.Coin] = 45;
+                reroll.onClick.Invoke();
+                Assert.Equal((15, false), (held[ResourceType.Coin], reroll.gameObject.activeSelf));
+            }
+            finally
+            {
+                RngUtility.CardRng = previousRng;
+                foreach (var talent in talents) talentIds.Remove(talent.ID);
+                Unload(typeof(TalentConfig), typeof(SelectorConfig), typeof(CardConfig), typeof(DifficultySettingsConfig));
             }
         }
 

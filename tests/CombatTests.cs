@@ -16,6 +16,7 @@ using DALROVO.Utilities.Interfaces;
 using DALROVO.Weapons;
 using UnityEngine;
 using Xunit;
+using static Tests.EntityTests;
 using AbilityMods = DALROVO.ModifierSystem.StatModifierManagerBase<DALROVO.AbilitySystem.AbilityDataSO, AbilityStatType>;
 using AddAbility = DALROVO.SubjectEvent<DALROVO.AddAbilityEvent, DALROVO.CoreSystem.Core, DALROVO.POBItemDataSO>;
 using ProjectileMods = DALROVO.ModifierSystem.StatModifierManagerBase<DALROVO.Projectiles.ProjectileDataSO, ProjectileStatType>;
@@ -24,34 +25,6 @@ namespace Tests
 {
     public class CombatTests
     {
-        // Sets serialized fields as an asset would, by name or by the property's backing field.
-        private static T Set<T>(T target, params (string field, object value)[] fields)
-        {
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
-            foreach (var (field, value) in fields)
-            {
-                FieldInfo info = null;
-                for (var type = target.GetType(); info == null && type != null; type = type.BaseType)
-                    info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
-                (info ?? throw new System.MissingFieldException(field)).SetValue(target, value);
-            }
-            return target;
-        }
-
-        // The scene services a fight needs: configs, threat, the object pools.
-        private static void Scene()
-        {
-            EngineLoop.Reset();
-            SettingPanel.EnableDamageText = false;   // the player's setting: no damage numbers to draw
-            Set(ScriptableObject.CreateInstance<BattleConfig>(), ("DamageRandomValue", 0f)).InitializeCurrent();
-            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
-            ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
-            ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
-            new GameObject("Aggro").AddComponent<AggroManager>();
-            new GameObject("Assets").AddComponent<DALROVO.AssetsSystem.AssetsManager>();
-            EngineLoop.Tick();
-        }
-
         // An entity as its prefab is built: a root, its Core child with the core components, a sprite.
         private static Core Entity(string name, params (StatType type, float value)[] baseStats)
         {

@@ -12,55 +12,29 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.EntityTests;
 
 namespace Tests
 {
     public class PlayerTests
     {
-        // Sets serialized fields as a prefab would, by name or by the property's backing field.
-        private static T Set<T>(T target, params (string field, object value)[] fields)
-        {
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
-            foreach (var (field, value) in fields)
-            {
-                FieldInfo info = null;
-                for (var type = target.GetType(); info == null && type != null; type = type.BaseType)
-                    info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
-                (info ?? throw new System.MissingFieldException(field)).SetValue(target, value);
-            }
-            return target;
-        }
-
-        // The player as its prefab is built: a tagged root, its Core child with the two weapons the
-        // core imports, the stats, receivers and inventory, a sprite; the Player component wakes
-        // last and finds them. Its Start (class, states) is left out: no frame is ticked after.
+        // The player as its prefab is built: a tagged root, its Core child with the core components
+        // and the two weapons the core imports, the inventory; the Player component wakes last and
+        // finds them. Its Start (class, states) is left out: no frame is ticked after.
         private static Player Hero(params (StatType type, float value)[] baseStats)
         {
-            SettingPanel.EnableDamageText = false;   // the player's setting: no damage numbers to draw
-            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
-            ScriptableObject.CreateInstance<POBAssetsData>().InitializeCurrent();
-            ScriptableObject.CreateInstance<PickupConfig>().InitializeCurrent();
-            new GameObject("Aggro").AddComponent<AggroManager>();
             var root = new GameObject("Player") { tag = "Player" };
             root.SetActive(false);
-            var body = new GameObject("Core");
-            body.transform.SetParent(root.transform);
-            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
-            body.AddComponent<Core>();
+            var core = Frame(root, baseStats);
             foreach (var hand in new[] { "Primary", "Secondary" })
             {
                 var weapon = new GameObject(hand);
-                weapon.transform.SetParent(body.transform);
+                weapon.transform.SetParent(core.transform);
                 SpriteRenderer Sprite() => new GameObject("Sprite").AddComponent<SpriteRenderer>();
                 Set(weapon.AddComponent<Weapon>(), ("AnimationEventHandler", weapon.AddComponent<WeaponAnimationEventHandler>()), ("Anim", weapon.AddComponent<Animator>()),
                     ("BaseSpriteRenderer", Sprite()), ("WeaponSpriteRenderer", Sprite()), ("OptionalSpriteRenderer", Sprite()), ("WeaponLight", new GameObject("Light").AddComponent<Light>()));
             }
-            var data = ScriptableObject.CreateInstance<StatsData>();
-            foreach (var (type, value) in baseStats) data.BaseStats[type] = value;
-            Set(body.AddComponent<Stats>(), ("baseData", data));
-            body.AddComponent<DamageReceiver>();
-            body.AddComponent<BuffReceiver>();
-            body.AddComponent<PlayerInventory>();
+            core.gameObject.AddComponent<PlayerInventory>();
             var player = root.AddComponent<Player>();
             root.SetActive(true);
             return player;
@@ -119,7 +93,7 @@ namespace Tests
         [Fact]
         public void TheScorePanelPaysTheDifficultyBonusPerRoomIntoThePlayersResources()
         {
-            EngineLoop.Reset();
+            Scene();
             var settings = ScriptableObject.CreateInstance<DifficultySettingsConfig>();
             settings.DefaultDifficultyBounus[DifficultyPanel.CurrentDifficultyType] = new Dictionary<ResourceType, int> { [ResourceType.Scrap] = 5, [ResourceType.BloodSample] = 0 };
             settings.InitializeCurrent();
@@ -155,7 +129,7 @@ namespace Tests
         [Fact]
         public void TheCardSelectorsSecondRerollIsPaidAndARefusedPaymentKeepsTheRerollLeft()
         {
-            EngineLoop.Reset();
+            Scene();
             var talentIds = (Dictionary<string, TalentDataSO>)typeof(POBAssets).GetField("talentById", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var talents = new[] { "T_REROLL", "T_REROLL_2" }.Select(id => Set(ScriptableObject.CreateInstance<TalentDataSO>(), ("ID", id), ("MaxStacks", 1))).ToArray();
             foreach (var talent in talents) talentIds[talent.ID] = talent;
@@ -211,19 +185,9 @@ namespace Tests
         [Fact]
         public void TheTrainingServiceGrantsHealsAndResetsDummiesOnlyInTheTrainingRoom()
         {
-            EngineLoop.Reset();
+            Scene();
             var player = Hero((StatType.Health, 100));
-            var body = new GameObject("Core");
-            body.transform.SetParent(new GameObject("Dummy").transform);
-            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
-            body.SetActive(false);
-            var dummy = body.AddComponent<Core>();
-            var data = ScriptableObject.CreateInstance<StatsData>();
-            data.BaseStats[StatType.Health] = 500;
-            Set(body.AddComponent<Stats>(), ("baseData", data));
-            body.AddComponent<DamageReceiver>();
-            body.SetActive(true);
-            dummy.SetEntityType(EntityType.Dummy, null, false);
+            var dummy = Body("Dummy", 500, EntityType.Dummy);
             var (held, dummyHealth) = (player.Inventory.ResourceInventory.CurrentResources, dummy.GetCoreComponent<Stats>().Health);
             var room = typeof(POBSceneManager).GetProperty(nameof(POBSceneManager.CurrentRoomType));
             var previous = POBSceneManager.CurrentRoomType;
@@ -244,6 +208,9 @@ namespace Tests
                 Assert.Equal((99999, 99999), (held[ResourceType.Coin], held[ResourceType.ForgeToken]));
                 Assert.Equal((100f, 500f), (player.Stats.Health.CurrentValue, dummyHealth.CurrentValue));
                 Assert.True(dummy.Root.activeInHierarchy);
+                TrainingService.ClearEnemies();   // the dummy goes, the player stays
+                EngineLoop.Tick();
+                Assert.Equal((false, true), (dummy.Root.activeInHierarchy, player.gameObject.activeInHierarchy));
             }
             finally
             {
@@ -255,7 +222,7 @@ namespace Tests
         [Fact]
         public void ConsoleCheatsRaiseAndHealThePlayersStatsAndEachClearRemovesOnlyItsOwnModifiers()
         {
-            EngineLoop.Reset();
+            Scene();
             var stats = Hero((StatType.Health, 100), (StatType.BloodEnergy, 50), (StatType.Shield, 10), (StatType.Poise, 20)).Stats;
             QFSW.QC.QuantumConsoleProcessor.GenerateCommandTable();
             (float, float) Health() => (stats.Health.CurrentValue, stats.Health.MaxValue);

@@ -21,7 +21,7 @@ namespace Tests
         // The player as its prefab is built: a tagged root, its Core child with the core components
         // and the two weapons the core imports, the inventory; the Player component wakes last and
         // finds them. Its Start (class, states) is left out: no frame is ticked after.
-        private static Player Hero(params (StatType type, float value)[] baseStats)
+        internal static Player Hero(params (StatType type, float value)[] baseStats)
         {
             var root = new GameObject("Player") { tag = "Player" };
             root.SetActive(false);
@@ -40,7 +40,7 @@ namespace Tests
             return player;
         }
 
-        private static T Child<T>(Component parent, string name) where T : Component
+        internal static T Child<T>(Component parent, string name) where T : Component
         {
             var child = new GameObject(name);
             child.transform.SetParent(parent.transform, false);
@@ -48,7 +48,7 @@ namespace Tests
         }
 
         // The panel manager and HUD of the first scene, with one panel prefab loaded from its config entry.
-        private static T Panel<T>(POBPanelKey key, Action<T> wire) where T : BasePanel
+        internal static T Panel<T>(POBPanelKey key, Action<T> wire) where T : BasePanel
         {
             ScriptableObject.CreateInstance<ButtonUIConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
@@ -79,7 +79,7 @@ namespace Tests
         }
 
         // Closes the panels, lets go of the registered ones and the configs the scene set up.
-        private static void Unload(params Type[] configs)
+        internal static void Unload(params Type[] configs)
         {
             PanelManager.Instance.CloseAllPanel();
             EngineLoop.Tick();   // a selector tells the router it closed a frame later

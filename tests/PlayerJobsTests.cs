@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using System.Linq;
+using DALROVO;
+using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.Item;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static Tests.EntityTests;
+using static Tests.PlayerTests;
+
+namespace Tests
+{
+    // The jobs that need the player: the relic selector, ...
+    public class PlayerJobsTests
+    {
+        // The canvases a pickup builds its price and prompt from, as the pickup config's prefabs are laid out.
+        private static void Stands()
+        {
+            var price = new GameObject("Price").AddComponent<Canvas>();
+            Child<TextMeshProUGUI>(price, "Text");
+            var prompt = new GameObject("Prompt").AddComponent<CanvasGroup>();
+            var hold = Child<Image>(prompt, "Hold");
+            Child<Transform>(hold, "Icon");
+            Child<Image>(hold, "Bar");
+            Child<TextMeshProUGUI>(Child<Transform>(prompt, "Layout"), "Des");
+            Set(ScriptableObject.CreateInstance<PickupConfig>(), ("PriceCanvas", price), ("ProgressUI", prompt)).InitializeCurrent();
+            ScriptableObject.CreateInstance<POBPrefabConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<EffectsConfig>().InitializeCurrent();
+            var effects = new GameObject("Effects");   // a refused purchase plays its denial
+            Set(effects.AddComponent<EffectManager>(), ("purchaseDeniedFB", effects.AddComponent<MoreMountains.Feedbacks.MMF_Player>()));
+        }
+
+        [Fact]
+        public void TheRelicSelectorUpgradesTheChosenRelicOnlyWhenItsPriceIsPaidAndSkipsOneWithoutAnUpgrade()
+        {
+            Scene();
+            RelicDataSO Relic(string id, RelicDataSO from = null)
+            {
+                var relic = Set(ScriptableObject.CreateInstance<RelicDataSO>(), ("ID", id), ("Rarity", ItemRarity.II), ("UpgradeFrom", from));
+                if (from) Set(from, ("UpgradeTo", relic));
+                return relic;
+            }
+            var (fang, plain) = (Relic("R_FANG"), Relic("R_PLAIN"));
+            var fang2 = Relic("R_FANG_2", fang);
+            var config = ScriptableObject.CreateInstance<RelicConfig>();
+            config.UpgradePriceByRarity[ItemRarity.II] = new Dictionary<ResourceType, int> { [ResourceType.Coin] = 30 };
+            config.InitializeCurrent();
+            var panel = Panel<RelicSelectorPanel>(POBPanelKey.RelicSelectorPanel, prefab =>
+            {
+                var card = new GameObject("Card", typeof(RectTransform), typeof(Button));
+                Set(prefab, ("relicTemplate", card.AddComponent<InventoryRelicElement>()), ("relicLayout", Child<RectTransform>(prefab, "Relics")));
+            });
+            Stands();
+            var player = Hero((StatType.Health, 100), (StatType.PurchaseVectorPercent, 1), (StatType.ResourceVectorPercent, 1));
+            var (relics, held) = (player.Inventory.RelicInventory, player.Inventory.ResourceInventory.CurrentResources);
+            try
+            {
+                relics.TryAddRelic(fang);
+                relics.TryAddRelic(plain);
+                new GameObject("Upgrade").AddComponent<RelicUpgradePickup>().HandleInteract(player.Core);
+                Assert.Same(panel, PanelManager.CurrentPanel);
+                var cards = panel.transform.Find("Relics");
+                string Owned() => string.Join(" ", relics.Relics.Select(relic => relic.ID));
+                void Choose(int card) => cards.GetChild(card).GetComponent<Button>().onClick.Invoke();
+                held[ResourceType.Coin] = 20;
+                Choose(0);   // 20 coins can't pay 30: the fang stays as it was
+                Assert.Equal((20, "R_FANG R_PLAIN"), (held[ResourceType.Coin], Owned()));
+                held[ResourceType.Coin] = 45;
+                Choose(1);   // the plain relic has nothing to become: nothing is paid
+                Assert.Equal(45, held[ResourceType.Coin]);
+                Choose(0);
+                Assert.Equal((15, "R_PLAIN R_FANG_2"), (held[ResourceType.Coin], Owned()));
+                Assert.Same(panel, PanelManager.CurrentPanel);   // it stays open for the next upgrade
+            }
+            finally
+            {
+                Unload(typeof(RelicConfig), typeof(PickupConfig), typeof(POBPrefabConfig), typeof(EffectsConfig));
+            }
+        }
+    }
+}

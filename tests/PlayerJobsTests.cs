@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using DALROVO;
+using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.Item;
 using TMPro;
@@ -12,7 +14,7 @@ using static Tests.PlayerTests;
 
 namespace Tests
 {
-    // The jobs that need the player: the relic selector, ...
+    // The jobs that need the player: the relic selector, an NPC's dialogue pool, ...
     public class PlayerJobsTests
     {
         // The canvases a pickup builds its price and prompt from, as the pickup config's prefabs are laid out.
@@ -25,7 +27,8 @@ namespace Tests
             Child<Transform>(hold, "Icon");
             Child<Image>(hold, "Bar");
             Child<TextMeshProUGUI>(Child<Transform>(prompt, "Layout"), "Des");
-            Set(ScriptableObject.CreateInstance<PickupConfig>(), ("PriceCanvas", price), ("ProgressUI", prompt)).InitializeCurrent();
+            Set(ScriptableObject.CreateInstance<PickupConfig>(), ("PriceCanvas", price), ("ProgressUI", prompt),
+                ("BarkUI", new GameObject("Bark").AddComponent<PixelCrushers.DialogueSystem.StandardBarkUI>()), ("NewConversationIcon", new GameObject("New"))).InitializeCurrent();
             ScriptableObject.CreateInstance<POBPrefabConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<EffectsConfig>().InitializeCurrent();
             var effects = new GameObject("Effects");   // a refused purchase plays its denial
@@ -79,5 +82,50 @@ namespace Tests
                 Unload(typeof(RelicConfig), typeof(PickupConfig), typeof(POBPrefabConfig), typeof(EffectsConfig));
             }
         }
+
+        private static DialogueCondition Line(int id, int affection, bool persistent = false, int[] seen = null, bool hurt = false) =>
+            new("Mira", id, persistent, false, 0, seen ?? new int[0], affection, false, default, 0, 0, 0, 0, null, new CardDataSO[0], new TalentDataSO[0],
+                new Dictionary<ResourceType, int>(), hurt, ComparisonType.LessThan, StatType.Health, true, 0.5f, null, 0, new string[0]);
+
+        [Fact]
+        public void AnNpcOffersANewLineOnlyOnceItsAffectionPreconditionsAndThePlayersStatsAllowIt() => DialogueTests.InFreshDataFolder(() =>
+        {
+            Scene();
+            Stands();
+            var player = Hero((StatType.Health, 100));
+            var npcs = new GameObject("NPCs").AddComponent<NPCManager>();
+            var dialogue = ScriptableObject.CreateInstance<DialogueConfig>();
+            dialogue.Conditions.AddRange(new[] { Line(1, 5), Line(2, 0, seen: new[] { 1 }, hurt: true), Line(3, 0, persistent: true) });
+            dialogue.InitializeCurrent();
+            var data = Set(ScriptableObject.CreateInstance<NPCDataSO>(), ("Actor", "Mira"), ("DefaultNPC", true));
+            data.name = "Mira";
+            var body = new GameObject("Mira");
+            body.SetActive(false);
+            Set(body.AddComponent<NPCPickup>(), ("data", data));
+            var room = typeof(POBSceneManager).GetField("currentRoomName", BindingFlags.NonPublic | BindingFlags.Static);
+            var previous = room.GetValue(null);
+            room.SetValue(null, "Camp");   // NPCs are kept by the room they stand in
+            try
+            {
+                npcs.ChangeRelationship("Mira", 0);
+                body.SetActive(true);   // registers: only the persistent line is open, which is not news
+                var icon = body.transform.Find("New(Clone)").gameObject;
+                bool Offered() { npcs.ForceReloadFromCurrentSlot(); return icon.activeSelf; }
+                Assert.False(icon.activeSelf);
+                npcs.ChangeRelationship("Mira", 5);
+                Assert.True(Offered());
+                SaveUtilities.AddPermKeyAndFlush("dialogueHistory", new Dictionary<string, HashSet<int>> { ["Mira"] = new() { 1 } });
+                Assert.False(Offered());   // line 1 was seen; line 2 follows it but waits for the player below half health
+                player.Stats.DecreaseCurrent(StatType.Health, 60);
+                Assert.True(Offered());
+            }
+            finally
+            {
+                room.SetValue(null, previous);
+                Object.DestroyImmediate(npcs.gameObject);
+                foreach (var config in new[] { typeof(DialogueConfig), typeof(PickupConfig), typeof(POBPrefabConfig), typeof(EffectsConfig) })
+                    typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
+            }
+        });
     }
 }

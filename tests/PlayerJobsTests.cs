@@ -4,7 +4,9 @@ using System.Reflection;
 using DALROVO;
 using DALROVO.AbilitySystem;
 using DALROVO.CoreSystem.StatsSystem;
+using DALROVO.CoreSystem;
 using DALROVO.Item;
+using DALROVO.Talent;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,7 +16,7 @@ using static Tests.PlayerTests;
 
 namespace Tests
 {
-    // The jobs that need the player: the relic selector, an NPC's dialogue pool, ...
+    // The jobs that need the player: the relic selector, an NPC's dialogue pool, the talent tree's reveal rules, the training overlay.
     public class PlayerJobsTests
     {
         // The canvases a pickup builds its price and prompt from, as the pickup config's prefabs are laid out.
@@ -125,6 +127,52 @@ namespace Tests
                 Object.DestroyImmediate(npcs.gameObject);
                 foreach (var config in new[] { typeof(DialogueConfig), typeof(PickupConfig), typeof(POBPrefabConfig), typeof(EffectsConfig) })
                     typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
+            }
+        });
+
+        [Fact]
+        public void TheTalentTreeShowsTalentsOwnedSourcesRevealOneStepAheadAndKeepsThemOnceSeen() => DialogueTests.InFreshDataFolder(() =>
+        {
+            Scene();
+            var byId = (Dictionary<string, TalentDataSO>)typeof(POBAssets).GetField("talentById", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var saved = byId.ToList();
+            TalentDataSO Talent(string id, TalentDataSO after = null) => Set(ScriptableObject.CreateInstance<TalentDataSO>(), ("ID", id), ("MaxStacks", 2), ("ResourcesCost", new Dictionary<ResourceType, int>()),
+                ("PrerequisiteTalents", after ? new[] { after } : new TalentDataSO[0]), ("VisibilityRequirement", after ? QuestUnlockRequirement.TalentOwned(after) : QuestUnlockRequirement.AlwaysUnlocked));
+            var root = Talent("T_ROOT");
+            var mid = Talent("T_MID", root);
+            var far = Talent("T_FAR", mid);
+            byId.Clear();
+            foreach (var talent in new[] { root, mid, far }) byId[talent.ID] = talent;
+            ScriptableObject.CreateInstance<TalentConfig>().InitializeCurrent();
+            var player = Hero((StatType.Health, 100));
+            TalentUIGenerator Tree()
+            {
+                var tree = new GameObject("Tree").AddComponent<TalentUIGenerator>();
+                var node = new GameObject("Node", typeof(RectTransform), typeof(Button));
+                var element = Set(node.AddComponent<TalentUIElement>(), ("button", node.GetComponent<Button>()), ("iconImage", Child<Image>(node.transform, "Icon")),
+                    ("iconBG", Child<Image>(node.transform, "Back")), ("stacks", Child<TextMeshProUGUI>(node.transform, "Stacks")));
+                return Set(tree, ("talentPrefab", element), ("talentContainer", Child<RectTransform>(tree, "Container")));
+            }
+            string Shown(TalentUIGenerator tree)
+            {
+                tree.InitializeTalentUI();
+                string Ids(IEnumerable<TalentDataSO> talents) => string.Join(" ", talents.Select(talent => talent.ID).OrderBy(id => id));
+                return Ids(tree.TalentUIElements.Keys) + " / " + Ids(tree.PreviewTalentUIElements.Keys);
+            }
+            try
+            {
+                var tree = Tree();
+                Assert.Equal("T_ROOT / T_MID", Shown(tree));
+                SubjectEvent<AddTalentEvent, Core, TalentDataSO>.Trigger(player.Core, root);
+                Assert.Equal("T_MID T_ROOT / T_FAR", Shown(tree));
+                SubjectEvent<RemoveTalentEvent, Core, TalentDataSO>.Trigger(player.Core, root);
+                Assert.Equal("T_MID T_ROOT / T_FAR", Shown(Tree()));   // once seen, a talent stays on the tree
+            }
+            finally
+            {
+                byId.Clear();
+                foreach (var (id, talent) in saved) byId[id] = talent;
+                typeof(ConfigInitSingleton<TalentConfig>).GetProperty("Current").SetValue(null, null);
             }
         });
     }

@@ -175,5 +175,67 @@ namespace Tests
                 typeof(ConfigInitSingleton<TalentConfig>).GetProperty("Current").SetValue(null, null);
             }
         });
+
+        [Fact]
+        public void TheTrainingOverlayListsOnlyCollectedRelicsThePlayerCanTakeAndRebuildsAfterEachChange()
+        {
+            Scene();
+            var names = ScriptableObject.CreateInstance<PixelCrushers.TextTable>();
+            Set(ScriptableObject.CreateInstance<TextConfig>(), ("RelicName", names)).InitializeCurrent();
+            ConfigInitSingleton<TextConfig>.Current.RarityImages[ItemRarity.I] = Color.white;   // the alert names the relic in its colour
+            var config = ScriptableObject.CreateInstance<RelicConfig>();
+            RelicDataSO Relic(string id, RelicDataSO from = null, bool consoleOnly = false)
+            {
+                names.SetFieldTextForLanguage(id, "Default", id);
+                var relic = config.RelicData[id] = Set(ScriptableObject.CreateInstance<RelicDataSO>(), ("ID", id), ("UpgradeFrom", from), ("ConsoleOnly", consoleOnly));
+                if (from) Set(from, ("UpgradeTo", relic));
+                return relic;
+            }
+            var fang = Relic("R_FANG");
+            Relic("R_FANG_2", fang);
+            Relic("R_PLAIN");
+            Relic("R_DEBUG", consoleOnly: true);
+            Relic("R_UNSEEN");
+            config.InitializeCurrent();
+            var collected = new[] { "R_FANG", "R_FANG_2", "R_PLAIN", "R_DEBUG" }.Where(SaveUtilities.CollectedRelicIDs.Add).ToList();
+            var player = Hero((StatType.Health, 100));
+            player.Inventory.RelicInventory.TryAddRelic(fang);
+            var room = typeof(POBSceneManager).GetProperty(nameof(POBSceneManager.CurrentRoomType));
+            var previous = POBSceneManager.CurrentRoomType;
+            room.SetValue(null, RoomType.TrainingRoom);
+            var root = new GameObject("Overlay");
+            root.SetActive(false);
+            var overlay = root.AddComponent<TrainingOverlay>();
+            var item = new GameObject("Item", typeof(Button));
+            Child<TextMeshProUGUI>(item.transform, "Label");
+            var content = Child<Transform>(overlay, "Content");
+            Button Tab(string name) => Child<Button>(overlay, name);
+            Set(overlay, ("relicTabButton", Tab("Relics")), ("clearRelicsButton", Tab("Clear")), ("contentRoot", content), ("itemButtonPrefab", item.GetComponent<Button>()));
+            string Listed()
+            {
+                EngineLoop.Tick();   // the replaced buttons leave at the end of the frame
+                return string.Join(" ", Enumerable.Range(0, content.childCount).Select(i => content.GetChild(i).GetComponentInChildren<TextMeshProUGUI>().text));
+            }
+            try
+            {
+                root.SetActive(true);
+                overlay.transform.Find("Relics").GetComponent<Button>().onClick.Invoke();
+                Assert.Equal("R_FANG_2 R_PLAIN", Listed());   // the owned fang can only be upgraded
+                content.GetChild(1).GetComponent<Button>().onClick.Invoke();
+                Assert.Equal("R_FANG_2", Listed());
+                content.GetChild(0).GetComponent<Button>().onClick.Invoke();
+                Assert.Equal(("", "R_PLAIN R_FANG_2"), (Listed(), string.Join(" ", player.Inventory.RelicInventory.Relics.Select(relic => relic.ID))));
+                overlay.transform.Find("Clear").GetComponent<Button>().onClick.Invoke();
+                Assert.Equal("R_FANG R_FANG_2 R_PLAIN", Listed());
+            }
+            finally
+            {
+                room.SetValue(null, previous);
+                TrainingService.ClearContext();
+                foreach (var id in collected) SaveUtilities.CollectedRelicIDs.Remove(id);
+                foreach (var type in new[] { typeof(TextConfig), typeof(RelicConfig) })
+                    typeof(ConfigInitSingleton<>).MakeGenericType(type).GetProperty("Current").SetValue(null, null);
+            }
+        }
     }
 }

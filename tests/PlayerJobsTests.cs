@@ -38,7 +38,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheRelicSelectorUpgradesTheChosenRelicOnlyWhenItsPriceIsPaidAndSkipsOneWithoutAnUpgrade()
+        public void TheRelicSelectorUpgradesAPaidRelicSkipsOneWithoutAnUpgradeAndSwapsOneOutForANewRelicWhenFull()
         {
             Scene();
             RelicDataSO Relic(string id, RelicDataSO from = null)
@@ -49,13 +49,15 @@ namespace Tests
             }
             var (fang, plain) = (Relic("R_FANG"), Relic("R_PLAIN"));
             var fang2 = Relic("R_FANG_2", fang);
-            var config = ScriptableObject.CreateInstance<RelicConfig>();
+            var config = Set(ScriptableObject.CreateInstance<RelicConfig>(), ("maxRelicCount", 2));
             config.UpgradePriceByRarity[ItemRarity.II] = new Dictionary<ResourceType, int> { [ResourceType.Coin] = 30 };
             config.InitializeCurrent();
             var panel = Panel<RelicSelectorPanel>(POBPanelKey.RelicSelectorPanel, prefab =>
             {
                 var card = new GameObject("Card", typeof(RectTransform), typeof(Button));
-                Set(prefab, ("relicTemplate", card.AddComponent<InventoryRelicElement>()), ("relicLayout", Child<RectTransform>(prefab, "Relics")));
+                var drop = new GameObject("Drop");
+                drop.SetActive(false);
+                Set(prefab, ("relicTemplate", card.AddComponent<InventoryRelicElement>()), ("relicLayout", Child<RectTransform>(prefab, "Relics")), ("relicDropTemplate", drop.AddComponent<RelicPickup>()));
             });
             Stands();
             var player = Hero((StatType.Health, 100), (StatType.PurchaseVectorPercent, 1), (StatType.ResourceVectorPercent, 1));
@@ -78,6 +80,16 @@ namespace Tests
                 Choose(0);
                 Assert.Equal((15, "R_PLAIN R_FANG_2"), (held[ResourceType.Coin], Owned()));
                 Assert.Same(panel, PanelManager.CurrentPanel);   // it stays open for the next upgrade
+
+                // Two relics fill the inventory: a new one takes the place of the one chosen, which drops to the floor.
+                PanelManager.Instance.ClosePanel();
+                var gem = new GameObject("Gem").AddComponent<RelicPickup>();
+                gem.ConfigureFixedRelic(Relic("R_GEM"));
+                gem.HandleInteract(player.Core);
+                Choose(0);
+                Assert.Equal(("R_FANG_2 R_GEM", false), (Owned(), gem.gameObject.activeSelf));
+                Assert.Same(plain, Object.FindObjectsOfType<RelicPickup>().Single(pickup => pickup != gem).ResolvedRelic);
+                Assert.Null(PanelManager.CurrentPanel);
             }
             finally
             {

@@ -3,8 +3,8 @@ using System.Linq;
 using System.Reflection;
 using DALROVO;
 using DALROVO.AbilitySystem;
-using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.CoreSystem;
+using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.Item;
 using DALROVO.Talent;
 using TMPro;
@@ -19,7 +19,7 @@ namespace Tests
     // The jobs that need the player: the relic selector, an NPC's dialogue pool, the talent tree's reveal rules, the training overlay.
     public class PlayerJobsTests
     {
-        // The canvases a pickup builds its price and prompt from, as the pickup config's prefabs are laid out.
+        // What a pickup builds from, as the pickup config's prefabs are laid out (price, prompt, an NPC's bark and icon), and the effects a refused purchase plays.
         private static void Stands()
         {
             var price = new GameObject("Price").AddComponent<Canvas>();
@@ -33,7 +33,7 @@ namespace Tests
                 ("BarkUI", new GameObject("Bark").AddComponent<PixelCrushers.DialogueSystem.StandardBarkUI>()), ("NewConversationIcon", new GameObject("New"))).InitializeCurrent();
             ScriptableObject.CreateInstance<POBPrefabConfig>().InitializeCurrent();
             ScriptableObject.CreateInstance<EffectsConfig>().InitializeCurrent();
-            var effects = new GameObject("Effects");   // a refused purchase plays its denial
+            var effects = new GameObject("Effects");
             Set(effects.AddComponent<EffectManager>(), ("purchaseDeniedFB", effects.AddComponent<MoreMountains.Feedbacks.MMF_Player>()));
         }
 

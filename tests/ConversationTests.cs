@@ -49,17 +49,7 @@ namespace Tests
             manager.AddComponent<DialogueSystemController>().initialDatabase = db;
             manager.SetActive(true);
 
-            var price = new GameObject("Price").AddComponent<Canvas>();
-            Child<TextMeshProUGUI>(price, "Text");
-            var prompt = new GameObject("Prompt").AddComponent<CanvasGroup>();
-            var hold = Child<Image>(prompt, "Hold");
-            Child<Transform>(hold, "Icon");
-            Child<Image>(hold, "Bar");
-            Child<TextMeshProUGUI>(Child<Transform>(prompt, "Layout"), "Des");
-            Set(ScriptableObject.CreateInstance<PickupConfig>(), ("PriceCanvas", price), ("ProgressUI", prompt),
-                ("BarkUI", new GameObject("Bark").AddComponent<StandardBarkUI>()), ("NewConversationIcon", new GameObject("New"))).InitializeCurrent();
-            ScriptableObject.CreateInstance<POBPrefabConfig>().InitializeCurrent();
-            ScriptableObject.CreateInstance<EffectsConfig>().InitializeCurrent();
+            PlayerJobsTests.Stands();
             var player = Hero((StatType.Health, 100));
             new GameObject("NPCs").AddComponent<NPCManager>();
             var data = Set(ScriptableObject.CreateInstance<NPCDataSO>(), ("Actor", "Mira"), ("DefaultNPC", true), ("Conversation", "Mira/Talk"));

@@ -20,7 +20,7 @@ namespace Tests
     public class PlayerJobsTests
     {
         // What a pickup builds from, as the pickup config's prefabs are laid out (price, prompt, an NPC's bark and icon), and the effects a refused purchase plays.
-        private static void Stands()
+        internal static void Stands()
         {
             var price = new GameObject("Price").AddComponent<Canvas>();
             Child<TextMeshProUGUI>(price, "Text");

@@ -8,7 +8,6 @@ using DALROVO.Item;
 using Febucci.UI.Core;
 using PixelCrushers.DialogueSystem;
 using TelnoLio.Quest;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;

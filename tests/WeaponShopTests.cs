@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using DALROVO;
 using DALROVO.CoreSystem;
+using DALROVO.ItemData;
 using DALROVO.UI;
 using DALROVO.Weapons;
 using TMPro;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
@@ -39,6 +41,14 @@ namespace Tests
                 ("weaponIcon", Child<Image>(info, "Icon")), ("weaponRarity", Child<Image>(info, "Rarity")), ("selectImage", Child<Image>(info, "Selected")), ("border", Child<Image>(info, "Border")),
                 ("affixButtonsParent", Child<RectTransform>(info, "Affixes")));
             return info;
+        }
+
+        // Lets go of the test's weapons, the mod pools they made ready and the scene.
+        private static void Release(IDisposable weapons, params Type[] configs)
+        {
+            weapons.Dispose();
+            typeof(WeaponModDataProvider).GetMethod("ResetForSubsystemRegistration", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+            Unload(configs);
         }
 
         [Fact]
@@ -81,10 +91,74 @@ namespace Tests
             }
             finally
             {
-                weapons.Dispose();
-                Unload(typeof(WeaponConfig), typeof(SelectorConfig));
+                Release(weapons, typeof(WeaponConfig), typeof(SelectorConfig));
                 Environment.SetEnvironmentVariable("GAME_DATA_PATH", previousPath);
                 if (System.IO.Directory.Exists(folder)) System.IO.Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AForgeRequestIsPaidBeforeItsChoicesOpenAndTheChosenForgeGoesOnTheHeldWeapon()
+        {
+            Scene();
+            var config = ScriptableObject.CreateInstance<WeaponConfig>();
+            config.ForgeReRollResource[ResourceType.Scrap] = 5;
+            var forges = new List<WeaponForgeDataSO>();
+            var guids = new List<string>();
+            foreach (var id in new[] { "F_1", "F_2", "F_3" })
+            {
+                forges.Add(Set(ScriptableObject.CreateInstance<WeaponForgeDataSO>(), ("ID", id)));
+                guids.Add(Guid.NewGuid().ToString("N"));
+                AddressableCatalog.Add(guids[^1], forges[^1], guids[^1]);
+                config.ForgeCatalog[id] = Set(new ForgeCatalogEntry(), ("ID", id), ("ForgeDataReference", new AssetReferenceT<WeaponForgeDataSO>(guids[^1])));
+            }
+            config.InitializeCurrent();
+            var weapons = WeaponDataProvider.RegisterRuntimeWeapons("test", new[] { Weapon("W_OLD") });
+            var panel = Panel<WeaponForgePanel>(POBPanelKey.WeaponForgePanel, prefab =>
+            {
+                var reroll = Child<Button>(prefab, "Reroll");
+                Child<TextMeshProUGUI>(reroll, "Price");
+                Set(prefab, ("forgeTemplate", new GameObject("Forge", typeof(Button)).AddComponent<WeaponForgeInfoUI>()), ("forgeLayout", Child<Transform>(prefab, "Forges")), ("reRollButton", reroll));
+            });
+            var player = Hero((StatType.Health, 100));
+            var held = player.Inventory.ResourceInventory.CurrentResources;
+            var inventory = player.Inventory.WeaponInventory.CurrentStatus;
+            var previousRng = RngUtility.AffixRng;
+            RngUtility.AffixRng = new System.Random(1);
+            try
+            {
+                var old = new WeaponStatus();
+                old.SetData(WeaponDataProvider.LoadWeaponAsync("W_OLD").GetAwaiter().GetResult());
+                SubjectEvent<AddWeaponEvent, Core, WeaponStatus>.Trigger(player.Core, old);
+                void Request()
+                {
+                    Assert.True(GameplaySelectionPanelRouter.TryOpenWeaponForge(new WeaponForgeRequest(player.Core, inventory[WeaponType.Primary].Clone())));
+                    EngineLoop.Run(0.2f);
+                }
+                Request();   // no forge token: nothing is spent and the choices stay shut
+                Assert.Null(PanelManager.CurrentPanel);
+                held[ResourceType.ForgeToken] = 1;
+                held[ResourceType.Scrap] = 7;
+                Request();
+                Assert.Same(panel, PanelManager.CurrentPanel);
+                var cards = panel.GetComponentsInChildren<WeaponForgeInfoUI>();
+                Assert.Equal(2, cards.Length);
+                // A third forge is left in the pool, so the reroll is offered and paid in scrap.
+                var reroll = panel.transform.Find("Reroll").GetComponent<Button>();
+                Assert.True(reroll.gameObject.activeSelf);
+                reroll.onClick.Invoke();
+                Assert.Equal((0, 2), (held[ResourceType.ForgeToken], held[ResourceType.Scrap]));
+                cards[1].GetComponent<Button>().onClick.Invoke();
+                Assert.Null(PanelManager.CurrentPanel);
+                var applied = inventory[WeaponType.Primary].AppliedForges;
+                Assert.Single(applied);
+                Assert.Contains(applied[0], forges);
+            }
+            finally
+            {
+                RngUtility.AffixRng = previousRng;
+                guids.ForEach(AddressableCatalog.Remove);
+                Release(weapons, typeof(WeaponConfig));
             }
         }
     }

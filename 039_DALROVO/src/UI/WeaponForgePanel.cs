@@ -217,7 +217,7 @@ namespace DALROVO.UI
                 }
 
                 UpdateReRollButton();
-                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.WeaponRerollPanel);
+                PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.WeaponForgePanel);
             }
             finally
             {
@@ -298,7 +298,7 @@ namespace DALROVO.UI
                 reRollButton.gameObject.SetActive(false);
             }
 
-            if (PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.WeaponRerollPanel))
+            if (PanelManager.Instance.OpenRegisteredPanel(POBPanelKey.WeaponForgePanel))
             {
                 return true;
             }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Addressables package (UnityEngine.AddressableAssets): loads by key, label or
 // location from a catalog of assets (AddressableCatalog, filled by the game's content and by tests),
-// instantiation, release, and asset references with their runtime keys. A missing key ends in a failed
-// handle with an InvalidKeyException, as in Unity.
+// release, and asset references with their runtime keys. A missing key ends in a failed handle with an
+// InvalidKeyException, as in Unity.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,7 +43,6 @@ namespace UnityEngine.AddressableAssets
         }
 
         public static void Remove(string addressOrGuid) => entries.RemoveAll(e => e.address == addressOrGuid || e.guid == addressOrGuid);
-        public static void Clear() => entries.Clear();
 
         internal static IEnumerable<Entry> Find(object key, Type type)
         {
@@ -73,7 +72,6 @@ namespace UnityEngine.AddressableAssets
         // Shared operations: one per key and type while referenced; loaded objects map back to theirs.
         private static readonly Dictionary<(string, Type), AsyncOp> shared = new Dictionary<(string, Type), AsyncOp>();
         private static readonly Dictionary<object, AsyncOp> byResult = new Dictionary<object, AsyncOp>();
-        private static readonly Dictionary<GameObject, AsyncOp> instances = new Dictionary<GameObject, AsyncOp>();
 
         private static string KeyText(object key) => key is IKeyEvaluator ke ? ke.RuntimeKey?.ToString() : key is IResourceLocation l ? l.InternalId : key?.ToString();
 
@@ -176,47 +174,6 @@ namespace UnityEngine.AddressableAssets
             op.Schedule();
             return new AsyncOperationHandle<IList<IResourceLocation>>(op);
         }
-
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false, bool trackHandle = true) =>
-            Instantiate(key, prefab => parent != null ? Object.Instantiate(prefab, parent, instantiateInWorldSpace) : Object.Instantiate(prefab));
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null, bool trackHandle = true) =>
-            Instantiate(key, prefab => Object.Instantiate(prefab, position, rotation, parent));
-
-        /// <summary>Loads the prefab, then clones it; the clone keeps the prefab loaded until ReleaseInstance.</summary>
-        private static AsyncOperationHandle<GameObject> Instantiate(object key, Func<GameObject, GameObject> clone)
-        {
-            var load = LoadAssetAsync<GameObject>(key);
-            if (load.IsDone && load.Status == AsyncOperationStatus.Failed)
-            {
-                var error = load.OperationException;
-                load.Release();
-                return AsyncOp<GameObject>.Completed(null, error, KeyText(key));
-            }
-            AsyncOp<GameObject> op = null;
-            op = new AsyncOp<GameObject>(() =>
-            {
-                var prefab = load.WaitForCompletion();
-                if (load.Status == AsyncOperationStatus.Failed) throw load.OperationException;
-                var go = clone(prefab);
-                instances[go] = op;
-                return go;
-            }, KeyText(key));
-            op.onDestroy = () => { if (op.result != null) { instances.Remove(op.result); Object.Destroy(op.result); } if (load.IsValid()) load.Release(); };
-            op.Schedule();
-            return new AsyncOperationHandle<GameObject>(op);
-        }
-
-        public static bool ReleaseInstance(GameObject instance)
-        {
-            if (instance == null || !instances.TryGetValue(instance, out var op)) return false;
-            op.Release();
-            return true;
-        }
-
-        public static bool ReleaseInstance(AsyncOperationHandle handle) { handle.Release(); return true; }
-        public static bool ReleaseInstance(AsyncOperationHandle<GameObject> handle) { handle.Release(); return true; }
 
         public static void Release<TObject>(TObject obj)
         {

@@ -23,7 +23,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public Exception exception;
         public bool done;
         public string debugName;
-        public readonly List<Action<AsyncOperationHandle>> completedTypeless = new List<Action<AsyncOperationHandle>>();
         public Action onDestroy;
 
         public abstract object ResultObject { get; }
@@ -84,12 +83,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         {
             try { InvokeTyped(); }
             catch (Exception e) { Debug.LogException(e); }
-            foreach (var a in completedTypeless.ToArray())
-            {
-                try { a(new AsyncOperationHandle(this)); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
-            completedTypeless.Clear();
         }
 
         /// <summary>A callback added after completion runs on the next tick, as Unity defers it.</summary>
@@ -165,7 +158,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             remove { if (IsValid()) op.completed.Remove(value); }
         }
 
-
         /// <summary>Runs the load now, as Unity's synchronous wait does, and returns the result.</summary>
         public TObject WaitForCompletion()
         {
@@ -188,47 +180,13 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal readonly AsyncOp op;
         private readonly int version;
 
-        internal AsyncOperationHandle(AsyncOp op) { this.op = op; version = op?.version ?? 0; }
         internal AsyncOperationHandle(AsyncOp op, int version) { this.op = op; this.version = version; }
 
         private AsyncOp Op => IsValid() ? op : throw new Exception("Attempting to use an invalid operation handle");
 
         public bool IsValid() => op != null && op.version == version;
         public bool IsDone => !IsValid() || op.done;
-        public AsyncOperationStatus Status => Op.status;
         public object Result => Op.ResultObject;
-        public Exception OperationException => Op.exception;
-
-        public Task<object> Task
-        {
-            get
-            {
-                var o = Op;
-                var tcs = new TaskCompletionSource<object>();
-                if (o.done) tcs.SetResult(o.status == AsyncOperationStatus.Succeeded ? o.ResultObject : null);
-                else o.completedTypeless.Insert(0, h => tcs.TrySetResult(h.op.status == AsyncOperationStatus.Succeeded ? h.op.ResultObject : null));
-                return tcs.Task;
-            }
-        }
-
-        public event Action<AsyncOperationHandle> Completed
-        {
-            add { var o = Op; o.completedTypeless.Add(value); if (o.done) o.Defer(); }
-            remove { if (IsValid()) op.completedTypeless.Remove(value); }
-        }
-
-        public object WaitForCompletion()
-        {
-            if (!IsValid()) return null;
-            op.WaitForCompletion();
-            return IsValid() ? op.ResultObject : null;
-        }
-
-        public AsyncOperationHandle<T> Convert<T>()
-        {
-            if (op is AsyncOp<T> typed) return new AsyncOperationHandle<T>(typed);
-            throw new InvalidCastException($"Unable to convert the handle of {op?.ResultObject?.GetType()} to AsyncOperationHandle<{typeof(T)}>");
-        }
 
         public void Release() => Op.Release();
 

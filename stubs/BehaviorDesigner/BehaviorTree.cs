@@ -1,9 +1,7 @@
 // Stand-in for Opsive's Behavior Designer (BehaviorDesigner.Runtime): the tree component. Its tasks
 // (set in the editor in Unity, here through Tasks) run as one sequence, one tick a frame: a task
 // starts, updates while Running, and ends; Success moves on to the next, Failure ends the run.
-using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using BehaviorDesigner.Runtime.Tasks;
 using UnityEngine;
 
@@ -17,21 +15,11 @@ namespace BehaviorDesigner.Runtime
         /// <summary>The root sequence of tasks.</summary>
         public List<Task> Tasks = new List<Task>();
 
-        private readonly Dictionary<string, SharedVariable> variables = new Dictionary<string, SharedVariable>();
         private bool awoken, running, started;
         private int current = -1;
 
         /// <summary>Inactive until started; Running while ticking; then the run's Success or Failure.</summary>
         public TaskStatus ExecutionStatus { get; private set; }
-
-        public SharedVariable GetVariable(string name) => name != null && variables.TryGetValue(name, out var v) ? v : null;
-
-        public void SetVariable(string name, SharedVariable item)
-        {
-            item.Name = name;
-            item.IsShared = true;
-            variables[name] = item;
-        }
 
         protected virtual void Start()
         {
@@ -46,10 +34,7 @@ namespace BehaviorDesigner.Runtime
             {
                 awoken = true;
                 foreach (Task task in Tasks)
-                {
                     task.Bind(this);
-                    BindSharedVariables(task);
-                }
                 foreach (Task task in Tasks)
                     task.OnAwake();
             }
@@ -98,39 +83,6 @@ namespace BehaviorDesigner.Runtime
             running = false;
             ExecutionStatus = status;
         }
-
-        private void BindSharedVariables(Task task)
-        {
-            for (System.Type type = task.GetType(); type != null && type != typeof(Task); type = type.BaseType)
-            {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    object value = field.GetValue(task);
-                    if (value is SharedVariable shared)
-                    {
-                        SharedVariable bound = Shared(shared, field.FieldType);
-                        if (bound != null) field.SetValue(task, bound);
-                    }
-                    else if (value is IList list && !(value is System.Array) && typeof(SharedVariable).IsAssignableFrom(ElementType(field.FieldType)))
-                    {
-                        for (int i = 0; i < list.Count; i++)
-                            if (list[i] is SharedVariable item && Shared(item, item.GetType()) is SharedVariable b)
-                                list[i] = b;
-                    }
-                }
-            }
-        }
-
-        private SharedVariable Shared(SharedVariable local, System.Type type)
-        {
-            if (!local.IsShared || string.IsNullOrEmpty(local.Name))
-                return null;
-            SharedVariable tree = GetVariable(local.Name);
-            return tree != null && type.IsInstanceOfType(tree) ? tree : null;
-        }
-
-        private static System.Type ElementType(System.Type listType) =>
-            listType.IsGenericType ? listType.GetGenericArguments()[0] : typeof(object);
     }
 
     public class BehaviorTree : Behavior { }

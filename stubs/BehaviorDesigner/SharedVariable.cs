@@ -1,14 +1,11 @@
-// Stand-in for Opsive's Behavior Designer (BehaviorDesigner.Runtime): shared variables. A task's
-// variable marked shared with a Name is bound to the tree's variable of that name when the tree starts.
+// Stand-in for Opsive's Behavior Designer (BehaviorDesigner.Runtime): shared variables, the values
+// that a task's fields hold.
 using UnityEngine;
 
 namespace BehaviorDesigner.Runtime
 {
     public abstract class SharedVariable
     {
-        public string Name { get; set; }
-        public bool IsShared { get; set; }
-        public abstract object GetValue();
         public abstract void SetValue(object value);
     }
 
@@ -22,7 +19,6 @@ namespace BehaviorDesigner.Runtime
             set => mValue = value;
         }
 
-        public override object GetValue() => mValue;
         public override void SetValue(object value) => mValue = (T)value;
         public override string ToString() => mValue == null ? "null" : mValue.ToString();
     }

@@ -18,12 +18,10 @@ namespace PixelCrushers.DialogueSystem
             public readonly object value;
             public Result(object value) => this.value = value;
             public string asString => value is double d ? d.ToString(CultureInfo.InvariantCulture) : value?.ToString() ?? "nil";
-            public bool asBool => IsTruthy(value);
-            public float asFloat => value is double d ? (float)d : float.TryParse(asString, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : 0f;
         }
 
         private static readonly Dictionary<string, (object target, MethodInfo method)> Functions = new();
-        internal static readonly Dictionary<string, object> Variables = new();
+        private static readonly Dictionary<string, object> Variables = new();
 
         public static void RegisterFunction(string functionName, object target, MethodInfo method)
         {
@@ -84,7 +82,7 @@ namespace PixelCrushers.DialogueSystem
         }
 
         /// <summary>Lua has one number type: every number is kept as a double.</summary>
-        internal static object Normalize(object value) =>
+        private static object Normalize(object value) =>
             value is sbyte or byte or short or ushort or int or uint or long or ulong or float or decimal
                 ? Convert.ToDouble(value, CultureInfo.InvariantCulture) : value;
 
@@ -209,15 +207,6 @@ namespace PixelCrushers.DialogueSystem
                 throw new FormatException($"Lua: unexpected '{token}'.");
             }
         }
-    }
-
-    /// <summary>The Dialogue System's variables (Lua's Variable table).</summary>
-    public static class DialogueLua
-    {
-        public static Lua.Result GetVariable(string variable) =>
-            new Lua.Result(variable != null && Lua.Variables.TryGetValue(variable, out var value) ? value : null);
-
-        public static void SetVariable(string variable, object value) => Lua.Variables[variable] = Lua.Normalize(value);
     }
 
     public static class SymbolExtensions

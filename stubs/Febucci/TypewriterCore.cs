@@ -20,7 +20,6 @@ namespace Febucci.UI.Core
 
         public bool isShowingText { get; private set; }
         public int VisibleCharacters { get; private set; }
-        public string TextShown => text.Substring(0, VisibleCharacters);
 
         public void ShowText(string newText)
         {

@@ -1,6 +1,6 @@
-// Stand-in for Feel's MoreMountains.Tools: MMSoundManager. It keeps each track's volume and mute
-// state, the sounds it was asked to play (on engine AudioSources) until they end, and their fades;
-// nothing is heard (pan is not kept).
+// Stand-in for Feel's MoreMountains.Tools: MMSoundManager. It keeps each track's volume, the sounds it
+// was asked to play (on engine AudioSources) until they end, and their fades; nothing is heard (pan is
+// not kept).
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -9,8 +9,6 @@ namespace MoreMountains.Tools
 {
     public struct MMSoundManagerSound
     {
-        public int ID;
-        public MMSoundManager.MMSoundManagerTracks Track;
         public AudioSource Source;
         public bool Persistent;
     }
@@ -27,7 +25,6 @@ namespace MoreMountains.Tools
         public MMSoundManagerSettingsSO settingsSo;
 
         private readonly Dictionary<MMSoundManagerTracks, float> volumes = new Dictionary<MMSoundManagerTracks, float>();
-        private readonly HashSet<MMSoundManagerTracks> muted = new HashSet<MMSoundManagerTracks>();
         private readonly List<MMSoundManagerSound> sounds = new List<MMSoundManagerSound>();
         private readonly List<Fade> fades = new List<Fade>();
 
@@ -37,8 +34,6 @@ namespace MoreMountains.Tools
             public float Duration, Elapsed, From, To;
             public MMTweenType Tween;
         }
-
-        public IReadOnlyList<MMSoundManagerSound> Sounds => sounds;
 
         /// <summary>Without settings from the inspector, the manager makes its own music group and mixer.</summary>
         protected override void Awake()
@@ -52,10 +47,6 @@ namespace MoreMountains.Tools
         }
 
         public void SetTrackVolume(MMSoundManagerTracks track, float volume) => volumes[track] = Mathf.Clamp01(volume);
-        public float GetTrackVolume(MMSoundManagerTracks track) => volumes.TryGetValue(track, out float v) ? v : 1f;
-        public void MuteTrack(MMSoundManagerTracks track) { muted.Add(track); ApplyMute(track); }
-        public void UnmuteTrack(MMSoundManagerTracks track) { muted.Remove(track); ApplyMute(track); }
-        public bool IsMuted(MMSoundManagerTracks track) => muted.Contains(track);
 
         public AudioSource PlaySound(AudioClip audioClip, MMSoundManagerTracks mmSoundManagerTrack, Vector3 location,
             bool loop = false, float volume = 1f, int ID = 0, bool fade = false, float fadeInitialVolume = 0f,
@@ -77,11 +68,10 @@ namespace MoreMountains.Tools
             source.pitch = pitch;
             source.outputAudioMixerGroup = audioGroup;
             source.volume = volume;
-            source.mute = muted.Contains(mmSoundManagerTrack);
             if (fade)
                 FadeSound(source, fadeDuration, fadeInitialVolume, volume, fadeTween);
             source.Play();
-            sounds.Add(new MMSoundManagerSound { ID = ID, Track = mmSoundManagerTrack, Source = source, Persistent = persistent });
+            sounds.Add(new MMSoundManagerSound { Source = source, Persistent = persistent });
             return source;
         }
 
@@ -111,13 +101,6 @@ namespace MoreMountains.Tools
                 Free(sounds[i].Source);
                 sounds.RemoveAt(i);
             }
-        }
-
-        private void ApplyMute(MMSoundManagerTracks track)
-        {
-            foreach (MMSoundManagerSound sound in sounds)
-                if (sound.Track == track && sound.Source != null)
-                    sound.Source.mute = muted.Contains(track);
         }
 
         private void Free(AudioSource source)

@@ -334,69 +334,6 @@ namespace UnityEngine.InputSystem
         public static implicit operator InputAction(InputActionReference reference) => reference?.action;
     }
 
-    /// <summary>The setup calls that build maps, actions and bindings from code (the content and the tests use them).</summary>
-    public static class InputActionSetupExtensions
-    {
-        public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
-        {
-            var map = new InputActionMap(name) { asset = asset };
-            asset.maps.Add(map);
-            return map;
-        }
-
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null, string interactions = null, string processors = null, string groups = null, string expectedControlType = null)
-        {
-            var action = new InputAction(name, type, null, interactions, processors, expectedControlType) { map = map };
-            map.actionList.Add(action);
-            if (binding != null) action.AddBinding(binding, interactions, processors, groups);
-            return action;
-        }
-
-        private static InputBinding Numbered(InputAction action, InputBinding b)
-        {
-            b.id = InputBinding.StableId(action + "#" + action.bindingList.Count + "/" + b.path + "/" + b.name);
-            return b;
-        }
-
-        public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
-        {
-            action.bindingList.Add(Numbered(action, new InputBinding(path, action.name, groups, processors, interactions)));
-            return new BindingSyntax(action, action.bindingList.Count - 1);
-        }
-
-        public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite, string interactions = null, string processors = null)
-        {
-            action.bindingList.Add(Numbered(action, new InputBinding(composite, action.name, null, processors, interactions, composite.Split('(')[0]) { isComposite = true }));
-            return new CompositeSyntax(action, action.bindingList.Count - 1);
-        }
-
-        public struct BindingSyntax
-        {
-            private readonly InputAction action;
-            private readonly int index;
-            internal BindingSyntax(InputAction action, int index) { this.action = action; this.index = index; }
-            public BindingSyntax WithGroups(string groups) => Edit((ref InputBinding b) => b.groups = groups);
-            private delegate void Editor(ref InputBinding b);
-            private BindingSyntax Edit(Editor edit) { var b = action.bindingList[index]; edit(ref b); action.SetBinding(index, b); return this; }
-        }
-
-        public struct CompositeSyntax
-        {
-            private readonly InputAction action;
-            private readonly int index;
-            internal CompositeSyntax(InputAction action, int index) { this.action = action; this.index = index; }
-            public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
-            {
-                int at = index + 1;
-                while (at < action.bindingList.Count && action.bindingList[at].isPartOfComposite) at++;
-                var part = new InputBinding(binding, action.name, groups, processors, null, name) { isPartOfComposite = true };
-                part.id = InputBinding.StableId(action + "#" + index + "/" + name + "/" + binding);
-                action.bindingList.Insert(at, part);
-                return this;
-            }
-        }
-    }
-
     /// <summary>Binding overrides: applying, removing, saving to and loading from JSON, and interactive rebinding.</summary>
     public static class InputActionRebindingExtensions
     {

@@ -41,7 +41,6 @@ namespace UnityEngine.InputSystem
         }
 
         public virtual void MakeCurrent() { }
-        internal virtual void OnRemoved() { }
     }
 
     public enum Key
@@ -122,7 +121,6 @@ namespace UnityEngine.InputSystem
         public KeyControl rightArrowKey => keys[Key.RightArrow];
 
         public override void MakeCurrent() => current = this;
-        internal override void OnRemoved() { if (current == this) current = null; }
     }
 
     public class AnyKeyControl : ButtonControl { }
@@ -142,7 +140,6 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() => current = this;
-        internal override void OnRemoved() { if (current == this) current = null; }
     }
 
     public class Mouse : Pointer
@@ -168,7 +165,6 @@ namespace UnityEngine.InputSystem
         }
 
         public override void MakeCurrent() { base.MakeCurrent(); current = this; }
-        internal override void OnRemoved() { base.OnRemoved(); if (current == this) current = null; }
     }
 
     public class Gamepad : InputDevice
@@ -221,11 +217,6 @@ namespace UnityEngine.InputSystem
 
         public override void MakeCurrent() => current = this;
         internal void Register() { if (!gamepads.Contains(this)) gamepads.Add(this); }
-        internal override void OnRemoved()
-        {
-            gamepads.Remove(this);
-            if (current == this) current = gamepads.Count > 0 ? gamepads[gamepads.Count - 1] : null;
-        }
     }
 
     public static partial class InputSystem
@@ -251,14 +242,6 @@ namespace UnityEngine.InputSystem
             (device as Gamepad)?.Register();
             device.MakeCurrent();
             onDeviceChange?.Invoke(device, InputDeviceChange.Added);
-        }
-
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !deviceList.Remove(device)) return;
-            device.added = false;
-            device.OnRemoved();
-            onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
         }
 
         public static TDevice GetDevice<TDevice>() where TDevice : InputDevice

@@ -144,8 +144,6 @@ namespace UnityEngine.InputSystem
                 if (e != null && (e.actionId == id || e.actionId == null && e.actionName == ctx.action.ToString())) e.Invoke(ctx);
         }
 
-        public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
-        public string defaultControlScheme { get => m_DefaultControlScheme; set => m_DefaultControlScheme = value; }
         public InputActionMap currentActionMap
         {
             get => currentMap;

@@ -52,10 +52,7 @@ namespace QFSW.QC
         public T GetTag<T>() where T : IQcSuggestorTag => Tags.OfType<T>().FirstOrDefault();
     }
 
-    public struct SuggestorOptions
-    {
-        public bool CaseSensitive;
-    }
+    public struct SuggestorOptions { }
 
     public interface IQcSuggestor
     {

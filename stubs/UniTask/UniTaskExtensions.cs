@@ -43,39 +43,35 @@ namespace Cysharp.Threading.Tasks
                 : WithUnit(task).AttachExternalCancellation(cancellationToken).AsUniTask();
 
         /// <summary>Completes as the task does, or throws TimeoutException once the time has passed (checked on the loop).</summary>
-        public static UniTask<T> Timeout<T>(this UniTask<T> task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime,
-            PlayerLoopTiming timeoutCheckTiming = PlayerLoopTiming.Update, CancellationTokenSource taskCancellationTokenSource = null)
+        public static UniTask<T> Timeout<T>(this UniTask<T> task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime)
         {
             if (task.GetAwaiter().IsCompleted) return task;
             var promise = new UniTaskPromise<T>();
             var elapsed = PlayerLoopRunner.Elapsed(timeout, delayType);
-            PlayerLoopRunner.Add(timeoutCheckTiming, () =>
+            PlayerLoopRunner.Add(PlayerLoopTiming.Update, () =>
             {
                 if (promise.IsDone) return false;
                 if (!elapsed()) return true;
-                if (promise.TrySetException(new TimeoutException("Exceed Timeout:" + timeout))) taskCancellationTokenSource?.Cancel();
+                promise.TrySetException(new TimeoutException("Exceed Timeout:" + timeout));
                 return false;
             });
             Forward(task, promise);
             return new UniTask<T>(promise);
         }
 
-        public static UniTask Timeout(this UniTask task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime,
-            PlayerLoopTiming timeoutCheckTiming = PlayerLoopTiming.Update, CancellationTokenSource taskCancellationTokenSource = null) =>
-            task.GetAwaiter().IsCompleted ? task
-                : WithUnit(task).Timeout(timeout, delayType, timeoutCheckTiming, taskCancellationTokenSource).AsUniTask();
+        public static UniTask Timeout(this UniTask task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime) =>
+            task.GetAwaiter().IsCompleted ? task : WithUnit(task).Timeout(timeout, delayType).AsUniTask();
 
         /// <summary>True if the time passed before the task completed (the task's own failure is thrown).</summary>
-        public static async UniTask<bool> TimeoutWithoutException(this UniTask task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime,
-            PlayerLoopTiming timeoutCheckTiming = PlayerLoopTiming.Update, CancellationTokenSource taskCancellationTokenSource = null)
+        public static async UniTask<bool> TimeoutWithoutException(this UniTask task, TimeSpan timeout, DelayType delayType = DelayType.DeltaTime)
         {
-            var timed = WithUnit(task).Timeout(timeout, delayType, timeoutCheckTiming, taskCancellationTokenSource);
+            var timed = WithUnit(task).Timeout(timeout, delayType);
             try { await timed; return false; }
             catch (TimeoutException) when (timed.Status == UniTaskStatus.Faulted && !task.GetAwaiter().IsCompleted) { return true; }
         }
 
         /// <summary>The Task as a UniTask; its continuation resumes on the player loop's thread.</summary>
-        public static UniTask<T> AsUniTask<T>(this Task<T> task, bool useCurrentSynchronizationContext = true)
+        public static UniTask<T> AsUniTask<T>(this Task<T> task)
         {
             var promise = new UniTaskPromise<T>();
             void Complete()
@@ -85,16 +81,11 @@ namespace Cysharp.Threading.Tasks
                 else promise.TrySetResult(task.Result);
             }
             if (task.IsCompleted) Complete();
-            else task.ConfigureAwait(false).GetAwaiter().UnsafeOnCompleted(() =>
-            {
-                if (useCurrentSynchronizationContext) PlayerLoopRunner.Post(Complete);
-                else Complete();
-            });
+            else task.ConfigureAwait(false).GetAwaiter().UnsafeOnCompleted(() => PlayerLoopRunner.Post(Complete));
             return new UniTask<T>(promise);
         }
 
-        public static UniTask AsUniTask(this Task task, bool useCurrentSynchronizationContext = true) =>
-            AsUniTask(Wrap(task), useCurrentSynchronizationContext).AsUniTask();
+        public static UniTask AsUniTask(this Task task) => AsUniTask(Wrap(task)).AsUniTask();
 
         private static async Task<bool> Wrap(Task task) { await task.ConfigureAwait(false); return true; }
 
@@ -105,12 +96,11 @@ namespace Cysharp.Threading.Tasks
         }
 
         /// <summary>Cancels the source once the time has passed, checked on the player loop; disposing stops the timer.</summary>
-        public static IDisposable CancelAfterSlim(this CancellationTokenSource cts, TimeSpan delayTimeSpan,
-            DelayType delayType = DelayType.DeltaTime, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update)
+        public static IDisposable CancelAfterSlim(this CancellationTokenSource cts, TimeSpan delayTimeSpan, DelayType delayType = DelayType.DeltaTime)
         {
             var timer = new Timer();
             var elapsed = PlayerLoopRunner.Elapsed(delayTimeSpan, delayType);
-            PlayerLoopRunner.Add(delayTiming, () =>
+            PlayerLoopRunner.Add(PlayerLoopTiming.Update, () =>
             {
                 if (timer.Stopped || cts.IsCancellationRequested) return false;
                 if (!elapsed()) return true;

@@ -86,12 +86,12 @@ namespace TMPro
         public virtual string text
         {
             get => m_text;
-            set { if (m_text == value) return; m_text = value ?? ""; SetLayoutDirty(); }
+            set { if (m_text == value) return; m_text = value ?? ""; MarkDirty(); }
         }
 
         public TMP_FontAsset font { get; set; }
         public virtual Material fontSharedMaterial { get; set; }
-        public float fontSize { get => m_fontSize; set { m_fontSize = value; SetLayoutDirty(); } }
+        public float fontSize { get => m_fontSize; set { m_fontSize = value; MarkDirty(); } }
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
@@ -99,13 +99,13 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
         private bool wrapping = true;
-        public bool enableWordWrapping { get => wrapping; set { wrapping = value; SetLayoutDirty(); } }
+        public bool enableWordWrapping { get => wrapping; set { wrapping = value; MarkDirty(); } }
         public bool richText { get; set; } = true;
         private float spacing;
-        public float characterSpacing { get => spacing; set { spacing = value; SetLayoutDirty(); } }
+        public float characterSpacing { get => spacing; set { spacing = value; MarkDirty(); } }
         public float lineSpacing { get; set; }
         private Vector4 m_margin;
-        public virtual Vector4 margin { get => m_margin; set { m_margin = value; SetLayoutDirty(); } }
+        public virtual Vector4 margin { get => m_margin; set { m_margin = value; MarkDirty(); } }
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         // Texts whose mesh is out of date; they are "rendered" (laid out, OnPreRenderText raised) after the
@@ -128,8 +128,6 @@ namespace TMPro
                 if (t != null && t.isActiveAndEnabled) t.ForceMeshUpdate();
         }
 
-        public override void SetLayoutDirty() => MarkDirty();
-        public override void SetVerticesDirty() => MarkDirty();
         public override void SetAllDirty() => MarkDirty();
 
         public TMP_TextInfo textInfo { get { Layout(); return m_textInfo; } }

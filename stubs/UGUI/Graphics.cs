@@ -17,8 +17,6 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
 
         public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
 
         /// <summary>No tween runs on the graphic; the cross-fade lands on its end value at once.</summary>
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)

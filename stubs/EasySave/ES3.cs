@@ -64,8 +64,6 @@ public static class ES3
     /// <summary>The file's text; empty when there is no file.</summary>
     public static string LoadRawString(ES3Settings settings) => ES3Files.ReadText(settings ?? new ES3Settings()) ?? "";
 
-    public static void StoreCachedFile(ES3Settings settings) => ES3Files.StoreCached(settings);
-
     public static byte[] Serialize<T>(T value, ES3Settings settings = null)
     {
         var text = new StringWriter();

@@ -1,6 +1,5 @@
 // Stand-in for Easy Save 3 (ES3Internal): reading and writing save files. A save file is a JSON
-// document of keys, each {"__type": type name, "value": the value}. Files of the Cache location
-// live in memory until ES3.StoreCachedFile writes them out.
+// document of keys, each {"__type": type name, "value": the value}.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,22 +12,15 @@ namespace ES3Internal
     public static class ES3Files
     {
         static readonly object gate = new object();
-        static readonly Dictionary<string, JObject> cache = new Dictionary<string, JObject>();
-
-        static bool Cached(ES3Settings s) => s.location == ES3.Location.Cache;
 
         public static bool Exists(ES3Settings s)
         {
-            lock (gate) return Cached(s) && cache.ContainsKey(s.FullPath) || File.Exists(s.FullPath);
+            lock (gate) return File.Exists(s.FullPath);
         }
 
         public static string ReadText(ES3Settings s)
         {
-            lock (gate)
-            {
-                if (Cached(s) && cache.TryGetValue(s.FullPath, out var doc)) return ToText(doc);
-                return File.Exists(s.FullPath) ? File.ReadAllText(s.FullPath, Encoding.UTF8) : null;
-            }
+            lock (gate) return File.Exists(s.FullPath) ? File.ReadAllText(s.FullPath, Encoding.UTF8) : null;
         }
 
         /// <summary>The file's keys, or null when there is no file. A copy: changes are stored with Write.</summary>
@@ -36,7 +28,6 @@ namespace ES3Internal
         {
             lock (gate)
             {
-                if (Cached(s) && cache.TryGetValue(s.FullPath, out var doc)) return (JObject)doc.DeepClone();
                 var text = ReadText(s);
                 if (text == null) return null;
                 if (text.Trim().Length == 0) return new JObject();
@@ -47,11 +38,7 @@ namespace ES3Internal
 
         public static void Write(ES3Settings s, JObject doc)
         {
-            lock (gate)
-            {
-                if (Cached(s)) cache[s.FullPath] = (JObject)doc.DeepClone();
-                else WriteText(s, ToText(doc));
-            }
+            WriteText(s, ToText(doc));
         }
 
         /// <summary>Replaces the file's contents; written to a temporary file first so a failed write leaves the old file.</summary>
@@ -59,23 +46,11 @@ namespace ES3Internal
         {
             lock (gate)
             {
-                if (Cached(s)) { cache[s.FullPath] = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text); return; }
                 var dir = Path.GetDirectoryName(s.FullPath);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 var temp = s.FullPath + ".tmp";
                 File.WriteAllText(temp, text, new UTF8Encoding(false));
                 File.Move(temp, s.FullPath, true);
-            }
-        }
-
-        public static void StoreCached(ES3Settings s)
-        {
-            lock (gate)
-            {
-                if (!cache.TryGetValue(s.FullPath, out var doc)) throw new FileNotFoundException("File \"" + s.FullPath + "\" is not in the cache.");
-                var file = s.Clone();
-                file.location = ES3.Location.File;
-                WriteText(file, ToText(doc));
             }
         }
 

@@ -82,7 +82,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public RenderPassEvent renderPassEvent { get; set; }
         public abstract void Execute(ScriptableRenderContext context, ref RenderingData renderingData);
-        public virtual void OnCameraCleanup(CommandBuffer cmd) { }
-        public virtual void FrameCleanup(CommandBuffer cmd) => OnCameraCleanup(cmd);
+        public virtual void FrameCleanup(CommandBuffer cmd) { }
     }
 }

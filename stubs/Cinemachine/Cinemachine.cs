@@ -239,14 +239,23 @@ namespace Cinemachine
         protected override void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime) { }
     }
 
-    /// <summary>Drives the output camera from the live virtual camera, after the frame's updates.</summary>
+    /// <summary>
+    /// Drives the output camera from the live virtual camera, after the frame's updates. When another
+    /// camera goes live, the output blends from where it stood to the new camera over m_DefaultBlend's
+    /// time (Linear, else ease in-out); a Cut or zero time switches at once.
+    /// </summary>
     public class CinemachineBrain : MonoBehaviour
     {
         public CinemachineBlendDefinition m_DefaultBlend = new CinemachineBlendDefinition(CinemachineBlendDefinition.Style.EaseInOut, 2f);
         public bool m_IgnoreTimeScale;
         public Camera OutputCamera => GetComponent<Camera>();
         public ICinemachineCamera ActiveVirtualCamera => CinemachineCore.Instance.Highest();
-        public bool IsBlending => false;
+        public bool IsBlending => blendElapsed < blendDuration;
+
+        private ICinemachineCamera live;
+        private Vector3 blendFromPosition;
+        private Quaternion blendFromRotation;
+        private float blendElapsed, blendDuration;
 
         private void OnEnable() { if (!CinemachineCore.Instance.brains.Contains(this)) CinemachineCore.Instance.brains.Add(this); }
         private void OnDisable() => CinemachineCore.Instance.brains.Remove(this);
@@ -255,10 +264,24 @@ namespace Cinemachine
         {
             var vcam = CinemachineCore.Instance.Highest();
             if (vcam == null) return;
-            vcam.InternalUpdateCameraState(Vector3.up, m_IgnoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime);
+            float deltaTime = m_IgnoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime;
+            vcam.InternalUpdateCameraState(Vector3.up, deltaTime);
+            if (!ReferenceEquals(vcam, live))
+            {
+                bool blend = live != null && m_DefaultBlend.m_Style != CinemachineBlendDefinition.Style.Cut && m_DefaultBlend.m_Time > 0f;
+                blendFromPosition = transform.position;
+                blendFromRotation = transform.rotation;
+                blendElapsed = 0f;
+                blendDuration = blend ? m_DefaultBlend.m_Time : 0f;
+                live = vcam;
+            }
+            else if (IsBlending)
+                blendElapsed += deltaTime;
             var s = vcam.State;
-            transform.position = s.FinalPosition;
-            transform.rotation = s.FinalOrientation;
+            float t = IsBlending ? blendElapsed / blendDuration : 1f;
+            if (m_DefaultBlend.m_Style != CinemachineBlendDefinition.Style.Linear) t = t * t * (3f - 2f * t);
+            transform.position = Vector3.Lerp(blendFromPosition, s.FinalPosition, t);
+            transform.rotation = Quaternion.Slerp(blendFromRotation, s.FinalOrientation, t);
         }
     }
 

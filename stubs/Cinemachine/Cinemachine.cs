@@ -230,13 +230,28 @@ namespace Cinemachine
         protected abstract void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime);
     }
 
-    /// <summary>Keeps its bounding shape and damping; the confinement itself is not computed here.</summary>
+    /// <summary>
+    /// After the Body stage, moves the view inside the bounding shape's bounds (centred on an axis where
+    /// the view is larger); the view's half height is the orthographic size, or for a perspective lens
+    /// what the field of view covers at z = 0. The damping is kept, not applied.
+    /// </summary>
     public class CinemachineConfiner2D : CinemachineExtension
     {
         public Collider2D m_BoundingShape2D;
         public float m_Damping = 0.5f;
-        public void InvalidateCache() { }
-        protected override void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime) { }
+
+        protected override void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime)
+        {
+            if (stage != CinemachineCore.Stage.Body || m_BoundingShape2D == null) return;
+            Bounds bounds = m_BoundingShape2D.bounds;
+            Vector3 position = state.CorrectedPosition;
+            float halfHeight = state.Lens.Orthographic ? state.Lens.OrthographicSize
+                : Mathf.Abs(position.z) * Mathf.Tan(state.Lens.FieldOfView * 0.5f * Mathf.Deg2Rad);
+            float halfWidth = halfHeight * state.Lens.Aspect;
+            float x = bounds.size.x <= halfWidth * 2f ? bounds.center.x : Mathf.Clamp(position.x, bounds.min.x + halfWidth, bounds.max.x - halfWidth);
+            float y = bounds.size.y <= halfHeight * 2f ? bounds.center.y : Mathf.Clamp(position.y, bounds.min.y + halfHeight, bounds.max.y - halfHeight);
+            state.PositionCorrection += new Vector3(x - position.x, y - position.y, 0f);
+        }
     }
 
     /// <summary>

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.PlayerTests;
 using static Tests.DialogueTests;
 
 namespace Tests
@@ -24,13 +25,6 @@ namespace Tests
             POBAssets.RegisterAsset(id, item);
             SaveUtilities.SetCatBarStock(id, stock);
             return item;
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child.AddComponent<T>();
         }
 
         // A fresh save folder with the configs and managers the panels use; the items registered here are dropped after.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DALROVO;
 using TelnoLio.Quest;
 using UnityEngine;
@@ -17,18 +16,7 @@ namespace Tests
         internal static void InFreshDataFolder(Action body) => SaveTests.InFreshDataFolder(_ => body());
 
         // Sets a serialized field or auto-property as the editor does.
-        internal static T Set<T>(T target, string name, object value)
-        {
-            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
-            for (var type = target.GetType(); type != null; type = type.BaseType)
-            {
-                var field = type.GetField("<" + name + ">k__BackingField", flags) ?? type.GetField(name, flags);
-                if (field == null) continue;
-                field.SetValue(target, value);
-                return target;
-            }
-            throw new MissingFieldException(name);
-        }
+        internal static T Set<T>(T target, string name, object value) => EntityTests.Set(target, (name, value));
 
         private static KeepsakeDataSO Keepsake(string id, int relationship) =>
             Set(Set(ScriptableObject.CreateInstance<KeepsakeDataSO>(), "ID", id), "RequiredRelationship", relationship);

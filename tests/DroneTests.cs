@@ -13,11 +13,7 @@ namespace Tests
 {
     public class DroneTests
     {
-        private static T Set<T>(T target, string property, object value)
-        {
-            typeof(T).GetField("<" + property + ">k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-            return target;
-        }
+        private static T Set<T>(T target, string property, object value) => EntityTests.Set(target, (property, value));
 
         private static T Data<T>(string id) where T : ScriptableObject =>
             Set(Set(ScriptableObject.CreateInstance<T>(), "Id", id), "UnlockRequirement", new DroneUnlockRequirement(id == "titan" ? "locked" : null));

@@ -27,14 +27,15 @@ namespace Tests
         internal static T Set<T>(T target, params (string field, object value)[] fields)
         {
             const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
+            object boxed = target;   // a struct is set through one box and handed back
             foreach (var (field, value) in fields)
             {
                 FieldInfo info = null;
-                for (var type = target.GetType(); info == null && type != null; type = type.BaseType)
+                for (var type = boxed.GetType(); info == null && type != null; type = type.BaseType)
                     info = type.GetField(field, all) ?? type.GetField("<" + field + ">k__BackingField", all);
-                (info ?? throw new System.MissingFieldException(field)).SetValue(target, value);
+                (info ?? throw new System.MissingFieldException(field)).SetValue(boxed, value);
             }
-            return target;
+            return (T)boxed;
         }
 
         // The scene services a fight needs: configs, threat, the object pools.

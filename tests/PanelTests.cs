@@ -12,6 +12,8 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.EntityTests;
+using static Tests.PlayerTests;
 using Resources = System.Collections.Generic.Dictionary<ResourceType, int>;
 using Router = DALROVO.GameplaySelectionPanelRouter;
 
@@ -19,28 +21,6 @@ namespace Tests
 {
     public class PanelTests
     {
-        // Sets serialized fields (or auto-property backing fields) as a scene or prefab would.
-        private static T Set<T>(T target, params (string name, object value)[] fields)
-        {
-            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            foreach (var (name, value) in fields)
-                for (var type = target.GetType(); ; type = type.BaseType)
-                {
-                    var field = type.GetField(name, flags) ?? type.GetField("<" + name + ">k__BackingField", flags);
-                    if (field == null) continue;
-                    field.SetValue(target, value);
-                    break;
-                }
-            return target;
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return typeof(T) == typeof(Transform) ? (T)(Component)child.transform : child.AddComponent<T>();
-        }
-
         private static T Find<T>(Component root, string path) => root.transform.Find(path).GetComponent<T>();
 
         // What the game's first scene holds around the panels: the event system, the camera rig, the

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DALROVO;
 using DALROVO.Utilities;
 using DALROVO.Utilities.BlueprintV2;
@@ -13,12 +12,7 @@ namespace Tests
     public class WorldBlueprintTests
     {
         // Sets an inspector-only auto-property ([field: SerializeField] … { get; private set; }) as the asset would.
-        internal static T Set<T>(T target, string property, object value)
-        {
-            object boxed = target;
-            boxed.GetType().GetField($"<{property}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(boxed, value);
-            return (T)boxed;
-        }
+        internal static T Set<T>(T target, string property, object value) => EntityTests.Set(target, (property, value));
 
         // Level 1: a start room, battle rooms B1-B3, a shop at steps 2-9 (cooldown 3), a transition room fixed at step 5
         // into Level 2 (start room, battle rooms C1-C2); a unique end room, fixed at step 11 for endless cycles.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Cinemachine;
 using DALROVO;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.AbilitySystem;
@@ -23,12 +22,7 @@ namespace Tests
         private static (DialoguePanel panel, NPCPickup mira, Player player, DialogueDatabase db) Talk(params DialogueEntry[] lines)
         {
             Scene();
-            var cameras = new GameObject("Cameras");
-            cameras.SetActive(false);
-            var rig = cameras.AddComponent<CameraManager>();
-            Child<CinemachineVirtualCamera>(rig, "Main").AddCinemachineComponent<CinemachineFramingTransposer>();
-            Child<CinemachineVirtualCamera>(rig, "Static").AddCinemachineComponent<CinemachineFramingTransposer>();
-            cameras.SetActive(true);
+            CameraRig();
             var panel = Panel<DialoguePanel>(POBPanelKey.Dialogue, prefab => Set(prefab, ("dialogueUI", Child<StandardDialogueUI>(prefab, "Normal")),
                 ("typewriter", Child<TypewriterCore>(prefab, "Text")), ("playerImage", Child<Image>(prefab, "Player")), ("npcImage", Child<Image>(prefab, "Npc"))));
             var host = new GameObject("Dialogue");

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using Cinemachine;
 using DALROVO;
 using DALROVO.CoreSystem;
 using TelnoLio.Achievement;
@@ -37,23 +36,8 @@ namespace Tests
                 EngineLoop.Reset();
                 ScriptableObject.CreateInstance<ButtonUIConfig>().InitializeCurrent();
                 new GameObject("EventSystem").AddComponent<EventSystem>();
-                var cameras = new GameObject("Cameras");
-                cameras.SetActive(false);
-                var rig = cameras.AddComponent<CameraManager>();
-                Child<CinemachineVirtualCamera>(rig, "Main").AddCinemachineComponent<CinemachineFramingTransposer>();
-                Child<CinemachineVirtualCamera>(rig, "Static").AddCinemachineComponent<CinemachineFramingTransposer>();
-                cameras.SetActive(true);
-                var hud = new GameObject("HUD", typeof(Canvas));
-                hud.SetActive(false);
-                var bars = hud.AddComponent<POBHUDManager>();
-                Set(bars, ("hudCanvasGroup", Child<CanvasGroup>(bars, "Bars")), ("resourcesLayout", Child<CanvasGroup>(bars, "Resources")), ("versionText", Child<TextMeshProUGUI>(bars, "Version")));
-                hud.SetActive(true);
-                var ui = new GameObject("UI", typeof(Canvas));
-                ui.SetActive(false);
-                Manager = ui.AddComponent<PanelManager>();
-                Set(Manager, ("screenTransform", Child<RectTransform>(Manager, "Screen")), ("overlayTransform", Child<RectTransform>(Manager, "Overlay")),
-                    ("navigatePanel", Child<Transform>(Manager, "Navigate").gameObject), ("helpInfoButton", Child<Transform>(Manager, "Help").gameObject));
-                ui.SetActive(true);
+                CameraRig();
+                Manager = PanelManagerWithHud();
                 GameStateEvent.OnSetChangeGameState += Record;
             }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Cinemachine;
 using DALROVO;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
@@ -47,12 +48,9 @@ namespace Tests
             return typeof(T) == typeof(Transform) ? (T)(Component)child.transform : child.AddComponent<T>();
         }
 
-        // The panel manager and HUD of the first scene, with one panel prefab loaded from its config entry.
-        internal static T Panel<T>(POBPanelKey key, Action<T> wire) where T : BasePanel
+        // The HUD (which the panel loader needs first) and the panel manager with the parents and navigation bar its prefab wires.
+        internal static PanelManager PanelManagerWithHud()
         {
-            ScriptableObject.CreateInstance<ButtonUIConfig>().InitializeCurrent();
-            ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
-            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             var hud = new GameObject("HUD", typeof(Canvas));
             hud.SetActive(false);
             var bars = hud.AddComponent<POBHUDManager>();
@@ -64,6 +62,27 @@ namespace Tests
             Set(manager, ("screenTransform", Child<RectTransform>(manager, "Screen")), ("overlayTransform", Child<RectTransform>(manager, "Overlay")),
                 ("navigatePanel", Child<Transform>(manager, "Navigate").gameObject), ("helpInfoButton", Child<Transform>(manager, "Help").gameObject));
             ui.SetActive(true);
+            return manager;
+        }
+
+        // The camera rig of the first scene: a main and a static virtual camera.
+        internal static void CameraRig()
+        {
+            var cameras = new GameObject("Cameras");
+            cameras.SetActive(false);
+            var rig = cameras.AddComponent<CameraManager>();
+            Child<CinemachineVirtualCamera>(rig, "Main").AddCinemachineComponent<CinemachineFramingTransposer>();
+            Child<CinemachineVirtualCamera>(rig, "Static").AddCinemachineComponent<CinemachineFramingTransposer>();
+            cameras.SetActive(true);
+        }
+
+        // The panel manager and HUD of the first scene, with one panel prefab loaded from its config entry.
+        internal static T Panel<T>(POBPanelKey key, Action<T> wire) where T : BasePanel
+        {
+            ScriptableObject.CreateInstance<ButtonUIConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+            var manager = PanelManagerWithHud();
             var prefab = new GameObject(key.ToString());
             prefab.SetActive(false);
             wire(Set(prefab.AddComponent<T>(), ("PanelKey", key)));

@@ -16,7 +16,7 @@ namespace TALVOLIX
     /// 管理多主题切换与进入、退出挂机的生命周期
     /// </summary>
     [MovedFrom(true, sourceAssembly: "POB.Runtime")]
-    public sealed class IdleModeController : MonoSingleton<IdleModeController>
+    public sealed class IdleModeController : MonoSingleton<TALVOLIX.IdleModeController>
     {
         public enum LifecycleState
         {

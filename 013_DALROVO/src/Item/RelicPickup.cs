@@ -359,7 +359,7 @@ namespace DALROVO.Item
             if (configuredRelic)
                 return configuredRelic.Rarity;
 
-            // IV (epic) is the preview rarity when no relic could be resolved.
+            // Epic is the preview rarity when no relic could be resolved.
             return ItemRarity.IV;
         }
     }

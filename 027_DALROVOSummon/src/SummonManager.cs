@@ -540,7 +540,7 @@ namespace DALROVO.Summon
             if (owner == null || target == null) return;
             if (!ownerSummons.TryGetValue(owner, out var list)) return;
 
-            var targetCore = PhysicUtilities.GetCore(target);
+            var targetCore = target.GetCore();
             // Every listed unit is commanded, with no active or filter check.
             foreach (var summon in list)
             {

@@ -92,7 +92,7 @@ namespace DALROVO.Summon
                 return false;
             }
 
-            Core core = PhysicUtilities.GetCore(target);
+            Core core = target.GetCore();
             if (!IsValidCoreTarget(core, self, targetEntityTypes))
             {
                 return false;

@@ -150,7 +150,7 @@ namespace DALROVO.Weapons
 
             // Accurate and AccurateHold read a separate stat, so the accurate bonus can differ
             // from the normal charge bonus.
-            Stat stat = (weapon.CurrentState == WeaponStateType.accurate || weapon.CurrentState == WeaponStateType.accurate) ? accurateChargeDamageVector : chargeDamageVector;
+            Stat stat = weapon.CurrentState == WeaponStateType.accurate ? accurateChargeDamageVector : chargeDamageVector;
             // The stat is re-seeded with this hit's base vector on every call. Its MaxValue is
             // then added once per charge; for example, MaxValue 4 with 3 charges adds 12.
             stat.Init(info.DamageVector);

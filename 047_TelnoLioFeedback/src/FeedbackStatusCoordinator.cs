@@ -9,8 +9,6 @@ namespace TelnoLio.Feedback
     {
         private static FeedbackUiConfiguration configuration;
 
-        public static FeedbackTextId? LastStatus { get; private set; }
-
         public static void Configure(FeedbackUiConfiguration uiConfiguration)
         {
             configuration = uiConfiguration;
@@ -19,7 +17,6 @@ namespace TelnoLio.Feedback
         public static void HandleLocalResult(TALVOLIX.Analytics.FeedbackSubmissionResult result)
         {
             var status = result != null && result.AcceptedLocally ? FeedbackTextId.Uploaded : FeedbackTextId.UploadFailed;
-            LastStatus = status;
             var presenter = configuration?.StatusPresenter;
             if (presenter == null)
                 return;

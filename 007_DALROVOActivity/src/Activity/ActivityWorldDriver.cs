@@ -16,8 +16,6 @@ namespace TelnoLio.Activity.Unity
         [field: SerializeField, Min(1)] public int MaxCreationsPerFrame { get; set; } = 4;
         [field: SerializeField, Min(0.01f)] public float CreationBudgetMilliseconds { get; set; } = 2f;
         public PostUpdateWorkQueue Work { get; } = new PostUpdateWorkQueue();
-        public int AgentCount => agents.Count;
-        public int ObserverCount => observers.Count;
 
         public bool TryGetDistance(Vector3 position, out double distance)
         {

@@ -30,8 +30,6 @@ namespace TelnoLio.Activity.Unity
 
         public bool Cancel(string key) => items.RemoveAll(item => item.Key == key) > 0;
 
-        public void Clear() => items.Clear();
-
         /// <summary>Runs due work; returns how many items ran.</summary>
         public int Run(int maxItems, float budgetMilliseconds)
         {

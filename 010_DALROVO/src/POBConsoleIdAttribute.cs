@@ -12,11 +12,8 @@ namespace DALROVO
 
         public POBConsoleIdAttribute(POBConsoleIdKind kind)
         {
-            Kind = kind;
             _tags = new IQcSuggestorTag[] { new POBConsoleIdTag(kind) };
         }
-
-        public POBConsoleIdKind Kind { get; }
 
         public override IQcSuggestorTag[] GetSuggestorTags() => _tags;
     }

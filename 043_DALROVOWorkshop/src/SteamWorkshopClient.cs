@@ -13,7 +13,6 @@ namespace TelnoLio.ModSystem.Steam
     public sealed class SteamWorkshopClient : IWorkshopPlatformUi
     {
         public const string SteamUnavailableReason = "steam_unavailable";
-        public const string LegalAgreementRequiredReason = "LEGAL_AGREEMENT_REQUIRED";
         public const string InvalidRequestReason = "invalid_request";
 
         private readonly SteamworksWorkshopApi api;

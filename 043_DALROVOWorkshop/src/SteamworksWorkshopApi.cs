@@ -82,7 +82,7 @@ namespace TelnoLio.ModSystem.Steam
                 return new WorkshopPublishResult(WorkshopOperationStatus.Failed, id, "steam_result_" + (int)result);
             // Steam accepts the upload but keeps the item hidden until the agreement is accepted.
             return needsLegalAgreement
-                ? new WorkshopPublishResult(WorkshopOperationStatus.Failed, id, SteamWorkshopClient.LegalAgreementRequiredReason)
+                ? new WorkshopPublishResult(WorkshopOperationStatus.Failed, id, DALROVO.Workshop.SteamWorkshopManager.LegalAgreementRequiredError)
                 : new WorkshopPublishResult(WorkshopOperationStatus.Succeeded, id, string.Empty);
         }
 

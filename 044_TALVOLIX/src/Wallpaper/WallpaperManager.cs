@@ -38,11 +38,9 @@ namespace TALVOLIX.Wallpaper
             OnAttachedChanged?.Invoke(false);
         }
 
-        /// <summary>Per-frame upkeep while idle mode runs; nothing to keep when not attached.</summary>
+        /// <summary>Per-frame upkeep while idle mode runs; a window that never attaches has none.</summary>
         public static void Tick()
         {
-            if (!IsAttached)
-                return;
         }
     }
 }

@@ -19,8 +19,6 @@ namespace DALROVO
         {
             this.feature = feature;
             Material = material;
-            PassIndex = passIndex;
-            Camera = camera;
             if (!feature || feature.settings == null)
                 return;
             originalMaterial = feature.settings.blitMaterial;
@@ -32,9 +30,6 @@ namespace DALROVO
         }
 
         public Material Material { get; }
-        public int PassIndex { get; }
-        /// <summary>The camera the effect is meant for; null for every camera.</summary>
-        public Camera Camera { get; }
         public bool IsOwned => !disposed && feature && feature.settings != null && feature.settings.blitMaterial == Material;
 
         public void Dispose()

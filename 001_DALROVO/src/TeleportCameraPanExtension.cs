@@ -18,8 +18,6 @@ namespace DALROVO
         private Vector3 positionOffset;
         private Quaternion rotationOffset = Quaternion.identity;
 
-        public bool IsPanning => panning;
-
         public void BeginPan(Vector3 fromPosition, Quaternion fromRotation, float panDuration)
         {
             startPosition = fromPosition;

@@ -9,7 +9,6 @@ namespace TelnoLio.Pathfinding2D
         StartNodeNotFound,
         TargetNodeNotFound,
         NoPath,
-        Cancelled,
         GenerationMismatch,
         BudgetExceeded,
         NoOneWayLandingBand,

@@ -10,6 +10,5 @@ namespace TelnoLio.Pathfinding2D
         MultipleTargets = 2,
         PartialPaths = 4,
         Deadlines = 8,
-        AsynchronousResults = 16,
     }
 }

@@ -4,9 +4,7 @@ namespace TelnoLio.Pathfinding2D
     {
         None,
         InvalidRequest,
-        GraphNotPrepared,
         NoPath,
         DeadlineExceeded,
-        Cancelled,
     }
 }

@@ -61,8 +61,6 @@ namespace TelnoLio.Pathfinding2D
         public PlatformSearchNode GetNode(int index) => nodes[index];
         public PlatformSearchLink GetLink(int linkId) => links[linkId];
         internal PlatformLinkData GetLinkData(int linkId) => linkData[linkId];
-        internal int SurfaceSegmentCount => segments.Length;
-        internal PlatformSurfaceSegment GetSurfaceSegment(int index) => segments[index];
 
         /// <summary>
         /// The committed surface the position stands on (within the vertical tolerance, nearest

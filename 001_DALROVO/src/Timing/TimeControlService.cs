@@ -36,7 +36,7 @@ namespace TelnoLio.Timing
         public ITimeScaleHandle SetScaleModifier(object owner, TimeDomainId id, float scale, float blendIn, float blendOut, string reason)
         {
             var state = GetState(id);
-            var modifier = new Modifier(this, owner, id, Sanitize(scale), blendIn, blendOut, reason);
+            var modifier = new Modifier(this, id, Sanitize(scale), blendIn, blendOut);
             state.Modifiers.Add(modifier);
             Refresh(id, state);
             return modifier;
@@ -140,20 +140,16 @@ namespace TelnoLio.Timing
             private float releaseElapsed;
             private bool dropped;
 
-            public Modifier(TimeControlService service, object owner, TimeDomainId domain, float scale, float blendIn, float blendOut, string reason)
+            public Modifier(TimeControlService service, TimeDomainId domain, float scale, float blendIn, float blendOut)
             {
                 this.service = service;
-                Owner = owner;
                 Domain = domain;
                 this.scale = scale;
                 this.blendIn = Math.Max(0f, blendIn);
                 releaseDuration = Math.Max(0f, blendOut);
-                Reason = reason;
                 weight = this.blendIn > 0f ? 0f : 1f;
             }
 
-            public object Owner { get; }
-            public string Reason { get; }
             public TimeDomainId Domain { get; }
             public bool IsReleased { get; private set; }
             public bool IsFading => IsReleased && !dropped && weight > 0f;

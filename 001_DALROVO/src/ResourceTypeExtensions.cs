@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Reflection;
 
 /// <summary>
@@ -8,21 +6,10 @@ using System.Reflection;
 /// </summary>
 public static class ResourceTypeExtensions
 {
-    private static readonly Dictionary<ResourceType, ResourceScope> scopes = new Dictionary<ResourceType, ResourceScope>();
-
     private static ResourceScope ScopeOf(ResourceType type)
     {
-        lock (scopes)
-        {
-            if (!scopes.TryGetValue(type, out var scope))
-            {
-                var field = typeof(ResourceType).GetField(type.ToString(), BindingFlags.Public | BindingFlags.Static);
-                var mark = field?.GetCustomAttribute<ResourceScopeAttribute>();
-                scope = mark?.Scope ?? ResourceScope.RunScoped;
-                scopes[type] = scope;
-            }
-            return scope;
-        }
+        var field = typeof(ResourceType).GetField(type.ToString(), BindingFlags.Public | BindingFlags.Static);
+        return field?.GetCustomAttribute<ResourceScopeAttribute>()?.Scope ?? ResourceScope.RunScoped;
     }
 
     public static bool IsRunScoped(this ResourceType type) => ScopeOf(type) == ResourceScope.RunScoped;

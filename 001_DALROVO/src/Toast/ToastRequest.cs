@@ -9,7 +9,7 @@ namespace TelnoLio.UI.Toast
     public sealed class ToastRequest
     {
         public string Message;
-        public float Duration = 2f;
+        public float Duration;
         public ToastSeverity Severity = ToastSeverity.Info;
         public ToastAnchor Anchor = ToastAnchor.TopCenter;
         /// <summary>Toasts sharing a group are cleared together by Toast.ClearGroup.</summary>

@@ -28,16 +28,8 @@ namespace DALROVO.Weapons
         [Range(0f, 1f)]
         public float PoiseDamageRatio;
 
-        /// <summary>
-        /// Both bounds are inclusive. When MaxAngle is not greater than MinAngle the range wraps
-        /// through ±180, as ParryDirection does.
-        /// </summary>
-        public bool IsBetween(float angle)
-        {
-            if (MaxAngle > MinAngle)
-                return angle >= MinAngle && angle <= MaxAngle;
-
-            return (angle >= MinAngle && angle <= 180f) || (angle <= MaxAngle && angle >= -180f);
-        }
+        /// <summary>Both bounds are inclusive; the range wraps through ±180 as ParryDirection's does.</summary>
+        public bool IsBetween(float angle) =>
+            new ParryDirection { MinAngle = MinAngle, MaxAngle = MaxAngle }.IsBetween(angle);
     }
 }

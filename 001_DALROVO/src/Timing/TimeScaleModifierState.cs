@@ -15,7 +15,6 @@ namespace TelnoLio.Timing
         private Action<float> changed;
 
         public float Scale { get; private set; } = 1f;
-        public int Count => entries.Count;
 
         public void Set(object token, float speed, Action<float> onChanged = null)
         {

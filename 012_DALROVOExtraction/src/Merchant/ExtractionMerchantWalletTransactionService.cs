@@ -71,9 +71,7 @@ namespace DALROVO.Extraction
 
             var item = new ExtractionItemInstance(receiptId, offer.ItemDefinitionId, offer.Quantity, "MerchantPurchase", receiptId);
             ExtractionItemActionPolicyService.ApplyDefinitionPolicyToInstance(definition, item);
-            bool delivered = profile.Items.Register(item) &&
-                             profile.Ownership.Register(receiptId, ExtractionInventoryContainerType.Stash) &&
-                             profile.Stash.TryPlace(item, definition, x, y, rotated) &&
+            bool delivered = ExtractionProfileGrids.TryAdd(profile, item, definition, ExtractionInventoryContainerType.Stash, x, y, rotated) &&
                              commits.TryCommit(mutation, out _);
             if (!delivered)
             {

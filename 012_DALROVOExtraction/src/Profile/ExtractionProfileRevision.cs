@@ -18,14 +18,7 @@ namespace DALROVO.Extraction
                 return Missing;
             }
 
-            byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(json));
-            var text = new StringBuilder(hash.Length * 2);
-            foreach (byte b in hash)
-            {
-                text.Append(b.ToString("x2"));
-            }
-
-            return text.ToString();
+            return System.Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(json)));
         }
     }
 }

@@ -199,7 +199,7 @@ namespace DALROVO.Extraction
             ExtractionRaidEffectDefinition effect = default;
             foreach (string effectId in definition.EffectIds)
             {
-                if (!config.TryGetRaidEffect(effectId, ref effect) ||
+                if (!config.TryGetRaidEffect(effectId, out effect) ||
                     !TryApplyPersistentRaidEffect(raid, effect, CurrentRaidUnixSeconds))
                 {
                     return false;

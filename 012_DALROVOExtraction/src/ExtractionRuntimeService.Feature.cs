@@ -379,7 +379,7 @@ namespace DALROVO.Extraction
                 snapshot,
                 profile,
                 inventory,
-                includesItemDelta: true))
+                true, true))
             {
                 // Only a reported Succeeded is downgraded to CommitFailed. Other non-deferred
                 // results that fail here keep their value, and the item id is cleared so callers

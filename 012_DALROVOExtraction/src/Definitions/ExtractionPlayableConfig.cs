@@ -200,29 +200,13 @@ namespace DALROVO.Extraction
         public bool TrySelectHostileExplorerEncounter(string mapId, int threatLevel, int seed, ref ExtractionHostileExplorerDefinition encounter)
         {
             var candidates = new List<ExtractionHostileExplorerDefinition>();
-            if (!TryGetHostileExplorerCandidates(mapId, threatLevel, candidates))
+            if (!TryGetHostileExplorerCandidates(mapId, threatLevel, candidates) ||
+                !ExtractionHostileExplorerSelectionService.TrySelectCandidateBySeed(candidates, seed, out ExtractionHostileExplorerDefinition picked))
             {
                 return false;
             }
 
-            long total = 0;
-            foreach (ExtractionHostileExplorerDefinition candidate in candidates)
-            {
-                total += candidate.Weight;
-            }
-
-            long roll = (long)(new Random(seed).NextDouble() * total);
-            foreach (ExtractionHostileExplorerDefinition candidate in candidates)
-            {
-                roll -= candidate.Weight;
-                if (roll < 0)
-                {
-                    encounter = candidate;
-                    return true;
-                }
-            }
-
-            encounter = candidates[candidates.Count - 1];
+            encounter = picked;
             return true;
         }
 

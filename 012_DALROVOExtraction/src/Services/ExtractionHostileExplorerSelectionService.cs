@@ -26,7 +26,11 @@ namespace DALROVO.Extraction
             long roll = (long)(new Random(seed).NextDouble() * total);
             foreach (ExtractionHostileExplorerDefinition candidate in candidates)
             {
-                if (candidate == null || candidate.Weight <= 0) continue;
+                if (candidate == null || candidate.Weight <= 0)
+                {
+                    continue;
+                }
+
                 roll -= candidate.Weight;
                 if (roll < 0)
                 {

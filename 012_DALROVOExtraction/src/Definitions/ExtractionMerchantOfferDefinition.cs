@@ -32,6 +32,6 @@ namespace DALROVO.Extraction
         /// <summary>
         /// The offer is priced in the shared BloodSample resource instead of an item.
         /// </summary>
-        public bool UsesSharedBloodSample => PriceResourceId == "BloodSample";
+        public bool UsesSharedBloodSample => PriceResourceId == ExtractionBloodSampleWallet.SupportedResourceId;
     }
 }

@@ -11,7 +11,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionMerchantWalletTransactionService
     {
-        private const string ResourceId = "BloodSample";
+        private const string ResourceId = ExtractionBloodSampleWallet.SupportedResourceId;
         private readonly IExtractionProfileStore store;
         private readonly ISharedMetaWallet wallet;
         private readonly ExtractionPlayableConfig config;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using Cinemachine;
 using DALROVO;
 using DALROVO.CoreSystem;
 using TelnoLio.Achievement;
@@ -12,6 +11,8 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.EntityTests;
+using static Tests.PlayerTests;
 using Resources = System.Collections.Generic.Dictionary<ResourceType, int>;
 using Router = DALROVO.GameplaySelectionPanelRouter;
 
@@ -19,28 +20,6 @@ namespace Tests
 {
     public class PanelTests
     {
-        // Sets serialized fields (or auto-property backing fields) as a scene or prefab would.
-        private static T Set<T>(T target, params (string name, object value)[] fields)
-        {
-            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            foreach (var (name, value) in fields)
-                for (var type = target.GetType(); ; type = type.BaseType)
-                {
-                    var field = type.GetField(name, flags) ?? type.GetField("<" + name + ">k__BackingField", flags);
-                    if (field == null) continue;
-                    field.SetValue(target, value);
-                    break;
-                }
-            return target;
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return typeof(T) == typeof(Transform) ? (T)(Component)child.transform : child.AddComponent<T>();
-        }
-
         private static T Find<T>(Component root, string path) => root.transform.Find(path).GetComponent<T>();
 
         // What the game's first scene holds around the panels: the event system, the camera rig, the
@@ -57,23 +36,8 @@ namespace Tests
                 EngineLoop.Reset();
                 ScriptableObject.CreateInstance<ButtonUIConfig>().InitializeCurrent();
                 new GameObject("EventSystem").AddComponent<EventSystem>();
-                var cameras = new GameObject("Cameras");
-                cameras.SetActive(false);
-                var rig = cameras.AddComponent<CameraManager>();
-                Child<CinemachineVirtualCamera>(rig, "Main").AddCinemachineComponent<CinemachineFramingTransposer>();
-                Child<CinemachineVirtualCamera>(rig, "Static").AddCinemachineComponent<CinemachineFramingTransposer>();
-                cameras.SetActive(true);
-                var hud = new GameObject("HUD", typeof(Canvas));
-                hud.SetActive(false);
-                var bars = hud.AddComponent<POBHUDManager>();
-                Set(bars, ("hudCanvasGroup", Child<CanvasGroup>(bars, "Bars")), ("resourcesLayout", Child<CanvasGroup>(bars, "Resources")), ("versionText", Child<TextMeshProUGUI>(bars, "Version")));
-                hud.SetActive(true);
-                var ui = new GameObject("UI", typeof(Canvas));
-                ui.SetActive(false);
-                Manager = ui.AddComponent<PanelManager>();
-                Set(Manager, ("screenTransform", Child<RectTransform>(Manager, "Screen")), ("overlayTransform", Child<RectTransform>(Manager, "Overlay")),
-                    ("navigatePanel", Child<Transform>(Manager, "Navigate").gameObject), ("helpInfoButton", Child<Transform>(Manager, "Help").gameObject));
-                ui.SetActive(true);
+                CameraRig();
+                Manager = PanelManagerWithHud();
                 GameStateEvent.OnSetChangeGameState += Record;
             }
 

@@ -49,10 +49,8 @@ namespace DALROVO
             {
                 this.renderPassEvent = renderPassEvent;
                 this.settings = settings ?? new BlitSettings();
-                ProfilerTag = tag;
             }
 
-            public string ProfilerTag { get; }
             /// <summary>Read from the settings each time, so a material swapped at runtime is used.</summary>
             public Material blitMaterial => settings.blitMaterial;
             public int blitShaderPassIndex => settings.blitMaterialPassIndex;

@@ -23,7 +23,6 @@ namespace DALROVO.FSMSystem
         protected bool isExitingState;
 
         public StateType StateType { get; }
-        public StateDataSO StateData => stateData;
         public StateTransitionDataSO TransitionData => stateData ? stateData.TransitionData : null;
 
         public State(Entity entity, StateType stateType, StateDataSO stateData)

@@ -65,7 +65,6 @@ namespace TelnoLio.Pathfinding2D
                 }
             }
             graph.BuildAdjacencyList();
-            graph.CommitIfNotBuilding();
         }
 
         private float Clearance(PlatformGraphGenerator graph) =>

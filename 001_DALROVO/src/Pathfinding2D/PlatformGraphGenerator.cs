@@ -25,7 +25,6 @@ namespace TelnoLio.Pathfinding2D
         private List<PlatformLinkData> committedLinks;
         private List<PlatformSurfaceSegment> committedSegments;
         private bool committedGenerated;
-        private List<int>[] outgoing = new List<int>[0];
         private readonly long graphIdentity = System.Threading.Interlocked.Increment(ref nextGraphIdentity);
 
         public PlatformGraphConfig Config => config;
@@ -56,7 +55,6 @@ namespace TelnoLio.Pathfinding2D
 
         public void CommitBuild()
         {
-            BuildAdjacencyList();
             GraphRevision++;
             SearchSnapshot = new PlatformSearchGraphSnapshot(graphIdentity, GraphRevision, nodes, links, surfaceSegments);
             IsBuildInProgress = false;
@@ -74,7 +72,6 @@ namespace TelnoLio.Pathfinding2D
             surfaceSegments = committedSegments ?? new List<PlatformSurfaceSegment>();
             IsGenerated = committedGenerated;
             IsBuildInProgress = false;
-            BuildAdjacencyList();
         }
 
         /// <summary>
@@ -130,7 +127,6 @@ namespace TelnoLio.Pathfinding2D
                 current = segment;
             }
             AddSegment(current);
-            BuildAdjacencyList();
             IsGenerated = true;
             if (!IsBuildInProgress)
                 CommitBuild();
@@ -238,22 +234,14 @@ namespace TelnoLio.Pathfinding2D
         }
 
         /// <summary>
-        /// Rebuilds the outgoing-link index; links added since the last rebuild are not in it.
+        /// Hands the links added since the last commit to the search (its snapshot keeps the
+        /// outgoing-link index); inside a build, CommitBuild does it.
         /// </summary>
         public void BuildAdjacencyList()
         {
-            outgoing = new List<int>[nodes.Count];
-            for (int i = 0; i < outgoing.Length; i++)
-                outgoing[i] = new List<int>();
-            for (int i = 0; i < links.Count; i++)
-            {
-                if ((uint)links[i].FromNodeId < (uint)outgoing.Length)
-                    outgoing[links[i].FromNodeId].Add(i);
-            }
+            if (!IsBuildInProgress && IsGenerated)
+                CommitBuild();
         }
-
-        internal IReadOnlyList<int> GetOutgoingLinkIndices(int nodeId) =>
-            (uint)nodeId < (uint)outgoing.Length ? outgoing[nodeId] : (IReadOnlyList<int>)System.Array.Empty<int>();
 
         public bool TryGetSurfaceSegment(int groupId, out PlatformSurfaceSegment segment)
         {
@@ -319,12 +307,6 @@ namespace TelnoLio.Pathfinding2D
             }
             result.Sort((a, b) => nodes[a].Position.x.CompareTo(nodes[b].Position.x));
             return result;
-        }
-
-        internal void CommitIfNotBuilding()
-        {
-            if (!IsBuildInProgress && IsGenerated)
-                CommitBuild();
         }
     }
 }

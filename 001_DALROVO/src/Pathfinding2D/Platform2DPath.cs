@@ -15,7 +15,6 @@ namespace TelnoLio.Pathfinding2D
         public Vector3 StartPosition { get; }
         public Vector3 EndPosition { get; }
         public long GraphRevision { get; }
-        public float TotalCost { get; }
 
         /// <summary>
         /// True once every command has been followed. Whether the route ends at the goal itself
@@ -24,7 +23,7 @@ namespace TelnoLio.Pathfinding2D
         public bool IsComplete => CurrentIndex >= Commands.Count;
 
         public Platform2DPath(List<MoveCommand> commands, PlatformPathCompletionKind completionKind, Vector3 startPosition,
-            Vector3 endPosition, long graphRevision, float totalCost)
+            Vector3 endPosition, long graphRevision)
         {
             Commands = commands ?? new List<MoveCommand>();
             CompletionKind = completionKind;
@@ -33,7 +32,6 @@ namespace TelnoLio.Pathfinding2D
             StartPosition = startPosition;
             EndPosition = endPosition;
             GraphRevision = graphRevision;
-            TotalCost = totalCost;
         }
 
         public MoveCommand? GetCurrentCommand() =>

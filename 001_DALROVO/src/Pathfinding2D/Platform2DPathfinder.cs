@@ -116,8 +116,7 @@ namespace TelnoLio.Pathfinding2D
                 var commands = new List<MoveCommand>();
                 Vector2 cursor = request.Start;
                 AddWalk(commands, ref cursor, endpoints.ResolvedTarget);
-                return Immediate(revision, graphRevision, BuildResult(request, endpoints, commands, PlatformPathCompletionKind.ReachedGoal, graphRevision,
-                    Mathf.Abs(endpoints.ResolvedTarget.x - request.Start.x)));
+                return Immediate(revision, graphRevision, BuildResult(request, endpoints, commands, PlatformPathCompletionKind.ReachedGoal, graphRevision));
             }
 
             PlatformSearchRequest search = CreateSearch(snapshot, revision, endpoints, request.CostContext, request.AllowPartialPath);
@@ -320,15 +319,15 @@ namespace TelnoLio.Pathfinding2D
             AddWalk(commands, ref cursor, end);
             return BuildResult(request, endpoints, commands,
                 partial ? PlatformPathCompletionKind.BestReachablePrefix : PlatformPathCompletionKind.ReachedGoal,
-                search.GraphRevision, route.Cost, end);
+                search.GraphRevision, end);
         }
 
         private PlatformPathResult BuildResult(PlatformPathRequest request, Endpoints endpoints, List<MoveCommand> commands,
-            PlatformPathCompletionKind kind, long graphRevision, float cost, Vector2? end = null)
+            PlatformPathCompletionKind kind, long graphRevision, Vector2? end = null)
         {
             Vector2 endPosition = end ?? endpoints.ResolvedTarget;
             var path = new Platform2DPath(commands, kind, request.Start, new Vector3(endPosition.x, endPosition.y, request.Target.z),
-                graphRevision, cost);
+                graphRevision);
             return PlatformPathResult.Succeeded(path, request.Target);
         }
 

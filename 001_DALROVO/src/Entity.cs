@@ -175,14 +175,12 @@ public class Entity : EntityBase
 
     #region Conditions
 
-    private BaseEntityData EntityConfig => entityData;
-
     private void RegisterDefaultConditions()
     {
-        ConditionChecks[StateConditionType.TargetInMaxAgro] = () => TargetWithin(EntityConfig ? EntityConfig.MaxAgroDistance : 0f, false);
-        ConditionChecks[StateConditionType.TargetInMinAgro] = () => TargetWithin(EntityConfig ? EntityConfig.MinAgroDistance : 0f, false);
-        ConditionChecks[StateConditionType.TargetInCloseAction] = () => TargetWithin(EntityConfig ? EntityConfig.CloseRangeActionDistance : 0f, false);
-        ConditionChecks[StateConditionType.TargetInBackAgro] = () => TargetWithin(EntityConfig ? EntityConfig.BackAgroDistance : 0f, true);
+        ConditionChecks[StateConditionType.TargetInMaxAgro] = () => TargetWithin(entityData ? entityData.MaxAgroDistance : 0f, false);
+        ConditionChecks[StateConditionType.TargetInMinAgro] = () => TargetWithin(entityData ? entityData.MinAgroDistance : 0f, false);
+        ConditionChecks[StateConditionType.TargetInCloseAction] = () => TargetWithin(entityData ? entityData.CloseRangeActionDistance : 0f, false);
+        ConditionChecks[StateConditionType.TargetInBackAgro] = () => TargetWithin(entityData ? entityData.BackAgroDistance : 0f, true);
         ConditionChecks[StateConditionType.DetectingFrontWall] = () => CollisionSenses && CollisionSenses.FrontWall;
         ConditionChecks[StateConditionType.DetectingBackWall] = () => CollisionSenses && CollisionSenses.BackWall;
         ConditionChecks[StateConditionType.Grounded] = () => CollisionSenses && CollisionSenses.Ground;
@@ -205,11 +203,11 @@ public class Entity : EntityBase
         bool inFront = delta.x * Movement.FacingDirection >= 0f;
         if (inFront == behind) return false;
 
-        bool circle = EntityConfig && EntityConfig.CircleCheck;
+        bool circle = entityData && entityData.CircleCheck;
         float measured = circle ? delta.magnitude : Mathf.Abs(delta.x);
         if (measured > distance) return false;
 
-        if (EntityConfig && EntityConfig.AgroCheckThroughWall) return true;
+        if (entityData && entityData.AgroCheckThroughWall) return true;
         return !Physics2D.Linecast(from, target.position, CollisionSenses.SolidPlatformLayer);
     }
 

@@ -3,7 +3,8 @@ namespace TelnoLio.Haptics
     /// <summary>
     /// Decides which request plays: while a pulse is still running, a weaker request is refused
     /// and a stronger or equal one takes over; a pulse never ends earlier than the one it
-    /// replaces, so a short strong hit does not cut a long rumble short.
+    /// replaces, so a short strong hit does not cut a long rumble short. Requests come resolved by
+    /// HapticResponseResolver (motors in 0..1, intensity applied).
     /// </summary>
     public sealed class HapticArbiter
     {
@@ -15,12 +16,7 @@ namespace TelnoLio.Haptics
         public bool TryAccept(HapticRequest request, double now, out HapticResolvedPulse pulse)
         {
             pulse = default;
-            var candidate = new HapticResolvedPulse(
-                Clamp01(request.LowFrequency * request.Intensity),
-                Clamp01(request.HighFrequency * request.Intensity),
-                request.Duration);
-            if (candidate.Duration <= 0d || candidate.Strength <= 0f)
-                return false;
+            var candidate = new HapticResolvedPulse(request.LowFrequency, request.HighFrequency, request.Duration);
             if (IsPlaying(now))
             {
                 if (candidate.Strength < active.Strength)
@@ -39,7 +35,5 @@ namespace TelnoLio.Haptics
             active = default;
             activeEnd = double.NegativeInfinity;
         }
-
-        private static float Clamp01(float value) => float.IsNaN(value) || value < 0f ? 0f : value > 1f ? 1f : value;
     }
 }

@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace TelnoLio.Haptics
 {
     /// <summary>
@@ -13,8 +15,8 @@ namespace TelnoLio.Haptics
         {
             resolved = default;
             var intensity = Finite(request.Intensity);
-            var low = Clamp01(Finite(request.LowFrequency) * intensity);
-            var high = Clamp01(Finite(request.HighFrequency) * intensity);
+            var low = Mathf.Clamp01(Finite(request.LowFrequency) * intensity);
+            var high = Mathf.Clamp01(Finite(request.HighFrequency) * intensity);
             var duration = System.Math.Min(Finite(request.Duration), MaxDuration);
             if (duration <= 0f || (low <= 0f && high <= 0f))
                 return false;
@@ -23,7 +25,5 @@ namespace TelnoLio.Haptics
         }
 
         private static float Finite(float value) => float.IsNaN(value) || float.IsInfinity(value) || value < 0f ? 0f : value;
-
-        private static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
     }
 }

@@ -27,8 +27,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         /// <summary>
         /// CoreType only matters for Block and Parry, which report an attacker.
         /// </summary>
-        private bool ShowCoreType => EventType == SimpleWeaponEventType.Block || 
-                                         EventType == SimpleWeaponEventType.Parry;
+        private bool ShowCoreType => EventType == SimpleWeaponEventType.OnBlock || 
+                                         EventType == SimpleWeaponEventType.OnParry;
     }
 
     public class WeaponEventTrigger : TriggerComponent<WeaponEventTriggerData>
@@ -42,13 +42,13 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         {
             switch (data.EventType)
             {
-                case SimpleWeaponEventType.Block:
+                case SimpleWeaponEventType.OnBlock:
                     DALROVOEvents.OnCoreBlock.Register(core, HandleEvent);
                     break;
-                case SimpleWeaponEventType.Parry:
+                case SimpleWeaponEventType.OnParry:
                     DALROVOEvents.OnCoreParry.Register(core, HandleEvent);
                     break;
-                case SimpleWeaponEventType.AccurateCharge:
+                case SimpleWeaponEventType.OnAccurateCharge:
                     DALROVOEvents.OnCoreAccurateCharge.Register(core, HandleEvent);
                     break;
                 case SimpleWeaponEventType.Charge:
@@ -61,13 +61,13 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         {
             switch (data.EventType)
             {
-                case SimpleWeaponEventType.Block:
+                case SimpleWeaponEventType.OnBlock:
                     DALROVOEvents.OnCoreBlock.Unregister(core, HandleEvent);
                     break;
-                case SimpleWeaponEventType.Parry:
+                case SimpleWeaponEventType.OnParry:
                     DALROVOEvents.OnCoreParry.Unregister(core, HandleEvent);
                     break;
-                case SimpleWeaponEventType.AccurateCharge:
+                case SimpleWeaponEventType.OnAccurateCharge:
                     DALROVOEvents.OnCoreAccurateCharge.Unregister(core, HandleEvent);
                     break;
                 case SimpleWeaponEventType.Charge:

@@ -32,7 +32,7 @@ namespace DALROVO.ModifierSystem
         {
             // Clearing first means a re-registered stat does not get the cached modifiers twice.
             stat.StatModifiers.Clear();
-            stat.Init(baseValue, false);
+            stat.Init(baseValue);
             
             // 应用缓存的物品修饰符
             if (DataStatModifiers.TryGetValue(dataObject, out var itemStatModifiers) &&

@@ -8,10 +8,10 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         /// Charge passes an int on to the condition.
         /// </summary>
         [InspectorName("Block, 都有")]
-        Block,
+        OnBlock,
         [InspectorName("Parry, 玩家独有")]
-        Parry,
-        AccurateCharge,
+        OnParry, 
+        OnAccurateCharge, 
         [InspectorName("Charge,往后传一个int到condition")]
         Charge
     }

@@ -28,12 +28,24 @@ namespace DALROVO.AbilitySystem.EffectComponents
 
         public int Order { get; }
 
-        public CardAbilityInstallModifierRule(CardAbilityInstallModifierAction action, CardAbilityInstallTarget installTarget,
-            CardAbilityInstallMatchMode matchMode, IReadOnlyList<DALROVO.ItemNegativeType> negativeTypes,
-            IReadOnlyList<DALROVO.ItemSeries> itemSeries, IReadOnlyList<DALROVO.CardDataSO> cards, IReadOnlyList<string> cardIds, int order)
+        public CardAbilityInstallModifierRule(
+            CardAbilityInstallModifierAction action,
+            CardAbilityInstallTarget installTarget,
+            CardAbilityInstallMatchMode matchMode,
+            IReadOnlyList<DALROVO.ItemNegativeType> negativeTypes,
+            IReadOnlyList<DALROVO.ItemSeries> itemSeries,
+            IReadOnlyList<DALROVO.CardDataSO> cards,
+            IReadOnlyList<string> cardIds,
+            int order)
         {
-            Action = action; InstallTarget = installTarget; MatchMode = matchMode; NegativeTypes = negativeTypes;
-            ItemSeries = itemSeries; Cards = cards; CardIds = cardIds; Order = order;
+            Action = action;
+            InstallTarget = installTarget;
+            MatchMode = matchMode;
+            NegativeTypes = negativeTypes;
+            ItemSeries = itemSeries;
+            Cards = cards;
+            CardIds = cardIds;
+            Order = order;
         }
 
         public bool Matches(CardAbilityInstallTarget installTarget, DALROVO.CardDataSO card)

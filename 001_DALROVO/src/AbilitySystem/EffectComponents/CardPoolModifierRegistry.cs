@@ -35,12 +35,24 @@ namespace DALROVO.AbilitySystem.EffectComponents
         public IReadOnlyList<string> CardIds { get; }
         public int Order { get; }
 
-        public CardPoolModifierRule(CardPoolModifierScope scope, CardPoolModifierAction action, CardPoolModifierMatchMode matchMode,
-            IReadOnlyList<ItemNegativeType> negativeTypes, IReadOnlyList<ItemSeries> itemSeries, IReadOnlyList<CardDataSO> cards,
-            IReadOnlyList<string> cardIds, int order)
+        public CardPoolModifierRule(
+            CardPoolModifierScope scope,
+            CardPoolModifierAction action,
+            CardPoolModifierMatchMode matchMode,
+            IReadOnlyList<ItemNegativeType> negativeTypes,
+            IReadOnlyList<ItemSeries> itemSeries,
+            IReadOnlyList<CardDataSO> cards,
+            IReadOnlyList<string> cardIds,
+            int order)
         {
-            Scope = scope; Action = action; MatchMode = matchMode; NegativeTypes = negativeTypes;
-            ItemSeries = itemSeries; Cards = cards; CardIds = cardIds; Order = order;
+            Scope = scope;
+            Action = action;
+            MatchMode = matchMode;
+            NegativeTypes = negativeTypes;
+            ItemSeries = itemSeries;
+            Cards = cards;
+            CardIds = cardIds;
+            Order = order;
         }
 
         public bool Matches(CardDataSO card)

@@ -155,7 +155,7 @@ namespace DALROVO
         /// <summary>
         /// 在指定位置生成飘字（使用DamageNumbersPro）
         /// </summary>
-        public static void SpawnPopupText(this Vector3 position, string value, Color color, float duration, float scale = 1f)
+        public static void SpawnPopupText(Vector3 position, string value, Color color, float duration, float scale = 1f)
         {
             // Falls back to the damage number prefab when no dedicated text popup prefab is
             // configured.
@@ -926,7 +926,7 @@ namespace DALROVO
             state.Apply(go, speed);
         }
 
-        public static void ApplyVFXIntensity(this Object obj, float intensity)
+        public static void ApplyVFXIntensity(Object obj, float intensity)
         {
             GameObject go = obj switch
             {

@@ -87,7 +87,7 @@ namespace DALROVO.POBUtilities
             return sb.ToString();
         }
         
-        public static string ResourceString(this ResourceType type, int value)
+        public static string ResourceString(ResourceType type, int value)
         {
             return $"<sprite name={type}> {value}";
         }

@@ -13,7 +13,7 @@ namespace DALROVO.Utilities
         /// <param name="hit">gameObject</param>
         /// <param name="mask">类型</param>
         /// <returns></returns>
-        public static bool IsLayerInLayerMask(this GameObject hit, LayerMask mask)
+        public static bool IsLayerInLayerMask(GameObject hit, LayerMask mask)
         {
             // hit must not be null; unlike the collider overloads, this one does not check.
             return IsLayerInLayerMask(hit.layer, mask);
@@ -48,7 +48,7 @@ namespace DALROVO.Utilities
         /// <param name="layer"></param>
         /// <param name="mask"></param>
         /// <returns></returns>
-        public static bool IsLayerInLayerMask(this int layer, int mask)
+        public static bool IsLayerInLayerMask(int layer, int mask)
         {
             // For example, layer 3 gives bit 8, so a mask of 8 contains it and a mask of 4 does
             // not.

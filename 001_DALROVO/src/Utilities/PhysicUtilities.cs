@@ -332,7 +332,7 @@ namespace DALROVO.Utilities
         /// </summary>
         /// <param name="hit">碰撞对象</param>
         /// <returns>返回获取到的Core（未找到时为空）</returns>
-        public static Core GetCore(this GameObject hit)
+        public static Core GetCore(GameObject hit)
         {
             // 从缓存中获取Core
             if (coreCache.TryGetValue(hit, out var cached))

@@ -638,8 +638,7 @@ namespace DALROVO.CoreSystem
 
         private void RestoreKeepsakeGroup(ResolvedKeepsakeGroup group)
         {
-            // Falls back to the relationship keepsake when no current keepsake is resolved, for
-            // example for detached legacy groups that set currentKeepsake to null.
+            // Falls back to the relationship keepsake when no current keepsake is resolved.
             KeepsakeDataSO keepsake = group.CurrentKeepsake
                 ? group.CurrentKeepsake
                 : group.RelationshipKeepsake;

@@ -13,8 +13,8 @@ namespace DALROVO.Weapons
         public WeaponRuntimeContext(IWeaponRuntime weapon)
         {
             Weapon = weapon;
-            // A null weapon gives null Core and data and the default WeaponType (Primary; the enum has no None), so the context can be
-            // built without a live weapon.
+            // A null weapon gives null Core and data and the default WeaponType (the enum has no
+            // None), so the context can be built without a live weapon.
             OwnerCore = weapon != null ? weapon.Core : null;
             WeaponData = weapon != null ? weapon.WeaponData : null;
             // Uses Unity's object truthiness, so a destroyed data asset also yields

@@ -38,7 +38,6 @@ namespace Spine
         internal float lastTime;
 
         public Animation Animation { get; internal set; }
-        public int TrackIndex { get; internal set; }
         public bool Loop { get; set; }
         public float TimeScale { get; set; } = 1f;
         public float MixDuration { get; set; }
@@ -78,7 +77,7 @@ namespace Spine
             if (animation == null) throw new ArgumentNullException(nameof(animation));
             while (tracks.Count <= trackIndex) tracks.Add(null);
             TrackEntry old = tracks[trackIndex];
-            TrackEntry entry = NewEntry(trackIndex, animation, loop);
+            TrackEntry entry = NewEntry(animation, loop);
             tracks[trackIndex] = entry;
             if (old != null) Raise(old, e => e.OnEnd(), End);
             Raise(entry, e => e.OnStart(), Start);
@@ -97,7 +96,7 @@ namespace Spine
             TrackEntry last = GetCurrent(trackIndex);
             if (last == null) { TrackEntry first = SetAnimation(trackIndex, animation, loop); first.Delay = delay; return first; }
             while (last.next != null) last = last.next;
-            TrackEntry entry = NewEntry(trackIndex, animation, loop);
+            TrackEntry entry = NewEntry(animation, loop);
             entry.Delay = delay <= 0f ? Math.Max(0f, last.Animation.Duration - entry.MixDuration + delay) : delay;
             last.next = entry;
             return entry;
@@ -135,8 +134,8 @@ namespace Spine
             return animation;
         }
 
-        private TrackEntry NewEntry(int trackIndex, Animation animation, bool loop) =>
-            new TrackEntry { TrackIndex = trackIndex, Animation = animation, Loop = loop, MixDuration = Data?.DefaultMix ?? 0f };
+        private TrackEntry NewEntry(Animation animation, bool loop) =>
+            new TrackEntry { Animation = animation, Loop = loop, MixDuration = Data?.DefaultMix ?? 0f };
 
         private void Raise(TrackEntry entry, Action<TrackEntry> onEntry, TrackEntryDelegate onState)
         {

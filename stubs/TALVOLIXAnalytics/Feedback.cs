@@ -41,18 +41,12 @@ namespace TALVOLIX.Analytics
 
     public static class FeedbackSubmissionService
     {
-        public const int MaxAttachments = 3;
-        public const int MaxMessageLength = 4000;
-
         /// <summary>The reason a request would be refused before sending, or None.</summary>
-        public static FeedbackSubmissionFailure Validate(FeedbackSubmissionRequest request)
+        private static FeedbackSubmissionFailure Validate(FeedbackSubmissionRequest request)
         {
-            if (request == null || string.IsNullOrWhiteSpace(request.UserMessage) || request.UserMessage.Length > MaxMessageLength)
+            if (request == null || string.IsNullOrWhiteSpace(request.UserMessage))
                 return FeedbackSubmissionFailure.InvalidRequest;
-            var files = request.FilesToInclude ?? Array.Empty<string>();
-            if (files.Length > MaxAttachments)
-                return FeedbackSubmissionFailure.InvalidRequest;
-            foreach (var file in files)
+            foreach (var file in request.FilesToInclude ?? Array.Empty<string>())
             {
                 if (string.IsNullOrEmpty(file) || !File.Exists(file))
                     return FeedbackSubmissionFailure.AttachmentMissing;

@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace QFSW.QC
 {
@@ -16,30 +15,15 @@ namespace QFSW.QC
         private const CommandPlatform CurrentPlatform = CommandPlatform.Standalone | CommandPlatform.Builder;
         private const BindingFlags AllDeclared = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly;
 
-        private static readonly object Gate = new object();
         private static Dictionary<string, List<CommandData>> _table = new(StringComparer.OrdinalIgnoreCase);
         private static List<IQcSuggestor> _suggestors = new();
-        private static Task _building;
 
         public static bool TableGenerated { get; private set; }
 
-        /// <summary>Builds the table once (again with forceReload); deployThread builds it on a worker thread.</summary>
-        public static void GenerateCommandTable(bool deployThread = false, bool forceReload = false)
+        /// <summary>Builds the table once.</summary>
+        public static void GenerateCommandTable()
         {
-            lock (Gate)
-            {
-                if ((TableGenerated || _building != null) && !forceReload) return;
-                _building = deployThread ? Task.Run(Build) : null;
-            }
-            if (!deployThread) Build();
-        }
-
-        private static void WaitForTable()
-        {
-            Task building;
-            lock (Gate) building = _building;
-            building?.Wait();
-            if (!TableGenerated) GenerateCommandTable();
+            if (!TableGenerated) Build();
         }
 
         private static void Build()
@@ -62,13 +46,9 @@ namespace QFSW.QC
                                 list.Add(command);
                             }
             }
-            lock (Gate)
-            {
-                _table = table;
-                _suggestors = suggestors;
-                TableGenerated = true;
-                _building = null;
-            }
+            _table = table;
+            _suggestors = suggestors;
+            TableGenerated = true;
         }
 
         /// <summary>The stand-ins' assembly and every loaded assembly that references it (the game's is "Game").</summary>
@@ -121,7 +101,7 @@ namespace QFSW.QC
         /// <summary>Every entry of the table, default-parameter forms included.</summary>
         public static IEnumerable<CommandData> GetAllCommands()
         {
-            WaitForTable();
+            GenerateCommandTable();
             return _table.Values.SelectMany(list => list).ToList();
         }
 
@@ -131,7 +111,7 @@ namespace QFSW.QC
         /// <summary>Parses a typed line, picks the overload for its arguments, runs it and returns its result.</summary>
         public static object InvokeCommand(string commandString)
         {
-            WaitForTable();
+            GenerateCommandTable();
             var tokens = Tokenize(commandString ?? "");
             if (tokens.Count == 0) throw new ArgumentException("No command was given.");
             if (!TryMatchName(tokens, out string name, out int used))
@@ -253,7 +233,7 @@ namespace QFSW.QC
         /// </summary>
         public static IEnumerable<IQcSuggestion> GetSuggestions(string partialLine, SuggestorOptions options = default)
         {
-            WaitForTable();
+            GenerateCommandTable();
             partialLine ??= "";
             var tokens = Tokenize(partialLine.Count(c => c == '"') % 2 == 1 ? partialLine + "\"" : partialLine);
             bool typingNew = partialLine.Length > 0 && char.IsWhiteSpace(partialLine[^1]);

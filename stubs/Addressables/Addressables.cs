@@ -1,5 +1,5 @@
 // Stand-in for Unity's Addressables package (UnityEngine.AddressableAssets): loads by key, label or
-// location from a catalog of assets (AddressableCatalog, filled by the game's content and by tests),
+// location from a catalog of assets (AddressableCatalog, empty until code fills it: the game.s content is not here, tests fill it),
 // release, and asset references with their runtime keys. A missing key ends in a failed handle with an
 // InvalidKeyException, as in Unity.
 using System;

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Addressables package (UnityEngine.AddressableAssets): loads by key, label or
-// location from a catalog of assets (AddressableCatalog, empty until code fills it: the game.s content is not here, tests fill it),
-// release, and asset references with their runtime keys. A missing key ends in a failed handle with an
-// InvalidKeyException, as in Unity.
+// location from a catalog of assets (AddressableCatalog, empty until code fills it: the game's content
+// is not here, the tests fill it), release, and asset references with their runtime keys. A missing key
+// ends in a failed handle with an InvalidKeyException, as in Unity.
 using System;
 using System.Collections;
 using System.Collections.Generic;

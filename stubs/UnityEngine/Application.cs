@@ -23,9 +23,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
-        public static event LogCallback logMessageReceived;
         public static event Action quitting;
 
         public static RuntimePlatform platform =>
@@ -72,9 +69,5 @@ namespace UnityEngine
         public static void OpenURL(string url) { }
 
         internal static void RaiseQuitting() => quitting?.Invoke();
-        internal static void RaiseLog(string condition, string stackTrace, LogType type)
-        {
-            logMessageReceived?.Invoke(condition, stackTrace, type);
-        }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's engine (UnityEngine): Debug, which writes to the console and raises
-// Application.logMessageReceived; its drawing calls draw nothing here.
+// Stand-in for Unity's engine (UnityEngine): Debug, which writes to the console; its drawing calls draw
+// nothing here.
 using System;
 
 namespace UnityEngine
@@ -10,22 +10,19 @@ namespace UnityEngine
     {
         public static bool isDebugBuild => false;
 
-        internal static void Write(LogType type, string message, string stackTrace = "")
+        internal static void Write(LogType type, string message)
         {
             var w = type == LogType.Log ? Console.Out : Console.Error;
             w.WriteLine(type switch { LogType.Warning => "Warning: ", LogType.Error => "Error: ", LogType.Assert => "Assert: ", LogType.Exception => "Exception: ", _ => "" } + message);
-            Application.RaiseLog(message, stackTrace, type);
         }
 
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null", exception?.StackTrace ?? "");
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void LogAssertion(object message) => Write(LogType.Assert, message?.ToString() ?? "Null");
         public static void Assert(bool condition) { if (!condition) LogAssertion("Assertion failed"); }
@@ -33,7 +30,6 @@ namespace UnityEngine
         public static void Assert(bool condition, string message) { if (!condition) LogAssertion(message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) LogAssertion(message); }
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
         public static void Break() { }
     }
 }

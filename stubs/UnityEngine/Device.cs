@@ -158,7 +158,6 @@ namespace UnityEngine
         public static Object Load(string path) => null;
         public static Object Load(string path, Type systemTypeInstance) => null;
         public static T Load<T>(string path) where T : Object => null;
-        public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { var r = new ResourceRequest(); r.Complete(); return r; }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live(type, true).ToArray();

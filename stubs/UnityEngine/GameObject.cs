@@ -120,8 +120,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static bool Usable(Component c, bool includeInactive) => Alive(c) && (includeInactive || c.m_GameObject.activeInHierarchy);
-
         public T GetComponent<T>() { foreach (var c in m_Components) if (c is T t && Alive(c)) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && Alive(c)) return c; return null; }
         public Component GetComponent(string type) { foreach (var c in m_Components) if (Alive(c) && c.GetType().Name == type) return c; return null; }

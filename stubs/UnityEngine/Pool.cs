@@ -6,18 +6,9 @@ namespace UnityEngine.Pool
 {
     public interface IObjectPool<T> where T : class
     {
-        int CountInactive { get; }
         T Get();
-        PooledObject<T> Get(out T v);
         void Release(T element);
         void Clear();
-    }
-
-    public struct PooledObject<T> : IDisposable where T : class
-    {
-        private readonly T m_Value; private readonly IObjectPool<T> m_Pool;
-        internal PooledObject(T value, IObjectPool<T> pool) { m_Value = value; m_Pool = pool; }
-        void IDisposable.Dispose() => m_Pool.Release(m_Value);
     }
 
     public class ObjectPool<T> : IObjectPool<T>, IDisposable where T : class
@@ -37,34 +28,28 @@ namespace UnityEngine.Pool
             m_CollectionCheck = collectionCheck; m_MaxSize = maxSize;
         }
 
-        public int CountAll { get; private set; }
-        public int CountActive => CountAll - CountInactive;
-        public int CountInactive => m_Stack.Count;
-
         public T Get()
         {
             T item;
-            if (m_Stack.Count == 0) { item = m_Create(); CountAll++; }
+            if (m_Stack.Count == 0) item = m_Create();
             else item = m_Stack.Pop();
             m_OnGet?.Invoke(item);
             return item;
         }
-        public PooledObject<T> Get(out T v) => new PooledObject<T>(v = Get(), this);
 
         public void Release(T element)
         {
             if (m_CollectionCheck && m_Stack.Count > 0 && m_Stack.Contains(element))
                 throw new InvalidOperationException("Trying to release an object that has already been released to the pool.");
             m_OnRelease?.Invoke(element);
-            if (CountInactive < m_MaxSize) m_Stack.Push(element);
-            else { CountAll--; m_OnDestroy?.Invoke(element); }
+            if (m_Stack.Count < m_MaxSize) m_Stack.Push(element);
+            else m_OnDestroy?.Invoke(element);
         }
 
         public void Clear()
         {
             if (m_OnDestroy != null) foreach (var item in m_Stack) m_OnDestroy(item);
             m_Stack.Clear();
-            CountAll = 0;
         }
         public void Dispose() => Clear();
     }
@@ -73,9 +58,6 @@ namespace UnityEngine.Pool
     {
         internal static readonly ObjectPool<TCollection> s_Pool = new ObjectPool<TCollection>(() => new TCollection(), null, l => l.Clear());
         public static TCollection Get() => s_Pool.Get();
-        public static PooledObject<TCollection> Get(out TCollection value) => s_Pool.Get(out value);
         public static void Release(TCollection toRelease) => s_Pool.Release(toRelease);
     }
-
-    public class ListPool<T> : CollectionPool<List<T>, T> { }
 }

@@ -8,9 +8,6 @@ namespace UnityEngine.Profiling
     public static class Profiler
     {
         public static bool enabled { get; set; }
-        public static void BeginSample(string name) { }
-        public static void BeginSample(string name, Object targetObject) { }
-        public static void EndSample() { }
         // Native sizes of engine objects: the stand-in's objects hold no native memory.
         public static long GetRuntimeMemorySizeLong(Object o) => 0;
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);

@@ -17,7 +17,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float fixedDeltaTime { get => s_Fixed; set => s_Fixed = Math.Max(0.0001f, value); }
         public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? s_Fixed / s_TimeScale : s_Fixed;
-        public static float fixedTime => (float)s_FixedTime;
         private const float maximumDeltaTime = 1f / 3f;
         public static float timeScale
         {

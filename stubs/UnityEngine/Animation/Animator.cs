@@ -1,7 +1,8 @@
 // Stand-in for Unity's engine (UnityEngine): the Animator. Nothing is posed; the parameters set on it are
-// kept and read back, and the state that Play / CrossFade name is kept per layer, its time advanced each
-// frame by the animator's speed (its length that of the controller's clip of that name, else Unity's 1 s of
-// an empty state), so that normalizedTime and transitions progress as the game expects.
+// kept and read back, and the state that Play names is kept per layer, its time advanced each frame by the
+// animator's speed (its length that of the controller's clip of that name, else Unity's 1 s of an empty
+// state), so that normalizedTime progresses as the game expects. Nothing cross-fades here, and no
+// controller's transitions stand, so a layer is never in a transition.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -13,17 +14,11 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int m_FullPath, m_ShortName;
-        internal float m_NormalizedTime, m_Length, m_Speed;
-        internal bool m_Loop;
+        internal int m_FullPath;
+        internal float m_NormalizedTime;
 
         public int fullPathHash => m_FullPath;
-        public int shortNameHash => m_ShortName;
         public float normalizedTime => m_NormalizedTime;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public bool loop => m_Loop;
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == m_FullPath || h == m_ShortName; }
     }
 
     public class Animator : Behaviour
@@ -33,20 +28,12 @@ namespace UnityEngine
         private static readonly uint[] crcTable = CrcTable();
         // Run-time state, which Instantiate does not copy (as Unity's).
         [NonSerialized] private readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
-        [NonSerialized] private readonly Dictionary<int, Layer> layers = new Dictionary<int, Layer>();
+        [NonSerialized] private readonly Dictionary<int, State> layers = new Dictionary<int, State>();
 
         private sealed class State
         {
-            public string Name;
-            public int FullPath, ShortName;
+            public int FullPath;
             public float Time, Length = 1f;
-            public bool Loop;
-        }
-
-        private sealed class Layer
-        {
-            public State Current = new State(), Next;
-            public float FadeTime, FadeDuration;
         }
 
         static Animator()
@@ -88,85 +75,53 @@ namespace UnityEngine
         // ---- parameters ----
         public void SetBool(string name, bool value) => parameters[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => parameters[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => parameters.TryGetValue(id, out var v) && v is bool b && b;
         public void SetFloat(string name, float value) => parameters[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => parameters[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => parameters.TryGetValue(id, out var v) && v is float f ? f : 0f;
         public void SetInteger(string name, int value) => parameters[StringToHash(name)] = value;
         public void SetInteger(int id, int value) => parameters[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => parameters.TryGetValue(id, out var v) && v is int i ? i : 0;
         public void SetTrigger(string name) => parameters[StringToHash(name)] = true;
         public void SetTrigger(int id) => parameters[id] = true;
-        public void ResetTrigger(string name) => parameters[StringToHash(name)] = false;
-        public void ResetTrigger(int id) => parameters[id] = false;
 
         // ---- states ----
-        private Layer LayerAt(int layer)
-        {
-            if (layer < 0) layer = 0;
-            if (!layers.TryGetValue(layer, out var l)) layers[layer] = l = new Layer();
-            return l;
-        }
-
         private State MakeState(string name, int hash)
         {
-            var s = new State { Name = name };
+            var s = new State();
             if (name != null)
             {
                 bool full = name.Contains('.');
                 s.FullPath = StringToHash(full ? name : BaseLayer + name);
-                s.ShortName = StringToHash(full ? name.Substring(name.LastIndexOf('.') + 1) : name);
                 AnimationClip clip = runtimeAnimatorController?.ClipNamed(full ? name.Substring(name.LastIndexOf('.') + 1) : name);
-                if (clip != null) { s.Length = clip.length; s.Loop = clip.isLooping; }
+                if (clip != null) s.Length = clip.length;
             }
-            else s.FullPath = s.ShortName = hash;
+            else s.FullPath = hash;
             return s;
         }
 
-        private void Start(State s, int layer, float normalizedTime, float fade)
+        private void Start(State s, int layer, float normalizedTime)
         {
-            Layer l = LayerAt(layer);
             if (!float.IsInfinity(normalizedTime)) s.Time = normalizedTime * s.Length;
-            if (fade > 0f) { l.Next = s; l.FadeTime = 0f; l.FadeDuration = fade; }
-            else { l.Current = s; l.Next = null; }
+            layers[Math.Max(layer, 0)] = s;
         }
 
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Start(MakeState(stateName, 0), layer, normalizedTime, 0f);
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => Start(MakeState(null, stateNameHash), layer, normalizedTime, 0f);
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Start(MakeState(stateName, 0), layer, normalizedTime);
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => Start(MakeState(null, stateNameHash), layer, normalizedTime);
 
-        /// <summary>Fades into the state over a duration given as a fraction of the current state's length.</summary>
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
-            Start(MakeState(stateName, 0), layer, normalizedTimeOffset, normalizedTransitionDuration * LayerAt(layer).Current.Length);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
-            Start(MakeState(null, stateHashName), layer, normalizedTimeOffset, normalizedTransitionDuration * LayerAt(layer).Current.Length);
+        public bool IsInTransition(int layerIndex) => false;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
+            layers.TryGetValue(Math.Max(layerIndex, 0), out State s) ? Info(s) : Info(new State());
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
 
-        public bool IsInTransition(int layerIndex) => LayerAt(layerIndex).Next != null;
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => Info(LayerAt(layerIndex).Current);
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { State n = LayerAt(layerIndex).Next; return n == null ? default : Info(n); }
-
-        private AnimatorStateInfo Info(State s) => new AnimatorStateInfo
+        private static AnimatorStateInfo Info(State s) => new AnimatorStateInfo
         {
-            m_FullPath = s.FullPath, m_ShortName = s.ShortName, m_Length = s.Length, m_Speed = speed, m_Loop = s.Loop,
-            m_NormalizedTime = s.Length > 0f ? s.Time / s.Length : 0f
+            m_FullPath = s.FullPath, m_NormalizedTime = s.Length > 0f ? s.Time / s.Length : 0f
         };
-
-        /// <summary>Advances the animator's states by deltaTime seconds (scaled by its speed).</summary>
-        public void Update(float deltaTime) => Advance(deltaTime);
 
         private void Advance(float dt)
         {
             dt *= speed;
-            foreach (Layer l in layers.Values)
-            {
-                l.Current.Time += dt;
-                if (l.Next == null) continue;
-                l.Next.Time += dt;
-                l.FadeTime += dt;
-                if (l.FadeTime >= l.FadeDuration) { l.Current = l.Next; l.Next = null; }
-            }
+            foreach (State s in layers.Values) s.Time += dt;
         }
     }
 }

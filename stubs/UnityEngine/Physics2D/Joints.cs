@@ -18,7 +18,6 @@ namespace UnityEngine
 
     public class Effector2D : Behaviour
     {
-        public bool useColliderMask { get; set; } = true;
         public int colliderMask { get; set; } = -1;
     }
 

@@ -6,7 +6,6 @@ namespace UnityEngine
     {
         private Vector2 velocityValue, force;
         private float angularVelocityValue, torque;
-        private Vector2? targetPosition;
         private float? targetRotation;
         private bool sleeping;
 
@@ -59,7 +58,6 @@ namespace UnityEngine
             sleeping = false;
         }
 
-        public void MovePosition(Vector2 position) { targetPosition = position; sleeping = false; }
         public void MoveRotation(float angle) { targetRotation = angle; sleeping = false; }
         public void MoveRotation(Quaternion rotation) => MoveRotation(rotation.eulerAngles.z);
 
@@ -72,7 +70,7 @@ namespace UnityEngine
             if (bodyType == RigidbodyType2D.Static)
             {
                 velocityValue = Vector2.zero; angularVelocityValue = 0f; force = Vector2.zero; torque = 0f;
-                targetPosition = null; targetRotation = null;
+                targetRotation = null;
                 return;
             }
             if (bodyType == RigidbodyType2D.Dynamic && !sleeping)
@@ -85,8 +83,7 @@ namespace UnityEngine
             if ((constraints & RigidbodyConstraints2D.FreezePositionY) != 0) velocityValue.y = 0f;
             if (freezeRotation) angularVelocityValue = 0f;
 
-            if (targetPosition.HasValue) { position = targetPosition.Value; targetPosition = null; }
-            else if (!sleeping && velocityValue != Vector2.zero) position += velocityValue * dt;
+            if (!sleeping && velocityValue != Vector2.zero) position += velocityValue * dt;
             if (targetRotation.HasValue) { rotation = targetRotation.Value; targetRotation = null; }
             else if (!sleeping && angularVelocityValue != 0f) rotation += angularVelocityValue * dt;
         }

@@ -19,7 +19,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public IndexFormat indexFormat { get; set; }
         public bool isReadable { get; private set; } = true;
-        public int vertexCount => vertexArray.Length;
         public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set => vertexArray = (Vector3[])value.Clone(); }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector4[] tangents { get; set; } = new Vector4[0];

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
     public class ParticleSystem : Component
@@ -16,12 +15,12 @@ namespace UnityEngine
         [NonSerialized] private float elapsed;
         [NonSerialized] private double lastClock;
         private readonly Main mainValues = new Main();
+        private const float StartLifetime = 5f; // Unity's default particle lifetime; nothing sets another here
 
         [Serializable]
         internal sealed class Main
         {
             public MinMaxGradient startColor = new MinMaxGradient(Color.white);
-            public MinMaxCurve startLifetime = new MinMaxCurve(5f), startSize = new MinMaxCurve(1f), startSpeed = new MinMaxCurve(5f);
             public float duration = 5f, simulationSpeed = 1f;
             public bool loop = true, playOnAwake = true, useUnscaledTime;
         }
@@ -31,9 +30,6 @@ namespace UnityEngine
             private readonly Main m;
             internal MainModule(Main values) { m = values; }
             public MinMaxGradient startColor { get => m.startColor; set => m.startColor = value; }
-            public MinMaxCurve startLifetime { get => m.startLifetime; set => m.startLifetime = value; }
-            public MinMaxCurve startSize { get => m.startSize; set => m.startSize = value; }
-            public MinMaxCurve startSpeed { get => m.startSpeed; set => m.startSpeed = value; }
             public float duration { get => m.duration; set => m.duration = value; }
             public float simulationSpeed { get => m.simulationSpeed; set => m.simulationSpeed = value; }
             public bool loop { get => m.loop; set => m.loop = value; }
@@ -58,19 +54,6 @@ namespace UnityEngine
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-        }
-
-        public struct MinMaxCurve
-        {
-            public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-
-            public ParticleSystemCurveMode mode { get; set; }
-            public float constantMin { get; set; }
-            public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public MainModule main => new MainModule(mainValues);
@@ -98,7 +81,7 @@ namespace UnityEngine
             {
                 if (!playing || paused) return false;
                 _ = time;
-                return mainValues.loop || elapsed < mainValues.duration + mainValues.startLifetime.constantMax;
+                return mainValues.loop || elapsed < mainValues.duration + StartLifetime;
             }
         }
 

@@ -6,8 +6,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-    public enum SpriteMaskInteraction { None = 0, VisibleInsideMask = 1, VisibleOutsideMask = 2 }
 
     public class Renderer : Component
     {
@@ -117,16 +115,13 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
         public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
-        public SpriteMaskInteraction maskInteraction { get; set; }
 
         internal override bool LocalBounds(out Bounds local)
         {
             local = default;
             if (sprite == null) return false;
             local = sprite.bounds;
-            if (drawMode != SpriteDrawMode.Simple) local = new Bounds(local.center, new Vector3(size.x, size.y, 0f));
             return true;
         }
     }

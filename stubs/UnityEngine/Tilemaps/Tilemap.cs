@@ -1,5 +1,5 @@
 // Stand-in for Unity's engine (UnityEngine.Tilemaps and Grid): grids convert between world points and cells
-// from their transform and cell size; a tilemap keeps the tile set at each cell. Nothing is drawn.
+// from their transform and cell size; no tile stands in a tilemap. Nothing is drawn.
 namespace UnityEngine
 {
     public class GridLayout : Behaviour
@@ -20,12 +20,6 @@ namespace UnityEngine
         {
             Vector3 local = transform.InverseTransformPoint(worldPosition), p = Pitch;
             return new Vector3Int(Cell(local.x, p.x), Cell(local.y, p.y), Cell(local.z, p.z));
-        }
-
-        public Vector3 CellToWorld(Vector3Int cellPosition)
-        {
-            Vector3 p = Pitch;
-            return transform.TransformPoint(new Vector3(cellPosition.x * p.x, cellPosition.y * p.y, cellPosition.z * p.z));
         }
 
         private static int Cell(float v, float pitch) => pitch > 0f ? Mathf.FloorToInt(v / pitch + 1e-5f) : 0;
@@ -50,16 +44,9 @@ namespace UnityEngine.Tilemaps
 
     public class Tilemap : GridLayout
     {
-        private readonly ValueMap<Vector3Int, TileBase> tiles = new ValueMap<Vector3Int, TileBase>();
-
-        public TileBase GetTile(Vector3Int position) => tiles.TryGet(position, out var t) && t != null ? t : null;
+        // Tiles are painted in scene assets, which don't stand here: no cell holds a tile.
+        public TileBase GetTile(Vector3Int position) => null;
         public T GetTile<T>(Vector3Int position) where T : TileBase => GetTile(position) as T;
-
-        public void SetTile(Vector3Int position, TileBase tile)
-        {
-            if (tile == null) tiles.Remove(position);
-            else tiles.Set(position, tile);
-        }
     }
 
     public class TilemapRenderer : Renderer { }

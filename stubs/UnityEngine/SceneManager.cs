@@ -27,8 +27,6 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
-
     internal sealed class SceneData
     {
         private static int s_NextHandle;
@@ -37,8 +35,6 @@ namespace UnityEngine.SceneManagement
         internal static SceneData DontDestroy;
         internal readonly int Handle = ++s_NextHandle;
         internal string Name;
-        internal int BuildIndex;
-        internal bool IsLoaded;
 
         static SceneData() { ResetAll(); }
 
@@ -46,8 +42,8 @@ namespace UnityEngine.SceneManagement
         {
             Loaded.Clear();
             SceneManager.s_Pending.Clear();
-            DontDestroy = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1, IsLoaded = true };
-            Active = new SceneData { Name = "Main", BuildIndex = 0, IsLoaded = true };
+            DontDestroy = new SceneData { Name = "DontDestroyOnLoad" };
+            Active = new SceneData { Name = "Main" };
             Loaded.Add(Active);
         }
 
@@ -60,12 +56,9 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData data) { m_Data = data; }
         public int handle => m_Data?.Handle ?? 0;
         public string name => m_Data?.Name;
-        public int buildIndex => m_Data?.BuildIndex ?? -1;
         /// <summary>The scene asset's path: empty, as for scenes Unity makes at run time (no assets here).</summary>
         public string path => m_Data == null ? null : "";
-        public bool isLoaded => m_Data != null && m_Data.IsLoaded;
         public bool IsValid() => m_Data != null;
-        public GameObject[] GetRootGameObjects() => m_Data?.Roots.ToArray() ?? Array.Empty<GameObject>();
         public static bool operator ==(Scene a, Scene b) => a.m_Data == b.m_Data;
         public static bool operator !=(Scene a, Scene b) => a.m_Data != b.m_Data;
         public bool Equals(Scene o) => m_Data == o.m_Data;
@@ -75,19 +68,11 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
         internal static readonly List<AsyncOperation> s_Pending = new List<AsyncOperation>();
 
-        public static Scene GetActiveScene() => new Scene(SceneData.Active);
-
-        public static void LoadScene(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => Later(() => Load(sceneBuildIndex == 0 ? "Main" : "Scene" + sceneBuildIndex, LoadSceneMode.Single, sceneBuildIndex));
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Later(() => Load(sceneName, mode, -1));
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => Later(() => Load(sceneBuildIndex == 0 ? "Main" : "Scene" + sceneBuildIndex));
 
         private static AsyncOperation Later(Action action)
         {
@@ -108,29 +93,22 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        private static void Load(string sceneName, LoadSceneMode mode, int buildIndex)
+        /// <summary>Loads a scene in place of every loaded one (Unity's LoadSceneMode.Single).</summary>
+        private static void Load(string sceneName)
         {
-            if (mode == LoadSceneMode.Single)
-                foreach (var s in SceneData.Loaded.ToArray()) Unload(s);
-            var data = new SceneData { Name = sceneName, BuildIndex = buildIndex, IsLoaded = true };
+            foreach (var s in SceneData.Loaded.ToArray()) Unload(s);
+            var data = new SceneData { Name = sceneName };
             SceneData.Loaded.Add(data);
-            var scene = new Scene(data);
-            if (mode == LoadSceneMode.Single || SceneData.Active == null)
-            {
-                var old = new Scene(SceneData.Active);
-                SceneData.Active = data;
-                activeSceneChanged?.Invoke(old, scene);
-            }
-            sceneLoaded?.Invoke(scene, mode);
+            var old = new Scene(SceneData.Active);
+            SceneData.Active = data;
+            activeSceneChanged?.Invoke(old, new Scene(data));
         }
 
         private static void Unload(SceneData data)
         {
             foreach (var go in data.Roots.ToArray()) go.DestroyNow();
-            data.IsLoaded = false;
             SceneData.Loaded.Remove(data);
             if (SceneData.Active == data) SceneData.Active = null;
-            sceneUnloaded?.Invoke(new Scene(data));
         }
     }
 }

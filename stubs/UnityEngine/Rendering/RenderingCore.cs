@@ -68,8 +68,7 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         /// <summary>The pipeline asset of the project's settings: none is shipped with the code.</summary>
-        public static RenderPipelineAsset currentRenderPipeline => defaultRenderPipeline;
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
+        public static RenderPipelineAsset currentRenderPipeline => null;
     }
 
     public class VolumeProfile : ScriptableObject { }
@@ -79,10 +78,7 @@ namespace UnityEngine.Rendering
         public bool isGlobal { get; set; } = true;
         public float weight { get; set; } = 1f;
         public float priority { get; set; }
-        public VolumeProfile sharedProfile { get; set; }
-
-        /// <summary>The volume's profile, as Unity's: reading it gives the shared one here (no per-volume copy is needed to keep values).</summary>
-        public VolumeProfile profile { get => sharedProfile; set => sharedProfile = value; }
+        public VolumeProfile profile { get; set; }
     }
 
     public struct RenderTargetIdentifier

@@ -4,6 +4,8 @@
 // attached, and drawing calls draw nothing.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 
 namespace UnityEngine
@@ -66,8 +68,24 @@ namespace UnityEngine
         public static int graphicsMemorySize => 0;
         public static int graphicsShaderLevel => 0;
         public static int processorCount => Environment.ProcessorCount;
-        public static int processorFrequency => 0;
+        public static int processorFrequency => s_ProcessorMHz.Value;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+
+        private static readonly Lazy<int> s_ProcessorMHz = new Lazy<int>(ReadProcessorMHz);
+
+        // The processor's top clock in MHz where the system tells it (Linux); 0, Unity's "unknown", elsewhere.
+        private static int ReadProcessorMHz()
+        {
+            try
+            {
+                const string maxKHz = "/sys/devices/system/cpu/cpu0/cpufreq/cpuinfo_max_freq";
+                if (File.Exists(maxKHz)) return int.Parse(File.ReadAllText(maxKHz).Trim(), CultureInfo.InvariantCulture) / 1000;
+                if (!File.Exists("/proc/cpuinfo")) return 0;
+                string line = File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("cpu MHz"));
+                return line == null ? 0 : (int)double.Parse(line.Substring(line.IndexOf(':') + 1), CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException) { return 0; }
+        }
     }
 
     // The cursor keeps the image set on it; nothing is shown.

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
     public class ParticleSystem : Component
     {
@@ -119,7 +118,7 @@ namespace UnityEngine
 
         public void Stop() => Stop(true);
 
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Stop(bool withChildren)
         {
             foreach (var ps in Systems(withChildren)) { ps.playing = ps.paused = false; ps.elapsed = 0f; }
         }

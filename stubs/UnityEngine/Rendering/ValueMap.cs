@@ -1,6 +1,6 @@
-// Stand-in for Unity's engine (UnityEngine): not a Unity type. The values that materials, meshes,
-// tilemaps, mixers and directors keep by key, held in lists so that Instantiate copies them (the object
-// model's copier copies lists and [Serializable] classes, and would share a dictionary).
+// Stand-in for Unity's engine (UnityEngine): not a Unity type. The values that materials, meshes, mixers,
+// directors and override controllers keep by key, held in lists so that Instantiate copies them (the
+// object model's copier copies lists and [Serializable] classes, and would share a dictionary).
 using System;
 using System.Collections.Generic;
 

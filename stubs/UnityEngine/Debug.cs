@@ -1,5 +1,4 @@
-// Stand-in for Unity's engine (UnityEngine): Debug, which writes to the console; its drawing calls draw
-// nothing here.
+// Stand-in for Unity's engine (UnityEngine): Debug, which writes to the console.
 using System;
 
 namespace UnityEngine
@@ -29,7 +28,5 @@ namespace UnityEngine
         public static void Assert(bool condition, object message) { if (!condition) LogAssertion(message); }
         public static void Assert(bool condition, string message) { if (!condition) LogAssertion(message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) LogAssertion(message); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
     }
 }

@@ -42,7 +42,6 @@ namespace UnityEngine
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRateRatio = s_RefreshRate };
-        public static Resolution[] resolutions => new[] { currentResolution };
         public static void SetResolution(int width, int height, FullScreenMode mode) { s_Width = width; s_Height = height; fullScreenMode = mode; }
         public static void SetResolution(int width, int height, FullScreenMode mode, RefreshRate preferredRefreshRate) { SetResolution(width, height, mode); s_RefreshRate = preferredRefreshRate; }
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
@@ -165,18 +164,12 @@ namespace UnityEngine
         public static string ToHtmlStringRGBA(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b) + Hex(c.a);
     }
 
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
-
     // There are no assets here: loading finds nothing; FindObjectsOfTypeAll sees every live object.
     public static class Resources
     {
         public static Object Load(string path) => null;
         public static Object Load(string path, Type systemTypeInstance) => null;
         public static T Load<T>(string path) where T : Object => null;
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { var r = new ResourceRequest(); r.Complete(); return r; }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live(type, true).ToArray();
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }

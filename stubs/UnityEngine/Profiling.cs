@@ -7,7 +7,6 @@ namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static bool enabled { get; set; }
         // Native sizes of engine objects: the stand-in's objects hold no native memory.
         public static long GetRuntimeMemorySizeLong(Object o) => 0;
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);

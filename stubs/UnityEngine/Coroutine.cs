@@ -27,8 +27,8 @@ namespace UnityEngine
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
         private double m_Until = -1;
+        private readonly float waitTime;
         public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public float waitTime { get; set; }
         public override bool keepWaiting
         {
             get

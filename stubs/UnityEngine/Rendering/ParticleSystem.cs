@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine (UnityEngine): particle systems. No particle is simulated or drawn; the
-// modules keep the values set on them, and Play / Pause / Stop keep the playing state, which ends after
-// the system's duration (plus its particles' lifetime) unless it loops.
+// modules keep the values set on them, and Play / Pause / Stop keep the playing state (a system loops, as
+// Unity's does by default: nothing here sets otherwise).
 using System;
 using System.Collections.Generic;
 
@@ -11,17 +11,13 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         [NonSerialized] private bool playing, paused;
-        [NonSerialized] private float elapsed;
-        [NonSerialized] private double lastClock;
         private readonly Main mainValues = new Main();
-        private const float StartLifetime = 5f; // Unity's default particle lifetime; nothing sets another here
 
         [Serializable]
         internal sealed class Main
         {
             public MinMaxGradient startColor = new MinMaxGradient(Color.white);
-            public float duration = 5f, simulationSpeed = 1f;
-            public bool loop = true, playOnAwake = true, useUnscaledTime;
+            public float simulationSpeed = 1f;
         }
 
         public struct MainModule
@@ -29,11 +25,7 @@ namespace UnityEngine
             private readonly Main m;
             internal MainModule(Main values) { m = values; }
             public MinMaxGradient startColor { get => m.startColor; set => m.startColor = value; }
-            public float duration { get => m.duration; set => m.duration = value; }
             public float simulationSpeed { get => m.simulationSpeed; set => m.simulationSpeed = value; }
-            public bool loop { get => m.loop; set => m.loop = value; }
-            public bool playOnAwake { get => m.playOnAwake; set => m.playOnAwake = value; }
-            public bool useUnscaledTime { get => m.useUnscaledTime; set => m.useUnscaledTime = value; }
         }
 
         public struct MinMaxGradient
@@ -59,30 +51,10 @@ namespace UnityEngine
 
         internal override void OnEngineEnable()
         {
-            if (mainValues.playOnAwake && !playing) Play(false);
+            if (!playing) Play(false); // Unity's playOnAwake
         }
 
-        private double Clock => mainValues.useUnscaledTime ? Time.unscaledTimeAsDouble : Time.timeAsDouble;
-
-        /// <summary>Seconds played, by the system's clock and simulation speed.</summary>
-        public float time
-        {
-            get
-            {
-                if (playing && !paused) { elapsed += (float)(Clock - lastClock) * mainValues.simulationSpeed; lastClock = Clock; }
-                return mainValues.loop || mainValues.duration <= 0f ? elapsed % Mathf.Max(1e-4f, mainValues.duration) : Mathf.Min(elapsed, mainValues.duration);
-            }
-        }
-
-        public bool isPlaying
-        {
-            get
-            {
-                if (!playing || paused) return false;
-                _ = time;
-                return mainValues.loop || elapsed < mainValues.duration + StartLifetime;
-            }
-        }
+        public bool isPlaying => playing && !paused;
 
         public bool IsAlive(bool withChildren = true)
         {
@@ -99,13 +71,7 @@ namespace UnityEngine
 
         public void Play(bool withChildren)
         {
-            foreach (var ps in Systems(withChildren))
-            {
-                if (!ps.paused && !ps.isPlaying) ps.elapsed = 0f;
-                ps.playing = true;
-                ps.paused = false;
-                ps.lastClock = ps.Clock;
-            }
+            foreach (var ps in Systems(withChildren)) { ps.playing = true; ps.paused = false; }
         }
 
         public void Pause() => Pause(true);
@@ -113,14 +79,14 @@ namespace UnityEngine
         public void Pause(bool withChildren)
         {
             foreach (var ps in Systems(withChildren))
-                if (ps.playing && !ps.paused) { _ = ps.time; ps.paused = true; }
+                if (ps.playing) ps.paused = true;
         }
 
         public void Stop() => Stop(true);
 
         public void Stop(bool withChildren)
         {
-            foreach (var ps in Systems(withChildren)) { ps.playing = ps.paused = false; ps.elapsed = 0f; }
+            foreach (var ps in Systems(withChildren)) ps.playing = ps.paused = false;
         }
 
         public void Clear() => Clear(true);

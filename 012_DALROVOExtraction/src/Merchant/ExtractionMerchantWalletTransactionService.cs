@@ -11,7 +11,7 @@ namespace DALROVO.Extraction
     /// </summary>
     public sealed class ExtractionMerchantWalletTransactionService
     {
-        private const string ResourceId = "BloodSample";
+        private const string ResourceId = ExtractionBloodSampleWallet.SupportedResourceId;
         private readonly IExtractionProfileStore store;
         private readonly ISharedMetaWallet wallet;
         private readonly ExtractionPlayableConfig config;
@@ -71,9 +71,7 @@ namespace DALROVO.Extraction
 
             var item = new ExtractionItemInstance(receiptId, offer.ItemDefinitionId, offer.Quantity, "MerchantPurchase", receiptId);
             ExtractionItemActionPolicyService.ApplyDefinitionPolicyToInstance(definition, item);
-            bool delivered = profile.Items.Register(item) &&
-                             profile.Ownership.Register(receiptId, ExtractionInventoryContainerType.Stash) &&
-                             profile.Stash.TryPlace(item, definition, x, y, rotated) &&
+            bool delivered = ExtractionProfileGrids.TryAdd(profile, item, definition, ExtractionInventoryContainerType.Stash, x, y, rotated) &&
                              commits.TryCommit(mutation, out _);
             if (!delivered)
             {

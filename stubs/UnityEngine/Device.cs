@@ -4,6 +4,8 @@
 // attached, and drawing calls draw nothing.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 
 namespace UnityEngine
@@ -40,7 +42,6 @@ namespace UnityEngine
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRateRatio = s_RefreshRate };
-        public static Resolution[] resolutions => new[] { currentResolution };
         public static void SetResolution(int width, int height, FullScreenMode mode) { s_Width = width; s_Height = height; fullScreenMode = mode; }
         public static void SetResolution(int width, int height, FullScreenMode mode, RefreshRate preferredRefreshRate) { SetResolution(width, height, mode); s_RefreshRate = preferredRefreshRate; }
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
@@ -66,8 +67,24 @@ namespace UnityEngine
         public static int graphicsMemorySize => 0;
         public static int graphicsShaderLevel => 0;
         public static int processorCount => Environment.ProcessorCount;
-        public static int processorFrequency => 0;
+        public static int processorFrequency => s_ProcessorMHz.Value;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+
+        private static readonly Lazy<int> s_ProcessorMHz = new Lazy<int>(ReadProcessorMHz);
+
+        // The processor's top clock in MHz where the system tells it (Linux); 0, Unity's "unknown", elsewhere.
+        private static int ReadProcessorMHz()
+        {
+            try
+            {
+                const string maxKHz = "/sys/devices/system/cpu/cpu0/cpufreq/cpuinfo_max_freq";
+                if (File.Exists(maxKHz)) return int.Parse(File.ReadAllText(maxKHz).Trim(), CultureInfo.InvariantCulture) / 1000;
+                if (!File.Exists("/proc/cpuinfo")) return 0;
+                string line = File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("cpu MHz"));
+                return line == null ? 0 : (int)double.Parse(line.Substring(line.IndexOf(':') + 1), CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException) { return 0; }
+        }
     }
 
     // The cursor keeps the image set on it; nothing is shown.
@@ -147,19 +164,12 @@ namespace UnityEngine
         public static string ToHtmlStringRGBA(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b) + Hex(c.a);
     }
 
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
-
     // There are no assets here: loading finds nothing; FindObjectsOfTypeAll sees every live object.
     public static class Resources
     {
         public static Object Load(string path) => null;
         public static Object Load(string path, Type systemTypeInstance) => null;
         public static T Load<T>(string path) where T : Object => null;
-        public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object { var r = new ResourceRequest(); r.Complete(); return r; }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live(type, true).ToArray();
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }

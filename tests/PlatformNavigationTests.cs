@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Reflection;
+using DALROVO;
+using DALROVO.CoreSystem;
 using DALROVO.PlatformNavigation;
 using TelnoLio.Pathfinding2D;
 using UnityEngine;
@@ -11,9 +13,9 @@ namespace Tests
     // over the level's colliders, bind the navigation service, then ask for paths.
     public class PlatformNavigationTests
     {
-        private static void Box(float centerX, float top, float width)
+        private static void Box(float centerX, float top, float width, int layer = 0)
         {
-            var go = new GameObject("Ground");
+            var go = new GameObject("Ground") { layer = layer };
             go.transform.position = new Vector3(centerX, top - 0.5f, 0f);
             go.AddComponent<BoxCollider2D>().size = new Vector2(width, 1f);
         }
@@ -75,6 +77,41 @@ namespace Tests
 
             service.ClearPath();
             Assert.False(service.GetCurrentCommandFrame().HasCommand);
+        }
+
+        // The room's updater with the default player data (jump speed 15, move speed 10): a one-unit step up over
+        // a 4-unit gap needs a higher launch than the lowest arc to stay within the air speed; a 5-unit gap can't be made.
+        [Theory]
+        [InlineData(2f, true)]
+        [InlineData(3f, false)]
+        public void TheUpdaterLinksAJumpOnlyAHigherLaunchCanMake(float rightStart, bool reachable)
+        {
+            EngineLoop.Reset();
+            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
+            EntityTests.Set(ScriptableObject.CreateInstance<POBAssetsData>(), ("<PlayerData>k__BackingField", ScriptableObject.CreateInstance<PlayerData>())).InitializeCurrent();
+            try
+            {
+                int platform = LayerMask.NameToLayer("Platform");
+                Box(-6f, 0f, 8f, platform);
+                Box(rightStart + 4f, 1f, 8f, platform);
+                var updater = new GameObject("Navigation").AddComponent<PathfindingGraphUpdater>();
+                updater.ManualGenerate();
+
+                var result = default(PlatformPathResult);
+                bool found = PlatformNavigationBootstrap.EnsureOn(updater.gameObject).Pathfinder.TryRequestPath(
+                    new PlatformPathRequest(new Vector3(-8f, 0f), new Vector3(rightStart + 6f, 1f), true, false, 1f), ref result);
+                Assert.Equal(reachable, found);
+                if (reachable)
+                    Assert.Equal(new[] { MoveCommandType.Walk, MoveCommandType.Jump, MoveCommandType.Walk }, result.Path.Commands.Select(c => c.CommandType));
+                else
+                    Assert.Equal(PlatformPathFailureReason.NoPath, result.FailureReason);
+            }
+            finally
+            {
+                typeof(ConfigInitSingleton<CoreCompConfig>).GetProperty("Current").SetValue(null, null);
+                typeof(ConfigInitSingleton<POBAssetsData>).GetProperty("Current").SetValue(null, null);
+                EngineLoop.Reset();
+            }
         }
     }
 }

@@ -14,8 +14,8 @@ namespace TelnoLio.Pathfinding2D
         /// <summary>
         /// Solves the launch velocity that carries the feet from <paramref name="from"/> to
         /// <paramref name="to"/>. The apex is the rise times the overshoot, at least 0.35 above
-        /// the higher end; the jump is unreachable when that apex needs more vertical speed than
-        /// allowed, or when the horizontal speed exceeds a positive air speed cap.
+        /// the higher end; where that arc is faster sideways than a positive air speed cap, a higher
+        /// launch is taken. The jump is unreachable when the launch needs more vertical speed than allowed.
         /// </summary>
         public static JumpCalculationResult CalculateJump(Vector2 from, Vector2 to, float maxJumpVelocity,
             float gravityScale, float overshoot, float maxAirHorizontalSpeed)
@@ -44,7 +44,15 @@ namespace TelnoLio.Pathfinding2D
                 return JumpCalculationResult.Unreachable;
             float velocityX = (to.x - from.x) / flightTime;
             if (maxAirHorizontalSpeed > 0f && Mathf.Abs(velocityX) > maxAirHorizontalSpeed + 0.0001f)
-                return JumpCalculationResult.Unreachable;
+            {
+                // A higher launch stays longer in the air: take the one whose flight time keeps the
+                // horizontal speed at the cap (g·t = vy + sqrt(vy² − 2g·rise) gives vy = g·t/2 + rise/t).
+                flightTime = Mathf.Abs(to.x - from.x) / maxAirHorizontalSpeed;
+                velocityY = gravity * flightTime * 0.5f + rise / flightTime;
+                if (velocityY > maxJumpVelocity + 0.0001f)
+                    return JumpCalculationResult.Unreachable;
+                velocityX = Mathf.Sign(to.x - from.x) * maxAirHorizontalSpeed;
+            }
 
             var trajectory = new Vector2[TrajectorySamples + 1];
             for (int i = 0; i <= TrajectorySamples; i++)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DALROVO;
 using UnityEngine;
 using TelnoLio.Core;
 
@@ -9,13 +10,46 @@ namespace TelnoLio.Achievement
     /// Keeps the state and progress of every achievement it holds. TriggerEvent counts an event
     /// against the conditions of each locked achievement; when all of them reach their target the
     /// achievement is unlocked and "Achievement.Unlocked" is raised on EventManager with its id.
+    /// The state is kept in the game's save (SaveUtilities) on every change and save, and read back on load.
     /// </summary>
     public class AchievementManager : Singleton<AchievementManager>
     {
+        private const string SaveKey = "AchievementSystem";
+
         [SerializeField] private List<AchievementSO> achievements = new List<AchievementSO>();
 
         private readonly Dictionary<string, AchievementState> states = new Dictionary<string, AchievementState>(StringComparer.Ordinal);
         private readonly Dictionary<string, AchievementProgress> progress = new Dictionary<string, AchievementProgress>(StringComparer.Ordinal);
+
+        private void Start()
+        {
+            BaseEvent<SaveGameEvent>.Register(Save);
+            BaseEvent<LoadGameEvent>.Register(Load);
+            Load();
+        }
+
+        protected override void OnDestroy()
+        {
+            BaseEvent<SaveGameEvent>.Unregister(Save);
+            BaseEvent<LoadGameEvent>.Unregister(Load);
+            base.OnDestroy();
+        }
+
+        private void Save() => SaveUtilities.AddPermKey(SaveKey, ExportSaveData());
+
+        /// <summary>A slot with no saved achievements starts with all of them locked.</summary>
+        private void Load()
+        {
+            AchievementSaveData data = SaveUtilities.LoadPermKey<AchievementSaveData>(SaveKey, null);
+            states.Clear();
+            progress.Clear();
+            if (data == null)
+                return;
+            foreach (var pair in data.States)
+                states[pair.Key] = pair.Value;
+            foreach (var pair in data.ProgressData)
+                progress[pair.Key] = pair.Value;
+        }
 
         public IReadOnlyList<AchievementSO> GetAllAchievements() => achievements;
 
@@ -81,6 +115,7 @@ namespace TelnoLio.Achievement
             if (string.IsNullOrEmpty(eventName))
                 return;
 
+            bool changed = false;
             foreach (AchievementSO achievement in achievements)
             {
                 if (!achievement || string.IsNullOrEmpty(achievement.AchievementId) || GetState(achievement) != AchievementState.Locked)
@@ -105,12 +140,17 @@ namespace TelnoLio.Achievement
                     counted = true;
                 }
 
+                changed |= counted;
+
                 if (counted && IsComplete(achievement))
                 {
                     states[achievement.AchievementId] = AchievementState.Unlocked;
                     EventManager.Trigger("Achievement.Unlocked", achievement.AchievementId);
                 }
             }
+
+            if (changed)
+                Save();
         }
 
         private bool IsComplete(AchievementSO achievement)

@@ -4,6 +4,7 @@ using DALROVO.POBUtilities;
 using System;
 using System.Collections.Generic;
 using Steamworks;
+using TelnoLio.Core;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
@@ -20,6 +21,7 @@ namespace DALROVO.Platform.Steam
         private Callback<FloatingGamepadTextInputDismissed_t> floatingGamepadTextInputDismissed;
         private Callback<UserStatsReceived_t> userStatsReceived;
         private Callback<UserStatsUnloaded_t> userStatsUnloaded;
+        private SteamAchievementSink achievementSink;
         private const float ResultCacheTTL = 30f;
         private const uint AppIdPlaceholder = 0u;
 
@@ -69,6 +71,12 @@ namespace DALROVO.Platform.Steam
                 {
                     crPlayers = CallResult<NumberOfCurrentPlayers_t>.Create(OnPlayers);
                     initialized = true;
+                    // The achievement manager's unlocks go to the sink, which queues them until
+                    // Steam is ready. Its InitializeAsync calls Initialize again, which skips this
+                    // block now that initialized is set.
+                    achievementSink = new SteamAchievementSink();
+                    EventManager.Subscribe<string>("Achievement.Unlocked", achievementSink.Unlock);
+                    achievementSink.InitializeAsync().Forget();
                 }
 
                 if (IsSteamReady())

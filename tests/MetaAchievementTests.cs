@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using DALROVO;
+using DALROVO.Platform.Steam;
 using TelnoLio.Achievement;
 using TelnoLio.Core;
 using UnityEngine;
@@ -12,11 +13,9 @@ namespace Tests
     // The game's achievement entry (POBAchievements) over its catalog, as the generated assets hold it.
     public class MetaAchievementTests
     {
-        [Fact]
-        public void GameOutcomesUnlockTheirCatalogAchievementsOnlyInAnOfficialSession()
+        // The manager as a scene holds it: one achievement per catalog definition.
+        private static AchievementManager CatalogManager()
         {
-            EngineLoop.Reset();
-            Start.Program.Boot();
             var manager = new GameObject("Achievements").AddComponent<AchievementManager>();
             var list = (List<AchievementSO>)typeof(AchievementManager).GetField("achievements", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
             foreach (var definition in POBAchievementCatalog.Definitions)
@@ -25,6 +24,16 @@ namespace Tests
                 JsonUtility.FromJsonOverwrite($"{{\"achievementId\":\"{definition.Id}\",\"conditions\":[{{\"EventName\":\"{definition.EventId}\",\"TargetCount\":{definition.TargetCount}}}]}}", achievement);
                 list.Add(achievement);
             }
+            return manager;
+        }
+
+        [Fact]
+        public void GameOutcomesUnlockTheirCatalogAchievementsOnlyInAnOfficialSession()
+        {
+            EngineLoop.Reset();
+            Start.Program.Boot();
+            var manager = CatalogManager();
+            var list = manager.GetAllAchievements();
             var unlocked = new List<string>();
             System.Action<string> onUnlock = unlocked.Add;
             EventManager.Subscribe("Achievement.Unlocked", onUnlock);
@@ -66,6 +75,57 @@ namespace Tests
             finally
             {
                 EventManager.Unsubscribe("Achievement.Unlocked", onUnlock);
+                EngineLoop.Reset();
+                Start.Program.Boot();
+            }
+        }
+
+        [Fact]
+        public void AnUnlockAndACounterStepSurviveARestartOnTheSameDataFolder()
+        {
+            SaveTests.InFreshDataFolder(folder =>
+            {
+                CatalogManager();
+                EngineLoop.Tick();
+                WorkshopSessionIntegrity.BeginStartup();
+                WorkshopSessionIntegrity.CompleteStartup();
+                Assert.True(POBAchievements.TriggerCanonical("ACH_YING"));
+                Start.Program.Execute("pob-save-game");
+                // A step after the game's save is in the save layer at once: the next flush of any system keeps it.
+                Assert.True(POBAchievements.AddCounter(POBAchievementCatalog.CollectionRelicEvent, 1));
+                SaveUtilities.FlushDirtyOnly();
+
+                // A restart drops every object and the save layer's cache; the new manager reads the slot file as it starts.
+                EngineLoop.Reset();
+                Start.Program.Boot();
+                var manager = CatalogManager();
+                EngineLoop.Tick();
+                Assert.Equal(AchievementState.Unlocked, manager.GetState("ACH_YING"));
+                Assert.Equal(1f / 20f, manager.GetProgress(manager.GetAllAchievements().Single(a => a.AchievementId == "ACH_RELIC_1")), 4);
+            });
+        }
+
+        [Fact]
+        public void AnUnlockReachesTheSteamSinksQueueWhileSteamIsNotRunning()
+        {
+            EngineLoop.Reset();
+            Start.Program.Boot();
+            // As the loading screen does once the start panel is open.
+            PlatformServiceFactory.Instance.Initialize();
+            var sink = (SteamAchievementSink)typeof(SteamPlatformService).GetField("achievementSink", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(PlatformServiceFactory.Instance);
+            var queue = (HashSet<string>)typeof(SteamAchievementSink).GetField("_pendingUnlocks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sink);
+            queue.Clear();
+            CatalogManager();
+            try
+            {
+                WorkshopSessionIntegrity.BeginStartup();
+                WorkshopSessionIntegrity.CompleteStartup();
+                Assert.True(POBAchievements.TriggerCanonical("ACH_YING"));
+                Assert.False(sink.IsReady);
+                Assert.Equal(new[] { "ACH_YING" }, queue);
+            }
+            finally
+            {
                 EngineLoop.Reset();
                 Start.Program.Boot();
             }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's engine (UnityEngine): the player's screen, quality settings, system
-// information, legacy input, clipboard, gizmos and IMGUI. The program runs headless: the screen keeps
-// the resolution asked of it, the graphics device is Unity's "Null Device", no input device is
-// attached, and drawing calls draw nothing.
+// information, legacy input, clipboard, gizmos, IMGUI and Resources. The program runs headless: the
+// screen keeps the resolution asked of it, the graphics device is Unity's "Null Device", no input
+// device is attached, drawing calls draw nothing, and Resources holds only the assets that code adds.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -164,12 +164,22 @@ namespace UnityEngine
         public static string ToHtmlStringRGBA(Color c) => Hex(c.r) + Hex(c.g) + Hex(c.b) + Hex(c.a);
     }
 
-    // There are no assets here: loading finds nothing; FindObjectsOfTypeAll sees every live object.
+    /// <summary>Not a Unity type: the stand-in's table of the assets in Resources folders, by path, empty until code
+    /// fills it (the game's content is not here, the tests fill it).</summary>
+    public static class ResourcesCatalog
+    {
+        internal static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+
+        public static void Add(string path, Object asset) => assets[path] = asset;
+    }
+
+    // Loading finds the asset that code added under the path (ResourcesCatalog), else null; FindObjectsOfTypeAll sees every live object.
     public static class Resources
     {
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type systemTypeInstance) => null;
-        public static T Load<T>(string path) where T : Object => null;
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type systemTypeInstance) =>
+            path != null && ResourcesCatalog.assets.TryGetValue(path, out var asset) && systemTypeInstance.IsInstanceOfType(asset) ? asset : null;
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.Live(type, true).ToArray();
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }

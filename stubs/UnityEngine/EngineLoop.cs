@@ -139,13 +139,15 @@ namespace UnityEngine
             for (int i = 0; i < frames && !QuitRequested; i++) Tick();
         }
 
-        /// <summary>Destroys every object and clears the loop, the clock and the scenes (for tests).</summary>
+        /// <summary>Destroys every object but the assets in Resources (which outlive a scene, as in Unity) and clears
+        /// the loop, the clock and the scenes (for tests).</summary>
         public static void Reset()
         {
             foreach (var go in GameObject.s_All.ToArray())
                 if (Object.Alive(go) && go.transform.m_Parent == null) go.DestroyNow();
-            foreach (var so in ScriptableObject.s_All.ToArray()) so.DestroyNow();
-            GameObject.s_All.Clear(); ScriptableObject.s_All.Clear();
+            foreach (var so in ScriptableObject.s_All.ToArray())
+                if (!ResourcesCatalog.assets.ContainsValue(so)) so.DestroyNow();
+            GameObject.s_All.Clear();
             s_Behaviours.Clear(); s_StartQueue.Clear(); s_Coroutines.Clear(); s_Invokes.Clear(); s_Destroys.Clear();
             s_FixedAccumulator = 0; s_QuitNotified = false; QuitRequested = false; ExitCode = 0;
             Time.ResetClock();

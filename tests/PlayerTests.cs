@@ -54,7 +54,8 @@ namespace Tests
             var hud = new GameObject("HUD", typeof(Canvas));
             hud.SetActive(false);
             var bars = hud.AddComponent<POBHUDManager>();
-            Set(bars, ("hudCanvasGroup", Child<CanvasGroup>(bars, "Bars")), ("resourcesLayout", Child<CanvasGroup>(bars, "Resources")), ("versionText", Child<TextMeshProUGUI>(bars, "Version")));
+            Set(bars, ("hudCanvasGroup", Child<CanvasGroup>(bars, "Bars")), ("resourcesLayout", Child<CanvasGroup>(bars, "Resources")), ("versionText", Child<TextMeshProUGUI>(bars, "Version")),
+                ("conditionGroup", Child<CanvasGroup>(bars, "Condition")), ("levelText", Child<TextMeshProUGUI>(bars, "Level")), ("difficultyText", Child<TextMeshProUGUI>(bars, "Difficulty")));
             hud.SetActive(true);
             var ui = new GameObject("UI", typeof(Canvas));
             ui.SetActive(false);
@@ -65,12 +66,13 @@ namespace Tests
             return manager;
         }
 
-        // The camera rig of the first scene: a main and a static virtual camera.
+        // The camera rig of the first scene: the camera with its brain, a main and a static virtual camera.
         internal static void CameraRig()
         {
             var cameras = new GameObject("Cameras");
             cameras.SetActive(false);
             var rig = cameras.AddComponent<CameraManager>();
+            Child<Camera>(rig, "Camera").gameObject.AddComponent<CinemachineBrain>();
             Child<CinemachineVirtualCamera>(rig, "Main").AddCinemachineComponent<CinemachineFramingTransposer>();
             Child<CinemachineVirtualCamera>(rig, "Static").AddCinemachineComponent<CinemachineFramingTransposer>();
             cameras.SetActive(true);

@@ -7,11 +7,14 @@ namespace DALROVO.Extraction
     {
         Storage,
         Merchant,
-        MerchantHall,
         Craft,
-        CraftingBench,
-        Workshop,
         Medical,
-        Clinic,
+
+        // Other spellings of one facility: the merchant's hall, the crafting bench or workshop,
+        // and the clinic.
+        MerchantHall = Merchant,
+        CraftingBench = Craft,
+        Workshop = Craft,
+        Clinic = Medical,
     }
 }

@@ -16,7 +16,6 @@ namespace DALROVO.Extraction
         DurableStorage,
         RaidBackpack,
         RaidSecureContainer,
-        MainBackpack,
         Backpack,
         Carry,
         Loot,
@@ -36,7 +35,7 @@ namespace DALROVO.Extraction
         // Other spellings of one place: every equipment slot (base or raid, told apart by the
         // "base-equipment"/"raid-equipment" subtype), the secure container (at the base and the one
         // a raid keeps), the raid's view of it, the base carry grid, the raid backpack, and the
-        // stash that crafting takes from and fills.
+        // stash that crafting and weapon growth take from and fill.
         EquipmentSlot = Equipment,
         BaseEquipment = Equipment,
         BaseEquipmentSlot = Equipment,
@@ -52,5 +51,6 @@ namespace DALROVO.Extraction
         RaidBackpackStart = RaidBackpack,
         RaidBag = RaidBackpack,
         MainBag = Stash,
+        MainBackpack = Stash,
     }
 }

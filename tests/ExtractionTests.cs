@@ -229,6 +229,26 @@ namespace Tests
             Assert.Equal((1, 1), (Count("scrap"), Count("cloth")));
         }
 
+        /// <summary>The BloodSample wallet is kept in the save slot, so this runs on a fresh data folder.</summary>
+        [Fact]
+        public void TheShippedBaseSellsCraftsAndGrowsTheStarterWeaponFromItsStores() => SaveTests.InFreshDataFolder(_ =>
+        {
+            var service = EnterBase(new Gate());
+            int Count(string definition) => service.Profile.Items.Entries.Where(i => i.DefinitionId == definition).Sum(i => i.Quantity);
+            int Balance() => service.TryGetBloodSampleBalance(out var balance) ? balance : -1;
+            Assert.True(service.TryGetFacilityLevel(ExtractionFacilityType.MerchantHall, out var merchant) && merchant > 0);
+            Assert.True(new ExtractionBloodSampleWallet().TryCredit(new SharedMetaWalletTransactionRequest("fund", "BloodSample", 10, "fund")).IsApplied);
+            Assert.True(service.TryPurchaseMerchantOfferAutoPlace("bandage-offer", out _));
+            Assert.False(service.TryPurchaseMerchantOfferAutoPlace("bandage-offer", out _));
+            Assert.Equal((4, 3), (Balance(), Count("starter-bandage")));
+            var views = new List<ExtractionCraftingRecipeView>();
+            Assert.True(service.TryGetAllCraftingRecipeViews(new ExtractionNoOpMetaProgressProvider(), views) && views.All(v => v.MeetsCraftingLevel));
+            Assert.True(service.TryCraftRecipeAutoPlace("bandage-recipe", new List<Box> { Box.MainBag }, Box.MainBag, out _));
+            Assert.Equal((2, 4), (Count("starter-cloth"), Count("starter-bandage")));
+            Assert.True(service.TryEnhanceWeapon(Spear, "grow-1", out var grown), grown.ToString());
+            Assert.Equal((2, 1), (Count("starter-scrap"), service.Profile.Items.Entries.Single(i => i.InstanceId == Spear).EnhancementLevel));
+        });
+
         [Fact]
         public void MetaRewardsCreditOnlyScrapToThePlayer()
         {

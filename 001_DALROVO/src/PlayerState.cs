@@ -7,8 +7,9 @@ namespace DALROVO
     /// <summary>
     /// Base of the player's states. Entering sets the state's animator bool, records the start
     /// time on the Core's gameplay clock and announces the state type; exiting clears the bool and
-    /// drops the dodge and super armor this state granted. Inputs are read on every logic update
-    /// and the collision checks run on entry and every physics update.
+    /// drops the dodge and super armor this state granted. The move input is read on every logic update,
+    /// the jump press when asked (so the jump state's CanJump, asked from another state, sees this
+    /// frame's press), and the collision checks run on entry and every physics update.
     /// </summary>
     public class PlayerState
     {
@@ -28,7 +29,7 @@ namespace DALROVO
 
         protected int xInput;
         protected int yInput;
-        protected bool jumpInput;
+        protected bool jumpInput => POBInputManager.ActionInputs[(int)PlayerInputType.Jump].IsPressed;
 
         protected PlayerState(Player player, PlayerStateMachine stateMachine, string animBoolName, StateType stateType)
         {
@@ -92,7 +93,6 @@ namespace DALROVO
         {
             xInput = POBInputManager.NormInputX;
             yInput = POBInputManager.NormInputY;
-            jumpInput = POBInputManager.ActionInputs[(int)PlayerInputType.Jump].IsPressed;
         }
 
         public virtual void PhysicsUpdate()

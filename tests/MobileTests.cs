@@ -1,9 +1,13 @@
+using System.Collections.Generic;
 using System.IO;
 using DALROVO;
+using DALROVO.CoreSystem;
+using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.Mobile;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
+using static Tests.EntityTests;
 
 namespace Tests
 {
@@ -48,6 +52,54 @@ namespace Tests
             // A light down-left touch reads as left only.
             stick.OnPointerDown(Pointer(3, -30f, -30f));
             Assert.Equal(new Vector2(-1f, 0f), stick.StabilizedDirection);
+        }
+
+        [Fact]
+        public void AStickDragAndAHeldJumpButtonMoveAndJumpThePlayer()
+        {
+            // The player's class as the assets data holds it, the managers of the first scene, the player.
+            Scene();
+            var assets = Set(ConfigInitSingleton<POBAssetsData>.Current, ("PlayerData", ScriptableObject.CreateInstance<PlayerData>()));
+            var tier = Set(new ClassTierData(), ("SkillData", ScriptableObject.CreateInstance<SkillDataSO>()), ("UltimateData", ScriptableObject.CreateInstance<SkillDataSO>()), ("InitUnlock", true));
+            assets.ClassData[PlayerClassType.Class2] = Set(ScriptableObject.CreateInstance<ClassData>(), ("tiers", new Dictionary<ClassTier, ClassTierData> { [ClassTier.I] = tier }));
+            PlayerTests.PanelManagerWithHud();
+            new GameObject("Game").AddComponent<GameManager>();
+            new GameObject("Input").AddComponent<POBInputManager>();
+            var player = PlayerTests.Hero((StatType.Health, 100), (StatType.MovementVectorPercent, 1));
+            // The touch controls as their canvas holds them: the stick and a jump button under the controller.
+            var controls = new GameObject("MobileControls");
+            controls.SetActive(false);
+            var stick = Stick();
+            stick.transform.SetParent(controls.transform);
+            var jump = PlayerTests.Child<TouchButton>(controls.transform, "JumpButton");
+            controls.AddComponent<MobileInputController>();
+            controls.SetActive(true);
+            EngineLoop.Tick();
+            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Gameplay);
+            player.ActivateGameplayRuntime();
+            var movement = player.Core.GetCoreComponent<Movement>();
+            try
+            {
+                stick.OnPointerDown(Pointer(1, 70f, 10f));
+                EngineLoop.Run(0.1f);
+                Assert.Equal((1, 0, stick.InputValue), (POBInputManager.NormInputX, POBInputManager.NormInputY, POBInputManager.MobileRawMoveInput));
+                Assert.True(movement.CurrentVelocity.x > 0f);
+
+                jump.OnPointerDown(Pointer(2, 0f, 0f));
+                EngineLoop.Run(0.1f);
+                Assert.True(movement.CurrentVelocity.y > 0f);
+
+                stick.OnPointerUp(Pointer(1, 0f, 0f));
+                jump.OnPointerUp(Pointer(2, 0f, 0f));
+                EngineLoop.Tick();
+                Assert.Equal((0, Vector2.zero), (POBInputManager.NormInputX, POBInputManager.MobileRawMoveInput));
+            }
+            finally
+            {
+                GameStateEvent.RaiseChangeGameStateEvent(this, GameState.None);
+                Quit();
+                EngineLoop.Reset();
+            }
         }
 
         [Fact]

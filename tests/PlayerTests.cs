@@ -19,14 +19,17 @@ namespace Tests
 {
     public class PlayerTests
     {
-        // The player as its prefab is built: a tagged root, its Core child with the core components
-        // and the two weapons the core imports, the inventory; the Player component wakes last and
-        // finds them. Its Start (class, states) is left out: no frame is ticked after.
+        // The player as its prefab is built: a tagged root, its Core child with the core components,
+        // the animator on its sprite and the two weapons the core imports, the inventory; the Player
+        // component wakes last and finds them. Its Start (class, states) needs a class in the assets data.
         internal static Player Hero(params (StatType type, float value)[] baseStats)
         {
             var root = new GameObject("Player") { tag = "Player" };
             root.SetActive(false);
             var core = Frame(root, baseStats);
+            var sprite = core.transform.Find("Sprite").gameObject;
+            sprite.AddComponent<Animator>();
+            sprite.AddComponent<PlayerAnimationEventHandler>();
             foreach (var hand in new[] { "Primary", "Secondary" })
             {
                 var weapon = new GameObject(hand);

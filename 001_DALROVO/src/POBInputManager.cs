@@ -299,6 +299,41 @@ namespace DALROVO
 
             // Poll for presentation mode changes
             PollPresentationModeChange();
+
+            // Touch controls: the stick sets the move input while dragged and zero once on release;
+            // each button's hold and its press (taken from the controller) go to the same inputs as
+            // a device's.
+            var mobile = MobileInputControllerResolver.Current;
+            if (mobile != null)
+            {
+                if (mobile.IsJoystickDragging || lastJoystickDragging)
+                {
+                    lastJoystickDragging = mobile.IsJoystickDragging;
+                    MobileRawMoveInput = lastJoystickDragging ? mobile.MoveInput : Vector2.zero;
+                    NormInputX = lastJoystickDragging ? Mathf.RoundToInt(mobile.Horizontal) : 0;
+                    NormInputY = lastJoystickDragging ? Mathf.RoundToInt(mobile.Vertical) : 0;
+                }
+
+                SetMobileHeld(ActionInputs, (int)PlayerInputType.Jump, mobile.JumpHeld, mobile.UseJumpInput());
+                SetMobileHeld(ActionInputs, (int)PlayerInputType.Dash, mobile.DashHeld, mobile.UseDashInput());
+                SetMobileHeld(ActionInputs, (int)PlayerInputType.Skill, mobile.SkillHeld, mobile.UseSkillInput());
+                SetMobileHeld(ActionInputs, (int)PlayerInputType.Ultimate, mobile.UltimateHeld, mobile.UseUltimateInput());
+                SetMobileHeld(AttackInputs, (int)WeaponType.Primary, mobile.AttackHeld, mobile.UseAttackInput());
+                SetMobileHeld(AttackInputs, (int)WeaponType.Secondary, mobile.SecondaryAttackHeld, mobile.UseSecondaryAttackInput());
+
+                // A tap shorter than a frame still reads as held for one frame. A press taken while
+                // the UI has the input is the UI's, and so is its release.
+                var interactHeld = mobile.UseInteractInput() | mobile.InteractHeld;
+                if (interactHeld != lastInteractHeld)
+                {
+                    lastInteractHeld = interactHeld;
+                    if (interactHeld)
+                        interactConsumedByUI = GameManager.CurrentGameState != GameState.Gameplay;
+                    if (!interactConsumedByUI)
+                        OnInteract?.Invoke(interactHeld);
+                }
+            }
+
             // Applied last so a scripted frame overwrites NormInputX/Y and button state set by
             // real input this frame; outside Gameplay the frame is dropped.
             ApplyAutoPilotFrame(requireGameplay: true);
@@ -914,9 +949,14 @@ namespace DALROVO
             OnInteract?.Invoke(held);
         }
 
-        private static void SetMobileHeld(IReadOnlyList<InputData> inputData, int index, bool isHeld)
+        private static void SetMobileHeld(IReadOnlyList<InputData> inputData, int index, bool isHeld, bool pressed)
         {
             inputData[index].IsHeld = isHeld;
+            if (!pressed)
+                return;
+
+            inputData[index].IsPressed = true;
+            inputData[index].StartTime = Time.unscaledTime;
         }
         #endregion
 

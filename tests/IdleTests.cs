@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using TALVOLIX;
+using TALVOLIX.Wallpaper;
+using TelnoLio.UI.Toast;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests
@@ -67,6 +71,189 @@ namespace Tests
                 (IdleFormula.Clock, IdleFormula.GrantFunc) = (previousClock, previousGrant);
                 IdleFormula.ClearRewardTarget();
                 IdleFormula.Profile = null;
+            }
+        }
+
+        private static string Capture(Action action)
+        {
+            var output = new StringWriter();
+            var (previousOut, previousError) = (Console.Out, Console.Error);
+            Console.SetOut(output);
+            Console.SetError(output);
+            try { action(); }
+            finally { Console.SetOut(previousOut); Console.SetError(previousError); }
+            return output.ToString();
+        }
+
+        // The idle panel's wallpaper button as the idle scene wires it. This player has no Windows
+        // desktop: the manager says so, nothing attaches, and the panel shows its alert.
+        [Fact]
+        public void WithoutAWindowsDesktopTheWallpaperButtonReportsItAndAlerts()
+        {
+            EngineLoop.Reset();
+            Toast.ClearAll();
+            var root = new GameObject("IdleModePanel");
+            root.SetActive(false);
+            var wallpaper = new GameObject("Wallpaper").AddComponent<Button>();
+            EntityTests.Set(root.AddComponent<IdleModePanel>(),
+                ("_wallPaperButton", wallpaper), ("_exitButton", new GameObject("Exit").AddComponent<Button>()));
+            root.SetActive(true);
+            try
+            {
+                var log = Capture(wallpaper.onClick.Invoke);
+                Assert.Contains("[Wallpaper] Attach failed: this player has no Windows desktop to host the window", log);
+                Assert.Contains("[IdleModePanel] 进入壁纸模式失败!", log);
+                Assert.False(WallpaperManager.IsAttached);
+                Assert.Single(Toast.Active);
+            }
+            finally
+            {
+                Toast.ClearAll();
+                EngineLoop.Reset();
+            }
+        }
+
+        // A Windows desktop in memory, as the manager reaches it through the backend: windows top
+        // to bottom (handle = place + 1), screen rectangles, one monitor.
+        private sealed class Desktop : IWin32WallpaperBackend
+        {
+            public sealed class Window { public string Class; public IntPtr Parent, Style; public RectInt Rect; public int Show = 1; public uint Process; public bool Alive = true; }
+            public readonly List<Window> Windows = new List<Window>();
+            public static readonly RectInt Monitor = new RectInt(0, 0, 2560, 1440);
+            public Window this[IntPtr handle] => Windows[(int)handle - 1];
+
+            public IntPtr Add(string className, RectInt rect, IntPtr parent = default, int style = 0, uint process = 0)
+            {
+                Windows.Add(new Window { Class = className, Rect = rect, Parent = parent, Style = (IntPtr)style, Process = process });
+                return (IntPtr)Windows.Count;
+            }
+
+            public IntPtr FindWindow(string className, string windowName) => FindWindowEx(IntPtr.Zero, IntPtr.Zero, className, windowName);
+            public IntPtr FindWindowEx(IntPtr parent, IntPtr childAfter, string className, string windowName) =>
+                (IntPtr)(Windows.FindIndex((int)childAfter, w => w.Alive && w.Parent == parent && w.Class == className) + 1);
+            public IntPtr SendMessageTimeout(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, uint flags, uint timeout, out IntPtr result) => result = (IntPtr)1;
+            public bool EnumWindows(Func<IntPtr, IntPtr, bool> callback, IntPtr lParam)
+            {
+                for (var i = 0; i < Windows.Count; i++)
+                    if (Windows[i].Alive && Windows[i].Parent == IntPtr.Zero && !callback((IntPtr)(i + 1), lParam)) return false;
+                return true;
+            }
+            public string GetClassName(IntPtr hWnd) => this[hWnd].Class;
+            public IntPtr SetParent(IntPtr hWndChild, IntPtr hWndNewParent)
+            {
+                var previous = this[hWndChild].Parent;
+                this[hWndChild].Parent = hWndNewParent;
+                return previous == IntPtr.Zero ? (IntPtr)(-1) : previous;   // a top-level window's parent is the desktop
+            }
+            public IntPtr GetParent(IntPtr hWnd) => this[hWnd].Parent;
+            public IntPtr GetWindowLong(IntPtr hWnd, int nIndex) => this[hWnd].Style;
+            public IntPtr SetWindowLong(IntPtr hWnd, int nIndex, IntPtr value) { var old = this[hWnd].Style; this[hWnd].Style = value; return old; }
+            public bool SetWindowPos(IntPtr hWnd, IntPtr insertAfter, int x, int y, int width, int height, uint flags)
+            {
+                var origin = Vector2Int.zero;
+                if (this[hWnd].Parent != IntPtr.Zero) ClientToScreen(this[hWnd].Parent, ref origin);
+                this[hWnd].Rect = new RectInt(origin.x + x, origin.y + y, width, height);
+                return true;
+            }
+            public bool ShowWindow(IntPtr hWnd, int showCommand) { this[hWnd].Show = showCommand; return true; }
+            public bool TryGetWindowRect(IntPtr hWnd, out RectInt rect) { rect = this[hWnd].Rect; return true; }
+            public bool TryGetWindowPlacement(IntPtr hWnd, out WindowPlacementDiagnostic placement)
+            {
+                placement = new WindowPlacementDiagnostic(this[hWnd].Show, this[hWnd].Rect);
+                return true;
+            }
+            public bool IsWindow(IntPtr hWnd) => this[hWnd].Alive;
+            public IntPtr MonitorFromWindow(IntPtr hWnd, int flags) => (IntPtr)1;
+            public bool TryGetMonitorRect(IntPtr monitor, out RectInt rect) { rect = Monitor; return true; }
+            public bool ClientToScreen(IntPtr hWnd, ref Vector2Int point) { point += this[hWnd].Rect.position; return true; }
+            public uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId) { processId = this[hWnd].Process; return 1; }
+            public int GetLastError() => 1168;   // ERROR_NOT_FOUND
+
+            public IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam) => throw new NotSupportedException();
+            public IntPtr GetAncestor(IntPtr hWnd, uint flags) => throw new NotSupportedException();
+            public IntPtr GetWindow(IntPtr hWnd, uint command) => throw new NotSupportedException();
+            public bool MoveWindow(IntPtr hWnd, int x, int y, int width, int height, bool repaint) => throw new NotSupportedException();
+            public bool TryGetClientRect(IntPtr hWnd, out RectInt rect) => throw new NotSupportedException();
+            public bool AdjustWindowRectEx(ref RectInt rect, int style, bool hasMenu, int exStyle) => throw new NotSupportedException();
+            public bool IsWindowVisible(IntPtr hWnd) => throw new NotSupportedException();
+            public IntPtr GetForegroundWindow() => throw new NotSupportedException();
+            public uint GetWindowThreadProcessId(IntPtr hWnd) => throw new NotSupportedException();
+            public bool AttachThreadInput(uint idAttach, uint idAttachTo, bool attach) => throw new NotSupportedException();
+            public bool SetForegroundWindow(IntPtr hWnd) => throw new NotSupportedException();
+            public IntPtr SetActiveWindow(IntPtr hWnd) => throw new NotSupportedException();
+            public IntPtr SetFocus(IntPtr hWnd) => throw new NotSupportedException();
+        }
+
+        private sealed class Tray : IWallpaperTrayBackend
+        {
+            public IntPtr Window;
+            public Action Click;
+            public bool IsShowing { get; private set; }
+            public bool Show(IntPtr unityWindow, string tooltip, Action onLeftClick, Action onDoubleClick)
+            {
+                (Window, Click, IsShowing) = (unityWindow, onLeftClick, true);
+                return true;
+            }
+            public void Hide() => IsShowing = false;
+        }
+
+        [Fact]
+        public void WallpaperModeHostsThePlayerWindowInTheDesktopLayerAndPutsItBackAsItWas()
+        {
+            // The layer spans the virtual screen, whose origin lies left of the player's monitor.
+            var screen = new RectInt(-1920, 0, 4480, 1440);
+            var desktop = new Desktop();
+            desktop.Add("UnityWndClass", new RectInt(0, 0, 800, 600));   // another program's player
+            var player = desktop.Add("UnityWndClass", new RectInt(100, 80, 1280, 720), style: 0x10CF0000,
+                process: (uint)Environment.ProcessId);
+            var icons = desktop.Add("WorkerW", screen);
+            desktop.Add("SHELLDLL_DefView", screen, icons);
+            var layer = desktop.Add("WorkerW", screen);
+            desktop.Add("Progman", screen);
+            var (window, tray, changes, exits) = (desktop[player], new Tray(), new List<bool>(), new List<bool>());
+            var handled = true;
+            var previous = (WallpaperManager.Backend, WallpaperManager.TrayBackend, WallpaperManager.TrayExitRequestHandler);
+            (WallpaperManager.Backend, WallpaperManager.TrayBackend) = (desktop, tray);
+            WallpaperManager.TrayExitRequestHandler = () => { exits.Add(handled); return handled; };
+            WallpaperManager.OnAttachedChanged += changes.Add;
+            try
+            {
+                Assert.True(WallpaperManager.Attach());
+                Assert.True(WallpaperManager.Attach());
+                Assert.Equal((layer, 0x50000000, Desktop.Monitor), (window.Parent, (int)window.Style, window.Rect));   // a visible frameless child
+                Assert.Equal((true, player), (tray.IsShowing, tray.Window));
+                tray.Click();
+                Assert.True(WallpaperManager.IsAttached);   // the controller took the request and leaves in its own time
+                window.Rect = new RectInt(5, 5, 10, 10);
+                WallpaperManager.Tick();
+                Assert.Equal(Desktop.Monitor, window.Rect);
+
+                WallpaperManager.Detach();
+                Assert.Equal((IntPtr.Zero, 0x10CF0000, new RectInt(100, 80, 1280, 720), 1, false),
+                    (window.Parent, (int)window.Style, window.Rect, window.Show, tray.IsShowing));
+
+                // A request nobody takes detaches at once; so does a tick once the shell's layer is gone.
+                handled = false;
+                WallpaperManager.Attach();
+                tray.Click();
+                Assert.Equal(IntPtr.Zero, window.Parent);
+                WallpaperManager.Attach();
+                desktop[layer].Alive = false;
+                WallpaperManager.Tick();
+                Assert.Equal((IntPtr.Zero, 0x10CF0000, false), (window.Parent, (int)window.Style, WallpaperManager.IsAttached));
+                Assert.Equal(new[] { true, false, true, false, true, false }, changes);
+                Assert.Equal(new[] { true, false }, exits);
+
+                // With no layer behind the icons nothing changes, and the failure gives the error and placement.
+                var log = Capture(() => Assert.False(WallpaperManager.Attach()));
+                Assert.Contains("no wallpaper layer behind the desktop icons (error 1168, window placement show=1 normal=(x:100, y:80, width:1280, height:720))", log);
+                Assert.Equal((IntPtr.Zero, 6, false), (window.Parent, changes.Count, tray.IsShowing));
+            }
+            finally
+            {
+                WallpaperManager.Detach();
+                WallpaperManager.OnAttachedChanged -= changes.Add;
+                (WallpaperManager.Backend, WallpaperManager.TrayBackend, WallpaperManager.TrayExitRequestHandler) = previous;
             }
         }
     }

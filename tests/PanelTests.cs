@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
+using DALROVO.Item;
+using DALROVO.Talent;
 using TelnoLio.Achievement;
 using TMPro;
 using UnityEngine;
@@ -115,6 +118,52 @@ namespace Tests
             Assert.False(pause.gameObject.activeInHierarchy);
             Assert.Equal(new[] { GameState.UI, GameState.UI, GameState.UI, GameState.UI, GameState.UI, GameState.Gameplay }, scene.States);
         }
+
+        [Fact]
+        public void TheTalentAndInventoryPanelsFindTheirPartsWhileHiddenAndOpenWithTheirContents() => DialogueTests.InFreshDataFolder(() =>
+        {
+            using var scene = new Scene();
+            var talents = scene.Prefab<TalentPanel>(POBPanelKey.TalentUI);
+            var node = new GameObject("Node", typeof(RectTransform), typeof(Button));
+            var element = Set(node.AddComponent<TalentUIElement>(), ("button", node.GetComponent<Button>()), ("iconImage", Child<Image>(node.transform, "Icon")),
+                ("iconBG", Child<Image>(node.transform, "Back")), ("stacks", Child<TextMeshProUGUI>(node.transform, "Stacks")));
+            var tree = Child<TalentUIGenerator>(talents, "Tree");
+            Set(tree, ("talentPrefab", element), ("talentContainer", Child<RectTransform>(tree, "Container")));
+            Set(talents, ("resetButton", Child<Button>(talents, "Reset")));
+            var inventory = scene.Prefab<InventoryUIPanel>(POBPanelKey.InventoryPanel);
+            GameObject Labelled(string name) { Child<TextMeshProUGUI>(Child<Button>(inventory, name), "Label"); return inventory.transform.Find(name).gameObject; }
+            Set(inventory, ("classButton", Labelled("Class")), ("statsButton", Labelled("Stats")), ("keepsakeButton", Labelled("Keepsake")),
+                ("cardsLayout", Child<RectTransform>(inventory, "Cards")), ("buffsLayout", Child<Transform>(inventory, "Buffs")));
+            scene.Load();
+            var classes = ScriptableObject.CreateInstance<PixelCrushers.TextTable>();
+            classes.SetFieldTextForLanguage("Class2", "Default", "Knight");
+            Set(ScriptableObject.CreateInstance<TextConfig>(), ("ClassTable", classes)).InitializeCurrent();
+            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<TalentConfig>().InitializeCurrent();
+            var byId = (Dictionary<string, TalentDataSO>)typeof(POBAssets).GetField("talentById", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var saved = new Dictionary<string, TalentDataSO>(byId);
+            byId.Clear();
+            byId["T_ROOT"] = Set(ScriptableObject.CreateInstance<TalentDataSO>(), ("ID", "T_ROOT"), ("MaxStacks", 1), ("ResourcesCost", new Resources()),
+                ("PrerequisiteTalents", new TalentDataSO[0]), ("VisibilityRequirement", QuestUnlockRequirement.AlwaysUnlocked));
+            Hero((StatType.Health, 100));
+            try
+            {
+                Assert.True(scene.Manager.OpenRegisteredPanel(POBPanelKey.TalentUI));
+                Assert.Equal(new[] { "T_ROOT" }, scene.Panel<TalentPanel>(POBPanelKey.TalentUI).GetComponentInChildren<TalentUIGenerator>().TalentUIElements.Keys.Select(talent => talent.ID));
+                scene.Manager.PlayerClosePanel();
+                // A match history row opens the inventory on its record.
+                var record = new MatchHistoryRecord { PlayerClassType = "Class2", PlayerClassTier = 2 };
+                Assert.True(scene.Manager.OpenRegisteredPanel<InventoryUIPanel>(POBPanelKey.InventoryPanel, panel => panel.SetProvider(new HistoryInventoryProvider(record))));
+                Assert.StartsWith("Knight[", Find<TMP_Text>(scene.Panel<InventoryUIPanel>(POBPanelKey.InventoryPanel), "Class/Label").text);
+            }
+            finally
+            {
+                byId.Clear();
+                foreach (var (id, talent) in saved) byId[id] = talent;
+                foreach (var config in new[] { typeof(TextConfig), typeof(CoreCompConfig), typeof(TalentConfig) })
+                    typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
+            }
+        });
 
         // Scripted rolls in place of the run's block RNG: Next keeps the deck in order, NextDouble
         // gives the queued values.

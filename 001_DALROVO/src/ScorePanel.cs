@@ -64,11 +64,11 @@ namespace DALROVO{
         float nextSettlementRetry;
         readonly System.Text.StringBuilder sb = new System.Text.StringBuilder(256);
         protected override UniTask OnInitAsync(){
-            restartText = restartButton.GetComponentInChildren<TextMeshProUGUI>(true);
-            bugReportText = bugReportButton.GetComponentInChildren<TextMeshProUGUI>(true);
-            copySeedText = copySeedButton.GetComponentInChildren<TextMeshProUGUI>(true);
+            restartText = restartButton.GetComponentInChildren<TextMeshProUGUI>();
+            bugReportText = bugReportButton.GetComponentInChildren<TextMeshProUGUI>();
+            copySeedText = copySeedButton.GetComponentInChildren<TextMeshProUGUI>();
             EnsureBuildDetailsButton();
-            buildDetailsText = buildDetailsButton ? buildDetailsButton.GetComponentInChildren<TextMeshProUGUI>(true) : null;
+            buildDetailsText = buildDetailsButton ? buildDetailsButton.GetComponentInChildren<TextMeshProUGUI>() : null;
             return base.OnInitAsync();
         }
         public override void OnEnter(){

@@ -67,8 +67,8 @@ namespace DALROVO
         {
             EnsureMenuSlots();
 
-            reductionText ??= reductionObj.GetComponentInChildren<TextMeshProUGUI>(true);
-            reductionButton ??= reductionObj.GetComponentInChildren<Button>(true);
+            reductionText ??= reductionObj.GetComponentInChildren<TextMeshProUGUI>();
+            reductionButton ??= reductionObj.GetComponentInChildren<Button>();
             UpdateStock();
             UpdateMenu();
 

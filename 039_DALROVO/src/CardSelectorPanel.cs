@@ -75,7 +75,7 @@ namespace DALROVO
 
             if (reRollText == null)
             {
-                reRollText = reRollButton.GetComponentInChildren<TextMeshProUGUI>(true);
+                reRollText = reRollButton.GetComponentInChildren<TextMeshProUGUI>();
             }
 
             // The router hands requests to this panel; a false return tells it no options could be

@@ -132,10 +132,9 @@ namespace UnityEngine
 
         internal IEnumerable<Component> Descendants(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
             foreach (var c in m_Components.ToArray()) if (Alive(c)) yield return c;
             foreach (var child in m_Transform.m_Children.ToArray())
-                if (Alive(child)) foreach (var c in child.gameObject.Descendants(includeInactive)) yield return c;
+                if (Alive(child) && (includeInactive || child.gameObject.m_ActiveSelf)) foreach (var c in child.gameObject.Descendants(includeInactive)) yield return c;
         }
         internal IEnumerable<Component> Ancestors(bool includeInactive)
         {

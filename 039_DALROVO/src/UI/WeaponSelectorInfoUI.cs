@@ -1339,19 +1339,19 @@ namespace DALROVO.UI
             {
                 return;
             }
-            buttonSelector = selectButton.GetComponentInChildren<POBButtonSelector>(true);
-            upgradeButton = upgradeCanvas.GetComponentInChildren<Button>(true);
-            transformButton = transformCanvas.GetComponentInChildren<Button>(true);
-            enhancementButton = enhancementCanvas.GetComponentInChildren<Button>(true);
-            upgradeText = upgradeButton.GetComponentInChildren<TMP_Text>(true);
-            transformText = transformButton.GetComponentInChildren<TMP_Text>(true);
-            enhancementText = enhancementButton.GetComponentInChildren<TMP_Text>(true);
+            buttonSelector = selectButton.GetComponentInChildren<POBButtonSelector>();
+            upgradeButton = upgradeCanvas.GetComponentInChildren<Button>();
+            transformButton = transformCanvas.GetComponentInChildren<Button>();
+            enhancementButton = enhancementCanvas.GetComponentInChildren<Button>();
+            upgradeText = upgradeButton.GetComponentInChildren<TMP_Text>();
+            transformText = transformButton.GetComponentInChildren<TMP_Text>();
+            enhancementText = enhancementButton.GetComponentInChildren<TMP_Text>();
             EnsureRerollOverlay();
             EnsureRerollHoldEvents();
             if (forgeCanvas)
             {
-                forgeButton = forgeCanvas.GetComponentInChildren<Button>(true);
-                forgeText = forgeButton.GetComponentInChildren<TMP_Text>(true);
+                forgeButton = forgeCanvas.GetComponentInChildren<Button>();
+                forgeText = forgeButton.GetComponentInChildren<TMP_Text>();
             }
         }
 

@@ -12,6 +12,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.UI;
 using Xunit;
 using static Tests.EntityTests;
@@ -118,6 +120,29 @@ namespace Tests
             Assert.False(pause.gameObject.activeInHierarchy);
             Assert.Equal(new[] { GameState.UI, GameState.UI, GameState.UI, GameState.UI, GameState.UI, GameState.Gameplay }, scene.States);
         }
+
+        [Fact]
+        public void AKeyOnTheLoadingScreenOpensTheStartPanelOnceItCan() => DialogueTests.InFreshDataFolder(() =>
+        {
+            using var scene = new Scene();
+            var start = scene.Prefab<StartPanel>(POBPanelKey.StartPanel);
+            Set(start, ("mask", Child<Image>(start, "Mask")), ("mainContent", Child<CanvasGroup>(start, "Content")));
+            Set(CameraManager.Instance, ("MainCamera", new GameObject("Camera").AddComponent<Camera>()));
+            var keyboard = Keyboard.current ?? InputSystem.AddDevice<Keyboard>();
+            var screen = new GameObject("Loading");
+            screen.SetActive(false);
+            Set(screen.AddComponent<LoadingManager>(), ("blackBG", Child<CanvasGroup>(screen.transform, "Black")), ("loadingCanvasGroup", Child<CanvasGroup>(screen.transform, "Loading")),
+                ("loadingText", Child<TextMeshProUGUI>(screen.transform, "Text")), ("loadingDots", Child<TextMeshProUGUI>(screen.transform, "Dots")),
+                ("anyInputPanelGroup", Child<CanvasGroup>(screen.transform, "Prompt")), ("anyInputText", Child<TextMeshProUGUI>(screen.transform, "PressAnyKey")));
+            screen.SetActive(true);
+            // The menu's load ends (here without its content) before the start panel is registered: the prompt waits.
+            EngineLoop.Run(3f);
+            Assert.Null(PanelManager.CurrentPanel);
+            scene.Load();
+            InputState.Change(keyboard[Key.Space], 1f);
+            InputState.Change(keyboard[Key.Space], 0f);
+            Assert.Same(scene.Panel<StartPanel>(POBPanelKey.StartPanel), PanelManager.CurrentPanel);
+        });
 
         [Fact]
         public void TheTalentAndInventoryPanelsFindTheirPartsWhileHiddenAndOpenWithTheirContents() => DialogueTests.InFreshDataFolder(() =>

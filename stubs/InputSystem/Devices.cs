@@ -257,10 +257,11 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        internal static bool IsLayout(InputDevice device, string layout)
+        /// <summary>Whether a device or control is of a layout or one derived from it (a control's layout is its type's name less "Control").</summary>
+        internal static bool IsLayout(InputControl control, string layout)
         {
-            for (var t = device.GetType(); t != null && t != typeof(InputControl); t = t.BaseType)
-                if (string.Equals(t.Name, layout, StringComparison.OrdinalIgnoreCase)) return true;
+            for (var t = control.GetType(); t != null && t != typeof(InputControl); t = t.BaseType)
+                if (string.Equals(t.Name, layout, StringComparison.OrdinalIgnoreCase) || string.Equals(t.Name, layout + "Control", StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
     }

@@ -26,24 +26,24 @@ namespace UnityEngine.InputSystem
             return true;
         }
 
-        /// <summary>The controls of the existing devices that a path names ("&lt;Layout&gt;/control/child" or "/Device/control").</summary>
+        /// <summary>The controls of the existing devices that a path names ("&lt;Layout&gt;/control/child", "/Device/control" or
+        /// "*/&lt;Button&gt;"): each part is a name, "*" (any) or "&lt;Layout&gt;" (that layout or one derived from it).</summary>
         public static List<InputControl> Match(string path)
         {
             var result = new List<InputControl>();
-            if (string.IsNullOrEmpty(path)) return result;
-            string layout, rest;
-            if (!Split(path, out layout, out rest))
+            var parts = (path ?? "").Split('/').Where(p => p.Length > 0).ToArray();
+            if (parts.Length == 0) return result;
+            void Walk(InputControl c, int i)
             {
-                var parts = path.TrimStart('/').Split(new[] { '/' }, 2);
-                if (parts.Length < 2) return result;
-                foreach (var d in InputSystem.devices)
-                    if (string.Equals(d.name, parts[0], StringComparison.OrdinalIgnoreCase) && d.TryGetChildControl(parts[1]) is InputControl c) result.Add(c);
-                return result;
+                if (i == parts.Length) { result.Add(c); return; }
+                foreach (var child in c.children) if (Fits(child, parts[i])) Walk(child, i + 1);
             }
-            foreach (var d in InputSystem.devices)
-                if (InputSystem.IsLayout(d, layout) && d.TryGetChildControl(rest) is InputControl c) result.Add(c);
+            foreach (var d in InputSystem.devices) if (Fits(d, parts[0])) Walk(d, 1);
             return result;
         }
+
+        private static bool Fits(InputControl c, string part) =>
+            part == "*" || (part[0] == '<' && part.EndsWith(">") ? InputSystem.IsLayout(c, part.Substring(1, part.Length - 2)) : string.Equals(c.name, part, StringComparison.OrdinalIgnoreCase));
 
         public static string PathOf(InputControl control)
         {

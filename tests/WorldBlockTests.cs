@@ -1,8 +1,15 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using DALROVO;
 using DALROVO.AbilitySystem.EffectComponents;
+using DALROVO.AssetsSystem;
+using DALROVO.Item;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using Xunit;
+using static Tests.PlayerTests;
 using static Tests.WorldBlueprintTests;
 
 namespace Tests
@@ -20,6 +27,76 @@ namespace Tests
             var player = new TransitionRoomSpecialPlayerSnapshot(health, new Dictionary<ResourceType, int> { [ResourceType.Coin] = coins }, 0, 0, 0, health * 100, 100);
             var result = TransitionRoomSpecialResolver.Roll(chance, entries, player, points, new System.Random(seed));
             return result.ShouldSpawn ? result.Entry.Id + "@" + result.SpawnPointIndex : "none";
+        }
+
+        // A room prefab in the content catalog entered as the scene manager enters one: spawned from the catalog
+        // through the room cache, woken, then its blocks initialised.
+        private static Room Enter(GameObject prefab)
+        {
+            var key = prefab.name + Guid.NewGuid().ToString("N");   // the room cache keeps what it loaded by key
+            AddressableCatalog.Add(key, prefab);
+            var task = RoomUtility.SpawnRoomAsync(key, Vector3.zero, PoolType.Room);
+            for (var i = 0; i < 10 && !task.GetAwaiter().IsCompleted; i++) EngineLoop.Tick();
+            var room = task.GetAwaiter().GetResult();
+            AddressableCatalog.Remove(key);
+            room.gameObject.SetActive(true);
+            ((Action)typeof(POBSceneManager).GetField(nameof(POBSceneManager.OnInitRoom), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))?.Invoke();
+            return room;
+        }
+
+        // A room holding one block between selector pickups (a sprite each), the pickups' configs and their material.
+        private static (GameObject prefab, T block) RoomWith<T>(string name, params string[] selectors) where T : BlockBase
+        {
+            EntityTests.Scene();
+            PlayerJobsTests.Stands();
+            EntityTests.Set(ConfigInitSingleton<POBPrefabConfig>.Current, ("GenericMaterial", new Material(Shader.Find("Sprites/Pickup"))));
+            ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            prefab.AddComponent<Room>();
+            var block = Child<T>(prefab.transform, "Block");
+            EntityTests.Set(block, ("BlockBattles", new List<BlockBattle>()), ("musicReference", new AudioReference()),
+                ("selectors", selectors.Select(lane => { var pickup = Child<SelectorPickup>(block, lane); Child<SpriteRenderer>(pickup, "Sprite"); return pickup; }).ToArray()));
+            return (prefab, block);
+        }
+
+        [Fact]
+        public void RoomsEnteredFromTheirPrefabOfferTheirSelectorsAndTheLabRollsTheRoomsOwnGroups()
+        {
+            static BoxCollider2D Player() => new GameObject("Player").AddComponent<BoxCollider2D>();
+            var (race, horses) = RoomWith<HorseRaceBlock>("HorseRace", "Lane1", "Lane2");
+            var icons = Enumerable.Range(0, 2).Select(_ => Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)).ToArray();
+            EntityTests.Set(horses, ("horseGroups", icons.Select((icon, i) => new HorseGroup { Icon = icon, HorseName = "Horse" + i }).ToList()),
+                ("worldStart", Child<Transform>(horses, "Start")), ("worldFinish", Child<Transform>(horses, "Finish")));
+            try
+            {
+                var room = Enter(race);
+                room.GetComponentInChildren<HorseRaceBlock>().SendMessage("OnTriggerEnter2D", Player());
+                var offered = room.GetComponentsInChildren<SelectorPickup>();
+                Assert.All(offered, selector => Assert.True(selector.GetComponent<BoxCollider2D>().enabled));
+                Assert.Equal(icons.ToHashSet(), offered.Select(selector => selector.GetComponentInChildren<SpriteRenderer>().sprite).ToHashSet());
+
+                // The lab's groups (each with a spawn point) are rolled onto its selectors: the room's own, not the prefab's.
+                var (lab, block) = RoomWith<LabBlock>("Lab", "Left", "Right");
+                LabGroup Wave(string name)
+                {
+                    var wave = Child<Transform>(block, name);
+                    Child<EnemySpawnPoint>(Child<Transform>(wave, "Group"), "Point").EntitiesToSpawn.Add(new EntityNameAndWeight("Slime", 1));
+                    return EntityTests.Set(new LabGroup(), ("EnemeyGroup", wave), ("EndTotalRoomCount", 99f), ("Weight", 1));
+                }
+                EntityTests.Set(block, ("groups", new List<LabGroup> { Wave("Wave1"), Wave("Wave2") }), ("positions", new[] { Vector2.left, Vector2.right }));
+                room = Enter(lab);
+                room.GetComponentInChildren<LabBlock>().SendMessage("OnTriggerEnter2D", Player());
+                foreach (var wave in new[] { "Block/Wave1", "Block/Wave2" })
+                    Assert.Equal((true, false), (BattleManager.TryGetFirstRegisteredSpawnPosition(room.transform.Find(wave), out _),
+                        BattleManager.TryGetFirstRegisteredSpawnPosition(lab.transform.Find(wave), out _)));
+            }
+            finally
+            {
+                foreach (var config in new[] { typeof(PickupConfig), typeof(POBPrefabConfig), typeof(EffectsConfig), typeof(TextConfig) })
+                    typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
+                EngineLoop.Reset();
+            }
         }
 
         [Fact]

@@ -250,7 +250,12 @@ namespace UnityEngine
                 case string _: return v;
             }
             var t = v.GetType();
-            if (t.IsValueType) return v;
+            if (t.IsValueType)
+            {
+                // The game's serializable struct arrives boxed as its own copy: its references are pointed into the clone in place.
+                if (t.Assembly != s_Own && depth <= 12 && t.IsDefined(typeof(SerializableAttribute), false) && !(t.Namespace ?? "").StartsWith("System")) CopyFields(v, v, map, depth + 1);
+                return v;
+            }
             if (map.TryGetValue(v, out var seen)) return seen;
             if (t.IsArray && t.GetArrayRank() == 1)
             {

@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
 using UnityEngine;
@@ -6,7 +8,7 @@ using static Tests.DialogueTests;
 
 namespace Tests
 {
-    // The particle limiter the projectile and ability effects ask before they play a card's particles.
+    // The particle limiter the projectile and ability effects ask before they play a card's particles; the screen effects.
     public class EffectsTests
     {
         private static Core Entity(string name)
@@ -14,6 +16,47 @@ namespace Tests
             var body = new GameObject("Core");
             body.transform.SetParent(new GameObject(name).transform);
             return body.AddComponent<Core>();
+        }
+
+        // The LoadAssets config as the game's lazily loaded singleton holds it once Resources has handed it over (null lets it go).
+        private static void Loaded(LoadAssets assets)
+        {
+            var lazy = (Lazy<LoadAssets>)typeof(ConfigLoadSingleton<LoadAssets>).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            _ = lazy.Value;
+            typeof(Lazy<LoadAssets>).GetField("_value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lazy, assets);
+        }
+
+        [Fact]
+        public void ScreenCutAndShatterScreenFromTheConsoleSetTheEffectValuesTheirArgumentsGive()
+        {
+            EngineLoop.Reset();
+            new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            new GameObject("Effects").AddComponent<EffectManager>();
+            var feature = ScriptableObject.CreateInstance<Blit>();
+            var slash = new Material(Shader.Find("Hidden/POB/ScreenShatterSlash"));
+            Loaded(Set(Set(ScriptableObject.CreateInstance<LoadAssets>(), "ScreenShatterFeature", feature), "ScreenShatterSlashMaterial", slash));
+            try
+            {
+                // A cut of strength 0.8 over 1.2 s, played a quarter second after the command: halfway through it.
+                Start.Program.Execute("ScreenCut 30 1.2 0.8");
+                EngineLoop.Run(0.85f);
+                Assert.Equal((slash, slash.FindPass("ScreenFracture")), (feature.settings.blitMaterial, feature.settings.blitMaterialPassIndex));
+                Assert.Equal(0.8f, Shader.GetGlobalFloat(ShaderID.ShatterAmount));
+                Assert.InRange(Shader.GetGlobalFloat(ScreenFractureSettings.ProgressId), 0.4f, 0.6f);
+                EngineLoop.Run(1f);
+                Assert.Equal(0f, Shader.GetGlobalFloat(ShaderID.ShatterAmount));
+
+                // The legacy shatter: up to 1 in 0.08 s, then chunks fall at 0.02 of the shatter as both fade over 1 s.
+                Start.Program.Execute("ShatterScreen 1 0.02 1");
+                EngineLoop.Run(0.85f);
+                Assert.InRange(Shader.GetGlobalFloat(ShaderID.ShatterAmount), 0.1f, 0.9f);
+                Assert.Equal(0.02f, Shader.GetGlobalFloat(ShaderID.ChunkFallSpeed) / Shader.GetGlobalFloat(ShaderID.ShatterAmount), 4);
+            }
+            finally
+            {
+                Loaded(null);
+                EngineLoop.Reset();
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
-// Stand-in for Unity's engine (UnityEngine): shaders and shader properties. Nothing is drawn; property
-// names get stable ids, and the values set on materials, blocks and globals are kept and read back.
+// Stand-in for Unity's engine (UnityEngine): shaders and shader properties. Nothing is drawn; a shader that
+// is found runs and has the passes asked for by name, property names get stable ids, and the values set on
+// materials, blocks and globals are kept and read back.
 using System;
 using System.Collections.Generic;
 
@@ -48,8 +49,11 @@ namespace UnityEngine
             return shader;
         }
 
-        /// <summary>Whether the shader runs on the graphics device: there is none.</summary>
-        public bool isSupported => false;
+        /// <summary>Whether the shader runs on the graphics device: a shader that is found does (nothing is drawn).</summary>
+        public bool isSupported => true;
+
+        /// <summary>The passes that the game asked for by name, in the order first asked.</summary>
+        internal readonly List<string> passes = new List<string>();
 
         public static void SetGlobalFloat(string name, float value) => globals.Set(PropertyToID(name), value);
         public static void SetGlobalFloat(int nameID, float value) => globals.Set(nameID, value);
@@ -122,8 +126,13 @@ namespace UnityEngine
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, List<Vector4> values) => this.values.Set(nameID, values.ToArray());
 
-        /// <summary>The stand-in's shaders have no passes.</summary>
-        public int FindPass(string passName) => -1;
+        /// <summary>The shader has the passes asked for by name: the same index for the same name.</summary>
+        public int FindPass(string passName)
+        {
+            if (shader == null) return -1;
+            if (!shader.passes.Contains(passName)) shader.passes.Add(passName);
+            return shader.passes.IndexOf(passName);
+        }
     }
 
     public sealed class MaterialPropertyBlock

@@ -59,10 +59,12 @@ namespace NorreZo.Utility
 
         void OnEnable()
         {
+            Apply();
         }
 
         void OnDisable()
         {
+            Release();
         }
 
         /// <summary>

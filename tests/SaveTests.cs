@@ -252,6 +252,27 @@ namespace Tests
         }
 
         [Fact]
+        public void AnArchiveChangeBeforeAGameLoadsKeepsWhatTheLastStartSaved()
+        {
+            InFreshDataFolder(_ =>
+            {
+                Start.Program.Execute("pob-archive unlock entry_a");
+                Start.Program.Execute("pob-archive unlock entry_b");
+                Start.Program.Execute("pob-archive dialogue entry_b 7");
+                POBArchiveRuntime.LoadSaveData(null);
+                EngineLoop.Reset();
+                Start.Program.Boot();
+
+                Start.Program.Execute("pob-archive unlock entry_c");
+                POBArchiveRuntime.LoadSaveData(null);
+                BaseEvent<LoadGameEvent>.Trigger();
+                var saved = POBArchiveRuntime.GetSaveData();
+                Assert.Equal((true, true, true, true), (saved.IsUnlocked("entry_a"), saved.IsUnlocked("entry_b"), saved.HasSeenDialogueEntry("entry_b", 7), saved.IsUnlocked("entry_c")));
+                POBArchiveRuntime.LoadSaveData(null);
+            });
+        }
+
+        [Fact]
         public void MessageChaptersUnlockWithAffectionAndStayWithTheirSlot()
         {
             InFreshDataFolder(_ =>

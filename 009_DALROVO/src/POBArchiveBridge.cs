@@ -4,7 +4,8 @@ namespace DALROVO
 {
     /// <summary>
     /// Connects the archive (POBArchiveRuntime) to the save layer (SaveUtilities): its state is one
-    /// permanent key, written on every change and read back whenever a game is loaded.
+    /// permanent key, written on every change and read back at start (before any change) and whenever a
+    /// game is loaded.
     /// </summary>
     public static class POBArchiveBridge
     {
@@ -25,6 +26,7 @@ namespace DALROVO
         {
             BaseEvent<LoadGameEvent>.Unregister(LoadArchiveState);
             BaseEvent<LoadGameEvent>.Register(LoadArchiveState);
+            LoadArchiveState();
         }
     }
 }

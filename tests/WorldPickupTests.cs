@@ -19,7 +19,8 @@ namespace Tests
         private static void Field<T>(T target, string name, object value) =>
             typeof(T).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
-        // A room with the pool manager, the configs pickups build their price and prompt canvases from, and a buyer.
+        // A room with the pool manager, the configs pickups build their price and prompt canvases from, the effects a
+        // refused purchase plays, and a buyer.
         private static void InRoom(Action<Core, Dictionary<ResourceType, int>> test)
         {
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tworld-" + Guid.NewGuid().ToString("N")));
@@ -38,6 +39,9 @@ namespace Tests
             Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), "TextPopup", new GameObject("Popup").AddComponent<DamageNumbersPro.DamageNumberMesh>()).InitializeCurrent();
             ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
             new GameObject("Assets").AddComponent<AssetsManager>();
+            ScriptableObject.CreateInstance<EffectsConfig>().InitializeCurrent();
+            var effects = new GameObject("Effects");
+            Field(effects.AddComponent<EffectManager>(), "purchaseDeniedFB", effects.AddComponent<MoreMountains.Feedbacks.MMF_Player>());
 
             var root = new GameObject("Buyer");
             root.SetActive(false);
@@ -59,7 +63,7 @@ namespace Tests
             finally
             {
                 POBSceneManager.CurrentRunMode = GameRunMode.None;
-                foreach (var config in new[] { typeof(ConfigInitSingleton<PickupConfig>), typeof(ConfigInitSingleton<POBPrefabConfig>), typeof(ConfigInitSingleton<TextConfig>) })
+                foreach (var config in new[] { typeof(ConfigInitSingleton<PickupConfig>), typeof(ConfigInitSingleton<POBPrefabConfig>), typeof(ConfigInitSingleton<TextConfig>), typeof(ConfigInitSingleton<EffectsConfig>) })
                     config.GetProperty("Current").SetValue(null, null);
             }
         }
@@ -77,7 +81,7 @@ namespace Tests
             Field(gacha, "gachaItems", new List<GachaItem> { Prize("Big", 2, 1000f), Prize("Small", 1, 0.001f) });
             Field<POBPickup>(gacha, "basePrice", new Dictionary<ResourceType, int> { [ResourceType.Coin] = 5 });
             machine.SetActive(true);
-            coins[ResourceType.Coin] = 10;
+            coins[ResourceType.Coin] = 20;
 
             // Four paid rolls: the heavy prize until its two are gone, then the light one, then nothing is left.
             var drawn = new List<string>();
@@ -90,6 +94,30 @@ namespace Tests
                 drawn.AddRange(UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.name).Where(name => !before.Remove(name)));
             }
             Assert.Equal(new[] { "Big(Clone)", "Big(Clone)", "Small(Clone)" }, drawn);
+        });
+
+        [Fact]
+        public void EachPaidGachaPressRollsOnceAndAPressWhileRollingOrWithoutTheCoinsChargesNothing() => InRoom((buyer, coins) =>
+        {
+            var machine = new GameObject("Gacha");
+            machine.SetActive(false);
+            var gacha = machine.AddComponent<GachaPickup>();
+            Field(gacha, "gachaItems", new List<GachaItem> { Prize("Prize", 3, 1f) });
+            Field<POBPickup>(gacha, "basePrice", new Dictionary<ResourceType, int> { [ResourceType.Coin] = 7 });
+            machine.SetActive(true);
+            coins[ResourceType.Coin] = 16;
+
+            // Two presses at a time, the second while the first one rolls: 16 coins pay for two rolls at 7.
+            var prizes = new List<int>();
+            foreach (var left in new[] { 9, 2, 2 })
+            {
+                gacha.TryTriggerInteraction(buyer);
+                gacha.TryTriggerInteraction(buyer);
+                Assert.Equal(left, coins[ResourceType.Coin]);
+                EngineLoop.Run(0.1f);
+                prizes.Add(UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == "Prize(Clone)"));
+            }
+            Assert.Equal(new[] { 1, 2, 2 }, prizes);
         });
 
         [Fact]

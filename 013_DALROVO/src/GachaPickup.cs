@@ -102,7 +102,7 @@ namespace DALROVO
 
             // Payment happens before the roll starts (Immediate timing), so a failed or empty
             // resolve still costs the player.
-            if (!TryPurchase(this, core, false))
+            if (!TryPurchase(this, core))
             {
                 return;
             }

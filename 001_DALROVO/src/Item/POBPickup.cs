@@ -888,7 +888,6 @@ namespace DALROVO.Item
                 case InteractionPurchaseTiming.PurchaseBeforeInteract:
                 case InteractionPurchaseTiming.BeforeEffect:
                 case InteractionPurchaseTiming.BeforeInteractNoDeferredConsume:
-                case InteractionPurchaseTiming.Immediate:
                 case InteractionPurchaseTiming.OnInteractStartBeforeAnimation:
                 case InteractionPurchaseTiming.AfterPurchase:
                     if (!TryPurchase(this, core))
@@ -910,6 +909,7 @@ namespace DALROVO.Item
                     return true;
                 case InteractionPurchaseTiming.PurchaseInsideInteract:
                 case InteractionPurchaseTiming.LogicalExtractionAction:
+                case InteractionPurchaseTiming.Immediate:
                     HandleInteract(core);
                     return true;
                 default:
@@ -1051,9 +1051,10 @@ namespace DALROVO.Item
         }
 
         /// <summary>
-        /// The subclasses' names group into the three timings: pay first (Before…, Immediate,
-        /// AfterPurchase), interact first and charge later (After…, Defer…, OnRelease, OnUse,
-        /// UntilPanelClosed), or leave it all to HandleInteract (LogicalExtractionAction).
+        /// The subclasses' names group into the three timings: pay first (Before…, AfterPurchase),
+        /// interact first and charge later (After…, Defer…, OnRelease, OnUse, UntilPanelClosed), or
+        /// leave it all to HandleInteract (LogicalExtractionAction, and Immediate: the gacha pays as
+        /// its roll starts).
         /// </summary>
         protected enum InteractionPurchaseTiming
         {

@@ -79,7 +79,7 @@ namespace Tests
         }
 
         // A group of spawn points under the wave's root, each naming the entity it spawns.
-        private static void Group(Transform wave, params string[] entities)
+        internal static void Group(Transform wave, params string[] entities)
         {
             var group = new GameObject("Group").transform;
             group.SetParent(wave);

@@ -1,7 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
 using DALROVO;
 using DALROVO.AbilitySystem.EffectComponents;
+using DALROVO.CoreSystem;
+using DALROVO.FSMSystem;
+using DALROVO.Item;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using Xunit;
 using static Tests.WorldBlueprintTests;
 
@@ -78,6 +83,63 @@ namespace Tests
                 HorseRaceManager.OnHorseSkillPromptUI -= show;
                 HorseRaceManager.DisableUI();
                 HorseRaceManager.ClearRunners();
+            }
+        }
+
+        // A room's block as its prefab lays it out, in an arena of the room's type: the block (asleep until the test has
+        // set it up) with the two selectors the player picks from, and the material and texts they show.
+        private static (T block, SelectorPickup[] selectors) Block<T>(RoomType roomType) where T : BlockBase
+        {
+            BattleTests.Arena(roomType, roomType.ToString());
+            WorldPickupTests.PickupCanvases();
+            Set(ConfigInitSingleton<POBPrefabConfig>.Current, "GenericMaterial", new Material((Shader)null));
+            ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
+            var root = new GameObject(typeof(T).Name);
+            root.SetActive(false);
+            var selectors = new[] { "Left", "Right" }.Select(side => new GameObject(side).AddComponent<SelectorPickup>()).ToArray();
+            foreach (var selector in selectors) selector.transform.SetParent(root.transform);
+            return (EntityTests.Set(root.AddComponent<T>(), ("selectors", selectors), ("BlockBattles", new List<BlockBattle>())), selectors);
+        }
+
+        // The player walks in (the block's trigger) and picks the left selector.
+        private static void EnterAndPickLeft(BlockBase block, SelectorPickup[] selectors)
+        {
+            block.InitBlock();
+            block.SendMessage("OnTriggerEnter2D", new GameObject("Player").AddComponent<BoxCollider2D>());
+            selectors[0].HandleInteract(null);
+        }
+
+        private static void LeaveBlock(BlockBase block, string prefab)
+        {
+            block.gameObject.SetActive(false);
+            EntityTests.Quit();
+            BattleTests.Leave();
+            AddressableCatalog.Remove(prefab);
+        }
+
+        [Fact]
+        public void WhenThePlayersHorseFallsItRetiresAndTheNextRaceIsOffered()
+        {
+            var (race, selectors) = Block<HorseRaceBlock>(RoomType.GamblingRoom);
+            BattleTests.Prefab<EntityBase>("Horse");
+            EntityTests.Set(race, ("horseGroups", new List<HorseGroup> { new() { HorseName = "Horse" }, new() { HorseName = "Horse" } }),
+                ("positions", new[] { Vector3.zero, Vector3.right }), ("worldStart", new GameObject("Start").transform), ("worldFinish", new GameObject("Finish").transform));
+            race.gameObject.SetActive(true);
+            try
+            {
+                EnterAndPickLeft(race, selectors);
+                EngineLoop.Run(0.1f);
+                var chosen = CoreManager.ActiveCores.Single(core => core.IsPlayer);
+                CoreManager.ActiveCores.Single(core => core.EntityType == EntityType.Enemy).TryGetCustomData<int>(out var otherLane);
+                race.NotifyRaceResult(otherLane);
+                Assert.False(selectors[0].GetComponent<BoxCollider2D>().enabled);
+
+                chosen.GetCoreComponent<Stats>().DecreaseCurrent(StatType.Health, 1000);
+                Assert.Equal((false, true), (chosen.Root.activeSelf, selectors[0].GetComponent<BoxCollider2D>().enabled));
+            }
+            finally
+            {
+                LeaveBlock(race, "Horse");
             }
         }
     }

@@ -19,12 +19,9 @@ namespace Tests
         private static void Field<T>(T target, string name, object value) =>
             typeof(T).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
-        // A room with the pool manager, the configs pickups build their price and prompt canvases from, the effects a
-        // refused purchase plays, and a buyer.
-        private static void InRoom(Action<Core, Dictionary<ResourceType, int>> test)
+        // The price canvas and the prompt (hold bar, description) that the pickup config gives each pickup.
+        internal static void PickupCanvases()
         {
-            Environment.SetEnvironmentVariable("GAME_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tworld-" + Guid.NewGuid().ToString("N")));
-            EngineLoop.Reset();
             var price = new GameObject("Price").AddComponent<Canvas>();
             new GameObject("Text").AddComponent<TextMeshProUGUI>().transform.SetParent(price.transform);
             var prompt = new GameObject("Prompt").AddComponent<CanvasGroup>();
@@ -36,6 +33,15 @@ namespace Tests
             layout.transform.SetParent(prompt.transform);
             new GameObject("Des").AddComponent<TextMeshProUGUI>().transform.SetParent(layout.transform);
             Set(Set(ScriptableObject.CreateInstance<PickupConfig>(), "PriceCanvas", price), "ProgressUI", prompt).InitializeCurrent();
+        }
+
+        // A room with the pool manager, the configs pickups build their price and prompt canvases from, the effects a
+        // refused purchase plays, and a buyer.
+        private static void InRoom(Action<Core, Dictionary<ResourceType, int>> test)
+        {
+            Environment.SetEnvironmentVariable("GAME_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tworld-" + Guid.NewGuid().ToString("N")));
+            EngineLoop.Reset();
+            PickupCanvases();
             Set(ScriptableObject.CreateInstance<POBPrefabConfig>(), "TextPopup", new GameObject("Popup").AddComponent<DamageNumbersPro.DamageNumberMesh>()).InitializeCurrent();
             ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
             new GameObject("Assets").AddComponent<AssetsManager>();

@@ -263,9 +263,9 @@ namespace DALROVO.CoreSystem
                 OnSpawnDeathBody?.Invoke();
             }
 
-            // The player is never pooled or deactivated here; only non-player roots leave the
-            // scene.
-            if (!core.IsPlayer)
+            // The player (its root tagged Player, as Core.Init tells it) is never pooled or
+            // deactivated here; every other root leaves the scene, allies of type Player included.
+            if (!core.Root.CompareTag("Player"))
             {
                 using (endlessCopyPhaseDiagnostics
                     ? EndlessCardCountDiagnostics.MeasureScope(

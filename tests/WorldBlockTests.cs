@@ -142,5 +142,30 @@ namespace Tests
                 LeaveBlock(race, "Horse");
             }
         }
+
+        [Fact]
+        public void ALabPickSpawnsThePickedGroupForThePlayerAndTheOtherAsEnemies()
+        {
+            var (lab, selectors) = Block<LabBlock>(RoomType.Lab);
+            BattleTests.Prefab<EntityBase>("Rat");
+            LabGroup Cage(string name)
+            {
+                var cage = new GameObject(name).transform;
+                BattleTests.Group(cage, "Rat");
+                return EntityTests.Set(new LabGroup(), ("EnemeyGroup", cage), ("EndTotalRoomCount", 100f), ("Weight", 1));
+            }
+            EntityTests.Set(lab, ("groups", new List<LabGroup> { Cage("Red"), Cage("Blue") }), ("positions", new[] { Vector2.zero, Vector2.right }));
+            lab.gameObject.SetActive(true);
+            try
+            {
+                EnterAndPickLeft(lab, selectors);
+                EngineLoop.Run(0.3f);
+                Assert.Equal((1, 1), (CoreManager.CheckActiveEntities(EntityType.Player), CoreManager.CheckActiveEntities(EntityType.Enemy)));
+            }
+            finally
+            {
+                LeaveBlock(lab, "Rat");
+            }
+        }
     }
 }

@@ -122,8 +122,9 @@ namespace DALROVO
         private void OnSelectorPicked(SelectorPickup selected)
         {
             // The current battle ends before a new round starts. This triggers HandleCoreDisable,
-            // which does nothing here while startBattle is false.
-            BattleManager.Instance.ForceEndBattle();
+            // which does nothing here while startBattle is false. The rolled groups stay
+            // registered, so HandleSelected can spawn them.
+            BattleManager.Instance.ForceEndBattle(false);
 
             if(selectedGroups.TryGetValue(selected, out var id))
                 POBAnalytics.LogTimeline("Lab-Pick",id.name);

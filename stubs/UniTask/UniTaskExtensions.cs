@@ -71,23 +71,25 @@ namespace Cysharp.Threading.Tasks
         }
 
         /// <summary>The Task as a UniTask; its continuation resumes on the player loop's thread.</summary>
-        public static UniTask<T> AsUniTask<T>(this Task<T> task)
+        public static UniTask<T> AsUniTask<T>(this Task<T> task) => AsUniTask(task, () => task.Result);
+
+        public static UniTask AsUniTask(this Task task) => AsUniTask(task, () => true).AsUniTask();
+
+        private static UniTask<T> AsUniTask<T>(Task task, Func<T> result)
         {
             var promise = new UniTaskPromise<T>();
             void Complete()
             {
                 if (task.IsCanceled) promise.TrySetCanceled();
                 else if (task.IsFaulted) promise.TrySetException(task.Exception.InnerExceptions.Count == 1 ? task.Exception.InnerException : task.Exception);
-                else promise.TrySetResult(task.Result);
+                else promise.TrySetResult(result());
             }
             if (task.IsCompleted) Complete();
-            else task.ConfigureAwait(false).GetAwaiter().UnsafeOnCompleted(() => PlayerLoopRunner.Post(Complete));
+            // Run where the task completes: a task completed on the loop's thread completes the UniTask there at once
+            // (an await's continuation would go to the thread pool under a synchronization context, frames later).
+            else task.ContinueWith(_ => PlayerLoopRunner.Post(Complete), CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
             return new UniTask<T>(promise);
         }
-
-        public static UniTask AsUniTask(this Task task) => AsUniTask(Wrap(task)).AsUniTask();
-
-        private static async Task<bool> Wrap(Task task) { await task.ConfigureAwait(false); return true; }
 
         private sealed class Timer : IDisposable
         {

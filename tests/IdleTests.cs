@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using DALROVO;
 using TALVOLIX;
 using TALVOLIX.Wallpaper;
 using TelnoLio.UI.Toast;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Tests
@@ -85,33 +85,37 @@ namespace Tests
             return output.ToString();
         }
 
-        // The idle panel's wallpaper button as the idle scene wires it. This player has no Windows
-        // desktop: the manager says so, nothing attaches, and the panel shows its alert.
+        // Wallpaper mode as the user asks for it on the console, with the idle controller as the idle scene holds it.
+        // This player has no Windows desktop: the manager says so, and the controller rolls idle mode back and alerts.
         [Fact]
-        public void WithoutAWindowsDesktopTheWallpaperButtonReportsItAndAlerts()
+        public void WithoutAWindowsDesktopWallpaperModeIsReportedAndIdleModeRollsBack() => SaveTests.InFreshDataFolder(_ =>
         {
-            EngineLoop.Reset();
             Toast.ClearAll();
-            var root = new GameObject("IdleModePanel");
-            root.SetActive(false);
-            var wallpaper = new GameObject("Wallpaper").AddComponent<Button>();
-            EntityTests.Set(root.AddComponent<IdleModePanel>(),
-                ("_wallPaperButton", wallpaper), ("_exitButton", new GameObject("Exit").AddComponent<Button>()));
-            root.SetActive(true);
+            var profile = ScriptableObject.CreateInstance<IdleProfile>();
+            var theme = ScriptableObject.CreateInstance<IdleTheme>();
+            theme.visionConfig = EntityTests.Set(ScriptableObject.CreateInstance<RoomVisionConfig>(), ("RoomVisionSettings", new[] { new RoomVisionSettings() }));
+            profile.themes.Add(theme);
+            profile.InitializeCurrent();
+            EntityTests.Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", ScriptableObject.CreateInstance<Blit>()));
+            new GameObject("Effects").AddComponent<EffectManager>();
+            var idle = new GameObject("IdleMode").AddComponent<IdleModeController>();
+            var frameRate = Application.targetFrameRate;
             try
             {
-                var log = Capture(wallpaper.onClick.Invoke);
+                var log = Capture(() => { Start.Program.Execute("pob-idle-enter true"); EngineLoop.Run(1f); });
                 Assert.Contains("[Wallpaper] Attach failed: this player has no Windows desktop to host the window", log);
-                Assert.Contains("[IdleModePanel] 进入壁纸模式失败!", log);
-                Assert.False(WallpaperManager.IsAttached);
+                Assert.Contains("[IdleMode] Wallpaper attach failed, rolling back idle mode", log);
+                Assert.Equal((IdleModeController.LifecycleState.Idle, frameRate, false), (idle.State, Application.targetFrameRate, WallpaperManager.IsAttached));
                 Assert.Single(Toast.Active);
             }
             finally
             {
                 Toast.ClearAll();
-                EngineLoop.Reset();
+                IdleFormula.Profile = null;
+                typeof(ConfigInitSingleton<IdleProfile>).GetProperty("Current").SetValue(null, null);
+                EntityTests.Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", null));
             }
-        }
+        });
 
         // A Windows desktop in memory, as the manager reaches it through the backend: windows top
         // to bottom (handle = place + 1), screen rectangles, one monitor.

@@ -1,5 +1,3 @@
-using System;
-using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
 using UnityEngine;
@@ -18,14 +16,6 @@ namespace Tests
             return body.AddComponent<Core>();
         }
 
-        // The LoadAssets config as the game's lazily loaded singleton holds it once Resources has handed it over (null lets it go).
-        private static void Loaded(LoadAssets assets)
-        {
-            var lazy = (Lazy<LoadAssets>)typeof(ConfigLoadSingleton<LoadAssets>).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            _ = lazy.Value;
-            typeof(Lazy<LoadAssets>).GetField("_value", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lazy, assets);
-        }
-
         [Fact]
         public void ScreenCutAndShatterScreenFromTheConsoleSetTheEffectValuesTheirArgumentsGive()
         {
@@ -34,7 +24,7 @@ namespace Tests
             new GameObject("Effects").AddComponent<EffectManager>();
             var feature = ScriptableObject.CreateInstance<Blit>();
             var slash = new Material(Shader.Find("Hidden/POB/ScreenShatterSlash"));
-            Loaded(Set(Set(ScriptableObject.CreateInstance<LoadAssets>(), "ScreenShatterFeature", feature), "ScreenShatterSlashMaterial", slash));
+            var assets = Set(Set(ConfigLoadSingleton<LoadAssets>.Current, "ScreenShatterFeature", feature), "ScreenShatterSlashMaterial", slash);
             try
             {
                 // A cut of strength 0.8 over 1.2 s, played a quarter second after the command: halfway through it.
@@ -54,7 +44,7 @@ namespace Tests
             }
             finally
             {
-                Loaded(null);
+                Set(Set(assets, "ScreenShatterFeature", null), "ScreenShatterSlashMaterial", null);
                 EngineLoop.Reset();
             }
         }

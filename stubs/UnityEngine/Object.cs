@@ -194,8 +194,8 @@ namespace UnityEngine
     }
 
     // Unity's copy of serialized state: public fields not [NonSerialized] and [SerializeField] fields of
-    // serializable types; references into the copied hierarchy point at the copies. Stand-in types of
-    // this assembly are copied field by field.
+    // serializable types, and on Odin's SerializedMonoBehaviour the dictionaries that Odin keeps; references
+    // into the copied hierarchy point at the copies. Stand-in types of this assembly are copied field by field.
     internal static class Cloner
     {
         private static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
@@ -207,6 +207,7 @@ namespace UnityEngine
             {
                 if (s_Fields.TryGetValue(type, out var f)) return f;
                 var list = new List<FieldInfo>();
+                bool odin = typeof(Sirenix.OdinInspector.SerializedMonoBehaviour).IsAssignableFrom(type);
                 for (var t = type; t != null && t != typeof(object) && t != typeof(Object) && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour) && t != typeof(Transform) && t != typeof(ScriptableObject); t = t.BaseType)
                 {
                     bool own = t.Assembly == s_Own;
@@ -214,12 +215,14 @@ namespace UnityEngine
                     {
                         if (own) { if (!Cloner.NotSerialized(fi) && !typeof(Delegate).IsAssignableFrom(fi.FieldType)) list.Add(fi); continue; }
                         if (fi.IsInitOnly || Cloner.NotSerialized(fi)) continue;
-                        if ((fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) && Serializable(fi.FieldType)) list.Add(fi);
+                        if ((fi.IsPublic || fi.IsDefined(typeof(SerializeField), false)) && (Serializable(fi.FieldType) || odin && IsDictionary(fi.FieldType))) list.Add(fi);
                     }
                 }
                 return s_Fields[type] = list.ToArray();
             }
         }
+
+        private static bool IsDictionary(Type t) => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>);
 
         internal static bool NotSerialized(FieldInfo f) => f.IsDefined(typeof(NonSerializedAttribute), false);
 
@@ -269,6 +272,13 @@ namespace UnityEngine
                 var l = (IList)v; var c = (IList)Activator.CreateInstance(t, l.Count);
                 map[v] = c;
                 foreach (var e in l) c.Add(CloneValue(e, map, depth + 1));
+                return c;
+            }
+            if (IsDictionary(t))
+            {
+                var d = (IDictionary)v; var c = (IDictionary)Activator.CreateInstance(t);
+                map[v] = c;
+                foreach (DictionaryEntry e in d) c[CloneValue(e.Key, map, depth + 1)] = CloneValue(e.Value, map, depth + 1);
                 return c;
             }
             if (depth > 12 || !t.IsDefined(typeof(SerializableAttribute), false) || (t.Namespace != null && t.Namespace.StartsWith("System")) || typeof(Delegate).IsAssignableFrom(t)) return v;

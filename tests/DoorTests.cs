@@ -43,30 +43,48 @@ namespace Tests
             Assert.Equal(2f, panel.localPosition.y, 4);
         }
 
-        // The scene around a room change: the managers the transition goes through, the room in the level config (loaded
-        // from Resources), its prefab in the content catalog, and the scene manager with its loading cover.
+        // The scene around a room change: the managers the transition goes through, the player, the room in the level
+        // config (loaded from Resources), its prefab in the content catalog, and the scene manager with its loading cover.
+        internal static POBSceneManager RoomChange(GameObject prefab, RoomType type)
+        {
+            CameraRig();
+            PanelManagerWithHud();
+            Hero((StatType.Health, 100));
+            new GameObject("Effects").AddComponent<EffectManager>();   // a room's vision: the default, one setting of nothing
+            Set(ScriptableObject.CreateInstance<EffectsConfig>(), ("DefaultConfig", Set(ScriptableObject.CreateInstance<RoomVisionConfig>(), ("RoomVisionSettings", new[] { new RoomVisionSettings() })))).InitializeCurrent();
+            Set(ScriptableObject.CreateInstance<SceneConfig>(), ("SceneFadeInDuration", 0f), ("SceneFadeOutDuration", 0f), ("CanvasFadeInDuration", 0f), ("CanvasFadeOutDuration", 0f), ("TransitionDuration", 0f)).InitializeCurrent();
+            ConfigLoadSingleton<LevelConfig>.Current.AllRooms.Add(prefab.name);
+            ConfigLoadSingleton<LevelConfig>.Current.RoomNameToType[prefab.name] = type;
+            Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", ScriptableObject.CreateInstance<Blit>()));
+            AddressableCatalog.Add(prefab.name, prefab);
+            var host = new GameObject("Scene");
+            host.SetActive(false);
+            var scenes = Set(host.AddComponent<POBSceneManager>(), ("canvas", Child<Canvas>(host.transform, "Canvas")), ("loadingCanvas", Child<CanvasGroup>(host.transform, "Loading")),
+                ("tipsText", Child<TextMeshProUGUI>(host.transform, "Tips")), ("anim", host.AddComponent<Animator>()));
+            host.SetActive(true);
+            return scenes;
+        }
+
+        // Puts back the shared configs and catalog that RoomChange filled, and leaves the room.
+        internal static void LeaveRoomChange(string room)
+        {
+            ConfigLoadSingleton<LevelConfig>.Current.AllRooms.Remove(room);
+            ConfigLoadSingleton<LevelConfig>.Current.RoomNameToType.Remove(room);
+            Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", null));
+            typeof(ConfigInitSingleton<EffectsConfig>).GetProperty("Current").SetValue(null, null);
+            AddressableCatalog.Remove(room);
+            Quit();
+            BattleTests.Leave();
+        }
+
         [Fact]
         public void ChangingRoomSpawnsTheRoomNamedInTheLevelConfigAndEntersIt()
         {
             Scene();
-            CameraRig();
-            PanelManagerWithHud();
-            var player = Hero((StatType.Health, 100));
-            Set(ScriptableObject.CreateInstance<SceneConfig>(), ("SceneFadeInDuration", 0f), ("SceneFadeOutDuration", 0f), ("CanvasFadeInDuration", 0f), ("CanvasFadeOutDuration", 0f), ("TransitionDuration", 0f)).InitializeCurrent();
-            var levels = ConfigLoadSingleton<LevelConfig>.Current;
-            levels.AllRooms.Add("B1");
-            levels.RoomNameToType["B1"] = RoomType.BaseShip;
-            Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", ScriptableObject.CreateInstance<Blit>()));
             var prefab = new GameObject("B1");
             prefab.SetActive(false);
             Set(prefab.AddComponent<Room>(), ("RoomConfig", Set(ScriptableObject.CreateInstance<RoomConfig>(), ("RoomType", RoomType.BaseShip))), ("Enter", new Vector2(3, 1)));
-            AddressableCatalog.Add("B1", prefab);
-            var host = new GameObject("Scene");
-            host.SetActive(false);
-            var cover = Child<Canvas>(host.transform, "Canvas");
-            var scenes = Set(host.AddComponent<POBSceneManager>(), ("canvas", cover), ("loadingCanvas", Child<CanvasGroup>(host.transform, "Loading")),
-                ("tipsText", Child<TextMeshProUGUI>(host.transform, "Tips")), ("anim", host.AddComponent<Animator>()));
-            host.SetActive(true);
+            var scenes = RoomChange(prefab, RoomType.BaseShip);
             var data = Environment.GetEnvironmentVariable("GAME_DATA_PATH");
             var folder = Directory.CreateTempSubdirectory().FullName;
             Environment.SetEnvironmentVariable("GAME_DATA_PATH", folder);   // the base ship's room is saved as the hub position
@@ -76,19 +94,14 @@ namespace Tests
                 scenes.ChangeRoom(LevelType.BaseShip, "B1", roomTransitionCompleted: o => outcome = o);
                 EngineLoop.Run(0.2f);
                 Assert.Equal(RoomTransitionOutcome.Committed, outcome);
-                Assert.False(cover.gameObject.activeSelf);
+                Assert.False(scenes.transform.Find("Canvas").gameObject.activeSelf);
                 Assert.Equal("B1", POBSceneManager.CurrentRoomName);
                 Assert.True(POBSceneManager.CurrentRoom.gameObject.activeInHierarchy);
-                Assert.Equal(3f, player.transform.position.x);
+                Assert.Equal(3f, Player.Instance.transform.position.x);
             }
             finally
             {
-                levels.AllRooms.Remove("B1");
-                levels.RoomNameToType.Remove("B1");
-                Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", null));
-                AddressableCatalog.Remove("B1");
-                Quit();
-                BattleTests.Leave();
+                LeaveRoomChange("B1");
                 Environment.SetEnvironmentVariable("GAME_DATA_PATH", data);
                 Directory.Delete(folder, true);
             }

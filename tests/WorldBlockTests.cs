@@ -1,10 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DALROVO;
 using DALROVO.AbilitySystem.EffectComponents;
-using DALROVO.AssetsSystem;
 using DALROVO.CoreSystem;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
@@ -31,73 +28,93 @@ namespace Tests
             return result.ShouldSpawn ? result.Entry.Id + "@" + result.SpawnPointIndex : "none";
         }
 
-        // A room prefab in the content catalog entered as the scene manager enters one: spawned from the catalog
-        // through the room cache, woken, then its blocks initialised.
-        private static Room Enter(GameObject prefab)
+        // A room of the given type holding one block between selector pickups (a sprite each), in the scene of a battle
+        // with the pickups' configs and their material.
+        private static (GameObject prefab, T block) RoomWith<T>(RoomType type, params string[] selectors) where T : BlockBase
         {
-            var key = prefab.name + Guid.NewGuid().ToString("N");   // the room cache keeps what it loaded by key
-            AddressableCatalog.Add(key, prefab);
-            var task = RoomUtility.SpawnRoomAsync(key, Vector3.zero, PoolType.Room);
-            for (var i = 0; i < 10 && !task.GetAwaiter().IsCompleted; i++) EngineLoop.Tick();
-            var room = task.GetAwaiter().GetResult();
-            AddressableCatalog.Remove(key);
-            room.gameObject.SetActive(true);
-            ((Action)typeof(POBSceneManager).GetField(nameof(POBSceneManager.OnInitRoom), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))?.Invoke();
-            return room;
-        }
-
-        // A room holding one block between selector pickups (a sprite each), the pickups' configs and their material.
-        private static (GameObject prefab, T block) RoomWith<T>(string name, params string[] selectors) where T : BlockBase
-        {
-            EntityTests.Scene();
-            PlayerJobsTests.Stands();
+            BattleTests.Arena(type, "Arena");
+            WorldPickupTests.PickupCanvases();
             EntityTests.Set(ConfigInitSingleton<POBPrefabConfig>.Current, ("GenericMaterial", new Material(Shader.Find("Sprites/Pickup"))));
             ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
-            var prefab = new GameObject(name);
+            var prefab = new GameObject(type.ToString());
             prefab.SetActive(false);
-            prefab.AddComponent<Room>();
+            EntityTests.Set(prefab.AddComponent<Room>(), ("RoomConfig", EntityTests.Set(ScriptableObject.CreateInstance<RoomConfig>(), ("RoomType", type))));
             var block = Child<T>(prefab.transform, "Block");
             EntityTests.Set(block, ("BlockBattles", new List<BlockBattle>()), ("musicReference", new AudioReference()),
                 ("selectors", selectors.Select(lane => { var pickup = Child<SelectorPickup>(block, lane); Child<SpriteRenderer>(pickup, "Sprite"); return pickup; }).ToArray()));
             return (prefab, block);
         }
 
-        [Fact]
-        public void RoomsEnteredFromTheirPrefabOfferTheirSelectorsAndTheLabRollsTheRoomsOwnGroups()
+        // The room entered from its prefab through the scene manager, as a door enters it; then the player walks into the block.
+        private static T Enter<T>(GameObject prefab) where T : BlockBase
         {
-            static BoxCollider2D Player() => new GameObject("Player").AddComponent<BoxCollider2D>();
-            var (race, horses) = RoomWith<HorseRaceBlock>("HorseRace", "Lane1", "Lane2");
+            DoorTests.RoomChange(prefab, prefab.GetComponent<Room>().RoomConfig.RoomType).ChangeRoom(LevelType.Level_1, prefab.name);
+            EngineLoop.Run(0.2f);
+            var block = POBSceneManager.CurrentRoom.GetComponentInChildren<T>();
+            block.SendMessage("OnTriggerEnter2D", Player.Instance.Core.GetComponent<BoxCollider2D>());
+            return block;
+        }
+
+        private static void Leave(GameObject prefab)
+        {
+            POBSceneManager.CurrentRoom.gameObject.SetActive(false);   // put back in its pool, as the scene manager leaves a room
+            DoorTests.LeaveRoomChange(prefab.name);
+            EngineLoop.Reset();
+            foreach (var config in new[] { typeof(PickupConfig), typeof(POBPrefabConfig), typeof(TextConfig) })
+                typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
+        }
+
+        [Fact]
+        public void AHorseRaceRoomEnteredFromItsPrefabOffersItsSelectorsAtThePrefabsPrice()
+        {
+            var (race, horses) = RoomWith<HorseRaceBlock>(RoomType.GamblingRoom, "Lane1", "Lane2");
             var icons = Enumerable.Range(0, 2).Select(_ => Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)).ToArray();
-            EntityTests.Set(horses, ("horseGroups", icons.Select((icon, i) => new HorseGroup { Icon = icon, HorseName = "Horse" + i }).ToList()),
-                ("worldStart", Child<Transform>(horses, "Start")), ("worldFinish", Child<Transform>(horses, "Finish")));
+            EntityTests.Set(horses, ("horseGroups", icons.Select((icon, i) => new HorseGroup { Icon = icon, HorseName = "Horse" + i }).ToList()), ("enableOddsSystem", false),
+                ("basePrice", new Dictionary<ResourceType, int> { [ResourceType.Coin] = 40 }), ("worldStart", Child<Transform>(horses, "Start")), ("worldFinish", Child<Transform>(horses, "Finish")));
             try
             {
-                var room = Enter(race);
-                room.GetComponentInChildren<HorseRaceBlock>().SendMessage("OnTriggerEnter2D", Player());
-                var offered = room.GetComponentsInChildren<SelectorPickup>();
-                Assert.All(offered, selector => Assert.True(selector.GetComponent<BoxCollider2D>().enabled));
+                var offered = Enter<HorseRaceBlock>(race).GetComponentsInChildren<SelectorPickup>();
+                Assert.All(offered, selector => Assert.Equal((true, 40), (selector.GetComponent<BoxCollider2D>().enabled, selector.GetBasePrice()[ResourceType.Coin])));
                 Assert.Equal(icons.ToHashSet(), offered.Select(selector => selector.GetComponentInChildren<SpriteRenderer>().sprite).ToHashSet());
-
-                // The lab's groups (each with a spawn point) are rolled onto its selectors: the room's own, not the prefab's.
-                var (lab, block) = RoomWith<LabBlock>("Lab", "Left", "Right");
-                LabGroup Wave(string name)
-                {
-                    var wave = Child<Transform>(block, name);
-                    Child<EnemySpawnPoint>(Child<Transform>(wave, "Group"), "Point").EntitiesToSpawn.Add(new EntityNameAndWeight("Slime", 1));
-                    return EntityTests.Set(new LabGroup(), ("EnemeyGroup", wave), ("EndTotalRoomCount", 99f), ("Weight", 1));
-                }
-                EntityTests.Set(block, ("groups", new List<LabGroup> { Wave("Wave1"), Wave("Wave2") }), ("positions", new[] { Vector2.left, Vector2.right }));
-                room = Enter(lab);
-                room.GetComponentInChildren<LabBlock>().SendMessage("OnTriggerEnter2D", Player());
-                foreach (var wave in new[] { "Block/Wave1", "Block/Wave2" })
-                    Assert.Equal((true, false), (BattleManager.TryGetFirstRegisteredSpawnPosition(room.transform.Find(wave), out _),
-                        BattleManager.TryGetFirstRegisteredSpawnPosition(lab.transform.Find(wave), out _)));
             }
             finally
             {
-                foreach (var config in new[] { typeof(PickupConfig), typeof(POBPrefabConfig), typeof(EffectsConfig), typeof(TextConfig) })
-                    typeof(ConfigInitSingleton<>).MakeGenericType(config).GetProperty("Current").SetValue(null, null);
-                EngineLoop.Reset();
+                Leave(race);
+            }
+        }
+
+        // The lab's two groups (a rat each) are rolled onto its selectors; its one round won gives its reward (a chest).
+        [Fact]
+        public void ALabRoomEnteredFromItsPrefabFightsThePickedGroupForThePlayerAndGivesItsRewardWhenTheLastRoundIsWon()
+        {
+            var (lab, block) = RoomWith<LabBlock>(RoomType.Lab, "Left", "Right");
+            BattleTests.Prefab<EntityBase>("Rat");
+            LabGroup Cage(string name)
+            {
+                var cage = Child<Transform>(block, name);
+                BattleTests.Group(cage, "Rat");
+                return EntityTests.Set(new LabGroup(), ("EnemeyGroup", cage), ("EndTotalRoomCount", 99f), ("Weight", 1));
+            }
+            var chest = new GameObject("Chest");
+            chest.SetActive(false);
+            var reward = new SpecialReward { Prefabs = new List<ChanceObject> { new() { Prefab = chest, Chance = 1 } }, SpawnPoint = Child<Transform>(block, "Reward") };
+            EntityTests.Set(block, ("maxRounds", 1), ("groups", new List<LabGroup> { Cage("Red"), Cage("Blue") }), ("positions", new[] { Vector2.zero, Vector2.right }),
+                ("extraRewards", new List<SpecialReward> { reward }));
+            try
+            {
+                var room = Enter<LabBlock>(lab);
+                room.GetComponentInChildren<SelectorPickup>().TryTriggerInteraction(Player.Instance.Core);
+                EngineLoop.Run(0.3f);
+                var sides = new[] { "Red", "Blue" }.Select(cage => room.transform.Find(cage)).Select(cage => (CoreManager.CheckActiveEntities(cage, EntityType.Player), CoreManager.CheckActiveEntities(cage, EntityType.Enemy)));
+                Assert.Equal(new[] { (0, 1), (1, 0) }, sides.OrderBy(side => side));
+                CoreManager.ActiveCores.Single(core => core.EntityType == EntityType.Enemy).GetCoreComponent<Stats>().DecreaseCurrent(StatType.Health, 1000);
+                EngineLoop.Run(0.1f);
+                Assert.True(GameObject.Find("Chest(Clone)"));
+            }
+            finally
+            {
+                Leave(lab);
+                AddressableCatalog.Remove("Rat");
             }
         }
 
@@ -214,31 +231,6 @@ namespace Tests
             finally
             {
                 LeaveBlock(race, "Horse");
-            }
-        }
-
-        [Fact]
-        public void ALabPickSpawnsThePickedGroupForThePlayerAndTheOtherAsEnemies()
-        {
-            var (lab, selectors) = Block<LabBlock>(RoomType.Lab);
-            BattleTests.Prefab<EntityBase>("Rat");
-            LabGroup Cage(string name)
-            {
-                var cage = new GameObject(name).transform;
-                BattleTests.Group(cage, "Rat");
-                return EntityTests.Set(new LabGroup(), ("EnemeyGroup", cage), ("EndTotalRoomCount", 100f), ("Weight", 1));
-            }
-            EntityTests.Set(lab, ("groups", new List<LabGroup> { Cage("Red"), Cage("Blue") }), ("positions", new[] { Vector2.zero, Vector2.right }));
-            lab.gameObject.SetActive(true);
-            try
-            {
-                EnterAndPickLeft(lab, selectors);
-                EngineLoop.Run(0.3f);
-                Assert.Equal((1, 1), (CoreManager.CheckActiveEntities(EntityType.Player), CoreManager.CheckActiveEntities(EntityType.Enemy)));
-            }
-            finally
-            {
-                LeaveBlock(lab, "Rat");
             }
         }
     }

@@ -192,7 +192,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            if (activeInHierarchy) Activate(false);
+            if (activeInHierarchy) SetActive(false);
             DestroyTree();
             m_Transform.SetParentRaw(null);
         }

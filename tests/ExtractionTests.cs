@@ -245,6 +245,7 @@ namespace Tests
             Assert.True(service.TryGetAllCraftingRecipeViews(new ExtractionNoOpMetaProgressProvider(), views) && views.All(v => v.MeetsCraftingLevel));
             Assert.True(service.TryCraftRecipeAutoPlace("bandage-recipe", new List<Box> { Box.MainBag }, Box.MainBag, out _));
             Assert.Equal((2, 4), (Count("starter-cloth"), Count("starter-bandage")));
+            Assert.True(service.TrySellItemForBloodSample("starter-profile-ancient-relic", out var sold) && sold == 60);
             Assert.True(service.TryEnhanceWeapon(Spear, "grow-1", out var grown), grown.ToString());
             Assert.Equal((2, 1), (Count("starter-scrap"), service.Profile.Items.Entries.Single(i => i.InstanceId == Spear).EnhancementLevel));
         });

@@ -124,7 +124,7 @@ namespace DALROVO.Extraction
             }
 
             bool sold = profile.Stash.TryRemove(itemInstanceId) &&
-                        profile.Ownership.TryMove(itemInstanceId, ExtractionInventoryContainerType.Stash, ExtractionInventoryContainerType.Sold) &&
+                        profile.Ownership.TryRemove(itemInstanceId) &&
                         profile.Items.TryRemove(itemInstanceId) &&
                         commits.TryCommit(mutation, out _);
             if (!sold)

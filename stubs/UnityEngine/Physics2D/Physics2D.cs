@@ -198,9 +198,12 @@ namespace UnityEngine
 
             var before = contacts;
             contacts = now;
-            foreach (var pair in now)
+            foreach (var pair in now.ToList())
             {
                 string phase = before.ContainsKey(pair.Key) ? "Stay" : "Enter";
+                // A collider switched off or destroyed by an earlier message of this step is told nothing more: an Enter
+                // not sent leaves no contact, a Stay not sent keeps it for the Exit that the next step sends.
+                if (!pair.Key.Item1.Simulated || !pair.Key.Item2.Simulated) { if (phase == "Enter") now.Remove(pair.Key); continue; }
                 Report(pair.Key, pair.Value, phase);
             }
             foreach (var pair in before)

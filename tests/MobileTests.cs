@@ -1,11 +1,14 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using DALROVO;
 using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.Mobile;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 using static Tests.EntityTests;
 
@@ -54,10 +57,10 @@ namespace Tests
             Assert.Equal(new Vector2(-1f, 0f), stick.StabilizedDirection);
         }
 
-        [Fact]
-        public void AStickDragAndAHeldJumpButtonMoveAndJumpThePlayer()
+        // The player's class as the assets data holds it, the managers of the first scene, the player, and the touch
+        // controls as their canvas holds them: the stick and the named buttons under the controller.
+        private Player PlayerWithTouchControls(out VirtualJoystick stick, out TouchButton[] buttons, params string[] names)
         {
-            // The player's class as the assets data holds it, the managers of the first scene, the player.
             Scene();
             var assets = Set(ConfigInitSingleton<POBAssetsData>.Current, ("PlayerData", ScriptableObject.CreateInstance<PlayerData>()));
             var tier = Set(new ClassTierData(), ("SkillData", ScriptableObject.CreateInstance<SkillDataSO>()), ("UltimateData", ScriptableObject.CreateInstance<SkillDataSO>()), ("InitUnlock", true));
@@ -65,19 +68,31 @@ namespace Tests
             PlayerTests.PanelManagerWithHud();
             new GameObject("Game").AddComponent<GameManager>();
             new GameObject("Input").AddComponent<POBInputManager>();
-            var player = PlayerTests.Hero((StatType.Health, 100), (StatType.MovementVectorPercent, 1));
-            // The touch controls as their canvas holds them: the stick and a jump button under the controller.
+            var player = PlayerTests.Hero((StatType.Health, 100), (StatType.MovementVectorPercent, 1), (StatType.Poise, 10));
             var controls = new GameObject("MobileControls");
             controls.SetActive(false);
-            var stick = Stick();
+            stick = Stick();
             stick.transform.SetParent(controls.transform);
-            var jump = PlayerTests.Child<TouchButton>(controls.transform, "JumpButton");
+            buttons = names.Select(name => PlayerTests.Child<TouchButton>(controls.transform, name)).ToArray();
             controls.AddComponent<MobileInputController>();
             controls.SetActive(true);
             EngineLoop.Tick();
             GameStateEvent.RaiseChangeGameStateEvent(this, GameState.Gameplay);
             player.ActivateGameplayRuntime();
-            var movement = player.Core.GetCoreComponent<Movement>();
+            return player;
+        }
+
+        private void Leave()
+        {
+            GameStateEvent.RaiseChangeGameStateEvent(this, GameState.None);
+            Quit();
+            EngineLoop.Reset();
+        }
+
+        [Fact]
+        public void AStickDragAndAHeldJumpButtonMoveAndJumpThePlayer()
+        {
+            var movement = PlayerWithTouchControls(out var stick, out var buttons, "JumpButton").Core.GetCoreComponent<Movement>();
             try
             {
                 stick.OnPointerDown(Pointer(1, 70f, 10f));
@@ -85,20 +100,78 @@ namespace Tests
                 Assert.Equal((1, 0, stick.InputValue), (POBInputManager.NormInputX, POBInputManager.NormInputY, POBInputManager.MobileRawMoveInput));
                 Assert.True(movement.CurrentVelocity.x > 0f);
 
-                jump.OnPointerDown(Pointer(2, 0f, 0f));
+                buttons[0].OnPointerDown(Pointer(2, 0f, 0f));
                 EngineLoop.Run(0.1f);
                 Assert.True(movement.CurrentVelocity.y > 0f);
 
                 stick.OnPointerUp(Pointer(1, 0f, 0f));
-                jump.OnPointerUp(Pointer(2, 0f, 0f));
+                buttons[0].OnPointerUp(Pointer(2, 0f, 0f));
                 EngineLoop.Tick();
                 Assert.Equal((0, Vector2.zero), (POBInputManager.NormInputX, POBInputManager.MobileRawMoveInput));
             }
             finally
             {
-                GameStateEvent.RaiseChangeGameStateEvent(this, GameState.None);
-                Quit();
-                EngineLoop.Reset();
+                Leave();
+            }
+        }
+
+        [Fact]
+        public void TheStickHeldRightDashesForwardAndThePlayerFallsAgainAfterTheDashAndAfterAJumpIntoACeiling()
+        {
+            var movement = PlayerWithTouchControls(out var stick, out var buttons, "JumpButton", "DashButton").Core.GetCoreComponent<Movement>();
+            var ceiling = new GameObject("Ceiling") { layer = LayerMask.NameToLayer("Platform") };
+            ceiling.transform.position = new Vector3(0f, 3f, 0f);
+            ceiling.AddComponent<BoxCollider2D>().size = new Vector2(8f, 1f);
+            try
+            {
+                // Held into the ceiling, the jump stops under it; let go, the player falls.
+                buttons[0].OnPointerDown(Pointer(2, 0f, 0f));
+                EngineLoop.Run(0.5f);
+                Assert.Equal(0f, movement.CurrentVelocity.y);
+                buttons[0].OnPointerUp(Pointer(2, 0f, 0f));
+                EngineLoop.Run(0.2f);
+                Assert.True(movement.CurrentVelocity.y < 0f);
+
+                // Held right, a tapped dash goes forward at the dash's speed (not a back-dash's 20); after it the player falls.
+                stick.OnPointerDown(Pointer(1, 70f, 10f));
+                EngineLoop.Run(0.1f);
+                buttons[1].OnPointerDown(Pointer(3, 0f, 0f));
+                buttons[1].OnPointerUp(Pointer(3, 0f, 0f));
+                EngineLoop.Tick();
+                Assert.Equal((30f, 1), (movement.CurrentVelocity.x, movement.FacingDirection));
+                EngineLoop.Run(0.5f);
+                Assert.True(movement.CurrentVelocity.y < 0f);
+            }
+            finally
+            {
+                Leave();
+            }
+        }
+
+        [Fact]
+        public void AKeyboardJumpHeldBesideTheTouchControlsJumpsToFullHeight()
+        {
+            var player = PlayerWithTouchControls(out _, out _, "JumpButton");
+            var keyboard = Keyboard.current ?? InputSystem.AddDevice<Keyboard>();
+            // The player input's jump action, as the scene hands it to the manager.
+            var jump = new InputAction("Jump", binding: "<Keyboard>/space");
+            jump.performed += POBInputManager.Instance.OnJumpInput;
+            jump.canceled += POBInputManager.Instance.OnJumpInput;
+            jump.Enable();
+            try
+            {
+                InputState.Change(keyboard[Key.Space], 1f);
+                var top = 0f;
+                for (var i = 0; i < 90; i++, EngineLoop.Tick())
+                    top = Mathf.Max(top, player.transform.position.y);
+                // 15 up against a gravity of 9.81: 11.5.
+                Assert.True(top > 11f, $"{top}");
+            }
+            finally
+            {
+                InputState.Change(keyboard[Key.Space], 0f);
+                jump.Disable();
+                Leave();
             }
         }
 

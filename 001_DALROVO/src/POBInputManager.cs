@@ -72,6 +72,7 @@ namespace DALROVO
         private bool lastJoystickDragging = false;
         private bool lastInteractHeld = false;
         private bool interactConsumedByUI = false;
+        private readonly HashSet<InputData> mobileHeld = new HashSet<InputData>();
 
         // Throttle state for OnInputChange (hardware control-scheme switch)
         private float _lastSwitchTime = 0f;
@@ -301,8 +302,8 @@ namespace DALROVO
             PollPresentationModeChange();
 
             // Touch controls: the stick sets the move input while dragged and zero once on release;
-            // each button's hold and its press (taken from the controller) go to the same inputs as
-            // a device's.
+            // each button's press (taken from the controller) goes to the same inputs as a device's,
+            // and its hold sets the held flag while held and clears only that hold on release.
             var mobile = MobileInputControllerResolver.Current;
             if (mobile != null)
             {
@@ -949,9 +950,13 @@ namespace DALROVO
             OnInteract?.Invoke(held);
         }
 
-        private static void SetMobileHeld(IReadOnlyList<InputData> inputData, int index, bool isHeld, bool pressed)
+        private void SetMobileHeld(IReadOnlyList<InputData> inputData, int index, bool isHeld, bool pressed)
         {
-            inputData[index].IsHeld = isHeld;
+            // A device's hold of the same input stands: the button clears only the hold it set.
+            if (isHeld)
+                mobileHeld.Add(inputData[index]);
+            if (isHeld || mobileHeld.Remove(inputData[index]))
+                inputData[index].IsHeld = isHeld;
             if (!pressed)
                 return;
 

@@ -100,8 +100,8 @@ public class PlayerJumpState : PlayerAbilityState
         if (isTouchingCeiling)
         {
             movement.SetVelocityY(0);
-            // Hitting the ceiling zeroes gravity as well as vertical speed; the next state must
-            // restore gravity.
+            // Hitting the ceiling zeroes gravity as well as vertical speed; the next state's entry
+            // restores gravity.
             movement.SetGravityScale(0);
         }
 

@@ -7,9 +7,10 @@ namespace DALROVO
     /// <summary>
     /// Base of the player's states. Entering sets the state's animator bool, records the start
     /// time on the Core's gameplay clock and announces the state type; exiting clears the bool and
-    /// drops the dodge and super armor this state granted. The move input is read on every logic update,
-    /// the jump press when asked (so the jump state's CanJump, asked from another state, sees this
-    /// frame's press), and the collision checks run on entry and every physics update.
+    /// drops the dodge and super armor this state granted. The move input is read on entry and every
+    /// logic update, the jump press when asked (so the jump state's CanJump, asked from another state,
+    /// sees this frame's press), and the collision checks run on entry and every physics update.
+    /// Entering puts the body's own gravity scale back, which a state before may have changed.
     /// </summary>
     public class PlayerState
     {
@@ -65,6 +66,9 @@ namespace DALROVO
 
         public virtual void Enter()
         {
+            xInput = POBInputManager.NormInputX;
+            yInput = POBInputManager.NormInputY;
+            movement.SetGravityScaleInitial();
             DoChecks();
             isAnimationFinished = false;
             isExitingState = false;

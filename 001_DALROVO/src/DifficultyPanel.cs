@@ -219,10 +219,10 @@ namespace DALROVO
 
         /// <summary>
         /// True only while the weekly manager's current track is Tower and the scene is a
-        /// Basic-mode tower room.
+        /// tower room outside any run (run mode None), as the weekly start enters the lobby.
         /// </summary>
         internal static bool IsWeeklyTowerLobby =>
-            POBSceneManager.CurrentRunMode == GameRunMode.Basic &&
+            POBSceneManager.CurrentRunMode == GameRunMode.None &&
             POBSceneManager.CurrentRoomType == RoomType.RoomTower &&
             MonoSingleton<DALROVO.Managers.WeeklyChallengeManager>.Instance?.CurrentTrack ==
             DALROVO.Managers.WeeklyChallengeTrackType.Tower;

@@ -107,7 +107,7 @@ namespace DALROVO
         private static bool IsWeeklyTowerLobby()
         {
             return MonoSingleton<WeeklyChallengeManager>.Instance?.CurrentTrack == WeeklyChallengeTrackType.Tower &&
-                   POBSceneManager.CurrentRunMode == GameRunMode.Basic &&
+                   POBSceneManager.CurrentRunMode == GameRunMode.None &&
                    POBSceneManager.CurrentRoomType == RoomType.RoomTower;
         }
 

@@ -1350,7 +1350,7 @@ namespace DALROVO
                 var hadActiveRoom = currentRoom;
                 bool fellBackToBaseRoom = false;
                 var spawnedRoom = await RoomUtility.SpawnRoomAsync(
-                    spawnRoomKey, Vector3.zero, PoolType.Room);
+                    spawnRoomKey, Vector3.zero, PoolType.Room, false);
                 // The fallback is skipped when the key already is the base room, so a broken base
                 // room cannot loop into spawning itself again.
                 if (!spawnedRoom && !hadActiveRoom
@@ -1358,7 +1358,7 @@ namespace DALROVO
                     && !string.Equals(spawnRoomKey, baseRoom, StringComparison.Ordinal))
                 {
                     // 残留上下文指向已删除房间 → 回 baseRoom 兜底。
-                    spawnedRoom = await RoomUtility.SpawnRoomAsync(baseRoom, Vector3.zero, PoolType.Room);
+                    spawnedRoom = await RoomUtility.SpawnRoomAsync(baseRoom, Vector3.zero, PoolType.Room, false);
                     if (spawnedRoom)
                     {
                         roomName = baseRoom;

@@ -1,9 +1,15 @@
 using System.Collections.Generic;
+using System.Reflection;
 using DALROVO;
+using DALROVO.CoreSystem;
 using DALROVO.Item;
+using DALROVO.Managers;
+using DALROVO.Weapons;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using Xunit;
 using static Tests.DialogueTests;
+using static Tests.PlayerTests;
 
 namespace Tests
 {
@@ -60,6 +66,78 @@ namespace Tests
                 {
                     POBSceneManager.CurrentRunMode = mode;
                     DifficultyPanel.RestoreDifficulty(DifficultyType.Normal, new Dictionary<string, int>());
+                }
+            });
+        }
+
+        // DifficultyPanel's weekly start on the Tower track enters the lobby (the tower room, holding a weekly tower pickup). The weekly
+        // content in its plainest form: one weapon package (a primary of rarity II at enhancement 2), ten floors of a rat each; the
+        // manager readies the cycle of the game's clock.
+        [Fact]
+        public void TheWeeklyTowerStartGivesTheLobbyPickupThePlansWeaponAndTheTowersEnterGoesToTheFirstFloor()
+        {
+            InFreshDataFolder(() =>
+            {
+                EntityTests.Scene();
+                WorldPickupTests.PickupCanvases();
+                var assets = EntityTests.Set(ConfigInitSingleton<POBAssetsData>.Current, ("PlayerData", ScriptableObject.CreateInstance<PlayerData>()));
+                var tier = EntityTests.Set(new ClassTierData(), ("SkillData", ScriptableObject.CreateInstance<SkillDataSO>()), ("UltimateData", ScriptableObject.CreateInstance<SkillDataSO>()), ("InitUnlock", true));
+                assets.ClassData[PlayerClassType.Class2] = Set(ScriptableObject.CreateInstance<ClassData>(), "tiers", new Dictionary<ClassTier, ClassTierData> { [ClassTier.I] = tier });
+                ScriptableObject.CreateInstance<WeaponConfig>().InitializeCurrent();
+                ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
+                ScriptableObject.CreateInstance<TalentConfig>().InitializeCurrent();
+                Set(ConfigLoadSingleton<LoadAssets>.Current, "VoroniFeature", ScriptableObject.CreateInstance<Blit>());   // the ultimate's screen effect
+                ScriptableObject.CreateInstance<POBPrefabConfig>().InitializeCurrent();
+                ScriptableObject.CreateInstance<DifficultySettingsConfig>().InitializeCurrent();
+                var weapons = WeaponDataProvider.RegisterRuntimeWeapons("weekly", new[] { WeaponShopTests.Weapon("W_T1", ItemRarity.II) });
+                var tower = ScriptableObject.CreateInstance<WeeklyTowerChallengeConfig>();
+                tower.RuleSelectionSlots.Add(new WeeklyTowerRuleSelectionSlot { SelectionId = "Weapon", CandidateRules = { new WeeklyTowerChallengeRule { RuleId = "W", WeaponIds = { "W_T1" }, WeaponRarity = ItemRarity.II, WeaponEnhancementLevel = 2 } } });
+                for (var floor = 1; floor <= 10; floor++)
+                    tower.Floors.Add(new WeeklyTowerFloorDefinition { FloorNumber = floor, RoomId = $"TowerFloor{floor:00}", EntityRules = { new WeeklyTowerEntityRuleDefinition { RuleId = "F" + floor, Entities = { new WeeklyTowerEntityCount { EntityId = "Rat" } } } } });
+                Set(ScriptableObject.CreateInstance<WeeklyChallengeConfig>(), "TowerChallenge", tower).InitializeCurrent();
+                ConfigLoadSingleton<LoadAssets>.Current.AllEntityPrefabNames["Rat"] = "Rat";
+                GameObject Room(string name)
+                {
+                    var room = new GameObject(name);
+                    room.SetActive(false);
+                    Set(room.AddComponent<Room>(), "RoomConfig", Set(ScriptableObject.CreateInstance<RoomConfig>(), "RoomType", RoomType.RoomTower));
+                    return room;
+                }
+                var lobby = Room("TowerLobby");
+                Child<WeeklyTowerWeaponPickup>(lobby.transform, "LobbyPrimary");
+                var levels = ConfigLoadSingleton<LevelConfig>.Current;
+                levels.UniqueRoom[RoomType.RoomTower] = "TowerLobby";
+                levels.AllRooms.Add("TowerFloor01");
+                levels.RoomNameToType["TowerFloor01"] = RoomType.RoomTower;
+                AddressableCatalog.Add("TowerFloor01", Room("TowerFloor01"));
+                DoorTests.RoomChange(lobby, RoomType.RoomTower);
+                new GameObject("Managers").AddComponent<WeeklyChallengeManager>();
+                WorkshopSessionIntegrity.CompleteStartup();
+                try
+                {
+                    EngineLoop.Run(0.2f);
+                    var panel = Set(Set(new GameObject("Difficulty").AddComponent<DifficultyPanel>(), "currentMode", ModeType.WeeklyChallenge), "selectedWeeklyTrack", WeeklyChallengeTrackType.Tower);
+                    typeof(DifficultyPanel).GetMethod("StartGame", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, null);
+                    EngineLoop.Run(0.2f);
+                    Assert.Equal("TowerLobby", POBSceneManager.CurrentRoomName);
+                    var pickup = POBSceneManager.CurrentRoom.GetComponentInChildren<WeeklyTowerWeaponPickup>(true);
+                    var held = pickup.CurrentStatus;
+                    Assert.Equal(("W_T1", 2, 0, true), (held.WeaponId, held.EnhancementLevel, held.RuntimeRandomAffixes.Count, held.WeeklyTowerOnly));
+                    pickup.TryTriggerInteraction(Player.Instance.Core);
+                    var entered = WeeklyTowerChallengeRuntime.BeginAttemptAsync("01");
+                    EngineLoop.Run(0.2f);
+                    Assert.True(entered.GetAwaiter().GetResult(), WeeklyTowerChallengeRuntime.LastError);
+                    Assert.Equal("TowerFloor01", POBSceneManager.CurrentRoomName);
+                }
+                finally
+                {
+                    foreach (var room in new[] { "TowerLobby", "TowerFloor01" }) DoorTests.LeaveRoomChange(room);
+                    levels.UniqueRoom.Remove(RoomType.RoomTower);
+                    ConfigLoadSingleton<LoadAssets>.Current.AllEntityPrefabNames.Remove("Rat");
+                    POBSceneManager.CurrentRunMode = GameRunMode.None;
+                    weapons.Dispose();
+                    Set(ConfigLoadSingleton<LoadAssets>.Current, "VoroniFeature", null);
+                    Unload(typeof(WeaponConfig), typeof(TalentConfig), typeof(POBPrefabConfig), typeof(DifficultySettingsConfig), typeof(WeeklyChallengeConfig));
                 }
             });
         }

@@ -18,8 +18,8 @@ namespace Tests
 {
     public class WeaponShopTests
     {
-        private static WeaponDataSO Weapon(string id) =>
-            Set(ScriptableObject.CreateInstance<WeaponDataSO>(), ("ID", id), ("WeaponType", WeaponType.Primary), ("Rarity", ItemRarity.I));
+        internal static WeaponDataSO Weapon(string id, ItemRarity rarity = ItemRarity.I) =>
+            Set(ScriptableObject.CreateInstance<WeaponDataSO>(), ("ID", id), ("WeaponType", WeaponType.Primary), ("Rarity", rarity));
 
         // A weapon card as the reroll panel's prefab holds it: the select button with its selector,
         // the mod buttons with their labels, the texts and images it fills.

@@ -135,6 +135,7 @@ namespace Tests
                     levels.UniqueRoom.Remove(RoomType.RoomTower);
                     ConfigLoadSingleton<LoadAssets>.Current.AllEntityPrefabNames.Remove("Rat");
                     POBSceneManager.CurrentRunMode = GameRunMode.None;
+                    typeof(POBSceneManager).GetProperty(nameof(POBSceneManager.CurrentRoomType)).SetValue(null, default(RoomType));   // the ScorePanel reads a tower room
                     weapons.Dispose();
                     Set(ConfigLoadSingleton<LoadAssets>.Current, "VoroniFeature", null);
                     Unload(typeof(WeaponConfig), typeof(TalentConfig), typeof(POBPrefabConfig), typeof(DifficultySettingsConfig), typeof(WeeklyChallengeConfig));

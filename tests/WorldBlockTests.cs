@@ -83,9 +83,10 @@ namespace Tests
             }
         }
 
-        // The lab's two groups (a rat each) are rolled onto its selectors; its one round won gives its reward (a chest).
+        // The lab's two groups (a rat each) are rolled onto its selectors; each of its two rounds fights the picked group for
+        // the player, a round won gives its reward (a chest), and the last round's result rolls no further round.
         [Fact]
-        public void ALabRoomEnteredFromItsPrefabFightsThePickedGroupForThePlayerAndGivesItsRewardWhenTheLastRoundIsWon()
+        public void ALabRoomEnteredFromItsPrefabFightsThePickedGroupForThePlayerEveryRoundAndGivesItsRewardWhenARoundIsWon()
         {
             var (lab, block) = RoomWith<LabBlock>(RoomType.Lab, "Left", "Right");
             BattleTests.Prefab<EntityBase>("Rat");
@@ -98,18 +99,24 @@ namespace Tests
             var chest = new GameObject("Chest");
             chest.SetActive(false);
             var reward = new SpecialReward { Prefabs = new List<ChanceObject> { new() { Prefab = chest, Chance = 1 } }, SpawnPoint = Child<Transform>(block, "Reward") };
-            EntityTests.Set(block, ("maxRounds", 1), ("groups", new List<LabGroup> { Cage("Red"), Cage("Blue") }), ("positions", new[] { Vector2.zero, Vector2.right }),
+            EntityTests.Set(block, ("maxRounds", 2), ("groups", new List<LabGroup> { Cage("Red"), Cage("Blue") }), ("positions", new[] { Vector2.zero, Vector2.right }),
                 ("extraRewards", new List<SpecialReward> { reward }));
             try
             {
                 var room = Enter<LabBlock>(lab);
-                room.GetComponentInChildren<SelectorPickup>().TryTriggerInteraction(Player.Instance.Core);
-                EngineLoop.Run(0.3f);
-                var sides = new[] { "Red", "Blue" }.Select(cage => room.transform.Find(cage)).Select(cage => (CoreManager.CheckActiveEntities(cage, EntityType.Player), CoreManager.CheckActiveEntities(cage, EntityType.Enemy)));
-                Assert.Equal(new[] { (0, 1), (1, 0) }, sides.OrderBy(side => side));
-                CoreManager.ActiveCores.Single(core => core.EntityType == EntityType.Enemy).GetCoreComponent<Stats>().DecreaseCurrent(StatType.Health, 1000);
-                EngineLoop.Run(0.1f);
-                Assert.True(GameObject.Find("Chest(Clone)"));
+                var selectors = room.GetComponentsInChildren<SelectorPickup>();
+                for (var round = 1; round <= 2; round++)
+                {
+                    Assert.All(selectors, selector => Assert.True(selector.GetComponent<BoxCollider2D>().enabled));
+                    selectors[0].TryTriggerInteraction(Player.Instance.Core);
+                    EngineLoop.Run(0.3f);
+                    var sides = new[] { "Red", "Blue" }.Select(cage => room.transform.Find(cage)).Select(cage => (CoreManager.CheckActiveEntities(cage, EntityType.Player), CoreManager.CheckActiveEntities(cage, EntityType.Enemy)));
+                    Assert.Equal(new[] { (0, 1), (1, 0) }, sides.OrderBy(side => side));
+                    CoreManager.ActiveCores.Single(core => core.EntityType == EntityType.Enemy).GetCoreComponent<Stats>().DecreaseCurrent(StatType.Health, 1000);
+                    EngineLoop.Run(0.1f);
+                    Assert.Equal(round, Object.FindObjectsOfType<Transform>().Count(found => found.name == "Chest(Clone)"));
+                }
+                Assert.All(selectors, selector => Assert.False(selector.GetComponent<BoxCollider2D>().enabled));
             }
             finally
             {

@@ -195,7 +195,9 @@ namespace DALROVO
             // Both sides still have units, so the battle continues.
             if(pWin && eWin) return;
             
-            EndBattle(pWin);
+            // The room's battle already ended at the pick, so no forced end follows: it would clear the
+            // spawn points that the next roll registers below.
+            EndBattle(pWin, end: false);
             POBAnalytics.LogTimeline("Lab-Result", pWin? "Win" : "Lose");
 
             // Player-side lab units are removed without death events, so they do not carry over

@@ -24,7 +24,7 @@ namespace Tests
             foreach (var line in lines) Start.Program.Execute(line);
         });
 
-        private static string Capture(Action action)
+        internal static string Capture(Action action)
         {
             var output = new StringWriter();
             var (previousOut, previousError) = (Console.Out, Console.Error);

@@ -80,9 +80,7 @@ namespace Tests
             {
                 EntityTests.Scene();
                 WorldPickupTests.PickupCanvases();
-                var assets = EntityTests.Set(ConfigInitSingleton<POBAssetsData>.Current, ("PlayerData", ScriptableObject.CreateInstance<PlayerData>()));
-                var tier = EntityTests.Set(new ClassTierData(), ("SkillData", ScriptableObject.CreateInstance<SkillDataSO>()), ("UltimateData", ScriptableObject.CreateInstance<SkillDataSO>()), ("InitUnlock", true));
-                assets.ClassData[PlayerClassType.Class2] = Set(ScriptableObject.CreateInstance<ClassData>(), "tiers", new Dictionary<ClassTier, ClassTierData> { [ClassTier.I] = tier });
+                HeroClass();
                 ScriptableObject.CreateInstance<WeaponConfig>().InitializeCurrent();
                 ScriptableObject.CreateInstance<TextConfig>().InitializeCurrent();
                 ScriptableObject.CreateInstance<TalentConfig>().InitializeCurrent();

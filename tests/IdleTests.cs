@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using DALROVO;
 using TALVOLIX;
 using TALVOLIX.Wallpaper;
@@ -74,17 +73,6 @@ namespace Tests
             }
         }
 
-        private static string Capture(Action action)
-        {
-            var output = new StringWriter();
-            var (previousOut, previousError) = (Console.Out, Console.Error);
-            Console.SetOut(output);
-            Console.SetError(output);
-            try { action(); }
-            finally { Console.SetOut(previousOut); Console.SetError(previousError); }
-            return output.ToString();
-        }
-
         // Wallpaper mode as the user asks for it on the console, with the idle controller as the idle scene holds it.
         // This player has no Windows desktop: the manager says so, and the controller rolls idle mode back and alerts.
         [Fact]
@@ -102,7 +90,7 @@ namespace Tests
             var frameRate = Application.targetFrameRate;
             try
             {
-                var log = Capture(() => { Start.Program.Execute("pob-idle-enter true"); EngineLoop.Run(1f); });
+                var log = ConsoleCommandTests.Capture(() => { Start.Program.Execute("pob-idle-enter true"); EngineLoop.Run(1f); });
                 Assert.Contains("[Wallpaper] Attach failed: this player has no Windows desktop to host the window", log);
                 Assert.Contains("[IdleMode] Wallpaper attach failed, rolling back idle mode", log);
                 Assert.Equal((IdleModeController.LifecycleState.Idle, frameRate, false), (idle.State, Application.targetFrameRate, WallpaperManager.IsAttached));
@@ -249,7 +237,7 @@ namespace Tests
                 Assert.Equal(new[] { true, false }, exits);
 
                 // With no layer behind the icons nothing changes, and the failure gives the error and placement.
-                var log = Capture(() => Assert.False(WallpaperManager.Attach()));
+                var log = ConsoleCommandTests.Capture(() => Assert.False(WallpaperManager.Attach()));
                 Assert.Contains("no wallpaper layer behind the desktop icons (error 1168, window placement show=1 normal=(x:100, y:80, width:1280, height:720))", log);
                 Assert.Equal((IntPtr.Zero, 6, false), (window.Parent, changes.Count, tray.IsShowing));
             }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DALROVO;
@@ -62,9 +61,7 @@ namespace Tests
         private Player PlayerWithTouchControls(out VirtualJoystick stick, out TouchButton[] buttons, params string[] names)
         {
             Scene();
-            var assets = Set(ConfigInitSingleton<POBAssetsData>.Current, ("PlayerData", ScriptableObject.CreateInstance<PlayerData>()));
-            var tier = Set(new ClassTierData(), ("SkillData", ScriptableObject.CreateInstance<SkillDataSO>()), ("UltimateData", ScriptableObject.CreateInstance<SkillDataSO>()), ("InitUnlock", true));
-            assets.ClassData[PlayerClassType.Class2] = Set(ScriptableObject.CreateInstance<ClassData>(), ("tiers", new Dictionary<ClassTier, ClassTierData> { [ClassTier.I] = tier }));
+            PlayerTests.HeroClass();
             PlayerTests.PanelManagerWithHud();
             new GameObject("Game").AddComponent<GameManager>();
             new GameObject("Input").AddComponent<POBInputManager>();

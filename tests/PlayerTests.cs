@@ -19,6 +19,15 @@ namespace Tests
 {
     public class PlayerTests
     {
+        // The player's class (Class2, tier I unlocked, its skill and ultimate) and the player data, as the assets data holds
+        // them for the Player's Start.
+        internal static void HeroClass()
+        {
+            var assets = Set(ConfigInitSingleton<POBAssetsData>.Current, ("PlayerData", ScriptableObject.CreateInstance<PlayerData>()));
+            var tier = Set(new ClassTierData(), ("SkillData", ScriptableObject.CreateInstance<SkillDataSO>()), ("UltimateData", ScriptableObject.CreateInstance<SkillDataSO>()), ("InitUnlock", true));
+            assets.ClassData[PlayerClassType.Class2] = Set(ScriptableObject.CreateInstance<ClassData>(), ("tiers", new Dictionary<ClassTier, ClassTierData> { [ClassTier.I] = tier }));
+        }
+
         // The player as its prefab is built: a tagged root, its Core child with the core components,
         // the animator on its sprite and the two weapons the core imports, the inventory; the Player
         // component wakes last and finds them. Its Start (class, states) needs a class in the assets data.

@@ -1094,10 +1094,18 @@ namespace DALROVO.AbilitySystem
             }
             finally
             {
-                executionPayloads.Clear();
+                // A stale run leaves the payloads alone, since they may belong to the run that
+                // reused this handler.
+                if (IsExecutionCurrent(triggerVersion, triggerExecutionEpoch))
+                {
+                    executionPayloads.Clear();
+                }
                 AbilityDynamicScaleContext.ClearExecution(this, triggerVersion,
                     triggerExecutionEpoch);
                 ExitInFlightExecution(executionFrame);
+                // A run that completed synchronously is still on the chain; it leaves it here so
+                // the next queued duplicate is not blocked as recursion.
+                ExitExecutionChain(executionFrame);
                 // Called even after failure or staleness. Queued triggers are filtered by
                 // IsQueuedTriggerCurrent.
                 TryStartNextQueuedAsyncDuplicateTrigger();

@@ -62,6 +62,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
     /// Lets data serialized under the old Effects namespace still deserialize into this class.
     /// </summary>
     [MovedFrom(true, null, "POB.AbilitySystem.Effects", null)]
+    [Serializable]
     public class SpawnInfo
     {
         [SearchableString("GetAllEntityNames")]

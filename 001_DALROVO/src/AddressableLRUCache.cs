@@ -428,6 +428,9 @@ namespace DALROVO
             // OnUnload runs while the asset and handle are still valid.
             OnUnload(key, asset);
 
+            // The pool decision reads the asset, so it is made before the handle is released.
+            var destroyPool = destroyPoolOverride || _destroyPoolOnUnload || ShouldDestroyPool(asset);
+
             if (value.handle.IsValid())
                 Addressables.Release(value.handle);
 
@@ -437,7 +440,7 @@ namespace DALROVO
 
             // 决策是否销毁池
             // 如果调用方强制指定，或者 子类配置 _destroyPoolOnUnload 为 true
-            if (destroyPoolOverride || _destroyPoolOnUnload || ShouldDestroyPool(asset))
+            if (destroyPool)
             {
                 AssetsManager.DestroyFromPool(poolKey);
                 LogCache(() => $"[AddressableLRUCache] Destroying Pool: {poolKey}");

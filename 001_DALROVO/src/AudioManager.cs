@@ -158,7 +158,11 @@ public class AudioManager : PersistentSingleton<AudioManager>
             // The old source fades out while the new one fades in, so the two tracks overlap for
             // the length of the fades instead of cutting.
             if(musicSource && musicSource.isPlaying)
-                Manager.FadeSound(musicSource, audioData.FadeOutDuration, musicSource.volume, 0f, audioData.FadeOutTweenType);
+            {
+                AudioSource oldSource = musicSource;
+                Manager.FadeSound(oldSource, audioData.FadeOutDuration, oldSource.volume, 0f, audioData.FadeOutTweenType);
+                DOVirtual.DelayedCall(audioData.FadeOutDuration, () => { if (oldSource) Manager.FreeSound(oldSource); });
+            }
 
             // Persistent keeps the music alive through FreeAllSoundsButPersistent on restart; the
             // volume is 1 plus the offset, so an offset of -0.3 gives 0.7.
@@ -213,6 +217,10 @@ public class AudioManager : PersistentSingleton<AudioManager>
         // The intro clip is fetched again from the shared cache to read its length for the timer
         // below.
         AudioClip introClip = await AudioReference.Cache.LoadAsync(intro.AudioClipReference);
+
+        // A newer track replaced the intro while it was loading, so no loop follows it.
+        if (!musicSource || musicSource.clip != introClip)
+            return;
 
         if (currentMusicCoroutine != null)
         {

@@ -103,6 +103,13 @@ namespace MoreMountains.Tools
             }
         }
 
+        /// <summary>Stops the sound and lets its source go, persistent or not.</summary>
+        public void FreeSound(AudioSource source)
+        {
+            Free(source);
+            sounds.RemoveAll(s => s.Source == source);
+        }
+
         private void Free(AudioSource source)
         {
             if (source == null)

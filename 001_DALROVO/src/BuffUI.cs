@@ -42,9 +42,9 @@ namespace DALROVO
             if (!timer)
                 return;
 
-            // The timer text is shown only when stacks are zero. With stacks present it is
-            // cleared.
-            if (stacks != 0)
+            // The timer text is cleared when stacks are zero or the buff has no countdown (a
+            // permanent buff keeps a remaining time of 0). Otherwise it is shown.
+            if (stacks == 0 || duration <= 0f)
             {
                 timer.text = null;
                 return;

@@ -201,7 +201,7 @@ namespace DALROVO
             }
 
             // If Tier II data exists for Class5, it is a valid tier and the save is left as is.
-            if (class5Data.TryGetTierData(ClassTier.II, out _))
+            if (class5Data.TryGetTierData(ClassTier.II, out var tier2) && tier2 != null)
                 return false;
 
             bool changed = false;
@@ -225,6 +225,12 @@ namespace DALROVO
             if (currentIsClass5Tier2 || rememberedClass5Tier2)
             {
                 RememberTier(PlayerClassType.Class5, ClassTier.I);
+                changed = true;
+            }
+
+            if (unlockedClass5Tier2)
+            {
+                UnlockedTiers[PlayerClassType.Class5].Remove(ClassTier.II);
                 changed = true;
             }
 

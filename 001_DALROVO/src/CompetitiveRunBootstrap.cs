@@ -301,6 +301,11 @@ namespace DALROVO
                 return false;
             }
             generation.Blueprint.InitialCommitManifest = manifest;
+            if (descriptor.Eligibility != CompetitiveEligibility.Eligible)
+            {
+                CompetitiveRunContext.Clear();
+                return true;
+            }
             CompetitiveRunContext.Activate(
                 CompetitiveRunContext.Create(descriptor, manifest, ruleset, boardKey,
                     save.selectedWeeklyRules));

@@ -76,6 +76,7 @@ namespace DALROVO.CoreSystem
         private readonly Stack<ColliderConfig> savedConfigs = new Stack<ColliderConfig>(4);
         private Tween collisionTween;
         private Tween damageTween;
+        private ColliderConfig tweenTargetConfig;
         #endregion
 
         #region Public API
@@ -146,8 +147,19 @@ namespace DALROVO.CoreSystem
         /// </summary>
         public void ApplyStateOverride(ColliderConfig config, float duration = 0f)
         {
-            // 保存當前配置到堆疊
-            savedConfigs.Push(CurrentConfig);
+            // 保存當前配置到堆疊（動畫中的 box 以其目標值保存）
+            ColliderConfig saved = CurrentConfig;
+            if (collisionTween != null && collisionTween.IsActive())
+            {
+                saved.collisionSize = tweenTargetConfig.collisionSize;
+                saved.collisionOffset = tweenTargetConfig.collisionOffset;
+            }
+            if (damageTween != null && damageTween.IsActive())
+            {
+                saved.damageSize = tweenTargetConfig.damageSize;
+                saved.damageOffset = tweenTargetConfig.damageOffset;
+            }
+            savedConfigs.Push(saved);
 
             // 應用新覆寫
             ApplyConfig(config, duration);
@@ -221,6 +233,7 @@ namespace DALROVO.CoreSystem
             else
             {
                 // 使用動畫平滑過渡
+                tweenTargetConfig = config;
                 if (config.collisionSize != Vector2.zero)
                 {
                     // The start values are captured now, so the lerp runs from wherever the box

@@ -173,10 +173,10 @@ namespace DALROVO.CoreSystem
         public RaycastHit2D MeleeAttackFix(float distanceMax, float distanceMin = 0f)
         {
             // A distanceMin of 0 means "use the default", so an explicit zero cannot be requested.
-            // The default is derived from colliderBounds.x, the centre offset, not from the width.
+            // The default is derived from the width, starting the rays at the collider centre.
             if (distanceMin == 0f)
             {
-                distanceMin = -colliderBounds.x / 2f;
+                distanceMin = -colliderBounds.width / 2f;
             }
 
             return RunDetection(raysFront, distanceMax, WhatCanCheck, distanceMin);

@@ -11,7 +11,7 @@ namespace DALROVO.CoreSystem
         /// Looks for Core on this object first, then in parents including inactive ones. The first
         /// result is cached.
         /// </summary>
-        protected Core core =>  _core ? _core : (_core = GetComponent<Core>() ?? transform.GetComponentInParent<Core>(true));
+        protected Core core =>  _core ? _core : (_core = TryGetComponent<Core>(out var ownCore) ? ownCore : transform.GetComponentInParent<Core>(true));
         protected static CoreCompConfig config => ConfigInitSingleton<CoreCompConfig>.Current;
         
         /// <summary>
@@ -52,7 +52,7 @@ namespace DALROVO.CoreSystem
         {
             // Falls back to a parent search that skips inactive objects, which differs from the
             // core lookup.
-            var actualCore = resolvedCore ? resolvedCore : (GetComponent<Core>() ?? GetComponentInParent<Core>());
+            var actualCore = resolvedCore ? resolvedCore : (TryGetComponent<Core>(out var ownCore) ? ownCore : GetComponentInParent<Core>());
             var coreRoot = actualCore != null && actualCore.Root != null ? GetTransformPath(actualCore.Root.transform) : "null";
             var sceneName = gameObject.scene.IsValid() ? gameObject.scene.path : "<no scene>";
             return $"Path={GetTransformPath(transform)}; Scene={sceneName}; CorePath={(actualCore != null ? GetTransformPath(actualCore.transform) : "<none>")}; Core.Root={coreRoot}{BuildPrefabDiagnosticContext()}";

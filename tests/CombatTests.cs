@@ -179,6 +179,7 @@ namespace Tests
             var ring = Item(Set(new OndamageTriggerData(), ("EnableTarget", true)), reward, Set(new CooldownConditionData(), ("CooldownDuration", 1f), ("StartWithZero", true)));
             ring.StatModifiers[StatType.AttackDamage] = new List<StatModifier> { new StatModifier(5) };
             var ability = ring.AbilityData[0];
+            ring.AbilityData.Insert(0, null);   // a deleted ability reference, which adding skips
             var quicker = Mods(AbilityStatType.CoolDown, new StatModifier(-0.5f, StatModType.PercentAdd));
             var resources = InventoryFactory.Create<ResourceInventory>(hero);
             var abilities = InventoryFactory.Create<AbilityInventory>(hero);

@@ -208,6 +208,7 @@ namespace DALROVO.CoreSystem
 
             foreach (var ability in itemData.AbilityData)
             {
+                if (ability == null) continue;
                 if (dict.TryGetValue(ability, out var handler))
                     handler.OnRemove();
                 dict.Remove(ability);

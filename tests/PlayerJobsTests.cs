@@ -97,6 +97,26 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ASavedRelicWhoseAssetIsMissingAtLoadIsKeptByTheNextSave() => DialogueTests.InFreshDataFolder(() =>
+        {
+            Scene();
+            var player = Hero((StatType.Health, 100));
+            var mode = POBSceneManager.CurrentRunMode;
+            POBSceneManager.CurrentRunMode = GameRunMode.Basic;
+            try
+            {
+                SaveUtilities.AddPermKey(SaveUtilities.RelicKey, new List<string> { "R_LOST" });
+                player.Inventory.LoadData();
+                player.Inventory.SaveData();
+                Assert.Equal(new[] { "R_LOST" }, SaveUtilities.LoadPermKey(SaveUtilities.RelicKey, new List<string>()));
+            }
+            finally
+            {
+                POBSceneManager.CurrentRunMode = mode;
+            }
+        });
+
         private static DialogueCondition Line(int id, int affection, bool persistent = false, int[] seen = null, bool hurt = false) =>
             new("Mira", id, persistent, false, 0, seen ?? new int[0], affection, false, default, 0, 0, 0, 0, null, new CardDataSO[0], new TalentDataSO[0],
                 new Dictionary<ResourceType, int>(), hurt, ComparisonType.LessThan, StatType.Health, true, 0.5f, null, 0, new string[0]);

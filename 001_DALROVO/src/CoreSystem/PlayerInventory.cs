@@ -20,6 +20,7 @@ namespace DALROVO.CoreSystem
 
 		private int lastKnownMaxEquippedKeepsakeCount = 1;
 		private readonly List<string> unresolvedCardIds = new();
+		private readonly List<string> unresolvedRelicIds = new();
 		private readonly List<SerializableWeaponDataStatus> unresolvedWeaponStatuses = new();
 
 		protected override void Awake()
@@ -134,6 +135,10 @@ namespace DALROVO.CoreSystem
 			
 			// 保存遗物
 			var relicIds = RelicInventory.Relics.Where(relic => relic != null).Select(relic => relic.ID).ToList();
+			if (ShouldPersistRunScopedInventory())
+			{
+				relicIds.AddRange(unresolvedRelicIds);
+			}
 			SaveUtilities.AddPermStringListKeyIfChanged(SaveUtilities.RelicKey, relicIds);
 
 			// 保存武器
@@ -236,8 +241,12 @@ namespace DALROVO.CoreSystem
 			// 加载遗物
 			var savedRelicIds = FilterRelicIdsForCurrentLevel(
 				SaveUtilities.LoadPermKey(SaveUtilities.RelicKey, new List<string>()));
-			// Relics that do not resolve are dropped with no record, so unlike cards and weapons
-			// they are lost on the next save.
+			// Relic IDs that do not resolve are set aside and saved again later, like cards and
+			// weapons.
+			unresolvedRelicIds.Clear();
+			unresolvedRelicIds.AddRange(savedRelicIds
+				.Where(id => !string.IsNullOrEmpty(id)
+					&& POBAssetsUtilities.GetItemData<RelicDataSO>(id) == null));
 			var resolvedRelics = savedRelicIds
 				.Where(id => !string.IsNullOrEmpty(id))
 				.Select(POBAssetsUtilities.GetItemData<RelicDataSO>)
@@ -323,6 +332,7 @@ namespace DALROVO.CoreSystem
 			WeaponInventory.ClearActionDisabledEjectedStatuses();
 			SubjectEvent<RemoveAllWeaponEvent, Core>.Trigger(core);
 			unresolvedCardIds.Clear();
+			unresolvedRelicIds.Clear();
 			unresolvedWeaponStatuses.Clear();
 			AbilityInventory.ClearForExtractionRoute();
 

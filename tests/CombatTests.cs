@@ -108,6 +108,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AModifierThatKeepsTheMaximumKeepsTheHealth()
+        {
+            Scene();
+            var stats = Entity("Hero", (StatType.Health, 100)).GetCoreComponent<Stats>();
+            stats.DecreaseCurrent(StatType.Health, 70);
+            stats.AddStatModifier(Mods(StatType.Health, new StatModifier(0)), "charm");
+            stats.RemoveAllModifierFromSource("charm");
+            Assert.Equal(30f, stats.Health.CurrentValue);   // 30 of 100 twice, not rounded up past it
+        }
+
+        [Fact]
         public void DamageIsScaledMitigatedAbsorbedByTheShieldAndStolenBack()
         {
             Scene();

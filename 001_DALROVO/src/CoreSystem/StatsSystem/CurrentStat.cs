@@ -148,8 +148,11 @@ namespace DALROVO.CoreSystem.StatsSystem
         private void UpdateCurrentValueByPercentage(float previousPercentage)
         {
             // Rounds up, so a living stat does not drop to 0. Example: 50% of 100 is 50; the
-            // maximum rises to 151, giving 0.5 × 151 = 75.5, which becomes 76.
-            CurrentValue = Mathf.Ceil(MaxValue * previousPercentage);
+            // maximum rises to 151, giving 0.5 × 151 = 75.5, which becomes 76. A product within
+            // float error of a whole number is that number, so 30% of 100 stays 30.
+            var target = MaxValue * previousPercentage;
+            var nearest = Mathf.Round(target);
+            CurrentValue = Mathf.Approximately(target, nearest) ? nearest : Mathf.Ceil(target);
         }
 
         private void InvokeValueChangeForDiagnostics()

@@ -29,6 +29,8 @@ namespace Tests
                 var byId = (Dictionary<string, TalentDataSO>)typeof(POBAssets).GetField("talentById", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 var saved = byId.ToList();
                 var root = Talent("T_ROOT", 2);
+                var gift = ScriptableObject.CreateInstance<DALROVO.AbilitySystem.AbilityDataSO>();
+                root.AbilityData.Add(gift);
                 var other = Talent("T_OTHER", 1);
                 var branch = Talent("T_BRANCH", 1, root, root);
                 var leaf = Talent("T_LEAF", 3, branch);
@@ -58,6 +60,7 @@ namespace Tests
                     // Losing the root's last stack drops and refunds what hung on it; the fork stays open through its other prerequisite.
                     Remove(root);
                     Assert.Equal(10, Blood());
+                    Assert.True(talents.AbilityData.TryGetValue(root, out var kept) && kept.ContainsKey(gift));   // the stack left keeps the root's ability
                     Remove(root);
                     Assert.Equal(50, Blood());
                     Assert.Equal(new[] { 0, 1, 0, 0, 0 }, Stacks());

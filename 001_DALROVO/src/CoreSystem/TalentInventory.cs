@@ -336,8 +336,12 @@ namespace DALROVO.CoreSystem
                 if (refund)
                     SubjectEvent<IncreaseResourceEvent, Core, Dictionary<global::ResourceType, int>>.Trigger(core, talent.ResourcesCost);
 
-                // All abilities sourced from this talent are removed, not just one stack's worth.
-                RemoveAllFromSource(talent);
+                // The last stack removes everything sourced from this talent; an earlier stack
+                // removes only its own stat and param contribution and keeps the abilities.
+                if (isLastStackOfThisTalent)
+                    RemoveAllFromSource(talent);
+                else
+                    RemoveModifierContribution(talent, talent);
 
                 if (isLastStackOfThisTalent)
                 {

@@ -52,10 +52,10 @@ namespace DALROVO
 
                 float firstTime = _dpsSamples.Peek().time;
                 // The divisor is the shorter of the configured window and the time since the
-                // oldest kept sample, floored at 1 ms. With a 10 s window and 300 damage spread
+                // oldest kept sample, floored at 1 s. With a 10 s window and 300 damage spread
                 // over the last 3 s, DPS is 300 / 3 = 100 rather than 300 / 10 = 30. A single
-                // fresh sample gives its damage divided by 0.001.
-                float actual = Mathf.Max(0.001f, now - firstTime);
+                // fresh sample counts as its damage over one second.
+                float actual = Mathf.Max(1f, now - firstTime);
                 float window = Mathf.Min(dpsWindowSeconds, actual);
                 return _dpsSum / window;
             }

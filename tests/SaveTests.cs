@@ -141,6 +141,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ATypeNamedWithTheOldFirstpassAssemblyIsRenamedToTheAssemblyThatHoldsIt()
+        {
+            InFreshDataFolder(folder =>
+            {
+                var file = Path.Combine(folder, "Old.es3");
+                File.WriteAllText(file, "{\"Class\":{\"__type\":\"DALROVO.ClassSaveData,Assembly-CSharp-firstpass\",\"value\":{}}}");
+                ES3TypeStringMigration.TryMigrateFile(file);
+                Assert.Contains("\"DALROVO.ClassSaveData,Game\"", File.ReadAllText(file));
+            });
+        }
+
+        [Fact]
         public void TheHealthReportTellsEmptyHealthyAmbiguousNewerAndCorruptSlots()
         {
             InFreshDataFolder(folder =>

@@ -356,6 +356,20 @@ namespace DALROVO
                     break;
                 }
 
+                // Only a whole assembly name counts, so a longer name that starts with the old one
+                // is skipped.
+                var matchEnd = separatorIndex + oldAssemblyName.Length;
+                if (
+                    matchEnd < typeString.Length
+                    && typeString[matchEnd] != ','
+                    && typeString[matchEnd] != ']'
+                    && !char.IsWhiteSpace(typeString[matchEnd])
+                )
+                {
+                    searchStart = matchEnd;
+                    continue;
+                }
+
                 // Only an occurrence preceded by a comma is treated as an assembly qualifier. Any
                 // other occurrence is skipped.
                 var assemblyPrefixIndex = separatorIndex - 1;

@@ -314,15 +314,14 @@ namespace DALROVO
         /// </summary>
         public static void AddEventTrigger(this GameObject target, EventTriggerType eventType, Action action)
         {
-            var trigger = target.GetComponent<EventTrigger>() ?? target.AddComponent<EventTrigger>();
+            var trigger = target.GetOrAddComponent<EventTrigger>();
 
-            // Entries count as duplicates only when they have persistent (Inspector) listeners.
-            // Listeners added in code, including the one below, are not persistent, so repeated
-            // calls add another entry each time.
-            if (trigger.triggers.Any(e => e.eventID == eventType && e.callback.GetPersistentEventCount() > 0))
+            // Entries count as duplicates when they have persistent (Inspector) listeners or
+            // were added by this helper, so repeated calls do not add another entry.
+            if (trigger.triggers.Any(e => e.eventID == eventType && (e.callback.GetPersistentEventCount() > 0 || e is HelperTriggerEntry)))
                 return;
 
-            var entry = new EventTrigger.Entry { eventID = eventType };
+            var entry = new HelperTriggerEntry { eventID = eventType };
             entry.callback.AddListener((eventData) =>
             {   
                 // Select events are also reported to DescriptionText with the target's
@@ -335,6 +334,11 @@ namespace DALROVO
             });
             
             trigger.triggers.Add(entry);
+        }
+
+        // Marks EventTrigger entries created by AddEventTrigger.
+        private class HelperTriggerEntry : EventTrigger.Entry
+        {
         }
 
         /// <summary>

@@ -26,8 +26,8 @@ namespace DALROVO.FSMSystem
 				return;
 			}
 			
-			// The bubble is shown only when an enter conversation is set; OnExit always hides it.
-			barkUI.gameObject.SetActive(!string.IsNullOrEmpty(data.BarkConversation));
+			// The bubble is shown when barking on events or when an enter conversation is set; OnExit always hides it.
+			barkUI.gameObject.SetActive(data.BarkOnEvent || !string.IsNullOrEmpty(data.BarkConversation));
 			
 			if (!data.BarkOnEvent)
 			{

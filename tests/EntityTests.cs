@@ -5,6 +5,7 @@ using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
+using DALROVO.Utilities;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using Xunit;
@@ -297,6 +298,34 @@ namespace Tests
             finally
             {
                 StateEvent.Unregister(bandit.Core, onEnter);
+                BattleTests.Leave();
+            }
+        }
+
+        [Fact]
+        public void EachHitOfAContinuousMeleeAttackUsesTheNextDamageInfo()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var brute = BattleTests.Prefab<Entity>("Brute");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Brute");
+            var attack = StateData(0);
+            DamageInfo Sized(float size) => new DamageInfo().WithHitBox(new Rect(0, 0, size, size));
+            attack.ComponentData[typeof(MeleeAttackData)] = Set(new MeleeAttackData(), ("Continuous", true), ("DamageInfos", new[] { Sized(1), Sized(2), Sized(3) }));
+            brute.Data[StateType.Idle] = attack;
+            brute.gameObject.SetActive(true);
+            var hitBoxes = new List<float>();
+            try
+            {
+                for (var hit = 0; hit < 3; hit++)
+                {
+                    brute.CurrentState.OnAnimationEvent(AnimationEventType.AttackStart);
+                    hitBoxes.Add(brute.Core.DamageTrigger.GetComponent<BoxCollider2D>().size.x);
+                    brute.CurrentState.OnAnimationEvent(AnimationEventType.AttackFinish);
+                }
+                Assert.Equal(new[] { 1f, 2f, 3f }, hitBoxes);
+            }
+            finally
+            {
                 BattleTests.Leave();
             }
         }

@@ -64,7 +64,10 @@ namespace DALROVO.FSMSystem
 					// A parry cancels only the next hit, yet the hit still counts and moves the
 					// index on.
 					parried = false;
-					damageCount++;
+					if (!data.Continuous)
+					{
+						damageCount++;
+					}
 					
 					break;
 
@@ -73,7 +76,7 @@ namespace DALROVO.FSMSystem
 
 					if (data.Continuous)
 					{
-						// Continuous attacks advance here too, so each continuous hit uses the
+						// Continuous attacks advance here, so each continuous hit uses the
 						// next DamageInfo.
 						damageCount++;
 					}

@@ -157,6 +157,7 @@ namespace DALROVO.FSMSystem
             // revision is not recorded and the drop is retried on the next step.
             if (agent.CommandRevision != appliedTraversalRevision && collisionSenses.GroundOneWay)
             {
+                RestoreDropCollision();
                 ignoredPlatform = FindGroundOneWayPlatform();
                 if (ignoredPlatform && collisionSenses.Coll)
                 {

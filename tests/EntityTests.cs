@@ -330,6 +330,34 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ARangedAttacksWarningParticlesGoBackToTheirPoolWhenItFires()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var archer = BattleTests.Prefab<Entity>("Archer");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Archer");
+            var spark = new GameObject("Spark");
+            spark.SetActive(false);
+            Set(ScriptableObject.CreateInstance<EntityConfig>(), ("targetAnticipateParticle", spark)).InitializeCurrent();
+            var shoot = StateData(0);
+            shoot.ComponentData[typeof(RangedAttackData)] = Set(new RangedAttackData(), ("PosAnticipation", true), ("InfoArray", new[] { new[] { new DALROVO.Weapons.ProjectileSpawnInfo() } }));
+            archer.Data[StateType.Idle] = shoot;
+            archer.gameObject.SetActive(true);
+            try
+            {
+                archer.CurrentState.OnAnimationEvent(AnimationEventType.Anticipation);
+                var warning = GameObject.Find("Spark(Clone)");
+                Assert.True(warning.activeSelf);
+                archer.CurrentState.OnAnimationEvent(AnimationEventType.AttackStart);
+                Assert.False(warning.activeSelf);
+            }
+            finally
+            {
+                typeof(ConfigInitSingleton<EntityConfig>).GetProperty("Current").SetValue(null, null);
+                BattleTests.Leave();
+            }
+        }
+
         // A free pickup that shows what the player's interaction asks of it (it draws no prompt).
         private sealed class Altar : POBPickup
         {

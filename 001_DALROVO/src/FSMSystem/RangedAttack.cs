@@ -105,11 +105,11 @@ namespace DALROVO.FSMSystem
                     entity.StartCoroutine(DelayedProjectileSpawn());
                 }
                 // The increment comes after the spawn call, so the immediate round uses the
-                // current index and the anticipation below shows the next round.
+                // current index and the anticipation below shows the delayed round.
                 actionCount++;
                 if (data.Delay > 0 && anticipate && data.InfoArray.Length > 0)
                 {
-                    anticipatedInfos = data.InfoArray[index];
+                    anticipatedInfos = data.InfoArray[Mathf.Min(actionCount - 1, data.InfoArray.Length - 1)];
                     RefreshAnticipationPresentation();
                 }
             }
@@ -121,7 +121,7 @@ namespace DALROVO.FSMSystem
                     var infoArray = data.InfoArray[index];
                     foreach (var info in infoArray)
                     {
-                        AssetsManager.Spawn(StateComponent<RangedAttackData>.config.TargetAnticipateParticle, VectorUtilities.PosFromOffSet(core.transform.position, info.offset, movement.FacingDirection));
+                        anticipationParticles.Add(AssetsManager.Spawn(StateComponent<RangedAttackData>.config.TargetAnticipateParticle, VectorUtilities.PosFromOffSet(core.transform.position, info.offset, movement.FacingDirection)));
                     }
                 }
                 else if (currentTarget)

@@ -358,6 +358,39 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ATeleportFadesOutUnderItsArmorAndDodgeAndFadesBackInWhereItLands()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var mage = BattleTests.Prefab<Entity>("Mage");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Mage");
+            mage.Core.gameObject.AddComponent<KnockBackReceiver>();
+            var teleport = StateData(0);
+            teleport.ComponentData[typeof(TeleportMoveData)] = Set(new TeleportMoveData(), ("TeleportData", Set(new TeleportData(), ("EffectsDuration", 0.5f), ("UseSuperArmorDodge", true))));
+            mage.Data[StateType.Idle] = teleport;
+            mage.gameObject.SetActive(true);
+            float Fade()
+            {
+                var block = new MaterialPropertyBlock();
+                mage.Core.RootRenderer.GetPropertyBlock(block);
+                return block.GetFloat(ShaderID.Fade);
+            }
+            try
+            {
+                EngineLoop.Run(2f);   // the spawn's fade-in
+                mage.CurrentState.OnAnimationEvent(AnimationEventType.TeleportStart);
+                EngineLoop.Run(0.6f);
+                Assert.Equal((0f, true, SuperArmorLevel.UnStopable), (Fade(), mage.DamageReceiver.CurrentDodge, mage.KnockBackReceiver.CurrentSuperArmorLevel));
+                mage.CurrentState.OnAnimationEvent(AnimationEventType.TeleportFinish);
+                EngineLoop.Run(0.6f);
+                Assert.Equal((1f, false), (Fade(), mage.DamageReceiver.CurrentDodge));
+            }
+            finally
+            {
+                BattleTests.Leave();
+            }
+        }
+
         // A free pickup that shows what the player's interaction asks of it (it draws no prompt).
         private sealed class Altar : POBPickup
         {

@@ -65,20 +65,20 @@ namespace DALROVO.FSMSystem{
 
         private void TeleportStart() {
             TeleportData teleportData = data.TeleportData;
-            // Armor and dodge are applied only when both flags are false.
-            if (!teleportData.UseSuperArmorDodge && !teleportData.NoDodge){
+            // Armor and dodge are applied only when UseSuperArmorDodge is true and NoDodge is false.
+            if (teleportData.UseSuperArmorDodge && !teleportData.NoDodge){
                 knockBackReceiver.SetOwnedSuperArmor(teleportSuperArmorToken, SuperArmorLevel.UnStopable);
                 damageReceiver.SetOwnedDodge(teleportDodgeToken, true);
             }
-            // Fade runs from 0 to 1 over EffectsDuration; TeleportFinish plays the same tween
+            // Fade runs from 1 to 0 over EffectsDuration; TeleportFinish plays the same tween
             // backwards after the move.
             MaterialUtilities.StartFloatTween(ref fadeTween, core.RootRenderer, core.RootPropBlock, ShaderID.Fade, 
-                endValue: 1f, startValue: 0f, duration: data.TeleportData.EffectsDuration);
+                endValue: 0f, startValue: 1f, duration: data.TeleportData.EffectsDuration);
         }
 
         private void TeleportFinish() {
             TeleportData teleportData = data.TeleportData;
-            if (!teleportData.UseSuperArmorDodge && !teleportData.NoDodge){
+            if (teleportData.UseSuperArmorDodge && !teleportData.NoDodge){
                 knockBackReceiver.ClearOwnedSuperArmor(teleportSuperArmorToken);
                 damageReceiver.ClearOwnedDodge(teleportDodgeToken);
             }

@@ -19,7 +19,8 @@ namespace DALROVO.FSMSystem{
         /// </summary>
         [field: SerializeField] public Vector3 Offset { get; private set; }
         /// <summary>
-        /// Either NoDodge or UseSuperArmorDodge being true skips the teleport armor and dodge.
+        /// The teleport armor and dodge apply only when UseSuperArmorDodge is true and NoDodge is
+        /// false.
         /// </summary>
         [field: SerializeField] public bool NoDodge { get; private set; }
         [field: SerializeField] public bool UseSuperArmorDodge { get; private set; }

@@ -95,6 +95,7 @@ namespace DALROVO
         static void Save()
         {
             EnsureLoadedForCurrentSlot();
+            if (!IsProgressDataAvailableForCurrentSlot) return;
             SaveUtilities.AddPermKey(SaveKey, SaveData);
         }
 

@@ -127,6 +127,28 @@ namespace Tests
         });
 
         [Fact]
+        public void AHeldSelectorBuysOncePerGapAndStopsBuyingOnReleaseEvenAfterTwoPresses() => InRoom((buyer, coins) =>
+        {
+            var item = new GameObject("Selector");
+            item.SetActive(false);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(item.transform);
+            var selector = item.AddComponent<SelectorPickup>();
+            selector.enableHold = true;
+            Field<POBPickup>(selector, "basePrice", new Dictionary<ResourceType, int> { [ResourceType.Coin] = 5 });
+            item.SetActive(true);
+            coins[ResourceType.Coin] = 100;
+
+            // A second press before the release: one loop buys every 0.1 s, and the release ends it.
+            selector.HandleInteract(buyer, true);
+            selector.HandleInteract(buyer, true);
+            EngineLoop.Run(0.25f);
+            selector.HandleInteract(buyer, false);
+            Assert.Equal(90, coins[ResourceType.Coin]);
+            EngineLoop.Run(0.5f);
+            Assert.Equal(90, coins[ResourceType.Coin]);
+        });
+
+        [Fact]
         public void ShopRobberyGoldInAnEndlessRunPaysHalfOfTheCoinsSpentSinceTheLastRobbery() => InRoom((buyer, coins) =>
         {
             new GameObject("Progress").AddComponent<GameProgressManager>();

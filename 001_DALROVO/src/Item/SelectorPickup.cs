@@ -94,8 +94,9 @@ namespace DALROVO.Item
             // not stop the loop; only release or DisableInteraction kills it.
             if (value)
             {
-                // A new press overwrites loopTween without killing the previous tween, so two
-                // presses without a release leave the first loop running.
+                // A new press kills any previous loop before starting its own, so only one loop
+                // runs at a time.
+                loopTween?.Kill();
                 loopTween =
                     DOVirtual.DelayedCall(gap, () =>
                     {

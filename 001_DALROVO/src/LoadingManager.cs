@@ -160,7 +160,8 @@ namespace DALROVO
                 Debug.LogError($"[LoadingManager] Unexpected error during loading: {ex.Message}\n{ex.StackTrace}");
                 try
                 {
-                    await loadConfigTask;
+                    if (!(ex is TimeoutException))
+                        await loadConfigTask;
                 }
                 catch (Exception configException)
                 {

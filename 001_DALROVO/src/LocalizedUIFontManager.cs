@@ -179,6 +179,7 @@ namespace DALROVO
                     text.SetAllDirty();
                 TMPTrueShadowSync.Track(text);
             }
+            TMPTrueShadowSync.ApplyLanguageChange();
             // Release runs last, after every text has moved off the old fonts.
             ReleaseFontsExcept(language);
         }

@@ -20,7 +20,7 @@ namespace DALROVO.ModifierSystem
 
         /// <summary>
         /// Registration replays every cached source's modifiers onto the handler, so a handler that
-        /// registers late still gets them. The replay also runs when the handler was already in the
+        /// registers late still gets them. The replay is skipped when the handler was already in the
         /// list.
         /// </summary>
         public static void RegisterHandler(THandler handler, 
@@ -30,10 +30,11 @@ namespace DALROVO.ModifierSystem
             {
                 HandlerMap[data] = new List<THandler>();
             }
-            if (!HandlerMap[data].Contains(handler))
+            if (HandlerMap[data].Contains(handler))
             {
-                HandlerMap[data].Add(handler);
+                return;
             }
+            HandlerMap[data].Add(handler);
             // 将已有的修饰符应用到新注册的组件上
             if (ModifierMap.TryGetValue(data, out var sourceCache))
             {

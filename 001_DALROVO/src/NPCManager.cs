@@ -247,6 +247,8 @@ namespace DALROVO
                 foreach (var npc in npcList)
                 {
                     UpdateNPCState(npc, shouldShow);
+                    if (shouldShow && !npc.OwnerCore)
+                        npc.Parent.SetActive(true);
                 }
             }
         }
@@ -376,6 +378,9 @@ namespace DALROVO
             }
 
             if (!await dialogueController.EnsureDialogueSystemReadyAsync())
+                return false;
+
+            if (alertVersion != alertStartVersion || !conversant)
                 return false;
 
             if (!dialogueController.TryPrepareDialoguePanel(panelType, out var dialoguePanel))

@@ -946,6 +946,9 @@ namespace DALROVO
                         canvas.gameObject.SetActive(false);
                         GameStateEvent.RaiseChangeGameStateEvent(Instance, GameState.Gameplay);
                         await EnterRoomEffectAsync(transitionProfile, true);
+                        if (!IsCurrentRoomTransition(transitionVersion))
+                            return;
+                        await TweenSlider(false, transitionProfile);
                         return;
                     }
                 }

@@ -57,6 +57,7 @@ namespace DALROVO
             float snappedValue = Mathf.Round(Mathf.Lerp(Slider.minValue, Slider.maxValue, Mathf.Clamp01(normalized)) / stepSize) * stepSize;
             // Setting without notify keeps SnapToStep from re-entering through onValueChanged.
             Slider.SetValueWithoutNotify(snappedValue);
+            snappedValue = Slider.value;
             valueText.text = ValueFormatter != null
                 ? ValueFormatter(snappedValue)
                 : string.Format("{0}", snappedValue);

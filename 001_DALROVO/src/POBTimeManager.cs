@@ -329,6 +329,10 @@ namespace DALROVO
             {
                 yield return new WaitForSecondsRealtime(recoveryDuration);
             }
+            else
+            {
+                yield return null;
+            }
 
             _recoveryCoroutine = null;
             IsTimeStopped = false;

@@ -69,6 +69,8 @@ namespace DALROVO.POBUtilities
                 return;
             }
 
+            childElapsedStack ??= new Stack<double>();
+            childElapsedStack.Push(0);
             var allocatedBefore = GetAllocatedBytes();
             var startedAt = Stopwatch.GetTimestamp();
             try
@@ -102,6 +104,8 @@ namespace DALROVO.POBUtilities
                 return func != null ? func() : default;
             }
 
+            childElapsedStack ??= new Stack<double>();
+            childElapsedStack.Push(0);
             var allocatedBefore = GetAllocatedBytes();
             var startedAt = Stopwatch.GetTimestamp();
             try
@@ -345,8 +349,8 @@ namespace DALROVO.POBUtilities
             var selfElapsedMilliseconds = elapsedMilliseconds;
             var childStack = childElapsedStack;
             // Pops this scope's child total for its self time, then adds its full elapsed time to
-            // the parent's entry. Only DiagnosticScope pushes entries, so a plain Measure call
-            // nested in a scope pops that scope's entry.
+            // the parent's entry. DiagnosticScope and Measure each push their own entry before
+            // their start readings.
             if (childStack != null && childStack.Count > 0)
             {
                 var childElapsedMilliseconds = childStack.Pop();

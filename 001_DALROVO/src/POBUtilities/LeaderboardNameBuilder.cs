@@ -122,7 +122,7 @@ namespace DALROVO.POBUtilities
         {
             // The date is formatted yyyyMMdd from the value as given, so callers must pass the
             // cycle start already in UTC.
-            return Validate($"Weekly_{cycleStartUtc:yyyyMMdd}");
+            return Validate(FormattableString.Invariant($"Weekly_{cycleStartUtc:yyyyMMdd}"));
         }
 
         /// <summary>

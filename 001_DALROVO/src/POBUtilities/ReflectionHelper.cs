@@ -68,7 +68,8 @@ namespace DALROVO.POBUtilities
                 else if (field.FieldType.IsValueType &&
                          !field.FieldType.IsPrimitive &&
                          field.FieldType != typeof(DateTime) &&
-                         field.FieldType != typeof(decimal))
+                         field.FieldType != typeof(decimal) &&
+                         Nullable.GetUnderlyingType(field.FieldType) == null)
                 {
 
                     // 递归初始化这个值类型实例的字段

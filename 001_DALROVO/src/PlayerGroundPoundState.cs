@@ -42,11 +42,11 @@ public class PlayerGroundPoundState : PlayerAbilityState
             distance *= 1 + StateFixedDeltaTime;
             CheckIfShouldPlaceAfterImage(distance);
             var vel = movement.CurrentVelocity.y;
-            // Any Y speed under 10, including falling, is multiplied; speeds above 80 are capped
-            // at 80.
+            // Any Y speed under 10, including falling, is multiplied; speeds beyond 80 in either
+            // direction are capped at 80.
             if (vel < 10)
             {
-                movement.SetVelocityY(movement.CurrentVelocity.y * PlayerState.playerData.GroundPoundVelocityMultiplier);
+                movement.SetVelocityY(Mathf.Max(movement.CurrentVelocity.y * PlayerState.playerData.GroundPoundVelocityMultiplier, -80));
             }
             else if (vel > 80)
             {

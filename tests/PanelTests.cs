@@ -122,6 +122,22 @@ namespace Tests
         }
 
         [Fact]
+        public void APanelThatShowsTheResourcesShowsTheirLayoutTheFirstTimeItOpens()
+        {
+            using var scene = new Scene();
+            Set(scene.Prefab<BasePanel>(POBPanelKey.PausePanel), ("ShowPlayerResourceLayout", true));
+            scene.Load();
+            // The layout has not woken yet: the first show activates it.
+            var resources = new GameObject("Resources");
+            resources.SetActive(false);
+            Set(scene.Manager, ("panelResourceLayout", resources.AddComponent<PlayerResourceLayout>()));
+            Assert.True(scene.Manager.OpenRegisteredPanel(POBPanelKey.PausePanel));
+            EngineLoop.Run(0.5f);
+            Assert.True(resources.activeSelf);
+            Assert.Equal(1f, resources.GetComponent<CanvasGroup>().alpha);
+        }
+
+        [Fact]
         public void AKeyOnTheLoadingScreenOpensTheStartPanelOnceItCan() => DialogueTests.InFreshDataFolder(() =>
         {
             using var scene = new Scene();

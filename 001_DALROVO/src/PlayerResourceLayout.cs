@@ -47,13 +47,16 @@ namespace DALROVO
         private void Awake()
         {
             // References are built before the canvas group is touched, because EnsureReferences is
-            // what adds the group when it is missing. Deactivating here also runs OnDisable, so
-            // the panel starts hidden and unregistered.
+            // what adds the group when it is missing. Unless a show is already under way,
+            // deactivating here also runs OnDisable, so the panel starts hidden and unregistered.
             EnsureReferences();
             canvasGroup.alpha = 0.0f;
             canvasGroup.blocksRaycasts = false;
             canvasGroup.interactable = false;
-            gameObject.SetActive(false);
+            if (!visible)
+            {
+                gameObject.SetActive(false);
+            }
         }
 
         private void OnEnable()

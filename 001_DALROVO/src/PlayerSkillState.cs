@@ -31,7 +31,7 @@ public class PlayerSkillState : PlayerAbilityState
         if (pressed)
             POBInputManager.UseActionInput(PlayerInputType.Skill);
 
-        if (!pressed && !held || stateMachine.CurrentState == this)
+        if (!pressed && !held || stateMachine.CurrentState == this || !skillData)
             return false;
 
         // Refuse while this same skill is already the running ability action, so a held button

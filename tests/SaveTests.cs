@@ -199,6 +199,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AKeySetButNotYetFlushedLoadsAsSetAndIsFlushedAsSet()
+        {
+            InFreshDataFolder(folder =>
+            {
+                SaveUtilities.AddPermKey(SaveUtilities.GameProgressSaveKey, new ProgressSaveData { DeathTimes = 4 });
+                Assert.Equal(4, SaveUtilities.LoadPermKey(SaveUtilities.GameProgressSaveKey, new ProgressSaveData()).DeathTimes);
+                SaveUtilities.SaveGameAndFlush();
+                Assert.Equal(4, ES3Compat.Load(SaveUtilities.GameProgressSaveKey, new ProgressSaveData(), SaveUtilities.SlotSettings).DeathTimes);
+            });
+        }
+
+        [Fact]
         public void SavedDisplayAndSoundSettingsApplyAtTheNextStart()
         {
             InFreshDataFolder(folder =>

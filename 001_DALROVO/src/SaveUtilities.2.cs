@@ -198,7 +198,8 @@ namespace DALROVO
         }
 
         /// <summary>
-        /// Permanent key load. Reads the value from the slot and refreshes the cache with it.
+        /// Permanent key load. Reads the value from the slot and refreshes the cache with it; a key
+        /// whose cached value is not yet flushed keeps that value and returns it.
         /// </summary>
         public static T LoadPermKey<T>(string key, T def = default(T))
         {
@@ -207,6 +208,8 @@ namespace DALROVO
                 T value = ES3Compat.Load<T>(key, def, SlotSettings);
                 lock (_syncLock)
                 {
+                    if (_dirty.Contains(key) && _cache.TryGetValue(key, out var pending))
+                        return pending is T ? (T)pending : value;
                     _cache[key] = value;
                     _scopeOf[key] = SaveScope.Permanent;   
                 }

@@ -101,6 +101,7 @@ namespace DALROVO
         {
             string candidatePath = slot1Path + ".legacy-migration." + Guid.NewGuid().ToString("N") + ".candidate";
             string evidencePath = null;
+            bool slotWriteStarted = false;
             try
             {
                 // The candidate is sanitized and validated before the live slot is touched, so a
@@ -118,6 +119,7 @@ namespace DALROVO
                     evidencePath = BuildUniqueMigrationEvidencePath(slot1Path + ".pre_legacy_migration.bak");
                     System.IO.File.Copy(slot1Path, evidencePath, overwrite: false);
                 }
+                slotWriteStarted = true;
                 System.IO.File.Copy(candidatePath, slot1Path, overwrite: true);
                 if (!ValidateMigratedLegacyCopy(slot1Path, legacySettings))
                 {
@@ -130,7 +132,7 @@ namespace DALROVO
                 // partly written slot is moved aside instead of being left in place.
                 if (!string.IsNullOrEmpty(evidencePath) && System.IO.File.Exists(evidencePath))
                     System.IO.File.Copy(evidencePath, slot1Path, overwrite: true);
-                else if (System.IO.File.Exists(slot1Path))
+                else if (slotWriteStarted && System.IO.File.Exists(slot1Path))
                 {
                     string failedPath = BuildUniqueMigrationEvidencePath(slot1Path + ".failed_legacy_migration.bak");
                     System.IO.File.Move(slot1Path, failedPath);

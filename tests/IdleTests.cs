@@ -73,6 +73,17 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void AnIdleRewardMergedIntoTheCurrentSlotKeepsTheResourcesSpentButNotYetSaved() => SaveTests.InFreshDataFolder(_ =>
+        {
+            SaveUtilities.AddPermKeyAndFlush(SaveUtilities.ResourcesKey, new Dictionary<ResourceType, int> { [ResourceType.Coin] = 100 });
+            SaveUtilities.AddPermKey(SaveUtilities.ResourcesKey, new Dictionary<ResourceType, int> { [ResourceType.Coin] = 40 });   // spent, not flushed yet
+            Assert.True(SaveUtilities.TryMergeResourcesIntoSlot(SaveUtilities.CurrentSlotIndex, new Dictionary<ResourceType, int> { [ResourceType.Coin] = 5 }, out var merged));
+            Assert.Equal(45, merged[ResourceType.Coin]);
+            SaveUtilities.SaveGameAndFlush();
+            Assert.Equal(45, ES3Compat.Load(SaveUtilities.ResourcesKey, new Dictionary<ResourceType, int>(), SaveUtilities.SlotSettings)[ResourceType.Coin]);
+        });
+
         // Wallpaper mode as the user asks for it on the console, with the idle controller as the idle scene holds it.
         // This player has no Windows desktop: the manager says so, and the controller rolls idle mode back and alerts.
         [Fact]

@@ -91,7 +91,13 @@ namespace DALROVO
                 // Only the active slot's cache is refreshed. Without this, a later flush of stale
                 // cached resources would overwrite the merge.
                 if (slotIndex == CurrentSlotIndex)
-                    UpdateCurrentSlotResourceCache(updatedResources);
+                {
+                    // Unflushed cached resources keep their pending changes; the reward is added on top.
+                    if (TryAddToDirtyResourceCache(positiveDelta, out var cachedResources))
+                        updatedResources = cachedResources;
+                    else
+                        UpdateCurrentSlotResourceCache(updatedResources);
+                }
 
                 return true;
             }
@@ -100,6 +106,33 @@ namespace DALROVO
                 Debug.LogError($"[Save] Failed to merge idle resources into Slot {slotIndex}: {ex.Message}");
                 updatedResources = null;
                 return false;
+            }
+        }
+
+        private static bool TryAddToDirtyResourceCache(
+            Dictionary<ResourceType, int> delta,
+            out Dictionary<ResourceType, int> cachedResources)
+        {
+            cachedResources = null;
+            lock (_syncLock)
+            {
+                if (!_dirty.Contains(ResourcesKey) || !_cache.TryGetValue(ResourcesKey, out var cached))
+                    return false;
+                var current = cached as Dictionary<ResourceType, int>;
+                if (current == null)
+                    return false;
+
+                var resources = new Dictionary<ResourceType, int>(current);
+                foreach (var kv in delta)
+                {
+                    resources.TryGetValue(kv.Key, out var value);
+                    var sum = (long)value + kv.Value;
+                    resources[kv.Key] = (int)Math.Min(999_999_999L, Math.Max(0L, sum));
+                }
+                // The key stays dirty so the next flush writes the cached changes with the reward.
+                _cache[ResourcesKey] = resources;
+                cachedResources = new Dictionary<ResourceType, int>(resources);
+                return true;
             }
         }
 

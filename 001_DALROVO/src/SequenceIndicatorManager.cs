@@ -166,7 +166,7 @@ namespace DALROVO
 
         private void HandleReset(SequenceProgressData data)
         {
-            if (!activeIndicators.TryGetValue(data.TriggerId, out var entry))
+            if (pendingRemoval.Contains(data.TriggerId) || !activeIndicators.TryGetValue(data.TriggerId, out var entry))
                 return;
 
             ReturnIndicators(entry);
@@ -175,7 +175,7 @@ namespace DALROVO
 
         private void HandleRemoved(SequenceProgressData data)
         {
-            if (!activeIndicators.TryGetValue(data.TriggerId, out var entry))
+            if (pendingRemoval.Contains(data.TriggerId) || !activeIndicators.TryGetValue(data.TriggerId, out var entry))
                 return;
 
             ReturnIndicators(entry);

@@ -1041,6 +1041,11 @@ namespace DALROVO
 
         private void InitDamageText()
         {
+            if (!gamePanels.ContainsKey(GameSetting.DamageText))
+            {
+                return;
+            }
+
             string selectedValue = ((ToggleState)(EnableDamageText ? 1 : 0)).ToString();
             foreach (ToggleState state in Enum.GetValues(typeof(ToggleState)))
             {

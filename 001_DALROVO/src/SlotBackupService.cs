@@ -61,7 +61,7 @@ namespace DALROVO
                     throw new System.IO.InvalidDataException("Backup candidate validation failed.");
                 }
 
-                if (_storage.FileExists(backupPath) && _storage.Capabilities.SupportsAtomicReplace)
+                if (hadPreviousBackup && _storage.Capabilities.SupportsAtomicReplace)
                 {
                     System.IO.File.Replace(candidate, backupPath, previousBackupPath, true);
                     // Rotation counts as published only when the file moved to previousBackupPath
@@ -76,7 +76,8 @@ namespace DALROVO
                 }
                 else if (_storage.FileExists(backupPath))
                 {
-                    // Two-step publish without atomic replace. The previous generation is restored
+                    // Two-step publish without atomic replace, or over a backup that failed validation.
+                    // The previous generation is restored
                     // if the published copy fails its durability and validation pass.
                     if (hadPreviousBackup)
                     {

@@ -40,36 +40,56 @@ namespace DALROVO
             ParticleSystem[] nextParticleSystems = root.GetComponentsInChildren<ParticleSystem>(true);
             if (TargetsChanged(particleSystems, nextParticleSystems))
             {
+                ParticleSystem[] previousParticleSystems = particleSystems;
+                float[] previousParticleBaseSpeeds = particleBaseSpeeds;
                 particleSystems = nextParticleSystems;
                 particleBaseSpeeds = new float[particleSystems.Length];
                 for (int i = 0; i < particleSystems.Length; i++)
                 {
                     // Entries that are destroyed default to a base of 1.
-                    particleBaseSpeeds[i] = particleSystems[i] ? particleSystems[i].main.simulationSpeed : 1f;
+                    particleBaseSpeeds[i] = particleSystems[i] ? PreviousBase(previousParticleSystems, previousParticleBaseSpeeds, particleSystems[i], particleSystems[i].main.simulationSpeed) : 1f;
                 }
             }
 
             Animator[] nextAnimators = root.GetComponentsInChildren<Animator>(true);
             if (TargetsChanged(animators, nextAnimators))
             {
+                Animator[] previousAnimators = animators;
+                float[] previousAnimatorBaseSpeeds = animatorBaseSpeeds;
                 animators = nextAnimators;
                 animatorBaseSpeeds = new float[animators.Length];
                 for (int i = 0; i < animators.Length; i++)
                 {
-                    animatorBaseSpeeds[i] = animators[i] ? animators[i].speed : 1f;
+                    animatorBaseSpeeds[i] = animators[i] ? PreviousBase(previousAnimators, previousAnimatorBaseSpeeds, animators[i], animators[i].speed) : 1f;
                 }
             }
 
             Component[] nextSpineTargets = FindSpineTimeScaleTargets(root);
             if (TargetsChanged(spineTimeScaleTargets, nextSpineTargets))
             {
+                Component[] previousSpineTargets = spineTimeScaleTargets;
+                float[] previousSpineBaseTimeScales = spineBaseTimeScales;
                 spineTimeScaleTargets = nextSpineTargets;
                 spineBaseTimeScales = new float[spineTimeScaleTargets.Length];
                 for (int i = 0; i < spineTimeScaleTargets.Length; i++)
                 {
-                    spineBaseTimeScales[i] = TryGetTimeScale(spineTimeScaleTargets[i], out float value) ? value : 1f;
+                    spineBaseTimeScales[i] = PreviousBase(previousSpineTargets, previousSpineBaseTimeScales, spineTimeScaleTargets[i], TryGetTimeScale(spineTimeScaleTargets[i], out float value) ? value : 1f);
                 }
             }
+        }
+
+        private static float PreviousBase<T>(T[] cached, float[] bases, T target, float fallback) where T : UnityEngine.Component
+        {
+            if (cached != null && bases != null)
+            {
+                int index = Array.IndexOf(cached, target);
+                if (index >= 0 && index < bases.Length)
+                {
+                    return bases[index];
+                }
+            }
+
+            return fallback;
         }
 
         private void ApplyParticleSpeeds(float speed)
@@ -123,8 +143,8 @@ namespace DALROVO
         }
 
         /// <summary>
-        /// Order counts: the same components in a different order count as a change, and all bases
-        /// are captured again from the current, possibly already scaled, values.
+        /// Order counts: the same components in a different order count as a change; components
+        /// seen before keep their captured bases, and only new ones are captured from current values.
         /// </summary>
         private static bool TargetsChanged<T>(T[] cached, T[] current) where T : UnityEngine.Component
         {

@@ -429,8 +429,8 @@ namespace TALVOLIX
                 case TimelineTarget.Animator:
                     // The root Animator is preferred; the child search also finds inactive
                     // children, since the entity may still be inactive.
-                    return entity.GetComponent<Animator>() ??
-                           entity.GetComponentInChildren<Animator>(true);
+                    Animator animator = entity.GetComponent<Animator>();
+                    return animator ? animator : entity.GetComponentInChildren<Animator>(true);
                 case TimelineTarget.GameObject:
                 default:
                     return entity.gameObject;

@@ -192,7 +192,7 @@ namespace TALVOLIX
                     Vector3 localDir = target.InverseTransformDirection(worldDir);
 
                     // 方向驱动：主抖动方向（沿 dir）>> 副抖动（杂乱）
-                    Vector3 asymmetricNoise = noise + (localDir.normalized * 0.4f); // 注入方向
+                    Vector3 asymmetricNoise = localDir.normalized * 0.4f; // 注入方向
                     Vector3 directionalPos  = Vector3.Scale(asymmetricNoise, p.preset.PositionStrength) * scale;
 
                     totalPos += directionalPos;

@@ -34,6 +34,7 @@ public class TMPTrueShadowAutoSync_Stable : MonoBehaviour
     void OnDisable()
     {
         tmp.OnPreRenderText -= OnTMPPreRenderText;
+        pendingUpdate = false;
     }
 
     void OnDestroy()

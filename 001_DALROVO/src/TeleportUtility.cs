@@ -347,7 +347,7 @@ namespace DALROVO
                 RaycastHit2D hit = Physics2D.Raycast(
                     pos + colliderOffset + Vector2.up * (halfHeight + 0.05f),
                     Vector2.down,
-                    maxSnap + 0.1f,
+                    sizeFull.y + maxSnap + 0.1f,
                     groundMask);
 
                 if (hit.collider)

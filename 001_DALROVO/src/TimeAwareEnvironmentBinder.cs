@@ -62,6 +62,13 @@ namespace DALROVO
                     continue;
                 }
 
+                // Nested systems are left to the wrapper on their topmost particle system.
+                Transform parent = particle.transform.parent;
+                if (parent && parent.GetComponentInParent<ParticleSystem>(true))
+                {
+                    continue;
+                }
+
                 TimeAwareParticle wrapper = particle.gameObject.AddComponent<TimeAwareParticle>();
                 wrapper.Configure(TimeDomain.Environment);
             }

@@ -183,6 +183,7 @@ namespace DALROVO
                 }
 
                 infoText.text = LocalizationUtilities.GetText(textConfig.TowerDes, type.ToString(), textConfig.DesColor);
+                enterTowerButton.interactable = true;
                 MoveSelect(selectionObj.transform, buttonInfos[type].button.transform, 1);
                 CurrentTowerLevel = type;
                 if (levelConfig.TowerRooms.TryGetValue(type, out string value))

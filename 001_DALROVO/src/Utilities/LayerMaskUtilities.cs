@@ -52,7 +52,7 @@ namespace DALROVO.Utilities
         {
             // For example, layer 3 gives bit 8, so a mask of 8 contains it and a mask of 4 does
             // not.
-            return ((1 << layer) & mask) > 0;
+            return ((1 << layer) & mask) != 0;
         }
     
     }

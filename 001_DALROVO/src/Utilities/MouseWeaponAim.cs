@@ -32,7 +32,7 @@ namespace DALROVO.Utilities
 
         public static void SetPreview(bool enabled)
         {
-            IsAvailable = false;
+            IsAvailable = enabled;
             Enabled = false;
             Changed?.Invoke();
         }

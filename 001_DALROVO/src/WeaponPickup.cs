@@ -731,8 +731,9 @@ namespace DALROVO
 
         private async UniTaskVoid ApplyRandomWeaponStatusAsync()
         {
-            // Rolled from the current status with no cancellation or version check, so the result
-            // applies even if a load is running.
+            // Waits for any running load to finish first, so the load cannot replace the rolled
+            // result afterwards.
+            await UniTask.WaitWhile(() => loadCts != null);
             var status =await WeaponUtility.GetRandomStatusAsync(CurrentStatus, randomType, randomRarity);
             SetCurrentStatus(status);
         }
@@ -742,6 +743,7 @@ namespace DALROVO
 
         private async UniTaskVoid ApplyRandomWeaponStatusAndAffixesAsync(int? count)
         {
+            await UniTask.WaitWhile(() => loadCts != null);
             var status = await WeaponUtility.GetRandomStatusAsync(CurrentStatus, randomType, randomRarity);
             SetCurrentStatus(status);
             // Runs after SetCurrentStatus, and adds nothing when the rolled data is still

@@ -82,6 +82,9 @@ namespace Cysharp.Threading.Tasks
             return PlayerLoopRunner.Poll(timing, cancellationToken, cancelImmediately, predicate);
         }
 
+        public static UniTask WaitWhile(Func<bool> predicate, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false) =>
+            WaitUntil(() => !predicate(), timing, cancellationToken, cancelImmediately);
+
         public static UniTask WhenAll(params UniTask[] tasks) => WhenAll((IEnumerable<UniTask>)tasks);
 
         /// <summary>Completes when every task has; faults with the first failure, else cancels if one was canceled.</summary>

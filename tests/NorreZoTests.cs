@@ -42,5 +42,34 @@ namespace Tests
             utility.enabled = false;
             Assert.Equal((AmbientMode.Skybox, 0), (RenderSettings.ambientMode, LightmapSettings.lightmaps.Length));
         }
+
+        [Fact]
+        public void DisablingTheLightmapUtilityKeepsTheScenesSkyboxAndTheLightmapsItAttachedTo()
+        {
+            EngineLoop.Reset();
+            var (skybox, lightmaps) = (RenderSettings.skybox, LightmapSettings.lightmaps);
+            try
+            {
+                var sky = new Material(Shader.Find("Skybox/Procedural"));
+                RenderSettings.skybox = sky;
+                LightmapSettings.lightmaps = new[] { new LightmapData() };
+                var room = new GameObject("Room");
+                room.SetActive(false);
+                var renderer = room.AddComponent<MeshRenderer>();
+                var utility = room.AddComponent<LightmapUtility>();
+                utility.IsAttachLightMaps = true;
+                utility.LightMapDataList.Add(new LightmapUtility.LightMapData());
+                utility.RendererDataList.Add(new LightmapUtility.RendererData { renderer = renderer });
+
+                room.SetActive(true);
+                Assert.Equal((2, 1), (LightmapSettings.lightmaps.Length, renderer.lightmapIndex));
+                utility.enabled = false;
+                Assert.Equal((sky, 1), (RenderSettings.skybox, LightmapSettings.lightmaps.Length));
+            }
+            finally
+            {
+                (RenderSettings.skybox, LightmapSettings.lightmaps) = (skybox, lightmaps);
+            }
+        }
     }
 }

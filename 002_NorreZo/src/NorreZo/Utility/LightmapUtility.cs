@@ -56,6 +56,7 @@ namespace NorreZo.Utility
         private Light lastLight;
         private EnvironmentLightMode lastLightMode;
         private DefaultReflectionMode lastReflectionMode;
+        private LightmapData[] lastLightmaps;
 
         void OnEnable()
         {
@@ -192,6 +193,7 @@ namespace NorreZo.Utility
 
                 // The array is assigned in one call after the indices are written, replacing any
                 // previous lightmaps.
+                lastLightmaps = LightmapSettings.lightmaps;
                 LightmapSettings.lightmaps = newLightMaps.ToArray();
             }
 
@@ -204,8 +206,8 @@ namespace NorreZo.Utility
         /// </summary>
         private void Release()
         {
-            RenderSettings.skybox = lastSkyboxMaterial;
-            RenderSettings.sun = lastLight;
+            if (SkyboxMaterial != null) RenderSettings.skybox = lastSkyboxMaterial;
+            if (GlobalLight != null) RenderSettings.sun = lastLight;
             RenderSettings.subtractiveShadowColor = lastShadowColor;
             switch (lastLightMode)
             {
@@ -231,7 +233,7 @@ namespace NorreZo.Utility
             RenderSettings.defaultReflectionResolution = lastReflectionResolution;
             RenderSettings.reflectionIntensity = lastReflectionIntensity;
             RenderSettings.reflectionBounces = lastReflectionBounces;
-            LightmapSettings.lightmaps = null;
+            if (lastLightmaps != null) LightmapSettings.lightmaps = lastLightmaps;
         }
 
         /// <summary>
@@ -276,7 +278,7 @@ namespace NorreZo.Utility
                     // them, inactive ones included.
                     foreach (var material in renderer.sharedMaterials)
                     {
-                        if (material.shader != null)
+                        if (material != null && material.shader != null)
                         {
                             var shaderName = material.shader.name ?? "";
                             Shader urpShader = null;
@@ -308,7 +310,7 @@ namespace NorreZo.Utility
             {
                 foreach (var terrain in terrains)
                 {
-                    if (terrain.materialTemplate.shader != null)
+                    if (terrain.materialTemplate != null && terrain.materialTemplate.shader != null)
                     {
                         var shaderName = terrain.materialTemplate.shader.name ?? "";
                         Shader urpShader = null;
@@ -340,9 +342,11 @@ namespace NorreZo.Utility
                 foreach (var reflectionProbe in reflectionProbes)
                 {
                     // Turning the GameObject off and on runs the probe's disable and enable. This
-                    // also toggles every other component and child on that object.
+                    // also toggles every other component and child on that object; one that was
+                    // inactive is left inactive.
+                    var wasActive = reflectionProbe.gameObject.activeSelf;
                     reflectionProbe.gameObject.SetActive(false);
-                    reflectionProbe.gameObject.SetActive(true);
+                    reflectionProbe.gameObject.SetActive(wasActive);
                 }
             }
         }

@@ -24,6 +24,7 @@ public class PlaneReflection : MonoBehaviour {
         GL.invertCulling = false;
 
         if (reflectionCamera) {
+            reflectionCamera.ResetWorldToCameraMatrix();
             reflectionCamera.ResetProjectionMatrix();
         }
     }
@@ -71,10 +72,30 @@ public class PlaneReflection : MonoBehaviour {
             lastEulerAngles = cameraNewRotation;
         }
 
+        Vector4 reflectionPlane = new Vector4(planeNormal.x, planeNormal.y, planeNormal.z, -Vector3.Dot(planeNormal, planeCenter));
+        reflectionCamera.worldToCameraMatrix = main.worldToCameraMatrix * CalculateReflectionMatrix(reflectionPlane);
+
         // Oblique near plane sits slightly above the surface so geometry below the water is
         // clipped from the reflection.
         Vector4 clipPlane = CameraSpacePlane(reflectionCamera, planeCenter + planeNormal * clipPlaneOffset, planeNormal, 1.0f);
         reflectionCamera.projectionMatrix = reflectionCamera.CalculateObliqueMatrix(clipPlane);
+    }
+
+    private static Matrix4x4 CalculateReflectionMatrix(Vector4 plane) {
+        Matrix4x4 m = Matrix4x4.identity;
+        m.m00 = 1f - 2f * plane.x * plane.x;
+        m.m01 = -2f * plane.x * plane.y;
+        m.m02 = -2f * plane.x * plane.z;
+        m.m03 = -2f * plane.w * plane.x;
+        m.m10 = -2f * plane.y * plane.x;
+        m.m11 = 1f - 2f * plane.y * plane.y;
+        m.m12 = -2f * plane.y * plane.z;
+        m.m13 = -2f * plane.w * plane.y;
+        m.m20 = -2f * plane.z * plane.x;
+        m.m21 = -2f * plane.z * plane.y;
+        m.m22 = 1f - 2f * plane.z * plane.z;
+        m.m23 = -2f * plane.w * plane.z;
+        return m;
     }
 
     private static Vector4 CameraSpacePlane(Camera cam, Vector3 pos, Vector3 normal, float sideSign) {

@@ -10,6 +10,7 @@ namespace UnityEngine
         private static readonly List<Camera> cameras = new List<Camera>();
         private float? aspectValue;
         private Matrix4x4? customProjection;
+        private Matrix4x4? customWorldToCamera;
 
         public Camera() { cameras.Add(this); }
 
@@ -50,8 +51,13 @@ namespace UnityEngine
         }
 
         /// <summary>World to camera space: the camera looks down its negative z (OpenGL's convention, as Unity's).</summary>
-        public Matrix4x4 worldToCameraMatrix =>
-            Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get => customWorldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+            set => customWorldToCamera = value;
+        }
+
+        public void ResetWorldToCameraMatrix() => customWorldToCamera = null;
 
         public Matrix4x4 projectionMatrix
         {

@@ -13,7 +13,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             // Other modes write nothing here.
             if (data.LogMode == DebugLogOutputMode.UnityDebug)
             {
-                Debug.Log(data.LogText);
+                UnityEngine.Debug.Log(data.LogText);
                 return;
             }
         }

@@ -62,6 +62,13 @@ namespace DALROVO.AbilitySystem.EffectComponents
                 data.Duration,
                 usePoolReturn);
             activeZones.Add(zone);
+            ZoneOwner owner = zoneObject.GetComponent<ZoneOwner>();
+            if (!owner)
+            {
+                owner = zoneObject.AddComponent<ZoneOwner>();
+            }
+
+            owner.Owner = this;
             POBAssetsUtilities.FeedBack(data.StartFeedback, targetCore, targetCore.DamagePosition);
         }
 
@@ -80,8 +87,9 @@ namespace DALROVO.AbilitySystem.EffectComponents
             {
                 TimeFieldZone zone = activeZones[i];
                 // Inactive zones are skipped, since a pooled zone already returned may have been
-                // reused by someone else.
-                if (zone && zone.gameObject.activeInHierarchy)
+                // reused by someone else. Zones no longer owned by this effect are skipped too.
+                ZoneOwner owner = zone ? zone.GetComponent<ZoneOwner>() : null;
+                if (zone && zone.gameObject.activeInHierarchy && owner && owner.Owner == this)
                 {
                     zone.ClearAndDespawn();
                 }
@@ -111,6 +119,16 @@ namespace DALROVO.AbilitySystem.EffectComponents
             {
                 transform = { position = position }
             };
+        }
+
+        private sealed class ZoneOwner : MonoBehaviour
+        {
+            [System.NonSerialized] public TimeFieldEffect Owner;
+
+            private void OnDisable()
+            {
+                Owner = null;
+            }
         }
     }
 }

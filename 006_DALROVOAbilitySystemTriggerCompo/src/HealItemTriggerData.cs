@@ -9,6 +9,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
     [AbilityComponentDoc(AbilityComponentDocCategory.Trigger, "治疗道具使用", "使用治疗道具时触发，可按稀有度区分。",
         "适合做吃药返利、额外回复、触发特殊演出或稀有治疗物的被动奖励。若启用稀有度过滤，可把不同品质的回复道具分开处理。")]
     [MovedFrom(true, null, "DALROVO.Runtime", null)]
+    [System.Serializable]
     public class HealItemTriggerData : TriggerComponentData<HealItemTrigger>
     {
         /// <summary>

@@ -296,6 +296,33 @@ namespace Tests
         }
 
         [Fact]
+        public void AHealthDropTriggerStillCountsAfterItsEntityWasHiddenInTheFrameOfAHit()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.Shield, 50));
+            var shield = new ChangeCurrentStatsAbilityData();
+            shield.SourceCurrentStats[StatType.Shield] = (CurrentStatModification)Set<object>(new CurrentStatModification(), ("FlatValue", 10f));
+            var onDrop = Set(new OnHealthChangeTriggerData(), ("UsePercentage", true), ("HealthChangeThreshold", -0.2f));
+            var abilities = InventoryFactory.Create<AbilityInventory>(hero);
+            var stats = hero.GetCoreComponent<Stats>();
+            try
+            {
+                AddAbility.Trigger(hero, Item(onDrop, shield));
+                Hit(null, hero, DamageType.Physical, 30);
+                hero.gameObject.SetActive(false);   // hidden before the frame ends: its wait for the end of the frame stops
+                hero.gameObject.SetActive(true);   // back at full health
+                Wait(0.1f, hero);
+                Hit(null, hero, DamageType.Physical, 30);
+                Wait(0.1f, hero);
+                Assert.Equal((70f, 10f), (stats.Health.CurrentValue, stats.Shield.CurrentValue));   // 1 to 0.7: one step of 0.2
+            }
+            finally
+            {
+                abilities.Remove();
+            }
+        }
+
+        [Fact]
         public void AKeepsakeAppliesItsItemWhileEquippedInItsOneSlot()
         {
             Scene();

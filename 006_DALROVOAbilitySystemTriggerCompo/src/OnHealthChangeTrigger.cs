@@ -29,6 +29,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         private float pendingHealthChange;
         private float pendingMaxHealth;
         private bool isWaitingToEndOfFrame;
+        private int waitStartFrame;
         private WaitForEndOfFrame wait;
         public override void OnAdd()
         {
@@ -38,7 +39,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
 
             isWaitingToEndOfFrame = false;
             // Starting at 1 means drops are measured from full health until the first change moves
-            // the baseline.
+            // the baseline, unless DontTriggerOnAdd starts both baselines at the current ratio.
             lastIncreaseTriggerHealthValue = 1f;
             lastDecreaseTriggerHealthValue = 1f;
             lastTriggerHealthValue = stats.Health.CurrentValue;
@@ -50,6 +51,11 @@ namespace DALROVO.AbilitySystem.TriggerComponents
                 // Drops already taken before the trigger was added fire here once per full
                 // threshold step.
                 CalculateImmediateHealthChange(stats.Health.CurrentValue, stats.Health.MaxValue);
+            }
+            else
+            {
+                lastIncreaseTriggerHealthValue = stats.Health.CurrentValue / stats.Health.MaxValue;
+                lastDecreaseTriggerHealthValue = lastIncreaseTriggerHealthValue;
             }
         }
 
@@ -99,8 +105,10 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             pendingMaxHealth = max;
 
             // Coroutines cannot start on an inactive object. A change made while inactive stays
-            // pending until a later change starts a wait.
-            if (!isWaitingToEndOfFrame && core.gameObject.activeInHierarchy)
+            // pending until a later change starts a wait. A wait begun in an earlier frame was
+            // stopped with its object, so it no longer blocks a new one.
+            if ((!isWaitingToEndOfFrame || waitStartFrame != Time.frameCount) &&
+                core.gameObject.activeInHierarchy)
             {
                 core.StartCoroutine(WaitAndProcessHealthChange());
             }
@@ -109,6 +117,7 @@ namespace DALROVO.AbilitySystem.TriggerComponents
         private IEnumerator WaitAndProcessHealthChange()
         {
             isWaitingToEndOfFrame = true;
+            waitStartFrame = Time.frameCount;
             yield return wait;
 
             // Only the last value seen this frame is evaluated, so several hits in one frame count

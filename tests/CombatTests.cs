@@ -323,6 +323,31 @@ namespace Tests
         }
 
         [Fact]
+        public void AnAnswerToTheAttackerSkipsDamageThatHasNone()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.Shield, 50));
+            var slime = Entity("Slime", (StatType.Health, 100));
+            var shield = new ChangeCurrentStatsAbilityData();
+            shield.SourceCurrentStats[StatType.Shield] = (CurrentStatModification)Set<object>(new CurrentStatModification(), ("FlatValue", 10f));
+            var onStruck = Set(new OndamageTriggerData(), ("EnableSource", true));
+            onStruck.SourceTrigger[DamageType.Physical] = default;
+            var abilities = InventoryFactory.Create<AbilityInventory>(hero);
+            var stats = hero.GetCoreComponent<Stats>();
+            try
+            {
+                AddAbility.Trigger(hero, Item(onStruck, shield));
+                Hit(null, hero, DamageType.Physical, 5);   // a trap's damage: no attacker to answer
+                Hit(slime, hero, DamageType.Physical, 5);   // the shield comes before the hit lands and takes it
+                Assert.Equal((95f, 5f), (stats.Health.CurrentValue, stats.Shield.CurrentValue));
+            }
+            finally
+            {
+                abilities.Remove();
+            }
+        }
+
+        [Fact]
         public void AKeepsakeAppliesItsItemWhileEquippedInItsOneSlot()
         {
             Scene();
@@ -518,6 +543,61 @@ namespace Tests
             {
                 button.IsHeld = false;
                 SubjectEvent<OnCoreChargeEvent, Core, int>.Unregister(hero, charged);
+            }
+        }
+
+        // A sword whose first teleport takes the hero to its target and whose second step is off: the second
+        // step's finish leaves the hero where it stands.
+        [Fact]
+        public void ATeleportStepThatIsOffLeavesTheWielderWhereItStands()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100));
+            hero.gameObject.AddComponent<BoxCollider2D>();
+            hero.gameObject.AddComponent<CollisionSenses>();
+            var foe = Entity("Foe", (StatType.Health, 100));
+            foe.Root.transform.position = new Vector3(10, 0, 0);
+            hero.SetTargetCore(foe);
+            var toTarget = Set(new TeleportInfo(), ("Enable", true), ("UseCoreTarget", true));
+            var sword = ScriptableObject.CreateInstance<WeaponDataSO>();
+            sword.ComponentData["TeleportOnMoveData"] = Set(new TeleportOnMoveData(), ("repeatAllData", true),
+                ("allData", Set(new TeleportData(), ("Infos", new[] { toTarget, new TeleportInfo() }))));
+            var weapon = Sword(hero, sword, WeaponStateType.normal);
+            var events = weapon.AnimationEventHandler;
+
+            weapon.Enter();
+            events.SetTeleport(true);
+            events.SetTeleport(false);
+            Assert.Equal(foe.Root.transform.position, hero.Root.transform.position);
+            hero.Root.transform.position = Vector3.zero;
+            events.SetTeleport(true);
+            events.SetTeleport(false);
+            Assert.Equal(Vector3.zero, hero.Root.transform.position);
+        }
+
+        // A gun that may not fire while it reloads, put back from its snapshot (as a temporary weapon's end does)
+        // while empty and reloading: the reload goes on and the gun fires again.
+        [Fact]
+        public void AnEmptyGunPutBackWhileReloadingFinishesItsReloadAndFiresAgain()
+        {
+            Scene();
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.HasteVectorPercent, 1));
+            var gun = ScriptableObject.CreateInstance<WeaponDataSO>();
+            gun.ComponentData["WeaponMagazineData"] = Set(new WeaponMagazineData(), ("MaxMagazineNum", 1), ("ReloadMagazineNum", 1), ("ReloadTime", 0.5f), ("PreventReloading", true));
+            var weapon = Sword(hero, gun, WeaponStateType.normal);
+            bool Fire() => SubjectFuncEvent<WeaponCheckMagazineEvent, Weapon, bool, bool>.Trigger(weapon, true) == true;
+
+            try
+            {
+                Assert.True(Fire());
+                Assert.False(Fire());   // empty, and reloading
+                weapon.RestoreRuntimeSnapshot(weapon.CaptureRuntimeSnapshot());
+                Wait(0.6f, hero);
+                Assert.True(Fire());
+            }
+            finally
+            {
+                weapon.gameObject.SetActive(false);   // its magazine leaves the global modifier event
             }
         }
     }

@@ -55,7 +55,8 @@ namespace DALROVO.AbilitySystem.TriggerComponents
             {
                 triggerInfoDic = data.TargetTrigger;
             }
-            else if (data.EnableSource && target == core && damageData.SourceCore != core)
+            else if (data.EnableSource && target == core && damageData.SourceCore != core &&
+                     damageData.SourceCore != null)
             {
                 // The effect targets the attacker rather than the owner that was hit.
                 triggerInfoDic = data.SourceTrigger;

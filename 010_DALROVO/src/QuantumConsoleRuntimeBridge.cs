@@ -17,10 +17,10 @@ namespace DALROVO
 
         /// <summary>
         /// The first lookup includes inactive objects, because a closed console is usually
-        /// inactive; the result is cached until Reset clears it.
+        /// inactive; the result is cached until Reset clears it or the cached object is destroyed.
         /// </summary>
         private static QuantumConsole quantumConsole =>
-            _quantumConsole ??= Object.FindObjectOfType<QuantumConsole>(true);
+            _quantumConsole ? _quantumConsole : (_quantumConsole = Object.FindObjectOfType<QuantumConsole>(true));
 
         /// <summary>
         /// Runs before scene load on each play session, so that nothing cached or subscribed

@@ -54,6 +54,33 @@ namespace DALROVO.Extraction
                 // (zero, null, or the initializer in the data classes). A top-level JSON array or
                 // non-object input makes FromJson throw or return null, and both end in false.
                 data = JsonUtility.FromJson<ExtractionJsonConfigData>(json);
+                if (data != null)
+                {
+                    // JsonUtility may fill an absent object with a default instance, so objects whose
+                    // absence matters are cleared when the raw JSON does not hold them.
+                    var rawRoot = JObject.Parse(json);
+                    if (rawRoot["merchantRotation"] is not JObject)
+                    {
+                        data.merchantRotation = null;
+                    }
+                    if (data.lootProfiles != null && rawRoot["lootProfiles"] is JArray rawProfiles)
+                    {
+                        for (var i = 0; i < data.lootProfiles.Length && i < rawProfiles.Count; i++)
+                        {
+                            if (data.lootProfiles[i] != null && rawProfiles[i] is JObject rawProfile)
+                            {
+                                if (rawProfile["pity"] is not JObject)
+                                {
+                                    data.lootProfiles[i].pity = null;
+                                }
+                                if (rawProfile["revealTimes"] is not JObject)
+                                {
+                                    data.lootProfiles[i].revealTimes = null;
+                                }
+                            }
+                        }
+                    }
+                }
                 if (data != null && data.itemActionPolicyVersion == 1)
                 {
                     // The file is parsed a second time as raw JSON because JsonUtility cannot tell

@@ -58,14 +58,14 @@ namespace DALROVO.Extraction
                     savesReadOnly: true);
             }
 
-            // A missing profile yields a blank profile that is still read-only here, so nothing is
-            // saved until a real profile exists.
+            // A missing profile yields a blank profile that is writable, so the first profile can
+            // be saved.
             if (!read.Found)
             {
                 return ExtractionProfileLoadResult.Loaded(
                     ExtractionProfileSaveData.CreateEmpty(),
                     read.Revision,
-                    savesReadOnly: true);
+                    savesReadOnly: false);
             }
 
             ExtractionProfileSaveData parsed;

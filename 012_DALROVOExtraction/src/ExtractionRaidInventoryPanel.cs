@@ -193,7 +193,7 @@ namespace DALROVO.Extraction
                     backpackCells[y * grid.Width + x].Bind(x, y,
                         ExtractionItemNameResolver.Resolve(service, placement?.DefinitionId),
                         placement != null,
-                        placement?.ItemInstanceId == selectedItemInstanceId,
+                        placement != null && placement.ItemInstanceId == selectedItemInstanceId,
                         HandleBackpackCellClicked, null, null, null, icon);
                     backpackCells[y * grid.Width + x].BindGridPresentation(placement);
                 }
@@ -263,7 +263,7 @@ namespace DALROVO.Extraction
                     lootCells[y * stash.Width + x].Bind(x, y,
                         ExtractionItemNameResolver.Resolve(service, placement?.DefinitionId),
                         placement != null,
-                        placement?.ItemInstanceId == selectedItemInstanceId,
+                        placement != null && placement.ItemInstanceId == selectedItemInstanceId,
                         HandleBaseStashCellClicked, null, null, null, icon);
                     lootCells[y * stash.Width + x].BindGridPresentation(placement);
                 }

@@ -167,7 +167,7 @@ namespace DALROVO.Extraction
              */
             if (instance == gameObject)
             {
-                DrainRetiredObjects();
+                DrainAfterDeactivation().Forget();
             }
         }
 

@@ -184,6 +184,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ARearrangeSwapsWithTheOneItemUnderTheFootprintAsThePreviewSays()
+        {
+            var service = EnterBase(new Gate());
+            var bandage = "starter-profile-bandage";   // 1x1 at (0, 1), beside the 1x2 medkit at (1, 1)
+            Assert.True(service.TryRearrangeStashItem(bandage, 0, 2, false));
+            // At (0, 1) the medkit's top cell is empty and its lower one holds the bandage.
+            Assert.True(service.TryPreviewStashPlacement(Medkit, 0, 1, false, out var canPlace) && canPlace);
+            Assert.True(service.TryRearrangeStashItem(Medkit, 0, 1, false));
+            Assert.True(service.Profile.Stash.TryGetPlacement(bandage, out var swapped) && (swapped.X, swapped.Y) == (1, 1));
+        }
+
+        [Fact]
         public void TheShippedAuthoringConfigBuildsThePlayableConfig()
         {
             var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, DALROVOExtractionConfigBundle.ShippedRelativePath));

@@ -492,6 +492,26 @@ namespace DALROVO.Extraction
             // and nothing is committed; the profile is replaced only once both placements succeed.
             var grid = CloneGrid(profile.Stash);
             grid.TryGetPlacementAt(targetX, targetY, out var occupyingPlacement);
+            // When the target origin is empty or lies on the moved item itself, the occupant may
+            // still cover other cells of the target footprint.
+            if (occupyingPlacement == null || occupyingPlacement.ItemInstanceId == itemInstanceId)
+            {
+                var footprintWidth = rotated ? definition.Height : definition.Width;
+                var footprintHeight = rotated ? definition.Width : definition.Height;
+                foreach (var placement in grid.Placements)
+                {
+                    if (placement != null &&
+                        placement.ItemInstanceId != itemInstanceId &&
+                        targetX + footprintWidth > placement.X &&
+                        placement.X + placement.Width > targetX &&
+                        targetY + footprintHeight > placement.Y &&
+                        placement.Y + placement.Height > targetY)
+                    {
+                        occupyingPlacement = placement;
+                        break;
+                    }
+                }
+            }
             // A hit on the moved item's own cells is not a swap partner. Dropping an item onto its
             // current spot counts as a plain move, not a swap with itself.
             var hasOccupant = occupyingPlacement != null && occupyingPlacement.ItemInstanceId != itemInstanceId;

@@ -148,11 +148,9 @@ namespace DALROVO.Extraction
             WeaponGrowthAction action,
             out ExtractionWeaponGrowthResult result)
         {
-            // This starting result is what callers see when a precondition fails. An unconfirmed
-            // request reports missing materials, and a confirmed one reports an invalid request.
-            result = confirmed
-                ? ExtractionWeaponGrowthResult.InvalidRequest
-                : ExtractionWeaponGrowthResult.MaterialsInsufficient;
+            // This starting result is what callers see when a precondition fails. Any such
+            // request, confirmed or not, reports an invalid request.
+            result = ExtractionWeaponGrowthResult.InvalidRequest;
             if (!TryBeginProfileMutation(out var mutation, out var profile) ||
                 profile.ActiveRaid != null ||
                 ExtractionRouteRuntime.Current != ExtractionRouteState.ExtractionBase ||

@@ -206,6 +206,17 @@ namespace Tests
         }
 
         [Fact]
+        public void AScenePointSnapshotKeepsTheConsumeFlagOfARequiredItemExit()
+        {
+            var config = Ctx.CreateStarterConfig();
+            var snapshot = new ExtractionScenePointSnapshot();
+            snapshot.ExtractionPoints.Add(new ExtractionPointDefinition("key-exit", "starter-map", 3, true, 0, false, false)
+                { Mode = ExtractionPointMode.RequiredItem, RequiredItemDefinitionId = "starter-scrap", RequiredItemQuantity = 1, ConsumeRequiredItemOnExtraction = true });
+            Assert.True(snapshot.TryApplyTo(config, out var issue), issue);
+            Assert.True(config.ExtractionPoints.Single().ConsumeRequiredItemOnExtraction);
+        }
+
+        [Fact]
         public void TheRisingHazardClimbsWithTheRaidClock()
         {
             var gate = new Gate();

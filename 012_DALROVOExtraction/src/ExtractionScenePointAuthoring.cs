@@ -103,9 +103,6 @@ namespace DALROVO.Extraction
                 if (point.Mode != ExtractionPointMode.RequiredItem)
                 {
                     point.RequiredItemQuantity = 0;
-                }
-                else
-                {
                     point.ConsumeRequiredItemOnExtraction = false;
                 }
                 switch (point.Mode)

@@ -136,7 +136,7 @@ namespace DALROVO.Extraction
 
         private void Update()
         {
-            // The R key toggles rotation only while a drag is in progress.
+            // The R key toggles rotation only while a drag of an item that can rotate is in progress.
             if (string.IsNullOrEmpty(draggedItemInstanceId))
             {
                 return;
@@ -144,6 +144,11 @@ namespace DALROVO.Extraction
 
             Keyboard keyboard = Keyboard.current;
             if (keyboard == null || keyboard.rKey.wasPressedThisFrame == false)
+            {
+                return;
+            }
+
+            if (!CurrentRotationItemCanRotate(draggedItemInstanceId))
             {
                 return;
             }

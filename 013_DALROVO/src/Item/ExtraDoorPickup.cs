@@ -197,6 +197,7 @@ namespace DALROVO.Item
                 if (useUnlock && !unlocked)
                 {
                     EffectManager.Instance.LockDeniedFeedBacks("Locked");
+                    return;
                 }
                 else if (!useUnlock || unlocked)
                 {
@@ -238,8 +239,8 @@ namespace DALROVO.Item
                 }
             }
 
-            // Reached even after a refused locked interaction, so a locked one-use door is marked
-            // used on its first attempt.
+            // Reached only after a position move or room change; refused locked interactions
+            // return earlier and leave a one-use door unmarked.
             if (disableOnInteract)
             {
                 // Mark this door as used for current cycle

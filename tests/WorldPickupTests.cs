@@ -176,6 +176,43 @@ namespace Tests
         });
 
         [Fact]
+        public void ARemoveCardsPickupChargesNothingForAnEmptySeriesAndTakesEveryCardOfAHeldOne() => InRoom((buyer, coins) =>
+        {
+            var configs = new[] { typeof(ConfigInitSingleton<CoreCompConfig>), typeof(ConfigInitSingleton<SelectorConfig>), typeof(ConfigInitSingleton<CardConfig>) };
+            var before = configs.Select(config => config.GetProperty("Current").GetValue(null)).ToArray();
+            ScriptableObject.CreateInstance<CoreCompConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<SelectorConfig>().InitializeCurrent();
+            ScriptableObject.CreateInstance<CardConfig>().InitializeCurrent();
+            var cards = buyer.GetCoreComponent<PlayerInventory>().CardInventory;
+            var (a, b) = (Set(ScriptableObject.CreateInstance<CardDataSO>(), "ItemSeries", ItemSeries.Stats), Set(ScriptableObject.CreateInstance<CardDataSO>(), "ItemSeries", ItemSeries.Stats));
+            var machine = new GameObject("Remove");
+            machine.SetActive(false);
+            var pickup = machine.AddComponent<RemoveCardsPickup>();
+            Field(pickup, "RemoveSeries", new List<ItemSeries> { ItemSeries.Stats });
+            Field<POBPickup>(pickup, "basePrice", new Dictionary<ResourceType, int> { [ResourceType.Coin] = 5 });
+            machine.SetActive(true);
+            coins[ResourceType.Coin] = 10;
+            try
+            {
+                // A series whose last card is gone holds nothing to remove: no charge, the pickup stays.
+                SubjectEvent<AddCardEvent, Core, CardMutationContext>.Trigger(buyer, a);
+                SubjectEvent<RemoveCardEvent, Core, CardMutationContext>.Trigger(buyer, a);
+                pickup.HandleInteract(buyer);
+                Assert.Equal((10, true), (coins[ResourceType.Coin], machine.GetComponent<BoxCollider2D>().enabled));
+
+                SubjectEvent<AddCardEvent, Core, CardMutationContext>.Trigger(buyer, a);
+                SubjectEvent<AddCardEvent, Core, CardMutationContext>.Trigger(buyer, b);
+                pickup.HandleInteract(buyer);
+                Assert.Equal((5, 0), (coins[ResourceType.Coin], cards.CardStatus[ItemSeries.Stats].CardsData.Count));
+            }
+            finally
+            {
+                for (var i = 0; i < configs.Length; i++)
+                    configs[i].GetProperty("Current").SetValue(null, before[i]);
+            }
+        });
+
+        [Fact]
         public void AnEffectGoesBackToItsPoolAfterItsTimeAndTheNextSpawnReusesIt()
         {
             EngineLoop.Reset();

@@ -55,12 +55,12 @@ namespace DALROVO.Item
             }
             else
             {
-                // Only checks that a series has an entry; the random branch below separately skips
-                // entries with no cards.
+                // Checks that a listed series has an entry holding at least one card.
                 bool hasValidCardInSeries = false;
                 foreach (var series in RemoveSeries)
                 {
-                    if (cardInventory.CardStatus.ContainsKey(series))
+                    if (cardInventory.CardStatus.TryGetValue(series, out var seriesStatus) &&
+                        seriesStatus.CardsData.Count > 0)
                     {
                         hasValidCardInSeries = true;
                         break;
@@ -104,7 +104,7 @@ namespace DALROVO.Item
                     {
                         if (cardInventory.CardStatus.TryGetValue(series, out var cardStatus))
                         {
-                            foreach (var card in cardStatus.CardsData)
+                            foreach (var card in cardStatus.CardsData.ToList())
                             {
                                 SubjectEvent<RemoveCardEvent, Core, CardMutationContext>.Trigger(core, card);
                             }

@@ -219,9 +219,9 @@ namespace DALROVO.Mobile
             if (moveJoystickZone == null)
                 moveJoystickZone = GetComponentInChildren<FloatingJoystickZone>(true);
 
-            // This call includes no inactive objects, so buttons that start hidden are not found.
+            // This call includes inactive objects, so buttons that start hidden are found too.
             // The joystick zone lookup above passes true to include inactive ones.
-            var buttons = GetComponentsInChildren<TouchButton>();
+            var buttons = GetComponentsInChildren<TouchButton>(true);
             foreach (var btn in buttons)
             {
                 switch (btn.ButtonID)

@@ -259,7 +259,7 @@ namespace DALROVO.Mobile
             downCommitted = downNow;
 
             // A zero direction never triggers a haptic, so returning to the centre is silent.
-            if (dir != lastDir && dir != Vector2.zero &&
+            if (DirToTickIndex(dir) != DirToTickIndex(lastDir) && dir != Vector2.zero &&
                 Time.unscaledTime - lastDirHapticTime >= dirChangeHapticMinInterval)
             {
                 TriggerHaptic(HapticType.Light);

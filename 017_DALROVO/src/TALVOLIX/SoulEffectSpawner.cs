@@ -507,7 +507,7 @@ namespace TALVOLIX
                 // Only the anchored soul uses the punch curve. By default it reaches 1.3 at t =
                 // 0.06, which with a 0.3 to 1.3 range overshoots EndScale.
                 float scaleT = ghost.IsAnchored ? (_scalePunchCurve != null ? _scalePunchCurve.Evaluate(t) : t) : t;
-                float scaleMul = Mathf.Lerp(ghost.StartScale, ghost.EndScale, scaleT);
+                float scaleMul = Mathf.LerpUnclamped(ghost.StartScale, ghost.EndScale, scaleT);
                 
                 Vector3 scale = ghost.BaseScale * scaleMul;
 

@@ -330,7 +330,8 @@ namespace DALROVO.Platform.Steam
         }
 
         /// <summary>
-        /// The first call runs the full Initialize. Later calls only retry the stats request.
+        /// The first call runs the full Initialize. Later calls run it again, which registers any
+        /// callbacks still missing and retries the stats request.
         /// </summary>
         private void EnsureInitialized()
         {
@@ -345,7 +346,7 @@ namespace DALROVO.Platform.Steam
                 return;
             }
 
-            TryInitializeSteamStats();
+            Initialize();
         }
 
         /// <summary>
@@ -692,8 +693,8 @@ namespace DALROVO.Platform.Steam
                 SteamAPICall_t topCall = SteamUserStats.DownloadLeaderboardEntries(
                     leaderboardHandle,
                     ELeaderboardDataRequest.k_ELeaderboardDataRequestGlobal,
-                    0,
-                    maxEntries - 1);
+                    1,
+                    maxEntries);
 
                 CallResult<LeaderboardScoresDownloaded_t>.Create((result, failure) =>
                 {
@@ -937,7 +938,7 @@ namespace DALROVO.Platform.Steam
                 SteamAPICall_t call = SteamUserStats.DownloadLeaderboardEntries(
                     leaderboardHandle,
                     ELeaderboardDataRequest.k_ELeaderboardDataRequestGlobal,
-                    0, 0
+                    1, 1
                 );
 
                 CallResult<LeaderboardScoresDownloaded_t>.Create((result, failure) => {
@@ -1210,6 +1211,11 @@ namespace DALROVO.Platform.Steam
                         {
                             sb.AppendLine($"  [OK]    {capturedName}: {actStr}");
                         }
+                    }
+                    if (done == total)
+                    {
+                        sb.AppendLine($"[LeaderboardAudit] done: {found}/{total} found, {wrong} wrong");
+                        Debug.Log(sb.ToString());
                     }
                 }).Set(handle);
             }

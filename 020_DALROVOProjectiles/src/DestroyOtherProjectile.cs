@@ -62,13 +62,14 @@ namespace DALROVO.Projectiles
                                 DALROVO.POBAssetsUtilities.BindSpawnedEffectToTimeDomain(vfx, TimeDomain.Projectile);
                             } 
 
+                            int clashLevel = currentLevel;
                             if (projectile.TryGetModifier(out WeaponStateModifier))
                             {
                                 foreach (var state in data.EnableStates)
                                 {
                                     if (state.AttackState == WeaponStateModifier.ModifierValue)
                                     {
-                                        currentLevel += state.ProjectileLevel;
+                                        clashLevel += state.ProjectileLevel;
                                         break;
                                     }
                                 }
@@ -76,17 +77,17 @@ namespace DALROVO.Projectiles
 
                             // Level 3 against 2 disables the other. 2 against 2 disables both. 1
                             // against 2 disables this one.
-                            if (currentLevel > otherProjectile.ProjectileData.Level)
+                            if (clashLevel > otherProjectile.ProjectileData.Level)
                             {
                                 otherProjectile.Disable();
                             }
-                            else if (currentLevel == otherProjectile.ProjectileData.Level)
+                            else if (clashLevel == otherProjectile.ProjectileData.Level)
                             {
                                 otherProjectile.Disable();
                                 
                                 projectile.Disable();
                             }
-                            else if (currentLevel < otherProjectile.ProjectileData.Level)
+                            else if (clashLevel < otherProjectile.ProjectileData.Level)
                             {
                                 projectile.Disable();
                             }

@@ -104,6 +104,11 @@ namespace Tests
                     Assert.Equal(QuestBoardSlotState.Completed, board.DailySlots[0].State);
                     Assert.Equal(QuestBoardSlotState.Active, board.DailySlots[1].State);
                     Assert.True(board.DailySlots[1].AssignedUtc > dropped.AssignedUtc);
+
+                    // A claimed daily keeps its slot until the next refresh: a lobby visit before then draws no extra daily.
+                    Assert.True(Await(board.ClaimSlotAsync(board.DailySlots[0])));
+                    Await(board.RefreshForLobbyAsync());
+                    Assert.Equal(2, board.DailySlots.Count);
                 }
                 finally
                 {

@@ -353,9 +353,9 @@ namespace DALROVO
             bool changed = false;
 
             using IDisposable _ = POBQuestNotifier.SuppressAcceptedAlertsScope();
-            // Only Active and Completed slots count toward the target, so Claimed or PendingRefill
+            // Only Active, Completed and Claimed slots count toward the target, so PendingRefill
             // leftovers do not block refilling.
-            while (slots.Count(slot => slot?.State is QuestBoardSlotState.Active or QuestBoardSlotState.Completed) < targetCount &&
+            while (slots.Count(slot => slot?.State is QuestBoardSlotState.Active or QuestBoardSlotState.Completed or QuestBoardSlotState.Claimed) < targetCount &&
                    attempts++ < maxAttempts)
             {
                 QuestPoolEntry entry = PickEntry(pool, usedQuestIds, category);

@@ -167,11 +167,11 @@ namespace DALROVO
             {
                 EndlessUtilities.RestoreEndlessInventory(core);
             }
-            else
+            else if (core != null)
             {
                 // The handler unsubscribes itself after one call, and OnDisable also removes it if
                 // the core never enables.
-                PersistentSingleton<Player>.Instance.Core.Enable += OnPlayerCoreEnabled;
+                core.Enable += OnPlayerCoreEnabled;
             }
         }
 

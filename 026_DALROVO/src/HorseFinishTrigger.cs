@@ -17,8 +17,8 @@ namespace DALROVO
 
         private void OnTriggerEnter2D(Collider2D other)
         {
-            // Searches children because the collider may be on a child of the core's object.
-            Core core = other.GetComponentInChildren<Core>();
+            // Searches parents because the collider may be on a child of the core's object.
+            Core core = other.GetComponentInParent<Core>();
             if (core == null)
             {
                 return;

@@ -240,5 +240,28 @@ namespace Tests
                 LeaveBlock(race, "Horse");
             }
         }
+
+        [Fact]
+        public void WithOneHorseForTwoLanesTheRaceEndsWhenThatHorseFinishes()
+        {
+            var (race, selectors) = Block<HorseRaceBlock>(RoomType.GamblingRoom);
+            BattleTests.Prefab<EntityBase>("Pony");
+            EntityTests.Set(race, ("horseGroups", new List<HorseGroup> { new() { HorseName = "Pony" } }), ("finishAlertInfo", new DALROVO.POBUtilities.AlertInfo()),
+                ("positions", new[] { Vector3.zero }), ("worldStart", new GameObject("Start").transform), ("worldFinish", new GameObject("Finish").transform));
+            race.gameObject.SetActive(true);
+            try
+            {
+                EnterAndPickLeft(race, selectors);
+                EngineLoop.Run(0.1f);
+                CoreManager.ActiveCores.Single(core => core.IsPlayer).TryGetCustomData<int>(out var lane);
+                Assert.False(selectors[0].GetComponent<BoxCollider2D>().enabled);
+                race.NotifyRaceResult(lane);
+                Assert.True(selectors[0].GetComponent<BoxCollider2D>().enabled);
+            }
+            finally
+            {
+                LeaveBlock(race, "Pony");
+            }
+        }
     }
 }

@@ -285,8 +285,8 @@ using UnityEngine.Scripting.APIUpdating;
                         retireOrder.Clear();
                         horseFinalProgress.Clear();
 
-                        totalHorseCount = selectors.Length;
-                        aliveHorseCount = selectors.Length;
+                        totalHorseCount = rolledGroups.Count;
+                        aliveHorseCount = rolledGroups.Count;
                     }
 
                     public void NotifyRaceResult(int index)

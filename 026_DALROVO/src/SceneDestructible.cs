@@ -127,9 +127,10 @@ namespace DALROVO
                     fragmentPrefab, transform.position, transform.rotation, PoolType.EnvironmentDebris);
                 if (fragment)
                 {
-                    // Fragments inherit the root's world scale, so a root scaled by 2 with a
-                    // fragment localScale of 1 gives a burst scale of 2.
-                    Vector3 worldScale = Vector3.Scale(fragmentPrefab.transform.localScale, core.Root.transform.lossyScale);
+                    // Fragments inherit the root's (or, without a root, this object's) world scale,
+                    // so a root scaled by 2 with a fragment localScale of 1 gives a burst scale of 2.
+                    Vector3 worldScale = Vector3.Scale(fragmentPrefab.transform.localScale,
+                        (core && core.Root ? core.Root.transform : transform).lossyScale);
                     fragment.Burst(new FragmentBurstContext(transform.position, worldScale, worldPosition,
                         direction, strength));
                 }

@@ -136,7 +136,7 @@ namespace DALROVO
 
         protected override void EndBattle(bool isSuccess, bool alert = false, bool end = true, IEnumerable<SpecialReward> rewards = null)
         {
-            base.EndBattle(isSuccess, alert, end);
+            base.EndBattle(isSuccess, alert, end, rewards);
             POBHUDManager.Instance.SetChallenge(false);
         }
     }

@@ -109,7 +109,7 @@ namespace DALROVO.Summon
             bool hasGroundAhead = HasGroundAhead(owner);
             // True when there is no ground ahead, or no ground behind. Either one is treated as
             // standing at an edge or gap.
-            bool noGroundOppositeSide = !hasGroundAhead || !HasGroundInDirection(owner, -mv.FacingDirection);
+            bool noGroundOppositeSide = !hasGroundAhead || (mv != null && !HasGroundInDirection(owner, -mv.FacingDirection));
 
             CollisionSenses cs = owner.JumpPolicyCollisionSenses;
             bool hasFrontWall = cs != null && cs.FrontWall;

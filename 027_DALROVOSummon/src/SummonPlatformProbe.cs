@@ -264,7 +264,10 @@ namespace DALROVO.Summon
             // Because it is shared, this is not reentrant.
             try
             {
-                FillPlatformsAbove(owner, verticalDistance + 1f, horizontalOffset, platformsBuffer);
+                // The fill applies facing to the offset, so pre-apply facing to keep it world-space.
+                var movement = owner.PlatformProbeMovement;
+                var facingDirection = movement != null ? movement.FacingDirection : 1;
+                FillPlatformsAbove(owner, verticalDistance + 1f, horizontalOffset * facingDirection, platformsBuffer);
 
                 foreach (var platform in platformsBuffer)
                 {

@@ -111,7 +111,7 @@ namespace DALROVO.Environment
                             else
                             {
                                 // 最后一个绳段和支撑物体的铰链关节位置设置为重叠
-                                hingeJoint.connectedAnchor = ropeSegments[i - 1].transform.localPosition;
+                                hingeJoint.connectedAnchor = Vector2.zero;
                                 hingeJoint.anchor = Vector2.zero;
                                 // Auto-configure would overwrite the set connected anchor.
                                 hingeJoint.autoConfigureConnectedAnchor = false; // 禁用自动配置，确保物体重叠

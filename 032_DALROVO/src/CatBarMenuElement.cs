@@ -13,6 +13,8 @@ namespace DALROVO
         /// </summary>
         [SerializeField] private TextMeshProUGUI menuText;
 
+        private bool textAssigned;
+
         private void Start()
         {
             // A prefab without a label is left alone instead of failing here.
@@ -23,9 +25,13 @@ namespace DALROVO
             {
                 menuText.color = cfg.DesColor;
             }
-            menuText.text = string.Empty;
+            if (!textAssigned) menuText.text = string.Empty;
         }
 
-        public void SetText(string text) => menuText.text = text;
+        public void SetText(string text)
+        {
+            textAssigned = true;
+            menuText.text = text;
+        }
     }
 }

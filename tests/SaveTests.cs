@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -327,6 +328,29 @@ namespace Tests
                 Assert.Equal("Hi!", contact.GetChapter("hello").Messages.Single().Content);
                 Assert.True(contact.GetChapter("hello").IsRead);
                 Assert.False(contact.GetChapter("secret").IsRead);
+            });
+        }
+
+        // The card collection opened before any card can be chosen (it retries its build later) keeps
+        // the saved series bans in the slot.
+        [Fact]
+        public void CardSeriesBansOutliveACollectionOpenedBeforeAnyCardIsSelectable()
+        {
+            InFreshDataFolder(_ =>
+            {
+                var previous = SaveUtilities.BannedCardSeries;
+                try
+                {
+                    SaveUtilities.BannedCardSeries = new HashSet<ItemSeries> { ItemSeries.Poison };
+                    SaveUtilities.SaveCardBan();
+                    new GameObject("Collection").AddComponent<CardCollectionPanel>().gameObject.SetActive(false);
+                    SaveUtilities.LoadCardBan();
+                    Assert.Equal(new[] { ItemSeries.Poison }, SaveUtilities.BannedCardSeries);
+                }
+                finally
+                {
+                    SaveUtilities.BannedCardSeries = previous;
+                }
             });
         }
     }

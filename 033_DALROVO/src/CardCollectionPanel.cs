@@ -240,7 +240,12 @@ namespace DALROVO
         {
             var visibleSeries = CardDataProvider.GetSelectableCards()
                 .Where(card => card != null)
-                .Select(card => card.ItemSeries);
+                .Select(card => card.ItemSeries)
+                .ToList();
+
+            // With no selectable cards yet the visible set is unknown, so saved bans are kept.
+            if (visibleSeries.Count == 0)
+                return;
 
             // Saves only when at least one ban was removed, so a normal open causes no write.
             if (RemoveBannedSeriesWithoutVisibleCards(bannedSeries, visibleSeries) <= 0)
@@ -317,7 +322,9 @@ namespace DALROVO
             }
 
             // Reuses an existing grid component so repeated preparation does not stack components.
-            virtualGrid = cardLayout.GetComponent<CardCollectionVirtualGrid>() ?? cardLayout.gameObject.AddComponent<CardCollectionVirtualGrid>();
+            virtualGrid = cardLayout.GetComponent<CardCollectionVirtualGrid>();
+            if (virtualGrid == null)
+                virtualGrid = cardLayout.gameObject.AddComponent<CardCollectionVirtualGrid>();
             virtualGrid.Init(this, cardScrollRect, cardContent, cardPrefab, virtualGridBufferRows);
         }
 
@@ -467,9 +474,11 @@ namespace DALROVO
                     listLayout.preferredHeight = fallbackHeight;
                 // Uses a Button on the root, then one in the children including inactive ones, and
                 // only then adds a new one.
-                var clickTarget = entry.GetComponent<Button>()
-                                  ?? entry.GetComponentInChildren<Button>(true)
-                                  ?? entry.AddComponent<Button>();
+                var clickTarget = entry.GetComponent<Button>();
+                if (clickTarget == null)
+                    clickTarget = entry.GetComponentInChildren<Button>(true);
+                if (clickTarget == null)
+                    clickTarget = entry.AddComponent<Button>();
                 ConfigureRuntimeGeometryNavigation(clickTarget);
                 // The series is copied into a local so each listener keeps its own value.
                 var capturedSeries = seriesView.Series;

@@ -218,7 +218,8 @@ namespace DALROVO
                     rect.sizeDelta = cellSize;
                 }
 
-                var layoutElement = element.GetComponent<LayoutElement>() ?? element.gameObject.AddComponent<LayoutElement>();
+                if (!element.TryGetComponent(out LayoutElement layoutElement))
+                    layoutElement = element.gameObject.AddComponent<LayoutElement>();
                 // ignoreLayout keeps any parent layout group from repositioning the cells the grid
                 // places by hand.
                 layoutElement.ignoreLayout = true;

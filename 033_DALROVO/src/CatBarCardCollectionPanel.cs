@@ -13,6 +13,10 @@ namespace DALROVO {
 
         private static TextConfig textConfig => ConfigInitSingleton<TextConfig>.Current;
 
+        // The entry whose icon each image is currently waiting for.
+        private static readonly Dictionary<Image, CatBarItemCatalogEntry> PendingIconEntries =
+            new Dictionary<Image, CatBarItemCatalogEntry>();
+
         /// <summary>
         /// Null entries are dropped before sorting, which orders by rarity and breaks ties by ID.
         /// </summary>
@@ -101,13 +105,25 @@ namespace DALROVO {
             }
 
             if (CollectionIconProvider.TryGetCachedIcon(data.IconAddress, out var cachedIcon)) {
+                PendingIconEntries.Remove(icon);
                 ApplyIcon(icon, cachedIcon);
                 return;
             }
 
             ApplyIcon(icon, null);
+            PendingIconEntries[icon] = data;
 
             var loadedIcon = await CatBarItemCatalogProvider.LoadIconAsync(data);
+            // A reused element may have moved on to another entry while loading.
+            bool stillCurrent = PendingIconEntries.TryGetValue(icon, out var pendingEntry) &&
+                                ReferenceEquals(pendingEntry, data);
+            if (stillCurrent) {
+                PendingIconEntries.Remove(icon);
+            }
+
+            if (!stillCurrent) {
+                return;
+            }
             // The element may have been destroyed during the await, so the image is checked again.
             if (!icon) {
                 return;

@@ -298,7 +298,7 @@ namespace DALROVO
 
                 foreach (NpcInfo info in NPCManager.dialogueConfig.EnemyInfos)
                 {
-                    NpcCollectionElement element = Instantiate(elementPrefab, npcLayout);
+                    NpcCollectionElement element = Instantiate(elementPrefab, enemyLayout);
                     elements[info] = element;
                 }
             }

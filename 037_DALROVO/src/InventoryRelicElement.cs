@@ -89,6 +89,10 @@ namespace DALROVO
             SetUpgradeOverlayEnabled(false, null, string.Empty, false, true);
             Data = snapshot.Data;
             CountForTest = snapshot.Count;
+            if (countText)
+            {
+                countText.text = snapshot.Count.ToString();
+            }
 
             // A null relic keeps the old icon and rarity colour; only Data and the count change.
             if (!Data)
@@ -100,6 +104,11 @@ namespace DALROVO
             {
                 icon.sprite = Data.Icon;
                 icon.enabled = Data.Icon != null;
+            }
+
+            if (nameText)
+            {
+                nameText.text = LocalizationUtilities.GetText(ConfigInitSingleton<TextConfig>.Current.RelicName, Data.ID);
             }
 
             ApplyRarityFrameLayout();

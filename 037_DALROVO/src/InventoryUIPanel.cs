@@ -926,6 +926,10 @@ public partial class InventoryUIPanel : BasePanel, IScoreInventorySnapshotReceiv
         {
             if (child.TryGetComponent<InventoryCardElement>(out var cardElement))
             {
+                if (cardElement.Data == card)
+                {
+                    continue;
+                }
                 // Returns the position before the first card of strictly higher rarity, so equal
                 // rarities keep arrival order. Children that are not cards, such as the synergy
                 // element, still count toward the index.

@@ -190,6 +190,7 @@ namespace DALROVO
         private void EnterCardReveal()
         {
             SetGroupActive(revealArea, true);
+            SetGroupActive(cardPickingArea, false);
 
             if (cardImage)
             {

@@ -273,7 +273,7 @@ namespace DALROVO.UI
                     : Mathf.SmoothStep(0f, 1f, t / particle.FadeInFraction);
                 // Fade-out starts at a quarter of the lifetime, e.g. at t = 0.625 this factor is
                 // 0.5.
-                float fadeOut = 1f - Mathf.SmoothStep(0.25f, 1f, t);
+                float fadeOut = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.25f, 1f, t));
                 Color color = particle.Color;
                 color.a *= fadeIn * fadeOut;
 

@@ -152,9 +152,9 @@ namespace DALROVO
             }
             else
             {
-                // CheckCards gets no pickup here, so a Fixed request reaching this branch always
-                // shows the empty alert.
-                hasOptions = CheckCards(request.SelectType, null);
+                // CheckCards gets the source pickup, so a Fixed request shows its pre-generated
+                // cards.
+                hasOptions = CheckCards(request.SelectType, currentPickup as CardPickup);
                 if (hasOptions &&
                     (request.SelectType == CardSelectType.Cards ||
                      request.SelectType == CardSelectType.StatForge))

@@ -204,7 +204,10 @@ namespace DALROVO.UI
 
         private void CancelRerollHoldFromPointer()
         {
-            CancelRerollHold();
+            if (!isRerollRequestPending)
+            {
+                CancelRerollHold();
+            }
             SetRerollOverlayVisible(false);
         }
 

@@ -97,7 +97,8 @@ namespace DALROVO.Talent
         {
             CanvasGroup canvasGroup = gameObject.GetOrAddComponent<CanvasGroup>();
             // The scale is captured before the squash below so the sequence can return to it. Any
-            // tween still running on the transform is killed next.
+            // tween still running on the transform is completed first, so its end scale is captured.
+            DOTween.Complete(transform);
             Vector3 finalScale = transform.localScale;
 
             DOTween.Kill(transform);
@@ -134,6 +135,7 @@ namespace DALROVO.Talent
 
         public void PlayActivationPulse()
         {
+            DOTween.Complete(transform);
             Vector3 finalScale = transform.localScale;
             DOTween.Kill(transform);
             ApplyFinalNodeVisualState(immediate: true);

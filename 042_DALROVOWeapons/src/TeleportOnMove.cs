@@ -81,6 +81,7 @@ namespace DALROVO.Weapons
             else
             {
                 this.TeleportFinish();
+                this.currentTarget = null;
                 // The index advances on each finish event, even when no teleport took place.
                 this.infoIndex++;
             }

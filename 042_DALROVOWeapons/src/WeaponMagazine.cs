@@ -408,7 +408,7 @@ namespace DALROVO.Weapons
             _currentMagazine = Mathf.Clamp(magazineSnapshot.CurrentMagazine, 0, modMaxMagazine);
             _isReloading = false;
 
-            if (!data.NeverReload && !data.PreventReloading && magazineSnapshot.IsReloading && _currentMagazine < modMaxMagazine)
+            if (!data.NeverReload && magazineSnapshot.IsReloading && _currentMagazine < modMaxMagazine)
             {
                 _isReloading = true;
                 // A stored remaining time of zero falls back to a full reload time.

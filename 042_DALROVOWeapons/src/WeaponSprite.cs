@@ -54,8 +54,21 @@ namespace DALROVO.Weapons
         private int currentWeaponSpriteIndex;
 
         private Tweener dissolveTween;
-        private float currentFade => weaponRender.sharedMaterial.GetFloat(ShaderID.Fade);
+        private float currentFade => ReadFade();
+        private MaterialPropertyBlock fadeBlock;
         private bool isDissolvingOut;
+
+        private float ReadFade()
+        {
+            if (!weaponRender.HasPropertyBlock())
+                return weaponRender.sharedMaterial.GetFloat(ShaderID.Fade);
+
+            if (fadeBlock == null)
+                fadeBlock = new MaterialPropertyBlock();
+
+            weaponRender.GetPropertyBlock(fadeBlock);
+            return fadeBlock.GetFloat(ShaderID.Fade);
+        }
 
         protected override void HandleEnable()
         {

@@ -71,6 +71,8 @@ namespace UnityEngine
             block.values.CopyFrom(properties.values);
         }
 
+        public bool HasPropertyBlock() => block != null;
+
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             if (block == null) dest.Clear();

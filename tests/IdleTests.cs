@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Cysharp.Threading.Tasks;
 using DALROVO;
 using TALVOLIX;
 using TALVOLIX.Wallpaper;
@@ -109,6 +112,75 @@ namespace Tests
             }
             finally
             {
+                Toast.ClearAll();
+                IdleFormula.Profile = null;
+                typeof(ConfigInitSingleton<IdleProfile>).GetProperty("Current").SetValue(null, null);
+                EntityTests.Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", null));
+            }
+        });
+
+        // Theme backgrounds as the loader hands them out: each load ends when the test ends it, and a
+        // loaded prefab is held until it is released.
+        private sealed class Backgrounds : IIdleBackgroundLoader
+        {
+            public readonly List<UniTaskCompletionSource<GameObject>> Loads = new List<UniTaskCompletionSource<GameObject>>();
+            public readonly List<GameObject> Held = new List<GameObject>();
+            public UniTask<GameObject> LoadBackgroundPrefabAsync(IdleTheme theme, CancellationToken ct)
+            {
+                Loads.Add(new UniTaskCompletionSource<GameObject>());
+                return Loads[^1].Task;
+            }
+            public void Finish(int load, string name)
+            {
+                var prefab = new GameObject(name);
+                Held.Add(prefab);
+                Loads[load].TrySetResult(prefab);
+            }
+            public void ReleasePrefab(GameObject prefab) => Held.Remove(prefab);
+        }
+
+        // Two theme switches while the first one's background still loads, that load ending last: it
+        // is released, and the newer background is released when idle mode ends.
+        [Fact]
+        public void ABackgroundLoadOutlivedByANewerThemeSwitchLeavesNothingHeldWhenIdleModeEnds() => SaveTests.InFreshDataFolder(_ =>
+        {
+            var profile = ScriptableObject.CreateInstance<IdleProfile>();
+            for (var i = 0; i < 2; i++)
+            {
+                var theme = ScriptableObject.CreateInstance<IdleTheme>();
+                theme.visionConfig = EntityTests.Set(ScriptableObject.CreateInstance<RoomVisionConfig>(), ("RoomVisionSettings", new[] { new RoomVisionSettings() }));
+                profile.themes.Add(theme);
+            }
+            profile.InitializeCurrent();
+            EntityTests.Set(ConfigLoadSingleton<LoadAssets>.Current, ("TransitionFeature", ScriptableObject.CreateInstance<Blit>()));
+            new GameObject("Effects").AddComponent<EffectManager>();
+            var idle = new GameObject("IdleMode").AddComponent<IdleModeController>();
+            var (loader, backgrounds) = (IdleModeController.Loader, new Backgrounds());
+            IdleModeController.Loader = backgrounds;
+            try
+            {
+                idle.Enter(false);
+                EngineLoop.Run(0.5f);
+                backgrounds.Finish(0, "First");
+                EngineLoop.Run(0.5f);
+                Assert.True(idle.IsActive);
+                idle.SelectTheme(1);
+                EngineLoop.Run(0.5f);
+                idle.SelectTheme(0);
+                EngineLoop.Run(0.5f);
+                backgrounds.Finish(2, "Newer");
+                backgrounds.Finish(1, "Older");
+                EngineLoop.Run(0.5f);
+                Assert.Equal(new[] { "Newer" }, backgrounds.Held.Select(prefab => prefab.name));
+                UnityEngine.Object.Destroy(idle.gameObject);
+                EngineLoop.Tick();
+                Assert.Empty(backgrounds.Held);
+            }
+            finally
+            {
+                IdleModeController.Loader = loader;
+                if (idle) UnityEngine.Object.Destroy(idle.gameObject);
+                EngineLoop.Tick();
                 Toast.ClearAll();
                 IdleFormula.Profile = null;
                 typeof(ConfigInitSingleton<IdleProfile>).GetProperty("Current").SetValue(null, null);

@@ -184,7 +184,7 @@ namespace TALVOLIX
                 // discarded.
                 if (gen != _swapGeneration || ct.IsCancellationRequested)
                 {
-                    CleanupBackground();
+                    if (gen == _swapGeneration) CleanupBackground();
                     ApplyIdleVision();
                     return;
                 }
@@ -571,16 +571,17 @@ namespace TALVOLIX
 
             try
             {
-                _loadedBackgroundPrefab = await Loader.LoadBackgroundPrefabAsync(theme, ct);
-                if (_loadedBackgroundPrefab == null) return;
-                // Exit may run while the load is awaited. The prefab is released here instead of
-                // instantiated, so no background outlives the session.
-                if (ct.IsCancellationRequested || !_active)
+                int gen = _swapGeneration;
+                var prefab = await Loader.LoadBackgroundPrefabAsync(theme, ct);
+                if (prefab == null) return;
+                // Exit or a newer swap may run while the load is awaited. The prefab is released
+                // here instead of instantiated, so no background outlives the session.
+                if (ct.IsCancellationRequested || !_active || gen != _swapGeneration)
                 {
-                    Loader.ReleasePrefab(_loadedBackgroundPrefab);
-                    _loadedBackgroundPrefab = null;
+                    Loader.ReleasePrefab(prefab);
                     return;
                 }
+                _loadedBackgroundPrefab = prefab;
                 _backgroundInstance = Object.Instantiate(_loadedBackgroundPrefab);
                 _backgroundInstance.transform.position = theme.backgroundOffset;
             }

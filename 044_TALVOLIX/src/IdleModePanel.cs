@@ -268,7 +268,9 @@ namespace TALVOLIX
         /// </summary>
         private void BindTooltip(Button button, string locKey)
         {
-            var trigger = button.gameObject.GetComponent<EventTrigger>() ?? button.gameObject.AddComponent<EventTrigger>();
+            var trigger = button.gameObject.GetComponent<EventTrigger>();
+            if (!trigger)
+                trigger = button.gameObject.AddComponent<EventTrigger>();
 
             var enter = new EventTrigger.Entry { eventID = EventTriggerType.PointerEnter };
             enter.callback.AddListener(_ =>

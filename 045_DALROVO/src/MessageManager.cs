@@ -260,7 +260,8 @@ namespace DALROVO
             int currentRelationship = GetCurrentRelationship(actorName);
             bool hasNewUnlock = false;
 
-            // MessageChapters is used without a null check, unlike in LoadPresetChapters.
+            // A null chapter config list means there is nothing to unlock, as in LoadPresetChapters.
+            if (npcInfo.MessageChapters == null) return;
             foreach (var chapterConfig in npcInfo.MessageChapters)
             {
                 if (string.IsNullOrEmpty(chapterConfig.ChapterId)) continue;

@@ -36,7 +36,8 @@ namespace TALVOLIX
         /// </summary>
         private void Awake()
         {
-            sprite = gameObject.GetOrAddComponent<SpriteRenderer>();
+            if (sprite == null) sprite = GetComponentInChildren<SpriteRenderer>();
+            if (sprite == null) sprite = gameObject.GetOrAddComponent<SpriteRenderer>();
             rb = gameObject.GetOrAddComponent<Rigidbody2D>();
             circle = gameObject.GetOrAddComponent<CircleCollider2D>();
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection;
 using TelnoLio.WorldShift;
 using UnityEngine;
 using Xunit;
@@ -59,6 +60,42 @@ namespace Tests
                 Assert.True(under.enabled && !over.enabled);
                 controller.PlayTo(WorldShiftLayer.Underworld);
                 Assert.Equal(new[] { "start Underworld", "start Overworld", "done Overworld", "start Underworld", "done Underworld" }, events);
+            }
+            finally
+            {
+                Object.Destroy(root);
+                EngineLoop.Tick();
+                WorldShiftStencilRuntimeState.ClearForTests();
+            }
+        }
+
+        // A controller set to play on start whose object is inactive when the first scene loads plays
+        // its shift once the object is activated.
+        [Fact]
+        public void AControllerInactiveAtTheFirstSceneLoadPlaysOnStartOnceActivated()
+        {
+            EngineLoop.Reset();
+            WorldShiftStencilRuntimeState.ClearForTests();
+            var root = new GameObject("World");
+            root.SetActive(false);
+            Participant(root.transform, WorldShiftLayer.Overworld);
+            Participant(root.transform, WorldShiftLayer.Underworld);
+            var controller = root.AddComponent<WorldShiftTransitionController>();
+            var profile = ScriptableObject.CreateInstance<WorldShiftTransitionProfile>();
+            profile.Duration = 1f;
+            controller.Profile = profile;
+            controller.PlayOnStart = true;
+            var events = new List<string>();
+            controller.TransitionStarted += layer => events.Add("start " + layer);
+            controller.TransitionCompleted += layer => events.Add("done " + layer);
+            try
+            {
+                // The load hook that Unity runs after the first scene has loaded.
+                typeof(WorldShiftTransitionController).GetMethod("ResetAllControllersForPlayMode", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                root.SetActive(true);
+                EngineLoop.Run(2f);
+                Assert.Equal(new[] { "start Underworld", "done Underworld" }, events);
+                Assert.Equal(WorldShiftLayer.Underworld, controller.CurrentLayer);
             }
             finally
             {

@@ -454,7 +454,7 @@ namespace TelnoLio.WorldShift
         private void BeginPlaySession(bool force = false)
         {
             // Start and the load hook can both call this; without force only the first call starts
-            // a session.
+            // a session. An inactive controller is only reset, and its session starts with Start.
             if (playSessionStarted && !force)
             {
                 return;
@@ -466,11 +466,11 @@ namespace TelnoLio.WorldShift
                 playOnStartRoutine = null;
             }
 
-            playSessionStarted = true;
+            playSessionStarted = isActiveAndEnabled;
             ResetToInitialLayer();
             UpdateStencilRuntimeRegistration();
 
-            if (!Application.isPlaying || !playOnStart)
+            if (!Application.isPlaying || !playOnStart || !isActiveAndEnabled)
             {
                 return;
             }

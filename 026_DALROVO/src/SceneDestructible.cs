@@ -279,7 +279,7 @@ namespace DALROVO
         {
             // Searches inactive parents as well, because OnValidate can run on disabled objects in
             // the editor.
-            Core ownerCore = GetComponent<Core>() ?? GetComponentInParent<Core>(true);
+            Core ownerCore = TryGetComponent<Core>(out var ownCore) ? ownCore : GetComponentInParent<Core>(true);
             if (!ownerCore)
             {
                 Debug.LogError("[SceneDestructible] 必须挂在轻量 Entity 的 Core 节点或其子节点。", this);

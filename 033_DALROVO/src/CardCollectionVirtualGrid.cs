@@ -224,7 +224,7 @@ namespace DALROVO
                 // places by hand.
                 layoutElement.ignoreLayout = true;
 
-                Selectable selectable = element.GetComponent<Selectable>() ?? element.GetComponentInChildren<Selectable>(true);
+                Selectable selectable = element.TryGetComponent(out Selectable ownSelectable) ? ownSelectable : element.GetComponentInChildren<Selectable>(true);
                 CardCollectionPanel.ConfigureRuntimeGeometryNavigation(selectable);
                 pool.Add(element);
             }

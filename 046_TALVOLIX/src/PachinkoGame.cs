@@ -669,7 +669,7 @@ namespace TALVOLIX
                 return;
             }
 
-            TimeAwareAnimator timeAwareAnimator = animator.GetComponent<TimeAwareAnimator>() ?? animator.gameObject.AddComponent<TimeAwareAnimator>();
+            TimeAwareAnimator timeAwareAnimator = animator.gameObject.GetOrAddComponent<TimeAwareAnimator>();
             timeAwareAnimator.Configure(DALROVO.CoreSystem.TimeDomain.Environment);
         }
 

@@ -36,7 +36,7 @@ namespace AI.Tasks
             
             // The Core is searched on this object, then its parents, then its children; the first
             // one found sets the timing clock.
-            gameplayClock = GameplayClock.For(gameObject.GetComponent<Core>() ?? gameObject.GetComponentInParent<Core>() ?? gameObject.GetComponentInChildren<Core>());
+            gameplayClock = GameplayClock.For(gameObject.TryGetComponent(out Core ownCore) ? ownCore : gameObject.GetComponentInParent<Core>() ?? gameObject.GetComponentInChildren<Core>());
             startTime = gameplayClock.Now;
         }
 

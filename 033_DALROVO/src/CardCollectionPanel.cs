@@ -488,8 +488,9 @@ namespace DALROVO
                 // has one hover source.
                 var descriptionTarget = synergyElement
                     ? null
-                    : entry.GetComponent<CardCollectionSeriesDescriptionTarget>()
-                      ?? entry.AddComponent<CardCollectionSeriesDescriptionTarget>();
+                    : entry.GetComponent<CardCollectionSeriesDescriptionTarget>();
+                if (!synergyElement && descriptionTarget == null)
+                    descriptionTarget = entry.AddComponent<CardCollectionSeriesDescriptionTarget>();
                 if (descriptionTarget)
                     descriptionTarget.Configure(seriesView.Series);
                 var label = entry.GetComponentInChildren<TextMeshProUGUI>(true);

@@ -670,8 +670,8 @@ public bool HasDropCommand => SummonCommandConditionPolicy.HasDropCommand(this);
 
             // Search order is self, then parents, then children including inactive ones; the first
             // Core found wins.
-            return spawnPoint.GetComponent<Core>()
-                ?? spawnPoint.GetComponentInParent<Core>()
+            return spawnPoint.TryGetComponent(out Core ownCore) ? ownCore
+                : spawnPoint.GetComponentInParent<Core>()
                 ?? spawnPoint.GetComponentInChildren<Core>(true);
         }
 

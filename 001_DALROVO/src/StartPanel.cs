@@ -525,8 +525,8 @@ namespace DALROVO
             if (versionButtons.TryGetValue(entry.Key, out var buttonEntry))
             {
                 MoveVersionSelection(buttonEntry.Transform, 1);
-                var selectable = buttonEntry.Transform.GetComponent<Selectable>()
-                                 ?? buttonEntry.Transform.GetComponentInChildren<Selectable>(true);
+                var selectable = buttonEntry.Transform.TryGetComponent(out Selectable ownSelectable) ? ownSelectable
+                                 : buttonEntry.Transform.GetComponentInChildren<Selectable>(true);
                 selectable?.Select();
             }
         }

@@ -5,6 +5,7 @@ using DALROVO.CoreSystem;
 using DALROVO.CoreSystem.StatsSystem;
 using DALROVO.FSMSystem;
 using DALROVO.Item;
+using DALROVO.Utilities;
 using DALROVO.Utilities.Interfaces;
 using UnityEngine;
 using Xunit;
@@ -297,6 +298,95 @@ namespace Tests
             finally
             {
                 StateEvent.Unregister(bandit.Core, onEnter);
+                BattleTests.Leave();
+            }
+        }
+
+        [Fact]
+        public void EachHitOfAContinuousMeleeAttackUsesTheNextDamageInfo()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var brute = BattleTests.Prefab<Entity>("Brute");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Brute");
+            var attack = StateData(0);
+            DamageInfo Sized(float size) => new DamageInfo().WithHitBox(new Rect(0, 0, size, size));
+            attack.ComponentData[typeof(MeleeAttackData)] = Set(new MeleeAttackData(), ("Continuous", true), ("DamageInfos", new[] { Sized(1), Sized(2), Sized(3) }));
+            brute.Data[StateType.Idle] = attack;
+            brute.gameObject.SetActive(true);
+            var hitBoxes = new List<float>();
+            try
+            {
+                for (var hit = 0; hit < 3; hit++)
+                {
+                    brute.CurrentState.OnAnimationEvent(AnimationEventType.AttackStart);
+                    hitBoxes.Add(brute.Core.DamageTrigger.GetComponent<BoxCollider2D>().size.x);
+                    brute.CurrentState.OnAnimationEvent(AnimationEventType.AttackFinish);
+                }
+                Assert.Equal(new[] { 1f, 2f, 3f }, hitBoxes);
+            }
+            finally
+            {
+                BattleTests.Leave();
+            }
+        }
+
+        [Fact]
+        public void ARangedAttacksWarningParticlesGoBackToTheirPoolWhenItFires()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var archer = BattleTests.Prefab<Entity>("Archer");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Archer");
+            var spark = new GameObject("Spark");
+            spark.SetActive(false);
+            Set(ScriptableObject.CreateInstance<EntityConfig>(), ("targetAnticipateParticle", spark)).InitializeCurrent();
+            var shoot = StateData(0);
+            shoot.ComponentData[typeof(RangedAttackData)] = Set(new RangedAttackData(), ("PosAnticipation", true), ("InfoArray", new[] { new[] { new DALROVO.Weapons.ProjectileSpawnInfo() } }));
+            archer.Data[StateType.Idle] = shoot;
+            archer.gameObject.SetActive(true);
+            try
+            {
+                archer.CurrentState.OnAnimationEvent(AnimationEventType.Anticipation);
+                var warning = GameObject.Find("Spark(Clone)");
+                Assert.True(warning.activeSelf);
+                archer.CurrentState.OnAnimationEvent(AnimationEventType.AttackStart);
+                Assert.False(warning.activeSelf);
+            }
+            finally
+            {
+                typeof(ConfigInitSingleton<EntityConfig>).GetProperty("Current").SetValue(null, null);
+                BattleTests.Leave();
+            }
+        }
+
+        [Fact]
+        public void ATeleportFadesOutUnderItsArmorAndDodgeAndFadesBackInWhereItLands()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var mage = BattleTests.Prefab<Entity>("Mage");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Mage");
+            mage.Core.gameObject.AddComponent<KnockBackReceiver>();
+            var teleport = StateData(0);
+            teleport.ComponentData[typeof(TeleportMoveData)] = Set(new TeleportMoveData(), ("TeleportData", Set(new TeleportData(), ("EffectsDuration", 0.5f), ("UseSuperArmorDodge", true))));
+            mage.Data[StateType.Idle] = teleport;
+            mage.gameObject.SetActive(true);
+            float Fade()
+            {
+                var block = new MaterialPropertyBlock();
+                mage.Core.RootRenderer.GetPropertyBlock(block);
+                return block.GetFloat(ShaderID.Fade);
+            }
+            try
+            {
+                EngineLoop.Run(2f);   // the spawn's fade-in
+                mage.CurrentState.OnAnimationEvent(AnimationEventType.TeleportStart);
+                EngineLoop.Run(0.6f);
+                Assert.Equal((0f, true, SuperArmorLevel.UnStopable), (Fade(), mage.DamageReceiver.CurrentDodge, mage.KnockBackReceiver.CurrentSuperArmorLevel));
+                mage.CurrentState.OnAnimationEvent(AnimationEventType.TeleportFinish);
+                EngineLoop.Run(0.6f);
+                Assert.Equal((1f, false), (Fade(), mage.DamageReceiver.CurrentDodge));
+            }
+            finally
+            {
                 BattleTests.Leave();
             }
         }

@@ -184,6 +184,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ARearrangeSwapsWithTheOneItemUnderTheFootprintAsThePreviewSays()
+        {
+            var service = EnterBase(new Gate());
+            var bandage = "starter-profile-bandage";   // 1x1 at (0, 1), beside the 1x2 medkit at (1, 1)
+            Assert.True(service.TryRearrangeStashItem(bandage, 0, 2, false));
+            // At (0, 1) the medkit's top cell is empty and its lower one holds the bandage.
+            Assert.True(service.TryPreviewStashPlacement(Medkit, 0, 1, false, out var canPlace) && canPlace);
+            Assert.True(service.TryRearrangeStashItem(Medkit, 0, 1, false));
+            Assert.True(service.Profile.Stash.TryGetPlacement(bandage, out var swapped) && (swapped.X, swapped.Y) == (1, 1));
+        }
+
+        [Fact]
         public void TheShippedAuthoringConfigBuildsThePlayableConfig()
         {
             var json = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, DALROVOExtractionConfigBundle.ShippedRelativePath));
@@ -191,6 +203,17 @@ namespace Tests
             Assert.True(config.TryGetMap("starter-map", out _) && config.TryGetItemDefinition("starter-relief-spear", out _));
             Assert.False(ExtractionAuthoringConfigAdapter.TryCreateConfig("{\"maps\": []}", out config, out issue));
             Assert.True(config == null && issue != null);
+        }
+
+        [Fact]
+        public void AScenePointSnapshotKeepsTheConsumeFlagOfARequiredItemExit()
+        {
+            var config = Ctx.CreateStarterConfig();
+            var snapshot = new ExtractionScenePointSnapshot();
+            snapshot.ExtractionPoints.Add(new ExtractionPointDefinition("key-exit", "starter-map", 3, true, 0, false, false)
+                { Mode = ExtractionPointMode.RequiredItem, RequiredItemDefinitionId = "starter-scrap", RequiredItemQuantity = 1, ConsumeRequiredItemOnExtraction = true });
+            Assert.True(snapshot.TryApplyTo(config, out var issue), issue);
+            Assert.True(config.ExtractionPoints.Single().ConsumeRequiredItemOnExtraction);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -141,6 +142,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ATypeNamedWithTheOldFirstpassAssemblyIsRenamedToTheAssemblyThatHoldsIt()
+        {
+            InFreshDataFolder(folder =>
+            {
+                var file = Path.Combine(folder, "Old.es3");
+                File.WriteAllText(file, "{\"Class\":{\"__type\":\"DALROVO.ClassSaveData,Assembly-CSharp-firstpass\",\"value\":{}}}");
+                ES3TypeStringMigration.TryMigrateFile(file);
+                Assert.Contains("\"DALROVO.ClassSaveData,Game\"", File.ReadAllText(file));
+            });
+        }
+
+        [Fact]
         public void TheHealthReportTellsEmptyHealthyAmbiguousNewerAndCorruptSlots()
         {
             InFreshDataFolder(folder =>
@@ -183,6 +196,18 @@ namespace Tests
                     Assert.Equal(4, SaveUtilities.LoadPermKey(SaveUtilities.GameProgressSaveKey, new ProgressSaveData()).DeathTimes);
                     Assert.Contains(Directory.GetFiles(folder), path => path != live && File.ReadAllText(path) == bad);
                 }
+            });
+        }
+
+        [Fact]
+        public void AKeySetButNotYetFlushedLoadsAsSetAndIsFlushedAsSet()
+        {
+            InFreshDataFolder(folder =>
+            {
+                SaveUtilities.AddPermKey(SaveUtilities.GameProgressSaveKey, new ProgressSaveData { DeathTimes = 4 });
+                Assert.Equal(4, SaveUtilities.LoadPermKey(SaveUtilities.GameProgressSaveKey, new ProgressSaveData()).DeathTimes);
+                SaveUtilities.SaveGameAndFlush();
+                Assert.Equal(4, ES3Compat.Load(SaveUtilities.GameProgressSaveKey, new ProgressSaveData(), SaveUtilities.SlotSettings).DeathTimes);
             });
         }
 
@@ -303,6 +328,29 @@ namespace Tests
                 Assert.Equal("Hi!", contact.GetChapter("hello").Messages.Single().Content);
                 Assert.True(contact.GetChapter("hello").IsRead);
                 Assert.False(contact.GetChapter("secret").IsRead);
+            });
+        }
+
+        // The card collection opened before any card can be chosen (it retries its build later) keeps
+        // the saved series bans in the slot.
+        [Fact]
+        public void CardSeriesBansOutliveACollectionOpenedBeforeAnyCardIsSelectable()
+        {
+            InFreshDataFolder(_ =>
+            {
+                var previous = SaveUtilities.BannedCardSeries;
+                try
+                {
+                    SaveUtilities.BannedCardSeries = new HashSet<ItemSeries> { ItemSeries.Poison };
+                    SaveUtilities.SaveCardBan();
+                    new GameObject("Collection").AddComponent<CardCollectionPanel>().gameObject.SetActive(false);
+                    SaveUtilities.LoadCardBan();
+                    Assert.Equal(new[] { ItemSeries.Poison }, SaveUtilities.BannedCardSeries);
+                }
+                finally
+                {
+                    SaveUtilities.BannedCardSeries = previous;
+                }
             });
         }
     }

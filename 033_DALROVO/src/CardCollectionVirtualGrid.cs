@@ -218,12 +218,13 @@ namespace DALROVO
                     rect.sizeDelta = cellSize;
                 }
 
-                var layoutElement = element.GetComponent<LayoutElement>() ?? element.gameObject.AddComponent<LayoutElement>();
+                if (!element.TryGetComponent(out LayoutElement layoutElement))
+                    layoutElement = element.gameObject.AddComponent<LayoutElement>();
                 // ignoreLayout keeps any parent layout group from repositioning the cells the grid
                 // places by hand.
                 layoutElement.ignoreLayout = true;
 
-                Selectable selectable = element.GetComponent<Selectable>() ?? element.GetComponentInChildren<Selectable>(true);
+                Selectable selectable = element.TryGetComponent(out Selectable ownSelectable) ? ownSelectable : element.GetComponentInChildren<Selectable>(true);
                 CardCollectionPanel.ConfigureRuntimeGeometryNavigation(selectable);
                 pool.Add(element);
             }

@@ -10,7 +10,7 @@ namespace DALROVO
     /// <summary>
     /// The lists that the console's suggestors offer for tagged arguments. Each list is read from
     /// the game's loaded data when the suggestor asks, sorted and without repeats; the suggestors
-    /// cache it. The pickup registry's lists are in QuantumConsoleSuggestionData.2.cs.
+    /// cache it. The pickup registry's lists are in QuantumConsoleSuggestionData.Pickups.cs.
     /// </summary>
     public static partial class QuantumConsoleSuggestionData
     {

@@ -11,7 +11,7 @@ namespace DALROVO.Mobile
         /// Negative infinity lets the first pulse pass the cooldown check.
         /// </summary>
         private static double lastOutputTimestamp = double.NegativeInfinity;
-        private static double availableOutputMilliseconds = 80d;
+        private static double availableOutputMilliseconds = OutputBudgetCapacityMilliseconds;
 
         internal const long MaximumOutputDurationMilliseconds = 180L;
         internal const long OutputBudgetCapacityMilliseconds = 80L;

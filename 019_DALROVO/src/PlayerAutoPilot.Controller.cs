@@ -600,7 +600,7 @@ namespace DALROVO
             // ranged weapon.
             float rangedDistance = settings.RangedAttackDistance > 0f
                 ? settings.RangedAttackDistance
-                : 8f;
+                : PlayerAutoPilotSettings.DefaultRangedAttackDistance;
             if (!primaryWeaponUsesDefensiveSpacing)
             {
                 return settings.AttackDistance;
@@ -622,7 +622,7 @@ namespace DALROVO
 
             float rangedStopDistance = settings.RangedStopDistance > 0f
                 ? settings.RangedStopDistance
-                : 6f;
+                : PlayerAutoPilotSettings.DefaultRangedStopDistance;
             return Mathf.Min(
                 ResolveCombatAttackDistance(),
                 Mathf.Max(settings.StopDistance, rangedStopDistance));
@@ -636,7 +636,7 @@ namespace DALROVO
         {
             float rangedWalkDistance = settings.RangedWalkAttackDistance > 0f
                 ? settings.RangedWalkAttackDistance
-                : 12f;
+                : PlayerAutoPilotSettings.DefaultRangedWalkAttackDistance;
             return Mathf.Max(ResolveCombatAttackDistance(), rangedWalkDistance);
         }
 
@@ -648,7 +648,7 @@ namespace DALROVO
         {
             float rangedThreatDistance = settings.RangedThreatDashDistance > 0f
                 ? settings.RangedThreatDashDistance
-                : 4.5f;
+                : PlayerAutoPilotSettings.DefaultRangedThreatDashDistance;
             return Mathf.Min(
                 ResolveCombatAttackDistance(),
                 Mathf.Max(settings.ThreatDashDistance, rangedThreatDistance));

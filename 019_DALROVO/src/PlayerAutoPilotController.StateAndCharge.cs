@@ -320,7 +320,7 @@ namespace DALROVO
 
             var releaseDuration = settings.PrimaryChargeReleaseDuration > 0f
                 ? settings.PrimaryChargeReleaseDuration
-                : 0.05f;
+                : PlayerAutoPilotSettings.DefaultPrimaryChargeReleaseDuration;
             if (!ShouldUseRangedPostShotRetreat(context, settings))
             {
                 return releaseDuration;
@@ -328,7 +328,7 @@ namespace DALROVO
 
             var retreatDuration = settings.RangedPostShotRetreatDuration > 0f
                 ? settings.RangedPostShotRetreatDuration
-                : 0.35f;
+                : PlayerAutoPilotSettings.DefaultRangedPostShotRetreatDuration;
             return Mathf.Max(releaseDuration, retreatDuration);
         }
 
@@ -347,13 +347,13 @@ namespace DALROVO
 
             var emergencyThreatCount = settings.RangedEmergencyThreatCount > 0
                 ? settings.RangedEmergencyThreatCount
-                : 2;
+                : PlayerAutoPilotSettings.DefaultRangedEmergencyThreatCount;
             var crowdThreatCount = settings.RangedCrowdRetreatThreatCount > 0
                 ? settings.RangedCrowdRetreatThreatCount
-                : 3;
+                : PlayerAutoPilotSettings.DefaultRangedCrowdRetreatThreatCount;
             var emergencyPercent = settings.RangedEmergencyRetreatPercent > 0f
                 ? settings.RangedEmergencyRetreatPercent
-                : 0.8f;
+                : PlayerAutoPilotSettings.DefaultRangedEmergencyRetreatPercent;
             // Example with defaults: 2 threats at 90% health gives no retreat; 2 threats at 70%
             // gives retreat; 3 threats gives retreat at any health.
             if (!(context.NearbyThreatCount >= emergencyThreatCount

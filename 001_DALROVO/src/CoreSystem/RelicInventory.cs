@@ -227,7 +227,7 @@ namespace DALROVO.CoreSystem
         private int GetMaxRelicCount()
         {
             // Falls back to 4 slots when no relic config asset is loaded.
-            var configuredLimit = POBAssets.RelicConfig ? POBAssets.RelicConfig.MaxRelicCount : 4;
+            var configuredLimit = POBAssets.RelicConfig ? POBAssets.RelicConfig.MaxRelicCount : RelicConfig.DefaultMaxRelicCount;
             if (core != null && core.TryGetCoreComponent(out PlayerInventory playerInventory)
                              && playerInventory?.PlayerParams != null)
             {

@@ -20,7 +20,7 @@ public static class ParticleLimiter
         0f,
         ConfigInitSingleton<EffectsConfig>.Current
             ? ConfigInitSingleton<EffectsConfig>.Current.ParticleThrottleInterval
-            : 0.1f);
+            : EffectsConfig.DefaultParticleThrottleInterval);
     private static float lastCleanupTime;
     private const float cleanupInterval = 5f; // 每5秒清理一次
     private const float expireDuration = 60f; // 60秒过期

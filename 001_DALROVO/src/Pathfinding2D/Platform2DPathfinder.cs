@@ -297,8 +297,7 @@ namespace TelnoLio.Pathfinding2D
                     : search.FailureReason == PlatformSearchFailureReason.DeadlineExceeded
                         ? PlatformPathFailureReason.BudgetExceeded
                         : PlatformPathFailureReason.NoPath;
-                PlatformPathResult failed = PlatformPathResult.Failed(reason, request.Start, request.Target, endpoints.ResolvedTarget, null);
-                return failed;
+                return PlatformPathResult.Failed(reason, request.Start, request.Target, endpoints.ResolvedTarget, null);
             }
             PlatformSearchTargetResult route = search.GetTarget(0);
             bool partial = !route.IsReachable;

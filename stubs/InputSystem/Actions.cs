@@ -217,7 +217,7 @@ namespace UnityEngine.InputSystem
                     case InputActionType.Button:
                         if (!wasActuated && magnitude >= ButtonControl.DefaultPressPoint)
                         {
-                            startTime = (double)Time.realtimeSinceStartup;
+                            startTime = Time.realtimeSinceStartup;
                             Fire(InputActionPhase.Started, control);
                             Fire(InputActionPhase.Performed, control);
                         }
@@ -229,7 +229,7 @@ namespace UnityEngine.InputSystem
                     default:
                         if (magnitude > 0f)
                         {
-                            if (!wasActuated) { startTime = (double)Time.realtimeSinceStartup; Fire(InputActionPhase.Started, control); }
+                            if (!wasActuated) { startTime = Time.realtimeSinceStartup; Fire(InputActionPhase.Started, control); }
                             Fire(InputActionPhase.Performed, control);
                         }
                         else if (wasActuated)
@@ -246,7 +246,7 @@ namespace UnityEngine.InputSystem
         {
             phase = p;
             if (p == InputActionPhase.Performed) performFrame = Time.frameCount;
-            var ctx = new CallbackContext { m_Action = this, m_Control = control, m_Phase = p, m_Time = (double)Time.realtimeSinceStartup, m_StartTime = startTime };
+            var ctx = new CallbackContext { m_Action = this, m_Control = control, m_Phase = p, m_Time = Time.realtimeSinceStartup, m_StartTime = startTime };
             var handler = p switch { InputActionPhase.Started => started, InputActionPhase.Performed => performed, _ => canceled };
             try { handler?.Invoke(ctx); }
             catch (Exception e) { Debug.LogException(e); }

@@ -445,14 +445,14 @@ namespace DALROVO {
         /// not, because a non-empty part must come before the suffix.
         /// </summary>
         private static bool IsIntegerSessionKey(string logicalKey) {
-            return HasNonEmptyPrefix(logicalKey, "Magazine") ||
-                   HasNonEmptyPrefix(logicalKey, "Usage") ||
-                   HasNonEmptyPrefix(logicalKey, "PersistentEffectRestoreState") ||
-                   HasNonEmptyPrefix(logicalKey, ":RefreshCursor");
+            return HasSuffixAfterNonEmptyPrefix(logicalKey, "Magazine") ||
+                   HasSuffixAfterNonEmptyPrefix(logicalKey, "Usage") ||
+                   HasSuffixAfterNonEmptyPrefix(logicalKey, "PersistentEffectRestoreState") ||
+                   HasSuffixAfterNonEmptyPrefix(logicalKey, ":RefreshCursor");
         }
 
         private static bool IsLevelRoomTriggerKey(string logicalKey) {
-            return HasNonEmptyPrefix(logicalKey, ":LevelRoomTrigger");
+            return HasSuffixAfterNonEmptyPrefix(logicalKey, ":LevelRoomTrigger");
         }
 
         /// <summary>
@@ -464,9 +464,9 @@ namespace DALROVO {
         }
 
         /// <summary>
-        /// Despite the name, this tests a suffix and needs at least one character before it.
+        /// True when value ends with suffix and has at least one character before it.
         /// </summary>
-        private static bool HasNonEmptyPrefix(string value, string suffix) {
+        private static bool HasSuffixAfterNonEmptyPrefix(string value, string suffix) {
             return value.Length > suffix.Length && value.EndsWith(suffix, StringComparison.Ordinal);
         }
     }

@@ -695,18 +695,18 @@ namespace TALVOLIX
                 float centerWeight = Mathf.Lerp(1f - norm, centerWeightByOffset, centerRewardBias);
                 centerScore[i] = centerWeight;
 
-                float zeroProb = Mathf.Lerp(0.05f, 0.35f, centerWeight);
+                float highBandProb = Mathf.Lerp(0.05f, 0.35f, centerWeight);
                 // Slots farther from center than centerRewardBias (as a 0..1 offset) get no chance
                 // of the high branch; the same limit bars them from the jackpot below.
                 if (offset > maxIndexOffset)
-                    zeroProb = 0f;
+                    highBandProb = 0f;
 
-                bool isZero = rng.NextDouble() < zeroProb;
+                bool isHighBand = rng.NextDouble() < highBandProb;
                 float rBase = (float)rng.NextDouble();
-                // Despite the name, isZero picks the high band 0.6..1.0 of the reward range, and
+                // isHighBand picks the high band 0.6..1.0 of the reward range, and
                 // the other case the low band 0.0..0.3; the exponents skew the high band upward
                 // and the low band downward.
-                float baseT = isZero
+                float baseT = isHighBand
                     ? Mathf.Lerp(0.6f, 1.0f, Mathf.Pow(rBase, 0.4f))
                     : Mathf.Lerp(0.0f, 0.3f, Mathf.Pow(rBase, 1.4f));
 

@@ -1,174 +1,70 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace DALROVO.Utilities.BlueprintV2
 {
-    // Source-independent value rows keep ScriptableObject lifetimes outside generation.
-    public readonly struct BlueprintRoomDefinition
-    {
-        public readonly string RoomId;
-        public readonly RoomType RoomType;
-
-        public BlueprintRoomDefinition(string roomId, RoomType roomType)
-        {
-            RoomId = roomId;
-            RoomType = roomType;
-        }
-    }
-
-    public readonly struct BlueprintRoomCooldown
-    {
-        public readonly RoomType RoomType;
-        public readonly int Cooldown;
-
-        public BlueprintRoomCooldown(RoomType roomType, int cooldown)
-        {
-            RoomType = roomType;
-            Cooldown = cooldown;
-        }
-    }
-
-    public readonly struct BlueprintRewardWeight
-    {
-        public readonly RewardType Reward;
-        public readonly float Weight;
-
-        public BlueprintRewardWeight(RewardType reward, float weight)
-        {
-            Reward = reward;
-            Weight = weight;
-        }
-    }
-
-    public readonly struct BlueprintStartRoom
-    {
-        public readonly LevelType Level;
-        public readonly string RoomId;
-
-        public BlueprintStartRoom(LevelType level, string roomId)
-        {
-            Level = level;
-            RoomId = roomId;
-        }
-    }
-
-    public readonly struct BlueprintLevelTransition
-    {
-        public readonly string RoomId;
-        public readonly LevelType NextLevel;
-
-        public BlueprintLevelTransition(string roomId, LevelType nextLevel)
-        {
-            RoomId = roomId;
-            NextLevel = nextLevel;
-        }
-    }
-
-    public readonly struct BlueprintUniqueRoom
-    {
-        public readonly RoomType RoomType;
-        public readonly string RoomId;
-
-        public BlueprintUniqueRoom(RoomType roomType, string roomId)
-        {
-            RoomType = roomType;
-            RoomId = roomId;
-        }
-    }
-
     /// <summary>
-    /// Range bounds and weight are stored as given; the constructor does not check or reorder them.
+    /// Read-only snapshot of level and endless settings; every list is copied on construction, and
+    /// null inputs become empty lists.
     /// </summary>
-    public readonly struct BlueprintSpecialRoom
+    public sealed class BlueprintContentSnapshot
     {
-        public readonly string RoomId;
-        public readonly RoomType RoomType;
-        public readonly int RangeMin;
-        public readonly int RangeMax;
-        public readonly float Weight;
-
-        public BlueprintSpecialRoom(string roomId, RoomType roomType, int rangeMin, int rangeMax,
-            float weight)
+        public BlueprintContentSnapshot(string contentSetId, bool enableVariants,
+            IEnumerable<BlueprintRoomDefinition> rooms,
+            IEnumerable<BlueprintRoomCooldown> roomCooldowns,
+            IEnumerable<BlueprintRewardWeight> rewardWeights,
+            IEnumerable<BlueprintStartRoom> startRooms,
+            IEnumerable<BlueprintLevelTransition> levelTransitions,
+            IEnumerable<BlueprintUniqueRoom> uniqueRooms,
+            IEnumerable<BlueprintSpecialRoom> specialRooms,
+            IEnumerable<BlueprintBattleRoom> battleRooms,
+            IEnumerable<BlueprintStaticRoom> staticRooms,
+            IEnumerable<BlueprintVariant> variants,
+            BlueprintEndlessContent endless,
+            SelectedWeeklyRuleSet selectedWeeklyRules)
         {
-            RoomId = roomId;
-            RoomType = roomType;
-            RangeMin = rangeMin;
-            RangeMax = rangeMax;
-            Weight = weight;
-        }
-    }
-
-    public readonly struct BlueprintBattleRoom
-    {
-        public readonly LevelType Level;
-        public readonly string RoomId;
-        public readonly float Weight;
-
-        public BlueprintBattleRoom(LevelType level, string roomId, float weight)
-        {
-            Level = level;
-            RoomId = roomId;
-            Weight = weight;
-        }
-    }
-
-    /// <summary>
-    /// GlobalStep and SingleDoor are stored as given, with no validation.
-    /// </summary>
-    public readonly struct BlueprintStaticRoom
-    {
-        public readonly string RoomId;
-        public readonly RoomType RoomType;
-        public readonly int GlobalStep;
-        public readonly bool SingleDoor;
-        public readonly float Weight;
-
-        public BlueprintStaticRoom(string roomId, RoomType roomType, int globalStep, bool singleDoor,
-            float weight)
-        {
-            RoomId = roomId;
-            RoomType = roomType;
-            GlobalStep = globalStep;
-            SingleDoor = singleDoor;
-            Weight = weight;
-        }
-    }
-
-    /// <summary>
-    /// Immutable variant description; its collections are copied at construction, so later changes
-    /// to the caller's collections do not reach it.
-    /// </summary>
-    public sealed class BlueprintVariant
-    {
-        public BlueprintVariant(LevelType level, string variantId, float weight,
-            bool useEligibleStepRanges,
-            IEnumerable<BlueprintStepRange> eligibleStepRanges,
-            IEnumerable<BlueprintBattleRoom> battleRooms, string startRoomId,
-            IEnumerable<BlueprintStaticRoom> staticRooms)
-        {
-            Level = level;
-            VariantId = variantId;
-            Weight = weight;
-            UseEligibleStepRanges = useEligibleStepRanges;
-            EligibleStepRanges = Copy(eligibleStepRanges);
+            // A null id becomes an empty string, so ContentSetId is never null.
+            ContentSetId = contentSetId ?? string.Empty;
+            EnableVariants = enableVariants;
+            Rooms = Copy(rooms);
+            RoomCooldowns = Copy(roomCooldowns);
+            RewardWeights = Copy(rewardWeights);
+            StartRooms = Copy(startRooms);
+            LevelTransitions = Copy(levelTransitions);
+            UniqueRooms = Copy(uniqueRooms);
+            SpecialRooms = Copy(specialRooms);
             BattleRooms = Copy(battleRooms);
-            StartRoomId = startRoomId;
             StaticRooms = Copy(staticRooms);
+            Variants = Copy(variants);
+            // Without endless settings, the snapshot gets zero battles between and no cycle end
+            // room, insert sequence or replacements.
+            Endless = endless ?? new BlueprintEndlessContent(null, 0, Array.Empty<RoomType>(), Array.Empty<BlueprintBattleReplacement>());
+            // Kept as passed, so it may be null; only this member is left unnormalised.
+            SelectedWeeklyRules = selectedWeeklyRules;
         }
 
-        public LevelType Level { get; }
-        public string VariantId { get; }
-        public float Weight { get; }
-        public bool UseEligibleStepRanges { get; }
-        public IReadOnlyList<BlueprintStepRange> EligibleStepRanges { get; }
+        public string ContentSetId { get; }
+        public bool EnableVariants { get; }
+        public IReadOnlyList<BlueprintRoomDefinition> Rooms { get; }
+        public IReadOnlyList<BlueprintRoomCooldown> RoomCooldowns { get; }
+        public IReadOnlyList<BlueprintRewardWeight> RewardWeights { get; }
+        public IReadOnlyList<BlueprintStartRoom> StartRooms { get; }
+        public IReadOnlyList<BlueprintLevelTransition> LevelTransitions { get; }
+        public IReadOnlyList<BlueprintUniqueRoom> UniqueRooms { get; }
+        public IReadOnlyList<BlueprintSpecialRoom> SpecialRooms { get; }
         public IReadOnlyList<BlueprintBattleRoom> BattleRooms { get; }
-        public string StartRoomId { get; }
         public IReadOnlyList<BlueprintStaticRoom> StaticRooms { get; }
+        public IReadOnlyList<BlueprintVariant> Variants { get; }
+        public BlueprintEndlessContent Endless { get; }
+        public SelectedWeeklyRuleSet SelectedWeeklyRules { get; }
 
         /// <summary>
-        /// A null collection becomes an empty array, so the list properties are never null.
+        /// Materialises the sequence once, so a lazy LINQ query is not re-run on each read.
         /// </summary>
-        private static T[] Copy<T>(IEnumerable<T> values) => values != null
-            ? System.Linq.Enumerable.ToArray(values)
-            : System.Array.Empty<T>();
+        private static T[] Copy<T>(IEnumerable<T> values)
+        {
+            return values == null ? Array.Empty<T>() : values.ToArray();
+        }
     }
 }

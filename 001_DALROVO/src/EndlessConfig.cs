@@ -124,11 +124,11 @@ namespace DALROVO
             Dictionary<ResourceType, int> dictionary = new();
             foreach (var type in baseResource.Keys)
             {
-                // Despite the local names, the first value is the base and the second is the
-                // per-step increase. Example: base 10, increase 3, vector 4 gives 10 + 3 × 4 = 22.
-                var increaseResourcePerWave = baseResource.GetValueOrDefault(type);
-                var baseResourcePerWave = increaseResource.GetValueOrDefault(type);
-                dictionary[type] = increaseResourcePerWave + baseResourcePerWave * vector;
+                // The first value is the base and the second is the per-step increase.
+                // Example: base 10, increase 3, vector 4 gives 10 + 3 × 4 = 22.
+                var baseResourcePerWave = baseResource.GetValueOrDefault(type);
+                var increaseResourcePerWave = increaseResource.GetValueOrDefault(type);
+                dictionary[type] = baseResourcePerWave + increaseResourcePerWave * vector;
             }
 
             return dictionary;

@@ -139,16 +139,14 @@ namespace DALROVO
             // front, back or target boxes.
             if (maxRing > 0)
             {
-                // Despite the name this holds a distance, not a squared one; ComputeMaxDistance
-                // returns the square root.
-                float backupMaxSqrDistance = Mathf.Max(
+                float farthestOverlapDistance = Mathf.Max(
                     ComputeMaxDistance(posFront, sizeFat),
                     ComputeMaxDistance(posBack, sizeFat),
                     ComputeMaxDistance(targetPos, sizeFat));
 
                 float maxBackupDistance = Mathf.Max(
                     direction.magnitude + Mathf.Max(sizeFull.x, sizeFull.y),
-                    backupMaxSqrDistance + Mathf.Max(sizeFull.x, sizeFull.y) * 0.5f + skin);
+                    farthestOverlapDistance + Mathf.Max(sizeFull.x, sizeFull.y) * 0.5f + skin);
 
                 // Example: a reach of 1.2 with radius 0.1 gives 12 rings, capped at 96.
                 int ringCoveringBackup = Mathf.Min(

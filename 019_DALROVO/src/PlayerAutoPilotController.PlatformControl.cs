@@ -884,7 +884,7 @@ namespace DALROVO
                     jumpWallTakeoffSourceEdgeX,
                     0.4f);
 
-                float adjacentSurfaceStandY = 0f;
+                float adjacentSurfaceSourceEdgeX = 0f;
                 bool adjacentSurfaceAvailable = false;
                 // Being in the jump state after delivery has started means the boost jump was
                 // accepted. It is marked issued so it cannot be armed again during this airborne
@@ -914,10 +914,7 @@ namespace DALROVO
                     if (elevatedWallTakeoffAnchorActive)
                     {
                         adjacentSurfaceAvailable = true;
-                        // When the anchor is active, the source edge X is placed in
-                        // adjacentSurfaceStandY, a value that other branches treat as a Y
-                        // coordinate.
-                        adjacentSurfaceStandY = jumpWallTakeoffSourceEdgeX;
+                        adjacentSurfaceSourceEdgeX = jumpWallTakeoffSourceEdgeX;
                     }
                     else
                     {
@@ -926,7 +923,7 @@ namespace DALROVO
                             playerPosition,
                             command,
                             commandGroundHit,
-                            out adjacentSurfaceStandY,
+                            out adjacentSurfaceSourceEdgeX,
                             out bool resolvedChainContinuesAdjacentPath);
                         if (adjacentSurfaceAvailable && resolvedChainContinuesAdjacentPath)
                         {
@@ -959,7 +956,7 @@ namespace DALROVO
                         playerPosition,
                         hasCommandGroundContact,
                         adjacentSurfaceAvailable,
-                        adjacentSurfaceStandY,
+                        adjacentSurfaceSourceEdgeX,
                         collisionSenses != null ? collisionSenses.CollSize.x * 0.5f : 0f))
                 {
                     jumpWallClimbActive = false;

@@ -1029,8 +1029,8 @@ namespace DALROVO
             }
 
             var dashCost = GetPlayerParam(PlayerParamType.DashCost, playerData.DashStamina);
-            // Resource check compares dash cost against Stamina and IsBreak, but the cost is
-            // deducted from Poise; the two steps use different stats.
+            // Resource check compares dash cost against Stamina and IsBreak, and the cost is
+            // deducted from Poise, the stat that Stats.Stamina reads.
             Stats.DecreaseCurrent(StatType.Poise, dashCost);
         }
 

@@ -182,7 +182,7 @@ namespace DALROVO.Projectiles
         {
             if ((data.RecallDamage & ProjectileRecallDamage.ReturnPath) == 0 || !damage) return;
             HitboxData hitbox = projectileDataSo.GetComponentData<HitboxData>();
-            hitbox.GetWorldBox(transform, out Vector2 size, out Vector2 offset);
+            hitbox.GetWorldBox(transform, out Vector2 center, out Vector2 size);
             if (projectile.TryGetDynamicScale(
                     ProjectileDynamicScaleTargets.Hitbox,
                     out float scaleMultiplier,
@@ -192,12 +192,12 @@ namespace DALROVO.Projectiles
                     transform,
                     scaleMultiplier,
                     scalePosition,
-                    out size,
-                    out offset);
+                    out center,
+                    out size);
             }
 
             RaycastHit2D[] results = Physics2D.BoxCastAll(
-                size, offset, transform.eulerAngles.z, delta.normalized, delta.magnitude, (int)projectile.WhatCanDamage);
+                center, size, transform.eulerAngles.z, delta.normalized, delta.magnitude, (int)projectile.WhatCanDamage);
             int generation = projectile.SpawnGeneration;
             foreach (RaycastHit2D result in results)
             {

@@ -281,7 +281,7 @@ namespace DALROVO.Extraction
             profile.Facilities.TrySetLevel(ExtractionFacilityType.Craft, 1);
             profile.Facilities.TrySetLevel(ExtractionFacilityType.Merchant, 1);
 
-            // The x and y positions are fixed and sized for the 6-wide demo stash. Changing item
+            // The x and y positions are fixed and sized for the 10-wide demo stash. Changing item
             // sizes or the grid can make placement fail silently.
             TryAddDemoStashItem(profile, demoConfig, "demo-scrap", "scrap", 5, 0, 0);
             TryAddDemoStashItem(profile, demoConfig, "demo-token", "token", 3, 1, 0);

@@ -66,14 +66,7 @@ namespace DALROVO
 
                         var resources = ES3Compat.Load(ResourcesKey, new Dictionary<ResourceType, int>(), settings)
                             ?? new Dictionary<ResourceType, int>();
-                        foreach (var kv in positiveDelta)
-                        {
-                            resources.TryGetValue(kv.Key, out var current);
-                            var sum = (long)current + kv.Value;
-                            // The sum is computed in long and clamped to 0..999,999,999. Example:
-                            // 999,999,990 + 20 stores 999,999,999 instead of wrapping.
-                            resources[kv.Key] = (int)Math.Min(999_999_999L, Math.Max(0L, sum));
-                        }
+                        AddClamped(resources, positiveDelta);
                         ES3.Save(ResourcesKey, resources, settings);
                         mergedResources = new Dictionary<ResourceType, int>(resources);
                     }) ||
@@ -123,16 +116,23 @@ namespace DALROVO
                     return false;
 
                 var resources = new Dictionary<ResourceType, int>(current);
-                foreach (var kv in delta)
-                {
-                    resources.TryGetValue(kv.Key, out var value);
-                    var sum = (long)value + kv.Value;
-                    resources[kv.Key] = (int)Math.Min(999_999_999L, Math.Max(0L, sum));
-                }
+                AddClamped(resources, delta);
                 // The key stays dirty so the next flush writes the cached changes with the reward.
                 _cache[ResourcesKey] = resources;
                 cachedResources = new Dictionary<ResourceType, int>(resources);
                 return true;
+            }
+        }
+
+        private static void AddClamped(Dictionary<ResourceType, int> resources, Dictionary<ResourceType, int> delta)
+        {
+            foreach (var kv in delta)
+            {
+                resources.TryGetValue(kv.Key, out var current);
+                var sum = (long)current + kv.Value;
+                // The sum is computed in long and clamped to 0..999,999,999. Example:
+                // 999,999,990 + 20 stores 999,999,999 instead of wrapping.
+                resources[kv.Key] = (int)Math.Min(999_999_999L, Math.Max(0L, sum));
             }
         }
 

@@ -124,6 +124,13 @@ namespace Tests
         }
 
         [Fact]
+        public void AClassIsAvailableOnlyWithATierEntry()
+        {
+            Assert.True(Set(ScriptableObject.CreateInstance<ClassData>(), ("tiers", new Dictionary<ClassTier, ClassTierData> { [ClassTier.I] = new ClassTierData() })).Available);
+            Assert.False(ScriptableObject.CreateInstance<ClassData>().Available);
+        }
+
+        [Fact]
         public void TheScorePanelPaysTheDifficultyBonusPerRoomIntoThePlayersResources()
         {
             Scene();

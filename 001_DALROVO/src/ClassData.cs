@@ -277,9 +277,9 @@ namespace DALROVO
         public ClassTierData GetTierData(ClassTier tier) => tiers.GetValueOrDefault(tier);
         
         /// <summary>
-        /// True only when there are no tiers at all; a class with any tier entry is not Available.
+        /// True when the class has at least one tier entry; a class with no tiers is not Available.
         /// </summary>
-        public bool Available => tiers == null || tiers.Count == 0;
+        public bool Available => tiers != null && tiers.Count > 0;
 
         /// <summary>
         /// 是否存在至少一个已登记的可选 Tier。

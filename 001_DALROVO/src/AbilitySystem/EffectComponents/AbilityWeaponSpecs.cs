@@ -246,7 +246,7 @@ namespace DALROVO.AbilitySystem.EffectComponents
             AbilityDamageValueWriteMode writeMode,
             float calculatedValue)
         {
-            // Unknown write modes behave like Override.
+            // Unknown write modes behave like Set.
             float value = writeMode switch
             {
                 AbilityDamageValueWriteMode.Add => damageInfo.GetValue(valueType) + calculatedValue,

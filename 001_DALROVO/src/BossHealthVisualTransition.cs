@@ -45,7 +45,7 @@ namespace DALROVO
 
             float previousFill = previousState.Fill01;
             // Death is checked before the layer comparison, so the drop to zero is reported as
-            // Death instead of LayerLoss.
+            // Death instead of LayerLost.
             if (previousHealth > 0f && currentHealth <= 0f)
             {
                 return new BossHealthVisualTransition(

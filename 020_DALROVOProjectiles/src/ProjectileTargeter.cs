@@ -21,7 +21,7 @@ namespace DALROVO.Projectiles
 
         protected override void HandleBeforeEnable()
         {
-            // Without a weapon state, LeftMelee's targeter entry is used.
+            // Without a weapon state, the normal state's targeter entry is used.
             currentStateType = projectile.TryGetModifier(out WeaponStateModifier) ? WeaponStateModifier.ModifierValue : WeaponStateType.normal;
             // A missing entry leaves currentData at its default, whose zero Size skips targeting
             // altogether.

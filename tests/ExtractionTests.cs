@@ -163,6 +163,47 @@ namespace Tests
             Assert.Equal(Spear, service.Profile.Equipment.Slots.Single().ItemInstanceId);
         }
 
+        /// <summary>The demo raid lends its map's starter weapon to the player and takes it back at the raid's end.</summary>
+        [Fact]
+        public void AReclaimTakesTheLentStarterWeaponBackAndPutsNoneInTheRaidBackpack()
+        {
+            EngineLoop.Reset();
+            Ctx.ClearForTests();
+            Ctx.ResetToDemo();
+            ExtractionFeatureSwitch.SetEnabled(true);
+            var service = Ctx.Service;
+            var config = (ExtractionPlayableConfig)typeof(ExtractionRuntimeService).GetField("config", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            config.ItemDefinitions.Add(new ExtractionItemDefinition("W_LENT", 1, 2, true, 1));
+            Assert.True(config.TryGetMap("demo-map", out var map));
+            map.StarterWeaponDefinitionId = "W_LENT";
+            var weapons = DALROVO.WeaponDataProvider.RegisterRuntimeWeapons("lent", new[] { WeaponShopTests.Weapon("W_LENT") });
+            var root = new GameObject("Player");
+            root.SetActive(false);
+            var body = new GameObject("Core");
+            body.transform.SetParent(root.transform);
+            new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(body.transform);
+            var core = body.AddComponent<DALROVO.CoreSystem.Core>();
+            EntityTests.Set(body.AddComponent<DALROVO.CoreSystem.Stats>(), ("baseData", ScriptableObject.CreateInstance<DALROVO.CoreSystem.StatsSystem.StatsData>()));
+            var held = body.AddComponent<DALROVO.CoreSystem.PlayerInventory>();
+            root.SetActive(true);
+            var bridge = typeof(ExtractionWeaponLoadoutBridge);
+            bridge.GetField("ResolveCoreForTests", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, (Func<DALROVO.CoreSystem.Core>)(() => core));
+            try
+            {
+                Assert.True(service.TryStartUnlockedRaid("demo-map", "demo-raid", 1, 1000, out _));
+                Assert.True(ExtractionWeaponLoadoutBridge.TryGrantRaidStarterWeapon(service));
+                Assert.Equal("W_LENT", held.WeaponInventory.CurrentStatus[DALROVO.WeaponType.Primary].WeaponId);
+                ExtractionWeaponLoadoutBridge.TryReclaimGrantedWeapon();
+                Assert.False(held.WeaponInventory.CurrentStatus.ContainsKey(DALROVO.WeaponType.Primary));
+                Assert.DoesNotContain(service.Profile.Items.Entries, i => i.DefinitionId == "W_LENT");
+            }
+            finally
+            {
+                bridge.GetMethod("ClearForTests", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                weapons.Dispose();
+            }
+        }
+
         [Fact]
         public void ItemsMoveOnlyFromWhereTheLedgerHasThemAndOnlyWhereThereIsRoom()
         {

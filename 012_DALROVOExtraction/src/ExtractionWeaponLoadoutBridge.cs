@@ -114,6 +114,15 @@ namespace DALROVO.Extraction
             Core core = ResolveCore();
             WeaponInventory inventory = TryGetWeaponInventory(core);
 
+            // The handler is unregistered before the removal below, which raises the event and
+            // would send the weapon being taken back to the raid backpack. With no core it cannot
+            // be unregistered here, but the state is still cleared.
+            if (core != null)
+            {
+                SubjectEvent<AfterRemoveWeaponEvent, (Core, WeaponType), WeaponStatus>
+                    .Unregister((core, grantedWeaponType), HandleGrantedWeaponRemoved);
+            }
+
             // Always detach slot-runtime registration (prunes the live attack target).
             inventory?.TryRemoveWeapon(grantedWeaponType);
             // Restore the previous weapon only when there was one; do NOT synthesize an
@@ -121,14 +130,6 @@ namespace DALROVO.Extraction
             // WeaponSlotRuntime.Equip into combat attack lookups → NRE.
             if (previousWeaponStatus != null)
                 inventory?.RestoreTemporaryWeapon(previousWeaponStatus);
-
-            // With no core the handler cannot be unregistered here, but the state is still
-            // cleared.
-            if (core != null)
-            {
-                SubjectEvent<AfterRemoveWeaponEvent, (Core, WeaponType), WeaponStatus>
-                    .Unregister((core, grantedWeaponType), HandleGrantedWeaponRemoved);
-            }
 
             ClearGrantedWeaponState();
         }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using DALROVO;
 using DALROVO.CoreSystem;
@@ -354,6 +355,36 @@ namespace Tests
             finally
             {
                 typeof(ConfigInitSingleton<EntityConfig>).GetProperty("Current").SetValue(null, null);
+                BattleTests.Leave();
+            }
+        }
+
+        [Fact]
+        public void AStatesChildFeedbackParticlesFromEveryEventGoBackToTheirPoolOnExit()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var brute = BattleTests.Prefab<Entity>("Brute");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Brute");
+            var ember = new GameObject("Ember");   // a pool of its own: returned embers stay queued under this name
+            ember.SetActive(false);
+            var glow = Set(new FeedBacksInfo(), ("ParticleInfo", Set(new ParticleInfo(), ("Type", ParticleType.GameObject), ("Particle", ember), ("AsChild", true))));
+            var feedbacks = new FeedBacksOnEventData();
+            feedbacks.FeedBackSequences[AnimationEventType.AttackStart] = new List<FeedBacksInfo> { glow };
+            var swing = StateData(0);
+            swing.ComponentData[typeof(FeedBacksOnEventData)] = feedbacks;
+            brute.Data[StateType.Idle] = swing;
+            brute.gameObject.SetActive(true);
+            try
+            {
+                brute.CurrentState.OnAnimationEvent(AnimationEventType.AttackStart);
+                brute.CurrentState.OnAnimationEvent(AnimationEventType.AttackStart);
+                var embers = brute.Core.GetComponentsInChildren<Transform>().Where(child => child.name == "Ember(Clone)").Select(child => child.gameObject).ToList();
+                Assert.Equal(2, embers.Count);
+                brute.gameObject.SetActive(false);   // the state exits
+                Assert.All(embers, particle => Assert.False(particle.activeSelf));
+            }
+            finally
+            {
                 BattleTests.Leave();
             }
         }

@@ -19,10 +19,6 @@ namespace DALROVO.FSMSystem
 		
 		public override void OnAnimationEvent(AnimationEventType eventType)
 		{
-			// Cleared on every event, so only particles from the latest event are returned on
-			// exit.
-			particles.Clear();
-
 			// Missing or empty sequences do nothing and do not advance the count.
 			if (!data.FeedBackSequences.TryGetValue(eventType, out List<FeedBacksInfo> feedBacksList) ||
 			    feedBacksList.Count == 0)
@@ -51,6 +47,7 @@ namespace DALROVO.FSMSystem
 			// Sequences restart from their first entry on the next entry.
 			triggerCounts.Clear();
 			AssetsManager.ReturnObjectToPool(particles);
+			particles.Clear();
 		}
 	}
 }

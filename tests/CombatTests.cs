@@ -546,6 +546,38 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void AChargeThatLandsInTheAccurateWindowLeavesTheWindowItsWholeDuration()
+        {
+            Scene();
+            ScriptableObject.CreateInstance<EffectsConfig>().InitializeCurrent();
+            var effects = new GameObject("Effects");
+            Set(effects.AddComponent<EffectManager>(), ("chargeFeedBacks", effects.AddComponent<MoreMountains.Feedbacks.MMF_Player>()));
+            typeof(EffectManager).GetField("mainCam", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, effects.AddComponent<Camera>());
+            var hero = Entity("Hero", (StatType.Health, 100), (StatType.HasteVectorPercent, 1));
+            var sword = ScriptableObject.CreateInstance<WeaponDataSO>();
+            sword.ComponentData["WeaponChargeData"] = Set(new WeaponChargeData(), ("TimePerCharge", 0.2f), ("MaxCharges", 3), ("MaxTimeAfterMaxCharges", 1f),
+                ("AccurateTime", 0.3f), ("AccurateHoldDuration", 0.2f), ("DamageMod", Set<object>(new DamageInfoMod(), ("DamageVector", 1f))));
+            var weapon = Sword(hero, sword, WeaponStateType.normal, WeaponStateType.charge, WeaponStateType.accurate);
+            var button = POBInputManager.AttackInputs[(int)sword.WeaponType];
+            try
+            {
+                weapon.Enter();
+                button.IsHeld = true;
+                EngineLoop.Tick();
+                weapon.AnimationEventHandler.MinHoldPassed();
+                EngineLoop.Run(0.45f);   // the window runs from 0.3 to 0.5; the second charge came at 0.4
+                Assert.Equal(WeaponStateType.accurate, weapon.CurrentState);
+                EngineLoop.Run(0.1f);
+                Assert.Equal(WeaponStateType.charge, weapon.CurrentState);
+            }
+            finally
+            {
+                button.IsHeld = false;
+                weapon.Exit();
+            }
+        }
+
         // A sword whose first teleport takes the hero to its target and whose second step is off: the second
         // step's finish leaves the hero where it stands.
         [Fact]

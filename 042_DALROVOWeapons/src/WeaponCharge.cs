@@ -170,7 +170,10 @@ namespace DALROVO.Weapons
         {
             currentCharge++;
             POBRunAnalyticsTracker.MarkChargeLayerReached();
-            weapon.SetAttackState(WeaponStateType.charge);
+            // A charge inside the accurate window keeps the state; HandleAccurateChargeEnd
+            // returns it to charge when the window closes.
+            if (weapon.CurrentState != WeaponStateType.accurate)
+                weapon.SetAttackState(WeaponStateType.charge);
 
             weapon.Anim.SetBool(ChargeActionAnim, true);
 

@@ -260,6 +260,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ADestroyedPlayersAttackStatesLeaveItsWeaponEvents()
+        {
+            Scene();
+            HeroClass();
+            var player = Hero((StatType.Health, 100));
+            EngineLoop.Tick();   // Start builds the states
+            var core = player.Core;
+            bool Listened(WeaponType slot) => POBEventManager.EventDictionary.ContainsKey(((core, slot), typeof(AfterAddWeaponEvent)));
+            Assert.True(Listened(WeaponType.Primary) && Listened(WeaponType.Secondary));
+            UnityEngine.Object.Destroy(player.gameObject);
+            EngineLoop.Tick();
+            Assert.False(Listened(WeaponType.Primary) || Listened(WeaponType.Secondary));
+        }
+
+        [Fact]
         public void ConsoleCheatsRaiseAndHealThePlayersStatsAndEachClearRemovesOnlyItsOwnModifiers()
         {
             Scene();

@@ -298,6 +298,8 @@ namespace DALROVO
             Stats.BloodEnergy.OnValueChange -= SkillState.SkillHandler.IncreaseStack;
             Stats.BloodEnergy.OnCurrentValueZero -= UltimateState.UltimateEnd;
             death.OnSpawnDeathBody -= HandleDeath;
+            PrimaryAttackState.Dispose();
+            SecondaryAttackState.Dispose();
         }
 
         private void RegisterPlayerParamChangeEvents()

@@ -44,10 +44,10 @@ public class PlayerAttackState : PlayerAbilityState
     }
 
     /// <summary>
-    /// Event handlers are unhooked only when the finalizer runs, so they stay registered for as
-    /// long as this object is alive.
+    /// Unhooks the event handlers. The player calls it as it is destroyed; until then they stay
+    /// registered.
     /// </summary>
-    ~PlayerAttackState()
+    public void Dispose()
     {
         AfterAddWeaponEvent.Unregister((core, weaponType), HandleAddWeapon);
         AfterRemoveWeaponEvent.Unregister((core, weaponType), HandleRemoveWeapon);

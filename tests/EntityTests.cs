@@ -303,6 +303,33 @@ namespace Tests
         }
 
         [Fact]
+        public void AKnockedBackEntityWaitsAfterTheKnockBackUntilItsTransitionHolds()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var bandit = BattleTests.Prefab<Entity>("Bandit");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Bandit");
+            bandit.Core.gameObject.AddComponent<KnockBackReceiver>();
+            bandit.Data[StateType.Idle] = StateData(0);
+            bandit.Data[StateType.KnockBack] = StateData(0, (0, 0, StateType.Idle, new[] { (StateConditionType.Grounded, LogicalOperator.And) }));
+            bandit.gameObject.SetActive(true);
+            var grounded = false;
+            bandit.ConditionChecks[StateConditionType.Grounded] = () => grounded;
+            try
+            {
+                bandit.KnockBackReceiver.KnockBack(new KnockBackData(this, null, Vector2.right, 1, 0.2f, 1));
+                EngineLoop.Run(0.5f);   // the knockback is over in the air
+                Assert.Equal(StateType.KnockBack, bandit.CurrentState.StateType);
+                grounded = true;
+                EngineLoop.Tick();
+                Assert.Equal(StateType.Idle, bandit.CurrentState.StateType);
+            }
+            finally
+            {
+                BattleTests.Leave();
+            }
+        }
+
+        [Fact]
         public void EachHitOfAContinuousMeleeAttackUsesTheNextDamageInfo()
         {
             BattleTests.Arena(RoomType.Lab, "Lab");

@@ -35,9 +35,8 @@ namespace DALROVO.FSMSystem
                 return;
             }
 
-            // Reset after it is used, so a single finish event allows only one transition check.
-            knockBackFinish = false;
-
+            // Kept until the next Enter, so once the knockback is done every update checks the
+            // transitions until one holds.
             base.CheckForTransitions();
         }
     }

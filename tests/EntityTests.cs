@@ -358,6 +358,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AContinuousHitboxTicksEveryTargetThatStaysInIt()
+        {
+            Scene();
+            var golem = Body("Golem", type: EntityType.Friendly);
+            var slimes = new[] { Body("Slime"), Body("Bat") };
+            foreach (var slime in slimes)
+            {
+                slime.Root.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+                slime.GetComponent<BoxCollider2D>().size = Vector2.one;   // the receiver's hurtbox
+            }
+            Set(golem.DamageTrigger, ("isContinuous", true), ("duration", 0.5f));
+            golem.DamageTrigger.EnableCollider(this, golem, Set(new DamageInfo(), ("DamageType", DamageType.True), ("BaseDamage", 5f), ("HitBox", new Rect(-2, -2, 4, 4))));
+            EngineLoop.Run(0.6f);   // the first contact and one more tick
+            Assert.Equal(new[] { 90f, 90f }, System.Array.ConvertAll(slimes, s => s.GetCoreComponent<Stats>().Health.CurrentValue));
+        }
+
+        [Fact]
         public void ARangedAttacksWarningParticlesGoBackToTheirPoolWhenItFires()
         {
             BattleTests.Arena(RoomType.Lab, "Lab");

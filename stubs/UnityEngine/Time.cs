@@ -15,6 +15,7 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_Unscaled;
         public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
+        public static float fixedTime => (float)s_FixedTime;
         public static float fixedDeltaTime { get => s_Fixed; set => s_Fixed = Math.Max(0.0001f, value); }
         public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? s_Fixed / s_TimeScale : s_Fixed;
         private const float maximumDeltaTime = 1f / 3f;

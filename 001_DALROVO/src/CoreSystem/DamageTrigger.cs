@@ -22,6 +22,7 @@ namespace DALROVO.CoreSystem
         Rect hitBox;
         DamageInfo currentInfo;
         float continuousDamageElapsed;
+        float continuousDamageTickTime;
 
         WaitForEndOfFrame waitForEndOfFrame;
         readonly HashSet<Core> parriedCore = new HashSet<Core>();
@@ -64,15 +65,16 @@ namespace DALROVO.CoreSystem
             if (!isContinuous) {
                 return;
             }
-            // Continuous damage ticks at most once per duration. After a tick the timer resets to
-            // zero.
-            if (continuousDamageElapsed < duration) {
+            // Continuous damage ticks at most once per duration, on every target that stays in the
+            // trigger in that fixed step. After a tick the timer resets to zero.
+            if (continuousDamageElapsed < duration && continuousDamageTickTime != Time.fixedTime) {
                 return;
             }
             // 伤害第一层过滤 只检测能伤害的层级
             if (!target.IsLayerInLayerMask(collisionSenses.WhatCanDamage)) return;
             CombatUtilities.CheckDamage(currentInfo, currentSource, core, target);
             continuousDamageElapsed = 0;
+            continuousDamageTickTime = Time.fixedTime;
         }
 
         /// <summary>

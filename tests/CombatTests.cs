@@ -266,6 +266,36 @@ namespace Tests
         }
 
         [Fact]
+        public void ABuffFromTwoSourcesKeepsAllItsStacksThroughASaveAndALoad()
+        {
+            Scene();
+            var (hero, imp, slime) = (Entity("Hero"), Entity("Imp"), Entity("Slime", (StatType.Armor, 40)));
+            var breaking = Set(ScriptableObject.CreateInstance<BuffData>(), ("BuffType", BuffType.Breaking));
+            var baseStats = (Dictionary<BuffStatType, float>)typeof(BuffData).GetField("baseStats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(breaking);
+            (baseStats[BuffStatType.MaxStacks], baseStats[BuffStatType.Duration]) = (5, 0);   // held until removed
+            breaking.StatModifiers[StatType.Armor] = new List<StatModifier> { new StatModifier(-10) };
+            breaking.InitMod();
+            var buffs = (Dictionary<BuffType, BuffData>)typeof(POBAssets).GetField("buffByType", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            buffs[BuffType.Breaking] = breaking;
+            var twoStacks = new BuffAbleInfo();
+            twoStacks.SetStacks(2);
+            var (slimeStats, receiver) = (slime.GetCoreComponent<Stats>(), slime.GetCoreComponent<BuffReceiver>());
+            try
+            {
+                foreach (var source in new[] { hero, imp })
+                    SubjectEvent<BuffEvent, Core, (string, Core, Dictionary<BuffType, BuffAbleInfo>)>.Trigger(slime, (source.Root.name, source, new() { [BuffType.Breaking] = twoStacks }));
+                receiver.LoadBuffs(receiver.SaveBuffs());
+                Assert.Equal((4, 0f), (receiver.GetTotalStacks(BuffType.Breaking), slimeStats.GetMax(StatType.Armor)));
+                SubjectEvent<RemoveBuffEvent, Core, string>.Trigger(slime, hero.Root.name);   // the hero's stacks go, the imp's stay
+                Assert.Equal((2, 20f), (receiver.GetTotalStacks(BuffType.Breaking), slimeStats.GetMax(StatType.Armor)));
+            }
+            finally
+            {
+                buffs.Remove(BuffType.Breaking);
+            }
+        }
+
+        [Fact]
         public void ALastStandShieldsOnlyAtOrBelowItsHealthMarkAndOnlyTwice()
         {
             Scene();

@@ -137,6 +137,18 @@ namespace DALROVO.CoreSystem
                 if (!Buffs.ContainsKey(data.BuffType))
                     Buffs[data.BuffType] = new Dictionary<Core, BuffHandler>();
 
+                // The save holds one record per source of a type, so a second record of the type
+                // adds its stacks to the handler already loaded, whose Stats modifiers share the
+                // BuffData source with its own, and its own handler is pooled.
+                if (Buffs[data.BuffType].TryGetValue(core, out var loaded))
+                {
+                    foreach (var kvp in handler.CurrentSourceStacks)
+                        loaded.CurrentSourceStacks[kvp.Key] = loaded.CurrentSourceStacks.GetValueOrDefault(kvp.Key) + kvp.Value;
+                    handler.ClearForLifecycleCleanup(removeStatModifiers: false);
+                    _pendingRelease.Add(handler);
+                    continue;
+                }
+
                 Buffs[data.BuffType][core] = handler;
                 _active.Add(handler);
             }

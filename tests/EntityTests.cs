@@ -304,6 +304,33 @@ namespace Tests
         }
 
         [Fact]
+        public void AKnockedBackEntityWaitsAfterTheKnockBackUntilItsTransitionHolds()
+        {
+            BattleTests.Arena(RoomType.Lab, "Lab");
+            var bandit = BattleTests.Prefab<Entity>("Bandit");
+            UnityEngine.AddressableAssets.AddressableCatalog.Remove("Bandit");
+            bandit.Core.gameObject.AddComponent<KnockBackReceiver>();
+            bandit.Data[StateType.Idle] = StateData(0);
+            bandit.Data[StateType.KnockBack] = StateData(0, (0, 0, StateType.Idle, new[] { (StateConditionType.Grounded, LogicalOperator.And) }));
+            bandit.gameObject.SetActive(true);
+            var grounded = false;
+            bandit.ConditionChecks[StateConditionType.Grounded] = () => grounded;
+            try
+            {
+                bandit.KnockBackReceiver.KnockBack(new KnockBackData(this, null, Vector2.right, 1, 0.2f, 1));
+                EngineLoop.Run(0.5f);   // the knockback is over in the air
+                Assert.Equal(StateType.KnockBack, bandit.CurrentState.StateType);
+                grounded = true;
+                EngineLoop.Tick();
+                Assert.Equal(StateType.Idle, bandit.CurrentState.StateType);
+            }
+            finally
+            {
+                BattleTests.Leave();
+            }
+        }
+
+        [Fact]
         public void EachHitOfAContinuousMeleeAttackUsesTheNextDamageInfo()
         {
             BattleTests.Arena(RoomType.Lab, "Lab");
@@ -329,6 +356,23 @@ namespace Tests
             {
                 BattleTests.Leave();
             }
+        }
+
+        [Fact]
+        public void AContinuousHitboxTicksEveryTargetThatStaysInIt()
+        {
+            Scene();
+            var golem = Body("Golem", type: EntityType.Friendly);
+            var slimes = new[] { Body("Slime"), Body("Bat") };
+            foreach (var slime in slimes)
+            {
+                slime.Root.AddComponent<Rigidbody2D>().bodyType = RigidbodyType2D.Kinematic;
+                slime.GetComponent<BoxCollider2D>().size = Vector2.one;   // the receiver's hurtbox
+            }
+            Set(golem.DamageTrigger, ("isContinuous", true), ("duration", 0.5f));
+            golem.DamageTrigger.EnableCollider(this, golem, Set(new DamageInfo(), ("DamageType", DamageType.True), ("BaseDamage", 5f), ("HitBox", new Rect(-2, -2, 4, 4))));
+            EngineLoop.Run(0.6f);   // the first contact and one more tick
+            Assert.Equal(new[] { 90f, 90f }, System.Array.ConvertAll(slimes, s => s.GetCoreComponent<Stats>().Health.CurrentValue));
         }
 
         [Fact]
